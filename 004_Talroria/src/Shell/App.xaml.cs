@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Talroria.Shell;
+
+public partial class App : Application;

@@ -1,0 +1,451 @@
+using System.Data;
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dapper;
+using Npgsql;
+using Talroria.Contracts;
+using Talroria.Edge.Domain;
+
+namespace Talroria.Edge.Api;
+
+internal static partial class DocsApi
+{
+    /// <summary>The item's last positive stock-ledger moving-average cost, or its standard cost
+    /// when there is no such history. Keeps the default cost cached on the
+    /// document line aligned with the ledger's moving-average model.</summary>
+    private static async Task<decimal> DefaultInventoryCostAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx,
+        Guid companyId, Guid itemId, decimal standardCost, CancellationToken ct)
+    {
+        // The newest ledger row wins, and row_version breaks ties between rows posted at the same
+        // instant, so one call always returns the same row.
+        var cost = await conn.ExecuteScalarAsync<decimal?>(new CommandDefinition("""
+SELECT mavg_after
+FROM stock_ledger
+WHERE company_id = @CompanyId AND item_id = @ItemId AND NOT is_deleted
+ORDER BY posted_at DESC, row_version DESC
+LIMIT 1
+""", new { CompanyId = companyId, ItemId = itemId }, tx, cancellationToken: ct));
+        // A null, zero or negative moving average falls back to standardCost, so a fresh item or a
+        // ledger that hit zero never caches a zero cost. Either value is rounded to 4 places.
+        return MoneyMath.Round4(cost is > 0 ? cost.Value : standardCost);
+    }
+
+    private static async Task<IResult?> ValidateInventoryPostingAccountAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx,
+        Guid companyId, string? accountCode, int index, CancellationToken ct)
+    {
+        // A null code means the line sets no account, which is not an error. Any non-null value,
+        // even blank, goes to the lookup.
+        if (accountCode is null) return null;
+        // The code parameter is compared against UPPER(code) without being upper-cased here, so
+        // the match ignores case only when the caller passes an upper-case code.
+        var exists = await conn.ExecuteScalarAsync<bool>(new CommandDefinition("""
+SELECT EXISTS (
+    SELECT 1
+    FROM account
+    WHERE company_id = @CompanyId AND UPPER(code) = @Code
+      AND is_active AND NOT is_group AND NOT is_deleted
+)
+""", new { CompanyId = companyId, Code = accountCode }, tx, cancellationToken: ct));
+        // The error names the 0-based request index, so callers must pass the array position, not
+        // a 1-based line number.
+        return exists ? null : ApiErrors.Validation(
+            $"lines[{index}].accountCode '{accountCode}' is not an active posting account.");
+    }
+
+    private static string? NormalizeInventoryDirection(string? value)
+    {
+        var v = NormalizePostingCodeOrNull(value);
+        // Only these four directions are kept. Any other value, after posting-code normalisation,
+        // becomes null rather than an error.
+        return v is "IN" or "OUT" or "REVALUE_UP" or "REVALUE_DOWN" ? v : null;
+    }
+
+    private static (string? Date, IResult? Error) ParseOptionalDate(string? value, string field)
+    {
+        // A blank date means the field is absent, so there is no error.
+        if (string.IsNullOrWhiteSpace(value)) return (null, null);
+        // Accepted input is always re-emitted as yyyy-MM-dd, so stored dates share one invariant
+        // format whatever form was sent.
+        return DateOnly.TryParse(value.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            ? (d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), null)
+            : (null, ApiErrors.Validation($"{field} must be a valid date."));
+    }
+
+    private static (string Code, IResult? Error) ParseCurrency(string? value, string fallback = "AED")
+    {
+        // The fallback is used as given, not trimmed or upper-cased, but it still goes through the
+        // same 3-letter check below. For example, " usd " becomes "USD".
+        var code = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim().ToUpperInvariant();
+        // Only ASCII A–Z pass, so accented or non-Latin letters are rejected even though
+        // ToUpperInvariant accepts them.
+        if (code.Length != 3 || code.Any(c => c is < 'A' or > 'Z'))
+            return ("", ApiErrors.Validation("currency must be a 3-letter ISO code."));
+        return (code, null);
+    }
+
+    private static async Task<int> CurrencyDecimalsAsync(
+        NpgsqlConnection conn, NpgsqlTransaction? tx, string code, CancellationToken ct)
+    {
+        var decimals = await conn.ExecuteScalarAsync<int?>(new CommandDefinition("""
+SELECT decimals FROM currency WHERE UPPER(code) = @Code AND NOT is_deleted
+""", new { Code = code.Trim().ToUpperInvariant() }, tx, cancellationToken: ct));
+        // A code missing from the registry is treated as having 2 decimals.
+        return MoneyMath.NormalizeDecimals(decimals ?? 2);
+    }
+
+    /// <summary>Resolves a document's currency header: the transaction code, its decimals, and
+    /// the company base's code and decimals, together with the FX rate translation needs.
+    /// Base currency: rate 1 or none. Foreign currency: the code must be in the registry and
+    /// an explicit rate greater than zero is required; it is never assumed.</summary>
+    private static async Task<(DocCurrencyContext Ctx, IResult? Error)> ResolveDocCurrencyAsync(
+        NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId,
+        string docType, string? requestedCurrency, decimal? requestedFxRate, CancellationToken ct)
+    {
+        var baseCode = (await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
+            "SELECT base_currency FROM company WHERE id = @CompanyId",
+            new { CompanyId = companyId }, tx, cancellationToken: ct)))?.Trim().ToUpperInvariant();
+        // A missing or malformed company base currency falls back to AED, so every document
+        // resolves some base code.
+        if (string.IsNullOrWhiteSpace(baseCode) || baseCode.Length != 3) baseCode = "AED";
+
+        var (code, codeErr) = ParseCurrency(requestedCurrency, baseCode);
+        if (codeErr is not null) return (default!, codeErr);
+
+        // The registry's decimals for both codes.
+        var known = (await conn.QueryAsync<CurrencyDecimalsRow>(new CommandDefinition("""
+SELECT UPPER(code) AS Code, decimals AS Decimals
+FROM currency
+WHERE UPPER(code) IN (@Code, @BaseCode) AND NOT is_deleted
+""", new { Code = code, BaseCode = baseCode }, tx, cancellationToken: ct))).AsList();
+
+        // Both codes are already trimmed and upper-cased at this point, so this compares canonical
+        // forms.
+        var isBase = string.Equals(code, baseCode, StringComparison.OrdinalIgnoreCase);
+        if (isBase)
+        {
+            // A base-currency document must send no rate or exactly 1. Decimal equality means
+            // 1.000000 also passes, but 0.99 or 3.67 is rejected.
+            if (requestedFxRate is not null and not 1m)
+                return (default!, PaymentModesApi.Unprocessable("FX_RATE",
+                    $"{docType} in the base currency {baseCode} must carry fxRate 1.000000, not {requestedFxRate}."));
+            var baseDecimals = CurrencyDecimals(known, baseCode);
+            return (new DocCurrencyContext(baseCode, 1m, baseDecimals, baseCode, baseDecimals), null);
+        }
+
+        // Only the foreign code must exist in the registry. The base code is not checked here.
+        if (known.All(r => !string.Equals(r.Code, code, StringComparison.OrdinalIgnoreCase)))
+            return (default!, PaymentModesApi.Unprocessable("UNKNOWN_CURRENCY",
+                $"'{code}' is not in this install's currency registry — add it under Settings ▸ Currencies " +
+                $"before raising a {docType} in it."));
+
+        // A missing rate is an error, never a default of 1, because a silent 1 would misstate
+        // base-currency amounts.
+        if (requestedFxRate is null)
+            return (default!, PaymentModesApi.Unprocessable("FX_RATE_REQUIRED",
+                $"A {code} {docType} needs an exchange rate to {baseCode}; none was supplied. " +
+                $"Enter the rate that applies on the voucher date — it is never assumed to be 1."));
+        // A zero or negative rate would zero out or flip the sign of translated amounts.
+        if (requestedFxRate.Value <= 0)
+            return (default!, PaymentModesApi.Unprocessable("FX_RATE",
+                $"fxRate {requestedFxRate.Value} must be greater than zero for a {code} {docType}."));
+        return (new DocCurrencyContext(code, requestedFxRate.Value,
+            CurrencyDecimals(known, code), baseCode, CurrencyDecimals(known, baseCode)), null);
+    }
+
+    // Optional header dimensions for finance documents.
+    private static string BuildDocExtra(string? costCenterCode, string? paymentTermCode,
+                                        string? priceListCode, string? salespersonCode,
+                                        string? buyerCode, string? bankAccountCode,
+                                        decimal? landedCost = null,
+                                        string? supplierInvoiceNo = null,
+                                        string? supplierInvoiceDate = null,
+                                        string? jobCenterCode = null,
+                                        string? projectCenterCode = null)
+    {
+        var extra = new Dictionary<string, object?>();
+        AddExtra(extra, "costCenterCode", costCenterCode);
+        AddExtra(extra, "jobCenterCode", jobCenterCode);
+        AddExtra(extra, "projectCenterCode", projectCenterCode);
+        AddExtra(extra, "paymentTermCode", paymentTermCode);
+        AddExtra(extra, "priceListCode", priceListCode);
+        AddExtra(extra, "salespersonCode", salespersonCode);
+        AddExtra(extra, "buyerCode", buyerCode);
+        AddExtra(extra, "bankAccountCode", bankAccountCode);
+        // landedCost is stored only when positive. A zero or negative value is dropped like a
+        // blank string.
+        if (landedCost is > 0) extra["landedCost"] = landedCost.Value;
+        AddExtra(extra, "supplierInvoiceNo", supplierInvoiceNo);
+        AddExtra(extra, "supplierInvoiceDate", supplierInvoiceDate);
+        // With no dimensions set, the result is "{}", not a serialized empty dictionary, so an
+        // empty extra always looks the same.
+        return extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson);
+    }
+
+    /// <summary>
+    /// Overlays the per-doc-type header fields a shop-floor flow depends on
+    /// onto a base extra JSON.
+    ///   DN: vehicleNo, gatePassNo (security release at the gate).
+    ///   SQ: validUntil, quoteStatus, lostReason (TQ competitive quote).
+    ///   SO: reserveStock, advanceRequired (150 order/booking).
+    ///   PFI: showBankDetails, advancePct (attachment AC5).
+    ///   GRN: qcPassed (108a inspection).
+    ///   PR: supplierCreditRef (goods returned to supplier).
+    /// Callers pass null to omit a field; the EXTRA JSON merges so the base
+    /// keys already in place (cost-center, lpo, etc.) survive.
+    /// </summary>
+    private static string AddDocTypeHeaderExtra(
+        string extraJson,
+        string docType,
+        DocSubmitRequest req)
+    {
+        // The existing extra is parsed and written into in place, so base keys survive. A key set
+        // here replaces one of the same name.
+        var node = JsonNode.Parse(extraJson)?.AsObject() ?? new JsonObject();
+        switch (docType)
+        {
+            case "DN":
+                Set("vehicleNo", req.VehicleNo);
+                Set("gatePassNo", req.GatePassNo);
+                Set("receivedBy", req.ReceivedBy);
+                break;
+            case "SQ":
+                Set("validUntil", req.ValidUntil);
+                Set("quoteStatus", req.QuoteStatus);
+                Set("lostReason", req.LostReason);
+                Set("followUpDate", req.FollowUpDate);
+                SetNum("probability", req.Probability);
+                break;
+            case "SO":
+                SetBool("reserveStock", req.ReserveStock);
+                SetBool("advanceRequired", req.AdvanceRequired);
+                break;
+            case "PFI":
+                SetNum("advancePct", req.AdvancePct);
+                SetBool("showBankDetails", req.ShowBankDetails);
+                break;
+            case "GRN":
+                SetBool("qcPassed", req.QcPassed);
+                break;
+            case "PR":
+                Set("supplierCreditRef", req.SupplierCreditRef);
+                break;
+            case "SI":
+            case "PI":
+                // Explicit customer advances / supplier prepayments this invoice settles. Stored on the
+                // header extra (no schema column).
+                if (req.AdvanceApplications is { Count: > 0 })
+                {
+                    var arr = new JsonArray();
+                    foreach (var a in req.AdvanceApplications)
+                        if (a.Amount > 0) arr.Add(JsonSerializer.SerializeToNode(new { docId = a.DocId.ToString(), amount = a.Amount }, WebJson));
+                    // If every amount was skipped, no key is written and any earlier
+                    // advanceApplications value is left as it was.
+                    if (arr.Count > 0) node["advanceApplications"] = arr;
+                }
+                break;
+        }
+        // Unlike AddRcmDocExtra, an empty object is normalised to "{}".
+        return node.Count == 0 ? "{}" : node.ToJsonString();
+
+        void Set(string key, string? v)
+        {
+            // A blank value never clears an existing key. It only skips the write.
+            if (!string.IsNullOrWhiteSpace(v)) node[key] = v.Trim();
+        }
+        void SetNum(string key, decimal? v)
+        {
+            // Zero or negative numbers are treated as not supplied.
+            if (v is > 0) node[key] = v.Value;
+        }
+        void SetBool(string key, bool? v)
+        {
+            // Only true is written. false and null both leave the key absent or unchanged.
+            if (v is true) node[key] = true;
+        }
+    }
+
+    /// <summary>Records that a document carried reverse-charge tax, and carries the statements (Article 48(3)) on the extra.</summary>
+    private static string AddRcmDocExtra(string extraJson, IReadOnlyList<ResolvedItemLine> rcmLines)
+    {
+        // No reverse-charge lines means the extra is returned byte-for-byte unchanged.
+        if (rcmLines.Count == 0) return extraJson;
+        var node = JsonNode.Parse(extraJson)?.AsObject() ?? new JsonObject();
+        // The statements are deduplicated by exact text in first-seen order, then joined with
+        // spaces. Three lines sharing one statement yield that statement once.
+        var en = rcmLines.Select(l => l.RcmStatementEn).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
+        var ar = rcmLines.Select(l => l.RcmStatementAr).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
+        node["rcmApplied"] = true;
+        if (en.Count > 0) node["rcmStatementEn"] = string.Join(" ", en);
+        if (ar.Count > 0) node["rcmStatementAr"] = string.Join(" ", ar);
+        return node.ToJsonString();
+    }
+
+    /// <summary>
+    /// Applies user-defined custom-field values into a document header's EXTRA.
+    /// Only keys matching an ACTIVE custom field definition for this doc type are
+    /// stored (under an isolated "custom" key, so they never collide with the system keys);
+    /// values are trimmed and capped at 2000 characters. No field defined for the type ⇒
+    /// EXTRA is returned untouched.
+    /// </summary>
+    private static async Task<string> AddCustomFieldExtraAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string docType,
+        string extraJson, IReadOnlyDictionary<string, string>? values, CancellationToken ct)
+    {
+        // No values leaves the extra untouched, without querying definitions.
+        if (values == null || values.Count == 0) return extraJson;
+        var activeKeys = (await conn.QueryAsync<string>(new CommandDefinition("""
+SELECT field_key FROM custom_field
+WHERE company_id = @CompanyId AND scope = 'DOCUMENT' AND scope_key = @DocType
+  AND is_active AND NOT is_deleted
+""", new { CompanyId = companyId, DocType = docType }, tx, cancellationToken: ct)))
+            .ToHashSet(StringComparer.Ordinal);
+        // With no active definitions, every submitted value is ignored, including blanks that
+        // would otherwise clear a stored key.
+        if (activeKeys.Count == 0) return extraJson;
+        var node = JsonNode.Parse(extraJson)?.AsObject() ?? new JsonObject();
+        var custom = node["custom"]?.AsObject() ?? new JsonObject();
+        foreach (var (key, rawValue) in values)
+        {
+            // Incoming keys are lower-cased but matched ordinally against field_key, so a
+            // definition key stored with capitals never matches.
+            var k = (key ?? "").Trim().ToLowerInvariant();
+            if (!CustomFieldsApi.IsValidKey(k) || !activeKeys.Contains(k)) continue; // ignore unknown keys
+            var v = (rawValue ?? "").Trim();
+            // A blank value deletes a stored custom value instead of storing an empty string.
+            if (v.Length == 0) { custom.Remove(k); continue; }
+            // Values over the cap are cut, not rejected. A 2500-character value keeps its first
+            // 2000 characters.
+            custom[k] = v.Length > 2000 ? v[..2000] : v;
+        }
+        // An emptied custom object is removed, so the extra never carries an empty "custom" key.
+        if (custom.Count == 0) node.Remove("custom"); else node["custom"] = custom;
+        return node.Count == 0 ? "{}" : node.ToJsonString();
+    }
+
+    private static (string Extra, IResult? Error) BuildLineExtra(
+        string docType,
+        Guid? refDocId,
+        DocSubmitLine line,
+        int lineNo,
+        string? rcmStatementEn = null,
+        string? rcmStatementAr = null,
+        string? jobCenterCode = null)
+    {
+        var extra = new Dictionary<string, object?>();
+        AddExtra(extra, "jobCenterCode", jobCenterCode);
+        AddExtra(extra, "rcmStatementEn", rcmStatementEn ?? line.RcmStatementEn);
+        AddExtra(extra, "rcmStatementAr", rcmStatementAr ?? line.RcmStatementAr);
+        AddExtra(extra, "discountDetailId", line.DiscountDetailId);
+        AddExtra(extra, "discountReason", line.DiscountReason);
+        if (line.AddedAtBilling == true) extra["addedAtBilling"] = true;
+        // Return reason and action only apply to SR, and on other types they are ignored even if
+        // sent.
+        if (docType != "SR")
+            return (extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson), null);
+
+        // A line is standalone only when neither the header nor the line references a source
+        // document. That is when reason and action become mandatory.
+        var standalone = refDocId is null && line.RefLineId is null;
+        var reason = NullIfBlank(line.ReturnReasonCode);
+        var action = NormalizeReturnAction(line.ReturnAction);
+        // A supplied action that is not RESTOCK or SCRAP fails even on referenced lines. A
+        // whitespace-only action also fails here, because it is non-null but normalises to null.
+        if (line.ReturnAction is not null && action is null)
+            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnAction must be RESTOCK or SCRAP."));
+        if (standalone && reason is null)
+            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnReasonCode is required for standalone {docType}."));
+        if (standalone && action is null)
+            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnAction is required for standalone {docType}."));
+
+        AddExtra(extra, "returnReasonCode", reason);
+        AddExtra(extra, "returnAction", action);
+        return (extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson), null);
+    }
+
+    private static string? NormalizeReturnAction(string? action)
+    {
+        if (string.IsNullOrWhiteSpace(action)) return null;
+        return action.Trim().ToUpperInvariant() switch
+        {
+            "RESTOCK" => "RESTOCK",
+            "SCRAP" => "SCRAP",
+            _ => null
+        };
+    }
+
+    private static async Task<(Guid? Id, IResult? Error)> ResolveLineDiscountRuleAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId,
+        Guid? ruleId, string? ruleCode, int lineNo, CancellationToken ct)
+    {
+        // The rule code gets the same normalisation as stored codes, so "summer 10" matches
+        // SUMMER-10.
+        var code = NormalizeCodeOrNull(ruleCode);
+        if (ruleId is null && code is null) return (null, null);
+        // When both id and code are given, they must identify the same active rule. Otherwise
+        // nothing matches.
+        var rule = await conn.QuerySingleOrDefaultAsync<CodeIdRow>(new CommandDefinition("""
+SELECT id AS Id, code AS Code
+FROM discount_rule
+WHERE company_id = @CompanyId
+  AND is_active AND NOT is_deleted
+  AND (@Id IS NULL OR id = @Id)
+  AND (@Code IS NULL OR code = @Code)
+ORDER BY code
+LIMIT 1
+""", new { CompanyId = companyId, Id = ruleId, Code = code }, tx, cancellationToken: ct));
+        if (rule is null)
+        {
+            // The id is reported in preference to the code, because it is the stricter filter.
+            var hint = ruleId is not null ? ruleId.ToString() : code;
+            return (null, ApiErrors.Validation($"lines[{lineNo - 1}].discountRule '{hint}' is not active."));
+        }
+        return (rule.Id, null);
+    }
+
+    private static void AddExtra(Dictionary<string, object?> extra, string key, string? value)
+    {
+        if (!string.IsNullOrWhiteSpace(value)) extra[key] = value.Trim();
+    }
+
+    private static string? NormalizeCodeOrNull(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value)) return null;
+        // Any character that is not a letter, digit or '-' becomes '-', and the ends are stripped.
+        // "ab  c/d" becomes "AB--C-D" before collapsing.
+        var normalized = new string(value.Trim().ToUpperInvariant()
+            .Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '-')
+            .ToArray()).Trim('-');
+        // Runs of dashes are collapsed, so "AB--C-D" becomes "AB-C-D".
+        while (normalized.Contains("--", StringComparison.Ordinal))
+            normalized = normalized.Replace("--", "-", StringComparison.Ordinal);
+        // Input made only of symbols normalises to null, not to an empty code.
+        return string.IsNullOrWhiteSpace(normalized) ? null : normalized;
+    }
+
+    private static string? NullIfBlank(string? value)
+        => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    private static string CompactRefs(IEnumerable<string?> refs)
+        => string.Join(", ", refs.Where(r => !string.IsNullOrWhiteSpace(r))
+                                  .Select(r => r!).Distinct(StringComparer.OrdinalIgnoreCase));
+
+    private static string? RefText(string? docNo, string? date)
+    {
+        if (string.IsNullOrWhiteSpace(docNo)) return null;
+        return string.IsNullOrWhiteSpace(date)
+            ? docNo
+            : $"{docNo} ({date[..Math.Min(10, date.Length)]})";
+    }
+
+    private static string FirstFilled(params string?[] values)
+        => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
+
+    private static List<string> NormalizeSerialNos(IEnumerable<string>? values)
+        => values?.Select(v => v?.Trim())
+            .Where(v => !string.IsNullOrWhiteSpace(v))
+            .Select(v => v!)
+            .ToList() ?? [];
+}

@@ -1,0 +1,26 @@
+using System;
+using Microsoft.AspNetCore.Http;
+using Talroria.Edge.Configuration;
+using Talroria.Edge.Security;
+
+namespace Talroria.Edge.Api.Garage;
+
+/// <summary>
+/// Per-request caller identity for the attendance routes.
+///
+/// Attendance is company-wide — one geofence, one set of punch rules, no per-branch
+/// partitioning — so branch scope is carried but not enforced here.
+/// </summary>
+internal sealed record AttendanceCaller(
+    Guid CompanyId,
+    Guid UserId,
+    TalroriaUser? User,
+    bool AllBranches,
+    Guid[] AllowedBranchIds)
+{
+    /// <summary>
+    /// Permission check, deliberately fail-open when <c>User</c> is null: a principal without
+    /// a resolved user object is treated as having everything, not as refusing by default.
+    /// </summary>
+    public bool Has(string key) => User == null || User.Has(key);
+}

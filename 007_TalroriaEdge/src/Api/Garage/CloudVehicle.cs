@@ -1,0 +1,8 @@
+using System.Text.Json.Serialization;
+
+namespace Talroria.Edge.Api.Garage;
+
+/// <summary>
+/// v12.4: cloud vehicle lookup view.
+/// </summary>
+public sealed record CloudVehicle(string Make, string Model, int? Year, string PlateMasked);

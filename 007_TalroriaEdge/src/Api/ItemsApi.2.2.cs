@@ -1,0 +1,575 @@
+using System.Text.Json;
+using Dapper;
+using Npgsql;
+using Talroria.Contracts;
+using Talroria.Edge.Security;
+
+namespace Talroria.Edge.Api;
+
+/// <summary>Item master: CRUD with composite screen saves.</summary>
+internal static partial class ItemsApi
+{
+    /// <summary>
+    /// Update a group / brand / category record.
+    /// Codes never change — they're the integration key — only the friendly
+    /// name, the arabic name and the default tax code are editable.
+    /// </summary>
+    public static async Task<IResult> UpdateMasterAsync(
+        string kind, Guid id, CreateItemMasterOptionRequest req,
+        IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
+    {
+        Microsoft.AspNetCore.Http.IResult? denied = ApiErrors.FeatureGate(ent, Feature.Inventory);
+        if (denied is not null) return denied;
+        if (string.IsNullOrWhiteSpace(req.Name))
+            return ApiErrors.Validation("name is required.");
+        if (req.DefaultVatCode is not null && string.IsNullOrWhiteSpace(req.DefaultVatCode))
+            return ApiErrors.Validation("defaultVatCode cannot be blank (use null to clear it).");
+        Guid companyId = await scope.CompanyIdAsync(ct);
+        Guid userId = await scope.UserIdAsync(ct);
+        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
+        string table = kind switch
+        {
+            "group" => "item_group",
+            "brand" => "item_brand",
+            "category" => "item_category",
+            _ => "",
+        };
+        Guid? vatId = null;
+        if (!string.IsNullOrWhiteSpace(req.DefaultVatCode))
+        {
+            vatId = await ResolveTaxCodeAsync(conn, tx: null, req.DefaultVatCode, ct);
+            if (vatId is null)
+                return ApiErrors.Validation($"Unknown tax code '{req.DefaultVatCode}'.");
+        }
+        int n = await conn.ExecuteAsync(new CommandDefinition(
+            $"""
+            UPDATE {table}
+            SET name = @Name, name_ar = @NameAr,
+                default_vat_code_id = CASE WHEN @SetVat THEN @VatId::uuid
+                                           ELSE default_vat_code_id END,
+                updated_by = @UserId
+            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
+            """,
+            new { Id = id, CompanyId = companyId, Name = req.Name.Trim(), req.NameAr,
+                  SetVat = req.DefaultVatCode is not null, VatId = vatId, UserId = userId }, cancellationToken: ct));
+        return n == 0 ? ApiErrors.NotFound($"Record {id} not found.") : Results.NoContent();
+    }
+
+    /// <summary>
+    /// Write a default tax code onto a group. No group means nothing to do;
+    /// a blank code clears the group's default. Returns an API error if the
+    /// code is unknown, otherwise null.
+    /// </summary>
+    private static async Task<IResult?> ApplyGroupDefaultVatAsync(
+        NpgsqlConnection conn, Guid companyId, Guid userId,
+        Guid? groupId, string? vatCode, CancellationToken ct)
+    {
+        if (groupId is not Guid gid) return null;
+        Guid? vatId = null;
+        if (!string.IsNullOrWhiteSpace(vatCode))
+        {
+            vatId = await ResolveTaxCodeAsync(conn, null, vatCode, ct);
+            if (vatId is null) return ApiErrors.Validation($"Unknown tax code '{vatCode}'.");
+        }
+        await conn.ExecuteAsync(new CommandDefinition(
+            """
+            UPDATE item_group
+            SET default_vat_code_id = @VatId, updated_by = @UserId
+            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
+            """,
+            new { Id = gid, CompanyId = companyId, VatId = vatId, UserId = userId }, cancellationToken: ct));
+        return null;
+    }
+
+    /// <summary>
+    /// Bulk re-assign the tax code on every item that matches a
+    /// scope predicate (all / group / brand / category), paired with a preview
+    /// flow so the operator sees the impact before committing. Gated on
+    /// <see cref="Feature.Inventory"/>.
+    /// </summary>
+    public static async Task<IResult> BulkVatCodeAsync(
+        BulkVatCodeRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
+    {
+        Microsoft.AspNetCore.Http.IResult? denied = ApiErrors.FeatureGate(ent, Feature.Inventory);
+        if (denied is not null) return denied;
+        if (string.IsNullOrWhiteSpace(req.VatCode))
+            return ApiErrors.Validation("vatCode is required.");
+        string scopeKind = (req.Scope ?? "ALL").Trim().ToUpperInvariant();
+        if (scopeKind is not ("ALL" or "GROUP"
+                          or "BRAND" or "CATEGORY"))
+            return ApiErrors.Validation("scope must be ALL, GROUP, BRAND or CATEGORY.");
+        if (scopeKind != "ALL" && string.IsNullOrWhiteSpace(req.ScopeCode))
+            return ApiErrors.Validation("scopeCode is required unless scope is ALL.");
+        Guid companyId = await scope.CompanyIdAsync(ct);
+        Guid userId = await scope.UserIdAsync(ct);
+        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
+
+        Guid? vatId = await ResolveTaxCodeAsync(conn, null, req.VatCode, ct);
+        if (vatId is null) return ApiErrors.Validation($"Unknown tax code '{req.VatCode}'.");
+
+        // Resolve scopeCode to its id; an unknown scopeCode is a validation
+        // error, not a silent no-op (the operator clearly intended a specific predicate).
+        Guid? scopeId = null;
+        string? scopeColumn = scopeKind switch {
+            "GROUP"    => "group_id",
+            "BRAND"    => "brand_id",
+            "CATEGORY" => "category_id",
+            _          => null,
+        };
+        if (scopeColumn is not null)
+        {
+            string table = scopeKind switch {
+                "GROUP" => "item_group",
+                "BRAND" => "item_brand",
+                _       => "item_category",
+            };
+            scopeId = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
+                $"SELECT id FROM {table}\r\n" +
+                "WHERE company_id = @CompanyId AND upper(code) = @Code AND NOT is_deleted",
+                new { CompanyId = companyId, Code = req.ScopeCode!.Trim().ToUpperInvariant() },
+                cancellationToken: ct));
+            if (scopeId is null)
+                return ApiErrors.Validation($"Unknown {scopeKind.ToLowerInvariant()} '{req.ScopeCode}'.");
+        }
+
+        string whereScope = scopeColumn is null ? "" : $"AND i.{scopeColumn} = @ScopeId";
+        string whereOnlyUnset = req.OnlyStandardRated ? "AND EXISTS (SELECT 1 FROM tax_code s WHERE s.id = i.vat_code_id AND s.kind = 'SR')" : "";
+
+        var args = new { CompanyId = companyId, ScopeId = scopeId, VatId = vatId.Value, UserId = userId };
+
+        // Preview is the SAME predicate that the UPDATE runs, so what the
+        // operator sees is exactly what they commit. We sample the first 10 hits
+        // so the modal has something concrete to render.
+        IEnumerable<BulkVatCodeSampleDto> sampleResult = await conn.QueryAsync<BulkVatCodeSampleDto>(new CommandDefinition(
+            $"""
+            SELECT i.code AS Code, i.name AS Name, tc.code AS FromVatCode
+            FROM item i
+            LEFT JOIN tax_code tc ON tc.id = i.vat_code_id
+            WHERE i.company_id = @CompanyId AND NOT i.is_deleted
+              AND i.vat_code_id <> @VatId
+              {whereScope} {whereOnlyUnset}
+            ORDER BY i.code
+            LIMIT 10
+            """, args, cancellationToken: ct));
+        List<BulkVatCodeSampleDto> sample = sampleResult.AsList();
+
+        int matched = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+            $"""
+            SELECT COUNT(*) FROM item i
+            WHERE i.company_id = @CompanyId AND NOT i.is_deleted
+              AND i.vat_code_id <> @VatId
+              {whereScope} {whereOnlyUnset}
+            """, args, cancellationToken: ct));
+
+        if (req.Preview)
+            return Results.Ok(new BulkVatCodeResultDto(matched, 0, req.VatCode.Trim().ToUpperInvariant(), true, sample));
+
+        // Apply. No per-row before-images are kept; undoing the change is
+        // another bulk-VAT-code call.
+        int updated = await conn.ExecuteAsync(new CommandDefinition(
+            $"""
+            UPDATE item i
+            SET vat_code_id = @VatId, updated_by = @UserId
+            WHERE i.company_id = @CompanyId AND NOT i.is_deleted
+              AND i.vat_code_id <> @VatId
+              {whereScope} {whereOnlyUnset}
+            """, args, cancellationToken: ct));
+        return Results.Ok(new BulkVatCodeResultDto(matched, updated, req.VatCode.Trim().ToUpperInvariant(), false, sample));
+    }
+
+    /// <summary>
+    /// Create a full item. When master options are missing, they are created
+    /// exactly the same way the matching group / brand / category / UOM screen
+    /// does — from the code the screen sends.
+    /// </summary>
+    public static async Task<IResult> CreateAsync(
+        CreateItemRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
+    {
+        Microsoft.AspNetCore.Http.IResult? denied = ApiErrors.FeatureGate(ent, Feature.Inventory);
+        if (denied is not null) return denied;
+        if (string.IsNullOrWhiteSpace(req.Code)) return ApiErrors.Validation("code is required.");
+        if (string.IsNullOrWhiteSpace(req.Name)) return ApiErrors.Validation("name is required.");
+        if (req.ReorderLevel is < 0) return ApiErrors.Validation("reorderLevel cannot be negative.");
+        if (req.ReorderQty is < 0) return ApiErrors.Validation("reorderQty cannot be negative.");
+        if (req.MinimumStock is < 0) return ApiErrors.Validation("minimumStock cannot be negative.");
+        if (req.MaximumStock is < 0) return ApiErrors.Validation("maximumStock cannot be negative.");
+        if (req.MinPrice is < 0) return ApiErrors.Validation("minPrice cannot be negative.");
+        if (req.StandardCost is < 0) return ApiErrors.Validation("standardCost cannot be negative.");
+        if (req.WarrantyMonths is < 0) return ApiErrors.Validation("warrantyMonths cannot be negative.");
+        if (ValidateImage(req.Image) is { } imageError) return imageError;
+
+        Guid companyId = await scope.CompanyIdAsync(ct);
+        Guid userId = await scope.UserIdAsync(ct);
+        TalroriaUser? user = await scope.UserAsync(ct);
+        bool canSeeCost = user is not null && user.EffectiveCanSeeCost;
+        decimal standardCost = canSeeCost ? req.StandardCost ?? 0m : 0m;
+
+        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
+        string normalizedCode = req.Code.Trim().ToUpperInvariant();
+        string costMethod = NormalizeCostMethod(req.CostMethod);
+        if (!CostMethods.Contains(costMethod))
+            return ApiErrors.Validation("costMethod must be MAVG, WAVG, FIFO or LIFO.");
+        bool exists = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
+            """
+            SELECT EXISTS (
+                SELECT 1 FROM item
+                WHERE company_id = @CompanyId AND upper(code) = @Code AND NOT is_deleted
+            )
+            """, new { CompanyId = companyId, Code = normalizedCode }, cancellationToken: ct));
+        if (exists) return ApiErrors.Conflict("ITEM_CODE_EXISTS", "This item code already exists.");
+
+        await using NpgsqlTransaction tx = await conn.BeginTransactionAsync(ct);
+
+        // Friendly end-to-end error when a tax code is supplied but doesn't
+        // resolve — matches the message BulkVatCode uses, so the operator sees
+        // the same wording regardless of which surface they used.
+        Guid? vatCodeIdEarly = req.VatCode is null
+            ? null
+            : await ResolveTaxCodeAsync(conn, tx, req.VatCode, ct);
+        if (req.VatCode is not null && vatCodeIdEarly is null)
+            return ApiErrors.Validation($"Unknown tax code '{req.VatCode}'.");
+
+        (ResolvedItemInputs inputs, IResult? failure) = await ResolveItemInputsAsync(conn, tx, companyId, userId, req, current: null, ct);
+        if (failure is not null) return failure;
+
+        var (resolvedGarageJson, garageError) = GarageAttrsJson(req.Garage);
+        if (garageError is not null) return garageError;
+
+        Guid itemId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
+            """
+            INSERT INTO item (
+                company_id, code, name, name_ar, group_id, brand_id, category_id,
+                item_type, base_uom, sales_uom, purchase_uom,
+                cost_method, standard_cost, min_price, vat_code_id,
+                track_batch, track_expiry, track_serial,
+                reorder_level, reorder_qty, minimum_stock, maximum_stock,
+                image, notes, hs_code, warranty_months, extra,
+                tax_category_code, rcm_category_id, rcm_excluded, is_active, created_by, updated_by
+            ) VALUES (
+                @CompanyId, @Code, @Name, @NameAr, @GroupId, @BrandId, @CategoryId,
+                @ItemType, @BaseUomId, @SalesUomId, @PurchaseUomId,
+                @CostMethod, @StandardCost, @MinPrice, @VatId,
+                @TrackBatch, @TrackExpiry, @TrackSerial,
+                @ReorderLevel, @ReorderQty, @MinimumStock, @MaximumStock,
+                @Image, @Notes, @HsCode, @WarrantyMonths,
+                COALESCE(@GarageJson::jsonb, '{}'::jsonb),
+                @TaxCategoryCode, @RcmCategoryId, @RcmExcluded, @IsActive, @UserId, @UserId
+            )
+            RETURNING id
+            """,
+            new
+            {
+                CompanyId = companyId,
+                Code = normalizedCode,
+                Name = req.Name.Trim(),
+                req.NameAr,
+                inputs.GroupId,
+                inputs.BrandId,
+                inputs.CategoryId,
+                inputs.ItemType,
+                inputs.BaseUomId,
+                inputs.SalesUomId,
+                inputs.PurchaseUomId,
+                CostMethod = costMethod,
+                StandardCost = standardCost,
+                req.MinPrice,
+                inputs.VatId,
+                req.TrackBatch,
+                req.TrackExpiry,
+                req.TrackSerial,
+                req.ReorderLevel,
+                req.ReorderQty,
+                req.MinimumStock,
+                req.MaximumStock,
+                Image = req.Image is { Length: > 0 } image ? image : null,
+                req.Notes,
+                req.HsCode,
+                req.WarrantyMonths,
+                GarageJson = resolvedGarageJson,
+                inputs.TaxCategoryCode,
+                inputs.RcmCategoryId,
+                req.RcmExcluded,
+                req.IsActive,
+                UserId = userId,
+            }, tx, cancellationToken: ct));
+
+        IResult? childFailure = await SaveItemChildrenAsync(conn, tx,
+            companyId, itemId, inputs.BaseUomId,
+            req.Uoms, req.Barcodes, req.AltCodes, req.AltProducts, userId, ct);
+        if (childFailure is not null) return childFailure;
+        await UpsertDefaultPriceAsync(conn, tx, companyId, itemId,
+            inputs.SalesUomId ?? inputs.BaseUomId, req.MinPrice, userId, ct);
+
+        await tx.CommitAsync(ct);
+        ItemDto? dto = await GetByCodeOrNullAsync(conn, companyId, normalizedCode, canSeeCost, ct);
+        return Results.Created(ApiConsts.ItemByCode(normalizedCode), dto);
+    }
+
+    /// <summary>
+    /// Update a full item. The request replaces the base item fields and the
+    /// child screen rows; stock, batches, serials and movements are never rewritten.
+    /// </summary>
+    public static async Task<IResult> UpdateAsync(
+        Guid id, UpdateItemRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
+    {
+        Microsoft.AspNetCore.Http.IResult? denied = ApiErrors.FeatureGate(ent, Feature.Inventory);
+        if (denied is not null) return denied;
+        if (string.IsNullOrWhiteSpace(req.Name)) return ApiErrors.Validation("name is required.");
+        if (req.ReorderLevel is < 0) return ApiErrors.Validation("reorderLevel cannot be negative.");
+        if (req.ReorderQty is < 0) return ApiErrors.Validation("reorderQty cannot be negative.");
+        if (req.MinimumStock is < 0) return ApiErrors.Validation("minimumStock cannot be negative.");
+        if (req.MaximumStock is < 0) return ApiErrors.Validation("maximumStock cannot be negative.");
+        if (req.MinPrice is < 0) return ApiErrors.Validation("minPrice cannot be negative.");
+        if (req.StandardCost is < 0) return ApiErrors.Validation("standardCost cannot be negative.");
+        if (req.WarrantyMonths is < 0) return ApiErrors.Validation("warrantyMonths cannot be negative.");
+        if (req.ImageChanged && ValidateImage(req.Image) is { } imageError) return imageError;
+
+        Guid companyId = await scope.CompanyIdAsync(ct);
+        Guid userId = await scope.UserIdAsync(ct);
+        TalroriaUser? user = await scope.UserAsync(ct);
+        bool canSeeCost = user is not null && user.EffectiveCanSeeCost;
+
+        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
+        await using NpgsqlTransaction tx = await conn.BeginTransactionAsync(ct);
+
+        CurrentItem? current = await conn.QuerySingleOrDefaultAsync<CurrentItem>(new CommandDefinition(
+            """
+            SELECT i.id AS Id, i.item_type AS ItemType, i.cost_method AS CostMethod,
+                   COALESCE(i.standard_cost, 0) AS StandardCost, bu.code AS BaseUom,
+                   su.code AS SalesUom, pu.code AS PurchaseUom, t.code AS VatCode
+            FROM item i
+            JOIN uom bu ON bu.id = i.base_uom
+            JOIN tax_code t ON t.id = i.vat_code_id
+            LEFT JOIN uom su ON su.id = i.sales_uom
+            LEFT JOIN uom pu ON pu.id = i.purchase_uom
+            WHERE i.id = @Id AND i.company_id = @CompanyId AND NOT i.is_deleted
+            """, new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
+        if (current is null) return ApiErrors.NotFound($"Item {id} not found.");
+
+        (ResolvedItemInputs inputs, IResult? failure) = await ResolveItemInputsAsync(conn, tx, companyId, userId, req, current, ct);
+        if (failure is not null) return failure;
+
+        string costMethod = NormalizeCostMethod(req.CostMethod ?? current.CostMethod);
+        if (!CostMethods.Contains(costMethod))
+            return ApiErrors.Validation("costMethod must be MAVG, WAVG, FIFO or LIFO.");
+
+        decimal standardCost = canSeeCost ? req.StandardCost ?? current.StandardCost : current.StandardCost;
+        var (resolvedGarageJson, garageError) = GarageAttrsJson(req.Garage);
+        if (garageError is not null) return garageError;
+
+        int written = await conn.ExecuteAsync(new CommandDefinition(
+            """
+            UPDATE item
+            SET name = @Name,
+                name_ar = @NameAr,
+                group_id = @GroupId,
+                brand_id = @BrandId,
+                category_id = @CategoryId,
+                item_type = @ItemType,
+                base_uom = @BaseUomId,
+                sales_uom = @SalesUomId,
+                purchase_uom = @PurchaseUomId,
+                cost_method = @CostMethod,
+                standard_cost = @StandardCost,
+                min_price = @MinPrice,
+                vat_code_id = @VatId,
+                track_batch = @TrackBatch,
+                track_expiry = @TrackExpiry,
+                track_serial = @TrackSerial,
+                reorder_level = @ReorderLevel,
+                reorder_qty = @ReorderQty,
+                minimum_stock = @MinimumStock,
+                maximum_stock = @MaximumStock,
+                image = CASE WHEN @ImageChanged THEN @Image ELSE image END,
+                notes = @Notes,
+                hs_code = @HsCode,
+                warranty_months = @WarrantyMonths,
+                tax_category_code = @TaxCategoryCode,
+                rcm_category_id = @RcmCategoryId,
+                rcm_excluded = @RcmExcluded,
+                is_active = @IsActive,
+                extra = CASE WHEN @GarageJson IS NULL THEN extra ELSE jsonb_set(extra, '{garage}', @GarageJson::jsonb) END,
+                updated_by = @UserId
+            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
+              AND (@ExpectedRowVersion::bigint IS NULL OR row_version = @ExpectedRowVersion::bigint)
+            """,
+            new
+            {
+                ExpectedRowVersion = req.ExpectedRowVersion,
+                Id = id,
+                CompanyId = companyId,
+                Name = req.Name.Trim(),
+                req.NameAr,
+                inputs.GroupId,
+                inputs.BrandId,
+                inputs.CategoryId,
+                inputs.ItemType,
+                inputs.BaseUomId,
+                inputs.SalesUomId,
+                inputs.PurchaseUomId,
+                CostMethod = costMethod,
+                StandardCost = standardCost,
+                req.MinPrice,
+                inputs.VatId,
+                req.TrackBatch,
+                req.TrackExpiry,
+                req.TrackSerial,
+                req.ReorderLevel,
+                req.ReorderQty,
+                req.MinimumStock,
+                req.MaximumStock,
+                ImageChanged = req.ImageChanged,
+                Image = req.ImageChanged && req.Image?.Length > 0 ? req.Image : null,
+                req.Notes,
+                req.HsCode,
+                req.WarrantyMonths,
+                GarageJson = resolvedGarageJson,
+                TaxCategoryCode = string.IsNullOrWhiteSpace(req.TaxCategoryCode) ? null : req.TaxCategoryCode.Trim(),
+                inputs.RcmCategoryId,
+                req.RcmExcluded,
+                req.IsActive,
+                UserId = userId,
+            }, tx, cancellationToken: ct));
+        if (written == 0)
+        {
+            await tx.RollbackAsync(ct);
+            return ApiErrors.Conflict("ROW_VERSION_CONFLICT", "This item was changed by someone else. Reload it and try again.");
+        }
+
+        IResult? childFailure = await SaveItemChildrenAsync(conn, tx,
+            companyId, id, inputs.BaseUomId,
+            req.Uoms, req.Barcodes, req.AltCodes, req.AltProducts, userId, ct);
+        if (childFailure is not null) return childFailure;
+        await UpsertDefaultPriceAsync(conn, tx,
+            companyId, id, inputs.SalesUomId ?? inputs.BaseUomId, req.MinPrice, userId, ct);
+
+        await tx.CommitAsync(ct);
+        ItemDto? dto = await GetByIdOrNullAsync(conn, companyId, id, canSeeCost, ct);
+        return Results.Ok(dto);
+    }
+
+    private static async Task<(ResolvedItemInputs Inputs, IResult? Failure)> ResolveItemInputsAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid userId,
+        CreateItemRequest req, CurrentItem? current, CancellationToken ct)
+    {
+        Guid groupId;
+        if (!string.IsNullOrWhiteSpace(req.GroupCode)
+            && await ResolveGroupAsync(conn, tx, companyId, req.GroupCode, userId, ct) is { } existingGroupId)
+        {
+            groupId = existingGroupId;
+        }
+        else
+        {
+            return (default, ApiErrors.Validation("A group code is required."));
+        }
+
+        Guid? brandId;
+        if (string.IsNullOrWhiteSpace(req.BrandCode))
+        {
+            brandId = null;
+        }
+        else
+        {
+            brandId = await ResolveBrandAsync(conn, tx, companyId, req.BrandCode, userId, ct);
+            if (brandId is null) return (default, ApiErrors.Validation($"Unknown brand '{req.BrandCode}'."));
+        }
+
+        Guid? categoryId;
+        if (string.IsNullOrWhiteSpace(req.CategoryCode))
+        {
+            categoryId = null;
+        }
+        else
+        {
+            categoryId = await ResolveCategoryAsync(conn, tx, companyId, req.CategoryCode, userId, ct);
+            if (categoryId is null) return (default, ApiErrors.Validation($"Unknown category '{req.CategoryCode}'."));
+        }
+
+        string itemType = NormalizeItemType(req.ItemType ?? current?.ItemType);
+        if (!ItemTypes.IsValid(itemType))
+            return (default, ApiErrors.Validation("itemType must be PRODUCT, SERVICE or DIGITAL."));
+
+        Guid baseUomId;
+        if (string.IsNullOrWhiteSpace(req.BaseUom))
+        {
+            if (current is null) return (default, ApiErrors.Validation("Base UOM is required."));
+            baseUomId = (await ResolveUomAsync(conn, tx, companyId, current.BaseUom, userId, ct))!.Value;
+        }
+        else
+        {
+            Guid? resolvedBaseUomId = await ResolveUomAsync(conn, tx, companyId, req.BaseUom, userId, ct);
+            if (resolvedBaseUomId is null) return (default, ApiErrors.Validation($"Unknown base UOM '{req.BaseUom}'."));
+            baseUomId = resolvedBaseUomId.Value;
+        }
+
+        Guid? salesUomId;
+        if (string.IsNullOrWhiteSpace(req.SalesUom))
+        {
+            salesUomId = current?.SalesUom is null ? null : await ResolveUomAsync(conn, tx, companyId, current.SalesUom, userId, ct);
+        }
+        else
+        {
+            salesUomId = await ResolveUomAsync(conn, tx, companyId, req.SalesUom, userId, ct);
+            if (salesUomId is null) return (default, ApiErrors.Validation($"Unknown sales UOM '{req.SalesUom}'."));
+        }
+
+        Guid? purchaseUomId;
+        if (string.IsNullOrWhiteSpace(req.PurchaseUom))
+        {
+            purchaseUomId = current?.PurchaseUom is null ? null : await ResolveUomAsync(conn, tx, companyId, current.PurchaseUom, userId, ct);
+        }
+        else
+        {
+            purchaseUomId = await ResolveUomAsync(conn, tx, companyId, req.PurchaseUom, userId, ct);
+            if (purchaseUomId is null) return (default, ApiErrors.Validation($"Unknown purchase UOM '{req.PurchaseUom}'."));
+        }
+
+        Guid? vatId;
+        if (string.IsNullOrWhiteSpace(req.VatCode))
+        {
+            vatId = current is null ? null : await ResolveTaxCodeAsync(conn, tx, current.VatCode, ct);
+        }
+        else
+        {
+            vatId = await ResolveTaxCodeAsync(conn, tx, req.VatCode, ct);
+            if (vatId is null) return (default, ApiErrors.Validation($"Unknown tax code '{req.VatCode}'."));
+        }
+        if (vatId is null) return (default, ApiErrors.Validation("vatCode is required."));
+
+        string? taxCategoryCode = string.IsNullOrWhiteSpace(req.TaxCategoryCode)
+            ? null
+            : req.TaxCategoryCode.Trim();
+        if (taxCategoryCode is not null &&
+            !string.Equals(taxCategoryCode, ApiConsts.MasterGeneralCategoryCode, StringComparison.OrdinalIgnoreCase) &&
+            !await ResolveTaxCategoryCodeExistsAsync(conn, tx, companyId, taxCategoryCode, ct))
+            return (default, ApiErrors.Validation($"Unknown tax category '{taxCategoryCode}'."));
+
+        Guid? rcmCategoryId;
+        if (string.IsNullOrWhiteSpace(req.RcmCategoryCode))
+        {
+            rcmCategoryId = null;
+        }
+        else
+        {
+            rcmCategoryId = await ResolveRcmCategoryAsync(conn, tx, companyId, req.RcmCategoryCode, userId, ct);
+            if (rcmCategoryId is null) return (default, ApiErrors.Validation($"Unknown RCM category '{req.RcmCategoryCode}'."));
+        }
+
+        return (new ResolvedItemInputs(groupId, brandId, categoryId, itemType, baseUomId, salesUomId,
+                                        purchaseUomId, vatId.Value, taxCategoryCode, rcmCategoryId), null);
+    }
+
+    private static async Task<(ResolvedItemInputs Inputs, IResult? Failure)> ResolveItemInputsAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid userId,
+        UpdateItemRequest req, CurrentItem? current, CancellationToken ct)
+    {
+        CreateItemRequest asCreate = new CreateItemRequest(
+            "", req.Name, req.NameAr, req.BaseUom, req.VatCode, req.ReorderLevel, req.TrackBatch, req.TrackSerial,
+            req.ItemType, req.GroupCode, req.BrandCode, req.CategoryCode, req.SalesUom, req.PurchaseUom, req.MinPrice, req.CostMethod,
+            req.StandardCost, req.ReorderQty, req.MinimumStock, req.MaximumStock, req.TrackExpiry, req.Notes, req.HsCode,
+            req.WarrantyMonths, req.Uoms, req.Barcodes, req.TaxCategoryCode, req.RcmCategoryCode,
+            req.RcmExcluded, Image: null, req.AltCodes,
+            req.AltProducts, Garage: null);
+        return await ResolveItemInputsAsync(conn, tx, companyId, userId, asCreate, current, ct);
+    }
+}

@@ -1,0 +1,52 @@
+/*
+ * Declares private data shapes nested in ItemsApi: settable brief rows for units and alternate
+ * codes, an immutable snapshot of an item's stored values holding unit codes, and the resolved ids
+ * used on save.
+ */
+namespace Talroria.Edge.Api;
+
+internal static partial class ItemsApi
+{
+	private sealed partial class ItemUomBriefRow
+	{
+		public string Code { get; set; } = "";
+		public bool IsSalesDefault { get; set; }
+		public bool IsPurchaseDefault { get; set; }
+	}
+
+	private sealed class ItemAltCodeBriefRow
+	{
+		public Guid ItemId { get; set; }
+		public string Code { get; set; } = "";
+		public bool IsAlt { get; set; }
+		public string? UomCode { get; set; }
+	}
+
+	private sealed record CurrentItem(
+		Guid Id,
+		string Code,
+		string LongDescription,
+		string ItemType,
+		string CostMethod,
+		decimal StandardCost,
+		string BaseUom,
+		string SalesUom,
+		string PurchaseUom,
+		string VatCode
+	);
+
+	/// <summary>
+	/// Base unit and VAT ids are required, while the other references stay nullable.
+	/// </summary>
+	private sealed record ResolvedItemInputs(
+		string ItemType,
+		Guid BaseUomId,
+		Guid? SalesUomId,
+		Guid? PurchaseUomId,
+		Guid VatId,
+		Guid? GroupId,
+		Guid? BrandId,
+		Guid? CategoryId,
+		Guid? RcmCategoryId
+	);
+}

@@ -1,0 +1,5 @@
+namespace Talroria.Edge.Api;
+
+internal static partial class MigrationApi
+{
+}

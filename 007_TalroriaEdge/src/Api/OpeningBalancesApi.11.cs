@@ -1,0 +1,21 @@
+/*
+ * Names two kinds of opening document, accounts and bill, as a private enum nested in
+ * OpeningBalancesApi.
+ */
+using Dapper;
+using Talroria.Contracts;
+using Talroria.Edge.Services;
+using Npgsql;
+using static Talroria.Edge.Api.ApiUtils;
+using static Talroria.Edge.Auth.AuthHelpers;
+
+namespace Talroria.Edge.Api;
+
+internal static partial class OpeningBalancesApi
+{
+    private enum OpeningDocKind
+    {
+        Accounts,
+        Bill,
+    }
+}

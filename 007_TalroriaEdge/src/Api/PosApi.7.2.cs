@@ -1,0 +1,5 @@
+namespace Talroria.Edge.Api;
+
+public static partial class PosApi
+{
+}

@@ -1,0 +1,4 @@
+namespace Talroria.Edge.Domain;
+
+// Management Insights.
+public sealed record MgmtFinding(string Severity, string Text, string? Route = null);

@@ -1,0 +1,32 @@
+/*
+ * Enums for print caption, layout and fill styles; members number from zero in the order shown.
+ */
+namespace Talroria.Edge.Printing;
+
+public enum PrintCaption
+{
+    Strip,
+    Filled,
+    Underline,
+    Plain,
+    SideBar,
+    Card,
+}
+
+public enum PrintLayout
+{
+    Standard,
+    Centered,
+    Banner,
+    Strip,
+    Stacked,
+    Selmetix,
+}
+
+public enum PrintFill
+{
+    Solid,
+    Tint,
+    Open,
+    Rules,
+}

@@ -1,0 +1,1 @@
+namespace Talroria.Edge.Reporting.Designer;

@@ -1,0 +1,36 @@
+namespace Talroria.Edge.Reports;
+
+// Trade reports are a query over the posted trade documents: sales documents (SI/POS) with
+// their returns (SR) and credit notes (CN), or purchase invoices (PI) with their returns (PR).
+// All list reports share one fact CTE so numbers reconcile: invoices, returns and credit notes
+// are kept apart by their kind.
+internal static class TradeFacts
+{
+    // kind: INV/RET from the document type, CN from credit notes. `sales` = sales side.
+    // docScope narrows the document read to what the caller is allowed to see — applied
+    // inside `raw` and inside the credit-note part, so every downstream mode inherits it.
+    internal static string Cte(bool sales, string docScope = "")
+    {
+        // The invoice and return type lists are spliced into the SQL as literals, so they must
+        // stay fixed quoted codes and never carry caller input.
+        var inv = sales ? "'SI', 'POS'" : "'PI'";
+        var ret = sales ? "'SR'" : "'PR'";
+        // Credit notes have no lines, so each yields one row: amount is net INCOME debit minus
+        // credit and tax is net VatOutput from its ledger entries. Notes with both zero are
+        // dropped, and a missing party falls back to the first ledger entry that carries one.
+        var cn = sales
+            ? "UNION ALL\r\nSELECT 'CN' AS kind, d.id AS doc_id, d.doc_type, d.doc_no, d.doc_date,\r\n       COALESCE(d.party_id, (SELECT g.party_id FROM gl_entry g WHERE g.doc_id = d.id AND g.party_id IS NOT NULL AND NOT g.is_deleted ORDER BY g.entry_no LIMIT 1)) AS party_id,\r\n       d.salesman_id AS salesman_id, NULL::uuid AS line_id, 0 AS line_no, NULL::uuid AS item_id,\r\n       COALESCE(NULLIF(d.notes, ''), 'Credit note') AS description,\r\n       0::numeric AS entered_qty, NULL::uuid AS uom_id, NULL::uuid AS warehouse_id, NULL::uuid AS tax_code_id,\r\n       0::numeric AS qty, 0::numeric AS rate, 0::numeric AS gross, cn.amount AS amount, cn.tax AS tax, cn.amount + cn.tax AS total,\r\n       0::numeric AS cost, 0::numeric AS doc_discount,\r\n       d.lpo_no, d.extra->>'manualRefNo' AS manual_ref, NULL::text AS supplier_bill_no, d.notes, d.posted_by, d.branch_id\r\nFROM doc d\r\nCROSS JOIN LATERAL (\r\n    SELECT COALESCE(SUM(g.debit - g.credit) FILTER (WHERE a.root = 'INCOME'), 0) AS amount,\r\n           COALESCE(SUM(g.debit - g.credit) FILTER (WHERE a.account_type = 'VatOutput'), 0) AS tax\r\n    FROM gl_entry g JOIN account a ON a.id = g.account_id\r\n    WHERE g.doc_id = d.id AND NOT g.is_deleted) cn\r\nWHERE d.company_id = @CompanyId AND d.doc_type = 'CN' AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted\r\n  AND d.doc_date BETWEEN @From::date AND @To::date AND (cn.amount <> 0 OR cn.tax <> 0)" + docScope + ""
+            : "";
+        // grp walks the item group tree down from the @Group code, so filtering on a group also
+        // keeps items in every subgroup beneath it.
+        return
+    "WITH RECURSIVE grp AS (\r\n    SELECT id FROM item_group WHERE company_id = @CompanyId AND UPPER(code) = UPPER(@Group::text) AND NOT is_deleted\r\n    UNION ALL\r\n    SELECT c.id FROM item_group c JOIN grp ON c.parent_id = grp.id WHERE NOT c.is_deleted\r\n),\r\nraw AS (\r\n    SELECT CASE WHEN d.doc_type = " + ret + " THEN 'RET' ELSE 'INV' END AS kind,\r\n           d.id AS doc_id, d.doc_type, d.doc_no, d.doc_date, d.party_id,\r\n           COALESCE(d.salesman_id, p.salesman_id) AS salesman_id,\r\n           l.id AS line_id, l.line_no, l.item_id, l.description,\r\n           l.qty AS entered_qty, l.uom_id, l.warehouse_id, l.tax_code_id,\r\n           l.qty * l.factor AS qty, l.rate AS rate, (l.qty * l.rate) * d.fx_rate AS gross,\r\n           (l.line_total - l.vat_amt) * d.fx_rate AS amount, l.vat_amt * d.fx_rate AS tax, l.line_total * d.fx_rate AS total,\r\n           " + (sales ? Api.CostTrueUpApi.AsOfUnitCostSql("l") + " * (l.qty * l.factor)" : "0::numeric") + " AS cost,\r\n           d.doc_discount * d.fx_rate AS doc_discount,\r\n           d.lpo_no, d.extra->>'manualRefNo' AS manual_ref, d.extra->>'supplierInvoiceNo' AS supplier_bill_no, d.notes, d.posted_by, d.branch_id\r\n    FROM doc_line l\r\n    JOIN doc d ON d.id = l.doc_id\r\n    LEFT JOIN party p ON p.id = d.party_id\r\n    WHERE d.company_id = @CompanyId AND d.doc_type IN (" + inv + ", " + ret + ")\r\n      AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted AND NOT l.is_deleted\r\n      AND d.doc_date BETWEEN @From::date AND @To::date" + docScope + "\r\n    " + cn + "\r\n),\r\nfacts AS (\r\n    SELECT r.kind, r.doc_id, r.doc_type, r.doc_no, r.doc_date, r.line_id, r.line_no, r.description,\r\n           r.party_id, COALESCE(pa.code, '') AS party_code, COALESCE(pa.name, '') AS party_name, COALESCE(pa.trn, '') AS trn,\r\n           r.salesman_id, COALESCE(e.code, '') AS salesman_code, COALESCE(e.name, '') AS salesman_name,\r\n           r.item_id, COALESCE(i.code, '') AS item_code, COALESCE(NULLIF(r.description, ''), i.name, '') AS item_name,\r\n           COALESCE(ig.name, '') AS group_name, COALESCE(ig.code, '') AS group_code, COALESCE(ib.name, '') AS brand_name, COALESCE(ib.code, '') AS brand_code, COALESCE(br.name, '') AS branch_name,\r\n           COALESCE(u.code, '') AS unit, COALESCE(w.name, w.code, '') AS godown,\r\n           COALESCE(tc.code, '') AS tax_code, COALESCE(tc.name, '') AS tax_name,\r\n           r.entered_qty, r.qty, r.rate, r.gross, r.amount, r.tax, r.total, r.cost, r.doc_discount,\r\n           COALESCE(r.lpo_no, '') AS lpo_no, COALESCE(r.manual_ref, '') AS manual_ref, COALESCE(r.supplier_bill_no, '') AS supplier_bill_no,\r\n           COALESCE(r.notes, '') AS notes, COALESCE(us.full_name, '') AS user_name\r\n    FROM raw r\r\n    LEFT JOIN party pa ON pa.id = r.party_id\r\n    LEFT JOIN employee e ON e.id = r.salesman_id\r\n    LEFT JOIN item i ON i.id = r.item_id\r\n    LEFT JOIN item_group ig ON ig.id = i.group_id\r\n    LEFT JOIN item_brand ib ON ib.id = i.brand_id\r\n    LEFT JOIN branch br ON br.id = r.branch_id\r\n    LEFT JOIN uom u ON u.id = r.uom_id\r\n    LEFT JOIN warehouse w ON w.id = r.warehouse_id\r\n    LEFT JOIN tax_code tc ON tc.id = r.tax_code_id\r\n    LEFT JOIN app_user us ON us.id = r.posted_by\r\n    WHERE (@Party::text IS NULL OR UPPER(pa.code) = UPPER(@Party::text))\r\n      AND (@Item::text IS NULL OR UPPER(i.code) = UPPER(@Item::text))\r\n      AND (@Salesman::text IS NULL OR UPPER(e.code) = UPPER(@Salesman::text))\r\n      AND (@Group::text IS NULL OR i.group_id IN (SELECT id FROM grp))\r\n      AND (@Brand::text IS NULL OR UPPER((SELECT b.code FROM item_brand b WHERE b.id = i.brand_id)) = UPPER(@Brand::text))\r\n      AND (@Area::text IS NULL OR UPPER((SELECT ter.code FROM territory ter WHERE ter.id = pa.territory_id)) = UPPER(@Area::text))\r\n      AND (@BranchCodes::text[] IS NULL\r\n           OR r.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))\r\n)";
+    }
+
+    /// <summary>
+    /// These must match the invoice codes used in Cte, or callers that filter by type will disagree
+    /// with the fact rows.
+    /// </summary>
+    internal static readonly string[] SalesInvoiceTypes = ["SI", "POS"];
+    internal static readonly string[] PurchaseInvoiceTypes = ["PI"];
+}

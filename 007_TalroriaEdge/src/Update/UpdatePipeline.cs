@@ -1,0 +1,4 @@
+using Talroria.Edge.Api;
+using Talroria.Edge.Licensing;
+
+namespace Talroria.Edge.Update;

@@ -1,0 +1,43 @@
+namespace Talroria.Contracts;
+
+/// <summary>
+/// פרופיל חברה. כולל זהויות מס/רשם, כתובת/בנק, מיתוג/הדפסה ונכסים בינאריים.
+/// </summary>
+public record CompanyProfileDto(
+    string Code,
+    string Name,
+    string NameAr,
+    string LegalName,
+    string Trn,
+    string Tin,
+    string Country,
+    string BaseCurrency,
+    short FiscalStart,
+    string? AddressLine1 = null,
+    string? AddressLine2 = null,
+    string? City = null,
+    string? Emirate = null,
+    string? PoBox = null,
+    string? Phone = null,
+    string? Email = null,
+    string? Website = null,
+    string? BankName = null,
+    string? BankAccountNo = null,
+    string? Iban = null,
+    string? Swift = null,
+    string? BankBranch = null,
+    string? PeppolParticipantId = null,
+    string? EndpointSchemeId = null,
+    string? EmirateCode = null,
+    string? PrintHeader = null,
+    string? PrintFooter = null,
+    byte[]? Logo = null,
+    string? LogoMime = null,
+    byte[]? HeaderImage = null,
+    string? HeaderImageMime = null,
+    byte[]? FooterImage = null,
+    string? FooterImageMime = null,
+    byte[]? Stamp = null,
+    string? StampMime = null,
+    byte[]? Signature = null,
+    string? SignatureMime = null);

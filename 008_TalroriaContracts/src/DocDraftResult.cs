@@ -1,0 +1,6 @@
+namespace Talroria.Contracts;
+
+/// <summary>
+/// Výstup DocService.CreateDraftAsync() — identifikuje nově uložený draft.
+/// </summary>
+public record DocDraftResult(Guid Id, string DocNo);

@@ -1,0 +1,36 @@
+namespace Talroria.Contracts;
+
+public record PosZModeTotalDto(
+    string Mode,
+    decimal Amount,
+    int Count);
+
+/// <summary>
+/// Amount is stored as given, not computed from Value and Count.
+/// </summary>
+public record PosDenominationDto(
+    decimal Value,
+    int Count,
+    decimal Amount);
+
+/// <summary>
+/// Denominations may be omitted and then stays null, so check before enumerating.
+/// </summary>
+public record PosZReportDto(
+    Guid ShiftId,
+    string Terminal,
+    DateTime OpenedAt,
+    DateTime? ClosedAt,
+    int SalesCount,
+    decimal Gross,
+    decimal Net,
+    decimal Vat,
+    List<PosZModeTotalDto> ByMode,
+    string? FirstDocNo,
+    string? LastDocNo,
+    decimal OpeningFloat,
+    decimal ExpectedCash,
+    decimal? CountedCash,
+    decimal? OverShort,
+    string? OverShortDocNo,
+    List<PosDenominationDto>? Denominations = null);

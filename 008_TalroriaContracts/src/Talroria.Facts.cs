@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+
+namespace Talroria.Contracts;
+
+/// <summary>
+/// Read-only summary of one workshop job. Members after ReleaseBlockers are optional with defaults,
+/// so callers written against the shorter form still compile; a null list or total is not the same
+/// as an empty one or zero. Outstanding and BlockedCode are nullable too, so absence is distinct
+/// from a zero balance.
+/// </summary>
+public record JobHubFactsDto(
+    int PhotoCount,
+    int FileCount,
+    int ComplaintCount,
+    int FindingCount,
+    int LineCount,
+    int IssuedLineCount,
+    int ApprovedLineCount,
+    int PendingLineCount,
+    int DeclinedLineCount,
+    int UnissuedLineCount,
+    int RevisionCount,
+    int AdvanceCount,
+    int AssignedLineCount,
+    int DoneLineCount,
+    decimal ClockedHours,
+    decimal SoldHours,
+    int RunningClockCount,
+    int MaterialsDocCount,
+    int PurchaseDocCount,
+    int SubworkDocCount,
+    int AwvCount,
+    int UnbilledLineCount,
+    int LiveInvoiceCount,
+    int DraftInvoiceCount,
+    int LiveProformaCount,
+    decimal? Outstanding,
+    string? BlockedCode,
+    bool Released,
+    string? GatePassNo,
+    bool CanRelease,
+    bool NeedsOverride,
+    List<string> ReleaseBlockers,
+    List<string>? AdvanceNos = null,
+    List<string>? PurchaseNos = null,
+    List<string>? SubworkNos = null,
+    List<string>? MaterialsNos = null,
+    List<string>? AwvNos = null,
+    decimal? AdvanceTotal = null,
+    decimal? PurchaseTotal = null,
+    decimal? SubworkTotal = null,
+    decimal? MaterialsTotal = null,
+    decimal? AwvTotal = null,
+    int PartsTakenLineCount = 0,
+    bool IsDraft = false,
+    bool HasUnbilledWork = false,
+    bool AdvanceNotApplied = false,
+    string? ReleasedAt = null,
+    string? ReleasedToName = null,
+    int NotApprovedLineCount = 0);
