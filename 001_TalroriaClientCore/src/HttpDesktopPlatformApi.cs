@@ -59,7 +59,7 @@ public sealed class HttpDesktopPlatformApi : IDesktopPlatformApi
             // DNS, refused connection, proxy/cert failure or timeout: reported as a transient
             // connection problem instead of crashing.
             throw new PlatformApiException(0, "NO_CONNECTION",
-                "Talroria could not be reached. Check this PC's internet connection and try again.", Transient: true);
+                "Talroria could not be reached. Check this PC's internet connection and try again.", transient: true);
         }
 
         using (response)
@@ -78,7 +78,7 @@ public sealed class HttpDesktopPlatformApi : IDesktopPlatformApi
                 }
                 catch (JsonException) { }
                 throw new PlatformApiException((int)response.StatusCode, "BAD_RESPONSE",
-                    "The Talroria service sent an answer this app cannot read.", Transient: true);
+                    "The Talroria service sent an answer this app cannot read.", transient: true);
             }
 
             var (code, detail) = ReadProblem(body);

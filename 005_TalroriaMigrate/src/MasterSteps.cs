@@ -8,7 +8,7 @@ namespace Talroria.Migrate;
 public sealed record MasterLookup(string Path, string[] Keys, string CodeProp);
 
 /// <summary>One polymorphic phase step.</summary>
-public abstract record MasterStep {
+public abstract partial record MasterStep {
 }
 
 /// <summary>Create of the records of one source table, with optional

@@ -27,8 +27,7 @@ public interface IReplayHooks {
   Task AfterCreatedAsync(ReplayEval evaluated, DocSubmitRequest submitted, Guid? docId, IReplayHost host, CancellationToken ct);
 }
 
-public interface ILog {
-  void Info(string message);
+public partial interface ILog {
 }
 
-public enum Support { Full, Partial, None }
+public enum Support { ThisTime, WithReview, ArchivedOnly }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Talroria.Contracts;
 
 namespace Talroria.Migrate;
 
@@ -7,7 +8,7 @@ namespace Talroria.Migrate;
 /// The source-independent migration: archive the source, reconcile documents, recreate masters, compare books.
 /// A new source = one <see cref="ISourceAdapter"/> implementation; none of this changes.
 /// </summary>
-public sealed class MigrationService
+public sealed partial class MigrationService
 {
     private readonly ConnectionSettings _conn;
     private readonly ILog _log;
@@ -891,10 +892,10 @@ public sealed class MigrationService
     {
         // Issues.Count > 0 is needed because All is true on an empty list. Without it a rejection
         // with no issues would be turned into a skip.
-        if (e.Disposition == Disposition.Reject && e.Amount == 0 && e.Issues.Count > 0
+        if (e.Disposition == Disposition.Rejected && e.Amount == 0 && e.Issues.Count > 0
             && e.Issues.All(i => i.Code is "NO_LINES" or "NO_POSTINGS" or "ZERO_VALUE"))
         {
-            e.Disposition = Disposition.Skip;
+            e.Disposition = Disposition.Skipped;
             e.SkipReason = "EMPTY_DOCUMENT: no lines, no ledger rows and no value; nothing to post (the row is kept in the Legacy Archive).";
         }
         return e;

@@ -3,7 +3,7 @@ namespace Talroria.Migrate;
 
 public sealed record MasterPlan(IReadOnlyList<MasterStep> Steps);
 
-public abstract record MasterStep;
+public abstract partial record MasterStep;
 
 public sealed record SkipStep(
     string SourceTable,

@@ -1,7 +1,7 @@
 namespace Talroria.Migrate;
 
 /// <summary>One log line.</summary>
-public interface ILog
+public partial interface ILog
 {
     void Info(string message);
 }

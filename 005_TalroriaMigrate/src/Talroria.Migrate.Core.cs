@@ -40,8 +40,8 @@ public interface ISourceSession : IDisposable {
   ArchiveSource? Archive { get; }
 }
 
-public enum Disposition { Clean, Reject, Skip }
+public enum Disposition { Clean, Rejected, Skipped, Ready = Clean, NeedsReview = Rejected, Cancelled = Skipped, Empty = Skipped }
 
-public enum LedgerRole { Other, Customer, Supplier, TaxControl, Bank, PdcReceivable, PdcPayable, DiscountAllowed, DiscountReceived }
+public enum LedgerRole { Other, Customer, Supplier, TaxControl, CashBank, PdcReceivable, PdcPayable, DiscountAllowed, DiscountReceived, Vat = TaxControl, CashOrBank = CashBank }
 
 public enum FieldKind { Text, Secret, Flag, Choice, File, Folder }

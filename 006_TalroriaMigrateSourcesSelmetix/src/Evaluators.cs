@@ -1,6 +1,5 @@
 using System.Globalization;
 using Talroria.Contracts;
-using Talroria.Migrate.Core;
 
 namespace Talroria.Migrate.Sources.Selmetix;
 
@@ -260,25 +259,25 @@ public static class Evaluators
         var dlines = lines.OrderBy(x => x.SlNo).Select(x => new DocSubmitLine(
             ItemCode: ctx.Source.ItemCodes.GetValueOrDefault(x.ProductId, "P" + Id(x.ProductId)),
             UomCode: ctx.Source.UnitCodes.GetValueOrDefault(x.UnitId),
-            Quantity: x.Qty, UnitPrice: x.Rate,
-            DiscountPercent: x.Discount > 0 && x.Gross > 0 ? Math.Round(x.Discount / x.Gross * 100, 8, MidpointRounding.AwayFromZero) : 0,
+            Qty: x.Qty, Rate: x.Rate,
+            DiscPct: x.Discount > 0 && x.Gross > 0 ? Math.Round(x.Discount / x.Gross * 100, 8, MidpointRounding.AwayFromZero) : 0,
             TaxCode: PurchaseTax(x.TaxId),
-            TaxCategory: x.TaxId == 3 ? RcmCategory : null)).ToList();
+            RcmCategoryCode: x.TaxId == 3 ? RcmCategory : null)).ToList();
 
         // The key depends only on the type and the source id, so rebuilding the same document
         // always gives the same key. Vendor invoice dates before 2000 are dropped, and credit days
         // are sent only when positive.
         return new DocSubmitRequest(
-            Lines: dlines, PaymentType: "CREDIT",
+            Lines: dlines, Mode: "CREDIT",
             PartyCode: ctx.Source.SupplierCodes.GetValueOrDefault(h.LedgerId),
             Date: D(date),
-            Narration: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
-            VendorInvoiceNo: Trunc(h.VendorInvoiceNo, 60),
-            VendorInvoiceDate: h.VendorInvoiceDate is { } vd && vd.Year >= 2000 ? Ymd(vd) : null,
-            CreditDays: h.CreditPeriod > 0 ? h.CreditPeriod : null,
-            Reference: Trunc(h.InvoiceNo, 60),
+            Notes: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
+            SupplierInvoiceNo: Trunc(h.VendorInvoiceNo, 60),
+            SupplierInvoiceDate: h.VendorInvoiceDate is { } vd && vd.Year >= 2000 ? Ymd(vd) : null,
+            PaymentTermsDays: h.CreditPeriod > 0 ? h.CreditPeriod : null,
+            ManualRef: Trunc(h.InvoiceNo, 60),
             TaxInclusive: false,
-            Stamp: new(h.VoucherNo, acl), Key: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
+            Migration: new(h.VoucherNo, acl), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
     }
 
     /// <summary>The journal that books a purchase bill's discount: the supplier's payable is debited by
@@ -301,19 +300,19 @@ public static class Evaluators
         // discount of 25 gives a payable debit of 25 against a credit of 25.
         var lines = new List<DocSubmitLine>
         {
-            new(AccountLedgerCode: ctx.PayableCode, Debit: h.BillDiscount, Credit: 0, Narration: narration,
+            new(AccountCode: ctx.PayableCode, Debit: h.BillDiscount, Credit: 0, Narration: narration,
                 PartyCode: ctx.Source.SupplierCodes.GetValueOrDefault(h.LedgerId),
                 Allocations: [new(Guid.Empty, h.BillDiscount)]),
-            new(AccountLedgerCode: ledger, Debit: 0, Credit: h.BillDiscount, Narration: narration)
+            new(AccountCode: ledger, Debit: 0, Credit: h.BillDiscount, Narration: narration)
         };
         // The "-D" stamp and the "-disc" key keep this journal apart from the bill's own stamp and
         // key.
         return new DocSubmitRequest(
-            Lines: lines, PaymentType: null,
+            Lines: lines, Mode: null,
             PartyCode: null, Date: D(date),
-            Narration: narration,
-            Reference: Trunc(h.InvoiceNo, 60),
-            Stamp: new(type + h.VoucherNo + "-D", null), Key: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1-disc");
+            Notes: narration,
+            ManualRef: Trunc(h.InvoiceNo, 60),
+            Migration: new(type + h.VoucherNo + "-D", null), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1-disc");
     }
 
     // ---- RV / PV: receipt or payment ----
@@ -414,21 +413,21 @@ public static class Evaluators
             if (mode == null) e.Reject("TENDER_MISSING", "No Talroria payment mode exists for this cash / bank ledger.");
 
             // The party document carries the net amount, and the discount travels separately. For
-            // example, a total of 1,000 with a 50 discount sends Amount 950 and DiscountDocAmount
+            // example, a total of 1,000 with a 50 discount sends Amount 950 and Discount
             // 50.
             e.Request = new DocSubmitRequest(
-                Lines: null, PaymentType: null,
+                Lines: null, Mode: null,
                 PartyCode: (isReceipt ? ctx.Source.CustomerCodes : ctx.Source.SupplierCodes).GetValueOrDefault(d.LedgerId),
-                PaymentMethodCode: mode,
+                ModeCode: mode,
                 Amount: h.NetAmount,
                 ChequeNo: Trunc(d.ChequeNo, 60),
-                ChequeDate: Trunc(d.ChequeNo, 60), ChequeClearanceDate: d.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
-                ChequeBank: Trunc(d.Bank, 80), Date: D(dateFix),
-                Narration: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
+                ChequeDate: d.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
+                Bank: Trunc(d.Bank, 80), Date: D(dateFix),
+                Notes: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
                 Allocations: allocs,
-                DiscountDocAmount: h.Discount > 0 ? h.Discount : null,
-                Stamp: new(h.VoucherNo, null), Key: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1",
-                Reference: Trunc(h.InvoiceNo, 60));
+                Discount: h.Discount > 0 ? h.Discount : null,
+                Migration: new(h.VoucherNo, null), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1",
+                ManualRef: Trunc(h.InvoiceNo, 60));
             e.TalroriaDocType = type;
         }
         else
@@ -535,7 +534,7 @@ public static class Evaluators
                 // debit 1,200 and credit 1,000 give diff 200, which becomes a 200 credit on the
                 // suspense account; a negative diff becomes a debit.
                 lines.Add(new DocSubmitLine(
-                    AccountLedgerCode: ctx.OpeningSuspenseCode,
+                    AccountCode: ctx.OpeningSuspenseCode,
                     Debit: diff < 0 ? -diff : 0, Credit: diff > 0 ? diff : 0,
                     Narration: isOpening ? "Selmetix one-sided opening balance: other side to suspense" : "Selmetix voucher difference to suspense"));
                 fixedRequest = fixedRequest with { Lines = lines };
@@ -566,17 +565,17 @@ public static class Evaluators
         {
             var m = ctx.MapLedger(g.LedgerId);
             lines.Add(new DocSubmitLine(
-                AccountLedgerCode: m?.Item1 ?? Mapping.LedgerAccountCode(g.LedgerId),
+                AccountCode: m?.Item1 ?? Mapping.LedgerAccountCode(g.LedgerId),
                 Debit: g.Debit, Credit: g.Credit,
                 Narration: ctx.LedgerName(g.LedgerId),
                 PartyCode: m?.Item2));
         }
         return new DocSubmitRequest(
-            Lines: lines, PaymentType: null, PartyCode: null,
+            Lines: lines, Mode: null, PartyCode: null,
             Date: D(date),
-            Narration: string.IsNullOrWhiteSpace(narration) ? null : narration.Trim(),
-            Reference: Trunc(invoiceNo, 60),
-            Stamp: new(voucherNo, null), Key: key);
+            Notes: string.IsNullOrWhiteSpace(narration) ? null : narration.Trim(),
+            ManualRef: Trunc(invoiceNo, 60),
+            Migration: new(voucherNo, null), IdempotencyKey: key);
     }
 
     // ---- EXP: one expense bill ----
@@ -651,31 +650,31 @@ public static class Evaluators
             // plain debit.
             var tax2 = d.TaxAmount != 0 ? Mapping.TaxCode(d.TaxId) : null;
             dlines.Add(new DocSubmitLine(
-                AccountLedgerCode: m?.Item1 ?? Mapping.LedgerAccountCode(d.LedgerId),
+                AccountCode: m?.Item1 ?? Mapping.LedgerAccountCode(d.LedgerId),
                 Debit: d.Amount, Credit: 0,
                 Narration: Trunc(string.Join(" - ", new[] { d.SupplierName, d.Memo }.Where(x => !string.IsNullOrWhiteSpace(x))), 200),
                 PartyCode: m?.Item2,
                 TaxCode: tax2,
-                TaxableAmount: tax2 != null ? d.Amount : null,
-                TaxAmount: tax2 != null ? d.TaxAmount : null,
-                TaxProfileCode: tax2 != null ? "INPUT" : null));
+                Taxable: tax2 != null ? d.Amount : null,
+                Vat: tax2 != null ? d.TaxAmount : null,
+                VatDirection: tax2 != null ? "INPUT" : null));
             // Each taxed row adds its own input VAT debit line.
             if (d.TaxAmount != 0)
                 dlines.Add(new DocSubmitLine(
-                    AccountLedgerCode: ctx.VatInputCode, Debit: d.TaxAmount, Credit: 0, Narration: "VAT on " + (d.SupplierName ?? "expense")));
+                    AccountCode: ctx.VatInputCode, Debit: d.TaxAmount, Credit: 0, Narration: "VAT on " + (d.SupplierName ?? "expense")));
         }
         var palg = paidMapping;
         // One credit of gross plus tax balances all the debit lines. For example, debits of 500
         // and 25 are met by a single credit of 525.
         dlines.Add(new DocSubmitLine(
-            AccountLedgerCode: palg?.Item1 ?? Mapping.LedgerAccountCode(h.PaidFromLedgerId),
+            AccountCode: palg?.Item1 ?? Mapping.LedgerAccountCode(h.PaidFromLedgerId),
             Debit: 0, Credit: gross + tax, Narration: "Paid", PartyCode: palg?.Item2));
 
         e.Request = new DocSubmitRequest(
-            Lines: dlines, PaymentType: null, PartyCode: null,
-            Date: D(dateFix), Narration: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
-            Reference: Trunc(h.InvoiceNo, 60),
-            Stamp: new(h.VoucherNo, null), Key: $"selmetix-exp-{h.Id}-v1");
+            Lines: dlines, Mode: null, PartyCode: null,
+            Date: D(dateFix), Notes: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
+            ManualRef: Trunc(h.InvoiceNo, 60),
+            Migration: new(h.VoucherNo, null), IdempotencyKey: $"selmetix-exp-{h.Id}-v1");
 
         if (proposed is not null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE"))
             e.Proposed = e.Request with { Date = D(proposed) };
@@ -774,18 +773,18 @@ public static class Evaluators
                 new DocSubmitLine(
                     ItemCode: ctx.Source.ItemCodes.GetValueOrDefault(x.ProductId, "P" + Id(x.ProductId)),
                     UomCode: ctx.Source.UnitCodes.GetValueOrDefault(x.UnitId),
-                    Quantity: x.Qty, UnitPrice: x.Rate,
-                    DiscountPercent: x.Discount > 0 && x.Gross > 0 ? Math.Round(x.Discount / x.Gross * 100, 8, MidpointRounding.AwayFromZero) : 0,
+                    Qty: x.Qty, Rate: x.Rate,
+                    DiscPct: x.Discount > 0 && x.Gross > 0 ? Math.Round(x.Discount / x.Gross * 100, 8, MidpointRounding.AwayFromZero) : 0,
                     TaxCode: Mapping.TaxCode(x.TaxId),
-                    RefTransactionType: refSale.HasValue ? null : "OTHER",
-                    ReturnDisposition: refSale.HasValue ? null : "RESTOCK")).ToList(),
-            PaymentType: "CREDIT",
+                    ReturnReasonCode: refSale.HasValue ? null : "OTHER",
+                    ReturnAction: refSale.HasValue ? null : "RESTOCK")).ToList(),
+            Mode: "CREDIT",
             PartyCode: ctx.Source.CustomerCodes.GetValueOrDefault(h.LedgerId),
-            Date: D(dateFix), Narration: Trunc(h.Narration, 400),
+            Date: D(dateFix), Notes: Trunc(h.Narration, 400),
             RefDocId: refSale,
-            Reference: Trunc(h.InvoiceNo, 60),
+            ManualRef: Trunc(h.InvoiceNo, 60),
             TaxInclusive: false,
-            Stamp: new(h.VoucherNo, accL), Key: $"selmetix-sr-{h.Id}-v1");
+            Migration: new(h.VoucherNo, accL), IdempotencyKey: $"selmetix-sr-{h.Id}-v1");
 
         if (proposed is not null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE"))
             e.Proposed = e.Request with { Date = D(proposed) };
@@ -863,16 +862,16 @@ public static class Evaluators
 
         // The amount sent is the sum of the lines' Net, not GrandTotal.
         e.Request = new DocSubmitRequest(
-            Lines: null, PaymentType: null,
+            Lines: null, Mode: null,
             PartyCode: ctx.Source.SupplierCodes.GetValueOrDefault(h.LedgerId),
             Amount: net,
-            AccountLedgerCode: acc == null ? null : Mapping.LedgerAccountCode(acc.Value),
+            AccountCode: acc == null ? null : Mapping.LedgerAccountCode(acc.Value),
             TaxCode: lineTax.Count == 1 ? PurchaseTax(lineTax[0]) : null,
-            Date: D(dateFix), Narration: Trunc(h.Narration, 400),
-            VendorInvoiceNo: Trunc(string.IsNullOrWhiteSpace(h.VendorInvoiceNo) ? h.InvoiceNo : h.VendorInvoiceNo, 60),
-            VendorInvoiceDate: h.VendorInvoiceDate is { } vd0 && vd0.Year >= 2000 ? Ymd(vd0) : null,
-            Reference: Trunc(h.InvoiceNo, 60),
-            Stamp: new(h.VoucherNo, null), Key: $"selmetix-ap-{h.Id}-v1");
+            Date: D(dateFix), Notes: Trunc(h.Narration, 400),
+            SupplierInvoiceNo: Trunc(string.IsNullOrWhiteSpace(h.VendorInvoiceNo) ? h.InvoiceNo : h.VendorInvoiceNo, 60),
+            SupplierInvoiceDate: h.VendorInvoiceDate is { } vd0 && vd0.Year >= 2000 ? Ymd(vd0) : null,
+            ManualRef: Trunc(h.InvoiceNo, 60),
+            Migration: new(h.VoucherNo, null), IdempotencyKey: $"selmetix-ap-{h.Id}-v1");
 
         if (proposed is not null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE"))
             e.Proposed = e.Request with { Date = D(proposed) };
@@ -926,16 +925,16 @@ public static class Evaluators
         // 2018-01-01 send the OOS tax code.
         bool pre2018 = (dateFix ?? DateOnly.MinValue) < new DateOnly(2018, 1, 1);
         e.Request = new DocSubmitRequest(
-            Lines: null, PaymentType: null,
+            Lines: null, Mode: null,
             PartyCode: ctx.Source.CustomerCodes.GetValueOrDefault(h.LedgerId),
             Amount: h.Amount,
-            PaymentMethodCode: mode,
+            ModeCode: mode,
             ChequeNo: Trunc(h.ChequeNo, 60),
-            ChequeDate: Trunc(h.ChequeNo, 60), ChequeClearanceDate: h.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
-            Date: D(dateFix), Narration: Trunc(h.Narration, 400),
+            ChequeDate: h.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
+            Date: D(dateFix), Notes: Trunc(h.Narration, 400),
             TaxCode: pre2018 ? "OOS" : null,
-            Reference: Trunc(h.InvoiceNo, 60),
-            Stamp: new(h.VoucherNo, null), Key: $"selmetix-adr-{h.Id}-v1");
+            ManualRef: Trunc(h.InvoiceNo, 60),
+            Migration: new(h.VoucherNo, null), IdempotencyKey: $"selmetix-adr-{h.Id}-v1");
 
         if (proposed is not null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE")) e.Proposed = e.Request with { Date = D(proposed) };
         e.Disposition = e.Issues.Count == 0 ? Disposition.Clean : Disposition.Rejected;
@@ -998,17 +997,16 @@ public static class Evaluators
                 allocs.Add(new VoucherAllocationRequest(docId, b.Amount));
 
         e.Request = new DocSubmitRequest(
-            Lines: null, PaymentType: null,
+            Lines: null, Mode: null,
             PartyCode: (receivable ? ctx.Source.CustomerCodes : ctx.Source.SupplierCodes).GetValueOrDefault(h.LedgerId),
             Amount: h.Amount,
-            PaymentMethodCode: receivable ? "PDCIN" : "PDCOUT",
-            ChequeNo: Trunc(h.ChequeNo, 60), ChequeDate: Trunc(h.ChequeNo, 60),
-            ChequeClearanceDate: h.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
-            ChequeBank: Trunc(h.CustomerBank, 80),
-            Date: D(dateFix), Narration: Trunc(h.Narration, 400),
+            ModeCode: receivable ? "PDCIN" : "PDCOUT",
+            ChequeNo: Trunc(h.ChequeNo, 60), ChequeDate: h.ChequeDate is { Year: >= 2000 } cd ? Ymd(cd) : null,
+            Bank: Trunc(h.CustomerBank, 80),
+            Date: D(dateFix), Notes: Trunc(h.Narration, 400),
             Allocations: allocs,
-            Reference: Trunc(h.InvoiceNo, 60),
-            Stamp: new(type + h.VoucherNo, null), Key: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
+            ManualRef: Trunc(h.InvoiceNo, 60),
+            Migration: new(type + h.VoucherNo, null), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
 
         // Only a cheque whose sole issue is its date gets a proposal.
         if (proposed != null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE")) e.Proposed = e.Request with { Date = D(proposed) };
@@ -1069,8 +1067,8 @@ public static class Evaluators
         e.ActionPath = docId == Guid.Empty ? null : $"pdc/{docId}/{(isCleared ? "clear" : "bounce")}";
         e.ActionBody = body;
         // This request has no lines; its narration only describes the action for the report.
-        e.Request = new DocSubmitRequest(Lines: null, PaymentType: null, PartyCode: null,
-            Date: Ymd(c.Date), Narration: JsonNote(docId, isCleared, body.bankAccountCode));
+        e.Request = new DocSubmitRequest(Lines: null, Mode: null, PartyCode: null,
+            Date: Ymd(c.Date), Notes: JsonNote(docId, isCleared, body.bankAccountCode));
         e.Disposition = e.Issues.Count == 0 ? Disposition.Clean : Disposition.Rejected;
         return e;
     }
@@ -1124,12 +1122,12 @@ public static class Evaluators
         e.Request = new DocSubmitRequest(
             Lines: lines2.Select(l => new DocSubmitLine(
                 ItemCode: ctx.Source.ItemCodes.GetValueOrDefault(l.ProductId, "P" + Id(l.ProductId)),
-                Quantity: Math.Abs(l.Qty), UnitPrice: l.Rate,
-                Stock: l.Qty < 0 || string.Equals(l.Direction, "Consumption", StringComparison.OrdinalIgnoreCase) ? "OUT" : "IN",
-                AdjustmentReason: "OTHER",
+                Qty: Math.Abs(l.Qty), Rate: l.Rate,
+                Direction: l.Qty < 0 || string.Equals(l.Direction, "Consumption", StringComparison.OrdinalIgnoreCase) ? "OUT" : "IN",
+                ReasonCode: "OTHER",
                 Description: "Selmetix " + h.Kind + " " + h.VoucherNo)).ToList(),
-            PaymentType: null, Date: Ymd(h.Date), Narration: Trunc(h.Narration, 400),
-            Key: $"selmetix-{h.Kind.ToLowerInvariant()}-{h.Id}-v1");
+            Mode: null, Date: Ymd(h.Date), Notes: Trunc(h.Narration, 400),
+            IdempotencyKey: $"selmetix-{h.Kind.ToLowerInvariant()}-{h.Id}-v1");
         return e;
     }
 }

@@ -66,7 +66,7 @@ public static class Mapping
         _ => "LIABILITY"
     };
 
-    public static string Hash(params object?[] parts) => Contracts.Hashing.Hash(parts);
+    public static string Hash(params object?[] parts) => Hashing.Hash(parts);
 
     private static string HashOld(params object?[] parts)
     {

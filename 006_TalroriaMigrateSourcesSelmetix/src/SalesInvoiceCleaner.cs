@@ -1,6 +1,5 @@
 using System.Globalization;
 using Talroria.Contracts;
-using Talroria.Migrate.Core;
 
 namespace Talroria.Migrate.Sources.Selmetix;
 
@@ -289,30 +288,29 @@ public static class SalesInvoiceCleaner
             : ctx.Ledgers.TryGetValue(h.LedgerId, out var led) ? Mapping.PartyCode(led, true) : null;
 
         var lines = src.Lines.OrderBy(x => x.SlNo).Select(x => new DocSubmitLine(
-            Product: ctx.ItemCodes.TryGetValue(x.ProductId, out var pc) ? pc : "P" + x.ProductId.ToString(CultureInfo.InvariantCulture),
+            ItemCode: ctx.ItemCodes.TryGetValue(x.ProductId, out var pc) ? pc : "P" + x.ProductId.ToString(CultureInfo.InvariantCulture),
             Description: string.IsNullOrWhiteSpace(x.Description) ? null : x.Description.Trim(),
-            Warehouse: null,
+            WarehouseCode: null,
             Qty: x.Qty,
-            UnitRate: fixRatesOfLines is not null && fixRatesOfLines.Contains(x.SlNo) && x.Qty > 0
+            Rate: fixRatesOfLines is not null && fixRatesOfLines.Contains(x.SlNo) && x.Qty > 0
                 ? Math.Round(x.Gross / x.Qty, 6, MidpointRounding.AwayFromZero) : x.Rate,
-            DiscountAmount: x.Discount > 0m && x.Gross > 0m
+            DiscPct: x.Discount > 0m && x.Gross > 0m
                 ? Math.Round(x.Discount / x.Gross * 100m, 8, MidpointRounding.AwayFromZero)
                 : 0m,
-            UnitCode: ctx.UnitCodes.TryGetValue(x.UnitId, out var uc) ? uc : null,
-            TaxCode: Mapping.TaxCode(x.TaxId),
-            TaxChargeAs: null
+            UomCode: ctx.UnitCodes.TryGetValue(x.UnitId, out var uc) ? uc : null,
+            TaxCode: Mapping.TaxCode(x.TaxId)
         )).ToList();
 
         return new DocSubmitRequest(
-            DocType: "CREDIT",
+            Mode: "CREDIT",
             Lines: lines,
             PartyCode: customerCode,
             Date: date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            Narration: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
-            PartyRefCode: string.IsNullOrWhiteSpace(h.Lpo) ? null : h.Lpo.Trim(),
-            PartyRefCodeDate: h.LpoDate is { Year: >= 2000 } ld ? ld.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
-            CreditDays: h.CreditPeriod > 0 ? h.CreditPeriod : (int?)null,
-            ManualReference: Truncate(h.ManualInvNo is null || string.IsNullOrWhiteSpace(h.ManualInvNo)
+            Notes: string.IsNullOrWhiteSpace(h.Narration) ? null : h.Narration.Trim(),
+            LpoNo: string.IsNullOrWhiteSpace(h.Lpo) ? null : h.Lpo.Trim(),
+            LpoDate: h.LpoDate is { Year: >= 2000 } ld ? ld.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
+            PaymentTermsDays: h.CreditPeriod > 0 ? h.CreditPeriod : (int?)null,
+            ManualRef: Truncate(h.ManualInvNo is null || string.IsNullOrWhiteSpace(h.ManualInvNo)
                 ? h.InvoiceNo : h.InvoiceNo + " / " + h.ManualInvNo.Trim(), 60),
             BackDated: false,
             Migration: new MigrationStamp(h.VoucherNo, SalesOverride(src, ctx)),
@@ -385,15 +383,15 @@ public static class SalesInvoiceCleaner
                 Credit: h.BillDiscount,
                 PartyCode: customerCode,
                 Narration: "Bill discount on invoice " + h.InvoiceNo,
-                CostCenterAllocations: new List<VoucherAllocationRequest> { new(Guid.Empty, h.BillDiscount) }
+                Allocations: new List<VoucherAllocationRequest> { new(Guid.Empty, h.BillDiscount) }
             ),
         };
 
         return new DocSubmitRequest(
-            DocType: null,
+            Mode: null,
             Date: date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            Narration: "Bill discount on invoice " + h.InvoiceNo,
-            ManualReference: h.InvoiceNo,
+            Notes: "Bill discount on invoice " + h.InvoiceNo,
+            ManualRef: h.InvoiceNo,
             Lines: lines,
             Migration: new MigrationStamp(h.VoucherNo + "-D", null),
             // Distinct from the invoice key: the discount JE must be able

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Talroria.Contracts;
-using Talroria.Migrate.Core;
 
 namespace Talroria.Migrate.Sources.Selmetix;
 
@@ -296,6 +295,7 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
             Ledgers = src.Ledgers,
             MigratedParties = parties,
             MigratedItems = items,
+            MigratedAccounts = null,
             ItemCodes = src.ItemCodes,
             UnitCodes = src.UnitCodes,
             ProductUnits = src.ProductUnits,

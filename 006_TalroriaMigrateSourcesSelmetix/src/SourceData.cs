@@ -21,15 +21,18 @@ public sealed class SourceData
     public Dictionary<long, string> SupplierCodes { get; set; } = [];
     public HashSet<(long ProductId, long UnitId)> ProductUnits { get; init; } = [];
 
-    public static SourceData Load(SelmetixReader r)
+    public static SourceData Load(SelmetixReader r) => From(r.Groups(), r.Ledgers(), r.Products(), r.Units(), r.UnitConversions());
+
+    /// <summary>Joins the master rows: ledger infos, unit and item codes, party codes, item units.</summary>
+    public static SourceData From(List<GroupRow> groups, List<LedgerRow> ledgers, List<ProductRow> products, List<UnitRow> units, List<UnitConversionRow> conversions)
     {
         var d = new SourceData
         {
-            Groups = r.Groups(),
-            LedgerRows = r.Ledgers(),
-            Products = r.Products(),
-            Units = r.Units(),
-            Conversions = r.UnitConversions(),
+            Groups = groups,
+            LedgerRows = ledgers,
+            Products = products,
+            Units = units,
+            Conversions = conversions,
         };
 
         // A repeated row id overwrites the earlier entry.

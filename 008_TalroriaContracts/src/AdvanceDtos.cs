@@ -17,4 +17,4 @@ public record AdvancePostRequest(
     string Kind, string? PartyCode = null, Guid? PartyId = null, decimal Amount = 0,
     string? Mode = null, string? ModeCode = null, string? Ref = null, string? Date = null,
     string? BankAccountCode = null, string? CostCenterCode = null, string? JobCenterCode = null,
-    string? ProjectCenterCode = null, string? TaxCode = null, string? Notes = null);
+    string? ProjectCenterCode = null, string? TaxCode = null, string? Notes = null, string? BranchCode = null);

@@ -29,7 +29,8 @@ public record AmortizationScheduleCreateRequest(
     string? JobCenterCode = null,
     string? ProjectCenterCode = null,
     string? NarrationTemplate = null,
-    bool Activate = true);
+    bool Activate = true,
+    string? BranchCode = null);
 
 /// <summary>
 /// One period's posting slot inside an amortization schedule. Responses from

@@ -73,15 +73,3 @@ public sealed record AnalyticsApprovalDto(int Approved, int Declined, int Quoted
 
 /// <summary>Unpaid tickets standing, by age.</summary>
 public sealed record AnalyticsAgeingDto(string Age, int Tickets, decimal? Amount);
-
-/// <summary>
-/// The mix of payments taken in the period: how much went over the counter at the till, how
-/// much was invoiced on account, and the split between them.
-/// </summary>
-public sealed record AnalyticsMixDto(
-    int Invoices,
-    decimal? Invoiced,
-    decimal? PaidAtCounter,
-    decimal? OnAccount,
-    decimal? CounterPct,
-    decimal? AccountPct);

@@ -1,20 +1,5 @@
 namespace Talroria.Contracts;
 
-public record ApprovalLinkSettingsDto(string PublicBaseUrl, int ExpiryDays, bool SmtpEnabled = false);
-/// <summary>
-/// Both fields are nullable so a save request can leave either setting unspecified.
-/// </summary>
-public record SaveApprovalLinkSettingsRequest(string? PublicBaseUrl, int? ExpiryDays);
-/// <summary>
-/// Channel is optional, so a null here leaves the link's channel to be chosen elsewhere.
-/// </summary>
-public record CreateApprovalLinkRequest(string? Channel = null);
-public record ApprovalLinkDto(
-    Guid Id, int RevisionNo, string RevisionLabel, string Status,
-    string CreatedAt, string ExpiresAt, string? UsedAt, string? RevokedAt,
-    string Channel, string ApproverName,
-    string? Token = null, string? Path = null, string? PublicUrl = null);
-
 public record SendApprovalLinkEmailRequest(string To, string Subject, string Body);
 
 public static class GarageApprovalProofPresets

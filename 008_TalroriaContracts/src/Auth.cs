@@ -37,7 +37,7 @@ public record UpdateUserRequest(string FullName, List<string> RoleNames, string?
 
 // ════════════════ Roles ════════════════
 
-public record CreateRoleRequest(string Name, List<string>? Permissions = null);
+public record CreateRoleRequest(string Name, List<string>? Permissions = null, bool IsActive = true);
 /// <summary>
 /// IsActive is nullable here, unlike on UpdateUserRequest, so leaving it out is distinct from
 /// sending true or false.

@@ -20,7 +20,7 @@ public record AuthRecoverAccountRequest(
     string? Email = null,
     string? PosPin = null);
 
-public record AuthRecoverAccountResultDto(bool Ok, string Action);
+public record AuthRecoverAccountResultDto(bool Ok, string Action, bool RecoveryKeyRotated = false);
 
 public record AuthChangePasswordRequest(string CurrentPassword, string NewPassword);
 

@@ -5,6 +5,6 @@ namespace Talroria.Contracts;
 /// </summary>
 public record AuthSetupRequest(string Username, string Password, string? PosPin = null);
 public record AuthStatusDto(bool NeedsSetup, string? Username = null);
-public record AuthLoginRequest(string Username, string Password, string Client);
+public record AuthLoginRequest(string Username, string Password, string? Client = null, string? TwoFactorCode = null, string? RecoveryCode = null);
 public record AuthPinLoginRequest(string Username, string Pin, string Terminal);
 public record AuthRefreshRequest(string RefreshToken);

@@ -5,18 +5,6 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-/// One place a backup can be written — a local/NAS folder, or cloud.
-/// <paramref name="Available"/> is false when the host cannot reach it, with an
-/// advisory <paramref name="Note"/>.
-public record BackupTargetDto(
-    string Id,
-    string Label,
-    string Kind,
-    bool Available,
-    string Note,
-    string? Path = null,
-    string Provider = "");
-
 /// Ask the host to write an encrypted backup to a stored target.
 /// <paramref name="TargetId"/> is "local:&lt;DisplayPath&gt;" or
 /// "cloud:&lt;ConnectionId&gt;". Remote destinations require a strong

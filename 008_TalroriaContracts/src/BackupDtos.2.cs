@@ -15,19 +15,6 @@ public record BackupTargetDto(
     int VerifiedCount,
     bool ObjectLockEnabled = false);
 
-/// <summary>Outcome of the most recent backup run that wrote to a target.</summary>
-public record BackupRunDto(
-    string Id,
-    string StartedAt,
-    string FinishedAt,
-    string TargetId,
-    string Status,         // "ok" | "fail"
-    string Sha256,
-    long SizeBytes,
-    string StorageKey,
-    string Origin,         // Backup / PreRestore / PreUninstall / OffsiteUpload
-    string Error);
-
 /// <summary>
 /// Snapshot of the in-app backup posture: configuration, tools, targets, retention
 /// and the most recent runs.

@@ -3,16 +3,6 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-/// A vehicle make with its models, for the catalogue browser.
-public record VehicleMakeDto(
-    Guid Id,
-    string Name,
-    string NameAr,
-    string? Country,
-    // True for rows the company added itself; false for shared rows.
-    bool IsCustom,
-    List<VehicleModelDto> Models);
-
 /// A model and its year span (`YearTo` null = open-ended).
 public record VehicleModelDto(
     Guid Id,

@@ -17,11 +17,11 @@ public record ExcessSplitDto(
     decimal Gross
 );
 
-public record GarageExcessInvoiceRequest(Guid? PartyId = null);
+public record GarageExcessInvoiceRequest(Guid? PartyId = null, string? DocDate = null, string? Remarks = null);
 
 /// <summary>
 /// To defaults to "SI"; Rebuild is off unless asked.
 /// </summary>
-public record GarageInsurerInvoiceRequest(string To = "SI", bool Rebuild = false);
+public record GarageInsurerInvoiceRequest(string To = "SI", bool Rebuild = false, string? DocDate = null);
 
 public record GarageDraftResult(Guid DocId, string DocNo, bool Reused, List<JobConvertSkippedLineDto>? Skipped = null);

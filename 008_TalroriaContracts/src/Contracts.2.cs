@@ -19,10 +19,3 @@ public record JobReleaseResult(
 
 /// <summary>One printed work line on the gate pass.</summary>
 public record GatePassWorkDto(string Description, string? Qty);
-
-/// <summary>One row of the gate pass list.</summary>
-public record GatePassListRowDto(
-    Guid ReleaseId, string GatePassNo, string ReleasedAt,
-    Guid JobId, string? JobNo, string? Plate, string? Make, string? Model,
-    string? CustomerName, string? CustomerPhone,
-    string ReleasedToName, bool IsOverride);

@@ -246,13 +246,6 @@ public record AttendanceDto(
     DateTime ClockIn, DateTime? ClockOut, decimal? HoursWorked, string Status,
     bool IsAdjustment, string? AdjustmentReason, string? AdjustedBy, DateTime? AdjustedAt);
 
-public record LeaveRequestDto(
-    Guid Id, Guid EmployeeId, string EmployeeName,
-    DateTime StartDate, DateTime EndDate, decimal Days,
-    string LeaveType, string? Reason, string Status,
-    DateTime SubmittedAt, string? ReviewedBy, DateTime? ReviewedAt,
-    string? PaidHalfDay);
-
 public record LeaveBalanceDto(
     Guid Id, Guid EmployeeId, decimal SickLeaveBalance, decimal VacationLeaveBalance,
     decimal SpecialLeaveBalance, decimal SoloParentLeaveBalance, DateTime LastUpdated);
@@ -447,18 +440,26 @@ public record CustomerSearchResultDto(
 
 public record CreateBranchRequest(
     string Code,
-    string Name);
+    string Name,
+    // The branch profile, set in the same request (Api/WarehousesApi.cs).
+    string? NameAr = null,
+    BranchAddressDto? Address = null,
+    string? Phone = null,
+    string? TrnSuffix = null,
+    string? SeriesPrefix = null,
+    string? DefaultWarehouseCode = null);
 
 public record UpdateBranchRequest(
     string Code,
-    string Name);
-
-public record BranchDto(
-    Guid Id,
-    string Code,
     string Name,
-    bool IsActive,
-    DateTime DateAssigned);
+    // The branch profile, set in the same request (Api/WarehousesApi.cs).
+    string? NameAr = null,
+    BranchAddressDto? Address = null,
+    string? Phone = null,
+    string? TrnSuffix = null,
+    string? SeriesPrefix = null,
+    string? DefaultWarehouseCode = null,
+    bool IsActive = true);
 
 public record AgingBuckets(decimal Bucket0To30, decimal Bucket31To60, decimal Bucket61To90, decimal Bucket91Plus);
 
@@ -765,32 +766,6 @@ public record CreatePromoCodeRequest(
 // these five strings, not an endless supply of looser tags — see DiscountRule.cs's header
 // for the whole inventory-constraint reasoning.
 
-// ApplyFor / MinimumPurchase / FreeProductId are only sent for rule types where they
-// actually mean something (NTH_ITEM/MIN_SPEND/FREE_ITEM resp.); the service ignores them
-// for every other type — see DiscountRuleCalculator.cs's header. ScopeKind defaults to
-// "ALL" server-side if blank/unrecognised.
-public record CreateDiscountRuleRequest(
-    string Name,
-    string RuleType,
-    decimal? Value,
-    string? CouponCode,
-    string? ScopeKind,
-    string? ScopeCode,
-    string? CustomerGroup,
-    string? BranchCode,
-    string? DateFrom,
-    string? DateTo,
-    string? TimeFrom,
-    string? TimeTo,
-    decimal? MaxCapPct,
-    bool Combinable,
-    int Priority,
-    bool RequiresApproval,
-    bool IsActive,
-    int? ApplyFor = null,
-    decimal? MinimumPurchase = null,
-    Guid? FreeProductId = null);
-
 /// <summary>
 /// Omitting a field from the JSON gives the default shown here, not the rule's stored value. An
 /// update that leaves out IsActive arrives as true, and one that leaves out ScopeKind arrives as
@@ -839,7 +814,6 @@ public record CreateWithdrawalRequest(
 
 // ---------- Role / permission editor ----------
 
-public record CreateRoleRequest(string Name, List<string> Permissions);
 /// <summary>
 /// Record equality compares a List by reference, not by contents. Two requests holding the same
 /// permission strings in separate lists are therefore unequal. A List also keeps duplicates and
@@ -867,6 +841,7 @@ public sealed class UserMasterDto
     public string  FullName         { get; init; } = "";
     public bool    IsActive         { get; init; }
     public bool    PosPinSet        { get; init; }
+    public bool    ApprovalPinSet   { get; init; }
     public List<string> Roles       { get; init; } = new();
     public List<string> BranchCodes { get; init; } = new();
     public decimal? MaxDiscountPct  { get; init; }
@@ -882,6 +857,7 @@ public sealed class RoleMasterDto
     public Guid    Id          { get; init; }
     public string  Name        { get; init; } = "";
     public bool    IsSystem    { get; init; }
+    public bool    IsActive    { get; init; }
     public int     UserCount   { get; init; }
     public List<string> Permissions { get; init; } = new();
 }
@@ -911,22 +887,3 @@ public record SecurityMastersDto(
     List<RoleMasterDto>        Roles,
     List<PermissionCatalogDto> Permissions,
     List<SecurityBranchDto>    Branches);
-
-/// <summary>
-/// A record's generated ToString lists every public property, Password and PosPin included, so
-/// logging or interpolating this request writes them out as plain text. Omitted from the JSON,
-/// IsActive arrives as true, the three flags as false, and BranchCodes as null rather than an empty
-/// list.
-/// </summary>
-public record CreateUserRequest(
-    string               Username,
-    string               FullName,
-    string               Password,
-    List<string>         RoleNames,
-    string?              PosPin          = null,
-    bool                 IsActive        = true,
-    decimal?             MaxDiscountPct  = null,
-    bool                 CanSeeCost      = false,
-    bool                 CanEditPrice    = false,
-    bool                 CreditOverride  = false,
-    List<string>?        BranchCodes     = null);

@@ -11,7 +11,8 @@ public record CostingSettingsDto(
     string CogsTiming = "INVOICE",
     bool AllowNegativeStock = false,
     DateOnly? EffectiveDate = null,
-    string NegativeStockPolicy = "")
+    string NegativeStockPolicy = "",
+    ProvisionalCostSettingsDto? ProvisionalCost = null)
 {
     /// <summary>
     /// These values are upper-case so they match what Normalized produces.

@@ -31,7 +31,8 @@ public record CreateCustomFieldRequest(
     string HelpText = null,
     bool IsRequired = false,
     bool ShowOnForm = true,
-    int SortOrder = 0);
+    int SortOrder = 0,
+    bool IsActive = true);
 
 /// <summary>
 /// Has no Scope, ScopeKey or FieldKey, so an update cannot rekey a field; omitted arguments take

@@ -23,10 +23,3 @@ public record DataResetRunRequestDto(string Scope, string ConfirmName,
     public override string ToString() =>
         $"DataResetRunRequestDto {{ Scope = {Scope}, ConfirmName = {ConfirmName}, BackupPassphrase = *** }}";
 }
-
-public record DataResetResultDto(
-    string Scope, Guid CompanyId, string CompanyName,
-    Guid BackupRunId, string BackupFileName,
-    string? BackupTargetId, bool BackupVerified,
-    Dictionary<string, long> Removed, long TotalRemoved, int NumberingSeriesReset,
-    Guid AuditId, double DurationSeconds, string Message);

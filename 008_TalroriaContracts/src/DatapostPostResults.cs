@@ -19,6 +19,7 @@ public record BankEntryPostRequest(
     string? CostCenterCode = null,
     string? JobCenterCode = null,
     string? ProjectCenterCode = null,
-    string? Notes = null);
+    string? Notes = null,
+    string? BranchCode = null);
 
 public record BankEntryPostResult(Guid DocId, string DocNo, decimal TotalDebit, decimal TotalCredit);

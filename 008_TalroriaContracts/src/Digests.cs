@@ -14,14 +14,6 @@ namespace Talroria.Contracts;
 /// service‑to‑service and therefore delivers the amounts to admins&amp;owners only (Tier 3).
 /// </summary>
 
-/// <summary>Today, at a glance — the first card of a digest.</summary>
-public sealed record DigestHeadline(
-    int ClockedIn,
-    int OpenLanes,
-    int BookingsCount,
-    string? Money,
-    decimal? MoneyMinor);
-
 /// <summary>One department's week: jobs that finished then, and those promised for today.</summary>
 public sealed record DigestDepartmentDaily(
     string DepartmentId,
@@ -29,15 +21,6 @@ public sealed record DigestDepartmentDaily(
     int FinishedThatDay,
     int DueToday,
     int Active);
-
-/// <summary>The money card. The per‑day array is Monday‑first over a fixed window (cumulative, plan A.3).</summary>
-public sealed record DigestMoney(
-    decimal? WeekSoFar,
-    IReadOnlyList<decimal?> Days,
-    string? OutstandingText,
-    decimal? OutstandingMinor,
-    int InvoicesCount,
-    IReadOnlyList<DigestDepartmentDaily> PerDepartment);
 
 /// <summary>A monthly money series, for the visual and text notifiers.</summary>
 public sealed record DigestMoneyMonthly(
@@ -53,29 +36,11 @@ public sealed record DigestDepartmentLoad(
     IReadOnlyList<int> Booked,
     int Active);
 
-/// <summary>The workshop card: registration values plus the coming‑days load.</summary>
-public sealed record DigestWorkshop(
-    decimal CarsWorkshop,
-    decimal CarsTechnical,
-    decimal CarsWash,
-    int InService,
-    IReadOnlyList<DigestDepartmentLoad> Load);
-
 /// <summary>Who is in, by department — empty list for a department nobody worked.</summary>
 public sealed record DigestPeopleDept(string DepartmentId, string Label, int Count);
 
-/// <summary>The people card: how many are in, per department.</summary>
-public sealed record DigestPeople(int Available, IReadOnlyList<DigestPeopleDept> PerDept);
-
 /// <summary>Non‑regular stock, counted by status.</summary>
 public sealed record DigestStockState(string Code, int Count);
-
-/// <summary>The closing‑stock card.</summary>
-public sealed record DigestStock(
-    int OutOfStock,
-    int BelowLevel,
-    int Overstocked,
-    IReadOnlyList<DigestStockState> AllStates);
 
 /// <summary>Tomorrow's one‑liner: the day's bookings and the reminders due at the 06:00 pass.</summary>
 public sealed record DigestTomorrow(

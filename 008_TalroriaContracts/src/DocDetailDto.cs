@@ -12,7 +12,8 @@ namespace Talroria.Contracts;
 ///              PaymentTermName, SalesmanCode, SalesmanName, DeliveryRefs, SourceRefs, PaymentSummary,
 ///              DiscountSummary, SupplierInvoiceNo, SupplierInvoiceDate, BranchCode, WarehouseCode, Allocations,
 ///              AssetId, ServiceOrderId, ServiceOrderNo, ServiceJobCenterCode, AmountsHidden, RowVersion,
-///              PrintTemplateId, Vehicle, Outstanding, AdvanceApplied.</summary>
+///              PrintTemplateId, Vehicle, Outstanding, AdvanceApplied, DiscountAfterTax, DiscountBeforeTaxPct,
+///              DiscountAfterTaxPct, ReceivableTotal, TotalBeforeAfterTaxDiscount, ManualRef, ContactPerson, ContactPhone.</summary>
 public record DocDetailDto(
     Guid Id, string DocNo, string Type, string Date, string Status, int AmendSeq,
     Guid? PartyId, string? PartyCode, string PartyName, string Currency,
@@ -31,4 +32,8 @@ public record DocDetailDto(
     // Vehicle Service
     Guid? AssetId = null, Guid? ServiceOrderId = null, string? ServiceOrderNo = null, string? ServiceJobCenterCode = null,
     bool AmountsHidden = false, long? RowVersion = null, Guid? PrintTemplateId = null, DocVehicleDto? Vehicle = null,
-    decimal? Outstanding = null, decimal? AdvanceApplied = null);
+    decimal? Outstanding = null, decimal? AdvanceApplied = null,
+    // After-tax discount view (DocDiscountMath.Interpret: the net owed and the total before the discount)
+    decimal DiscountAfterTax = 0m, decimal? DiscountBeforeTaxPct = null, decimal? DiscountAfterTaxPct = null,
+    decimal ReceivableTotal = 0m, decimal TotalBeforeAfterTaxDiscount = 0m,
+    string? ManualRef = null, string? ContactPerson = null, string? ContactPhone = null);

@@ -293,58 +293,6 @@ public sealed record DocFlowPolicyDto
     }
 }
 
-/// One step's switches.
-public sealed record DocFlowStepDto
-{
-    public string? Mode { get; init; }                 // OFF OPTIONAL REQUIRED
-    public string? Partial { get; init; }              // ANY FULL_LINE FULL_DOCUMENT
-    public int? MaxDateSpreadDays { get; init; }
-    public int? MaxDocuments { get; init; }
-    public int? MaxSplitsPerLine { get; init; }
-    public decimal? QtyTolerancePct { get; init; }
-    public decimal? QtyHardCapPct { get; init; }
-    public string? QtyBeyondAction { get; init; }      // BLOCK WARN APPROVAL
-    public string? PriceOnPull { get; init; }          // SOURCE REFRESH
-    public string? PriceEdit { get; init; }            // FREE PERMISSION LOCKED
-    public decimal? PriceVariancePct { get; init; }
-    public string? PriceVarianceDirection { get; init; } // UP DOWN BOTH
-    public string? PriceBeyondAction { get; init; }    // BLOCK WARN APPROVAL
-    public string? DiscountEdit { get; init; }         // FREE LOCKED
-    public decimal? DiscountVariancePct { get; init; }
-    public string? DiscountBeyondAction { get; init; } // BLOCK WARN APPROVAL
-    public string? SkipAction { get; init; }           // BLOCK APPROVAL
-    public string? CarrySerial { get; init; }          // COPY NONE
-    public string? Uom { get; init; }                  // ANY SAME
-    public int? WindowDays { get; init; }
-    public string? WindowFrom { get; init; }           // INVOICE_DATE DELIVERY_DATE
-    public string? WindowBeyondAction { get; init; }   // BLOCK WARN APPROVAL
-};
-
-/// Per doc type switches.
-public sealed record DocFlowDocTypeDto
-{
-    public string? CloseAuto { get; init; }            // ON_FULL MANUAL_ONLY AFTER_DAYS
-    /// <summary>
-    /// Only meaningful with AFTER_DAYS; Validate reports AFTER_DAYS paired with a zero day count.
-    /// </summary>
-    public int? CloseAfterDays { get; init; }          // for AFTER_DAYS
-    public string? Backorder { get; init; }            // LEAVE_OPEN ASK CLOSE_REMAINDER
-    public string? LockSource { get; init; }           // OFF AFTER_FIRST_PULL
-    public string? Expiry { get; init; }               // OFF WARN BLOCK
-    public string? MatchMode { get; init; }            // NONE TWO_WAY THREE_WAY
-    public decimal? MatchQtyTolerancePct { get; init; }
-    public decimal? MatchPriceTolerancePct { get; init; }
-    public string? MatchBeyondAction { get; init; }    // BLOCK WARN APPROVAL
-};
-
-public sealed record DocFlowGlobalDto
-{
-    public string? DraftReservation { get; init; }     // NONE WARN BLOCK
-    public string? CreditBouncedPdc { get; init; }     // OFF WARN BLOCK
-    public string? StockSalesMovesOn { get; init; }    // DELIVERY INVOICE
-    public string? StockPurchaseMovesOn { get; init; } // RECEIPT INVOICE
-};
-
 /// An override for a party, a party type or a branch.
 public sealed record DocFlowOverrideDto
 {

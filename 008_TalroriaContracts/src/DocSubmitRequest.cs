@@ -119,4 +119,7 @@ public record DocSubmitRequest(
     MigrationStamp? Migration = null,
     AssetPurchaseBlock? Asset = null,
     bool? AutoVat = null,
-    string? SupplierName = null);
+    string? SupplierName = null,
+    // Migration replay (006): prices given without tax, and a document dated in a closed past.
+    bool? TaxInclusive = null,
+    bool? BackDated = null);

@@ -32,4 +32,5 @@ public record EInvoiceDispatchRowDto(
 /// </summary>
 public record EInvoiceInboundImportRequest(
     string Xml,
-    string? SupplierCode = null);
+    string? SupplierCode = null,
+    string? Mode = null);

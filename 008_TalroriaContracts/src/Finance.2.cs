@@ -6,14 +6,6 @@ namespace Talroria.Contracts;
 // Label Encoder
 // ═══════════════════════════════════════════════════════════════
 
-public record LabelEncodedItemDto(string ItemCode, string Code);
-
-/// <summary>
-/// Serializes as an object with an Items property, not a bare array; each entry pairs an ItemCode
-/// with its short Code.
-/// </summary>
-public record LabelEncodeItemsResult(List<LabelEncodedItemDto> Items);
-
 // ═══════════════════════════════════════════════════════════════
 // Bank Reconciliation Summary + Rows
 // ═══════════════════════════════════════════════════════════════

@@ -6,4 +6,4 @@ namespace Talroria.Contracts;
 public record CreateFiscalYearRequest(string Name, string Starts, string Ends, bool IsClosed = false);
 public record UpdateFiscalYearRequest(string Name, string Starts, string Ends, bool IsClosed = false);
 
-public record CreatePaymentTermRequest(string Code, string Name, int Days = 0, bool IsDefault = false);
+public record CreatePaymentTermRequest(string Code, string Name, int Days = 0, bool IsDefault = false, bool IsActive = true);

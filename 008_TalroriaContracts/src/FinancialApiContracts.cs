@@ -5,7 +5,7 @@ public record UpdatePaymentModeRequest(
     string? Name = null, string? NameAr = null, string? AccountCode = null,
     bool? OpensDrawer = null, bool? RequiresRef = null, int? DisplayOrder = null, bool? IsActive = null);
 /// <summary>POST /api/docs/{id}/convert body.</summary>
-public record DocConvertRequest(string To);
+public record DocConvertRequest(string To, bool? ConfirmWarnings = null);
 // 200 { docId } (RPT-7)
 public record DocConvertResult(Guid DocId);
 /// <summary>GET /api/pdc/summary — the pipeline count strip.</summary>

@@ -4,6 +4,6 @@
  */
 namespace Talroria.Contracts;
 
-public record GaragePrintFamilyDto(string Paper, string Variant, Dictionary<string, bool> Show, string TermsEn, string TermsAr, string Design = GaragePrintKeys.DefaultDesign);
+public record GaragePrintFamilyDto(string Paper, string Variant, Dictionary<string, bool> Show, string TermsEn, string TermsAr, string Design = GaragePrintKeys.Classic);
 
 public record GaragePrintDesignDto(string Id, string NameEn, string NameAr, string Note, string Accent, string Tint, string Ink);

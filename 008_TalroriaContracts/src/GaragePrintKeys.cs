@@ -17,10 +17,10 @@ public static class GaragePrintKeys
     /// <summary>
     /// This is the union of all sizes; PapersOf gives the subset allowed for one family.
     /// </summary>
-    public static readonly string[] Papers = { PaperA4, PaperA5, Paper80 };
+    public static readonly string[] Papers = { A4, A5, Paper80 };
     public static readonly string[] Variants = { Summary, Detailed };
     /// <summary>
-    /// DefaultDesign is "classic", the first entry here, so the default design is always one of the
+    /// Classic is "classic", the first entry here, so the default design is always one of the
     /// listed ids.
     /// </summary>
     public static readonly string[] Designs =
@@ -50,8 +50,8 @@ public static class GaragePrintKeys
     public const string Estimate = "estimate";
     public const string Invoice = "invoice";
 
-    public const string PaperA4 = "A4";
-    public const string PaperA5 = "A5";
+    public const string A4 = "A4";
+    public const string A5 = "A5";
     public const string Paper80 = "80";
     /// <summary>
     /// The match is exact and case-sensitive, so only "invoice" gets the "80" size, while
@@ -59,13 +59,13 @@ public static class GaragePrintKeys
     /// caller that changes the result does not affect later calls.
     /// </summary>
     public static string[] PapersOf(string family) => family == Invoice
-        ? new[] { PaperA4, PaperA5, Paper80 }
-        : new[] { PaperA4, PaperA5 };
+        ? new[] { A4, A5, Paper80 }
+        : new[] { A4, A5 };
 
     public const string Summary = "summary";
     public const string Detailed = "detailed";
 
-    public const string DefaultDesign = "classic";
+    public const string Classic = "classic";
 
     public const string CheckIn = "checkIn";
     public const string Promised = "promised";
@@ -103,5 +103,10 @@ public static class GaragePrintKeys
     public const string CustomerLegal = "customerLegal";
     public const string OrderRefs = "orderRefs";
 
-    public const int TermsMax = 300;
+    // Discount columns the print settings always write (the same keys as GaragePrintDiscountKeys' chips).
+    public const string DiscountBeforeTax = GaragePrintDiscountKeys.ChipBefore;
+    public const string DiscountAfterTax = GaragePrintDiscountKeys.ChipAfter;
+    public const string SettlementDiscount = GaragePrintDiscountKeys.ChipSettlement;
+
+    public const int TermsMaxLength = 300;
 }

@@ -1,7 +1,5 @@
 namespace Talroria.Contracts;
 
-public record CreateTechnicianRequest(Guid EmployeeId, string? Skill = null, decimal? CostRate = null, Guid? AppUserId = null);
-
 /// <summary>
 /// Skill and CostRate null means leave unchanged; the Clear flags are how a caller removes a value,
 /// since null alone cannot. RowVersion carries the version check.

@@ -23,4 +23,5 @@ public record InterAccountTransferPostRequest(
     string? JobCenterCode = null,
     string? ProjectCenterCode = null,
     string? Date = null,
-    string? Notes = null);
+    string? Notes = null,
+    string? BranchCode = null);

@@ -14,7 +14,9 @@ public record InventoryAdjustmentLineRequest(
     string? AccountCode = null,
     string? BatchNo = null,
     string? ExpiryDate = null,
-    List<string>? SerialNos = null);
+    List<string>? SerialNos = null,
+    string? ReasonCode = null,
+    string? ReasonText = null);
 
 public record InventoryAdjustmentRequest(
     string WarehouseCode,

@@ -13,4 +13,6 @@ public record InventoryReconciliationLineRequest(
     string? AccountCode = null,
     string? BatchNo = null,
     string? ExpiryDate = null,
-    List<string>? SerialNos = null);
+    List<string>? SerialNos = null,
+    string? ReasonCode = null,
+    string? ReasonText = null);

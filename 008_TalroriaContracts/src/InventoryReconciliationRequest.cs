@@ -10,6 +10,7 @@ namespace Talroria.Contracts
         string? Date = null,      
         string? Reason = null,    
         string? Notes = null,     
-        string? AccountCode = null 
+        string? AccountCode = null,
+        string? ReasonCode = null
     );
 }

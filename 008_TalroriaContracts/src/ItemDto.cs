@@ -72,4 +72,12 @@ public sealed class ItemDto
     [System.Text.Json.Serialization.JsonIgnore]
     public string? VehicleTagsJson { get; init; }
     public List<string> VehicleTags { get; set; } = new();
+
+    // Product details the item list fills after its query (007 Api/ItemsApi.cs): the last purchase
+    // rate, the stock figures (left null on service and bundle items) and the barcode -> UoM map.
+    public decimal? LastPurchaseRate { get; set; }
+    public decimal? OnHandQty { get; set; }
+    public decimal? ReservedQty { get; set; }
+    public decimal? AvailableQty { get; set; }
+    public Dictionary<string, string> ScanUnits { get; set; } = new();
 }

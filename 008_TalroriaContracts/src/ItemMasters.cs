@@ -6,13 +6,6 @@ namespace Talroria.Contracts;
 
 public record BulkPosVisibilityResultDto(int Matched, int Updated, bool Show, bool Preview);
 
-public record ItemMastersDto(
-    List<UomDto> Uoms,
-    List<ItemMasterOptionDto> Groups,
-    List<ItemMasterOptionDto> Brands,
-    List<ItemMasterOptionDto> Categories,
-    List<string> TaxCodes);
-
 /// <summary>
 /// Only Code and Name must be given; every other field takes its default when omitted.
 /// </summary>

@@ -1,4 +1,4 @@
-using Talroria.Contracts.Abstractions.Attributes;
+using System.ComponentModel.DataAnnotations;
 
 namespace Talroria.Contracts;
 
@@ -15,4 +15,4 @@ public record JobCancelResult(
     bool WorkflowCancelled,
     bool DocCancelled,
     string WorkflowState,
-    string? Note);
+    string? Note = null);

@@ -1,13 +1,5 @@
 namespace Talroria.Contracts;
 
-/// <summary>Request for the dispatched-doc -> new-doc conversion (FR-CDL-7). Server resolves the
-/// caller's warehouse + defaults (edit-defaulting), then mirrors the web's convert modal: SI
-/// conversions encumber asset SizeQty into OpenOrdSizeQty, AFD conversions pull open-order balances
-/// (with SizeQty Option-B headroom), and advances marked by the user are attributed (CR-CDL-39 +
-/// CR-CDL-40, the createInvoice advance records behind Decision 62). Mirrors web DocConvertOptions.
-/// </summary>
-public record JobConvertRequest(string To, Guid? DraftDocId = null);
-
 /// <summary>Mirrors web DocConvertResult.</summary>
 /// <remarks>
 /// AmountsHidden mirrors the posting path (Talroria.Database.AmountsHidden): a cost-gated caller converting

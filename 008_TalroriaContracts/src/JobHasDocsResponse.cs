@@ -20,6 +20,6 @@ public record JobLockDto(
     string? ReopenedBy,
     string? ReopenedAt);
 
-public record JobReopenRequest(string Reason);
+public record JobReopenRequest(string Reason, string? ApprovalPin = null);
 
-public record JobNoteRequest(string Text);
+public record JobNoteRequest(string Text, bool NeedsApproval = false);

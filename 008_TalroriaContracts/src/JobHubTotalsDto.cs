@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts
 {
-    public record JobHubRevisionTotalDto(int RevisionNo, string Label, decimal? Approved);
     /// <summary>
     /// The trailing lists default to null rather than empty, and record equality compares them by
     /// reference, not by content.

@@ -61,4 +61,10 @@ public record JobListRowDto(
 
     /// ISO date the car actually left, once it reaches a delivered status.
     /// Null while the car is still in the garage.
-    string? DeliveredAt = null);
+    string? DeliveredAt = null,
+
+    /// Why the job is on hold; set only while its state is ON_HOLD.
+    string? HoldReason = null,
+    string? LpoNo = null,
+    string? ManualRef = null,
+    bool Invoiced = false);

@@ -9,21 +9,6 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts
 {
-    // Spec (docs/specs/bms-job-materials.md): a job's issued-stock picking slips
-    // (ISS docs linked by HostId + HostTaskId) — list/create on the Job_Materials
-    // tab, batch to InvoiceControl. Wire: string numbers (like the other job DTOs);
-    // Cost is stock-snapshot cost × qty with Markup NOT yet applied; AmountsHidden
-    // = the UI must withhold Cost/Amount until the future Job_Costing markup grant
-    // lands (UI-only gating — Cost already crosses the wire).
-    public record JobMaterialLineDto(string ItemCode, string Description, string Qty, string Uom,
-        decimal? UnitCost, decimal? Cost, string ForLine);
-
-    /// <summary>
-    /// Record equality compares Lines by reference, so two slips with identical line contents are
-    /// unequal unless they share the same list instance.
-    /// </summary>
-    public record JobMaterialDocDto(Guid DocId, string DocNo, string Date, string Status,
-        string Direction, string Note, string IssuedBy, List<JobMaterialLineDto> Lines, decimal? Cost);
 
     /// <summary>
     /// StockWarnings and BilledParts default to null when omitted, so readers must handle null

@@ -59,4 +59,7 @@ public record JobSheetDto(
     // 3.75F — warranty line text.
     string? WarrantyLine = null,
     // 3.75F — the customer's tax registration number.
-    string? CustomerTrn = null);
+    string? CustomerTrn = null,
+    // The estimate number (printed beside the job number when they differ) and the customer's order reference.
+    string? EstNo = null,
+    string? LpoText = null);

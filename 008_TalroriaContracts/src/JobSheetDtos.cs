@@ -14,7 +14,8 @@ namespace Talroria.Contracts
         string TermsAr,
         string Lang = "en",                 // "en" | "ar" | "both"
         string DatePattern = "dd/MM/yyyy",
-        bool TwentyFourHour = true
+        bool TwentyFourHour = true,
+        string? Design = null                // print look; null = the standard look
     );
 
     /// <summary>

@@ -43,7 +43,8 @@ public record AdjustmentJvRequest(
     string DifferenceAccountCode = null,
     decimal WriteOffTolerance = 5m,
     string Date = null,
-    string Notes = null);
+    string Notes = null,
+    string? BranchCode = null);
 
 public record AdjustmentJvResult(
     System.Guid DocId,

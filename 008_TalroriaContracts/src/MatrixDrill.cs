@@ -13,11 +13,3 @@ public sealed record MatrixDrillRow(string Date, string DocType, string DocNo, s
 /// </summary>
 public sealed record MatrixDrillResult(string Title, string Period, MatrixDrillRow[] Rows,
     decimal TotalDebit, decimal TotalCredit);
-
-/// <summary>
-/// Dates are strings, so sorting by them orders text, not calendar dates.
-/// </summary>
-public sealed record PartyStatementLine(string Date, string DocType, string DocNo, string RefLpo, string LpoDate,
-    string Narration, decimal Debit, decimal Credit, decimal Balance, int AgeDays);
-
-public sealed record PartyMonthlyActivity(string Month, decimal Sales, decimal Returns, decimal Received, decimal Closing);

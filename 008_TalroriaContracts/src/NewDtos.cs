@@ -3,12 +3,6 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-/// <summary>
-/// Notes defaults to null rather than an empty list, so consumers must treat a missing list as
-/// having no notes.
-/// </summary>
-public record JobListDto(PagedResult<JobListRowDto> Page, List<JobTileDto> Tiles, int DraftCount, string From, bool InsuranceAvailable, string AsAt, List<string>? Notes = null, bool NoTechnicianLink = false);
-
 public record QuickInvoiceRowDto(Guid DocId, string DocNo, string Date, string Status, Guid? PartyId, string PartyName, Guid? AssetId, string PlateDisplay, string? Make, string? Model, decimal? OdometerIn, string? Complaint, string? AdvisorName, int PhotoCount, decimal? GrandTotal, decimal? Outstanding, string PaymentStatus);
 
 

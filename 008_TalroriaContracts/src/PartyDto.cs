@@ -58,4 +58,6 @@ public sealed class PartyDto
     /// </summary>
     public bool    IsActive { get; init; }
     public bool    IsInsurer { get; init; }
+    /// <summary>The party's contact people, attached after the party rows are read (main contact first).</summary>
+    public List<PartyContactDto>? Contacts { get; set; }
 }

@@ -3,20 +3,6 @@ using System.Text.Json.Serialization;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// Dates are plain strings, so the serializer never parses or checks their format. The attributes
-/// fix the JSON keys, so renaming a property leaves the wire contract unchanged.
-/// </summary>
-public sealed record PartyBillwiseLine(
-    [property: JsonPropertyName("invoice")]     string Invoice,
-    [property: JsonPropertyName("date")]        string Date,
-    [property: JsonPropertyName("lpo")]         string Lpo,
-    [property: JsonPropertyName("lpoDate")]     string LpoDate,
-    [property: JsonPropertyName("invoiced")]    decimal Invoiced,
-    [property: JsonPropertyName("settled")]     decimal Settled,
-    [property: JsonPropertyName("outstanding")] decimal Outstanding,
-    [property: JsonPropertyName("daysOverdue")] int DaysOverdue);
-
-/// <summary>
 /// CreditUsagePct is decimal but OnTimePct is int, so OnTimePct carries no fraction. A field
 /// missing from the input binds as its default: null for the arrays, zero for numbers.
 /// </summary>
@@ -36,4 +22,7 @@ public sealed record PartyStatementResult(
     [property: JsonPropertyName("gpYtd")]          decimal GpYtd,
     [property: JsonPropertyName("lines")]          PartyStatementLine[] Lines,
     [property: JsonPropertyName("activity")]       PartyMonthlyActivity[] Activity,
-    [property: JsonPropertyName("billwise")]       PartyBillwiseLine[] Billwise);
+    [property: JsonPropertyName("billwise")]       PartyBillwiseLine[] Billwise,
+    // The signed balance of the party's advance account, and the overdue total before advances net against it.
+    [property: JsonPropertyName("advances")]       decimal Advances = 0m,
+    [property: JsonPropertyName("overdueGross")]   decimal OverdueGross = 0m);

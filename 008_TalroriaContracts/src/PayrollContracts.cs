@@ -7,5 +7,3 @@ public record PayslipDto(Guid Id, string EmployeeCode, string EmployeeName, deci
 /// </summary>
 public record PayrollRunDto(Guid Id, string Period, string Status, decimal Gross, decimal Deductions, decimal Net, int Headcount, Guid? ApprovalDocId, string? ApprovalDocNo, Guid? PaymentDocId, string? PaymentDocNo, List<PayslipDto> Payslips);
 public record PayrollRunListDto(List<PayrollRunDto> Rows);
-public record GeneratePayrollRequest(string Period, string? BranchCode = null);
-public record PayrollActionRequest(string? Date = null, string? BankAccountCode = null, string? Notes = null);

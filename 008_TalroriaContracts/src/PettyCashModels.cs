@@ -31,7 +31,8 @@ public record EmployeeAdvancePostRequest(
     string? Reason = null,
     string? RecoveryStart = null,
     decimal MonthlyRecovery = 0,
-    int Installments = 0);
+    int Installments = 0,
+    string? Kind = null);
 
 /// <summary>
 /// Response to posting an advance.

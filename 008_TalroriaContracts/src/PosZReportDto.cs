@@ -1,18 +1,5 @@
 namespace Talroria.Contracts;
 
-public record PosZModeTotalDto(
-    string Mode,
-    decimal Amount,
-    int Count);
-
-/// <summary>
-/// Amount is stored as given, not computed from Value and Count.
-/// </summary>
-public record PosDenominationDto(
-    decimal Value,
-    int Count,
-    decimal Amount);
-
 /// <summary>
 /// Denominations may be omitted and then stays null, so check before enumerating.
 /// </summary>

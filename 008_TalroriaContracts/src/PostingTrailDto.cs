@@ -24,25 +24,3 @@ public record PostingTrailDto(
     System.Collections.Generic.List<PostingTrailGlDto> Gl,
     System.Collections.Generic.List<PostingTrailStockDto> Stock,
     System.Collections.Generic.List<PostingTrailVatDto> Vat);
-
-/// <summary>GL 전기 흔적 한 줄.</summary>
-public record PostingTrailGlDto(
-    string? DebitAccountCode,
-    decimal? DebitAmount,
-    string? CreditAccountCode,
-    decimal? CreditAmount);
-
-/// <summary>재고 이동 흔적 한 줄.</summary>
-public record PostingTrailStockDto(
-    string WarehouseCode,
-    string ItemCode,
-    decimal QtyChange,
-    string? CreatedAt);
-
-/// <summary>VAT 공급·매입 전표 흔적 한 줄.</summary>
-public record PostingTrailVatDto(
-    string? TaxFlag,
-    string? FormType,
-    decimal SupplyAmount,
-    decimal VatAmount,
-    decimal TotalAmount);

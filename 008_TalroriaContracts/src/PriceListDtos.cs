@@ -25,23 +25,3 @@ public record UpdatePriceListRequest(
     decimal? BasedOnPct = null,
     bool IsDefault = false,
     bool IsActive = true);
-
-public record CreatePriceListRateRequest(
-    string PriceListCode,
-    string ItemCode,
-    decimal Rate,
-    string? UomCode = null,
-    decimal MinQty = 0m,
-    string? ValidFrom = null);
-
-/// <summary>
-/// Same members as the create shape, plus IsActive.
-/// </summary>
-public record UpdatePriceListRateRequest(
-    string PriceListCode,
-    string ItemCode,
-    decimal Rate,
-    string? UomCode = null,
-    decimal MinQty = 0m,
-    string? ValidFrom = null,
-    bool IsActive = true);

@@ -141,30 +141,3 @@ public record SerialSummaryDto(
     int ReturnedSupplier,
     int Scrapped,
     int ExpiredWarranty);
-
-/// <summary>
-/// Aggregation wrapper containing the aggregated summary card values.<br/>
-/// <br/>
-/// Wrapper object returning component sum values alongside row lists.
-/// </summary>
-public record SerialListDto(
-    SerialSummaryDto Summary,
-    List<SerialUnitDto> Rows);
-
-/// <summary>
-/// IMEI replacement body properties.<br/>
-/// <br/>
-/// Request properties parameters for unit replacement case handling.
-/// </summary>
-public record ImeiReplacementRequest(
-    string OldSerialNo,
-    string NewSerialNo,
-    string? CustomerCode = null,
-    string? OldUnitToWarehouseCode = null,
-    string? NewUnitFromWarehouseCode = null,
-    string Mode = "WARRANTY",
-    decimal? ChargeAmount = null,
-    string? ChargeItemCode = null,
-    string? TechnicianCode = null,
-    string? Date = null,
-    string? Notes = null);

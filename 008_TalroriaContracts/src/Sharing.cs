@@ -26,7 +26,7 @@ public record SharingEventSettingsDto(
     bool DesktopAssist = true,
     bool ApiEnabled = false);
 
-public record SharingSettingsDto(SmtpSettingsDto? Smtp = null, List<SharingEventSettingsDto>? Events = null, WhatsAppApiSettingsDto? WhatsApp = null)
+public record SharingSettingsDto(SmtpSettingsDto? Smtp = null, List<SharingEventSettingsDto>? Events = null, WhatsAppApiSettingsDto? WhatsApp = null, WhatsAppCrmSettingsDto? WhatsAppCrm = null)
 {
     public const string SettingKey = "sharing.defaults";
     public const int MaxRecipientsLength = 500;
@@ -66,25 +66,6 @@ public record SharingSettingsDto(SmtpSettingsDto? Smtp = null, List<SharingEvent
             TemplateName = (WhatsApp?.TemplateName ?? "").Trim(),
             TemplateLanguage = string.IsNullOrWhiteSpace(WhatsApp?.TemplateLanguage) ? "en" : WhatsApp!.TemplateLanguage!.Trim()
         };
-        return new SharingSettingsDto(smtp, events, wa);
+        return new SharingSettingsDto(smtp, events, wa, WhatsAppCrm);
     }
-}
-
-public record EInvoiceAspSettingsDto(
-    string Code = "",
-    string DisplayName = "",
-    string BaseUrl = "",
-    string ClientId = "",
-    bool Sandbox = true)
-{
-    /// <summary>
-    /// Sandbox is kept as given. A code of " abc " becomes "ABC".
-    /// </summary>
-    public EInvoiceAspSettingsDto Normalized() => this with
-    {
-        Code = (Code ?? "").Trim().ToUpperInvariant(),
-        DisplayName = (DisplayName ?? "").Trim(),
-        BaseUrl = (BaseUrl ?? "").Trim(),
-        ClientId = (ClientId ?? "").Trim()
-    };
 }

@@ -33,7 +33,8 @@ public record TaxableJournalRequest(
     string? SupplierInvoiceDate = null,
     bool Recurring = false,
     string? AutoReverseDate = null,
-    string? Notes = null
+    string? Notes = null,
+    string? BranchCode = null
 );
 
 public record TaxableJournalResult(

@@ -10,7 +10,7 @@ public record DictionaryFieldDto(
     string Type,
     string Format,
     string Example,
-    string Element,
+    string? Element = null,
     bool Applicable = true,
     bool Deprecated = false,
     string? LabelAr = null);

@@ -6,25 +6,6 @@ namespace Talroria.Contracts;
 //   TemplateDto / TemplateRowDto: template listing & lookup.
 //   TemplateSampleDto / TemplateSampleDocDto: previewing a template.
 
-/// <summary>A doc row offered for printing: id + the label columns we show the user.</summary>
-public record TemplateSampleDocDto(
-    Guid   Id,
-    string DocNo,
-    string Date,
-    string PartyName,
-    decimal GrandTotal,
-    string Status);
-
-/// <summary>
-/// Sample payload for the editor preview. <c>SampleSource</c> names where the sample came from;
-/// <c>SampleDocId</c> is null when there is no source doc.
-/// </summary>
-public record TemplateSampleDto(
-    string SampleSource,
-    Guid?  SampleDocId,
-    string SampleDocNo,
-    JsonElement Sample);
-
 /// <summary>
 /// Listing shape of a template: the same fields as TemplateDto, minus Layout, so keep the two in
 /// step. C# requires optional parameters after required ones, and an insertion would shift

@@ -53,4 +53,7 @@ public record UpdatePartyRequest(
     string? Iban = null,
     string? Swift = null,
     string? BankBranch = null,
-    bool? IsInsurer = null);
+    bool? IsInsurer = null,
+    // Optimistic concurrency (null = no check) and the party's print-discount setting (null = keep).
+    long? ExpectedRowVersion = null,
+    string? PrintDiscount = null);

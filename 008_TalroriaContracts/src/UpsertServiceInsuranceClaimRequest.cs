@@ -18,5 +18,13 @@ public record UpsertServiceInsuranceClaimRequest(
     string? AccidentDate = null,
     string? Notes = null,
     long? RowVersion = null,
-    bool AllowDuplicateClaimNo = false
+    bool AllowDuplicateClaimNo = false,
+    // The claim's currency (null = the company's base one), the excess item, and the excess split as
+    // the client computed it (checked against the server's split to the cent).
+    string? Currency = null,
+    Guid? ExcessItemId = null,
+    decimal? ExcessNet = null,
+    decimal? ExcessVat = null,
+    decimal? ExcessRounding = null,
+    decimal? ExcessGross = null
 );

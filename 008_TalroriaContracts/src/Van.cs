@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using Talroria.Contracts.Approvals;
-using Talroria.Contracts.Common;
 
 namespace Talroria.Contracts;
 

@@ -18,4 +18,6 @@ public record VatWorksheetDto(
     decimal UnclassifiedTaxable = 0m,
     List<VatUnclassifiedLineDto>? UnclassifiedLines = null,
     // The period's actual span (ISO yyyy-MM-dd) and its kind.
-    string? PeriodStart = null, string? PeriodEnd = null, string? PeriodKind = null);
+    string? PeriodStart = null, string? PeriodEnd = null, string? PeriodKind = null,
+    // The FTA VAT 201 form built from the same rows.
+    Vat201FormDto? Form = null);

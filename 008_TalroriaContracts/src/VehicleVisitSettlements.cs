@@ -47,4 +47,5 @@ public sealed record GarageFleetInvoiceDto(
     decimal Vat,
     decimal Total,
     decimal Received,
-    decimal Outstanding);
+    decimal Outstanding,
+    string? ManualRef = null);

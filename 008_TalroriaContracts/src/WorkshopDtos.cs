@@ -95,11 +95,3 @@ public record UpdateWorkshopSettingsRequest(
 // (DraftJobSheet / JobSheet / JobCard / Closed)
 // can show Net / VAT / Total per its own scope (or None).
 // =======================================================================
-
-/// <summary>
-/// Net / VAT / Total triple for a specific document scope on a job.
-/// Returned with all three null to signal "no financial view at this
-/// level" (NoGl tier, or workflow position where totals aren't yet
-/// meaningful — e.g. JobSheet phase before any work happens).
-/// </summary>
-public record JobDocumentTotalsDto(decimal? Net, decimal? Vat, decimal? Total);

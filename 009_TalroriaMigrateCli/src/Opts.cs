@@ -58,7 +58,7 @@ public sealed class Opts
             TalroriaPassword = Environment.GetEnvironmentVariable("TALRORIA_MIGRATE_PASSWORD") ?? "",
         };
 
-        foreach (var f in Sources.SourceRegistry.Get(c.SourceId).Descriptor.ConnectionFields)
+        foreach (var f in SourceRegistry.Get(c.SourceId).Descriptor.ConnectionFields)
         {
             // A secret is read from the environment only, so a connection string never lands in shell history
             // or `ps` output.

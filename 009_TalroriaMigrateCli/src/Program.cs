@@ -160,7 +160,7 @@ public static class Program
     /// </summary>
     public static IEnumerable<string> DescribeSources()
     {
-        foreach (var a in Sources.SourceRegistry.All())
+        foreach (var a in SourceRegistry.All())
         {
             var d = a.Descriptor;
             yield return d.Id + "  " + d.DisplayName;
@@ -172,7 +172,7 @@ public static class Program
             yield return "  Scope (--types):  " + string.Join(", ", d.Scopes.Select(s => s.Code + (s.Built ? "" : "*")));
             yield return "  Capabilities:";
             foreach (var c in d.Capabilities)
-                yield return $"    {c.Support,-8}{c.Area}  - {c.Note}";
+                yield return $"    {c.Support,-13}{c.Area}  - {c.Note}";
         }
     }
 }
