@@ -10,5 +10,9 @@ public sealed record AuditLogRowDto(
     string Event,
     string Entity,
     Guid? EntityId,
-    JsonNode Data
+    JsonNode Data,
+    // Who the user is (full name, role) and the readable name of the entity the event touched.
+    string? UserFullName = null,
+    string? UserRole = null,
+    string? EntityName = null
 );

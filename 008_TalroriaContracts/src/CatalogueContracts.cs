@@ -11,7 +11,8 @@ public record VehicleModelDto(
     string? BodyType,
     int? YearFrom,
     int? YearTo,
-    bool IsCustom);
+    bool IsCustom,
+    bool IsActive = true);
 
 /// Request bodies for adding a company's own makes and models to the
 /// catalogue.

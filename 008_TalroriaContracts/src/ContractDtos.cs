@@ -27,7 +27,7 @@ public record AgingRowDto(
 /// <summary>
 /// Total is passed in by the caller; nothing here keeps it equal to the sum of the row totals.
 /// </summary>
-public record AgingDto(string Kind, List<AgingRowDto> Rows, decimal Total);
+public record AgingDto(string Kind, List<AgingRowDto> Rows, decimal Total, int BucketSize = 30, string? AsOf = null);
 
 /// <summary>Day-book view row.</summary>
 public record DaybookRowDto(

@@ -19,4 +19,6 @@ public sealed record ComebackRowDto(
     Guid? JobId, string DocType, string DocNo, Guid? OriginalJobId, string OriginalJobNo,
     string? Date, string Plate, string VehicleText, string? PartyName, string? Reason,
     string Covered, string StateCode, decimal? PartsCost, decimal? LabourCost, decimal? TotalCost,
-    string? CostBasis = null);
+    string? CostBasis = null,
+    // Who bears the comeback's cost, and the original job's invoice.
+    string? Bearer = null, string? BearerName = null, string? OriginalInvoiceNo = null);

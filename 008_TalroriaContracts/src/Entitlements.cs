@@ -42,9 +42,12 @@ public enum Feature {
 }
 
 public enum Limit { Companies, Branches, DesktopUsers, WebUsers, MobileUsers, Devices, PosTerminals,
+    // The Edge's names for the limits above (seat kinds, licensee counts); Seats is the trial's
+    // and the developer fallback's one seat count, which is the desktop seat.
+    Desktop = DesktopUsers, WebBrowser = WebUsers, LicenseMobile = MobileUsers, Pos = PosTerminals,
+    Company = Companies, Branch = Branches, LicenseInstallation = Devices, Seats = DesktopUsers,
     // Used by the Edge (Licensing, Api, Domain); appended so earlier values keep their numbers.
-    Branch, Company, Desktop, KioskApps, LicenseInstallation, LicenseMobile, OrgChartDepth,
-    OutputLocations, Pos, PrintQueues, Seats, WebBrowser, Workers, login_slots, users
+    KioskApps, OrgChartDepth, OutputLocations, PrintQueues, Workers, login_slots, users
 }
 
 /// <summary>

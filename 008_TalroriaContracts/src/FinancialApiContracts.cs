@@ -18,4 +18,5 @@ public record PdcSummaryDto(decimal Registered, decimal Due, decimal Cleared, de
 public record PdcRowDto(Guid Id, string Direction, string Status, string PartyCode, string PartyName,
     string ChequeNo, string Bank, string ChequeDate, decimal Amount,
     string? SourceDocNo, string? ClearanceDocNo,
-    string? DepositedAt, string? ClearedAt, string? BouncedAt);
+    string? DepositedAt, string? ClearedAt, string? BouncedAt,
+    Guid? ClearanceDocId = null, Guid? SourceDocId = null, Guid? PartyId = null, string? EntryDate = null);

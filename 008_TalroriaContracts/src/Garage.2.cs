@@ -23,7 +23,10 @@ public record GarageDayCloseModeDto(
     decimal Refunds,
     decimal Expected,
     decimal? Counted,
-    decimal? Variance);
+    decimal? Variance,
+    // Money paid out of the drawer in the mode, and the opening float.
+    decimal? Out = null,
+    decimal? Opening = null);
 
 /// <summary>
 /// One line of a journal document written by a day close.

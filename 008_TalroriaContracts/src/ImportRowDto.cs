@@ -33,4 +33,4 @@ public record ImportControlDto(
     decimal? Expected,
     decimal? Actual,
     decimal? Difference,
-    string? Note);
+    string? Note = null);

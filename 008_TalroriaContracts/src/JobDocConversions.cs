@@ -16,7 +16,9 @@ public record JobConvertResult(
     List<JobConvertSkippedLineDto> Skipped,
     List<JobAdvancePickDto> AdvancesApplied,
     List<JobAdvancePickDto> AdvancesNotApplied,
-    bool AmountsHidden);
+    bool AmountsHidden,
+    // Stage (progress) bills offset against the invoice, like the advances.
+    List<JobAdvancePickDto>? StagesApplied = null);
 
 /// <summary>A source lifecycle line carried forward, matching web's arm + state predicate.</summary>
 public record JobConvertSkippedLineDto(

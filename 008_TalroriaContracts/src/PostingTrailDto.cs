@@ -23,4 +23,6 @@ public record PostingTrailDto(
     bool Balanced,
     System.Collections.Generic.List<PostingTrailGlDto> Gl,
     System.Collections.Generic.List<PostingTrailStockDto> Stock,
-    System.Collections.Generic.List<PostingTrailVatDto> Vat);
+    System.Collections.Generic.List<PostingTrailVatDto> Vat,
+    // The garage job, plate and VIN the document belongs to, when it belongs to one.
+    string? JobNo = null, string? Plate = null, string? Vin = null);

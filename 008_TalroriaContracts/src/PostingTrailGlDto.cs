@@ -17,4 +17,6 @@ public record PostingTrailGlDto(
     string? Narration,
     bool IsReversal,
     string? JobCenterName = null,
-    string? ProjectCenterName = null);
+    string? ProjectCenterName = null,
+    // The garage job, plate and VIN of the entry's document, when it has one.
+    string? JobNo = null, string? Plate = null, string? Vin = null);

@@ -2,7 +2,7 @@ namespace Talroria.Contracts;
 
 public record DayCloseListSummaryDto(int Count, decimal Gross, decimal Net,
     decimal Vat, decimal CashCounted, decimal ExpectedCash, decimal Variance,
-    int ShareQueued, int ShareFailed);
+    int ShareQueued, int ShareFailed = 0);
 
 public record DayCloseListDto(DayCloseListSummaryDto Summary,
     List<DayCloseRowDto> Rows);
