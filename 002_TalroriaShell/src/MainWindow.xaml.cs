@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         {
             // The planner decides between shop network, relay and offline; the "/" path is the
             // page opened once connected.
-            var planTask = _planner.PlanAsync(_target.BaseUrl, "/", allowPlatform: true, token);
+            var planTask = _planner.PlanAsync(_target.BaseUrl, "/", allowRemote: true, token);
             // Brief standby page while the server map is tried — never a black screen.
             var completed = await Task.WhenAny(planTask, Task.Delay(400, token));
             if (completed != planTask)
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
                     ClientUpdater.CheckAndOfferAsync(this, _target.BaseUrl, _target.ClientVersion);
                 }
                 break;
-            case ConnectionMode.RemoteRelay:
+            case ConnectionMode.Remote:
                 ShowRemoteBar(string.IsNullOrWhiteSpace(plan.ShopName)
                     ? "Connected from outside the shop through Talroria secure access."
                     : "Connected to " + plan.ShopName + " from outside the shop through Talroria secure access.");
@@ -306,7 +306,7 @@ public partial class MainWindow : Window
         };
         core.WebResourceResponseReceived += (_, e) =>
         {
-            if (_mode != ConnectionMode.RemoteRelay) return;
+            if (_mode != ConnectionMode.Remote) return;
             var code = e.Response.StatusCode;
             // Only these statuses with a recognised remote-state header count as a lost relay
             // session; any other failure response is left to the page.
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
     {
         // The timer can still tick once after the mode changes, so the mode is checked again
         // before probing.
-        if (_planner is null || _mode != ConnectionMode.RemoteRelay) return;
+        if (_planner is null || _mode != ConnectionMode.Remote) return;
         try
         {
             // Probe only. Do not switch away while a form might be unsaved (ADR 0162 clause 12).

@@ -42,12 +42,13 @@ public enum Feature {
 }
 
 public enum Limit { Companies, Branches, DesktopUsers, WebUsers, MobileUsers, Devices, PosTerminals,
-    // The Edge's names for the limits above (seat kinds, licensee counts); Seats is the trial's
-    // and the developer fallback's one seat count, which is the desktop seat.
-    Desktop = DesktopUsers, WebBrowser = WebUsers, LicenseMobile = MobileUsers, Pos = PosTerminals,
-    Company = Companies, Branch = Branches, LicenseInstallation = Devices, Seats = DesktopUsers,
     // Used by the Edge (Licensing, Api, Domain); appended so earlier values keep their numbers.
-    KioskApps, OrgChartDepth, OutputLocations, PrintQueues, Workers, login_slots, users
+    KioskApps, OrgChartDepth, OutputLocations, PrintQueues, Workers, login_slots, users,
+    // The Edge's names for the limits above (seat kinds, licensee counts); Seats is the trial's
+    // and the developer fallback's one seat count, which is the desktop seat. Aliases last, so no
+    // implicit value follows them.
+    Desktop = DesktopUsers, WebBrowser = WebUsers, LicenseMobile = MobileUsers, Pos = PosTerminals,
+    Company = Companies, Branch = Branches, LicenseInstallation = Devices, Seats = DesktopUsers
 }
 
 /// <summary>

@@ -10,7 +10,6 @@ namespace Talroria.Edge.Api;
 
 public static partial class CardSettlementsApi
 {
-    public const string SettingKey = "payments.merchantFees";
     internal const string Source = "CARD_SETTLEMENT";
     internal const string ChargebackSource = "CARD_CHARGEBACK";
     private const string HeaderSelect = """
@@ -86,11 +85,6 @@ public static partial class CardSettlementsApi
         FROM card_settlement cs
         JOIN payment_mode pm ON pm.id = cs.payment_mode_id
         LEFT JOIN doc jd ON jd.id = cs.doc_id
-        """;
-    private const string DefaultSettingsJson = """
-        {"enabled":false,"cutoverDate":null,"accounts":{"feeExpense":"6505","feeVatInput":"1400","chargebackReceivable":"1130","settlementDifference":"6905","merchantReserve":"1160","accruedFees":"2400","unidentifiedReceipts":"2420","chargebackExpense":"6910","fxGainLoss":"4910"},
-         "vat":{"taxCode":"SR5","recoverable":"FULL","partialPct":null,"requireAcquirerTrn":true},
-         "tolerance":{"feeAbs":0.05,"feePct":0.5,"grossAbs":0,"dateWindowDays":4,"vatAbs":0.01},"monthEndAccrual":false,"fcySettlement":false,"maxSubsetCandidates":25,"profiles":[]}
         """;
 
     /// <summary>OP-398: acquirer-side books ties. GL clearing-account balance per clearing mode vs the unsettled balance of its receipts

@@ -28,7 +28,6 @@ public static partial class CommissionApi
 
     // Journal source stamps for accruals and payouts.
     internal const string AccrualSource = "COMMISSION_ACCRUAL";
-    internal const string PayoutSource = "COMMISSION_PAYOUT";
 
     /// <summary>
     /// Column aliases match the property names Dapper maps onto, so renaming either side breaks the

@@ -230,29 +230,6 @@ internal static partial class DocsApi
         return (id, null);
     }
 
-    /// <summary>The Fixed Asset account the capitalisation debits: the operator
-    /// picks one explicitly (the bill names it). It must be an active postable
-    /// FixedAsset-type account in the company's chart.</summary>
-    private static async Task<(string? Code, IResult? Error)> ResolveFixedAssetAccountForDraftAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string? accountCode, CancellationToken ct)
-    {
-        var code = NormalizePostingCodeOrNull(accountCode);
-        if (code is null)
-            return (null, ApiErrors.Validation("accountCode (the Fixed Asset account to debit) is required."));
-
-        var resolved = await conn.ExecuteScalarAsync<string?>(
-            new CommandDefinition("""
-                SELECT code
-                FROM account
-                WHERE company_id = @CompanyId AND UPPER(code) = @Code AND account_type = 'FixedAsset'
-                  AND NOT is_group AND is_active AND NOT is_deleted
-                """, new { CompanyId = companyId, Code = code }, transaction: tx,
-                cancellationToken: ct));
-        return resolved is null
-            ? (null, ApiErrors.Validation($"accountCode '{code}' is not an active Fixed Asset account in this company's chart."))
-            : (resolved, null);
-    }
-
     /// <summary>The tax_code row an AP (or asset-purchase) draft's tax block
     /// names, resolved to {code, rate, kind} at capture time. The tax account
     /// itself is not resolved here.</summary>

@@ -206,57 +206,6 @@ RETURNING id",
         return (id, null);
     }
 
-    /// <summary>Resolves a journal party by id (must be active) or, failing that, by code.
-    /// Neither supplied yields no party and no error.</summary>
-    private static async Task<(Guid?, IResult?)> ResolveJournalLinePartyAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid? partyId, string? partyCode, CancellationToken ct)
-    {
-        // An id takes precedence. When both an id and a code are given, the code is never checked,
-        // even if it names a different party.
-        if (partyId.HasValue)
-        {
-            bool exists = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
-                @"SELECT EXISTS (
-  SELECT 1 FROM party
-  WHERE id = @PartyId AND company_id = @CompanyId AND is_active AND NOT is_deleted
-)",
-                new { CompanyId = companyId, PartyId = partyId }, tx, cancellationToken: ct));
-            return exists
-                ? (partyId, null)
-                : (null, ApiErrors.Validation($"partyId '{partyId}' was not found or is inactive."));
-        }
-        // Neither value supplied is not an error here; callers that need a party must reject a
-        // null result themselves.
-        if (string.IsNullOrWhiteSpace(partyCode)) return (null, null);
-
-        string? code = NormalizeCodeOrNull(partyCode);
-        Guid? found = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
-            @"SELECT id
-FROM party
-WHERE company_id = @CompanyId AND code = @Code AND is_active AND NOT is_deleted",
-            new { CompanyId = companyId, Code = code }, tx, cancellationToken: ct));
-        return found.HasValue
-            ? (found, null)
-            : (null, ApiErrors.Validation("partyCode '" + partyCode.Trim() + "' was not found or is inactive."));
-    }
-
-    /// <summary>
-    /// The code is matched exactly as passed, with no normalisation, so callers must normalise it
-    /// first. Lookup is not scoped by company.
-    /// </summary>
-    private static async Task<(string?, IResult?)> ResolveJournalTaxCodeAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, string code, CancellationToken ct)
-    {
-        string? found = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            @"SELECT code
-FROM tax_code
-WHERE code = @Code AND is_active AND NOT is_deleted",
-            new { Code = code }, tx, cancellationToken: ct));
-        return found == null
-            ? (null, ApiErrors.Validation("taxCode '" + code + "' is not active."))
-            : (found, null);
-    }
-
     /// <summary>
     /// Returns null for anything other than INPUT or OUTPUT after normalisation, including blank
     /// input.
@@ -265,35 +214,5 @@ WHERE code = @Code AND is_active AND NOT is_deleted",
     {
         string? direction = NormalizeCodeOrNull(value);
         return direction is "INPUT" or "OUTPUT" ? direction : null;
-    }
-
-    /// <summary>An explicit code must be active; without one, the active standard-rated code is used
-    /// (SR5 first, then the highest rate).</summary>
-    private static async Task<(string?, IResult?)> ResolveAdvanceTaxCodeForDraftAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, string? code, CancellationToken ct)
-    {
-        string? normalized = NormalizeCodeOrNull(code);
-        if (normalized == null)
-        {
-            string? fallback = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-                @"SELECT code
-FROM tax_code
-WHERE kind = 'SR' AND rate > 0 AND is_active AND NOT is_deleted
-ORDER BY CASE WHEN code = 'SR5' THEN 0 ELSE 1 END, rate DESC, code
-LIMIT 1",
-                null, tx, cancellationToken: ct));
-            return fallback == null
-                ? (null, ApiErrors.Validation("taxCode is required because no active standard-rated VAT code is configured."))
-                : (fallback, null);
-        }
-
-        string? found = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            @"SELECT code
-FROM tax_code
-WHERE code = @Code AND is_active AND NOT is_deleted",
-            new { Code = normalized }, tx, cancellationToken: ct));
-        return found == null
-            ? (null, ApiErrors.Validation("taxCode '" + code!.Trim() + "' is not active."))
-            : (found, null);
     }
 }

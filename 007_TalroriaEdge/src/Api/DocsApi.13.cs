@@ -248,15 +248,6 @@ WHERE code = @Code AND (is_active OR COALESCE(current_setting('talroria.allow_in
             : (resolved, null);
     }
 
-    /// <summary>
-    /// Any value that does not normalize to INPUT or OUTPUT, blank included, yields null.
-    /// </summary>
-    private static string? NormalizeVatDirection(string? value)
-    {
-        var normalized = NormalizeCodeOrNull(value);
-        return normalized is "INPUT" or "OUTPUT" ? normalized : null;
-    }
-
     private static async Task<(string? TaxCode, IResult? Error)> ResolveAdvanceTaxCodeForDraftAsync(
         NpgsqlConnection conn,
         NpgsqlTransaction tx,

@@ -86,75 +86,6 @@ SELECT EXISTS (
         return (code, null);
     }
 
-    private static async Task<int> CurrencyDecimalsAsync(
-        NpgsqlConnection conn, NpgsqlTransaction? tx, string code, CancellationToken ct)
-    {
-        var decimals = await conn.ExecuteScalarAsync<int?>(new CommandDefinition("""
-SELECT decimals FROM currency WHERE UPPER(code) = @Code AND NOT is_deleted
-""", new { Code = code.Trim().ToUpperInvariant() }, tx, cancellationToken: ct));
-        // A code missing from the registry is treated as having 2 decimals.
-        return MoneyMath.NormalizeDecimals(decimals ?? 2);
-    }
-
-    /// <summary>Resolves a document's currency header: the transaction code, its decimals, and
-    /// the company base's code and decimals, together with the FX rate translation needs.
-    /// Base currency: rate 1 or none. Foreign currency: the code must be in the registry and
-    /// an explicit rate greater than zero is required; it is never assumed.</summary>
-    private static async Task<(DocCurrencyContext Ctx, IResult? Error)> ResolveDocCurrencyAsync(
-        NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId,
-        string docType, string? requestedCurrency, decimal? requestedFxRate, CancellationToken ct)
-    {
-        var baseCode = (await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            "SELECT base_currency FROM company WHERE id = @CompanyId",
-            new { CompanyId = companyId }, tx, cancellationToken: ct)))?.Trim().ToUpperInvariant();
-        // A missing or malformed company base currency falls back to AED, so every document
-        // resolves some base code.
-        if (string.IsNullOrWhiteSpace(baseCode) || baseCode.Length != 3) baseCode = "AED";
-
-        var (code, codeErr) = ParseCurrency(requestedCurrency, baseCode);
-        if (codeErr is not null) return (default!, codeErr);
-
-        // The registry's decimals for both codes.
-        var known = (await conn.QueryAsync<CurrencyDecimalsRow>(new CommandDefinition("""
-SELECT UPPER(code) AS Code, decimals AS Decimals
-FROM currency
-WHERE UPPER(code) IN (@Code, @BaseCode) AND NOT is_deleted
-""", new { Code = code, BaseCode = baseCode }, tx, cancellationToken: ct))).AsList();
-
-        // Both codes are already trimmed and upper-cased at this point, so this compares canonical
-        // forms.
-        var isBase = string.Equals(code, baseCode, StringComparison.OrdinalIgnoreCase);
-        if (isBase)
-        {
-            // A base-currency document must send no rate or exactly 1. Decimal equality means
-            // 1.000000 also passes, but 0.99 or 3.67 is rejected.
-            if (requestedFxRate is not null and not 1m)
-                return (default!, PaymentModesApi.Unprocessable("FX_RATE",
-                    $"{docType} in the base currency {baseCode} must carry fxRate 1.000000, not {requestedFxRate}."));
-            var baseDecimals = CurrencyDecimals(known, baseCode);
-            return (new DocCurrencyContext(baseCode, 1m, baseDecimals, baseCode, baseDecimals), null);
-        }
-
-        // Only the foreign code must exist in the registry. The base code is not checked here.
-        if (known.All(r => !string.Equals(r.Code, code, StringComparison.OrdinalIgnoreCase)))
-            return (default!, PaymentModesApi.Unprocessable("UNKNOWN_CURRENCY",
-                $"'{code}' is not in this install's currency registry — add it under Settings ▸ Currencies " +
-                $"before raising a {docType} in it."));
-
-        // A missing rate is an error, never a default of 1, because a silent 1 would misstate
-        // base-currency amounts.
-        if (requestedFxRate is null)
-            return (default!, PaymentModesApi.Unprocessable("FX_RATE_REQUIRED",
-                $"A {code} {docType} needs an exchange rate to {baseCode}; none was supplied. " +
-                $"Enter the rate that applies on the voucher date — it is never assumed to be 1."));
-        // A zero or negative rate would zero out or flip the sign of translated amounts.
-        if (requestedFxRate.Value <= 0)
-            return (default!, PaymentModesApi.Unprocessable("FX_RATE",
-                $"fxRate {requestedFxRate.Value} must be greater than zero for a {code} {docType}."));
-        return (new DocCurrencyContext(code, requestedFxRate.Value,
-            CurrencyDecimals(known, code), baseCode, CurrencyDecimals(known, baseCode)), null);
-    }
-
     // Optional header dimensions for finance documents.
     private static string BuildDocExtra(string? costCenterCode, string? paymentTermCode,
                                         string? priceListCode, string? salespersonCode,
@@ -267,22 +198,6 @@ WHERE UPPER(code) IN (@Code, @BaseCode) AND NOT is_deleted
         }
     }
 
-    /// <summary>Records that a document carried reverse-charge tax, and carries the statements (Article 48(3)) on the extra.</summary>
-    private static string AddRcmDocExtra(string extraJson, IReadOnlyList<ResolvedItemLine> rcmLines)
-    {
-        // No reverse-charge lines means the extra is returned byte-for-byte unchanged.
-        if (rcmLines.Count == 0) return extraJson;
-        var node = JsonNode.Parse(extraJson)?.AsObject() ?? new JsonObject();
-        // The statements are deduplicated by exact text in first-seen order, then joined with
-        // spaces. Three lines sharing one statement yield that statement once.
-        var en = rcmLines.Select(l => l.RcmStatementEn).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
-        var ar = rcmLines.Select(l => l.RcmStatementAr).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
-        node["rcmApplied"] = true;
-        if (en.Count > 0) node["rcmStatementEn"] = string.Join(" ", en);
-        if (ar.Count > 0) node["rcmStatementAr"] = string.Join(" ", ar);
-        return node.ToJsonString();
-    }
-
     /// <summary>
     /// Applies user-defined custom-field values into a document header's EXTRA.
     /// Only keys matching an ACTIVE custom field definition for this doc type are
@@ -325,120 +240,12 @@ WHERE company_id = @CompanyId AND scope = 'DOCUMENT' AND scope_key = @DocType
         return node.Count == 0 ? "{}" : node.ToJsonString();
     }
 
-    private static (string Extra, IResult? Error) BuildLineExtra(
-        string docType,
-        Guid? refDocId,
-        DocSubmitLine line,
-        int lineNo,
-        string? rcmStatementEn = null,
-        string? rcmStatementAr = null,
-        string? jobCenterCode = null)
-    {
-        var extra = new Dictionary<string, object?>();
-        AddExtra(extra, "jobCenterCode", jobCenterCode);
-        AddExtra(extra, "rcmStatementEn", rcmStatementEn ?? line.RcmStatementEn);
-        AddExtra(extra, "rcmStatementAr", rcmStatementAr ?? line.RcmStatementAr);
-        AddExtra(extra, "discountDetailId", line.DiscountDetailId);
-        AddExtra(extra, "discountReason", line.DiscountReason);
-        if (line.AddedAtBilling == true) extra["addedAtBilling"] = true;
-        // Return reason and action only apply to SR, and on other types they are ignored even if
-        // sent.
-        if (docType != "SR")
-            return (extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson), null);
-
-        // A line is standalone only when neither the header nor the line references a source
-        // document. That is when reason and action become mandatory.
-        var standalone = refDocId is null && line.RefLineId is null;
-        var reason = NullIfBlank(line.ReturnReasonCode);
-        var action = NormalizeReturnAction(line.ReturnAction);
-        // A supplied action that is not RESTOCK or SCRAP fails even on referenced lines. A
-        // whitespace-only action also fails here, because it is non-null but normalises to null.
-        if (line.ReturnAction is not null && action is null)
-            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnAction must be RESTOCK or SCRAP."));
-        if (standalone && reason is null)
-            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnReasonCode is required for standalone {docType}."));
-        if (standalone && action is null)
-            return ("{}", ApiErrors.Validation($"lines[{lineNo - 1}].returnAction is required for standalone {docType}."));
-
-        AddExtra(extra, "returnReasonCode", reason);
-        AddExtra(extra, "returnAction", action);
-        return (extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson), null);
-    }
-
-    private static string? NormalizeReturnAction(string? action)
-    {
-        if (string.IsNullOrWhiteSpace(action)) return null;
-        return action.Trim().ToUpperInvariant() switch
-        {
-            "RESTOCK" => "RESTOCK",
-            "SCRAP" => "SCRAP",
-            _ => null
-        };
-    }
-
-    private static async Task<(Guid? Id, IResult? Error)> ResolveLineDiscountRuleAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId,
-        Guid? ruleId, string? ruleCode, int lineNo, CancellationToken ct)
-    {
-        // The rule code gets the same normalisation as stored codes, so "summer 10" matches
-        // SUMMER-10.
-        var code = NormalizeCodeOrNull(ruleCode);
-        if (ruleId is null && code is null) return (null, null);
-        // When both id and code are given, they must identify the same active rule. Otherwise
-        // nothing matches.
-        var rule = await conn.QuerySingleOrDefaultAsync<CodeIdRow>(new CommandDefinition("""
-SELECT id AS Id, code AS Code
-FROM discount_rule
-WHERE company_id = @CompanyId
-  AND is_active AND NOT is_deleted
-  AND (@Id IS NULL OR id = @Id)
-  AND (@Code IS NULL OR code = @Code)
-ORDER BY code
-LIMIT 1
-""", new { CompanyId = companyId, Id = ruleId, Code = code }, tx, cancellationToken: ct));
-        if (rule is null)
-        {
-            // The id is reported in preference to the code, because it is the stricter filter.
-            var hint = ruleId is not null ? ruleId.ToString() : code;
-            return (null, ApiErrors.Validation($"lines[{lineNo - 1}].discountRule '{hint}' is not active."));
-        }
-        return (rule.Id, null);
-    }
-
-    private static void AddExtra(Dictionary<string, object?> extra, string key, string? value)
-    {
-        if (!string.IsNullOrWhiteSpace(value)) extra[key] = value.Trim();
-    }
-
-    private static string? NormalizeCodeOrNull(string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return null;
-        // Any character that is not a letter, digit or '-' becomes '-', and the ends are stripped.
-        // "ab  c/d" becomes "AB--C-D" before collapsing.
-        var normalized = new string(value.Trim().ToUpperInvariant()
-            .Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '-')
-            .ToArray()).Trim('-');
-        // Runs of dashes are collapsed, so "AB--C-D" becomes "AB-C-D".
-        while (normalized.Contains("--", StringComparison.Ordinal))
-            normalized = normalized.Replace("--", "-", StringComparison.Ordinal);
-        // Input made only of symbols normalises to null, not to an empty code.
-        return string.IsNullOrWhiteSpace(normalized) ? null : normalized;
-    }
-
     private static string? NullIfBlank(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     private static string CompactRefs(IEnumerable<string?> refs)
         => string.Join(", ", refs.Where(r => !string.IsNullOrWhiteSpace(r))
                                   .Select(r => r!).Distinct(StringComparer.OrdinalIgnoreCase));
-
-    private static string? RefText(string? docNo, string? date)
-    {
-        if (string.IsNullOrWhiteSpace(docNo)) return null;
-        return string.IsNullOrWhiteSpace(date)
-            ? docNo
-            : $"{docNo} ({date[..Math.Min(10, date.Length)]})";
-    }
 
     private static string FirstFilled(params string?[] values)
         => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";

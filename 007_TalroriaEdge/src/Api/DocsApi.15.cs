@@ -29,82 +29,6 @@ namespace Talroria.Edge.Api;
 /// </summary>
 internal static partial class DocsApi
 {
-    /// <summary>
-    /// Returns the moving average recorded on the item's newest non-deleted stock ledger row,
-    /// ordered by posted_at and then row_version. When there is no such row, or its mavg_after is
-    /// null, zero or negative, it returns standardCost instead. Example: a last mavg_after of 12.5
-    /// gives 12.5; a last value of 0 with standardCost 10 gives 10. Either result passes through
-    /// MoneyMath.Round4.
-    /// </summary>
-    private static async Task<decimal> DefaultInventoryCostAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid itemId, decimal standardCost, CancellationToken ct)
-    {
-        var cost = await conn.ExecuteScalarAsync<decimal?>(new CommandDefinition("""
-SELECT mavg_after
-FROM stock_ledger
-WHERE company_id = @CompanyId AND item_id = @ItemId AND NOT is_deleted
-ORDER BY posted_at DESC, row_version DESC
-LIMIT 1
-""", new { CompanyId = companyId, ItemId = itemId }, tx, cancellationToken: ct));
-        return MoneyMath.Round4((cost ?? 0) > 0 ? cost!.Value : standardCost);
-    }
-
-    /// <summary>
-    /// A null code means no account was given, so there is nothing to check. Otherwise the account
-    /// must exist for the company, not be deleted and not be a group, and it must be active unless
-    /// the session setting talroria.allow_inactive is 'ALL'. Stored codes are upper-cased before
-    /// the comparison, so a match needs accountCode already in upper case. The validation error
-    /// quotes the line index as given.
-    /// </summary>
-    private static async Task<IResult?> ValidateInventoryPostingAccountAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string? accountCode, int index, CancellationToken ct)
-    {
-        if (accountCode is null) return null;
-        var exists = await conn.ExecuteScalarAsync<bool>(new CommandDefinition("""
-SELECT EXISTS (
-    SELECT 1
-    FROM account
-    WHERE company_id = @CompanyId AND UPPER(code) = @Code
-      AND (is_active OR COALESCE(current_setting('talroria.allow_inactive', true), '') = 'ALL') AND NOT is_group AND NOT is_deleted
-)
-""", new { CompanyId = companyId, Code = accountCode }, tx, cancellationToken: ct));
-        return exists ? null : ApiErrors.Validation($"lines[{index}].accountCode '{accountCode}' is not an active posting account.");
-    }
-
-    private static string? NormalizeInventoryDirection(string? value)
-    {
-        var code = NormalizePostingCodeOrNull(value);
-        // Only these four codes pass. Any other value, and anything NormalizePostingCodeOrNull
-        // maps to null, yields null.
-        return code is "IN" or "OUT" or "REVALUE_UP" or "REVALUE_DOWN" ? code : null;
-    }
-
-    /// <summary>
-    /// Normalises an optional date to yyyy-MM-dd. Empty/null is absent; anything else
-    /// must be a real calendar date.
-    /// </summary>
-    private static (string? Value, IResult? Error) ParseOptionalDate(string? value, string field)
-    {
-        // Whitespace-only input counts as absent and gives neither a value nor an error. Parsing
-        // uses the invariant culture, and a parsed date is always re-emitted in yyyy-MM-dd form.
-        if (string.IsNullOrWhiteSpace(value)) return (null, null);
-        return DateOnly.TryParse(value.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-            ? (d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), null)
-            : (null, ApiErrors.Validation($"{field} must be a valid date."));
-    }
-
-    /// <summary>
-    /// Normalises a requested document currency: blank → the fallback currency;
-    /// anything else must be a 3-letter ISO code.
-    /// </summary>
-    private static (string Code, IResult? Error) ParseCurrency(string? value, string fallback = "AED")
-    {
-        // A supplied code is trimmed and upper-cased, so " usd " becomes "USD". The fallback is
-        // used exactly as passed, so it must already be three upper-case letters to pass the check
-        // below. A failure returns an empty code together with the error, for example for "US1".
-        var code = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim().ToUpperInvariant();
-        return code.Length == 3 && code.All(c => c is >= 'A' and <= 'Z')
-            ? (code, null)
-            : ("", ApiErrors.Validation("currency must be a 3-letter ISO code."));
-    }
 
     /// <summary>
     /// Decimal places of a currency as registered in this install; unknown → 2.
@@ -118,65 +42,63 @@ SELECT EXISTS (
         return MoneyMath.NormalizeDecimals(d ?? 2);
     }
 
-    /// <summary>
-    /// The document's money context. Transacting in the base currency needs no exchange
-    /// rate — an absent one IS 1 — and any other quoted rate is refused.
-    /// A transaction currency must be registered, and must come with a positive rate: the
-    /// rate is never assumed.
-    /// </summary>
-    private static async Task<(DocCurrencyContext? Ctx, IResult? Error)> ResolveDocCurrencyAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string docType,
-        string? requestedCurrency, decimal? requestedFxRate, CancellationToken ct)
+    /// <summary>Resolves a document's currency header: the transaction code, its decimals, and
+    /// the company base's code and decimals, together with the FX rate translation needs.
+    /// Base currency: rate 1 or none. Foreign currency: the code must be in the registry and
+    /// an explicit rate greater than zero is required; it is never assumed.</summary>
+    private static async Task<(DocCurrencyContext Ctx, IResult? Error)> ResolveDocCurrencyAsync(
+        NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId,
+        string docType, string? requestedCurrency, decimal? requestedFxRate, CancellationToken ct)
     {
-        // The company's base currency is trimmed and upper-cased. Null, blank or
-        // non-three-character values fall back to "AED".
         var baseCode = (await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            "SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, tx, cancellationToken: ct)))?.Trim().ToUpperInvariant();
+            "SELECT base_currency FROM company WHERE id = @CompanyId",
+            new { CompanyId = companyId }, tx, cancellationToken: ct)))?.Trim().ToUpperInvariant();
+        // A missing or malformed company base currency falls back to AED, so every document
+        // resolves some base code.
         if (string.IsNullOrWhiteSpace(baseCode) || baseCode.Length != 3) baseCode = "AED";
 
-        // The requested currency defaults to the base currency, so an omitted currency takes the
-        // base-currency path below.
-        var (code, codeError) = ParseCurrency(requestedCurrency, baseCode);
-        if (codeError is not null) return (null, codeError);
+        var (code, codeErr) = ParseCurrency(requestedCurrency, baseCode);
+        if (codeErr is not null) return (default!, codeErr);
 
-        // Only the two registry rows this needs.
-        var known = (await conn.QueryAsync<CurrencyDecimalsRow>(new CommandDefinition(
-            "SELECT UPPER(code) AS Code, decimals AS Decimals\r\n" +
-            "FROM currency\r\n" +
-            "WHERE UPPER(code) IN (@Code, @BaseCode) AND NOT is_deleted",
-            new { Code = code, BaseCode = baseCode }, tx, cancellationToken: ct))).AsList();
+        // The registry's decimals for both codes.
+        var known = (await conn.QueryAsync<CurrencyDecimalsRow>(new CommandDefinition("""
+SELECT UPPER(code) AS Code, decimals AS Decimals
+FROM currency
+WHERE UPPER(code) IN (@Code, @BaseCode) AND NOT is_deleted
+""", new { Code = code, BaseCode = baseCode }, tx, cancellationToken: ct))).AsList();
 
-        // In the base currency the rate may be omitted or given as 1. Decimal equality ignores
-        // scale, so 1.000000 is accepted, while 3.6725 is refused. The base currency does not have
-        // to appear in the registry rows fetched above.
-        if (string.Equals(code, baseCode, StringComparison.OrdinalIgnoreCase))
+        // Both codes are already trimmed and upper-cased at this point, so this compares canonical
+        // forms.
+        var isBase = string.Equals(code, baseCode, StringComparison.OrdinalIgnoreCase);
+        if (isBase)
         {
-            if (requestedFxRate is not null && requestedFxRate.Value != 1m)
-                return (null, PaymentModesApi.Unprocessable("FX_RATE", $"{docType} in the base currency {baseCode} must carry fxRate 1.000000, not {requestedFxRate.Value}."));
-            var decimals = known.Decimals(baseCode);
-            return (new DocCurrencyContext(baseCode, 1m, decimals, baseCode, decimals), null);
+            // A base-currency document must send no rate or exactly 1. Decimal equality means
+            // 1.000000 also passes, but 0.99 or 3.67 is rejected.
+            if (requestedFxRate is not null and not 1m)
+                return (default!, PaymentModesApi.Unprocessable("FX_RATE",
+                    $"{docType} in the base currency {baseCode} must carry fxRate 1.000000, not {requestedFxRate}."));
+            var baseDecimals = CurrencyDecimals(known, baseCode);
+            return (new DocCurrencyContext(baseCode, 1m, baseDecimals, baseCode, baseDecimals), null);
         }
 
-        // The registry check comes before the rate checks. An unregistered currency is therefore
-        // reported as UNKNOWN_CURRENCY even when the rate is also missing.
-        if (known.All(c => !string.Equals(c.Code, code, StringComparison.OrdinalIgnoreCase)))
-        {
-            return (null, PaymentModesApi.Unprocessable("UNKNOWN_CURRENCY",
+        // Only the foreign code must exist in the registry. The base code is not checked here.
+        if (known.All(r => !string.Equals(r.Code, code, StringComparison.OrdinalIgnoreCase)))
+            return (default!, PaymentModesApi.Unprocessable("UNKNOWN_CURRENCY",
                 $"'{code}' is not in this install's currency registry — add it under Settings ▸ Currencies " +
                 $"before raising a {docType} in it."));
-        }
+
+        // A missing rate is an error, never a default of 1, because a silent 1 would misstate
+        // base-currency amounts.
         if (requestedFxRate is null)
-        {
-            return (null, PaymentModesApi.Unprocessable("FX_RATE_REQUIRED",
+            return (default!, PaymentModesApi.Unprocessable("FX_RATE_REQUIRED",
                 $"A {code} {docType} needs an exchange rate to {baseCode}; none was supplied. " +
                 $"Enter the rate that applies on the voucher date — it is never assumed to be 1."));
-        }
-        // A rate that is zero or negative is refused. Any positive rate is taken as given, with no
-        // range check.
-        if (requestedFxRate <= 0m)
-            return (null, PaymentModesApi.Unprocessable("FX_RATE", $"fxRate {requestedFxRate.Value} must be greater than zero for a {code} {docType}."));
-
-        return (new DocCurrencyContext(code, requestedFxRate.Value, known.Decimals(code), baseCode, known.Decimals(baseCode)), null);
+        // A zero or negative rate would zero out or flip the sign of translated amounts.
+        if (requestedFxRate.Value <= 0)
+            return (default!, PaymentModesApi.Unprocessable("FX_RATE",
+                $"fxRate {requestedFxRate.Value} must be greater than zero for a {code} {docType}."));
+        return (new DocCurrencyContext(code, requestedFxRate.Value,
+            CurrencyDecimals(known, code), baseCode, CurrencyDecimals(known, baseCode)), null);
     }
 
     /// <summary>
@@ -226,103 +148,6 @@ SELECT EXISTS (
         // The share is capped by the remainder, so a late partial return can never take more than
         // is left.
         return Math.Min(share, remaining);
-    }
-
-    /// <summary>
-    /// Header-level, document-type-specific custom fields. They live in one keyed
-    /// JSON object so every voucher type can carry its own business fields without
-    /// introducing a table per voucher type.
-    /// </summary>
-    private static string BuildDocExtra(
-        string? costCenterCode,
-        string? paymentTermCode,
-        string? priceListCode,
-        string? salespersonCode,
-        string? buyerCode,
-        string? bankAccountCode,
-        decimal? landedCost = null,
-        string? supplierInvoiceNo = null,
-        string? supplierInvoiceDate = null,
-        string? jobCenterCode = null,
-        string? projectCenterCode = null)
-    {
-        // Keys are added in a fixed order, and an empty result is written as the literal "{}"
-        // rather than being serialised.
-        var extra = new Dictionary<string, object?>();
-        AddExtra(extra, "costCenterCode", costCenterCode);
-        AddExtra(extra, "jobCenterCode", jobCenterCode);
-        AddExtra(extra, "projectCenterCode", projectCenterCode);
-        AddExtra(extra, "paymentTermCode", paymentTermCode);
-        AddExtra(extra, "priceListCode", priceListCode);
-        AddExtra(extra, "salespersonCode", salespersonCode);
-        AddExtra(extra, "buyerCode", buyerCode);
-        AddExtra(extra, "bankAccountCode", bankAccountCode);
-        // PI landed cost, only when positive.
-        if (landedCost > 0m) extra["landedCost"] = landedCost.Value;
-        // The vendor's own invoice number/date (PI).
-        AddExtra(extra, "supplierInvoiceNo", supplierInvoiceNo);
-        AddExtra(extra, "supplierInvoiceDate", supplierInvoiceDate);
-        return extra.Count == 0 ? "{}" : JsonSerializer.Serialize(extra, WebJson);
-    }
-
-    private static string AddDocTypeHeaderExtra(string extraJson, string docType, DocSubmitRequest req)
-    {
-        // Parsing the JSON literal null yields no node, and that case is replaced by an empty
-        // object.
-        var node = JsonNode.Parse(extraJson)?.AsObject() ?? [];
-
-        // Only an explicit opt-out of stock updates is recorded.
-        if (docType is "SI" or "SR" or "PI" or "PR" && req.UpdateStock is false)
-            node["updateStock"] = false;
-
-        switch (docType)
-        {
-            case "DN":
-                AddString(node, "vehicleNo", req.VehicleNo);
-                AddString(node, "gatePassNo", req.GatePassNo);
-                AddString(node, "receivedBy", req.ReceivedBy);
-                break;
-            case "SQ":
-                AddString(node, "validUntil", req.ValidUntil);
-                AddString(node, "quoteStatus", req.QuoteStatus);
-                AddString(node, "lostReason", req.LostReason);
-                AddString(node, "followUpDate", req.FollowUpDate);
-                AddNumber(node, "probability", req.Probability);
-                break;
-            case "SO":
-                AddBool(node, "reserveStock", req.ReserveStock);
-                AddBool(node, "advanceRequired", req.AdvanceRequired);
-                break;
-            case "PFI":
-                AddNumber(node, "advancePct", req.AdvancePct);
-                AddBool(node, "showBankDetails", req.ShowBankDetails);
-                break;
-            case "GRN":
-                AddBool(node, "qcPassed", req.QcPassed);
-                break;
-            case "PR":
-                AddString(node, "supplierCreditRef", req.SupplierCreditRef);
-                break;
-            case "SI":
-            case "PI":
-                // Applications with a zero or negative amount are dropped, and docId is stored as
-                // a string. The array is written only when at least one application remains, so an
-                // all-zero list leaves any existing advanceApplications untouched.
-                if (req.AdvanceApplications is { Count: > 0 })
-                {
-                    var apps = new JsonArray();
-                    foreach (var app in req.AdvanceApplications)
-                    {
-                        if (app.Amount > 0m)
-                            apps.Add(JsonSerializer.SerializeToNode(new { docId = app.DocId.ToString(), amount = app.Amount }, WebJson));
-                    }
-                    if (apps.Count > 0) node["advanceApplications"] = apps;
-                }
-                break;
-        }
-
-        // The result is serialised with default JsonNode options, not WebJson.
-        return node.Count == 0 ? "{}" : node.ToJsonString();
     }
 
     private static async Task<string> AddCustomFieldExtraAsync(

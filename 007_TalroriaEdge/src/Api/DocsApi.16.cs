@@ -68,12 +68,6 @@ internal static partial class DocsApi
         return string.IsNullOrWhiteSpace(cleaned) ? null : cleaned;
     }
 
-    private static string? NullIfBlank(string? value) =>
-        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-
-    private static string? CompactRefs(IEnumerable<string?> refs) =>
-        string.Join(", ", refs.Where(r => !string.IsNullOrWhiteSpace(r)).Distinct(StringComparer.OrdinalIgnoreCase));
-
     private static string? RefText(string? docNo, string? date)
     {
         if (string.IsNullOrWhiteSpace(docNo)) return null;
@@ -82,39 +76,8 @@ internal static partial class DocsApi
         return string.IsNullOrWhiteSpace(date) ? docNo : $"{docNo} ({date[..Math.Min(10, date.Length)]})";
     }
 
-    private static string FirstFilled(params string?[] values) =>
-        values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
-
     private static List<string> NormalizeSerialNos(IEnumerable<string?>? values) =>
         values?.Select(v => v?.Trim()).Where(v => !string.IsNullOrWhiteSpace(v)).Cast<string>().ToList() ?? new List<string>();
-
-    private static async Task<(Guid UomId, decimal FactorToBase, IResult? Error)> ResolveLineUomAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, ItemRow item, string? requestedCode, bool salesSide, CancellationToken ct)
-    {
-        // Without a requested code, the line uses the item's sales or purchase unit, depending on
-        // the side, and falls back to its base unit.
-        var documentUomCode = salesSide ? item.SalesUomCode ?? item.BaseUomCode : item.PurchaseUomCode ?? item.BaseUomCode;
-        var code = NormalizeCodeOrNull(requestedCode) ?? documentUomCode;
-        // The base unit needs no row in the conversion grid, because its factor to base is always
-        // 1.
-        if (string.Equals(code, item.BaseUomCode, StringComparison.OrdinalIgnoreCase))
-            return (item.BaseUomId, 1m, null);
-
-        const string sql = """
-            SELECT u.id AS Id, iu.factor AS Factor
-            FROM item_uom iu
-            JOIN uom u ON u.id = iu.uom_id
-            WHERE iu.item_id = @ItemId AND UPPER(u.code) = @Code
-              AND (u.is_active OR COALESCE(current_setting('talroria.allow_inactive', true), '') = 'ALL') AND NOT u.is_deleted AND NOT iu.is_deleted
-            """;
-        var row = await conn.QuerySingleOrDefaultAsync<UomFactorRow>(
-            new CommandDefinition(sql, new { ItemId = item.Id, Code = code }, tx, cancellationToken: ct));
-        // On failure the id is Guid.Empty and the factor is 0. Callers must check Error before
-        // using either.
-        if (row is null)
-            return (Guid.Empty, 0m, ApiErrors.Validation($"item '{item.Code}' does not have UOM '{code}' in its unit conversion grid."));
-        return (row.Id, row.Factor, null);
-    }
 
     private static Task<bool> NotVatRegisteredAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, CancellationToken ct) =>
         conn.ExecuteScalarAsync<bool>(
@@ -259,56 +222,6 @@ internal static partial class DocsApi
                 FROM doc
                 WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
                 """, new { Id = id, CompanyId = companyId }, cancellationToken: ct));
-
-    private static string? CleanFilename(string? value)
-    {
-        // Path.GetFileName drops any directory part, so "a/b/report.pdf" keeps only "report.pdf".
-        // Names longer than 180 characters are cut to their first 180.
-        var name = Path.GetFileName(value?.Trim() ?? "");
-        if (string.IsNullOrWhiteSpace(name)) return null;
-        return name.Length <= 180 ? name : name[..180];
-    }
-
-    // Resolve the header party + direction guard.
-    private static async Task<(PartyRow? Party, IResult? Error)> ResolvePartyAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId,
-        Guid? partyId, string? partyCode, bool required, bool salesSide, string docType, CancellationToken ct)
-    {
-        // The id takes precedence. The code is consulted only when no id is given, and it is
-        // trimmed but matched exactly, case included.
-        PartyRow? party = null;
-        if (partyId is Guid pid)
-        {
-            party = await conn.QuerySingleOrDefaultAsync<PartyRow>(
-                new CommandDefinition(
-                    "SELECT id AS Id, kind AS Kind, type AS Type, credit_days AS CreditDays FROM party WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted",
-                    new { Id = pid, CompanyId = companyId }, tx, cancellationToken: ct));
-            if (party is null) return (null, ApiErrors.Validation($"partyId '{pid}' not found in this company."));
-        }
-        else if (!string.IsNullOrWhiteSpace(partyCode))
-        {
-            var code = partyCode.Trim();
-            party = await conn.QuerySingleOrDefaultAsync<PartyRow>(
-                new CommandDefinition(
-                    "SELECT id AS Id, kind AS Kind, type AS Type, credit_days AS CreditDays FROM party WHERE company_id = @CompanyId AND code = @Code AND NOT is_deleted",
-                    new { CompanyId = companyId, Code = code }, tx, cancellationToken: ct));
-            if (party is null) return (null, ApiErrors.Validation($"partyCode '{code}' not found in this company."));
-        }
-
-        // A missing optional party is not an error, and the caller receives a null party.
-        if (party is null)
-            return required
-                ? (null, ApiErrors.Validation($"{docType} requires a party (partyId or partyCode)."))
-                : (null, null);
-
-        // Only an opposite-direction kind is rejected. BOTH, or any other kind value, passes on
-        // either side.
-        if (salesSide && party.Kind == "SUPPLIER")
-            return (null, ApiErrors.Validation($"party is a SUPPLIER; {docType} needs a CUSTOMER (or BOTH) party."));
-        if (!salesSide && party.Kind == "CUSTOMER")
-            return (null, ApiErrors.Validation($"party is a CUSTOMER; {docType} needs a SUPPLIER (or BOTH) party."));
-        return (party, null);
-    }
 
     // Confirm refDocId points at a live doc in the same company.
     private static async Task<IResult?> ValidateRefDocAsync(

@@ -187,21 +187,6 @@ internal static partial class DocsApi
         // fall back to standard cost.
         return rate ?? MoneyMath.Round4(item.StandardCost);
     }
-
-    /// <summary>
-    /// Web defaults give camelCase property names and case-insensitive property matching when
-    /// reading.
-    /// </summary>
-    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
-
-    /// <summary>
-    /// Ordinal comparison means codes must arrive in exact uppercase, so a lowercase code is not a
-    /// member of any family set.
-    /// </summary>
-    private static readonly HashSet<string> ItemDocTypes = new(StringComparer.Ordinal)
-    {
-        "SQ", "SO", "DN", "PFI", "SI", "SR", "PO", "PI", "GRN", "PR", "JC", "AWV"
-    };
     private static readonly HashSet<string> VoucherDocTypes = new(StringComparer.Ordinal) { "RV", "PV" };
     private static readonly HashSet<string> JournalDocTypes = new(StringComparer.Ordinal) { "JV", "EXP", "CN" };
     private static readonly HashSet<string> AdvanceDocTypes = new(StringComparer.Ordinal) { "ADR", "ADP" };
@@ -284,28 +269,6 @@ internal static partial class DocsApi
         public string Type { get; set; } = "";
     }
 
-    /// <summary>
-    /// Init-only properties are still set by Dapper through reflection when the row is
-    /// materialized.
-    /// </summary>
-    private sealed class DirectSubmitIdempotencyRow
-    {
-        public Guid? DocId { get; init; }
-        public decimal TotalDebit { get; init; }
-        public decimal TotalCredit { get; init; }
-        public string DocNo { get; init; } = "";
-        public string Status { get; init; } = "";
-        public string PayloadHash { get; init; } = "";
-    }
-
-    private sealed class ReplayDocState
-    {
-        public decimal TotalDebit { get; init; }
-        public decimal TotalCredit { get; init; }
-        public string DocNo { get; init; } = "";
-        public string Status { get; init; } = "";
-    }
-
     private sealed class ConvertDiscountRow
     {
         public decimal Before { get; set; }
@@ -314,16 +277,6 @@ internal static partial class DocsApi
         /// Defaults to 2 decimals when the query supplies no value for it.
         /// </summary>
         public int Decimals { get; set; } = 2;
-    }
-
-    private sealed class GrossLineRow
-    {
-        public decimal Qty { get; set; }
-        public decimal Rate { get; set; }
-        public decimal DiscPct { get; set; }
-        public decimal DiscAmt { get; set; }
-        public decimal TaxRate { get; set; }
-        public bool IsRcm { get; set; }
     }
 
     /// <summary>Role-based field policies applied to document lines: a field is

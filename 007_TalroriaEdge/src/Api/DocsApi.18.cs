@@ -22,33 +22,6 @@ internal static partial class DocsApi
 {
     private sealed partial record ServiceOrderContext;
     /// <summary>
-    /// Every property is nullable, so a missing party, asset or service order reads as null rather
-    /// than Guid.Empty.
-    /// </summary>
-    private sealed class StoredGarageDocRow
-    {
-        public Guid? PartyId { get; set; }
-        public Guid? AssetId { get; set; }
-        public Guid? ServiceOrderId { get; set; }
-        public string? Extra { get; set; }
-    }
-    /// <summary>
-    /// As a positional record, two instances with the same unit, tax code, rate and discount
-    /// compare equal.
-    /// </summary>
-    private sealed record JobSourceLine(string UomCode, string TaxCode, decimal Rate, decimal DiscPct);
-    /// <summary>
-    /// UomCode and TaxCode have no initialiser, so they stay null until assigned.
-    /// </summary>
-    private sealed class JobSourceLineRow
-    {
-        public Guid Id { get; set; }
-        public string UomCode { get; set; }
-        public string TaxCode { get; set; }
-        public decimal Rate { get; set; }
-        public decimal DiscPct { get; set; }
-    }
-    /// <summary>
     /// Pairs the two amounts with a nullable IResult. InsurerOwned defaults to false when a caller
     /// omits it.
     /// </summary>
@@ -66,7 +39,6 @@ internal static partial class DocsApi
         public decimal? AfterPct { get; set; }
         public bool InsurerOwned { get; set; }
     }
-    private sealed record TjvTaxInfo(string Code, decimal Rate, string Kind);
     /// <summary>A price list's code + currency.</summary>
     private sealed class PriceListCodeRow
     {

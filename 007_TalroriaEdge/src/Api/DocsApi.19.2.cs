@@ -21,21 +21,13 @@ internal static partial class DocsApi
     /// English and Arabic statements, or an Error result to return to the caller instead.
     /// </summary>
     private sealed record ResolvedRcm(Guid? CategoryId, string? StatementEn, string? StatementAr, IResult? Error);
-    /// <summary>
-    /// Factor is the unit's conversion multiplier as stored; quantities in this unit are scaled by
-    /// it.
-    /// </summary>
-    private sealed class UomFactorRow { public Guid Id { get; set; } public decimal Factor { get; set; } }
-    private sealed class TaxRateRow { public Guid Id { get; set; } public string Kind { get; set; } = ""; public decimal Rate { get; set; } }
-    private sealed class RcmCategoryRow { public Guid Id { get; set; } public string Code { get; set; } = ""; public string? StatementEn { get; set; } public string? StatementAr { get; set; } }
-    private sealed class BranchRow { public Guid Id { get; set; } public Guid? DefaultWarehouseId { get; set; } }
     private sealed record WarehouseCodeRow(Guid Id, string Code);
     /// <summary>
     /// Charges and ReceivedAmount are carried beside Amount so the posted lines can book the
     /// transfer charge separately. ClearingAccountCode is nullable because an in-transit clearing
     /// account only applies when InTransit is set.
     /// </summary>
-    private sealed record PreparedInterAccountTransfer(
+    private sealed partial record PreparedInterAccountTransfer(
         List<Dictionary<string, object>> Lines,
         decimal Amount,
         decimal ReceivedAmount,

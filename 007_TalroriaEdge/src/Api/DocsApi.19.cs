@@ -15,7 +15,7 @@ internal static partial class DocsApi
     /// Every parameter after Extra defaults to null, so callers may omit serials, reverse-charge
     /// details, batch, expiry, line key and hash.
     /// </summary>
-    private sealed record ResolvedItemLine(
+    private sealed partial record ResolvedItemLine(
         int LineNo,
         ItemRow Item,
         decimal Qty,
@@ -41,12 +41,6 @@ internal static partial class DocsApi
         string? ExpiryDate = null,
         Guid? LineKey = null,
         string? LineHash = null);
-
-    /// <summary>
-    /// Holds the resolved category and statements, or an IResult in Error; nothing here stops both
-    /// from being set.
-    /// </summary>
-    private sealed record ResolvedRcm(Guid? CategoryId, string? StatementEn, string? StatementAr, IResult? Error);
 
     private sealed class UomFactorRow
     {
@@ -77,8 +71,6 @@ internal static partial class DocsApi
         public Guid Id { get; set; }
         public Guid? DefaultWarehouseId { get; set; }
     }
-
-    private sealed record WarehouseCodeRow(Guid Id, string Code);
 
     private sealed partial record PreparedInterAccountTransfer
     {

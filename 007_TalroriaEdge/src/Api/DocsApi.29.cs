@@ -9,11 +9,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class DocsApi
 {
-    /// <summary>
-    /// This list of types is kept as a single display string, not as a set used for lookups.
-    /// </summary>
-    private const string DraftDocTypeList =
-        "SQ, SO, DN, PFI, SI, SR, PO, PI, GRN, PR, RV, PV, JV, EXP, ADR, ADP, CONTRA, STN, ADJ, AP, JC, AWV";
     internal const int OrderRefMaxLength = 50;
 
     /// <summary>
@@ -27,20 +22,6 @@ internal static partial class DocsApi
         || ContraDocTypes.Contains(docType)
         || InventoryDocTypes.Contains(docType)
         || AssetPurchaseDocTypes.Contains(docType);
-
-    /// <summary>
-    /// Any type not listed here, including unknown ones, falls back to Accounting. An unrecognised
-    /// type is therefore gated by the Accounting feature rather than rejected.
-    /// </summary>
-    internal static Feature FeatureFor(string docType) => docType switch
-    {
-        "SQ" or "SO" or "DN" or "SI" or "SR" or "PFI" => Feature.Sales,
-        "POS" => Feature.PointOfSale,
-        "PO" or "PI" or "PR" or "AP" or "GRN" or "LCV" => Feature.Purchases,
-        "STN" or "ADJ" or "IMR" or "WRJ" or "MFG" or "REPACK" => Feature.Inventory,
-        "JC" or "AWV" => Feature.Garage,
-        _ => Feature.Accounting,
-    };
 
     // Data-entry list for the app — doc_type is optional, omitted means all
     // visible types. Filters (status/party/currency/openOnly) layer on top.

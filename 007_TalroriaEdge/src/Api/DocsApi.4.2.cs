@@ -432,30 +432,4 @@ RETURNING id AS Id, filename AS Filename, mime AS Mime,
             new DocAttachmentDto(row.Id, row.Filename, row.Mime, row.Size, row.UploadedAt, row.UploadedBy,
                 row.Kind, row.LineKey));
     }
-
-    public static async Task<IResult> DownloadAttachmentAsync(
-        Guid id, Guid attachmentId, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
-    {
-        var companyId = await scope.CompanyIdAsync(ct);
-        var actor = await scope.UserAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        var doc = await LoadDocForChildSurfaceAsync(conn, companyId, id, ct);
-        if (doc is null) return ApiErrors.NotFound($"Document {id} not found.");
-        var featureGate = ApiErrors.FeatureGate(ent, FeatureFor(doc.Type));
-        if (featureGate is not null) return featureGate;
-        var authz = RequireDocAccess(actor, doc.Type, "view", doc.BranchId);
-        if (authz is not null) return authz;
-
-        // Matching on doc_id as well as id keeps the download to attachments of the document whose
-        // access was just checked.
-        const string sql = @"SELECT filename AS Filename, mime AS Mime, bytes AS Bytes
-FROM doc_attachment
-WHERE id = @AttachmentId AND doc_id = @DocId AND NOT is_deleted";
-        var row = await conn.QuerySingleOrDefaultAsync<DocAttachmentFileRow>(new CommandDefinition(sql,
-            new { AttachmentId = attachmentId, DocId = id }, cancellationToken: ct));
-        if (row is null) return ApiErrors.NotFound($"Attachment {attachmentId} not found.");
-        // A stored null MIME falls back to a generic binary type, so the browser downloads the
-        // file rather than guessing how to open it.
-        return Results.File(row.Bytes, row.Mime ?? "application/octet-stream", row.Filename);
-    }
 }

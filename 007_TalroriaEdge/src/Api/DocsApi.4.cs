@@ -324,16 +324,6 @@ internal static partial class DocsApi
         return await CheckApprovalAsync(conn, null, companyId, docId, actor, ct);
     }
 
-    /// <summary>Connection/transaction overload for callers already inside the submit transaction (Garage close).</summary>
-    internal static async Task<IResult?> CheckSubmitPolicyAsync(
-        NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, Guid docId, TalroriaUser? actor, bool confirmWarnings,
-        CancellationToken ct, bool garage = false)
-    {
-        // Credit control runs first; if it blocks, the approval check never runs.
-        if (await CheckCreditControlAsync(conn, tx, companyId, docId, actor, confirmWarnings, ct, garage) is { } blocked) return blocked;
-        return await CheckApprovalAsync(conn, tx, companyId, docId, actor, ct);
-    }
-
     private static async Task<IResult?> CheckCreditControlAsync(
         NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, Guid docId, TalroriaUser? actor, bool confirmWarnings, CancellationToken ct, bool garage = false)
     {

@@ -183,32 +183,6 @@ WHERE d.id = @Id";
         return null;
     }
 
-    /// <summary>
-    /// The VehicleGarage feature gate is consulted only when the request links a service order or
-    /// asset or asks for a quick invoice. Otherwise null is returned without looking at
-    /// entitlements.
-    /// </summary>
-    private static IResult? GarageLinkGate(DocSubmitRequest req, IEntitlements ent) =>
-        (req.ServiceOrderId.HasValue || req.AssetId.HasValue || req.QuickInvoice == true)
-            ? ApiErrors.FeatureGate(ent, Feature.VehicleGarage)
-            : null;
-
-    /// <summary>RequireDocPermission + RequireBranchAccess as one gate: the permission says what
-    /// the user MAY do (the doctype's own verbs), the branch says in WHICH branch. Read and write
-    /// are the same rule here, so a viewer cannot open another branch's document by knowing
-    /// its id.</summary>
-    internal static IResult? RequireDocAccess(TalroriaUser? user, string docType, string action, Guid? branchId)
-    {
-        // A null user skips the permission check, and RequireBranchAccess also returns null for a
-        // null user, so a null user passes this whole gate.
-        if (user is not null)
-        {
-            var denied = RequireDocPermission(user, docType, action);
-            if (denied is not null) return denied;
-        }
-        return RequireBranchAccess(user, branchId);
-    }
-
     /// <summary>Branch visibility. A user with every branch passes everything. Anyone else may
     /// act only in a branch they can use; a null branchId is refused rather than waved
     /// through.</summary>
@@ -223,17 +197,6 @@ WHERE d.id = @Id";
             statusCode: 403);
     }
 
-    /// <summary>True when the caller is branch-restricted: every doc query filters by ANY(@AllowedBranchIds).
-    /// The id array always rides the parameter, NEVER an interpolated GUID literal.</summary>
-    internal static bool BranchRestricted(TalroriaUser? user) => user is not null && !user.EffectiveAllBranches;
-
-    /// <summary>
-    /// Unrestricted callers get an empty array. Their SQL carries no ANY clause, so the parameter
-    /// is never read for them.
-    /// </summary>
-    private static Guid[] AllowedBranchIds(TalroriaUser? user) =>
-        BranchRestricted(user) ? user!.AllowedBranchIds.ToArray() : Array.Empty<Guid>();
-
     internal static Guid[] AllowedBranchIdsOf(TalroriaUser? user) => AllowedBranchIds(user);
 
     /// <summary>The doc-list SQL clause every doc-family read shares: the {alias}.branch_id ANY
@@ -245,10 +208,6 @@ WHERE d.id = @Id";
         + (user is not null && !user.IsAdmin && user.EffectiveScope.Read.HasAdvanced
             ? user.EffectiveScope.Read.DocSql(alias)
             : "");
-
-    /// <summary>True for any signed-in caller who is not an admin; their document types are
-    /// filtered by permission.</summary>
-    private static bool DocTypeRestricted(TalroriaUser? user) => user is not null && !user.IsAdmin;
 
     /// <summary>Filters an ordered candidate set down to the types the caller may view.
     /// Unrestricted callers get the candidates back unchanged and in order.</summary>
@@ -263,20 +222,6 @@ WHERE d.id = @Id";
             .Where(t => user!.CanDoc(t, "view"))
             .Distinct(StringComparer.Ordinal)
             .ToArray();
-    }
-
-    /// <summary>
-    /// Opens its own pooled connection outside any transaction, so it sees only committed data.
-    /// </summary>
-    private static async Task<string> DraftDocNoAsync(NpgsqlDataSource db, Guid docId, CancellationToken ct)
-    {
-        await using var conn = await db.OpenConnectionAsync(ct);
-        var docNo = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            "SELECT doc_no FROM doc WHERE id = @DocId",
-            new { DocId = docId }, cancellationToken: ct));
-
-        // A missing document yields an empty number instead of null.
-        return docNo ?? "";
     }
 
     /// <summary>A create-against link is immutable after submit: the stored source document set
@@ -320,23 +265,6 @@ WHERE d.id = @Id";
         if (status.Length == 0) return status;
         return char.ToUpperInvariant(status[0]) + status[1..].ToLowerInvariant();
     }
-
-    /// <summary>Human noun for a document type, used by approval + cancel
-    /// conflict messages. Falls back to "child document" for unknown legacy doc
-    /// types that might still find their way into that path.</summary>
-    private static string DocNoun(string docType) => docType switch
-    {
-        "SQ" => "quote",
-        "SO" or "PO" => "order",
-        "DN" => "delivery note",
-        "GRN" => "GRN",
-        "SI" or "PI" => "invoice",
-        "SR" or "PR" => "return",
-        "RV" or "PV" => "payment",
-        "JC" => "job card",
-        "AWV" => "additional work voucher",
-        _ => "child document"
-    };
 
     /// <summary>Per-item discount-cap and price-floor check, shared by doc create and
     /// doc edit. A breach is refused unless the actor may exceed it for this doc type.

@@ -32,9 +32,6 @@ internal static partial class DocsApi
     private const string DraftDocTypeList =
         "SQ, SO, DN, PFI, SI, SR, PO, PI, GRN, PR, RV, PV, JV, EXP, CN, ADR, ADP, CONTRA, STN, ADJ, AP, JC, AWV";
 
-    /// <summary>Max length of <c>doc.order_ref</c> (<c>varchar(50)</c>).</summary>
-    internal const int OrderRefMaxLength = 50;
-
     /// <summary>
     /// Permission key string kept beside the doc-type constants; it is not read by either endpoint
     /// here.
@@ -47,16 +44,6 @@ internal static partial class DocsApi
     private const int ManualRefMaxLength = 60;
     private const int ContactPersonMaxLength = 80;
     private const int ContactPhoneMaxLength = 40;
-
-    /// <summary>
-    /// True when the type belongs to any one of the item, voucher, journal, advance, contra,
-    /// inventory or asset-purchase families; a type in none of those sets cannot be saved as a
-    /// draft.
-    /// </summary>
-    private static bool CanSaveDraft(string docType) =>
-        ItemDocTypes.Contains(docType) || VoucherDocTypes.Contains(docType) || JournalDocTypes.Contains(docType)
-        || AdvanceDocTypes.Contains(docType) || ContraDocTypes.Contains(docType)
-        || InventoryDocTypes.Contains(docType) || AssetPurchaseDocTypes.Contains(docType);
 
     /// <summary>The tenancy feature a doc type's family ships behind — the
     /// read list's type filter only returns KNOWN docs, so this drives the

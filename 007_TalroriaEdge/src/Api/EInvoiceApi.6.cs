@@ -26,7 +26,6 @@ internal static partial class EInvoiceApi
   );
 
   private sealed record InboundSupplier(Guid Id, string Code, string Name);
-  private sealed record InboundItem(Guid Id, string Code, string Name, Guid BaseUomId, Guid VatCodeId);
   /// <summary>
   /// Factor relates this unit to an item's base unit when converting quantities.
   /// </summary>

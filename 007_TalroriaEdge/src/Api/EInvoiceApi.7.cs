@@ -2,26 +2,12 @@ namespace Talroria.Edge.Api;
 
 static partial class EInvoiceApi
 {
-    /// <summary>
-    /// Links an inbound line back to a goods-received source line, identified by both the source
-    /// document and the specific line within it.
-    /// </summary>
-    sealed record GrnMatch(Guid SourceDocId, Guid SourceLineId);
-
-    /// <summary>
-    /// WarehouseId is nullable, so a branch can be returned without a default warehouse.
-    /// </summary>
-    sealed record DefaultBranch(Guid BranchId, Guid? WarehouseId);
-
-    sealed record InboundResolvedLine(
-        int LineNo, InboundItem? Item, string Description, decimal Qty, Guid UomId, decimal Factor,
-        decimal Rate, Guid TaxCodeId, decimal VatAmt, decimal LineTotal, Guid? RefLineId);
 
     /// <summary>
     /// Dates are carried as strings, not DateTime, so any parsing or formatting happens where the
     /// header is built or consumed.
     /// </summary>
-    sealed record EInvoiceDocHeader(
+    sealed partial record EInvoiceDocHeader(
         Guid Id, string DocNo, string DocType, string DocDate, string Status, string Currency,
         Guid? InvoiceUuid, decimal Subtotal, decimal Taxable, decimal VatTotal, decimal GrandTotal,
         string? LpoNo, string? LpoDate, string? Location, int PaymentTermsDays,

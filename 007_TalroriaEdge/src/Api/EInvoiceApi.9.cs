@@ -235,13 +235,7 @@ VALUES
             queueId, docId, docNo, supplier.Code, supplier.Name, parsed.InvoiceNo,
             invoiceUuid, resolved.Count, resolved.Count(x => x.RefLineId is not null), notes));
     }
-
-    private sealed record InboundExisting(Guid QueueId, Guid DraftDocId, string DraftDocNo,
-        string SupplierCode, string SupplierName, Guid InvoiceUuid, string InvoiceNo);
-    private sealed record InboundSupplier(Guid Id, string Code, string Name);
     private sealed record InboundItem(Guid Id, string Code, string Name, Guid BaseUomId, Guid? VatCodeId);
-    private sealed record InboundUom(Guid Id, decimal Factor);
-    private sealed record InboundTax(Guid Id, decimal Rate);
     private sealed record DefaultBranch(Guid BranchId, Guid? WarehouseId);
     private sealed record GrnMatch(Guid SourceDocId, Guid SourceLineId);
     private sealed record InboundResolvedLine(int LineNo, InboundItem Item, string Description,

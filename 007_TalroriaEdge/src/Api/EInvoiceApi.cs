@@ -451,7 +451,7 @@ WHERE id = @QueueId AND company_id = @CompanyId AND status = 'SENDING'",
         await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // A re-imported invoice returns the existing records with the duplicate flag set to true
         // and writes nothing new. The commit only ends the read.
-        if (FindDuplicateInboundDoc(await LoadInboundExistingDocsAsync(conn, tx, companyId, settings.Trn, ct), parsed) is { } duplicate)
+        if (FindDuplicateInboundDoc(await LoadInboundExistingDocsAsync(conn, tx, companyId, settings.Identity.Trn, ct), parsed) is { } duplicate)
         {
             await tx.CommitAsync(ct);
             return Results.Ok(new EInvoiceInboundImportResultDto(duplicate.QueueId, duplicate.DocId, duplicate.DocNo,

@@ -631,6 +631,20 @@ internal static class ExceptionEngineApi
     private static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
+    /// <summary>One detected row for callers outside the run (the daily reminders): the document
+    /// it names (when the entity is a doc), the amount at stake and the detail JSON.</summary>
+    public sealed record DetectedFinding(Guid? DocId, string? EntityLabel, decimal Amount, string DetailJson);
+
+    /// <summary>Runs one rule binding (e.g. overdue_ar) with a "days" threshold, without storing exceptions.</summary>
+    public static async Task<List<DetectedFinding>> DetectAsync(NpgsqlConnection conn, Guid companyId,
+        string expressionKey, int days, DateOnly asOf, CancellationToken ct)
+    {
+        var rule = new RuleRow { ExpressionKey = expressionKey, Threshold = $"{{\"days\":{days}}}" };
+        var found = await EvaluateAsync(conn, companyId, rule, asOf, ct);
+        return found.Select(f => new DetectedFinding(f.EntityType == "doc" ? f.EntityId : null,
+            f.EntityLabel, f.Amount, f.Detail)).ToList();
+    }
+
     private sealed class RuleRow
     {
         public Guid Id { get; set; }

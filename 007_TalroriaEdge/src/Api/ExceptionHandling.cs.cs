@@ -78,14 +78,14 @@ internal static class ExceptionHandling
                             actor = sub;
                     }
                     await writer.WriteAsync(
-                        severity: status >= 500 ? "UNHANDLED" : "VALIDATION",
+                        kind: status >= 500 ? "UNHANDLED" : "VALIDATION",
                         ex: ex,
                         traceId: traceId,
                         method: context.Request.Method,
                         path: context.Request.Path,
                         statusCode: status,
                         companyId: companyId,
-                        actor: actor);
+                        userId: actor);
                 }
             }
             catch { /* error logging must never fail the request */ }

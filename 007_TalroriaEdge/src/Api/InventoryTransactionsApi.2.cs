@@ -24,14 +24,6 @@ internal static partial class InventoryTransactionsApi
     private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
 
     private sealed record WarehouseRow(Guid Id, string Code);
-    private sealed record TransferReceiveRow(
-        Guid Id,
-        string DocNo,
-        string Status,
-        bool ViaTransit,
-        string TransferStatus,
-        string TransitWarehouseCode,
-        string FinalWarehouseCode);
 
     private sealed partial class TransferReceiveLineRow
     {

@@ -39,20 +39,4 @@ internal static partial class InventoryTransactionsApi
     );
 
     private sealed record UomRow(Guid UomId, decimal Factor);
-
-    /// <summary>
-    /// Batch, expiry and serial fields default to null when not supplied.
-    /// </summary>
-    private sealed record PreparedLine(
-        ItemRow Item,
-        decimal Qty,
-        Guid UomId,
-        decimal Factor,
-        decimal Rate,
-        Guid? WarehouseId,
-        string Extra,
-        string? BatchNo = null,
-        string? ExpiryDate = null,
-        string[]? SerialNos = null
-    );
 }

@@ -17,11 +17,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class InventoryTransactionsApi
 {
-    /// <summary>
-    /// Web defaults give camelCase property names, so header JSON keys come out as warehouseCode,
-    /// reason and notes.
-    /// </summary>
-    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
 
     public static async Task<IResult> ListAsync(string? type,
         IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)

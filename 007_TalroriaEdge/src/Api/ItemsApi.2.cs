@@ -123,38 +123,6 @@ internal static partial class ItemsApi
         return Results.Ok(rows.AsList());
     }
 
-    // ---- masters (stage 17) ----
-
-    // Everything the Item Master form needs to populate its dropdowns + the checkbox-tree for item
-    // categories, in one round trip.
-    public static async Task<IResult> MastersAsync(IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct, string? status = null)
-    {
-        var gate = ApiErrors.FeatureGate(ent, Feature.ItemMaster);
-        if (gate is not null) return gate;
-
-        // An invalid status returns its error before any database work; an omitted one means ALL.
-        var (statusFilter, whenError) = Garage.MasterActive.ParseStatus(status, "ALL");
-        if (whenError is not null) return whenError;
-        var companyId = await scope.CompanyIdAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        // Groups, brands and categories are company-scoped; uom and tax_code carry no company_id
-        // column. The uom list and the option lists ride the same status filter.
-        var uoms = (await conn.QueryAsync<UomDto>(new CommandDefinition(
-            $"SELECT id AS Id, code AS Code, name AS Name, allow_decimals AS AllowDecimals,\r\n       decimals AS Decimals, is_active AS IsActive\r\nFROM uom\r\nWHERE NOT is_deleted AND {Garage.MasterActive.Clause("is_active")}\r\nORDER BY is_active DESC, code",
-            new { status = statusFilter }, cancellationToken: ct))).AsList();
-
-        // Groups, brands and categories all use the same parsed status filter as the UOM list.
-        var groups = await MasterOptionsAsync(conn, companyId, "item_group", false, ct, statusFilter);
-        var brands = await MasterOptionsAsync(conn, companyId, "item_brand", false, ct, statusFilter);
-        var categories = await MasterOptionsAsync(conn, companyId, "item_category", true, ct, statusFilter);
-        // Tax codes ignore the status filter and always list only active codes.
-        var taxCodes = (await conn.QueryAsync<string>(new CommandDefinition(
-            "SELECT code FROM tax_code WHERE is_active AND NOT is_deleted ORDER BY code",
-            cancellationToken: ct))).AsList();
-
-        return Results.Ok(new ItemMastersDto(uoms, groups, brands, categories, taxCodes));
-    }
-
     // ---- parent helpers ----
 
     // Resolve ParentCode -> a group or category in this company -- never self, never inside its own

@@ -146,28 +146,6 @@ SET label = EXCLUDED.label,
         return null;
     }
 
-    /// <summary>Keeps the item's row on the default SALES price list in step with the posted default price.</summary>
-    internal static async Task UpsertDefaultPriceAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid itemId, Guid uomId, decimal? price, Guid userId, CancellationToken ct)
-    {
-        // A null price leaves the price list untouched, which is not the same as posting zero.
-        if (price == null) return;
-        // With several default SALES lists, the first by name is the one used.
-        var priceListId = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
-            @"SELECT id FROM price_list
-WHERE company_id = @CompanyId AND kind = 'SALES' AND is_default AND is_active AND NOT is_deleted
-ORDER BY name LIMIT 1",
-            new { CompanyId = companyId }, tx, cancellationToken: ct));
-        // A company with no active default SALES list gets no price row, and no error is raised.
-        if (priceListId == null) return;
-        // min_qty 0 and valid_from = today are part of the conflict key, so a second save on the
-        // same day overwrites the rate, while a save on a later day adds a new dated row.
-        await conn.ExecuteAsync(new CommandDefinition(@"INSERT INTO price_list_rate (price_list_id, item_id, uom_id, rate, min_qty, valid_from, updated_by)
-VALUES (@PriceListId, @ItemId, @UomId, @Rate, 0, talroria_local_today(), @UserId)
-ON CONFLICT (price_list_id, item_id, uom_id, min_qty, valid_from) DO UPDATE
-SET rate = EXCLUDED.rate, is_deleted = false, updated_by = EXCLUDED.updated_by",
-            new { PriceListId = priceListId, ItemId = itemId, UomId = uomId, Rate = price.Value, UserId = userId }, tx, cancellationToken: ct));
-    }
-
     /// <summary>
     /// Resolves a company master by code or name and creates it when it is unknown;
     /// a new record keeps a given code that holds a dash, otherwise it gets the next prefixed code.
@@ -237,14 +215,6 @@ RETURNING id",
         return id;
     }
 
-    /// <summary>
-    /// The code is trimmed and upper-cased, so a lookup is not case-sensitive on the input side.
-    /// </summary>
-    private static Task<Guid?> ResolveTaxCodeAsync(NpgsqlConnection conn, NpgsqlTransaction tx, string code, CancellationToken ct) =>
-        conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
-            "SELECT id FROM tax_code WHERE code = @Code AND is_active AND NOT is_deleted",
-            new { Code = code.Trim().ToUpperInvariant() }, tx, cancellationToken: ct));
-
     /// <summary>Next sequential <c>PREFIX-nnn</c> code for a master table.</summary>
     private static async Task<string> NextCodeAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string table, string prefix, CancellationToken ct)
     {
@@ -257,24 +227,6 @@ WHERE company_id = @CompanyId AND code LIKE @Prefix || '-%' AND NOT is_deleted",
             new { CompanyId = companyId, Prefix = prefix }, tx, cancellationToken: ct));
         // Padded to at least three digits: 7 gives PREFIX-007, 1234 gives PREFIX-1234.
         return $"{prefix}-{seq.ToString("000", CultureInfo.InvariantCulture)}";
-    }
-
-    private static async Task<List<ItemMasterOptionDto>> MasterOptionsAsync(NpgsqlConnection conn, Guid companyId, string table, bool includePos, CancellationToken ct, string status = "ALL")
-    {
-        // Every branch returns the same columns so that one DTO fits all tables; only the POS
-        // table variant reads real tile, order and POS-visibility values.
-        var pos = includePos ? "g.id AS Id, g.code AS Code, g.name AS Name, g.name_ar AS NameAr, g.pos_tile_color AS PosTileColor, g.display_order AS DisplayOrder, g.show_in_pos AS ShowInPos, g.is_active AS IsActive, NULL::text AS DefaultVatCode, g.row_version AS RowVersion"
-            : table == "item_group" ? "g.id AS Id, g.code AS Code, g.name AS Name, g.name_ar AS NameAr, NULL::text AS PosTileColor, 0 AS DisplayOrder, true AS ShowInPos, g.is_active AS IsActive, tc.code AS DefaultVatCode, g.row_version AS RowVersion"
-            : "g.id AS Id, g.code AS Code, g.name AS Name, g.name_ar AS NameAr, NULL::text AS PosTileColor, 0 AS DisplayOrder, true AS ShowInPos, g.is_active AS IsActive, NULL::text AS DefaultVatCode, g.row_version AS RowVersion";
-        // Only item_group has a default VAT code; the left join keeps groups that have none.
-        var vatJoin = table == "item_group" ? "LEFT JOIN tax_code tc ON tc.id = g.default_vat_code_id" : "";
-        // Status is consumed by the MasterActive clause. Active rows are listed first, then
-        // ordered by code.
-        return [.. await conn.QueryAsync<ItemMasterOptionDto>(new CommandDefinition($@"SELECT {pos}
-FROM {table} g
-{vatJoin}
-WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND {MasterActive.Clause("g.is_active")}
-ORDER BY g.is_active DESC, g.code", new { CompanyId = companyId, Status = status }, cancellationToken: ct))];
     }
 
     private static async Task<ItemDto?> GetByIdOrNullAsync(NpgsqlConnection conn, Guid companyId, Guid id, bool canSeeCost, CancellationToken ct)

@@ -12,79 +12,6 @@ internal static partial class ItemsApi
         { "STOCK", "SERVICE", "BUNDLE" };
     private static readonly HashSet<string> CostMethods = new(StringComparer.Ordinal)
         { "MAVG", "WAVG", "FIFO", "LIFO" };
-    private static readonly HashSet<string> BarcodeKinds = new(StringComparer.Ordinal)
-        { "EAN13", "EAN8", "CODE128", "CODE39", "UPC", "QR", "DATAMATRIX" };
-
-    /// <summary>Decode the vehicle tags JSON into the client-facing list.</summary>
-    private static void ParseVehicleTags(ItemDto item)
-    {
-        // Blank or malformed JSON leaves VehicleTags as it was. Blank entries in a valid array are
-        // dropped.
-        if (string.IsNullOrWhiteSpace(item.VehicleTagsJson)) return;
-        try
-        {
-            var parsed = JsonSerializer.Deserialize<List<string>>(item.VehicleTagsJson);
-            if (parsed != null) item.VehicleTags = parsed.Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
-        }
-        catch (JsonException) { /* ignore malformed JSON */ }
-    }
-
-    /// <summary>
-    /// Serialise the optional workshop attributes to JSON.
-    /// Returns (json, null) or (null, validationError).
-    /// </summary>
-    private static (string? Json, IResult? Error) GarageAttrsJson(ItemGarageAttrs? g)
-    {
-        // No attributes means nothing is stored and no error is returned.
-        if (g == null) return (null, null);
-        // Rounding to 2 places must leave the value unchanged, so 1.25 passes and 1.255 is
-        // rejected.
-        if (g.StandardHours is { } hrs && (hrs < 0 || hrs > 999.99m || decimal.Round(hrs, 2) != hrs))
-            return (null, ApiErrors.Validation("Standard time must be between 0 and 999.99 hours, with at most 2 decimals."));
-        if (g.NextServiceKm is { } sk && (sk < 1 || sk > 1000000))
-            return (null, ApiErrors.Validation("Next service km must be between 1 and 1,000,000."));
-        if (g.NextServiceMonths is { } sm && (sm < 1 || sm > 120))
-            return (null, ApiErrors.Validation("Next service months must be between 1 and 120."));
-        if (g.WarrantyDays is { } wd && (wd < 1 || wd > 3650))
-            return (null, ApiErrors.Validation("Warranty days must be between 1 and 3,650."));
-        if (g.WarrantyKm is { } wk && (wk < 1 || wk > 1000000))
-            return (null, ApiErrors.Validation("Warranty km must be between 1 and 1,000,000."));
-
-        // Validate + dedupe vehicle tags (brand alone, or "brand|model").
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var vehicles = new List<string>();
-        foreach (var raw in g.VehicleTags ?? new List<string>())
-        {
-            // Split with a limit of 2 keeps any further '|' inside the model part. A null entry
-            // becomes empty and is skipped, the same as a tag with a blank brand.
-            var parts = (raw ?? "").Split('|', 2).Select(p => p.Trim()).ToArray();
-            if (parts[0].Length == 0) continue;
-            // A blank model collapses to the brand alone, so "Ford|" and "Ford" count as one tag.
-            // Deduping ignores case and keeps the first spelling seen.
-            var tag = parts.Length > 1 && parts[1].Length > 0 ? $"{parts[0]}|{parts[1]}" : parts[0];
-            if (tag.Length > 80)
-                return (null, ApiErrors.Validation("A vehicle tag can be at most 80 characters."));
-            if (seen.Add(tag)) vehicles.Add(tag);
-        }
-        // The limit is checked after deduping, so repeated tags do not count toward the 60.
-        if (vehicles.Count > 60)
-            return (null, ApiErrors.Validation("An item can carry at most 60 vehicle tags."));
-
-        // Unset numbers are still written, as JSON null, so the stored object always has these
-        // keys. Only "consumable" is left out when it is off.
-        var attrs = new Dictionary<string, object?>
-        {
-            ["stdHours"] = g.StandardHours,
-            ["vehicles"] = vehicles,
-            ["nextServiceKm"] = g.NextServiceKm,
-            ["nextServiceMonths"] = g.NextServiceMonths,
-            ["warrantyDays"] = g.WarrantyDays,
-            ["warrantyKm"] = g.WarrantyKm,
-        };
-        if (g.Consumable == true) attrs["consumable"] = true;   // omit key when off
-        var json = JsonSerializer.Serialize(attrs);
-        return (json, null);
-    }
 
     private static Task<List<ItemUomDto>> ItemUomsAsync(NpgsqlConnection conn, Guid itemId, CancellationToken ct)
         => conn.QueryAsync<ItemUomDto>(new CommandDefinition(
@@ -190,13 +117,6 @@ internal static partial class ItemsApi
     private static string? NullIfBlank(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    /// <summary>Lower-cased LIKE pattern with %, _ and \ escaped (Postgres default escape is \\).</summary>
-    private static string LookupTerm(string value)
-        => value.Trim().ToLowerInvariant()
-            .Replace("\\", @"\\", StringComparison.Ordinal)
-            .Replace("%", @"\%", StringComparison.Ordinal)
-            .Replace("_", @"\_", StringComparison.Ordinal);
-
     private static Task<string?> DefaultCostMethodAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
         => conn.ExecuteScalarAsync<string?>(new CommandDefinition(
             """
@@ -217,15 +137,6 @@ internal static partial class ItemsApi
         return image.Length <= MaxImageBytes ? null : ApiErrors.Validation("image cannot exceed 512 KB.");
     }
 
-    /// <summary>
-    /// An explicit limit is held to 1..500. With no limit, a search gets 50 rows and a call with no
-    /// query gets no limit at all (null).
-    /// </summary>
-    private static int? ClampLookupLimit(string? query, int? limit)
-        => limit.HasValue
-            ? Math.Clamp(limit.Value, 1, 500)
-            : query == null ? null : 50;
-
     private sealed class ItemUomBriefRow
     {
         public Guid ItemId { get; set; }
@@ -233,13 +144,6 @@ internal static partial class ItemsApi
         public decimal Factor { get; set; }
         public bool IsSalesDefault { get; set; }
         public bool IsPurchaseDefault { get; set; }
-    }
-
-    private sealed class ItemAltCodeBriefRow
-    {
-        public Guid ItemId { get; set; }
-        public string Code { get; set; } = "";
-        public bool IsAlt { get; set; }
     }
 
     private sealed record CurrentItem(

@@ -27,16 +27,6 @@ namespace Talroria.Edge.Api;
 internal static partial class ItemsApi
 {
     /// <summary>
-    /// NormalizeItemType returns unknown text uppercased rather than failing, so a lookup in this
-    /// set is what tells a real type apart from a typo such as KIT.
-    /// </summary>
-    private static readonly HashSet<string> ItemTypes = new(StringComparer.Ordinal) { "STOCK", "SERVICE", "BUNDLE" };
-    /// <summary>
-    /// The comparison is ordinal and case-sensitive, so a value must go through
-    /// NormalizeCostMethod, which uppercases it, before it is looked up here.
-    /// </summary>
-    private static readonly HashSet<string> CostMethods = new(StringComparer.Ordinal) { "MAVG", "WAVG", "FIFO", "LIFO" };
-    /// <summary>
     /// The comparison is ordinal, so a kind sent as ean13 is not found unless it is uppercased
     /// first.
     /// </summary>
@@ -233,15 +223,6 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
         return ApiErrors.Validation($"longDescription is required for item '{code} - {name?.Trim()}': Settings > Document Entry > Require long description on items is on.");
     }
 
-    private static async Task<ItemDto?> GetByIdOrNullAsync(NpgsqlConnection conn, Guid companyId, Guid id, bool canSeeCost, CancellationToken ct)
-    {
-        // Appends an id condition to the shared SelectItems query and binds CompanyId and
-        // CanSeeCost for it. No row yields null.
-        var item = await conn.QuerySingleOrDefaultAsync<ItemDto>(new CommandDefinition(SelectItems(includeDetails: true, where: "") + "\n  AND i.id = @Id", new { CompanyId = companyId, Id = id, CanSeeCost = canSeeCost }, cancellationToken: ct));
-        if (item is not null) ParseVehicleTags(item);
-        return item;
-    }
-
     /// <summary>Vehicle tags ride the item row as a JSON array (<c>item.vehicle_tags_json</c>).
     /// Parsing is tolerant: a malformed array (someone wrote directly to postgres, say) yields
     /// no tags rather than a 500 on every Items-screen open of that item.</summary>
@@ -316,111 +297,6 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
     }
 
     /// <summary>
-    /// Units come in ascending factor order, so the smallest factor is listed first. The inner join
-    /// drops any unit row that has no matching uom.
-    /// </summary>
-    private static Task<List<ItemUomDto>> ItemUomsAsync(NpgsqlConnection conn, Guid itemId, CancellationToken ct)
-        => conn.QueryAsync<ItemUomDto>(new CommandDefinition("""
-SELECT iu.id AS Id, u.code AS UomCode, u.name AS UomName, iu.factor AS Factor,
-       iu.barcode_able AS BarcodeAble, iu.is_sales_default AS IsSalesDefault,
-       iu.is_purchase_default AS IsPurchaseDefault
-FROM item_uom iu
-JOIN uom u ON u.id = iu.uom_id
-WHERE iu.item_id = @ItemId AND NOT iu.is_deleted
-ORDER BY iu.factor, u.code
-""", new { ItemId = itemId }, cancellationToken: ct)).ContinueWith(t => t.Result.AsList(), ct);
-
-    /// <summary>
-    /// The LEFT JOIN keeps barcodes that are not tied to a unit, with a null UomCode. Primary
-    /// barcodes come first.
-    /// </summary>
-    private static Task<List<ItemBarcodeDto>> ItemBarcodesAsync(NpgsqlConnection conn, Guid itemId, CancellationToken ct)
-        => conn.QueryAsync<ItemBarcodeDto>(new CommandDefinition("""
-SELECT ib.id AS Id, ib.barcode AS Barcode, u.code AS UomCode, ib.kind AS Kind,
-       ib.is_primary AS IsPrimary
-FROM item_barcode ib
-LEFT JOIN uom u ON u.id = ib.uom_id
-WHERE ib.item_id = @ItemId AND NOT ib.is_deleted
-ORDER BY ib.is_primary DESC, ib.barcode
-""", new { ItemId = itemId }, cancellationToken: ct)).ContinueWith(t => t.Result.AsList(), ct);
-
-    /// <summary>
-    /// A supplier that is missing or deleted leaves the supplier fields null, but the alternate
-    /// code is still listed.
-    /// </summary>
-    private static Task<List<ItemAltCodeDto>> ItemAltCodesAsync(NpgsqlConnection conn, Guid itemId, CancellationToken ct)
-        => conn.QueryAsync<ItemAltCodeDto>(new CommandDefinition("""
-SELECT ac.id AS Id, ac.code AS Code, ac.label AS Label,
-       p.code AS SupplierCode, p.name AS SupplierName
-FROM item_alt_code ac
-LEFT JOIN party p ON p.id = ac.supplier_id AND NOT p.is_deleted
-WHERE ac.item_id = @ItemId AND NOT ac.is_deleted
-ORDER BY ac.code
-""", new { ItemId = itemId }, cancellationToken: ct)).ContinueWith(t => t.Result.AsList(), ct);
-
-    /// <summary>
-    /// Substitute links count in both directions, so a link stored as A→B shows on A and on B.
-    /// UNION removes the duplicate when the pair is stored both ways, and deleted items are
-    /// skipped.
-    /// </summary>
-    private static Task<List<ItemAltProductDto>> ItemAltProductsAsync(NpgsqlConnection conn, Guid itemId, CancellationToken ct)
-        => conn.QueryAsync<ItemAltProductDto>(new CommandDefinition("""
-WITH links AS (
-    SELECT alt_item_id AS other_id FROM item_alt_product WHERE item_id = @ItemId AND NOT is_deleted
-    UNION
-    SELECT item_id AS other_id FROM item_alt_product WHERE alt_item_id = @ItemId AND NOT is_deleted
-)
-SELECT i.id AS Id, i.code AS ItemCode, i.name AS ItemName
-FROM links l
-JOIN item i ON i.id = l.other_id AND NOT i.is_deleted
-ORDER BY i.code
-""", new { ItemId = itemId }, cancellationToken: ct)).ContinueWith(t => t.Result.AsList(), ct);
-
-    /// <summary>
-    /// The only alias is "STOCK ITEM". Anything else comes back trimmed and uppercased, so "
-    /// service" becomes SERVICE and "kit" becomes KIT.
-    /// </summary>
-    private static string NormalizeItemType(string value)
-    {
-        var normalized = value.Trim().ToUpperInvariant();
-        return normalized switch
-        {
-            "STOCK" or "STOCK ITEM" => "STOCK",
-            "SERVICE" => "SERVICE",
-            "BUNDLE" => "BUNDLE",
-            _ => normalized,
-        };
-    }
-
-    private static string NormalizeCostMethod(string value)
-    {
-        // Blank input defaults to MAVG. "Moving Average" maps to MAVG, "w-avg" maps to WAVG, and
-        // "fifo" passes through as FIFO.
-        if (string.IsNullOrWhiteSpace(value)) return "MAVG";
-        var normalized = value.Trim().ToUpperInvariant();
-        return normalized switch
-        {
-            "MOVING AVERAGE" or "M-AVG" or "AVG" => "MAVG",
-            "WEIGHTED AVERAGE" or "WEIGHTED AVG" or "W-AVG" => "WAVG",
-            _ => normalized,
-        };
-    }
-
-    /// <summary>
-    /// Every character that is not an ASCII letter, digit or hyphen becomes a hyphen, then hyphens
-    /// are trimmed from the ends. Runs of hyphens are not collapsed. " Box (12) " becomes BOX--12,
-    /// and a name written entirely in non-ASCII letters cleans to nothing, so it yields NEW.
-    /// </summary>
-    private static string CleanCode(string text)
-    {
-        var code = new string(text.Trim().ToUpperInvariant()
-            .Select(c => char.IsAsciiLetterOrDigit(c) || c == '-' ? c : '-').ToArray()).Trim('-');
-        return string.IsNullOrWhiteSpace(code) ? "NEW" : code;
-    }
-
-    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-
-    /// <summary>
     /// Lowercases the term and escapes LIKE wildcards. The backslash is doubled first, so the
     /// escapes added for % and _ are not doubled again. For example, "50%_Off" becomes "50\%\_off".
     /// </summary>
@@ -429,26 +305,6 @@ ORDER BY i.code
             .Replace("\\", "\\\\", StringComparison.Ordinal)
             .Replace("%", "\\%", StringComparison.Ordinal)
             .Replace("_", "\\_", StringComparison.Ordinal);
-
-    /// <summary>
-    /// Returns the stored text, not normalized, or null when the row or key is absent.
-    /// </summary>
-    private static Task<string?> DefaultCostMethodAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
-        => conn.ExecuteScalarAsync<string?>(new CommandDefinition("""
-SELECT value->>'defaultCostMethod'
-FROM app_setting
-WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
-""", new { CompanyId = companyId, Key = "inventory.costing" }, cancellationToken: ct));
-
-    /// <summary>
-    /// A null or empty image passes. Anything longer than MaxImageBytes is refused.
-    /// </summary>
-    private static IResult? ValidateImage(byte[]? image)
-        => image is null || image.Length == 0
-            ? null
-            : image.Length <= MaxImageBytes
-                ? null
-                : ApiErrors.Validation("image cannot exceed 512 KB.");
 
     /// <summary>
     /// With no limit, a query gets 50 and no query gets null. A given limit is clamped to 1–500, so

@@ -22,19 +22,6 @@ internal static partial class ItemsApi
 		public string? UomCode { get; set; }
 	}
 
-	private sealed record CurrentItem(
-		Guid Id,
-		string Code,
-		string LongDescription,
-		string ItemType,
-		string CostMethod,
-		decimal StandardCost,
-		string BaseUom,
-		string SalesUom,
-		string PurchaseUom,
-		string VatCode
-	);
-
 	/// <summary>
 	/// Base unit and VAT ids are required, while the other references stay nullable.
 	/// </summary>

@@ -22,8 +22,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class ItemsApi
 {
-    /// <summary>Cap for an item product image (decoded bytes).</summary>
-    private const int MaxImageBytes = 524288; // 512 KB
 
     private const int MaxMasterDepth = 8;
 

@@ -11,11 +11,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class MigrationApi
 {
-	/// <summary>
-	/// Outcome of posting one migrated document: the HTTP result to return, whether the post went
-	/// through, and an error message for the failure case.
-	/// </summary>
-	internal sealed record PostOutcome(IResult Result, bool Posted, string Error);
 
 	/// <summary>One archived source row: its key, its JSON payload and optional plain text.</summary>
 	public sealed record ArchiveRow(string Key, JsonElement Payload, string Text = null);

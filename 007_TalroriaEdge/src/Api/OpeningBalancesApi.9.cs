@@ -91,7 +91,7 @@ internal static partial class OpeningBalancesApi
         string Status, Guid? DocId, string? DocNo, string? Error);
 
     /// <summary>Opening post response.</summary>
-    public sealed record OpeningPostResult(string DocNo, Guid DocId, decimal TotalDebit,
+    public sealed partial record OpeningPostResult(string DocNo, Guid DocId, decimal TotalDebit,
         decimal TotalCredit, string FiscalYear, int Posted, int Skipped,
         List<OpeningPostItem> Items);
 }

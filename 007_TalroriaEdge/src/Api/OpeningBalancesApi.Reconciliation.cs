@@ -102,17 +102,6 @@ ORDER BY d.doc_no",
                     : $"The opening-balance account still holds {net.ToString("N2", CultureInfo.InvariantCulture)}: the openings entered do not yet balance (capital / a ledger is missing or a figure is wrong)." } });
     }
 
-    // --- Item detail (Data Entry) -------------------------------------------
-
-    /// <summary>One opening stock voucher, flat for the detail reader.</summary>
-    private sealed record ItemOpeningDocRow(Guid DocId, string DocNo, string DocDate, string Status,
-        string DocType, Guid WarehouseId, string WarehouseCode, string? ClaimKey);
-
-    /// <summary>One voucher line, joined to the voucher it belongs to.</summary>
-    private sealed record ItemOpeningLineRow(Guid DocId, string ItemCode, decimal Qty,
-        string? UomCode, decimal Factor, decimal Rate, string? BatchNo,
-        string? ExpiryDate, string[]? SerialNos);
-
     /// <summary>
     /// Reads every submitted or amended, non-deleted voucher that OpeningStock.IsOpeningSql
     /// accepts, with its warehouse and the newest posted, non-deleted stock-endpoint claim key for

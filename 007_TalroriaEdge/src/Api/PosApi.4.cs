@@ -21,28 +21,6 @@ namespace Talroria.Edge.Api;
 
 public static partial class PosApi
 {
-    /// <summary>
-    /// Web defaults make property names camelCase and matching case-insensitive.
-    /// </summary>
-    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
-
-    // =========================================================================
-    // POS cash shifts (X / Z)
-    // =========================================================================
-
-    private static Task<ShiftRow?> LoadShiftAsync(NpgsqlConnection conn, Guid companyId, Guid shiftId, CancellationToken ct)
-    {
-        const string sql = """
-            SELECT id AS Id, terminal AS Terminal, branch_id AS BranchId, opened_at AS OpenedAt,
-                   opening_float AS OpeningFloat, declared_cash AS DeclaredCash,
-                   counted_cash AS CountedCash, over_short AS OverShort, closed_at AS ClosedAt,
-                   z_report::text AS ZReport
-            FROM pos_shift
-            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
-            """;
-        return conn.QuerySingleOrDefaultAsync<ShiftRow>(
-            new CommandDefinition(sql, new { Id = shiftId, CompanyId = companyId }, cancellationToken: ct));
-    }
 
     /// <summary>
     /// Runs its queries one after another on the same connection, because an Npgsql connection
@@ -234,125 +212,6 @@ public static partial class PosApi
             new { CompanyId = companyId }, cancellationToken: ct));
 
     /// <summary>
-    /// Returns null, meaning proceed, when there is no branch or no locked close exists for that
-    /// date. Otherwise it returns a DAY_CLOSED conflict result naming the branch code. The date is
-    /// sent as invariant yyyy-MM-dd text and cast to a date in SQL, so the culture of the host
-    /// cannot shift it.
-    /// </summary>
-    internal static async Task<IResult?> RejectLockedDayCloseAsync(NpgsqlConnection conn, Guid companyId, Guid? branchId, DateOnly posDate, CancellationToken ct)
-    {
-        if (branchId is null) return null;
-        var branch = await conn.ExecuteScalarAsync<string?>(new CommandDefinition("""
-            SELECT b.code
-            FROM day_close dc
-            JOIN branch b ON b.id = dc.branch_id
-            WHERE dc.company_id = @CompanyId
-              AND dc.branch_id = @BranchId
-              AND dc.close_date = @Date::date
-              AND dc.locked
-              AND NOT dc.is_deleted
-            LIMIT 1
-            """,
-            new { CompanyId = companyId, BranchId = branchId, Date = posDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
-            cancellationToken: ct));
-        return branch is null ? null : ApiErrors.Conflict("DAY_CLOSED", $"{branch} is day-closed for {posDate:yyyy-MM-dd}; reopen day close before POS entries.");
-    }
-
-    /// <summary>
-    /// Looks only in the company's active default SALES price list. Rows for the exact unit beat
-    /// rows with no unit; then the highest min_qty not above qty wins; then the newest valid_from.
-    /// Example: for qty 12 with generic rows at min_qty 0 (rate 10) and min_qty 10 (rate 9), rate 9
-    /// is chosen. A row for the exact unit at min_qty 0 would still win. With no row, the item's
-    /// standard cost rounded to four places is used.
-    /// </summary>
-    private static async Task<decimal> DefaultSalesRateAsync(NpgsqlConnection conn, Guid companyId, ItemRow item, Guid uomId, decimal qty, CancellationToken ct) =>
-        await conn.ExecuteScalarAsync<decimal?>(new CommandDefinition("""
-            SELECT r.rate
-            FROM price_list_rate r
-            JOIN price_list pl ON pl.id = r.price_list_id
-            WHERE pl.company_id = @CompanyId AND pl.kind = 'SALES' AND pl.is_default
-              AND pl.is_active AND NOT pl.is_deleted
-              AND r.item_id = @ItemId AND NOT r.is_deleted
-              AND (r.uom_id IS NULL OR r.uom_id = @UomId)
-              AND (r.valid_from IS NULL OR r.valid_from <= talroria_local_today(@CompanyId))
-              AND r.min_qty <= @Qty
-            ORDER BY CASE WHEN r.uom_id = @UomId THEN 0 ELSE 1 END,
-                     r.min_qty DESC, r.valid_from DESC NULLS LAST
-            LIMIT 1
-            """, new { CompanyId = companyId, ItemId = item.Id, UomId = uomId, Qty = qty }, cancellationToken: ct))
-            ?? MoneyMath.Round4(item.StandardCost);
-
-    /// <summary>
-    /// Blank or whitespace codes, and codes that match the base unit in any letter case, give the
-    /// base unit with factor 1. Any other code must be an active, undeleted entry in the item's
-    /// conversion grid. On failure the id is Guid.Empty and the factor is 0 beside the error, so
-    /// callers must check Error before using them. QuerySingleOrDefault throws if the grid lists
-    /// the same code twice.
-    /// </summary>
-    private static async Task<(Guid UomId, decimal Factor, IResult? Error)> ResolvePosUomAsync(
-        NpgsqlConnection conn, ItemRow item, string? requestedCode, CancellationToken ct)
-    {
-        var code = requestedCode?.Trim();
-        if (string.IsNullOrEmpty(code))
-        {
-            return (item.BaseUomId, 1m, null);
-        }
-
-        var upper = code.ToUpperInvariant();
-        var isBase = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
-            "SELECT EXISTS(SELECT 1 FROM uom WHERE id = @Id AND UPPER(code) = @Code)",
-            new { Id = item.BaseUomId, Code = upper }, cancellationToken: ct));
-        if (isBase)
-        {
-            return (item.BaseUomId, 1m, null);
-        }
-
-        var row = await conn.QuerySingleOrDefaultAsync<PosUomRow>(new CommandDefinition("""
-            SELECT u.id AS Id, iu.factor AS Factor
-            FROM item_uom iu
-            JOIN uom u ON u.id = iu.uom_id
-            WHERE iu.item_id = @ItemId AND UPPER(u.code) = @Code
-              AND u.is_active AND NOT u.is_deleted AND NOT iu.is_deleted
-            """,
-            new { ItemId = item.Id, Code = upper }, cancellationToken: ct));
-        if (row is null)
-        {
-            return (Guid.Empty, 0m,
-                ApiErrors.Validation($"item '{item.Code}' does not have UOM '{code}' in its unit conversion grid."));
-        }
-
-        return (row.Id, row.Factor, null);
-    }
-
-    /// <summary>
-    /// Example: " Main store #2 " becomes "MAIN-STORE--2", and collapsing double hyphens gives
-    /// "MAIN-STORE-2". Input made only of symbols, such as "##", ends up empty and returns null.
-    /// char.IsLetterOrDigit also keeps letters from other alphabets.
-    /// </summary>
-    private static string? NormalizeCode(string value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return null;
-        var chars = value.Trim().ToUpperInvariant()
-            .Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '-').ToArray();
-        var normalized = new string(chars).Trim('-');
-        while (normalized.Contains("--", StringComparison.Ordinal))
-            normalized = normalized.Replace("--", "-", StringComparison.Ordinal);
-        return string.IsNullOrWhiteSpace(normalized) ? null : normalized;
-    }
-
-    /// <summary>
-    /// A missing value defaults to RESTOCK. Any text other than RESTOCK or SCRAP, in any letter
-    /// case, gives null, which callers must treat as invalid.
-    /// </summary>
-    private static string? NormalizeReturnAction(string? value) =>
-        string.IsNullOrWhiteSpace(value) ? "RESTOCK" : value.Trim().ToUpperInvariant() switch
-        {
-            "RESTOCK" => "RESTOCK",
-            "SCRAP" => "SCRAP",
-            _ => null,
-        };
-
-    /// <summary>
     /// Carries a currency and its decimal places so that every total in AggregateShiftAsync rounds
     /// to the same precision.
     /// </summary>
@@ -367,16 +226,6 @@ public static partial class PosApi
     /// </summary>
     private static readonly IReadOnlySet<string> PosLegacyModesWithCredit =
         new HashSet<string>(StringComparer.Ordinal) { "CASH", "CARD", "CREDIT" };
-
-    /// <summary>
-    /// The initial values stay in place whenever the query that fills this row leaves a property
-    /// unset.
-    /// </summary>
-    private sealed class CompanyMoneyRow
-    {
-        public string Currency { get; set; } = "AED";
-        public int Decimals { get; set; } = 2;
-    }
 
     /// <summary>
     /// DefaultSalesRateAsync uses StandardCost as the fallback price, and ResolvePosUomAsync treats
@@ -459,15 +308,6 @@ public static partial class PosApi
         public DateTime? ClosedAt { get; set; }
 
         public string? ZReport { get; set; }
-    }
-
-    private sealed class PosCancelDocRow
-    {
-        public Guid Id { get; set; }
-        public string DocNo { get; set; } = "";
-        public string Status { get; set; } = "";
-        public string? ShiftId { get; set; }
-        public string? CancelClientRef { get; set; }
     }
 
     private sealed class ZReturnRow

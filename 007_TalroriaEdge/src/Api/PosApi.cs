@@ -20,8 +20,6 @@ namespace Talroria.Edge.Api;
 // POS shifts and the day-close guard.
 public static partial class PosApi
 {
-    private const string PosSaleSubmitEndpoint = "/api/v1/pos/sales";
-    private const string PosReturnSubmitEndpoint = "/api/v1/pos/returns";
 
     /// <summary>
     /// Routes are given without a leading slash, so they resolve relative to whatever prefix the
@@ -41,80 +39,6 @@ public static partial class PosApi
         api.MapPost("pos/shifts/{id:guid}/close", CloseShiftAsync);
         api.MapTalroriaPosTiles();
         api.MapTalroriaPosQueue();
-    }
-
-    /// <summary>
-    /// Opens the cash drawer for the calling cashier's open shift, applying the company's drawer
-    /// policy, and writes an audit entry only after a successful kick.
-    /// </summary>
-    public static async Task<IResult> KickDrawerAsync(
-        CashDrawerKickRequestDto req,
-        IEntitlements ent,
-        NpgsqlDataSource db,
-        RequestScope scope,
-        ICashDrawerDriver drawer,
-        IAuditWriter audit,
-        CancellationToken ct)
-    {
-        if (ApiErrors.FeatureGate(ent, Feature.Pos) is { } denied) return denied;
-        if (req is null) return ApiErrors.Validation("body is required.");
-
-        // Normalises the reason before matching, so " cash-sale " becomes CASH_SALE, and a null
-        // reason becomes an empty string that fails validation.
-        var reason = (req.Reason ?? "").Trim().ToUpperInvariant().Replace('-', '_');
-        if (reason is not ("DEMAND" or "CASH_SALE"))
-            return ApiErrors.Validation("reason must be DEMAND or CASH_SALE.");
-
-        var companyId = await scope.CompanyIdAsync(ct);
-        var userId = await scope.UserIdAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        // When ShiftId is given it alone selects the shift, otherwise the terminal does. In both
-        // cases the shift must be open and opened by this user. If both are absent, terminal =
-        // NULL never matches and the call ends in NO_OPEN_SHIFT. ORDER BY picks the newest shift
-        // if several qualify.
-        var shiftId = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
-            """
-            SELECT id
-            FROM pos_shift
-            WHERE company_id = @CompanyId
-              AND opened_by = @UserId
-              AND closed_at IS NULL
-              AND NOT is_deleted
-              AND ((@ShiftId IS NOT NULL AND id = @ShiftId)
-                   OR (@ShiftId IS NULL AND terminal = @Terminal))
-            ORDER BY opened_at DESC
-            LIMIT 1
-            """,
-            new { CompanyId = companyId, UserId = userId, req.ShiftId, Terminal = string.IsNullOrWhiteSpace(req.Terminal) ? null : req.Terminal.Trim() },
-            cancellationToken: ct));
-        if (shiftId is null)
-            return ApiErrors.Conflict("NO_OPEN_SHIFT", "Open a POS shift for this cashier before opening the cash drawer.");
-
-        var settings = await AppSettingsApi.LoadPosAsync(conn, companyId, ct);
-        // NEVER blocks every kick, including DEMAND. Any other trigger value still allows DEMAND.
-        if (settings.DrawerTrigger == "NEVER")
-            return ApiErrors.Conflict("DRAWER_DISABLED", "Cash drawer control is disabled in Settings > POS Behaviour.");
-        // A cash-sale kick under a non-CASH trigger returns a success response carrying false
-        // rather than an error, so no driver call and no audit entry happen.
-        if (reason == "CASH_SALE" && settings.DrawerTrigger != "CASH")
-            return Results.Ok(new CashDrawerKickResultDto(false, "", "Cash-sale drawer opening is disabled by policy."));
-
-        var result = await drawer.KickAsync(
-            string.IsNullOrWhiteSpace(settings.DrawerPrinterName) ? null : settings.DrawerPrinterName,
-            settings.DrawerPulsePin,
-            ct);
-        // A failed kick returns DRAWER_KICK_FAILED with the driver's detail and skips the audit
-        // write.
-        if (!result.Succeeded)
-            return ApiErrors.Conflict("DRAWER_KICK_FAILED", result.Detail);
-
-        await audit.WriteAsync(
-            "pos.drawer.kick",
-            "pos_shift",
-            shiftId,
-            new { reason, result.Printer, pulsePin = settings.DrawerPulsePin },
-            ct);
-        return Results.Ok(new CashDrawerKickResultDto(true, result.Printer, result.Detail));
     }
 
     /// <summary>

@@ -7,11 +7,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class ReportsApi
 {
-    /// <summary>
-    /// Lookups ignore case, and TryCsvAllowed upper-cases what it returns.
-    /// </summary>
-    private static readonly HashSet<string> DocTypes = new(StringComparer.OrdinalIgnoreCase)
-        { "SQ","SO","DN","PFI","SI","SR","PO","GRN","PI","PR","SE","RECON","STN","ADJ","JV","RV","PV","CN","LCV","POS","REPACK","ADR","ADP","IMR","WRJ","EXP","CONTRA","AP","JC","AWV" };
 
     private static readonly HashSet<string> DocStatuses = new(StringComparer.OrdinalIgnoreCase)
         { "DRAFT","SUBMITTED","AMENDED","CANCELLED" };
@@ -27,39 +22,6 @@ internal static partial class ReportsApi
 
     private static readonly HashSet<string> PartyScopedControlAccountTypes = new(StringComparer.OrdinalIgnoreCase)
         { "Receivable","Payable","CustomerAdvance","SupplierAdvance" };
-
-    /// <summary>
-    /// Codes are trimmed and upper-cased, blank ones are dropped, and duplicates are removed. Null
-    /// input, or nothing left after cleaning, gives null rather than an empty array, so callers can
-    /// treat null as "no branch filter".
-    /// </summary>
-    private static string[] CleanBranchCodes(string[] codes) =>
-        (codes ?? Array.Empty<string>())
-            .Select(code => (code ?? "").Trim().ToUpperInvariant())
-            .Where(code => code.Length > 0)
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToArray() is { Length: > 0 } cleaned
-            ? cleaned
-            : null;
-
-    private static Dictionary<string, object?> CtRow(string section, string line, decimal amount, string note) =>
-        new() { ["section"] = section, ["line"] = line, ["amount"] = amount, ["note"] = note };
-
-    /// <summary>
-    /// An empty or blank value is valid and means no filter, with values left empty. If any entry
-    /// is not in the allowed set, the whole value is rejected. For example, "si, SO,si" gives
-    /// ["SI","SO"].
-    /// </summary>
-    private static bool TryCsvAllowed(string raw, HashSet<string> allowed, out string[] values)
-    {
-        values = Array.Empty<string>();
-        if (string.IsNullOrWhiteSpace(raw)) return true;
-        var parsed = raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(x => x.ToUpperInvariant()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        if (parsed.Any(x => !allowed.Contains(x))) return false;
-        values = parsed;
-        return true;
-    }
 
     private static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
@@ -114,16 +76,6 @@ internal static partial class ReportsApi
         public decimal OpeningNet { get; init; }
     }
 
-    private sealed class AcctTreeRow
-    {
-        public Guid Id { get; init; }
-        public Guid? ParentId { get; init; }
-        public string Code { get; init; } = "";
-        public string Name { get; init; } = "";
-        public string Root { get; init; } = "";
-        public bool IsGroup { get; init; }
-    }
-
     private sealed class AcctNode
     {
         public Guid Id;
@@ -152,52 +104,6 @@ internal static partial class ReportsApi
         public decimal PeriodProfit { get; init; }
     }
 
-    private sealed class YearCell
-    {
-        public YearCell(int year) => Year = year;
-        public int Year { get; }
-        public decimal OpeningBalance { get; set; }
-        public decimal Debit { get; set; }
-        public decimal Credit { get; set; }
-        public decimal ClosingBalance { get; set; }
-        public void Reset()
-        {
-            OpeningBalance = 0m;
-            Debit = 0m;
-            Credit = 0m;
-            ClosingBalance = 0m;
-        }
-        public void Add(YearCell other)
-        {
-            OpeningBalance += other.OpeningBalance;
-            Debit += other.Debit;
-            Credit += other.Credit;
-            ClosingBalance += other.ClosingBalance;
-        }
-        /// <summary>
-        /// Signed balances are split into debit and credit columns: a positive balance goes to the
-        /// debit side, a negative one is shown as a positive credit. For example, -250 becomes
-        /// credit 250 and debit 0.
-        /// </summary>
-        public FinancialYearStatementCellDto ToDto() => new(
-            Year,
-            OpeningBalance >= 0 ? OpeningBalance : 0m, OpeningBalance < 0 ? -OpeningBalance : 0m,
-            Debit, Credit,
-            ClosingBalance >= 0 ? ClosingBalance : 0m, ClosingBalance < 0 ? -ClosingBalance : 0m);
-    }
-
-    private sealed class YearlyAcctNode
-    {
-        public Guid Id;
-        public Guid? ParentId;
-        public string Code = "";
-        public string Name = "";
-        public string Root = "";
-        public bool IsGroup;
-        public Dictionary<int, YearCell> Cells = new();
-        public readonly List<YearlyAcctNode> Children = new();
-    }
-
     private static List<BsRowDto> RowsForRoot(string root, ref ReportsApi.drg state)
     {
         return state.rows.Where(r => r.Root == root)
@@ -211,14 +117,6 @@ internal static partial class ReportsApi
         public string Code { get; set; } = "";
         public string Name { get; set; } = "";
         public string? AccountType { get; set; }
-    }
-
-    private sealed class RootedRow
-    {
-        public decimal Amount { get; set; }
-        public string AccountCode { get; set; } = "";
-        public string AccountName { get; set; } = "";
-        public string Root { get; set; } = "";
     }
 
     private static void RollUp(ReportsApi.AcctNode n)

@@ -57,17 +57,6 @@ internal static partial class ReportsApi
     }
 
     /// <summary>
-    /// Copies each Dapper dynamic row into a plain dictionary keyed by the SQL column alias. This
-    /// relies on Dapper's rows implementing IDictionary&lt;string, object&gt;.
-    /// </summary>
-    private static List<Dictionary<string, object>> ReportRows(IEnumerable<dynamic> rows)
-    {
-        var list = new List<Dictionary<string, object>>();
-        foreach (var r in rows) list.Add(((System.Collections.Generic.IDictionary<string, object>)r).ToDictionary(x => x.Key, x => x.Value));
-        return list;
-    }
-
-    /// <summary>
     /// Reports POS takings split by payment mode for each business day and terminal. Each row also
     /// carries that mode's share of the day-and-terminal total.
     /// </summary>

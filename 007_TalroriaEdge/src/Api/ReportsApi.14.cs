@@ -98,55 +98,6 @@ internal static partial class ReportsApi
     }
 
     /// <summary>
-    /// The invariant culture keeps the output as yyyy-MM-dd whatever the server locale is.
-    /// </summary>
-    private static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-
-    /// <summary>
-    /// A blank input gives the fallback. Anything else must match yyyy-MM-dd exactly, so a month or
-    /// day without zero padding fails.
-    /// </summary>
-    private static bool TryDate(string raw, DateOnly fallback, out DateOnly value)
-    {
-        if (string.IsNullOrWhiteSpace(raw)) { value = fallback; return true; }
-        return DateOnly.TryParseExact(raw.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out value);
-    }
-
-    /// <summary>
-    /// Unlike TryDate, a blank input fails and leaves value at default.
-    /// </summary>
-    private static bool TryRequiredDate(string raw, out DateOnly value)
-    {
-        value = default;
-        return !string.IsNullOrWhiteSpace(raw) && DateOnly.TryParseExact(raw.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out value);
-    }
-
-    /// <summary>
-    /// With no input, the default is the current year from the local clock. NumberStyles.None
-    /// rejects signs and surrounding or grouping characters. A failed parse leaves year at 0, and a
-    /// year outside 1900–2099 fails while year still holds the parsed number.
-    /// </summary>
-    private static bool TryFinancialYear(string raw, out int year)
-    {
-        year = DateTime.Today.Year;
-        if (string.IsNullOrWhiteSpace(raw)) return true;
-        if (!int.TryParse(raw.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out year)) return false;
-        return year is >= 1900 and <= 2099;
-    }
-
-    // Like TryFinancialYear but with a caller-supplied default.
-    private static bool TryYearParam(string raw, int fallback, out int year)
-    {
-        // The fallback only survives a blank input, because a failed parse overwrites year with 0.
-        year = fallback;
-        if (string.IsNullOrWhiteSpace(raw)) return true;
-        if (!int.TryParse(raw.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out year)) return false;
-        return year is >= 1900 and <= 2099;
-    }
-
-    /// <summary>
     /// The allowed document-type codes for comma-separated filters, matched case-insensitively.
     /// </summary>
     private static readonly HashSet<string> DocTypes = new(StringComparer.OrdinalIgnoreCase)
@@ -156,30 +107,6 @@ internal static partial class ReportsApi
         "REPACK","ADR","ADP","IMR","WRJ","EXP","CONTRA","AP","MFG",
         "AOB","DEP","ASD","YEC","ATI","ATP","ACN","ADN","JC","AWV",
     };
-    private static readonly HashSet<string> DocStatuses = new(StringComparer.OrdinalIgnoreCase)
-    { "DRAFT", "SUBMITTED", "AMENDED", "CANCELLED" };
-    private static readonly HashSet<string> AccountRoots = new(StringComparer.OrdinalIgnoreCase)
-    { "ASSET", "LIABILITY", "EQUITY", "INCOME", "EXPENSE" };
-    private static readonly HashSet<string> PdcDirections = new(StringComparer.OrdinalIgnoreCase)
-    { "RECEIVED", "ISSUED" };
-    private static readonly HashSet<string> PdcStatuses = new(StringComparer.OrdinalIgnoreCase)
-    { "REGISTERED", "DEPOSITED", "CLEARED", "BOUNCED", "CANCELLED" };
-    /// <summary>
-    /// These values are mixed-case, but the comparer ignores case when they are checked against an
-    /// account type.
-    /// </summary>
-    private static readonly HashSet<string> PartyScopedControlAccountTypes = new(StringComparer.OrdinalIgnoreCase)
-    { "Receivable", "Payable", "CustomerAdvance", "SupplierAdvance" };
-
-    // ---------- Balance sheet / P&L grouping ----------
-
-    private sealed class BalRow
-    {
-        public Guid AccountId { get; init; }
-        public decimal Debit { get; init; }
-        public decimal Credit { get; init; }
-        public decimal OpeningNet { get; init; }
-    }
 
     private sealed class AcctTreeRow
     {
@@ -190,38 +117,6 @@ internal static partial class ReportsApi
         public bool IsGroup { get; init; }
         public string Root { get; init; } = "";
         public string AccountType { get; init; }
-    }
-
-    /// <summary>
-    /// A mutable tree node. For nodes with children, Rollup overwrites all six totals, and leaves
-    /// keep the values they were given.
-    /// </summary>
-    private sealed class AcctNode
-    {
-        public Guid Id;
-        public Guid? ParentId;
-        public bool IsGroup;
-        public string Code = "";
-        public string Name = "";
-        public string Root = "";
-        public decimal Debit, Credit, OpeningDebit, OpeningCredit, ClosingDebit, ClosingCredit;
-        public readonly List<AcctNode> Children = new();
-    }
-
-    private sealed class YearBalanceRow
-    {
-        public Guid AccountId { get; init; }
-        public int Year { get; init; }
-        public decimal OpeningBalance { get; init; }
-        public decimal Debit { get; init; }
-        public decimal Credit { get; init; }
-    }
-
-    private sealed class RetainedYearRow
-    {
-        public int Year { get; init; }
-        public decimal OpeningProfit { get; init; }
-        public decimal PeriodProfit { get; init; }
     }
 
     private sealed class YearCell
@@ -283,14 +178,6 @@ internal static partial class ReportsApi
         public string AccountType;
         public Dictionary<int, YearCell> Cells = new();
         public readonly List<YearlyAcctNode> Children = new();
-    }
-
-    private sealed class ControlAccountRow
-    {
-        public Guid Id { get; set; }
-        public string AccountType { get; set; }
-        public string Code { get; set; } = "";
-        public string Name { get; set; } = "";
     }
 
     /// <summary>

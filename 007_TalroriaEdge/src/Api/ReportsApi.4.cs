@@ -199,9 +199,6 @@ internal static partial class ReportsApi
         return Results.Ok(rows.AsList());
     }
 
-    private static string GarageMoney(string expr, string hidden = "NULL")
-        => $"CASE WHEN @HideGaragePrices AND d.doc_type IN ('JC','AWV') THEN {hidden} ELSE {expr} END";
-
     private static async Task<bool> HideGaragePricesAsync(RequestScope scope, CancellationToken ct)
     {
         // The current user is loaded per call, and the result is the negation of the garage

@@ -275,8 +275,8 @@ internal static partial class ReportsApi
             // Non-party-scoped control account: no per-party register by design. Flag that the per-party
             // check doesn't apply here, so such an account is NOT surfaced as a divergence.
             return Results.Ok(new ControlAccountPartiesDto(account.Code, account.Name, accountType,
-                Iso(asOfDate), PartyScopedChecked: false,
-                Rows: new List<ControlAccountPartyRowDto>(), AccountTotal: 0m));
+                Iso(asOfDate), Applicable: false,
+                Rows: new List<ControlAccountPartyRowDto>(), Total: 0m));
         }
 
         // Both the party query and the total query share these parameters, so the two figures
@@ -323,7 +323,7 @@ internal static partial class ReportsApi
         // The rows are already ordered by absolute balance, so the largest debit or credit
         // exposures come first whatever their sign.
         return Results.Ok(new ControlAccountPartiesDto(account.Code, account.Name, accountType,
-            Iso(asOfDate), PartyScopedChecked: true, Rows: rows, AccountTotal: accountTotal));
+            Iso(asOfDate), Applicable: true, Rows: rows, Total: accountTotal));
     }
 
     // Most overdue invoices — one row per unpaid invoice (not an aggregate), each carrying its doc number, LPO

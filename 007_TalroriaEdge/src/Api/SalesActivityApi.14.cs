@@ -163,8 +163,8 @@ public static partial class SalesActivityApi
     }
 
     /// <summary>One report column: the row key, its column header, its kind and an optional drill target.</summary>
-    private sealed record RCol(string Key, string Header, string Kind, string? Drill = null);
+    private sealed record RCol(string Key, string Header, string Kind = "text", string? Drill = null);
 
     /// <summary>The report controls a handler gathered - the company, the visible salesmen, the date window, and the optional filters.</summary>
-    private sealed record RepArgs(System.Guid C, bool All, System.Guid[] Ids, System.DateOnly From, System.DateOnly To, System.Guid? S, System.Guid? Party, string? Status, string? Group, string? Period);
+    private sealed partial record RepArgs(System.Guid C, bool All, System.Guid[] Ids, System.DateOnly From, System.DateOnly To, System.Guid? S, System.Guid? Party, string? Status, string? Group, string? Period);
 }

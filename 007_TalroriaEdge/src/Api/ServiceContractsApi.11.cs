@@ -13,9 +13,6 @@ namespace Talroria.Edge.Api;
 
 public static partial class ServiceContractsApi
 {
-    // The notification sweep: crew reminders for visits starting in the next N minutes (SC settings)
-    // and crew/supervisor/biller digests once the configured digest hour has passed.
-    internal record ScNotifyRunResult(int Reminders, int Digests);
 
     internal static async Task<ScNotifyRunResult> RunNotificationsAsync(NpgsqlConnection conn,
         Guid companyId, DateTime now, CancellationToken ct)

@@ -25,6 +25,6 @@ public static partial class ServiceContractsApi
     /// </summary>
     private sealed record BillLine(Guid ServiceId, string ItemCode, string Description, decimal Qty, decimal Rate, Guid[] VisitIds);
 
-    private sealed record BillService(Guid Id, string ItemCode, string Description, string SiteName, decimal MonthlyFee, decimal VisitRate,
+    private sealed partial record BillService(Guid Id, string ItemCode, string Description, string SiteName, decimal MonthlyFee, decimal VisitRate,
         string Basis, DateOnly? From, DateOnly? To);
 }

@@ -10,7 +10,7 @@ public static partial class ServiceContractsApi
     /// defaults to null rather than an empty list, so readers must handle null. The hours and day
     /// counts carry no range check here. MaxPhotoKb 3072 is 3 MB (3072 / 1024).
     /// </summary>
-    public sealed record ScSettings(
+    public sealed partial record ScSettings(
         string ContractPrefix = "AMC-",
         string DefaultTermKind = "YEAR",
         string DefaultBillingFrequency = "MONTHLY",

@@ -19,14 +19,13 @@ using GaragePhone = Talroria.Edge.Api.Garage.GaragePhone;
 
 namespace Talroria.Edge.Api;
 
-public static class SharingApi
+public static partial class SharingApi
 {
     /// <summary>
     /// Upper bound on a phone number typed by the operator.
     /// </summary>
     private const int MaxTypedNumberChars = 40;
 
-    private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
 
     public static void MapTalroriaSharing(this IEndpointRouteBuilder api)
     {
@@ -829,27 +828,6 @@ public static class SharingApi
             WHERE id = @Id AND company_id = @CompanyId
             """, new { Id = log.Id, CompanyId = companyId, UserId = userId, Error = error }, cancellationToken: ct));
         return TypedResults.Ok(new ShareDispatchResultDto(log.Id, log.Channel, "FAILED", null, log.AttachmentPath, null, error));
-    }
-
-    private static async Task<SharingSettingsDto> LoadSharingSettingsAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
-    {
-        var raw = await conn.ExecuteScalarAsync<string?>(new CommandDefinition("""
-            SELECT value::text
-            FROM app_setting
-            WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
-            """, new { CompanyId = companyId, Key = "sharing.defaults" }, cancellationToken: ct));
-        // A missing setting, a JSON null or malformed JSON all give the defaults, so a bad saved
-        // value never stops sharing.
-        if (string.IsNullOrWhiteSpace(raw)) return SharingSettingsDto.Defaults;
-        try
-        {
-            var parsed = JsonSerializer.Deserialize<SharingSettingsDto>(raw, JsonOpts);
-            return (parsed ?? SharingSettingsDto.Defaults).Normalized();
-        }
-        catch (JsonException)
-        {
-            return SharingSettingsDto.Defaults;
-        }
     }
 
     /// <summary>

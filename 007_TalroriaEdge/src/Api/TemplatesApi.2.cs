@@ -49,10 +49,6 @@ public static partial class TemplatesApi
         """ : "")}
         """;
 
-    // ---- Doc-type assignments + the user's paper ----
-
-    static readonly IReadOnlyList<string> Papers = ["a4", "a5", "roll80", "roll58"];
-
     // Pin a template to a document type for one branch or one party — the
     // print resolve applies party > branch > company default.
     public static async Task<IResult> PutAssignmentAsync(PutAssignmentRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)

@@ -60,7 +60,7 @@ public static class UpdateApi
             current, record.State.ToString(), record.Summary, record.NeedsAttention,
             record.SnapshotRunId, record.SnapshotTakenAt, record.FailedAt, record.RolledBackAt,
             singleSite, newer, string.IsNullOrEmpty(probe.LatestVersion) ? null : probe.LatestVersion,
-            probe.Detail, st?.Version, st?.StagedAt, Available: staging.ApplyAllowed && binaries.IsAvailable,
+            probe.Detail, st?.Version, st?.StagedAt, CanApply: staging.ApplyAllowed && binaries.IsAvailable,
             Channel: probe.Channel));
     }
 

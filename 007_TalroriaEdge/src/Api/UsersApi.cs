@@ -53,7 +53,7 @@ internal static class UsersApi
         if (string.IsNullOrWhiteSpace(req.Password))
             return ApiErrors.Validation("password is required.");
 
-        var roleNames = CleanNames(req.Roles);
+        var roleNames = CleanNames(req.RoleNames);
         if (roleNames.Count == 0)
             return ApiErrors.Validation("at least one role is required.");
 
@@ -126,7 +126,7 @@ RETURNING id",
         var username = NormalizeUsername(req.Username);
         if (username == null) return ApiErrors.Validation("username is required.");
 
-        var roleNames = CleanNames(req.Roles);
+        var roleNames = CleanNames(req.RoleNames);
         if (roleNames.Count == 0)
             return ApiErrors.Validation("at least one role is required.");
 

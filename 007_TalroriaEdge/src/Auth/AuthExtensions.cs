@@ -36,7 +36,7 @@ public static class AuthExtensions
         // Snapshot and never awaits the database on a login attempt.
         services.AddSingleton(sp => new LoginThrottle(sp.GetRequiredService<IAuthPolicyStore>()));
         services.AddSingleton<ApprovalPinGuard>();
-        services.AddSingleton<Talroria.Edge.Licensing.ISeatCounter, DbSeatCounter>();
+        services.AddSingleton<Talroria.Edge.Licensing.ISeatCounter, Talroria.Edge.Licensing.DbSeatCounter>();
         services.AddAuthentication("Bearer").AddJwtBearer();
         // These named options pull JwtKeys from the container when the Bearer options are first
         // built. At that point the key bytes are copied into the signing key, so validation uses

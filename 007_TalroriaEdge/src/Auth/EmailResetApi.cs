@@ -5,7 +5,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api;
-using Talroria.Edge.Models;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Auth;
@@ -277,7 +276,7 @@ public static class EmailResetApi
 
         // Sessions are revoked only after the password row is written. Sessions opened with the
         // old password therefore cannot outlive the change.
-        var revoked = await SessionRevocation.RevokeUserAsync(conn, seats, user.Id, ct: ct);
+        var revoked = await SessionRevocation.RevokeUserAsync(conn, seats, user.Id, keepLeaseId: null, ct: ct);
         // Clearing the login's sign-in throttle lets the new password be used at once.
         throttle.ClearUser(username);
         throttle.RecordSuccess(throttleKey, ip);

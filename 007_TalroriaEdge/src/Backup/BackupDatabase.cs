@@ -1,6 +1,5 @@
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Database;
 
 namespace Talroria.Edge.Backup;
 
@@ -10,7 +9,12 @@ namespace Talroria.Edge.Backup;
 /// </summary>
 public sealed record RestoreOptions(
     bool Migrate = true,
-    bool EnforceKnownSchema = true);
+    bool EnforceKnownSchema = true,
+    // What the callers ask of the restore (a job that replaces the current data; an encrypted
+    // restore of users' data that keeps the pre-swap backup); the engine does not read them yet.
+    bool ReplaceCurrent = false,
+    bool UsersOnly = false,
+    bool KeepPreSwapBackup = false);
 
 
 public sealed record ArchiveInspection(

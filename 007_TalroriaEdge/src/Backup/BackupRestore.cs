@@ -1,6 +1,4 @@
 using Talroria.Contracts;
-using Talroria.Edge.Communication;
-using Talroria.Edge.Core;
 
 namespace Talroria.Edge.Backup;
 

@@ -180,7 +180,7 @@ public sealed class LiveRestoreEngine : ILiveRestoreEngine
                 + "Update Talroria to the newest version first, then restore. Your current data was not touched.");
         }
 
-        return new ArchiveInspection(toc, versions, ahead, Known: known is not null);
+        return new ArchiveInspection(toc, versions, ahead, CatalogKnown: known is not null);
     }
 
     public async Task<PreparedRestore> PrepareAsync(
@@ -494,7 +494,7 @@ public sealed class LiveRestoreEngine : ILiveRestoreEngine
 
             await ClearPoolAsync();
 
-            return new SwapResult(false, PriorDataRestored: liveIsBack,
+            return new SwapResult(false, PreviousRestored: liveIsBack,
                 "The restored copy could not be activated"
                 + (liveIsBack ? "; your current data was put back as it was. " : ". ")
                 + exception.Message);
@@ -533,13 +533,13 @@ public sealed class LiveRestoreEngine : ILiveRestoreEngine
                 // The previous data is back under the live name; the failed copy is dropped.
                 await DropDatabaseAsync(Suffixed(liveDb, "_failed_restore"), ct);
 
-                return new SwapResult(false, PriorDataRestored: true,
+                return new SwapResult(false, PreviousRestored: true,
                     "The restored database did not pass its final check, so your previous data was put back. " + failure.Message);
             }
             catch (Exception reverting)
             {
                 _log.LogCritical(reverting, "COULD NOT revert a failed restore. The previous data is in the database named {Aside}.", setAside);
-                return new SwapResult(false, PriorDataRestored: false,
+                return new SwapResult(false, PreviousRestored: false,
                     $"The restore failed its final check and reverting also failed. Your previous data is in the database named '{setAside}'.");
             }
         }
@@ -560,7 +560,7 @@ public sealed class LiveRestoreEngine : ILiveRestoreEngine
             "LIVE database {Live} replaced by a restored backup ({Toc} objects).",
             liveDb, p.TocEntries);
 
-        return new SwapResult(true, PriorDataRestored: false, null);
+        return new SwapResult(true, PreviousRestored: false, null);
     }
 
     /// <summary>

@@ -118,7 +118,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
         {
             // `pg_restore -l` proves the file parses as an archive at all before we spend a
             // database on it.
-            var toc = await PgToolRunner.RunAsync(tools.PgRestorePath, ["--list", plainPath], ct: ct);
+            var toc = await PgToolRunner.RunAsync(tools.PgRestorePath, ["--list", plainPath], password: null, ct: ct);
             if (toc.ExitCode != 0)
             {
                 problems.Add($"The file is not a readable PostgreSQL archive: {Short(toc.Stderr)}");
@@ -152,7 +152,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
             // --single-transaction + --exit-on-error: a restore that errors on row one must not
             // count as "restored", and must not leave a half-built database behind.
             var result = await PgToolRunner.RunAsync(tools.PgRestorePath, restoreArgs,
-                                                     stdin: target.Password, ct: ct);
+                                                     password: target.Password, ct: ct);
             if (result.ExitCode != 0)
             {
                 problems.Add($"The archive would NOT restore: {Short(result.Stderr)}");
@@ -314,7 +314,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
         {
             try
             {
-                prepared = await _engine.PrepareAsync(plainPath, options, progress: null, ct);
+                prepared = await _engine.PrepareAsync(plainPath, options, phase: null, ct);
 
                 // The swap takes no token: once preparation has finished, a cancelled request does
                 // not interrupt activation.

@@ -36,7 +36,7 @@ public static class TalroriaDataExtensions
         return services;
     }
 
-    internal static string ResolveConnectionString(IConfiguration configuration)
+    internal static string ResolveConnectionString(this IConfiguration configuration)
     {
         // Normal production mode always targets the distinct live Talroria database.
         // Demo mode uses the demo database: talroriaDemo when configured, otherwise the

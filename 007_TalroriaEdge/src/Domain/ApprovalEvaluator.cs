@@ -17,7 +17,8 @@ public sealed record ApprovalFacts(
     int LineCount,
     Guid? PartyId,
     Guid? BranchId,
-    decimal PartyCreditExposurePct);
+    decimal PartyCreditExposurePct,
+    WorkflowFacts? Workflow = null);
 
 /// <summary>
 /// Interprets a stored approval rule row of (criterion, operator, value).
@@ -38,6 +39,10 @@ public static class ApprovalCriteria
     public const string PartyId             = "doc.party";
     public const string BranchId            = "doc.branch";
     public const string CreditExposurePct   = "party.credit_exposure_pct";
+    public const string WorkflowExceptionCount = "wf.exception_count";
+
+    /// <summary>Whether the criterion is the workflow exception count, the one that handles workflow exceptions.</summary>
+    public static bool IsWorkflowKey(string criterionKey) => criterionKey == WorkflowExceptionCount;
 
     /// <summary>Whether the criterion is numeric or textual — the operators allowed differ.</summary>
     public static readonly IReadOnlyDictionary<string, ApprovalCriterionKind> Catalogue =
@@ -54,6 +59,7 @@ public static class ApprovalCriteria
             [PartyId]            = ApprovalCriterionKind.Id,
             [BranchId]           = ApprovalCriterionKind.Id,
             [CreditExposurePct]  = ApprovalCriterionKind.Percent,
+            [WorkflowExceptionCount] = ApprovalCriterionKind.Number,
         };
 
     public static readonly IReadOnlySet<string> Operators = new HashSet<string>(
@@ -225,6 +231,7 @@ public static class ApprovalCriteria
         PaymentTermsDays   => f.PaymentTermsDays,
         LineCount          => f.LineCount,
         CreditExposurePct  => f.PartyCreditExposurePct,
+        WorkflowExceptionCount => f.Workflow?.ExceptionCount ?? 0,
         _ => 0m,
     };
 

@@ -14,23 +14,6 @@ namespace Talroria.Edge.Domain;
 // the database access; this file owns the rules.
 // ---------------------------------------------------------------------------
 
-public sealed record BankStatementLine(
-    System.DateOnly? BookingDate, System.DateOnly? ValueDate, decimal Amount,
-    string Currency, string Direction, string Reference, string Narrative,
-    string CounterpartyName, string CounterpartyIban,
-    decimal? AccountBalance)
-{
-    /// <summary>
-    /// Exact-import / re-import duplicate key (SCOPE-P6 §4): a statement line is the
-    /// same line when the bank coordinates (value/booking date, amount, direction,
-    /// reference) match.
-    /// </summary>
-    public string ImportKey() =>
-        string.Join("|", new[] {
-            ImportKeyFields.IsoOrEmpty(ValueDate ?? BookingDate), Amount.ToString("0.##", CultureInfo.InvariantCulture),
-            Direction ?? "", Reference ?? "" });
-}
-
 /// <summary>
 /// One parsed statement export. From and To take each line's value date, falling back to its
 /// booking date, the same precedence ImportKey uses. Lines with neither date are skipped, and when

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Talroria.Contracts.Api;
 
 namespace Talroria.Edge.Domain;
 

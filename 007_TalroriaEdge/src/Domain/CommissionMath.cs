@@ -254,7 +254,7 @@ public static class CommissionMath
                 Enabled: Bool(r, "enabled", false),
                 Timing: timing, PdcCountsWhen: pdcCountsWhen, CardCountsWhen: cardCountsWhen,
                 NegativeCarryForward: Bool(r, "negativeCarryForward", true),
-                AdvanceRequired: Bool(approval, "required", true),
+                ApprovalRequired: Bool(approval, "required", true),
                 MakerChecker: Bool(approval, "makerChecker", true),
                 ExpenseAccount: Str(accounts, "expense", defaults.ExpenseAccount),
                 PayableAccount: Str(accounts, "payable", defaults.PayableAccount),
@@ -415,10 +415,10 @@ public static class CommissionMath
                 return new CommissionCalc(sc.Id, rule.Id, baseKind, BaseOf(baseKind, f), f.Qty, null, null, 1m, 0m, "No commission on this rule");
         }
         // The guard note is appended only when a guard actually changed the factor. The same test
-        // sets Guard to "GUARD" below.
+        // sets Flag to "GUARD" below.
         if (factor != 1m) desc += $", paid at {factor:0.##} because {note}";
         return new CommissionCalc(sc.Id, rule.Id, baseKind, baseValue, f.Qty, rate, perUnit, factor, amount, $"{desc} = {amount:0.00} (scheme {sc.Name}, rule {rule.Id})",
-            Guard: factor != 1m ? "GUARD" : null);
+            Flag: factor != 1m ? "GUARD" : null);
     }
 
     static string BaseLabel(string k) => k switch { "GROSS_PROFIT" => "profit", "UNITS" => "units", _ => "net sales" };

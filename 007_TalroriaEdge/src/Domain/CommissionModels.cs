@@ -16,7 +16,7 @@ public sealed record CommissionCalc(
     decimal Amount,
     string Why
     ,
-    string Flag
+    string? Flag = null
 );
 
 /// <summary>

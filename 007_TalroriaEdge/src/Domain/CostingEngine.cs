@@ -101,7 +101,7 @@ public sealed class CostingEngine
             // gives Qty −2 and mAvg 7.
             b.Mavg = b.Qty > 0 ? MoneyMath.Round4(b.Value / b.Qty) : (b.Mavg == 0m ? rate : b.Mavg);
         }
-        return new StockMove(QtyIn: qty, QtyOut: 0m, Rate: rate, ValueDelta: value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: null);
+        return new StockMove(QtyIn: qty, QtyOut: 0m, Rate: rate, ValueDelta: value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: null);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public sealed class CostingEngine
         // When the issue empties the stock or takes it negative, the issue rate stays as the
         // average instead of dividing by a non-positive quantity.
         b.Mavg = b.Qty > 0 ? (b.HoldOpen ? rate : MoneyMath.Round4(b.Value / b.Qty)) : rate;
-        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: null);
+        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: null);
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ public sealed class CostingEngine
         b.Qty -= qty;
         b.Value -= value;
         b.Mavg = b.Qty > 0 ? (b.HoldOpen ? mAvg : MoneyMath.Round4(b.Value / b.Qty)) : mAvg;
-        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: null);
+        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: null);
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ public sealed class CostingEngine
         b.Value -= value;
         b.Mavg = b.Qty > 0 ? MoneyMath.Round4(b.Value / b.Qty) : prov;
         slice = new ProvisionalSlice(covered, uncovered, prov, uncoveredValue);
-        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: ProvisionalJson(slice));
+        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: ProvisionalJson(slice));
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ public sealed class CostingEngine
             consumed = coveredSlices,
             provisional = new { qty = uncovered, rate = prov, value = uncoveredValue },
         }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>
@@ -260,7 +260,7 @@ public sealed class CostingEngine
         // The qty, actualRate and receiptDocId values go only into the marker. With deficit
         // tracking, the replay reads them to take units for this receipt out of the absorbed pool.
         var json = JsonSerializer.Serialize(new { method = "SETTLE", qty = qty, rate = actualRate, receiptDocId = receiptDocId }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: 0m, ValueDelta: value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: 0m, ValueDelta: value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>Reversal of a deferred value settlement: a pure value move with qty=0 that echoes the
@@ -283,7 +283,7 @@ public sealed class CostingEngine
             rate = actualRate,
             receiptDocId = receiptDocId,
         }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: 0m, ValueDelta: value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: 0m, ValueDelta: value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>Value share of one chunk of a move's settle target.
@@ -312,7 +312,7 @@ public sealed class CostingEngine
         b.Value += value;
         if (b.Qty > 0) b.Mavg = MoneyMath.Round4(b.Value / b.Qty);
         var json = JsonSerializer.Serialize(new { method = "VALUE-ADJUST", value = value }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: rate, ValueDelta: value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: rate, ValueDelta: value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>Queue-aware version of <see cref="ApplyValueAdjustment"/>: the value is spread over the
@@ -332,7 +332,7 @@ public sealed class CostingEngine
         // During replay, TryReadLayerValueAdjust recognises this marker and reapplies the same
         // value to the rebuilt queue at this row's point in the order.
         var json = JsonSerializer.Serialize(new { method = "LAYER-VALUE-ADJUST", value = value, adjusted = adjustments }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: rate, ValueDelta: value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: 0m, Rate: rate, ValueDelta: value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>
@@ -354,7 +354,7 @@ public sealed class CostingEngine
         // When the stock runs out, the average takes this issue's blended layer rate.
         b.Mavg = b.Qty > 0 ? MoneyMath.Round4(b.Value / b.Qty) : rate;
         var json = JsonSerializer.Serialize(new { method = method2, consumed = consumed }, Json);
-        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: json);
+        return new StockMove(QtyIn: 0m, QtyOut: qty, Rate: rate, ValueDelta: -value, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: json);
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ public sealed class CostingEngine
         // The move is recorded as QtyIn = −netQty. A reversed outward therefore shows positive
         // QtyIn, which replay restores from consumedByDoc. A reversed inward shows negative QtyIn,
         // which replay removes from the layers.
-        return new StockMove(QtyIn: -netQty, QtyOut: 0m, Rate: rate, ValueDelta: -netValue, Qty: b.Qty, Value: b.Value, Mavg: b.Mavg, CostLayerJson: null);
+        return new StockMove(QtyIn: -netQty, QtyOut: 0m, Rate: rate, ValueDelta: -netValue, BalanceQty: b.Qty, BalanceValue: b.Value, MavgAfter: b.Mavg, CostLayerJson: null);
     }
 
     /// <summary>One cost layer in the FIFO/LIFO queue: a quantity carried at its unit rate, with the

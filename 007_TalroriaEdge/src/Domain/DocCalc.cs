@@ -9,7 +9,8 @@ public sealed record CalcLine(
     Guid? RefLineId = null, string? Extra = null,
     IReadOnlyList<string>? SerialNos = null, bool TrackSerial = false,
     string? TaxKind = null,
-    Guid? RcmCategoryId = null);
+    Guid? RcmCategoryId = null,
+    decimal RcmVat = 0m);
 
 /// <summary>Genel hesap çıktısı.</summary>
 public sealed record DocCalc(

@@ -244,7 +244,7 @@ public static class DocDiscountMath
     /// The single invariant a DISCOUNT after tax must satisfy — non-negative and
     /// no more than the document's Grand total.
     /// </summary>
-    public static (string Type, string Message)? Refusal(decimal discountAfterTax, decimal grandTotal) =>
+    public static (string Code, string Message)? Refusal(decimal discountAfterTax, decimal grandTotal) =>
         discountAfterTax < 0
             ? ("DISCOUNT_AFTER_TAX_NEGATIVE", "The discount after tax cannot be negative.")
             : discountAfterTax > grandTotal

@@ -1,7 +1,7 @@
 /*
  * Describes one immutable journal line: account code, debit, credit, narration, optional party,
- * paired code and id for cost, job and project centres, and allocation and reopen lists of target
- * link amounts.
+ * paired code and id for cost, job and project centres, and allocation and reopen lists of document
+ * amounts.
  */
 namespace Talroria.Edge.Domain;
 
@@ -11,8 +11,8 @@ public sealed record JournalLine(
     decimal Credit,
     string Narration,
     Guid? PartyId = null,
-    IReadOnlyList<(Guid TargetEntryLinkId, decimal AmountMinor)>? Allocations = null,
+    IReadOnlyList<(Guid DocId, decimal Amount)>? Allocations = null,
     string? CostCenterCode = null, Guid? CostCenterId = null,
     string? JobCenterCode = null, Guid? JobCenterId = null,
     string? ProjectCenterCode = null, Guid? ProjectCenterId = null,
-    IReadOnlyList<(Guid TargetEntryLinkId, decimal AmountMinor)>? Reopens = null);
+    IReadOnlyList<(Guid DocId, decimal Amount)>? Reopens = null);

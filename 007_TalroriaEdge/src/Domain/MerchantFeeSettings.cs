@@ -30,11 +30,11 @@ public sealed record MerchantFeeSettings(
         VatPartialPct: null,
         RequireAcquirerTrn: true,
         Tolerance: new MerchantFeeTolerance(
-            Absolute: 0.05m,
-            Relative: 0.50m,
-            AcquirerVariance: 0m,
-            VarianceThreshold: 4,
-            RoundingGroupMaterial: 0.01m),
+            FeeAbs: 0.05m,
+            FeePct: 0.50m,
+            GrossAbs: 0m,
+            DateWindowDays: 4,
+            VatAbs: 0.01m),
         MonthEndAccrual: false,
         MaxSubsetCandidates: 25,
         Profiles: Array.Empty<MerchantFeeProfile>());

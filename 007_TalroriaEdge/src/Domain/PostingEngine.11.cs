@@ -62,8 +62,8 @@ public sealed partial class PostingEngine : IPostingEngine
             // Customer invoices are cleared by crediting the receivable, and supplier bills by
             // debiting the payable, in each case using the base amount the allocator returned.
             rows.Add(ar
-                ? new GlRow(primary.Id, primary.Code, 0m, a.BaseAmount, party, "Adjustment — settle invoice", DocId: a.DocId)
-                : new GlRow(primary.Id, primary.Code, a.BaseAmount, 0m, party, "Adjustment — settle bill", DocId: a.DocId));
+                ? new GlRow(primary.Id, primary.Code, 0m, a.BaseAmount, party, "Adjustment — settle invoice", AgainstDocId: a.DocId)
+                : new GlRow(primary.Id, primary.Code, a.BaseAmount, 0m, party, "Adjustment — settle bill", AgainstDocId: a.DocId));
             settled += a.BaseAmount;
         }
 
@@ -93,15 +93,15 @@ public sealed partial class PostingEngine : IPostingEngine
             var pickAmount = isAdvanceAccount ? await AdvancePickToNetAsync(conn, tx, doc, party, ctrl.Id, isDebitBalance: !ar, credit, ct) : credit.Amount;
             // The balance side is the reverse of the ledger's, because customer credits carry
             // credit balances and supplier credits carry debit balances.
-            var allocs = await AllocateManualAsync(conn, tx, doc, party, ctrl.Id, isDebitBalance: !ar,
+            var allocs = await AllocateManualAsync(conn, tx, doc, party, ctrl.Id, isReceipt: !ar,
                 new List<(Guid, decimal)> { (credit.DocId, pickAmount) }, ct);
             foreach (var a in allocs)
             {
                 // These rows mirror the settle rows: a customer adjustment debits the credit
                 // account, and a supplier adjustment credits it.
                 rows.Add(ar
-                    ? new GlRow(ctrl.Id, ctrl.Code, a.BaseAmount, 0m, party, "Adjustment — apply credit", DocId: a.DocId)
-                    : new GlRow(ctrl.Id, ctrl.Code, 0m, a.BaseAmount, party, "Adjustment — apply credit", DocId: a.DocId));
+                    ? new GlRow(ctrl.Id, ctrl.Code, a.BaseAmount, 0m, party, "Adjustment — apply credit", AgainstDocId: a.DocId)
+                    : new GlRow(ctrl.Id, ctrl.Code, 0m, a.BaseAmount, party, "Adjustment — apply credit", AgainstDocId: a.DocId));
                 applied += a.BaseAmount;
 
                 // VAT was recognised on the whole advance. Reverse the slice

@@ -11,7 +11,6 @@
 using System.Globalization;
 using Dapper;
 using Npgsql;
-using Service.Infrastructure;
 using System.Data;
 using System.Text.Json;
 using Talroria.Contracts;
@@ -35,7 +34,7 @@ public sealed partial class PostingEngine : IPostingEngine
         var apps = new List<AdvanceApplicationLeg>();
         // A null kind reads the generic "advanceApplications" key; a kind names its own key.
         var picks = ParseVoucherAllocations(doc.Extra, kind?.ExtraKey ?? "advanceApplications")
-            .Select(p => (p.Id, Amount: MoneyMath.Round(p.Amount, doc.DocDecimals))).ToList();
+            .Select(p => (p.DocId, Amount: MoneyMath.Round(p.Amount, doc.DocDecimals))).ToList();
         var reversals = new List<VatRow>();  // this doc's own VAT contribution, reversed where paid
         // With no picks, nothing is queried and the document needs no party.
         if (picks.Count == 0) return (apps, reversals);
@@ -44,7 +43,7 @@ public sealed partial class PostingEngine : IPostingEngine
             ?? throw new TalroriaPostingException("NO_PARTY", $"{doc.DocType} needs a party before an advance can be applied to it.");
 
         // Same advance twice would double-count the app lookup; refuse it outright.
-        var dup = picks.GroupBy(p => p.Id).FirstOrDefault(g => g.Count() > 1);
+        var dup = picks.GroupBy(p => p.DocId).FirstOrDefault(g => g.Count() > 1);
         // Two picks of one advance, such as {A, 100} and {A, 50}, fail here instead of being
         // summed.
         if (dup is not null)
@@ -84,7 +83,7 @@ WHERE d.id = ANY(@Ids) AND d.company_id = @CompanyId AND d.party_id = @PartyId
   AND (NOT @SameJob OR d.garage_job_id = @JobId::uuid)",
             new
             {
-                Ids = picks.Select(p => p.Id).ToArray(),
+                Ids = picks.Select(p => p.DocId).ToArray(),
                 doc.CompanyId, PartyId = party, AccountId = control.Id,
                 AdvanceType = advanceType,
                 // An applied kind on an invoice pins the advance to the SAME JOB the

@@ -194,7 +194,7 @@ ORDER BY posted_at DESC, row_version DESC LIMIT 1", new { CompanyId = companyId,
             "SELECT standard_cost FROM item WHERE id = @Id", new { Id = itemId }, transaction: tx, cancellationToken: ct));
         // A missing, zero or negative standard cost yields zero with a null type, so callers can
         // tell that no fallback was found.
-        return std is > 0m ? (Core.MoneyMath.Round4(std.Value), "STANDARD") : (0m, null);
+        return std is > 0m ? (MoneyMath.Round4(std.Value), "STANDARD") : (0m, null);
     }
 
     private async Task<StockMove> ApplyValueAdjustAsync(
@@ -256,12 +256,12 @@ WHERE doc_id = @Origin AND item_id = @ItemId AND NOT is_deleted", new { Origin =
         // COALESCE turns an origin line with no live ledger rows into zero quantity and value,
         // which the next step treats as no price.
         var (qty, value) = await conn.QuerySingleOrDefaultAsync<(decimal Qty, decimal Value)>(new CommandDefinition(
-            @"SELECT COALESCE(SUM(qty_in - qty_out), 0) AS Qty, COALESCE(SUM(value_delta), 0) AS Value
+            @"SELECT COALESCE(SUM(qty_out - qty_in), 0) AS Qty, COALESCE(-SUM(value_delta), 0) AS Value
 FROM stock_ledger WHERE doc_line_id = @Line AND NOT is_deleted", new { Line = origin }, transaction: tx, cancellationToken: ct));
-        // Applies the origin's net value per unit to the returned quantity. For example, 4 units
-        // worth 100 with 2 returned give 100 / 4 * 2 = 50.00. A net quantity of zero or less
-        // yields null.
-        return qty <= 0m ? null : Core.MoneyMath.Round4(value / qty * line.BaseQty);
+        // Applies the value the origin sale took out per unit to the returned quantity. For
+        // example, 4 units issued at 100 with 2 returned give 100 / 4 * 2 = 50.00. An origin that
+        // issued nothing yields null.
+        return qty <= 0m ? null : MoneyMath.Round4(value / qty * line.BaseQty);
     }
 
     /// <summary>Footer gates: DN/GRN honour the <c>noStock</c> flag; <c>updateStock=false</c> on an

@@ -12,11 +12,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Dapper;
 using Npgsql;
-using Talroria.Contracts.Value;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Domain.Payments;
-using Talroria.Edge.Domain.Stock;
-using Talroria.Edge.Platform;
 
 namespace Talroria.Edge.Domain;
 

@@ -11,8 +11,6 @@
 using System.Data;
 using System.Text.Json.Nodes;
 using Dapper;
-using Talroria.Edge.Inventory;
-using Talroria.Edge.Ledger;
 using Npgsql;
 
 namespace Talroria.Edge.Domain;

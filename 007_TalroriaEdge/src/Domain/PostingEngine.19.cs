@@ -77,23 +77,23 @@ public sealed partial class PostingEngine : IPostingEngine
     /// </summary>
     public const decimal DefaultSettlementRoundingThreshold = 0.01m;
 
-    private static string? ReadMetaString(string p, ref ddt state)
+    private static string? AbOptString(JsonElement a, string p)
     {
         // Only a non-blank JSON string counts, and it is returned trimmed: "  ab " gives "ab",
         // while a number or "   " gives null.
-        return state.a.TryGetProperty(p, out var element)
+        return a.TryGetProperty(p, out var element)
             && element.ValueKind == JsonValueKind.String
             && !string.IsNullOrWhiteSpace(element.GetString())
             ? element.GetString()!.Trim()
             : null;
     }
 
-    private static decimal? ReadMetaDecimal(string p, ref ddt state)
+    private static decimal? AbOptDec(JsonElement a, string p)
     {
         // Takes a JSON number or an invariant-culture numeric string, so 12.5 and "1,234.50" both
         // give a value and "12,5" gives null; GetDecimal throws FormatException for a number
         // outside decimal's range.
-        if (state.a.TryGetProperty(p, out var element) && element.ValueKind == JsonValueKind.Number)
+        if (a.TryGetProperty(p, out var element) && element.ValueKind == JsonValueKind.Number)
             return element.GetDecimal();
         // When the property is missing, element is default with ValueKind Undefined, so this also
         // yields null.
@@ -101,47 +101,47 @@ public sealed partial class PostingEngine : IPostingEngine
             && decimal.TryParse(element.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : null;
     }
 
-    private static int? ReadMetaInt(string p, ref ddt state)
+    private static int? AbOptInt(JsonElement a, string p)
     {
         // The explicit cast truncates toward zero, so 12.9 gives 12 and -3.7 gives -3; a value
         // beyond int's range throws OverflowException.
-        return ReadMetaDecimal(p, ref state) is { } value ? (int)value : null;
+        return AbOptDec(a, p) is { } value ? (int)value : null;
     }
 
     // Invalid uuid string → null.
-    private static Guid? ReadMetaGuid(string p, ref ddt state)
+    private static Guid? AbOptGuid(JsonElement a, string p)
     {
         // Reading through ReadMetaString trims surrounding spaces before the text is parsed.
-        var text = ReadMetaString(p, ref state);
+        var text = AbOptString(a, p);
         return text is not null && Guid.TryParse(text, out var value) ? value : null;
     }
 
-    private static DateOnly? ReadMetaDate(string p, ref ddt state)
+    private static DateOnly? AbOptDate(JsonElement a, string p)
     {
-        var text = ReadMetaString(p, ref state);
+        var text = AbOptString(a, p);
         // The date is parsed with the invariant culture, not the server's culture, so the same
         // text gives the same date on every host.
         return text is not null && DateOnly.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : null;
     }
 
-    private static string? ReadLineString(string n, ref dev state)
+    private static string? ReadLineString(JsonElement c, string n)
     {
         // Unlike the meta readers, this returns the line string untrimmed and does not reject
         // blank text.
-        return state.c.TryGetProperty(n, out var element) && element.ValueKind == JsonValueKind.String
+        return c.TryGetProperty(n, out var element) && element.ValueKind == JsonValueKind.String
             ? element.GetString() : null;
     }
 
-    private static Guid? ReadLineGuid(string n, ref dev state)
+    private static Guid? ReadLineGuid(JsonElement c, string n)
     {
         // Guid.TryParse returns false on null, so a missing or non-string property also gives
         // null.
-        return Guid.TryParse(ReadLineString(n, ref state), out var value) ? value : null;
+        return Guid.TryParse(ReadLineString(c, n), out var value) ? value : null;
     }
 
-    private static decimal? ReadLineDecimal(string n, ref dev state)
+    private static decimal? ReadLineDecimal(JsonElement c, string n)
     {
-        if (!state.c.TryGetProperty(n, out var element))
+        if (!c.TryGetProperty(n, out var element))
         {
             return null;
         }
@@ -154,11 +154,11 @@ public sealed partial class PostingEngine : IPostingEngine
             && decimal.TryParse(element.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : null;
     }
 
-    private static string ReadCode(string name, string fallback, ref dez state)
+    private static string ReadCode(JsonElement pc, string name, string fallback)
     {
         // A missing, non-string or blank value returns the fallback exactly as passed, without
         // upper-casing; a present code is trimmed and upper-cased, so " usd" gives "USD".
-        if (!state.pc.TryGetProperty(name, out var element) || element.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(element.GetString()))
+        if (!pc.TryGetProperty(name, out var element) || element.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(element.GetString()))
         {
             return fallback;
         }
@@ -168,13 +168,13 @@ public sealed partial class PostingEngine : IPostingEngine
 
     // The change in a rounded share of `whole`: the shares at `after` and at
     // `before` are each rounded on their own, then subtracted.
-    private static decimal ShareDelta(decimal whole, ref deb state)
+    private static decimal ShareDelta(decimal whole, decimal before, decimal after, decimal postedNet, DocHeader doc)
     {
         // Each share is rounded before the subtraction. For example, with whole 100, before 1,
         // after 2, postedNet 3 and 2 decimals, the result is 66.67 - 33.33 = 33.34, not the
         // unrounded 33.33. A postedNet of zero throws DivideByZeroException.
-        return MoneyMath.Round(whole * state.after / state.postedNet, state.doc.BaseDecimals)
-             - MoneyMath.Round(whole * state.before / state.postedNet, state.doc.BaseDecimals);
+        return MoneyMath.Round(whole * after / postedNet, doc.BaseDecimals)
+             - MoneyMath.Round(whole * before / postedNet, doc.BaseDecimals);
     }
 
     /// <summary>One movement of a fixed asset: the event, its period and the amounts it books.</summary>

@@ -5,7 +5,6 @@
 using System.Text.Json;
 using Dapper;
 using Npgsql;
-using static Talroria.Edge.Domain.Posting.DescriptionTemplates;
 
 namespace Talroria.Edge.Domain;
 

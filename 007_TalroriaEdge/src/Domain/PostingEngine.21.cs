@@ -95,10 +95,22 @@ public sealed partial class PostingEngine : IPostingEngine
         public decimal OpenProv { get; set; }
         public decimal ProvRate { get; set; }
         public decimal LineBaseQty { get; set; }
+        /// <summary>The sale's calendar day.</summary>
+        public DateOnly SaleDate => DateOnly.FromDateTime(SaleDocDate);
+        /// <summary>The sale's branch; an unbranched sale reads as Guid.Empty.</summary>
+        public Guid BranchId => SaleBranchId ?? Guid.Empty;
+        /// <summary>The receipt layer a layer-costed slice is carried on; null when it is not tied to one.</summary>
+        public Guid? CarryingBasis { get; set; }
     }
 
     private sealed record ReceiptLineState(Guid LineId, Guid DocId, string DocNo, DateTime DocDate, Guid ItemId, Guid WarehouseId, string Method,
-        decimal Qty, decimal Value, decimal SettledQty, decimal SettledValue, IReadOnlyList<string>? Serials = null);
+        decimal Qty, decimal Value, decimal SettledQty, decimal SettledValue, IReadOnlyList<string>? Serials = null)
+    {
+        public IReadOnlyList<string> SerialNos => Serials ?? Array.Empty<string>();
+        public bool HasSerial(string serialNo) => SerialNos.Contains(serialNo, StringComparer.Ordinal);
+        /// <summary>The receipt's calendar day.</summary>
+        public DateOnly Date => DateOnly.FromDateTime(DocDate);
+    }
 
     private sealed record SettleChunk(OpenSlice Slice, ReceiptLineState Line, decimal Qty, decimal ProvValue, decimal ActualValue)
     {

@@ -10,26 +10,11 @@ using System.Text.Json;
 using Npgsql;
 using NpgsqlTypes;
 using Talroria.Contracts;
-using Talroria.Edge.Infrastructure;
 
 namespace Talroria.Edge.Domain;
 
 public sealed partial class PostingEngine : IPostingEngine
 {
-    private sealed record SettleChunk(OpenSlice Slice, ReceiptLineState Line, decimal Qty,
-        decimal ProvValue, decimal ActualValue)
-    {
-        /// <summary>
-        /// Positive when actual exceeds provisional; for example, Prov 100 and Actual 120 give 20.
-        /// </summary>
-        public decimal Delta => ActualValue - ProvValue;
-        /// <summary>
-        /// A zero Qty yields rate 0 rather than throwing on division; for example, 120 over 4 gives
-        /// 30.
-        /// </summary>
-        public decimal ActualRate => Qty == 0 ? 0 : ActualValue / Qty;
-    }
-
     private sealed record ReceiptCandidate(CalcLine Line, Guid ItemId, Guid WarehouseId, string Method, StockMove Move);
 
     /// <summary>
@@ -74,5 +59,5 @@ public sealed partial class PostingEngine : IPostingEngine
 
     private sealed record CtuContribution(Guid CtuId, string CtuNo, DateTime CtuDate, DateTime At, decimal Qty);
 
-    private sealed record AdjustPick(Guid DocId, decimal Amount, string AccountType);
+    private sealed partial record AdjustPick(Guid DocId, decimal Amount, string AccountType);
 }

@@ -134,6 +134,4 @@ public sealed partial class PostingEngine : IPostingEngine
     /// single Box plus a Direction.
     /// </summary>
     private sealed record AdvanceTaxSplit(Guid TaxCodeId, decimal Taxable, decimal Vat, short? BoxSale, short? BoxPurchase);
-
-    private sealed partial record InvoiceAllocation(Guid DocId, decimal AmountDoc, decimal BaseAmount);
 }

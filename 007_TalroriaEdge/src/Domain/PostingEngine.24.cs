@@ -11,7 +11,6 @@ using Npgsql;
 using System;
 using Dapper;
 using Talroria.Contracts;
-using Talroria.Edge.Infrastructure;
 
 namespace Talroria.Edge.Domain;
 

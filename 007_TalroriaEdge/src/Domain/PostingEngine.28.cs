@@ -122,7 +122,9 @@ public sealed partial class PostingEngine : IPostingEngine
             gross += ne; vat += va;
             built.Add(new CalcLine(l.LineId, l.LineNo, l.ItemId, l.ItemType, l.CostMethod, l.WarehouseId, l.RackId,
                 l.Qty, l.Qty * l.Factor, ne, va, li, l.TaxCodeId, l.BoxSale, l.BoxPurchase, l.RefLineId, l.Extra,
-                l.SerialNos, l.TrackSerial, l.TaxKind, l.RcmCategoryId));
+                l.SerialNos, l.TrackSerial, l.TaxKind, l.RcmCategoryId,
+                // A reverse-charge line carries no VAT of its own; the tax it self-assesses rides beside it.
+                string.Equals(l.TaxKind, "RCM", StringComparison.OrdinalIgnoreCase) ? MoneyMath.Round(ne * (l.TaxRate ?? 0m) / 100m, decimals) : 0m));
         }
 
         // 3 rounding. A recompute seeds cNetAmt from the stored DOCUMENT_DISCOUNT_RECOMPUTED marker (spec §4.1),
@@ -159,8 +161,9 @@ public sealed partial class PostingEngine : IPostingEngine
 
     // ---- reversal + re-post (the heart of amend, spec §5.6) ---------------
     private async Task InsertReversalsAsync(NpgsqlConnection conn, NpgsqlTransaction tx, DocHeader doc, Guid userId,
-        DateTime ts, Dictionary<Guid, CostingEngine.ItemBalance> balances, CancellationToken ct)
+        DateTime ts, Dictionary<Guid, CostingEngine.ItemBalance> balances, CancellationToken ct, bool isAmendment = false)
     {
+        // isAmendment marks the reversal half of an amend (or a CTU undone by one); the rows written are the same.
         // SP_DeleteData for a stock move: negate each ledger row (spec §5.7).
         var stockRows = await conn.QueryAsync<(Guid ItemId, Guid WarehouseId, decimal NetQty, decimal NetValue)>(new CommandDefinition(
             "SELECT item_id AS ItemId, warehouse_id AS WarehouseId,\r\n       SUM(qty_in - qty_out) AS NetQty, SUM(value_delta) AS NetValue\r\nFROM stock_ledger WHERE doc_id = @DocId AND NOT is_deleted\r\nGROUP BY item_id, warehouse_id\r\nHAVING SUM(qty_in - qty_out) <> 0 OR SUM(value_delta) <> 0",

@@ -10,7 +10,6 @@
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Contracts.Dtos;
 
 namespace Talroria.Edge.Domain;
 
@@ -67,8 +66,9 @@ public sealed partial class PostingEngine
                 var receipts = await LoadReceiptCapacityAsync(conn, tx, companyId, itemGroup.Key, scope.Key, upTo, ct);
                 // For example, a line with 10 remaining and 4 already planned by an earlier group
                 // offers 6. A line with 10 already planned drops out.
-                receipts = receipts.Select(r => r with { RemainingQty = r.RemainingQty - (planned.TryGetValue(r.LineId, out var p) ? p.Qty : 0m) })
-                                   .Where(r => r.RemainingQty > 0m).ToList();
+                receipts = receipts.Select(r => planned.TryGetValue(r.LineId, out var p)
+                                       ? r with { SettledQty = r.SettledQty + p.Qty, SettledValue = r.SettledValue + p.Value } : r)
+                                   .Where(r => r.Qty - r.SettledQty > 0m).ToList();
                 // When a scope has no capacity left, its slices stay open and get no chunks.
                 if (receipts.Count == 0) continue;
                 // Marks where this scope's chunks begin, so only they are added to the planned
@@ -101,12 +101,13 @@ public sealed partial class PostingEngine
         }
 
         var proposals = plan.Select(ch => new SettleProposal(
-            ch.Open.OpenId, ch.Open.DocId, ch.Open.DocNo, ch.Open.ItemCode, ch.Open.ItemName,
-            ch.Line.DocNo, ch.Line.LineDate, ch.Qty, ch.UnitImpact, ch.ActualValue)).ToList();
+            ch.Slice.SaleDocId, ch.Slice.SaleDocNo, ch.Slice.SaleDocLineId, ch.Slice.ItemId,
+            ch.Line.DocId, ch.Line.DocNo, ch.Line.LineId, ch.Qty, ch.Slice.ProvRate, ch.ProvValue,
+            ch.ActualRate, ch.ActualValue, ch.Delta)).ToList();
 
         // A dry run or an empty plan returns the same summary shape without writing anything.
         if (dryRun || plan.Count == 0)
-            return new SettleSummary(plan.GroupBy(ch => (ch.Open.ItemId, ch.Line.LineId)).Count(), plan.Count,
+            return new SettleSummary(plan.GroupBy(ch => (ch.Slice.ItemId, ch.Line.LineId)).Count(), plan.Count,
                                      plan.Sum(ch => ch.ActualValue), proposals);
 
         // The balance and layer caches are fresh for each run and are shared by every chunk of the
@@ -117,7 +118,7 @@ public sealed partial class PostingEngine
         await ExecuteSettlementPlanAsync(conn, tx, companyId, baseCurrency, plan, itemStates, layerCache, userId, ts, ct);
         // Reports the distinct item/receipt-line pairs, the chunk count and the total actual
         // value.
-        return new SettleSummary(plan.GroupBy(ch => (ch.Open.ItemId, ch.Line.LineId)).Count(), plan.Count,
+        return new SettleSummary(plan.GroupBy(ch => (ch.Slice.ItemId, ch.Line.LineId)).Count(), plan.Count,
                                  plan.Sum(ch => ch.ActualValue), proposals);
     }
     /// <summary>OPEN true-up rows for the uncovered part of a provisional sale line: one row

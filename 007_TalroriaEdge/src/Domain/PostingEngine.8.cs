@@ -99,8 +99,8 @@ VALUES (@DocId, @LineNo, @ItemId, 0, 1, 0, @Share, @Wh, @SaleLineId, @Extra::jso
                 // Entry numbers restart at 1 for each CTU document.
                 var entryNo = 1;
                 foreach (var ap in rows)
-                    await InsertGlRowAsync(conn, tx, ctu, entryNo++, ap.AccountId, ap.Debit, ap.Credit,
-                        particulars: "Landed cost true-up " + ctuNo + ": " + first.SaleNo + " / " + doc.DocNo, ts: ts, userId: userId, ct: ct);
+                    await InsertGlRowAsync(conn, tx, ctu, entryNo++, ap.AccountId, ap.Debit, ap.Credit, null,
+                        "Landed cost true-up " + ctuNo + ": " + first.SaleNo + " / " + doc.DocNo, null, false, ts, userId, ct);
                 // Costs are refreshed only after the journal rows exist, once per sale line with
                 // that line's own share.
                 foreach (var (x, share) in grp)

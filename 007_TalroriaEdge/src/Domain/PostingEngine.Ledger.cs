@@ -168,18 +168,18 @@ public sealed partial class PostingEngine
     }
 
     /// <summary>
-    /// Maps a document type to the licensed feature it needs. For example, "GRN" maps to Purchasing
-    /// and "JC" to Job. Any type not listed, such as "JV" or "RV", falls to Finance.
+    /// Maps a document type to the licensed feature it needs. For example, "GRN" maps to Purchase
+    /// and "JC" to Garage. Any type not listed, such as "JV" or "RV", falls to Accounting.
     /// </summary>
     private static Feature FeatureFor(string docType) => docType switch
     {
         "SQ" or "SO" or "DN" or "SI" or "SR" or "PFI" or "STI" => Feature.Sales,
         "POS" => Feature.Pos,
-        "PO" or "PI" or "PR" or "AP" or "GRN" or "LCV" => Feature.Purchasing,
+        "PO" or "PI" or "PR" or "AP" or "GRN" or "LCV" => Feature.Purchase,
         "STN" or "ADJ" or "OST" or "IMR" or "WRJ" or "MFG" or "REPACK" => Feature.Inventory,
         // Job cards and their additional work vouchers.
-        "JC" or "AWV" => Feature.Job,
-        _ => Feature.Finance,
+        "JC" or "AWV" => Feature.Garage,
+        _ => Feature.Accounting,
     };
 
     /// <summary>Refuses to cancel a document while posted documents still build on it.</summary>
@@ -409,7 +409,7 @@ public sealed partial class PostingEngine
         {
             // On a cancel, none of the garage rules run; whether the Job feature is licensed is
             // passed on so the guards can adjust.
-            await Garage.GarageInsuranceGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Job), ct);
+            await Garage.GarageInsuranceGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Garage), ct);
         }
 
         // The line's tax overrides are re-checked here; the server is the trust boundary.
@@ -417,7 +417,7 @@ public sealed partial class PostingEngine
         {
             // DocType is tested with a pattern combinator, so this reads as "not a cancel, and
             // type SI or PFI".
-            await Garage.GarageLineGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Job), ct);
+            await Garage.GarageLineGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Garage), ct);
         }
 
         // A stage tax invoice is checked against the service order's stage billing.
@@ -440,7 +440,7 @@ public sealed partial class PostingEngine
         // Garage stock rules.
         if (op != PostingOp.Cancel && doc.DocType is "SI" or "ADJ")
         {
-            await Garage.GarageStockGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Job), ct);
+            await Garage.GarageStockGuard.ValidateAsync(conn, tx, doc, _ent.Has(Feature.Garage), ct);
         }
 
         // A structured discount on a voucher must parse; a malformed one is refused before anything is booked.

@@ -262,7 +262,7 @@ RETURNING id",
 			}
 			else
 			{
-				gl = _gl.Build("CTU", accounts, new GlContext(SalesLines: Array.Empty<PaymentLeg>(), CogsDelta: delta));
+				gl = _gl.Build("CTU", accounts, new GlContext(null, 0m, 0m, 0m, 0m, Array.Empty<PaymentLeg>(), delta, 0m, 0m));
 			}
 			// An unbalanced journal throws before any journal row of this CTU is written.
 			if (gl.Sum(static r => r.Debit) != gl.Sum(static r => r.Credit))

@@ -159,7 +159,7 @@ public sealed partial class PostingEngine : IPostingEngine
             doc.BaseDecimals, ct);
 
         // A gap and a repost are REFUSALS, not skips - silent skipping would strand months.
-        var blocked = plan.FirstOrDefault(r => r.Outcome is DepOutcome.Gap or DepOutcome.Repost);
+        var blocked = plan.FirstOrDefault(r => r.Outcome is DepOutcome.Gap or DepOutcome.OutOfOrder);
         // One blocked row aborts the whole run, even when every other row would charge.
         if (blocked is not null)
             throw new TalroriaPostingException(

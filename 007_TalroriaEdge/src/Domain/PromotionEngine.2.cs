@@ -38,8 +38,8 @@ public static class PromotionEngine
             foreach (var r in active)
             {
                 if (!ScopeMatches(r, line, ctx)) continue;
-                var pct = PercentFor(r, line, lines);
-                if (pct > 0) candidates.Add((r, Math.Min(pct, 100m)));
+                var linePct = PercentFor(r, line, lines);
+                if (linePct > 0) candidates.Add((r, Math.Min(linePct, 100m)));
             }
             if (candidates.Count == 0) continue;
             // Combinable rates are summed; the best non-combinable one wins if it is at least as large.

@@ -2,7 +2,6 @@ namespace Talroria.Edge.Domain;
 
 using System;
 using System.Collections.Generic;
-using Talroria.Edge.Models;
 
 /// <summary>
 /// Input line for promotion evaluation; Index ties it to its PromoLineResult, and the codes are

@@ -1,7 +1,6 @@
 namespace Talroria.Edge.Domain;
 
 using System.Globalization;
-using Talroria.Reporting;
 
 // The Summary assessment sentences.
 public static class SalesText

@@ -1,12 +1,5 @@
 namespace Talroria.Edge.Domain;
 
-/// <summary>Which number a scale barcode encodes.</summary>
-public enum ScaleBarcodeKind { Weight, Price }
-
-/// <summary>A parsed scale barcode: the item's out-code and the weight (kg) or price
-/// printed on the label.</summary>
-public sealed record ScaleBarcodeScan(string OutCode, decimal Value, ScaleBarcodeKind Kind);
-
 public static class ScaleBarcode
 {
     /// <summary>The 13th (check) digit of an EAN-13 code, given its first 12 digits.</summary>

@@ -11,6 +11,8 @@ public enum EvaluationStateKind
     ClockSuspect,
     Expired,
     NoLicence,
+    /// <summary>LicenceStatus's name for a running trial.</summary>
+    Evaluation = Running,
 }
 
 public enum EvaluationPhase
@@ -18,4 +20,8 @@ public enum EvaluationPhase
     Running,
     Expired,
     NotEligible,
+    /// <summary>EvaluationTrial's names: the trial has run out, or a paid licence (or its history) keeps the
+    /// trial from applying.</summary>
+    Ended = Expired,
+    PaidLicenceKeeps = NotEligible,
 }

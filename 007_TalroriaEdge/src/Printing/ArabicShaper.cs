@@ -119,6 +119,15 @@ public static class ArabicShaper
     };
 
     /// <summary>
+    /// The visual-order runs of <paramref name="text"/> (from <see cref="BidiText.VisualRuns"/>, already
+    /// shaped and reversed where Arabic), each flagged when it is to be drawn with the Arabic face.
+    /// </summary>
+    public static List<(string Text, bool Arabic)> VisualRuns(string text, bool rtl, bool autoDirection = true) =>
+        BidiText.VisualRuns(text, rtl, autoDirection)
+            .Select(r => (r.Text, r.Kind != BidiText.Kind.Latin))
+            .ToList();
+
+    /// <summary>
     /// Reorders logical-order text into visual order with contextual forms
     /// applied. Latin and digits are not shaped.
     /// </summary>

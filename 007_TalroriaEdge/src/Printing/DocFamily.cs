@@ -10,4 +10,8 @@ public enum DocFamily
     Voucher,
     Journal,
     StockMove,
+    // Appended (the callers name them): tax documents, report prints and plain transaction slips.
+    Tax,
+    Report,
+    Transaction,
 }

@@ -21,6 +21,9 @@ public enum PrintLayout
     Strip,
     Stacked,
     Selmetix,
+    // Appended (the job sheet and gate pass name them): the offset letterhead and the site banner.
+    Offset,
+    Site,
 }
 
 public enum PrintFill

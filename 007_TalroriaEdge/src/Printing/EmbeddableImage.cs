@@ -16,7 +16,15 @@ public sealed record EmbeddableImage(
     string ColorSpace,
     int BitsPerComponent,
     string Filter,
-    byte[] Stream);
+    byte[] Stream)
+{
+    /// <summary>A PDF page drawn as a form XObject instead of a raster (letterhead backgrounds).</summary>
+    public PdfForm? Form { get; init; }
+
+    /// <summary>Wraps a loaded PDF page so the canvas draws it as a form at its own point size.</summary>
+    public static EmbeddableImage FromPdf(PdfForm form) =>
+        new(Math.Max(1, (int)Math.Round(form.WidthPt)), Math.Max(1, (int)Math.Round(form.HeightPt)), "/DeviceRGB", 8, "", Array.Empty<byte>()) { Form = form };
+}
 
 public static class ImageEmbed
 {

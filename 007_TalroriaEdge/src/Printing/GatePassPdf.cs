@@ -511,9 +511,9 @@ public static class GatePassPdf
         if (!string.IsNullOrWhiteSpace(d.CompanyNameAr))
             p.Fit(left + Top, y + 6, w - 20, d.CompanyNameAr, 11, 8, align: "center", rtl: true);
         if (!string.IsNullOrWhiteSpace(addr))
-            p.Fit(left + 6, y + 10.8, w - 12, addr, 7, 5.5, "center", color: Mute);
+            p.Fit(left + 6, y + 10.8, w - 12, addr, 7, 5.5, false, "center", color: Mute);
         if (meta.Length > 0)
-            p.Fit(left + 6, y + 14, w - 12, meta, 7, 5.5, "center", color: Mute);
+            p.Fit(left + 6, y + 14, w - 12, meta, 7, 5.5, false, "center", color: Mute);
         // The pill is centred horizontally at y + 30, below the titles, which start after the
         // hairline at y + 17.4.
         double pillX = left + (w - 40) / 2;
@@ -1077,14 +1077,14 @@ public static class GatePassPdf
             // Shrinks in 0.25pt steps until the trimmed text fits or the minimum is reached.
             // Example: 13pt text in too narrow a box steps through 12.75, 12.5 and so on toward
             // the minimum.
-            while (fs > minFs && c.TextWidthPt(t, fs, rtl, bold, measured: true) > wMm)
+            while (fs > minFs && c.TextWidthPt(t, fs, rtl, bold) > wMm)
                 fs = Math.Max(minFs, fs - 0.25);       // tighten in small steps
-            if (c.TextWidthPt(t, fs, rtl, bold, measured: true) > wMm)
+            if (c.TextWidthPt(t, fs, rtl, bold) > wMm)
             {
                 // If the text is still too wide, characters are dropped from the end until the
                 // text plus "…" fits. The loop stops at one character.
                 int len = t.Length;
-                while (len > 1 && c.TextWidthPt(t[..len].TrimEnd() + "…", fs, rtl, bold, measured: true) > wMm)
+                while (len > 1 && c.TextWidthPt(t[..len].TrimEnd() + "…", fs, rtl, bold) > wMm)
                 {
                     len--;
                     if (len > 0 && char.IsHighSurrogate(t[len - 1])) len--;  // never split a surrogate pair
@@ -1112,7 +1112,7 @@ public static class GatePassPdf
                     // wide. A single word wider than the box gets a line of its own and is not
                     // broken. Width is measured as regular left-to-right text, whatever style the
                     // caller draws with.
-                    if (line.Length > 0 && c.TextWidthPt(trial, fs, measured: true) > maxPt)
+                    if (line.Length > 0 && c.TextWidthPt(trial, fs) > maxPt)
                     { lines.Add(line); line = word; }
                     else line = trial;
                 }

@@ -113,7 +113,7 @@ public static class SimplePdf
             var raw = lines[i] ?? "";
             // Direction is decided once per logical line on the cleaned text, and every wrapped
             // piece of that line inherits both the direction and the size.
-            var rtl = BidiText.IsRtlParagraph(BidiText.Clean(raw));
+            var rtl = BidiText.IsRtlParagraph(BidiText.Clean(raw), false);
             foreach (var piece in Wrap(raw, size, rtl, arabic))
                 items.Add((piece, size, rtl));
         }

@@ -223,9 +223,9 @@ public static partial class TemplatePdf
         && LayerVisible(layout, "background", data, NewCtx()))
         PageFurniture.DrawBackground(canvas, page.WidthPt, page.HeightPt, bgSettings, bgImg);
       if (hdrImg != null && stat.HasHeader && (pageIndex == 0 || hdrAllPages))
-        PageFurniture.DrawStationeryImage(canvas, hdrImg, page.WidthPt, page.HeightPt, hdrMm, top: true);
+        PageFurniture.DrawStationeryImage(canvas, hdrImg, page.WidthPt, page.HeightPt, hdrMm, atTop: true);
       if (ftrImg != null && stat.HasFooter)
-        PageFurniture.DrawStationeryImage(canvas, ftrImg, page.WidthPt, page.HeightPt, ftrMm, top: false);
+        PageFurniture.DrawStationeryImage(canvas, ftrImg, page.WidthPt, page.HeightPt, ftrMm, atTop: false);
       if (wmPages != null && PageFurniture.AppliesTo(wmPages, pageIndex)
         && LayerVisible(layout, "watermark", data, NewCtx()))
         PageFurniture.DrawWatermark(canvas, layout, page.WidthPt, page.HeightPt, data);

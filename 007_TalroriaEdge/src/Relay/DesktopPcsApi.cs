@@ -36,7 +36,7 @@ public static class DesktopPcsApi
         // The platform's JSON body is passed back unchanged, and the platform's error result is
         // returned when there is one.
         var (body, error) = await RemoteLinksApi.CallPlatformAsync(
-            configuration, entitlements, http, HttpMethod.Get, "/v1/desktop/pcs", body: null, ct);
+            configuration, entitlements, http, HttpMethod.Get, "/v1/desktop/pcs", jsonBody: null, ct);
         return error ?? Results.Content(body, "application/json");
     }
 
@@ -74,7 +74,7 @@ public static class DesktopPcsApi
         // The id is escaped so a slash or query character in it cannot change the platform path.
         var path = "/v1/desktop/pcs/" + Uri.EscapeDataString(id);
         var (_, error) = await RemoteLinksApi.CallPlatformAsync(
-            configuration, entitlements, http, HttpMethod.Delete, path, body: null, ct);
+            configuration, entitlements, http, HttpMethod.Delete, path, jsonBody: null, ct);
 
         // A successful revoke replies with a fixed ok object, not the platform's response body.
         return error ?? Results.Ok(new { ok = true });

@@ -17,13 +17,3 @@ internal sealed record RelayIncomingMessage(
 internal sealed record RelayPeer(
     [property: JsonPropertyName("deviceId")] string DeviceId,
     [property: JsonPropertyName("audience")] string Audience);
-
-/// <summary>
-/// Frame sent through the relay to one device, optionally narrowed to an audience.
-/// </summary>
-internal sealed record RelayOutgoingEnvelope(
-    [property: JsonPropertyName("messageId")] string MessageId,
-    [property: JsonPropertyName("kind")] string Kind,
-    [property: JsonPropertyName("toDeviceId")] string ToDeviceId,
-    [property: JsonPropertyName("toAudience")] string? ToAudience,
-    [property: JsonPropertyName("payload")] JsonElement Payload);

@@ -59,6 +59,33 @@ public sealed class AuditWriter : IAuditWriter
         }
     }
 
+    public async Task WriteForUserAsync(string @event, Guid? userId, object? data, CancellationToken ct = default)
+    {
+        try
+        {
+            // The named user is the subject; the company is the request's when it resolves, else the
+            // user's own company, else none.
+            var (companyId, _) = await AttributionAsync(ct);
+            await using var conn = await _db.OpenConnectionAsync(CancellationToken.None);
+            companyId ??= userId is { } uid
+                ? await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
+                    "SELECT company_id FROM user_role WHERE user_id = @U AND NOT is_deleted LIMIT 1",
+                    new { U = uid }, cancellationToken: CancellationToken.None))
+                : null;
+            await conn.ExecuteAsync(new CommandDefinition(
+                """
+                INSERT INTO audit_log (company_id, user_id, event, entity, entity_id, data, updated_by)
+                VALUES (@CompanyId, @UserId, @Event, 'app_user', @UserId, @Data::jsonb, @UserId)
+                """,
+                new { CompanyId = companyId, UserId = userId, Event = @event, Data = Serialize(data) },
+                cancellationToken: CancellationToken.None));
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Audit write failed for event {Event} (user {UserId}).", @event, userId);
+        }
+    }
+
     // Resolution can legitimately fail — the session may be anonymous — and the ledger
     // simply records the row unattributed.
     private async Task<(Guid? CompanyId, Guid? UserId)> AttributionAsync(CancellationToken ct)

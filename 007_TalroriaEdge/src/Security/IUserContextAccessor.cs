@@ -5,7 +5,6 @@
 using System.Security.Claims;
 using System.Text.Json;
 using Talroria.Contracts;
-using Talroria.Edge.Identity;
 
 namespace Talroria.Edge.Security;
 

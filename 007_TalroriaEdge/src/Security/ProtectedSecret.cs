@@ -15,7 +15,7 @@ namespace Talroria.Edge.Security;
 /// DP binds each protector to its purpose AND to the company id, so a sealed value copied to another company
 /// no longer decrypts at all.</para>
 /// </summary>
-internal static class ProtectedSecret
+internal static partial class ProtectedSecret
 {
     internal const string Prefix = "zdp1:";
 

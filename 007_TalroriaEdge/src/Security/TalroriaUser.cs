@@ -52,8 +52,8 @@ public sealed record TalroriaUser(Guid UserId, string Username, IReadOnlySet<str
     /// <summary>The effective per-user object permission map. An explicit <see cref="Objects"/> is returned as-is;
     /// otherwise the map is translated from <see cref="Permissions"/> via <see cref="ObjectAccess.FromPermissions"/>
     /// and memoized on this instance.</summary>
-    public ObjectAccess ObjectPermissions => Objects ?? _legacyObjects ??=
-        ObjectAccess.FromPermissions(IsAdmin, Permissions, CanSeeCost, CanEditPrice, CreditOverride, MaxDiscountPct == null);
+    public ObjectAccess ObjectPermissions => Objects ?? (_legacyObjects ??=
+        ObjectAccess.FromPermissions(IsAdmin, Permissions, CanSeeCost, CanEditPrice, CreditOverride, MaxDiscountPct == null));
 
     /// <summary>
     /// Element-object permission check against <see cref="ObjectPermissions"/>. Admin short-circuits to true.

@@ -334,3 +334,6 @@ internal static class DiagnosticsBundle
         public DateTimeOffset? last_verified_at { get; set; }
     }
 }
+
+/// <summary>The zipped bundle, its file name, how many error rows it carries and whether their stacks are in it.</summary>
+public sealed record DiagnosticsBundleResult(byte[] Zip, string FileName, int ErrorCount, bool StacksIncluded);

@@ -214,7 +214,7 @@ public sealed class PreUpgradeSnapshotService : IPreUpgradeSnapshot
             // A fresh scope per write, because this service holds no scoped services of its own.
             await using var scope = _scopes.CreateAsyncScope();
             var audit = scope.ServiceProvider.GetRequiredService<IAuditWriter>();
-            await audit.WriteAsync(evt, entityType: "backup", entityId: runId, data: data, ct: ct);
+            await audit.WriteAsync(evt, entity: "backup", entityId: runId, data: data, ct: ct);
         }
         catch (Exception ex)
         {

@@ -2,7 +2,7 @@
  * Declares the contracts an update run is built from: staging and launching a catalogue update,
  * taking a pre-upgrade snapshot, and a health probe plus a gate that verifies and may roll back.
  * Restoring the previous build and a persisted recovery record complete the set.
- * UpdateRecoveryState names the points such a run can reach.
+ * UpdateRecoveryState (UpdateRecovery.2.cs) names the points such a run can reach.
  */
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -10,20 +10,6 @@ using Talroria.Edge.Api;
 using Talroria.Edge.Licensing;
 
 namespace Talroria.Edge.Update;
-
-/// <summary>
-/// Members take values from zero in the order listed, so an unset value defaults to None.
-/// </summary>
-public enum UpdateRecoveryState
-{
-    None,
-    SnapshotTaken,
-    SnapshotFailed,
-    MigrationFailed,
-    HealthFailed,
-    RolledBack,
-    Healthy,
-}
 
 public interface IUpdateHealthGate
 {

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.AspNetCore.Http;
-using Talroria.Edge.Configuration;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api.Garage;

@@ -16,7 +16,7 @@ namespace Talroria.Edge.Api.Garage;
 /// customer's own signature, or a code that was read back. Below the
 /// threshold the record gives by itself.
 /// </summary>
-internal static class GarageApprovalProof
+internal static partial class GarageApprovalProof
 {
     /// <summary>The one value of the setting: the preset of each channel and the amount.</summary>
     public const string SettingsKey = "garage.approval-proof";
@@ -32,7 +32,6 @@ internal static class GarageApprovalProof
     /// <summary>The code and the picture of the reply, given together (the strict WhatsApp rule).</summary>
     public const string KindCodePhoto = "CODE_PHOTO";
 
-    public const decimal DefaultThreshold = 500m;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     /// <summary>
@@ -44,11 +43,6 @@ internal static class GarageApprovalProof
     private static readonly Regex AnyTag = new(@"\s*\[proof:[^\]]*\]", RegexOptions.CultureInvariant);
     private static readonly Regex FourDigits = new(@"^\d{4}$", RegexOptions.CultureInvariant);
 
-    /// <summary>
-    /// The recommendation is SIGN in person, CODE by phone and CODE by WhatsApp, with an amount of
-    /// 500.
-    /// </summary>
-    internal static readonly Policy Recommended = new("SIGN", "CODE", "CODE", DefaultThreshold);
 
     // Every kind a proof can be, when the rule asks for none in particular.
     private static readonly string[] AllKinds = [KindSignature, KindCode, KindPhoto];
@@ -61,7 +55,6 @@ internal static class GarageApprovalProof
         api.MapPost("/garage/jobs/{jobId:guid}/approval-code", IssueCodeAsync);
     }
 
-    internal sealed record Policy(string InPerson, string Phone, string WhatsApp, decimal Threshold);
 
     // The one setting as it rests: three presets and the amount.
     private sealed class SettingsValue

@@ -180,18 +180,6 @@ public static partial class GarageInsuranceApi
         public long RowVersion { get; set; }
     }
 
-    /// <summary>The job's header facts.</summary>
-    private sealed class JobFacts
-    {
-        public Guid? BranchId { get; set; }
-        public Guid? WarehouseId { get; set; }
-        public Guid? SalesmanId { get; set; }
-        public Guid? VehicleId { get; set; }
-        public Guid? PartyId { get; set; }
-        public string? Plate { get; set; }
-        public string DocNo { get; set; } = "";
-    }
-
     /// <summary>A point-in-time read of a document.</summary>
     private sealed class PointerDoc
     {

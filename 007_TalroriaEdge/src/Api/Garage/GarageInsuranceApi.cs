@@ -59,8 +59,6 @@ public static partial class GarageInsuranceApi
 
     private static string PricesRequired(string act) => $"You need permission to see prices (garage.prices.view) to {act}: the figures on it are prices.";
 
-    private static IResult Conflict(string code, string message) => ApiErrors.Conflict(code, message);
-
     private static IResult ConcurrentUpdate() => ApiErrors.Conflict("CONCURRENT_UPDATE", "This job is being updated by someone else. Try again in a moment.");
 
     // --- load ---------------------------------------------------------------

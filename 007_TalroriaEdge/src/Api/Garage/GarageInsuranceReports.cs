@@ -42,8 +42,8 @@ public static class GarageInsuranceReports
             return GarageErrors.Validation("STATUS_INVALID", "status must be ALL, OPEN or CLOSED.");
 
         var opened = await GarageReportsApi.OpenAsync("I", null, query.Branch, asOf, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Error!;
-        await using var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        await using var ctx = opened.Context;
 
         var statuses = await StatusesAsync(ctx, fromDay, toDay, query.Insurer,
             GarageReportParams.Q(query.Q), ct);
@@ -100,8 +100,8 @@ public static class GarageInsuranceReports
         if (e0 != null) return e0;
 
         var opened = await GarageReportsApi.OpenAsync("I", null, query.Branch, asOf, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Error!;
-        await using var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        await using var ctx = opened.Context;
 
         // Beyond the common gate and branch scope, ageing requires the caller to pass a further
         // class check, run only after the context opens because it needs the resolved user.
@@ -159,8 +159,8 @@ public static class GarageInsuranceReports
                 "status must be ALL, NOT_INVOICED, NO_INSURER_INVOICE, UNPAID or PAID.");
 
         var opened = await GarageReportsApi.OpenAsync("I", null, query.Branch, asOf, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Error!;
-        await using var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        await using var ctx = opened.Context;
 
         // The excess report takes no insurer filter, so every insurer's claims in the window and
         // branch scope are listed.

@@ -159,17 +159,16 @@ WHERE d.id = @DocId AND d.company_id = @CompanyId AND NOT d.is_deleted",
     /// <paramref name="billed"/> are the extra scalars.
     /// </summary>
     internal static JobRuleFacts FactsOf(JobHubDto hub, bool locked, bool billed) => new(
-        Status: hub.Status,
-        StateCode: hub.Status == "CANCELLED" ? "CANCELLED" : hub.StateCode,
-        Billed: billed,
+        DocStatus: hub.Status,
+        State: hub.Status == "CANCELLED" ? "CANCELLED" : hub.StateCode,
+        HasLiveInvoice: billed,
         FullyInvoiced: billed && hub.Facts.UnbilledLineCount == 0,
         Outstanding: hub.Facts.Outstanding,
         Locked: locked,
-        PendingLineCount: hub.Facts.PendingLineCount,
+        PendingAnswers: hub.Facts.PendingLineCount,
         Released: hub.Facts.Released,
-        HasLines: hub.Facts.LineCount > 0,
-        LiveInvoice: hub.Facts.LiveInvoiceCount > 0 && !billed,
-        WarrantyByParts: false, // the hub (poll) path names no per-job parts; the guard does
+        ApprovedWork: hub.Facts.LineCount > 0,
+        OtherInvoice: hub.Facts.LiveInvoiceCount > 0 && !billed,
         Warranty: hub.Comeback?.Covered == "WARRANTY");
 
     internal static async Task<Dictionary<string, JobActionDto>> ForHubAsync(NpgsqlConnection conn,

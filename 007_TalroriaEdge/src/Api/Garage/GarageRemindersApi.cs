@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Npgsql;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
-using Talroria.Edge.Services;
 using Talroria.Contracts;
 
 namespace Talroria.Edge.Api.Garage;

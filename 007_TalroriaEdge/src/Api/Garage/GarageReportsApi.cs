@@ -162,7 +162,7 @@ public static class GarageReportsApi
     internal static async Task<(ReportContext? Context, IResult? Error)> OpenAsync(
         string? reportClass, string? status, string? branch,
         ReportAsOf asOf, NpgsqlDataSource db, RequestScope scope,
-        ReportOptions? options, CancellationToken ct)
+        ReportOptions? options = null, CancellationToken ct = default)
     {
         // These are resolved before a connection is opened, so a failure here holds no pooled
         // connection.

@@ -124,13 +124,13 @@ LIMIT @Take
 """;
             var nameLike = which == "customer" ? "%" + GarageAccess.LikeTerm(query) + "%" : null;
             var namePrefix = which == "customer" ? GarageAccess.LikeTerm(query) + "%" : null;
-            var rows = (await conn.QueryAsync<CustomerRow>(new CommandDefinition(sql,
+            var customerRows = (await conn.QueryAsync<CustomerRow>(new CommandDefinition(sql,
                 new { companyId, nameLike, namePrefix,
                       nameTokens = which == "customer" ? GarageSearchText.LikeTokens(query) : Array.Empty<string>(),
                       phoneLikes = likes.ToArray(), startLikes = startLikes.ToArray(),
                       trn = which == "customer" && phoneDigits.Length >= 3 ? "%" + phoneDigits + "%" : (string?)null,
                       take }, cancellationToken: ct))).ToList();
-            var customers = rows.Select(r => new GarageTypeaheadCustomerDto(r.PartyId, r.Code, r.Name, r.NameAr,
+            var customers = customerRows.Select(r => new GarageTypeaheadCustomerDto(r.PartyId, r.Code, r.Name, r.NameAr,
                 r.Phone, r.Mobile, r.Trn, r.IsActive, r.Emirate, r.ContactName, r.ContactMobile, r.CarCount, r.LatestPlate)).ToList();
             return Results.Ok(new GarageTypeaheadDto(which, query, customers, Array.Empty<GarageTypeaheadCarDto>()));
         }

@@ -7,7 +7,7 @@ using Talroria.Edge.Domain.Garage;
 
 namespace Talroria.Edge.Api.Garage;
 
-public static class GarageVehicleFullHistoryApi
+public static partial class GarageVehicleFullHistoryApi
 {
     private static readonly Func<Guid, string, string?, int?, int?, bool?, bool?,
         IEntitlements, NpgsqlDataSource, RequestScope, CancellationToken,

@@ -247,7 +247,7 @@ public static class GarageVehiclesApi
         await using var conn = await db.OpenConnectionAsync(ct);
         await using (var tx = await conn.BeginTransactionAsync(ct))
         {
-            var updated = await VehicleStore.SetActiveAsync(conn, tx, companyId, id, req.Value, req.RowVersion,
+            var updated = await VehicleStore.SetActiveAsync(conn, tx, companyId, id, req.IsActive, req.RowVersion,
                 updatedBy, ct);
             if (updated == 0) return await StaleOrGoneAsync(conn, tx, companyId, id, ct);
             await tx.CommitAsync(ct);

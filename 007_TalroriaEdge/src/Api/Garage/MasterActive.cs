@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Authorization;
 using Talroria.Edge.Data.Garage;
 
 namespace Talroria.Edge.Api.Garage;
@@ -332,7 +331,7 @@ public static class MasterActive
         var parts = new List<string>();
         if (jobs > 0) parts.Add(Uses(jobs, "open job", "customer"));
 
-        var balance = await GarageOwnerBalance.LoadAsync(c.Conn, c.Tx, c.CompanyId, [c.Id]);
+        var balance = await GarageOwnerBalance.LoadAsync(c.Conn, c.Tx, c.CompanyId, [c.Id], CancellationToken.None);
         if (balance.GetValueOrDefault(c.Id) > 0m)
             parts.Add("This customer still has an unpaid balance; it stays on the statement.");
 
@@ -473,7 +472,7 @@ public static class MasterActive
     private static async Task<Verdict> EmployeeCheckAsync(Ctx c)
     {
         // An employee who is an active technician has to be made inactive as a technician first.
-        if (await GarageWorkReader.IsActiveTechnicianAsync(c.Conn, c.Tx, c.CompanyId, c.Id))
+        if (await GarageWorkReader.IsActiveTechnicianAsync(c.Conn, c.Tx, c.CompanyId, c.Id, CancellationToken.None))
             return new Verdict(c.Name + " is an active technician. Make the technician inactive first.");
         var n = await OpenJobsAsync(c, "j.salesman_id = @Id");
         return new Verdict(Open: n, Warning: n > 0 ? Uses(n, "open job", "advisor") : null);
@@ -481,7 +480,7 @@ public static class MasterActive
 
     private static async Task<Verdict> TechnicianCheckAsync(Ctx c)
     {
-        var jobs = await GarageWorkReader.MineJobIdsAsync(c.Conn, c.Tx, c.CompanyId, c.Id);
+        var jobs = await GarageWorkReader.MineJobIdsAsync(c.Conn, c.Tx, c.CompanyId, c.Id, CancellationToken.None);
         if (jobs.Length == 0) return new Verdict();
         var nos = (await c.Conn.QueryAsync<string>(new CommandDefinition(
                        "SELECT j.doc_no " + OpenJobFrom + " AND j.id = ANY(@Ids) ORDER BY j.doc_no",

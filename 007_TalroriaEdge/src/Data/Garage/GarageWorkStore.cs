@@ -150,13 +150,9 @@ internal static class GarageWorkStore
         // Only status, workflow state and whether any line is billable come from the job; every
         // other fact is a fixed value, so the rules judge the workflow alone.
         var verdict = JobActionRules.Evaluate(new JobRuleFacts(
-            Status: job.Status,
-            WorkflowState: job.WorkflowState,
-            HasChildEstimate: false, HasChildJob: false, InvoicedTotal: null, FollowUpExists: true,
-            LinesLeft: null,
-            RejectionIncomplete: false,
-            StockBilled: lines.Any(l => l.Billable), StockHeldUnbilled: false,
-            PaymentPosted: false, false),
+            DocStatus: job.Status,
+            State: job.WorkflowState,
+            ApprovedWork: lines.Any(l => l.Billable)),
             action);
         if (!verdict.Allowed) throw new WorkshopException(GarageJobRules.Refusal(verdict));
     }
@@ -176,7 +172,7 @@ internal static class GarageWorkStore
     {
         // The technician is looked up by id within the caller's company, on board or not; an id
         // from another company is reported as unknown.
-        var all = await GarageWorkReader.TechniciansAsync(conn, tx, who.CompanyId, onBoardOnly: null, ct, id);
+        var all = await GarageWorkReader.TechniciansAsync(conn, tx, who.CompanyId, active: null, ct, id);
         var t = all.FirstOrDefault() ?? throw WorkshopException.Invalid("TECHNICIAN_UNKNOWN",
                     "That person is not on the technician list.");
         if (requireActive && !t.OnBoard)
@@ -862,7 +858,7 @@ internal static class GarageWorkStore
         // the job stuck on approved.
         var (ok, _, _) = await WorkflowEngine.ApplyAsync(
             conn, tx, who.CompanyId, jobId, move.TransitionId, null,
-            why, ct, skipRefusalCheck: true);
+            why, ct, systemMove: true);
         if (ok)
             await conn.ExecuteAsync(new CommandDefinition("""
                 UPDATE doc SET updated_by = @UserId WHERE id = @JobId AND company_id = @CompanyId
@@ -1280,7 +1276,7 @@ internal static class GarageWorkStore
 
             // The purchase invoice belongs to THIS job: the id is never trusted on its own.
             var docs = await JobDocumentsReader.LoadAsync(conn, tx, who.CompanyId, jobId,
-                includeDrafts: true, requestedWipIds: Array.Empty<Guid>(), ct);
+                allBranches: true, allowedBranchIds: Array.Empty<Guid>(), ct);
             // Only a posted purchase invoice of this job is accepted; a draft, or a document of
             // another type, is refused even though drafts are loaded.
             if (!docs.Documents.Any(d => d.DocId == req.DocId && d.DocType == "PI" && !d.IsDraft))

@@ -89,7 +89,7 @@ ORDER BY l.garage_history_legacy_id, l.line_no
                 h.AdvisorName, h.Odometer, h.FuelText, h.Complaints, h.Recommendations,
                 h.WorkSummary, h.InvoiceNos,
                 h.Currency, canSeePrices ? h.AmountNet : null, canSeePrices ? h.AmountVat : null, canSeePrices ? h.AmountTotal : null,
-                canSeePrices ? h.PaymentStatus : null, MissingPrice: !canSeePrices, dlines, dlines.Count >= lineCap));
+                canSeePrices ? h.PaymentStatus : null, AmountsHidden: !canSeePrices, dlines, dlines.Count >= lineCap));
         }
         return out_;
     }
@@ -119,7 +119,7 @@ ORDER BY l.garage_history_legacy_id, l.line_no
             all.Count(v => v.StateGroup == "CLOSED"), all.Count(v => v.StateGroup == "OPEN"),
             canSeePrices ? sum : null, all.Count == 0 ? null : ImportCells.Iso(all.Min(v => v.VisitDate)),
             all.Count == 0 ? null : ImportCells.Iso(all.Max(v => v.VisitDate)),
-            MissingPrice: !canSeePrices);
+            AmountsHidden: !canSeePrices);
     }
 
     /// <summary>
@@ -140,7 +140,7 @@ ORDER BY l.garage_history_legacy_id, l.line_no
             h.LegacyNo, Iso(h.VisitDate), h.PlateDisplay, h.PartyName, h.Complaints,
             canSeePrices ? h.EstimatedAmount : null, h.OldStatus,
             LegacyStatusMap.Display(h.OldStatus, h.StateGroup, out _), h.VehicleInGarage,
-            MissingPrice: !canSeePrices)).ToList();
+            AmountsHidden: !canSeePrices)).ToList();
     }
 
     /// <summary>

@@ -6,9 +6,9 @@ namespace Talroria.Edge.Domain.Garage;
 public sealed record DailyLine(
     string Section,
     string Metric,
-    int? Count,
-    decimal? Net,
-    decimal? Vat,
-    decimal? Amount,
-    decimal? MonthToDate,
-    string Note);
+    int? Count = null,
+    decimal? Net = null,
+    decimal? Vat = null,
+    decimal? Amount = null,
+    decimal? MonthToDate = null,
+    string? Note = null);

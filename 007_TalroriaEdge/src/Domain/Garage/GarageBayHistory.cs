@@ -4,26 +4,6 @@ using Npgsql;
 
 namespace Talroria.Edge.Domain.Garage;
 
-/// <summary>One stint a job spent in a yard bay — when it arrived and when it left.</summary>
-/// <param name="Bay">The yard bay.</param>
-/// <param name="JobId">The job (DOC JC) that occupied it.</param>
-/// <param name="DocNo">Its number.</param>
-/// <param name="Ended">How the stint closed: <c>MOVED</c> to another bay, <c>CLEARED</c> out of the yard,
-/// <c>RELEASED</c> when the job left, or <c>CANCELLED</c>; null while the stint is still open.</param>
-/// <param name="Current">Still open: <see cref="Out"/> is null for exactly these stints, and their hours run up to now.</param>
-/// <param name="Logged">True when the stint opened on a logged move; false when it was reconstructed from the job's facts.</param>
-/// <param name="By">Who moved it, when that is recorded.</param>
-/// <param name="Hours">Working hours in the bay.</param>
-public sealed record BayStay(string Bay, Guid JobId, string DocNo, string? Plate, string? Vehicle, string? Customer,
-    DateTimeOffset In, DateTimeOffset? Out, string? Ended, bool Current, bool Logged, string? By, decimal Hours);
-
-/// <summary>How one bay was used over a span of days.</summary>
-/// <param name="Days">Available operating hours in the span.</param>
-/// <param name="Jobs">Distinct jobs that passed through — a bay with jobs in it but little occupied time still earns its keep by throughput.</param>
-/// <param name="Pct">Occupied hours over available hours.</param>
-public sealed record BayUtilisation(string Bay, DateOnly From, DateOnly To, decimal Hours, decimal Days,
-    decimal Pct, int Jobs);
-
 /// <summary>
 /// Turns logged bay moves and job facts into per-bay stints, and rolls those stints up into day or
 /// week utilisation on the garage's calendar.
@@ -37,7 +17,7 @@ public static class GarageBayHistory
     /// <remarks>
     /// The derived-state rule: the gaps between a job's moves are its stints. A job with no MOVE at all
     /// reconstructs from the live bay column, receivedAt → left-or-cancelled — exactly the span it claimed —
-    /// and carries <see cref="BayStay.Logged"/> false.
+    /// and carries <see cref="BayStay.Recorded"/> false.
     /// </remarks>
     public static List<BayStay> Stays(IReadOnlyList<BayJobFacts> jobs, IReadOnlyList<BayMove> moves, DateTimeOffset now)
     {
@@ -184,7 +164,7 @@ public static class GarageBayHistory
                 // When from is after to, spans is empty and no rows are produced.
                 for (DateOnly d = spanFrom; d <= spanTo; d = d.AddDays(1))
                 {
-                    DateTimeOffset day = clock.DayBoundsUtc(d).From;
+                    DateTimeOffset day = clock.DayBoundsUtc(d).Start;
                     // Opening hours are counted from the local midnight instant, not the wall
                     // clock. On a day that gains or loses an hour, opens lands one hour off the
                     // local wall time.

@@ -51,7 +51,7 @@ public sealed class GarageClock
         DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(instant, Zone).DateTime);
 
     /// <summary>UTC bounds of one local calendar day: midnight to midnight.</summary>
-    public (DateTimeOffset From, DateTimeOffset To) DayBoundsUtc(DateOnly day) =>
+    public (DateTimeOffset Start, DateTimeOffset End) DayBoundsUtc(DateOnly day) =>
         (LocalMidnightUtc(day), LocalMidnightUtc(day.AddDays(1)));
 
     /// <summary>Calendar days since <paramref name="from"/>, never negative.</summary>

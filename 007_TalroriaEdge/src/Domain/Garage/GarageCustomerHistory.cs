@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Domain.Shared;
 
 namespace Talroria.Edge.Domain.Garage;
 

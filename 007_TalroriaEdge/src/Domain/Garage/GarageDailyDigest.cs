@@ -111,7 +111,7 @@ public static class GarageDailyDigest
         bool dayNotClosed = register && closes == 0 && day <= scope.Today;
 
         // ---- Money: management only (§134.5) -----------------------------------
-        var digestMoney = new DigestMoney(
+        var digestMoney = new Talroria.Contracts.DigestMoney(
             Mask(money.Net, prices), Mask(money.Vat, prices), Mask(money.Total, prices),
             Mask(money.Collected - refunds, prices),
             money.ByMode.Select(m => new DigestAmountByMode(m.Mode, Mask(m.Amount, prices))).ToList(),
@@ -122,12 +122,12 @@ public static class GarageDailyDigest
         // ---- Workshop: what came back is operational ---------------------------
         // Turnaround (§134.3): the deliveries that closed on the day, received-to-picked-up in
         // calendar days, never negative.
-        var deliveries = jobs.Deliveries.Where(j => j.PickedUp == day).ToList();
+        var deliveries = jobs.Deliveries.Where(j => j.Day == day).ToList();
         // Each delivery counts whole calendar days from receipt to pickup, clamped at zero. A car
         // received on the 3rd and picked up on the 5th counts 2, and a pickup dated before receipt
         // counts 0.
         decimal? turnaround = GarageReportMath.AverageDays(
-            deliveries.Select(j => Math.Max(0, j.PickedUp.DayNumber - j.ReceivedDate.DayNumber)).ToList());
+            deliveries.Select(j => Math.Max(0, j.Day.DayNumber - j.ReceivedDate.DayNumber)).ToList());
         var late = d.LateCars ?? [];
         int comebacks = await GarageComebacks.CountAsync(conn, tx, companyId, day, day,
             allBranches, allowed, ct);
@@ -195,7 +195,7 @@ public static class GarageDailyDigest
 
         // ---- Tomorrow: booked work, local (tomorrow) and untied (reminders) ----
         var rem = await GarageRemindersApi.LoadAsync(conn, companyId, allBranches, allowed,
-            scope.Clock, day, day.AddDays(7), requireContact: false, ct);
+            scope.Clock, day, day.AddDays(7), includeHidden: false, ct);
         var tomorrowBookings = rem.TomorrowBookings;
         // Tomorrow is the day after the digest day, not the day after the current clock date.
         var digestTomorrow = new DigestTomorrow(Day(day.AddDays(1)),
@@ -240,7 +240,7 @@ public static class GarageDailyDigest
 
         return new DigestModel(
             Day(day), day.DayOfWeek.ToString(), name, scope.Currency, decimals,
-            QuantityOnly: !prices, scope.AsOf.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture),
+            AmountsHidden: !prices, scope.AsOf.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture),
             headline, digestMoney, digestWorkshop, digestPeople, digestStock, digestTomorrow,
             digestAttention, notes);
     }
@@ -335,8 +335,8 @@ public static class GarageDailyDigest
         // money.
         var primary = prices
             ? (Func<DateOnly, decimal>)(x => sales.Payments.Where(p => p.Day == x).Sum(p => p.Amount))
-            : (x => jobs.Deliveries.Count(j => j.PickedUp == x));
-        int carsOut = jobs.Deliveries.Count(j => j.PickedUp == day);
+            : (x => jobs.Deliveries.Count(j => j.Day == x));
+        int carsOut = jobs.Deliveries.Count(j => j.Day == day);
         decimal collected = sales.Payments.Where(p => p.Day == day).Sum(p => p.Amount);
         // The window covers the seven days before the day and excludes the day itself. Index 7 is
         // the same weekday, so that day is counted both in the average and in the direct

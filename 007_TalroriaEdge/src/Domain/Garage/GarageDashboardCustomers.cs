@@ -126,17 +126,17 @@ ORDER BY count(*) DESC, max(j.doc_date) DESC, p.name",
 
         var kpis = new List<DashKpiDto>
         {
-            K("Customers served", "count", cur.Customers, prev.Customers, action: "page:analytics"),
-            K("New customers", "count", cur.Customers - cur.ReturningCustomers, prev.Customers - prev.ReturningCustomers, action: "page:analytics"),
-            K("Repeat rate", "pct", cur.RepeatRatePct, prev.RepeatRatePct, direction: "UP", action: "page:analytics"),
-            K("Days between visits", "days", cur.AvgDaysBetweenVisits, prev.AvgDaysBetweenVisits, direction: "NONE", action: "page:analytics"),
-            K("Fleet accounts", "count", fleet.Count, direction: "NONE"),
-            K("Not seen in 6 months", "count", lapsed.Count, direction: "DOWN")
+            K("Customers served", "count", cur.Customers, prev.Customers, "UP", null, "page:analytics"),
+            K("New customers", "count", cur.Customers - cur.ReturningCustomers, prev.Customers - prev.ReturningCustomers, "UP", null, "page:analytics"),
+            K("Repeat rate", "pct", cur.RepeatRatePct, prev.RepeatRatePct, "UP", null, "page:analytics"),
+            K("Days between visits", "days", cur.AvgDaysBetweenVisits, prev.AvgDaysBetweenVisits, "NONE", null, "page:analytics"),
+            K("Fleet accounts", "count", fleet.Count, null, "NONE", null, null),
+            K("Not seen in 6 months", "count", lapsed.Count, null, "DOWN", null, null)
         };
         if (insured)
         {
-            kpis.Add(K("Open claims", "count", openClaims, direction: "NONE", action: "garage-claims"));
-            kpis.Add(K("Excess collected", "money", excessCollected, direction: "NONE", action: "garage-excess-invoices"));
+            kpis.Add(K("Open claims", "count", openClaims, null, "NONE", null, "garage-claims"));
+            kpis.Add(K("Excess collected", "money", excessCollected, null, "NONE", null, "garage-excess-invoices"));
         }
 
         var lists = GarageDashboardKit.Lists(

@@ -106,10 +106,10 @@ public static class GarageDashboardKit
         // Filtering by date in SQL, scoped to the open ids.
         var inPeriod = (await c.Conn.QueryAsync<Guid>(new CommandDefinition(
             "SELECT d.id FROM doc d WHERE d.id = ANY(@Ids) AND d.doc_date BETWEEN @From::date AND @To::date",
-            new { Ids = open.Select(o => o.InvoiceId).ToArray(), From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue) },
+            new { Ids = open.Select(o => o.DocId).ToArray(), From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue) },
             c.Tx, cancellationToken: ct))).ToHashSet();
         // Only open invoices dated inside the window contribute their outstanding amount.
-        return open.Where(o => inPeriod.Contains(o.InvoiceId)).Sum(o => o.Outstanding);
+        return open.Where(o => inPeriod.Contains(o.DocId)).Sum(o => o.Outstanding);
     }
 
     /// <summary>Settled share of the invoiced book.</summary>
@@ -285,12 +285,12 @@ public static class GarageDashboardKit
         if (open.Count == 0) return [];
         var info = (await c.Conn.QueryAsync<(Guid Id, DateTime At, Guid? PartyId, string? Name)>(new CommandDefinition(
             "SELECT d.id, d.doc_date, d.party_id, p.name FROM doc d LEFT JOIN party p ON p.id = d.party_id WHERE d.id = ANY(@Ids)",
-            new { Ids = open.Select(o => o.InvoiceId).ToArray() }, c.Tx, cancellationToken: ct))).ToDictionary(r => r.Id);
+            new { Ids = open.Select(o => o.DocId).ToArray() }, c.Tx, cancellationToken: ct))).ToDictionary(r => r.Id);
         // An open invoice with no matching document row is left out. Age in days runs from the
         // document date to the scope's today.
-        return open.Where(o => info.ContainsKey(o.InvoiceId)).Select(o => new OpenInvoice(
-            o.InvoiceId, o.Outstanding, GarageReportMath.DaysBetween(DateOnly.FromDateTime(info[o.InvoiceId].At), c.Scope.Today),
-            info[o.InvoiceId].PartyId, info[o.InvoiceId].Name!)).ToList();
+        return open.Where(o => info.ContainsKey(o.DocId)).Select(o => new OpenInvoice(
+            o.DocId, o.Outstanding, GarageReportMath.DaysBetween(DateOnly.FromDateTime(info[o.DocId].At), c.Scope.Today),
+            info[o.DocId].PartyId, info[o.DocId].Name!)).ToList();
     }
 
     /// <summary>On-time: delivered in range with a promise, delivered on or before the promised day.</summary>

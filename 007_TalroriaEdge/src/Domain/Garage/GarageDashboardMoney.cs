@@ -253,7 +253,7 @@ public static class GarageDashboardMoney
         {
             var m = await GarageDashboardKit.MarginTrendAsync(c, ct);
             // A trend with fewer than two valued points cannot draw a line, so it is dropped.
-            if (m.Points.Count(pt => pt.Value.HasValue) >= 2)
+            if (m.Points.Count(pt => pt.A.HasValue) >= 2)
             {
                 trends.Add(m);
             }

@@ -100,7 +100,7 @@ public static class GarageDashboardOwner
         // Problem jobs are looked back from the first of last month and capped at 300, so the
         // count never shows more than 300.
         Need(NeedProblems, "jobs with problems", (await JobConsistency.ProblemJobIdsAsync(c.Conn, c.Tx, c.CompanyId,
-            c.Scope.Clock.FirstOfLastMonth, c.AllBranches, c.Allowed, ct, limit: 300)).Count);
+            c.Scope.Clock.FirstOfLastMonth, c.AllBranches, c.Allowed, ct, max: 300)).Count);
         var days = await GarageDashboardKit.DayClosesAsync(c, p.From, p.To, ct);
         Need(NeedVariance, "days when the cash count did not match", days.Count(r => r.Variance != 0m));
         Need(NeedStock, "approved parts the shelf cannot cover", (await GarageStockReservation.ShortfallsAsync(c.Conn, c.Tx, c.CompanyId, ct)).Count);

@@ -90,7 +90,7 @@ public static class GarageDashboardParts
 
         // Most used parts in the period.
         var (usage, _) = await GarageUsage.LoadAsync(c.Conn, c.Tx, c.CompanyId, new UsageFilter(p.From, p.To, "item", null,
-            "PART", null, null, null, c.AllBranches, c.Allowed), ct);
+            "PART", null, null, null, c.AllBranches, c.Allowed, GarageJobBoard.DefaultMaxRows), ct);
         // Usage rows without an item or with no positive quantity are left out, so the list count
         // matches what could be shown.
         var used = usage.Where(r => r.ItemId != null && r.Qty > 0m).OrderByDescending(r => r.Qty).ThenBy(r => r.ItemCode, StringComparer.Ordinal)

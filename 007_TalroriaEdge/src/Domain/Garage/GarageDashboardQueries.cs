@@ -121,7 +121,7 @@ public static class GarageDashboardQueries
             // The two tiles that carry money show what they hold, because
             // a count of cars is not the same position as a sum of money
             // and the distinction is the point of having both.
-            Money: t.Key switch
+            Amount: t.Key switch
             {
                 "NON_APPROVED" => rows.Where(r => r.TileKey == "NON_APPROVED").Sum(r => r.PendingAmount ?? 0m),
                 "WORK_DONE" => notInvoiced.Total,
@@ -129,7 +129,7 @@ public static class GarageDashboardQueries
             },
             // Only the DELIVERED tile carries a today figure: the cars
             // delivered today.
-            Today: t.Key == "DELIVERED" ? jobs.Deliveries.Count : 0)).ToList();
+            TodayCount: t.Key == "DELIVERED" ? jobs.Deliveries.Count : 0)).ToList();
 
         // Every segment key yields an entry, even with a count of zero, and only open jobs are
         // counted.
@@ -205,8 +205,7 @@ public static class GarageDashboardQueries
             // into the home-currency total, and nothing would say the
             // figure was wrong.
             var touched = await GarageJobBoard.LoadAsync(conn, tx, companyId,
-                new JobBoardFilter(From: today.AddDays(-req.ExtrasDays), To: today,
-                    IncludeReceipted: false, Payer: req.Payer),
+                new JobBoardFilter(From: today.AddDays(-req.ExtrasDays), To: today, Payer: req.Payer),
                 allBranches, allowedBranchIds, scope, ct);
             // Cancelled jobs are left out of the extras comparison along with foreign-currency
             // ones.
@@ -245,34 +244,34 @@ public static class GarageDashboardQueries
 
         return new GarageDashboard(
             Tiles: tiles,
-            OpenCount: open.Count,
+            InGarageCount: open.Count,
             Segments: segments,
-            ReceivedToday: jobs.ReceivedDays.Count,
-            DeliveredToday: jobs.Deliveries.Count,
-            Day: day,
-            AwaitingCount: awaiting.Count,
-            AwaitingValue: awaiting.Sum(r => r.PendingAmount ?? 0m),
-            InWipValue: wip,
-            AvgDaysInWip: avgDays,
-            Board: boardRows.Take(req.BoardSize).ToList(),
-            BoardOpenTotal: open.Count,
-            BoardLate: open.Count(r => r.Stage == "HOLD"),
-            BoardUncoded: open.Count(r => r.DueToday),
-            NotInvoicedCount: notInvoiced,
-            NotInvoiced: waiting.Take(4).ToList(),
-            Pnl: pnl,
+            JobsIn: jobs.ReceivedDays.Count,
+            JobsOut: jobs.Deliveries.Count,
+            Today: day,
+            AwaitingJobs: awaiting.Count,
+            AwaitingQuoted: awaiting.Sum(r => r.PendingAmount ?? 0m),
+            WipValue: wip,
+            AvgDaysInGarage: avgDays,
+            BoardRows: boardRows.Take(req.BoardSize).ToList(),
+            BoardTotal: open.Count,
+            BoardOverdue: open.Count(r => r.OverdueDays > 0),
+            BoardDueToday: open.Count(r => r.DueToday),
+            NotInvoiced: notInvoiced,
+            NotInvoicedOldest: waiting.Take(4).ToList(),
+            JobPnl: pnl,
             Insurance: insurance,
             OpenClaims: openClaims,
             ClaimsByInsurer: claimsByInsurer,
             Extras: extras,
             Released: released,
-            BoardTruncated: board.Truncated,
+            Truncated: board.Truncated,
             // Documents left out for their currency are counted, so a job
             // is never silently left off the screen.
             ForeignDocuments: board.ForeignDocumentCount + sales.ForeignDocuments,
             LateCars: lateCars,
             WaitingAnswer: waitingAnswer,
-            DayYesterday: yesterday);
+            Yesterday: yesterday);
     }
 
     /// <summary>Profit and loss of the five jobs invoiced most recently,

@@ -28,7 +28,7 @@ public static class GarageEstimateService
             // Candidates are the lines that are new or changed since an earlier revision. A key
             // that exists on the job card but is missing here was issued unchanged, so it is
             // rejected.
-            var unstamped = EstimateRevisionBuilder.Candidates(states).Select(s => s.Line.LineKey).ToHashSet();
+            var unstamped = EstimateRevisionBuilder.Candidates(states, null).Select(s => s.Line.LineKey).ToHashSet();
             foreach (var k in onlyKeys)
             {
                 if (!allKeys.Contains(k))

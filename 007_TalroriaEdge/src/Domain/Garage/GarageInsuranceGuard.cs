@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Domain.Posting;
 
 namespace Talroria.Edge.Domain.Garage;
 

@@ -68,7 +68,7 @@ public static class GarageJobLedgerCost
         // flipped) the job whose books carry a line that names another job. The sub-work
         // test is sub's, in r; for lx it runs on the line's own item.
         // d.currency = co.base_currency: carry the company's money only — the same default currency filter every money report in the module applies
-        const string sql =
+        string sql =
             @$"WITH c AS (SELECT id, code, garage_job_id AS job_id FROM job_center
            WHERE company_id = @CompanyId AND garage_job_id = ANY(@JobIds) AND NOT is_deleted),
 r AS (

@@ -11,7 +11,7 @@
 using System.Text.RegularExpressions;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Domain.PostingEngine;
+using static Talroria.Edge.Domain.PostingEngine;
 
 namespace Talroria.Edge.Domain.Garage;
 

@@ -7,7 +7,7 @@
  */
 using Dapper;
 using Npgsql;
-using PostingEngine;
+using static Talroria.Edge.Domain.PostingEngine;
 
 namespace Talroria.Edge.Domain.Garage;
 

@@ -131,4 +131,3 @@ WHERE company_id = @CompanyId AND doc_id = @JobId AND kind = @Kind AND title = @
 }
 
 public sealed record OverviewMonth(DateOnly Month, decimal Revenue, decimal Costs, decimal Profit);
-public sealed record OverviewReady(Guid JobId, string DocNo, string Plate, string PartyName, string StateCode);

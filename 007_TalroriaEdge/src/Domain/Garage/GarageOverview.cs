@@ -7,7 +7,7 @@ namespace Talroria.Edge.Domain.Garage;
 /// One row of the ready-for-collection list; plate and party can be null because they come from
 /// left joins.
 /// </summary>
-public sealed record OverviewReady(string JobId, string DocNo, string? Plate, string? PartyName, string StateCode);
+public sealed record OverviewReady(Guid JobId, string DocNo, string? Plate, string? PartyName, string StateCode);
 
 /// <summary>Business-at-a-glance (<c>garage-overview</c>) reads: the last six months' revenue/costs/profit,
 /// the money position (cheques in hand included), stock value (<c>stock_ledger.value_delta</c>), low stock and the
@@ -73,7 +73,7 @@ public static class GarageOverview
         // Open invoices whose doc row did not come back are left out of the ageing rather than
         // aged from a default date.
         var aged = open.Where(o => meta.ContainsKey(o.DocId))
-            .Select(o => (Balance: o.Balance, Days: today.DayNumber - DateOnly.FromDateTime(meta[o.DocId].DocDate).DayNumber, PartyId: meta[o.DocId].PartyId)).ToList();
+            .Select(o => (Balance: o.Outstanding, Days: today.DayNumber - DateOnly.FromDateTime(meta[o.DocId].DocDate).DayNumber, PartyId: meta[o.DocId].PartyId)).ToList();
         // One entry per bucket in GarageReportMath.InsurerBuckets order, so buckets with no
         // invoices still appear with a zero count and amount.
         var receivablesByInsurer = GarageReportMath.InsurerBuckets.Select(b => (Bucket: b,

@@ -147,7 +147,7 @@ public static class GarageProductivity
         DateOnly from, DateOnly to, bool allBranches, IReadOnlyCollection<Guid> allowed,
         CancellationToken ct)
     {
-        var technicians = (await GarageWorkReader.TechniciansAsync(conn, tx, companyId, ct: ct)).ToList();
+        var technicians = (await GarageWorkReader.TechniciansAsync(conn, tx, companyId, null, ct)).ToList();
 
         var board = await GarageWorkReader.BoardAsync(
             conn, tx, companyId, clock, clock.Today, allBranches, allowed, ct);
@@ -223,7 +223,7 @@ public static class GarageProductivity
         var segments = clocks.Values.SelectMany(c => c.Segments)
             .Where(s => jobIds.Contains(s.JobId)).ToList();
 
-        var technicians = await GarageWorkReader.TechniciansAsync(conn, tx, companyId, ct: ct);
+        var technicians = await GarageWorkReader.TechniciansAsync(conn, tx, companyId, null, ct);
         var names = technicians.ToDictionary(t => t.Id, t => t.Name);
 
         var rows = new List<LabourEfficiencyLine>();

@@ -227,8 +227,8 @@ public static class GarageSalesReports
         // and 13 March.
         var window = new { CompanyId = companyId, From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue),
             FromText = from.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            ToText = to.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), StartUtc = scope.DayBoundsUtc(from).StartUtc.UtcDateTime,
-            EndUtc = scope.DayBoundsUtc(to).EndUtc.UtcDateTime, AllBranches = allBranches, AllowedBranchIds = allowedBranchIds.ToArray(),
+            ToText = to.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), StartUtc = scope.DayBoundsUtc(from).Start.UtcDateTime,
+            EndUtc = scope.DayBoundsUtc(to).End.UtcDateTime, AllBranches = allBranches, AllowedBranchIds = allowedBranchIds.ToArray(),
             Payer = payer, InsuranceJobs = insuranceJobIds.ToArray() };
         var receivedRows = (await conn.QueryAsync<(DateTime DocDate, string? ReceivedAt)>(
             new CommandDefinition(ReceivedSql, window, transaction: tx, cancellationToken: ct))).AsList();
@@ -397,7 +397,7 @@ public static class GarageSalesReports
                 jobs.OpenedDays.Count(d => d >= p.From && d <= p.To), deliveries.Count,
                 invoices.Sum(i => i.Count), invoices.Sum(i => i.Net), invoices.Sum(i => i.Vat), invoices.Sum(i => i.Gross),
                 facts.Payments.Where(x => x.Day >= p.From && x.Day <= p.To).Sum(x => x.Amount),
-                GarageReportMath.AverageDays(deliveries.Select(x => GarageReportMath.DaysBetween(x.EnteredOn, x.Day)).ToList()));
+                GarageReportMath.AverageDays(deliveries.Select(x => GarageReportMath.DaysBetween(x.ReceivedDate, x.Day)).ToList()));
         })];
     }
 

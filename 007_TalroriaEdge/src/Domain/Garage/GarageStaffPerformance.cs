@@ -37,7 +37,7 @@ public static class GarageStaffPerformance
 
         // Efficiency lines: jobs finished and hours clocked per technician.
         var lines = await GarageProductivity.EfficiencyAsync(conn, tx, companyId, clock, from, to,
-            advisorId: null, technicianId: null, allBranches: allBranches, allowed: allowed, ct);
+            onlyJob: null, onlyTechnician: null, allBranches: allBranches, allowed: allowed, ct);
 
         // Jobs finished: credited to everyone who worked the job's lines.
         var finished = lines.Where(r => r.TechnicianId.HasValue)
@@ -72,7 +72,7 @@ public static class GarageStaffPerformance
                 if (!done.GetValueOrDefault(line) || at < start || at >= end) continue;
                 // Distinct keeps a technician from being credited twice for one line when she
                 // holds more than one assignment key on it.
-                foreach (var tech in asg.Keys.Where(k => k.line == line).Select(k => k.tech).Distinct())
+                foreach (var tech in asg.Keys.Where(k => k.LineKey == line).Select(k => k.TechnicianId).Distinct())
                     linesDone[tech] = linesDone.GetValueOrDefault(tech) + 1;
             }
         }
@@ -86,7 +86,7 @@ public static class GarageStaffPerformance
             var clocks = WorkTime.ReplayAll(await GarageWorkReader.ClockEventsForJobsAsync(conn, tx, companyId, earlier, ct), clock.AsOf);
             var asg = WorkTime.CurrentAssignments(WorkTime.Live(await GarageWorkReader.JobEventsAsync(conn, tx, companyId, earlier, ct)))
                 .GroupBy(a => a.Value.JobId)
-                .ToDictionary(g => g.Key, g => g.Select(a => a.Key.tech).ToHashSet());
+                .ToDictionary(g => g.Key, g => g.Select(a => a.Key.TechnicianId).ToHashSet());
             foreach (var pair in comebacks)
             {
                 // A technician counts as having worked the earlier job if she clocked time on it
@@ -241,10 +241,7 @@ ORDER BY j2.received_at, j2.doc_no";
         bool allBranches, IReadOnlyCollection<Guid> allowed, CancellationToken ct)
     {
         // The job board's own totals, page size lifted, cancelled jobs left out.
-        var board = await GarageJobBoard.LoadAsync(conn, tx, companyId, new JobBoardFilter(
-                From: from, To: to, IncludeCancelled: false, States: null, Overdue: false,
-                BucketKey: "ALL", Q: null, Search: null, AdvisorId: null,
-                ShowHistory: false, Limit: 5000, CountAll: false, IncludeDone: true),
+        var board = await GarageJobBoard.LoadAsync(conn, tx, companyId, new JobBoardFilter(From: from, To: to, MaxRows: 5000),
             allBranches, allowed, scope, ct);
 
         // The filter already asks the board to leave out cancelled jobs. This line drops any

@@ -1,6 +1,5 @@
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Domain.Accounting;
 
 namespace Talroria.Edge.Domain.Garage;
 

@@ -3,7 +3,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Api.Reports;
 using Talroria.Edge.Data.Garage;
 
 namespace Talroria.Edge.Domain.Garage;
@@ -565,12 +564,12 @@ WHERE s.doc_id = ANY(@Ids) AND NOT s.is_deleted GROUP BY s.doc_id, s.item_id
                 baseCurrency ?? "");
             // A quick visit's profit is net sales less the cost of its stock lines. Quick credit
             // notes are not taken off per visit here.
-            decimal due = quickLines.Where(l => l.DocId == q.DocId).Sum(l => l.Net);
+            decimal sales = quickLines.Where(l => l.DocId == q.DocId).Sum(l => l.Net);
             decimal end = quickLines.Where(l => l.DocId == q.DocId && IsStock(l))
                 .Sum(l => QuickCost(l));
             visits.Add(new CarFileVisitDto(
                 q.DocId, "QUICK", q.DocNo, q.Date, q.Status, null, null, null, null, null, null, false,
-                Money(vt.Invoiced), Money(vt.Outstanding), Cost(end), Cost(due - end)));
+                Money(vt.Invoiced), Money(vt.Outstanding), Cost(end), Cost(sales - end)));
         }
         visits = visits.OrderByDescending(v => v.Date, StringComparer.Ordinal).ThenByDescending(v => v.DocNo, StringComparer.Ordinal).ToList();
 

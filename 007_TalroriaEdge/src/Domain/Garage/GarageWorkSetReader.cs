@@ -70,7 +70,7 @@ public static class GarageWorkSetReader
                 .ToDictionary(g => g.Key, g => WorkTime.Live(g))
             : new Dictionary<Guid, List<WorkEvent>>();
         // Built for every job before the technician slice below prunes `jobs`.
-        var assignments = ids.ToDictionary(id => id, id => WorkTime.CurrentAssignments(events.GetValueOrDefault(id) ?? []));
+        var assignments = ids.ToDictionary(id => id, id => (IReadOnlyDictionary<(Guid LineKey, Guid TechnicianId), WorkEvent>)WorkTime.CurrentAssignments(events.GetValueOrDefault(id) ?? []));
         // Clock segments replayed up to the report's as-of instant, kept to this window's jobs.
         var segments = clockOn && ids.Length > 0
             ? WorkTime.ReplayAll(await GarageWorkReader.ClockEventsForJobsAsync(conn, tx, companyId, ids, ct), scope.AsOf).Values
@@ -84,7 +84,7 @@ public static class GarageWorkSetReader
             // assignment on any of its lines. Either one is enough, and the job then counts with
             // all its lines and other technicians.
             var mine = segments.Where(s => s.TechnicianId == tech).Select(s => s.JobId)
-                               .Concat(assignments.Where(a => a.Value.Keys.Any(k => k.tech == tech)).Select(a => a.Key))
+                               .Concat(assignments.Where(a => a.Value.Keys.Any(k => k.TechnicianId == tech)).Select(a => a.Key))
                                .ToHashSet();
             jobs = jobs.Where(j => mine.Contains(j.JobId)).ToList();
             // ids is narrowed so that approvals and labour cost load only for the kept jobs.
@@ -126,8 +126,8 @@ public static class GarageWorkSetReader
                     != "LABOUR")
                     continue;
                 // The line's sold hours, split across the technicians assigned to it.
-                var assigned = assignments[j.JobId].Where(a => a.Key.lineKey == s.Line.LineKey)
-                                                             .Select(a => (a.Key.tech, a.Value.EstHours)).ToList();
+                var assigned = assignments[j.JobId].Where(a => a.Key.LineKey == s.Line.LineKey)
+                                                             .Select(a => (a.Key.TechnicianId, a.Value.EstHours)).ToList();
                 // The sold figure is the sum of the per-technician split. It may differ from
                 // stated, which comes from quantity and the item's standard hours.
                 var soldByTech = GarageProductivity.SoldByTechnician(s.Line.Qty, s.Line.UomCode, assigned);

@@ -2,4 +2,4 @@ namespace Talroria.Edge.Domain.Garage;
 
 /// <summary>Received, opened, and delivered days for job cards.</summary>
 public sealed record JobDayFacts(IReadOnlyList<System.DateOnly> ReceivedDays, IReadOnlyList<System.DateOnly> OpenedDays,
-    IReadOnlyList<(System.DateOnly Received, System.DateOnly Closed)> Deliveries);
+    IReadOnlyList<(System.DateOnly Day, System.DateOnly ReceivedDate)> Deliveries);

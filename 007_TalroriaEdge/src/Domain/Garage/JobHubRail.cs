@@ -136,7 +136,7 @@ public static class JobHubRail
         // A 5B auto-saved draft is an entity, not a job — every step is dead
         // until the intake submitted (submitted is the point of no return).
         if (f.IsDraft)
-            return new JobHubRailResult(Steps.Select(d => Make(d, NotAvailable, NotSubmitted)).ToList(), NextStep: null);
+            return new JobHubRailResult(Steps.Select(d => Make(d, NotAvailable, NotSubmitted)).ToList(), NextStepKey: null);
 
         int lines = f.LineCount;
         bool approved = ApprovedOrLater(stateCode);

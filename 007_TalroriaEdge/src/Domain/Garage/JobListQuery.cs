@@ -16,4 +16,6 @@ public sealed record JobListQuery(DateOnly From,
     bool Descending,
     IReadOnlyCollection<Guid>? OnlyJobIds = null,
     int? DeliveredDays = null,
-    bool? Invoiced = null);
+    bool? Invoiced = null,
+    bool Estimates = false,
+    bool All = false);

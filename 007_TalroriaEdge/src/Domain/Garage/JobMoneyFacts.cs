@@ -24,7 +24,7 @@ public sealed record JobInvoiceBalance(Guid DocId, string DocNo, Guid? PartyId, 
 //     DocId=AccountId and TraceDocId=doc) or negative CLAIM_FINAL reverseCash trace rows (+ header–payment/advance allocations, whose creating REFUND doc is NOT a credit note, so a payment pair surfaces here); adjustment NOTES and INTERNAL-offset trace docs are never payments.
 //   - Date = the invoice's Doc.DateTransaction — the register's invoice column.
 public sealed record JobInvoiceFact(Guid JobId, Guid DocId, string DocNo, Guid? PartyId, string Date, string Currency,
-    decimal GrandTotal, decimal Taxable, decimal Vat, decimal Outstanding, bool HasSettlement);
+    decimal GrandTotal, decimal Taxable, decimal Vat, decimal Outstanding, bool HasSettlement, bool Stage = false);
 
 // The carried FrappeSyncAdapter.Get() money snapshot subsumed: the company's job-tied Sales
 // AuthInvoice/DCNote facts above (the register subset feed) + per-SLOT open balances (chase keeps its exact

@@ -191,7 +191,7 @@ GROUP BY x.job
     }
 
     /// <summary>Live job invoices (reported SIs and job-linked STIs) whose receivable outstanding exceeds the paid tolerance, oldest first.</summary>
-    public static async Task<IReadOnlyList<(Guid SiId, decimal Outstanding)>>
+    public static async Task<IReadOnlyList<(Guid DocId, decimal Outstanding)>>
     OpenGarageInvoicesAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, bool allBranches, IReadOnlyCollection<Guid> allowedBranchIds, CancellationToken ct) {
         // A company without a Receivable account has no ledger balance to read, so it has no open
         // invoices.

@@ -1,5 +1,5 @@
 using Npgsql;
-using Talroria.Contracts.Garage.Overview;
+using Talroria.Contracts;
 namespace Talroria.Edge.Domain.Garage;
 
 /// <summary>

@@ -54,7 +54,7 @@ public static class QuickInvoiceReader
                v.make AS Make, v.model AS Model, v.model_year::int AS Year, NULLIF(btrim(d.notes), '') AS Complaint,
                e.name AS AdvisorName, btrim(d.currency) AS Currency,
                d.taxable AS Taxable, d.vat_total AS VatTotal, d.grand_total AS GrandTotal,
-               {JobMoneyQueries.HasSettlementExpr} AS HasSettlement,
+               {JobMoneyQueries.HasSettlementSql} AS HasSettlement,
                (count(*) OVER())::int AS Total
         FROM doc d
         LEFT JOIN party p ON p.id = d.party_id

@@ -1,4 +1,3 @@
-using Talroria.Edge.Domain.Hashing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -131,16 +130,16 @@ public static class ServiceLineStateResolver
 
         return new ServiceLineState(
             Line: line,
-            Hash: hash,
-            State: state,
-            FirstIssuedRevNo: firstIssuedRevNo,
-            LastIssuedRevNo: lastIssuedRevNo,
-            BaselineRevNo: baselineRevNo,
-            Kind: kind,
-            DiffBand: diffBand,
-            Settled: settled,
-            SettledByDecision: settledByDecision,
-            Fulfillable: fulfillable,
-            Decision: decision);
+            CurrentHash: hash,
+            IssueState: state,
+            FirstRevisionNo: firstIssuedRevNo,
+            LatestRevisionNo: lastIssuedRevNo,
+            RevisionNo: baselineRevNo,
+            Origin: kind,
+            Decision: diffBand,
+            Stale: settled,
+            StaleFromDecision: settledByDecision,
+            Billable: fulfillable,
+            Latest: decision);
     }
 }

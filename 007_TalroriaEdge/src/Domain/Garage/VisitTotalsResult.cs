@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Collections.Generic;
-using Talroria.Edge.Domain.Ledger;
 
 namespace Talroria.Edge.Domain.Garage;
 

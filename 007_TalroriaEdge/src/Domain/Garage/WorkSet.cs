@@ -30,7 +30,7 @@ public sealed record WorkSet(
     IReadOnlyList<WorkJob> Jobs,
     IReadOnlyList<WorkLineFact> Lines,
     IReadOnlyList<WorkSegment> Segments,
-    IReadOnlyDictionary<Guid, IReadOnlyDictionary<(Guid A, Guid B), WorkEvent>> Assignments,
+    IReadOnlyDictionary<Guid, IReadOnlyDictionary<(Guid LineKey, Guid TechnicianId), WorkEvent>> Assignments,
     IReadOnlyDictionary<Guid, string> TechnicianNames,
     IReadOnlyDictionary<Guid, decimal?> TechnicianRates,
     decimal? StandardRate,

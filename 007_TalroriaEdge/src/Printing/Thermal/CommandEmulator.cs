@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Talroria.Edge.PosPrinters;
 
 namespace Talroria.Edge.Printing.Thermal;
 

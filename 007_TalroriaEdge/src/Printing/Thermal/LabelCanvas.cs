@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using Talroria.Contracts.Printing;
 
 namespace Talroria.Edge.Printing.Thermal;
 

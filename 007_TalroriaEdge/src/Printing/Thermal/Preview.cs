@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Talroria.Edge.Printing.Drivers;
 
 namespace Talroria.Edge.Printing.Thermal {
   /// <summary>

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
 using System.Text.Json.Serialization;
-using Talroria.Contracts.Printing;
 
 namespace Talroria.Edge.Printing.Thermal;
 

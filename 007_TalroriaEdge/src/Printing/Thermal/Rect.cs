@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Talroria.Contracts.Printing;
 
 namespace Talroria.Edge.Printing.Thermal;
 

@@ -206,7 +206,7 @@ public sealed class ScopeGuardFilter : IEndpointFilter
             var lines = body.Lines ?? [];
             // Net is the line value after the percentage discount. With Qty 10, Rate 5 and DiscPct
             // 20, this gives 10 × 5 × 0.8 = 40. Missing values count as 0.
-            var net = lines.Sum(l => (l.Qty ?? 0) * (l.Rate ?? 0) * (1 - (l.DiscPct ?? 0) / 100m));
+            var net = lines.Sum(l => l.Qty * (l.Rate ?? 0) * (1 - (l.DiscPct ?? 0) / 100m));
             // Posted takes the larger of the debit and credit totals, so one-sided lines still
             // count. With debits 50 and credits 30, posted is 50.
             var posted = Math.Max(lines.Sum(l => l.Debit ?? 0), lines.Sum(l => l.Credit ?? 0));

@@ -71,7 +71,7 @@ public sealed class ObjectAccess
         IEnumerable<string> permissions,
         bool cost = false, bool price = false, bool credit = false, bool noCap = false)
         => new(isAdmin,
-            [new RoleAccess("legacy", permissions, Rows: null)],
+            [new RoleAccess("legacy", permissions, rows: null)],
             canSeeCost: cost,
             canEditPrice: price,
             creditOverride: credit,

@@ -1,5 +1,4 @@
 using Talroria.Contracts;
-using Talroria.Contracts.Garage.GarageImport;
 
 namespace Talroria.Edge.Domain.Garage.Import;
 
@@ -58,7 +57,7 @@ public sealed record PlannedRow(Guid RowId, string Entity, int RowNo, string Sou
 }
 
 /// <summary>A run-level blocker finding (ordinal code + raw file-relative ref), not tied to one row.</summary>
-public sealed record ImportBlocker(string Code, string Message, string File);
+public sealed record ImportBlocker(string Code, string Message, string? File = null);
 
 /// <summary>
 /// Rows and Blockers are separate lists because a blocker belongs to the whole run, not to one

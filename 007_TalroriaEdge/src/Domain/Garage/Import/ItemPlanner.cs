@@ -100,7 +100,7 @@ public sealed class ItemPlanner(string entity) : IEntityPlanner
             {
                 // Only a row that was decided CREATE becomes an owner, so a code first seen on a
                 // rejected or linked row does not attract merges.
-                decided = ImportPlanner.Row(staged, "MERGE", "CODE_SAME_ITEM", warnings, mergeRowNo: owner, matchedBy: "CODE");
+                decided = ImportPlanner.Row(staged, "MERGE", "CODE_SAME_ITEM", warnings, mergeRowNo: owner, basis: "CODE");
             }
             else if (byName.TryGetValue(NameKey.Of(name), out var sameName))
             {

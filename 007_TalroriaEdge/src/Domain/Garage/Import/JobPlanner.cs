@@ -39,11 +39,11 @@ public sealed class JobPlanner : IEntityPlanner
             { planned.Add(keyProblem with { MapHash = jobHash }); continue; }
 
             if (ImportCells.Clean(ImportCells.Get(r.Cells, "job_no"), 60, out _) is null)
-            { planned.Add(ImportPlanner.Row(r, "REJECT", "OLD_ID_REQUIRED",        MapHash: jobHash)); continue; }
+            { planned.Add(ImportPlanner.Row(r, "REJECT", "OLD_ID_REQUIRED",        mapHash: jobHash)); continue; }
             if (ImportCells.ParseDate(ImportCells.Get(r.Cells, "job_date")) is null)
-            { planned.Add(ImportPlanner.Row(r, "REJECT", "DATE_INVALID",           MapHash: jobHash)); continue; }
+            { planned.Add(ImportPlanner.Row(r, "REJECT", "DATE_INVALID",           mapHash: jobHash)); continue; }
             if (!resolver.Vehicle(ImportCells.Get(r.Cells, "old_vehicle_id")))
-            { planned.Add(ImportPlanner.Row(r, "REJECT", "VEHICLE_NOT_IMPORTED",   MapHash: jobHash)); continue; }
+            { planned.Add(ImportPlanner.Row(r, "REJECT", "VEHICLE_NOT_IMPORTED",   mapHash: jobHash)); continue; }
 
             // Build runs only for jobs that passed the rejects; a missing customer is a warning,
             // not a reject.
@@ -55,7 +55,7 @@ public sealed class JobPlanner : IEntityPlanner
             if (mapHit is not null)
             { planned.Add(mapHit with { Warnings = w.Distinct().ToList() }); continue; }   // F4: never re-edit human corrections
 
-            planned.Add(ImportPlanner.Row(r, "CREATE", "NEW_RECORD", w, MapHash: jobHash));
+            planned.Add(ImportPlanner.Row(r, "CREATE", "NEW_RECORD", w, mapHash: jobHash));
         }
         return new ImportPlanResult(planned, []);
     }
@@ -154,25 +154,25 @@ public sealed class JobPlanner : IEntityPlanner
                    : paid is "PAID" or "PART_PAID" or "UNPAID" ? paid : "UNKNOWN";
 
         return new LegacyJobWrite(
-            JobNo: ImportCells.Clean(ImportCells.Get(cells, "job_no"), 60, out _) ?? "",
-            JobDate: date,
+            LegacyNo: ImportCells.Clean(ImportCells.Get(cells, "job_no"), 60, out _) ?? "",
+            VisitDate: date,
             VehicleInAt: ImportCells.ParseInstant(ImportCells.Get(cells, "vehicle_in_at")),
             DeliveredAt: ImportCells.ParseInstant(ImportCells.Get(cells, "delivered_at")),
-            CustomerName: Txt("customer_name", 200)!,
+            PartyName: Txt("customer_name", 200)!,
             InsurerName: Txt("insurer_name", 200),
             ClaimNo: Txt("claim_no", 60), LpoNo: Txt("lpo_no", 60),
             PoliceReport: Txt("police_report", 60), AdvisorName: Txt("advisor_name", 80),
-            OdometerKm: odo, FuelText: Txt("fuel_text", 40),
+            Odometer: odo, FuelText: Txt("fuel_text", 40),
             Complaints: Txt("complaints", 4000, multiline: true),
             Recommendations: Txt("recommendations", 4000, multiline: true),
             WorkSummary: LegacyWorkSummary.Build(lines.Select(x => x.Description)),
-            OldStatusText: oldStatus.Length == 0 ? "-" : oldStatus, Lifecycle: lifecycle,
-            StatusUnmapped: unmapped, StatusLabel: label,
+            OldStatus: oldStatus.Length == 0 ? "-" : oldStatus, StateGroup: lifecycle,
+            IsRepeatWork: unmapped, DisplayStatus: label,
             OnHold: ImportCells.ParseBool(ImportCells.Get(cells, "on_hold")) ?? false,
-            InGarage: inGarage,
-            InvoiceNos: invoiceNos, InvoiceNet: invoiceNet, InvoiceVat: invoiceVat, InvoiceTotal: invoiceTotal,
+            VehicleInGarage: inGarage,
+            InvoiceNos: invoiceNos, AmountNet: invoiceNet, AmountVat: invoiceVat, AmountTotal: invoiceTotal,
             EstimatedAmount: ImportCells.ParseDecimal(ImportCells.Get(cells, "estimated_amount")),
             ApprovedAmount: ImportCells.ParseDecimal(ImportCells.Get(cells, "approved_amount")),
-            BillingSettlement: billSt, Lines: lines, LinesTruncated: truncated);
+            PaymentStatus: billSt, Lines: lines, LinesTruncated: truncated);
     }
 }

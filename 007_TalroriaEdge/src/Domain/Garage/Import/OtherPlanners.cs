@@ -43,7 +43,7 @@ public sealed class BalancePlanner : IEntityPlanner
             // The warning repeats the reason so the skip surfaces in the warning list as well as
             // the decision.
             planned.Add(willExist
-                ? ImportPlanner.Row(staged, "LINK", "BALANCE_READY", matchedBy: "MAP")
+                ? ImportPlanner.Row(staged, "LINK", "BALANCE_READY", basis: "MAP")
                 : ImportPlanner.Row(staged, "SKIP", "BALANCE_PARTY_NOT_IMPORTED", new[] { "BALANCE_PARTY_NOT_IMPORTED" }));
         }
 
@@ -110,7 +110,7 @@ public sealed class StockPlanner : IEntityPlanner
             {
                 null => ImportPlanner.Row(staged, "SKIP", "STOCK_ITEM_NOT_IMPORTED"),
                 "SERVICE" => ImportPlanner.Row(staged, "SKIP", "STOCK_ITEM_IS_SERVICE"),
-                _ => ImportPlanner.Row(staged, "LINK", "STOCK_READY", targetId: null, matchedBy: "MAP"),
+                _ => ImportPlanner.Row(staged, "LINK", "STOCK_READY", matchId: null, basis: "MAP"),
             });
         }
 

@@ -36,7 +36,7 @@ internal sealed class RefResolver
     /// unresolved one; otherwise (true, customerBearing) where customerBearing
     /// says the target row is a customer.
     /// </summary>
-    public (bool KnownGap, bool TargetActive) Party(string? oldId)
+    public (bool Resolved, bool CustomerBearing) Party(string? oldId)
     {
         var t = oldId?.Trim();
         // "1" is treated like a blank id and resolves to nothing.

@@ -29,7 +29,7 @@ public sealed class VehiclePlanner : IEntityPlanner
     /// placeholder region with a PLATE_AS_OTHER warning.</summary>
     public static Plate ParsePlate(string? text, string? defaultRegion)
     {
-        var parsed = PlateParser.Parse(text, defaultRegion: defaultRegion);
+        var parsed = PlateParser.Parse(text, null, defaultRegion: defaultRegion);
         if (parsed.Ok)
             return new(parsed.Region, parsed.Code, parsed.Number, parsed.Display, null, null);
 
@@ -46,7 +46,7 @@ public sealed class VehiclePlanner : IEntityPlanner
             .Where(c => c is >= 'A' and <= 'Z' || c is >= '0' and <= '9').ToArray());
         if (key.Length > 0)
         {
-            var hit = PlateParser.ParseStructured("XX", null, key);
+            var hit = PlateParser.ParseStructured("XX", null, key, null);
             if (hit.Ok)
                 return new(hit.Region, hit.Code, hit.Number, hit.Display, "PLATE_AS_OTHER", null);
         }
@@ -177,8 +177,8 @@ public sealed class VehiclePlanner : IEntityPlanner
                 if (PlateKey(byVin.Region, byVin.PlateCode, byVin.Number) != key)
                     warnings.Add("PLATE_DIFFERS_ON_LINK");
                 outcome = ImportPlanner.Row(row, "LINK", "MATCH_VIN", warnings,
-                    targetEntity: "garage_vehicle", targetId: byVin.Id,
-                    matchedBy: "VIN");
+                    matchTable: "garage_vehicle", matchId: byVin.Id,
+                    basis: "VIN");
             }
             else if (existingPlate.TryGetValue(key, out var byPlate))
             {
@@ -186,25 +186,25 @@ public sealed class VehiclePlanner : IEntityPlanner
                 // missing on either side still links by plate.
                 outcome = vin is not null && byPlate.Vin is not null && byPlate.Vin != vin
                     ? ImportPlanner.Row(row, "NEEDS_DECISION", "PLATE_MATCH_VIN_DIFFERS", warnings,
-                        targetEntity: "garage_vehicle", targetId: byPlate.Id,
-                        matchedBy: "PLATE")
+                        matchTable: "garage_vehicle", matchId: byPlate.Id,
+                        basis: "PLATE")
                     : ImportPlanner.Row(row, "LINK", "MATCH_PLATE", warnings,
-                        targetEntity: "garage_vehicle", targetId: byPlate.Id,
-                        matchedBy: "PLATE");
+                        matchTable: "garage_vehicle", matchId: byPlate.Id,
+                        basis: "PLATE");
             }
             else if (vin is not null && seenVin.TryGetValue(vin, out var first))
             {
                 outcome = ImportPlanner.Row(row, "MERGE", "VIN_SAME_VEHICLE", warnings,
-                    mergeIntoRowNo: first.RowNo, matchedBy: "VIN");
+                    mergeRowNo: first.RowNo, basis: "VIN");
             }
             else if (seenPlate.TryGetValue(key, out var firstPlate))
             {
                 // Same rule as for existing vehicles. A blank VIN on either row merges by plate.
                 outcome = vin is not null && firstPlate.Vin is not null && firstPlate.Vin != vin
                     ? ImportPlanner.Row(row, "NEEDS_DECISION", "PLATE_MATCH_VIN_DIFFERS", warnings,
-                        mergeIntoRowNo: firstPlate.RowNo, matchedBy: "PLATE")
+                        mergeRowNo: firstPlate.RowNo, basis: "PLATE")
                     : ImportPlanner.Row(row, "MERGE", "PLATE_SAME_VEHICLE", warnings,
-                        mergeIntoRowNo: firstPlate.RowNo, matchedBy: "PLATE");
+                        mergeRowNo: firstPlate.RowNo, basis: "PLATE");
             }
             else
             {
@@ -226,7 +226,7 @@ public sealed class VehiclePlanner : IEntityPlanner
         if (defaulted > 0)
             blockers.Add(new("PLATE_DEFAULT_REGION_REQUIRED",
                 $"{ImportReasons.Text("PLATE_DEFAULT_REGION_REQUIRED")} ({defaulted} car(s))",
-                Sheet: "vehicles"));
+                File: "vehicles"));
 
         return new(rows, blockers);
     }

@@ -1,0 +1,89 @@
+using Talroria.ClientCore;
+using Xunit;
+
+namespace Talroria.ClientCore.Tests;
+
+public sealed class ConnectionPlannerTests(PlatformHost platform) : IClassFixture<PlatformHost>
+{
+    private readonly MemoryStore _store = new();
+
+    private ConnectionPlanner Planner(IDesktopPlatformApi? api = null) =>
+        new(new HttpLanProbe(), _store, api ?? platform.Api(), PlatformHost.Url);
+
+    [Fact]
+    public async Task Offline_page_with_code_box_when_nothing_answers_and_not_paired()
+    {
+        var plan = await Planner().PlanAsync(Net.ClosedPort(), "/", allowRemote: true, default);
+
+        Assert.Equal(ConnectionMode.Offline, plan.Mode);
+        Assert.True(plan.CanPair);
+        Assert.Contains("id=\"pair\"", ConnectionPages.Offline(plan));
+    }
+
+    [Fact]
+    public async Task Pairing_code_from_the_platform_opens_a_remote_session_and_is_kept()
+    {
+        var code = await platform.NewPairingCodeAsync();
+
+        var paired = await Planner().PairAsync(code, "PC-1", "1.0.0", "/", default);
+        var later = await Planner().PlanAsync(Net.ClosedPort(), "/pos", allowRemote: true, default);
+
+        Assert.Equal(ConnectionMode.Remote, paired.Mode);
+        Assert.Equal("Talroria shop", _store.State!.ShopName);
+        Assert.Equal(ConnectionMode.Remote, later.Mode);
+        Assert.EndsWith("?next=%2Fpos", later.Url);
+    }
+
+    [Fact]
+    public async Task Pair_only_from_the_manage_window_saves_the_pairing_and_tests_a_session()
+    {
+        var outcome = await Planner().PairOnlyAsync(await platform.NewPairingCodeAsync(), "PC-2", "1.0.0", default);
+
+        Assert.True(outcome.Paired);
+        Assert.StartsWith("This PC is paired. At the shop", outcome.Message);
+        Assert.NotNull(_store.State);
+    }
+
+    [Fact]
+    public async Task Wrong_pairing_code_is_refused_and_nothing_is_saved()
+    {
+        var plan = await Planner().PairAsync("AAAAA-BBBBB", "PC-1", "1.0.0", "/", default);
+
+        Assert.Equal(ConnectionMode.Offline, plan.Mode);
+        Assert.StartsWith("That code is not valid", plan.Message);
+        Assert.Null(_store.State);
+    }
+
+    [Fact]
+    public async Task Credential_the_platform_does_not_know_drops_the_pairing()
+    {
+        _store.State = new DesktopRemoteState(PlatformHost.Url, "pc-x", "made-up", "Shop", "PC-1", DateTimeOffset.UtcNow);
+
+        var plan = await Planner().PlanAsync(Net.ClosedPort(), "/", allowRemote: true, default);
+
+        Assert.Equal(ConnectionMode.Offline, plan.Mode);
+        Assert.True(plan.CanPair);
+        Assert.Null(_store.State);
+    }
+
+    [Fact]
+    public async Task Unreachable_platform_keeps_the_pairing_without_a_code_box()
+    {
+        _store.State = new DesktopRemoteState(Net.ClosedPort(), "pc-x", "cred", "Shop", "PC-1", DateTimeOffset.UtcNow);
+
+        var plan = await Planner(new HttpDesktopPlatformApi()).PlanAsync(Net.ClosedPort(), "/", allowRemote: true, default);
+
+        Assert.Equal(ConnectionMode.Offline, plan.Mode);
+        Assert.True(plan.Paired);
+        Assert.False(plan.CanPair);
+        Assert.NotNull(_store.State);
+    }
+
+    [Fact]
+    public async Task Probe_refuses_a_healthz_that_does_not_say_ok_true()
+    {
+        await using var other = await Net.HealthzAsync("{\"ok\":\"true\"}");
+
+        Assert.False(await new HttpLanProbe().IsReachableAsync(other.Urls.First(), default));
+    }
+}

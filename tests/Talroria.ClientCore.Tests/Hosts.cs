@@ -1,0 +1,65 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Talroria.ClientCore;
+using Talroria.PlatformStub;
+
+namespace Talroria.ClientCore.Tests;
+
+/// <summary>The platform stand-in (stubs/platform) started in-process.</summary>
+public sealed class PlatformHost : WebApplicationFactory<PlatformStubProgram>
+{
+    public const string Url = "http://localhost";
+
+    public HttpDesktopPlatformApi Api() => new(CreateClient());
+
+    /// <summary>Asks for a pairing code the way the Edge's relay route does: relay token, then POST /v1/desktop/pairings.</summary>
+    public async Task<string> NewPairingCodeAsync()
+    {
+        var http = CreateClient();
+        var token = await (await http.PostAsJsonAsync("/v1/relay/token",
+            new { licenceId = "L-1", activationId = "A-1", deviceFingerprint = "F-1", requestedAudience = "edge" })).Content.ReadFromJsonAsync<JsonElement>();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token.GetProperty("accessToken").GetString());
+        var pairing = await (await http.PostAsJsonAsync("/v1/desktop/pairings", new { name = "Front desk" })).Content.ReadFromJsonAsync<JsonElement>();
+        return pairing.GetProperty("code").GetString()!;
+    }
+}
+
+/// <summary>In-memory stand-in for the DPAPI store (DPAPI is Windows-only).</summary>
+public sealed class MemoryStore : IDesktopRemoteStore
+{
+    public DesktopRemoteState? State;
+    public DesktopRemoteState? Load() => State;
+    public void Save(DesktopRemoteState state) => State = state;
+    public void Clear() => State = null;
+    public string DeviceKey() => "test-device-key";
+}
+
+public static class Net
+{
+    /// <summary>A loopback address on which nothing listens.</summary>
+    public static string ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
+    /// <summary>A tiny listener whose GET /healthz answers the given JSON body.</summary>
+    public static async Task<WebApplication> HealthzAsync(string body)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var app = builder.Build();
+        app.MapGet("/healthz", () => Results.Content(body, "application/json"));
+        await app.StartAsync();
+        return app;
+    }
+}
