@@ -4,7 +4,11 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Talroria.Contracts;
+using Talroria.Edge.Licensing;
 using Talroria.Edge.Tests;
 using Xunit;
 
@@ -51,5 +55,24 @@ public sealed class ShellEdgeTests(EdgeFixture edge) : IClassFixture<EdgeFixture
 
         Assert.Equal("99.1.0", status!.LatestVersion);
         Assert.True(verdict.Allowed, verdict.Detail);
+    }
+
+    [Fact]
+    public async Task Licence_activation_against_the_platform_stand_in_is_refused()
+    {
+        await using var platform = new PlatformHost();
+        platform.UseKestrel(0);
+        platform.StartServer();
+        await using var pointed = edge.Factory.WithWebHostBuilder(b =>
+            b.UseSetting("Talroria:Relay:PlatformApiBaseUrl", platform.ClientOptions.BaseAddress!.ToString()));
+        var services = pointed.Services;
+
+        // The Edge's activation handler (its /license/activate route is mapped by MapTalroriaApi, not built yet).
+        var result = await LicenseActivationApi.ActivateAsync(new LicenseActivationRequest("TLR-0000-TEST"),
+            services.GetRequiredService<IConfiguration>(), services.GetRequiredService<IHttpClientFactory>(),
+            services.GetRequiredService<NpgsqlDataSource>(), default, services);
+
+        Assert.Equal(422, ((IStatusCodeHttpResult)result).StatusCode);
+        Assert.Contains("did not return a signing key", ((ApiError)((IValueHttpResult)result).Value!).Message);
     }
 }

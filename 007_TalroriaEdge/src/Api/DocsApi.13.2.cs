@@ -324,4 +324,64 @@ internal static partial class DocsApi
 
         return (new PreparedInterAccountTransfer(lines, amount, received, charges, chargesCode, inTransit, fromCode!, toCode!, clearingCode), null);
     }
+
+    private static async Task<(PreparedInventoryLine[]? Lines, Guid? Warehouse, string? Meta, IResult? Error)> BuildAdjustmentLinesForDraftAsync(
+        NpgsqlConnection conn,
+        NpgsqlTransaction tx,
+        Guid companyId,
+        DocSubmitRequest req,
+        TalroriaUser actor,
+        CancellationToken ct)
+    {
+        // A warehouse is required before any line is looked at, and all lines share this one
+        // warehouse.
+        if (string.IsNullOrWhiteSpace(req.WarehouseCode))
+            return (null, null, null, ApiErrors.Validation("warehouseCode is required."));
+
+        var (wh, whErr) = await ResolveInventoryWarehouseForDraftAsync(conn, tx, companyId, req.WarehouseCode, null, actor, ct);
+        if (whErr is not null) return (null, null, null, whErr);
+
+        var lines = new List<PreparedInventoryLine>();
+        // Direction is checked before the item is prepared, so an invalid direction is reported
+        // first for that line.
+        for (var i = 0; i < req.Lines.Count; i++)
+        {
+            var l = req.Lines[i];
+            var direction = NormalizeInventoryDirection(l.Direction);
+            if (direction is null)
+                return (null, null, null, ApiErrors.Validation($"lines[{i}].direction must be IN or OUT."));
+
+            var (prepared, error) = await PrepareInventoryLineForDraftAsync(conn, tx, companyId, l, i, ct);
+            if (error is not null) return (null, null, null, error);
+            // A line account overrides the document-level AccountCode. It is validated for every
+            // line even when both are absent, leaving that case to the validator.
+            var accountCode = NormalizeCodeOrNull(l.AccountCode ?? req.AccountCode);
+            var accountError = await ValidateInventoryPostingAccountAsync(conn, tx, companyId, accountCode, i, ct);
+            if (accountError is not null) return (null, null, null, accountError);
+            // The default cost comes from the item and its standard cost, and the factor then
+            // scales it to the line's unit. For example, a base cost of 2.5 with a factor of 12
+            // gives 30.
+            var baseCost = await DefaultInventoryCostAsync(conn, tx, companyId, prepared!.Item.Id, prepared.Item.StandardCost, ct);
+            var effectiveCost = baseCost * prepared.Factor;
+            // Only a positive supplied rate is kept. Otherwise the derived cost is rounded to four
+            // places.
+            var rate = l.Rate is > 0 ? l.Rate.Value : MoneyMath.Round4(effectiveCost);
+            lines.Add(prepared with
+            {
+                LineNo = i + 1,
+                WarehouseId = wh.Id,
+                Rate = rate,
+                Extra = JsonSerializer.Serialize(new { direction, accountCode, reason = NullIfBlank(req.Reason), remarks = NullIfBlank(l.Remarks ?? l.Narration) }, WebJson),
+            });
+        }
+
+        var meta = JsonSerializer.Serialize(new
+        {
+            warehouseCode = wh.Code,
+            reason = NullIfBlank(req.Reason),
+            notes = NullIfBlank(req.Notes ?? req.Remarks),
+        }, WebJson);
+
+        return (lines.ToArray(), wh.Id, meta, null);
+    }
 }

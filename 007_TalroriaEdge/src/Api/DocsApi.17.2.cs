@@ -122,19 +122,6 @@ internal static partial class DocsApi
         public bool IsRcm { get; set; }
     }
 
-    private sealed record ServiceOrderContext(
-        Guid? AssetId,
-        Guid? ServiceOrderId,
-        Guid? JobPartyId,
-        Guid? JobSalesmanId,
-        Guid? JobBranchId,
-        string? JobCurrency,
-        decimal? JobFxRate,
-        JsonObject HeaderExtra,
-        bool SynthesizeDiagnosisLine,
-        bool ClearJobLink = false
-    );
-
     private sealed class StoredGarageDocRow
     {
         public Guid? PartyId { get; set; }

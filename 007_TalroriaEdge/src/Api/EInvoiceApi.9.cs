@@ -237,7 +237,6 @@ VALUES
     }
     private sealed record InboundItem(Guid Id, string Code, string Name, Guid BaseUomId, Guid? VatCodeId);
     private sealed record DefaultBranch(Guid BranchId, Guid? WarehouseId);
-    private sealed record GrnMatch(Guid SourceDocId, Guid SourceLineId);
     private sealed record InboundResolvedLine(int LineNo, InboundItem Item, string Description,
         decimal Qty, Guid UomId, decimal Factor, decimal Rate, Guid TaxCodeId,
         decimal VatAmt, decimal LineTotal, Guid? RefLineId);

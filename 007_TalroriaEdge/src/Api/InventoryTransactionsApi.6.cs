@@ -203,25 +203,4 @@ internal static partial class InventoryTransactionsApi
         string? TransferStatus,
         string? TransitWarehouseCode,
         string? FinalWarehouseCode);
-
-    /// <summary>
-    /// ExpiryDate arrives as text because of the ::text cast, and SerialNos comes straight from the
-    /// line's array column.
-    /// </summary>
-    private sealed record TransferReceiveLineRow(
-        Guid ItemId,
-        string ItemCode,
-        string ItemName,
-        string ItemType,
-        Guid BaseUomId,
-        string BaseUomCode,
-        decimal StandardCost,
-        decimal Qty,
-        Guid UomId,
-        decimal Factor,
-        decimal Rate,
-        string? Remarks,
-        string? BatchNo,
-        string? ExpiryDate,
-        string[]? SerialNos);
 }

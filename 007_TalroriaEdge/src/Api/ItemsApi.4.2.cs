@@ -137,15 +137,6 @@ internal static partial class ItemsApi
         return image.Length <= MaxImageBytes ? null : ApiErrors.Validation("image cannot exceed 512 KB.");
     }
 
-    private sealed class ItemUomBriefRow
-    {
-        public Guid ItemId { get; set; }
-        public string Code { get; set; } = "";
-        public decimal Factor { get; set; }
-        public bool IsSalesDefault { get; set; }
-        public bool IsPurchaseDefault { get; set; }
-    }
-
     private sealed record CurrentItem(
         Guid Id,
         string ItemType,

@@ -21,19 +21,4 @@ internal static partial class ItemsApi
 		public bool IsAlt { get; set; }
 		public string? UomCode { get; set; }
 	}
-
-	/// <summary>
-	/// Base unit and VAT ids are required, while the other references stay nullable.
-	/// </summary>
-	private sealed record ResolvedItemInputs(
-		string ItemType,
-		Guid BaseUomId,
-		Guid? SalesUomId,
-		Guid? PurchaseUomId,
-		Guid VatId,
-		Guid? GroupId,
-		Guid? BrandId,
-		Guid? CategoryId,
-		Guid? RcmCategoryId
-	);
 }

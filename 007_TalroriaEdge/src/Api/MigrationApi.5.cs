@@ -7,7 +7,6 @@ namespace Talroria.Edge.Api;
 
 internal static partial class MigrationApi
 {
-    public sealed record MapUpsertRequest(List<MapItem> Items);
 
     // ---------------- intake ----------------
 

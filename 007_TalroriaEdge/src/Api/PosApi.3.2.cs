@@ -380,47 +380,63 @@ public static partial class PosApi
             : (Guid.Empty, ApiErrors.Conflict("NO_OPEN_SHIFT", $"terminal '{name}' has no open shift; open one before draining its queued sales."));
     }
 
-    /// <summary>Verifies a manager's username + PIN and that the manager holds the permission
-    /// required for the action. A locked manager cannot approve; misses and hits are recorded.</summary>
-    internal static async Task<(Guid? ApproverId, IResult? Error)> VerifySupervisorPinAsync(NpgsqlConnection conn, Guid companyId,
-        string username, string pin, string requiredPerm, CancellationToken ct)
+    internal static async Task<(Guid? ManagerUserId, IResult? Error)> VerifySupervisorPinAsync(
+        NpgsqlConnection conn,
+        Guid companyId,
+        string? username,
+        string? pin,
+        string requiredPerm,
+        CancellationToken ct)
     {
-        // Uses the same blank rules as the approver check in EnforceItemLimitsAsync.
+        // The PIN is not trimmed, while the username is trimmed before the lookup.
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(pin))
+        {
             return (null, ApiErrors.Validation("managerUsername and managerPin are required."));
-
-        var (subject, locked) = await PosPinGuard.LoadAsync(conn, username.Trim(), ct);
-        // A locked manager is refused before the PIN is compared, and no further miss is recorded.
-        if (locked) return (null, PosPinGuard.LockedAnswer());
-        // An unknown username and a wrong PIN get the same refusal. A miss is recorded even when
-        // no subject was found.
-        if (subject is null || !PosPinGuard.VerifyPin(subject, pin))
-        {
-            await PosPinGuard.RecordMissAsync(conn, subject, username.Trim(), ct);
-            return (null, PosPinGuard.Refuse(manager: true));
         }
 
-        var access = await PermissionResolver.Shared.ResolveForUserAsync(conn, subject.Id, ct);
-        // The four POS keys map directly to object and action pairs. Any other key is resolved
-        // through the legacy catalog.
-        var (objectCode, action) = requiredPerm switch
+        // The user lookup is not limited to companyId. Company membership is enforced by the
+        // permission query through user_role.
+        var user = await conn.QuerySingleOrDefaultAsync<(Guid Id, string PasswordHash, string? PosPinHash)?>(
+            new CommandDefinition(
+                """
+                SELECT id, password_hash, pos_pin_hash
+                FROM app_user
+                WHERE username = @Username AND is_active AND NOT is_deleted
+                """,
+                new { Username = username.Trim() },
+                cancellationToken: ct));
+        // An unknown user and a wrong PIN produce the same response. The PIN is checked against
+        // pos_pin_hash, never password_hash.
+        if (user is null || !PasswordHasher.Verify(pin, user.Value.PosPinHash))
         {
-            "pos.discount" => ("pos.terminal", "approve-discount"),
-            "pos.override" => ("pos.terminal", "approve-override"),
-            "pos.refund" => ("pos.receipt", "refund"),
-            "pos.cancel" => ("pos.receipt", "void-sale"),
-            _ => PermissionObjectCatalog.FromLegacyKey(requiredPerm),
-        };
-        var allowed = access is not null && access.Can(objectCode, action);
-        if (!allowed)
-        {
-            // Having the right PIN but lacking the permission also counts as a miss.
-            await PosPinGuard.RecordMissAsync(conn, subject, username.Trim(), ct);
-            return (null, PosPinGuard.Refuse(manager: true));
+            return (null, Results.Json(new ApiError("SUPERVISOR_PIN_INVALID", "manager approval failed."), statusCode: StatusCodes.Status403Forbidden));
         }
-        // A hit is recorded only after both the PIN and the permission check pass.
-        await PosPinGuard.RecordHitAsync(conn, subject, ct);
-        return (subject.Id, null);
+
+        // A role named Admin grants every permission. Otherwise the role needs an allowed,
+        // non-deleted permission row for requiredPerm, and only roles in this company count.
+        var hasPermission = await conn.ExecuteScalarAsync<bool>(
+            new CommandDefinition(
+                """
+                SELECT EXISTS (
+                  SELECT 1
+                  FROM user_role ur
+                  JOIN role r ON r.id = ur.role_id AND NOT r.is_deleted
+                  LEFT JOIN role_permission rp
+                    ON rp.role_id = r.id AND rp.perm_key = @RequiredPerm AND rp.allowed AND NOT rp.is_deleted
+                  WHERE ur.user_id = @UserId
+                    AND ur.company_id = @CompanyId
+                    AND NOT ur.is_deleted
+                    AND (r.name = 'Admin' OR rp.id IS NOT NULL)
+                )
+                """,
+                new { UserId = user.Value.Id, CompanyId = companyId, RequiredPerm = requiredPerm },
+                cancellationToken: ct));
+        if (!hasPermission)
+        {
+            return (null, Results.Json(new ApiError("SUPERVISOR_PERMISSION_DENIED", $"manager does not have {requiredPerm}."), statusCode: StatusCodes.Status403Forbidden));
+        }
+
+        return (user.Value.Id, null);
     }
 
     /// <summary>

@@ -46,48 +46,4 @@ internal static partial class ProjectReadinessApi
         string? EvidenceId = null,
         string? SourceEvidencePath = null,
         string? TargetEvidencePath = null);
-
-    /// <summary>
-    /// Only Passed, SetupInstallerBuilt and AppPublished are required. Every other check defaults
-    /// to false and the size to 0, so an omitted check reads as not verified rather than absent.
-    /// m2DesktopVariantVerified keeps its lower-case spelling as the property name.
-    /// </summary>
-    public sealed record InstallerReleaseEvidenceRequest(
-        bool Passed,
-        bool SetupInstallerBuilt,
-        bool AppPublished,
-        bool SetupInstallerVerified = false,
-        bool CleanMachineInstallVerified = false,
-        bool IisHostedWritableInstallVerified = false,
-        bool IpcReadyFileVerified = false,
-        bool m2DesktopVariantVerified = false,
-        bool SslCertificateGeneratedOrImported = false,
-        bool InstallerSigned = false,
-        decimal InstallerSizeMb = 0,
-        bool PublicWebGatewayVerified = false,
-        bool BrowserDependencyBundled = false,
-        bool TrayApplicationVerified = false,
-        bool LogFolderCreated = false,
-        bool TrialBalanceMatchesAfterUpgrade = false,
-        bool Customer30DayExpiryVerified = false,
-        bool DemoExports12MonthsBackupRestoreVerified = false,
-        bool ExistingDatabaseUpgradeVerified = false,
-        bool FreshInstallVerified = false,
-        bool UninstallPathVerified = false,
-        bool BackupBeforeUpgradeVerified = false,
-        bool StockBalancesMatchAfterUpgrade = false,
-        bool TrialExpiryOnlyBlocksLiveWrites = false,
-        bool CustomerLogFileCreated = false,
-        bool SupportSessionProofVerified = false,
-        bool SoftwareVersionDisplayedOnPos = false,
-        bool TrayOpenLocalAppWorks = false,
-        bool NoDevelopmentSslPromptsRequired = false,
-        bool FixedEdgePortsDocumented = false,
-        bool DatabasePortPrivateOnly = false,
-        bool WindowsServiceRegistered = false,
-        bool FirewallRulesVerified = false,
-        bool UpgradeRollbackVerified = false,
-        string? EvidenceId = null,
-        string? InstallerVersion = null,
-        IReadOnlyList<string>? SourceEvidencePaths = null);
 }

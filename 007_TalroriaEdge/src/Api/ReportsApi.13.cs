@@ -27,8 +27,8 @@ internal static partial class ReportsApi
         NpgsqlConnection conn,
         Guid companyId,
         RequestScope scope,
-        string requestedBranch,
-        CancellationToken ct)
+        string? requestedBranch = null,
+        CancellationToken ct = default)
     {
         // Splitting with RemoveEmptyEntries and TrimEntries turns "DXB, ,AUH" into DXB and AUH
         // before cleaning; a null branch string passes null through.

@@ -39,7 +39,7 @@ internal static partial class ReportsApi
         await using var conn = await db.OpenConnectionAsync(ct);
         // A scope error is returned before any ledger query. A null branch list means no branch
         // filter in the SQL.
-        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (scopeErr is not null) return scopeErr;
 
         // Each account's opening net is split into one non-negative column. For example, opening
@@ -113,7 +113,7 @@ internal static partial class ReportsApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (scopeErr is not null) return scopeErr;
 
         // Income is credit minus debit and expense is debit minus credit, so each shows positive
@@ -160,7 +160,7 @@ internal static partial class ReportsApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (scopeErr is not null) return scopeErr;
 
         // Assets are debit-positive, while liabilities and equity are credit-positive. This lets

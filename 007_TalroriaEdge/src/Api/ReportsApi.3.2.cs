@@ -243,7 +243,7 @@ GROUP BY y.year
         await using var conn = await db.OpenConnectionAsync(ct);
 
         (string[]? branchCodes, Microsoft.AspNetCore.Http.IResult? branchError) branchScope =
-            await EffectiveBranchCodesAsync(conn, companyId, scope, branchName: null, ct);
+            await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branchScope.branchError is not null) return branchScope.branchError;
 
         // The period comes from the company's own financial-year setup, not from the calendar
@@ -315,7 +315,7 @@ GROUP BY y.year
         Guid companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         (string[]? branchCodes, Microsoft.AspNetCore.Http.IResult? branchError) branchScope =
-            await EffectiveBranchCodesAsync(conn, companyId, scope, branchName: null, ct);
+            await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branchScope.branchError is not null) return branchScope.branchError;
 
         // Age from the company's local trading day, not the DB clock.

@@ -24,7 +24,7 @@ internal static partial class ReportsApi
         await using var conn = await db.OpenConnectionAsync(ct);
         // A null branch list means no branch restriction. A non-null failure is returned to the
         // caller as is.
-        var (branchCodes, failure) = await EffectiveBranchCodesAsync(conn, companyId, scope, branchCode: null, ct);
+        var (branchCodes, failure) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (failure is not null) return failure;
         var hideGaragePrices = await HideGaragePricesAsync(scope, ct);
         // Only posted documents are listed (submitted, amended or cancelled), so drafts never
@@ -115,7 +115,7 @@ internal static partial class ReportsApi
         var canSeeCost = await ReportSecurity.CanSeeCostAsync(scope, ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (branchCodes, failure) = await EffectiveBranchCodesAsync(conn, companyId, scope, branchCode: null, ct);
+        var (branchCodes, failure) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (failure is not null) return failure;
         if (branchCodes is not null)
             where.Add("d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[]))");

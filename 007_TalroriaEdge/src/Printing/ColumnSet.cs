@@ -42,13 +42,25 @@ public sealed class ColumnSet
         string? textColor = null,
         string? summary = null,
         string? summaryLabel = null,
-        bool autoDir = false)
+        bool hideZero = false,
+        bool firstLineBold = false,
+        bool autoDir = false,
+        string? nullText = null,
+        // Other names the layouts use for the same settings: fmt/formatter = format; total/totals/groupAggregate =
+        // summary; totalLabel/totalsLabel/footer/groupLabel = summaryLabel; whenZero/hideEmpty = hideZero;
+        // mirrored = right-to-left cells; fill = fillColor. wrap and grow are accepted as given: the renderer
+        // wraps every text cell to its width and grows the row to fit.
+        string? fmt = null, string? formatter = null, string? total = null, string? totals = null,
+        string? groupAggregate = null, string? totalLabel = null, string? totalsLabel = null, string? footer = null,
+        string? groupLabel = null, bool whenZero = false, bool hideEmpty = false, bool mirrored = false,
+        object? wrap = null, bool grow = false, string? fill = null)
     {
         // Fractions are stored as given and are not normalised. Only their ratios matter, so 2,1,1
         // and 50,25,25 give the same widths.
-        _cols.Add(new Col(header, headerAr, binding, fraction, format, align,
-            headerFillColor, headerTextColor, fillColor, textColor, summary,
-            summaryLabel, autoDir));
+        _cols.Add(new Col(header, headerAr, binding, fraction, format ?? fmt ?? formatter, align,
+            headerFillColor, headerTextColor, fillColor ?? fill, textColor, summary ?? total ?? totals ?? groupAggregate,
+            summaryLabel ?? totalLabel ?? totalsLabel ?? footer ?? groupLabel, autoDir,
+            hideZero || whenZero || hideEmpty, firstLineBold, nullText, mirrored));
     }
 
     public int Count => _cols.Count;
@@ -111,6 +123,10 @@ public sealed class ColumnSet
             if (c.Summary != null) sb.Append(", \"summary\": ").Append(TemplateFactory.S(c.Summary));
             if (c.SummaryLabel != null) sb.Append(", \"summaryLabel\": ").Append(TemplateFactory.S(c.SummaryLabel));
             if (c.AutoDir) sb.Append(", \"autoDir\": true");
+            if (c.HideZero) sb.Append(", \"hideZero\": true");
+            if (c.FirstLineBold) sb.Append(", \"firstLineBold\": true");
+            if (c.NullText != null) sb.Append(", \"nullText\": ").Append(TemplateFactory.S(c.NullText));
+            if (c.Rtl) sb.Append(", \"rtl\": true");
             sb.Append(" }");
         }
         return sb.ToString();
@@ -129,5 +145,9 @@ public sealed class ColumnSet
         string? TextColor,
         string? Summary = null,
         string? SummaryLabel = null,
-        bool AutoDir = false);
+        bool AutoDir = false,
+        bool HideZero = false,
+        bool FirstLineBold = false,
+        string? NullText = null,
+        bool Rtl = false);
 }

@@ -14,4 +14,15 @@ public enum DocFamily
     Tax,
     Report,
     Transaction,
+    // Also named by the built-in layouts (TemplateFactory, StandardLayout, SelmetixLayout); no profile in
+    // DocProfiles carries them, so those branches stay for templates built elsewhere.
+    Estimate,
+    JobCard,
+    Invoice,
+    Statement,
+    Stock,
+    Commercial,
+    Order,
+    Si,
+    Pi,
 }

@@ -52,6 +52,12 @@ public sealed record DocProfile
     public bool HasVat => HasMoney && (Family is DocFamily.Sales or DocFamily.Purchase or DocFamily.Tax
         || (AdvanceKind == true && PartyLabel != null && TitleEn.Contains("ADVANCE", StringComparison.Ordinal) && DocType != "ADR"));
 
+    /// <summary>A document that is only printed, never posted: the job-card estimate (the layouts drop its posting references).</summary>
+    public bool PrintOnly => EstimateKind;
+
+    /// <summary>Lines are stock movements without prices (delivery, receipt, transfer, adjustment).</summary>
+    public bool StockLines => HasLines && !HasMoney;
+
     /// <summary>Tax invoices print an "ORIGINAL" marking (copies are marked as copies).</summary>
     public bool NeedsCopyMarking => IsTaxInvoice || AdvanceTaxInvoice;
 

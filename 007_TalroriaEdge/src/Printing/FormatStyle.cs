@@ -8,4 +8,6 @@ public enum FormatStyle
     Classic,
     Modern,
     Detailed,
+    // Appended: the quotation layouts' plain house style (StandardLayout names the enum PrintStyle).
+    Standard,
 }

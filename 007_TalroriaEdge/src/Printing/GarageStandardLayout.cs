@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Pdf;
 namespace Talroria.Edge.Printing
 {
     /// <summary>

@@ -36,6 +36,23 @@ public sealed record PaperFormat(
 )
 {
     /// <summary>
+    /// A quotation sheet (QuoteFormats.Paper): its class and size, margins and content width, mirrored for the
+    /// Arabic side, with the band sizes and type sizes of the A4 classic preset.
+    /// </summary>
+    public PaperFormat(string id, string label, PaperClass @class, double widthMm, double marginX, double contentW,
+        bool mirror, FormatStyle style, PaperClass size, double heightMm)
+        : this(id, label, size, style, widthMm, heightMm, marginX, contentW, 68, 46, 30, 12, 10.5, 19)
+    {
+        Mirror = mirror;
+    }
+
+    /// <summary>The Arabic side: the layout mirrors left and right.</summary>
+    public bool Mirror { get; init; }
+
+    /// <summary>The sheet size (StandardLayout's name for <see cref="Class"/>).</summary>
+    public PaperClass Size => Class;
+
+    /// <summary>
     /// Either a JSON object or the quoted keyword "A4" comes back, so consumers must accept both
     /// shapes. HeightMm is forced non-null whenever WidthMm is set, so every row with a width must
     /// also carry a height. "0.##" keeps at most two decimals and drops trailing zeros. For

@@ -34,6 +34,21 @@ public sealed record PrintDesign(
     string StripFrom = null)
 {
     /// <summary>
+    /// The catalogue's short form: named settings in camelCase with the defaults GaragePrintDesigns.Make uses
+    /// (boxed, 0.5 rule, accent title). The nullable rule width keeps it apart from the positional form.
+    /// </summary>
+    public PrintDesign(string id, string nameEn, string nameAr, string note,
+        string ink, string muted, string hair, string frame, string accent, string accent2,
+        string tint, string tint2, PrintCaption caption, PrintFill head, PrintFill grand,
+        bool boxed = true, double? ruleW = 0.5, bool doubleRule = false, bool titleTab = false, bool titleAccent = true,
+        bool hairline = false, PrintLayout layout = PrintLayout.Standard, double radius = 0,
+        string capInk = null, string stripFrom = null)
+        : this(id, nameEn, nameAr, note, ink, muted, hair, frame, accent, accent2, tint, tint2, caption, head, grand,
+            boxed, ruleW ?? 0.5, doubleRule, titleTab, titleAccent, hairline, layout, radius, capInk, stripFrom)
+    {
+    }
+
+    /// <summary>
     /// Resolution order: CapInk if set, else Accent when TitleAccent, else Ink; e.g. CapInk null
     /// and TitleAccent true gives Accent.
     /// </summary>

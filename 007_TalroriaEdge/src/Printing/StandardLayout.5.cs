@@ -149,7 +149,7 @@ internal sealed partial class StandardLayout
   }
 
   /* Firmas: etiqueta + línea + nombre (date / stamp extra) por firmante. */
-  private double Signatures(NativeTemplateBuilder.Elements e, double sy)
+  private double Signatures(Elements e, double sy)
   {
     var roles = _p.DocType switch
     {
@@ -250,7 +250,7 @@ internal sealed partial class StandardLayout
   }
 
   /* Acuse de recepción (delivery receipt): declaración, nombre / ID / fecha, firma, conductor y sello. */
-  private double DeliveryPanel(NativeTemplateBuilder.Elements e, double sy)
+  private double DeliveryPanel(Elements e, double sy)
   {
     // Full-width acknowledgement block: recipient statement + name/ID/date row (rule lines)
     // + signature line / driver / stamp box.

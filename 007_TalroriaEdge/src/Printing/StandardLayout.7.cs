@@ -1,4 +1,3 @@
-using Talroria.Contracts.Swp;
 
 namespace Talroria.Edge.Printing;
 

@@ -235,7 +235,7 @@ public static class TemplateFactory
             // mm wide, which keeps it off narrower formats.
             if (f.ContentW >= 180)
             {
-                e.Image("company.logo", right - 24, hy + 5, 22, 14, fit: true);
+                e.Image("company.logo", right - 24, hy + 5, 22, 14, fit: "contain");
             }
             hy += f.Class == PaperClass.A5 ? 3.6 : 5.0;
         }
@@ -1340,7 +1340,7 @@ public static class TemplateFactory
                     // Only styled estimates show the captured approval-signature image above the
                     // customer line.
                     if (p.DocType == "JCE" && styled)
-                        e.Image("estimate.approvalSignature", f.MarginX, fy, sigW, sigH - 5, fit: true);
+                        e.Image("estimate.approvalSignature", f.MarginX, fy, sigW, sigH - 5, fit: "contain");
                     e.Rule(f.MarginX, lineY, sigW);
                     e.Text("Receiver's Signature", f.MarginX, lineY + 0.8, sigW, size);
                 }
@@ -1352,8 +1352,8 @@ public static class TemplateFactory
                         // size, 14 mm on A5), and the signature image is inset 4 mm inside the
                         // column.
                         e.Image("company.stamp", advisorX - (a5 ? 14 : 26), fy,
-                            a5 ? 12 : 24, sigH - 5, fit: true);
-                        e.Image("company.signature", advisorX + 4, fy, sigW - 8, sigH - 5, fit: true);
+                            a5 ? 12 : 24, sigH - 5, fit: "contain");
+                        e.Image("company.signature", advisorX + 4, fy, sigW - 8, sigH - 5, fit: "contain");
                     }
                     e.Rule(advisorX, lineY, sigW);
                     e.Text("Authorised Signatory", advisorX, lineY + 0.8, sigW, size, align: "right");
@@ -1445,14 +1445,14 @@ public static class TemplateFactory
             double advisorX = f.MarginX + f.ContentW - sigW;
             if (p.HasMoney)
             {
-                if (p.DocType == "JCE" && styled) e.Image("estimate.approvalSignature", f.MarginX, f.FooterH - 23, sigW, 14, fit: true);
+                if (p.DocType == "JCE" && styled) e.Image("estimate.approvalSignature", f.MarginX, f.FooterH - 23, sigW, 14, fit: "contain");
                 e.Rule(f.MarginX, f.FooterH - 9, sigW);
                 e.Text("Receiver's Signature", f.MarginX, f.FooterH - 7.5, sigW, f.BodyPx - 3);
             }
             if (styled)
             {
-                e.Image("company.stamp", advisorX - 26, f.FooterH - 22, 24, 16, fit: true);
-                e.Image("company.signature", advisorX + 4, f.FooterH - 22, sigW - 8, 14, fit: true);
+                e.Image("company.stamp", advisorX - 26, f.FooterH - 22, 24, 16, fit: "contain");
+                e.Image("company.signature", advisorX + 4, f.FooterH - 22, sigW - 8, 14, fit: "contain");
             }
             e.Rule(advisorX, f.FooterH - 9, sigW);
             e.Text("Authorised Signatory", advisorX, f.FooterH - 7.5, sigW, f.BodyPx - 3,

@@ -18,7 +18,6 @@ using Talroria.Contracts;
 using Talroria.Edge.Api;
 using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.Sales;
 
 namespace Talroria.Edge.Printing;
 

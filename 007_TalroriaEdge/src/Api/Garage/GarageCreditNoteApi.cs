@@ -9,7 +9,7 @@ using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
 using static Talroria.Edge.Api.DocsApi;
-using static Talroria.Edge.Api.Garage.GarageAccess;
+using static Talroria.Edge.Api.Garage.GarageErrors;
 
 namespace Talroria.Edge.Api.Garage;
 
