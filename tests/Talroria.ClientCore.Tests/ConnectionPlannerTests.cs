@@ -21,20 +21,6 @@ public sealed class ConnectionPlannerTests(PlatformHost platform) : IClassFixtur
     }
 
     [Fact]
-    public async Task Pairing_code_from_the_platform_opens_a_remote_session_and_is_kept()
-    {
-        var code = await platform.NewPairingCodeAsync();
-
-        var paired = await Planner().PairAsync(code, "PC-1", "1.0.0", "/", default);
-        var later = await Planner().PlanAsync(Net.ClosedPort(), "/pos", allowRemote: true, default);
-
-        Assert.Equal(ConnectionMode.Remote, paired.Mode);
-        Assert.Equal("Talroria shop", _store.State!.ShopName);
-        Assert.Equal(ConnectionMode.Remote, later.Mode);
-        Assert.EndsWith("?next=%2Fpos", later.Url);
-    }
-
-    [Fact]
     public async Task Pair_only_from_the_manage_window_saves_the_pairing_and_tests_a_session()
     {
         var outcome = await Planner().PairOnlyAsync(await platform.NewPairingCodeAsync(), "PC-2", "1.0.0", default);

@@ -4,9 +4,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Licensing;
 using Talroria.Edge.Tests;
@@ -58,21 +55,54 @@ public sealed class ShellEdgeTests(EdgeFixture edge) : IClassFixture<EdgeFixture
     }
 
     [Fact]
-    public async Task Licence_activation_against_the_platform_stand_in_is_refused()
+    public async Task Licence_activation_through_the_edge_route_is_refused_by_the_platform()
     {
         await using var platform = new PlatformHost();
+        using var http = await SignedInAsync(platform);
+
+        var r = await http.PostAsJsonAsync("/api/v1/license/activate", new LicenseActivationRequest("TLR-0000-TEST"));
+
+        Assert.Equal(422, (int)r.StatusCode);
+        Assert.Contains("did not return a signing key", (await r.Content.ReadFromJsonAsync<ApiError>())!.Message);
+    }
+
+    [Fact]
+    public async Task Desktop_pc_paired_through_the_edge_opens_remote_sessions_and_is_listed_and_removed()
+    {
+        await using var platform = new PlatformHost();
+        using var http = await SignedInAsync(platform, ("LicenceId", "L-1"), ("ActivationId", "A-1"), ("DeviceFingerprint", "F-1"));
+        var platformUrl = platform.ClientOptions.BaseAddress!.ToString().TrimEnd('/');
+        var store = new MemoryStore();
+        var planner = new ConnectionPlanner(new HttpLanProbe(), store, new HttpDesktopPlatformApi(), platformUrl);
+
+        // The owner asks the Edge for a code; the shell redeems it away from the shop, and next start goes remote again.
+        var pairing = await (await http.PostAsJsonAsync("/api/v1/relay/desktop-pcs", new { name = "Front desk" })).Content.ReadFromJsonAsync<JsonElement>();
+        var paired = await planner.PairAsync(pairing.GetProperty("code").GetString()!, "PC-1", "1.0.0", "/", default);
+        var later = await planner.PlanAsync(Net.ClosedPort(), "/pos", allowRemote: true, default);
+        var pcs = await http.GetFromJsonAsync<JsonElement>("/api/v1/relay/desktop-pcs");
+        var removed = await http.DeleteAsync("/api/v1/relay/desktop-pcs/" + store.State!.PcId);
+
+        Assert.Equal(ConnectionMode.Remote, paired.Mode);
+        Assert.Equal(ConnectionMode.Remote, later.Mode);
+        Assert.StartsWith(platformUrl + "/r/pc/" + store.State.PcId + "/", later.Url);
+        Assert.Equal("Front desk", pcs.EnumerateArray().Single().GetProperty("name").GetString());
+        Assert.Equal(200, (int)removed.StatusCode);
+        Assert.Empty((await http.GetFromJsonAsync<JsonElement>("/api/v1/relay/desktop-pcs")).EnumerateArray());
+    }
+
+    /// <summary>The Edge with Talroria:Relay pointed at the stand-in (on a loopback port) and a signed-in client.</summary>
+    private async Task<HttpClient> SignedInAsync(PlatformHost platform, params (string Key, string Value)[] relay)
+    {
         platform.UseKestrel(0);
         platform.StartServer();
-        await using var pointed = edge.Factory.WithWebHostBuilder(b =>
-            b.UseSetting("Talroria:Relay:PlatformApiBaseUrl", platform.ClientOptions.BaseAddress!.ToString()));
-        var services = pointed.Services;
-
-        // The Edge's activation handler (its /license/activate route is mapped by MapTalroriaApi, not built yet).
-        var result = await LicenseActivationApi.ActivateAsync(new LicenseActivationRequest("TLR-0000-TEST"),
-            services.GetRequiredService<IConfiguration>(), services.GetRequiredService<IHttpClientFactory>(),
-            services.GetRequiredService<NpgsqlDataSource>(), default, services);
-
-        Assert.Equal(422, ((IStatusCodeHttpResult)result).StatusCode);
-        Assert.Contains("did not return a signing key", ((ApiError)((IValueHttpResult)result).Value!).Message);
+        var pointed = edge.Factory.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("Talroria:Relay:PlatformApiBaseUrl", platform.ClientOptions.BaseAddress!.ToString());
+            foreach (var (key, value) in relay) b.UseSetting("Talroria:Relay:" + key, value);
+        });
+        var session = await edge.SignInAsync();
+        var http = pointed.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);
+        return http;
     }
 }
