@@ -40,4 +40,13 @@ public record DocListRowDto(
     string? SupplierInvoiceDate  = null,
     string  ApprovalState        = "NONE",
     string? PlateDisplay         = null,
-    string? WorkflowState        = null);
+    string? WorkflowState        = null,
+    string? ManualRef            = null,
+    decimal? SettlementDiscount  = null,
+    string? Vin                  = null,
+    bool?   Invoiced             = null,
+    string? ContactPerson        = null,
+    string? ContactPhone         = null,
+    string? JobNo                = null,
+    string? Plate                = null,
+    string? RefVin               = null);

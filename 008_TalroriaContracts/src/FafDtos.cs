@@ -28,7 +28,20 @@ public record FafExportDto(
     decimal TotalTaxable,
     decimal TotalVat,
     string Content,
-    List<FafRowDto> Rows);
+    List<FafRowDto> Rows)
+{
+    public string? Layout { get; init; }
+    public List<string>? Unknowns { get; init; }
+    public int PurchaseCount { get; init; }
+    public int SupplyCount { get; init; }
+    public int GlCount { get; init; }
+    public int SupplierCount { get; init; }
+    public int CustomerCount { get; init; }
+    public decimal PurchaseVat { get; init; }
+    public decimal SupplyVat { get; init; }
+    public decimal GlDebit { get; init; }
+    public decimal GlCredit { get; init; }
+}
 
 public record BackupExportDto(
     string FileName,

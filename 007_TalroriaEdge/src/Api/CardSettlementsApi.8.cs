@@ -85,6 +85,8 @@ public static partial class CardSettlementsApi
     private sealed partial class CbRow
     {
         public Guid Id { get; set; }
+        public string CaseNo { get; set; } = "";
+        public string Status { get; set; } = "";
         public Guid PaymentModeId { get; set; }
         public Guid? DocPaymentId { get; set; }
         public Guid? DocId { get; set; }

@@ -52,14 +52,14 @@ public static partial class CommissionApi
         // grouped per document; documents whose lines net to zero are dropped, and at most 200 are
         // returned, newest first.
         var noSalesman = await conn.QueryAsync<(string DocNo, string DocType, DateTime DocDate, decimal Amount)>(
-            new CommandDefinition(sql: "SELECT d.doc_no, f.doc_type, f.doc_date, SUM(f.net_amount) FROM fact_sales_line f JOIN doc d ON d.id = f.doc_id\r\n" +
+            new CommandDefinition(commandText: "SELECT d.doc_no, f.doc_type, f.doc_date, SUM(f.net_amount) FROM fact_sales_line f JOIN doc d ON d.id = f.doc_id\r\n" +
             "WHERE f.company_id = @C AND NOT f.is_deleted AND f.salesman_id IS NULL AND NOT f.is_reversal AND f.doc_date BETWEEN @From::date AND @To::date\r\n" +
             "GROUP BY d.doc_no, f.doc_type, f.doc_date HAVING SUM(f.net_amount) <> 0 ORDER BY f.doc_date DESC LIMIT 200",
             new { C = companyId, From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue) }, cancellationToken: ct));
         // Flagged commission lines are matched to the statement period string, not the date range,
         // so they follow the period the statement was booked to.
         var badDebt = await conn.QueryAsync<(string Code, string DocNo, string Flag, decimal Amount)>(
-            new CommandDefinition(sql: "SELECT e.code, COALESCE(l.doc_no_snapshot, ''), l.flag, l.amount FROM commission_line l JOIN commission_statement st ON st.id = l.statement_id JOIN employee e ON e.id = l.employee_id\r\n" +
+            new CommandDefinition(commandText: "SELECT e.code, COALESCE(l.doc_no_snapshot, ''), l.flag, l.amount FROM commission_line l JOIN commission_statement st ON st.id = l.statement_id JOIN employee e ON e.id = l.employee_id\r\n" +
             "WHERE l.company_id = @C AND l.is_live AND NOT l.is_deleted AND st.period = @P AND l.flag IN ('NO_ORIGIN','LATE','GUARD','BAD_DEBT') ORDER BY l.flag, e.code",
             new { C = companyId, P = p }, cancellationToken: ct));
 
@@ -83,7 +83,7 @@ public static partial class CommissionApi
         // counts only net-sales base amounts of LINE and CLAWBACK lines whose source key starts
         // with "F:".
         var json = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            sql: "SELECT COALESCE(jsonb_agg(jsonb_build_object('period', x.period, 'employeeCode', x.code, 'employeeName', x.name, 'statements', x.n, 'earned', x.earned, 'clawback', x.clawback,\r\n  'adjustment', x.adj, 'net', x.net, 'paid', x.paid, 'sales', x.sales, 'tier', x.tier, 'target', x.target, 'override', x.override, 'badDebt', x.baddebt,\r\n  'effectivePct', CASE WHEN x.sales <> 0 THEN round(x.accrual * 100 / x.sales, 4) ELSE 0 END) ORDER BY x.period DESC, x.code), '[]'::jsonb)::text\r\n" +
+            commandText: "SELECT COALESCE(jsonb_agg(jsonb_build_object('period', x.period, 'employeeCode', x.code, 'employeeName', x.name, 'statements', x.n, 'earned', x.earned, 'clawback', x.clawback,\r\n  'adjustment', x.adj, 'net', x.net, 'paid', x.paid, 'sales', x.sales, 'tier', x.tier, 'target', x.target, 'override', x.override, 'badDebt', x.baddebt,\r\n  'effectivePct', CASE WHEN x.sales <> 0 THEN round(x.accrual * 100 / x.sales, 4) ELSE 0 END) ORDER BY x.period DESC, x.code), '[]'::jsonb)::text\r\n" +
                   "FROM (\r\n  SELECT s.period, e.code, e.name, count(*) AS n, sum(s.earned_amount) AS earned, sum(s.clawback_amount) AS clawback, sum(s.adjustment_amount) AS adj,\r\n         sum(s.net_amount) AS net, sum(s.paid_amount) AS paid, sum(s.accrual_amount) AS accrual,\r\n         COALESCE(sum((SELECT sum(l.base_amount) FROM commission_line l WHERE l.statement_id = s.id AND l.is_live AND NOT l.is_deleted AND l.base_kind = 'NET_SALES' AND l.kind IN ('LINE','CLAWBACK') AND l.source_key LIKE 'F:%')), 0) AS sales,\r\n         COALESCE(sum((SELECT sum(l.amount) FROM commission_line l WHERE l.statement_id = s.id AND l.is_live AND NOT l.is_deleted AND l.kind = 'TIER')), 0) AS tier,\r\n         COALESCE(sum((SELECT sum(l.amount) FROM commission_line l WHERE l.statement_id = s.id AND l.is_live AND NOT l.is_deleted AND l.kind = 'TARGET_BONUS')), 0) AS target,\r\n         COALESCE(sum((SELECT sum(l.amount) FROM commission_line l WHERE l.statement_id = s.id AND l.is_live AND NOT l.is_deleted AND l.kind = 'OVERRIDE')), 0) AS override,\r\n         COALESCE(sum((SELECT sum(l.amount) FROM commission_line l WHERE l.statement_id = s.id AND l.is_live AND NOT l.is_deleted AND l.flag = 'BAD_DEBT')), 0) AS baddebt\r\n  FROM commission_statement s JOIN employee e ON e.id = s.employee_id\r\n  WHERE s.company_id = @C AND s.status IN ('APPROVED','PAID') AND NOT s.is_deleted\r\n    AND (@From::text IS NULL OR s.period >= @From) AND (@To::text IS NULL OR s.period <= @To)\r\n  GROUP BY s.period, e.code, e.name) x",
             new { C = companyId, From = Blank(from), To = Blank(to) }, cancellationToken: ct));
         return Json(json);
@@ -99,7 +99,7 @@ public static partial class CommissionApi
         // days in 31-60. ageDays is floored at 0, so an approval dated in the future does not show
         // a negative age.
         var json = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
-            sql: "SELECT COALESCE(jsonb_agg(jsonb_build_object('id', s.id, 'statementNo', s.statement_no, 'employeeCode', e.code, 'employeeName', e.name, 'period', s.period, 'net', s.net_amount,\r\n  'approvedAt', s.approved_at, 'ageDays', GREATEST(0, (current_date - s.approved_at::date)),\r\n  'bucket', CASE WHEN current_date - s.approved_at::date <= 30 THEN '0-30' WHEN current_date - s.approved_at::date <= 60 THEN '31-60' WHEN current_date - s.approved_at::date <= 90 THEN '61-90' ELSE '90+' END)\r\n  ORDER BY s.approved_at), '[]'::jsonb)::text\r\n" +
+            commandText: "SELECT COALESCE(jsonb_agg(jsonb_build_object('id', s.id, 'statementNo', s.statement_no, 'employeeCode', e.code, 'employeeName', e.name, 'period', s.period, 'net', s.net_amount,\r\n  'approvedAt', s.approved_at, 'ageDays', GREATEST(0, (current_date - s.approved_at::date)),\r\n  'bucket', CASE WHEN current_date - s.approved_at::date <= 30 THEN '0-30' WHEN current_date - s.approved_at::date <= 60 THEN '31-60' WHEN current_date - s.approved_at::date <= 90 THEN '61-90' ELSE '90+' END)\r\n  ORDER BY s.approved_at), '[]'::jsonb)::text\r\n" +
                   "FROM commission_statement s JOIN employee e ON e.id = s.employee_id\r\n" +
                   "WHERE s.company_id = @C AND s.status = 'APPROVED' AND s.net_amount > 0 AND NOT s.is_deleted",
             new { C = companyId }, cancellationToken: ct));
@@ -119,14 +119,14 @@ public static partial class CommissionApi
         // A draft or submitted statement counts only once its period_to is before today, so the
         // current period's open drafts do not warn.
         var drafts = await conn.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql: "SELECT count(*)::int FROM commission_statement WHERE company_id = @C AND status IN ('DRAFT','SUBMITTED') AND period_to < current_date AND NOT is_deleted",
+            new CommandDefinition(commandText: "SELECT count(*)::int FROM commission_statement WHERE company_id = @C AND status IN ('DRAFT','SUBMITTED') AND period_to < current_date AND NOT is_deleted",
                 new { C = companyId }, transaction: tx, cancellationToken: ct));
         checks.Add(new DayEndCheckDto("commission-drafts", "Commission statements not approved",
             drafts == 0 ? "OK" : "WARN", drafts,
             drafts == 0 ? "Every finished period's commission is approved." : $"{drafts} commission statement(s) of finished periods are still drafts.", "/sales/commission"));
 
         var payable = await conn.QuerySingleOrDefaultAsync<(string Code, decimal Live, decimal Balance)?>(
-            new CommandDefinition(sql: PayableTiesSql, new { C = companyId }, transaction: tx, cancellationToken: ct));
+            new CommandDefinition(commandText: PayableTiesSql, new { C = companyId }, transaction: tx, cancellationToken: ct));
         // No payable row means nothing to compare, so the check reports OK with a zero difference.
         var diff = payable is null ? 0m : payable.Value.Live - payable.Value.Balance;
         // A difference counts only above 0.004, so sub-cent rounding noise passes, while a full

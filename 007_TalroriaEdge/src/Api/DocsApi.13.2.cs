@@ -153,8 +153,8 @@ internal static partial class DocsApi
                     if (cashErr is not null) return (null, cashErr);
                     offsetCode = cashCode;
                 }
-                lines.Add(BankEntryLine(bankCode!, amount, 0, "Bank deposit"));
-                lines.Add(BankEntryLine(offsetCode!, 0, amount, "Bank deposit source"));
+                lines.Add(LedgerLine(bankCode!, amount, 0, "Bank deposit"));
+                lines.Add(LedgerLine(offsetCode!, 0, amount, "Bank deposit source"));
                 break;
             }
 
@@ -174,8 +174,8 @@ internal static partial class DocsApi
                     if (cashErr is not null) return (null, cashErr);
                     destinationCode = cashCode;
                 }
-                lines.Add(BankEntryLine(destinationCode!, amount, 0, "Bank withdrawal destination"));
-                lines.Add(BankEntryLine(bankCode!, 0, amount, "Bank withdrawal"));
+                lines.Add(LedgerLine(destinationCode!, amount, 0, "Bank withdrawal destination"));
+                lines.Add(LedgerLine(bankCode!, 0, amount, "Bank withdrawal"));
                 break;
             }
 
@@ -190,8 +190,8 @@ internal static partial class DocsApi
                 // account and are rejected.
                 if (string.Equals(srcCode, dstCode, StringComparison.OrdinalIgnoreCase))
                     return (null, ApiErrors.Validation("fromAccountCode and toAccountCode cannot be the same."));
-                lines.Add(BankEntryLine(dstCode!, amount, 0, "Contra transfer in"));
-                lines.Add(BankEntryLine(srcCode!, 0, amount, "Contra transfer out"));
+                lines.Add(LedgerLine(dstCode!, amount, 0, "Contra transfer in"));
+                lines.Add(LedgerLine(srcCode!, 0, amount, "Contra transfer out"));
                 break;
             }
 
@@ -211,8 +211,8 @@ internal static partial class DocsApi
                     if (typeErr is not null) return (null, typeErr);
                     expenseCode = typeCode;
                 }
-                lines.Add(BankEntryLine(expenseCode!, amount, 0, "Bank charges"));
-                lines.Add(BankEntryLine(bankCode!, 0, amount, "Bank charges paid"));
+                lines.Add(LedgerLine(expenseCode!, amount, 0, "Bank charges"));
+                lines.Add(LedgerLine(bankCode!, 0, amount, "Bank charges paid"));
                 break;
             }
         }
@@ -307,8 +307,8 @@ internal static partial class DocsApi
         string? chargesCode = null;
         var lines = new List<Dictionary<string, object?>>
         {
-            TransferLine(receivingCode, received, 0, inTransit ? "Transfer in transit" : "Transfer in"),
-            TransferLine(fromCode!, 0, amount, "Transfer out"),
+            LedgerLine(receivingCode, received, 0, inTransit ? "Transfer in transit" : "Transfer in"),
+            LedgerLine(fromCode!, 0, amount, "Transfer out"),
         };
         if (charges > 0m)
         {
@@ -319,7 +319,7 @@ internal static partial class DocsApi
             // The charges debit goes between the receiving debit and the source credit, so the
             // lines read Dr receiving, Dr charges, Cr source. The entry balances because received
             // plus charges equals amount, for example 97.50 + 2.50 = 100.00.
-            lines.Insert(1, TransferLine(chargesCode!, charges, 0, "Transfer charges"));
+            lines.Insert(1, LedgerLine(chargesCode!, charges, 0, "Transfer charges"));
         }
 
         return (new PreparedInterAccountTransfer(lines, amount, received, charges, chargesCode, inTransit, fromCode!, toCode!, clearingCode), null);

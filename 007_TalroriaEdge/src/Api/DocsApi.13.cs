@@ -358,7 +358,7 @@ WHERE code = @Code AND (is_active OR COALESCE(current_setting('talroria.allow_in
         // A line counts as taxed only with a taxCode and a nonzero decimal vat. When none qualify,
         // it returns before any database query.
         List<Dictionary<string, object?>> taxed = lines
-            .Where(l => HasVatLineKey(l, "taxCode") && l.TryGetValue("vat", out var v) && v is decimal d && d != 0m)
+            .Where(l => HasLineKey(l, "taxCode") && l.TryGetValue("vat", out var v) && v is decimal d && d != 0m)
             .ToList();
         if (taxed.Count == 0) return null;
 
@@ -369,7 +369,7 @@ WHERE code = @Code AND (is_active OR COALESCE(current_setting('talroria.allow_in
         // the counterparty rule.
         if (string.IsNullOrWhiteSpace(req.SupplierName)
             && !hasHeaderParty
-            && !lines.Any(l => HasVatLineKey(l, "partyId")))
+            && !lines.Any(l => HasLineKey(l, "partyId")))
         {
             return ApiErrors.Validation("A petty cash voucher that claims VAT needs the supplier's name - the FTA requires a valid tax invoice to recover input VAT.");
         }
@@ -384,7 +384,7 @@ WHERE code = @Code AND (is_active OR COALESCE(current_setting('talroria.allow_in
         foreach (Dictionary<string, object?> line in taxed)
         {
             position++;
-            if (!HasVatLineKey(line, "trn"))
+            if (!HasLineKey(line, "trn"))
                 return ApiErrors.Validation($"VAT line {position}: the supplier's TRN is required to claim input VAT on a petty cash voucher.");
 
             var problem = TaxIdRules.Problem(country, line["trn"]!.ToString());
@@ -394,4 +394,9 @@ WHERE code = @Code AND (is_active OR COALESCE(current_setting('talroria.allow_in
 
         return null;
     }
+
+    // True when the journal line carries the key with a value (not null and not blank text); written from the
+    // taxable-journal and petty-cash VAT checks above, the only callers.
+    private static bool HasLineKey(IReadOnlyDictionary<string, object?> line, string key) =>
+        line.TryGetValue(key, out var value) && value is not null && !(value is string text && string.IsNullOrWhiteSpace(text));
 }

@@ -41,7 +41,7 @@ internal static partial class EInvoiceApi {
         IEntitlements ent, RequestScope scope, CancellationToken ct,
         NpgsqlDataSource db, Guid id
     ) {
-        if (!ent.Has(Feature.einvoice)) {
+        if (!ent.Has(Feature.EInvoice)) {
             return null;
         }
 

@@ -137,7 +137,7 @@ WHERE company_id = @CompanyId AND NOT is_deleted",
         var settings = await LoadSettingsAsync(conn, companyId, ct);
         if (!settings.Enabled) return null;
         if (ValidateSettings(settings) is { } setupError)
-            throw new EInvoiceQueueException(setupError, NotFound: false);
+            throw new EInvoiceQueueException(setupError, notFound: false);
 
         return await QueueOutboundAsync(id, db, companyId, userId, settings, ct);
     }
@@ -158,15 +158,15 @@ WHERE company_id = @CompanyId AND NOT is_deleted",
         await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var doc = await LoadDocForQueueAsync(conn, tx, companyId, id, ct, lockRows: true);
         if (doc is null)
-            throw new EInvoiceQueueException($"Document {id} not found.", NotFound: true);
+            throw new EInvoiceQueueException($"Document {id} not found.", notFound: true);
         if (!SupportedDocTypes.Contains(doc.Header.DocType))
-            throw new EInvoiceQueueException($"UAE e-invoicing queue currently supports SI and SR, not {doc.Header.DocType}.", NotFound: false);
+            throw new EInvoiceQueueException($"UAE e-invoicing queue currently supports SI and SR, not {doc.Header.DocType}.", notFound: false);
         if (doc.Header.Status != "SUBMITTED")
-            throw new EInvoiceQueueException($"{doc.Header.DocNo} is {doc.Header.Status}; only submitted SI/SR documents can be queued.", NotFound: false);
+            throw new EInvoiceQueueException($"{doc.Header.DocNo} is {doc.Header.Status}; only submitted SI/SR documents can be queued.", notFound: false);
         if (doc.Lines.Count == 0)
-            throw new EInvoiceQueueException($"{doc.Header.DocNo} has no invoice lines to transmit.", NotFound: false);
+            throw new EInvoiceQueueException($"{doc.Header.DocNo} has no invoice lines to transmit.", notFound: false);
         if (ValidateDocumentForPintAe(doc) is { } validationError)
-            throw new EInvoiceQueueException(validationError, NotFound: false);
+            throw new EInvoiceQueueException(validationError, notFound: false);
 
         // The invoice UUID is created once and stored on the document. Re-queueing the same
         // document gives the same UUID, and so the same idempotency key.

@@ -17,21 +17,22 @@ using Talroria.Edge.Validation;
 namespace Talroria.Edge.Api;
 
 internal static partial class InventoryTransactionsApi {
+
     /// <summary>
-    /// When built below, WarehouseId is always null and SerialNos is null rather than an empty
-    /// array.
+    /// Batch, expiry and serial fields default to null when not supplied.
     /// </summary>
     private sealed record PreparedLine(
         ItemRow Item,
         decimal Qty,
         Guid UomId,
-        decimal ConversionFactor,
-        decimal ValuationRate,
+        decimal Factor,
+        decimal Rate,
         Guid? WarehouseId,
-        string DirectionJson,
-        string? BatchNo,
-        string? ExpiryDate,
-        string[]? SerialNos);
+        string Extra,
+        string? BatchNo = null,
+        string? ExpiryDate = null,
+        string[]? SerialNos = null
+    );
 
     /// <summary>
     /// Exactly one member of the returned tuple is non-null; index only labels error paths, such as

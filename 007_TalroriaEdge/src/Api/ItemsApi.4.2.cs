@@ -137,15 +137,18 @@ internal static partial class ItemsApi
         return image.Length <= MaxImageBytes ? null : ApiErrors.Validation("image cannot exceed 512 KB.");
     }
 
-    private sealed record CurrentItem(
-        Guid Id,
-        string ItemType,
-        string CostMethod,
-        decimal StandardCost,
-        string BaseUom,
-        string? SalesUom,
-        string? PurchaseUom,
-        string VatCode);
+	private sealed record CurrentItem(
+		Guid Id,
+		string Code,
+		string LongDescription,
+		string ItemType,
+		string CostMethod,
+		decimal StandardCost,
+		string BaseUom,
+		string SalesUom,
+		string PurchaseUom,
+		string VatCode
+	);
 
     private sealed partial record ResolvedItemInputs(
         string ItemType,

@@ -20,7 +20,7 @@ using Talroria.Edge.Domain;
 namespace Talroria.Edge.Api;
 
 /// <summary>General master-code generator and uniqueness engine (lower/upper case never differ).</summary>
-public static class MasterCodes
+public static partial class MasterCodes
 {
     /// <summary>
     /// Upper limit enforced by ShapeError on the normalized code; generated codes from Format are

@@ -14,10 +14,6 @@ namespace Talroria.Edge.Api;
 /// </summary>
 internal static partial class OpeningBalancesApi
 {
-    public partial record OpeningLineRequest(
-        string AccountCode, decimal Debit, decimal Credit, string? Narration,
-        Guid? PartyId, string? PartyCode, string? Ref, string? BillDate, string? DueDate,
-        string? Currency, decimal? FxRate, string? CostCenterCode);
 
     /// <summary>
     /// Every member defaults to null, so a body may omit any field; the nullable flags keep an

@@ -22,7 +22,7 @@ namespace Talroria.Edge.Api;
 /// The party (customer/supplier) master, read and written against the company Postgres.
 /// The list's `kind` (CUSTOMER|SUPPLIER) narrows to a party of that kind or BOTH.
 /// </summary>
-static class PartiesApi
+static partial class PartiesApi
 {
     /// <summary>
     /// One matched row from the duplicate lookup, with the code, the name and a label saying which

@@ -1030,8 +1030,8 @@ internal static class PettyCashApi
             var request = new DocSubmitRequest
             {
                 Lines = jLines,
-                DocDate = req.Date,
-                Narration = line,
+                Date = req.Date,
+                Notes = line,
                 Source = "PCC"
             };
             // The journal is submitted as an EXP document. A failure returns before the count row
@@ -1201,8 +1201,8 @@ internal static class PettyCashApi
         var request = new DocSubmitRequest
         {
             Lines = jLines,
-            DocDate = req.Date,
-            Narration = narration,
+            Date = req.Date,
+            Notes = narration,
             Source = "PCA"
         };
         var (result, fail) = await DocsApi.SubmitJournalForInternalAsync(
@@ -1331,8 +1331,8 @@ internal static class PettyCashApi
         var request = new DocSubmitRequest
         {
             Lines = jLines,
-            DocDate = req.Date,
-            Narration = narration,
+            Date = req.Date,
+            Notes = narration,
             Source = "PCA_SETTLE",
             PettyCashAdvanceId = id.ToString()
         };

@@ -132,7 +132,7 @@ internal static partial class ProjectReadinessApi
         // sync with one bad row changes nothing.
         await tx.CommitAsync(ct);
 
-        await audit.WriteAsync("admin.readiness.sync", "project_readiness_item", details: new { items = items.Length }, ct: ct);
+        await audit.WriteAsync("admin.readiness.sync", "project_readiness_item", data: new { items = items.Length }, ct: ct);
         // The response is the full list re-read through ListAsync, so derived gates apply to it
         // exactly as they do to a GET. The sync transaction is already committed by this point.
         return await ListAsync(ent, db, scope, ct);
@@ -157,7 +157,7 @@ internal static partial class ProjectReadinessApi
 
         // Evidence endpoints keep no state of their own. The audit entry is the only record of the
         // submission.
-        await audit.WriteAsync("admin.readiness.route-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.route-smoke", "release_smoke", data: new
         {
             req.Passed,
             req.NavRoutes,
@@ -184,7 +184,7 @@ internal static partial class ProjectReadinessApi
         if (req.ExplicitRoutes < 120) return ApiErrors.Validation("explicitRoutes must be at least 120.");
         if (req.EdgeEndpoints < 200) return ApiErrors.Validation("edgeEndpoints must be at least 200.");
 
-        await audit.WriteAsync("admin.readiness.workflow-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.workflow-smoke", "release_smoke", data: new
         {
             req.Passed,
             req.WorkflowContracts,
@@ -209,7 +209,7 @@ internal static partial class ProjectReadinessApi
         // evidence, however high the other counts are.
         if (req.Pending != 0) return ApiErrors.Validation("pending must be 0.");
 
-        await audit.WriteAsync("admin.readiness.report-catalog-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.report-catalog-smoke", "release_smoke", data: new
         {
             req.Passed,
             req.Reports,
@@ -244,7 +244,7 @@ internal static partial class ProjectReadinessApi
             .Take(40)
             .ToArray();
 
-        await audit.WriteAsync("admin.readiness.browser-api-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.browser-api-smoke", "release_smoke", data: new
         {
             req.LoginRender,
             req.DashboardRender,
@@ -297,7 +297,7 @@ internal static partial class ProjectReadinessApi
             .Take(20)
             .ToArray();
 
-        await audit.WriteAsync("admin.readiness.web-gateway-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.web-gateway-smoke", "release_smoke", data: new
         {
             req.Passed,
             PlatformBaseUrl = Trim(req.PlatformBaseUrl, 200),
@@ -343,7 +343,7 @@ internal static partial class ProjectReadinessApi
             .Take(80)
             .ToArray();
 
-        await audit.WriteAsync("admin.readiness.pilot-api-smoke", "release_smoke", details: new
+        await audit.WriteAsync("admin.readiness.pilot-api-smoke", "release_smoke", data: new
         {
             req.Passed,
             req.StepsPassed,
@@ -396,7 +396,7 @@ internal static partial class ProjectReadinessApi
         // surrounding whitespace does not cause a failure, but a longer or shorter value does.
         if (sha256.Length != 64 || sha256.Any(c => !Uri.IsHexDigit(c))) return ApiErrors.Validation("sha256 must be a 64-character hex digest.");
 
-        await audit.WriteAsync("admin.readiness.backup-restore-proof", "backup_restore", details: new
+        await audit.WriteAsync("admin.readiness.backup-restore-proof", "backup_restore", data: new
         {
             req.Passed,
             req.RestoreTestPassed,

@@ -50,21 +50,4 @@ public static partial class ServiceContractsApi
     /// Both fields optional, so a renewal can be requested with an empty body.
     /// </summary>
     public sealed record ScRenewRequest(decimal? UpliftPct, string? StartDate);
-
-    private sealed partial record ContractValues(
-        Guid PartyId,
-        string Title,
-        DateOnly StartDate,
-        DateOnly EndDate,
-        string TermKind,
-        string BillingFrequency,
-        string BillingTiming,
-        int? BillingDay,
-        string BillingBasis,
-        bool Prorate,
-        string InvoiceMode,
-        bool AutoRenew,
-        int RenewalNoticeDays,
-        decimal RenewalUpliftPct,
-        string Notes);
 }

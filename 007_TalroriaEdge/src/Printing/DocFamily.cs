@@ -25,4 +25,6 @@ public enum DocFamily
     Order,
     Si,
     Pi,
+    Accounting,
+    Inventory,
 }

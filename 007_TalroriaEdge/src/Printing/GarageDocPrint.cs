@@ -8,7 +8,7 @@ namespace Talroria.Edge.Printing;
 
 /// <summary>The Garage document print resolver: print profile, saved print settings, template resolution and payload
 /// composed over one connection, so every print path lands on the same PDF.</summary>
-public static class GarageDocPrint
+public static partial class GarageDocPrint
 {
     /// <summary>A print request the same way the web edge reads it: Arabic is <c>lang == "ar"</c>.</summary>
     public sealed record Request(string? Paper = null, string? Variant = null, string? Lang = null,
@@ -233,23 +233,6 @@ public static class GarageDocPrint
             "SELECT id AS Id, company_id AS CompanyId, name AS Name, is_default AS IsDefault, layout::text AS Layout\r\n" +
             "FROM print_template\r\nWHERE kind = 'DOCUMENT' AND doc_type = @DocType AND NOT is_deleted AND (company_id = @CompanyId OR company_id IS NULL)\r\nORDER BY company_id NULLS LAST, name",
             new { DocType = docType, CompanyId = companyId }, cancellationToken: ct))];
-
-    /// <summary>Renders a persisted document to PDF: payload assembly (with optional amount masking), template
-    /// resolution and rendering.</summary>
-    public static async Task<byte[]?> RenderDocumentAsync(NpgsqlConnection conn, Guid companyId, Guid docId,
-        string docType, Request req, Guid? preferredTemplateId, bool maskAmounts, CancellationToken ct)
-    {
-        var data = await TemplatePayload.BuildAsync(conn, companyId, docId, ct, includePrintProfile: true, maskAmounts: maskAmounts, lang: req.Lang);
-        // A null payload means no printable document, and the caller gets null rather than a PDF.
-        if (data is null) return null;
-        var resolved = await ResolveAsync(conn, companyId, docType, req, preferredTemplateId, ct, data);
-        // The parsed layout is disposed after rendering, so the root element must not outlive this
-        // method.
-        using var layout = JsonDocument.Parse(resolved.Layout);
-        // The data returned by resolution carries the applied print profile; the raw payload is a
-        // fallback only.
-        return await TemplatePdf.RenderAsync(layout.RootElement, resolved.Data ?? data, ct);
-    }
 
     private sealed class TemplateRow
     {

@@ -32,8 +32,8 @@ public static class TemplateFactory
     /// non-continuous check; on continuous stock the calls pass null instead.
     /// </summary>
     private const string Muted = "#5f6f6f";
-    private const string Brand = "#0f4c4a";
-    private const string Accent = "#b7791f";
+    internal const string Brand = "#0f4c4a";
+    internal const string Accent = "#b7791f";
     private const string Soft = "#eef6f3";
     private const string Pale = "#f8fbfa";
     private const string Line = "#c8d8d3";

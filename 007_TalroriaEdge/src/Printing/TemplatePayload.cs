@@ -24,7 +24,7 @@ namespace Talroria.Edge.Printing;
 /// <summary>Assembles the named-field blocks shared print templates are written against: the company block
 /// (identity, bank line, images and stationery), header extras, next-service lines, item custom values,
 /// text variables, allocation rows, journal lines and the discount lines of the totals block.</summary>
-public static class TemplatePayload
+public static partial class TemplatePayload
 {
     /// <summary>
     /// Dapper fills these properties by matching the column aliases of the company query in
@@ -272,12 +272,6 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted",
     /// <summary>How the amount in words is worded, parsed from the company's regional choices.</summary>
     public static async Task<Domain.AmountWordsStyle> AmountWordsStyleAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct) =>
         Domain.AmountInWords.ParseStyle((await RegionalAsync(conn, companyId, ct)).AmountWordsStyle);
-
-    /// <summary>An estimate/quote revision's stored lines through the shared print payload.</summary>
-    public static Task<TemplateData> BuildEstimateRevisionAsync(
-        NpgsqlConnection conn, Guid companyId, Guid revisionId,
-        CancellationToken ct, bool includeImages = true) =>
-        GarageEstimatePrint.BuildPayloadAsync(conn, companyId, revisionId, ct, includeImages);
 
     /// <summary>The next-service block read from <c>extra.nextService</c>: the due date in
     /// <paramref name="datePattern"/>, the km reading, and the English and Arabic reminder lines.</summary>

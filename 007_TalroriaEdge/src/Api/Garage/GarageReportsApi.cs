@@ -161,7 +161,7 @@ public static class GarageReportsApi
     /// returned. Callers own the context.</summary>
     internal static async Task<(ReportContext? Context, IResult? Error)> OpenAsync(
         string? reportClass, string? status, string? branch,
-        ReportAsOf asOf, NpgsqlDataSource db, RequestScope scope,
+        ReportAsOf? asOf, NpgsqlDataSource db, RequestScope scope,
         ReportOptions? options = null, CancellationToken ct = default)
     {
         // These are resolved before a connection is opened, so a failure here holds no pooled
@@ -238,7 +238,7 @@ public static class GarageReportsApi
 
             // The snapshot scope is built last, after every refusal, so a refused request never
             // pays for it. It reads inside the same snapshot transaction.
-            var bay = await GarageReportScope.CreateAsync(conn, tx, companyId, asOf,
+            var bay = await GarageReportScope.CreateAsync(conn, tx, companyId, asOf ?? default,
                 options?.Zone, options?.InsuranceInstalled, ct);
 
             var context = new ReportContext

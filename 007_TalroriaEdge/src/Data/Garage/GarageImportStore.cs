@@ -299,7 +299,7 @@ internal static class GarageImportStore
     }
 
     internal static async Task<List<ImportRowRecord>> LoadRowsAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, Guid batchId,
-        string[]? entities, CancellationToken ct) => (await conn.QueryAsync<ImportRowRecord>(new CommandDefinition(
+        string[]? entities = null, CancellationToken ct = default) => (await conn.QueryAsync<ImportRowRecord>(new CommandDefinition(
         RowSelect + " WHERE r.batch_id = @B AND NOT r.is_deleted AND (@All OR r.entity_type = ANY(@E)) ORDER BY r.entity_type, r.row_no",
         new { B = batchId, All = entities == null, E = entities ?? [] }, tx, cancellationToken: ct))).ToList();
 

@@ -390,7 +390,7 @@ ALTER TABLE gl_entry ADD COLUMN IF NOT EXISTS project_center_id uuid;
 ALTER TABLE gl_entry ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 CREATE TABLE IF NOT EXISTS item (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
-ALTER TABLE item ADD COLUMN IF NOT EXISTS base_uom text;
+ALTER TABLE item ADD COLUMN IF NOT EXISTS base_uom uuid;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS brand_id uuid;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS category_id uuid;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS code text;

@@ -193,6 +193,20 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId";
     internal static int Characters(string text) => text.EnumerateRunes().Count(); // code points
 
     /// <summary>The insured-work exemption from the `garage.insurance` setting; true when the setting is unset or malformed.</summary>
+    /// <summary>
+    /// The company's pay-before-gate setting (app_setting garage.release, paymentRequired). A missing row or a
+    /// non-boolean value means payment is not required before the car leaves.
+    /// </summary>
+    public static async Task<bool> PaymentRequiredAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, CancellationToken ct)
+    {
+        const string Sql = @"SELECT CASE WHEN jsonb_typeof(value -> 'paymentRequired') = 'boolean'
+            THEN (value ->> 'paymentRequired')::boolean END
+FROM app_setting
+WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted";
+        return await conn.ExecuteScalarAsync<bool?>(new CommandDefinition(Sql,
+            new { CompanyId = companyId, Key = "garage.release" }, transaction: tx, cancellationToken: ct)) ?? false;
+    }
+
     public static async Task<bool> InsurerShareExemptAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, CancellationToken ct)
     {
         const string Sql = @"SELECT CASE WHEN jsonb_typeof(value -> 'insurerShareExemptFromRelease') = 'boolean'

@@ -3,7 +3,7 @@ using Talroria.Contracts;
 namespace Talroria.Edge.Domain.Garage.Import;
 
 /// <summary>The run-level settings the planner needs (a slim view of the contract's ImportRunSettings).</summary>
-public sealed record ImportSettings(string DialCode, string DefaultPlateRegion, DateOnly? Cutover, string Currency, bool PartySeriesCustomer, bool PartySeriesSupplier, int MaxYear);
+public sealed record ImportSettings(string DialCode, string DefaultPlateRegion, DateOnly? Cutover, string Currency, bool SeriesCustomer, bool SeriesSupplier, int MaxYear);
 
 /// <summary>Everything the planner needs: the settings, the staged rows, and the pre-apply snapshots (parties / items / vehicles) and operator-map refs.</summary>
 public sealed class ImportPlanInput
