@@ -9,51 +9,6 @@ namespace Talroria.Edge.Api;
 /// <summary>Item master: CRUD with composite screen saves.</summary>
 internal static partial class ItemsApi
 {
-    /// <summary>
-    /// Update a group / brand / category record.
-    /// Codes never change — they're the integration key — only the friendly
-    /// name, the arabic name and the default tax code are editable.
-    /// </summary>
-    public static async Task<IResult> UpdateMasterAsync(
-        string kind, Guid id, CreateItemMasterOptionRequest req,
-        IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
-    {
-        Microsoft.AspNetCore.Http.IResult? denied = ApiErrors.FeatureGate(ent, Feature.Inventory);
-        if (denied is not null) return denied;
-        if (string.IsNullOrWhiteSpace(req.Name))
-            return ApiErrors.Validation("name is required.");
-        if (req.DefaultVatCode is not null && string.IsNullOrWhiteSpace(req.DefaultVatCode))
-            return ApiErrors.Validation("defaultVatCode cannot be blank (use null to clear it).");
-        Guid companyId = await scope.CompanyIdAsync(ct);
-        Guid userId = await scope.UserIdAsync(ct);
-        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
-        string table = kind switch
-        {
-            "group" => "item_group",
-            "brand" => "item_brand",
-            "category" => "item_category",
-            _ => "",
-        };
-        Guid? vatId = null;
-        if (!string.IsNullOrWhiteSpace(req.DefaultVatCode))
-        {
-            vatId = await ResolveTaxCodeAsync(conn, tx: null, req.DefaultVatCode, ct);
-            if (vatId is null)
-                return ApiErrors.Validation($"Unknown tax code '{req.DefaultVatCode}'.");
-        }
-        int n = await conn.ExecuteAsync(new CommandDefinition(
-            $"""
-            UPDATE {table}
-            SET name = @Name, name_ar = @NameAr,
-                default_vat_code_id = CASE WHEN @SetVat THEN @VatId::uuid
-                                           ELSE default_vat_code_id END,
-                updated_by = @UserId
-            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
-            """,
-            new { Id = id, CompanyId = companyId, Name = req.Name.Trim(), req.NameAr,
-                  SetVat = req.DefaultVatCode is not null, VatId = vatId, UserId = userId }, cancellationToken: ct));
-        return n == 0 ? ApiErrors.NotFound($"Record {id} not found.") : Results.NoContent();
-    }
 
     /// <summary>
     /// Create a full item. When master options are missing, they are created

@@ -16,6 +16,88 @@ using Talroria.Contracts;
 /// </summary>
 internal static partial class ReportsApi
 {
+    /// <summary>GET /api/edge/reports/trial-balance?from=YYYY-MM-DD&amp;asOf=YYYY-MM-DD —
+    /// every leaf account's opening carried balance (posted before <paramref name="from"/>), period
+    /// debits, period credits, and closing debit/credit columns; zero rows dropped.
+    /// <paramref name="from"/> omitted → opening is the minimum date, so every balance is from inception.</summary>
+    public static async Task<IResult> TrialBalanceAsync(string asOf, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
+        CancellationToken ct, string? from = null)
+    {
+        // The feature gate runs before any database work, so a caller without the reports feature
+        // never opens a connection or resolves a company.
+        if (ApiErrors.FeatureGate(ent, Feature.Reports) is { } gated) return gated;
+        // A missing asOf falls back to the company's local today, so it costs one extra query even
+        // when asOf is supplied.
+        if (!TryDate(asOf, await LocalTodayAsync(db, scope, ct), out var asOfDate))
+            return ApiErrors.Validation("asOf must be a YYYY-MM-DD date.");
+        // With from omitted, DateOnly.MinValue makes every entry count as period activity and the
+        // opening columns come out zero.
+        if (!TryDate(from, DateOnly.MinValue, out var fromDate))
+            return ApiErrors.Validation("from must be a YYYY-MM-DD date.");
+
+        var companyId = await scope.CompanyIdAsync(ct);
+        await using var conn = await db.OpenConnectionAsync(ct);
+        // A scope error is returned before any ledger query. A null branch list means no branch
+        // filter in the SQL.
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        if (scopeErr is not null) return scopeErr;
+
+        // Each account's opening net is split into one non-negative column. For example, opening
+        // net −150, period debit 200 and period credit 20 give OpeningCredit 150 and a closing
+        // Debit of 30. The 0.005 threshold drops rows whose three amounts all round to zero at two
+        // decimals. An account whose opening and period movement cancel out is still kept.
+        const string rowsSql = """
+            WITH leaf AS (
+                SELECT a.code AS AccountCode, a.name AS AccountName,
+                       SUM(CASE WHEN d.doc_date < @From::date THEN g.debit - g.credit ELSE 0 END) AS OpeningNet,
+                       SUM(CASE WHEN d.doc_date >= @From::date THEN g.debit ELSE 0 END) AS PeriodDebitRaw,
+                       SUM(CASE WHEN d.doc_date >= @From::date THEN g.credit ELSE 0 END) AS PeriodCreditRaw
+                FROM gl_entry g
+                JOIN account a ON a.id = g.account_id
+                JOIN doc d     ON d.id = g.doc_id
+                WHERE g.company_id = @CompanyId
+                  AND NOT g.is_deleted AND NOT d.is_deleted AND NOT a.is_deleted
+                  AND NOT a.is_group AND d.doc_date <= @AsOf::date
+                  AND (@BranchCodes::text[] IS NULL
+                       OR d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
+                GROUP BY a.code, a.name
+            )
+            SELECT AccountCode, AccountName,
+                   CASE WHEN OpeningNet >= 0 THEN OpeningNet ELSE 0 END AS OpeningDebit,
+                   CASE WHEN OpeningNet < 0 THEN -OpeningNet ELSE 0 END AS OpeningCredit,
+                   PeriodDebitRaw AS PeriodDebit, PeriodCreditRaw AS PeriodCredit,
+                   CASE WHEN (OpeningNet + PeriodDebitRaw - PeriodCreditRaw) >= 0
+                        THEN (OpeningNet + PeriodDebitRaw - PeriodCreditRaw) ELSE 0 END AS Debit,
+                   CASE WHEN (OpeningNet + PeriodDebitRaw - PeriodCreditRaw) < 0
+                        THEN -(OpeningNet + PeriodDebitRaw - PeriodCreditRaw) ELSE 0 END AS Credit
+            FROM leaf
+            WHERE ABS(OpeningNet) >= 0.005 OR ABS(PeriodDebitRaw) >= 0.005 OR ABS(PeriodCreditRaw) >= 0.005
+            ORDER BY AccountCode
+            """;
+        // This is the net of every leaf entry before from, across all accounts, including rows
+        // dropped above. When the ledger balances, it is zero. Returning it lets a caller see any
+        // imbalance carried into the period.
+        const string openingNetSql = """
+            SELECT COALESCE(SUM(g.debit - g.credit), 0)
+            FROM gl_entry g
+            JOIN account a ON a.id = g.account_id
+            JOIN doc d     ON d.id = g.doc_id
+            WHERE g.company_id = @CompanyId
+              AND NOT g.is_deleted AND NOT d.is_deleted AND NOT a.is_deleted AND NOT a.is_group
+              AND d.doc_date < @From::date
+              AND (@BranchCodes::text[] IS NULL
+                   OR d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
+            """;
+        // One parameter object serves both queries. The scalar query ignores AsOf.
+        var pars = new { CompanyId = companyId, From = Iso(fromDate), AsOf = Iso(asOfDate), BranchCodes = branchCodes };
+
+        var rows = (await conn.QueryAsync<TbRowDto>(new CommandDefinition(rowsSql, pars, cancellationToken: ct))).AsList();
+        var openingNet = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(openingNetSql, pars, cancellationToken: ct));
+        // The totals are summed only from the returned closing columns, so they describe the rows
+        // shown.
+        return Results.Ok(new TrialBalanceDto(Iso(asOfDate), rows, rows.Sum(r => r.Debit), rows.Sum(r => r.Credit),
+            Iso(fromDate), openingNet));
+    }
 
     /// <summary>GET /api/edge/reports/profit-loss?from=YYYY-MM-DD&amp;to=YYYY-MM-DD
     /// — INCOME/EXPENSE balances over <c>[from,to]</c>, each signed so its normal side is positive,
@@ -31,7 +113,7 @@ internal static partial class ReportsApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
         if (scopeErr is not null) return scopeErr;
 
         // Income is credit minus debit and expense is debit minus credit, so each shows positive
@@ -78,7 +160,7 @@ internal static partial class ReportsApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
+        var (branchCodes, scopeErr) = await EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
         if (scopeErr is not null) return scopeErr;
 
         // Assets are debit-positive, while liabilities and equity are credit-positive. This lets

@@ -356,6 +356,13 @@ internal static partial class ReportsApi
         };
     }
 
+    // Written from RegisterTotals, their only caller: the sum of one money column over the rows, and a row's status.
+    private static decimal N(List<Dictionary<string, object?>> rows, string key) =>
+        rows.Sum(r => r.TryGetValue(key, out var v) && v is not null ? Convert.ToDecimal(v, System.Globalization.CultureInfo.InvariantCulture) : 0m);
+
+    private static string? RowStatus(Dictionary<string, object?> row) =>
+        row.TryGetValue("status", out var v) ? v?.ToString() : null;
+
     // Line-level register: one row per document line, with cost valued as of the requested point.
     public static async Task<IResult> DocLinesAsync(
         string? from,

@@ -358,4 +358,69 @@ ORDER BY d.doc_date, d.doc_no, v.direction, v.vat201_box
         }, cancellationToken: ct));
         return Results.Ok(new { rows = ReportRows(rows) });
     }
+
+    /// <summary>
+    /// Filtering is by cheque due date, not by document date. Direction and status each take a
+    /// comma list checked against a fixed set, and an empty list means no filter on that field.
+    /// </summary>
+    public static async Task<IResult> PdcLedgerAsync(string? from, string? to, string? direction,
+        string? status, Contracts.IEntitlements ent, Npgsql.NpgsqlDataSource db, RequestScope scope,
+        CancellationToken ct)
+    {
+        var gate = ApiErrors.FeatureGate(ent, Contracts.MobileVocab.ReportFeature);
+        if (gate is not null) return gate;
+        if (!TryRequiredDate(from, out var fromDate)) return ApiErrors.Validation("from must be a YYYY-MM-DD date.");
+        if (!TryRequiredDate(to, out var toDate)) return ApiErrors.Validation("to must be a YYYY-MM-DD date.");
+        if (!TryCsvAllowed(direction, PdcDirections, out var directions))
+            return ApiErrors.Validation("direction contains an unsupported PDC direction.");
+        if (!TryCsvAllowed(status, PdcStatuses, out var statuses))
+            return ApiErrors.Validation("status contains an unsupported PDC status.");
+
+        var companyId = await scope.CompanyIdAsync(ct);
+        var where = new List<string>
+        {
+            "pdc.company_id = @CompanyId", "NOT pdc.is_deleted",
+            "pdc.due_date BETWEEN @From::date AND @To::date"
+        };
+        if (directions.Length > 0) where.Add("pdc.direction = ANY(@Directions)");
+        if (statuses.Length > 0) where.Add("pdc.status = ANY(@Statuses)");
+
+        await using var conn = await db.OpenConnectionAsync(ct);
+        var (codes, err) = await EffectiveBranchCodesAsync(conn, companyId, scope, null, ct);
+        if (err is not null) return err;
+        // The source document's branch is used first and the clearance document's branch only when
+        // there is no source. A cheque with neither document falls outside every branch list, so
+        // it appears only when no branch filter applies.
+        if (codes is not null)
+            where.Add("COALESCE(src.branch_id, clr.branch_id) IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[]))");
+
+        var sql = $"""
+SELECT pdc.direction AS "direction", pdc.status AS "status", pdc.due_date::text AS "dueDate",
+       pdc.cheque_no AS "chequeNo", COALESCE(p.code, '') AS "partyCode",
+       COALESCE(p.name, '') AS "partyName", COALESCE(pdc.bank, '') AS "bank",
+       pdc.amount AS "amount", COALESCE(src.doc_type, '') AS "sourceDocType",
+       COALESCE(src.doc_no, '') AS "sourceDocNo",
+       COALESCE(clr.doc_type, '') AS "clearanceDocType",
+       COALESCE(clr.doc_no, '') AS "clearanceDocNo", pdc.deposited_at::text AS "depositedAt",
+       pdc.cleared_at::text AS "clearedAt",
+       pdc.bounced_at::text AS "bouncedAt", pdc.cancelled_at::text AS "cancelledAt",
+       COALESCE(pdc.notes, '') AS "notes"
+FROM pdc
+LEFT JOIN party p ON p.id = pdc.party_id
+LEFT JOIN doc src ON src.id = pdc.doc_id
+LEFT JOIN doc clr ON clr.id = pdc.clearance_doc_id
+WHERE {string.Join(" AND ", where)}
+ORDER BY pdc.due_date, pdc.direction, pdc.cheque_no
+""";
+        var rows = await conn.QueryAsync(new CommandDefinition(sql, new
+        {
+            CompanyId = companyId,
+            From = Iso(fromDate),
+            To = Iso(toDate),
+            Directions = directions,
+            Statuses = statuses,
+            BranchCodes = codes
+        }, cancellationToken: ct));
+        return Results.Ok(new { rows = ReportRows(rows) });
+    }
 }

@@ -45,4 +45,13 @@ public static class MoneyMath
 
     /// <summary>O ondalık sayısındaki yarım birim.</summary>
     public static decimal HalfUnit(int decimals) => SmallestUnit(decimals) / 2m;
+
+    /// <summary>
+    /// SQL for a document amount column in the books' currency: as stored at rate 1, otherwise
+    /// converted at the document's rate and rounded to the base currency's decimals (as FxContext.ToBase).
+    /// </summary>
+    public static string BaseDocTotalSql(string alias, string column) =>
+        $"(CASE WHEN COALESCE({alias}.fx_rate, 1) = 1 THEN {alias}.{column} " +
+        $"ELSE ROUND({alias}.{column} * {alias}.fx_rate, COALESCE((SELECT cu.decimals FROM company co " +
+        $"JOIN currency cu ON cu.code = co.base_currency AND NOT cu.is_deleted WHERE co.id = {alias}.company_id), {DefaultDecimals})) END)";
 }

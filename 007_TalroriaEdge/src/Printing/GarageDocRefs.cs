@@ -1,5 +1,5 @@
 /*
-// Lives in Api.Garage, where its callers (TemplatePayload, PartyStatementApi) name it.
+ * Declared in Api.Garage, where its callers (TemplatePayload, PartyStatementApi) name it.
  * The garage references of documents a receipt or payment settles: the job card each invoice belongs to
  * (itself when it is a job card) and the car's plate and VIN, read once for a set of document ids.
  */

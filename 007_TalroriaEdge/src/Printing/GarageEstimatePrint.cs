@@ -503,10 +503,10 @@ public static class GarageEstimatePrint
     /// sends nulls for both.
     /// </summary>
     public static EstimatePrintExtrasDto ToExtras(Model m) => new(
-        RevisionLabel: m.RevisionLabel, TitleEn: m.TitleEn, TitleAr: m.TitleAr, ValidUntil: m.ValidUntil,
-        Plate: m.Plate, MakeModel: m.MakeModel, Vin: m.Vin, VehicleDisplay: m.VehicleDisplay,
+        RevisionLabel: m.RevisionLabel, RevisionTitle: m.TitleEn, RevisionTitleAr: m.TitleAr, ValidUntil: m.ValidUntil,
+        VehiclePlate: m.Plate, VehicleMakeModel: m.MakeModel, VehicleVin: m.Vin, VehicleDisplay: m.VehicleDisplay,
         PriorApprovedInclVat: Prior(m), RunningInclVat: Running(m),
-        SignatureDataUri: m.Proof?.SignatureDataUri);
+        ApprovalSignature: m.Proof?.SignatureDataUri);
 
     // ------------------------------------------------------------------
     // Sends (Wedge 3)

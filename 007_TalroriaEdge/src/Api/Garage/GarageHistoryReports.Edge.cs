@@ -43,7 +43,7 @@ public static class GarageHistoryReports
     /// <summary>The period and the as-of instant every report reads; null when nothing is wrong
     /// with it. A period longer than a year is refused where the report plots or lists by day.</summary>
     internal static (DateOnly? From, DateOnly? To, ReportAsOf? AsOf, IResult? Error) Period(
-        string? from, string? to, string? asOf, bool capped)
+        string? from, string? to, string? asOf, bool capped = false)
     {
         var (f, fe) = GarageReportParams.Date(from, nameof(from));
         if (fe is not null) return (null, null, null, fe);

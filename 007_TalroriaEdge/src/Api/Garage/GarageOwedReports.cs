@@ -115,8 +115,8 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
         // When opening yields no context it yields the response to return instead, which is why
         // the null-forgiving read below is sound.
         var opened = await GarageReportsApi.OpenAsync("M", null, query.Branch, today, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Immediate!;
-        var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        var ctx = opened.Context;
         // Every exit after this point disposes the context, including thrown errors and
         // cancellation.
         try
@@ -191,8 +191,8 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             return GarageErrors.Validation("KIND_INVALID", "kind must be ALL, JOB or QUICK.");
 
         var opened = await GarageReportsApi.OpenAsync("M", null, query.Branch, today, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Immediate!;
-        var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        var ctx = opened.Context;
         try
         {
             var (conn, tx) = (ctx.Conn, ctx.Tx);
@@ -299,8 +299,8 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
         if (GarageReportParams.AsOf(query.AsOf) is var (today, badAsOf) && badAsOf is not null) return badAsOf;
 
         var opened = await GarageReportsApi.OpenAsync("M", null, query.Branch, today, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Immediate!;
-        var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        var ctx = opened.Context;
         try
         {
             var q = GarageReportParams.Q(query.Q);
@@ -383,8 +383,8 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             return GarageErrors.Validation("STATUS_INVALID", "status must be ALL, OPEN, PAID or CANCELLED.");
 
         var opened = await GarageReportsApi.OpenAsync("P", null, query.Branch, today, db, scope, options, ct);
-        if (opened.Ctx is null) return opened.Immediate!;
-        var ctx = opened.Ctx;
+        if (opened.Context is null) return opened.Error!;
+        var ctx = opened.Context;
         try
         {
             // No range means this month to date.

@@ -379,11 +379,11 @@ public static class GarageReportsApi
             return notes;
         }
 
-        public GarageReportResult<T> Envelope<T>(IReadOnlyList<T> rows, bool truncated,
-            IReadOnlyList<string> notes, T? totalRow = null,
+        public GarageReportResult<T> Envelope<T>(IReadOnlyList<T> rows, bool truncated = false,
+            IReadOnlyList<string>? notes = null, T? totalRow = null,
             IReadOnlyList<SummaryLineDto>? summary = null) where T : class =>
             new(rows, Scope.AsAtIso, Scope.Currency, CanCalculateAvailable: !CanSeePrices,
-                Truncated: truncated, Notes: notes, TotalRow: totalRow,
+                Truncated: truncated, Notes: notes ?? Array.Empty<string>(), TotalRow: totalRow,
                 InsuranceInstalled: Scope.InsuranceInstalled, Summary: summary);
 
         /// <summary>
