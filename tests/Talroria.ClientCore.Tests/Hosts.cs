@@ -16,6 +16,9 @@ public sealed class PlatformHost : WebApplicationFactory<PlatformStubProgram>
 {
     public const string Url = "http://localhost";
 
+    // A free loopback port when it runs on Kestrel; UseKestrel(port) races the app's own bind.
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseUrls("http://127.0.0.1:0");
+
     public HttpDesktopPlatformApi Api() => new(CreateClient());
 
     /// <summary>Asks for a pairing code the way the Edge's relay route does: relay token, then POST /v1/desktop/pairings.</summary>

@@ -93,7 +93,7 @@ public sealed class ShellEdgeTests(EdgeFixture edge) : IClassFixture<EdgeFixture
     /// <summary>The Edge with Talroria:Relay pointed at the stand-in (on a loopback port) and a signed-in client.</summary>
     private async Task<HttpClient> SignedInAsync(PlatformHost platform, params (string Key, string Value)[] relay)
     {
-        platform.UseKestrel(0);
+        platform.UseKestrel();
         platform.StartServer();
         var pointed = edge.Factory.WithWebHostBuilder(b =>
         {
