@@ -789,7 +789,10 @@ public record UpdateDiscountRuleRequest(
     bool Combinable = false,
     int Priority = 0,
     bool RequiresApproval = false,
-    bool IsActive = true);
+    bool IsActive = true,
+    List<int>? DaysOfWeek = null,
+    List<DiscountSlabDto>? Slabs = null,
+    DiscountBogoDto? Bogo = null);
 
 // Attaches/detaches a rule's PAO from the cart.
 public record ApplyManualDiscountRequest(string PaoToken);

@@ -26,4 +26,7 @@ public record CreateDiscountRuleRequest(
     bool Combinable             = false,
     int Priority                = 0,
     bool RequiresApproval       = false,
-    bool IsActive               = true);
+    bool IsActive               = true,
+    List<int>? DaysOfWeek       = null,
+    List<DiscountSlabDto>? Slabs = null,
+    DiscountBogoDto? Bogo       = null);

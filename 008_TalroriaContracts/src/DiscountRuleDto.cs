@@ -43,4 +43,12 @@ public sealed class DiscountRuleDto
     public int Priority { get; init; }
     public bool RequiresApproval { get; init; }      // needs a supervisor
     public bool IsActive { get; init; }
+    // Promotional terms (DiscountRulesApi: the list query reads the raw JSON columns, Hydrate fills
+    // the typed terms the editor round-trips).
+    [System.Text.Json.Serialization.JsonIgnore] public string? DaysJson { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore] public string? SlabsJson { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore] public string? BogoJson { get; init; }
+    public List<int>? DaysOfWeek { get; set; }
+    public List<DiscountSlabDto>? Slabs { get; set; }
+    public DiscountBogoDto? Bogo { get; set; }
 }

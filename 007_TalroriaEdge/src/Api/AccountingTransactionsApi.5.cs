@@ -238,7 +238,7 @@ LEFT JOIN bank_recon_entry br ON br.gl_entry_id = g.id AND br.company_id = g.com
         // The pair check, the upsert and the count check share one transaction, so a rejection at
         // either check leaves nothing behind.
         await using var tx = await conn.BeginTransactionAsync(ct);
-        // When bank.Id is null, the candidate filter imposes no bank restriction and the tick
+        // When bank.BankAccountId is null, the candidate filter imposes no bank restriction and the tick
         // stores no bank account.
         var bank = await ResolveBankAccountAsync(conn, tx, companyId, bankCode, false, ct);
         if (bank.Error is not null) return bank.Error;
@@ -320,7 +320,7 @@ SET bank_account_id = EXCLUDED.bank_account_id,
             {
                 CompanyId = companyId,
                 Ids = ids,
-                BankAccountId = bank.Id,
+                BankAccountId = bank.BankAccountId,
                 StatementDate = statementDate,
                 StatementRef = NullIfBlank(req.StatementRef),
                 Notes = NullIfBlank(req.Notes),

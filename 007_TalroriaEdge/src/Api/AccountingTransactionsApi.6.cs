@@ -149,8 +149,8 @@ internal static partial class AccountingTransactionsApi
                     incomeCode = r.Code;
                 }
 
-                lines.Add(BuildLine(bank.Code!, amount, 0m, "Bank deposit"));
-                lines.Add(BuildLine(incomeCode!, 0m, amount, "Bank deposit source"));
+                lines.Add(DocsApi.LedgerLine(bank.Code!, amount, 0m, "Bank deposit"));
+                lines.Add(DocsApi.LedgerLine(incomeCode!, 0m, amount, "Bank deposit source"));
                 break;
             }
 
@@ -185,8 +185,8 @@ internal static partial class AccountingTransactionsApi
 
                 // The destination takes the first amount slot and the bank the second, the reverse
                 // of a deposit.
-                lines.Add(BuildLine(sink!, amount, 0m, "Bank withdrawal destination"));
-                lines.Add(BuildLine(bank.Code!, 0m, amount, "Bank withdrawal"));
+                lines.Add(DocsApi.LedgerLine(sink!, amount, 0m, "Bank withdrawal destination"));
+                lines.Add(DocsApi.LedgerLine(bank.Code!, 0m, amount, "Bank withdrawal"));
                 break;
             }
 
@@ -208,8 +208,8 @@ internal static partial class AccountingTransactionsApi
                     return (null, ApiErrors.Validation("fromAccountCode and toAccountCode cannot be the same."));
 
                 // The receiving account takes the first amount slot and the source the second.
-                lines.Add(BuildLine(to.Code!, amount, 0m, "Contra transfer in"));
-                lines.Add(BuildLine(from.Code!, 0m, amount, "Contra transfer out"));
+                lines.Add(DocsApi.LedgerLine(to.Code!, amount, 0m, "Contra transfer in"));
+                lines.Add(DocsApi.LedgerLine(from.Code!, 0m, amount, "Contra transfer out"));
                 break;
             }
 
@@ -242,8 +242,8 @@ internal static partial class AccountingTransactionsApi
                     expenseCode = r.Code;
                 }
 
-                lines.Add(BuildLine(expenseCode!, amount, 0m, "Bank charges"));
-                lines.Add(BuildLine(bank.Code!, 0m, amount, "Bank charges paid"));
+                lines.Add(DocsApi.LedgerLine(expenseCode!, amount, 0m, "Bank charges"));
+                lines.Add(DocsApi.LedgerLine(bank.Code!, 0m, amount, "Bank charges paid"));
                 break;
             }
         }

@@ -131,8 +131,8 @@ LIMIT 1", cancellationToken: ct))
         var companyId = await scope.CompanyIdAsync(ct);
         // Falls back to AED when the company row or its base currency is missing.
         var baseCurrency = ((await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            @"SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, cancellationToken: ct))
-            ?.Trim().ToUpperInvariant()) ?? "AED");
+            @"SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, cancellationToken: ct)))
+            ?.Trim().ToUpperInvariant() ?? "AED");
         // The decimal count comes from the currency table and is 2 when that currency has no row.
         int decimals = MoneyMath.NormalizeDecimals((await conn.ExecuteScalarAsync<int?>(new CommandDefinition(
             @"SELECT decimals FROM currency WHERE UPPER(code) = @Code AND NOT is_deleted", new { Code = baseCurrency }, cancellationToken: ct))) ?? 2);
@@ -354,8 +354,8 @@ ORDER BY code LIMIT 1",
         }
 
         var baseCurrency = (await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-            @"SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, cancellationToken: ct))
-            ?.Trim().ToUpperInvariant()) ?? "AED";
+            @"SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, cancellationToken: ct)))
+            ?.Trim().ToUpperInvariant() ?? "AED";
         // A base currency that is not three characters long is replaced by AED in the same way as
         // a missing one.
         if (baseCurrency.Length != 3) baseCurrency = "AED";

@@ -24,7 +24,7 @@ internal readonly record struct ImportMode(bool Active, bool Migration = false)
 /// </summary>
 internal readonly record struct CodeDecision(
     string? Code,
-    IResult? Error,
-    bool Generated,
+    IResult? Error = null,
+    bool Generated = false,
     bool Taken = false,
     string? TakenMessage = null);

@@ -29,11 +29,16 @@ internal static class ApiErrors
         Validation($"Code '{code}' belongs to a deleted {entity} in the recycle bin. " +
                    $"Restore it, or permanently delete it there, before reusing the code.");
 
+    /// <summary>One opening-balance line's reason, numbered from 1 as the user sees the lines.</summary>
+    internal static string OpeningLineReason(int lineIndex, string reason) => $"line {lineIndex + 1}: {reason}";
+
     internal static IResult NotFound(string message) =>
         Results.Json(new ApiError("NOT_FOUND", message), statusCode: StatusCodes.Status404NotFound);
 
     internal static IResult Conflict(string code, string message) =>
         Results.Json(new ApiError(code, message), statusCode: StatusCodes.Status409Conflict);
+
+    internal static IResult Conflict(string message) => Conflict("CONFLICT", message);
 
     internal static IResult FromPosting(TalroriaPostingException ex) => ex.Code switch
     {

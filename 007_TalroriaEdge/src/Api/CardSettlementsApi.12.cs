@@ -96,14 +96,14 @@ public static partial class CardSettlementsApi
                 ? selected[0].BranchId
                 : null;
             settlementId = await InsertHeaderAsync(conn, tx, companyId, userId,
-                c, source: "MANUAL", uploadId: null, number: number,
+                c, source: "MANUAL", importHash: null, no: number,
                 statementDate: statementDate, valueDate: valueDate,
-                statementRef: Blank(req.StatementRef), acquirerInvoiceNo: Blank(req.AcquirerInvoiceNo),
+                statementRef: Blank(req.StatementRef), invoiceNo: Blank(req.AcquirerInvoiceNo),
                 notes: Blank(req.Notes),
                 periodFrom: TryDate(req.PeriodFrom, out var pfV) ? pfV : selected.Min(p => p.Date),
                 periodTo: TryDate(req.PeriodTo, out var ptV) ? ptV : selected.Max(p => p.Date),
-                statedGross: grossWhole, statedRefund: refundWhole, fee: req.Fee, feeVat: req.FeeVat,
-                chargeback: req.Chargeback, otherDeduction: req.OtherDeduction, net: req.Net,
+                gross: grossWhole, refund: refundWhole, fee: req.Fee, feeVat: req.FeeVat,
+                chargeback: req.Chargeback, other: req.OtherDeduction, net: req.Net,
                 differenceReason: Blank(req.DifferenceReason), varianceReason: Blank(req.VarianceReason),
                 branchId: branch, ct);
 
@@ -116,10 +116,10 @@ public static partial class CardSettlementsApi
                     p.Booked, c.Decimals);
                 // Lines are numbered from 1 in the order the pool returned the payments.
                 await InsertLineAsync(conn, tx, companyId, settlementId, ++seq,
-                    kind: p.Booked > 0 ? "SALE" : "REFUND", date: p.Date, note: null,
+                    kind: p.Booked > 0 ? "SALE" : "REFUND", txnDate: p.Date, csv: null,
                     gross: p.Booked, fee: 0, feeVat: 0, net: p.Booked,
-                    feePercent: expectedFee, src: p, status: "MATCHED_MANUAL", lineSource: "MANUAL",
-                    createdBy: userId, detailsJson: "{}", ct: ct);
+                    expectedFee: expectedFee, pay: p, status: "MATCHED_MANUAL", rule: "MANUAL",
+                    userId: userId, rawJson: "{}", ct: ct);
             }
 
             // Runs inside the transaction so the recomputed totals commit or roll back together

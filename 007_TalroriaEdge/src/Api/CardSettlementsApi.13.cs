@@ -5,7 +5,9 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
+using Talroria.Contracts;
 using Talroria.Edge.Domain;
+using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
 
@@ -23,10 +25,10 @@ public static partial class CardSettlementsApi
     /// together with the header in a single transaction. A file already imported for the same payment
     /// mode is rejected as a duplicate.
     /// </summary>
-    private static async Task<IResult> ImportAsync(ImportBody req, ClaimsPrincipal user, IConfiguration cfg,
-        TenantScope scope, NpgsqlDataSource db, AuditLog audit, CancellationToken ct)
+    private static async Task<IResult> ImportAsync(ImportBody req, IEntitlements ent, IConfiguration cfg,
+        RequestScope scope, NpgsqlDataSource db, IAuditWriter audit, CancellationToken ct)
     {
-        if (Gate(user) is { } denied)
+        if (Gate(ent) is { } denied)
         {
             return denied;
         }
@@ -121,18 +123,18 @@ public static partial class CardSettlementsApi
 
         // Only the open pool is loaded, bounded by the payment mode's cutover date, so lines can
         // match only payments in that pool.
-        var (pool, _) = await PoolAsync(conn, companyId, ctx.ModeId, ctx.Settings.CutoverDate, PoolScope.Open,
+        var (pool, _) = await PoolAsync(conn, companyId, ctx.ModeId, ctx.Settings.CutoverDate, PoolScope.FreeForNewSettlement,
             ctx.Currency, ctx.Decimals, ct);
 
         var results = MerchantFee.Match(
             lines.Select(line => new MerchantFee.StatementLine(line.LineNo, line.Kind, line.TxnDate,
-                line.MerchantRef, line.Gross)).ToList(),
-            pool.Select(row => new MerchantFee.PoolPayment(row.Id, row.RefNo, row.OperatingDate, row.Amount)).ToList(),
+                line.Auth, line.Gross)).ToList(),
+            pool.Select(row => new MerchantFee.PoolPayment(row.PaymentId, row.DocId, row.DocNo, row.Date, row.RefNo, row.Booked)).ToList(),
             ctx.Settings.Tolerance, ctx.Settings.MaxSubsetCandidates, ctx.Decimals);
         // Each statement line has exactly one match result keyed by its line number; a duplicate
         // line number would make ToDictionary throw.
         var byLine = results.ToDictionary(result => result.LineNo);
-        var poolById = pool.ToDictionary(row => row.Id);
+        var poolById = pool.ToDictionary(row => row.PaymentId);
 
         Guid settlementId;
         string number;

@@ -15,8 +15,8 @@ public static partial class CardSettlementsApi
     private const string AccrualLock = "cardaccrual";
 
     public static async Task<IResult> AccrueMonth(
-        TalroriaScope scope, TalroriaPosting posting, NpgsqlDataSource db, EntitlementService ent,
-        IAuditWriter audit, AccrueRequest req, IConfiguration cfg, CancellationToken ct)
+        RequestScope scope, IPostingEngine posting, NpgsqlDataSource db, Talroria.Contracts.IEntitlements ent,
+        IAuditWriter audit, AccrualRequest req, IConfiguration cfg, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
         bool preview = req.Preview ?? false;
@@ -128,7 +128,7 @@ public static partial class CardSettlementsApi
                     "CARD_FEE_ACCRUAL", new Dictionary<string, object?> { ["period"] = req.Month, ["role"] = "ACCRUAL",
                         ["key"] = $"{req.Month}:ACCRUAL", ["breakdown"] = breakdown },
                     $"Card fee accrual {req.Month} (estimated, reverses {reverseDate:yyyy-MM-dd})",
-                    ct, sourceRef: ("key", $"{req.Month}:ACCRUAL"));
+                    ct, dedupe: ("key", $"{req.Month}:ACCRUAL"));
 
             await SystemJournal.PostAsync(db, posting, companyId, userId, reverseDate,
                 null, new SystemJournal.Line[]
@@ -136,7 +136,7 @@ public static partial class CardSettlementsApi
                   new(cfgS.Accounts.FeeExpense, 0m, feeTotal, $"Reversal of estimated card fees {req.Month}") },
                 "CARD_FEE_ACCRUAL", new Dictionary<string, object?> { ["period"] = req.Month, ["role"] = "REVERSAL",
                     ["key"] = $"{req.Month}:REVERSAL" }, $"Reversal of card fee accrual {req.Month}", ct,
-                sourceRef: ("key", $"{req.Month}:REVERSAL"));
+                dedupe: ("key", $"{req.Month}:REVERSAL"));
         }
         catch (TalroriaPostingException ex)
         {

@@ -1,7 +1,10 @@
 using System.Data;
 using Dapper;
 using Npgsql;
+using Microsoft.Extensions.Configuration;
+using Talroria.Contracts;
 using Talroria.Edge.Domain;
+using Talroria.Edge.Security;
 using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
@@ -12,8 +15,8 @@ namespace Talroria.Edge.Api;
 public static partial class CardSettlementsApi
 {
     public static async ValueTask<IResult> PostAsync(
-        Guid id, IDbScope scope, ActionEntitlement ent, CardSettleConfig cfg,
-        NpgsqlDataSource db, PostingService posting, AuditService audit, CancellationToken ct)
+        Guid id, RequestScope scope, IEntitlements ent, IConfiguration cfg,
+        NpgsqlDataSource db, IPostingEngine posting, IAuditWriter audit, CancellationToken ct)
     {
         if (Gate(ent) is { } denied) return denied;
         if (SystemJournal.BranchEdgeGuard(cfg) is { } branch) return branch;
@@ -145,7 +148,7 @@ public static partial class CardSettlementsApi
                 // Each entry becomes a sign and an absolute amount. For example, -40.00 becomes
                 // sign -1 and amount 40.00. A zero amount takes sign +1.
                 posted = await SystemJournal.PostAsync(db, posting, companyId, userId, docDate,
-                    header.BranchId, [.. entries.Select(e => new SystemJournal.Line(e.GlCode, decimal.CopySign(1, e.Amount), Math.Abs(e.Amount)))],
+                    header.BranchId, [.. entries.Select(e => new SystemJournal.Line(e.AccountCode, e.Debit, e.Credit, e.Narration, Taxable: e.Taxable, Vat: e.Vat))],
                     Source, new Dictionary<string, object?> { ["settlementId"] = id.ToString(), ["settlementNo"] = header.SettlementNo },
                     $"Card settlement {header.SettlementNo}", ct, ("settlementId", id.ToString()));
             }

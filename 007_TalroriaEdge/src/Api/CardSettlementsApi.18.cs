@@ -10,7 +10,7 @@ public static partial class CardSettlementsApi
     /// <summary>Resolves the merchant-fee profile, clearing bank, acquirer party and base
     /// currency for a payment mode. Returns an error result instead of a context when a
     /// prerequisite is missing.</summary>
-    private static async Task<(Ctx? Context, IResult? Error)> ResolveSettlementContext(NpgsqlConnection conn, Guid companyId, CancellationToken ct, Guid modeId)
+    private static async Task<(Ctx? Context, IResult? Error)> ResolveAsync(NpgsqlConnection conn, Guid companyId, Guid modeId, CancellationToken ct)
     {
         var (settings, _) = await LoadSettingsAsync(conn, companyId, ct, null);
         if (!settings.Enabled) return (null, NotEnabled());

@@ -28,7 +28,7 @@ public static partial class CardSettlementsApi
         api.MapGet("card-fees/settings", GetSettingsAsync);
         api.MapPut("card-fees/settings", SaveSettingsAsync);
         api.MapPost("card-fees/standard-accounts", CreateStandardAccountsAsync);
-        api.MapPost("card-fees/month-end-accrual", MonthEndAccrualAsync);
+        api.MapPost("card-fees/month-end-accrual", AccrueMonth);
 
         api.MapGet("card-settlements/status", StatusAsync);
         api.MapGet("card-settlements/unsettled", UnsettledAsync);
@@ -42,7 +42,7 @@ public static partial class CardSettlementsApi
 
         api.MapGet("card-chargebacks", ListChargebacksAsync);
         api.MapGet("card-chargebacks/payments", ChargebackPaymentsAsync);
-        api.MapPost("card-chargebacks", OpenChargebackAsync);
+        api.MapPost("card-chargebacks", OpenAsync);
         api.MapPost("card-chargebacks/{id:guid}/deduct", DeductChargebackAsync);
         api.MapPost("card-chargebacks/{id:guid}/win", WinChargebackAsync);
         api.MapPost("card-chargebacks/{id:guid}/lose", LoseChargebackAsync);
@@ -62,8 +62,8 @@ public static partial class CardSettlementsApi
 
         api.MapGet("card-settlements", ListAsync);
         api.MapGet("card-settlements/{id:guid}", GetOneAsync);
-        api.MapPost("card-settlements", CreateQuickAsync);
-        api.MapPost("card-settlements/import", ImportCsvAsync);
+        api.MapPost("card-settlements", Create);
+        api.MapPost("card-settlements/import", ImportAsync);
         api.MapPut("card-settlements/{id:guid}", UpdateHeaderAsync);
         api.MapPost("card-settlements/{id:guid}/lines/{lineId:guid}/match", MatchLineAsync);
         api.MapPost("card-settlements/{id:guid}/lines/{lineId:guid}/unmatch", UnmatchLineAsync);

@@ -102,7 +102,7 @@ public static partial class CardSettlementsApi
                 var acc = await SystemJournal.PostingAccountAsync(conn, companyId, code, ct);
                 if (acc is null)
                     errors.Add($"Account {code} ({label}) is not an active posting account. Use \"Create standard accounts\" or pick another.");
-                else if (root is not null && acc.Value.root != root)
+                else if (root is not null && acc.Value.Root != root)
                     errors.Add($"Account {code} ({label}) must be an {root.ToLowerInvariant()} account.");
             }
             var taxOk = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(

@@ -178,7 +178,7 @@ SELECT COALESCE(jsonb_agg(row ORDER BY (row->>'statementDate') DESC, (row->>'set
             // instead, so the two lists can differ.
             var (rows, _) = await PoolAsync(conn, companyId, mode.Id, settings.CutoverDate,
                 PoolScope.UnsettledByPostedSettlement, cur, dec, ct,
-                asOfDay: day);
+                upTo: day);
             // Five bands: index 0 is within the profile's lag, then 1-3, 4-7, 8-14 and 15+ days
             // past it. The labels array in the response follows this same order, so both change
             // together.

@@ -7,7 +7,7 @@ using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Data;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.MerchantFee;
+using static Talroria.Edge.Domain.MerchantFee;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
@@ -69,8 +69,8 @@ WHERE cs.company_id = @CompanyId AND cs.status IN ('DRAFT','MATCHED') AND NOT cs
             if (profile == null) continue;
             // The pool is taken as of the checked day, so ageing is measured against that day
             // rather than today.
-            var (pool, _) = await PoolAsync(conn, companyId, modeId, s.CutoverDate, PoolScope.UnsettledByPostedSettlement, cur, dec, ct, tx: tx, asOf: day);
-            overdue += pool.Count(p => p.Overdue);
+            var (pool, _) = await PoolAsync(conn, companyId, modeId, s.CutoverDate, PoolScope.UnsettledByPostedSettlement, cur, dec, ct, tx: tx, upTo: day);
+            overdue += pool.Count(p => day.DayNumber - p.Date.DayNumber > profile.LagDays);
         }
         checks.Add(CheckRow("card-overdue", "Card payments not yet settled", overdue, src,
             "No card payment is overdue for settlement.", $"{overdue} card payment(s) are older than the acquirer's usual lag and not settled.", "WARN",
@@ -133,7 +133,7 @@ WHERE company_id = @CompanyId AND settlement_no ~ '^CS-[0-9]+$'",
     /// was judged.
     /// </summary>
     private static async Task<Guid> InsertHeaderAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid userId, Ctx c,
-        string source, string importHash, string no, DateOnly statementDate, DateOnly? valueDate, string? statementRef, string? invoiceNo,
+        string source, string? importHash, string no, DateOnly statementDate, DateOnly? valueDate, string? statementRef, string? invoiceNo,
         string? notes, DateOnly? periodFrom, DateOnly? periodTo, decimal gross, decimal refund, decimal fee, decimal feeVat, decimal chargeback,
         decimal other, decimal net, string? differenceReason, string? varianceReason, Guid? branchId, CancellationToken ct)
         => await conn.ExecuteScalarAsync<Guid>(

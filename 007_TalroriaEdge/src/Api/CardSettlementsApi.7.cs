@@ -22,7 +22,7 @@ public static partial class CardSettlementsApi
     static async Task<IResult?> ApplyMatchAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId,
         Guid userId, Ctx c, Guid settlementId, LineRow line, Guid[] paymentIds, string rule, CancellationToken ct)
     {
-        var (pool, _) = await PoolAsync(conn, companyId, c.ModeId, c.Settings.CutoverDate, PoolScope.All, c.Currency, c.Decimals,
+        var (pool, _) = await PoolAsync(conn, companyId, c.ModeId, c.Settings.CutoverDate, PoolScope.FreeForNewSettlement, c.Currency, c.Decimals,
             ct, paymentIds: paymentIds, tx: tx);
         // The pool is loaded restricted to the requested ids, so a shorter pool means at least one
         // payment was taken by another settlement or settled since the user chose it. An empty id

@@ -166,7 +166,7 @@ public static partial class CardSettlementsApi
             {
                 var bank = await SystemJournal.ResolveBankAsync(conn, companyId, Blank(req.BankAccountCode) ?? ctx.Profile.BankAccountCode, ct);
                 if (bank is null) { return ApiErrors.Validation("Choose the bank account the chargeback was debited from (bankAccountCode)."); }
-                bankGl = bank.Value.glCode;
+                bankGl = bank.Value.GlCode;
                 // A fee left out of the request falls back to the payment mode's default
                 // chargeback fee, while VAT left out is zero.
                 fee = req.Fee ?? ctx.Profile.ChargebackFee;
@@ -382,7 +382,7 @@ public static partial class CardSettlementsApi
                 var back = await SystemJournal.ResolveBankAsync(conn, companyId,
                     Blank(req?.BankAccountCode) ?? cb.BankGlCode ?? ctx.Profile.BankAccountCode, ct);
                 if (back is null) { return ApiErrors.Validation("Choose the bank account the money came back to (bankAccountCode)."); }
-                jv = CardChargeback.ComposeWon(ctx.Settings.Accounts, back.Value.glCode, cb.Amount);
+                jv = CardChargeback.ComposeWon(ctx.Settings.Accounts, back.Value.GlCode, cb.Amount);
             }
             else
             {

@@ -68,6 +68,18 @@ public static partial class CommissionApi
         // trip.
         if (errors.Count > 0) return ApiErrors.Validation(string.Join(" ", errors));
 
+        // Adds one error per referenced code that names no live row of the master table.
+        async Task AssertMasters(NpgsqlConnection c, Guid company, string table, IEnumerable<string> codes, string label)
+        {
+            var wanted = codes.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.Ordinal).ToArray();
+            if (wanted.Length == 0) return;
+            var found = (await c.QueryAsync<string>(new CommandDefinition(
+                $"SELECT code FROM {table} WHERE company_id = @CompanyId AND NOT is_deleted AND code = ANY(@Codes)",
+                new { CompanyId = company, Codes = wanted }, cancellationToken: ct))).ToHashSet(StringComparer.Ordinal);
+            foreach (var missing in wanted.Where(x => !found.Contains(x)))
+                errors.Add($"{label} {missing} does not exist.");
+        }
+
         // The previous value is read before the upsert so the audit entry can hold both hashes.
         var (_, before) = await LoadSettingsAsync(conn, companyId, ct);
         // The upsert also clears is_deleted, so a save brings back a soft-deleted settings row

@@ -108,7 +108,7 @@ internal static class DailyReportApi
         {
             // Any error from a single shift's Z report aborts the whole day report; a null report
             // with no error just leaves that shift out.
-            var (rep, err) = await PosApi.BuildZReportAsync(conn, companyId, r.Id, scope, ct);
+            var (rep, err) = await PosApi.BuildZReportAsync(conn, companyId, r.Id, ct, scope);
             if (err != null) return (null, err);
             if (rep != null) shifts.Add(new DailyReportPayload.ShiftZ(rep, r.Cashier));
         }

@@ -87,7 +87,7 @@ internal static class DataResetApi
         var backupState = await BackupStateAsync(conn, options, configState, ct);
 
         return Results.Ok(new DataResetPreviewDto(
-            DataMode.Running, // the tool only ever operates on the LIVE company DB
+            DataMode.Current(), // the tool only ever operates on the LIVE company DB
             companyId, companyName,
             CanRun: blockers.Count == 0,
             Blockers: blockers, Scopes: scopes,
@@ -318,7 +318,7 @@ internal static class DataResetApi
     static async Task<List<string>> BlockersAsync(NpgsqlConnection conn, IRestoreJobs jobs, IMaintenanceGate gate, CancellationToken ct)
     {
         var blockers = new List<string>();
-        if (DataMode.Running != "live")
+        if (DataMode.Current() != "live")
             blockers.Add("This runs against the LIVE company database only. You are currently in Demo mode.");
         // Either an active maintenance gate or a latest restore job still in the RUNNING state
         // blocks the reset.

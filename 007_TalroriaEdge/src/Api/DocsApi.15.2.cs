@@ -198,48 +198,6 @@ SELECT EXISTS (
         }
     }
 
-    /// <summary>
-    /// Applies user-defined custom-field values into a document header's EXTRA.
-    /// Only keys matching an ACTIVE custom field definition for this doc type are
-    /// stored (under an isolated "custom" key, so they never collide with the system keys);
-    /// values are trimmed and capped at 2000 characters. No field defined for the type ⇒
-    /// EXTRA is returned untouched.
-    /// </summary>
-    private static async Task<string> AddCustomFieldExtraAsync(
-        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string docType,
-        string extraJson, IReadOnlyDictionary<string, string>? values, CancellationToken ct)
-    {
-        // No values leaves the extra untouched, without querying definitions.
-        if (values == null || values.Count == 0) return extraJson;
-        var activeKeys = (await conn.QueryAsync<string>(new CommandDefinition("""
-SELECT field_key FROM custom_field
-WHERE company_id = @CompanyId AND scope = 'DOCUMENT' AND scope_key = @DocType
-  AND is_active AND NOT is_deleted
-""", new { CompanyId = companyId, DocType = docType }, tx, cancellationToken: ct)))
-            .ToHashSet(StringComparer.Ordinal);
-        // With no active definitions, every submitted value is ignored, including blanks that
-        // would otherwise clear a stored key.
-        if (activeKeys.Count == 0) return extraJson;
-        var node = JsonNode.Parse(extraJson)?.AsObject() ?? new JsonObject();
-        var custom = node["custom"]?.AsObject() ?? new JsonObject();
-        foreach (var (key, rawValue) in values)
-        {
-            // Incoming keys are lower-cased but matched ordinally against field_key, so a
-            // definition key stored with capitals never matches.
-            var k = (key ?? "").Trim().ToLowerInvariant();
-            if (!CustomFieldsApi.IsValidKey(k) || !activeKeys.Contains(k)) continue; // ignore unknown keys
-            var v = (rawValue ?? "").Trim();
-            // A blank value deletes a stored custom value instead of storing an empty string.
-            if (v.Length == 0) { custom.Remove(k); continue; }
-            // Values over the cap are cut, not rejected. A 2500-character value keeps its first
-            // 2000 characters.
-            custom[k] = v.Length > 2000 ? v[..2000] : v;
-        }
-        // An emptied custom object is removed, so the extra never carries an empty "custom" key.
-        if (custom.Count == 0) node.Remove("custom"); else node["custom"] = custom;
-        return node.Count == 0 ? "{}" : node.ToJsonString();
-    }
-
     private static string? NullIfBlank(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
@@ -250,9 +208,4 @@ WHERE company_id = @CompanyId AND scope = 'DOCUMENT' AND scope_key = @DocType
     private static string FirstFilled(params string?[] values)
         => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
 
-    private static List<string> NormalizeSerialNos(IEnumerable<string>? values)
-        => values?.Select(v => v?.Trim())
-            .Where(v => !string.IsNullOrWhiteSpace(v))
-            .Select(v => v!)
-            .ToList() ?? [];
 }

@@ -63,9 +63,9 @@ internal static partial class DocsApi
                 return ApiErrors.Conflict("SYSTEM_JOURNAL",
                     "This journal was created by a card settlement or the card fee accrual. Reverse it from Card Settlements instead; cancelling it here would leave the settlement marked as posted.");
 
-            // This check reuses the open connection (db is passed as null), and any non-null
+            // This check reuses the open connection (tx is passed as null), and any non-null
             // refusal from it is returned unchanged.
-            var settledRefusal = await CardSettlementsApi.CheckDocNotSettledAsync(conn, db: null, companyId, id, ct);
+            var settledRefusal = await CardSettlementsApi.CheckDocNotSettledAsync(conn, tx: null, companyId, id, ct);
             if (settledRefusal is not null)
                 return settledRefusal;
             if (doc.Value.Source is "PDC_BOUNCE" or "PDC_CLEAR")
@@ -98,12 +98,12 @@ internal static partial class DocsApi
             // into a closed day.
             if (PostsToLedger(doc.Value.Type) &&
                 DateOnly.TryParseExact(doc.Value.DocDate, "yyyy-MM-dd", out var asOf) &&
-                await CheckBooksLockAsync(conn, db: null, companyId, asOf, ct) is { } lockResult)
+                await CheckBooksLockAsync(conn, tx: null, companyId, asOf, ct) is { } lockResult)
                 return lockResult;
 
             // Cancelling drops this document's bank_transaction_match rows, so a reconciled cheque would be
             // un-ticked with no audit trail; un-tick via Bank Reconciliation → Unreconcile instead.
-            if (await AccountingTransactionsApi.RejectIfBankReconciledAsync(conn, db: null, companyId, id, "cancel", ct) is { } recoResult)
+            if (await AccountingTransactionsApi.RejectIfBankReconciledAsync(conn, tx: null, companyId, id, "cancel", ct) is { } recoResult)
                 return recoResult;
         }
 
@@ -139,7 +139,7 @@ internal static partial class DocsApi
                 }
                 // This check runs only after all the locks are held, so a cheque's status cannot
                 // change between this check and the reversal.
-                if (await RejectLockedPdcRowsAsync(conn, db: null, companyId, id, ct) is { } pdcResult)
+                if (await RejectLockedPdcRowsAsync(conn, tx: null, companyId, id, ct) is { } pdcResult)
                     return pdcResult;
             }
 

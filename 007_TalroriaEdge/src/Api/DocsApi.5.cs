@@ -307,7 +307,7 @@ WHERE company_id = @CompanyId
             var built = await BuildDocDraftAsync(conn, tx, companyId, userId, docType, req, ct);
             // Returning here disposes the transaction without a commit, so the partly built draft
             // is rolled back.
-            if (built.Failure != null) return (null, built.Failure);
+            if (built.Error != null) return (null, built.Error);
             docId = built.DocId;
             await tx.CommitAsync(ct);
         }

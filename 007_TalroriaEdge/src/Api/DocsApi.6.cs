@@ -61,7 +61,7 @@ internal static partial class DocsApi
             // through Deny rather than throwing, so returning here disposes the transaction
             // uncommitted.
             var built = await BuildDocDraftAsync(conn, tx, companyId, userId, docType, req, ct, actor: actor);
-            if (built.Deny is not null) return built.Deny;
+            if (built.Error is not null) return built.Error;
             // Collect-only: the job-money check on the candidate record; a failed check
             // discards the build and returns the refused envelope.
             if (collectOnly)
@@ -140,10 +140,10 @@ internal static partial class DocsApi
             // request without a version overwrites unconditionally.
             if (req.ExpectedRowVersion is not null && req.ExpectedRowVersion.Value != row.Value.RowVersion)
                 return ApiErrors.Conflict("ROW_VERSION_CONFLICT", $"{row.Value.DocNo} was changed by someone else. Reload it and try again.");
-            // autoArchive is false here and true in AmendAsync; the builder receives the existing
+            // allowPostedUpdate is false here and true in AmendAsync; the builder receives the existing
             // id so it updates this document instead of inserting a new one.
-            var built = await BuildDocDraftAsync(conn, tx, companyId, userId, row.Value.Type, req, ct, existingDocId: id, autoArchive: false, actor: actor);
-            if (built.Deny is not null) return built.Deny;
+            var built = await BuildDocDraftAsync(conn, tx, companyId, userId, row.Value.Type, req, ct, existingDocId: id, allowPostedUpdate: false, actor: actor);
+            if (built.Error is not null) return built.Error;
             // Collect-only: the job-money check on the saved fixes; a failed check discards the
             // build and returns the refused envelope.
             if (collectOnly)
@@ -331,8 +331,8 @@ internal static partial class DocsApi
                 }
                 // After this rebuild the doc row holds the amended values, which is why the date
                 // below is read again from the database instead of taken from the request.
-                var built = await BuildDocDraftAsync(conn, tx, companyId, userId, row.Value.Type, req, ct, existingDocId: id, autoArchive: true, actor: actor);
-                if (built.Deny is not null) return built.Deny;
+                var built = await BuildDocDraftAsync(conn, tx, companyId, userId, row.Value.Type, req, ct, existingDocId: id, allowPostedUpdate: true, actor: actor);
+                if (built.Error is not null) return built.Error;
                 // When the date changed, the leaving date must also be postable and outside any
                 // books lock; checked before any posting mutation.
                 {

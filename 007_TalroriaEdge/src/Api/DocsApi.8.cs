@@ -456,7 +456,7 @@ WHERE d.id = @Id";
         }
     }
 
-    private static Task<(Guid Id, IResult? Error)> BuildDocDraftAsync(
+    private static Task<(Guid DocId, IResult? Error)> BuildDocDraftAsync(
         NpgsqlConnection conn,
         NpgsqlTransaction tx,
         Guid companyId,

@@ -23,14 +23,3 @@ public sealed record InvoiceAdvanceSummaryDto(
         Array.Empty<AppliedAdvanceDto>(), "", "");
 }
 
-/// <summary>
-/// Mutable class rather than a record, so its properties can be set one by one after construction.
-/// </summary>
-public sealed class AppliedAdvanceDto
-{
-    public Guid DocId { get; set; }
-    public string DocNo { get; set; } = "";
-    public string SourceDocNo { get; set; }
-    public string? Date { get; set; }
-    public string? TaxInvoiceNo { get; set; }
-}

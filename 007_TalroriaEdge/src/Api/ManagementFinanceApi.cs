@@ -429,10 +429,10 @@ WHERE company_id = @C AND NOT is_deleted AND status = 'APPROVED' AND period ~ '^
 
         sw.Stop();
         return new CashLiquidityDto(
-            AsOf: ManagementFinance.Iso(asOf), Currency: company.Currency, Decimals: company.Decimals, Days: days, Period: ManagementFinance.Iso(windowStart),
+            AsOf: ManagementFinance.Iso(asOf), Currency: company.Currency, Decimals: company.Decimals, Days: days, From: ManagementFinance.Iso(windowStart),
             Tiles: tiles, Position: position, Accounts: accounts, Trend: trend,
-            Weeks: weekly, MoneyIn: money_in, MoneyOut: money_out, Pdc: pdc, Forecast: forecast, Runway: runwayDto,
-            Findings: findings, Unavailable: unavailable, ElapsedMs: sw.ElapsedMilliseconds);
+            Weekly: weekly, Inflows: money_in, Outflows: money_out, Pdc: pdc, Forecast: forecast, Runway: runwayDto,
+            Findings: findings, Unavailable: unavailable, Ms: sw.ElapsedMilliseconds);
     }
 
     // Open invoices or bills grouped by due date: the amount still open and how many documents.
@@ -641,8 +641,8 @@ ORDER BY SUM(g.debit - g.credit) - p.credit_limit DESC";
         var iso = ManagementFinance.Iso(asOf);
         return new ReceivablesHealthDto(
             AsOf: iso, Currency: currency, Decimals: company.Decimals, Days: days, Tiles: tiles,
-            Receivables: receivables, Payables: payables, Trend: trend, Cei: cei, Breaches: breaches?.Take(15).ToList(), BreachesTotal: breaches?.Count, Payers: payers,
-            HistoricLatePercent: avgLate, Findings: findings, Unavailable: unavailable, ElapsedMs: sw.ElapsedMilliseconds);
+            Receivables: receivables, Payables: payables, Trend: trend, Collection: cei, CreditBreaches: breaches?.Take(15).ToList(), CreditBreachCount: breaches?.Count, Payers: payers,
+            AvgDaysLate: avgLate, Findings: findings, Unavailable: unavailable, Ms: sw.ElapsedMilliseconds);
     }
 
     static bool TryDate(string? raw, out DateOnly d)

@@ -174,7 +174,7 @@ HAVING SUM(f.net_amount) <> 0 OR SUM(f.qty) <> 0";
             var monthsFrom = TrendMonthsFrom(p.To);
             // The trend has its own parameter set because its start dates are the week and month
             // windows ending at To, not the period start.
-            var targs = new { C = companyId, branchFilter = branchId?.ToString(), WFrom = Iso(weeksFrom), MFrom = Iso(monthsFrom), To = p.ToIso };
+            var targs = new { C = companyId, Branch = branchId, WFrom = Iso(weeksFrom), MFrom = Iso(monthsFrom), To = p.ToIso };
 
             var weekSql = $@"SELECT f.period_week, COALESCE(SUM(f.net_amount), 0), COALESCE(SUM(f.gross_profit), 0),
        COUNT(DISTINCT f.doc_id) FILTER (WHERE NOT f.is_return AND NOT f.is_reversal)

@@ -13,44 +13,6 @@ namespace Talroria.Edge.Api;
 /// </summary>
 internal static partial class ManagementSalesApi
 {
-    /// <summary>/api/management/sales. Failures of single blocks are in the body.</summary>
-    public static async Task<IResult> ManagementSales(
-        IEntitlements ent,
-        RequestScope scope,
-        CancellationToken ct,
-        string? from,
-        string? to,
-        string? branch,
-        decimal? targetMargin,
-        string? basis,
-        NpgsqlDataSource db)
-    {
-        // Checked before a connection is opened, so a denied caller costs no database work.
-        if (!ent.Allows(scope, Entitlement.ManagementSales)) return EntitlementHttp.Deny();
-
-        await using var conn = await db.OpenConnectionAsync(ct);
-
-        // Only the source value is used by the handler itself; the full company tuple is read
-        // again inside SalesPerformanceAsync.
-        var (src, _, _) = await CompanyAsync(conn, scope.CompanyId, ct);
-        var p   = Period.Read(from, to);
-        var sw  = Stopwatch.StartNew();
-        // A branch that is missing or not a GUID is treated as no filter, covering all branches,
-        // rather than rejecting the request.
-        Guid? branchId = Guid.TryParse(branch, out var id) ? id : null;
-
-        // The basis the page asked for — whatever the user typed into the URL — is resolved
-        // ONCE, here, and stamped on the envelope.
-        var resolvedBasis = Reports.CostBasis.Resolve(basis);
-
-        // The assessment is drawn from the client's saved target margin.
-        var targetMarginEffective = DataEntryApi.MarginOrDefault(
-            await MarginSettings.ReadAsync(conn, scope.CompanyId));
-
-        return Results.Ok(await SalesPerformanceAsync(
-            conn, src, ct, p, targetMarginEffective, scope.CompanyId, branchId, resolvedBasis, sw));
-    }
-
     private static async Task<SalesPerformanceResult> SalesPerformanceAsync(
         NpgsqlConnection conn,
         string src,
@@ -68,20 +30,14 @@ internal static partial class ManagementSalesApi
 
         // One argument object shared by every block query, so all of them see the same company,
         // period, prior window and branch.
-        var args = new
-        {
-            CompanyId  = companyId,
-            From       = p.FromIso,
-            To         = p.ToIso,
-            WindowFrom = p.PriorFromIso,
-            WindowTo   = p.PriorToIso,
-            BranchId   = branchId?.ToString()
-        };
+        var args = new { C = companyId, From = p.FromIso, To = p.ToIso, PFrom = p.PriorFromIso, PTo = p.PriorToIso, Branch = branchId };
+        var q = new SalesQueries(conn, src, args, ct, p, companyId, branchId, targetMargin, basis);
 
         // Each block runs through the same Run, which yields null when its query fails and records
         // the block name in Unavailable, so one failure never aborts the response.
         var sr = await run.TryAsync("summary",
-            () => ManagementAnalyticsQueries.SalesAsync(conn, args, ct));
+            () => q.Summary());
+        q.sr = sr;
         // Prior-period margin is null when there were no prior sales, so the page shows no margin
         // rather than one computed against zero.
         SalesSummary? summary = sr is null ? null : new SalesSummary(
@@ -92,33 +48,33 @@ internal static partial class ManagementSalesApi
             sr.Discount, sr.Returned);
 
         var heat = await run.TryAsync("heat map",
-            () => ManagementAnalyticsQueries.SalesHeatMapAsync(conn, args, ct));
+            () => q.Heat());
 
         var salesmen = await run.TryAsync("salesmen",
-            () => ManagementAnalyticsQueries.SalesSalesmenAsync(conn, args, ct));
+            () => q.Salesmen());
 
         var customers = await run.TryAsync("customers",
-            () => ManagementAnalyticsQueries.SalesCustomersAsync(conn, args, ct));
+            () => q.Customers());
 
         // Items and items by salesman also receive the resolved basis, so their cost figures match
         // the basis stamped on the envelope.
         var items = await run.TryAsync("items",
-            () => ManagementAnalyticsQueries.SalesItemsAsync(conn, args, src, basis, targetMargin, ct));
+            () => q.Items());
 
         var discount = await run.TryAsync("discounts",
-            () => ManagementAnalyticsQueries.SalesDiscountsAsync(conn, args, ct));
+            () => GetDiscounts(conn, src, args, salesmen, sr, ct));
 
         var returns = await run.TryAsync("returns",
-            () => ManagementAnalyticsQueries.SalesReturnsAsync(conn, args, ct));
+            () => GetReturns(conn, src, args, sr, ct));
 
         var itemsBySalesman = await run.TryAsync("items by salesman",
-            () => ManagementAnalyticsQueries.SalesItemsBySalesmanAsync(conn, args, src, basis, ct));
+            () => q.ItemsBySalesman());
 
         var trend = await run.TryAsync("trend",
-            () => ManagementAnalyticsQueries.SalesTrendAsync(conn, args, ct));
+            () => q.Trend());
 
         var noCost = await run.TryAsync("sold with no cost yet",
-            () => ManagementAnalyticsQueries.SoldWithNoCostYetAsync(conn, args, ct));
+            () => q.SoldNoCost());
 
         var lines = new List<string>();
         // Without the summary there are no period totals to compare, so the assessment is a single
@@ -137,32 +93,32 @@ internal static partial class ManagementSalesApi
                 sr.PSales,
                 sr.Gp,
                 heat?.Cells ?? [],
-                (salesmen ?? []).Select(s => new Talroria.Edge.Domain.NamedAmount(s.Name, s.NetSales)).ToList(),
-                topFiveSalesShare: customers?.Concentration.Top5Sales ?? 0m,
-                periodSales: sr.Sales,
-                topCustomerName: customers?.Concentration.TopCustomer,
-                topCustomerSales: customers?.Top.FirstOrDefault(c => c.Sales > 0)?.Sales ?? 0m,
-                belowCostLoss: items?.Leak.BelowCostLoss ?? 0m,
-                belowCostItems: items?.Leak.BelowCostItems ?? 0,
-                targetShortfall: items?.Leak.TargetShortfall ?? 0m,
-                belowTargetItems: items?.Leak.BelowTargetItems ?? 0,
-                targetMargin: targetMargin,
-                discount: sr.Discount,
-                gross: sr.Gross,
-                discountPrior: sr.PDiscount,
-                grossPrior: sr.PGross,
+                (salesmen ?? []).Select(s => new Talroria.Edge.Domain.NamedAmount(s.Name, s.Sales)).ToList(),
+                Top5CustomerSales: customers?.Concentration.Top5Sales ?? 0m,
+                CustomerSalesTotal: sr.Sales,
+                TopCustomer: customers?.Concentration.TopCustomer,
+                TopCustomerSales: customers?.Top.FirstOrDefault(c => c.Sales > 0)?.Sales ?? 0m,
+                BelowCostLoss: items?.Leak.BelowCostLoss ?? 0m,
+                BelowCostItems: items?.Leak.BelowCostItems ?? 0,
+                TargetShortfall: items?.Leak.TargetShortfall ?? 0m,
+                BelowTargetItems: items?.Leak.BelowTargetItems ?? 0,
+                TargetMarginPct: targetMargin,
+                Discount: sr.Discount,
+                GrossBeforeDiscount: sr.Gross,
+                PriorDiscount: sr.PDiscount,
+                PriorGrossBeforeDiscount: sr.PGross,
                 // The half of Sales that went through a promotion, the profit it still made, and
                 // what the remainder was worth — so the text can say how much of the latter came
                 // from promoted merchandise rather than quietly skipping that stock.
-                promoSales: discount?.Promo.PromoSales ?? 0m,
-                promoGrossProfit: discount?.Promo.PromoGrossProfit ?? 0m,
-                otherSales: discount?.Promo.OtherSales ?? 0m,
-                otherGrossProfit: discount?.Promo.OtherGrossProfit ?? 0m,
-                returns: sr.Returned,
-                sales: sr.Sold,
-                returnsPrior: sr.PReturned,
-                salesPrior: sr.PSold,
-                days: p.Days);
+                PromoSales: discount?.Promo.PromoSales ?? 0m,
+                PromoGrossProfit: discount?.Promo.PromoGrossProfit ?? 0m,
+                OtherSales: discount?.Promo.OtherSales ?? 0m,
+                OtherGrossProfit: discount?.Promo.OtherGrossProfit ?? 0m,
+                Returned: sr.Returned,
+                Sold: sr.Sold,
+                PriorReturned: sr.PReturned,
+                PriorSold: sr.PSold,
+                PeriodDays: p.Days);
             // The assessment lines are added only once every block above has either produced a
             // value or failed.
             lines.AddRange(Talroria.Edge.Domain.SalesText.Assessment(facts));
@@ -170,7 +126,7 @@ internal static partial class ManagementSalesApi
 
         // The branch list for the filter is independent of the data.
         var branches = await run.TryAsync("branch list",
-            () => ManagementAnalyticsQueries.BranchesAsync(conn, companyId, ct));
+            () => q.Branches());
 
         // Stopped before the result is built, so the elapsed time reported covers every block
         // query and the branch list, but not the serialisation of the response.

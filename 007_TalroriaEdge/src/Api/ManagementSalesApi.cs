@@ -44,7 +44,7 @@ internal static partial class ManagementSalesApi
     public static void MapManagementSales(this IEndpointRouteBuilder api)
     {
         api.MapGet("analytics/overview", OverviewAsync);
-        api.MapGet("analytics/sales", SalesAsync);
+        api.MapGet("analytics/sales", SalesPerformance);
     }
 
     internal static bool TryPeriod(string? from, string? to, DateOnly today,
@@ -134,7 +134,7 @@ internal static partial class ManagementSalesApi
         var sw = Stopwatch.StartNew();
         Guid companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var result = await BuildOverviewAsync(conn, companyId, p, ent.Has(Feature.AccountingLedger), sw, ct);
+        var result = await Overview(conn, companyId, p, ent.Has(Feature.AccountingLedger), sw, ct);
         return Results.Ok(result);
     }
 
@@ -227,7 +227,7 @@ FROM (
                     FactFrom(p), p.To, branchId, ct);
                 src = temp;
             }
-            return await BuildSalesCoreAsync(conn, companyId, p, branchId, targetMargin, sw, ct, src, basis);
+            return await SalesPerformanceAsync(conn, src, ct, p, targetMargin, companyId, branchId, basis, sw);
         }
         finally
         {

@@ -88,7 +88,7 @@ internal static partial class OpeningBalancesApi
 
     /// <summary>Per-document outcome of the opening post.</summary>
     public sealed record OpeningPostItem(string Kind, string Key, string Label,
-        string Status, Guid? DocId, string? DocNo, string? Error);
+        string Status, Guid? DocId, string? DocNo, string? Error = null);
 
     /// <summary>Opening post response.</summary>
     public sealed partial record OpeningPostResult(string DocNo, Guid DocId, decimal TotalDebit,

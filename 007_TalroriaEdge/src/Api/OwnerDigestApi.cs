@@ -303,7 +303,7 @@ internal static class OwnerDigestApi
             """;
             var expenses = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(
                 expSql, args, cancellationToken: ct));
-            return new DigestMoney(m.In, m.Out, m.Balance, expenses);
+            return new Domain.DigestMoney(m.In, m.Out, m.Balance, expenses);
         });
 
         // Receivables and payables: what is still outstanding on submitted invoices up to

@@ -213,6 +213,6 @@ internal static class PosCounterApi
 
         // Reached only when all five attempts hit a serialization failure; nothing was committed,
         // so the client can safely resend.
-        return ApiErrors.ConflictProblem("The till was busy. Try again.", SyncStatuses.ConflictWrite);
+        return ApiErrors.Conflict("TILL_BUSY", "The till was busy. Try again.");
     }
 }

@@ -104,13 +104,6 @@ internal static partial class ReportsApi
         public decimal PeriodProfit { get; init; }
     }
 
-    private static List<BsRowDto> RowsForRoot(string root, ref ReportsApi.drg state)
-    {
-        return state.rows.Where(r => r.Root == root)
-            .Select(r => new BsRowDto(r.AccountCode, r.AccountName, r.Amount))
-            .ToList();
-    }
-
     private sealed class ControlAccountRow
     {
         public Guid Id { get; set; }

@@ -207,24 +207,9 @@ GROUP BY y.year
     }
 
     /// <summary>
-    /// Credit-normal roots are reported as positive when credits exceed debits. Asset and expense
-    /// stay debit-positive.
-    /// </summary>
-    private static decimal SignedAmount(string root, decimal debit, decimal credit) => root is "INCOME" or "LIABILITY" or "EQUITY"
-        ? credit - debit
-        : debit - credit;
-
-    /// <summary>
     /// Unrecognised roots sort after all known ones.
     /// </summary>
     private static int RootOrder(string root) => root switch { "ASSET" => 0, "LIABILITY" => 1, "EQUITY" => 2, "INCOME" => 3, "EXPENSE" => 4, _ => 9 };
-
-    /// <summary>
-    /// The 0.005 limit matches two-decimal rounding: anything smaller would show as 0.00.
-    /// </summary>
-    private static bool HasAny(YearlyAcctNode node)
-        => node.Cells.Values.Any(c => Math.Abs(c.OpeningBalance) >= 0.005m || Math.Abs(c.Debit) >= 0.005m
-            || Math.Abs(c.Credit) >= 0.005m || Math.Abs(c.ClosingBalance) >= 0.005m);
 
     /// <summary>
     /// The corporate tax computation runs for one financial year and covers every branch the caller
@@ -289,16 +274,5 @@ GROUP BY y.year
             CtRow("Computation", "Corporate tax payable", c.TaxPayable, $"{rate:0.##}% of taxable income above {currency} {c.ZeroRateBandUsed:N2}"),
         };
         return Results.Ok(new { rows });
-    }
-
-    /// <summary>
-    /// This opens its own connection, so callers that already hold one are not affected.
-    /// </summary>
-    internal static async Task<DateOnly> LocalTodayAsync(NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
-    {
-        var companyId = await scope.CompanyIdAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        var clk = await GarageClock.CreateAsync(conn, companyId: companyId, ct: ct);
-        return clk.Today;
     }
 }

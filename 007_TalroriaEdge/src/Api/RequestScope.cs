@@ -155,6 +155,18 @@ public sealed class RequestScope
     public ValueTask<TalroriaUser?> UserAsync(CancellationToken ct) =>
         _users?.GetAsync(ct) ?? ValueTask.FromResult<TalroriaUser?>(null);
 
+    /// <summary>Whether the signed-in user holds the permission key (no user: false).</summary>
+    public async ValueTask<bool> PermissionAsync(string key, CancellationToken ct) =>
+        (await UserAsync(ct))?.Has(key) ?? false;
+
+    public void SetResponseHeader(string name, string value)
+    {
+        if (_http.HttpContext is { } ctx) ctx.Response.Headers[name] = value;
+    }
+
+    /// <summary>The branch when the caller may use it; otherwise 403 PERMISSION_DENIED.</summary>
+    public ValueTask<Guid> RequireBranchAsync(Guid branchId, CancellationToken ct) => EnsureAllowedBranchAsync(branchId, ct);
+
     private async ValueTask<Guid> EnsureAllowedBranchAsync(Guid branchId, CancellationToken ct)
     {
         var principal = _http.HttpContext?.User;

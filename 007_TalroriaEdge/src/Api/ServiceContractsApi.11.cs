@@ -45,7 +45,7 @@ WHERE v.company_id = @C AND NOT v.is_deleted AND v.status = 'PLANNED' AND v.sche
                 var recipients = await WhoMaySeeAsync(conn, null, companyId, crew, branch, ct);
                 if (recipients.Count == 0) continue;
                 await Notifier.NotifyAsync(conn, null, companyId, recipients, KindVisit, $"Starts at {v.T}: {line}",
-                    "Your next visit.", $"/service/visits/{v.Id}", cancellationToken: ct);
+                    "Your next visit.", $"/service/visits/{v.Id}", null, ct);
                 reminders += 1;
             }
         }
@@ -85,7 +85,7 @@ GROUP BY cu.user_id, c.branch_id",
                 var firstT = mine.Select(x => x.First).Where(x => x is not null).OrderBy(x => x).FirstOrDefault();
                 await Notifier.NotifyAsync(conn, null, companyId, [u.Key], KindDigest,
                     $"Your visits today ({line})", $"{cnt} visit(s){(firstT is null ? "" : $", the first at {firstT}")}.", "/service/my-day",
-                    cancellationToken: ct);
+                    null, ct);
                 digests += 1;
             }
 
@@ -111,7 +111,7 @@ GROUP BY c.branch_id",
                 int missed = missedBy.Where(x => Inside(supBranches[u], x.Branch)).Sum(x => x.Cnt);
                 if (overdue + missed == 0) continue;
                 await Notifier.NotifyAsync(conn, null, companyId, [u], KindDigest, $"Visits needing attention ({line})",
-                    $"{overdue} overdue (not done, date passed), {missed} missed yesterday.", "/service/calendar", cancellationToken: ct);
+                    $"{overdue} overdue (not done, date passed), {missed} missed yesterday.", "/service/calendar", null, ct);
                 digests += 1;
             }
 
@@ -127,7 +127,7 @@ GROUP BY c.branch_id",
                     var n = due.Count(d => Inside(billBranches[u], d["branchId"] as Guid?));
                     if (n == 0) continue;
                     await Notifier.NotifyAsync(conn, null, companyId, [u], KindDigest, $"Contract invoices due ({line})",
-                        $"{n} billing period(s) ready to invoice.", "/service/billing", cancellationToken: ct);
+                        $"{n} billing period(s) ready to invoice.", "/service/billing", null, ct);
                     digests += 1;
                 }
             }

@@ -45,7 +45,7 @@ public static partial class ServiceContractsApi
                 "SELECT branch_id FROM user_branch WHERE user_id = @U AND NOT is_deleted",
                 new { U = userId }, tx, cancellationToken: ct))).AsList();
             // otherwise, the branches they may read in
-            var scope = await DataScopeResolver.ResolveAsync(conn, userId, admin: false, branches, ct);
+            var scope = await DataScopeResolver.ResolveAsync(conn, userId, isAdmin: false, branches, ct);
             result[userId] = scope.Read.Branches;
         }
         return result;
@@ -64,7 +64,7 @@ public static partial class ServiceContractsApi
         var branches = (await conn.QueryAsync<Guid>(new CommandDefinition(
             "SELECT branch_id FROM user_branch WHERE user_id = @U AND NOT is_deleted",
             new { U = userId }, cancellationToken: ct))).AsList();
-        var scope = await DataScopeResolver.ResolveAsync(conn, userId, admin: false, branches, ct);
+        var scope = await DataScopeResolver.ResolveAsync(conn, userId, isAdmin: false, branches, ct);
         // Both read and write must be unrestricted; a person who reads everywhere but writes in a
         // subset is not an all-branches user.
         return scope.Read.Branches == null && scope.Write.Branches == null;

@@ -15,7 +15,7 @@ public static partial class ServiceContractsApi
 {
     public static void Map(RouteGroupBuilder g)
     {
-        g.MapGet("/report(sc)", async (ClaimsAccessor access, CompanyScope scope, CompanyDatabaseResolver dbs, string name,
+        g.MapGet("/report(sc)", async (Talroria.Contracts.IEntitlements access, RequestScope scope, NpgsqlDataSource dbs, string name,
             string? from, string? to, Guid? partyId, Guid? teamId, Guid? contractId, string? state,
             string? groupBy, CancellationToken ct) =>
         {

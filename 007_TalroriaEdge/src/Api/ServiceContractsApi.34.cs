@@ -29,7 +29,7 @@ public static partial class ServiceContractsApi
 {
     /// <summary>Updates a contract in place: its identity and the entries already written against it stay;
     /// its services are rewritten from the date the changes apply from.</summary>
-    private static async Task<IResult> ScUpdateAsync(Guid id, ServiceContractsApi.ScContractRequest req, TalroriaEntitlements ent, TalroriaUserScope scope, NpgsqlDataSource dataSource, CancellationToken ct)
+    private static async Task<IResult> ScUpdateAsync(Guid id, ServiceContractsApi.ScContractRequest req, IEntitlements ent, RequestScope scope, NpgsqlDataSource dataSource, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
         Guid companyId = await scope.CompanyIdAsync(ct);

@@ -257,7 +257,7 @@ public static partial class ServiceContractsApi
         int rows = await conn.ExecuteAsync(new Dapper.CommandDefinition(unactivate
             ? "UPDATE sc_contract SET status = 'CANCELLED', cancelled_at = CURRENT_DATE, cancel_reason = @R, updated_by = @U WHERE id = @Id AND status = 'ACTIVE'"
             : "UPDATE sc_contract SET is_deleted = true, updated_by = @U WHERE id = @Id AND status = 'DRAFT'",
-            new { R = req.Reason, U = userId, Id = id }, transaction: tx, cancellationToken: ct));
+            new { R = req.ReasonCode, U = userId, Id = id }, transaction: tx, cancellationToken: ct));
         // Zero rows means the status changed after the header read; the transaction is dropped
         // uncommitted.
         if (rows == 0)

@@ -761,7 +761,7 @@ public static partial class SharingApi
         return await DispatchEmailAsync(conn, companyId, userId, log, secrets, ct);
     }
 
-    private static async Task<IResult> DispatchEmailAsync(NpgsqlConnection conn, Guid companyId, Guid userId, ShareLogDto log, SmtpSecretStore secrets, CancellationToken ct)
+    internal static async Task<IResult> DispatchEmailAsync(NpgsqlConnection conn, Guid companyId, Guid userId, ShareLogDto log, SmtpSecretStore secrets, CancellationToken ct)
     {
         var settings = await LoadSharingSettingsAsync(conn, companyId, ct);
         var smtp = settings.Smtp ?? new SmtpSettingsDto(false, "", 587, true);

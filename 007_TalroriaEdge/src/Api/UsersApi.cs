@@ -94,11 +94,11 @@ RETURNING id",
                 new
                 {
                     Username = username,
-                    PasswordHash = Password.Hash(req.Password),
+                    PasswordHash = PasswordHasher.Hash(req.Password),
                     FullName = NormalizeName(req.FullName),
                     IsActive = req.IsActive,
-                    PosPinHash = string.IsNullOrWhiteSpace(req.PosPin) ? null : Password.Hash(req.PosPin!),
-                    ApprovalPinHash = string.IsNullOrWhiteSpace(req.ApprovalPin) ? null : Password.Hash(req.ApprovalPin!),
+                    PosPinHash = string.IsNullOrWhiteSpace(req.PosPin) ? null : PasswordHasher.Hash(req.PosPin!),
+                    ApprovalPinHash = string.IsNullOrWhiteSpace(req.ApprovalPin) ? null : PasswordHasher.Hash(req.ApprovalPin!),
                     req.MaxDiscountPct,
                     req.CanSeeCost,
                     req.CanEditPrice,
@@ -183,8 +183,8 @@ WHERE id = @Id AND NOT is_deleted",
                     IsActive = req.IsActive,
                     req.ClearPosPin,
                     req.ClearApprovalPin,
-                    PosPinHash = string.IsNullOrWhiteSpace(req.PosPin) ? null : Password.Hash(req.PosPin!),
-                    ApprovalPinHash = string.IsNullOrWhiteSpace(req.ApprovalPin) ? null : Password.Hash(req.ApprovalPin!),
+                    PosPinHash = string.IsNullOrWhiteSpace(req.PosPin) ? null : PasswordHasher.Hash(req.PosPin!),
+                    ApprovalPinHash = string.IsNullOrWhiteSpace(req.ApprovalPin) ? null : PasswordHasher.Hash(req.ApprovalPin!),
                     req.MaxDiscountPct,
                     req.CanSeeCost,
                     req.CanEditPrice,
@@ -198,7 +198,7 @@ WHERE id = @Id AND NOT is_deleted",
                 await conn.ExecuteAsync(new CommandDefinition(@"
 UPDATE app_user SET password_hash = @PasswordHash, updated_by = @UpdatedBy
 WHERE id = @Id AND NOT is_deleted",
-                    new { Id = id, PasswordHash = Password.Hash(req.Password), UpdatedBy = updatedBy },
+                    new { Id = id, PasswordHash = PasswordHasher.Hash(req.Password), UpdatedBy = updatedBy },
                     transaction: tx, cancellationToken: ct));
             }
 

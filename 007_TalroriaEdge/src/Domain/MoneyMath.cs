@@ -18,6 +18,9 @@ public static class MoneyMath
     /// </summary>
     public const int MaxDecimals = 4;
 
+    /// <summary>Tolerance for comparing two amounts at the default decimals: half the smallest unit.</summary>
+    public const decimal Tol = 0.005m;
+
     /// <summary>Geriye-uyumlu: TL (2 ondalık) yuvarlaması.</summary>
     public static decimal Round2(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
 

@@ -33,4 +33,18 @@ public static class GarageDocRefs
     /// <summary>The references of one document; all blank when it has none.</summary>
     public static Refs Of(IReadOnlyDictionary<Guid, Refs> refs, Guid docId) =>
         refs.TryGetValue(docId, out var r) ? r : None;
+
+    /// <summary>The references of a document given by its id as text (the report rows carry it so).</summary>
+    public static Refs Of(IReadOnlyDictionary<Guid, Refs> refs, string? docId) =>
+        Guid.TryParse(docId, out var id) ? Of(refs, id) : None;
+
+    /// <summary>A vehicle filter as typed (plate, VIN or job number): null when blank, else compared without spaces or dashes.</summary>
+    public static string? Term(string? vehicle) =>
+        string.IsNullOrWhiteSpace(vehicle) ? null : Squash(vehicle);
+
+    /// <summary>No term matches everything; otherwise the plate, VIN or job number must contain the term, ignoring case.</summary>
+    public static bool Matches(Refs refs, string? term) =>
+        term is null || new[] { refs.Plate, refs.Vin, refs.JobNo }.Any(v => v is not null && Squash(v).Contains(term, StringComparison.OrdinalIgnoreCase));
+
+    static string Squash(string v) => new(v.Where(c => c != ' ' && c != '-').ToArray());
 }

@@ -4,7 +4,7 @@ namespace Talroria.Edge.Reports;
 
 using System.Text.RegularExpressions;
 
-internal static class AmendTrail
+internal static partial class AmendTrail
 {
   public const string KindOriginal = "ORIGINAL";
   public const string KindAmendment = "AMENDMENT";
@@ -14,20 +14,6 @@ internal static class AmendTrail
   public const string KindNet = "NET";
   public const string AdvanceText = "Advance applied (VAT reversed)";
   public const string DiscountText = "Discount VAT adjustment";
-
-  /// Amendment copies NUMBER the original: /A<n> — one logical number across versions.
-  private static readonly Regex AmendSuffix = new("/A\\d+$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-  public static string BaseNo(string docNo)
-  {
-    // A null number yields an empty base rather than an exception; only a trailing /A<digits> is
-    // stripped.
-    return AmendSuffix.Replace(docNo ?? "", "");
-  }
-
-  public static string NoAt(string docNo, int amendment)
-  {
-    return amendment > 0 ? $"{BaseNo(docNo)}/A{amendment}" : BaseNo(docNo);
-  }
 
   public static string StateName(int amendment)
   {
@@ -46,7 +32,7 @@ internal static class AmendTrail
   /// history, what it says, the NUMBER it was posted under, whether it is a reversal, and whether it
   /// is a SUPERSEDED posting — one replaced by a later reversal of its key. Special is the tax note
   /// (advance / discount VAT) attached to a non-reversal row.
-  public readonly record struct Label(string Kind, int EventNo, string Text, string NoAtPost,
+  public readonly record struct PostingLabel(string Kind, int EventNo, string Text, string NoAtPost,
     bool Reversal, bool Superseded, string Special);
 
   /// Labels a document's POSTING HISTORY — independent of status. Rows are grouped per document
@@ -57,9 +43,9 @@ internal static class AmendTrail
   /// state of a CANCELLED document whose last state holds no non-reversal row is a cancellation.
   /// detectAdvance (default OFF) adds the advance / discount explanation to the text of the
   /// non-reversal rows whose sign runs the tax way for their document type.
-  public static Label[] LabelRows(IReadOnlyList<Input> rows, bool detectAdvance = false)
+  public static PostingLabel[] LabelRows(IReadOnlyList<Input> rows, bool detectAdvance = false)
   {
-    Label[] labels = new Label[rows.Count];
+    PostingLabel[] labels = new PostingLabel[rows.Count];
     (string kind, int eventNo, string text, string noAtPost)[] raw = new (string, int, string, string)[rows.Count];
     var superseded = new bool[rows.Count];
     var reversal = new bool[rows.Count];
@@ -159,7 +145,7 @@ internal static class AmendTrail
           }
 
           var (kind, eventNo, text, noAtPost) = raw[i];
-          labels[i] = new Label(kind, eventNo, special.Length > 0 ? $"{text} · {special}" : text,
+          labels[i] = new PostingLabel(kind, eventNo, special.Length > 0 ? $"{text} · {special}" : text,
             noAtPost, reversal[i], false, special);
         }
       }

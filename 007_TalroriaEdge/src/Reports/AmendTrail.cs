@@ -14,7 +14,7 @@ namespace Talroria.Edge.Reports;
 
 // amend_seq is a counter, not a history. LoadAsync recovers the chain itself from the
 // ledger, so a report does not have to trust it.
-internal static class AmendTrail
+internal static partial class AmendTrail
 {
     public const string Original = "ORIGINAL", Amendment = "AMENDMENT", Reversal = "REVERSAL",
         Cancellation = "CANCELLATION", Adjustment = "ADJUSTMENT",

@@ -6,8 +6,8 @@
 namespace Talroria.Edge.Reports;
 
 public sealed record AnRow(string Key, string Label, string? Sub, decimal[] Values, string? Drill);
-public sealed record AnBlock(string Id, string Title, string Chart, string[] Series, string[] Units, int Plot, IReadOnlyList<AnRow> Rows, decimal[] Totals, string? Note);
-public sealed record AnFigure(string Id, string Label, decimal Value, string Unit, string? Sub, string? Tone);
+public sealed record AnBlock(string Id, string Title, string Chart, string[] Series, string[] Units, int Plot, IReadOnlyList<AnRow> Rows, decimal[] Totals, string? Note = null);
+public sealed record AnFigure(string Id, string Label, decimal Value, string Unit, string? Sub = null, string? Tone = null);
 public sealed record AnResult(string Kind, string? From, string? To, IReadOnlyList<AnFigure> Figures, IReadOnlyList<AnBlock> Blocks, bool Empty);
 
 internal static class An
@@ -36,7 +36,7 @@ internal static class An
         new(id, title, chart, series, units, plot <= 0 ? series.Length : plot, rows, SumCols(rows, series.Length), note);
 
     /// <summary>Top N by first value with the rest folded into an "Others" row.</summary>
-    public static List<AnRow> Top(IEnumerable<AnRow> rows, int n, string others = "Others")
+    public static List<AnRow> Top(IEnumerable<AnRow> rows, int n = 10, string others = "Others")
     {
         // Equal first values are ordered by label ignoring case: values 5, 3 (b), 3 (A), 1 with n
         // = 2 keep 5 and A, and the others row gets 3 + 1 = 4.
@@ -64,6 +64,11 @@ internal static class An
     }
 
     public static string PeriodSql(string col, bool daily) => daily ? $"{col}::text" : $"to_char({col}, 'YYYY-MM')";
+
+    /// <summary>The label of a period key from Periods/PeriodSql: "05 Jan" for a day, "Jan 2026" for a month.</summary>
+    public static string FmtBucket(string key, bool daily) =>
+        daily ? DateOnly.ParseExact(key, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("dd MMM", System.Globalization.CultureInfo.InvariantCulture)
+              : DateOnly.ParseExact(key + "-01", "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A zero whole gives zero; otherwise the share rounds to one decimal, so Pct(1, 3) gives

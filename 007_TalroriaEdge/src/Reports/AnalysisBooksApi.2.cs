@@ -40,7 +40,7 @@ internal static partial class AnalysisBooksApi
             An.Block("by-nature", "Closing balances by nature", "column", ["Debit balance", "Credit balance"], ["money", "money"],
                 basis.Select(n => An.Row(n.Root, n.Name, [rows.Where(l => l.A.Root == n.Root && l.Closing > 0).Sum(l => l.Closing), rows.Where(l => l.A.Root == n.Root && l.Closing < 0).Sum(l => -l.Closing)])).ToList(), 2),
             An.Block("top-balances", "Largest closing balances", "bars", ["Balance"], ["money"],
-                An.Top(rows.Where(l => l.Closing != 0).Select(l => An.Row(l.A.Code, l.A.Name, [l.Closing], drill: "ledger:" + l.A.Code, group: l.A.Code)), 10), 1),
+                An.Top(rows.Where(l => l.Closing != 0).Select(l => An.Row(l.A.Code, l.A.Name, [l.Closing], drill: "ledger:" + l.A.Code, sub: l.A.Code)), 10), 1),
             An.Block("top-activity", "Most active ledgers in the period", "bars", ["Debit + credit", "Debit", "Credit"], ["money", "money", "money"],
                 rows.Where(l => l.Debit + l.Credit != 0).OrderByDescending(l => l.Debit + l.Credit).Take(10)
                     .Select(l => An.Row(l.A.Code, l.A.Name, [l.Debit + l.Credit, l.Debit, l.Credit], "ledger:" + l.A.Code, l.A.Code)).ToList(), 1),

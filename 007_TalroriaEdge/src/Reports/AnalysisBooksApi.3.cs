@@ -90,12 +90,12 @@ internal static partial class AnalysisBooksApi
         // same sign as the running balance.
         var opening = m == "all" ? 0m : await conn.ExecuteScalarAsync<decimal>(
             $"SELECT COALESCE(SUM({sideSql}), 0) {baseFrom} AND (d.doc_date < @From::date OR " +
-            $"{An.Opening}) AND d.doc_date <= @To::date", args, cancellationToken: ct);
+            $"{LedgerBooksApi.OpeningDoc}) AND d.doc_date <= @To::date", args, cancellationToken: ct);
 
         // The period window excludes opening-balance vouchers (An.Opening), which the opening
         // query counts instead, so no posting lands in both the opening balance and the period
         // totals.
-        const string win = $"AND d.doc_date BETWEEN @From::date AND @To::date AND NOT ({An.Opening})";
+        const string win = $"AND d.doc_date BETWEEN @From::date AND @To::date AND NOT ({LedgerBooksApi.OpeningDoc})";
 
         var byPeriod = (await conn.QueryAsync<LRow>($"""
                                                      SELECT {An.PeriodSql("d.doc_date", daily)} AS Period, COALESCE(SUM(g.debit), 0) AS Debit, COALESCE(SUM(g.credit), 0) AS Credit, COUNT(DISTINCT d.id)::int AS Docs, COUNT(*)::int AS Lines
@@ -133,7 +133,7 @@ internal static partial class AnalysisBooksApi
             // Every period key gets a row, including ones with no postings, so the chart axis is
             // continuous. Missing periods show zeros.
             blocks.Add(An.Block("trend", daily ? "Vouchers by day" : "Vouchers by month", "column", ["Value posted", "Vouchers"], ["money", "count"],
-                keys.Select(k => byPeriod.TryGetValue(k, out var r) ? An.Row(k, k, [r.Debit, r.Docs], drillKey: "period:" + k) : An.Row(k, k, [0m, 0m], drillKey: "period:" + k)).ToList()));
+                keys.Select(k => byPeriod.TryGetValue(k, out var r) ? An.Row(k, k, [r.Debit, r.Docs], drill: "period:" + k) : An.Row(k, k, [0m, 0m], drill: "period:" + k)).ToList()));
         }
         else
         {
@@ -146,7 +146,7 @@ internal static partial class AnalysisBooksApi
             figs.Add(new AnFigure("entries", "Entries", byPeriod.Values.Sum(x => x.Lines), "count", $"{docs} vouchers"));
 
             blocks.Add(An.Block("trend", daily ? "Debit against credit by day" : "Debit against credit by month", "column", leg, legT,
-                keys.Select(k => byPeriod.TryGetValue(k, out var r) ? An.Row(k, k, [r.Debit, r.Credit], drillKey: "period:" + k) : An.Row(k, k, [0m, 0m], drillKey: "period:" + k)).ToList(), 2));
+                keys.Select(k => byPeriod.TryGetValue(k, out var r) ? An.Row(k, k, [r.Debit, r.Credit], drill: "period:" + k) : An.Row(k, k, [0m, 0m], drill: "period:" + k)).ToList(), 2));
 
             var run = opening;
             var rows = new List<AnRow>();
@@ -156,7 +156,7 @@ internal static partial class AnalysisBooksApi
                 // instead of dropping to zero. Example: opening 100, debits 50 and credits 20 in
                 // the first period give 130.
                 if (byPeriod.TryGetValue(k, out var r)) run += m == "party" && supplier ? r.Credit - r.Debit : r.Debit - r.Credit;
-                rows.Add(An.Row(k, k, [run], drillKey: "period:" + k));
+                rows.Add(An.Row(k, k, [run], drill: "period:" + k));
             }
             blocks.Add(new AnBlock("balance", "Running balance", "line", ["Balance"], An.M, 1, rows, [An.R2(run)],
                 m == "party" && supplier ? "Credit side positive (what is owed to the supplier)." : "Debit side positive."));
@@ -166,8 +166,8 @@ internal static partial class AnalysisBooksApi
             m == "all" ? ["Value posted", "Vouchers"] : ["Debit + credit", "Debit", "Credit", "Vouchers"],
             m == "all" ? ["money", "count"] : ["money", "money", "money", "count"],
             An.Top(byType.Select(r => m == "all"
-                ? An.Row("dt:" + r.DocType, r.DocType, [r.Debit, r.Docs], drillKey: "type:" + r.DocType)
-                : An.Row("dt:" + r.DocType, r.DocType, [r.Debit + r.Credit, r.Debit, r.Credit, r.Docs], drillKey: "type:" + r.DocType)), 10, "Other vouchers")));
+                ? An.Row("dt:" + r.DocType, r.DocType, [r.Debit, r.Docs], drill: "type:" + r.DocType)
+                : An.Row("dt:" + r.DocType, r.DocType, [r.Debit + r.Credit, r.Debit, r.Credit, r.Docs], drill: "type:" + r.DocType)), 10, "Other vouchers")));
 
         if (m == "all")
         {
@@ -176,7 +176,7 @@ internal static partial class AnalysisBooksApi
                                                         {baseFrom} {win} GROUP BY 1, 2
                                                         """, args, cancellationToken: ct)).ToList();
             blocks.Add(An.Block("top-ledgers", "Most active ledgers", "bars", ["Debit + credit", "Debit", "Credit"], ["money", "money", "money"],
-                An.Top(ledgers.Select(h => An.Row(h.LedgerCode, h.Ledger, [h.Debit + h.Credit, h.Debit, h.Credit], drillKey: "ledger:" + h.LedgerCode, key: h.LedgerCode)))));
+                An.Top(ledgers.Select(h => An.Row(h.LedgerCode, h.Ledger, [h.Debit + h.Credit, h.Debit, h.Credit], drill: "ledger:" + h.LedgerCode, sub: h.LedgerCode)))));
             // This query builds its own FROM without the mode filter, so it only runs for mode
             // "all". Vouchers with no poster, or a blank name, are grouped as "System".
             var users = (await conn.QueryAsync<LRow>($"""
@@ -204,7 +204,7 @@ internal static partial class AnalysisBooksApi
                 """), args, cancellationToken: ct)).ToList();
             blocks.Add(An.Block("contra", m == "party" ? "Against which account" : "Top counterparties", "bars", ["Debit + credit", "Debit", "Credit"], ["money", "money", "money"],
                 An.Top(contra.Select(c => An.Row(c.Contra, c.Contra, [c.Debit + c.Credit, c.Debit, c.Credit])), 10),
-                "The largest line on the other side of each voucher."));
+                note: "The largest line on the other side of each voucher."));
         }
 
         // The last flag is true when the window has no vouchers, even if an opening balance

@@ -59,10 +59,10 @@ internal static partial class AnalysisBooksApi
         var figures = new List<AnFigure>
         {
             new("total", ap ? "Total payable" : "Total outstanding", An.R2(grand), "money", $"{byParty.Count} {what}, {bills.Count} open bills"),
-            new("overdue", "Overdue", An.R2(overdue), "money", $"{An.PctOf(overdue, grand)}% of the total", tone: overdue > 0 ? "bad" : null),
-            new("age", "Average days late", Math.Round(avgDays, 1), "days", "weighted by balance", tone: avgDays > 60 ? "bad" : null),
+            new("overdue", "Overdue", An.R2(overdue), "money", $"{An.PctOf(overdue, grand)}% of the total", Tone: overdue > 0 ? "bad" : null),
+            new("age", "Average days late", Math.Round(avgDays, 1), "days", "weighted by balance", Tone: avgDays > 60 ? "bad" : null),
             new("top1", "Largest balance share", An.PctOf(top1, grand), "pct", byParty.Count == 0 ? null : byParty.OrderByDescending(p => p.balance).First().name),
-            new("top5", "Top 5 share", An.PctOf(top5, grand), "pct", tone: An.PctOf(top5, grand) > 70 ? "bad" : null),
+            new("top5", "Top 5 share", An.PctOf(top5, grand), "pct", Tone: An.PctOf(top5, grand) > 70 ? "bad" : null),
         };
 
         var blocks = new List<AnBlock>();

@@ -83,7 +83,7 @@ WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND d.
         {
             new("out", "Output VAT (due)", An.R2(outVat), "money", $"on {An.R2(outTax):N2} taxable"),
             new("in", "Input VAT (recoverable)", An.R2(inVat), "money", $"on {An.R2(inTax):N2} taxable"),
-            new("net", net >= 0 ? "Net VAT payable" : "Net VAT refundable", An.R2(Math.Abs(net)), "money", tone: net > 0 ? "bad" : "good"),
+            new("net", net >= 0 ? "Net VAT payable" : "Net VAT refundable", An.R2(Math.Abs(net)), "money", Tone: net > 0 ? "bad" : "good"),
             new("eff", "Output VAT as % of taxable sales", An.PctOf(outVat, outTax), "pct"),
             new("ledger", "Return against ledger difference", An.R2(outVat - gOut - (inVat - gIn)), "money", "VAT 201 rows less the VAT ledgers", Math.Abs(outVat - gOut - (inVat - gIn)) > 0.01m ? "bad" : "good"),
         };
@@ -101,7 +101,7 @@ WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND d.
                 ], null, null))
             .OrderByDescending(r => r.Values[0] + r.Values[1]).ToList();
         blocks.Add(An.Block("by-rate", "Output against input VAT by tax code", "column", ["Output VAT", "Input VAT", "Taxable sales", "Taxable purchases"], ["money", "money", "money", "money"],
-            rateRows, detail: 2));
+            rateRows, plot: 2));
         // Periods come from the requested range, not from the rows, so a period with no entries
         // still gives a zero row and the trend has no gaps.
         var trend = keys.Select(p =>
@@ -110,7 +110,7 @@ WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND d.
             var pIn = SumVat("period", "INPUT", p);
             return An.Row(p, An.FmtBucket(p, daily), [pOut, pIn, pOut - pIn], null, null);
         }).ToList();
-        blocks.Add(An.Block("trend", daily ? "VAT by day" : "VAT by month", "column", ["Output VAT", "Input VAT", "Net payable"], ["money", "money", "money"], trend, detail: 2));
+        blocks.Add(An.Block("trend", daily ? "VAT by day" : "VAT by month", "column", ["Output VAT", "Input VAT", "Net payable"], ["money", "money", "money"], trend, plot: 2));
         blocks.Add(new AnBlock("net-trend", "Net VAT payable", "line", ["Net payable"], ["money"], 1, trend.Select(r => An.Row(r.Key, r.Label, [r.Values[2]])).ToList(), [An.R2(net)], "Output VAT less input VAT in each period; negative means refundable."));
         // Output boxes come before input boxes, then in numeric order; a box key that is not a
         // number sorts as 99, after every real box.
@@ -123,7 +123,7 @@ WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND d.
                 ], null, null)).ToList();
         // Totals are cleared for the box block, because output and input boxes sit in one list and
         // a sum across both directions means nothing.
-        blocks.Add(An.Block("by-box", "By VAT 201 box", "bars", ["VAT", "Taxable value"], ["money", "money"], boxes, detail: 1) with { Totals = [] });
+        blocks.Add(An.Block("by-box", "By VAT 201 box", "bars", ["VAT", "Taxable value"], ["money", "money"], boxes, plot: 1) with { Totals = [] });
         // Party rows with both VAT and taxable value at zero are dropped before the top ten are
         // taken, so they never use up a slot.
         foreach (var (dir, by, title) in new[] { ("OUTPUT", "top-customers", "Output VAT by customer"), ("INPUT", "top-suppliers", "Input VAT by supplier") })
@@ -132,7 +132,7 @@ WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND d.
             // also get no drill-through link.
             var list = rows.Where(r => r.Dim == "party" && r.Direction == dir && (r.Vat != 0 || r.Taxable != 0))
                 .Select(r => An.Row(r.Key + "|" + r.Label, r.Label, [r.Vat, r.Taxable], string.IsNullOrEmpty(r.Key) ? null : "party:" + r.Key, string.IsNullOrEmpty(r.Key) ? null : r.Key));
-            blocks.Add(An.Block(by, title, "bars", ["VAT", "Taxable value"], ["money", "money"], An.Top(list, 10), detail: 1));
+            blocks.Add(An.Block(by, title, "bars", ["VAT", "Taxable value"], ["money", "money"], An.Top(list, 10), plot: 1));
         }
 
         // The last flag is true when the period has no VAT entries at all.

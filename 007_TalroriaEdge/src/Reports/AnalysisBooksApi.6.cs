@@ -107,8 +107,8 @@ GROUP BY GROUPING SETS ((period), (party_key, party_code, party_label), (item_ke
         if (costVisible)
         {
             decimal gp = tot.Net - tot.NetCost;
-            figs.Add(new AnFigure("gp", "Gross profit", An.R2(gp), "money", tone: gp < 0 ? "bad" : null));
-            figs.Add(new AnFigure("gpp", "Gross margin", An.PctOf(gp, tot.Net), "pct", tone: gp < 0 ? "bad" : null));
+            figs.Add(new AnFigure("gp", "Gross profit", An.R2(gp), "money", Tone: gp < 0 ? "bad" : null));
+            figs.Add(new AnFigure("gpp", "Gross margin", An.PctOf(gp, tot.Net), "pct", Tone: gp < 0 ? "bad" : null));
         }
 
         var byPeriod = rows.Where(r => r.Dim == "period").ToDictionary(r => r.Key, r => r);
@@ -268,11 +268,6 @@ GROUP BY GROUPING SETS ((period), (party_key, party_code, party_label), (item_ke
         => An.Row(p.Code, p.Label, new[] { p.Debit, p.Credit, p.Rows }, "party:" + p.Code, p.Code);
     internal static AnRow ValueQtyRow(string key, string label, decimal val, decimal qty, string? drill)
         => An.Row(key, label, new[] { val, qty }, drill, null);
-
-    private sealed partial class SRow
-    {
-        public Guid ItemId { get; set; }
-    }
 
     /// <summary>
     /// The first matching rule wins, so a negative quantity is reported as Negative even if it is

@@ -56,9 +56,9 @@ internal static partial class AnalysisBooksApi
         var blocks = new List<AnBlock>
         {
             An.Block("asset-mix", "What the assets are", "donut", new[] { "Balance" }, An.M, new[] { MixRow("Cash and bank", cash), MixRow("Receivables", recv), MixRow("Inventory", inv), MixRow("Other current assets", other), MixRow("Fixed assets (net)", fixedA) }.Where(r => r.Values[0] != 0).ToList()),
-            An.Block("funding-mix", "How the business is funded", "donut", new[] { "Balance" }, An.M, new[] { An.Row("cur", "Current liabilities", currentLiabTotal), An.Row("lt", "Other liabilities", liabTotal - currentLiabTotal), An.Row("eq", "Equity incl. profit", equity) }.Where(r => r.Values[0] != 0).ToList()),
-            An.Block("top-assets", "Largest asset balances", "bars", new[] { "Balance" }, An.M, An.Top(assetLeds.Select(l => BalanceRow(l, 1)))),
-            An.Block("top-liabilities", "Largest liability balances", "bars", new[] { "Balance" }, An.M, An.Top(liabLeds.Select(l => BalanceRow(l, -1)))),
+            An.Block("funding-mix", "How the business is funded", "donut", new[] { "Balance" }, An.M, new[] { An.Row("cur", "Current liabilities", [currentLiabTotal]), An.Row("lt", "Other liabilities", [liabTotal - currentLiabTotal]), An.Row("eq", "Equity incl. profit", [equity]) }.Where(r => r.Values[0] != 0).ToList()),
+            An.Block("top-assets", "Largest asset balances", "bars", new[] { "Balance" }, An.M, An.Top(assetLeds.Select(l => SignedBalanceRow(l, 1)))),
+            An.Block("top-liabilities", "Largest liability balances", "bars", new[] { "Balance" }, An.M, An.Top(liabLeds.Select(l => SignedBalanceRow(l, -1)))),
         };
         // Twelve months including the month of t. For example, t = 2024-06-15 gives start =
         // 2023-07-01.
@@ -92,7 +92,7 @@ internal static partial class AnalysisBooksApi
             // balance carries forward unchanged.
             aCum += perAll.Where(x => x.Month == key && x.Root == "ASSET").Sum(x => x.Net);
             lCum += -perAll.Where(x => x.Month == key && x.Root == "LIABILITY").Sum(x => x.Net);
-            trend.Add(An.Row(key, key, aCum, lCum, aCum - lCum));
+            trend.Add(An.Row(key, key, [aCum, lCum, aCum - lCum]));
         }
         blocks.Add(new("trend", "Assets, liabilities and equity at month end", "column", new[] { "Assets", "Liabilities", "Equity incl. profit" }, new[] { "money", "money", "money" }, 2, trend, new[] { trend[^1].Values[0], trend[^1].Values[1], trend[^1].Values[2] }, "Month-end positions from the ledger; the last month is the balance sheet total."));
         // The last flag is true only when no asset or liability ledger has a non-zero closing

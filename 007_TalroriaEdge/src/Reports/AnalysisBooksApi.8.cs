@@ -11,7 +11,7 @@ internal static partial class AnalysisBooksApi
     /// <summary>For every stocked item: quantity and value in total and per warehouse, with receipt/issue dates.
     /// Value comes from the stock ledger's value_delta, split into the stock on hand at the as-of date and the
     /// cost issued in the range. Stagnation, ageing, ABC split, stock position and a month-end trend.</summary>
-    public static async Task<IResult> StockAsync(string db, BusinessScope scope, Entitlements ent, string? from, string? asOf, string? group, string? warehouse, CancellationToken ct)
+    public static async Task<IResult> StockAsync(NpgsqlDataSource db, RequestScope scope, IEntitlements ent, string? from, string? asOf, string? group, string? warehouse, CancellationToken ct)
     {
         // The feature gate runs first, so an unentitled caller gets the gate result even when the
         // dates are invalid.
@@ -113,7 +113,7 @@ internal static partial class AnalysisBooksApi
         // link is given only when a group code exists.
         var byGroup = stocked.GroupBy(i => $"{i.GroupCode}|{i.GroupName}").Select(g => GroupRow(g.Key, g.First().GroupName, g.Sum(x => x.Val), g.Sum(x => x.Qty),
             string.IsNullOrEmpty(g.First().GroupCode) ? null : "group:" + g.First().GroupCode)).ToList();
-        blocks.Add(An.Block("by-group", "Stock value by category", "donut", valQty, typ, An.Top(byGroup), additivity: 1));
+        blocks.Add(An.Block("by-group", "Stock value by category", "donut", valQty, typ, An.Top(byGroup), plot: 1));
         var byBrand = stocked.GroupBy(i => i.BrandName).Select(g => GroupRow(g.Key, g.Key, g.Sum(x => x.Val), g.Sum(x => x.Qty), null)).ToList();
         blocks.Add(An.Block("by-brand", "Stock value by brand", "bars", valQty, typ, An.Top(byBrand)));
         var itemIds = stocked.Select(i => i.ItemCode).ToHashSet();
@@ -212,7 +212,7 @@ internal static partial class AnalysisBooksApi
             trendRows.Add(An.Row(key, key, [running, move]));
         }
         // The block totals are the last month-end value and the sum of the monthly movements.
-        blocks.Add(new AnBlock("trend", "Stock value at month end", "line", ["Stock value", "Movement in the month"], ["money", "money"], additivity: 1, trendRows, [trendRows.Count == 0 ? 0 : trendRows[^1].Values[0], trendRows.Sum(r => r.Values[1])], "The last point is the stock ledger valuation at the as-of date."));
+        blocks.Add(new AnBlock("trend", "Stock value at month end", "line", ["Stock value", "Movement in the month"], ["money", "money"], Plot: 1, trendRows, [trendRows.Count == 0 ? 0 : trendRows[^1].Values[0], trendRows.Sum(r => r.Values[1])], "The last point is the stock ledger valuation at the as-of date."));
 
         // The final flag marks the result as empty when no item has a non-zero quantity.
         return Results.Ok(new AnResult("STOCK", Iso(f), Iso(t), figures, blocks, stocked.Count == 0));

@@ -64,7 +64,7 @@ internal static partial class AnalysisBooksApi
 
     /// <summary>Resolve the company, open a connection and work out the effective branch filter
     /// for a request.</summary>
-    private static async Task<Opened> OpenAsync(NpgsqlDataSource db, RequestScope scope, string? branch, CancellationToken ct)
+    private static async Task<Opened> OpenAsync(NpgsqlDataSource db, RequestScope scope, string? branch = null, CancellationToken ct = default)
     {
         var cid = await scope.CompanyIdAsync(ct);
         var conn = await db.OpenConnectionAsync(ct);
@@ -115,7 +115,7 @@ internal static partial class AnalysisBooksApi
         return v switch
         {
             "pl" => Results.Ok(await ProfitLossAsync(conn, ctx, args, f, t, ct)),
-            "bs" => Results.Ok(await BalanceSheetAnalysisAsync(conn, ctx, args, f, t, ct)),
+            "bs" => Results.Ok(await BuildBs(ctx, t, f, conn, args, ct)),
             "tb" => Results.Ok(await TrialBalanceAnalysisAsync(conn, ctx, args, f, t, ct)),
             "cf" => Results.Ok(await CashFlowAnalysisAsync(conn, ctx, args, f, t, ct)),
             _ => Results.Ok(FundFlowAnalysis(ctx, f, t)),
@@ -200,9 +200,9 @@ internal static partial class AnalysisBooksApi
             note: "Gross profit here is sales less cost of sales and direct expenses posted in the month."));
 
         blocks.Add(An.Block("top-income", "Top income heads", "bars", new[] { "Income" }, An.M,
-            An.Top(income.Where(l => l.Flow != 0).Select(l => Row(l, true)), 8, "Others"), 1));
+            An.Top(income.Where(l => l.Flow != 0).Select(l => LedgerFlowRow(l, true)), 8, "Others"), 1));
         blocks.Add(An.Block("top-expense", "Top expense heads", "bars", new[] { "Expense" }, An.M,
-            An.Top(expense.Where(l => l.Flow != 0).Select(l => Row(l, false)), 10, "Others"), 1));
+            An.Top(expense.Where(l => l.Flow != 0).Select(l => LedgerFlowRow(l, false)), 10, "Others"), 1));
 
         blocks.Add(An.Block("expense-mix", "Expenses by group", "donut", new[] { "Expense" }, An.M,
             An.Top(expense.Where(l => l.Flow != 0).GroupBy(l => LedgerLabel(l.A))

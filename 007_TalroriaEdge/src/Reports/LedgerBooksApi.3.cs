@@ -160,7 +160,7 @@ internal static partial class LedgerBooksApi
         await using var conn = await db.OpenConnectionAsync(ct);
         var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, null, ct);
         // A denial from the branch scope is returned before any query runs.
-        if (branch.Deny is not null) { return branch.Deny; }
+        if (branch.Error is not null) { return branch.Error; }
         // Every opening-document test in mv must stay identical across op, dr, cr and n. An
         // opening document then counts toward the opening and never toward receipts, payments or
         // the entry count, even when it falls inside the window.

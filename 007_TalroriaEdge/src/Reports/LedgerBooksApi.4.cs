@@ -1,6 +1,5 @@
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Pg;
 using Talroria.Edge.Printing;
 
 namespace Talroria.Edge.Reports;
@@ -16,13 +15,6 @@ internal static partial class LedgerBooksApi
         int Entries, IReadOnlyList<StatementLine> Lines, string GroupCode = "", string GroupName = "",
         string Address = "", string Trn = "", string Contact = "", string ClosingInWords = "");
 
-    /// <summary>
-    /// One printed row of a statement. Balance is the running balance after this row, carried on
-    /// from the statement's Opening.
-    /// </summary>
-    public sealed record StatementLine(string Date, string DocType, string DocNo, string DocId,
-        string GlEntryId, string LpoNo, string LpoDate, string Narration, decimal Debit,
-        decimal Credit, decimal Balance, string Contra, string Event);
 
     /// A statement row as read, addressable by the amendment trail through its document id and
     /// its GL entry id.
@@ -69,7 +61,7 @@ internal static partial class LedgerBooksApi
 
     /// One outstanding bill (a debtors or creditors document). GlEntryIds carries the member
     /// legs of the row.
-    public sealed record BillRow(string PartyCode, string PartyName, string DocId, string DocType,
+    public sealed partial record BillRow(string PartyCode, string PartyName, string DocId, string DocType,
         bool Opening, string DocNo, string ManualNo, string LpoNo, string LpoDate,
         string SupplierBillNo, string BillDate, string Entered, string Date, string Due, int Days,
         decimal Total, decimal Received, decimal Balance, string Salesman, string[] GlEntryIds);

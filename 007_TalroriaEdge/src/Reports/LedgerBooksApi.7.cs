@@ -2,7 +2,6 @@ using Dapper;
 using Npgsql;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
-using Talroria.Contracts.FinanceBooks;
 
 namespace Talroria.Edge.Reports;
 

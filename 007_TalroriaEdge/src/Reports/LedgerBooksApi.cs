@@ -278,9 +278,9 @@ internal static partial class LedgerBooksApi
         // Balances within half a cent of zero count as settled. They fall into neither the open
         // list nor the credits list, but they still count towards the net balance.
         var open = bills.Where(b => b.Balance > 0.005m).ToList();
-        var invRows = open.Where(b => !b.IsOpening).Where(b => invoiceTypes.Contains(b.DocType)).ToList();
-        var openInvoices = open.Where(b => !b.IsOpening && invoiceTypes.Contains(b.DocType)).ToList();
-        // Credits have a negative balance. Sht receives the negated value, so the credit summary
+        var invRows = open.Where(b => !b.Opening).Where(b => invoiceTypes.Contains(b.DocType)).ToList();
+        var openInvoices = open.Where(b => !b.Opening && invoiceTypes.Contains(b.DocType)).ToList();
+        // Credits have a negative balance. BuildOtherBlock receives the negated value, so the credit summary
         // is built from positive amounts.
         var credits = bills.Where(b => b.Balance < -0.005m).ToList();
         // Bills are grouped by code and name together, so one code under two names forms two
@@ -292,8 +292,8 @@ internal static partial class LedgerBooksApi
             invRows.Sum(b => b.Total), invRows.Sum(b => b.Received), invRows.Sum(b => b.Balance),
             invRows.Where(b => b.Days > 0).Sum(b => b.Balance),
             groupList.Count, bills.Sum(b => b.Balance), // NetBalance includes opening
-            Sht(openInvoices, b => b.Balance),
-            Sht(credits, b => -b.Balance),
+            BuildOtherBlock(openInvoices, b => b.Balance),
+            BuildOtherBlock(credits, b => -b.Balance),
             groupList);
     }
 }

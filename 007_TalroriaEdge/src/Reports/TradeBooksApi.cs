@@ -116,7 +116,7 @@ internal static class TradeBooksApi
         var costVisible = sales.Value && await ReportSecurity.CanSeeCostAsync(scope, ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
-        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branch.Error is not null) return branch.Error;
         var docScope = await DocScopeSqlAsync(scope, ct);
         var args = Args(companyId, LedgerBooksApi.Iso(fromDate), LedgerBooksApi.Iso(toDate),
@@ -333,7 +333,7 @@ internal static class TradeBooksApi
         var costVisible = sales.Value && await ReportSecurity.CanSeeCostAsync(scope, ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
-        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branch.Error is not null) return branch.Error;
         var docScope = await DocScopeSqlAsync(scope, ct);
         // The include choice becomes a literal SQL condition picked from three fixed strings. No
@@ -426,7 +426,7 @@ internal static class TradeBooksApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branch.Error is not null) return branch.Error;
         var docScope = await DocScopeSqlAsync(scope, ct);
         // Today is the server's local date. Due days and the bill balances are both taken as of
@@ -464,7 +464,7 @@ internal static class TradeBooksApi
         }, cancellationToken: ct))).AsList();
 
         // open balances from the ledger's bill list, so a bill's status here agrees with the statement
-        var bills = await LedgerBooksApi.BillsAsync(conn, companyId, ar: !sales.Value, null, today, null, branch.Codes, ct);
+        var bills = await LedgerBooksApi.BillsAsync(conn, companyId, ap: !sales.Value, null, today, null, branch.Codes, ct);
         // Maps each bill id to its open balance, ignoring case. ToDictionary throws if the bill
         // list holds the same id twice.
         var received = bills.ToDictionary(b => b.DocId, b => b.Balance, StringComparer.OrdinalIgnoreCase);
@@ -547,7 +547,7 @@ internal static class TradeBooksApi
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, branch: null, ct);
+        var branch = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, requestedBranch: null, ct);
         if (branch.Error is not null) return branch.Error;
         var docScope = await DocScopeSqlAsync(scope, ct);
         var today = DateOnly.FromDateTime(DateTime.Today);

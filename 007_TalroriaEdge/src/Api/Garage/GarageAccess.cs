@@ -54,6 +54,9 @@ internal static class GarageAccess
         return (!scoped, scoped ? u!.AllowedBranchIds.ToArray() : Array.Empty<Guid>());
     }
 
+    /// A code compared in upper case: trimmed, upper-cased, "" for none.
+    internal static string Norm(string? value) => (value ?? "").Trim().ToUpperInvariant();
+
     /// (lower-cased trimmed term with wildcards escaped, ILIKE needed).
     internal static string LikeTerm(string value) =>
         value.Trim().ToLowerInvariant()

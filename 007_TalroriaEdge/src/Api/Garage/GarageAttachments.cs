@@ -2,7 +2,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Edge.Data.Garage;
 using Talroria.Edge.Security;
-using static Talroria.Edge.Api.Garage.GarageRepairHelpers;
 
 namespace Talroria.Edge.Api.Garage;
 

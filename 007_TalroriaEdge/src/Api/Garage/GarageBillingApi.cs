@@ -72,7 +72,7 @@ public static class GarageBillingApi
         await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
         // The access check runs on the bare connection with no transaction, so a denial returns
         // before any transaction is opened.
-        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, id, user, false, ct)).Deny is { } denied) return denied;
+        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, id, user, false, ct)).Refusal is { } denied) return denied;
 
         // Repeatable read gives every query below one snapshot, so lines, documents, outstanding
         // amounts and advances agree with each other; the transaction only reads, and the finally
@@ -359,7 +359,7 @@ public static class GarageBillingApi
         await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
         // As in BillingAsync, job access is checked on the bare connection before the transaction
         // opens.
-        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, id, user, false, ct)).Deny is { } denied) return denied;
+        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, id, user, false, ct)).Refusal is { } denied) return denied;
         try
         {
             // The await using declaration rolls the transaction back on every return that skips

@@ -315,10 +315,10 @@ public static class GarageBookingsApi
         // The customer and car checks pass "JC" as the document type, the same as when a job card
         // is opened.
         if (req.PartyId is { } choice && choice != stored?.PartyId)
-            if (await GarageInactiveRefusal.CheckPartyAndCarAsync(conn, tx, "JC", choice, null) is { } off)
+            if (await GarageInactiveRefusal.CheckPartyAndCarAsync(conn, tx, "JC", choice, null, default) is { } off)
                 return (null, off);
         if (req.VehicleId is { } carChoice && carChoice != stored?.VehicleId)
-            if (await GarageInactiveRefusal.CheckPartyAndCarAsync(conn, tx, "JC", null, carChoice) is { } carOff)
+            if (await GarageInactiveRefusal.CheckPartyAndCarAsync(conn, tx, "JC", null, carChoice, default) is { } carOff)
                 return (null, carOff);
         if (req.AdvisorId is { } advisorChoice && advisorChoice != stored?.AdvisorId)
         {
@@ -333,7 +333,7 @@ public static class GarageBookingsApi
         // text, so a change in case or spacing counts as a new choice. The inactive list itself is
         // matched without regard to case.
         if (newBay is not null && !string.Equals(newBay, stored?.Bay, StringComparison.Ordinal)
-            && await GarageWorkshopSettings.ReadAsync(conn, tx, companyId) is { } db
+            && await GarageWorkshopSettings.ReadAsync(conn, tx, companyId, default) is { } db
             && db.InactiveBays is { } offBays && offBays.Contains(newBay, StringComparer.OrdinalIgnoreCase))
             return (null, GarageInactiveRefusal.Refuse("Bay", newBay));
 

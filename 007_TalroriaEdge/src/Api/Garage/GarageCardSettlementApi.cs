@@ -146,7 +146,7 @@ ORDER BY d.doc_date DESC, d.doc_no DESC LIMIT 20";
                 ClearingAccountCode: clearing,
                 BankAccountCode: bank,
                 FeeAccountCode: FeeAccount,
-                Balance: await ClearingBalanceAsync(conn, null, companyId, clearing, ct),
+                ClearingBalance: await ClearingBalanceAsync(conn, null, companyId, clearing, ct),
                 Decimals: decimals,
                 Recent: recent));
         }
@@ -293,8 +293,8 @@ ORDER BY d.doc_date DESC, d.doc_no DESC LIMIT 20";
                 DocNo: result.DocNo,
                 Date: today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 Gross: gross,
-                Deposit: deposit,
-                Fees: fees,
+                BankReceived: deposit,
+                Fee: fees,
                 Reference: reference.Length > 0 ? reference : null), statusCode: StatusCodes.Status201Created);
         }
     }

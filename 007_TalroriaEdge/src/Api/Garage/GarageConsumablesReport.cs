@@ -56,7 +56,7 @@ public static class GarageConsumablesReport
         if (truncated) rows = rows.Take(5000).ToList();
         // The total row is computed from every loaded move, not from the kept rows, so it still
         // covers rows dropped by the 5000 cap.
-        var report = ctx.Envelope(rows, truncated, ctx.Notes(), Row(GarageConsumablesUsage.Total(moves))) with { AmountsHidden = !canCost };
+        var report = ctx.Envelope(rows, truncated, ctx.Notes(), Row(GarageConsumablesUsage.Total(moves, "Total"))) with { AmountsHidden = !canCost };
         return Results.Ok(report);
     }
 }

@@ -69,7 +69,7 @@ public static class GarageCustomerFileApi
         // Every plate this customer has brought in. The shared read heals a stored driver the
         // customer no longer holds by falling back to the JOB's own customer - the docflow fills
         // those defaults and never clears them on a re-pick - and excludes jobs on deleted assets.
-        var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, new JobBoardFilter(CustomerId: id.ToString()),
+        var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, new JobBoardFilter(Party: id.ToString()),
             ctx.AllBranches, ctx.AllowedBranchIds, ctx.Scope, ct);
         // Only jobs with an asset count as visits. Count and Last come from the same group, so a
         // car with one job has Count 1 and Last equal to that job's ReceivedOn.
@@ -137,7 +137,7 @@ ORDER BY v.plate_display",
 
         if (!await IsCustomerAsync(ctx, id, ct)) return ApiErrors.NotFound($"Customer {id} not found.");
 
-        var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, new JobBoardFilter(CustomerId: id.ToString()),
+        var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, new JobBoardFilter(Party: id.ToString()),
             ctx.AllBranches, ctx.AllowedBranchIds, ctx.Scope, ct);
 
         // The three counts, over the whole file - the same predicates the board scope uses.

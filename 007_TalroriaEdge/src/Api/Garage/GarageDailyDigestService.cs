@@ -41,7 +41,7 @@ public sealed class GarageDailyDigestService : BackgroundService
                 var gotLock = await conn.ExecuteScalarAsync<bool>(
                     new CommandDefinition("SELECT pg_try_advisory_lock(@Key)", new { Key = AdvisoryLockKey }, cancellationToken: stoppingToken));
                 if (!gotLock) continue;
-                try { await _runner.TickAsync(DateTimeOffset.UtcNow, ct: stoppingToken); }
+                try { await _runner.TickAsync(DateTimeOffset.UtcNow, zone: null, ct: stoppingToken); }
                 finally
                 {
                     try { await conn.ExecuteAsync(new CommandDefinition("SELECT pg_advisory_unlock(@Key)", new { Key = AdvisoryLockKey })); }

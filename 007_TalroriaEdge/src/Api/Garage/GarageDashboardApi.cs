@@ -115,7 +115,7 @@ public static class GarageDashboardApi
         var opened = await GarageReportsApi.OpenAsync("O", null, query.Branch, asOfParsed.Value, db, scope, options, ct);
         if (opened.Context is null)
         {
-            return opened.Problem!;
+            return opened.Error!;
         }
         // await using ties the connection and transaction lifetime to this method. Every early
         // return below still releases them.
@@ -197,22 +197,22 @@ public static class GarageDashboardApi
             c.Scope.Currency,
             string.IsNullOrWhiteSpace(query.Branch) ? null : query.Branch.Trim().ToUpperInvariant(),
             payer,
-            MaskPrices: !prices,
-            MaskCost: !cost,
-            InsuranceInstalled: c.Scope.InsuranceInstalled,
-            ClockInstalled: c.Scope.ClockInstalled,
+            AmountsHidden: !prices,
+            CostHidden: !cost,
+            InsuranceAvailable: c.Scope.InsuranceInstalled,
+            ClockAvailable: c.Scope.ClockInstalled,
             d.Tiles.Select(t => new DashboardTileDto(
                 t.Key, GarageDashboardQueries.TileName(t.Key), t.Count, GarageReportsApi.Mask(t.Amount, prices),
                 t.TodayCount)).ToList(),
             d.InGarageCount,
-            d.Segments.Select(s => new DashboardSegmentDto(s.SegmentId, s.Total)).ToList(),
+            d.Segments.Select(s => new DashboardSegmentDto(s.Segment, s.Count)).ToList(),
             new DashboardKpisDto(
                 d.JobsIn, d.JobsOut,
                 GarageReportsApi.Mask(d.Today.Net, prices),
                 GarageReportsApi.Mask(d.Today.Vat, prices),
                 GarageReportsApi.Mask(d.Today.Total, prices),
                 GarageReportsApi.Mask(d.Today.Collected, prices),
-                d.Today.ByMode.Select(m => new DashboardModeDto(m.Mode, GarageReportsApi.Mask(m.Collected, prices))).ToList(),
+                d.Today.ByMode.Select(m => new DashboardModeDto(m.Mode, GarageReportsApi.Mask(m.Amount, prices))).ToList(),
                 d.AwaitingJobs,
                 GarageReportsApi.Mask(d.AwaitingQuoted, prices),
                 GarageReportsApi.Mask(d.WipValue, prices),
@@ -304,7 +304,7 @@ public static class GarageDashboardApi
                     GarageReportScope.Day(c.Scope.Today.AddDays(-1)),
                     GarageReportsApi.Mask(d.Yesterday.Collected, prices),
                     d.Yesterday.ByMode.Select(m => new DashboardModeDto(
-                        m.Mode, GarageReportsApi.Mask(m.Collected, prices))).ToList()),
+                        m.Mode, GarageReportsApi.Mask(m.Amount, prices))).ToList()),
             (await GarageStockReservation.ShortfallsAsync(c.Conn, c.Tx, c.CompanyId, ct))
                 .OrderBy(w => w.Available)
                 .Take(5)

@@ -200,7 +200,7 @@ public static class GarageDayCloseApi
         var (allBranches, allowed) = await GarageAccess.BranchScopeAsync(rs, ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
-        var clock = clockOverride ?? await GarageClock.CreateAsync(conn, null, companyId, cancellationToken: ct);
+        var clock = clockOverride ?? await GarageClock.CreateAsync(conn, null, companyId, ct: ct);
 
         var day = clock.Today;
         if (!string.IsNullOrWhiteSpace(date) && !DateOnly.TryParseExact(date.Trim(), "yyyy-MM-dd",
@@ -246,8 +246,8 @@ public static class GarageDayCloseApi
             facts.Modes.Select(m => Live(m, decimals)).ToList(), closes,
             Closed: !all && closes.Count > 0, CanClose: !all && MayClose(user) && (closes.Count == 0 || user.Has(ManagerKey)),
             CanReopen: user.Has(ManagerKey), CanSeeAll: MaySeeAll(user), Tolerance: tolerance, PostVariance: cfg.PostVariance,
-            CashFloat: Math.Round(facts.Modes.FirstOrDefault(m => m.Kind == "CASH")?.Opening ?? 0m, decimals),
-            DefaultFloat: Math.Round(defaultFloat, decimals));
+            OpeningFloat: Math.Round(facts.Modes.FirstOrDefault(m => m.Kind == "CASH")?.Opening ?? 0m, decimals),
+            OpeningFloatDefault: Math.Round(defaultFloat, decimals));
         return Results.Ok(result);
     }
 
@@ -273,7 +273,7 @@ public static class GarageDayCloseApi
 
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
-        var clock = clockOverride ?? await GarageClock.CreateAsync(conn, tx, companyId, cancellationToken: ct);
+        var clock = clockOverride ?? await GarageClock.CreateAsync(conn, tx, companyId, ct: ct);
 
         var day = clock.Today;
         if (!string.IsNullOrWhiteSpace(req?.Date)
@@ -375,8 +375,8 @@ public static class GarageDayCloseApi
 
         return Results.Json(new GarageDayCloseRecordDto(userId, user.Username,
             new DateTimeOffset(DateTime.SpecifyKind(at, DateTimeKind.Utc)).ToString("o", CultureInfo.InvariantCulture),
-            reopen, note.Length == 0 ? null : note, facts.Receipts, modes, Changed: false,
-            DocId: posted?.DocId, DocNo: posted?.DocNo, Journals: journals), statusCode: StatusCodes.Status201Created);
+            reopen, note.Length == 0 ? null : note, facts.Receipts, modes, ChangedSince: false,
+            JournalDocId: posted?.DocId, JournalNo: posted?.DocNo, Journals: journals), statusCode: StatusCodes.Status201Created);
     }
 
     /// Posts the cash short and over as a journal voucher, through the same engine and the same rules as any other one.
@@ -411,8 +411,8 @@ public static class GarageDayCloseApi
         }
 
         var submit = new DocSubmitRequest(lines, null, null, null, null, null, null, null, null,
-            SourceDoc: $"DAYCLOSE-{Day(day)}", Date: Day(day),
-            Narration: string.Join("; ", narrations));
+            Source: $"DAYCLOSE-{Day(day)}", Date: Day(day),
+            Notes: string.Join("; ", narrations));
         var (result, failure) = await DocsApi.SubmitJournalForInternalAsync("JV", submit, companyId, userId, db, posting, ct);
         if (failure is not null) return (null, failure);
         // Each journal records the variance posted per mode, which is what a later reopen sums as

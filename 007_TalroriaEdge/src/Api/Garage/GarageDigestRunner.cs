@@ -297,7 +297,7 @@ public sealed class GarageDigestRunner
         // meant to see them.
         var access = amounts
             ? DigestAccess.Owner
-            : new DigestAccess(Admin: false, CanSeeAllVehicles: false, CanSeeFinancals: true, Array.Empty<Guid>());
+            : new DigestAccess(CanSeePrices: false, CanSeeCost: false, AllBranches: true, Array.Empty<Guid>());
         var built = await GarageDailyDigest.BuildAsync(conn, tx, companyId, date, access, ct);
         await tx.CommitAsync(ct);
         // The cache lives for one tick or one manual call only, so a report is never reused from

@@ -9,7 +9,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api;
-using Talroria.Edge.Documents;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
 
@@ -31,9 +30,9 @@ public static class GarageDocPrintExtras
         var driver = GarageDriver.Clean(req.DriverName, req.DriverMobile, "");
         // A driver error stops Build at once; name and mobile are written only when cleaning
         // returned them.
-        if (driver.error is not null) return (null, driver.error);
-        if (driver.name is not null) extras["driverName"] = driver.name;
-        if (driver.mobile is not null) extras["driverMobile"] = driver.mobile;
+        if (driver.Error is not null) return (null, driver.Error);
+        if (driver.Name is not null) extras["driverName"] = driver.Name;
+        if (driver.Mobile is not null) extras["driverMobile"] = driver.Mobile;
 
         var date = (req.NextServiceDate ?? "").Trim();
         DateOnly? nextDate = null;

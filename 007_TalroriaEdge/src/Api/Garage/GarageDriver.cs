@@ -224,7 +224,7 @@ public static class GarageDriver
         await using NpgsqlTransaction tx = await conn.BeginTransactionAsync(ct);
 
         (GarageEstimatesApi.JobRow job, IResult? fail) = await GarageEstimatesApi.LoadJobAsync(
-            conn, tx, companyId, id, user, writing: true, ct: ct);
+            conn, tx, companyId, id, user, forUpdate: true, ct: ct);
         if (fail is not null) return fail;
         // A cancelled job is refused even when the driver is unchanged, before any lock check.
         if (job.Status == "CANCELLED")

@@ -247,6 +247,36 @@ ORDER BY e.est_no LIMIT 1",
     sealed record ApproveOutcome(ApproveEstimateResult Result, bool Replay);
     sealed class ApproveRefusal(IResult result) : Exception { public IResult Result { get; } = result; }
 
+    /// <summary>The customer's yes: records the approval, submits the job card and moves it on the job board
+    /// (<see cref="ApproveCoreAsync"/>); the same key with the same request answers the recorded result again.
+    /// Written from the route map, after <see cref="DeclineAsync"/>.</summary>
+    public static async Task<IResult> ApproveAsync(
+        Guid jobId, ApproveEstimateRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
+        IPostingEngine posting, CancellationToken ct)
+    {
+        if (GarageAccess.Gate(ent) is { } refusal) return refusal;
+        var companyId = await scope.CompanyIdAsync(ct);
+        var userId = await scope.UserIdAsync(ct);
+        var user = await scope.UserAsync(ct);
+
+        var key = (req?.IdempotencyKey ?? "").Trim();
+        if (!GarageEstimatesApi.IdempotencyKeyPattern.IsMatch(key)) return IdempotencyKeyInvalid();
+        var payloadHash = GarageEstimatesApi.PayloadHash("estimate-first/approve", jobId, req! with { IdempotencyKey = "" });
+        try
+        {
+            await using var conn = await db.OpenConnectionAsync(ct);
+            await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, ct);
+            var outcome = await ApproveCoreAsync(db, conn, tx, posting, companyId, userId, user, jobId, req!, key, payloadHash, ct);
+            if (!outcome.Replay) await tx.CommitAsync(ct);
+            return Results.Ok(outcome.Result);
+        }
+        catch (ApproveRefusal r) { return r.Result; }
+        catch (TalroriaPostingException ex) { return ApiErrors.FromPosting(ex); }
+        catch (PostgresException ex) when (ex.SqlState == "23505" && ex.ConstraintName == "ux_garage_job_estimate_key")
+        { return IdempotencyKeyReused(); }
+        catch (PostgresException ex) when (ex.SqlState == "40P01") { return GarageEstimatesApi.ConcurrentUpdate(); }
+    }
+
     /// <summary>True when the job card still has an open estimate.</summary>
     static async Task<bool> StillOpenAsync(NpgsqlDataSource db, Guid jobId, CancellationToken ct)
     {
@@ -262,7 +292,7 @@ ORDER BY e.est_no LIMIT 1",
         await GarageJobLock.LockAsync(conn, tx, jobId, ct);
         var (job, missing) = await GarageEstimatesApi.LoadJobAsync(conn, tx, companyId, jobId, user, true, ct);
         if (missing is not null) throw new ApproveRefusal(missing);
-        var est = await GarageEstimateFirst.ForJobAsync(conn, tx, jobId, ct, lockRow: true)
+        var est = await GarageEstimateFirst.ForJobAsync(conn, tx, jobId, ct, forUpdate: true)
                   ?? throw new ApproveRefusal(ApiErrors.NotFound("This job card has no estimate."));
 
         // The same key AND the same request is a retry — the recorded answer, nothing new.
@@ -423,7 +453,7 @@ WHERE id = @Id",
             await GarageJobLock.LockAsync(conn, tx, jobId, ct);
             var (job, missing) = await GarageEstimatesApi.LoadJobAsync(conn, tx, companyId, jobId, user, true, ct);
             if (missing is not null) return missing;
-            var est = await GarageEstimateFirst.ForJobAsync(conn, tx, jobId, ct, lockRow: true);
+            var est = await GarageEstimateFirst.ForJobAsync(conn, tx, jobId, ct, forUpdate: true);
             if (est is null) return ApiErrors.NotFound("This job card has no estimate.");
 
             if (est.IdempotencyKey is not null && string.Equals(est.IdempotencyKey, key, StringComparison.Ordinal))

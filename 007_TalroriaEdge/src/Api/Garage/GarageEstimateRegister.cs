@@ -153,7 +153,7 @@ WHERE revision_id = ANY(@Ids) AND NOT is_deleted",
             // Only the latest revision counts unissued or revised job-card lines. For example, an
             // older revision whose own line is whole-job covered while the job has a newer
             // UNISSUED line shows AWAITING or EXPIRED, never OUT_OF_DATE.
-            var status = StatusOfJob(ownStates, r.ValidUntil, today, includeUnissued: r.IsLatest);
+            var rowStatus = StatusOfJob(ownStates, r.ValidUntil, today, includeUnissued: r.IsLatest);
             // Approver and channel are taken from the same line subset as the status, so an older
             // row never names a later approval.
             var (by, via) = ApprovedBy(ownStates);
@@ -162,7 +162,7 @@ WHERE revision_id = ANY(@Ids) AND NOT is_deleted",
             rows_.Add(new EstimateRegisterRowDto("JOB", r.RevisionId.ToString(), r.JobId, null, r.RevisionNo,
                 GarageEstimatesApi.DocNoDisplay(r.JobDocNo, r.RevisionNo), GarageAccess.Iso(r.IssuedAt)[..10],
                 r.Customer, r.Plate, r.JobDocNo, canSee ? r.TotalInclVat : null, r.Currency,
-                r.ValidUntil, status, by, via, r.IsLatest, r.RevisionCount, r.LpoNo, r.ManualRef, null));
+                r.ValidUntil, rowStatus, by, via, r.IsLatest, r.RevisionCount, r.LpoNo, r.ManualRef, null));
         }
         // Rows of kind QUOTE carry the document id as the quote id and a null job id. They are
         // always shown as latest, with a revision count of 1.

@@ -117,7 +117,7 @@ public static class GarageEstimateRevise
                 // 1. Serialize with every other mutation of this job.
                 await GarageJobLock.LockAsync(conn, tx, jobId, ct);
                 var (job, notFound) = await GarageEstimatesApi.LoadJobAsync(
-                    conn, tx, companyId, jobId, principal, forMutation: true, ct);
+                    conn, tx, companyId, jobId, principal, forUpdate: true, ct);
                 if (notFound is not null) return notFound;
 
                 var guard = await GarageJobRules.CheckAsync(conn, tx, companyId,
@@ -259,7 +259,7 @@ public static class GarageEstimateRevise
 
         await using var conn = await db.OpenConnectionAsync(ct);
         var (job, notFound) = await GarageEstimatesApi.LoadJobAsync(
-            conn, null, companyId, jobId, user, forMutation: false, ct);
+            conn, null, companyId, jobId, user, forUpdate: false, ct);
         if (notFound is not null) return notFound;
 
         // Prove the revision belongs to THIS job.

@@ -153,7 +153,7 @@ WHERE u.is_active AND NOT u.is_deleted
             };
 
             await Notifier.NotifyAsync(conn, tx, companyId, audience, Kind, title, body,
-                RouteFor(r.OwnerKind, r.OwnerId), ct: ct);
+                RouteFor(r.OwnerKind, r.OwnerId), docId: null, ct: ct);
         }
 
         await tx.CommitAsync(ct);

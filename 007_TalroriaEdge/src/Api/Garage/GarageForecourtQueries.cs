@@ -6,7 +6,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Security;
-using static Talroria.Edge.Api.Garage.GarageFormat;
 
 namespace Talroria.Edge.Api.Garage;
 

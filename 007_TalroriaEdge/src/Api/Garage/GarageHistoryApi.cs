@@ -5,7 +5,6 @@ using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Http;
 
 namespace Talroria.Edge.Api.Garage;
 
@@ -61,7 +60,7 @@ public static class GarageHistoryApi
             // the context without committing.
             await ctx.Tx.CommitAsync(ct);
             // Masked tells the client that money fields were hidden, not that they are zero.
-            return Results.Ok(new JobTimelineDto(id, ctx.Scope.Currency, Masked: !canSee, Events: rows));
+            return Results.Ok(new JobTimelineDto(id, ctx.Scope.Currency, AmountsHidden: !canSee, Events: rows));
         }
     }
 
@@ -103,7 +102,7 @@ public static class GarageHistoryApi
                 GarageReportsApi.Mask(facts.JobValue, canSee),
                 GarageReportsApi.Mask(facts.Invoiced, canSee),
                 GarageReportsApi.Mask(balance, canSee),
-                ctx.Scope.Currency, Masked: !canSee,
+                ctx.Scope.Currency, AmountsHidden: !canSee,
                 facts.ForeignDocuments,
                 facts.Cars.Select(c => new CustomerCarDto(c.VehicleId, c.Plate, c.VehicleText, c.IsActive, c.Visits, c.LastVisit is { } d ? GarageReportScope.Day(d) : null, c.LastOdometer)).ToList(),
                 facts.RecentJobs.Select(r => new CustomerJobDto(r.JobId, r.DocNo, GarageReportScope.Day(r.ReceivedOn), r.Plate, r.VehicleText, r.StateCode, r.StateName,

@@ -237,7 +237,7 @@ public static class GarageHistoryReports
         var foreign = GarageStaffPerformance.ForeignJobs(advisors);
         await ctx.Tx.CommitAsync(ct);
         // The foreign-job count goes with the notes so the client can show it beside the rows.
-        return Results.Ok(ctx.Envelope(rows, notes: ctx.Notes(count: foreign)));
+        return Results.Ok(ctx.Envelope(rows, notes: ctx.Notes(foreignInvoices: foreign)));
     }
 
     /// <summary>Items & parts moving; <c>truncated</c> is set when more movements matched than

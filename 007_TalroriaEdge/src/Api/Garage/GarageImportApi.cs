@@ -100,7 +100,7 @@ public static partial class GarageImportApi
             // The per-entity breakdown follows the live outcomes, so it is worked out here, on the way out, and
             // never stored.
             var outcomes = await GarageImportApplier.OutcomesAsync(conn, id, ct);
-            copy.Entities = ImportChecks.Entities(outcomes);
+            copy = copy with { Entities = ImportChecks.Entities(outcomes) };
             summary = copy;
         }
         return ToDto(batch, files, summary);
@@ -262,9 +262,9 @@ public static partial class GarageImportApi
             // RowVersion is passed through so that an update based on a stale read of the batch
             // can be refused.
             await GarageImportStore.UpdateSettingsAsync(conn, companyId, id, req.RowVersion, userId,
-                cutoverDate: cutover, fiscalYear: fy, defaultRegion: region, defaultWarehouseId: warehouseId,
-                clearDefaultWarehouse: false, baseCurrency: currency,
-                confirmCurrency: req.CurrencyConfirmed, acceptCountMismatch: req.AcceptCountMismatch,
+                cutover: cutover, fiscalYear: fy, region: region, warehouseId: warehouseId,
+                clearWarehouse: false, currency: currency,
+                confirmed: req.CurrencyConfirmed, acceptMismatch: req.AcceptCountMismatch,
                 note: req.Note?.Trim(), ct);
 
             return Results.Ok(await BatchDtoAsync(conn, companyId, id, ct));
@@ -378,7 +378,7 @@ public static partial class GarageImportApi
                 // The manifest's defaults come from the company itself.
                 var (corpCode, corpName) = await GarageImportApplier.ManifestDefaultsAsync(conn, tx, companyId, ct);
                 await GarageImportStore.SaveManifestAsync(conn, tx, batch, userId, cells,
-                    sourceScope: sourceScope, companyCode: corpCode, companyName: corpName, ct);
+                    scope: sourceScope, baseCurrency: corpCode, defaultRegion: corpName, ct);
                 rows = 1;
             }
             else
@@ -698,7 +698,7 @@ public static partial class GarageImportApi
         // Prices and owner details are shown only to users allowed to see them.
         var history = await LegacyHistoryReader.LoadForVehicleAsync(conn, null, companyId, id,
             GarageAccess.CanSeePrices(user), p, s, ct,
-            includeOwner: GarageAccess.CanSeeInsurance(user));
+            canSeeInsurance: GarageAccess.CanSeeInsurance(user));
         return Results.Ok(history);
     }
 }

@@ -46,7 +46,7 @@ internal static class GarageImportApplier
         await using var tx = await conn.BeginTransactionAsync(ct);
 
         // Batch and company rows first.
-        var batch = await GarageImportStore.GetBatchAsync(conn, tx, actor.CompanyId, batchId, ct, lockRow: true);
+        var batch = await GarageImportStore.GetBatchAsync(conn, tx, actor.CompanyId, batchId, ct, forUpdate: true);
         // A CHECKED batch can be checked again; it is rechecked against the current data and
         // settings.
         if (batch.Status != "DRAFT" && batch.Status != "CHECKED")
@@ -233,8 +233,8 @@ internal static class GarageImportApplier
                     "SELECT EXISTS (SELECT 1 FROM garage_import_row WHERE batch_id = @B AND status = 'ERROR')", new { B = batchId },
                     cancellationToken: ct));
                 await GarageImportStore.SetStatusAsync(conn, null, actor.CompanyId, batchId, ["APPLYING"],
-                    "APPLIED", actor.UserId, ct, extra: "applied_at = now(), applied_by = @U, apply_phase = NULL, has_errors = @HasErrors",
-                    extraParams: new { HasErrors = hasErrors });
+                    "APPLIED", actor.UserId, ct, extraSet: "applied_at = now(), applied_by = @U, apply_phase = NULL, has_errors = @HasErrors",
+                    extra: new { HasErrors = hasErrors });
                 var results = await OutcomesAsync(conn, batchId, ct);
                 await actor.Audit.WriteAsync("garage.import.applied", "garage_import_batch", batchId,
                     new { batch.BatchNo, Entities = ImportChecks.Entities(results).Select(e => new { e.Entity, e.Total, e.Done, e.Error, e.Skip }),
@@ -875,8 +875,8 @@ internal static class GarageImportApplier
                     throw new ImportException(409, "BATCH_ACTIVE");
                 await GarageImportStore.SetStatusAsync(conn, null, actor.CompanyId, batchId,
                     ["APPLIED", "ROLLED_BACK"], "ROLLING_BACK", actor.UserId, ct,
-                    extra: "rollback_reason = @Reason, rolled_back_at = now()",
-                    extraParams: new { Reason = reason });
+                    extraSet: "rollback_reason = @Reason, rolled_back_at = now()",
+                    extra: new { Reason = reason });
                 batch = await GarageImportStore.GetBatchAsync(conn, null, actor.CompanyId, batchId, ct);
             }
 
@@ -956,7 +956,7 @@ internal static class GarageImportApplier
             {
                 // A record still in use is left in place and the row is marked KEPT with where it
                 // is used and how often.
-                await GarageImportStore.MarkRowAsync(conn, tx, row.Id, "KEPT", actor.UserId, ct, note: $"{refs.Area}: {refs.Count}");
+                await GarageImportStore.MarkRowAsync(conn, tx, row.Id, "KEPT", actor.UserId, ct, rollbackNote: $"{refs.Table}: {refs.Label}");
                 await tx.CommitAsync(ct);
                 return;
             }
@@ -971,7 +971,7 @@ internal static class GarageImportApplier
             """, new { C = actor.CompanyId, Sys = "SELMETIX_GARAGE_WINFORMS", Scope = scope, E = row.Entity, K = row.SourceKey, B = batch.Id, U = actor.UserId },
             transaction: tx, cancellationToken: ct));
         await GarageImportStore.MarkRowAsync(conn, tx, row.Id, "ROLLED_BACK", actor.UserId, ct,
-            note: outcome == "LINKED" ? "LINKED" : "CREATED");
+            rollbackNote: outcome == "LINKED" ? "LINKED" : "CREATED");
         await tx.CommitAsync(ct);
     }
 

@@ -10,6 +10,8 @@ namespace Talroria.Edge.Api.Garage;
 
 public static partial class GarageInsuranceApi
 {
+    private static Microsoft.AspNetCore.Http.IResult Conflict(string code, string message) => ApiErrors.Conflict(code, message);
+
     /// <summary>Removes the job card's insurance claim together with its draft invoices, under the
     /// optimistic row-version guard. Refused while a document still locks the claim.</summary>
     private static async Task<IResult> DeleteClaimAsync(IEntitlements ent, NpgsqlDataSource db, RequestScope scope,

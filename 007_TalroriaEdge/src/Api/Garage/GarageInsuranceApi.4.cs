@@ -371,7 +371,6 @@ public static partial class GarageInsuranceApi
         Talroria.Edge.Api.Endpoints.PartyQueryFilters q) =>
         Talroria.Edge.Api.Garage.PartyInsurerFilter.Apply(conditions, p, q);
 
-    private static Microsoft.AspNetCore.Http.IResult Conflict(string code, string message) => ApiErrors.Conflict(code, message);
 
     /// Save the claim fields and recompute the excess table. Null in the response: no claim exists.
     /// Re-opens the card for editing when it is `converted`, so a reopened card can settle a claim on

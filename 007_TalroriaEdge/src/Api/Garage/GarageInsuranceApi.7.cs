@@ -96,5 +96,3 @@ public static partial class GarageInsuranceApi
     }
 }
 
-internal sealed record ClaimsQuery(string? From = null, string? To = null, string? Insurer = null, string? Status = null, string? Branch = null, string? Q = null, string? AsOf = null);
-internal sealed record InsurerAgeingQuery(string? Insurer = null, string? Branch = null, string? AsOf = null);

@@ -50,7 +50,7 @@ public static partial class GarageInsuranceApi
         api.MapPost("/garage/jobs/{jobId:guid}/insurance/insurer-invoice", InsurerInvoiceAsync);
         api.MapGet("/garage/insurance/excess-split", ExcessSplitAsync);
         api.MapGet("/garage/insurance/settings", GetSettingsAsync);
-        api.MapPut("/garage/insurance/settings", PutSettingsAsync);
+        api.MapPut("/garage/insurance/settings", SaveSettingsAsync);
         api.MapGet("/garage/insurers/{partyId:guid}/open-claims", OpenClaimsAsync);
     }
 
@@ -109,15 +109,13 @@ public static partial class GarageInsuranceApi
         return new ServiceInsuranceClaimDto(
             c.Id, c.JobId, Display(c.JobNo), c.InsurerPartyId, c.InsurerCode, c.InsurerName, c.InsurerTrn,
             c.PolicyNo, c.ClaimNo, c.LpoNo, c.LpoDate, c.PoliceReportNo, c.AccidentDate, c.Currency,
-            FigureRules.Num(c.ExcessAmount, canSee), c.ExcessVatMode, c.ExcessItemCode, c.ExcessTaxCode,
-            FigureRules.Num(c.ExcessNet, canSee), FigureRules.Num(c.ExcessVat, canSee),
-            FigureRules.Num(c.ExcessRounding, canSee), FigureRules.Num(c.ExcessGross, canSee),
+            FigureOrNull(c.ExcessAmount, canSee), c.ExcessVatMode, c.ExcessItemCode, c.ExcessTaxCode,
+            FigureOrNull(c.ExcessNet, canSee), FigureOrNull(c.ExcessVat, canSee),
+            FigureOrNull(c.ExcessRounding, canSee), FigureOrNull(c.ExcessGross, canSee),
             c.ExcessInvoiceId, c.ExcessInvoiceNo, c.ExcessInvoiceStatus,
-            FigureRules.Num(InsuranceInvoice.Outstanding(c.ExcessInvoiceId, c.ExcessInvoiceStatus, outstanding),
-                canSee),
+            OutstandingOrNull(c.ExcessInvoiceId, c.ExcessInvoiceStatus, canSee, outstanding),
             c.InsurerInvoiceId, c.InsurerInvoiceNo, c.InsurerInvoiceStatus,
-            FigureRules.Num(InsuranceInvoice.Outstanding(c.InsurerInvoiceId, c.InsurerInvoiceStatus,
-                outstanding), canSee),
+            OutstandingOrNull(c.InsurerInvoiceId, c.InsurerInvoiceStatus, canSee, outstanding),
             lockNos.Count > 0, LockedMessage(lockNos), c.Notes, c.RowVersion,
             !canSee);
     }
@@ -136,7 +134,7 @@ public static partial class GarageInsuranceApi
         var user = await scope.UserAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
 
-        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, jobId, user, false, ct)).Error
+        if ((await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, jobId, user, false, ct)).Refusal
             is { } jobError)
         {
             return jobError;
@@ -398,61 +396,6 @@ public static partial class GarageInsuranceApi
             "SELECT decimals::int FROM currency WHERE code = @Code AND NOT is_deleted",
             new { Code = currency }, tx, cancellationToken: ct));
         return MoneyMath.NormalizeDecimals(stored ?? 2);
-    }
-
-    public static async Task<IResult> DeleteClaimAsync(Guid jobId, long? rowVersion,
-        IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
-    {
-        if (GarageAccess.Gate(ent, GarageRightCatalog.PricesView) is { } denied)
-        {
-            return denied;
-        }
-
-        var companyId = await scope.CompanyIdAsync(ct);
-        var user = await scope.UserAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
-        try
-        {
-            var job = await conn.QuerySingleOrDefaultAsync<(byte[]? Version, Guid? PartyId)>(new CommandDefinition(
-                """
-                SELECT row_version, party_id FROM doc
-                WHERE id = @JobId AND company_id = @CompanyId AND doc_type = 'JC' AND NOT is_deleted
-                  AND (@BranchId IS NULL OR branch_id IS NULL OR branch_id = @BranchId)
-                FOR UPDATE
-                """,
-                new { JobId = jobId, CompanyId = companyId, BranchId = user.BranchId }, tx, cancellationToken: ct));
-            if (job.Version is null)
-            {
-                return Conflict("JOB_GONE", "This job card is gone — go back to the jobs.");
-            }
-
-            var claim = await conn.QuerySingleOrDefaultAsync<(Guid Id, byte[]? Version, bool IsDeleted)?>(new CommandDefinition(
-                "SELECT id AS Id, row_version AS Version, is_deleted AS IsDeleted FROM garage_insurance_claim WHERE company_id = @CompanyId AND garage_job_id = @JobId FOR UPDATE",
-                new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
-            if (claim is null || claim.Value.IsDeleted)
-            {
-                return ApiErrors.NotFound("This job card has no insurance claim to remove.");
-            }
-
-            if (rowVersion is not null && SqlHelpers.RowVersionToLong(claim.Value.Version) != rowVersion)
-            {
-                return ConcurrentUpdate();
-            }
-
-            var claims = new GarageInsuranceClaims(conn, companyId, user.BranchId);
-            await claims.SoftDeleteAsync(tx, claim.Value.Id, claim.Value.Version!, ct);
-            await conn.ExecuteAsync(new CommandDefinition(
-                "DELETE FROM garage_job_insurance WHERE garage_job_id = @JobId AND company_id = @CompanyId",
-                new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
-
-            await tx.CommitAsync(ct);
-            return NoContent();
-        }
-        catch (PostgresException e) when (e.SqlState == ErrorCodes.OptimisticConcurrency)
-        {
-            return Conflict("CONCURRENT_UPDATE", "The claim changed while you were editing it — reopen it.");
-        }
     }
 
     // --- calculators ---------------------------------------------------------

@@ -168,7 +168,7 @@ ORDER BY d.doc_date DESC, d.doc_no DESC",
             // The job rules are checked without the amendment window: cancelling is the intent here.
             if (!string.Equals(job.WorkflowState, CancelledState, StringComparison.Ordinal))
             {
-                var refused = await GarageJobRules.CheckAsync(conn, tx, companyId, id, "CANCEL", ct, enforceAmendWindow: false);
+                var refused = await GarageJobRules.CheckAsync(conn, tx, companyId, id, "CANCEL", ct);
                 if (refused != null) return refused;
 
                 // Move the workflow to Cancelled, preferring an allowed move.
@@ -181,7 +181,7 @@ ORDER BY d.doc_date DESC, d.doc_no DESC",
                     return ApiErrors.Conflict("GARAGE_WORKFLOW", $"A job that is {position.StateName ?? job.WorkflowStateName ?? job.WorkflowState ?? "in this state"} cannot be cancelled.");
                 if (!move.Allowed) return ApiErrors.Forbidden($"Cancelling this job {move.BlockedBecause}.");
 
-                var (applied, err) = await WorkflowEngine.ApplyAsync(conn, tx, companyId, id, move.TransitionId, user, reason, ct, enforceAmendWindow: false);
+                var (applied, err, _) = await WorkflowEngine.ApplyAsync(conn, tx, companyId, id, move.TransitionId, user, reason, ct);
                 if (!applied) return ApiErrors.Conflict("GARAGE_WORKFLOW", err ?? "The job could not be moved to Cancelled.");
                 workflowCancelled = true;
             }

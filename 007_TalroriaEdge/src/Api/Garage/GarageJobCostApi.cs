@@ -217,7 +217,7 @@ ORDER BY doc_no", new { CompanyId = companyId, JobId = jobId }, tx, cancellation
         }).ToList();
 
         // still in-transaction: the labour read uses this connection
-        var labour = (await GarageLabourCostReader.LoadAsync(conn, tx, companyId, new[] { jobId }, now, ct, divertToJob: true))[jobId];
+        var labour = (await GarageLabourCostReader.LoadAsync(conn, tx, companyId, new[] { jobId }, now, ct))[jobId];
         // The labour read has to finish on this connection before the commit, so that hours and
         // rates come from the same snapshot as the lines and the ledger.
         await tx.CommitAsync(ct);

@@ -44,7 +44,7 @@ internal static class GarageJobHeader
 
         await using var conn = await db.OpenConnectionAsync(ct);
         var (job, loadErr) = await GarageEstimatesApi.LoadJobAsync(
-            conn, null, companyId, id, user, estimate: false, ct);
+            conn, null, companyId, id, user, forUpdate: false, ct);
         if (loadErr is not null) return loadErr;
         var no = GarageJobList.JobNoOf(job!.DocNo);
 

@@ -56,7 +56,7 @@ public static class GarageJobNotesApi
         // leaves no note behind.
         await using var tx = await conn.BeginTransactionAsync(ct);
         // Tenant-scoped load (404 if it is not this company's job), then the job-doc status gate (409 once the job is past its editable states).
-        var (job, jerr) = await GarageEstimatesApi.LoadJobAsync(conn, tx, cid, id, user, forWrite: false, ct);
+        var (job, jerr) = await GarageEstimatesApi.LoadJobAsync(conn, tx, cid, id, user, forUpdate: false, ct);
         if (jerr is not null) return jerr;
         // Only SUBMITTED and AMENDED take notes; every other status gets a 409, never a 404.
         if (job.Status is not ("SUBMITTED" or "AMENDED"))

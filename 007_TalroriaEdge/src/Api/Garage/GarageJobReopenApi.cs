@@ -57,7 +57,7 @@ public static class GarageJobReopenApi
         await using var tx = await conn.BeginTransactionAsync(ct);
         // forWrite: true is requested here, unlike the note path, because this request writes a
         // workflow row for the job.
-        var (job, jerr) = await GarageEstimatesApi.LoadJobAsync(conn, tx, cid, id, user, forWrite: true, ct);
+        var (job, jerr) = await GarageEstimatesApi.LoadJobAsync(conn, tx, cid, id, user, forUpdate: true, ct);
         if (jerr is not null) return jerr;
         var state = await GarageJobEditLock.ReadAsync(conn, tx, cid, id, ct);
         // A job already reopened and a job never locked both get 409 JOB_NOT_LOCKED, with

@@ -47,7 +47,7 @@ public static class GarageJobReports
         var (asOf, asBad) = GarageReportParams.AsOf(query.AsOf);
         if (asBad is not null) return asBad;
 
-        var (status, statusBad) = GarageReportParams.Status(query.Status, defaultStatus: "ALL");
+        var (status, statusBad) = GarageReportParams.Status(query.Status, @default: "ALL");
         if (statusBad is not null) return statusBad;
         var (payer, payerBad) = GarageReportParams.Payer(query.Payer);
         if (payerBad is not null) return payerBad;
@@ -74,14 +74,14 @@ public static class GarageJobReports
         var (statusIds, withHistory) = GarageReportParams.Expand(status);
         var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId,
             new JobBoardFilter(startDay, endDay,
-                HasExplicitRange: false,
-                StatusIds: statusIds, WithHistory: withHistory,
-                PayerFilter: payer,
-                PartyFilter: query.Party, AdvisorFilter: query.Advisor,
-                QText: GarageReportParams.Q(query.Q), Waiting: GarageReportParams.Flag(query.Waiting),
+                KeepOpen: false,
+                StateCodes: statusIds, OpenOnly: withHistory,
+                Payer: payer,
+                Party: query.Party, Advisor: query.Advisor,
+                Q: GarageReportParams.Q(query.Q), WaitingOnly: GarageReportParams.Flag(query.Waiting),
                 MaxRows: options?.MaxRows ?? 5000,
-                PhoneKeyed: false,
-                CanSeeInsurance: ctx.CanSeeInsurance),
+                OldestFirst: false,
+                ClaimSearch: ctx.CanSeeInsurance),
             ctx.AllBranches, ctx.AllowedBranchIds, ctx.Scope, ct);
 
         var canSee = ctx.CanSeePrices;
@@ -91,7 +91,7 @@ public static class GarageJobReports
         // Rows are materialised before the commit, so nothing is read from the transaction after
         // it ends.
         await ctx.Tx.CommitAsync(ct);
-        return Results.Ok(ctx.Envelope(rows, board.Truncated, ctx.Notes(board.ForeignDocumentCount, ingate: true)));
+        return Results.Ok(ctx.Envelope(rows, board.Truncated, ctx.Notes(board.ForeignDocumentCount, payerReport: true)));
     }
 
     // `contacts` gates the customer's PHONE. Names and estimates stay
@@ -135,7 +135,7 @@ public static class GarageJobReports
 
         // This report defaults to OPEN, where the register defaults to ALL. No date window
         // applies, so every matching job is listed whatever its age.
-        var (status, statusBad) = GarageReportParams.Status(query.Status, defaultStatus: "OPEN");
+        var (status, statusBad) = GarageReportParams.Status(query.Status, @default: "OPEN");
         if (statusBad is not null) return statusBad;
         var (payer, payerBad) = GarageReportParams.Payer(query.Payer);
         if (payerBad is not null) return payerBad;
@@ -147,12 +147,12 @@ public static class GarageJobReports
 
         var (statusIds, withHistory) = GarageReportParams.Expand(status);
         var board = await GarageJobBoard.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId,
-            new JobBoardFilter(StartDay: null, EndDay: null, HasExplicitRange: false,
-                StatusIds: statusIds, WithHistory: withHistory, PayerFilter: payer,
-                PartyFilter: null, AdvisorFilter: null, QText: GarageReportParams.Q(query.Q), Waiting: false,
+            new JobBoardFilter(From: null, To: null, KeepOpen: false,
+                StateCodes: statusIds, OpenOnly: withHistory, Payer: payer,
+                Party: null, Advisor: null, Q: GarageReportParams.Q(query.Q), WaitingOnly: false,
                 MaxRows: options?.MaxRows ?? 5000,
-                PhoneKeyed: true,
-                CanSeeInsurance: true),
+                OldestFirst: true,
+                ClaimSearch: true),
             ctx.AllBranches, ctx.AllowedBranchIds, ctx.Scope, ct);
 
         var canSee = ctx.CanSeePrices;
@@ -167,7 +167,7 @@ public static class GarageJobReports
                 GarageReportsApi.Mask(r.CustomerOutstanding, canSee)))
             .ToList();
         await ctx.Tx.CommitAsync(ct);
-        return Results.Ok(ctx.Envelope(rows, board.Truncated, ctx.Notes(board.ForeignDocumentCount, ingate: true)));
+        return Results.Ok(ctx.Envelope(rows, board.Truncated, ctx.Notes(board.ForeignDocumentCount, payerReport: true)));
     }
 
     // ---- gate passes -----------------------------------------------------
@@ -221,8 +221,8 @@ public static class GarageJobReports
                 CompanyId = ctx.CompanyId,
                 AllBranches = ctx.AllBranches,
                 AllowedBranchIds = ctx.AllowedBranchIds,
-                StartUtc = startDay is { } d ? ctx.Scope.DayBoundsUtc(d).from.UtcDateTime : (DateTime?)null,
-                EndUtc = endDay is { } d2 ? ctx.Scope.DayBoundsUtc(d2).to.UtcDateTime : (DateTime?)null,
+                StartUtc = startDay is { } d ? ctx.Scope.DayBoundsUtc(d).Start.UtcDateTime : (DateTime?)null,
+                EndUtc = endDay is { } d2 ? ctx.Scope.DayBoundsUtc(d2).End.UtcDateTime : (DateTime?)null,
                 OverrideOnly = GarageReportParams.Flag(query.Override) && ctx.CanSeePrices,
                 Q = qt,
                 QUpper = qt is null ? null : "%" + GarageAccess.LikeEscape(qt.ToUpperInvariant()) + "%",
@@ -255,7 +255,7 @@ public static class GarageJobReports
         // The foreign document count is passed as zero and ingate as false, because this report
         // reads releases directly rather than through the job board.
         return Results.Ok(ctx.Envelope(outRows, truncated,
-            ctx.Notes(0, ingate: false)));
+            ctx.Notes(0, payerReport: false)));
     }
 
     // The recorded checklist, flattened to the words the printed gate pass

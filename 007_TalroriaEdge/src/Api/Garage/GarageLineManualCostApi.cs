@@ -38,7 +38,7 @@ public static class GarageLineManualCostApi
             return ApiErrors.Validation("manualCost must be between 0 and 9,999,999,999.");
 
         await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
-        (GarageEstimatesApi.JobRow job, var err) = await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, jobId, user, forEdit: false, ct);
+        (GarageEstimatesApi.JobRow job, var err) = await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, jobId, user, forUpdate: false, ct);
         if (err is not null) return err;
         // A cancelled job is refused before anything is written.
         if (job.Status == "CANCELLED")

@@ -337,7 +337,7 @@ public static class GarageLinePayerApi
         // the user may not see prices.
         var (lines, total) = JobPartBilling.Preview(states, take);
         return Results.Ok(new JobPartPreviewResult(
-            lines.Select(l => new JobPartPreviewLineDto(l.LineId, l.Qty, GarageJobConvert.Mask(l.LineTotal, canSee))).ToList(),
+            lines.Select(l => new JobPartPreviewLineDto(l.LineKey, l.Qty, GarageJobConvert.Mask(l.Amount, canSee))).ToList(),
             GarageJobConvert.Mask(total, canSee), !canSee));
     }
 }

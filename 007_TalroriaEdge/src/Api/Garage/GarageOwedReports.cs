@@ -164,7 +164,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             await ctx.Tx.CommitAsync(ct);
             return Results.Ok(ctx.Envelope(
                 rows, board.Truncated,
-                ctx.Notes(board.ForeignDocumentCount, withAging: true)));
+                ctx.Notes(board.ForeignDocumentCount, payerReport: true)));
         }
         finally { await ctx.DisposeAsync(); }
     }
@@ -213,7 +213,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             // array.
             var pending = balance.Count == 0
                 ? []
-                : await conn.QueryAsync<PendingRow>(new CommandDefinition(
+                : (await conn.QueryAsync<PendingRow>(new CommandDefinition(
                     ctx.Scope.InsuranceInstalled ? PendingWithClaims : PendingWithoutClaims,
                     new
                     {
@@ -223,7 +223,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
                         PartyCode = partyId is null && !string.IsNullOrWhiteSpace(query.Party) ? query.Party.Trim() : null,
                         Q = q, QUpper = q is null ? null : "%" + GarageAccess.LikeEscape(q.ToUpperInvariant()) + "%",
                         QLower = q is null ? null : "%" + GarageAccess.LikeTerm(q) + "%",
-                    }, tx, cancellationToken: ct)).AsList();
+                    }, tx, cancellationToken: ct))).AsList();
 
             // Insurance rows are only known through the claims statement, so without it an
             // INSURANCE request must show nothing rather than every row.
@@ -254,7 +254,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
 
             await ctx.Tx.CommitAsync(ct);
             return Results.Ok(ctx.Envelope(rows, false,
-                ctx.Notes(foreignPending, withAging: true)));
+                ctx.Notes(foreignPending, payerReport: true)));
         }
         finally { await ctx.DisposeAsync(); }
     }
@@ -351,7 +351,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             await ctx.Tx.CommitAsync(ct);
             // Zero foreign documents are reported because these figures come from the release
             // record and the ledger, not from invoice rows.
-            return Results.Ok(ctx.Envelope(rows, false, ctx.Notes(0, withAging: false)));
+            return Results.Ok(ctx.Envelope(rows, false, ctx.Notes(0, payerReport: false)));
         }
         finally { await ctx.DisposeAsync(); }
     }
@@ -440,7 +440,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             // `Truncated` is about the fetch cap, not the status filter applied
             // above.
             return Results.Ok(ctx.Envelope(rows, total > max,
-                ctx.Notes(foreignQuick, withAging: false)));
+                ctx.Notes(foreignQuick, payerReport: false)));
         }
         finally { await ctx.DisposeAsync(); }
     }

@@ -49,11 +49,11 @@ public static class GaragePrintSettingsApi
         {
             var invalid = GaragePrintSettings.Validate(family, patch);
             if (invalid is not null)
-                return GarageErrors.Validation(invalid.Value.field, invalid.Value.message);
+                return GarageErrors.Validation(invalid.Value.Code, invalid.Value.Message);
         }
         var invalidDiscount = GaragePrintSettings.ValidateDiscounts(req.Discounts);
         if (invalidDiscount is not null)
-            return GarageErrors.Validation(invalidDiscount.Value.field, invalidDiscount.Value.message);
+            return GarageErrors.Validation(invalidDiscount.Value.Code, invalidDiscount.Value.Message);
 
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);

@@ -382,9 +382,9 @@ public static class GarageReportsApi
         public GarageReportResult<T> Envelope<T>(IReadOnlyList<T> rows, bool truncated = false,
             IReadOnlyList<string>? notes = null, T? totalRow = null,
             IReadOnlyList<SummaryLineDto>? summary = null) where T : class =>
-            new(rows, Scope.AsAtIso, Scope.Currency, CanCalculateAvailable: !CanSeePrices,
+            new(rows, Scope.AsAtIso, Scope.Currency, AmountsHidden: !CanSeePrices,
                 Truncated: truncated, Notes: notes ?? Array.Empty<string>(), TotalRow: totalRow,
-                InsuranceInstalled: Scope.InsuranceInstalled, Summary: summary);
+                InsuranceAvailable: Scope.InsuranceInstalled, Summary: summary);
 
         /// <summary>
         /// Owned by the handler that received the context from OpenAsync. The transaction is closed

@@ -146,7 +146,7 @@ public static class GarageStageInvoiceApi
         return Results.Ok(new JobStagesDto(
             job.Id, job.DocNo, job.Currency, M(approved.Net, canSee), M(approved.Vat, canSee), M(approved.Gross, canSee),
             approved.Rate, billed.Percent, M(billed.Net, canSee), M(billed.Gross, canSee),
-            M(Math.Min(billed.Remaining, room), canSee), dto, blocked?.Code, blocked?.Message, Masked: !canSee));
+            M(Math.Min(billed.Remaining, room), canSee), dto, blocked?.Code, blocked?.Message, AmountsHidden: !canSee));
     }
 
     /// <summary>POST — stage one invoice of the job: replace any draft stage invoice of the job with a new

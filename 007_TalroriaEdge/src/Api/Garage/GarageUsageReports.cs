@@ -55,7 +55,7 @@ public static class GarageUsageReports
                 : null;
 
             var filter = new UsageFilter(p.From, p.To, p.GroupBy, p.ItemGroup, p.Kind, p.PartyId, p.Make,
-                jobIds, ctx.AllBranches, ctx.AllowedBranchIds);
+                jobIds, ctx.AllBranches, ctx.AllowedBranchIds, MaxRows: 5000);
 
             var (usage, truncated) = await GarageUsage.LoadAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, filter, ct);
             // The totals row comes from its own query over the same filter.
@@ -134,7 +134,7 @@ public static class GarageUsageReports
             // The filter repeats "PART" instead of using p.Kind, so the loaded rows are always
             // parts.
             var filter = new UsageFilter(p.From, p.To, p.GroupBy, p.ItemGroup, "PART", p.PartyId, p.Make,
-                jobIds, ctx.AllBranches, ctx.AllowedBranchIds);
+                jobIds, ctx.AllBranches, ctx.AllowedBranchIds, MaxRows: 5000);
 
             var (parts, truncated) = await GarageUsage.LoadPartsAsync(ctx.Conn, ctx.Tx, ctx.CompanyId, filter,
                 dead, wanted, ct);

@@ -55,7 +55,7 @@ public static partial class GarageVehicleFullHistoryApi
     /// Sums store row cost, treating a missing cost as zero, so a row without cost lowers nothing
     /// and an empty sequence gives 0.
     /// </summary>
-    private static decimal sui(IEnumerable<StoreRow> rs) => rs.Sum(r => r.Cost ?? 0m);
+    private static decimal StoreCost(IEnumerable<StoreRow> rs) => rs.Sum(r => r.Cost ?? 0m);
 
     /// <summary>
     /// Date is read as a string, not a date type, so its format is whatever the query produces.

@@ -12,9 +12,9 @@ namespace Talroria.Edge.Api.Garage;
 public static partial class GarageVehicleFullHistoryApi
 {
 /// <summary>One vehicle's whole history, assembled on the server.</summary>
-public static async Task<IResult> FullAsync(Guid id, string? from, string? to, bool? warranty, bool? insurance,
-    int? skip, int? take, NpgsqlDataSource db, TalroriaCallScope scope, Entitlements ent,
-    CancellationToken ct, DateOnly? today = null)
+private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? to, int? take, int? skip,
+    bool? warranty, bool? insurance, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
+    DateOnly? today, CancellationToken ct)
 {
     // The entitlement gate runs before any input is parsed or the database is touched, so a caller
     // without garage access gets that refusal and never a validation error.
@@ -88,7 +88,7 @@ public static async Task<IResult> FullAsync(Guid id, string? from, string? to, b
     // later queries use only jobArr.
     var ids = light.Select(l => l.DocId).ToArray();
     var legacy = await LegacyHistoryReader.ListLightAsync(conn, tx, companyId, id,
-        includeStock: false, ct: ct);
+        includeCancelled: false, ct: ct);
 
     // Empty id lists skip the database round trip; this guard repeats below for each batched
     // reader.
@@ -163,7 +163,7 @@ public static async Task<IResult> FullAsync(Guid id, string? from, string? to, b
     // an empty map, so every job falls back to JobLabourCost.None.
     IReadOnlyDictionary<Guid, JobLabourResult> costs = showCost && ids.Length > 0
         ? await GarageLabourCostReader.LoadAsync(conn, tx, companyId, ids, nowUtc,
-            lockEvents: true, ct: ct)
+            ct: ct)
         : new Dictionary<Guid, JobLabourResult>();
 
     // Each visit's JOB COST from the SAME shared pieces.

@@ -183,13 +183,13 @@ public static class GarageVehiclesApi
         var companyId = await scope.CompanyIdAsync(ct);
         var createdBy = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (w, parseError) = await VehicleRegister.BuildWriteAsync(conn, companyId, req);
+        var (w, parseError) = await VehicleRegister.NormalizeAsync(conn, null, companyId, req, null, ct);
         if (parseError is not null) return parseError;
         Guid newId;
         try
         {
             await using var tx = await conn.BeginTransactionAsync(ct);
-            newId = await VehicleStore.CreateAsync(conn, tx, companyId, createdBy, w, ct);
+            newId = await VehicleRegister.InsertAsync(conn, tx, companyId, null, createdBy, w!, ct);
             await tx.CommitAsync(ct);
         }
         catch (PostgresException pg) when (pg.SqlState == PostgresErrorCodes.UniqueViolation)
@@ -214,12 +214,12 @@ public static class GarageVehiclesApi
         var companyId = await scope.CompanyIdAsync(ct);
         var updatedBy = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (w, parseError) = await VehicleRegister.BuildWriteAsync(conn, companyId, req);
+        var (w, parseError) = await VehicleRegister.NormalizeAsync(conn, null, companyId, req, id, ct);
         if (parseError is not null) return parseError;
         try
         {
             await using var tx = await conn.BeginTransactionAsync(ct);
-            var updated = await VehicleStore.UpdateAsync(conn, tx, companyId, id, req.RowVersion, w, updatedBy, ct);
+            var updated = await VehicleRegister.UpdateAsync(conn, tx, companyId, id, req.RowVersion, updatedBy, w!, ct);
             // A row count of 0 means either the row version is stale or the vehicle is gone.
             // StaleOrGoneAsync works out which and returns either a conflict or a not-found.
             if (updated == 0)
@@ -247,7 +247,7 @@ public static class GarageVehiclesApi
         await using var conn = await db.OpenConnectionAsync(ct);
         await using (var tx = await conn.BeginTransactionAsync(ct))
         {
-            var updated = await VehicleStore.SetActiveAsync(conn, tx, companyId, id, req.IsActive, req.RowVersion,
+            var updated = await VehicleRegister.SetActiveAsync(conn, tx, companyId, id, req.IsActive, req.RowVersion,
                 updatedBy, ct);
             if (updated == 0) return await StaleOrGoneAsync(conn, tx, companyId, id, ct);
             await tx.CommitAsync(ct);
@@ -278,9 +278,9 @@ public static class GarageVehiclesApi
                                                  WHERE m.corrects_id = r.id AND m.is_void AND NOT m.is_deleted))
             """, new { CompanyId = companyId, AssetId = id, IncludeVoided = withVoided }, cancellationToken: ct));
         var rows = await VehicleRegister.QueryReadingsAsync(conn, null, companyId, id,
-            markerFilter: "AND (@IncludeVoided OR m.id IS NULL)",
-            pagingSql: "LIMIT @Size OFFSET (@Page - 1) * @Size",
-            args: new { IncludeVoided = withVoided, Size = s, Page = p },
+            where: "AND (@IncludeVoided OR m.id IS NULL)",
+            limit: "LIMIT @Size OFFSET (@Page - 1) * @Size",
+            extra: new { IncludeVoided = withVoided, Size = s, Page = p },
             ct: ct);
         return Results.Ok(new PagedResult<VehicleReadingDto>(rows, total, p, s));
     }
@@ -337,7 +337,7 @@ public static class GarageVehiclesApi
                 Note: req.Note?.Trim() ?? "",
                 ConfirmBelowLast: req.ConfirmBelowLast,
                 IdempotencyKey: idemKey,
-                IdempotencyHash: idemKey is null ? "" : ReadingPayloadHash(id, req)),
+                PayloadHash: idemKey is null ? "" : ReadingPayloadHash(id, req)),
             ct);
         // Returning here without committing lets the transaction be disposed and rolled back, so a
         // rejected reading leaves nothing behind.

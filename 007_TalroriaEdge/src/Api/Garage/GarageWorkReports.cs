@@ -45,7 +45,7 @@ public static class GarageWorkReports
         {   // The clock-absent contract: the report renders, zero rows and
             // the note - never an error.
             notes.Add(ClockNotInstalledNote);
-            return Results.Ok(ctx.Envelope<ProductivityRowDto>(new(), false, notes));
+            return Results.Ok(ctx.Envelope<ProductivityRowDto>([], false, notes));
         }
 
         // A missing bound defaults independently: no "from" starts at the first of the scope's
@@ -57,22 +57,22 @@ public static class GarageWorkReports
 
         var rows = p.Technicians.Select(r => new ProductivityRowDto(
             r.TechnicianId, r.Name, r.Skill, r.Presence,
-            r.SoldHours, r.ClockedHours, r.EfficiencyPct, r.Jobs)).ToList();
+            r.SoldHours, r.ClockedHours, r.EfficiencyPct, r.Jobs, false)).ToList();
         // Unassigned sold hours get their own row only when non-zero, so a fully assigned range
         // shows no "Not assigned" line. The row carries zero clocked hours, zero jobs and no
         // efficiency.
         if (p.UnassignedSoldHours != 0m)
             rows.Add(new ProductivityRowDto(null, "Not assigned", null, null,
-                p.UnassignedSoldHours, 0m, null, 0, Unassigned: true));
+                p.UnassignedSoldHours, 0m, null, 0, IsUnassigned: true));
         // The total comes from the loader's own totals, not a sum of the rows, and is passed as
         // the envelope's totals rather than appended to the rows.
         var total = new ProductivityRowDto(null, "Total", null, null,
-            p.TotalSoldHours, p.TotalClockedHours, p.TotalEfficiencyPct, p.TotalJobs);
+            p.TotalSoldHours, p.TotalClockedHours, p.TotalEfficiencyPct, p.TotalJobs, false);
 
         // Nothing is written; committing only ends the read transaction before the response is
         // built.
         await ctx.Tx.CommitAsync(ct);
-        return Results.Ok(ctx.Envelope(rows, false, notes, totals: total));
+        return Results.Ok(ctx.Envelope(rows, false, notes, totalRow: total));
     }
 
     /// <summary>W11 labour efficiency: the labour lines of the completed,
@@ -117,7 +117,7 @@ public static class GarageWorkReports
         if (!ctx.Scope.ClockInstalled)
         {   // The clock-absent contract - zero rows, the note, no error.
             notes.Add(ClockNotInstalledNote);
-            return Results.Ok(ctx.Envelope<LabourEfficiencyRowDto>(new(), false, notes));
+            return Results.Ok(ctx.Envelope<LabourEfficiencyRowDto>([], false, notes));
         }
 
         var rows2 = await GarageProductivity.EfficiencyAsync(

@@ -318,6 +318,14 @@ internal static class VehicleRegister
                 Extra = ExtraJson(w), ReplaceBodyType = w.BodyType is not null || w.ClearBodyType, UserId = userId,
                 w.NextDueDate, w.NextDueReading, w.ClearNextDue }, tx, cancellationToken: ct));
 
+    /// <summary>Switches a vehicle on or off at the row version the client holds; 0 rows when stale or gone.</summary>
+    internal static async Task<int> SetActiveAsync(Npgsql.NpgsqlConnection conn, Npgsql.NpgsqlTransaction tx, Guid companyId,
+        Guid id, bool isActive, long rowVersion, Guid userId, CancellationToken ct) =>
+        await conn.ExecuteAsync(new CommandDefinition("""
+            UPDATE garage_vehicle SET is_active = @IsActive, updated_by = @UserId
+            WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted AND row_version = @RowVersion
+            """, new { Id = id, CompanyId = companyId, IsActive = isActive, RowVersion = rowVersion, UserId = userId }, tx, cancellationToken: ct));
+
     /// <summary>
     /// The extra keys this register owns. An update strips engineNo/variant (and bodyType when it is
     /// replaced or cleared) and merges this object back, so a blank field clears its key.

@@ -9,7 +9,7 @@ public static class EstimateRevisionBuilder
 {
     /// <summary>Editable copy = job-card lines still UNISSUED or REVISED (matches GARAGE_ESTIMATE_EXTRAS).</summary>
     public static IReadOnlyList<ServiceLineState> Candidates(
-        IReadOnlyList<ServiceLineState> states, IReadOnlyCollection<Guid>? onlyKeys)
+        IReadOnlyList<ServiceLineState> states, IReadOnlyCollection<Guid>? onlyKeys = null)
         => states.Where(s => s.IsJobCardLine
                              && s.IssueState is "UNISSUED" or "REVISED"
                              && (onlyKeys is null || onlyKeys.Contains(s.Line.LineKey)))
@@ -20,7 +20,7 @@ public static class EstimateRevisionBuilder
     /// REVISED job-card line is carried over.
     /// </summary>
     public static EstimateRevisionDraft Build(
-        IReadOnlyList<ServiceLineState> states, IReadOnlyCollection<Guid>? onlyKeys)
+        IReadOnlyList<ServiceLineState> states, IReadOnlyCollection<Guid>? onlyKeys = null)
     {
         // UNISSUED lines go onto the revision as NEW and REVISED ones stay REVISED; taxable is the
         // line total less its VAT, e.g. 120 − 20 = 100.

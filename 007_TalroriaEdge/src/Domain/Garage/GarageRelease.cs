@@ -147,13 +147,14 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId";
     /// <param name="insurerShareExempt">Whether the insurer share is exempt from blocking release.</param>
     /// <param name="unbilledLineCount">Billable lines not yet billed (<see cref="UnbilledLineCount"/>).</param>
     /// <param name="credit">The customer's on-account standing (<see cref="CreditStandingAsync"/>); left null, no balance is covered.</param>
+    /// <param name="paymentRequired">The pay-before-gate setting (<see cref="PaymentRequiredAsync"/>): when set, no balance is released on account.</param>
     public static Verdict Evaluate((decimal Outstanding, decimal InsurerShare) balances, bool insurerShareExempt,
-        int unbilledLineCount, CreditStanding? credit = null)
+        int unbilledLineCount, CreditStanding? credit = null, bool paymentRequired = false)
     {
         var blockers = new List<string>();
         // Credit is checked only when something is outstanding. So OnAccount is false for a zero
         // balance even if the customer is in good standing.
-        var onAccount = balances.Outstanding > 0m && CoversBalance(credit);
+        var onAccount = balances.Outstanding > 0m && !paymentRequired && CoversBalance(credit);
         if (balances.Outstanding > 0m && !onAccount) blockers.Add(BlockerOutstanding);
         // The insurer share blocks independently of credit standing. An on-account customer with a
         // positive insurer share still needs an override unless the exemption holds.

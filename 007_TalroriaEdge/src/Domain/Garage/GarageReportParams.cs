@@ -50,7 +50,7 @@ public static class GarageReportParams
   /// A scope date - yyyy-MM-dd. <paramref name="name"/> is the parameter's name in the
   /// response, so the error points at the field the caller actually sent.
   /// </summary>
-  public static (DateOnly?, IResult?) Date(string text, string name)
+  public static (DateOnly? Value, IResult? Problem) Date(string text, string name)
   {
     // A blank date means no bound rather than an error.
     if (string.IsNullOrWhiteSpace(text)) return (null, null);
@@ -69,7 +69,7 @@ public static class GarageReportParams
   /// offset is the instant itself; a date-time without one is kept as a wall clock of
   /// unspecified kind, so no offset is read into a value that never carried one.
   /// </summary>
-  public static (ReportAsOf, IResult?) AsOf(string text)
+  public static (ReportAsOf Value, IResult? Problem) AsOf(string text)
   {
     // An absent asOf is the default ReportAsOf with no error; the scope then reads the company's
     // clock.
@@ -101,7 +101,7 @@ public static class GarageReportParams
   }
 
   /// <summary>The payer filter - all, insurance or cash.</summary>
-  public static (string, IResult?) Payer(string text)
+  public static (string Value, IResult? Problem) Payer(string text)
   {
     if (string.IsNullOrWhiteSpace(text)) return (PayerAll, null);
     // Payer is case-insensitive. An unknown value still returns ALL alongside the error, so the

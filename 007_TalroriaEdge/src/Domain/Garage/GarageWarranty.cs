@@ -21,6 +21,10 @@ public static class GarageWarranty
         public bool HasDate => Months > 0 || Days > 0;
     }
 
+    /// <summary>An item's cover from its stored months, days and km; null when none of them is positive.</summary>
+    public static Period? FromRef(int? months, int? days, int? km) =>
+        new Period(months, days, km) is { Any: true } p ? p : null;
+
     /// <summary>
     /// Months win over days when both are set; AddMonths clamps to the month's last day, e.g. 31
     /// Jan plus 1 month ends 28 or 29 Feb. Null means km-only or no cover.

@@ -171,5 +171,15 @@ public static class JobAdvancePicker
         return (picked, skipped);
     }
 
+    /// What applying <paramref name="net"/> of an advance knocks off the invoice: the net plus the rounded
+    /// change in the advance's VAT slice, the same rule <see cref="Pick"/> applies.
+    public static decimal KnockOff(JobAdvanceCandidate c, decimal net, int dp = 2)
+    {
+        if (c.NetPosted <= 0) return net;
+        var vat = c.Gross - c.NetPosted;
+        decimal Slice(decimal n) => MoneyMath.Round(vat * n / c.NetPosted, dp);
+        return net + Slice(c.NetApplied + net) - Slice(c.NetApplied);
+    }
+
     private static bool Same(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 }
