@@ -1,6 +1,7 @@
 namespace Talroria.Contracts;
 
-public record PayslipDto(Guid Id, string EmployeeCode, string EmployeeName, decimal Gross, decimal Deductions, decimal Net, bool WpsIncluded, string? MohrePersonCode, string? Iban);
+public record PayslipDto(Guid Id, string EmployeeCode, string EmployeeName, decimal Gross, decimal Deductions, decimal Net, bool WpsIncluded, string? MohrePersonCode, string? Iban,
+    List<PayslipLineDto>? Lines = null);
 /// <summary>
 /// Record equality compares Payslips by list reference, so runs holding identical payslips are
 /// unequal unless they share one list.

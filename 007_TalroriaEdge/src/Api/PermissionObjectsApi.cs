@@ -89,7 +89,8 @@ internal static class PermissionObjectsApi
                 var why = decisions.Explain(o.Key, action);
                 // Rows include legacy report rows as well as role_object_permission rows, so a
                 // report cell backed only by a legacy row is still shown as explicit.
-                var explicitRow = access is not null && access.Rows.TryGetValue((o.Key, action), out var allowed);
+                bool allowed = false;
+                var explicitRow = access is not null && access.Rows.TryGetValue((o.Key, action), out allowed);
                 var state = explicitRow
                     ? (allowed ? "explicit-allow" : "explicit-deny")
                     : (why.Allowed ? "inherited-allow" : "inherited-deny");
@@ -221,7 +222,7 @@ internal static class PermissionObjectsApi
     {
         var arr = new System.Text.Json.Nodes.JsonArray();
         if (r is null) return arr;
-        foreach (var kv in r.Rows.OrderBy(x => x.Key.Obj).ThenBy(x => x.Key.Action))
+        foreach (var kv in r.Rows.OrderBy(x => x.Key.Item1).ThenBy(x => x.Key.Action))
         {
             var (obj, action) = kv.Key;
             bool allowed = kv.Value;
@@ -398,7 +399,7 @@ internal static class PermissionObjectsApi
 
         // Overrides are taken from the resolved access, not from the admin view, so an admin's
         // personal rows are still listed.
-        var overrides = access.UserRows.Select(x => new OverrideDto(x.Key.Obj, x.Key.Action, x.Value ? "ALLOW" : "DENY")).ToArray();
+        var overrides = access.UserRows.Select(x => new OverrideDto(x.Key.Item1, x.Key.Action, x.Value ? "ALLOW" : "DENY")).ToArray();
         return Results.Ok(new UserEffectiveDto(id, user.Value.Username, isAdmin, roles, modules, special.ToArray(), overrides));
     }
 

@@ -200,7 +200,7 @@ WHERE id = @Id AND company_id = @CompanyId
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         // The builder returns either a report or an error result. The error wins when present.
-        var (report, err) = await BuildZReportAsync(conn, companyId, id, scope, ct);
+        var (report, err) = await BuildZReportAsync(conn, companyId, id, ct, scope);
         return err ?? Results.Ok(report);
     }
 

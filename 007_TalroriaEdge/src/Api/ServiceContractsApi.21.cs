@@ -12,7 +12,7 @@ public static partial class ServiceContractsApi
     private sealed partial class ServiceLineEdit
     {
         /// <summary>Inserts a new service line with the given line number and effective window; returns its id.</summary>
-        internal async Task<Guid> InsertLineAsync(ServiceValues s, int no, DateOnly? from, DateOnly? to)
+        internal async Task<Guid> InsertLineAsync(ServiceValues s, int no, DateOnly? from, DateOnly? to = null)
         {
             // The JSON values are cast to jsonb in SQL, so they must be valid JSON text or null.
             var newId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(

@@ -108,8 +108,9 @@ public static partial class ServiceContractsApi
         // Lines already ended before the change date are kept untouched, so the loop below never
         // deletes or closes history.
         var keep = new List<Guid>(current.Values.Where(e => !IsCurrentLine(e, d)).Select(x => x.Id));
+        var edit = new ServiceLineEdit(conn, tx, companyId, contractId, userId, d, lastBilledTo, startOf, keep, ct);
         var ending = new List<Guid>();
-        int ended = 0, started = 0, repriced = 0;
+        int started = 0, repriced = 0;
         var lineNo = 0;
         foreach (var s in services)
         {
@@ -123,7 +124,7 @@ public static partial class ServiceContractsApi
             if (old is null)
             {
                 // New from the change date (from the contract start otherwise); an inactive new line is not written on a back-dated save.
-                if (!dated || s.IsActive) { keep.Add(await InsertLineAsync(s, lineNo, dated && d > startOf ? d : null)); if (dated) started++; }
+                if (!dated || s.IsActive) { keep.Add(await edit.InsertLineAsync(s, lineNo, dated && d > startOf ? d : null)); if (dated) started++; }
                 continue;
             }
             // The site comparison treats null and a value as a change, and two different sites as
@@ -140,13 +141,13 @@ public static partial class ServiceContractsApi
                 {
                     // The old line is stamped unless it stays per visit with a positive rate,
                     // since only that case carries its unbilled visits over to the new line below.
-                    if (!s.IsActive || Domain.ServiceContractSchedule.LineBasis(s.BillBasis, contractBasis) != "PER_VISIT" || s.VisitRate <= 0) await StampLinkAsync(old);
-                    await CloseLineAsync(old, lineNo);
+                    if (!s.IsActive || Domain.ServiceContractSchedule.LineBasis(s.BillBasis, contractBasis) != "PER_VISIT" || s.VisitRate <= 0) await edit.EnsureNoUnbilledAfterAsync(old);
+                    await edit.EndLineAsync(old, lineNo);
                     keep.Add(old.Id);
                     if (!s.IsActive) { ending.Add(old.Id); continue; }  // removed: ended from the change date
                     // The new row inherits the old line's end date, so a line that was already due
                     // to end still ends on the same day after the change.
-                    var newId = await InsertLineAsync(s, lineNo, d, old.EffectiveTo);   // still needed: visits belong to it
+                    var newId = await edit.InsertLineAsync(s, lineNo, d, old.EffectiveTo);   // still needed: visits belong to it
                     keep.Add(newId); started++;
                     // Unbilled visits from the change date on belong to the new line.
                     await conn.ExecuteAsync(new CommandDefinition("UPDATE sc_visit SET service_id = @New, updated_by = @U WHERE service_id = @Old AND NOT is_deleted AND billing_id IS NULL AND scheduled_date >= @D",
@@ -155,7 +156,7 @@ public static partial class ServiceContractsApi
                 }
                 // The line has not started by the change date, so there is no history to keep and
                 // it is dropped outright.
-                if (!s.IsActive) { await OpenLedDeleteAsync(old); ending.Add(old.Id); continue; }
+                if (!s.IsActive) { await edit.RemoveLineAsync(old); ending.Add(old.Id); continue; }
                 // Terms starting after the change date cannot be back-dated to an earlier day from
                 // this line.
                 if (EffFrom(old) > d)
@@ -196,11 +197,11 @@ public static partial class ServiceContractsApi
                     new { Id = gone.Id, U = userId }, tx, cancellationToken: ct));
             else if (EffFrom(gone) < d)
             {
-                await StampLinkAsync(gone);
-                await CloseLineAsync(gone, null);
+                await edit.EnsureNoUnbilledAfterAsync(gone);
+                await edit.EndLineAsync(gone, null);
             }
             else
-                await OpenLedDeleteAsync(gone);
+                await edit.RemoveLineAsync(gone);
             ending.Add(gone.Id);
         }
 
@@ -214,7 +215,7 @@ public static partial class ServiceContractsApi
             await conn.ExecuteAsync(new CommandDefinition("UPDATE sc_visit SET reason_code = NULL, reason_note = 'Service removed from the contract', updated_by = @U\r\nWHERE service_id = ANY(@Svc) AND NOT is_deleted AND status = 'CANCELLED' AND reason_code = 'HOLD' AND scheduled_date >= @From",
                 new { Svc = ending.ToArray(), From = editFrom, U = userId }, tx, cancellationToken: ct));
         }
-        return (ended, started, repriced);
+        return (edit.ended, started, repriced);
 
         // A line with no start date is taken to start with the contract.
         DateOnly EffFrom(ExistingLine e) => e.EffectiveFrom ?? startOf;
