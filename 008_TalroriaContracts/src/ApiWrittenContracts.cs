@@ -69,3 +69,31 @@ public record NumberingUsageDto(Guid SeriesId, string DocType, long? HighestIssu
 
 /// <summary>The signed-in user's preferred paper size; null = the template's own default (TemplatesApi).</summary>
 public record MyPaperDto(string? Paper);
+
+/// <summary>Opening serial load result (SerialIssueApi): new units, restored units, and the serials already held.</summary>
+public record SerialOpeningResult(int Added, int Restored, int Skipped, List<string> SkippedSerials);
+
+/// <summary>One document a serial / IMEI touched (SerialIssueApi trace; Dapper fills it by column alias).</summary>
+public sealed class SerialTraceEventDto
+{
+    public string DocType { get; init; } = "";
+    public string? DocNo { get; init; }
+    public string? Date { get; init; }
+    public string? Status { get; init; }
+    public string? PartyCode { get; init; }
+    public string? PartyName { get; init; }
+    public string? WarehouseCode { get; init; }
+}
+
+/// <summary>A serial's unit (null when unknown) and its document history (SerialIssueApi).</summary>
+public record SerialTraceDto(SerialUnitDto? Unit, List<SerialTraceEventDto> Events);
+
+/// <summary>A registered sync device as saved (SyncApi.RegisterDeviceAsync; Dapper fills it by column alias).</summary>
+public sealed class SyncDeviceDto
+{
+    public string DeviceKey { get; init; } = "";
+    public string? DisplayName { get; init; }
+    public string? Platform { get; init; }
+    public long? LastPullVersion { get; init; }
+    public DateTime? LastSeenAt { get; init; }
+}

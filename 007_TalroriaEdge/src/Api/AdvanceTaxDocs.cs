@@ -273,18 +273,18 @@ internal static class AdvanceTaxDocs
 
             // The advance currency's decimals set every rounding of document-currency amounts
             // below. A missing currency row falls back to 2.
-            var decimals = MoneyMath.NormalizeDecimals(await conn.ExecuteScalarAsync<int?>(
+            var decimals = MoneyMath.NormalizeDecimals((await conn.ExecuteScalarAsync<int?>(
                     new CommandDefinition("SELECT decimals FROM currency WHERE UPPER(code) = @Code AND NOT is_deleted",
-                        new { Code = adv.Currency.ToUpperInvariant() }, tx, cancellationToken: ct))
+                        new { Code = adv.Currency.ToUpperInvariant() }, tx, cancellationToken: ct)))
                 .GetValueOrDefault(2));
 
             // The base currency comes from the company, with AED when the column is null. Its
             // decimals round the base-currency share of a partial refund.
             var baseCode = (await conn.ExecuteScalarAsync<string>(new CommandDefinition(
                 "SELECT base_currency FROM company WHERE id = @CompanyId", new { CompanyId = companyId }, tx, cancellationToken: ct)) ?? "AED").Trim().ToUpperInvariant();
-            var basedec = MoneyMath.NormalizeDecimals(await conn.ExecuteScalarAsync<int?>(
+            var basedec = MoneyMath.NormalizeDecimals((await conn.ExecuteScalarAsync<int?>(
                     new CommandDefinition("SELECT decimals FROM currency WHERE UPPER(code) = @Code AND NOT is_deleted",
-                        new { Code = baseCode }, tx, cancellationToken: ct))
+                        new { Code = baseCode }, tx, cancellationToken: ct)))
                 .GetValueOrDefault(2));
 
             // A rate of zero or below is treated as 1, so the divisions and multiplications below
@@ -526,9 +526,9 @@ internal static class AdvanceTaxDocs
 
         // The currency carries 0, 2 or 3 places now; this figure is money, so its scale follows the
         // invoice's own currency rather than being hard-wired to two.
-        var decimals = MoneyMath.NormalizeDecimals(await conn.ExecuteScalarAsync<int?>(
+        var decimals = MoneyMath.NormalizeDecimals((await conn.ExecuteScalarAsync<int?>(
                 new CommandDefinition("SELECT decimals FROM currency WHERE code = @Code AND NOT is_deleted",
-                    new { Code = d.Currency }, cancellationToken: ct))
+                    new { Code = d.Currency }, cancellationToken: ct)))
             .GetValueOrDefault(2));
         // A missing or unknown tax code gives rate 0, which drops the percentage from the VAT
         // label below.

@@ -351,7 +351,7 @@ internal static partial class DocsApi
             if (direction is null)
                 return (null, null, null, ApiErrors.Validation($"lines[{i}].direction must be IN or OUT."));
 
-            var (prepared, error) = await PrepareInventoryLineForDraftAsync(conn, tx, companyId, l, i, ct);
+            var (prepared, error) = await PrepareInventoryLineAsync(conn, tx, l, i, companyId, ct);
             if (error is not null) return (null, null, null, error);
             // A line account overrides the document-level AccountCode. It is validated for every
             // line even when both are absent, leaving that case to the validator.

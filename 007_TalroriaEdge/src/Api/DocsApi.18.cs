@@ -26,7 +26,7 @@ internal static partial class DocsApi
     /// omits it.
     /// </summary>
     private sealed record DocDiscounts(decimal Before, decimal After, JsonObject Extra,
-        bool WriteColumn, decimal? BeforePct, IResult? Error, bool InsurerOwned = false);
+        bool WriteColumn = false, decimal? BeforePct = null, IResult? Error = null, bool InsurerOwned = false);
     private sealed class StoredDiscountRow
     {
         /// <summary>

@@ -59,7 +59,7 @@ internal static partial class DocsApi
         var prepared = new List<PreparedInventoryLine>();
         for (var i = 0; i < req.Lines.Count; i++)
         {
-            var (line, prepError) = await PrepareInventoryLineForDraftAsync(conn, tx, companyId, req.Lines[i], i, ct);
+            var (line, prepError) = await PrepareInventoryLineAsync(conn, tx, req.Lines[i], i, companyId, ct);
             if (prepError is not null)
                 return (null, null, null, prepError);
             var itemCost = await DefaultInventoryCostAsync(conn, tx, companyId, line.Item.Id, line.Item.StandardCost, ct);

@@ -56,7 +56,7 @@ internal static partial class DocsApi
             if (direction is null)
                 return (null, null, null, ApiErrors.Validation($"lines[{i}].direction must be IN or OUT."));
 
-            var pl = await PrepareInventoryLineForDraftAsync(conn, tx, companyId, line, i, ct);
+            var pl = await PrepareInventoryLineAsync(conn, tx, line, i, companyId, ct);
             if (pl.Error is not null) return (null, null, null, pl.Error);
 
             // The line's account code wins, and the request-level account code is used only when

@@ -121,7 +121,7 @@ internal static partial class DocsApi
 
     /// <summary>Materialise an inventory line's item and UOM ratio: active STOCK items only,
     /// with the UOM resolved against the item's own units.</summary>
-    internal static async Task<(PreparedInventoryLine Line, IResult? Error)> PrepareInventoryLineAsync(
+    private static async Task<(PreparedInventoryLine Line, IResult? Error)> PrepareInventoryLineAsync(
         NpgsqlConnection conn, NpgsqlTransaction tx, DocSubmitLine req, int index, Guid companyId,
         CancellationToken ct)
     {

@@ -72,7 +72,7 @@ RETURNING id
     /// stored code is compared without upper(), so it matches only if it is stored exactly as the
     /// trimmed, uppercased input. A missing, inactive or deleted code yields null.
     /// </summary>
-    private static Task<Guid?> ResolveTaxCodeAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, string code, CancellationToken ct)
+    internal static Task<Guid?> ResolveTaxCodeAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, string code, CancellationToken ct)
         => conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
             "SELECT id FROM tax_code WHERE code = @Code AND is_active AND NOT is_deleted",
             new { Code = code.Trim().ToUpperInvariant() }, transaction: tx, cancellationToken: ct));

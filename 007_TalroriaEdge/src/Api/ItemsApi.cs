@@ -16,7 +16,6 @@ using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
 using Microsoft.AspNetCore.Http;
-using static Talroria.Edge.Api.ApiText;
 
 namespace Talroria.Edge.Api;
 
@@ -170,9 +169,9 @@ WHERE i.company_id = @CompanyId AND NOT i.is_deleted";
         // long_description either way.
         var withLd = withLongDescription == true;
         // The code is upper-cased here because the warehouse lookup compares it to upper(code).
-        var warehouseCode = ApiText.NullIfBlank(warehouse)?.ToUpperInvariant();
+        var warehouseCode = NullIfBlank(warehouse)?.ToUpperInvariant();
         // When both q and search are given, q wins; search is only a fallback.
-        var term = ApiText.NullIfBlank(q) ?? ApiText.NullIfBlank(search);
+        var term = NullIfBlank(q) ?? NullIfBlank(search);
         var words = WordQuery.Parse(term, "W");
         var useWords = !words.IsEmpty;
         // The term is passed only when it produced search words, so a blank or wordless term is
@@ -201,7 +200,7 @@ WHERE i.company_id = @CompanyId AND NOT i.is_deleted";
         // This is appended after the shared WHERE (or the matched join), so it narrows by active
         // status in both the search and the plain path.
         sql += "\n  AND " + MasterActive.Clause("i.is_active");
-        var groupKey = ApiText.NullIfBlank(group);
+        var groupKey = NullIfBlank(group);
         if (groupKey is not null)
         {
             // The group is found by case-insensitive code or name, and the recursion then pulls in
@@ -268,10 +267,10 @@ AND i.group_id IN (
         // no reservation figures.
         if (ent.Has(Feature.GarageReservations) && items.Any(it => it.OnHand is not null))
         {
-            // This passes warehouseId null even when a warehouse filter was given, so garage
-            // reservations are not narrowed to that warehouse.
+            // Garage reservations are loaded for every open job and are not narrowed to a
+            // warehouse filter that was given.
             var reserved = await Talroria.Edge.Domain.Garage.GarageStockReservation.LoadAsync(
-                conn, null, companyId, warehouseId: null, ct);
+                conn, null, companyId, excludeJobId: null, ct);
             var byItem = Talroria.Edge.Domain.Garage.GarageStockReservation.ByItem(reserved);
             // Only stocked items (OnHand set) get a reservation figure.
             foreach (var it in items.Where(it => it.OnHand is not null))

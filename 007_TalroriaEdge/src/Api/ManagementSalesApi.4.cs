@@ -58,9 +58,9 @@ internal static partial class ManagementSalesApi
         // The tiles, in the order the screen shows them.
         var h = f is null ? null : new HealthInputs(
             Sales: f.Sales, PriorSales: f.PSales, GrossProfit: f.Gp, PriorGrossProfit: f.PGp,
-            Cash: cash?.Now, MonthlyCosts: monthlyCosts, ReceivablesDue: recv?.Total,
+            Cash: cash?.Now, MonthlyOutgoings: monthlyCosts, ReceivablesTotal: recv?.Total,
             ReceivablesOverdue: recv?.Overdue,
-            LowStockLines: (int?)counts?.Items, LowStockItems: (int?)counts?.Problems);
+            StockItems: (int?)counts?.Items, StockProblems: (int?)counts?.Problems);
         // The score is worked out only when sales succeeded, since h is built in exactly that
         // case.
         var score = f is null ? null : BusinessHealth.Score(h!);
@@ -100,16 +100,16 @@ internal static partial class ManagementSalesApi
         // sentence replaces it.
         var key = h is not null
             ? OverviewText.Assessment(new OverviewFacts(
-                Curr: curr, Dec: decimals,
+                Currency: curr, Decimals: decimals,
                 Sales: h.Sales, PriorSales: h.PriorSales, GrossProfit: h.GrossProfit, PriorGrossProfit: h.PriorGrossProfit,
-                OperatingCosts: lpair?.Opex, PriorOperatingCosts: lpair?.POpex,
-                Profit: lpair?.Net, Cash: cash?.Now,
-                MonthlyCosts: monthlyCosts, ReceivablesDue: recv?.Total, ReceivablesOverdue: recv?.Overdue,
-                PayablesDue: pay?.Total, PayablesOverdue: pay?.Overdue,
-                LowStockLines: (int?)counts?.Items, LowStockItems: (int?)counts?.Problems,
+                Expenses: lpair?.Opex, PriorExpenses: lpair?.POpex,
+                NetProfit: lpair?.Net, Cash: cash?.Now,
+                MonthlyOutgoings: monthlyCosts, Receivables: recv?.Total, ReceivablesOverdue: recv?.Overdue,
+                Payables: pay?.Total, PayablesOverdue: pay?.Overdue,
+                StockItems: (int?)counts?.Items, StockProblems: (int?)counts?.Problems,
                 Branches: (branches ?? new()).Select(b =>
                     new BranchFact(b.Name, b.Sales, b.Prior, b.GrossProfit)).ToList(),
-                OpenCount: directors?.OpenCount, AtStake: directors?.AtStake,
+                OpenExceptions: directors?.OpenCount, ExceptionsAtStake: directors?.AtStake,
                 Health: score)).ToList()
             : new List<string> { "Sales figures could not be calculated, so nothing can be said about this period." };
 

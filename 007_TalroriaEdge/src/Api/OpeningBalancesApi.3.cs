@@ -106,7 +106,7 @@ internal static partial class OpeningBalancesApi
     /// claim younger than two minutes is OPENING_IN_PROGRESS. Any other claim (stale,
     /// failed, or its document cancelled) is taken over with this request's hash.
     /// </summary>
-    private static async Task<(IResult Done, bool Claimed)> ClaimAsync(
+    private static async Task<(IResult Error, bool Claimed)> ClaimAsync(
         NpgsqlDataSource db, Guid companyId, Guid userId,
         string endpoint, string key, CancellationToken ct, string hash = "")
     {
@@ -175,7 +175,7 @@ internal static partial class OpeningBalancesApi
         await tx.CommitAsync(ct);
         // Callers must test Claimed before using Done, because Done is null whenever Claimed is
         // true.
-        return (null!, true); // null Done with Claimed means "proceed"
+        return (null!, true); // null Error with Claimed means "proceed"
     }
 
     /// <summary>

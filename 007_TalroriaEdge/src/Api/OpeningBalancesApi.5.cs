@@ -296,7 +296,7 @@ internal static partial class OpeningBalancesApi
                          req.Merge != true && !plannedByKey.ContainsKey(e.Item1 + "#" + e.Item2.Key)))
             {
                 var current = await DocAmountAsync(conn, henVerb.Item2.DocId!.Value,
-                    henVerb.Item1 == BillEndpoint ? OpeningDocKind.Bill : OpeningDocKind.Financial, ct);
+                    henVerb.Item1 == BillEndpoint ? OpeningDocKind.Bill : OpeningDocKind.Accounts, ct);
                 // The Kind column holds "Bill" or "Accounts" for removed documents, since no
                 // planned document exists to supply doc.Kind.
                 var section = henVerb.Item1 == BillEndpoint ? "Bill" : "Accounts";

@@ -177,8 +177,8 @@ internal static class PartyStatementApi
                 Date: r.Date, DocType: r.DocType, DocNo: r.DocNo, RefLpo: r.RefLpo, LpoDate: r.LpoDate, Narration: r.Narration,
                 Debit: debit, Credit: credit, Balance: running, AgeDays: r.AgeDays,
                 ManualRef: r.ManualRef, JobNo: Garage.GarageDocRefs.Of(lineRefs, r.GlId).JobNo, Plate: Garage.GarageDocRefs.Of(lineRefs, r.GlId).Plate, Vin: Garage.GarageDocRefs.Of(lineRefs, r.GlId).Vin,
-                Posting: it.Posting, Seq: it.Seq, No: it.No,
-                WasA: it.Collapsed ? (decimal?)it.WasA : null));
+                Posting: it.Posting, PostingSeq: it.Seq, PostingNo: it.No,
+                Was: it.Collapsed ? (decimal?)it.WasA : null));
         }
 
         // The closing is the running balance of the last shaped line; with no lines in the window
@@ -294,15 +294,15 @@ internal static class PartyStatementApi
         // reports 0 instead of dividing.
         var utilisation = p.CreditLimit > 0 ? MyMoney.Round2(closing / p.CreditLimit * 100m) : 0m;
 
-        // Kind and ControlName are chosen only from the ap flag. The line and monthly collections
+        // Kind and ControlLabel are chosen only from the ap flag. The line and monthly collections
         // are materialised into arrays here.
         return new PartyStatementResult(
-            Code: p.Code, Name: p.Name,
+            PartyCode: p.Code, PartyName: p.Name,
             Kind: ap ? "AP" : "AR",
-            ControlName: ap ? "Trade Payables" : "Trade Receivables",
-            Opening: opening, Closing: closing, Overdue: overdue, CreditLimit: p.CreditLimit, CreditUtilisationPct: utilisation,
-            AvgPaymentDays: pay.AvgDays, OnTimePct: pay.OnTimePct, ChequesBounced: bounced, GPYTD: gpYtd,
-            Lines: lines.ToArray(), Monthly: monthly2,
+            ControlLabel: ap ? "Trade Payables" : "Trade Receivables",
+            Opening: opening, Closing: closing, Overdue: overdue, CreditLimit: p.CreditLimit, CreditUsagePct: utilisation,
+            AvgDaysToPay: pay.AvgDays, OnTimePct: pay.OnTimePct, ChequesBounced: bounced, GpYtd: gpYtd,
+            Lines: lines.ToArray(), Activity: monthly2,
             Billwise: billwise.Select(b => new PartyBillwiseLine(
                 Invoice: b.Invoice, Date: b.Date, Invoiced: b.Invoiced, Settled: b.Settled, Outstanding: b.Outstanding, DaysOverdue: b.DaysOverdue,
                 Lpo: b.Lpo, LpoDate: b.LpoDate, ManualRef: b.ManualRef, JobNo: Garage.GarageDocRefs.Of(billRefs, b.DocId).JobNo, Plate: Garage.GarageDocRefs.Of(billRefs, b.DocId).Plate, Vin: Garage.GarageDocRefs.Of(billRefs, b.DocId).Vin)).ToArray(),

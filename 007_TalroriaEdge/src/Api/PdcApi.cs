@@ -183,12 +183,12 @@ public static class PdcApi
 
         // The summary covers only the filtered rows. Total and Overdue sum open (REGISTERED or
         // DEPOSITED) cheques, Cleared and Bounced sum their own statuses, and Count is every row.
-        // Example: open cheques of 500 due yesterday and 300 due next week give Total 800 and
-        // Overdue 500.
+        // Example: open cheques of 500 due yesterday and 300 due next week give Registered 800 and
+        // Due 500.
         var open = rows.Where(r => r.Status is "REGISTERED" or "DEPOSITED").ToList();
         var summary = new PdcSummaryDto(
-            Total: open.Sum(r => r.Amount),
-            Overdue: open.Where(r => r.ChequeDate.Date <= today).Sum(r => r.Amount),
+            Registered: open.Sum(r => r.Amount),
+            Due: open.Where(r => r.ChequeDate.Date <= today).Sum(r => r.Amount),
             Cleared: rows.Where(r => r.Status == "CLEARED").Sum(r => r.Amount),
             Bounced: rows.Where(r => r.Status == "BOUNCED").Sum(r => r.Amount),
             Count: rows.Count);

@@ -152,7 +152,7 @@ LIMIT 1
         {
             ["posAction"] = "CANCEL",
             ["cancelReasonCode"] = reasonCode,
-            ["managerApprovedBy"] = manager.InternalUserId!.Value.ToString(),
+            ["managerApprovedBy"] = manager.ManagerUserId!.Value.ToString(),
             ["cancelledBy"] = userId.ToString(),
             ["cancelledFromShiftId"] = shiftIdText,
         };
@@ -179,7 +179,7 @@ WHERE id = @Id AND company_id = @CompanyId
             Id = doc.Id,
             CompanyId = companyId,
             Extra = extraJson,
-            ManagerId = manager.InternalUserId!.Value,
+            ManagerId = manager.ManagerUserId!.Value,
             UserId = userId,
             ReasonText = req.ReasonText?.Trim() ?? reasonCode,
         }, cancellationToken: ct));

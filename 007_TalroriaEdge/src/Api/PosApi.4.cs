@@ -32,7 +32,7 @@ public static partial class PosApi
     /// </summary>
     internal static async Task<(int SalesCount, decimal Gross, decimal Net, decimal Vat,
         List<PosZModeTotalDto> ByMode, string? FirstDocNo, string? LastDocNo,
-        (decimal CashSales, int RefundsCount, decimal Refunds, decimal ExpectedCash) Refunds)>
+        decimal CashSales, int RefundsCount, decimal Refunds, decimal ExpectedCash)>
         AggregateShiftAsync(NpgsqlConnection conn, Guid companyId, PosMoney money, Guid shiftId, CancellationToken ct)
     {
         var agg = await conn.QuerySingleAsync<ZAggRow>(new CommandDefinition("""
@@ -119,7 +119,7 @@ public static partial class PosApi
         var returns = money.Round(refunds.Returns);
 
         return (agg.SalesCount, money.Round(agg.Gross), money.Round(agg.Net), money.Round(agg.Vat),
-            byMode, first, last, (cash, refunds.ReturnsCount, returns, cashRefunds));
+            byMode, first, last, cash, refunds.ReturnsCount, returns, cashRefunds);
     }
 
     /// <summary>

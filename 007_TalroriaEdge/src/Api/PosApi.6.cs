@@ -231,12 +231,12 @@ WHERE i.company_id = @CompanyId AND i.code = ANY(@Codes) AND NOT i.is_deleted
         if (tenderTotal != grand)
             return ApiErrors.Validation($"refund payments total {tenderTotal} must equal the return grand total {grand}.");
 
-        // The null-forgiving ManagerId relies on approval having succeeded, because an approval
+        // The null-forgiving ManagerUserId relies on approval having succeeded, because an approval
         // error already returned above.
         var extraFields = new Dictionary<string, string>
         {
             ["shiftId"] = shiftText, ["posAction"] = "RETURN", ["reasonCode"] = reason,
-            ["returnAction"] = returnAction, ["managerApprovedBy"] = approval.ManagerId!.Value.ToString()
+            ["returnAction"] = returnAction, ["managerApprovedBy"] = approval.ManagerUserId!.Value.ToString()
         };
         // The stored reference is what the replay query at the top matches on through
         // extra->>'clientRef'.
@@ -260,8 +260,8 @@ WHERE i.company_id = @CompanyId AND i.code = ANY(@Codes) AND NOT i.is_deleted
                 if (reservation.Error is not null) return reservation.Error;
                 // Committing before returning keeps whatever the reservation wrote in this
                 // transaction.
-                if (reservation.Sale is not null) { await tx.CommitAsync(ct); return Results.Ok(reservation.Sale); }
-                replayDocId = reservation.DocumentId;
+                if (reservation.Existing is not null) { await tx.CommitAsync(ct); return Results.Ok(reservation.Existing); }
+                replayDocId = reservation.DocId;
             }
 
             // A reused draft skips the balance check and all inserts and goes straight to posting.
@@ -301,7 +301,7 @@ RETURNING id
                         Currency = money.Currency, RefDocId = originalSaleId, Subtotal = subtotal,
                         Taxable = subtotal, VatTotal = vatTotal, GrandTotal = grand,
                         Notes = req.ReasonText ?? reason, Extra = extraJson, UserId = userId,
-                        ManagerId = approval.ManagerId.Value
+                        ManagerId = approval.ManagerUserId.Value
                     }, transaction: tx, cancellationToken: ct));
 
                 // Each line stores its VAT-inclusive total, the item's VAT code and the shared

@@ -242,8 +242,8 @@ public static partial class PosApi
                 money.Decimals,
             },
             cancellationToken: ct))).AsList();
-        // The summary is computed after this masking, so it sums the values as returned. A null
-        // ExpectedCash counts as zero there.
+        // The summary is computed after this masking, so it sums the values as returned (a masked
+        // open shift's ExpectedCash is zero).
         rows = PosCashApi.MaskOpenExpected(rows, await PosCashApi.HideExpectedAsync(conn, companyId, scope, ct));
 
         // Counts and totals cover only the rows on this page, which is capped by the limit, not
@@ -254,7 +254,7 @@ public static partial class PosApi
             money.Round(rows.Sum(r => r.Gross)),
             money.Round(rows.Sum(r => r.Net)),
             money.Round(rows.Sum(r => r.Vat)),
-            money.Round(rows.Sum(r => r.ExpectedCash ?? 0m)),
+            money.Round(rows.Sum(r => r.ExpectedCash)),
             money.Round(rows.Sum(r => r.CountedCash ?? 0m)),
             money.Round(rows.Sum(r => r.OverShort ?? 0m)));
 

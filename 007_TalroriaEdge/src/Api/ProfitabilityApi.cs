@@ -134,7 +134,7 @@ internal static class ProfitabilityApi
                     GrossProfit: MoneyMath.Round2(a.GrossProfit),
                     GpPct: gpPct,
                     GpPerUnit: a.Qty != 0 ? MoneyMath.Round2(a.GrossProfit / a.Qty) : 0m,
-                    ProfitContributionPct: totalGp != 0
+                    ContributionPct: totalGp != 0
                         ? MoneyMath.Round2(a.GrossProfit / totalGp * 100m) : 0m,
                     Classification: cls);
             })
@@ -197,17 +197,17 @@ internal static class ProfitabilityApi
 
         // KPI counts use all shaped rows, so they do not change with the show filter or Top N.
         var stars = shaped.Where(r => r.Classification == "Star").ToList();
-        // Below-cost rows count as drains in the KPI, so DrainGpLoss includes their negative GP.
+        // Below-cost rows count as drains in the KPI, so DrainGp includes their negative GP.
         var drains = shaped.Where(r => r.Classification is "Drain" or "BelowCost").ToList();
         var kpis = new ProfitKpis(
-            InScope: shaped.Count,
-            Stocked: stocked,
-            Stars: stars.Count,
+            ItemsSold: shaped.Count,
+            ItemsStocked: stocked,
+            StarCount: stars.Count,
             StarGpSharePct: totalGp != 0
                 ? MoneyMath.Round2(stars.Sum(r => r.GrossProfit) / totalGp * 100m) : 0m,
-            Drains: drains.Count,
-            DrainGpLoss: MoneyMath.Round2(drains.Sum(r => r.GrossProfit)),
-            NeverSold: never.Count,
+            DrainCount: drains.Count,
+            DrainGp: MoneyMath.Round2(drains.Sum(r => r.GrossProfit)),
+            NeverSoldCount: never.Count,
             NeverSoldCapital: MoneyMath.Round2(never.Capital));
 
         var tq = filtered.Sum(r => r.Qty);
@@ -223,13 +223,13 @@ internal static class ProfitabilityApi
         sw.Stop();
         return Results.Ok(new ProfitabilityResult(
             Title: byItem ? "Item Profitability" : $"Profitability — by {groupBy}",
-            FormName: byItem ? "Reports ▸ Profit ▸ Item-wise" : "Reports ▸ Profit",
+            Crumb: byItem ? "Reports ▸ Profit ▸ Item-wise" : "Reports ▸ Profit",
             GroupBy: groupBy,
             Kpis: kpis,
             Rows: [.. filtered],
             Totals: totals,
             RowCount: filtered.Count,
-            ElapsedMs: sw.ElapsedMilliseconds,
+            Ms: sw.ElapsedMilliseconds,
             Note: $"cost frozen at posting (cost_at_post) · Star > {req.StarPct}% · Drain < {req.DrainPct}%"));
     }
 

@@ -315,13 +315,13 @@ internal static class QuotationRevisions
         // filters, so id is always among the rows.
         var current = entries.First(e => e.Id == id);
         return Results.Ok(new QuoteRevisionsDto(head.RootId, chainRef, entries,
-            LatestRevisionId: latest?.Id,
-            Superseded: current.Superseded,
-            SupersededBy: current.SupersededById is { } sid
+            LatestId: latest?.Id,
+            ThisSuperseded: current.Superseded,
+            SupersededByDocNo: current.SupersededById is { } sid
                 ? rows.First(r => r.Id == sid).DocNo : null,
-            SupersededByNo: current.SupersededById is { } sid2
+            SupersededByLabel: current.SupersededById is { } sid2
                 ? DisplayNo(chainRef, rows.First(r => r.Id == sid2).RevisionNo) : null,
-            UnsubmittedRevisionId: unsubmittedRevision?.Id));
+            OpenDraftId: unsubmittedRevision?.Id));
     }
 
     // ── POST docs/{id}/revise ───────────────────────────────────────────────
@@ -375,7 +375,7 @@ internal static class QuotationRevisions
         // A reused draft returns revision 0 and an empty number, because the caller only needs the
         // id to open it.
         if (existing is { } existingId)
-            return Results.Ok(new QuoteReviseResult(existingId, 0, "", Reused: true));
+            return Results.Ok(new QuoteReviseResult(existingId, 0, "", Existing: true));
 
         // The first revision of an original takes the original's number, without any "/A" suffix,
         // as the chain reference. Later revisions inherit quoteRef from their source.
@@ -459,7 +459,7 @@ internal static class QuotationRevisions
 
         await tx.CommitAsync(ct);
         return Results.Created($"/api/v1/docs/{newId}",
-            new QuoteReviseResult(newId, revisionNo, DisplayNo(quoteRef, revisionNo), Reused: false));
+            new QuoteReviseResult(newId, revisionNo, DisplayNo(quoteRef, revisionNo), Existing: false));
     }
 
     /// <summary>The number without its revision suffix: "SQ-2/000003/A7" → "SQ-2/000003".</summary>

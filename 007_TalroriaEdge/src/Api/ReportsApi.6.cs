@@ -53,7 +53,7 @@ internal static partial class ReportsApi
         // The branch filter affects which entries are summed; the chart-of-accounts walk itself
         // covers every branch.
         var eff = await EffectiveBranchCodesAsync(conn, companyId, scope, branch, ct);
-        if (eff.error is not null) return eff.error;
+        if (eff.Error is not null) return eff.Error;
 
         // Opening balances are aggregated at each posting leaf first, then each posting
         // account is credited into every ancestor by a recursive walk. A signed net per
@@ -128,7 +128,7 @@ ORDER BY w.path
         // The signed net is then split into two columns: an opening_net of 150 gives openingDr 150
         // and openingCr 0, while −150 gives openingCr 150. Closing is opening_net + debit −
         // credit, split the same way. Accounts that are zero in all three values are omitted.
-        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { CompanyId = companyId, From = Iso(fromDate), To = Iso(toDate), Root = rootFilter, BranchCodes = eff.codes }, cancellationToken: ct));
+        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { CompanyId = companyId, From = Iso(fromDate), To = Iso(toDate), Root = rootFilter, BranchCodes = eff.Codes }, cancellationToken: ct));
         return Results.Ok(new { rows = ReportRows(rows) });
     }
 
@@ -168,7 +168,7 @@ ORDER BY w.path
         // The branch is resolved only after the grouping is known to be valid, so an invalid by
         // value never opens a database round-trip for branches.
         var eff = await EffectiveBranchCodesAsync(conn, companyId, scope, branch, ct);
-        if (eff.error is not null) return eff.error;
+        if (eff.Error is not null) return eff.Error;
 
         // Income accounts are measured credit minus debit and expense accounts debit minus credit.
         // For example, income credits of 500 with debits of 20 give 480, expense debits of 300
@@ -200,7 +200,7 @@ ORDER BY (c.code IS NULL), c.code
 """;
         // From and To are inclusive at both ends because the query uses BETWEEN on the document
         // date.
-        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { CompanyId = companyId, From = Iso(fromDate), To = Iso(toDate), BranchCodes = eff.codes }, cancellationToken: ct));
+        var rows = await conn.QueryAsync(new CommandDefinition(sql, new { CompanyId = companyId, From = Iso(fromDate), To = Iso(toDate), BranchCodes = eff.Codes }, cancellationToken: ct));
         // The response uses the same rows envelope as the other reports, with one row per centre.
         return Results.Ok(new { rows = ReportRows(rows) });
     }

@@ -241,10 +241,10 @@ internal static partial class ReportsApi
                    OR d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
             """, new { CompanyId = companyId, AsOf = Iso(asOfDate), BranchCodes = branchScope.Codes }, cancellationToken: ct));
 
-        // The same row list is passed to BsRows once per root to build each section.
-        var assets = BsRows("ASSET", rows);
-        var liabilities = BsRows("LIABILITY", rows);
-        var equity = BsRows("EQUITY", rows);
+        // The same row list is passed to RowsForRoot once per root to build each section.
+        var assets = RowsForRoot("ASSET", rows);
+        var liabilities = RowsForRoot("LIABILITY", rows);
+        var equity = RowsForRoot("EQUITY", rows);
 
         var totalAssets = assets.Sum(r => r.Balance);
         // The current result is added on the liabilities-and-equity side. For example, assets

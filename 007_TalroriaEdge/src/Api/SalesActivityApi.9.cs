@@ -37,7 +37,7 @@ public static partial class SalesActivityApi
         // An approver passes on any status. Anyone else must be able to act for the plan's
         // salesman, and the plan must be SUBMITTED, so an approved or rejected plan can only be
         // reopened by an approver.
-        if (!approver && !(vis.CanActFor(plan!.Value.Sm) && plan.Value.Status == "SUBMITTED"))
+        if (!approver && !(vis.CanActFor(plan!.Value.SalesmanId) && plan.Value.Status == "SUBMITTED"))
             return ApiErrors.Forbidden("Only a manager can reopen an approved plan.");
 
         // Reopening a DRAFT returns the same answer as a real reopen without writing, so repeating

@@ -61,7 +61,7 @@ public static partial class TemplatesApi
         // clause they can extend; their values stay bound parameters. Rows are ordered by kind,
         // then document type with type-less rows last, then the default first within each group,
         // then by name.
-        var sql = SelectRow(withLayout: true)
+        var sql = SelectRow(hideShadowed: true)
             + (kindFilter is null ? "" : "\n  AND t.kind = @Kind")
             + (docTypeFilter is null ? "" : "\n  AND t.doc_type = @DocType")
             + "\nORDER BY t.kind, t.doc_type NULLS LAST, IsDefault DESC, t.name";
@@ -100,7 +100,7 @@ public static partial class TemplatesApi
         // A null result covers both an unknown id and a row the row query does not return for this
         // company, and both map to the same Gone result.
         var row = await conn.QuerySingleOrDefaultAsync<Row>(new CommandDefinition(
-            SelectRow(withLayout: false) + "\n  AND t.id = @Id",
+            SelectRow(hideShadowed: false) + "\n  AND t.id = @Id",
             new { CompanyId = companyId, Id = id }, cancellationToken: ct));
         if (row is null) return Gone(id);
 
@@ -183,7 +183,7 @@ public static partial class TemplatesApi
         // QuerySingleAsync throws rather than returning null, so a committed row the row query
         // cannot see surfaces as an exception, not as an empty 201.
         var saved = await conn.QuerySingleAsync<Row>(new CommandDefinition(
-            SelectRow(withLayout: false) + "\n  AND t.id = @Id",
+            SelectRow(hideShadowed: false) + "\n  AND t.id = @Id",
             new { CompanyId = companyId, Id = newId }, cancellationToken: ct));
         // The Location header points at the single-template endpoint for the new id.
         return Results.Created($"/api/v1/templates/{newId}", ToDto(saved));
@@ -328,7 +328,7 @@ public static partial class TemplatesApi
         // savedId is either this row, an existing copy, or the newly inserted copy, so the
         // response can carry a different id from the one in the route.
         var saved = await conn.QuerySingleAsync<Row>(new CommandDefinition(
-            SelectRow(withLayout: false) + "\n  AND t.id = @Id",
+            SelectRow(hideShadowed: false) + "\n  AND t.id = @Id",
             new { CompanyId = companyId, Id = savedId }, cancellationToken: ct));
         return Results.Ok(ToDto(saved));
     }

@@ -255,6 +255,9 @@ namespace Talroria.Edge.Api
             }
         }
 
+        /// <summary>PostgreSQL text cannot hold NUL characters; an imported name loses them.</summary>
+        private static string PgSafe(string value) => value.Replace("\0", "");
+
         /// <summary>A free template name for (kind, docType). Live company templates and global templates
         /// reserve a name; a taken name gets the suffix, then a numbered suffix.</summary>
         private static async Task<string> FreeNameAsync(NpgsqlConnection conn, Guid companyId, string kind, string docType, string wanted, CancellationToken ct, string suffix = "imported")
