@@ -122,4 +122,8 @@ public record DocSubmitRequest(
     string? SupplierName = null,
     // Migration replay (006): prices given without tax, and a document dated in a closed past.
     bool? TaxInclusive = null,
-    bool? BackDated = null);
+    bool? BackDated = null,
+    // An opening bill (journal with source OPENING): the invoice it carries forward and its date,
+    // kept in extra as billRef / billDate for the open-item and opening-bill lists.
+    string? BillRef = null,
+    string? BillDate = null);

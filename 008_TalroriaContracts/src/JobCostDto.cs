@@ -26,7 +26,13 @@ public record JobCostDto(
     bool AmountsHidden,
     string AsAt,
     string MarginBasis = "CLOCK",
-    int LabourLinesWithoutCost = 0)
+    int LabourLinesWithoutCost = 0,
+    // The manual-cost memo: the manual costs keyed on service lines, the computed cost of the same
+    // categories, computed less manual, and how many lines carry a manual cost (null/0 when none or hidden).
+    decimal? ManualCostTotal = null,
+    decimal? ComputedCostTotal = null,
+    decimal? ManualCostDifference = null,
+    int ManualCostLines = 0)
 {
     /// <summary>
     /// True when the labour figure is an estimate.

@@ -35,6 +35,11 @@ internal static partial class AccountingTransactionsApi
             return ApiErrors.Validation("voucherType must be EXPENSE_INPUT, INCOME_OUTPUT, RCM or VAT_ADJUSTMENT.");
         if (req.Lines is null || req.Lines.Count == 0)
             return ApiErrors.Validation("at least one line is required.");
+        // Lines without a direction take the voucher type's side; input VAT is claimed by an expense/RCM
+        // voucher or by any taxed INPUT line.
+        string DefaultVatDirection() => vtype == "INCOME_OUTPUT" ? "OUTPUT" : "INPUT";
+        bool ClaimsInputVat() => vtype is "EXPENSE_INPUT" or "RCM"
+            || req.Lines.Any(l => !string.IsNullOrWhiteSpace(l.TaxCode) && (NormalizeVatDir(l.VatDirection) ?? DefaultVatDirection()) == "INPUT");
 
         var (docDate, dateErr) = ParseOptionalDate(req.Date, "date");
         if (dateErr is not null) return dateErr;
@@ -62,6 +67,22 @@ internal static partial class AccountingTransactionsApi
             // stored.
             var dec = await DocsApi.BaseDocDecimalsAsync(conn, tx, companyId, ct);
             var lines = new List<Dictionary<string, object?>>();
+            // A party code that does not resolve gives a null party (not an error).
+            async Task<(Guid? Id, string? Trn)> ResolvePartyAsync(string? code)
+            {
+                if (string.IsNullOrWhiteSpace(code)) return (null, null);
+                var p = await conn.QuerySingleOrDefaultAsync<TjvPartyRow>(new CommandDefinition(
+                    "SELECT id AS Id, trn AS Trn FROM party WHERE company_id = @CompanyId AND code = @Code AND NOT is_deleted",
+                    new { CompanyId = companyId, Code = code.Trim() }, tx, cancellationToken: ct));
+                return (p?.Id, p?.Trn);
+            }
+            async Task<(TjvTaxRow Tax, IResult? Error)> ResolveTaxCodeAsync(string code)
+            {
+                var t = await conn.QuerySingleOrDefaultAsync<TjvTaxRow>(new CommandDefinition(
+                    "SELECT id AS Id, rate AS Rate, vat_box_sale AS BoxSale, vat_box_purchase AS BoxPurchase FROM tax_code WHERE code = @Code AND is_active AND NOT is_deleted",
+                    new { Code = code.Trim().ToUpperInvariant() }, tx, cancellationToken: ct));
+                return t is null ? (null!, ApiErrors.Validation($"tax code '{code}' is not active.")) : (t, null);
+            }
             var (headerPartyId, _) = await ResolvePartyAsync(req.PartyCode);
 
             // For a reverse-charge voucher, only the first request line is read. It expands into
@@ -296,6 +317,14 @@ internal static partial class AccountingTransactionsApi
     /// </summary>
     public static Task<IResult> SettleAdjustmentAsync(AdjustmentJvRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, IPostingEngine posting, CancellationToken ct)
         => SettleAdjustmentTaggedAsync(req, ent, db, scope, posting, ct, null, null);
+
+    /// <summary>
+    /// Settles an adjustment voucher tagged for a garage job / stage (GarageStageInvoiceApi passes the
+    /// journal's job, then the stage); both null for a plain settlement.
+    /// </summary>
+    internal static Task<IResult> SettleAdjustmentTaggedAsync(AdjustmentJvRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
+        IPostingEngine posting, CancellationToken ct, Guid? garageJobId, Guid? garageStageId)
+        => CreateAdjustmentJvAsync(req, ent, scope, db, posting, ct, garageStageId, garageJobId);
 
     /// <summary>
     /// Notes that are null or whitespace come back unchanged. Otherwise the trimmed body is checked

@@ -401,9 +401,6 @@ ORDER BY d.doc_date, d.posted_at, d.doc_no",
             new { CompanyId = companyId, PartyId = party.Id, AccountId = accountId, ExcludeDocId = excludeDocId,
                   Currency = wantedCurrency, DefaultDecimals = 2 }, cancellationToken: ct))).AsList();
 
-        // Garage references are fetched in one call for every row before filtering; rows without
-        // one get a null reference.
-        var garage = await GarageDocRefs.ForDocsAsync(conn, companyId, rows.Select(r => r.DocId), ct);
         // The side comparison ignores case. Any value other than CREDITS, including null, selects
         // documents with a positive outstanding.
         var asRequested = string.Equals(side, "CREDITS", StringComparison.OrdinalIgnoreCase);
@@ -413,10 +410,8 @@ ORDER BY d.doc_date, d.posted_at, d.doc_no",
         var dtos = rows
             .Where(r => asRequested ? r.Outstanding < -0.005m : r.Outstanding > 0.005m)
             .Select(r => asRequested
-                ? new OpenItemDto(r.DocId, r.DocNo, r.DocType, r.Date, r.Currency, Math.Abs(r.Outstanding), r.FxRate, Math.Abs(r.Face),
-                                  r.BillDate, r.BillRef, null, garage.TryGetValue(r.DocId, out var grv) ? grv.Ref : null)
-                : new OpenItemDto(r.DocId, r.DocNo, r.DocType, r.Date, r.Currency, r.Outstanding, r.FxRate, r.Face,
-                                  r.BillDate, r.BillRef, null, garage.TryGetValue(r.DocId, out var grv2) ? grv2.Ref : null))
+                ? new OpenItemDto(r.DocId, r.DocNo, r.DocType, r.Date, r.Currency, Math.Abs(r.Face), Math.Abs(r.Outstanding), r.FxRate)
+                : new OpenItemDto(r.DocId, r.DocNo, r.DocType, r.Date, r.Currency, r.Face, r.Outstanding, r.FxRate))
             .ToList();
         return Results.Ok(dtos);
     }

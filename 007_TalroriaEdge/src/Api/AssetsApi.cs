@@ -17,7 +17,7 @@ namespace Talroria.Edge.Api;
 /// A draft asset stays editable. <see cref="OpeningPostAsync"/> posts one AOB voucher per asset branch,
 /// and a disposal is posted as an ASD document through <see cref="DisposeAsync"/>.
 /// </summary>
-internal static class AssetsApi
+internal static partial class AssetsApi
 {
     /// <summary>
     /// Web defaults write camelCase names into the document's extra JSON.

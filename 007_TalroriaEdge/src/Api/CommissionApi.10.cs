@@ -69,7 +69,7 @@ public static partial class CommissionApi
             @"INSERT INTO commission_advance (company_id, employee_id, advance_date, amount, pay_account_code, status, reference, notes, updated_by)
 VALUES (@C, @E, @Date::date, @Amount, @Acc, 'PENDING', @Ref, @Notes, @U) RETURNING id",
             new { C = companyId, E = req.EmployeeId, Date = today.ToDateTime(TimeOnly.MinValue), req.Amount,
-                Acc = bank.Value.AccountCode, Ref = Blank(req.Reference), Notes = Blank(req.Notes), U = userId },
+                Acc = bank.Value.GlCode, Ref = Blank(req.Reference), Notes = Blank(req.Notes), U = userId },
             cancellationToken: ct));
 
         try
@@ -82,7 +82,7 @@ VALUES (@C, @E, @Date::date, @Amount, @Acc, 'PENDING', @Ref, @Notes, @U) RETURNI
                 {
                     new SystemJournal.Line(settings.AdvanceAccount, req.Amount, 0m,
                         $"Commission advance {emp.Value.Code}"),
-                    new SystemJournal.Line(bank.Value.AccountCode, 0m, req.Amount,
+                    new SystemJournal.Line(bank.Value.GlCode, 0m, req.Amount,
                         $"Commission advance {emp.Value.Code}")
                 },
                 "COMMISSION_ADVANCE", new Dictionary<string, object>
@@ -91,7 +91,7 @@ VALUES (@C, @E, @Date::date, @Amount, @Acc, 'PENDING', @Ref, @Notes, @U) RETURNI
                     ["employeeCode"] = emp.Value.Code
                 },
                 $"Commission advance {emp.Value.Code}", ct,
-                key: ("advanceId", id.ToString()));
+                dedupe: ("advanceId", id.ToString()));
 
             // The status guard moves only a PENDING row to OPEN, so a row already changed
             // elsewhere keeps its status.
@@ -99,7 +99,7 @@ VALUES (@C, @E, @Date::date, @Amount, @Acc, 'PENDING', @Ref, @Notes, @U) RETURNI
                 "UPDATE commission_advance SET status = 'OPEN', doc_id = @Doc, updated_by = @U WHERE id = @Id AND status = 'PENDING'",
                 new { Id = id, Doc = doc.DocId, U = userId }, cancellationToken: ct));
             await audit.WriteAsync("commission.advance.paid", "commission_advance", id,
-                new { employeeCode = emp.Value.Code, amount = req.Amount, account = bank.Value.AccountCode, doc = doc.DocNo }, ct);
+                new { employeeCode = emp.Value.Code, amount = req.Amount, account = bank.Value.GlCode, doc = doc.DocNo }, ct);
             // On success the caller gets the employee's full advance list instead of only the new
             // row.
             return await ListAdvancesAsync(req.EmployeeId, null, ent, db, scope, ct);

@@ -50,7 +50,7 @@ public static partial class CommissionApi
             {
                 var acc = await SystemJournal.PostingAccountAsync(conn, companyId, code, ct);
                 if (acc is null) errors.Add($"Account {code} ({label}) is not an active posting account. Use \"Create standard accounts\" or pick another.");
-                else if (acc.Value.root != root) errors.Add($"Account {code} ({label}) must be an {root.ToLowerInvariant()} account.");
+                else if (acc.Value.Root != root) errors.Add($"Account {code} ({label}) must be an {root.ToLowerInvariant()} account.");
             }
             // Every referenced master must exist.
             await AssertMasters(conn, companyId, "employee", parsed.Schemes.SelectMany(s => s.EmployeeCodes).Concat(parsed.Teams.SelectMany(t => t.MemberCodes)), "Employee");
@@ -274,7 +274,7 @@ public static partial class CommissionApi
             else Add(doc, amount, isReversal ? posted : receiptDate);
         }
 
-        void Add(Guid doc, decimal amount, DateTime at) => result.GetOrAdd(doc, _ => []).Add(new(amount, at));
+        void Add(Guid doc, decimal amount, DateTime at) => (result.TryGetValue(doc, out var list) ? list : result[doc] = []).Add(new() { DocId = doc, Amount = amount, Date = at });
         return result;
     }
 

@@ -141,59 +141,6 @@ public static partial class CommissionApi
         return Json(json);
     }
 
-    public static async Task<IResult> ReverseAdvanceAsync(Guid id, ReasonRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, IConfiguration cfg, IAuditWriter audit, IPostingEngine posting, CancellationToken ct)
-    {
-        if (Gate(ent) is { } deny) return deny;
-        if (SystemJournal.BranchEdgeGuard(cfg) is { } lockout) return lockout;
-        var companyId = await scope.CompanyIdAsync(ct);
-        var userId = await scope.UserIdAsync(ct);
-        var reason = Blank(req?.Reason);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        // An advance whose journal is still waiting on approval is turned away before any lookup.
-        if (await ApprovalGate.SubmitBlockedAsync(conn, companyId, id, DocType.Jv, "Advance", ct) is { } pending)
-            return pending;
-        var jv = await conn.ExecuteScalarAsync<Guid?>("""
-            SELECT a.doc_id FROM commission_advance a JOIN doc d ON d.id = a.doc_id
-            WHERE a.id = @Id AND a.company_id = @C AND NOT a.is_deleted AND a.status = 'POSTED' AND d.status IN ('SUBMITTED', 'AMENDED')
-            """, new { Id = id, C = companyId }, cancellationToken: ct);
-        if (jv is null) return ApiErrors.NotFound($"Advance {id} not found or not active.");
-        // The reason is checked after the lookup, so an unknown id reports not found first.
-        if (reason is null) return ApiErrors.Validation("Say why the advance is being reversed.");
-        var on = await conn.ExecuteScalarAsync<DateTime>("SELECT doc_date FROM doc WHERE id = @Id", new { Id = jv }, cancellationToken: ct);
-        if (await SystemJournal.BooksLockMessageAsync(conn, companyId, DateOnly.FromDateTime(on), ct) is { } locked) return ApiErrors.Conflict("BOOKS_LOCKED", locked);
-
-        // The reversal journal posts BEFORE the advance row is flipped, and the UPDATE is
-        // guarded on still POSTED. Flipping first left a live reversal over an advance the
-        // system thought was reversed whenever the engine refused (a closed period), and two
-        // concurrent reversals of the same advance would each queue a reversal journal while
-        // one flip won. ActionLock on "reverse-advance" (keyed by the ADVANCE id — its
-        // reversal journal id would be a different key, per CLAUDE.md) serialises attempts
-        // across processes; the status guard is the in-database net.
-        await using var held = await ActionLock.TryAcquireAsync(db, "reverse-advance", id, ct);
-        if (held is null)
-            return ApiErrors.Conflict("ADVANCE_REVERSING", "This advance is being reversed by someone else right now — refresh and look again.");
-
-        try
-        {
-            await posting.CancelAsync(jv.Value, userId, ct);
-        }
-        catch (TalroriaPostingException ex) { return ApiErrors.FromPosting(ex); }
-
-        var done = await conn.ExecuteAsync(new CommandDefinition("""
-            UPDATE commission_advance SET status = 'REVERSED', voided_by = @U, voided_at = now(), record_note = @R, updated_by = @U
-            WHERE id = @Id AND status = 'POSTED'
-            """, new { Id = id, U = userId, R = reason }, cancellationToken: ct));
-        // Zero rows means the status guard failed: another request flipped the row first.
-        if (done != 1)
-            // The reversal journal is live but the row was flipped by a concurrent reverse
-            // that beat this one. Cancelling twice is not possible (the journal is cancelled
-            // only here, under the lock) — a mismatch must not become a second reversal, so
-            // answer honestly instead of pretending this attempt produced it.
-            return ApiErrors.Conflict("ADVANCE_STATE", "This advance was reversed by another request while this one was running. Refresh and look again.");
-
-        await audit.WriteAsync("commission.advance.reversed", "commission_advance", id, new { reason }, ct);
-        return Results.Ok(new { ok = true });
-    }
 
     // -------------------------------------------------- payroll channel ------
 

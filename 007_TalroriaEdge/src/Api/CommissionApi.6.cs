@@ -98,7 +98,7 @@ ORDER BY o.event_date, o.id",
                 if (orig.Count > 0)
                 {
                     foreach (var o in orig.Where(o => o.Amount != 0m))
-                        plan.Add(Paid(o, r, fact, "CLAWBACK",
+                        plan.Add(EmitLine(o, r, fact, "CLAWBACK",
                             $"Reverses the commission paid on this line at the rate it was paid = {o.Amount:0.00}", late ? "LATE" : null));
                     continue;
                 }
@@ -141,7 +141,7 @@ ORDER BY o.event_date, o.id",
                         // Only invoice-timed commission is booked line by line here.
                         // Collection-timed takebacks come through the document delta further down.
                         if (row.Timing == "INVOICE" && row.Amount != 0m && !paid.Contains(row.EmployeeId + "|" + key))
-                            plan.Add(Paid(row, r, fact, "CLAWBACK", calc.Why, late ? "LATE" : null));
+                            plan.Add(EmitLine(row, r, fact, "CLAWBACK", calc.Why, late ? "LATE" : null));
                     }
             }
             else if (r.IsReturn)
@@ -151,7 +151,7 @@ ORDER BY o.event_date, o.id",
                 if (orig.Count > 0)
                 {
                     foreach (var o in orig.Where(o => o.Amount != 0m))
-                        plan.Add(Paid(o, r, fact, "CLAWBACK",
+                        plan.Add(EmitLine(o, r, fact, "CLAWBACK",
                             $"Return taken back at the rate of the original sale = {o.Amount:0.00}", late ? "LATE" : null));
                     continue;
                 }
@@ -191,7 +191,7 @@ ORDER BY o.event_date, o.id",
                         origins.Add(row);
                         plan.NewOrigins.Add(row);
                         if (row.Timing == "INVOICE" && row.Amount != 0m && !paid.Contains(row.EmployeeId + "|" + key))
-                            plan.Add(Paid(row, r, fact, "CLAWBACK",
+                            plan.Add(EmitLine(row, r, fact, "CLAWBACK",
                                 $"Return taken back at the rate of the original sale ({clawAmount:0.00} open): {calc.Why} = {row.Amount:0.00}", late ? "LATE" : null));
                     }
             }
@@ -206,7 +206,7 @@ ORDER BY o.event_date, o.id",
                 if (same.Count > 0)
                 {
                     foreach (var o in same.Where(o => o.Amount != 0m))
-                        plan.Add(Paid(o, r, fact, "LINE", $"{(o.Rate.HasValue
+                        plan.Add(EmitLine(o, r, fact, "LINE", $"{(o.Rate.HasValue
                             ? $"{o.Rate:0.####}% of {o.Base:0.00}" : $"{o.Qty:0.####} unit(s) x {o.Unit:0.00}")} = {o.Amount:0.00} (rate locked at approval)", late ? "LATE" : null));
                     continue;
                 }
@@ -263,7 +263,7 @@ ORDER BY o.event_date, o.id",
                     // A PayType of NONE records the origin but books no line. The paid check is
                     // per salesman, so a saved draft is not paid twice.
                     if (timing == "INVOICE" && rule.PayType != "NONE" && !paid.Contains(emp + "|" + key))
-                        plan.Add(Paid(o, r, fact, "LINE", pct == 100m ? calc.Why : $"{calc.Why}; {pct:0.####}% share of the split",
+                        plan.Add(EmitLine(o, r, fact, "LINE", pct == 100m ? calc.Why : $"{calc.Why}; {pct:0.####}% share of the split",
                             late ? "LATE" : calc.Flag));
                 }
                 // A guard that zeroes the commission is reported only for in-period facts.

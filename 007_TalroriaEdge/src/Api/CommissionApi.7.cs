@@ -95,6 +95,7 @@ public static partial class CommissionApi
 		/// database (see OriginRec.FromDb).
 		/// </summary>
 		public List<OriginRec> NewOrigins { get; } = [];
+		public void Add(PlanLine line) => Lines.Add(line);
 	}
 
 	private sealed class OriginRec

@@ -107,6 +107,10 @@ public static partial class CommissionApi
         public decimal Amount { get; set; }
 
         public DateTime Date { get; set; }
+
+        /// <summary>A write-off allocation (bad debt, not cash). CollectedEventsAsync gathers tenders
+        /// and receipts only, so it never sets this.</summary>
+        public bool WriteOff { get; set; }
     }
 
     private sealed class DocInfoRow

@@ -1,7 +1,9 @@
 using System.Data;
 using Dapper;
 using Npgsql;
+using Talroria.Contracts;
 using Talroria.Edge.Domain;
+using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
 
@@ -15,8 +17,8 @@ public static partial class CommissionApi
     /// </summary>
     public static async Task<IResult> ApproveAsync(
         Guid id,
-        CompanyScope scope, NpgsqlDataSource db, SystemJournal posting, ISystemAudit audit,
-        EntitlementService ent, SystemJournalOptions cfg, CancellationToken ct)
+        RequestScope scope, NpgsqlDataSource db, IPostingEngine posting, IAuditWriter audit,
+        IEntitlements ent, Microsoft.Extensions.Configuration.IConfiguration cfg, CancellationToken ct)
     {
         // The entitlement gate is checked first, then the branch guard. The first non-null result
         // blocks the request.

@@ -112,7 +112,7 @@ public static partial class CommissionApi
         api.MapPost("commission/advances", CreateAdvanceAsync);
         api.MapPost("commission/advances/{id:guid}/reverse", ReverseAdvanceAsync);
         api.MapGet("commission/my", MyAsync);
-        api.MapGet("commission/my/{id:guid}", MyOneAsync);
+        api.MapGet("commission/my/{id:guid}", GetStatementAsync);
         api.MapGet("commission/exceptions", ExceptionsAsync);
         api.MapGet("commission/reports/summary", SummaryReportAsync);
         api.MapGet("commission/reports/payable", PayableReportAsync);

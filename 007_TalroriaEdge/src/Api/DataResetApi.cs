@@ -42,7 +42,8 @@ internal static class DataResetApi
     /// nothing, so its CanRun answer can be stale by the time RunAsync executes.
     /// </summary>
     public static async Task<IResult> PreviewAsync(IEntitlements ent, BackupOptions options, BackupConfigState configState,
-        NpgsqlDataSource db, RequestScope scope, IRestoreJobs jobs, IMaintenanceGate gate, CancellationToken ct)
+        NpgsqlDataSource db, RequestScope scope, IRestoreJobs jobs, IMaintenanceGate gate,
+        IPgToolLocator tools, IBackupService backup, CancellationToken ct)
     {
         // A non-null result from FeatureGate is the ready-made error response, returned unchanged.
         if (ApiErrors.FeatureGate(ent, Feature.Backups) is { } gated) return gated;
@@ -84,7 +85,7 @@ internal static class DataResetApi
 
         // The preview reports on the first non-CLOUD target only; RunAsync may use a different
         // target when the request names one.
-        var backupState = await BackupStateAsync(conn, options, configState, ct);
+        var backupState = await BackupStateAsync(conn, options, configState, tools, backup, ct);
 
         return Results.Ok(new DataResetPreviewDto(
             DataMode.Current(), // the tool only ever operates on the LIVE company DB
@@ -338,12 +339,13 @@ internal static class DataResetApi
     }
 
     /// <summary>
-    /// Collects the backup readiness shown in the preview. Configured is always true and Error
-    /// always null here; availability comes from configState.
+    /// Collects the backup readiness shown in the preview: configuration from configState, the
+    /// pg_dump/pg_restore tools from BackupRunsApi.ToolsStateAsync.
     /// </summary>
     static async Task<DataResetBackupStateDto> BackupStateAsync(NpgsqlConnection conn, BackupOptions options,
-        BackupConfigState configState, CancellationToken ct)
+        BackupConfigState configState, IPgToolLocator tools, IBackupService backup, CancellationToken ct)
     {
+        var (toolsOk, toolsProblem) = await BackupRunsApi.ToolsStateAsync(tools, backup, ct);
         var target = options.ConfiguredTargets.FirstOrDefault(t => t.Kind != "CLOUD");
         var targetAvailable = false; string? targetNote = null;
         // The target probe is skipped when no non-CLOUD target exists, leaving TargetAvailable
@@ -361,16 +363,16 @@ internal static class DataResetApi
             FROM backup_run WHERE NOT is_deleted
             """, flags: CommandFlags.Buffered, cancellationToken: ct));
 
-        // LastVerifiedFresh is true when at least one run with status WRITTEN or VERIFIED started
+        // FreshBackupExists is true when at least one run with status WRITTEN or VERIFIED started
         // within the past 24 hours.
         return new DataResetBackupStateDto(
-            Available: configState.IsUsable, AvailableNote: configState.Problem,
-            Configured: true, Error: null,
+            Configured: configState.IsUsable, ConfigProblem: configState.Problem,
+            ToolsAvailable: toolsOk, ToolsProblem: toolsProblem,
             TargetId: target?.Id, TargetLabel: target?.Label, TargetPath: target?.Path,
             TargetAvailable: targetAvailable, TargetNote: targetNote,
             LastRunAt: recent.LastRunAt?.ToString("O"),
             LastVerifiedAt: recent.LastVerifiedAt?.ToString("O"),
-            LastVerifiedFresh: recent.FreshCount > 0);
+            FreshBackupExists: recent.FreshCount > 0);
     }
 
     /// <summary>

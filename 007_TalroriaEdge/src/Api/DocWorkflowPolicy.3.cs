@@ -55,7 +55,7 @@ public static partial class DocWorkflowPolicy
     static DocFlowSettingsResponse Build(DocFlowPolicyDto policy) =>
         new(policy,
             new DocFlowCapabilities(EngineV2),
-            DocFlowProfiles.All.Select(p => new DocFlowProfileDto(p.Id, p.Name, p.Description, p.Patch, p.EngineGated)).ToList(),
+            DocFlowProfiles.All.Select(p => new DocFlowProfileDto(p.Id, p.Name, p.Description, p.Patch, p.RequiresFlag)).ToList(),
             DocFlowCatalogue.All,
             BuildDefaults());
 

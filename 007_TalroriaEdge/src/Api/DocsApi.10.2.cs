@@ -7,7 +7,6 @@ using Talroria.Contracts;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Database;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Json;
 using Talroria.Edge.Scrubbing;
 using Talroria.Edge.Security;
 
@@ -75,7 +74,7 @@ internal static partial class DocsApi
         var (party, partyError) = await ResolvePartyAsync(
             conn, tx, companyId,
             req.PartyId, req.PartyCode,
-            requireAp: true, requireAr: false, docType: docType, ct);
+            required: true, salesSide: false, docType: docType, ct);
         if (partyError is not null)
             return (Guid.Empty, partyError);
 

@@ -221,8 +221,8 @@ internal static partial class DocsApi
                 $"A post-dated cheque cannot yet be registered in {fx.Currency}; PDC clearance and bounce " +
                 $"still post in {fx.BaseCurrency}. Use Cash or Bank for a {fx.Currency} {docType}."));
 
-        (PartyRow? party, IResult? partyError) = await ResolvePartyAsync(conn, tx, companyId, req.PartyId, req.PartyCode, required: true, cashOnly: docType == "RV", docType: docType, ct);
-        // The party is resolved with required: true, with cashOnly set only for RV, and its id is
+        (PartyRow? party, IResult? partyError) = await ResolvePartyAsync(conn, tx, companyId, req.PartyId, req.PartyCode, required: true, salesSide: docType == "RV", docType: docType, ct);
+        // The party is resolved with required: true, sales side (a customer) only for RV, and its id is
         // used by the header and by the PDC registration at the end.
         if (partyError is not null)
             return (Guid.Empty, partyError);

@@ -58,8 +58,9 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted",
         if (source == null && (req.Debits is { Count: > 0 } || req.Credits is { Count: > 0 })) source = "ADJUSTMENT";
         // A null source is allowed and produces a plain line voucher with no "source" key in
         // extra.
-        if (source is not (null or "TJV" or "ADJUSTMENT" or "PCV" or "PCC" or "PCA" or "PCA_SETTLE"))
-            return (Guid.Empty, ApiErrors.Validation("JV source must be TJV, ADJUSTMENT, PCV, PCC, PCA or PCA_SETTLE when supplied."));
+        // OPENING and IMPORT are reserved sources (DenyReservedSource lets only permitted users ask for them).
+        if (source is not (null or "TJV" or "ADJUSTMENT" or "PCV" or "PCC" or "PCA" or "PCA_SETTLE" or "OPENING" or "IMPORT"))
+            return (Guid.Empty, ApiErrors.Validation("JV source must be TJV, ADJUSTMENT, PCV, PCC, PCA, PCA_SETTLE, OPENING or IMPORT when supplied."));
 
         var extraNode = JsonNode.Parse(BuildDocExtra(req.CostCenterCode, null, null, null, null, null, null, null, null,
             req.JobCenterCode, req.ProjectCenterCode))!.AsObject();
@@ -76,8 +77,8 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted",
                 return (Guid.Empty, ApiErrors.Validation("kind must be AR, AP or CONTRA for Adjustment JV."));
             if (req.Debits == null || req.Debits.Count == 0 || req.Credits == null || req.Credits.Count == 0)
                 return (Guid.Empty, ApiErrors.Validation("Adjustment JV needs at least one debit and one credit allocation."));
-            JsonArray debits = AdjustmentAllocationsToJson(req.Debits, fx);
-            JsonArray credits = AdjustmentAllocationsToJson(req.Credits, fx);
+            JsonArray debits = AllocationPicksJson(req.Debits, fx.DocDecimals);
+            JsonArray credits = AllocationPicksJson(req.Credits, fx.DocDecimals);
             // Allocations can drop out during conversion, so this second check catches lists that
             // were non-empty but held no amount above zero.
             if (debits.Count == 0 || credits.Count == 0)
@@ -124,6 +125,12 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted",
                 extraNode["source"] = "PCV";
                 extraNode["supplierInvoiceNo"] = NullIfBlank(req.SupplierInvoiceNo);
                 extraNode["supplierInvoiceDate"] = NullIfBlank(req.SupplierInvoiceDate);
+            }
+            if (source is "OPENING" or "IMPORT") extraNode["source"] = source;
+            if (source == "OPENING")
+            {
+                extraNode["billRef"] = NullIfBlank(req.BillRef);
+                extraNode["billDate"] = NullIfBlank(req.BillDate);
             }
             if (source == "PCC") extraNode["source"] = "PCC";
             if (source == "PCA") extraNode["source"] = "PCA";

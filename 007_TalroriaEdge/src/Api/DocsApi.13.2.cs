@@ -144,7 +144,7 @@ internal static partial class DocsApi
                 // An offsetAccountCode takes precedence over fromAccountCode. Bank-linked accounts
                 // are refused here, so the other side of a deposit cannot be a second bank. When
                 // neither code is given, the company's Cash-type account is used.
-                var (sourceCode, sourceErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.OffsetAccountCode) ?? NormalizeCodeOrNull(req.FromAccountCode), "offsetAccountCode", allowBankLinked: false, ct);
+                var (sourceCode, sourceErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.OffsetAccountCode) ?? NormalizeCodeOrNull(req.FromAccountCode), "offsetAccountCode", required: true, ct);
                 if (sourceErr is not null) return (null, sourceErr);
                 var offsetCode = sourceCode;
                 if (offsetCode is null)
@@ -165,7 +165,7 @@ internal static partial class DocsApi
                 if (bankErrWd is not null) return (null, bankErrWd);
                 // This follows the same precedence as a deposit: offset first, then toAccountCode,
                 // then the Cash-type account. Bank-linked targets are not allowed.
-                var (targetCode, targetErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.OffsetAccountCode) ?? NormalizeCodeOrNull(req.ToAccountCode), "offsetAccountCode", allowBankLinked: false, ct);
+                var (targetCode, targetErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.OffsetAccountCode) ?? NormalizeCodeOrNull(req.ToAccountCode), "offsetAccountCode", required: true, ct);
                 if (targetErr is not null) return (null, targetErr);
                 var destinationCode = targetCode;
                 if (destinationCode is null)
@@ -182,9 +182,9 @@ internal static partial class DocsApi
             // Contra: a transfer between two posting accounts; either side may be bank-linked.
             case "CONTRA":
             {
-                var (srcCode, srcErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.FromAccountCode, "fromAccountCode", allowBankLinked: true, ct);
+                var (srcCode, srcErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.FromAccountCode, "fromAccountCode", required: true, ct);
                 if (srcErr is not null) return (null, srcErr);
-                var (dstCode, dstErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ToAccountCode, "toAccountCode", allowBankLinked: true, ct);
+                var (dstCode, dstErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ToAccountCode, "toAccountCode", required: true, ct);
                 if (dstErr is not null) return (null, dstErr);
                 // Codes are compared ignoring case, so "bank1" and "BANK1" count as the same
                 // account and are rejected.
@@ -202,7 +202,7 @@ internal static partial class DocsApi
                 if (bankErrChg is not null) return (null, bankErrChg);
                 // expenseAccountCode wins over offsetAccountCode. If neither is given, the
                 // Expense-type account is used.
-                var (chosenExpenseCode, expenseErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.ExpenseAccountCode) ?? NormalizeCodeOrNull(req.OffsetAccountCode), "expenseAccountCode", allowBankLinked: false, ct);
+                var (chosenExpenseCode, expenseErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, NormalizeCodeOrNull(req.ExpenseAccountCode) ?? NormalizeCodeOrNull(req.OffsetAccountCode), "expenseAccountCode", required: true, ct);
                 if (expenseErr is not null) return (null, expenseErr);
                 var expenseCode = chosenExpenseCode;
                 if (expenseCode is null)
@@ -272,9 +272,9 @@ internal static partial class DocsApi
         if (charges > 0m && string.IsNullOrWhiteSpace(req.ChargesAccountCode) && string.IsNullOrWhiteSpace(req.ExpenseAccountCode) && string.IsNullOrWhiteSpace(req.OffsetAccountCode))
             return (null, ApiErrors.Validation("chargesAccountCode is required when charges are entered."));
 
-        var (fromCode, fromErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.FromAccountCode, "fromAccountCode", allowBankLinked: true, ct);
+        var (fromCode, fromErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.FromAccountCode, "fromAccountCode", required: true, ct);
         if (fromErr is not null) return (null, fromErr);
-        var (toCode, toErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ToAccountCode, "toAccountCode", allowBankLinked: true, ct);
+        var (toCode, toErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ToAccountCode, "toAccountCode", required: true, ct);
         if (toErr is not null) return (null, toErr);
         if (string.Equals(fromCode, toCode, StringComparison.OrdinalIgnoreCase))
             return (null, ApiErrors.Validation("fromAccountCode and toAccountCode cannot be the same."));
@@ -285,7 +285,7 @@ internal static partial class DocsApi
         {
             if (!string.IsNullOrWhiteSpace(req.ClearingAccountCode))
             {
-                var (cc, ccErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ClearingAccountCode, "clearingAccountCode", allowBankLinked: true, ct);
+                var (cc, ccErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, req.ClearingAccountCode, "clearingAccountCode", required: true, ct);
                 if (ccErr is not null) return (null, ccErr);
                 clearingCode = cc;
             }
@@ -313,7 +313,7 @@ internal static partial class DocsApi
         if (charges > 0m)
         {
             var preferredCharges = NormalizeCodeOrNull(req.ChargesAccountCode) ?? NormalizeCodeOrNull(req.ExpenseAccountCode) ?? NormalizeCodeOrNull(req.OffsetAccountCode);
-            var (ch, chErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, preferredCharges, "chargesAccountCode", allowBankLinked: true, ct);
+            var (ch, chErr) = await ResolvePostingAccountCodeForDraftAsync(conn, tx, companyId, preferredCharges, "chargesAccountCode", required: true, ct);
             if (chErr is not null) return (null, chErr);
             chargesCode = ch;
             // The charges debit goes between the receiving debit and the source credit, so the

@@ -46,7 +46,7 @@ internal static partial class DocsApi
         // "STN" selects the transfer path and any other type selects the adjustment path; both
         // produce the lines, the header warehouse and the starting extra JSON.
         var (prepared, warehouseId, preparedExtra, transferError) = docType == "STN"
-            ? await BuildTransferLinesForDraftAsync(conn, tx, companyId, req, actor, ct)
+            ? await PrepareInventoryStockTransferDraftLinesAsync(conn, tx, companyId, actor, req, ct)
             : await BuildAdjustmentLinesForDraftAsync(conn, tx, companyId, req, actor, ct);
         if (transferError is not null)
             return (Guid.Empty, transferError);

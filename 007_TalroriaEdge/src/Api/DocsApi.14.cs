@@ -54,6 +54,8 @@ ORDER BY days, code
 LIMIT 1
 """,
             new { CompanyId = companyId }, tx, cancellationToken: ct));
+        // The active term code for a number of days (the default term when days <= 0).
+        Task<string?> ResolveCurrentPaymentTermCodeAsync(int d) => PaymentTermCodeForDaysAsync(conn, tx, companyId, def, d, ct);
 
         // When a due date is given, any supplied code and days are ignored and the days are worked
         // out from the dates.

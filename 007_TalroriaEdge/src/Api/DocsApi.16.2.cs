@@ -6,14 +6,12 @@ using Npgsql.Replication.PgOutput;
 using Talroria.Contracts;
 using Talroria.Edge.DataAccess;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Garage;
 using Talroria.Edge.Media;
 using Talroria.Edge.Observability;
 using Talroria.Edge.Payments;
 using Talroria.Edge.Runtime;
 using Talroria.Edge.Security;
 using Talroria.Edge.Stock;
-using static Talroria.Edge.Api.EdgeApi;
 
 namespace Talroria.Edge.Api;
 

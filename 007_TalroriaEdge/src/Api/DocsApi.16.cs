@@ -13,7 +13,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Security;
-using static Talroria.Edge.Api.DocApiMappers;
 
 namespace Talroria.Edge.Api;
 

@@ -13,8 +13,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Http;
 using Talroria.Contracts;
-using static Talroria.Edge.Domain.Eod;
-using static Talroria.Edge.Helpers;
 
 namespace Talroria.Edge.Api;
 

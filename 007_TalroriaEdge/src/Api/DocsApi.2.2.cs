@@ -187,7 +187,7 @@ internal static partial class DocsApi
                 // SourceRevisionNo and SourceOrigin unset instead of failing the request.
                 if (!states.TryGetValue(row.SourceJobId!.Value, out var jobStates))
                     continue;
-                var state = jobStates.FirstOrDefault(s => s.LineKey == row.LineKey);
+                var state = jobStates.FirstOrDefault(s => s.Line.LineKey == row.LineKey);
                 if (state is null)
                     continue;
                 row.SourceRevisionNo = state.RevisionNo;
@@ -198,7 +198,7 @@ internal static partial class DocsApi
         // ToLineDto is given the header and the actor so it can decide per line whether to expose
         // ManualCost. The SQL says that happens only for a JC/AWV line shown to a user who may see
         // costs.
-        var lines = lineRows.Select(r => ToLineDto(r, head, actor)).ToList();
+        var lines = lineRows.Select(r => ToLineDto(head, actor, r)).ToList();
         // JV, EXP and CONTRA documents may have no doc_line rows. Their lines are then rebuilt
         // from the header's extra JSON. Any stored lines take priority.
         if (lines.Count == 0 && head.Type is "JV" or "EXP" or "CONTRA")
@@ -257,13 +257,13 @@ internal static partial class DocsApi
         });
 
         // Job documents (ServiceOrderDocTypes) go back early for users who may not see prices.
-        // Every money figure is zeroed, lines go through HidePrices, and payments, amounts in
+        // Every money figure is zeroed, lines go through WithoutPrices, and payments, amounts in
         // words, the payment and discount summaries, allocations, landed cost and open balance are
         // left out. A field added to the full response below must be added here too, blanked if it
         // carries money.
         if (ServiceOrderDocTypes.Contains(head.Type) && !GarageAccess.CanSeePrices(actor))
         {
-            var hiddenLines = lines.Select(HidePrices).ToList();
+            var hiddenLines = lines.Select(WithoutPrices).ToList();
             var hiddenVehicle = await DocVehicleAsync(conn, companyId, head, ct);
             return Results.Ok(new DocDetailDto(
                 head.Id, head.DocNo, head.Type, head.Date, head.Status, head.AmendSeq,

@@ -171,6 +171,7 @@ internal static partial class DocsApi
         public string? JobCenterCode { get; set; }
         public int? SourceRevisionNo { get; set; }
         public string? SourceOrigin { get; set; }
+        public string? ItemName { get; set; }
     }
 
     /// <summary>
@@ -189,6 +190,10 @@ internal static partial class DocsApi
         public decimal TotalQty { get; set; }
         public decimal ConsumedQty { get; set; }
         public decimal TotalAmount { get; set; }
+        // The workflow close flag, mode and reason kept in extra.wf (false/null when absent).
+        public bool WfClosed { get; set; }
+        public string? WfClosedMode { get; set; }
+        public string? WfClosedReason { get; set; }
     }
 
     /// <summary>

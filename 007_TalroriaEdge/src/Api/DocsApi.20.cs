@@ -127,10 +127,9 @@ internal static partial class DocsApi
             // Because with makes a copy, the copy has to be written back into lines[i] or the list
             // keeps the old figures. For example, net 100 and VAT 5 give a LineTotal of 105 and
             // add 100 to taxable.
-            var line = lines[i] with { VatAmt = figures[i].Vat, LineTotal = figures[i].Net + figures[i].Vat };
-            // Lines that are not reverse-charge get null here, which clears any earlier
+            // Lines that are not reverse-charge get a null RcmTaxableValue, which clears any earlier
             // reverse-charge value.
-            line.RcmTaxableValue = lineIsRcm[i] ? figures[i].Net : null;
+            var line = lines[i] with { VatAmt = figures[i].Vat, LineTotal = figures[i].Net + figures[i].Vat, RcmTaxableValue = lineIsRcm[i] ? figures[i].Net : null };
             lines[i] = line;
             taxable += figures[i].Net;
             vatTotal += figures[i].Vat;

@@ -76,11 +76,11 @@ internal static partial class DocsApi
                 Rate = rateInInr,
                 Extra = JsonSerializer.Serialize(new
                 {
-                    transfer_to_warehouse_id = outAt.Id.ToString(),
-                    transfer_to_warehouse_code = outAt.Code,
-                    final_warehouse_id = viaTransit ? to.Id.ToString() : null,
-                    final_warehouse_code = viaTransit ? to.Code : null,
-                    transit_leg = viaTransit ? "OUT" : null,
+                    toWarehouseId = outAt.Id.ToString(),
+                    toWarehouseCode = outAt.Code,
+                    finalWarehouseId = viaTransit ? to.Id.ToString() : null,
+                    finalWarehouseCode = viaTransit ? to.Code : null,
+                    transitLeg = viaTransit ? "OUT" : null,
                     narration = NullIfBlank(req.Lines[i].Remarks ?? req.Lines[i].Narration),
                 }, WebJson),
             };
@@ -89,10 +89,10 @@ internal static partial class DocsApi
 
         var extra = JsonSerializer.Serialize(new
         {
-            from_warehouse_code = from.Code,
-            to_warehouse_code = to.Code,
-            via_transit = viaTransit,
-            transit_warehouse_code = transit?.Code,
+            fromWarehouseCode = from.Code,
+            toWarehouseCode = to.Code,
+            viaTransit = viaTransit,
+            transitWarehouseCode = transit?.Code,
             stage = viaTransit ? "IN_TRANSIT" : "COMPLETED",
             narration = NullIfBlank(req.Notes ?? req.Remarks),
         }, WebJson);

@@ -41,7 +41,7 @@ internal static partial class DocsApi
             return (null, null, null, ApiErrors.Validation("warehouseCode is required."));
 
         var wh = await ResolveInventoryWarehouseForDraftAsync(
-            conn, tx, companyId, req.WarehouseCode!, targetWhCode: null,
+            conn, tx, companyId, req.WarehouseCode!, requiredType: null,
             actor, ct);
         if (wh.Error is not null) return (null, null, null, wh.Error);
 

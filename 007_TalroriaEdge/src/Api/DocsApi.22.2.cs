@@ -80,7 +80,7 @@ internal static partial class DocsApi
             0,
             item,
             NullIfBlank(req.Description ?? req.Narration ?? req.Remarks),
-            req.Qty.Value,
+            req.Qty,
             uomId,
             conversion,
             req.Rate ?? 0m,

@@ -66,7 +66,7 @@ internal static partial class DocsApi
         {
             // Only a party or branch assignment overrides the choice. Any other source leaves
             // templateId null, so the query below falls back to the default design for the type.
-            var res = await TemplatesApi.ResolveForDocAsync(conn, companyId, id, type, null, false, null, ct: ct);
+            var res = await TemplatesApi.ResolveForDocAsync(conn, companyId, id, type, null, false, null, user?.UserId, ct: ct);
             if (res.Source is "party" or "branch") templateId = res.TemplateId;
         }
 
@@ -178,6 +178,6 @@ internal static partial class DocsApi
         // The description takes the first non-null of Description, Narration and Remarks, and
         // becomes null if blank. Qty! cannot fail because qty was validated above.
         return (new PreparedInventoryLine(0, item, NullIfBlank(req.Description ?? req.Narration ?? req.Remarks),
-                req.Qty!.Value, uoms.UomId, uoms.Ratio, req.Rate ?? 0, Guid.Empty, "{}"), null);
+                req.Qty, uoms.UomId, uoms.Factor, req.Rate ?? 0, Guid.Empty, "{}"), null);
     }
 }

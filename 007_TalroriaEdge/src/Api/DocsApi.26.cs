@@ -204,7 +204,7 @@ internal static partial class DocsApi
             return (req.AssetId, null, null);
 
         // No row lock is taken because the card is only read here.
-        var jc = await GarageJobConvert.LoadJobAsync(conn, tx, companyId, soid, lockForUpdate: false, ct);
+        var jc = await GarageJobConvert.LoadJobAsync(conn, tx, companyId, soid, forUpdate: false, ct);
         // A card outside the user's branches, or a card with no branch for a branch-restricted
         // user, gets the same message as a card that does not exist.
         if (jc == null || (BranchRestricted(actor) && (jc.BranchId is not { } bid || !actor!.CanUseBranch(bid))))

@@ -14,6 +14,7 @@ using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Data.Accounts;
 using Talroria.Edge.Data.Garage;
+using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Accounts;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;

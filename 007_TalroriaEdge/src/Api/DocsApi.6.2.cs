@@ -37,7 +37,7 @@ internal static partial class DocsApi
             if (manualPerm is not null) return manualPerm;
             var submitPerm = RequireDocPermission(actor, docType, "submit");
             if (submitPerm is not null) return submitPerm;
-            var addOnManual = RequireGarageAddOns(actor, docType, validate: false, create: true);
+            var addOnManual = RequireGarageAddOns(actor, docType, pricesWrite: false);
             if (addOnManual is not null) return addOnManual;
         }
 

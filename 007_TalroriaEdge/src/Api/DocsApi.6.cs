@@ -131,7 +131,7 @@ internal static partial class DocsApi
                 if (!GarageCollect.MayStandIn(actor, row.Value.Type, "create")) return denied;
                 collectOnly = true;
             }
-            var gateDenied = RequireGarageAddOns(actor, row.Value.Type, addOn: true, workflow: false);
+            var gateDenied = RequireGarageAddOns(actor, row.Value.Type, pricesWrite: false);
             if (gateDenied is not null) return gateDenied;
             var branchDenied = RequireBranchAccess(actor, row.Value.BranchId);
             if (branchDenied is not null) return branchDenied;
@@ -194,7 +194,7 @@ internal static partial class DocsApi
                 var collectRefusal = await GarageCollect.WhyNotJobMoneyAsync(conn, null, companyId, id, ct);
                 if (collectRefusal is not null) return GarageCollect.Refused(collectRefusal);
             }
-            var gateDenied = RequireGarageAddOns(actor, docType, addOn: true, workflow: true);
+            var gateDenied = RequireGarageAddOns(actor, docType, pricesWrite: false);
             if (gateDenied is not null) return gateDenied;
             var branchDenied = RequireBranchAccess(actor, row.Value.BranchId);
             if (branchDenied is not null) return branchDenied;
@@ -294,7 +294,7 @@ internal static partial class DocsApi
                 if (gatewayGate is not null) return gatewayGate;
                 var denied = RequireDocPermission(actor, row.Value.Type, "amend");
                 if (denied is not null) return denied;
-                var gateDenied = RequireGarageAddOns(actor, row.Value.Type, addOn: true, workflow: true);
+                var gateDenied = RequireGarageAddOns(actor, row.Value.Type, pricesWrite: false);
                 if (gateDenied is not null) return gateDenied;
                 var branchDenied = RequireBranchAccess(actor, row.Value.BranchId);
                 if (branchDenied is not null) return branchDenied;
@@ -315,7 +315,7 @@ internal static partial class DocsApi
                     if (superseded is not null) return superseded;
                 }
                 // An amend may not alter what a live child document already consumed.
-                var rule16 = await RejectLiveChildrenAsync(conn, tx, companyId, id, ct);
+                var rule16 = await GuardLiveChildrenAsync(conn, id, companyId, tx, ct);
                 if (rule16 is not null) return rule16;
                 // An item doc may not have its source repointed by an amend.
                 if (ItemDocTypes.Contains(row.Value.Type))

@@ -76,7 +76,7 @@ internal static partial class DocsApi
         // characters in all) and is sent as a one-row submit for type "PI" with no transaction.
         // The posting engine then receives resolved.Stored as a JSON string.
         var (resolved, resolveError) = await DocCharges.ResolveAsync(conn, null, companyId, userId, "PI",
-            new DocSubmitRequest(DocCharges: [row]), ownerId: null, ct);
+            new DocSubmitRequest(ChargeLines: [row]), existingDocId: null, ct);
         // A resolve error stops the request before the posting engine is called, so nothing is
         // posted.
         if (resolveError is { } err) return err;
@@ -295,10 +295,10 @@ internal static partial class DocsApi
         // Garage: an invoice carries the job's stage charges, then its advances.
         if (to == "SI")
         {
-            // The stage total is passed to the advance prefill as chargedFromStages, so stages
+            // The stage total is passed to the advance prefill as takenByStages, so stages
             // must be filled before advances.
             var (_, stageTotal) = await GarageJobConvert.PrefillStagesAsync(conn, tx, companyId, newId, ct);
-            await GarageJobConvert.PrefillAdvancesAsync(conn, tx, companyId, newId, ct, chargedFromStages: stageTotal);
+            await GarageJobConvert.PrefillAdvancesAsync(conn, tx, companyId, newId, ct, takenByStages: stageTotal);
         }
         // A driver + phone the job card carries comes onto the new draft.
         if (GarageDriver.DocTypes.Contains(to, StringComparer.Ordinal))

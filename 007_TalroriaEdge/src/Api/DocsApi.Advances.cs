@@ -115,7 +115,7 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted
         if (projectCenterError is not null) return (Guid.Empty, projectCenterError);
 
         var (advanceAssetId, advanceJobId, advanceLinkError) =
-            await ResolveAdvanceJobLinksAsync(conn, tx, companyId, docType, req, party.Id, actor, ct);
+            await ResolveLinkAsync(conn, tx, req, docType, companyId, party.Id, actor, ct);
         if (advanceLinkError is not null) return (Guid.Empty, advanceLinkError);
 
         // On resave of a customer advance without a new job link, reuse the job already stored on

@@ -382,14 +382,14 @@ internal static partial class DocsApi
         var list = rows.AsList();
         // Garage references for the whole page are fetched in one call keyed by document id,
         // instead of one query per row.
-        var garageRefs = await GarageDocRefs.AggregateForDocsAsync(
+        var garageRefs = await GarageDocRefs.ForDocsAsync(
             conn, companyId, list.Select(r => r.Id), ct);
         for (var i = 0; i < list.Count; i++)
         {
             // Rows with no garage reference keep the null `JobNo`, `Plate` and `RefVin` from the
             // SQL. Otherwise the immutable row is replaced through a `with` copy.
             var reference = GarageDocRefs.Of(garageRefs, list[i].Id);
-            if (!reference.IsEmpty)
+            if (reference is not { JobNo: null, Plate: null, Vin: null })
                 list[i] = list[i] with { JobNo = reference.JobNo, Plate = reference.Plate, RefVin = reference.Vin };
         }
 

@@ -27,7 +27,7 @@ LIMIT 1
         return found ?? new InboundUom(fallbackUomId, 1m);
     }
 
-    private static async Task<InboundTax?> ResolveInboundTaxAsync(NpgsqlConnection conn, NpgsqlTransaction tx, decimal rate, string? category, Guid fallbackTaxId, CancellationToken ct) {
+    private static async Task<InboundTax?> ResolveInboundTaxAsync(NpgsqlConnection conn, NpgsqlTransaction tx, decimal rate, string? category, Guid? fallbackTaxId, CancellationToken ct) {
         var cat = NormalizeTaxCategory(category);
         return await conn.QuerySingleOrDefaultAsync<InboundTax>(new CommandDefinition("""
 SELECT id AS Id, rate AS Rate
@@ -132,7 +132,7 @@ LIMIT 1
             !isCredit && !string.IsNullOrWhiteSpace(h.DueDate) ? new XElement(cbc + "DueDate", h.DueDate) : null,
             new XElement(cbc + (isCredit ? "CreditNoteTypeCode" : "InvoiceTypeCode"), isCredit ? "381" : "380"),
             new XElement(cbc + "DocumentCurrencyCode", h.Currency.Trim()),
-            !isCredit ? PaymentMeans(cac, cbc, h.PaymentModes) : null,
+            !isCredit ? BuildPaymentMeans(h.PaymentModes, cac, cbc) : null,
             !isCredit ? PaymentTerms(cac, cbc, h.PaymentTermsDays) : null,
             new XElement(cac + "AccountingSupplierParty",
                 Party(cac, cbc, id.LegalName, id.Trn, id.Tin, id.PeppolParticipantId, id.EndpointSchemeId, id.EmirateCode, id.CountryCode)),

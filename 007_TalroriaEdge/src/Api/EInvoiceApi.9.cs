@@ -19,7 +19,7 @@ internal static partial class EInvoiceApi
     /// the earlier draft instead of a second one.
     /// </summary>
     private static async Task<IResult> ReceiveSupplierInvoice(
-        AppDb db, TenantScope scope, Entitlements ent, EInvoiceInboundImportDto req, CancellationToken ct)
+        NpgsqlDataSource db, RequestScope scope, IEntitlements ent, EInvoiceInboundImportRequest req, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.UaeEInvoice) is { } gate) return gate;
         if (req is null || string.IsNullOrWhiteSpace(req.Xml)) return ApiErrors.Validation("xml is required.");
@@ -31,7 +31,7 @@ internal static partial class EInvoiceApi
             return ApiErrors.Validation(
                 "Inbound supplier e-invoices are disabled in Settings > UAE E-Invoicing.");
 
-        InboundInvoiceParseResult parsed;
+        InboundInvoice parsed;
         try { parsed = ParseInboundInvoice(req.Xml); }
         catch (InvalidOperationException ex) { return ApiErrors.Validation(ex.Message); }
         var xmlHash = Sha256(req.Xml);

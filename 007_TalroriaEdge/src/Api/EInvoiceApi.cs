@@ -129,7 +129,7 @@ WHERE company_id = @CompanyId AND NOT is_deleted",
         RequestScope scope,
         CancellationToken ct)
     {
-        if (ent.Get(Feature.EInvoice) == EntitlementLevel.Off) return null;
+        if (!ent.Has(Feature.EInvoice)) return null;
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
 
@@ -156,7 +156,7 @@ WHERE company_id = @CompanyId AND NOT is_deleted",
     {
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var doc = await LoadDocForQueueAsync(conn, tx, companyId, id, ct, lockRows: true);
+        var doc = await LoadDocForQueueAsync(conn, tx, companyId, id, ct, lockRow: true);
         if (doc is null)
             throw new EInvoiceQueueException($"Document {id} not found.", notFound: true);
         if (!SupportedDocTypes.Contains(doc.Header.DocType))
@@ -359,7 +359,7 @@ RETURNING attempts AS Attempts",
             // transaction stays open while the provider is contacted, and the request is on record
             // even if the call never returns.
             await EnsureArtifactArchiveAsync(conn, tx, companyId, row.DocId, userId, row.QueueId,
-                "ASP_REQUEST", "application/json", JsonSerializer.Serialize(request, JsonOpts), ct: ct);
+                "ASP_REQUEST", "application/json", JsonSerializer.Serialize(request, JsonOpts), providerMessageId: null, ct: ct);
             await tx.CommitAsync(ct);
 
             AspSubmitResult submit;
@@ -418,153 +418,12 @@ WHERE id = @QueueId AND company_id = @CompanyId AND status = 'SENDING'",
     }
 
     /// <summary>
-    /// Imports a supplier's UBL invoice as a DRAFT SI document with an inbound queue row and an XML
-    /// archive. Everything is written in one serializable transaction.
+    /// Imports a supplier's e-invoice XML (the route e-invoices/inbound) as a draft purchase invoice with an
+    /// INBOUND queue row and an archive copy, through ReceiveSupplierInvoice (EInvoiceApi.9.cs).
     /// </summary>
-    public static async Task<IResult> ImportInboundAsync(EInvoiceInboundImportRequest req,
+    public static Task<IResult> ImportInboundAsync(EInvoiceInboundImportRequest req,
         IEntitlements ent,
         NpgsqlDataSource db,
         RequestScope scope,
-        CancellationToken ct)
-    {
-        if (ApiErrors.FeatureGate(ent, Feature.EInvoice) is { } forbidden) return forbidden;
-        if (req is null || string.IsNullOrWhiteSpace(req.Xml))
-            return ApiErrors.Validation("UBL XML is required.");
-        // The limit counts .NET string characters, not encoded bytes.
-        if (req.Xml.Length > 300_000)
-            return ApiErrors.Validation("Inbound UBL XML is too large (max 300 KB).");
-        if (!TryParseUblInvoice(req.Xml, out var parsed, out var parseError))
-            return ApiErrors.Validation(parseError);
-
-        // Any mode other than PARK, including a missing one, is stored as TRANSMIT. The inbound
-        // queue status is always PARKED either way.
-        var mode = string.Equals(req.Mode, "PARK", StringComparison.OrdinalIgnoreCase) ? "PARK" : "TRANSMIT";
-        var companyId = await scope.CompanyIdAsync(ct);
-        var userId = await scope.UserIdAsync(ct);
-        await using var conn = await db.OpenConnectionAsync(ct);
-        var settings = await LoadSettingsAsync(conn, companyId, ct);
-        if (!settings.Enabled)
-            return ApiErrors.Validation("UAE e-invoicing is disabled in Settings > UAE E-Invoicing.");
-        if (ValidateSettings(settings) is { } setupError)
-            return ApiErrors.Validation(setupError);
-
-        await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        // A re-imported invoice returns the existing records with the duplicate flag set to true
-        // and writes nothing new. The commit only ends the read.
-        if (FindDuplicateInboundDoc(await LoadInboundExistingDocsAsync(conn, tx, companyId, settings.Identity.Trn, ct), parsed) is { } duplicate)
-        {
-            await tx.CommitAsync(ct);
-            return Results.Ok(new EInvoiceInboundImportResultDto(duplicate.QueueId, duplicate.DocId, duplicate.DocNo,
-                duplicate.DocType, duplicate.Status, duplicate.InvoiceUuid ?? parsed.InvoiceUuid,
-                duplicate.ArchiveId, duplicate.ContentHash, true));
-        }
-        // The document number is "IN-" plus the first 8 hex digits of the invoice UUID in upper
-        // case. Two UUIDs that share a prefix give the same number.
-        var docNo = "IN-" + parsed.InvoiceUuid.ToString("N")[..8].ToUpperInvariant();
-        var docId = Guid.NewGuid();
-        var queueId = Guid.NewGuid();
-        var xmlArchiveId = Guid.NewGuid();
-        var contentHash = Sha256(req.Xml);
-        // For an inbound invoice, the supplier's TRN and name are stored in the customer columns.
-        // VAT goes into the igst column, and cgst and sgst stay 0.
-        await conn.ExecuteAsync(new CommandDefinition(@"
-INSERT INTO doc
-    (id, company_id, doc_type, doc_no, doc_date, customer_gstin, customer_name,
-     place_of_supply, reverse_charge, subtotal, cgst, sgst, igst, total_amount,
-     status, notes, invoice_uuid, taxability, created_by, updated_by)
-VALUES
-    (@Id, @CompanyId, 'SI', @DocNo, @DocDate, @CustomerTrn, @CustomerName,
-     '0235', false, @Subtotal, 0, 0, @Vat, @Total,
-     'DRAFT', @Notes, @InvoiceUuid, 'DOMESTIC', @UserId, @UserId)",
-            new
-            {
-                Id = docId, CompanyId = companyId, DocNo = docNo, parsed.DocDate, CustomerTrn = parsed.SellerTrn,
-                CustomerName = parsed.SellerName,
-                Subtotal = decimal.Round(parsed.LineTotal, 2),
-                Vat = decimal.Round(parsed.VatTotal, 2),
-                Total = decimal.Round(parsed.TotalWithVat, 2),
-                Notes = "Staged from inbound UAE e-invoice XML. Inbound Peppol acknowledgements remain on the ASP connector path.",
-                parsed.InvoiceUuid,
-                UserId = userId
-            }, tx, cancellationToken: ct));
-
-        const string lineSql = @"
-INSERT INTO doc_line
-    (id, doc_id, description, vat_rate, unit_price, quantity, taxable_amount,
-     cgst, sgst, igst, total_amount, invoice_uuid, tax_treatment, taxable_amount_aed,
-     prepayment_adjustment, line_no, created_by, updated_by)
-VALUES
-    (@Id, @DocId, @Description, @VatRate, @UnitPrice, @Quantity, @TaxableAmount,
-     0, 0, @TaxAmount, @TotalAmount, @InvoiceUuid, @TaxTreatment, @TaxableAmount,
-     @PrepaymentAdjustment, @LineNo, @UserId, @UserId)";
-        foreach (var line in parsed.Lines)
-        {
-            await conn.ExecuteAsync(new CommandDefinition(lineSql,
-                new
-                {
-                    Id = Guid.NewGuid(), DocId = docId, Description = line.Description,
-                    VatRate = line.TaxIsFive ? 5m : 0m,
-                    UnitPrice = line.Quantity == 0 ? line.TotalAmount : Math.Round(line.TotalAmount / line.Quantity, 2),
-                    Quantity = line.Quantity,
-                    TaxableAmount = decimal.Round(line.TotalAmount, 2),
-                    TaxAmount = decimal.Round(line.LineVat, 2),
-                    TotalAmount = decimal.Round(line.GrossAmount, 2),
-                    line.InvoiceUuid,
-                    TaxTreatment = line.TaxIsFive ? "STANDARD_RATED" : "ZERO_RATED",
-                    PrepaymentAdjustment = line.PrepaymentAdjustment,
-                    LineNo = line.Position, UserId = userId
-                }, tx, cancellationToken: ct));
-        }
-
-        await conn.ExecuteAsync(new CommandDefinition(@"
-INSERT INTO einvoice_queue
-    (id, company_id, doc_id, direction, invoice_uuid, asp_code, mode, status,
-     idempotency_key, payload_hash, validation, updated_by)
-VALUES
-    (@Id, @CompanyId, @DocId, 'INBOUND', @InvoiceUuid, @AspCode, @Mode, 'PARKED',
-     @IdempotencyKey, @PayloadHash, @Validation::jsonb, @UserId)",
-            new
-            {
-                Id = queueId,
-                CompanyId = companyId,
-                DocId = docId,
-                parsed.InvoiceUuid,
-                AspCode = settings.Asp.Code,
-                Mode = mode,
-                IdempotencyKey = $"einvoice:{companyId:N}:{docId:N}:{parsed.InvoiceUuid:N}",
-                PayloadHash = contentHash,
-                Validation = JsonSerializer.Serialize(new
-                {
-                    status = "PASS",
-                    rule = "PINT_AE_INBOUND_XML",
-                    warnings = parsed.Warnings,
-                    providerDependency = ProviderDependencyLine,
-                    readOnly = true,
-                    saftIncluded = false,
-                    vatPeriodBoundaries = false
-                }, JsonOpts),
-                UserId = userId
-            }, tx, cancellationToken: ct));
-        // The archived content is the XML exactly as received, and its hash is the same one stored
-        // as the queue payload hash.
-        await conn.ExecuteAsync(new CommandDefinition(@"
-INSERT INTO einvoice_archive
-    (id, company_id, doc_id, queue_id, artifact_type, content_type, content_hash, content, created_by)
-VALUES
-    (@Id, @CompanyId, @DocId, @QueueId, 'XML', 'application/xml', @ContentHash, @Content, @UserId)",
-            new
-            {
-                Id = xmlArchiveId,
-                CompanyId = companyId,
-                DocId = docId,
-                QueueId = queueId,
-                ContentHash = contentHash,
-                Content = req.Xml,
-                UserId = userId
-            }, tx, cancellationToken: ct));
-
-        await tx.CommitAsync(ct);
-        return Results.Ok(new EInvoiceInboundImportResultDto(queueId, docId, docNo, "SI", "PARKED",
-            parsed.InvoiceUuid, xmlArchiveId, contentHash, false));
-    }
+        CancellationToken ct) => ReceiveSupplierInvoice(db, scope, ent, req, ct);
 }

@@ -1022,14 +1022,13 @@ internal static class HrApi
         // name the employee code.
         var amount = head.Balance;
         // PostJournalAsync receives the data source rather than this connection, and it runs
-        // before the transaction below. If it fails, its failure is returned and the loan is left
-        // untouched.
+        // before the transaction below. If it fails, the posting engine's exception goes to the
+        // shared exception handler (ExceptionHandling) and the loan is left untouched.
         var post = await PayrollApi.PostJournalAsync(db, posting, companyId, userId, date,
         [
             PayrollApi.JvLine(cashCode!, amount, 0m, $"Loan settled by {head.Code}"),
             PayrollApi.JvLine("1460", 0m, amount, $"Loan settlement {head.Code}"),
         ], $"Loan settlement {head.Code}", req.Note, ct);
-        if (post.Failure is not null) return post.Failure;
 
         // Once the journal is posted, the loan row and its history row change together in one
         // transaction. The balance drops to zero with the journal's document id stored on it, and

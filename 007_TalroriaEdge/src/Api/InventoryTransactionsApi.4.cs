@@ -22,7 +22,7 @@ internal static partial class InventoryTransactionsApi
     /// Returns the first error found, or the result of posting the new draft; openingStockRates
     /// switches the document type to OST and lets IN lines keep their own rates.
     /// </summary>
-    public static async Task<IResult> CreateInventoryTransactionAsync(HttpContext http,
+    public static async Task<IResult> CreateInventoryTransactionAsync(
         InventoryAdjustmentRequest req, RequestScope scope, NpgsqlDataSource db,
         IEntitlements ent, IPostingEngine posting,
         bool openingStockRates = false, string? idempotencyKey = null, string? garageKind = null, CancellationToken ct = default)
@@ -162,7 +162,7 @@ internal static partial class InventoryTransactionsApi
                 var dupItem = OpeningStock.FirstDuplicateItem(prepared.Select(l => (l.Item.Code, l.BatchNo)));
                 if (dupItem != null) return ApiErrors.Validation(OpeningStock.DuplicateItemMessage(dupItem));
             }
-            if (await OpeningStock.FindActiveAsync(conn, tx, cid, wh.Id, ct: ct) is { } active)
+            if (await OpeningStock.FindActiveAsync(conn, tx, cid, wh.Id, excludeDocId: null, ct: ct) is { } active)
             {
                 var (code, error) = active.Refusal;
                 // The refusal code and message come from the existing active document.

@@ -12,7 +12,6 @@ using NpgsqlTypes;
 using Talroria.Contracts;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Context;
-using Talroria.Edge.Validation;
 
 namespace Talroria.Edge.Api;
 
@@ -67,10 +66,10 @@ internal static partial class InventoryTransactionsApi {
                 Item: item,
                 Qty: req.Qty,
                 UomId: uom.UomId,
-                ConversionFactor: uom.Factor,
-                ValuationRate: req.Rate ?? 0m,
+                Factor: uom.Factor,
+                Rate: req.Rate ?? 0m,
                 WarehouseId: null,
-                DirectionJson: JsonSerializer.Serialize(new { direction = defaultDirection }, WebJson),
+                Extra: JsonSerializer.Serialize(new { direction = defaultDirection }, WebJson),
                 BatchNo: NullIfBlank(req.BatchNo),
                 ExpiryDate: expiryDate,
                 SerialNos: serialNos.Count == 0 ? null : serialNos.ToArray()),

@@ -121,13 +121,14 @@ internal static partial class InventoryTransactionsApi
         // when null: rate 0 with a cost of 12.5 gives 12.5, while rate 8 stays 8. An empty serial
         // array becomes null.
         var preparedLines = list.Select(s => new PreparedLine(
-            new PreparedItem(s.ItemId, s.ItemCode, s.ItemName, s.ItemType, s.BaseUomId, s.BaseUomCode, s.StandardCost),
-            s.UomId,
+            new ItemRow(s.ItemId, s.ItemCode, s.ItemName, s.ItemType, s.BaseUomId, s.BaseUomCode, s.StandardCost),
             s.Qty,
+            s.UomId,
             s.Factor,
             s.Rate == 0 ? s.StandardCost : s.Rate,
-            s.Qty,
-            s.Remarks,
+            null,
+            // The posting engine moves each receive-leg line into the warehouse its extra names.
+            JsonSerializer.Serialize(new { toWarehouseId = to.Id, toWarehouseCode = to.Code, remarks = s.Remarks }, WebJson),
             s.BatchNo,
             s.ExpiryDate,
             s.SerialNos is { Length: > 0 } serials ? serials.ToArray() : null

@@ -183,7 +183,7 @@ internal static partial class InventoryTransactionsApi
             garageVehicleId);
 
         await tx.CommitAsync(ct);
-        return await SubmitAsync(posting, docId, userId, ct);
+        return await SubmitAsync(posting, db, docId, userId, ct);
     }
 
     private static async Task<(PreparedLine? Line, IResult? Error)> PrepareLineAsync(
@@ -518,6 +518,6 @@ ORDER BY l.line_no
             ct);
 
         await tx.CommitAsync(ct);
-        return await SubmitAsync(posting, docId, userId, ct);
+        return await SubmitAsync(posting, db, docId, userId, ct);
     }
 }

@@ -51,13 +51,13 @@ internal static partial class ItemsApi
         if (kindKey == "uom")
         {
             // A null result covers both a missing id and a soft-deleted unit, and both end as 404.
-            var oldCode = await conn.QuerySingleOrDefaultAsync<string?>(new CommandDefinition(
+            var oldUomCode = await conn.QuerySingleOrDefaultAsync<string?>(new CommandDefinition(
                 "SELECT code FROM uom WHERE id = @Id AND NOT is_deleted",
                 new { Id = id }, cancellationToken: ct));
-            if (oldCode is null) return ApiErrors.NotFound($"UOM {id} not found.");
+            if (oldUomCode is null) return ApiErrors.NotFound($"UOM {id} not found.");
             // Ordinal comparison treats a case-only difference as a change, so stored "KG" against
             // submitted "kg" is refused.
-            if (!string.Equals(oldCode, code, StringComparison.Ordinal))
+            if (!string.Equals(oldUomCode, code, StringComparison.Ordinal))
                 return ApiErrors.Validation("unit code cannot be changed by saving the unit; use Change code (the pencil next to the code) so every document follows and the change is recorded.");
 
             // COALESCE keeps the current is_active flag when IsActive is null, so omitting it

@@ -304,6 +304,6 @@ WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
                                              req.CostMethod, req.StandardCost, req.ReorderQty, req.MinimumStock, req.MaximumStock, req.TrackExpiry,
                                              req.Notes, req.HsCode, req.WarrantyMonths, req.Uoms, req.Barcodes, req.TaxCategoryCode, req.RcmCategoryCode, req.RcmExcluded,
                                              null, req.AltCodes, req.AltProducts, null);
-        return await ResolveItemInputsAsync(conn, tx, companyId, userId, asCreate, current, ct);
+        return await ResolveItemInputsAsync(conn, tx, asCreate, current, companyId, userId, ct);
     }
 }

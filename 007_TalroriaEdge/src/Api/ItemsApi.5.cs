@@ -105,14 +105,14 @@ ORDER BY code LIMIT 1
         if (typed is not null)
         {
             var decision = tx is null
-                ? await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, typeKey, typed, userId, ImportMode.GenerateOnBlank, ct)
-                : await MasterCodes.ResolveForCreateAsync(conn, tx, companyId, null, typeKey, typed, userId, ImportMode.GenerateOnBlank, ct);
+                ? await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, typeKey, typed, userId, default(ImportMode), ct)
+                : await MasterCodes.ResolveForCreateAsync(conn, tx, companyId, null, typeKey, typed, userId, default(ImportMode), ct);
             if (decision.Code is not null) return decision.Code;
         }
         var generated = tx is null
-            ? await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, typeKey, null, userId, ImportMode.GenerateOnBlank, ct, generateOnBlank: true)
-            : await MasterCodes.ResolveForCreateAsync(conn, tx, companyId, null, typeKey, null, userId, ImportMode.GenerateOnBlank, ct, generateOnBlank: true);
-        // The null-forgiving operator relies on the generateOnBlank call always returning a code.
+            ? await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, typeKey, null, userId, default(ImportMode), ct, forceGenerate: true)
+            : await MasterCodes.ResolveForCreateAsync(conn, tx, companyId, null, typeKey, null, userId, default(ImportMode), ct, forceGenerate: true);
+        // The null-forgiving operator relies on the forceGenerate call always returning a code.
         return generated.Code!;
     }
 

@@ -17,7 +17,7 @@ namespace Talroria.Edge.Api;
 
 internal static partial class ItemsApi
 {
-    private static async Task<IResult> CreateAsync(Talroria.Contracts.IEntitlements ent, CreateItemRequest req, RequestScope scope, NpgsqlDataSource db, HttpContext http, CancellationToken ct)
+    internal static async Task<IResult> CreateAsync(Talroria.Contracts.IEntitlements ent, CreateItemRequest req, RequestScope scope, NpgsqlDataSource db, HttpContext? http, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.StockItems) is { } deny) return deny;
         if (string.IsNullOrWhiteSpace(req.Name))
@@ -77,7 +77,7 @@ internal static partial class ItemsApi
             masterCode.Generated || string.IsNullOrWhiteSpace(req.Code) ? codeToSave : req.Code!.Trim(), req.Name, CleanLongDescription(req.LongDescription), ct) is { } longDescriptionDeny)
             return longDescriptionDeny;
 
-        var (resolved, rdeny) = await ResolveItemInputsAsync(con, tx, cid, uid, req, null, ct);
+        var (resolved, rdeny) = await ResolveItemInputsAsync(con, tx, req, null, cid, uid, ct);
         if (rdeny is not null) return rdeny;
 
         // A null JSON result leaves the item's extra column as an empty object; otherwise the JSON

@@ -15,7 +15,7 @@ namespace Talroria.Edge.Api;
 
 internal static partial class ItemsApi
 {
-    private static async Task<IResult> CreateItemMasterOption(
+    internal static async Task<IResult> CreateMasterAsync(
         IEntitlements ent,
         CreateItemMasterOptionRequest req,
         RequestScope scope,
@@ -64,7 +64,7 @@ internal static partial class ItemsApi
                 uomCode = master.Code;
             }
 
-            var id = await ResolveOrCreateUomAsync(conn, null,
+            var uomId = await ResolveOrCreateUomAsync(conn, null,
                 string.IsNullOrWhiteSpace(uomCode) ? manual : uomCode,
                 req.Name, req.AllowDecimals, req.Decimals, userId, ct,
                 isActive: req.IsActive);
@@ -76,8 +76,8 @@ internal static partial class ItemsApi
                 SELECT id AS Id, code AS Code, name AS Name, allow_decimals AS AllowDecimals,
                        decimals AS Decimals, is_active AS IsActive
                 FROM uom WHERE id = @Id
-                """, new { Id = id }, cancellationToken: ct));
-            return Results.Created($"/api/v1/items/masters/uom/{id}", created);
+                """, new { Id = uomId }, cancellationToken: ct));
+            return Results.Created($"/api/v1/items/masters/uom/{uomId}", created);
         }
 
         // Each tuple holds the table, the code type and whether the kind is a category. Only
@@ -136,7 +136,7 @@ internal static partial class ItemsApi
             companyId, userId,
             table, type, resolvedCode ?? req.Code, req.Name, req.NameAr,
             isCategory ? req.PosTileColor : null, req.DisplayOrder, req.ShowInPos, ct,
-            isActive: req.IsActive, reuseCode: resolvedCode);
+            isActive: req.IsActive, presetCode: resolvedCode);
 
         if (k == "group")
         {

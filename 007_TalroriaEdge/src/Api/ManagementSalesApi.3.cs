@@ -66,7 +66,7 @@ internal static partial class ManagementSalesApi
     {
         var rows = await Pg.CustomersByMode(conn, companyId, p, mode == "ledger", branchId, ct);
         var totalSales = rows.Sum(r => r.Sales);
-        var from = DateOnly.FromDayNumber(p.From.ToDate().DayNumber);
+        var from = DateOnly.FromDayNumber(p.From.DayNumber);
 
         // A customer counts as new when their first sale falls on or after the period start. A
         // customer with no first sale is never new.

@@ -46,7 +46,7 @@ internal static partial class ManagementSalesApi
         var branches = await run.TryAsync("branches", () => Branches(conn, p, null, args));
         // A failed trend query yields an empty list, so the result always carries a trend.
         var trend = await run.TryAsync("trend", async () => (await conn.QueryAsync<OverviewTrendPoint>(Sql.Q(FSql.Trend), args)).ToList()) ?? [];
-        var directors = await run.TryAsync("decisions", () => Decisions.Score(conn, p, decimals, ct));
+        var directors = await run.TryAsync("decisions", () => Decisions.Score(conn, companyId, p, decimals, ct));
 
         // Monthly pace of operating costs plus cost of sales, scaled from the days in the period.
         var days = p.Days;

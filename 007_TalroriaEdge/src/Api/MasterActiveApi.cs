@@ -148,7 +148,7 @@ internal static class MasterActiveApi
         // never runs the block or in-use checks, even for a deactivation.
         if (row.IsActive == req.IsActive)
         {
-            return Results.Ok(new MasterActiveResultDto(id, row.Code, row.Name, row.IsActive, false));
+            return Results.Ok(new MasterActiveResultDto(m.Kind, id, display, row.IsActive, 0, null));
         }
 
         // Hard-block rules first: no 409-then-confirm round trip, and no
@@ -183,9 +183,11 @@ WHERE id = @Id AND NOT is_deleted" + (m.CompanyScoped ? " AND company_id = @Comp
         await conn.ExecuteAsync(new CommandDefinition(
             sql, new { Active = req.IsActive, UserId = userId, Id = id, CompanyId = companyId }, cancellationToken: ct));
 
-        // The result echoes the code and name as loaded, with the requested state and
-        // changed=true.
-        return Results.Ok(new MasterActiveResultDto(id, row.Code, row.Name, req.IsActive, true));
+        // The result echoes the name as loaded, with the requested state; a deactivated record
+        // also reports what still refers to it (kept history, no new picks).
+        var left = req.IsActive ? Array.Empty<MasterWarningDto>() : await WarningsAsync(conn, m, companyId, id, ct);
+        return Results.Ok(new MasterActiveResultDto(m.Kind, id, display, req.IsActive, left.Count,
+            left.Count == 0 ? null : string.Join(" ", left.Select(w => w.Message))));
     }
 
     private static async Task<IResult> UsageAsync(Master m, Guid id, IEntitlements ent, NpgsqlDataSource db,
@@ -207,7 +209,11 @@ WHERE id = @Id AND NOT is_deleted" + (m.CompanyScoped ? " AND company_id = @Comp
         }
 
         var warnings = await WarningsAsync(conn, m, companyId, id, ct);
-        return Results.Ok(new MasterUsageDto(warnings));
+        // Blocker: the hard rule that would refuse a deactivation (only an active record can be
+        // deactivated).
+        var blocker = row.IsActive ? await BlockAsync(conn, m, companyId, id, row, ct) : null;
+        return Results.Ok(new MasterUsageDto(m.Kind, id, Display(row), row.IsActive, warnings.Count,
+            warnings.Count == 0 ? null : string.Join(" ", warnings.Select(w => w.Message)), blocker));
     }
 
     private static async Task<Row?> LoadAsync(NpgsqlConnection conn, Master m, Guid companyId, Guid id, CancellationToken ct)

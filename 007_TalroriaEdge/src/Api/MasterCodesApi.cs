@@ -231,7 +231,7 @@ internal static partial class MasterCodesApi
         if (who == null)
             return Results.Ok(new MasterCodeCheckDto(d.Key, normalized, true, null, null, null, false, "Available"));
         return Results.Ok(new MasterCodeCheckDto(d.Key, normalized, false, null,
-            who.Value.Code, d.Label, who.Value.IsSystem, MasterCodes.TakenMessage(d, normalized, who.Value)));
+            who.Value.Name, d.Label, who.Value.Deleted, MasterCodes.TakenMessage(d, normalized, who.Value)));
     }
 
     // ---------- one code, for the dialog that opens when you change it ----------

@@ -75,7 +75,7 @@ internal static partial class MigrationApi
     {
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
-        var outcome = await PostCoreAsync(id, companyId, userId, ent, db, scope, posting, users, ct);
+        var outcome = await PostOneAsync(id, db, companyId, userId, ent, scope, posting, users, ct);
         return outcome.Result;
     }
 

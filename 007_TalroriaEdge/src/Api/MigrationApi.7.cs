@@ -18,10 +18,10 @@ internal static partial class MigrationApi
         NpgsqlDataSource db,
         Guid companyId,
         Guid userId,
-        DocumentEntitlement ent,
-        AccountingDbScope scope,
-        IDocumentPostingService posting,
-        IUserDirectory users,
+        IEntitlements ent,
+        RequestScope scope,
+        Talroria.Edge.Domain.IPostingEngine posting,
+        Talroria.Edge.Security.IUserContextAccessor users,
         CancellationToken ct)
     {
         await using var conn = await db.OpenConnectionAsync(ct);

@@ -204,13 +204,17 @@ LIMIT 1",
     /// Every non-deleted series of the company with its highest issued number
     /// and that number formatted. One query of the series, then one probe each.
     /// </summary>
-    internal static async Task<List<Talroria.Contracts.NumberingUsageDto>> UsageAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
+    /// <param name="branches">A branch-limited reader's branches: only their series and the company-wide
+    /// ones are listed; null lists every series.</param>
+    internal static async Task<List<Talroria.Contracts.NumberingUsageDto>> UsageAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct,
+        Guid[]? branches = null)
     {
         // Materialised first, so no reader stays open while each series is probed.
         var rows = (await conn.QueryAsync<(Guid Id, string DocType, string? Prefix, string? Suffix, string Separator, short Pad, string? PeriodKind, string? PeriodKey)>(new CommandDefinition(
                 @"SELECT id, doc_type, prefix, suffix, separator, pad, period_kind, period_key
-FROM numbering_series WHERE company_id = @CompanyId AND NOT is_deleted",
-                new { CompanyId = companyId }, cancellationToken: ct)))
+FROM numbering_series WHERE company_id = @CompanyId AND NOT is_deleted
+  AND (@Branches::uuid[] IS NULL OR branch_id IS NULL OR branch_id = ANY(@Branches::uuid[]))",
+                new { CompanyId = companyId, Branches = branches }, cancellationToken: ct)))
             .ToList();
         var result = new List<Talroria.Contracts.NumberingUsageDto>(rows.Count);
         foreach (var r in rows)

@@ -6,8 +6,6 @@ using Dapper;
 using Talroria.Contracts;
 using Talroria.Edge.Services;
 using Npgsql;
-using static Talroria.Edge.Api.ApiUtils;
-using static Talroria.Edge.Auth.AuthHelpers;
 
 namespace Talroria.Edge.Api;
 

@@ -278,7 +278,7 @@ internal static partial class OpeningBalancesApi
         // One bill per customer/supplier, invoice number, side and control account: a party
         // carrying both a debit (invoice outstanding) and a credit (advance) gets two
         // opposite-side bills, not one signed net balance.
-        var billGroups = bills.GroupBy(b => (PartyCode: b.Party.Code, Invoice: (b.Line.InvoiceNumber ?? "").Trim(),
+        var billGroups = bills.GroupBy(b => (PartyCode: b.Party.Code, Invoice: (b.Line.Ref ?? "").Trim(),
                 Side: b.Line.Debit > 0 ? "DR" : "CR", Account: b.Account.Code))
             .ToList();
 
@@ -351,7 +351,6 @@ internal static partial class OpeningBalancesApi
             // debit gives Y1|C01|~DR, and when split by account this becomes Y1|C01|~DR|1200.
             var key = $"{year}|{party.Code.ToUpperInvariant()}|{(invoice.Length > 0 ? invoice : side == "DR" ? "~DR" : "~CR")}{(splitByAccount ? "|" + g.Key.Account : "")}";
             var ref1 = invoice.Length > 0 ? invoice : null;
-            var ref2 = invoice.Length > 0 ? invoice : null;
 
             // Every line in the group shares this control account, because the account is part of
             // the group key.
@@ -370,8 +369,7 @@ internal static partial class OpeningBalancesApi
                 Currency = billCurrency,
                 FxRate = billCurrency == baseCcy ? null : billRate,
                 PartyId = party.Id,
-                Ref1 = ref1,
-                Ref2 = ref2,
+                BillRef = ref1,
                 BillDate = billDate,
                 DueDate = dueDate,
                 Notes = $"Opening bill {billNumber}"
@@ -398,7 +396,7 @@ internal static partial class OpeningBalancesApi
         // currency, then party code, then bill number, with bills that have no number sorting
         // first.
         return (plan.Where(p => p.Kind == OpeningDocKind.Accounts)
-                .Concat(plan.Where(p => p.Kind == OpeningDocKind.Bill).OrderBy(p => p.Currency, StringComparer.Ordinal).ThenBy(p => p.PartyCode, StringComparer.Ordinal).ThenBy(p => p.BillNumber ?? "", StringComparer.Ordinal))
+                .Concat(plan.Where(p => p.Kind == OpeningDocKind.Bill).OrderBy(p => p.Currency, StringComparer.Ordinal).ThenBy(p => p.PartyCode, StringComparer.Ordinal).ThenBy(p => p.Ref ?? "", StringComparer.Ordinal))
                 .ToList(), null);
     }
 }

@@ -64,6 +64,9 @@ internal static partial class OpeningBalancesApi
     /// as 64 lowercase hex characters. Two values hash the same only when their serialized JSON is
     /// identical.
     /// </summary>
+    /// <summary>The hash of several parts, taken as one JSON array.</summary>
+    private static string HashOf(params object?[] parts) => HashOf((object)parts);
+
     private static string HashOf(object value)
     {
         var json = System.Text.Json.JsonSerializer.Serialize(value);

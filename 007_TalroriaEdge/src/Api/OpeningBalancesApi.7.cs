@@ -11,7 +11,7 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.OpeningStock;
+using static Talroria.Edge.Domain.OpeningStock;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
@@ -137,7 +137,7 @@ internal static partial class OpeningBalancesApi
             // Planning and posting use the same request except the fifth argument, which is true
             // here and null in the posting pass.
             var plan = await ReplaceStockCoreAsync(new OpeningStockRequest(nonItem, under, req.AsOf, null, true, true),
-                ent, db, scope, posting, users, ct, catchUpCommitted: false);
+                ent, db, scope, posting, users, ct, checkSubmit: false);
             // Any result that is not a plan, such as an error, is returned as it stands, and the
             // remaining warehouses are not previewed.
             if (plan is not IValueHttpResult { Value: OpeningPlanResult r }) return plan;
@@ -170,7 +170,7 @@ internal static partial class OpeningBalancesApi
                 continue;
             }
             var result = await ReplaceStockCoreAsync(
-                new OpeningStockRequest(nonItem, under, req.AsOf, null, null, true), ent, db, scope, posting, users, ct, catchUpCommitted: false);
+                new OpeningStockRequest(nonItem, under, req.AsOf, null, null, true), ent, db, scope, posting, users, ct, checkSubmit: false);
             if (result is IValueHttpResult { Value: ApiError }) return result;
             // A posting result adds one entry per item it reports, and a success that carries no
             // value adds nothing.

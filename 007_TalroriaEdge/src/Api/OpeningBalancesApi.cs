@@ -208,9 +208,9 @@ internal static partial class OpeningBalancesApi
             Lines: lines.Select(l => new InventoryAdjustmentLineRequest(
                 l.ItemCode, l.Qty, "IN", l.UomCode, l.Rate, l.Remarks, null,
                 l.BatchNo, l.ExpiryDate, l.SerialNos, "OTHER", "Opening stock")).ToList(),
-            PostingDate: req.Date, Purpose: "Opening stock",
-            Remarks: string.IsNullOrWhiteSpace(req.Notes) ? $"{year} opening stock" : req.Notes,
-            OpeningContra: openingContra);
+            Date: req.Date, Reason: "Opening stock",
+            Notes: string.IsNullOrWhiteSpace(req.Notes) ? $"{year} opening stock" : req.Notes,
+            AccountCode: openingContra);
 
         var step = await InventoryTransactionsApi.OpeningStockAdjustmentAsync(creq, ent, db, scope, posting, ct);
         // Settlement receives the step whether it succeeded or failed.
@@ -319,5 +319,5 @@ internal static partial class OpeningBalancesApi
     /// <summary>PUT opening-stock: cancel-and-repost the year's warehouse groups.</summary>
     public static Task<IResult> ReplaceStockAsync(OpeningStockRequest req, IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, IPostingEngine posting, IUserContextAccessor users, CancellationToken ct)
-        => ReplaceStockCoreAsync(req, ent, db, scope, posting, users, ct, clearExisting: true);
+        => ReplaceStockCoreAsync(req, ent, db, scope, posting, users, ct, checkSubmit: true);
 }

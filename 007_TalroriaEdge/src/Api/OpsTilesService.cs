@@ -1,5 +1,5 @@
 using Dapper; using Npgsql; using Microsoft.Extensions.Logging;
-using Talroria.Edge.Platform; using static Talroria.Edge.Api.SearchHelpers;
+using Talroria.Edge.Platform;
 
 namespace Talroria.Edge.Api;
 

@@ -20,7 +20,7 @@ public static partial class PosApi
     /// Each check returns its own error result as soon as it fails, so the caller sees only the
     /// first problem, in the order the checks appear below.
     /// </summary>
-    private static async Task<IResult> ReturnAsync(
+    internal static async Task<IResult> ReturnAsync(
         IEntitlements ent, NpgsqlDataSource db, RequestScope scope, PosReturnRequest req,
         CancellationToken ct, IPostingEngine posting)
     {
@@ -145,7 +145,7 @@ LIMIT 1
         // grand-total comparison below relies on those amounts.
         var tenders = await PaymentModesApi.ResolveTendersAsync(conn, null, companyId,
             req.Payments.Select(p => (p.Mode, p.ModeCode, p.Amount, p.Ref)).ToList(),
-            PaymentModesApi.PosLegacyModes, ct, moneyPlaces: money.Decimals);
+            PaymentModesApi.PosLegacyModes, ct, decimals: money.Decimals);
         if (tenders.Error is not null) return tenders.Error;
         // The null-forgiving operator relies on Tenders being set whenever Error is null.
         var tenderList = tenders.Tenders!;
@@ -276,7 +276,7 @@ WHERE i.company_id = @CompanyId AND i.code = ANY(@Codes) AND NOT i.is_deleted
                     // The balance against the original sale is checked inside the transaction,
                     // using the resolved lines.
                     var balanceRejection = await ValidateOriginalReturnBalanceAsync(conn, tx, companyId,
-                        saleId, req.OriginalDocNo.Trim(), resolvedLines, ct);
+                        saleId, req.OriginalDocNo.Trim(), resolvedLines.Select(r => (r.Line, r.Item, r.Qty, r.UomId, r.Factor, r.Rate, r.Disc, (r.Qty * r.Rate, r.Total, (string?)null))).ToList(), ct);
                     if (balanceRejection is not null) return balanceRejection;
                 }
 

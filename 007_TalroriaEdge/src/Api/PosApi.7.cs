@@ -27,7 +27,7 @@ public static partial class PosApi
     /// provisional-cost warnings are skipped when the request either confirms warnings or is
     /// flagged as queued.
     /// </summary>
-    private static async Task<IResult> SubmitSaleAsync(
+    internal static async Task<IResult> SubmitSaleAsync(
         PosSaleRequest req, RequestScope scope, NpgsqlDataSource db, IPostingEngine posting,
         JwtKeys jwtKeys, CancellationToken ct,
         IEntitlements ent)

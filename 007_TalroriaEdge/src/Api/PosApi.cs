@@ -33,12 +33,11 @@ public static partial class PosApi
         api.MapGet("pos/shifts/current", CurrentShiftAsync);
         api.MapPost("pos/sales", SubmitSaleAsync);
         api.MapPromotions();
-        api.MapPost("pos/returns", SubmitReturnAsync);
+        api.MapPost("pos/returns", ReturnAsync);
         api.MapPost("pos/cancellations", CancelReceiptAsync);
         api.MapGet("pos/shifts/{id:guid}/z", ZReportAsync);
         api.MapPost("pos/shifts/{id:guid}/close", CloseShiftAsync);
         api.MapTalroriaPosTiles();
-        api.MapTalroriaPosQueue();
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ internal static class PrintFiguresApi
         if (DocsApi.RequireDocAccess(actor, head.Value.DocType, "view", head.Value.BranchId) is { } deny) return deny;
         // The payload can still come back null even though the head row exists, so that case is
         // also answered with a 404.
-        var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, false, null);
+        var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, false);
         if (data is null) return ApiErrors.NotFound($"Document {id} not found.");
         // These casts and key lookups assume the payload root always carries "totals" and "doc"
         // maps; a missing key throws instead of giving a partial answer.

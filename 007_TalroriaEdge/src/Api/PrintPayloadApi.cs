@@ -59,7 +59,7 @@ internal static class PrintPayloadApi
                 head.Value.BranchId) is { } deny) return deny;
         // Unlike the figures endpoint, this call builds the payload with the flag set and the
         // caller's username, and it serializes with ToPayload(true).
-        var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, true, actor?.Username);
+        var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, true, printedBy: actor?.Username);
         if (data is null) return ApiErrors.NotFound($"Document {id} not found.");
         return Microsoft.AspNetCore.Http.Results.Ok(data.ToPayload(true));
     }

@@ -165,12 +165,12 @@ internal static class PrintersApi
 		await using var conn = await db.OpenConnectionAsync(ct);
 
 		var settings = await ThermalPrintService.LoadAsync(conn, companyId, ct);
-		var profile = settings.Find(req.PrinterId, wantsLabels: true);
+		var profile = settings.Find(req.PrinterId, label: true);
 		if (profile is null)
 			return ApiErrors.Conflict("NO_LABEL_PRINTER",
 				"No label printer is set up. Add one in Settings > Printers and choose it as the default label printer.");
 
-		// Find with wantsLabels may still return a printer of another type, so the type is checked
+		// Find with label: true may still return a printer of another type, so the type is checked
 		// separately.
 		if (profile.Type is not ("TSPL" or "ZPL"))
 			return ApiErrors.Conflict("NOT_A_LABEL_PRINTER",
@@ -305,7 +305,7 @@ internal static class PrintersApi
 		if (ApiErrors.FeatureGate(ent, DocsApi.FeatureFor(head.Value.DocType)) is { } gated) return gated;
 
 		var settings = await ThermalPrintService.LoadAsync(conn, companyId, ct);
-		var profile = settings.Find(req.PrinterId, wantsLabels: false);
+		var profile = settings.Find(req.PrinterId, label: false);
 		if (profile is null)
 			return ApiErrors.Conflict("NO_RECEIPT_PRINTER",
 				"No receipt printer is set up. Add one in Settings > Printers and choose it as the default receipt printer.");
@@ -322,7 +322,7 @@ internal static class PrintersApi
 		// width other than 58 mm falls back to the 80 mm roll.
 		var templateId = req.TemplateId
 			?? await TemplatesApi.ResolveTemplateIdAsync(conn, companyId, templateType, null,
-					canCreate: false, ct, profile.PaperWidthMm == 58 ? "roll58" : "roll80");
+					arabic: false, ct, profile.PaperWidthMm == 58 ? "roll58" : "roll80");
 
 		// A company's own saved copy supersedes the built-in one, so a shop's edited
 		// receipt template still applies at the till.
@@ -342,7 +342,7 @@ internal static class PrintersApi
 
 		// The payload can still be missing after the head lookup succeeded, so not found is
 		// returned here too.
-		var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, preview: true, actor?.Username);
+		var data = await TemplatePayload.BuildAsync(conn, companyId, id, ct, includeImages: true, printedBy: actor?.Username);
 		if (data is null) return ApiErrors.NotFound($"Document {id} not found.");
 
 		try

@@ -93,7 +93,7 @@ internal static class ProductionApi
 
         return Results.Ok(new ProductionEntryPreview(
             bom.Bom.ItemCode, qty,
-            EstimatedOutputCost: "",
+            WarehouseCode: null,
             lines));
     }
 

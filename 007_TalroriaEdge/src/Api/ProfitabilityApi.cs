@@ -340,10 +340,10 @@ internal static class ProfitabilityApi
                     GrossProfit: MoneyMath.Round2(a.GrossProfit),
                     GpPct: gpPct,
                     AvgPayDays: days,
-                    OutstandingDays: outstanding,
+                    CapitalTied: outstanding,
                     CostOfCredit: cost,
-                    NetProfit: MoneyMath.Round2(a.GrossProfit - cost),
-                    Verdict: verdict);
+                    TrueProfit: MoneyMath.Round2(a.GrossProfit - cost),
+                    Action: verdict);
             })
             .OrderByDescending(r => r.Revenue)
             .Take(Math.Max(req.TopN, 1))
@@ -366,16 +366,16 @@ internal static class ProfitabilityApi
         var atRisk = facts.Where(f => f.LastOrder is { } d && DateOnly.FromDateTime(d) < cutoff).ToList();
         var gpPcts = rows.Where(r => r.Revenue != 0).Select(r => r.GpPct).ToList();
         var kpis = new CustomerProfitKpis(
-            InScope: facts.Count,
-            Customers: activeCount,
-            Top5Contribution: totalGp != 0 ? MoneyMath.Round2(top5 / totalGp * 100m) : 0m,
+            ActiveCustomers: facts.Count,
+            RegisteredCustomers: activeCount,
+            Top5GpSharePct: totalGp != 0 ? MoneyMath.Round2(top5 / totalGp * 100m) : 0m,
             AvgGpPct: avgGpPct,
-            MinOutstanding: gpPcts.Count > 0 ? gpPcts.Min() : 0m,
-            MaxOutstanding: gpPcts.Count > 0 ? gpPcts.Max() : 0m,
-            TotalOutstanding: MoneyMath.Round2(rows.Sum(r => r.CostOfCredit)),
-            CapitalRatePct: rate,
-            AtRisk: atRisk.Count,
-            AtRiskRevenue: MoneyMath.Round2(atRisk.Sum(f => f.GrossProfit)));
+            GpPctMin: gpPcts.Count > 0 ? gpPcts.Min() : 0m,
+            GpPctMax: gpPcts.Count > 0 ? gpPcts.Max() : 0m,
+            CostOfCredit: MoneyMath.Round2(rows.Sum(r => r.CostOfCredit)),
+            CostOfCapitalPct: rate,
+            AtRiskCount: atRisk.Count,
+            AtRiskGp: MoneyMath.Round2(atRisk.Sum(f => f.GrossProfit)));
 
         // Segments over the window: days since last order (as of the window end) and order count.
         var asOf = to;
@@ -429,7 +429,7 @@ internal static class ProfitabilityApi
             "Reports ▸ Profit ▸ Customer-wise",
             kpis, [.. rows], segments, cohorts,
             RowCount: rows.Length,
-            ElapsedMs: sw.ElapsedMilliseconds,
+            Ms: sw.ElapsedMilliseconds,
             Note: $"true profit = GP − capital tied × {rate}% p.a. · pay days from settled invoices"));
     }
 
@@ -658,12 +658,12 @@ internal static class ProfitabilityApi
                     Revenue: MoneyMath.Round2(a.Revenue),
                     GrossProfit: MoneyMath.Round2(a.GrossProfit),
                     GpPct: gpPct,
-                    DiscountPct: disc,
+                    AvgDiscountPct: disc,
                     DiscountLeakage: MoneyMath.Round2(a.Leakage),
                     Orders: a.Orders,
                     CollectionPct: collPct,
                     AvgPayDays: days,
-                    Verdict: a.Leakage > req.LeakageFlagAed ? "Discount leak" : "On policy");
+                    Flag: a.Leakage > req.LeakageFlagAed ? "Discount leak" : "On policy");
             })
             .OrderByDescending(r => r.Revenue)
             .ToArray();
@@ -675,13 +675,13 @@ internal static class ProfitabilityApi
             Revenue: MoneyMath.Round2(totalRevenue),
             GrossProfit: MoneyMath.Round2(totalGp),
             GpPct: totalRevenue != 0 ? MoneyMath.Round2(totalGp / totalRevenue * 100m) : 0m,
-            DiscountPct: facts.Sum(f => f.Gross) != 0
+            AvgDiscountPct: facts.Sum(f => f.Gross) != 0
                 ? MoneyMath.Round2(facts.Sum(f => f.Discount) / facts.Sum(f => f.Gross) * 100m) : 0m,
             DiscountLeakage: MoneyMath.Round2(rows.Sum(r => r.DiscountLeakage)),
             Orders: rows.Sum(r => r.Orders),
             CollectionPct: rows.Length != 0 ? MoneyMath.Round2(rows.Average(r => r.CollectionPct)) : 0m,
             AvgPayDays: rows.Length != 0 ? (int)Math.Round(rows.Average(r => (double)r.AvgPayDays)) : 0,
-            Verdict: "");
+            Flag: "");
 
         // The above-cap invoices behind the leakage alert card.
         const string leakSql = """
@@ -835,14 +835,14 @@ internal static class ProfitabilityApi
         var keyLabel = trr.Count > 0 ? key : key;
         sw.Stop();
         return Results.Ok(new MatrixResult(
-            RowType: "PROFIT_TREND",
-            HeaderTitle: $"Gross profit by month — {keyLabel}",
-            BreadcrumbPath: "Reports ▸ Profit ▸ Trend",
+            ReportKey: "PROFIT_TREND",
+            Title: $"Gross profit by month — {keyLabel}",
+            Crumb: "Reports ▸ Profit ▸ Trend",
             Columns: columns,
             Rows: rows,
-            BottomRows: [],
+            Ratios: [],
             Meta: new MatrixMeta(rows.Length, sw.ElapsedMilliseconds, ["cost frozen at posting"],
-                Basis: "accrual", DrillableBy: $"{groupBy} drill")));
+                Basis: "accrual", Note: $"{groupBy} drill")));
     }
 
     /// <summary>

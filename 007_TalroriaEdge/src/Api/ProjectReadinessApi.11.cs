@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using Dapper;
-using ItemBarcodeDocument = Talroria.Contracts.ItemBarcodeDocument;
-using ItemUomDocument = Talroria.Contracts.ItemUomDocument;
 using Npgsql;
 
 namespace Talroria.Edge.Api;

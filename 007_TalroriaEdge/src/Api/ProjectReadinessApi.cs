@@ -125,7 +125,7 @@ internal static partial class ProjectReadinessApi
             if (error is not null) return ApiErrors.Validation($"{key}: {error}");
             // The verification hook is off here for the same reason, so a bulk sync never fires
             // per-item verification side effects.
-            await UpsertAsync(conn, tx, companyId, userId, key, normalized, invokeVerificationHook: false, ct);
+            await UpsertAsync(conn, tx, companyId, userId, key, normalized, verify: false, ct);
         }
         // Nothing is written until every row has been validated. Any early return leaves the
         // transaction uncommitted, and disposing it rolls back the rows already upserted, so a

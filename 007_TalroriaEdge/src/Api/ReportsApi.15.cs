@@ -17,7 +17,7 @@ namespace Talroria.Edge.Api;
 
 internal static partial class ReportsApi
 {
-    public static async Task<IResult> StockBalanceAsync(NpgsqlDataSource db, Talroria.Contracts.IEntitlements ent, RequestScope scope, string? asOf, string? from, CancellationToken ct)
+    public static async Task<IResult> StockAsync(Talroria.Contracts.IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct, string? asOf = null, string? from = null)
     {
         // The feature gate runs before any database work, and its denial result is returned
         // unchanged.

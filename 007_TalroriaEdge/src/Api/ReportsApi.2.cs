@@ -196,12 +196,13 @@ WHERE g.company_id = @CompanyId
         }
 
         var outRows = new List<StatementTreeRowDto>();
+        var emitter = new StatementTreeBuilder { nodes = nodes, outRows = outRows };
         // Root types not listed here sort last.
         static int RootOrder(string? r) => r switch { "INCOME" => 0, "EXPENSE" => 1, "ASSET" => 2, "LIABILITY" => 3, "EQUITY" => 4, _ => 5 };
         // Within a root type, nodes sort by code in ordinal order. The retained-earnings line
         // therefore sorts among the equity roots by its code.
         foreach (var r in rootNodes.OrderBy(n => RootOrder(n.Root)).ThenBy(n => n.Code, StringComparer.Ordinal))
-            Flatten(r, 0);
+            emitter.Emit(r, 0);
 
         // Trial balance totals use the closing columns; the other kinds use the period debit and
         // credit of the root nodes.

@@ -107,7 +107,8 @@ WHERE company_id = @CompanyId AND NOT is_deleted AND root = ANY(@Roots)
         // This loads group accounts too, unlike the movement query, so the tree can be built.
         // Group nodes only get amounts through the roll-up.
         var accts = (await conn.QueryAsync<AcctTreeRow>(new CommandDefinition(masterSql, pars, flags: CommandFlags.Buffered, cancellationToken: ct))).AsList();
-        var nodes = accts.ToDictionary(a => a.Id, a => new YearlyAcctNode(a));
+        var tree = new YearlyStatementBuilder { years = years, outRows = new() };
+        var nodes = tree.nodes = accts.ToDictionary(a => a.Id, a => tree.CreateNode(a));
         foreach (YearBalanceRow r in movement)
         {
             // Movement rows for accounts missing from the master list are skipped rather than
@@ -131,7 +132,7 @@ WHERE company_id = @CompanyId AND NOT is_deleted AND root = ANY(@Roots)
         // example a parent under another root or a deleted one.
         var rootNodes = nodes.Values.Where(n => n.ParentId is not Guid pid || !nodes.TryGetValue(pid, out _)).ToList();
         foreach (YearlyAcctNode r in rootNodes)
-            RollUpSubtree(r, nodes);
+            tree.RollUp(r);
 
         // Income and expense are not part of a balance sheet, so their cumulative net is shown as
         // one synthetic equity line.
@@ -189,19 +190,15 @@ GROUP BY y.year
             if (HasAny(retainedNode)) rootNodes.Add(retainedNode);
         }
 
-        var outRows = new List<FinancialYearStatementRowDto>();
+        var outRows = tree.outRows;
+        tree.rootNodes = rootNodes;
         // Roots are ordered by type (asset, liability, equity, income, expense, unknown last),
         // then by code in ordinal order.
         foreach (YearlyAcctNode root in rootNodes.OrderBy(r => RootOrder(r.Root)).ThenBy(r => r.Code, StringComparer.Ordinal))
-            EmitTree(root, 0, outRows);
+            tree.Emit(root, 0);
 
-        // Only rows with RowType ACCOUNT are summed, so any other row kinds are left out of the
-        // totals.
-        List<FinancialYearStatementCellDto> totals = years.Select(y => new FinancialYearStatementCellDto(
-            y, Round(outRows.Where(r => r.RowType == "ACCOUNT").Sum(r => Get(r, y).OpeningBalance), 2),
-            Round(outRows.Where(r => r.RowType == "ACCOUNT").Sum(r => Get(r, y).Debit), 2),
-            Round(outRows.Where(r => r.RowType == "ACCOUNT").Sum(r => Get(r, y).Credit), 2),
-            Round(outRows.Where(r => r.RowType == "ACCOUNT").Sum(r => Get(r, y).ClosingBalance), 2))).ToList();
+        // Each year's totals sum the shown root nodes (their subtrees already rolled up).
+        List<FinancialYearStatementCellDto> totals = years.Select(y => tree.RootTotal(y)).ToList();
 
         return Results.Ok(new FinancialYearStatementDto(k, fromY, toY, columns, outRows, totals));
     }
@@ -245,10 +242,10 @@ GROUP BY y.year
             adjustments.Add(new Talroria.Edge.Domain.CorporateTax.CorporateTaxAdjustment(
                 "DEDUCT", "Deductions", Talroria.Edge.Domain.CorporateTax.CorporateTaxAdjustmentKind.Deduction, dd));
 
-        // Relief defaults to off when not supplied, and late filing is never applied here.
+        // Relief defaults to off when not supplied, and free-zone treatment is never applied here.
         var c = await CorporateTaxApi.ComputeCoreAsync(
             conn, companyId, from, to, branchScope.branchCodes, adjustments,
-            smallBusinessRelief ?? false, lateFiling: false, dp, ct);
+            smallBusinessRelief ?? false, freeZone: false, dp, ct);
         // Expense is derived, not queried. Revenue 500 and profit 120 give an expense of 380,
         // rounded to the base currency's decimals.
         decimal totalExp = MoneyMath.Round(c.Revenue - c.AccountingProfit, dp);

@@ -169,7 +169,7 @@ ORDER BY s_code, s_ob, s_date, s_no, doc_id, s_eno, s_rv",
         var trail = dataAt.Select(i => new AmendTrail.Row((Guid)source[i]["docId"]!, (DateTime)source[i]["postedAt"]!, source[i]["isReversal"] as bool?, Convert.ToString(source[i]["accountId"], CultureInfo.InvariantCulture) ?? "", Convert.ToDecimal(source[i]["debit"]) - Convert.ToDecimal(source[i]["credit"]), 0m)).ToList();
         var facts = await AmendTrail.LoadAsync(conn, trail.Select(r => r.DocId), ct);
         var items = AmendTrail.Shape(trail, facts, history);
-        var refs = await GarageDocRefs.ForEntriesAsync(conn, companyId, dataAt.Select(i => (Guid)source[i]["glId"]!), ct);
+        var refs = await GarageDocRefs.ForDocsAsync(conn, companyId, dataAt.Select(i => (Guid)source[i]["docId"]!), ct);
         // Items refer to their trail row by index, which is the same counter as dataIndex below. A
         // data row may get no items or several.
         var byRow = items.ToLookup(it => it.Row);
@@ -189,7 +189,7 @@ ORDER BY s_code, s_ob, s_date, s_no, doc_id, s_eno, s_rv",
                 // Rows arrive grouped by account with the opening row first, so this resets the
                 // running total for that account. An account with no opening row starts from zero.
                 if (narrowed) running[accountKey] = Convert.ToDecimal(line["balance"]);
-                result.Add(FinishLedgerRow(new Dictionary<string, object?>(line), GarageRef.None, "", 0, "", null));
+                result.Add(FinishLedgerRow(new Dictionary<string, object?>(line), new GarageDocRefs.Refs(null, null, null), "", 0, "", null));
                 continue;
             }
             foreach (var item in byRow[dataIndex])
@@ -206,7 +206,7 @@ ORDER BY s_code, s_ob, s_date, s_no, doc_id, s_eno, s_rv",
                     shown["balance"] = running[accountKey];
                 }
                 // The was field holds WasA only for collapsed items; shown items get null.
-                result.Add(FinishLedgerRow(shown, GarageDocRefs.Of(refs, (Guid?)line["glId"]), item.Posting, item.Seq, item.No, item.Collapsed ? item.WasA : null));
+                result.Add(FinishLedgerRow(shown, GarageDocRefs.Of(refs, (Guid)line["docId"]!), item.Posting, item.Seq, item.No, item.Collapsed ? item.WasA : null));
             }
             dataIndex++;
         }
@@ -215,7 +215,7 @@ ORDER BY s_code, s_ob, s_date, s_no, doc_id, s_eno, s_rv",
 
     /// <summary>Removes the internal key fields from a result row and adds the
     /// garage reference and posting trail fields.</summary>
-    private static Dictionary<string, object?> FinishLedgerRow(Dictionary<string, object?> line, GarageRef tag, string posting, int seq, string no, decimal? was)
+    private static Dictionary<string, object?> FinishLedgerRow(Dictionary<string, object?> line, GarageDocRefs.Refs tag, string posting, int seq, string no, decimal? was)
     {
         // Changes and returns the same dictionary. The removed keys are the ones
         // ShapeLedgerRowsAsync needs for its trail and garage lookups.

@@ -46,7 +46,7 @@ internal static partial class ReportsApi
         List<AmendTrail.Item> items = AmendTrail.Shape(trail, facts, history);
         // Garage references are fetched once for all documents and later read per row through
         // GarageDocRefs.Of, so the loop below makes no further database calls.
-        IReadOnlyDictionary<Guid, Garage.GarageRef> garage =
+        IReadOnlyDictionary<Guid, Garage.GarageDocRefs.Refs> garage =
             await Garage.GarageDocRefs.ForDocsAsync(conn, companyId, trail.Select(r => r.DocId), ct);
 
         // One output row is built per shaped item, not per source row, so the result length
@@ -59,7 +59,7 @@ internal static partial class ReportsApi
             var out_ = new Dictionary<string, object>(source[item.Row]);
             // The garage lookup must happen before the loop below strips docId, otherwise the key
             // would already be gone.
-            Garage.GarageRef g = Garage.GarageDocRefs.Of(garage, (Guid)out_["docId"]);
+            Garage.GarageDocRefs.Refs g = Garage.GarageDocRefs.Of(garage, (Guid)out_["docId"]);
             // These three keys only drive the trail shaping and garage lookup, so they are dropped
             // from what the report returns.
             foreach (string k in new[] { "docId", "postedAt", "rowKey" })

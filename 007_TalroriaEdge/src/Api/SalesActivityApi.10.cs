@@ -87,7 +87,7 @@ public static partial class SalesActivityApi
         await using var conn = await db.OpenConnectionAsync(ct);
         // With own set to true, the access check limits the line to one the caller may act on. The
         // line itself is not used further here.
-        var (line, denied, _) = await LineAccessAsync(conn, companyId, id, own: true, users, ct);
+        var (line, denied, _) = await LineAccessAsync(conn, companyId, id, write: true, users, ct);
         if (denied is not null) return denied;
 
         return await RescheduleCoreAsync(conn, companyId, id, req.NewDate, req.NewTime, req.ReasonCode, req.Note, userId,
@@ -101,7 +101,7 @@ public static partial class SalesActivityApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var (line, denied, _) = await LineAccessAsync(conn, companyId, id, own: true, users, ct);
+        var (line, denied, _) = await LineAccessAsync(conn, companyId, id, write: true, users, ct);
         if (denied is not null) return denied;
 
         // The status condition in the WHERE makes the check and the write one statement. A line

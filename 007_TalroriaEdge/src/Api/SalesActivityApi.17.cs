@@ -47,8 +47,8 @@ public static partial class SalesActivityApi
         if (lines.Count == 0 || lines.Any(l => l.Code is null)) return ApiErrors.Conflict("ENQUIRY_ITEMS_MISSING", "Pick the item for every enquiry line first, so the quotation can copy them.");
         // A zero quantity becomes 1 so every copied line has a quantity; for example an enquiry
         // line with qty 0 is quoted as qty 1.
-        var req = new DocSubmitRequest(Lines: lines.Select(l => new DocSubmitLine(l.Code!, l.Description, l.Qty == 0 ? 1 : l.Qty)).ToList(), PartyCode: enq.Value.PartyCode, SalesmanCode: enq.Value.SalesmanCode,
-            DocDate: Today().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), Remarks: $"Enquiry {enq.Value.No}", Attn: enq.Value.Location,
+        var req = new DocSubmitRequest(Lines: lines.Select(l => new DocSubmitLine(l.Code!, l.Description, l.Qty == 0 ? 1 : l.Qty)).ToList(), PartyCode: enq.Value.PartyCode, SalespersonCode: enq.Value.SalesmanCode,
+            Date: Today().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), Remarks: $"Enquiry {enq.Value.No}", Location: enq.Value.Location,
             ValidUntil: enq.Value.Expected is { } e ? e.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null);
         var draft = await DocsApi.CreateDraftAsync("SQ", req, ent, db, scope, users, ct);
         // The draft is created through DocsApi on its own connection, so it is committed before

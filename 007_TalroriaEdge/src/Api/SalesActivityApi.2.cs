@@ -41,13 +41,13 @@ public static partial class SalesActivityApi
         api.MapDelete("sales-activity/cycles/{id:guid}", DeleteCycleAsync);
 
         // Enquiries — status, follow-ups, quotation, trace, attachments.
-        api.MapGet("sales-activity/enquiries", EnquiriesAsync);
+        api.MapGet("sales-activity/enquiries", ListAsync);
         api.MapGet("sales-activity/enquiries/{id:guid}", EnquiryAsync);
         api.MapPost("sales-activity/enquiries", CreateEnquiryAsync);
         api.MapPut("sales-activity/enquiries/{id:guid}", UpdateEnquiryAsync);
         api.MapPost("sales-activity/enquiries/{id:guid}/status", EnquiryStatusAsync);
         api.MapPost("sales-activity/enquiries/{id:guid}/follow-up", EnquiryFollowUpAsync);
-        api.MapPost("sales-activity/enquiries/{id:guid}/quotation", EnquiryQuotationAsync);
+        api.MapPost("sales-activity/enquiries/{id:guid}/quotation", RaiseQuotationAsync);
         api.MapGet("sales-activity/enquiries/{id:guid}/trace", EnquiryTraceAsync);
         api.MapGet("sales-activity/enquiries/{id:guid}/attachments", ListAttachmentsAsync);
         api.MapPost("sales-activity/enquiries/{id:guid}/attachments", UploadAttachmentAsync);
@@ -78,13 +78,13 @@ public static partial class SalesActivityApi
 
         // Day view + visit logging, with a sync endpoint.
         api.MapGet("sales-activity/day", DayAsync);
-        api.MapGet("sales-activity/visits", VisitsAsync);
+        api.MapGet("sales-activity/visits", ListVisitsAsync);
         api.MapGet("sales-activity/visits/{id:guid}", VisitAsync);
         api.MapPost("sales-activity/visits", CreateVisitAsync);
         api.MapPut("sales-activity/visits/{id:guid}", UpdateVisitAsync);
         // Batch endpoint for visits recorded on a device, separate from the single-visit create
         // and update routes.
-        api.MapPost("sales-activity/visits/sync", SyncAsync);
+        api.MapPost("sales-activity/visits/sync", Sync);
 
         // Tasks.
         api.MapGet("sales-activity/tasks", TasksAsync);

@@ -32,8 +32,8 @@ public static partial class SalesActivityApi {
     var (salesmanId, seeErr) = ActingSalesman(vis, req.SalesmanId);
     if (seeErr is not null) return seeErr;
 
-    // TryDate results are not checked, so an unparsable date does not fail the request; receipt
-    // falls back to today only when the field is blank.
+    // ValidateEnquiryAsync has already rejected unparsable dates; receipt falls back to today
+    // only when the field is blank.
     TryDate(req.ReceiptDate, out var receipt);
     if (Blank(req.ReceiptDate) is null) receipt = Today();
     TryDate(req.ExpectedDate, out var expected);

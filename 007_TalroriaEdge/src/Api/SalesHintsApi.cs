@@ -102,7 +102,7 @@ WHERE company_id = @CompanyId AND upper(code) = @Code AND NOT is_deleted
         var position = party.Kind == "SUPPLIER"
             ? null
             : await SubmitPolicyGuard.PositionAsync(conn, null, companyId, party.Id, party.CreditLimit, party.CreditDays,
-                includeOnAccount: true, includeUnposted: true, ct);
+                wantOutstanding: true, wantOverdue: true, ct);
         // When the party is a supplier, or the position lookup returns nothing, the hint still
         // reports the party's own limit and days, with zero outstanding and zero overdue.
         position ??= new SubmitPolicyGuard.CreditPosition(party.CreditLimit, party.CreditDays, 0m, 0m);

@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Domain.ServiceContractSchedule;
+using static Talroria.Edge.Domain.ServiceContractSchedule;
 
 #pragma warning disable CS8768
 namespace Talroria.Edge.Api;

@@ -9,9 +9,9 @@ public static partial class ServiceContractsApi
     /// <summary>The company's active users who may be picked to run contract billing, each with the reason
     /// (if any) why they cannot: a locked login, a missing invoice right, a field policy that locks the line
     /// rate, or a branch limit.</summary>
-    internal static async Task<List<ScBillingUser>> BillingUsersAsync(
+    internal static async Task<List<ScBillingUser>> BillingUsersQueryAsync(
         NpgsqlConnection conn, Guid companyId, Guid? onlyUser, CancellationToken ct,
-        string? invoiceDocType, bool? postsAutomatically)
+        string? invoiceDocType = null, bool? postsAutomatically = null)
     {
         // One row per active user holding at least one undeleted role in this company. Role names
         // are joined with ", ", and the login counts as locked if it is flagged or its lock time

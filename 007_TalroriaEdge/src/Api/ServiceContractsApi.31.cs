@@ -13,11 +13,10 @@ namespace Talroria.Edge.Api;
 /// </summary>
 public static partial class ServiceContractsApi
 {
-    public static void Map(RouteGroupBuilder g)
-    {
-        g.MapGet("/report(sc)", async (Talroria.Contracts.IEntitlements access, RequestScope scope, NpgsqlDataSource dbs, string name,
+    /// <summary>GET reports/{name}: one operational report by name.</summary>
+    public static async Task<IResult> ReportAsync(Talroria.Contracts.IEntitlements access, RequestScope scope, NpgsqlDataSource dbs, string name,
             string? from, string? to, Guid? partyId, Guid? teamId, Guid? contractId, string? state,
-            string? groupBy, CancellationToken ct) =>
+            string? groupBy, CancellationToken ct)
         {
             var gate = Gate(access);
             if (gate != null) return gate;
@@ -311,6 +310,5 @@ public static partial class ServiceContractsApi
                     // The list here should name every case above.
                     return ApiErrors.NotFound($"report '{name}' does not exist. Reports: register, renewals, collections, profitability, anticipated-income, visit-compliance, missed-reasons, technicians, ratings.");
             }
-        });
-    }
+        }
 }

@@ -159,7 +159,7 @@ public static partial class ServiceContractsApi
             // V15: a last period billed as a part period (the contract ends mid-period) fixes the end date.
             bool lastPeriodPartBilled = billed.Any(b => b.PeriodTo == current.End)
                 && ServiceContractSchedule.Periods(current.Start, current.End, cv.Frequency, cv.Anchor)
-                    .Any(p => p.To > current.End);
+                    .Any(p => p.NominalTo > current.End);
             if (v.End != current.End && lastPeriodPartBilled)
                 return ApiErrors.Conflict("BILLING_LOCKED", "The last period was already invoiced as a part period; the end date cannot change now. Renew the contract for the extra time.");
         }

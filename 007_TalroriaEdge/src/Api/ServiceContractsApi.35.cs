@@ -111,7 +111,7 @@ public static partial class ServiceContractsApi
         {
             // Force a fresh render so the PDF reflects the current print-template configuration.
             ShareRenderHookForTests?.Invoke(visitId);
-            var data = await Printing.ServiceContractPayload.ServiceReportAsync(conn, companyId, visitId, null, ct, forceRebuildPdf: true, includeSitePdf: true);
+            var data = await Printing.ServiceContractPayload.ServiceReportAsync(conn, companyId, visitId, "", ct, forCustomer: true);
             if (data is null) return (null, null);
             var pdf = await RenderScPdfAsync(conn, companyId, "SVR", data, null, null, ct);
             if (pdf is null) return (null, null);

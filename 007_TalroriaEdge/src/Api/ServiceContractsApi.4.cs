@@ -270,64 +270,6 @@ public static partial class ServiceContractsApi
         return Results.Ok(new { id, status = unactivate ? "CANCELLED" : "DELETED" });
     }
 
-    /// <summary>Renews an active contract: a new contract continuing it and an optional method note. No billing, no posting.</summary>
-    public static async Task<IResult> RenewContractAsync(Guid id, ScRenewRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
-    {
-        IResult? gate = Gate(ent);
-        if (gate is not null)
-            return gate;
-
-        Guid companyId = await scope.CompanyIdAsync(ct);
-        Guid userId = await scope.UserIdAsync(ct);
-
-        await using NpgsqlConnection conn = await db.OpenConnectionAsync(ct);
-        var header = await HeaderAsync(conn, companyId, id, null, ct);
-        if (header is null) return ApiErrors.NotFound("contract not found.");
-
-        // An unrecognised or missing term kind falls back to "YEAR"; the upper-casing happens only
-        // after the null check.
-        string termKind = InvoiceRules.IsBasis(req.TermKind) && req.TermKind is not null ? req.TermKind.ToUpperInvariant() : "YEAR";
-        // A given start date outside the years 2020 to 2100 is ignored and the start follows on
-        // from today by the term kind.
-        DateOnly start = req.StartDate is { } s && s.Year >= 2020 && s.Year <= 2100 ? s : NextDate(Today(), termKind);
-        // An end date before the start is ignored and the term's own end is used, so the new
-        // contract never ends before it starts.
-        DateOnly end = req.EndDate is { } e && e >= start ? e : TermEnd(start, termKind);
-        // The later of the current contract's start and end counts as its end, so a header with
-        // the two swapped still blocks an overlapping renewal.
-        DateOnly vf = header.Value.Start > header.Value.End ? header.Value.Start : header.Value.End;
-        // The date check comes before the status check, so a contract that is not active but has a
-        // bad start date gets the validation message rather than the conflict.
-        if (start <= vf)
-            return ApiErrors.Validation("The renewal starts on " + Dmy(start) + ": it must be after the current contract ends on " + Dmy(vf) + ".");
-        if (header.Value.Status != "ACTIVE")
-            return ApiErrors.Conflict("NOT_ACTIVE", "The contract is " + header.Value.Status + "; only an active contract can be renewed.");
-        (Guid? branchId, IResult? branchErr) = await NewContractBranchAsync(conn, companyId, null, scope, ct);
-        if (branchErr is not null)
-            return branchErr;
-
-        // The job center counts as a membership only when billing is per member; for every other
-        // basis null goes to the GST rule.
-        Guid? basMembership = header.Value.BillingBasis == InvoiceRules.Basis.PerMember ? header.Value.JobCenterId : null;
-        await using NpgsqlTransaction tx = await conn.BeginTransactionAsync(ct);
-        string no = await NextContractNoAsync(conn, tx, companyId, userId, ct);
-        // The renewal starts active with a zero rate and a zero annual fee and no job center; the
-        // services and fees of the old contract are not copied.
-        Guid renewed = await conn.ExecuteScalarAsync<Guid>(new Dapper.CommandDefinition("""
-            INSERT INTO sc_contract (company_id, branch_id, contract_no, party_id, title, status, term_kind, start_date, end_date, salesman_id, billing_basis, billing_rate, job_center_id, is_billing_gst, annual_fee, method_note, created_by, updated_by)
-            VALUES (@C, @B, @No, @P, @Title, 'ACTIVE', @Term, @Start, @End, @Sm, @Basis, @Rate, NULL, @BasGst, @AnnualFee, @Method, @U, @U) RETURNING id
-            """, new
-        {
-            C = companyId, B = branchId, No = no, P = header.Value.Party, Title = header.Value.No + " renewal",
-            Term = termKind, Start = start, End = end, Sm = InvoiceRules.Trim(req.SalesmanId), Basis = header.Value.BillingBasis, Rate = 0m,
-            BasGst = InvoiceRules.MemberAttractsGst(header.Value.BillingBasis, basMembership, req.BillingGst ?? false), AnnualFee = 0m,
-            Method = Blank(req.MethodNote), U = userId
-        }, transaction: tx, cancellationToken: ct));
-
-        await tx.CommitAsync(ct);
-        return Results.Ok(new { id = renewed, contractNo = no });
-    }
-
     /// <summary>Generates an active contract's visits from today: forward the schedule window.</summary>
     public static async Task<IResult> RegenerateVisitsAsync(Guid id, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {

@@ -71,21 +71,21 @@ public static partial class ServiceContractsApi
         // Takes a docId rather than a contract id; the route parameter name must match the
         // handler's parameter.
         g.MapPost("contracts/from-order/{docId:guid}", ContractFromOrderAsync);
-        g.MapPost("contracts/{id:guid}/activate", ActivateContractAsync);
+        g.MapPost("contracts/{id:guid}/activate", ActivateAsync);
         g.MapPost("contracts/{id:guid}/hold", HoldContractAsync);
         g.MapPost("contracts/{id:guid}/resume", ResumeContractAsync);
         g.MapPost("contracts/{id:guid}/cancel", CancelContractAsync);
-        g.MapPost("contracts/{id:guid}/renew", RenewContractAsync);
+        g.MapPost("contracts/{id:guid}/renew", RenewContract);
         g.MapPost("contracts/{id:guid}/regenerate-visits", RegenerateVisitsAsync);
 
         // ---- Visits ------------------------------------------
         g.MapGet("visits", VisitsAsync);
         g.MapGet("visits/{id:guid}", VisitAsync);
-        g.MapPost("visits", CreateVisitAsync);
+        g.MapPost("visits", CreateVisit);
         g.MapPut("visits/{id:guid}", UpdateVisitAsync);
         g.MapPost("visits/{id:guid}/start", StartVisitAsync);
-        g.MapPost("visits/{id:guid}/complete", CompleteVisitAsync);
-        g.MapPost("visits/{id:guid}/miss", MissVisitAsync);
+        g.MapPost("visits/{id:guid}/complete", Complete);
+        g.MapPost("visits/{id:guid}/miss", MissAsync);
         g.MapPost("visits/{id:guid}/reschedule", RescheduleVisitAsync);
         g.MapPost("visits/{id:guid}/cancel", CancelVisitAsync);
         g.MapGet("visits/{id:guid}/report/pdf", VisitReportPdfAsync);

@@ -109,23 +109,12 @@ internal static class SettingsMastersApi
 
         try
         {
-            string code;
-            if (!string.IsNullOrWhiteSpace(req.Code))
-            {
-                // A supplied code is only normalised, e.g. ' north zone ' becomes NORTH-ZONE. Its
-                // uniqueness is left to the database and surfaces as the 23505 branch below.
-                code = NormalizeCode(req.Code);
-            }
-            else
-            {
-                // With no code, the next one is drawn from the TERRITORY master series with the
-                // arguments shown. A null result means the series is exhausted. A Reused result is
-                // returned as a conflict, so a code already handed out is not issued again.
-                var assigned = await NumberingGuard.AutoAssignCodeAsync(conn, companyId, "TERRITORY", "T", 5, ct);
-                if (assigned is null) return ApiErrors.Validation(NumberingGuard.ExhaustedMessage("TERRITORY"), BusinessErrorType.Business);
-                if (assigned.Reused) return ApiErrors.Conflict("DOCUMENT_NUMBER_REUSED", assigned.Message!);
-                code = assigned.Code;
-            }
+            // The TERRITORY master-code rule decides the code: a typed one is normalised, checked
+            // and refused when taken; a blank one is allocated from the rule (MasterCodes).
+            var decision = await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, "TERRITORY", req.Code, userId, MasterCodes.IsImport(http), ct);
+            if (decision.Taken) return ApiErrors.Conflict("DUPLICATE_CODE", decision.TakenMessage!);
+            if (decision.Error is not null) return decision.Error;
+            var code = decision.Code!;
 
             // The name is trimmed before storage and updated_by records the acting user. RETURNING
             // id lets the DTO be reloaded by id on the same connection.
@@ -138,11 +127,6 @@ internal static class SettingsMastersApi
                 new { CompanyId = companyId, Code = code, Name = req.Name.Trim(), UpdatedBy = userId },
                 cancellationToken: ct);
 
-            // The final code, whether typed or assigned, goes to DocumentCreatedResult.AddHeaders
-            // with the territory source and the optional HttpContext, before the response is
-            // built.
-            DocumentCreatedResult.AddHeaders(http, code, MasterReuseSource.Territory);
-
             // QuerySingleAsync throws when no row matches. The row was inserted a moment earlier
             // on this same connection, so it is found.
             var dto = await LoadTerritoryByIdAsync(conn, companyId, id, ct);
@@ -154,11 +138,11 @@ internal static class SettingsMastersApi
             // not in the request, so the normalised empty string is used in that case.
             return ApiErrors.Validation($"territory code '{NormalizeCode(req.Code ?? "")}' already exists.");
         }
-        catch (TalroriaRuleException ex)
+        catch (InvalidOperationException ex)
         {
-            // A TalroriaRuleException raised anywhere in the try block becomes a business-type
-            // validation result carrying the exception message.
-            return ApiErrors.Validation(ex.Message, BusinessErrorType.Business);
+            // MasterCodes.AllocateAsync gives up with this when the rule finds no free code; the
+            // message becomes a validation result.
+            return ApiErrors.Validation(ex.Message);
         }
     }
 
@@ -1246,25 +1230,12 @@ internal static class SettingsMastersApi
             // an explicit code must be valid and unused; otherwise the next
             // one is taken atomically from the series, so the two can never
             // be handed out twice
-            string code;
-            if (!string.IsNullOrWhiteSpace(req.Code))
-            {
-                code = NormalizeCode(req.Code);
-                // A typed code must pass NumberingGuard.IsValidCode with the bounds shown before
-                // it is used; a failure returns the 1-40 character message.
-                if (!NumberingGuard.IsValidCode(code, 1, 50, 40))
-                    return ApiErrors.Validation("Bank account code must be 1-40 characters: letters, numbers, '-' or '_'.");
-            }
-            else
-            {
-                // With no code, the next one comes from the BA series. Null means the series is
-                // exhausted, and a Reused result returns a conflict rather than handing out a code
-                // already issued.
-                var assigned = await NumberingGuard.AutoAssignCodeAsync(conn, companyId, "BA", "BA-", 4, ct);
-                if (assigned is null) return ApiErrors.Validation(NumberingGuard.ExhaustedMessage("BA"), BusinessErrorType.Business);
-                if (assigned.Reused) return ApiErrors.Conflict("DOCUMENT_NUMBER_REUSED", assigned.Message!);
-                code = assigned.Code;
-            }
+            // The BANK_ACCOUNT master-code rule decides the code (typed: shape and uniqueness
+            // checked; blank: allocated from the rule).
+            var decision = await MasterCodes.ResolveStandaloneAsync(conn, companyId, null, "BANK_ACCOUNT", req.Code, userId, MasterCodes.IsImport(http), ct);
+            if (decision.Taken) return ApiErrors.Conflict("DUPLICATE_CODE", decision.TakenMessage!);
+            if (decision.Error is not null) return decision.Error;
+            var code = decision.Code!;
 
             // Currency is normalised here: blank becomes AED, and anything not three characters
             // long is refused.
@@ -1312,10 +1283,6 @@ internal static class SettingsMastersApi
                 },
                 cancellationToken: ct);
 
-            // The final code, typed or assigned, is passed to DocumentCreatedResult.AddHeaders
-            // with the bank-account source.
-            DocumentCreatedResult.AddHeaders(http, code, MasterReuseSource.BankAccount);
-
             var dto = await LoadBankAccountByIdAsync(conn, companyId, id, ct);
             return Results.Created($"/api/v1/settings/bank-accounts/{id}", dto);
         }
@@ -1326,9 +1293,9 @@ internal static class SettingsMastersApi
             // empty string.
             return ApiErrors.Validation($"bank account '{NormalizeCode(req.Code ?? "")}' already exists.");
         }
-        catch (TalroriaRuleException ex)
+        catch (InvalidOperationException ex)
         {
-            return ApiErrors.Validation(ex.Message, BusinessErrorType.Business);
+            return ApiErrors.Validation(ex.Message);
         }
     }
 

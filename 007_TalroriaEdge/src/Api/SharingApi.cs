@@ -216,8 +216,8 @@ public static partial class SharingApi
         {
             "WHATSAPP_DESKTOP" => await DispatchWhatsAppDesktopAsync(conn, companyId, userId, log, req, ct),
             "EMAIL" => await DispatchEmailAsync(conn, companyId, userId, log, secrets, ct),
-            "WHATSAPP_API" => await MarkFailedAsync(conn, companyId, userId, log,
-                "WhatsApp Business API gateway is not configured in this local build yet.", ct),
+            "WHATSAPP_API" => await DispatchWhatsAppApiAsync(conn, companyId, userId, log, secrets, ct),
+            "WHATSAPP_CRM" => await DispatchWhatsAppCrmAsync(conn, companyId, userId, log, secrets, ct),
             _ => ApiErrors.Validation($"Unsupported share channel {log.Channel}."),
         };
     }
@@ -584,7 +584,7 @@ public static partial class SharingApi
     {
         // Loading the job first applies the job's own access checks before any revision is read.
         var (job, error) = await GarageEstimatesApi.LoadJobAsync(conn, null, companyId, jobId, user,
-            requireConfigured: false, ct);
+            forUpdate: false, ct);
         if (error is not null) return (null, error);
         // Revisions are looked up by number within the job; a missing or deleted revision gives a
         // not-found error naming it as S plus the number.
@@ -610,18 +610,7 @@ public static partial class SharingApi
     /// </summary>
     private static async Task<IResult> DispatchWhatsAppDesktopAsync(NpgsqlConnection conn, Guid companyId, Guid userId, ShareLogDto log, ShareDispatchRequest? req, CancellationToken ct)
     {
-        var subject = log.Subject?.Trim() ?? "";
-        var body = log.Body?.Trim() ?? "";
-        // Estimates send their own body; otherwise the subject and body,
-        // without repeating a subject the body already starts with.
-        var message = log.EventType == "GARAGE_ESTIMATE" && body.Length > 0
-            ? body
-            : body.Length == 0 ? subject
-            : subject.Length == 0 || body.StartsWith(subject, StringComparison.Ordinal) ? body
-            : subject + "\n" + body;
-        // If both subject and body are empty a fixed fallback text is sent, so the link never
-        // carries an empty message.
-        if (string.IsNullOrWhiteSpace(message)) message = "Talroria Garage Pro document is ready.";
+        var message = ComposeMessage(log);
 
         // Stored numbers keep whatever was typed and are normalised only for
         // the link. A prefix-less number takes the company's country.
@@ -1045,7 +1034,7 @@ public static partial class SharingApi
 
             var layoutJson = await BrandTheme.ApplyAsync(conn, companyId, pref.LayoutJson, pref.IsGlobalDefault, ct);
             if (string.IsNullOrWhiteSpace(layoutJson)) return null;
-            var data = await TemplatePayload.BuildAsync(conn, companyId, doc.Id, ct, division: true,
+            var data = await TemplatePayload.BuildAsync(conn, companyId, doc.Id, ct, includeImages: true,
                 maskAmounts: maskAmounts);
             if (data is null) return null;
 

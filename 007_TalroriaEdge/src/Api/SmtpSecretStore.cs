@@ -41,6 +41,7 @@ public sealed class SmtpSecretStore
     /// </summary>
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("talroria-smtp-password-v1");
     private static readonly byte[] WaEntropy = Encoding.UTF8.GetBytes("talroria-whatsapp-token-v1");
+    private static readonly byte[] CrmEntropy = Encoding.UTF8.GetBytes("talroria-whatsapp-crm-key-v1");
 
     private readonly Microsoft.Extensions.Logging.ILogger<SmtpSecretStore> _log;
 
@@ -69,6 +70,7 @@ public sealed class SmtpSecretStore
     /// </summary>
     private static string PathFor(Guid companyId) => Path.Combine(Root, $"smtp-{companyId:N}.secret");
     private static string WaPathFor(Guid companyId) => Path.Combine(Root, $"whatsapp-{companyId:N}.secret");
+    private static string CrmPathFor(Guid companyId) => Path.Combine(Root, $"whatsapp-crm-{companyId:N}.secret");
 
     /// <summary>True when a WhatsApp API token is stored for the company (we never read it back).</summary>
     public bool HasWhatsAppToken(Guid companyId) => File.Exists(WaPathFor(companyId));
@@ -125,6 +127,54 @@ public sealed class SmtpSecretStore
         catch (Exception ex)
         {
             _log.LogError(ex, "Could not read the WhatsApp token for company {CompanyId}", companyId);
+            return null;
+        }
+    }
+
+    /// <summary>True when a WhatsApp CRM access key is stored for the company (the sharing CRM channel).</summary>
+    public bool HasWhatsAppCrmKey(Guid companyId) => File.Exists(CrmPathFor(companyId));
+
+    /// <summary>Stores (or, with an empty/null key, removes) the company's WhatsApp CRM key; false after logging a failure.</summary>
+    public bool SaveWhatsAppCrmKey(Guid companyId, string? key)
+    {
+        var path = CrmPathFor(companyId);
+        try
+        {
+            if (string.IsNullOrEmpty(key))
+            {
+                if (File.Exists(path)) File.Delete(path);
+                return true;
+            }
+            Directory.CreateDirectory(Root);
+            var plain = Encoding.UTF8.GetBytes(key.Trim());
+            File.WriteAllBytes(path, OperatingSystem.IsWindows()
+                ? ProtectedData.Protect(plain, CrmEntropy, DataProtectionScope.LocalMachine)
+                : plain);
+            HardenOnWindows(path);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.LogError(ex, "Could not save the WhatsApp CRM key for company {CompanyId}", companyId);
+            return false;
+        }
+    }
+
+    /// <summary>The company's WhatsApp CRM key, or null when none is stored or it cannot be read.</summary>
+    public string? ReadWhatsAppCrmKey(Guid companyId)
+    {
+        try
+        {
+            var path = CrmPathFor(companyId);
+            if (!File.Exists(path)) return null;
+            var raw = File.ReadAllBytes(path);
+            if (!OperatingSystem.IsWindows()) return Encoding.UTF8.GetString(raw);
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(raw, CrmEntropy, DataProtectionScope.LocalMachine)); }
+            catch (CryptographicException) { return null; }
+        }
+        catch (Exception ex)
+        {
+            _log.LogError(ex, "Could not read the WhatsApp CRM key for company {CompanyId}", companyId);
             return null;
         }
     }

@@ -179,9 +179,9 @@ internal static class TemplateGeometryChecks
     private static void CheckRequired(string? docType, JsonElement layout, List<JsonElement> bands, List<TemplateProblemDto> problems)
     {
         var profile = docType == null ? null : DocProfiles.For(docType);
-        // An unknown document type has no profile, so nothing is required. Reports and labels
-        // carry no mandatory fields.
-        if (profile is null || profile.Family is DocFamily.Report or DocFamily.Label)
+        // An unknown document type has no profile, so nothing is required. Reports carry no
+        // mandatory fields (labels have no document profile at all).
+        if (profile is null || profile.Family is DocFamily.Report)
             return;
 
         var raw = layout.GetRawText();

@@ -386,9 +386,9 @@ public static partial class TemplatesApi
         // matches on kind, document type and exact name.
         await tx.CommitAsync(ct);
 
-        // standardId is null when no live standard row matches, and OverridesStandard is derived
+        // standardId is null when no live standard row matches, and RestoredStandard is derived
         // from that same value.
-        return Results.Ok(new DeleteTemplateResultDto(id, OverridesStandard: standardId is not null, standardId));
+        return Results.Ok(new DeleteTemplateResultDto(id, RestoredStandard: standardId is not null, standardId));
     }
 
     // POST /api/v1/templates/{id}/default  — mark it the (kind, docType) default. Defaults are
@@ -502,10 +502,10 @@ public static partial class TemplatesApi
         // custom field keys.
         var problems = TemplateValidator.Validate(kindNorm, docTypeNorm, req.Layout, customKeys);
 
-        // IsValid is false only when some problem has a severity of exactly "error"; an empty
+        // Ok is false only when some problem has a severity of exactly "error"; an empty
         // list, or one with only other severities, counts as valid.
         return Results.Ok(new TemplateValidationDto(
-            IsValid: !problems.Any(p => p.Severity == "error"),
+            Ok: !problems.Any(p => p.Severity == "error"),
             Problems: problems));
     }
 }

@@ -157,7 +157,7 @@ public static partial class TemplatesApi
                     || string.Equals(docType, "AWV", StringComparison.OrdinalIgnoreCase);
                 var hidePrices = canSeePrices && !GarageAccess.CanSeePrices(user);
                 var data = await TemplatePayload.BuildAsync(conn, companyId, latestDoc.Id, ct,
-                    includeItemImages: includeImages, hidePrices: hidePrices);
+                    includeImages: includeImages, maskAmounts: hidePrices);
                 // A null payload from BuildAsync also falls through to the generated samples
                 // below.
                 if (data is not null)

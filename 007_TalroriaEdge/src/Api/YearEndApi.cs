@@ -10,7 +10,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api;
 
 /// <summary>Year-end closing and the period-lock override log.</summary>
-internal static class YearEndApi
+internal static partial class YearEndApi
 {
     private const string Setting = "year_end.settings";
 

@@ -138,6 +138,24 @@ public sealed class LoginThrottle
     }
 
     /// <summary>
+    /// The (username, address) pairs locked out right now, with the lock's end; an entry without an
+    /// address (the "?" bucket) reports a null address. Read for the admin lockout screen.
+    /// </summary>
+    public IEnumerable<(string Username, string? Address, DateTimeOffset LockedUntil)> ActiveLocks()
+    {
+        var now = _now();
+        foreach (var (key, entry) in _entries)
+        {
+            DateTimeOffset? until;
+            lock (entry) until = entry.LockedUntil;
+            if (until is not { } u || u <= now) continue;
+            var bar = key.IndexOf('|');
+            var address = key[(bar + 1)..];
+            yield return (key[..bar], address == "?" ? null : address, u);
+        }
+    }
+
+    /// <summary>
     /// A null IP and an empty IP share the "?" bucket.
     /// </summary>
     private static string Key(string username, string? ip)

@@ -1,6 +1,5 @@
-// RenderDocumentAsync, moved out of GarageDocPrint.cs: it assembles the payload through TemplatePayload.BuildAsync,
-// which no file declares yet, so this part stays out of the build until the document payload builder exists
-// (README); the rest of GarageDocPrint builds.
+// RenderDocumentAsync, moved out of GarageDocPrint.cs: it assembles the payload through TemplatePayload.BuildAsync
+// (TemplatePayload.Build.cs).
 using System.Text.Json;
 using Npgsql;
 
@@ -13,7 +12,7 @@ public static partial class GarageDocPrint
     public static async Task<byte[]?> RenderDocumentAsync(NpgsqlConnection conn, Guid companyId, Guid docId,
         string docType, Request req, Guid? preferredTemplateId, bool maskAmounts, CancellationToken ct)
     {
-        var data = await TemplatePayload.BuildAsync(conn, companyId, docId, ct, includePrintProfile: true, maskAmounts: maskAmounts, lang: req.Lang);
+        var data = await TemplatePayload.BuildAsync(conn, companyId, docId, ct, includeImages: true, maskAmounts: maskAmounts, lang: req.Lang);
         // A null payload means no printable document, and the caller gets null rather than a PDF.
         if (data is null) return null;
         var resolved = await ResolveAsync(conn, companyId, docType, req, preferredTemplateId, ct, data);

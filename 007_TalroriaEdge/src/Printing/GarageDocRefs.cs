@@ -8,9 +8,9 @@ using Npgsql;
 
 namespace Talroria.Edge.Api.Garage;
 
-public static class GarageDocRefs
+public static partial class GarageDocRefs
 {
-    public sealed record Refs(string? JobNo, string? Plate, string? Vin);
+    public sealed partial record Refs(string? JobNo, string? Plate, string? Vin);
 
     static readonly Refs None = new(null, null, null);
 

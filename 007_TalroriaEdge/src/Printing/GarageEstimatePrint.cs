@@ -370,11 +370,11 @@ public static class GarageEstimatePrint
         // Decisions are keyed by line key, so each key may appear only once among the states or
         // ToDictionary throws. A line with no matching state gets null and prints as withdrawn.
         var decisionByKey = states.ToDictionary(s => s.Line.LineKey, s => s.Decision);
-        // Produces one kind per line, in the same order as m.Lines, with isLabour passed as false.
+        // Produces one kind per line, in the same order as m.Lines, with addedAtBilling passed as false.
         // The list is indexed in parallel below and again for sections[].
         var kinds = m.Lines.Select(l => GarageLineKinds.Classify(GarageLineKinds.FactsOf(
             l.ItemType, l.ItemCode, l.ItemGroupCode, l.Uom, l.ItemGarageJson,
-            isLabour: false))).ToList();
+            addedAtBilling: false))).ToList();
         // Shared counter into kinds: kind and section read kinds[lineIndex], and sectionNo reads
         // it and then advances it. This depends on the initializer running in written order and on
         // ToList enumerating the lines exactly once.
@@ -599,7 +599,7 @@ public static class GarageEstimatePrint
 
     /// <summary>Render the PDF (template via TemplatePdf, SimplePdf text page as fallback).</summary>
     public static async Task<byte[]> RenderPdfAsync(NpgsqlConnection conn, Guid companyId, Model m, CancellationToken ct)
-        => await RenderPdfAsync(conn, companyId, m, new GarageDocPrint.Request(null, null, null, null, null), ct);
+        => await RenderPdfAsync(conn, companyId, m, new GarageDocPrint.Request(), ct);
 
     /// <summary>
     /// Overload taking explicit print options; the shorter overload passes a request with every

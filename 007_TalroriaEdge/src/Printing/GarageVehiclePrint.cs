@@ -3,6 +3,11 @@
  * block (every field present, blank) and the designer's sample values. The field names are the
  * vehicle.* entries of TemplateDictionary.
  */
+using System.Globalization;
+using Dapper;
+using Npgsql;
+using Talroria.Contracts;
+
 namespace Talroria.Edge.Printing;
 
 public static class GarageVehiclePrint
@@ -38,5 +43,41 @@ public static class GarageVehiclePrint
         v["driverName"] = "Ahmed Ali";
         v["driverMobile"] = "050 123 4567";
         return v;
+    }
+
+    /// <summary>The document's car as printed (its own vehicle, else its job card's): plate, make/model, VIN, display and
+    /// job number; null when the document names no car (another company's or a deleted document reads as none).</summary>
+    public static async Task<DocVehicleDto?> DtoAsync(NpgsqlConnection conn, Guid companyId, Guid docId, CancellationToken ct)
+    {
+        var v = await conn.QuerySingleOrDefaultAsync<(Guid Id, string? Plate, string? Make, string? Model, int? Year, string? Colour, string? Vin, string? JobNo)?>(
+            new CommandDefinition("""
+                SELECT v.id, v.plate_display, v.make, v.model, v.model_year, v.colour, v.secondary_ref, j.doc_no
+                FROM doc d
+                LEFT JOIN doc j ON j.id = CASE WHEN d.doc_type = 'JC' THEN d.id ELSE d.garage_job_id END AND NOT j.is_deleted
+                JOIN garage_vehicle v ON v.id = COALESCE(d.garage_vehicle_id, j.garage_vehicle_id) AND NOT v.is_deleted
+                WHERE d.id = @DocId AND d.company_id = @CompanyId AND NOT d.is_deleted
+                """, new { DocId = docId, CompanyId = companyId }, cancellationToken: ct));
+        if (v is not { } car) return null;
+        var makeModel = string.Join(" ", new[] { car.Make, car.Model, car.Year?.ToString(CultureInfo.InvariantCulture), car.Colour }
+            .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!.Trim()));
+        var display = string.Join(" · ", new[] { car.Plate, makeModel }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        return new DocVehicleDto(car.Plate ?? "", makeModel, car.Vin ?? "", display, "", car.JobNo ?? "",
+            car.Id, car.Make, car.Model, car.Year, JobNos: car.JobNo, Plates: car.Plate, Vins: car.Vin);
+    }
+
+    /// <summary>The vehicle block of a document's payload: <see cref="Empty"/> filled from <see cref="DtoAsync"/>.</summary>
+    public static async Task<Dictionary<string, object?>> BlockAsync(NpgsqlConnection conn, Guid companyId, Guid docId, CancellationToken ct)
+    {
+        var block = Empty();
+        if (await DtoAsync(conn, companyId, docId, ct) is not { } car) return block;
+        block["plate"] = car.Plate ?? "";
+        block["makeModel"] = car.MakeModel ?? "";
+        block["vin"] = car.Vin ?? "";
+        block["display"] = car.Display ?? "";
+        block["jobNo"] = car.JobNo ?? "";
+        block["jobNos"] = car.JobNo ?? "";
+        block["plates"] = car.Plate ?? "";
+        block["vins"] = car.Vin ?? "";
+        return block;
     }
 }

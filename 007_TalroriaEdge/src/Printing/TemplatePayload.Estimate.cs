@@ -1,5 +1,4 @@
-// BuildEstimateRevisionAsync, moved out of TemplatePayload.cs (now partial): it goes through GarageEstimatePrint, which
-// waits on TemplatePayload.BuildAsync (declared nowhere), so this part stays out of the build with it (README).
+// BuildEstimateRevisionAsync, moved out of TemplatePayload.cs (now partial): it goes through GarageEstimatePrint.
 using Npgsql;
 
 namespace Talroria.Edge.Printing;

@@ -498,9 +498,9 @@ WHERE id = @Id",
         if (missing is not null) return missing;
         var est = await GarageEstimateFirst.ForJobAsync(conn, null, jobId, ct);
         if (est is null) return ApiErrors.NotFound("This job card has no estimate.");
-        var data = await GarageEstimatePrint.BuildDraftPayloadAsync(conn, companyId, jobId, est.EstNo, ct, includeAmounts: true, suppressPrice: !GarageAccess.CanSeePrices(user), lang);
+        var data = await GarageEstimatePrint.BuildDraftPayloadAsync(conn, companyId, jobId, est.EstNo, ct, maskAmounts: !GarageAccess.CanSeePrices(user), lang: lang);
         if (data is null) return ApiErrors.NotFound("This job card has no estimate.");
-        var r = await GarageDocPrint.ResolveAsync(conn, companyId, "JCE", new GarageDocPrint.Request(paper, variant, lang, templateId), cancellationToken: ct, data: data);
+        var r = await GarageDocPrint.ResolveAsync(conn, companyId, "JCE", new GarageDocPrint.Request(paper, variant, lang, templateId), templateId, ct, data: data);
         var payload = r.Data ?? data;
         using var layout = JsonDocument.Parse(r.Layout);
         return Results.Ok(new GaragePrintResolvedDto(r.TemplateId, r.TemplateName, r.Choice.Paper, r.Choice.Variant, r.Generated, layout.RootElement.Clone(), payload.ToPayload(true)));

@@ -199,7 +199,7 @@ public static class GarageEstimateRevise
                         .ToList();
                     await GarageEstimateService.RecordDecisionsAsync(conn, tx,
                         companyId, jobId, userId, Guid.NewGuid(),
-                        inserts, null, GarageJobDecisions.ApproverWorkshop, ct);
+                        inserts, null, GarageLineChanges.ShopApprover, ct);
                 }
 
                 // Commit covers the issue and the approvals together, so either both exist or

@@ -14,7 +14,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>The job card a garage estimate or work entry is made on, loaded once for every garage handler.</summary>
-internal static class GarageEstimatesApi
+internal static partial class GarageEstimatesApi
 {
     /// <summary>A job card's head with its workflow state from the company's active JC workflow.</summary>
     internal sealed class JobRow

@@ -108,6 +108,12 @@ public static partial class GarageImportApi
 
     private static string? Iso(DateTime? utc) => utc == null ? null : GarageAccess.Iso(utc.Value);
 
+    /// <summary>The batch as the screens read it: its settings, stamps (ISO), files and the summary worked out on the way out.</summary>
+    private static ImportBatchDto ToDto(ImportBatchRow b, IReadOnlyList<ImportFileStatusDto> files, ImportSummaryDto? summary) => new(
+        b.Id, b.BatchNo, b.Status, b.SourceScope, b.CutoverDate, b.FiscalYearCode, b.DefaultPlateRegion, b.TargetWarehouseCode,
+        b.Currency, b.CurrencyConfirmed, b.AcceptCountMismatch, b.Note, Iso(b.CheckedAt), Iso(b.AppliedAt), Iso(b.RolledBackAt),
+        b.HasErrors, b.PayloadClearedAt is not null, files, summary, b.RowVersion, GarageAccess.Iso(b.CreatedAt), b.CreatedByName);
+
     /// <summary>A batch's creation moment, read back from its own id (uuidv7 — the timestamp is the first twelve hex
     /// digits).</summary>
     internal static DateTime CreatedAt(Guid id)

@@ -515,7 +515,7 @@ internal static class GarageImportApplier
             // and DoneAsync leaves a trace the next run can heal from.
             await GarageImportStore.MarkRowAsync(_conn, null, row.Id, "PLANNED", _a.UserId, ct, null, null, "CREATING");
             row.ErrorCode = "CREATING";
-            var result = await PartiesApi.CreateAsync(PartyPlanner.BuildRequest(row.Cells, code, _countryIso),
+            var result = await PartiesApi.CreateAsync(PartyPlanner.BuildRequest(row.Cells, code, _countryIso).ToContract(),
                 _a.Ent, _a.Db, _a.Scope, _a.Users, _a.Schema, ct);
             if (CreatedId(result) is not { } id)
             {
@@ -654,7 +654,7 @@ internal static class GarageImportApplier
             {
                 // The existing item is adopted only when the type matches and this row was
                 // mid-create; otherwise the code belongs to something else and the row errors.
-                if (existing.ItemType == request.ItemType && row.ErrorCode == "CREATING")
+                if (existing.ItemType == request.ItemKind && row.ErrorCode == "CREATING")
                     await DoneAsync(row, row.Entity, existing.Id, "CREATED", row.ContentHash, ct,
                         warnings: row.WarningList.Append("LINKED_BY_RERUN").ToList());
                 else
@@ -665,7 +665,7 @@ internal static class GarageImportApplier
             // is taken as this row's own earlier create.
             await GarageImportStore.MarkRowAsync(_conn, null, row.Id, "PLANNED", _a.UserId, ct, null, null, "CREATING");
             row.ErrorCode = "CREATING";
-            var result = await ItemsApi.CreateAsync(request, _a.Ent, _a.Db, _a.Scope, ct);
+            var result = await ItemsApi.CreateAsync(_a.Ent, request.ToContract(), _a.Scope, _a.Db, null, ct);
             if (CreatedId(result) is not { } id)
             {
                 await RefusedAsync(row, result, "ITEMS", ct);

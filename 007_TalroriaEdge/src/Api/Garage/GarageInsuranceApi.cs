@@ -5,8 +5,6 @@ using Talroria.Contracts;
 using Talroria.Edge.Audit;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Documents;
-using Talroria.Edge.Numbering;
 using Talroria.Edge.Security;
 using static Microsoft.AspNetCore.Http.Results;
 
@@ -175,13 +173,17 @@ public static partial class GarageInsuranceApi
         IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         // Prices are asked for only when the excess amount is sent.
-        if (req.ExcessAmount is not null && GarageAccess.Gate(ent, GarageRightCatalog.PricesView) is { } denied)
+        if (GarageAccess.Gate(ent) is { } denied)
         {
             return denied;
         }
 
         var companyId = await scope.CompanyIdAsync(ct);
         var user = await scope.UserAsync(ct);
+        if (req.ExcessAmount is not null && !GarageAccess.CanSeePrices(user))
+        {
+            return ApiErrors.Forbidden(PricesRequired("set the excess"));
+        }
 
         if (req.InsurerPartyId is not { } insurer)
         {
@@ -249,7 +251,10 @@ public static partial class GarageInsuranceApi
             return GarageErrors.Validation("ITEM_INVALID", "The excess item is not in Inventory ▸ Items.");
         }
 
-        var excessItemId = req.ExcessItemId ?? setting.ExcessItemId;
+        var excessItemId = req.ExcessItemId ?? setting.ExcessItemId
+            ?? await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
+                "SELECT id FROM item WHERE company_id = @CompanyId AND code = @Code AND NOT is_deleted LIMIT 1",
+                new { CompanyId = companyId, Code = "GAR-EXCESS" }, cancellationToken: ct));
 
         // The excess item's tax code and rate.
         var tax = await conn.QuerySingleOrDefaultAsync<(string? Code, decimal Rate)?>(new CommandDefinition(
@@ -296,20 +301,21 @@ public static partial class GarageInsuranceApi
         try
         {
             // The job, locked: in this company, not deleted, within the user's branch scope.
-            var job = await conn.QuerySingleOrDefaultAsync<(byte[]? Version, Guid? PartyId)>(new CommandDefinition(
+            var (allBranches, allowedBranchIds) = await GarageAccess.BranchScopeAsync(scope, ct);
+            var job = await conn.QuerySingleOrDefaultAsync<(long? Version, Guid? PartyId)>(new CommandDefinition(
                 """
                 SELECT row_version, party_id FROM doc
                 WHERE id = @JobId AND company_id = @CompanyId AND doc_type = 'JC' AND NOT is_deleted
-                  AND (@BranchId IS NULL OR branch_id IS NULL OR branch_id = @BranchId)
+                  AND (@AllBranches OR branch_id IS NULL OR branch_id = ANY(@AllowedBranchIds))
                 FOR UPDATE
                 """,
-                new { JobId = jobId, CompanyId = companyId, BranchId = user.BranchId }, tx, cancellationToken: ct));
+                new { JobId = jobId, CompanyId = companyId, AllBranches = allBranches, AllowedBranchIds = allowedBranchIds }, tx, cancellationToken: ct));
             if (job.Version is null)
             {
                 return Conflict("JOB_GONE", "This job card is gone — go back to the jobs.");
             }
 
-            var existing = await conn.QuerySingleOrDefaultAsync<(Guid Id, byte[]? Version, bool IsDeleted)?>(new CommandDefinition(
+            var existing = await conn.QuerySingleOrDefaultAsync<(Guid Id, long Version, bool IsDeleted)?>(new CommandDefinition(
                 "SELECT id AS Id, row_version AS Version, is_deleted AS IsDeleted FROM garage_insurance_claim WHERE company_id = @CompanyId AND garage_job_id = @JobId FOR UPDATE",
                 new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
             if (existing is null && req.RowVersion is not null)
@@ -317,22 +323,41 @@ public static partial class GarageInsuranceApi
                 return Conflict("CONCURRENT_UPDATE", "This claim was removed while you were editing it — reopen it.");
             }
 
-            var claims = new GarageInsuranceClaims(conn, companyId, user.BranchId);
-            bool claimExists;
-            var saved = new GarageInsuranceClaim(existing?.Id ?? Guid.Empty, companyId, jobId, insurer,
-                policyNo, claimNo, lpoNo, lpoDate, policeReportNo, accidentDate, currency, req.ExcessAmount,
-                req.ExcessVatMode, excessItemId, tax.Value.Code, req.ExcessNet, req.ExcessVat,
-                req.ExcessRounding, req.ExcessGross, notes, existing?.Version ?? Array.Empty<byte>());
-            if (existing is { IsDeleted: false })
+            if (existing is { IsDeleted: false } live && req.RowVersion is { } sent && sent != live.Version)
             {
-                await claims.UpdateAsync(tx, saved, ct);
-                claimExists = true;
+                return Conflict("CONCURRENT_UPDATE", "The claim changed while you were editing it — reopen it.");
             }
-            else
-            {
-                await claims.InsertAsync(tx, existing is { IsDeleted: true } ? saved with { Id = existing.Value.Id } : saved, ct);
-                claimExists = false;
-            }
+
+            // One row per job: a live one is updated (its version moves on), a deleted one is revived.
+            var claimExists = existing is { IsDeleted: false };
+            await conn.ExecuteAsync(new CommandDefinition(existing is null
+                ? """
+                  INSERT INTO garage_insurance_claim
+                    (company_id, garage_job_id, insurer_party_id, policy_no, claim_no, lpo_no, lpo_date, police_report_no,
+                     accident_date, currency, excess_item_id, excess_tax_code_id, excess_amount, excess_vat_mode, excess_net,
+                     excess_vat, excess_rounding, excess_gross, notes, updated_by)
+                  VALUES (@CompanyId, @JobId, @Insurer, @PolicyNo, @ClaimNo, @LpoNo, @LpoDate::date, @PoliceNo,
+                          @AccidentDate::date, @Currency, @ItemId, (SELECT vat_code_id FROM item WHERE id = @ItemId), @Amount, @Mode, @Net,
+                          @Vat, @Rounding, @Gross, @Notes, @UserId)
+                  """
+                : """
+                  UPDATE garage_insurance_claim
+                  SET insurer_party_id = @Insurer, policy_no = @PolicyNo, claim_no = @ClaimNo, lpo_no = @LpoNo,
+                      lpo_date = @LpoDate::date, police_report_no = @PoliceNo, accident_date = @AccidentDate::date,
+                      currency = @Currency, excess_item_id = @ItemId, excess_tax_code_id = (SELECT vat_code_id FROM item WHERE id = @ItemId),
+                      excess_amount = @Amount, excess_vat_mode = @Mode, excess_net = @Net, excess_vat = @Vat,
+                      excess_rounding = @Rounding, excess_gross = @Gross, notes = @Notes, updated_by = @UserId,
+                      is_deleted = false, row_version = row_version + 1
+                  WHERE id = @Id
+                  """,
+                new
+                {
+                    Id = existing?.Id, CompanyId = companyId, JobId = jobId, Insurer = insurer, PolicyNo = policyNo, ClaimNo = claimNo,
+                    LpoNo = lpoNo, LpoDate = lpoDate, PoliceNo = policeReportNo, AccidentDate = accidentDate, Currency = currency,
+                    ItemId = excessItemId, Amount = req.ExcessAmount, Mode = req.ExcessVatMode ?? setting.DefaultExcessVatMode,
+                    Net = req.ExcessNet ?? expected.Net, Vat = req.ExcessVat, Rounding = req.ExcessRounding, Gross = req.ExcessGross,
+                    Notes = notes, UserId = await scope.UserIdAsync(ct),
+                }, tx, cancellationToken: ct));
 
             // Without a gross from the screen, the stored split is recomputed.
             if (req.ExcessGross is null && req.ExcessAmount is not null)
@@ -355,24 +380,10 @@ public static partial class GarageInsuranceApi
                 }
             }
 
-            // Stamp the job read-version and clear any prepare marker (prepared against the old
-            // totals), then set the next date from the settings interval.
-            await conn.ExecuteAsync(new CommandDefinition(
-                "UPDATE garage_job_insurance SET job_row_version = gen_random_bytes(8), prepared_at = NULL WHERE garage_job_id = @JobId AND company_id = @CompanyId",
-                new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
-            await conn.ExecuteAsync(new CommandDefinition(
-                "UPDATE garage_job_insurance SET next_insurance_date = @Next WHERE garage_job_id = @JobId AND company_id = @CompanyId",
-                new
-                {
-                    CompanyId = companyId, JobId = jobId,
-                    Next = JobMilestones.NextHealthCheck(accidentDate, setting.DaysBetweenHealthChecks),
-                },
-                tx, cancellationToken: ct));
-
             await tx.CommitAsync(ct);
             return await RespondAsync(conn, companyId, jobId, user, claimExists ? 200 : 201, ct);
         }
-        catch (PostgresException e) when (e.SqlState == ErrorCodes.OptimisticConcurrency)
+        catch (PostgresException e) when (e.SqlState is PostgresErrorCodes.DeadlockDetected or PostgresErrorCodes.SerializationFailure)
         {
             return Conflict("CONCURRENT_UPDATE", "The claim changed while you were editing it — reopen it.");
         }
@@ -499,13 +510,24 @@ public static partial class GarageInsuranceApi
     public static async Task<IResult> ExcessInvoiceAsync(Guid jobId, GarageExcessInvoiceRequest req, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
+        if (GarageAccess.Gate(ent) is { } denied)
+        {
+            return denied;
+        }
+
         var companyId = await scope.CompanyIdAsync(ct);
         var user = await scope.UserAsync(ct);
+        if (!GarageAccess.CanSeePrices(user))
+        {
+            return ApiErrors.Forbidden(PricesRequired("raise an insurance invoice"));
+        }
+
         await using var conn = await db.OpenConnectionAsync(ct);
 
         await using var tx = await conn.BeginTransactionAsync(ct);
         try
         {
+            await GarageJobLock.LockAsync(conn, tx, jobId, ct);
             var job = await LoadJobFactsAsync(conn, tx, companyId, jobId, ct);
             if (job is null)
             {
@@ -521,76 +543,81 @@ public static partial class GarageInsuranceApi
             // A second draft would strand the first as one the user can't see (the pointer moves).
             var existing = await ExistingDraftAsync(conn, tx, companyId, claim, ct);
 
-            var number = await NumberService.AllocateAsync(conn, tx, companyId, job.BranchId,
-                NumberingConfig.SalesInvoice, user, ct);
-            var register = await SalesInvoices.GetOrCreateRegisterAsync(conn, tx, companyId, job.BranchId, ct);
-
-            var remarks = req.Remarks ?? "";
-            if (req.Remarks is null)
+            if (existing is { Status: "SUBMITTED" or "AMENDED" })
             {
-                var recipe = job.VehicleId is null ? null : (await ClaimantRecipes.ForVehicleAsync(conn, tx, companyId, job.VehicleId.Value, ct))
-                    .FirstOrDefault(r => r.Kind == RecipeKind.License);
-                remarks = recipe is not null
-                    ? Join(recipe.Remarks, job.Plate is not null ? $"Plate: {job.Plate}" : null)
-                    : $"Against job card {Display(job.DocNo)}";
+                return Conflict("EXCESS_DUPLICATE", $"Excess for claim {ClaimLabel(claim)} is already invoiced on {Display(existing.DocNo)}.");
             }
 
-            try
+            var remarks = req.Remarks ?? Join($"Against job card {Display(job.DocNo)}", job.Plate is not null ? $"Plate: {job.Plate}" : null);
+            var centre = await ServiceOrders.JobCenterCodeAsync(conn, tx, companyId, jobId, ct);
+            if (centre is null)
             {
-                var model = await SalesInvoices.BuildFromJobAsync(conn, tx, user, companyId, register.Id, number,
-                    jobId, claim.ExcessItemId, claim.ExcessTaxCode, claim.ExcessGross ?? 0, req.DocDate,
-                    remarks, CloneOptions.File, output: true, ct);
-
-                // The invoice's figures must agree with the claim's.
-                var lines = (await SalesInvoices.LineDtosAsync(conn, tx, model.Id, ct)).ToList();
-                var line = lines.Single();
-                lines[0] = line with { UnitPrice = claim.ExcessNet ?? 0 };
-                var taxre = BillOps.RecalcTotals(lines, model.Taxes, model.Rounding, model.RateType, register.DecimalPoints);
-                if (Math.Abs(taxre.Rounding - (claim.ExcessRounding ?? 0)) > MoneyMath.Tol
-                    || Math.Abs(taxre.Total - (claim.ExcessGross ?? 0)) > MoneyMath.Tol)
-                {
-                    return GarageErrors.Validation("EXCESS_GROSS_MISMATCH", "The excess changed — refresh the claim before invoicing the excess again.");
-                }
-
-                var draft = await Invoices.ReplaceAsync(conn, tx, user, companyId, model.Id, model with
-                {
-                    PartyId = job.PartyId,                       // the job's own customer
-                    Terms = PartyCloning.TermsSnapshot(await PartyCloning.ReadAtAsync(conn, tx, companyId, job.PartyId, out _, ct)),
-                    InsuranceClaimId = claim.Id,
-                    Lines = lines,
-                    Totals = taxre.Totals,
-                    Rounding = taxre.Rounding,
-                    Total = taxre.Total,
-                }, ct);
-
-                await GarageInsuranceClaims.VerifyBillIntegrityAsync(conn, tx, claim.Id, ct);
-                await GarageInsuranceClaims.PointAsync(conn, tx, companyId, claim.Id, excessInvoiceId: model.Id, ct: ct);
-
-                // The replaced predecessor is deleted in the same transaction.
-                if (existing is not null && existing.Id != model.Id)
-                {
-                    long? oldVersion = SqlHelpers.RowVersionToLong(existing.Version);
-                    if (await Invoices.GetAsync(conn, tx, companyId, existing.Id, ct) is not null && oldVersion is not null)
-                    {
-                        await Invoices.DeleteAsync(conn, tx, user,
-                            new DeleteDocumentRequest(existing.Id, oldVersion.Value),
-                            DocumentKind.SalesInvoice, "sales_invoice", s => new { s.DocNo, s.PartyCode },
-                            (t, id, c) => SalesInvoices.DeleteIfUnusedAsync(conn, t, id, c),
-                            out _, ct);
-                    }
-                }
-
-                await tx.CommitAsync(ct);
-                return Created($"/api/v1/sales/invoices/{draft.Id}",
-                    new DocumentCreatedDto(draft.Id, draft.DocNo, DocumentKind.SalesInvoice, draft.Status, Warnings: draft.Warnings));
+                return ApiErrors.Conflict("GARAGE_JOB_CENTER_MISSING", $"Job card {Display(job.DocNo)} has no Job Center. Ask your manager to amend the job card, then try again.");
             }
-            catch (DocumentValidationException dx)
+
+            // The invoice's figures must agree with the claim's: the split again at the tax code's rate today.
+            var rate = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(
+                "SELECT rate FROM tax_code WHERE id = @Id", new { Id = claim.ExcessTaxCodeId }, tx, cancellationToken: ct));
+            var split = InsuranceExcessMath.Split(claim.ExcessAmount, claim.ExcessVatMode, rate, await DecimalsAsync(conn, tx, claim.Currency, ct));
+            if (Math.Abs(split.Rounding - claim.ExcessRounding) > MoneyMath.Tol || Math.Abs(split.Gross - claim.ExcessGross) > MoneyMath.Tol)
             {
-                await tx.RollbackAsync(ct);
-                return GarageErrors.Validation(dx.Code, dx.UserMessage);
+                return GarageErrors.Validation("EXCESS_GROSS_MISMATCH", "The excess changed — refresh the claim before invoicing the excess again.");
             }
+
+            // One line — the excess item × 1 at the claim's net and VAT code — billed to the job's own customer.
+            var userId = await scope.UserIdAsync(ct);
+            var docId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
+                """
+                INSERT INTO doc
+                  (company_id, branch_id, doc_type, doc_no, doc_date, status, party_id, warehouse_id, currency, fx_rate,
+                   salesman_id, payment_terms_days, due_date, subtotal, doc_discount, taxable, vat_total, rounding, grand_total,
+                   notes, manual_ref, garage_job_id, garage_vehicle_id, extra, updated_by)
+                SELECT @CompanyId, @BranchId, 'SI', @DocNo, d.day, 'DRAFT', @PartyId, @WarehouseId, @Currency, 1,
+                       @SalesmanId, p.days, d.day + p.days, @Net, 0, @Net, @Vat, @Rounding, @Gross,
+                       @Notes, (SELECT j.manual_ref FROM doc j WHERE j.id = @JobId), @JobId, @VehicleId, @Extra::jsonb, @UserId
+                FROM (SELECT COALESCE(@DocDate::date, talroria_local_today(@CompanyId)) AS day) d
+                CROSS JOIN (SELECT COALESCE((SELECT credit_days::int FROM party WHERE id = @PartyId), 0) AS days) p
+                RETURNING id
+                """,
+                new
+                {
+                    CompanyId = companyId, job.BranchId, DocNo = $"DRAFT-{Guid.NewGuid():N}", job.PartyId, job.WarehouseId,
+                    claim.Currency, job.SalesmanId, Net = claim.ExcessNet, Vat = claim.ExcessVat, Rounding = claim.ExcessRounding,
+                    Gross = claim.ExcessGross, Notes = remarks, JobId = jobId, job.VehicleId, req.DocDate,
+                    Extra = new System.Text.Json.Nodes.JsonObject { ["jobCenterCode"] = centre }.ToJsonString(), UserId = userId,
+                }, tx, cancellationToken: ct));
+            await conn.ExecuteAsync(new CommandDefinition(
+                """
+                INSERT INTO doc_line
+                  (doc_id, line_no, item_id, description, qty, uom_id, factor, rate, disc_pct, disc_amt, tax_code_id, vat_amt,
+                   line_total, warehouse_id, ref_line_id, extra, updated_by)
+                VALUES (@DocId, 1, @ItemId, @Description, 1, (SELECT base_uom FROM item WHERE id = @ItemId), 1, @Net, 0, 0,
+                        @TaxCodeId, @Vat, @LineTotal, @WarehouseId, NULL, '{}'::jsonb, @UserId)
+                """,
+                new
+                {
+                    DocId = docId, ItemId = claim.ExcessItemId, Description = string.IsNullOrWhiteSpace(claim.ClaimNo) ? "Insurance excess" : $"Insurance excess — Claim {claim.ClaimNo}",
+                    Net = claim.ExcessNet, TaxCodeId = claim.ExcessTaxCodeId, Vat = claim.ExcessVat, split.LineTotal, job.WarehouseId, UserId = userId,
+                }, tx, cancellationToken: ct));
+            await GarageDriver.CopyJobDriverToDocAsync(conn, tx, companyId, docId, ct);
+
+            // The claim points at the new draft; the replaced predecessor is deleted in the same transaction.
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE garage_insurance_claim SET excess_invoice_id = @DocId, updated_by = @UserId WHERE id = @ClaimId",
+                new { DocId = docId, UserId = userId, ClaimId = claim.Id }, tx, cancellationToken: ct));
+            if (existing is not null)
+            {
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "UPDATE doc SET is_deleted = true, updated_by = @UserId WHERE id = @Id AND status = 'DRAFT'",
+                    new { Id = existing.Id, UserId = userId }, tx, cancellationToken: ct));
+            }
+
+            var docNo = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
+                "SELECT doc_no FROM doc WHERE id = @DocId", new { DocId = docId }, tx, cancellationToken: ct));
+            await tx.CommitAsync(ct);
+            return Created($"/api/v1/docs/{docId}", new GarageDraftResult(docId, docNo!, existing is not null));
         }
-        catch (PostgresException e) when (e.SqlState == ErrorCodes.OptimisticConcurrency)
+        catch (PostgresException e) when (e.SqlState is PostgresErrorCodes.DeadlockDetected or PostgresErrorCodes.SerializationFailure)
         {
             return Conflict("CONCURRENT_UPDATE", "This document was changed by someone else — reopen it.");
         }
@@ -621,13 +648,24 @@ public static partial class GarageInsuranceApi
     public static async Task<IResult> InsurerInvoiceAsync(Guid jobId, GarageInsurerInvoiceRequest req, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
+        if (GarageAccess.Gate(ent) is { } denied)
+        {
+            return denied;
+        }
+
         var companyId = await scope.CompanyIdAsync(ct);
         var user = await scope.UserAsync(ct);
+        if (!GarageAccess.CanSeePrices(user))
+        {
+            return ApiErrors.Forbidden(PricesRequired("raise an insurance invoice"));
+        }
+
         await using var conn = await db.OpenConnectionAsync(ct);
 
         await using var tx = await conn.BeginTransactionAsync(ct);
         try
         {
+            await GarageJobLock.LockAsync(conn, tx, jobId, ct);
             var job = await LoadJobFactsAsync(conn, tx, companyId, jobId, ct);
             if (job is null)
             {
@@ -636,160 +674,57 @@ public static partial class GarageInsuranceApi
 
             var claim = await LoadClaimViewAsync(conn, tx, companyId, jobId, true, ct);
 
-            // A duplicate of the live insurer invoice, or a new draft for the claim's insurer
-            // the user finishes from there.
-            long? originalVersion = null;
+            // The claim's insurer invoice: its draft is refreshed; once it is live, the next draft takes the
+            // job's still-open lines. The user finishes the draft from there.
             var existingId = claim?.InsurerInvoiceId;
             var existing = existingId is null ? null : await conn.QuerySingleOrDefaultAsync<PointerDoc>(new CommandDefinition(
                 "SELECT id AS Id, doc_no AS DocNo, status AS Status, party_id AS PartyId FROM doc WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted AND status IN ('DRAFT', 'SUBMITTED', 'AMENDED') FOR UPDATE",
                 new { Id = existingId, CompanyId = companyId }, tx, cancellationToken: ct));
-            SalesInvoiceDetail? seed = null;
-            if (existing is not null)
+            var userId = await scope.UserIdAsync(ct);
+
+            // The job's lines still open for the claim's insurer: its own draft refreshed, else a new one
+            // (the customer's advances stay on the customer's invoices).
+            var (outcome, error) = await GarageJobConvert.BuildDraftAsync(conn, tx, companyId, userId, jobId, "SI",
+                claim?.InsurerPartyId, false, existing is { Status: "DRAFT" } ? existing.Id : null, ct);
+            if (error is not null)
             {
-                seed = (await SalesInvoices.GetAsync(conn, tx, companyId, existing.Id, ct))!;
-                originalVersion = BillOps.LoadVersion(seed.RowVersion);
+                return error;
             }
 
-            var number = await NumberService.AllocateAsync(conn, tx, companyId, job.BranchId,
-                NumberingConfig.SalesInvoice, user, ct);
-            var register = await SalesInvoices.GetOrCreateRegisterAsync(conn, tx, companyId, job.BranchId, ct);
-            var fail = await SalesInvoices.ValidateRegister(conn, tx, user, companyId, register, ct);
-            if (fail is not null)
-            {
-                return fail;
-            }
+            var docId = outcome!.DocId;
 
-            var branch = await Settlements.CoreBranchAsync(conn, tx, companyId, job.BranchId, user.BranchId, ct);
-
-            if (seed is null)
-            {
-                // A new draft needs the job's lines ready, by the same check the screen uses.
-                var ready = await SaleLinesReadyAsync(conn, tx, companyId, job.BranchId, jobId, ct);
-                if (ready is not null)
+            // The insurer's share: the job's lines less the claim's excess, as the header deduction, then totals as posting has them.
+            await GarageInsuranceClaims.NormalizeInsurerDeductionAsync(conn, tx, companyId, docId, ct);
+            var calc = await Talroria.Edge.Domain.PostingEngine.PreviewAsync(conn, tx, docId, ct);
+            var remark = claim is { ExcessGross: > 0 }
+                ? $"REMAINDER OF {Display(job.DocNo)} AFTER {claim.ExcessGross.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)} EXCESS"
+                : $"ALL COST AND SPARE PARTS FOR CAR ACCIDENT DAMAGE ON {job.Plate}";
+            await conn.ExecuteAsync(new CommandDefinition(
+                """
+                UPDATE doc SET subtotal = @Subtotal, taxable = @Taxable, vat_total = @VatTotal, rounding = @Rounding,
+                       grand_total = @GrandTotal, notes = @Notes, doc_date = COALESCE(@DocDate::date, doc_date),
+                       lpo_no = COALESCE(@LpoNo, lpo_no), updated_by = @UserId
+                WHERE id = @DocId AND status = 'DRAFT'
+                """,
+                new
                 {
-                    var q = Truncate(ready.Q, 1000);
-                    switch (ready.Outcome)
-                    {
-                        case GarageLinesViewApi.SaleLinesReady.Failure.JobRowVersionStale:
-                            return ApiErrors.Conflict("JOB_ROW_VERSION_STALE",
-                                "The job card was re-read while you watched — reload the job card and press Prepare again.", q);
-                        case GarageLinesViewApi.SaleLinesReady.Failure.ItemGone:
-                            var item = await conn.QuerySingleOrDefaultAsync<(string ItemCode, string Description)?>(new CommandDefinition(
-                                "SELECT i.code AS ItemCode, l.description AS Description FROM body_template_line l JOIN item i ON i.id = l.item_id WHERE l.body_template_id = @Id AND l.item_id IS NOT NULL AND NOT i.is_deleted ORDER BY l.display_order, l.id LIMIT 1",
-                                new { Id = ready.BodyTemplateId }, tx, cancellationToken: ct));
-                            return ApiErrors.Conflict("JOB_LINE_ITEM_GONE",
-                                item is not null
-                                    ? $"{item.Value.ItemCode} ({item.Value.Description}) is no longer in Inventory ▸ Items — put it back, then Prepare again."
-                                    : "One of the template lines' item is no longer in Inventory ▸ Items — edit the template, then Prepare again.", q);
-                        case GarageLinesViewApi.SaleLinesReady.Failure.LinesStale:
-                            var item2 = await conn.QuerySingleOrDefaultAsync<(string ItemCode, string Description)?>(new CommandDefinition(
-                                "SELECT i.code AS ItemCode, l.description AS Description FROM body_template_line l JOIN item i ON i.id = l.item_id WHERE l.body_template_id = @Id AND l.item_id IS NOT NULL AND NOT i.is_deleted ORDER BY l.display_order, l.id LIMIT 1",
-                                new { Id = ready.BodyTemplateId }, tx, cancellationToken: ct));
-                            return ApiErrors.Conflict("JOB_LINES_STALE",
-                                item2 is not null
-                                    ? $"The template's {item2.Value.ItemCode} ({item2.Value.Description}) line stopped being a sale — remove it, then Prepare again."
-                                    : "A template line stopped being a sale — edit the template, then Prepare again.", q);
-                        default:
-                            var head = await conn.QuerySingleOrDefaultAsync<(InsuranceInvoice.HeadStatus Status, string Mismatch)>(new CommandDefinition(
-                                """
-                                SELECT h.status, CASE WHEN c.rate_sum = h.tax_rate THEN '' ELSE 'COMPONENTS_BUT_NO_HEADER' END AS mismatch
-                                FROM body_template_line l JOIN item i ON i.id = l.item_id
-                                  JOIN tax_code h ON h.id = i.vat_code_id
-                                  LEFT JOIN LATERAL (SELECT SUM(rate) AS rate_sum FROM item_tax_component WHERE item_id = i.id) c ON TRUE
-                                WHERE l.body_template_id = @Id AND l.item_id IS NOT NULL
-                                  AND l.line_total - l.discount_amount <> 0 AND NOT i.is_deleted
-                                  AND COALESCE(l.created_from, '') IS DISTINCT FROM 'vhse'
-                                ORDER BY l.display_order, l.id LIMIT 1
-                                """,
-                                new { Id = ready.BodyTemplateId }, tx, cancellationToken: ct));
-                            return ApiErrors.Conflict(head.Status switch
-                            {
-                                InsuranceInvoice.HeadStatus.Missing => "JOB_LINE_TAX_GONE",
-                                InsuranceInvoice.HeadStatus.Inactive => "JOB_LINE_TAX_INACTIVE",
-                                _ => head.Mismatch == "COMPONENTS_BUT_NO_HEADER" ? "JOB_LINE_TAX_COMPONENTS" : "JOB_LINE_TAX_RATE_CHANGED",
-                            }, Truncate(claim?.InsurerInvoiceNo, 1000));
-                    }
-                }
-            }
-
-            var model = seed is null
-                ? FromNothing(job, claim, number, register, branch?.CounterId, req.DocDate)
-                : Duplicated(seed, number, req.DocDate);
-            try
+                    DocId = docId, calc.Subtotal, calc.Taxable, calc.VatTotal, calc.Rounding, calc.GrandTotal, Notes = remark,
+                    req.DocDate, LpoNo = claim?.LpoNo, UserId = userId,
+                }, tx, cancellationToken: ct));
+            if (claim is not null)
             {
-                if (seed is null)
-                {
-                    // The job's lines, with the first sale line carrying the insurer's share.
-                    var body = Invoices.DefaultBody(conn, tx, companyId, user.BranchId);
-                    model = (await Invoices.ApplyAsync(conn, tx, model with { VatOverride = body?.VatOverride }, body, ct)).Model;
-                    var lines = (await SalesInvoices.LineDtosAsync(conn, tx, model.Id, ct)).ToList();
-                    var first = model.VatOverride is null
-                        ? lines.First(l => l.Total - l.DiscountAmount != 0)
-                        : lines.First();
-                    var gross = first.LineType switch
-                    {
-                        LineType.GarageCover when claim!.ExcessGross is not null => first.Total - first.DiscountAmount - claim.ExcessGross.Value,
-                        _ => first.Total - first.DiscountAmount,
-                    };
-                    var remark = first.LineType switch
-                    {
-                        LineType.GarageCover => $"REMAINDER OF {first.RefDocNo} AFTER {claim!.ExcessGross!.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)} EXCESS",
-                        _ => $"ALL COST AND SPARE PARTS FOR CAR ACCIDENT DAMAGE ON {job.Plate}",
-                    };
-                    lines[0] = lines[0] with { UnitPrice = gross / System.Math.Max(first.Quantity, 1), Remarks = remark };
-                    decimal[] taxes;
-                    decimal rounding;
-                    decimal total;
-                    if (model.VatOverride is { } override2)
-                    {
-                        var localized = InsuranceInvoice.ReMoneyOverride(lines, model.Taxes, override2, register.DecimalPoints);
-                        taxes = localized.Taxes;
-                        rounding = localized.Rounding;
-                        total = localized.Total;
-                    }
-                    else
-                    {
-                        var re = BillOps.RecalcTotals(lines, model.Taxes, model.Rounding, model.RateType, register.DecimalPoints);
-                        taxes = re.Totals;
-                        rounding = re.Rounding;
-                        total = re.Total;
-                    }
-                    model = model with { Lines = lines, Totals = taxes, Rounding = rounding, Total = total };
-                }
-
-                var draft = await Invoices.ReplaceAsync(conn, tx, user, companyId, model.Id,
-                    seed is null ? model : model with { InsuranceClaimId = claim!.Id },
-                    ct, originalVersion);
-                var newVersion = await SalesInvoices.LoadVersionAsync(conn, tx, companyId, draft.Id, ct);
-                if (claim is not null)
-                {
-                    await GarageInsuranceClaims.VerifyBillIntegrityAsync(conn, tx, claim.Id, ct);
-                    await GarageInsuranceClaims.PointAsync(conn, tx, companyId, claim.Id, insurerInvoiceId: draft.Id, ct: ct);
-                }
-
-                if (seed is not null && newVersion is not null && originalVersion is not null)
-                {
-                    await Sources.ConnectAsync(conn, tx,
-                        new SourceConnect("sales_invoice", draft.Id, newVersion,
-                            "sales_invoice", seed.Id, originalVersion.Value, SourceRelation.Duplicate),
-                        ct);
-                }
-
-                await tx.CommitAsync(ct);
-                return Created($"/api/v1/sales/invoices/{draft.Id}",
-                    new DocumentCreatedDto(draft.Id, draft.DocNo, DocumentKind.SalesInvoice, draft.Status,
-                        SourceDocNo: claim is null ? null : ClaimLabel(claim),
-                        SourceDocType: seed is null ? null : DocumentKind.SalesInvoice,
-                        SourceDocId: seed?.Id ?? claim?.Id,
-                        Warnings: SourceGuards.Combine(null, draft.Warnings)));
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "UPDATE garage_insurance_claim SET insurer_invoice_id = @DocId, updated_by = @UserId WHERE id = @ClaimId",
+                    new { DocId = docId, UserId = userId, ClaimId = claim.Id }, tx, cancellationToken: ct));
             }
-            catch (DocumentValidationException dx)
-            {
-                await tx.RollbackAsync(ct);
-                return GarageErrors.Validation(dx.Code, dx.UserMessage);
-            }
+
+            var docNo = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
+                "SELECT doc_no FROM doc WHERE id = @DocId", new { DocId = docId }, tx, cancellationToken: ct));
+            await tx.CommitAsync(ct);
+            var result = new GarageDraftResult(docId, docNo!, outcome.Refreshed, outcome.Skipped);
+            return outcome.Refreshed ? Ok(result) : Created($"/api/v1/docs/{docId}", result);
         }
-        catch (PostgresException e) when (e.SqlState == ErrorCodes.OptimisticConcurrency)
+        catch (PostgresException e) when (e.SqlState is PostgresErrorCodes.DeadlockDetected or PostgresErrorCodes.SerializationFailure)
         {
             return Conflict("CONCURRENT_UPDATE", "This document was changed by someone else — reopen it.");
         }

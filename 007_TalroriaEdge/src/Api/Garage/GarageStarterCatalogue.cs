@@ -134,7 +134,7 @@ ORDER BY (upper(code) = upper(@Code)) DESC LIMIT 1",
                 ? rate
                 : it.Price;
 
-            var created = await ItemsApi.CreateAsync(new CreateItemRequest(
+            var created = await ItemsApi.CreateAsync(ent, new CreateItemRequest(
                 it.Code, it.Name, it.NameAr, it.Uom, "SR5",
                 null, false, false,
                 it.Type, groups.GetValueOrDefault(it.Group, it.Group),
@@ -147,7 +147,7 @@ ORDER BY (upper(code) = upper(@Code)) DESC LIMIT 1",
                 null, null,
                 new ItemGarageAttrs(it.Hours, it.Fits?.ToList() ?? new(), it.NextKm, it.NextMonths,
                                     null, null, null)),
-                ent, db, scope, ct);
+                scope, db, null, ct);
 
             // Only a 200 or 201 carrying an ItemDto counts as loaded; any other outcome except 402
             // is recorded as skipped and the loop moves on to the next item.

@@ -143,7 +143,7 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
     // items whose period resolves to null are dropped, so periods.ContainsKey means the item
     // carries a warranty.
     var periodItemIds = states.Values.SelectMany(v => v)
-        .Where(l => l.Line.ItemKind == "PART" && l.Line.ItemId.HasValue)
+        .Where(l => l.Line.ItemType == "STOCK" && l.Line.ItemId.HasValue)
         .Select(l => l.Line.ItemId!.Value)
         .Concat(storeRows.Select(r => r.ItemId))
         .Distinct().ToArray();
@@ -172,16 +172,16 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
     {
         docsByJob.TryGetValue(jobId, out var d0);
         var partsList0 = billedParts.GetValueOrDefault(jobId);
-        decimal partsSum0 = partsList0 is null ? 0m : partsList0.Items.Sum(i => i.Amount);
+        decimal partsSum0 = partsList0 is null ? 0m : partsList0.Items.Sum(i => i.Cost);
         var rowsOf = storeRows.Where(r => storeDocJob.TryGetValue(r.DocId, out var o) && o == jobId).ToList();
         var labourRow = costs.GetValueOrDefault(jobId) ?? JobLabourCost.None;
         var states0 = (states.GetValueOrDefault(jobId) ?? Array.Empty<ServiceLineState>())
-            .Where(l => l.LabourWaived || l.Line.LineType.Equals("LABOUR", StringComparison.OrdinalIgnoreCase)).ToList();
+            .Where(IsLabourLine).ToList();
         // A job's cost is marked partial when some labour has no cost or rate, or when a billable
         // line has no item and is not subwork or expense, because such a line cannot be costed.
         bool partial = labourRow.LinesWithoutCost > 0 || labourRow.TechniciansWithoutRate > 0
-            || states0.Any(l => l.CountsTowardBilling && l.Line.ItemId is null
-                && GarageAccess.Norm(l.Line.ItemKind) is not "SUBWORK" and not "EXPENSE");
+            || states0.Any(l => l.Billable && l.Line.ItemId is null
+                && GarageAccess.Norm(l.Line.ItemType) is not "SUBWORK" and not "EXPENSE");
         jobCost[jobId] = new FullHistoryJobCost(
             partsSum0 + StoreCost(rowsOf.Where(r => !r.IsConsumable)),
             labourRow.Cost, labourRow.RowBasis,
@@ -208,11 +208,11 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
     // With the warranty filter on, legacy visits are left out entirely, and with the insurance
     // filter on the predicate excludes them too, so only the date range admits legacy visits.
     var wantLegacySold = wantWarranty ? new List<LegacyLight>()
-        : legacy.Where(l => !wantInsurance && InRange(l.Date)).ToList();
+        : legacy.Where(l => !wantInsurance && InRange(Day(l.VisitDate))).ToList();
     // Newest first by date; on the same date job cards come before legacy visits, then by row
     // version, then by id, so paging is stable between calls.
     var entries = cards.Select(c => (Date: c.Date, IsJob: true, Order: c.RowVersion, Id: c.DocId))
-        .Concat(wantLegacySold.Select(l => (Date: l.Date, IsJob: false, Order: 0L, Id: l.Id)))
+        .Concat(wantLegacySold.Select(l => (Date: Day(l.VisitDate), IsJob: false, Order: 0L, Id: l.Id)))
         .OrderByDescending(e => e.Date, StringComparer.Ordinal)
         .ThenByDescending(e => e.IsJob).ThenByDescending(e => e.Order)
         .ThenByDescending(e => e.Id).ToList();
@@ -441,9 +441,9 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
     var vehicleTotals = JobMoneyQueries.VisitTotals(
         vehicleInvoices.Select(r => new VisitInvoice(r.Status, r.Currency, r.GrandTotal, r.Outstanding)), currency);
     var (legacyInvoiced, legacyForeign) = LegacyHistoryTotals.Sum(
-        legacy.Select(l => (l.Date, l.Currency, l.Total)), currency);
+        legacy.Select(l => (l.StateGroup, l.Currency, l.AmountTotal)), currency);
     var visitDates = light.Select(l => l.Date)
-        .Concat(legacy.Select(l => l.Date))
+        .Concat(legacy.Select(l => Day(l.VisitDate)))
         .Where(d => !string.IsNullOrEmpty(d)).ToList();
     // The commit comes after the last query; everything after it works on data already in memory.
     await ((System.Data.Common.DbTransaction)tx).CommitAsync(ct);
@@ -482,7 +482,7 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
 
         // Labour, service and outsourced lines.
         var labour = new List<FullHistoryLabourDto>();
-        foreach (var line in lines.Where(l => l.Line.LineType.Equals("LABOUR", StringComparison.OrdinalIgnoreCase)))
+        foreach (var line in lines.Where(IsLabourLine))
         {
             var key = line.Line.LineKey;
             var names = assignments.Where(kv => kv.Key.Item1 == key)
@@ -577,9 +577,10 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
             .Select(p =>
             {
                 var payRow = piPay.GetValueOrDefault(p.Doc.DocId);
-                return new FullHistoryPurchaseDto(p.Doc.DocId, p.Doc.DocNo, p.Doc.Date, p.Doc.PartyId,
-                    p.Doc.PartyName, p.Doc.Total, payRow?.Owed ?? 0m, payRow?.Paid ?? 0m,
-                    piLines.Where(l => l.DocId == p.Doc.DocId).Select(l => l.Name).ToList());
+                return new FullHistoryPurchaseDto(p.Doc.DocId, p.Doc.DocNo, "PI", "PURCHASE", p.Doc.Date, p.Doc.PartyId,
+                    p.Doc.PartyName, piLines.Where(l => l.DocId == p.Doc.DocId).Select(l => l.Name).ToList(),
+                    showCost ? p.Doc.Total : (decimal?)null,
+                    (payRow?.Owed ?? 0m) <= 0m ? "PAID" : (payRow?.Paid ?? 0m) > 0m ? "PARTIAL" : "UNPAID");
             })
             .OrderBy(p => p.Date, StringComparer.Ordinal)
             .ThenBy(p => p.DocNo, StringComparer.Ordinal)
@@ -592,7 +593,7 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
             .Select(g =>
             {
                 var first = g.First();
-                return new FullHistoryConsumableDto(first.DocId, first.DocNo, first.Date, first.ItemId,
+                return new FullHistoryConsumableDto(first.DocId, first.DocNo, first.Date,
                     first.ItemCode, first.ItemName, g.Sum(r => r.Direction == "IN" ? -r.Qty : r.Qty), first.Uom,
                     showCost ? StoreCost(g) : (decimal?)null);
             })
@@ -636,7 +637,7 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
         var jobInvoices = invoiceRows.Where(r => r.JobId == jobId).ToList();
         var visitTotals = JobMoneyQueries.VisitTotals(
             jobInvoices.Select(r => new VisitInvoice(r.Status, r.Currency, r.GrandTotal, r.Outstanding)), currency);
-        var soldNet = VehicleFullHistoryMath.SoldNet(lines.Where(l => l.CountsTowardBilling)
+        var soldNet = VehicleFullHistoryMath.SoldNet(lines.Where(l => l.Billable)
             .Select(l => (l.Line.LineTotal, l.Line.VatAmt)));
         var jobMeta = meta.GetValueOrDefault(jobId);
         var underWarranty = HasWarranty(jobId);
@@ -657,9 +658,9 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
             SplitComplaints(visit.Complaints),
             jobTechs.OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList(),
             visit.AdvisorName, underWarranty, hasInsurance, visit.InsurerName,
-            jobInvoices.Select(r => new FullHistoryInvoiceDto(r.DocId, r.DocNo, r.Date, r.Status, r.Currency,
+            jobInvoices.Select(r => new FullHistoryInvoiceDto(r.DocId, r.DocNo, r.Date, r.Status,
                 showPrices ? r.GrandTotal : (decimal?)null, showPrices ? r.Outstanding : (decimal?)null,
-                r.HasSettlement)).ToList(),
+                r.Outstanding <= 0m ? "paid" : r.HasSettlement ? "partial" : "outstanding")).ToList(),
             showPrices ? visitTotals.Invoiced : (decimal?)null,
             showPrices ? visitTotals.Outstanding : (decimal?)null,
             labour, parts, purchases, consumables, docList, totalsDto));
@@ -684,4 +685,11 @@ private static async Task<IResult> FullCoreAsync(Guid id, string? from, string? 
     return Results.Ok(new VehicleFullHistoryDto(header, strip, jobs, total, sk, tk,
         sk + page.Count < total, !showPrices, !showCost, GarageAccess.Iso(DateTime.UtcNow)));
 }
+
+    /// <summary>A labour line: its item's category is labour (not a stock part, not sub-work).</summary>
+    static bool IsLabourLine(ServiceLineState l) =>
+        JobCostView.CategoryOf(l.Line.ItemType ?? "SERVICE", false) == JobCostView.Labour;
+
+    /// <summary>A legacy visit's day as the page compares and sorts days (yyyy-MM-dd).</summary>
+    static string Day(DateOnly date) => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 }

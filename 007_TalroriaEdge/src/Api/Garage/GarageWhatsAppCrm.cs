@@ -371,7 +371,7 @@ public static class GarageWhatsAppCrm
     /// failure can turn into a by-hand link.
     /// </summary>
     internal static async Task<ShareDispatchResultDto> SendAsync(NpgsqlConnection conn, Guid companyId,
-        Guid userId, ShareLogDto log, Config cfg, bool allowFallback, CancellationToken ct)
+        Guid userId, ShareLogDto log, Config cfg, bool allowFallback, CancellationToken ct, Action<int?>? httpStatus = null)
     {
         // The company's country picks the dial code GaragePhone.DialCodeFor supplies, which is
         // passed with the recipient; a null result becomes "".
@@ -427,6 +427,7 @@ public static class GarageWhatsAppCrm
         }
 
         var reply = await CallAsync(cfg, HttpMethod.Post, path, body, ct);
+        httpStatus?.Invoke(reply.Status);
         if (reply.Ok)
         {
             string? providerId = null;

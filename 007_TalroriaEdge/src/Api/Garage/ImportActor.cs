@@ -51,8 +51,8 @@ internal sealed record ImportActor(
         // resolved.
         if (await Schema.HasPermCatalogAsync(ct) && User is { } usr && usr.Has(permKey))
             return true;
-        // Reached when there is no catalog, no resolved user, or the grids refuse the key; the
-        // entitlements answer alone decides.
-        return Ent.CanDo(permKey);
+        // Reached when there is no catalog, no resolved user, or the grids refuse the key: the
+        // licence must carry the garage and the signed-in user must hold the key.
+        return GarageAccess.Gate(Ent) is null && await Scope.PermissionAsync(permKey, ct);
     }
 }

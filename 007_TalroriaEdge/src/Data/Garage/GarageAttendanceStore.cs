@@ -554,6 +554,69 @@ internal static class GarageAttendanceStore
         return new AttendanceClockResult(seen.ToDto(voided), await MeForAsync(conn, null, who.CompanyId, employee, clock, ct));
     }
 
+    /// <summary>
+    /// The caller's own punch (written from GarageAttendanceApi.ClockCoreAsync). Now, or for an offline
+    /// punch the time the phone kept (at most <see cref="MaxOfflineAge"/> old); the place is measured
+    /// against the site's geofence and kept with the punch (no location / away from site are flags, not
+    /// refusals). The same idempotency key answers the punch it first wrote. The state check and the
+    /// insert run under the employee's lock, as corrections do.
+    /// </summary>
+    internal static async Task<AttendanceClockResult> ClockAsync(NpgsqlConnection conn, AttendanceCaller who,
+        AttendanceClockRequest req, GarageClock clock, CancellationToken ct)
+    {
+        var kind = Kind(req.Kind);
+        var key = Trimmed(req.IdempotencyKey);
+        if (key is null || !KeyPattern.IsMatch(key))
+            throw WorkshopException.Invalid("IDEMPOTENCY_KEY_INVALID",
+                "idempotency_key must be 12-120 characters of letters, digits, '_', '.', ':' or '-'.");
+        var now = clock.AsOf;
+        var offline = req.Offline == true;
+        var at = now;
+        if (offline)
+        {
+            at = ParseInstant(req.OccurredAt)
+                ?? throw WorkshopException.Invalid("ATTENDANCE_TIME",
+                    "An offline punch needs its time with its offset, like 2026-11-14T08:00:00+04:00.");
+            if (at > now + FutureTolerance) throw WorkshopException.Invalid("ATTENDANCE_TIME", "A punch cannot be in the future.");
+            if (at < now - MaxOfflineAge)
+                throw WorkshopException.Invalid("ATTENDANCE_TIME", "That punch is more than 72 hours old. Ask your manager to add it as a correction.");
+            if (at > now) at = now;
+        }
+
+        var employee = await RequireOwnEmployeeAsync(conn, null, who, ct);
+        if (await EventByKeyAsync(conn, null, who.CompanyId, key, ct) is { } seen)
+            return await ReplayAsync(conn, who, employee, seen, clock, ct);
+
+        var site = await SettingsAsync(conn, null, who.CompanyId, ct);
+        var (distance, away, _) = AttendanceTime.Locate(req.Lat, req.Lng, site.SiteLat, site.SiteLng, site.RadiusM);
+        var tx = await conn.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
+        try
+        {
+            await LockAsync(conn, tx, employee.Id, ct);
+            var (_, live) = await LiveAsync(conn, tx, who.CompanyId, employee.Id, at, now.AddDays(1), ct);
+            if (AttendanceTime.CheckInsert(live, kind, at, employee.Name, clock) is { } refusal)
+                throw WorkshopException.Conflict("ATTENDANCE_STATE", refusal);
+            var id = await InsertAsync(conn, tx, who, new NewRow(employee.Id, kind, at, offline ? "OFFLINE" : "SELF",
+                IsOffline: offline, Lat: req.Lat, Lng: req.Lng, AccuracyM: req.AccuracyM, DistanceM: distance,
+                AwayFromSite: away, NoLocation: req.Lat is null || req.Lng is null, Device: Trimmed(req.Device),
+                IdempotencyKey: key), ct);
+            var stored = await EventByIdAsync(conn, tx, who.CompanyId, id, ct);
+            await tx.CommitAsync(ct);
+            return new AttendanceClockResult(stored!.ToDto(false), await MeForAsync(conn, null, who.CompanyId, employee, clock, ct));
+        }
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation && ex.ConstraintName == IdempotencyIndex)
+        {
+            // The same key raced in from a second upload: answer what the first one wrote.
+            await tx.DisposeAsync();
+            return await ReplayAsync(conn, who, employee,
+                (await EventByKeyAsync(conn, null, who.CompanyId, key, ct))!, clock, ct);
+        }
+        finally
+        {
+            await tx.DisposeAsync();
+        }
+    }
+
     // --- corrections and voids ----------------------------------------------
 
     /// <summary>

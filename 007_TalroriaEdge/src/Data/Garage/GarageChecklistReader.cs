@@ -421,5 +421,215 @@ internal static class GarageChecklistReader
             summary, sections, h.SignatureId, h.SignerName, Iso(h.SignedAt), h.CustomerSawPhotos, includePhotos,
             DateTime.UtcNow.ToString("o"), h.JobId);
     }
-}
+    private sealed class DocHead
+    {
+        public Guid Id { get; set; }
+        public Guid JobId { get; set; }
+        public string? JobNo { get; set; }
+        public string? No { get; set; }
+        public string Type { get; set; } = "";
+        public string Status { get; set; } = "";
+        public Guid? TemplateId { get; set; }
+        public string? TemplateCode { get; set; }
+        public string? TemplateName { get; set; }
+        public string? TemplateNameAr { get; set; }
+        public int? VersionNo { get; set; }
+        public string? Outcome { get; set; }
+        public Guid? DoneById { get; set; }
+        public string? DoneBy { get; set; }
+        public Guid? CheckedById { get; set; }
+        public string? CheckedBy { get; set; }
+        public DateTime? CheckedAt { get; set; }
+        public DateTime? StartedAt { get; set; }
+        public string? StartedBy { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public string? UpdatedBy { get; set; }
+        public DateTime? CompletedAt { get; set; }
+        public string? CompletedBy { get; set; }
+        public DateTime? SkippedAt { get; set; }
+        public string? SkippedBy { get; set; }
+        public string? SkipReason { get; set; }
+        public int ReopenCount { get; set; }
+        public Guid? SignatureId { get; set; }
+        public string? SignerName { get; set; }
+        public DateTime? SignedAt { get; set; }
+        public bool CustomerSawPhotos { get; set; }
+        public string? Note { get; set; }
+        public long RowVersion { get; set; }
+    }
 
+    private sealed class DocItem
+    {
+        public Guid Id { get; set; }
+        public Guid? ItemKey { get; set; }
+        public int LineNo { get; set; }
+        public int SectionSort { get; set; }
+        public string? SectionName { get; set; }
+        public string? SectionNameAr { get; set; }
+        public string? Text { get; set; }
+        public string? TextAr { get; set; }
+        public string AnswerType { get; set; } = "";
+        public bool PhotosAllowed { get; set; }
+        public string? Hint { get; set; }
+        public string? HintAr { get; set; }
+        public string? NumberUnit { get; set; }
+        public bool IsExtra { get; set; }
+        public Guid[]? LineKeys { get; set; }
+        public long RowVersion { get; set; }
+        public Guid? AnswerId { get; set; }
+        public string? Code { get; set; }
+        public string? AnswerText { get; set; }
+        public decimal? Number { get; set; }
+        public string? Remarks { get; set; }
+        public string? AnsweredBy { get; set; }
+        public DateTime? AnsweredAt { get; set; }
+    }
+
+    private sealed class DocPhoto
+    {
+        public Guid Id { get; set; }
+        public Guid ItemId { get; set; }
+        public Guid AttachmentId { get; set; }
+        public string? Filename { get; set; }
+        public string? Mime { get; set; }
+        public long Size { get; set; }
+        public string? Caption { get; set; }
+        public string? UploadedBy { get; set; }
+        public DateTime? UploadedAt { get; set; }
+    }
+
+    /// <summary>
+    /// One job checklist in full, as the checklist screen reads it: header, who did and checked it, its life
+    /// stamps, the signature, the answer summary and every section with its items, current answers and photos.
+    /// Null when the company has no such checklist (written from GarageChecklistsApi; the same tables PrintAsync reads).
+    /// </summary>
+    internal static async Task<JobChecklistDto?> GetAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId,
+        Guid checklistId, CancellationToken ct)
+    {
+        const string UserName = "COALESCE(NULLIF(btrim({0}.full_name), ''), {0}.username)";
+        var h = await conn.QuerySingleOrDefaultAsync<DocHead>(new CommandDefinition(
+            $"""
+            SELECT c.id AS Id, c.garage_job_id AS JobId, j.doc_no AS JobNo, c.checklist_no AS No, c.checklist_type AS Type,
+                   c.status AS Status, c.garage_checklist_template_id AS TemplateId, t.code AS TemplateCode,
+                   c.template_name AS TemplateName, c.template_name_ar AS TemplateNameAr, c.version_no AS VersionNo,
+                   c.outcome AS Outcome, c.done_by_employee_id AS DoneById, de.name AS DoneBy,
+                   c.checked_by_employee_id AS CheckedById, ce.name AS CheckedBy, c.checked_at AS CheckedAt,
+                   c.started_at AS StartedAt, {string.Format(UserName, "su")} AS StartedBy,
+                   c.updated_at AS UpdatedAt, {string.Format(UserName, "uu")} AS UpdatedBy,
+                   c.completed_at AS CompletedAt, {string.Format(UserName, "cu")} AS CompletedBy,
+                   c.skipped_at AS SkippedAt, {string.Format(UserName, "ku")} AS SkippedBy, c.skip_reason AS SkipReason,
+                   c.reopen_count AS ReopenCount, c.customer_signature_attachment_id AS SignatureId, c.signer_name AS SignerName,
+                   c.signed_at AS SignedAt, c.customer_saw_photos AS CustomerSawPhotos, c.note AS Note, c.row_version AS RowVersion
+            FROM garage_job_checklist c
+            JOIN doc j ON j.id = c.garage_job_id
+            LEFT JOIN garage_checklist_template t ON t.id = c.garage_checklist_template_id
+            LEFT JOIN employee de ON de.id = c.done_by_employee_id
+            LEFT JOIN employee ce ON ce.id = c.checked_by_employee_id
+            LEFT JOIN app_user su ON su.id = c.started_by
+            LEFT JOIN app_user uu ON uu.id = c.updated_by
+            LEFT JOIN app_user cu ON cu.id = c.completed_by
+            LEFT JOIN app_user ku ON ku.id = c.skipped_by
+            WHERE c.id = @Id AND c.company_id = @CompanyId AND NOT c.is_deleted
+            """, new { Id = checklistId, CompanyId = companyId }, tx, cancellationToken: ct));
+        if (h is null) return null;
+
+        var items = (await conn.QueryAsync<DocItem>(new CommandDefinition(
+            $"""
+            SELECT i.id AS Id, i.item_key AS ItemKey, i.line_no AS LineNo, i.section_sort AS SectionSort,
+                   i.section_name AS SectionName, i.section_name_ar AS SectionNameAr, i.text AS Text, i.text_ar AS TextAr,
+                   i.answer_type AS AnswerType, i.photos_allowed AS PhotosAllowed, i.hint AS Hint, i.hint_ar AS HintAr,
+                   i.number_unit AS NumberUnit, i.is_extra AS IsExtra, i.garage_line_keys AS LineKeys, i.row_version AS RowVersion,
+                   a.id AS AnswerId, a.answer_code AS Code, a.answer_text AS AnswerText, a.answer_number AS Number,
+                   a.remarks AS Remarks, {string.Format(UserName, "u")} AS AnsweredBy, a.recorded_at AS AnsweredAt
+            FROM garage_job_checklist_item i
+            LEFT JOIN LATERAL (SELECT x.* FROM garage_job_checklist_answer x
+                               WHERE x.garage_job_checklist_item_id = i.id AND NOT x.is_deleted
+                               ORDER BY x.recorded_at DESC, x.id DESC LIMIT 1) a ON NOT a.is_cleared
+            LEFT JOIN app_user u ON u.id = a.recorded_by
+            WHERE i.garage_job_checklist_id = @Id AND NOT i.is_deleted
+            ORDER BY i.section_sort, i.line_no
+            """, new { Id = checklistId }, tx, cancellationToken: ct))).ToList();
+        var photos = (await conn.QueryAsync<DocPhoto>(new CommandDefinition(
+            $"""
+            SELECT p.id AS Id, p.garage_job_checklist_item_id AS ItemId, p.doc_attachment_id AS AttachmentId,
+                   d.filename AS Filename, d.mime AS Mime, COALESCE(octet_length(d.bytes), 0)::bigint AS Size, p.caption AS Caption,
+                   {string.Format(UserName, "u")} AS UploadedBy, p.created_at AS UploadedAt
+            FROM garage_job_checklist_photo p
+            JOIN doc_attachment d ON d.id = p.doc_attachment_id AND NOT d.is_deleted
+            LEFT JOIN app_user u ON u.id = p.uploaded_by
+            WHERE p.garage_job_checklist_id = @Id AND NOT p.is_deleted AND p.garage_job_checklist_item_id IS NOT NULL
+            ORDER BY p.sort
+            """, new { Id = checklistId }, tx, cancellationToken: ct))).ToLookup(p => p.ItemId);
+
+        static string Stamp(DateTime? t) => t is { } v ? Iso(v) : "";
+        static string? Maybe(DateTime? t) => t is { } v ? Iso(v) : null;
+        string Url(Guid attachment) => $"/api/v1/docs/{h.JobId}/attachments/{attachment}";
+        static bool Answered(DocItem i) => i.Code is not null || i.AnswerText is not null || i.Number is not null;
+        var summary = new JobChecklistSummaryDto(items.Count, items.Count(Answered), items.Count(i => !Answered(i)),
+            items.Count(i => i.Code == "OK"), items.Count(i => i.Code == "ATTENTION"), items.Count(i => i.Code == "NA"),
+            items.Count(i => i.Code == "YES"), items.Count(i => i.Code == "NO"),
+            items.Count(i => i.Code is null && (i.AnswerText is not null || i.Number is not null)),
+            items.Sum(i => photos[i.Id].Count()), items.Count(i => photos[i.Id].Any()));
+        var sections = items.GroupBy(i => (i.SectionSort, i.SectionName, i.SectionNameAr)).Select(g =>
+            new JobChecklistSectionDto(g.Key.SectionSort, g.Key.SectionName ?? "", g.Key.SectionNameAr ?? "", g.Count(),
+                g.Count(Answered), g.Sum(i => photos[i.Id].Count()), g.Select(i => new JobChecklistItemDto(
+                    i.Id, i.ItemKey, i.LineNo, i.Text, i.TextAr, i.AnswerType, i.PhotosAllowed, i.Hint, i.HintAr, i.NumberUnit,
+                    i.IsExtra, [.. i.LineKeys ?? []],
+                    i.AnswerId is { } answerId
+                        ? new ChecklistAnswerDto(answerId, i.Code, i.AnswerText, i.Number, i.Remarks, Answered(i),
+                            i.AnsweredBy ?? "", Stamp(i.AnsweredAt))
+                        : null,
+                    photos[i.Id].Select(p => new ChecklistPhotoDto(p.Id, p.AttachmentId, p.Filename, p.Mime, p.Size, p.Caption,
+                        p.UploadedBy ?? "", Stamp(p.UploadedAt), Url(p.AttachmentId))).ToList(),
+                    i.RowVersion)).ToList())).ToList();
+
+        return new JobChecklistDto(h.Id, h.JobId, h.JobNo ?? "", h.No ?? "", h.Type, h.Status,
+            h.TemplateId, h.TemplateCode ?? "", h.TemplateName ?? "", h.TemplateNameAr ?? "", h.VersionNo,
+            h.Outcome ?? "", h.DoneById, h.DoneBy, h.CheckedById, h.CheckedBy, Maybe(h.CheckedAt),
+            Stamp(h.StartedAt), h.StartedBy ?? "", Stamp(h.UpdatedAt ?? h.StartedAt), h.UpdatedBy ?? h.StartedBy ?? "",
+            Maybe(h.CompletedAt), h.CompletedBy, Maybe(h.SkippedAt), h.SkippedBy, h.SkipReason,
+            h.ReopenCount,
+            h.SignatureId is { } sig ? new ChecklistSignatureDto(sig, h.SignerName ?? "", Stamp(h.SignedAt), Url(sig)) : null,
+            h.CustomerSawPhotos, h.Note ?? "", summary, sections, h.RowVersion);
+    }
+
+    /// <summary>
+    /// The start wizard for one checklist type on a job: the company's active templates of that type that fit the
+    /// job's vehicle (its body type, or all vehicles), the suggested one (<see cref="SuggestedTemplateIdAsync"/>)
+    /// first, then in sort order; and the live checklists of that type the job already has.
+    /// </summary>
+    internal static async Task<JobChecklistOptionsDto> OptionsAsync(NpgsqlConnection conn, NpgsqlTransaction? tx,
+        Guid companyId, Guid jobId, string type, CancellationToken ct)
+    {
+        var rows = (await conn.QueryAsync<TemplateRow>(new CommandDefinition(TemplateSelect + """
+             LEFT JOIN doc j ON j.id = @JobId AND j.company_id = @CompanyId
+             LEFT JOIN garage_vehicle gv ON gv.id = j.garage_vehicle_id
+             WHERE t.company_id = @CompanyId AND NOT t.is_deleted AND t.is_active AND t.checklist_type = @Type
+               AND (t.applies_to = 'ALL' OR (gv.extra->>'bodyType') = ANY(t.vehicle_types))
+             ORDER BY t.sort_order, t.code
+            """, new { CompanyId = companyId, JobId = jobId, Type = type }, tx, cancellationToken: ct))).ToList();
+        var suggested = tx is null
+            ? await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
+                """
+                SELECT t.id FROM garage_checklist_template t
+                LEFT JOIN doc j ON j.id = @JobId AND j.company_id = @CompanyId
+                LEFT JOIN garage_vehicle v ON v.id = j.garage_vehicle_id
+                WHERE t.company_id = @CompanyId AND t.checklist_type = @Type AND t.is_active AND NOT t.is_deleted
+                  AND t.offer_mode = 'SUGGEST' AND (t.applies_to = 'ALL' OR (v.extra->>'bodyType') = ANY(t.vehicle_types))
+                ORDER BY (t.applies_to = 'ALL'), t.sort_order, t.code
+                LIMIT 1
+                """, new { CompanyId = companyId, JobId = jobId, Type = type }, cancellationToken: ct))
+            : await SuggestedTemplateIdAsync(conn, tx, companyId, jobId, type, ct);
+        var existing = (await conn.QueryAsync<Guid>(new CommandDefinition(
+            """
+            SELECT id FROM garage_job_checklist
+            WHERE company_id = @CompanyId AND garage_job_id = @JobId AND checklist_type = @Type AND NOT is_deleted
+            ORDER BY started_at
+            """, new { CompanyId = companyId, JobId = jobId, Type = type }, tx, cancellationToken: ct))).ToList();
+        return new JobChecklistOptionsDto(type, suggested,
+            rows.OrderBy(t => t.Id == suggested ? 0 : 1).Select(t => new ChecklistTemplateListItemDto(
+                t.Id, t.Code, t.Name, t.NameAr ?? "", t.Type, t.AppliesTo, [.. t.VehicleTypes ?? []], t.OfferMode, t.CurrentVersionNo,
+                t.ItemCount, t.SectionCount, t.SortOrder, t.IsActive, Iso(t.UpdatedAt), t.RowVersion)).ToList(),
+            existing);
+    }
+}

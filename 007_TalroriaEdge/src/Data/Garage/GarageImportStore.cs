@@ -36,7 +36,7 @@ internal static class GarageImportStore
                b.note AS Note, b.manifest::text AS Manifest, b.summary::text AS Summary, b.check_hash AS CheckHash,
                b.checked_at AS CheckedAt, b.apply_started_at AS ApplyStartedAt, b.applied_at AS AppliedAt, b.apply_phase AS ApplyPhase,
                b.has_errors AS HasErrors, b.rolled_back_at AS RolledBackAt, b.rollback_reason AS RollbackReason,
-               b.payload_cleared_at AS PayloadClearedAt, b.row_version AS RowVersion,
+               b.payload_cleared_at AS PayloadClearedAt, b.row_version AS RowVersion, b.created_at AS CreatedAt,
                (SELECT COALESCE(NULLIF(u.full_name, ''), u.username) FROM audit_log a JOIN app_user u ON u.id = a.user_id
                 WHERE a.entity = 'garage_import_batch' AND a.entity_id = b.id AND a.event = 'garage.import.created'
                 ORDER BY a.at LIMIT 1) AS CreatedByName

@@ -33,6 +33,7 @@ internal sealed class ImportBatchRow {
     public DateTime? PayloadClearedAt { get; set; }
     public long RowVersion { get; set; }
     public string? CreatedByName { get; set; }
+    public DateTime CreatedAt { get; set; }
 
     /// <summary>
     /// Throws FormatException unless the stored text is exactly four-digit year, two-digit month
