@@ -75,6 +75,15 @@ public static class GarageApi
         GarageConsumablesApi.Map(api);
         GarageShopSuppliesApi.Map(api);
         GarageLineCancelApi.Map(api);
+        GarageEstimateFirstApi.Map(api);
+        GarageEstimateTextApi.Map(api);
+        GarageStageInvoiceApi.Map(api);
+        GarageLinePayerApi.Map(api);
+        GarageExtraDraft.Map(api);
+        GarageGateApi.Map(api);
+        GarageOwnerDocsApi.Map(api);
+        GarageAttendanceApi.Map(api);
+        GarageWhatsAppCrm.Map(api);
         // Returns the same builder so the call can be chained with further mappings.
         return api;
     }

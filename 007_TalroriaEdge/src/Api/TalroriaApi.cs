@@ -805,6 +805,9 @@ public static class TalroriaApi
         EdgeRelayExtensions.MapTalroriaRelay(api);   // RELAY61 REL-3 — /relay/* endpoints (device + front-end)
         LicenseActivationApi.MapTalroriaLicenseActivation(api);   // RELAY61 PC-ACT — /license/activate/* proxy endpoints
         SearchApi.MapTalroriaSearch(api);
+        ModulesApi.MapTalroriaModules(api);
+        ProposalLibraryApi.MapTalroriaProposalLibrary(api);
+        ServiceContractsApi.MapTalroriaServiceContracts(api);
         // Garage routes are the last ones added; nothing else is mapped on the group after this
         // point.
         GarageApi.MapTalroriaGarage(api);
