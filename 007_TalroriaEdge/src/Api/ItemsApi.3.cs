@@ -254,7 +254,7 @@ WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
             LongDescriptionSet = req.LongDescription is not null,
             LongDescription   = CleanLongDescription(req.LongDescription),
             HsCode            = req.HsCode,
-            WarrantyMonths    = req.WarrantyMonths,
+            WarrantyMonths    = req.WarrantyMonths ?? 0,
             TaxCategoryCode   = string.IsNullOrWhiteSpace(req.TaxCategoryCode) ? null : req.TaxCategoryCode.Trim(),
             RcmCategoryId     = inputs.RcmCategoryId,
             RcmExcluded       = req.RcmExcluded,

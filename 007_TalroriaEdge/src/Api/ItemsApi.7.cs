@@ -138,7 +138,7 @@ internal static partial class ItemsApi
                     req.Notes,
                     LongDescription = CleanLongDescription(req.LongDescription),
                     req.HsCode,
-                    req.WarrantyMonths,
+                    WarrantyMonths = req.WarrantyMonths ?? 0,   // no warranty stated = 0 months (the column is NOT NULL)
                     TaxCategoryCode = string.IsNullOrWhiteSpace(req.TaxCategoryCode) ? null : req.TaxCategoryCode!.Trim(),
                     resolved.RcmCategoryId,
                     req.RcmExcluded,

@@ -57,7 +57,7 @@ public static partial class PosApi
                         r.min_qty DESC, r.valid_from DESC NULLS LAST
                LIMIT 1
                """,
-               new { CompanyId = companyId, item.Id, UomId = uomId, Qty = qty }, cancellationToken: ct))
+               new { CompanyId = companyId, ItemId = item.Id, UomId = uomId, Qty = qty }, cancellationToken: ct))
            ?? MoneyMath.Round4(item.StandardCost);
 
     // Resolve the sold UOM: the item's base UOM ⇒ factor 1; else the item's item_uom grid

@@ -25,8 +25,7 @@ internal sealed record YecBranchPlan(
 }
 
 /// <summary>
-/// Property names match the SQL column aliases used in LoadFiscalYearAsync, which reads the date
-/// columns as timestamps (Npgsql reads a date column as DateOnly, which this record does not take).
+/// Property names match the SQL column aliases used in LoadFiscalYearAsync.
 /// </summary>
 internal sealed record FiscalYearRow(Guid Id, string Name, DateTime Starts, DateTime Ends, bool IsClosed);
 
@@ -41,7 +40,7 @@ internal static class YearEndPlanner
     /// </summary>
     public static async Task<FiscalYearRow> LoadFiscalYearAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid fiscalYearId, CancellationToken ct)
         => await conn.QuerySingleOrDefaultAsync<FiscalYearRow>(new CommandDefinition("""
-SELECT id AS Id, name AS Name, starts::timestamp AS Starts, ends::timestamp AS Ends, is_closed AS IsClosed
+SELECT id AS Id, name AS Name, starts AS Starts, ends AS Ends, is_closed AS IsClosed
 FROM fiscal_year WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
 """, new { Id = fiscalYearId, CompanyId = companyId }, transaction: tx, cancellationToken: ct))
             ?? throw new TalroriaPostingException("YEC_YEAR", "That financial year was not found in this company.");
