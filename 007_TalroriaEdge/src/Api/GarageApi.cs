@@ -84,6 +84,7 @@ public static class GarageApi
         GarageOwnerDocsApi.Map(api);
         GarageAttendanceApi.Map(api);
         GarageWhatsAppCrm.Map(api);
+        GarageWorkshopProfile.Map(api);
         // Returns the same builder so the call can be chained with further mappings.
         return api;
     }

@@ -806,6 +806,7 @@ public static class TalroriaApi
         LicenseActivationApi.MapTalroriaLicenseActivation(api);   // RELAY61 PC-ACT — /license/activate/* proxy endpoints
         SearchApi.MapTalroriaSearch(api);
         ModulesApi.MapTalroriaModules(api);
+        DailyReportApi.Map(api);
         ProposalLibraryApi.MapTalroriaProposalLibrary(api);
         ServiceContractsApi.MapTalroriaServiceContracts(api);
         // Garage routes are the last ones added; nothing else is mapped on the group after this

@@ -140,7 +140,7 @@ CREATE TABLE IF NOT EXISTS cheque_format (
   memo_y numeric DEFAULT 0,
   caps_words boolean NOT NULL DEFAULT false,
   show_payee boolean NOT NULL DEFAULT false,
-  show_date date,
+  show_date boolean NOT NULL DEFAULT false,
   show_figures boolean NOT NULL DEFAULT false,
   show_words boolean NOT NULL DEFAULT false,
   show_ac_payee boolean NOT NULL DEFAULT false,

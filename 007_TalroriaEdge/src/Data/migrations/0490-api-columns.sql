@@ -33,54 +33,43 @@ BEGIN
 END $$;
 
 -- account
-CREATE TABLE IF NOT EXISTS account (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE account ADD COLUMN IF NOT EXISTS currency text;
 
 -- approval_action
-CREATE TABLE IF NOT EXISTS approval_action (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE approval_action ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 
 -- approval_criterion
-CREATE TABLE IF NOT EXISTS approval_criterion (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE approval_criterion ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE approval_criterion ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- approval_delegation
-CREATE TABLE IF NOT EXISTS approval_delegation (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE approval_delegation ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE approval_delegation ADD COLUMN IF NOT EXISTS doc_type text;
 
 -- approval_level
-CREATE TABLE IF NOT EXISTS approval_level (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE approval_level ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE approval_level ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- approval_matrix
-CREATE TABLE IF NOT EXISTS approval_matrix (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE approval_matrix ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- asset_category
-CREATE TABLE IF NOT EXISTS asset_category (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE asset_category ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE asset_category ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- asset_ledger
-CREATE TABLE IF NOT EXISTS asset_ledger (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE asset_ledger ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- bank_account
-CREATE TABLE IF NOT EXISTS bank_account (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE bank_account ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- branch
-CREATE TABLE IF NOT EXISTS branch (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE branch ADD COLUMN IF NOT EXISTS default_warehouse_id uuid;
 ALTER TABLE branch ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE branch ADD COLUMN IF NOT EXISTS trn_suffix text;
 ALTER TABLE branch ADD COLUMN IF NOT EXISTS series_prefix text;
 
 -- company
-CREATE TABLE IF NOT EXISTS company (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE company ADD COLUMN IF NOT EXISTS tin text;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS peppol_participant_id text;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS endpoint_scheme_id text;
@@ -91,13 +80,11 @@ ALTER TABLE company ADD COLUMN IF NOT EXISTS vat_filing_frequency text;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS vat_quarter_stagger integer;
 
 -- cost_center
-CREATE TABLE IF NOT EXISTS cost_center (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE cost_center ADD COLUMN IF NOT EXISTS name text;
 ALTER TABLE cost_center ADD COLUMN IF NOT EXISTS parent_id uuid;
 ALTER TABLE cost_center ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- currency
-CREATE TABLE IF NOT EXISTS currency (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE currency ADD COLUMN IF NOT EXISTS is_base boolean NOT NULL DEFAULT false;
 ALTER TABLE currency ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE currency ADD COLUMN IF NOT EXISTS name text;
@@ -109,7 +96,6 @@ ALTER TABLE currency ADD COLUMN IF NOT EXISTS rounding_step numeric DEFAULT 0;
 ALTER TABLE currency ADD COLUMN IF NOT EXISTS denominations text;
 
 -- designation
-CREATE TABLE IF NOT EXISTS designation (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE designation ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE designation ADD COLUMN IF NOT EXISTS code text;
 ALTER TABLE designation ADD COLUMN IF NOT EXISTS title_ar text;
@@ -123,7 +109,6 @@ ALTER TABLE designation ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE designation ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 
 -- doc
-CREATE TABLE IF NOT EXISTS doc (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS created_by uuid;
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS location text;
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS expected_date date;
@@ -135,7 +120,6 @@ ALTER TABLE doc ADD COLUMN IF NOT EXISTS invoice_uuid uuid;
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS garage_vehicle_plate_canonical text;
 
 -- doc_line
-CREATE TABLE IF NOT EXISTS doc_line (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE doc_line ADD COLUMN IF NOT EXISTS expiry_date date;
 ALTER TABLE doc_line ADD COLUMN IF NOT EXISTS discount_rule_id uuid;
 ALTER TABLE doc_line ADD COLUMN IF NOT EXISTS rcm_taxable_value numeric DEFAULT 0;
@@ -143,17 +127,14 @@ ALTER TABLE doc_line ADD COLUMN IF NOT EXISTS manual_cost numeric DEFAULT 0;
 ALTER TABLE doc_line ADD COLUMN IF NOT EXISTS hide_on_print boolean NOT NULL DEFAULT false;
 
 -- doc_line_consumption
-CREATE TABLE IF NOT EXISTS doc_line_consumption (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE doc_line_consumption ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 
 -- doc_payment
-CREATE TABLE IF NOT EXISTS doc_payment (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE doc_payment ADD COLUMN IF NOT EXISTS ref_no text;
 ALTER TABLE doc_payment ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 ALTER TABLE doc_payment ADD COLUMN IF NOT EXISTS bank_account_id uuid;
 
 -- employee
-CREATE TABLE IF NOT EXISTS employee (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE employee ADD COLUMN IF NOT EXISTS department_id uuid;
 ALTER TABLE employee ADD COLUMN IF NOT EXISTS mohre_person_code text;
 ALTER TABLE employee ADD COLUMN IF NOT EXISTS emirates_id text;
@@ -168,20 +149,16 @@ ALTER TABLE employee ADD COLUMN IF NOT EXISTS allowances jsonb;
 ALTER TABLE employee ADD COLUMN IF NOT EXISTS joined_on date;
 
 -- exception_owner_rule
-CREATE TABLE IF NOT EXISTS exception_owner_rule (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE exception_owner_rule ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- field_access_rule
-CREATE TABLE IF NOT EXISTS field_access_rule (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE field_access_rule ADD COLUMN IF NOT EXISTS note text;
 
 -- fiscal_year
-CREATE TABLE IF NOT EXISTS fiscal_year (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE fiscal_year ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE fiscal_year ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 
 -- garage_booking
-CREATE TABLE IF NOT EXISTS garage_booking (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_booking ADD COLUMN IF NOT EXISTS customer_mobile text;
 ALTER TABLE garage_booking ADD COLUMN IF NOT EXISTS complaint text;
 ALTER TABLE garage_booking ADD COLUMN IF NOT EXISTS reminder_sent_at timestamptz;
@@ -194,7 +171,6 @@ ALTER TABLE garage_booking ADD COLUMN IF NOT EXISTS note text;
 ALTER TABLE garage_booking ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- garage_customer_contact
-CREATE TABLE IF NOT EXISTS garage_customer_contact (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_customer_contact ADD COLUMN IF NOT EXISTS sort_order integer;
 ALTER TABLE garage_customer_contact ADD COLUMN IF NOT EXISTS email text;
 ALTER TABLE garage_customer_contact ADD COLUMN IF NOT EXISTS is_whatsapp boolean NOT NULL DEFAULT false;
@@ -202,15 +178,12 @@ ALTER TABLE garage_customer_contact ADD COLUMN IF NOT EXISTS created_at timestam
 ALTER TABLE garage_customer_contact ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- garage_estimate_revision
-CREATE TABLE IF NOT EXISTS garage_estimate_revision (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_estimate_revision ADD COLUMN IF NOT EXISTS estimate_text text;
 
 -- garage_import_batch
-CREATE TABLE IF NOT EXISTS garage_import_batch (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_import_batch ADD COLUMN IF NOT EXISTS checked_by uuid;
 
 -- garage_insurance_claim
-CREATE TABLE IF NOT EXISTS garage_insurance_claim (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_insurance_claim ADD COLUMN IF NOT EXISTS notes text;
 ALTER TABLE garage_insurance_claim ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 ALTER TABLE garage_insurance_claim ADD COLUMN IF NOT EXISTS insurer_name text;
@@ -222,16 +195,13 @@ ALTER TABLE garage_insurance_claim ADD COLUMN IF NOT EXISTS vehicle_odo_entering
 ALTER TABLE garage_insurance_claim ADD COLUMN IF NOT EXISTS vehicle_odo_leaving_km numeric DEFAULT 0;
 
 -- garage_job_estimate_text
-CREATE TABLE IF NOT EXISTS garage_job_estimate_text (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_job_estimate_text ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- garage_job_line_payer
-CREATE TABLE IF NOT EXISTS garage_job_line_payer (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_job_line_payer ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE garage_job_line_payer ADD COLUMN IF NOT EXISTS source_line_id uuid;
 
 -- garage_release
-CREATE TABLE IF NOT EXISTS garage_release (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE garage_release ADD COLUMN IF NOT EXISTS garage_vehicle_id uuid;
 ALTER TABLE garage_release ADD COLUMN IF NOT EXISTS released_to_phone text;
 ALTER TABLE garage_release ADD COLUMN IF NOT EXISTS reading_id uuid;
@@ -248,7 +218,6 @@ ALTER TABLE garage_release ADD COLUMN IF NOT EXISTS payload_hash text;
 ALTER TABLE garage_release ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- item
-CREATE TABLE IF NOT EXISTS item (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE item ADD COLUMN IF NOT EXISTS image bytea;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS track_batch boolean NOT NULL DEFAULT false;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS track_expiry boolean NOT NULL DEFAULT false;
@@ -271,14 +240,12 @@ ALTER TABLE item ADD COLUMN IF NOT EXISTS long_description text;
 ALTER TABLE item ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- item_alt_code
-CREATE TABLE IF NOT EXISTS item_alt_code (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE item_alt_code ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE item_alt_code ADD COLUMN IF NOT EXISTS supplier_id uuid;
 ALTER TABLE item_alt_code ADD COLUMN IF NOT EXISTS label text;
 ALTER TABLE item_alt_code ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 
 -- item_barcode
-CREATE TABLE IF NOT EXISTS item_barcode (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE item_barcode ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE item_barcode ADD COLUMN IF NOT EXISTS uom_id uuid;
 ALTER TABLE item_barcode ADD COLUMN IF NOT EXISTS kind text;
@@ -287,14 +254,12 @@ ALTER TABLE item_barcode ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NUL
 ALTER TABLE item_barcode ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- item_brand
-CREATE TABLE IF NOT EXISTS item_brand (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE item_brand ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 ALTER TABLE item_brand ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE item_brand ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 ALTER TABLE item_brand ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- item_group
-CREATE TABLE IF NOT EXISTS item_group (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS rcm_category_id uuid;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS show_in_pos boolean NOT NULL DEFAULT false;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS default_cogs_account uuid;
@@ -303,16 +268,13 @@ ALTER TABLE item_group ADD COLUMN IF NOT EXISTS default_sales_account uuid;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- notification
-CREATE TABLE IF NOT EXISTS notification (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE notification ADD COLUMN IF NOT EXISTS created_at timestamptz NOT NULL DEFAULT now();
 ALTER TABLE notification ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- numbering_series
-CREATE TABLE IF NOT EXISTS numbering_series (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE numbering_series ADD COLUMN IF NOT EXISTS pattern text;
 
 -- party
-CREATE TABLE IF NOT EXISTS party (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE party ADD COLUMN IF NOT EXISTS price_list_id uuid;
 ALTER TABLE party ADD COLUMN IF NOT EXISTS receivable_account uuid;
 ALTER TABLE party ADD COLUMN IF NOT EXISTS payable_account uuid;
@@ -339,17 +301,15 @@ ALTER TABLE party ADD COLUMN IF NOT EXISTS is_used boolean NOT NULL DEFAULT fals
 ALTER TABLE party ADD COLUMN IF NOT EXISTS parked_insurer_job_card_id uuid;
 
 -- payment_mode
-CREATE TABLE IF NOT EXISTS payment_mode (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS name text;
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS opens_drawer boolean NOT NULL DEFAULT false;
-ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS requires_ref text;
+ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS requires_ref boolean NOT NULL DEFAULT false;
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS display_order integer;
 ALTER TABLE payment_mode ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- pdc
-CREATE TABLE IF NOT EXISTS pdc (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE pdc ADD COLUMN IF NOT EXISTS due_date date;
 ALTER TABLE pdc ADD COLUMN IF NOT EXISTS doc_id uuid;
 ALTER TABLE pdc ADD COLUMN IF NOT EXISTS clearance_doc_id uuid;
@@ -364,16 +324,13 @@ ALTER TABLE pdc ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE pdc ADD COLUMN IF NOT EXISTS cancelled_at timestamptz;
 
 -- period_override
-CREATE TABLE IF NOT EXISTS period_override (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE period_override ADD COLUMN IF NOT EXISTS created_at timestamptz NOT NULL DEFAULT now();
 ALTER TABLE period_override ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 
 -- permission_change_log
-CREATE TABLE IF NOT EXISTS permission_change_log (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE permission_change_log ADD COLUMN IF NOT EXISTS changed_at timestamptz;
 
 -- price_list
-CREATE TABLE IF NOT EXISTS price_list (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE price_list ADD COLUMN IF NOT EXISTS name text;
 ALTER TABLE price_list ADD COLUMN IF NOT EXISTS code text;
 ALTER TABLE price_list ADD COLUMN IF NOT EXISTS currency text;
@@ -384,25 +341,20 @@ ALTER TABLE price_list ADD COLUMN IF NOT EXISTS based_on_pct numeric DEFAULT 0;
 ALTER TABLE price_list ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- price_list_rate
-CREATE TABLE IF NOT EXISTS price_list_rate (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE price_list_rate ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- project_center
-CREATE TABLE IF NOT EXISTS project_center (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE project_center ADD COLUMN IF NOT EXISTS name text;
 ALTER TABLE project_center ADD COLUMN IF NOT EXISTS parent_id uuid;
 ALTER TABLE project_center ADD COLUMN IF NOT EXISTS updated_by uuid;
 
 -- role
-CREATE TABLE IF NOT EXISTS role (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE role ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 
 -- serial_unit
-CREATE TABLE IF NOT EXISTS serial_unit (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE serial_unit ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 
 -- share_log
-CREATE TABLE IF NOT EXISTS share_log (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS event_type text;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS report_key text;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS to_address text;
@@ -415,11 +367,9 @@ ALTER TABLE share_log ADD COLUMN IF NOT EXISTS attempts integer;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS next_attempt_at timestamptz;
 
 -- sync_outbox_receipt
-CREATE TABLE IF NOT EXISTS sync_outbox_receipt (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE sync_outbox_receipt ADD COLUMN IF NOT EXISTS received_at timestamptz;
 
 -- tax_code
-CREATE TABLE IF NOT EXISTS tax_code (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE tax_code ADD COLUMN IF NOT EXISTS input_account uuid;
 ALTER TABLE tax_code ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE tax_code ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
@@ -427,7 +377,6 @@ ALTER TABLE tax_code ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE tax_code ADD COLUMN IF NOT EXISTS tax_category_code text;
 
 -- territory
-CREATE TABLE IF NOT EXISTS territory (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE territory ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE territory ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 ALTER TABLE territory ADD COLUMN IF NOT EXISTS name text;
@@ -435,7 +384,6 @@ ALTER TABLE territory ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE territory ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 
 -- uom
-CREATE TABLE IF NOT EXISTS uom (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE uom ADD COLUMN IF NOT EXISTS name text;
 ALTER TABLE uom ADD COLUMN IF NOT EXISTS allow_decimals boolean NOT NULL DEFAULT false;
 ALTER TABLE uom ADD COLUMN IF NOT EXISTS decimals integer;
@@ -443,11 +391,9 @@ ALTER TABLE uom ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE uom ADD COLUMN IF NOT EXISTS unece_code text;
 
 -- user_branch
-CREATE TABLE IF NOT EXISTS user_branch (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE user_branch ADD COLUMN IF NOT EXISTS company_id uuid;
 
 -- vat_return
-CREATE TABLE IF NOT EXISTS vat_return (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE vat_return ADD COLUMN IF NOT EXISTS period_label text;
 ALTER TABLE vat_return ADD COLUMN IF NOT EXISTS period_start date;
 ALTER TABLE vat_return ADD COLUMN IF NOT EXISTS filed_at timestamptz;
@@ -456,7 +402,6 @@ ALTER TABLE vat_return ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE vat_return ADD COLUMN IF NOT EXISTS covered_by_id uuid;
 
 -- warehouse
-CREATE TABLE IF NOT EXISTS warehouse (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE warehouse ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 ALTER TABLE warehouse ADD COLUMN IF NOT EXISTS company_id uuid;
 ALTER TABLE warehouse ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
@@ -467,7 +412,6 @@ ALTER TABLE warehouse ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE warehouse ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
 -- year_end_close
-CREATE TABLE IF NOT EXISTS year_end_close (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE year_end_close ADD COLUMN IF NOT EXISTS close_date date;
 ALTER TABLE year_end_close ADD COLUMN IF NOT EXISTS net_result numeric DEFAULT 0;
 ALTER TABLE year_end_close ADD COLUMN IF NOT EXISTS doc_count integer;
@@ -529,5 +473,7 @@ EXCEPTION WHEN unique_violation THEN
   RAISE WARNING 'unique key on garage_job_estimate_text not added: duplicate rows';
 END $$;
 
--- AccountsApi reads gl_entry rows through their document header: the doc row itself.
-CREATE OR REPLACE VIEW doc_header AS SELECT * FROM doc;
+-- AccountsApi reads gl_entry rows through their document header: the doc row itself (the header columns only, so
+-- later migrations stay free to change the other doc columns).
+CREATE OR REPLACE VIEW doc_header AS
+  SELECT id, company_id, branch_id, doc_type, doc_no, doc_date, status, party_id, currency, is_deleted FROM doc;
