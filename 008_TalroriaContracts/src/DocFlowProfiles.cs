@@ -9,7 +9,7 @@ public static class DocFlowProfiles
     public sealed record DocFlowProfile(
         string Id, string Name, string Description, DocFlowPolicyDto Patch, IReadOnlyList<string> RequiresFlag);
 
-    public static IReadOnlyList<DocFlowProfile> All { get; } =
+    public static IReadOnlyList<DocFlowProfile> All => field ??=
     [
         P("STANDARD", "Standard",
             "Exactly how Talroria works today. Nothing is required, nothing is restricted.",

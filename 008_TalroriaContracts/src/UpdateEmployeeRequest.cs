@@ -20,4 +20,5 @@ public record EmployeeAdvanceSummaryDto(decimal Issued, decimal Balance, int Cou
 /// </summary>
 public record EmployeeAdvanceDto(
     Guid Id, string EmployeeCode, string EmployeeName, string AdvanceDate, decimal Amount, string? PaidVia, string? Reason,
-    string? RecoveryStart, decimal MonthlyRecovery, int Installments, decimal Balance, string? DocNo);
+    string? RecoveryStart, decimal MonthlyRecovery, int Installments, decimal Balance, string? DocNo,
+    string? Kind = null, string? PausedUntil = null, string? EmployeeId = null);

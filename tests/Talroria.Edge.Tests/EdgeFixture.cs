@@ -27,6 +27,9 @@ public sealed class EdgeFixture : IAsyncLifetime
 
     public EdgeFixture()
     {
+        // Many started Edges in one test process: file-change watching polls instead of taking one of the
+        // machine's few inotify instances per configuration file.
+        Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
         _server = Environment.GetEnvironmentVariable("TALRORIA_TEST_PG") is { Length: > 0 } pg
             ? pg
             : "Host=localhost;Username=postgres;Password=postgres";

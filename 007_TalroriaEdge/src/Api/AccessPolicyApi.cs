@@ -89,7 +89,7 @@ internal static class AccessPolicyApi
             """, new { C = companyId, K = "security.backdating" }, cancellationToken: ct));
         // Only these three fields are stored. Get and Save both return them through the same
         // parser, so both give the same shape.
-        var json = JsonSerializer.Serialize(new { req.Enabled, req.MaxDaysBack, req.MaxDaysAhead });
+        var json = JsonSerializer.Serialize(new { enabled = req.Enabled, maxDaysBack = req.MaxDaysBack, maxDaysAhead = req.MaxDaysAhead });
 
         // The upsert also revives a soft-deleted setting, so there is only ever one row per
         // company and key.

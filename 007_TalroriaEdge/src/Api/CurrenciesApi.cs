@@ -134,7 +134,7 @@ public static class CurrenciesApi
         var rows = await conn.QueryAsync(
             new CommandDefinition(
                 SelectCurrencies + "\n  AND " + Clause("is_active") + "\nORDER BY is_active DESC, code",
-                new { Statuses = statusFilter },
+                new { Status = statusFilter },
                 cancellationToken: ct));
 
         return Results.Ok(rows.Select(MapCurrency).AsList());

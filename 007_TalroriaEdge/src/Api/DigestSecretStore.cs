@@ -33,7 +33,7 @@ public sealed class DigestSecretStore
     /// the other. Changing this string makes every existing file unreadable.
     /// </summary>
     private static byte[] Entropy(string name) => Encoding.UTF8.GetBytes("talroria-garage-digest-" + name + "-v1");
-    private static bool KnownName(string name) => name is WhatsappToken or WebhookToken;
+    private static bool KnownName(string name) => name is WhatsappToken or WebhookToken or "crm-key";
 
     public bool Has(Guid companyId, string name) => KnownName(name) && File.Exists(PathFor(companyId, name));
 

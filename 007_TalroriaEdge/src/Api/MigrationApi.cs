@@ -389,7 +389,7 @@ AND (@From::date IS NULL OR source_date >= @From) AND (@To::date IS NULL OR sour
 """, args, cancellationToken: ct));
         // The count and the page are two separate statements outside any transaction. A write in
         // between can make total disagree with the items returned.
-        var rows = await conn.QueryAsync(new CommandDefinition(ListColumns +
+        var rows = await conn.QueryAsync(new CommandDefinition("SELECT " + ListColumns +
             """
  FROM migration_exception WHERE company_id = @CompanyId AND NOT is_deleted
 AND (@Status::text IS NULL OR status = @Status) AND (@Reason::text IS NULL OR reason_code = @Reason)

@@ -225,7 +225,7 @@ internal static partial class OpeningBalancesApi
             {
                 rows.Add(new DocSubmitLine
                 {
-                    Account = f.Account.Code,
+                    AccountCode = f.Account.Code,
                     Debit = f.Line.Debit, Credit = f.Line.Credit,
                     Narration = string.IsNullOrWhiteSpace(f.Line.Narration) ? "Opening balance" : f.Line.Narration!.Trim(),
                     PartyId = f.Party?.Id,
@@ -242,7 +242,7 @@ internal static partial class OpeningBalancesApi
             {
                 rows.Add(new DocSubmitLine
                 {
-                    Account = opening.Code,
+                    AccountCode = opening.Code,
                     Debit = net < 0 ? -net : 0m, Credit = net > 0 ? net : 0m,
                     Narration = "Opening balance (balancing entry)"
                 });
@@ -253,7 +253,7 @@ internal static partial class OpeningBalancesApi
             // change to these gives a different value. The reported total is the sum of debits,
             // including the balancing row.
             plan.Add(new PlannedDoc(FinancialEndpoint, key, OpeningDocKind.Accounts,
-                HashOf("accounts", key, dateIso, g.Key, curRate, rows.Select(r => new object?[] { r.Account, r.Debit, r.Credit, r.Narration, r.PartyId, r.CostCenterCode }).ToList()),
+                HashOf("accounts", key, dateIso, g.Key, curRate, rows.Select(r => new object?[] { r.AccountCode, r.Debit, r.Credit, r.Narration, r.PartyId, r.CostCenterCode }).ToList()),
                 new DocSubmitRequest
                 {
                     Lines = rows,
@@ -361,8 +361,8 @@ internal static partial class OpeningBalancesApi
             {
                 Lines = new List<DocSubmitLine>
                 {
-                    new() { Account = billOpening.Code, Debit = side == "DR" ? amount : 0, Credit = side == "CR" ? amount : 0, Narration = narration, PartyId = party.Id },
-                    new() { Account = opening.Code, Debit = side == "CR" ? amount : 0, Credit = side == "DR" ? amount : 0, Narration = "Opening balance" }
+                    new() { AccountCode = billOpening.Code, Debit = side == "DR" ? amount : 0, Credit = side == "CR" ? amount : 0, Narration = narration, PartyId = party.Id },
+                    new() { AccountCode = opening.Code, Debit = side == "CR" ? amount : 0, Credit = side == "DR" ? amount : 0, Narration = "Opening balance" }
                 },
                 Source = "OPENING",
                 Date = dateIso,

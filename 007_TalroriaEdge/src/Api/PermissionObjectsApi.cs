@@ -369,7 +369,7 @@ internal static class PermissionObjectsApi
                 new { Id = id }, cancellationToken: ct));
         if (user is null) return ApiErrors.NotFound("User not found.");
 
-        var access = await resolver.ResolveForUserAsync(conn, id, ct);
+        var access = await resolver.ResolveForUserAsync(conn, id, ct) ?? new ObjectAccess(false, []); // locked or inactive: no access
         var roles = access.Roles.Select(r => r.Name).ToArray();
         var isAdmin = roles.Contains("Admin");
         // Admin is built with the full flag so that every count and explanation shows full access,

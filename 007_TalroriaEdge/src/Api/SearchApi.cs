@@ -182,9 +182,10 @@ public static class SearchApi
                 cancellationToken: ct)), StringComparer.OrdinalIgnoreCase)
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        // With PermsWired false every key counts as granted. Otherwise the key must come from the
-        // user's roles in this company, compared case-insensitively.
-        bool HasPerm(string permKey) => !ctx.PermsWired || granted.Contains(permKey);
+        // With PermsWired false every key counts as granted, as it does for an administrator, who
+        // holds every permission. Otherwise the key must come from the user's roles in this
+        // company, compared case-insensitively.
+        bool HasPerm(string permKey) => !ctx.PermsWired || (user?.IsAdmin ?? false) || granted.Contains(permKey);
 
         // Set whenever a fragment carrying the @UserId of BranchPredicate is added, so UserId is
         // bound exactly when the SQL uses it.

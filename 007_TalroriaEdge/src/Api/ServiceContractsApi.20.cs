@@ -8,17 +8,17 @@ public static partial class ServiceContractsApi
         /// Status and ContractStatus are plain strings; nothing in this record restricts them to
         /// known values.
         /// </summary>
-        public string Status { get; init; }
-        public string Origin { get; init; }
-        public DateOnly Date { get; init; }
+        public string Status { get; init; } = Status;
+        public string Origin { get; init; } = Origin;
+        public DateOnly Date { get; init; } = Date;
         /// <summary>
         /// Null when the visit has a date but no set time of day.
         /// </summary>
-        public TimeOnly? Time { get; init; }
-        public int Duration { get; init; }
-        public Guid? TeamId { get; init; }
-        public string ContractStatus { get; init; }
-        public DateOnly ContractStart { get; init; }
-        public DateOnly ContractEnd { get; init; }
+        public TimeOnly? Time { get; init; } = Time;
+        public int Duration { get; init; } = Duration;
+        public Guid? TeamId { get; init; } = TeamId;
+        public string ContractStatus { get; init; } = ContractStatus;
+        public DateOnly ContractStart { get; init; } = ContractStart;
+        public DateOnly ContractEnd { get; init; } = ContractEnd;
     }
 }

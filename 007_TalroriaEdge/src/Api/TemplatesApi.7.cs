@@ -335,5 +335,5 @@ public static partial class TemplatesApi
     /// </summary>
     public sealed record CloneTemplateRequest(string? Name = null);
 
-    public sealed partial record AssignmentDto;
+    public sealed partial record AssignmentDto(Guid Id, string DocType, string Scope, Guid ScopeId, string ScopeName, Guid TemplateId, string TemplateName);
 }

@@ -36,8 +36,8 @@ internal static partial class AnalysisBooksApi
         var p = new
         {
             companyId = op.CompanyId, from = Iso(f), to = Iso(t),
-            party = N(party), item = N(item), salesman = N(salesman), grp = N(group), brand = N(brand), area = N(area), branches = op.Branches,
-            asOf = (DateTime?)null
+            party = N(party), item = N(item), salesman = N(salesman), Group = N(group), brand = N(brand), area = N(area), BranchCodes = op.Branches,
+            CostAsOf = (DateTime?)null
         };
         string party0 = sales ? "Cash customer" : "Unassigned supplier";
         // party0 is placed inside a SQL literal, so it must stay one of the two fixed strings

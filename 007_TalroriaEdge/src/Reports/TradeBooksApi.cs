@@ -61,7 +61,7 @@ internal static class TradeBooksApi
 
     /// <summary>
     /// Filter values are trimmed and blank ones become null, because the SQL treats a null
-    /// parameter as "no filter". AsOf is always null here.
+    /// parameter as "no filter". CostAsOf is always null here.
     /// </summary>
     static object Args(Guid companyId, string from, string to, string? party, string? item, string? salesman,
         string? group, string? brand, string[]? branchCodes, string? area = null) => new
@@ -69,7 +69,7 @@ internal static class TradeBooksApi
         CompanyId = companyId, From = from, To = to,
         Party = Clean(party), Item = Clean(item), Salesman = Clean(salesman),
         Group = Clean(group), Brand = Clean(brand), Area = Clean(area),
-        BranchCodes = branchCodes, AsOf = (DateTime?)null
+        BranchCodes = branchCodes, CostAsOf = (DateTime?)null
     };
 
     /// <summary>

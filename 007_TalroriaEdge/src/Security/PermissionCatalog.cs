@@ -61,6 +61,11 @@ public static class PermissionCatalog
         R("expense-types", create: "settings.create", amend: "settings.amend"),
         R("custom-fields", create: "settings.create", amend: "settings.amend", delete: "settings.amend"),
         R("print-variables", create: "settings.create", amend: "settings.amend", delete: "settings.amend"),
+        // Proposal library (texts, signatories, templates, tab setting): kept like the other print masters.
+        R("proposal-blocks", create: "settings.create", amend: "settings.amend", delete: "settings.amend"),
+        R("proposal-signatories", create: "settings.create", amend: "settings.amend", delete: "settings.amend"),
+        R("proposal-templates", create: "settings.create", amend: "settings.amend", delete: "settings.amend"),
+        R("proposal-settings", amend: "settings.amend"),
         R("templates/*/set-default", create: "designers.amend"),
         R("templates/my-paper"),
         R("templates/validate", create: "designers.view"),
@@ -256,6 +261,10 @@ public static class PermissionCatalog
         R("pos/cashiers/verify", create: "pos.submit"),
         R("pos/customers", view: "pos.view", create: "pos.create"),
         R("pos", view: "pos.view"),
+        // Service contracts: the svc.* rights the handlers themselves check (billing, settings, change visits).
+        R("service-contracts/billing", view: "svc.bill", create: "svc.bill"),
+        R("service-contracts/settings", view: "svc.view", amend: "svc.settings"),
+        R("service-contracts", view: "svc.view", create: "svc.amend", amend: "svc.amend", delete: "svc.amend"),
         // Field sales
         R("field/sessions/*/revoke", create: "fieldsales.manage"),
         R("field/sessions/*/blocks", create: "fieldsales.sell"),

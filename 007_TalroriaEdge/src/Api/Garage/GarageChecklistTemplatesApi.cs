@@ -73,9 +73,9 @@ public static class GarageChecklistTemplatesApi
     }
 
     public static async Task<IResult> ListAsync(
-        string type,
-        string active,
-        string q,
+        string? type,
+        string? active,
+        string? q,
         int? page,
         int? size,
         IEntitlements ent,

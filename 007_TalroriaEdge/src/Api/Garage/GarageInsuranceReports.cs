@@ -12,8 +12,8 @@ public static class GarageInsuranceReports
     // ==================================================================
 
     public static Task<IResult> ClaimsAsync(
-        string from, string to, string insurer, string status, string branch,
-        string q, string asOf, IEntitlements ent, NpgsqlDataSource db,
+        string? from, string? to, string? insurer, string? status, string? branch,
+        string? q, string? asOf, IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, CancellationToken ct) =>
         ClaimsCoreAsync(new ClaimsQuery(from, to, insurer, status, branch, q, asOf),
             ent, db, scope, null, ct);

@@ -248,7 +248,7 @@ SET value = COALESCE(app_setting.value, '{}'::jsonb) || EXCLUDED.value, is_delet
             CompanyId = companyId,
             Key = "garage.partyIds",
             UserId = userId,
-            Value = System.Text.Json.JsonSerializer.Serialize(new { StrictIds = req.StrictIds })
+            Value = System.Text.Json.JsonSerializer.Serialize(new { strictIds = req.StrictIds })
         }, cancellationToken: ct));
 
         var strict = await GaragePartyIdRules.StrictAsync(conn, null, companyId, ct);

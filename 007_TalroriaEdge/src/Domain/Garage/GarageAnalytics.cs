@@ -132,6 +132,7 @@ public static class GarageAnalytics
         PartyId = (Guid?)null,
         HasVehicle = false,
         Words = Array.Empty<Guid>(),
+        Make = (string?)null, JobFilter = false, JobIds = Array.Empty<Guid>(),
         AllBranches = allBranches,
         Allowed = allowed.ToArray(),
     };

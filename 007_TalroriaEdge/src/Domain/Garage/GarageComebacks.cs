@@ -59,7 +59,7 @@ public static class GarageComebacks
             FROM doc j
             LEFT JOIN party p ON p.id = j.party_id
             LEFT JOIN garage_vehicle v ON v.id = j.garage_vehicle_id AND v.company_id = j.company_id
-            """ + Where + """
+            """ + "\n" + Where + """
 
               AND (@QUpper::text IS NULL OR upper(j.doc_no) LIKE @QUpper OR upper(COALESCE(j.extra->'garageComeback'->>'originalJobNo', '')) LIKE @QUpper
                    OR upper(COALESCE(v.plate_display, '')) LIKE @QUpper OR upper(COALESCE(p.name, '')) LIKE @QUpper

@@ -65,13 +65,13 @@ public static class GarageCustomerSales
             ORDER BY CASE WHEN @View = 'lapsed' THEN 0 ELSE COALESCE(s.sales, 0) END DESC, v.last_visit ASC NULLS LAST, p.name
             LIMIT @Limit
             """;
-        // Search, PartyId, FilterItems and ItemIds are not referenced in this query's own text;
+        // Make, PartyId, JobFilter and JobIds are not referenced in this query's own text;
         // they are passed because the GarageUsage.ScopeSql fragment is spliced in ahead of it.
         var rows = (await conn.QueryAsync<Row>(new CommandDefinition(sql, new
         {
             CompanyId = companyId, From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue),
             View = view, Cutoff = activeCutoff.ToDateTime(TimeOnly.MinValue),
-            Search = (string?)null, PartyId = (Guid?)null, FilterItems = false, ItemIds = Array.Empty<Guid>(),
+            Make = (string?)null, PartyId = (Guid?)null, JobFilter = false, JobIds = Array.Empty<Guid>(),
             AllBranches = allBranches,
             Allowed = allowed.ToArray(), Limit = maxRows + 1
         }, transaction: tx, cancellationToken: ct))).AsList();

@@ -1,0 +1,104 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+using static Talroria.Edge.Tests.AdminJobs.SettingsAndSecurityTests;
+
+namespace Talroria.Edge.Tests.AdminJobs;
+
+/// <summary>
+/// Roles, users, the approval matrix and inbox, the audit trail, the recycle bin and search,
+/// through the Edge's routes as the owner of a fresh install.
+/// </summary>
+public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    [Fact]
+    public async Task Role_is_created_and_its_matrix_read_and_the_audit_trail_shows_it()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var role = await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Cashiers", permissions = new[] { "pos.sell" } }));
+        Assert.Equal("Cashiers", role.GetProperty("name").GetString());
+        var matrix = await OkAsync(await http.GetAsync($"/api/v1/security/roles/{role.GetProperty("id").GetGuid()}/matrix"));
+        Assert.NotEqual(JsonValueKind.Undefined, matrix.ValueKind);
+        var audit = await OkAsync(await http.GetAsync("/api/v1/audit?limit=50"));
+        Assert.NotEqual(JsonValueKind.Undefined, audit.ValueKind);
+        await OkAsync(await http.GetAsync("/api/v1/audit/events"));
+    }
+
+    [Fact]
+    public async Task User_is_created_locked_with_no_access_and_unlocked()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Clerks", permissions = new[] { "pos.sell" } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new
+        {
+            username = "clerk1", fullName = "Clerk One", password = "Clerk-pass-1", roleNames = new[] { "Clerks" },
+        }));
+        var users = await OkAsync(await http.GetAsync("/api/v1/users"));
+        var clerk = users.GetProperty("users").EnumerateArray().Single(u => u.GetProperty("username").GetString() == "clerk1");
+        var id = clerk.GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/admin/security/lockouts/{id}/lock", new { reason = "left the company" }));
+        Assert.Contains("clerk1", (await OkAsync(await http.GetAsync("/api/v1/admin/security/lockouts"))).ToString());
+        // A locked login resolves to no access at all.
+        Assert.Empty((await OkAsync(await http.GetAsync($"/api/v1/security/users/{id}/effective"))).GetProperty("roles").EnumerateArray());
+        await OkAsync(await http.PostAsync($"/api/v1/admin/security/lockouts/{id}/unlock", null));
+        Assert.Contains("Clerks", (await OkAsync(await http.GetAsync($"/api/v1/security/users/{id}/effective"))).GetProperty("roles").ToString());
+
+        // The owner hands approvals to the clerk for a week.
+        var me = await OkAsync(await http.GetAsync("/api/v1/auth/me"));
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/approval-delegations", new
+        {
+            fromUserId = me.GetProperty("id").GetGuid(), toUserId = id, docType = "SI", fromDate = today, toDate = today.AddDays(7), isActive = true,
+        }));
+        Assert.Contains(id.ToString(), (await OkAsync(await http.GetAsync("/api/v1/approval-delegations"))).ToString());
+    }
+
+    [Fact]
+    public async Task Approval_matrix_is_saved_and_the_inbox_answers()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var me = await OkAsync(await http.GetAsync("/api/v1/auth/me"));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/approval-matrix", new
+        {
+            code = "BIG-SI", name = "Large invoices", docType = "SI", branchId = (Guid?)null, priority = 1,
+            forbidSelfApproval = true, onNoApprover = "BLOCK", isActive = true,
+            criteria = new[] { new { criterionKey = "doc.grand_total", op = "GTE", value = "10000" } },
+            levels = new[] { new { levelNo = 1, approverKind = "USER", approverUserId = me.GetProperty("id").GetGuid(), approverRoleId = (Guid?)null, minApprovals = 1, slaHours = 24, escalateToLevel = (int?)null } },
+        }));
+        Assert.Contains("BIG-SI", (await OkAsync(await http.GetAsync("/api/v1/approval-matrix"))).ToString());
+        await OkAsync(await http.GetAsync("/api/v1/approvals"));
+        Assert.Equal(0, (await OkAsync(await http.GetAsync("/api/v1/approvals/count"))).GetProperty("count").GetInt32());
+    }
+
+    [Fact]
+    public async Task Deleted_warehouse_shows_in_the_recycle_bin_and_is_restored()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var wh = await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "BINNED", name = "Binned store" }));
+        var id = wh.GetProperty("id").GetGuid();
+        // The masters' own screens deactivate rather than delete; the soft delete is set here.
+        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            await c.ExecuteAsync("UPDATE warehouse SET is_deleted = true WHERE id = @id", new { id });
+        var bin = await OkAsync(await http.GetAsync("/api/v1/recycle-bin"));
+        Assert.Contains(bin.GetProperty("rows").EnumerateArray(), r => r.GetProperty("id").GetGuid() == id);
+        await OkAsync(await http.PostAsync($"/api/v1/recycle-bin/warehouse/{id}/restore", null));
+        bin = await OkAsync(await http.GetAsync("/api/v1/recycle-bin?entity=warehouse"));
+        Assert.DoesNotContain(bin.GetProperty("rows").EnumerateArray(), r => r.GetProperty("id").GetGuid() == id);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await http.GetAsync("/api/v1/recycle-bin?entity=nothing")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Search_finds_a_new_customer()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        // Once any role carries permission rows, search filters by them; the owner still sees all.
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Sellers", permissions = new[] { "pos.sell" } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "C-NORTH", name = "Northwind Traders", kind = "CUSTOMER" }));
+        var found = await OkAsync(await http.GetAsync("/api/v1/search?q=Northwind"));
+        Assert.Contains("C-NORTH", found.ToString());
+    }
+}

@@ -1,0 +1,41 @@
+using System.Net.Http.Json;
+using Xunit;
+using static Talroria.Edge.Tests.ContractJobs.ServiceContractHttpTests;
+
+namespace Talroria.Edge.Tests.ContractJobs;
+
+/// <summary>
+/// The sales activity chain through the Edge's routes: a salesman takes a customer's enquiry, records a visit on it,
+/// and raises a quotation from it; the enquiry list then shows it waiting on that quotation.
+/// </summary>
+public sealed class SalesActivityHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    [Fact]
+    public async Task Enquiry_is_visited_and_quoted()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (partyId, itemCode) = await CustomerAndServiceAsync(http);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType = "SQ", prefix = "SQ-" }));
+        var salesman = await OkAsync(await http.PostAsJsonAsync("/api/v1/employees", new { code = "S01", name = "Sami Salesman" }));
+        var salesmanId = salesman.GetProperty("id").GetGuid();
+
+        var enquiry = await OkAsync(await http.PostAsJsonAsync("/api/v1/sales-activity/enquiries", new
+        {
+            partyId, salesmanId, sourceCode = "WALK_IN", description = "Quarterly pest control", priority = "HIGH",
+            lines = new[] { new { description = "Pest control", qty = 4, itemCode } },
+        }));
+        var enquiryId = enquiry.GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/sales-activity/visits", new
+        {
+            salesmanId, partyId, enquiryId, visitDate = DateTime.Today.ToString("yyyy-MM-dd"), activityType = "VISIT",
+            discussion = "Walked the site", outcome = "Quote wanted",
+        }));
+        var quote = await OkAsync(await http.PostAsync($"/api/v1/sales-activity/enquiries/{enquiryId}/quotation", null));
+        Assert.Equal("SQ", quote.GetProperty("docType").GetString());
+
+        var listed = (await OkAsync(await http.GetAsync("/api/v1/sales-activity/enquiries?priority=HIGH"))).EnumerateArray().Single();
+        Assert.Equal("QUOTATION_REQUESTED", listed.GetProperty("status").GetString());
+        Assert.Equal(quote.GetProperty("docNo").GetString(), listed.GetProperty("quotationNo").GetString());
+    }
+}

@@ -1,0 +1,65 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Talroria.Edge.Tests.ContractJobs;
+
+/// <summary>
+/// A service contract through the Edge's routes: drafted for a customer with one daily service line, activated (its
+/// visits are scheduled), today's visit completed, then billed into a draft invoice; the board and the calendar show it.
+/// </summary>
+public sealed class ServiceContractHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    internal static async Task<JsonElement> OkAsync(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {r.RequestMessage?.RequestUri}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>A customer, a tax code and a service item: what a contract needs before it is drafted.</summary>
+    internal static async Task<(Guid PartyId, string ItemCode)> CustomerAndServiceAsync(HttpClient http)
+    {
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
+        var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Harbour Towers", kind = "CUSTOMER" }));
+        var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items",
+            new { name = "Pest control visit", baseUom = "NOS", vatCode = "SR5", itemType = "SERVICE", salesRate = 100 }));
+        return (party.GetProperty("id").GetGuid(), item.GetProperty("code").GetString()!);
+    }
+
+    [Fact]
+    public async Task Contract_is_activated_its_visit_completed_and_billed()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (partyId, itemCode) = await CustomerAndServiceAsync(http);
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var created = await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/contracts", new
+        {
+            partyId, title = "Monthly pest control", startDate = today, endDate = DateTime.Today.AddMonths(6).ToString("yyyy-MM-dd"),
+            billingFrequency = "MONTHLY", billingTiming = "ADVANCE", billingBasis = "FIXED",
+            services = new[] { new { itemCode, description = "Pest control", freqKind = "DAILY", intervalN = 1, visitTime = "09:00", monthlyFee = 600, checklist = new[] { "Spray" } } },
+        }));
+        var id = created.GetProperty("id").GetGuid();
+        var active = await OkAsync(await http.PostAsync($"/api/v1/service-contracts/contracts/{id}/activate", null));
+        Assert.Equal("ACTIVE", active.GetProperty("status").GetString());
+        Assert.True(active.GetProperty("visitsCreated").GetInt32() > 0);
+
+        var visits = await OkAsync(await http.GetAsync($"/api/v1/service-contracts/visits?contractId={id}&from={today}&to={today}"));
+        var visit = (visits.ValueKind == JsonValueKind.Array ? visits : visits.GetProperty("visits")).EnumerateArray().First();
+        var visitId = visit.GetProperty("id").GetGuid();
+        var done = await OkAsync(await http.PostAsJsonAsync($"/api/v1/service-contracts/visits/{visitId}/complete", new
+        {
+            checklist = new[] { new { text = "Spray", done = true } }, remarks = "All rooms", signedBy = "Site manager", rating = 5,
+        }));
+        var shown = await OkAsync(await http.GetAsync($"/api/v1/service-contracts/visits/{visitId}"));
+        Assert.Equal("DONE", shown.GetProperty("status").GetString());
+
+        var billed = await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/billing/generate", new { contractId = id }));
+        Assert.True(billed.GetProperty("created").GetInt32() == 1, billed.GetRawText());
+
+        var board = await OkAsync(await http.GetAsync("/api/v1/service-contracts/board"));
+        Assert.Contains(created.GetProperty("contractNo").GetString()!, board.GetRawText());
+        var ics = await http.GetStringAsync("/api/v1/service-contracts/calendar.ics");
+        Assert.StartsWith("BEGIN:VCALENDAR", ics);
+    }
+}

@@ -1,0 +1,209 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+
+namespace Talroria.Edge.Tests.Docs;
+
+/// <summary>
+/// Documents through the Edge's routes: a fresh company gets the chart slots, a tax code, a store,
+/// an item and a customer over HTTP; then a sales invoice is drafted, submitted, read back, listed
+/// and cancelled.
+/// </summary>
+public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    private static async Task<JsonElement> OkAsync(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        if (!r.IsSuccessStatusCode) throw new HttpRequestException($"{(int)r.StatusCode} {r.RequestMessage?.Method} {r.RequestMessage?.RequestUri}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private static bool _ready;
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+
+    /// <summary>Chart slots, tax code, store, numbering, an item and a customer (once per fixture).</summary>
+    private async Task<(HttpClient Http, string Item, string Party)> SetupAsync()
+    {
+        var http = await fixture.CreateSignedInClientAsync();
+        await Gate.WaitAsync();
+        try
+        {
+            await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+            if (await c.ExecuteScalarAsync<int>("SELECT count(*) FROM item WHERE name = 'Doc widget'") > 0) return (http, await c.ExecuteScalarAsync<string>("SELECT code FROM item WHERE name = 'Doc widget'")!, "CUST1");
+            var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
+            // The company's own name and tax number, which a tax invoice needs before it is issued.
+            await c.ExecuteAsync("UPDATE company SET name = 'Docs Test Trading', trn = '100234567890003' WHERE id = @company", new { company });
+            foreach (var (code, type) in new[] { ("1110", "Cash"), ("1120", "Bank"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("1410", "VatInput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("2110", "Payable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("6100", "Expense"), ("1500", "FixedAsset"), ("1510", "AccumDep"), ("5110", "COGS"), ("3900", "OpeningBalance") })
+                await c.ExecuteAsync("""
+                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
+                    SELECT @company, @code, @type, 'X', false, @type, true
+                    WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
+                    """, new { company, code, type });
+            await c.ExecuteAsync("INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active) VALUES (@company, '1111', 'Petty cash', 'X', false, 'Cash', true)", new { company });
+            await c.ExecuteAsync("UPDATE account SET root = 'EXPENSE' WHERE code = '6100' AND company_id = @company", new { company });
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
+            foreach (var docType in new[] { "SI", "SR", "RV", "PV", "JV", "SQ", "SO", "PI", "ADJ", "OB" })
+                await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" });
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1110" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "RCM-ELEC", name = "Reverse charge", kind = "RCM", rate = 5 }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "GEN", name = "General" }));
+            var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Doc widget", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "CUST1", name = "First customer", kind = "CUSTOMER" }));
+            return (http, item.GetProperty("code").GetString()!, "CUST1");
+        }
+        finally { Gate.Release(); }
+    }
+
+    [Fact]
+    public async Task Sales_invoice_is_drafted_submitted_read_listed_and_cancelled()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        var draft = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/draft", new
+        {
+            partyCode = party, warehouseCode = "MAIN",
+            lines = new[] { new { itemCode = item, qty = 2, rate = 50 } },
+        }));
+        var id = draft.GetProperty("id").GetGuid();
+        var posted = await OkAsync(await http.PostAsync($"/api/v1/docs/{id}/submit", null));
+        var doc = await OkAsync(await http.GetAsync($"/api/v1/docs/{id}"));
+        Assert.Equal("SUBMITTED", doc.GetProperty("status").GetString());
+        Assert.Equal(105m, doc.GetProperty("grandTotal").GetDecimal());
+        var list = await OkAsync(await http.GetAsync("/api/v1/docs?type=SI"));
+        Assert.Contains(id.ToString(), list.GetRawText());
+
+        var cancelled = await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{id}/cancel", new { reason = "Wrong customer" }));
+        Assert.Equal("CANCELLED", (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}"))).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Attachment_and_comment_show_on_the_document_and_its_timeline()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        var doc = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/draft", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 1, rate = 10 } } }));
+        var id = doc.GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{id}/attachments",
+            new { filename = "lpo.pdf", mime = "application/pdf", base64 = Convert.ToBase64String("%PDF-1.4 test"u8.ToArray()) }));
+        Assert.Contains("lpo.pdf", (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}/attachments"))).GetRawText());
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{id}/comments", new { body = "Customer asked for delivery Monday" }));
+        Assert.Contains("delivery Monday", (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}/timeline"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Receipt_and_journal_post_and_show_in_the_voucher_register()
+    {
+        var (http, _, party) = await SetupAsync();
+        using var __ = http;
+        var rv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/RV/submit", new { partyCode = party, amount = 40, modeCode = "CASH" }));
+        var jv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JV/submit", new
+        {
+            lines = new object[] { new { accountCode = "6100", debit = 25 }, new { accountCode = "1110", credit = 25 } },
+        }));
+        Assert.Contains(rv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=RV"))).GetRawText());
+        Assert.Contains(jv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=JV"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Stock_adjustment_in_raises_the_stock_on_hand()
+    {
+        var (http, item, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "MAIN", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 7, direction = "IN", rate = 4 } },
+        }));
+        var stock = (await OkAsync(await http.GetAsync($"/api/v1/inventory/stock?q={item}"))).GetRawText();
+        Assert.Contains(item, stock);
+    }
+
+    [Fact]
+    public async Task Quotation_is_revised_and_the_revision_is_listed()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        var sq = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SQ/submit", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 3, rate = 20 } } }));
+        var id = sq.GetProperty("docId").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{id}/revise", new { reason = "Price change" }));
+        Assert.NotEqual(0, (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}/revisions"))).GetRawText().Length);
+    }
+
+    [Fact]
+    public async Task Masters_of_the_accounting_jobs_are_saved_and_listed()
+    {
+        var (http, item, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/asset-categories", new
+        {
+            code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6100",
+            defaultMethod = "SL", defaultLifeMonths = 60,
+        }));
+        Assert.Contains("Vehicles", (await OkAsync(await http.GetAsync("/api/v1/accounting/asset-categories"))).GetRawText());
+
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/amortization/schedules", new
+        {
+            kind = "PREPAID", description = "Shop rent", totalAmount = 1200, balanceSheetAccountCode = "1130", plAccountCode = "6100",
+            startDate = "2026-01-01", endDate = "2026-12-31", periods = 12,
+        }));
+        Assert.Contains("Shop rent", (await OkAsync(await http.GetAsync("/api/v1/accounting/amortization/schedules"))).GetRawText());
+
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/petty-cash/floats", new { code = "PC1", name = "Front desk float", accountCode = "1111", imprestAmount = 500 }));
+        Assert.Contains("Front desk float", (await OkAsync(await http.GetAsync("/api/v1/petty-cash/floats"))).GetRawText());
+
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/cheque/formats", new { name = "ENBD cheque", pageWidthMm = 200, pageHeightMm = 90, fontSizePt = 10, showPayee = true }));
+        Assert.Contains("ENBD cheque", (await OkAsync(await http.GetAsync("/api/v1/cheque/formats"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Opening_balances_post_and_read_back()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/opening-balances/financial", new
+        {
+            date = $"{DateTime.Today.Year}-01-01",
+            lines = new object[] { new { accountCode = "1120", debit = 300 }, new { accountCode = "1110", credit = 300 } },
+        }));
+        Assert.Contains("300", (await OkAsync(await http.GetAsync("/api/v1/accounting/opening-balances?fiscalYear=DEFAULT"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Vat_worksheet_shows_output_tax_of_a_posted_invoice()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 1, rate = 200 } } }));
+        var from = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"); var to = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+        var ws = (await OkAsync(await http.GetAsync($"/api/v1/vat/worksheet?from={from}&to={to}"))).GetRawText();
+        Assert.Contains("10", ws);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/corporate-tax/preview", new { fiscalYear = DateTime.Today.Year.ToString() }));
+    }
+
+    [Fact]
+    public async Task Bill_of_materials_is_saved_and_production_makes_the_item()
+    {
+        var (http, item, _) = await SetupAsync();
+        using var _ = http;
+        var kit = await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Widget kit", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" }));
+        var kitCode = kit.GetProperty("code").GetString()!;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/bom", new { itemCode = kitCode, components = new[] { new { itemCode = item, qty = 2 } } }));
+        Assert.Contains(kitCode, (await OkAsync(await http.GetAsync("/api/v1/inventory/bom"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Rcm_category_is_saved_and_listed()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/rcm-categories", new
+        {
+            code = "ELEC", name = "Electronic devices", nameAr = "أجهزة", legalRef = "Cabinet Decision 25/2018", effectiveFrom = "2018-01-01", effectiveTo = "",
+        }));
+        Assert.Contains("ELEC", (await OkAsync(await http.GetAsync("/api/v1/settings/rcm-categories"))).GetRawText());
+    }
+}

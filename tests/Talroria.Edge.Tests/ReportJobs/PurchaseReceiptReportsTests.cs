@@ -1,0 +1,52 @@
+using System.Text.Json;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+
+namespace Talroria.Edge.Tests.ReportJobs;
+
+/// <summary>
+/// Purchases that wait on a later step. Goods received before the supplier's bill: a goods receipt note posts the stock against the
+/// received-not-invoiced clearing account, and the GRNI report lists it as not invoiced.
+/// </summary>
+public sealed class PurchaseReceiptReportsTests(BooksFixture f) : IClassFixture<BooksFixture>
+{
+    [Fact]
+    public async Task A_goods_receipt_waits_on_the_grni_list_until_billed()
+    {
+        // The clearing slot a goods receipt posts to (a chart setting, as the fixture's other slots).
+        await using (var c = await f.Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            await c.ExecuteAsync("""
+                INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
+                SELECT id, '2150', 'GRNI', 'LIABILITY', false, 'GoodsReceivedNotInvoiced', true FROM company
+                """);
+        await f.PostAsync("settings/numbering", new { docType = "GRN", prefix = "GRN-" });
+        var grn = await f.PostAsync("docs/grn/submit", new
+        {
+            partyCode = "S001", warehouseCode = "MAIN", date = f.Today,
+            lines = new[] { new { itemCode = f.ItemCode, qty = 5, rate = 6 } },
+        });
+        var list = await f.GetAsync("reports/grni");
+        var row = list.EnumerateArray().Single();
+        Assert.Equal((grn.GetProperty("docNo").GetString(), "Not invoiced"), (row.GetProperty("docNo").GetString(), row.GetProperty("status").GetString()));
+        Assert.Equal((5m, 0m, 30m), (row.GetProperty("receivedQty").GetDecimal(), row.GetProperty("invoicedQty").GetDecimal(), row.GetProperty("pendingValue").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task An_opening_asset_once_posted_stands_on_the_register()
+    {
+        await using (var c = await f.Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            foreach (var (code, type, root) in new[] { ("1500", "FixedAsset", "ASSET"), ("1590", "AccumDep", "ASSET"), ("6100", "Depreciation", "EXPENSE"), ("3900", "OpeningBalance", "EQUITY") })
+                await c.ExecuteAsync("""
+                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
+                    SELECT id, @code, @type, @root, false, @type, true FROM company
+                    """, new { code, type, root });
+        await f.PostAsync("accounting/asset-categories", new { code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1590", depExpenseAccountCode = "6100", defaultMethod = "SL", defaultLifeMonths = 60 });
+        var asset = await f.PostAsync("accounting/assets", new { name = "Delivery van", categoryCode = "VEH", purchaseDate = f.Today, cost = 1200, lifeMonths = 60 });
+        await f.PostAsync("accounting/assets/opening/post", new { assetIds = new[] { asset.GetProperty("asset").GetProperty("id").GetGuid() }, date = f.Today });
+
+        var register = await f.GetAsync($"reports/fixed-asset-register?asOf={f.Today}");
+        Assert.Equal((1200m, 1200m), (register.GetProperty("totalCost").GetDecimal(), register.GetProperty("totalWrittenDownValue").GetDecimal()));
+    }
+}
