@@ -380,42 +380,9 @@ public static partial class GarageReleaseApi
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid userId, GarageEstimatesApi.JobRow job, Guid vehicleId,
         JobReleaseRequest request, string payloadHash, DocNumbering numbering, CancellationToken ct)
     {
-        // The gate pass number is taken from the branch's "GP" series inside the transaction,
-        // before the reading is written, so the reading note can quote it.
-        string gatePassNo = await numbering.AllocateAsync(conn, tx, companyId, job.BranchId, "GP", userId, ct);
-        // Warnings are returned to the caller without blocking the release.
-        List<string> warnings = [];
-        Guid? readingId = null;
-        // When no odometer is sent, no reading is written and reading_id stays null.
-        if (request.OdometerOut is { } odometer)
-        {
-            // An OUT-phase ODO_KM reading on this job, taken at the current UTC time, with a note
-            // that names the gate pass.
-            ReadingWrite reading = new(
-                vehicleId, "ODO_KM", odometer, DateTimeOffset.UtcNow, job.Id, "OUT", "Released " + gatePassNo, false, null, "");
-            ReadingWriteOutcome outcome = await VehicleReadingStore.RecordAsync(conn, tx, companyId, userId, reading, ct);
-            // A first refusal for going below the last reading is retried with confirmation, and
-            // the note quotes the last value: a last value of 45210.5 is written as "45,210.5".
-            if (outcome.ErrorCode == "READING_BELOW_LAST")
-            {
-                // The reading taken at the gate is kept even below the last one, noting the earlier value.
-                outcome = await VehicleReadingStore.RecordAsync(conn, tx, companyId, userId, reading with
-                {
-                    Note = "Below last reading " + outcome.LastValue?.ToString("#,0.####", CultureInfo.InvariantCulture)
-                        + " - recorded at release " + gatePassNo,
-                    ConfirmBelowLast = true,
-                }, ct);
-                // The warning is added even though the retry may itself still fail; in that case
-                // the error check below returns before the warning is seen.
-                warnings.Add("READING_BELOW_LAST");
-            }
-            // Any other refusal, or a failed retry, ends the release with a validation error and
-            // nothing is committed here.
-            if (outcome.ErrorCode is not null)
-                return GarageErrors.Validation(outcome.ErrorCode, outcome.ErrorMessage ?? "The odometer reading was refused.");
-            // Stored on the release so the gate pass can show the odometer reading out.
-            readingId = outcome.ReadingId;
-        }
+        var (readingError, gatePassNo, readingId, warnings) =
+            await GatePassAndOdometerOutAsync(conn, tx, companyId, userId, job, vehicleId, request, numbering, ct);
+        if (readingError is not null) return readingError;
 
         // The money and unbilled figures are fixed at 0 and no override fields are set. The
         // checklist is stored as a JSON array, a null note becomes "", and released_at is left for
