@@ -1,4 +1,4 @@
--- Core schema of the Edge start (issue 3): companies, branches, accounts, roles and their grants,
+-- Core schema of the Edge start: companies, branches, accounts, roles and their grants,
 -- settings, the permission catalogues, audit and error logs, seat leases, sign-in factors, backup
 -- runs. Shared tables are written IF NOT EXISTS; later scripts add their own columns with
 -- ALTER TABLE ... ADD COLUMN IF NOT EXISTS.

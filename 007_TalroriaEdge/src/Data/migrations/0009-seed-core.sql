@@ -1,4 +1,4 @@
--- First-run seed (issue 3): company ABC with its main branch, the Admin role, and one active account
+-- First-run seed: company ABC with its main branch, the Admin role, and one active account
 -- holding the placeholder password hash AuthApi checks, so /auth/needs-setup is true on a fresh
 -- install until POST /auth/setup claims the account. Nothing here is a usable credential.
 INSERT INTO company (code, name)

@@ -1,4 +1,4 @@
--- Printing (issue 6): the columns the document print payload reads (TemplatePayload.BuildAsync and the
+-- Printing: the columns the document print payload reads (TemplatePayload.BuildAsync and the
 -- company block, statement and outstanding-balance prints) that no earlier migration adds.
 
 -- Company block (TemplatePayload.CompanyBlockAsync / ApplyCompanyImagesAsync). The address is the JSON object the

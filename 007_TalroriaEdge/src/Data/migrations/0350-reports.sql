@@ -1,4 +1,4 @@
--- Reports (issue 6): columns the report SQL reads that no earlier migration adds.
+-- Reports: columns the report SQL reads that no earlier migration adds.
 -- LedgerBooksApi.BillsAsync: the bill's LPO number/date and the party's default salesman.
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS lpo_no text;
 ALTER TABLE doc ADD COLUMN IF NOT EXISTS lpo_date date;

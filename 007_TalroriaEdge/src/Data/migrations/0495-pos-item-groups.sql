@@ -1,4 +1,4 @@
--- POS and items (helper "pos"): the two item-group tree functions the item list and the master pickers call
+-- POS and items: the two item-group tree functions the item list and the master pickers call
 -- (Api/ItemsApi.cs, Api/ItemsApi.5.cs) and no migration declared. The tree walk is the pickers' own: up the
 -- parent chain through live groups, at most 16 levels; names joined with ' › ' from the root down.
 

@@ -1,4 +1,4 @@
--- jadmin (round 4): columns the admin screens read that no earlier migration creates.
+-- Columns the admin screens read that no earlier migration creates.
 -- The recycle bin lists every soft-deleted master with t.updated_at as the time it was deleted.
 ALTER TABLE account          ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();
 ALTER TABLE warehouse        ADD COLUMN IF NOT EXISTS updated_at timestamptz NOT NULL DEFAULT now();

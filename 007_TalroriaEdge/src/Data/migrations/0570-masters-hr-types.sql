@@ -1,4 +1,4 @@
--- Masters, HR and payroll (helper "jmasters"): column types the reading rows expect.
+-- Masters, HR and payroll: column types the reading rows expect.
 
 -- Company profile (Api/CompanyApi.cs) reads fiscal_start into CompanyProfileDto.FiscalStart, a short (month 1-12).
 DO $$

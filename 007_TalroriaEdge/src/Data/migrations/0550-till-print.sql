@@ -1,4 +1,4 @@
--- Till and print jobs (helper "jpos").
+-- Till and print jobs.
 -- Payment modes (Api/PaymentModesApi.cs reads them into PaymentModeDto: RequiresRef bool, DisplayOrder int):
 -- a text requires_ref left by an earlier step becomes the boolean the row and the tender check read, and
 -- display_order is never null (a null failed the whole GET /payment-modes list).

@@ -1,4 +1,4 @@
--- Service contracts, card settlements, sales activity, commission, van and sync (helper "jsc"): columns and types the
+-- Service contracts, card settlements, sales activity, commission, van and sync: columns and types the
 -- handlers use that no earlier step gives them.
 
 -- Visit complete (Api/ServiceContractsApi.25.cs) keeps the customer's typed name (ScCompleteRequest.SignedBy, a string)

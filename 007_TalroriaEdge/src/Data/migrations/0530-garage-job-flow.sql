@@ -1,4 +1,4 @@
--- jgarage1 (round 4): schema the garage job-card flow (job → approval → invoice → day close) reads and writes.
+-- The garage job-card flow (job → approval → invoice → day close): the schema it reads and writes.
 
 -- A line approval's batch is the Guid the estimate service writes (GarageEstimateService: BatchId = batchId)
 -- and the approval reader reads back (ServiceApprovalReader: a.batch_key AS BatchId, a Guid); a text column left

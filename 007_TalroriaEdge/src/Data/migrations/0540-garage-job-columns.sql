@@ -1,4 +1,4 @@
--- jgarage2 (round 4): columns the garage job/report SQL reads and no earlier migration creates.
+-- Columns the garage job and report SQL reads and no earlier migration creates.
 -- The job board orders a job's hold notes by (acted_at, row_version).
 ALTER TABLE doc_workflow_history ADD COLUMN IF NOT EXISTS row_version bigint NOT NULL DEFAULT nextval('talroria_row_version_seq');
 
