@@ -696,7 +696,7 @@ internal static class BackupRunsApi
         return Results.Ok(new BackupDiscoveredFilesDto(files, problems));
     }
 
-    // ------------------------------------------------------------------ helpers -------------------
+    // ------------------------------------------------------------------ shared steps --------------
 
     /// <summary>
     /// The run's row and its file; the answer when it cannot be used (unknown run, still running, or a file

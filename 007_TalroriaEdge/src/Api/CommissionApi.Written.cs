@@ -12,7 +12,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api;
 
 // Pieces of CommissionApi that its partial files call or its route map names and no file declared,
-// written from those callers: the statement list/detail/calculate/adjust handlers and their helpers.
+// written from those callers: the statement list/detail/calculate/adjust handlers and the methods they share.
 public static partial class CommissionApi
 {
     /// <summary>The employee record linked to a login in this company, if any.</summary>

@@ -14,7 +14,7 @@ namespace Talroria.Edge.Api;
 /// The transfer-receive and reconciliation handlers the route map names, the adjustment core and the line
 /// preparation that the adjustment, issue and transfer handlers and the
 /// garage consumables/materials handlers call; moved here from the older one-file copy
-/// InventoryTransactionsApi.9.cs, which stays out of the build (notes/edge-api-README.md).
+/// InventoryTransactionsApi.9.cs, which stays out of the build (README).
 /// </summary>
 internal static partial class InventoryTransactionsApi
 {

@@ -5,7 +5,7 @@ using Talroria.Edge.Domain;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Code allocation for a blank master code and the not-configured message (the item save calls them); moved here from the short repeat MasterCodes.2.cs, which stays out of the build (notes/edge-api-README.md).
+/// Code allocation for a blank master code and the not-configured message (the item save calls them); moved here from the short repeat MasterCodes.2.cs, which stays out of the build (README).
 /// </summary>
 public static partial class MasterCodes
 {

@@ -12,7 +12,7 @@ using MasterActive = Talroria.Edge.Api.Garage.MasterActive;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Party create (POST /parties and the garage importer call it); moved here from the repeat PartiesApi.2.cs, which stays out of the build (notes/edge-api-README.md) and was the only copy holding it.
+/// Party create (POST /parties and the garage importer call it); moved here from the repeat PartiesApi.2.cs, which stays out of the build (README) and was the only copy holding it.
 /// </summary>
 internal static partial class PartiesApi
 {

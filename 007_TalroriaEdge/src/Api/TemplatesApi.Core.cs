@@ -10,7 +10,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// The sample builder, the sample-document list, the PDF preview and the two row shapes that the split TemplatesApi files call; moved here from the older one-file copy TemplatesApi.10.cs, which stays out of the build (notes/edge-api-README.md).
+/// The sample builder, the sample-document list, the PDF preview and the two row shapes that the split TemplatesApi files call; moved here from the older one-file copy TemplatesApi.10.cs, which stays out of the build (README).
 /// </summary>
 public static partial class TemplatesApi
 {

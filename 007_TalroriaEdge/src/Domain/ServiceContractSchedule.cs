@@ -3,7 +3,7 @@ namespace Talroria.Edge.Domain;
 /// <summary>
 /// The date rules of a service contract, free of any IO: the visit dates a service line's pattern gives,
 /// the working calendar applied to them, the billing periods of the term, how a line is billed, and the
-/// money helpers the contract screens share. Written from the callers in Api/ServiceContractsApi*.
+/// money sums the contract screens share. Written from the callers in Api/ServiceContractsApi*.
 /// </summary>
 public static class ServiceContractSchedule
 {

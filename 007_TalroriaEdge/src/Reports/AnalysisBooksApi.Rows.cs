@@ -1,7 +1,7 @@
 /*
  * Declared nowhere, written from their callers: the row shapes the tax and trade analysis queries
  * (AnalysisBooksApi.5/.6) read, with a property per column alias of their SELECT, and the small
- * balance-sheet helpers of BuildBs (AnalysisBooksApi.7).
+ * balance-sheet methods of BuildBs (AnalysisBooksApi.7).
  */
 namespace Talroria.Edge.Reports;
 

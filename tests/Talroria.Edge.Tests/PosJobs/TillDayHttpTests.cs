@@ -94,7 +94,7 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
         var x = await OkAsync(await http.GetAsync($"/api/v1/pos/shifts/{shiftId}/x"));
         Assert.Equal(20m, x.GetProperty("report").GetProperty("paidIn").GetDecimal());
 
-        var file = Path.Combine(Path.GetTempPath(), "talroria-jpos-" + Guid.NewGuid().ToString("N") + ".prn");
+        var file = Path.Combine(Path.GetTempPath(), "talroria-till-print-" + Guid.NewGuid().ToString("N") + ".prn");
         var receiptPrinter = new { id = "RCP", name = "Till printer", type = "ESCPOS", connection = "FILE", filePath = file, use = "RECEIPT" };
         await OkAsync(await http.PutAsJsonAsync("/api/v1/printers", new { profiles = new[] { receiptPrinter }, defaultReceiptId = "RCP" }));
         var drawer = await OkAsync(await http.PostAsJsonAsync("/api/v1/pos/drawer", new { shiftId, terminal = "TILL-Z" }));

@@ -8,7 +8,7 @@ using Xunit;
 namespace Talroria.Edge.Tests.Start;
 
 /// <summary>
-/// The jobs of the Edge's start (issue 3), through the real Program on a fresh database: health,
+/// The jobs of the Edge's start, through the real Program on a fresh database: health,
 /// first-run setup, sign-in, the session endpoints. One fixture (one database) for the class, so
 /// the order of setup matters: every test that needs the account calls EnsureSetupAsync first.
 /// </summary>

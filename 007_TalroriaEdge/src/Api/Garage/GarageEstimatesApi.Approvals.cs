@@ -11,7 +11,7 @@ namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
 /// The customer's answers on a submitted job card, line by line (written from GarageApi's map call, GarageLineCancelApi's
-/// call and the helpers this class already holds): the approvals board (every line's issue state, latest decision and
+/// call and the methods this class already holds): the approvals board (every line's issue state, latest decision and
 /// the money by band), recording a batch of decisions, and approving the whole job at once. A decision is a new row
 /// (<see cref="GarageEstimateService.RecordDecisionsAsync"/>) on the line's current terms; the job lock, the row
 /// version and the idempotency key guard it like the other estimate writes.

@@ -19,7 +19,7 @@ public static partial class GarageReleaseApi
     /// the odometer out, and the figures owed at that moment. The gate's verdict (<see cref="GatherAsync"/>) stops a release
     /// with an open balance or unbilled work unless a holder of garage.release.override gives a reason. A repeated
     /// idempotency key with the same request answers the earlier release; a declined estimate's vehicle goes back with
-    /// nothing owed (<see cref="ReleaseDeclinedAsync"/>). Written from the route map and the helpers this class holds.</summary>
+    /// nothing owed (<see cref="ReleaseDeclinedAsync"/>). Written from the route map and the methods this class holds.</summary>
     public static async Task<IResult> ReleaseAsync(
         Guid id, JobReleaseRequest? req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, DocNumbering numbering,
         CancellationToken ct)

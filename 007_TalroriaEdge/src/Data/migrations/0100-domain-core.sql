@@ -1,4 +1,4 @@
--- edge-domain: tables and columns the Domain SQL reads and writes (CREATE IF NOT EXISTS; columns another
+-- Domain: tables and columns the Domain SQL reads and writes (CREATE IF NOT EXISTS; columns another
 -- part may already have are added only when missing).
 
 CREATE TABLE IF NOT EXISTS account (id uuid PRIMARY KEY DEFAULT gen_random_uuid());

@@ -1,4 +1,4 @@
--- Printing, reminders, approvals escalation and the exception engine the reminders reuse (edge-printing).
+-- Printing, reminders, approvals escalation and the exception engine the reminders reuse.
 -- Columns as the SQL in Printing/**, Reminders/**, Approvals/** and the Api files they call reads and writes them.
 
 -- Document templates (TemplatesApi, GarageDocPrint, GarageEstimatePrint, GarageInsurancePrint).

@@ -1,4 +1,4 @@
--- Api (admin): tables the sync handlers (Api/SyncApi.cs) read and write and no earlier migration
+-- Api (sync): tables the sync handlers (Api/SyncApi.cs) read and write and no earlier migration
 -- creates; columns are the ones their SQL names. DataResetApi also counts sync_device rows.
 -- One registered branch/mobile device and how far it has pulled the change feed.
 CREATE TABLE IF NOT EXISTS sync_device (

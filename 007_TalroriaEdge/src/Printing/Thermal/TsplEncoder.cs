@@ -1,5 +1,5 @@
 /*
- * TSPL-side raster helpers shared with the receipt encoder.
+ * TSPL-side raster methods shared with the receipt encoder.
  */
 namespace Talroria.Edge.Printing.Thermal;
 
