@@ -45,8 +45,6 @@ static class AdvanceOrderLink
     internal static void MapTalroriaAdvanceOrderLink(this IEndpointRouteBuilder api)
     {
         api.MapGet("/docs/{id:guid}/advance-room", RoomAsync);
-        api.MapGet("/docs/{id:guid}/advance-summary", SummaryEndpointAsync);
-        api.MapGet("/docs/{id:guid}/advance-invoice", InvoiceEndpointAsync);
     }
 
     /// <summary>

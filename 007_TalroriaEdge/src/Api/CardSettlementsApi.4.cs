@@ -275,6 +275,7 @@ public static partial class CardSettlementsApi
             WHERE d.company_id = @CompanyId AND NOT dp.is_deleted AND NOT d.is_deleted AND d.status IN ('SUBMITTED','AMENDED')
               AND d.doc_type IN ('SI','POS','RV','ADR','SR')
               AND (@ModeId::uuid IS NULL OR dp.mode_id = @ModeId)
+              AND (@ModeId::uuid IS NOT NULL OR dp.mode_id IN (SELECT pm.id FROM payment_mode pm WHERE pm.kind IN ('CARD','WALLET')))
               AND dp.mode_id IS NOT NULL
               AND (@Cutover::date IS NULL OR d.doc_date >= @Cutover::date)
               AND (@UpTo::date IS NULL OR d.doc_date <= @UpTo::date)

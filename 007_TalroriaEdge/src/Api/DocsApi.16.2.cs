@@ -102,14 +102,14 @@ internal static partial class DocsApi
 
     private static async Task<(Guid? BranchId, IResult? Error)> FirstBranchIdAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, CancellationToken ct, TalroriaUser? actor = null)
     {
-        // ORDER BY code makes the choice deterministic: the lowest-coded active branch the user
-        // may access.
+        // The company's default branch as the sign-in token names it (MAIN first, then the lowest
+        // code) among the active branches the user may access.
         var id = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition("""
             SELECT b.id
             FROM branch b
             WHERE b.company_id = @CompanyId AND b.is_active AND NOT b.is_deleted
               AND (@AllBranches OR b.id = ANY(@AllowedBranchIds))
-            ORDER BY b.code
+            ORDER BY (upper(b.code) = 'MAIN') DESC, b.code
             LIMIT 1
             """, new { CompanyId = companyId, AllBranches = !BranchRestricted(actor), AllowedBranchIds = AllowedBranchIds(actor) }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         // When the user has no accessible active branch, including an empty allowed list, this is

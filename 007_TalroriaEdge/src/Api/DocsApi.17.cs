@@ -83,8 +83,8 @@ internal static partial class DocsApi
                 return (ownBranch, null);
         }
         // One query serves both the explicit code and the fallback. The ::text cast gives a null
-        // parameter a type, and ORDER BY code with LIMIT 1 makes the fallback the alphabetically
-        // first allowed branch. The allowed-set filter also applies to an explicit code, so a
+        // parameter a type, and the ordering makes the fallback the company's default branch as the
+        // sign-in token names it (MAIN first, then by code) among the allowed ones. The allowed-set filter also applies to an explicit code, so a
         // restricted user who names another user's branch gets the "not found" error.
         var id = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
             """
@@ -93,7 +93,7 @@ internal static partial class DocsApi
             WHERE b.company_id = @CompanyId AND b.is_active AND NOT b.is_deleted
               AND (@AllBranches OR b.id = ANY(@AllowedBranchIds))
               AND (@BranchCode::text IS NULL OR b.code = @BranchCode)
-            ORDER BY b.code
+            ORDER BY (upper(b.code) = 'MAIN') DESC, b.code
             LIMIT 1
             """,
             new { CompanyId = companyId,

@@ -138,6 +138,10 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted
 
         var (taxCode, taxError) = await ResolveAdvanceTaxCodeForDraftAsync(conn, tx, req.TaxCode, ct);
         if (taxError is not null) return (Guid.Empty, taxError);
+        // An advance linked to a sales order or quotation must fit in what the order still has room for.
+        if (await AdvanceOrderLink.ValidateOnSaveAsync(conn, tx, companyId, docType, req.RefDocId, party.Id, fx.Currency,
+                amount, taxCode, existingDocId, fx.DocDecimals, ct) is { } linkError)
+            return (Guid.Empty, linkError);
 
         var sideGl = docType == "ADR" ? "CUSTOMER" : "SUPPLIER";
         var extra = JsonSerializer.Serialize(new
@@ -177,6 +181,7 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted
             AllowPostedUpdate = allowPostedUpdate,
             AssetId = advanceAssetId,
             ServiceOrderId = advanceJobId,
+            RefDocId = req.RefDocId,
         };
 
         Guid docId;
@@ -197,6 +202,7 @@ SET branch_id = @BranchId,
     extra = @Extra::jsonb,
     garage_vehicle_id = COALESCE(@AssetId::uuid, garage_vehicle_id),
     garage_job_id = COALESCE(@ServiceOrderId::uuid, garage_job_id),
+    ref_doc_id = @RefDocId,
     updated_by = @UserId
 WHERE id = @ExistingDocId
   AND company_id = @CompanyId
@@ -224,10 +230,10 @@ WHERE doc_id = @DocId AND NOT is_deleted
             docId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition("""
 INSERT INTO doc
   (company_id, branch_id, doc_type, doc_no, doc_date, status, party_id,
-   currency, fx_rate, grand_total, notes, extra, updated_by, garage_vehicle_id, garage_job_id)
+   currency, fx_rate, grand_total, notes, extra, updated_by, garage_vehicle_id, garage_job_id, ref_doc_id)
 VALUES
   (@CompanyId, @BranchId, @DocType, @DocNo, COALESCE(@DocDate::date, talroria_local_today()), 'DRAFT', @PartyId,
-   @Currency, @FxRate, @Amount, @Notes, @Extra::jsonb, @UserId, @AssetId::uuid, @ServiceOrderId::uuid)
+   @Currency, @FxRate, @Amount, @Notes, @Extra::jsonb, @UserId, @AssetId::uuid, @ServiceOrderId::uuid, @RefDocId)
 RETURNING id
 """, draftParams, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         }

@@ -141,7 +141,7 @@ public sealed class RequestScope
             FROM branch
             WHERE company_id = @CompanyId AND is_active AND NOT is_deleted
               AND (@AllBranches OR id = ANY(@AllowedBranchIds))
-            ORDER BY code
+            ORDER BY (upper(code) = 'MAIN') DESC, code
             LIMIT 1
             """,
             new { CompanyId = companyId, AllBranches = allowedBranchIds.Length == 0, AllowedBranchIds = allowedBranchIds },

@@ -538,11 +538,11 @@ internal static class SettingsMastersApi
 
             var id = await conn.ExecuteScalarAsync<Guid>(
                 """
-                INSERT INTO payment_term (company_id, name, days, is_default, updated_by)
-                VALUES (@CompanyId, @Name, @Days, @IsDefault, @UpdatedBy)
+                INSERT INTO payment_term (company_id, code, name, days, is_default, updated_by)
+                VALUES (@CompanyId, @Code, @Name, @Days, @IsDefault, @UpdatedBy)
                 RETURNING id
                 """,
-                new { CompanyId = companyId, Name = req.Name.Trim(), req.Days, req.IsDefault, UpdatedBy = userId },
+                new { CompanyId = companyId, Code = NormalizeCode(req.Code ?? ""), Name = req.Name.Trim(), req.Days, req.IsDefault, UpdatedBy = userId },
                 transaction: tx, cancellationToken: ct);
 
             // Commit happens before the reload. The reload runs outside the transaction and reads

@@ -258,15 +258,15 @@ ORDER BY d.doc_date DESC, d.doc_no DESC LIMIT 20";
             // Bank deposited first, the fee expense and the clearing credit after.
             var lines = new List<DocSubmitLine>
             {
-                new(Account: bankCode, Debit: deposit, Credit: 0m, Remarks: narration),
+                new(AccountCode: bankCode, Debit: deposit, Credit: 0m, Narration: narration),
             };
 
             // A zero fee line is left out, so a settlement where the bank paid the full gross has
             // two lines; the credit to clearing still equals the debits.
             if (fees > 0m)
-                lines.Add(new(Account: FeeAccount, Debit: fees, Credit: 0m, Remarks: $"{narration}: processor fee"));
+                lines.Add(new(AccountCode: FeeAccount, Debit: fees, Credit: 0m, Narration: $"{narration}: processor fee"));
 
-            lines.Add(new(Account: clearingCode, Debit: 0m, Credit: gross, Remarks: narration));
+            lines.Add(new(AccountCode: clearingCode, Debit: 0m, Credit: gross, Narration: narration));
 
             var note = string.IsNullOrWhiteSpace(req.Note) ? narration : $"{narration}: {req.Note.Trim()}";
 

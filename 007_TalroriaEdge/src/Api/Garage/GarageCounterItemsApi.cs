@@ -276,6 +276,7 @@ public static class GarageCounterItemsApi
         var nu = extra["nextService"] as JsonObject;
         var changed = change(stored);
 
+        // The draft's vehicle and job links are left out: a saved edit keeps the ones it stores.
         return new DocSubmitRequest(
             changed, payments.Count == 0 ? "CREDIT" : null, h.PartyId, null, h.WarehouseCode, null, null,   // an invoice with no payment is a credit sale
             payments.Count == 0 ? null : payments.Select(p => new DocPaymentRequest(p.Amount, p.ModeCode is null ? p.Mode : null, p.ModeCode, p.RefNo)).ToList(),
@@ -290,7 +291,7 @@ public static class GarageCounterItemsApi
             true, Text(extra, "driverName"),
             null, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null,
-            CustomFields(extra), h.AssetId, jobId, null, null, null, Number(extra, "odometerKm"), null, Text(extra, "driverMobile"),
+            CustomFields(extra), null, null, null, null, null, Number(extra, "odometerKm"), null, Text(extra, "driverMobile"),
             nu is null ? null : Text(nu, "date"), nu is null ? null : Number(nu, "km"),
             null, null, null, null, null, null, null);
     }

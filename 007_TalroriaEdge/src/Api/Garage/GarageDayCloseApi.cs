@@ -411,7 +411,7 @@ public static class GarageDayCloseApi
         }
 
         var submit = new DocSubmitRequest(lines, null, null, null, null, null, null, null, null,
-            Source: $"DAYCLOSE-{Day(day)}", Date: Day(day),
+            Ref: $"DAYCLOSE-{Day(day)}", Date: Day(day),
             Notes: string.Join("; ", narrations));
         var (result, failure) = await DocsApi.SubmitJournalForInternalAsync("JV", submit, companyId, userId, db, posting, ct);
         if (failure is not null) return (null, failure);

@@ -17,7 +17,7 @@ public sealed record PrinterProfile
     /// <summary>What the printer is called.</summary>
     public string Name { get; init; } = "";
 
-    /// <summary>How the command stream is phrased: WINDOWS_DRIVER, ESC_POS, TSPL, ZPL or PDF.</summary>
+    /// <summary>How the command stream is phrased: WINDOWS_DRIVER, ESCPOS, TSPL, ZPL or PDF.</summary>
     public string Type { get; init; } = "WINDOWS_DRIVER";
 
     /// <summary>Where a raw printer is written: WINDOWS_PRINTER, NETWORK, FILE or NONE.</summary>
