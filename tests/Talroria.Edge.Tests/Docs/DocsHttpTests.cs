@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -37,7 +38,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
             var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
             // The company's own name and tax number, which a tax invoice needs before it is issued.
             await c.ExecuteAsync("UPDATE company SET name = 'Docs Test Trading', trn = '100234567890003' WHERE id = @company", new { company });
-            foreach (var (code, type) in new[] { ("1110", "Cash"), ("1120", "Bank"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("1410", "VatInput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("2110", "Payable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("6100", "Expense"), ("1500", "FixedAsset"), ("1510", "AccumDep"), ("5110", "COGS"), ("3900", "OpeningBalance") })
+            foreach (var (code, type) in new[] { ("1110", "Cash"), ("1120", "Bank"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("1410", "VatInput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("2110", "Payable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("6100", "Expense"), ("1500", "FixedAsset"), ("1510", "AccumDep"), ("5110", "COGS"), ("3900", "OpeningBalance"), ("2150", "CustomerAdvance") })
                 await c.ExecuteAsync("""
                     INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
                     SELECT @company, @code, @type, 'X', false, @type, true
@@ -47,7 +48,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
             await c.ExecuteAsync("UPDATE account SET root = 'EXPENSE' WHERE code = '6100' AND company_id = @company", new { company });
             await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
-            foreach (var docType in new[] { "SI", "SR", "RV", "PV", "JV", "SQ", "SO", "PI", "ADJ", "OB" })
+            foreach (var docType in new[] { "SI", "SR", "RV", "PV", "JV", "SQ", "SO", "PI", "ADJ", "OB", "ADR" })
                 await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" });
             await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1110" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "RCM-ELEC", name = "Reverse charge", kind = "RCM", rate = 5 }));
@@ -107,6 +108,62 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         }));
         Assert.Contains(rv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=RV"))).GetRawText());
         Assert.Contains(jv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=JV"))).GetRawText());
+        // With card settlement switched on, a cash receipt is no card payment waiting for the bank.
+        await OkAsync(await http.PostAsync("/api/v1/card-fees/standard-accounts", null));
+        var fees = JsonNode.Parse((await OkAsync(await http.GetAsync("/api/v1/card-fees/settings"))).GetProperty("defaults").GetRawText())!;
+        fees["enabled"] = true;
+        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            fees["accounts"]!["feeVatInput"] = await c.ExecuteScalarAsync<string>("SELECT code FROM account WHERE account_type = 'VatInput' AND NOT is_deleted AND NOT is_group ORDER BY code LIMIT 1");
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/card-fees/settings", fees));
+        Assert.DoesNotContain(rv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/card-settlements/unsettled"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Advance_against_an_order_keeps_the_link_and_posts_its_vat()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        var so = (await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SO/submit", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 10, rate = 100 } } })))
+            .GetProperty("docId").GetGuid();
+        var adr = (await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/ADR/submit", new { partyCode = party, amount = 210, modeCode = "CASH", refDocId = so, taxCode = "SR5" })))
+            .GetProperty("docId").GetGuid();
+        Assert.Equal(so, (await OkAsync(await http.GetAsync($"/api/v1/docs/{adr}"))).GetProperty("refDocId").GetGuid());
+        Assert.Equal(200m, (await OkAsync(await http.GetAsync($"/api/v1/docs/{so}/advance-room"))).GetProperty("advanced").GetDecimal());
+
+        var particulars = await OkAsync(await http.GetAsync($"/api/v1/docs/{adr}/advance-invoice"));
+        Assert.Equal((200m, 10m), (particulars.GetProperty("taxable").GetDecimal(), particulars.GetProperty("vat").GetDecimal()));
+        Assert.False((await OkAsync(await http.GetAsync($"/api/v1/docs/{so}/advance-summary"))).GetProperty("applied").GetBoolean());
+        var ati = await OkAsync(await http.PostAsJsonAsync($"/api/v1/accounting/advances/{adr}/tax-invoice", new { }));
+        Assert.StartsWith("ATI", ati.GetProperty("docNo").GetString());
+    }
+
+    [Fact]
+    public async Task Import_vat_register_shows_the_declaration_recorded()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        // The import tax code (Box 6 out, Box 10 in) where the company has none yet.
+        await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "IMPORT", name = "Import VAT", kind = "RCM", rate = 5, vatBoxSale = 6, vatBoxPurchase = 10 });
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/import-vat", new { customsValue = 1000, vatAmount = 50, declarationNo = "DXB-IMP-778", declarationDate = today, date = today }));
+        var row = (await OkAsync(await http.GetAsync("/api/v1/vat/import-vat"))).GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("declarationNo").GetString() == "DXB-IMP-778");
+        Assert.Equal(today, row.GetProperty("declarationDate").GetString());
+    }
+
+    [Fact]
+    public async Task New_document_goes_to_the_branch_the_sign_in_names()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        // A second branch whose code sorts before MAIN.
+        await http.PostAsJsonAsync("/api/v1/branches", new { code = "BR2", name = "Second branch" });
+        var token = http.DefaultRequestHeaders.Authorization!.Parameter!.Split('.')[1];
+        var claims = JsonDocument.Parse(Convert.FromBase64String(token.Replace('-', '+').Replace('_', '/').PadRight((token.Length + 3) / 4 * 4, '='))).RootElement;
+        var id = (await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/draft", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 1, rate = 10 } } })))
+            .GetProperty("id").GetGuid();
+        await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        Assert.Equal(claims.GetProperty("branch").GetString(), (await c.ExecuteScalarAsync<Guid>("SELECT branch_id FROM doc WHERE id = @id", new { id })).ToString());
     }
 
     [Fact]

@@ -11,6 +11,13 @@ public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<Edge
     /// <summary>A job approved as a whole and invoiced (the convert draft submitted); the posted invoice.</summary>
     private static async Task<(Guid Job, JsonElement Invoice)> InvoicedJobAsync(EdgeFixture fixture, HttpClient http, string tag)
     {
+        var (job, draft) = await InvoiceDraftAsync(fixture, http, tag);
+        return (job, await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{draft}/submit", new { })));
+    }
+
+    /// <summary>A job approved as a whole and converted to its invoice draft.</summary>
+    private static async Task<(Guid Job, Guid Draft)> InvoiceDraftAsync(EdgeFixture fixture, HttpClient http, string tag)
+    {
         var (job, _, _) = await JobAsync(fixture, http, tag);
         var board = await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{job}/approvals"));
         var approved = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/approvals/whole-job", new
@@ -20,7 +27,7 @@ public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<Edge
         Assert.Equal("APPROVED", approved.GetProperty("workflowState").GetString());
         Assert.Equal(105m, approved.GetProperty("totals").GetProperty("billableInclVat").GetDecimal());
         var draft = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/convert", new { to = "SI" }));
-        return (job, await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{draft.GetProperty("docId").GetGuid()}/submit", new { })));
+        return (job, draft.GetProperty("docId").GetGuid());
     }
 
     [Fact]
@@ -54,5 +61,48 @@ public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<Edge
         Assert.StartsWith("SR-", credit.GetProperty("docNo").GetString());
         var billing = await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{job}/billing"));
         Assert.Equal(0m, billing.GetProperty("outstanding").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Counter_item_goes_on_the_job_invoice_draft_and_comes_off_again()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (job, draft) = await InvoiceDraftAsync(fixture, http, "counter");
+        var added = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/invoice-draft/{draft}/counter-items",
+            new { items = new[] { new { itemCode = "GAR-SHOP-SUPPLIES", qty = 1, rate = 15 } } }));
+        Assert.Equal(1, added.GetProperty("counterItemCount").GetInt32());
+        var line = (await OkAsync(await http.GetAsync($"/api/v1/docs/{draft}"))).GetProperty("lines").EnumerateArray()
+            .Single(l => l.GetProperty("rate").GetDecimal() == 15m);
+        var removed = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/invoice-draft/{draft}/counter-items/remove",
+            new { lineKey = line.GetProperty("lineKey").GetGuid() }));
+        Assert.Equal(0, removed.GetProperty("counterItemCount").GetInt32());
+    }
+
+    [Fact]
+    public async Task Cashier_day_counts_my_card_receipt_posts_the_cash_overage_and_the_takings_settle_to_the_bank()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await MastersAsync(fixture, http);
+        foreach (var docType in new[] { "RV", "JV" })
+            await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" });
+        // The till's cash and card modes, where the company has none yet.
+        foreach (var kind in new[] { "CASH", "CARD" })
+            await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = kind, name = kind, kind, accountCode = "1110" });
+        var customer = await CustomerAsync(http, "Walk-in payer");
+        var day = DateOnly.Parse((await OkAsync(await http.GetAsync("/api/v1/garage/day-close"))).GetProperty("date").GetString()!).AddDays(-1).ToString("yyyy-MM-dd");
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/RV/submit", new { partyId = customer, amount = 50, modeCode = "CARD", @ref = "AUTH-1", date = day }));
+        // The receipt is the signed-in cashier's own: the day close's default scope counts it.
+        Assert.Equal(1, (await OkAsync(await http.GetAsync($"/api/v1/garage/day-close?date={day}"))).GetProperty("receipts").GetInt32());
+
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "6960" }));
+        var closed = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/day-close", new
+        {
+            date = day, counted = new { cash = 10, card = 50, bank = 0, cheque = 0 }, note = "Change left in the till",
+        }));
+        Assert.StartsWith("JV-", closed.GetProperty("journalNo").GetString());
+
+        var settled = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/card-settlements", new { gross = 40, bankReceived = 39, reference = "BATCH-9" }));
+        Assert.Equal(1m, settled.GetProperty("fee").GetDecimal());
+        Assert.Contains(settled.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/garage/card-settlements"))).GetRawText());
     }
 }

@@ -43,7 +43,7 @@ internal static class GarageJobSetup
                    (@company, '1100', 'Bank', 'ASSET', false, 'Bank', true),
                    (@company, '6500', 'Card fees', 'EXPENSE', false, 'Expense', true)
             """, new { company });
-        foreach (var (code, type) in new[] { ("1110", "Cash"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("1200", "Inventory"), ("5100", "CostOfSales") })
+        foreach (var (code, type) in new[] { ("1110", "Cash"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("2150", "CustomerAdvance") })
             await c.ExecuteAsync("""
                 INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
                 SELECT @company, @code, @type, 'X', false, @type, true

@@ -27,7 +27,8 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
     public async Task Finance_masters_are_created_and_listed_together()
     {
         using var http = await fixture.CreateSignedInClientAsync();
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/payment-terms", new { code = "N45", name = "Net 45", days = 45 }));
+        var term = await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/payment-terms", new { code = "N45", name = "Net 45", days = 45 }));
+        Assert.Equal("N45", term.GetProperty("code").GetString());
         await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/cost-centers", new { code = "CC-OPS", name = "Operations" }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/fiscal-years", new { name = "FY2031", starts = "2031-01-01", ends = "2031-12-31" }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/bank-accounts", new { code = "ENBD", name = "Emirates NBD current", iban = "AE070331234567890123456" }));
