@@ -723,6 +723,11 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted";
         // touched, which is what the message promises.
         if (newPassword is not null && !secrets.Save(companyId, newPassword))
             return ApiErrors.Validation("The mail password could not be saved on this computer. The other settings were not changed.");
+        // The WhatsApp CRM key goes to the same store (never to app_setting), like the mail password.
+        var newCrmKey = settings.WhatsAppCrm?.NewApiKey;
+        if (settings.WhatsAppCrm is { } crm) settings = settings with { WhatsAppCrm = crm with { NewApiKey = null, HasApiKey = false } };
+        if (!string.IsNullOrEmpty(newCrmKey) && !secrets.SaveWhatsAppCrmKey(companyId, newCrmKey))
+            return ApiErrors.Validation("The WhatsApp CRM key could not be saved on this computer. The other settings were not changed.");
 
         var stored = await SaveSingletonSettingAsync(db, scope, SharingKey, settings, ct);
         var result = stored is null ? settings : ParseSharing(stored);

@@ -85,11 +85,11 @@ internal static class UsersApi
 INSERT INTO app_user (username, password_hash, full_name, is_active,
                       pos_pin_hash, approval_pin_hash, max_discount_pct,
                       can_see_cost, can_edit_price, credit_override,
-                      updated_by)
+                      updated_by, email)
 VALUES (@Username, @PasswordHash, @FullName, @IsActive,
         @PosPinHash, @ApprovalPinHash, @MaxDiscountPct,
         @CanSeeCost, @CanEditPrice, @CreditOverride,
-        @UpdatedBy)
+        @UpdatedBy, @Email)
 RETURNING id",
                 new
                 {
@@ -104,6 +104,7 @@ RETURNING id",
                     req.CanEditPrice,
                     req.CreditOverride,
                     UpdatedBy = updatedBy,
+                    Email = string.IsNullOrWhiteSpace(req.Email) ? null : req.Email.Trim(),
                 }, transaction: tx, cancellationToken: ct));
             await ReplaceUserRolesAsync(conn, tx, companyId, target, roleResult.Roles!, updatedBy, ct);
             await ReplaceUserBranchesAsync(conn, tx, companyId, target, branchResult.Branches!, updatedBy, ct);
