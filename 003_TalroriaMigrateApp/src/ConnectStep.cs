@@ -125,7 +125,7 @@ public sealed class ConnectStep : StepControl
             {
                 FieldKind.Secret => Ui.Input(true),
                 FieldKind.Choice => new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Ui.Body },
-                FieldKind.CheckBox => new CheckBox { Text = "", AutoSize = true,
+                FieldKind.Flag => new CheckBox { Text = "", AutoSize = true,
                     Checked = string.Equals(field.Default, "true", StringComparison.OrdinalIgnoreCase) },
                 _ => Ui.Input(false, field.Help ?? ""),
             };
@@ -137,7 +137,7 @@ public sealed class ConnectStep : StepControl
             }
             // Defaults reach text boxes only. A check box takes its default through Checked, and a
             // choice list always starts on its first item.
-            if (control is TextBox text && field.Default is not null && field.Kind != FieldKind.CheckBox)
+            if (control is TextBox text && field.Default is not null && field.Kind != FieldKind.Flag)
                 text.Text = field.Default;
             _controls[field.Key] = control;
             layout.Add((field.Label, control));

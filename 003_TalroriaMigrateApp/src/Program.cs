@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using Talroria.Migrate.Core;
+using Talroria.Migrate;
 
 namespace Talroria.Migrate.App;
 

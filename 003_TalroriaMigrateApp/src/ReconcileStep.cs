@@ -68,7 +68,7 @@ public sealed class ReconcileStep : StepControl
         _sheet.SelectedIndex = 0;
 
         // Only the first five measures are shown, and only the Talroria figure for each.
-        _headline.Text = string.Join("    ", result.Headline.Take(5).Select(h => $"{h.Measure}: {h.Talroria:N0}"));
+        _headline.Text = string.Join("    ", result.Headline.Take(5).Select(h => $"{h.Check}: {h.Value:N0}"));
         Say("Comparison ready. Read the Explanation column: it says why each difference exists.");
     }, on => _run.Enabled = !on);
 }

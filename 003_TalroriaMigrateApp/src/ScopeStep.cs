@@ -1,4 +1,4 @@
-using Talroria.Migrate.Core;
+using Talroria.Migrate;
 
 namespace Talroria.Migrate.App;
 

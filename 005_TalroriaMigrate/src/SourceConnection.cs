@@ -18,7 +18,7 @@ public sealed class SourceConnection
 	{
 		// Keys differing only in case count as duplicates here, and any duplicate makes this
 		// constructor throw ArgumentException instead of keeping one value.
-		_values = new Dictionary<string, string>(values, StringComparer.OrdinalIgnoreCase);
+		_values = values.ToDictionary(k => k.Key, k => k.Value, StringComparer.OrdinalIgnoreCase);
 		// Secret names also match case-insensitively, so a secret still hides its value whatever
 		// casing the key was given; naming an absent key does nothing.
 		_secrets = new HashSet<string>(secretKeys ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
