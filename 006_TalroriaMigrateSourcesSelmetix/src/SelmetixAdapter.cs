@@ -20,7 +20,7 @@ public sealed class SelmetixAdapter : ISourceAdapter
         {
             new ConnectionField("server", "SQL Server", FieldKind.Text, true, null, "For example SERVER\\SQLEXPRESS."),
             new ConnectionField("database", "Database", FieldKind.Text, true, null, "The restored Selmetix database."),
-            new ConnectionField("windowsAuth", "Sign in with Windows", FieldKind.Choice, false, "true"),
+            new ConnectionField("windowsAuth", "Sign in with Windows", FieldKind.Flag, false, "true"),
             new ConnectionField("user", "SQL user", FieldKind.Text, false, null, null, null, "windowsAuth=false"),
             new ConnectionField("password", "SQL password", FieldKind.Secret, false, null, null, null, "windowsAuth=false"),
             new ConnectionField("connectionString", "Connection string", FieldKind.Secret, false, null, "Optional: a ready connection string wins over the fields above.")
