@@ -346,7 +346,8 @@ internal static class MetadataApi
     };
 
     // Document types that are not in the printing registry but still exist in the
-    // web app (POS, workshop, purchase extras, inventory extras).
+    // web app (POS, workshop, purchase extras, inventory extras, opening stock, production, the
+    // garage's estimate-first numbering).
     // POS uses the receipt print kind and is never a tax invoice.
     private static readonly List<DocumentTypeMetadataDto> ExtraTypes = new()
     {
@@ -356,6 +357,9 @@ internal static class MetadataApi
         Extra("WRJ", "Warranty Job", "Workshop", "inventory", "doc + serial_unit", "/inventory/warranty-jobs", "/inventory/warranty-jobs", null, hasLines: false, hasMoney: false, hasVat: false),
         Extra("LCV", "Landed Cost Voucher", "Purchase", "purchase", "doc + extra.allocations", null, null, null, hasLines: false, hasMoney: true, hasVat: false),
         Extra("REPACK", "Repack", "Inventory", "inventory", "doc + doc_line + stock_ledger", null, null, null, hasLines: true, hasMoney: false, hasVat: false),
-        Extra("RECON", "Stock Reconciliation", "Inventory", "inventory", "doc + stock_count", "/inventory/reconciliation", "/inventory/reconciliation", null, hasLines: true, hasMoney: false, hasVat: false)
+        Extra("RECON", "Stock Reconciliation", "Inventory", "inventory", "doc + stock_count", "/inventory/reconciliation", "/inventory/reconciliation", null, hasLines: true, hasMoney: false, hasVat: false),
+        Extra("OST", "Opening Stock", "Inventory", "inventory", "doc + extra.lines + gl_entry", "/inventory/opening-stock", "/inventory/opening-stock/new", null, hasLines: true, hasMoney: true, hasVat: false),
+        Extra("MFG", "Production Entry", "Inventory", "inventory", "doc + doc_line + stock_ledger", "/inventory/production", "/inventory/production", null, hasLines: true, hasMoney: false, hasVat: false),
+        Extra("GARAGE_EST", "Garage Estimate", "Workshop", "garage", "garage_job_estimate", null, null, null, hasLines: true, hasMoney: true, hasVat: true)
     };
 }

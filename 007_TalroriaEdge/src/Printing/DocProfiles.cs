@@ -114,6 +114,12 @@ public static class DocProfiles
             disclaimer: "This is an estimate, not a tax invoice.",
             disclaimerAr: "هذا تقدير تكلفة وليس فاتورة ضريبية.",
             estimateKind: true),
+
+        // The till receipt and the day's sales report (PrintersApi.PrintRawAsync, DailyReportApi).
+        new DocProfile("POS", DocFamily.Sales, "SIMPLIFIED TAX INVOICE", "فاتورة ضريبية مبسطة", "Customer", "العميل",
+            countersParties: false, showItems: true, showTotals: true, showBarcode: true, showStatement: false),
+        new DocProfile("DAILY", DocFamily.Report, "DAILY SALES REPORT", "تقرير المبيعات اليومي",
+            countersParties: false, showItems: false, showTotals: false, showBarcode: false, showStatement: false),
     };
 
     /// <summary>

@@ -136,4 +136,25 @@ public sealed class CreditNoteVatRepairTests(EdgeFixture fixture) : IClassFixtur
         // Once the book holds the row, nothing is left to repair.
         Assert.Empty((await CreditNoteVatRepair.RunAsync(conn, company, Guid.Empty, apply: false, CancellationToken.None)).CorrectedDocuments);
     }
+
+    [Fact]
+    public async Task A_transactions_reset_lifts_the_ledger_guards_and_puts_them_back()
+    {
+        await using var conn = await Db.OpenConnectionAsync();
+        var user = await conn.ExecuteScalarAsync<Guid>("SELECT id FROM app_user ORDER BY created_at LIMIT 1");
+        var company = await conn.ExecuteScalarAsync<Guid>(
+            "INSERT INTO company (code, name) VALUES (@Code, 'Reset Co') RETURNING id", new { Code = "Z" + Guid.NewGuid().ToString("N")[..8] });
+        var doc = await conn.ExecuteScalarAsync<Guid>(
+            "INSERT INTO doc (company_id, doc_type, doc_no, doc_date, status) VALUES (@company, 'JV', 'JV-1', '2026-02-01', 'SUBMITTED') RETURNING id", new { company });
+        await conn.ExecuteAsync("INSERT INTO gl_entry (company_id, doc_id, debit, credit) VALUES (@company, @doc, 10, 0)", new { company, doc });
+        // The ledger is append-only: its rows are not deleted by hand.
+        await Assert.ThrowsAsync<PostgresException>(() => conn.ExecuteAsync("DELETE FROM gl_entry WHERE company_id = @company", new { company }));
+
+        await Talroria.Edge.Data.DataResetService.ExecuteAsync(conn, company, Talroria.Edge.Data.DataResetScope.Transactions,
+            new Talroria.Edge.Data.DataResetActor(user, "owner"), null, null, backupVerified: true, CancellationToken.None);
+
+        Assert.Equal(0L, await conn.ExecuteScalarAsync<long>("SELECT count(*) FROM gl_entry WHERE company_id = @company", new { company }));
+        Assert.True(await conn.ExecuteScalarAsync<bool>(
+            "SELECT tgenabled <> 'D' FROM pg_trigger WHERE tgrelid = 'gl_entry'::regclass AND tgname = 'talroria_append_only'"));
+    }
 }

@@ -19,8 +19,13 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     public async Task Role_is_created_and_its_matrix_read_and_the_audit_trail_shows_it()
     {
         using var http = await fixture.CreateSignedInClientAsync();
-        var role = await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Cashiers", permissions = new[] { "pos.sell" } }));
+        var role = await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Cashiers", permissions = new[] { "pos.create" } }));
         Assert.Equal("Cashiers", role.GetProperty("name").GetString());
+        // The role takes another permission from the catalogue.
+        Assert.Contains("pos.refund", (await OkAsync(await http.GetAsync("/api/v1/users/permissions"))).GetRawText());
+        var changed = await OkAsync(await http.PutAsJsonAsync($"/api/v1/users/roles/{role.GetProperty("id").GetGuid()}",
+            new { name = "Cashiers", permissions = new[] { "pos.create", "pos.refund" } }));
+        Assert.Contains("pos.refund", changed.GetProperty("permissions").GetRawText());
         var matrix = await OkAsync(await http.GetAsync($"/api/v1/security/roles/{role.GetProperty("id").GetGuid()}/matrix"));
         Assert.NotEqual(JsonValueKind.Undefined, matrix.ValueKind);
         var audit = await OkAsync(await http.GetAsync("/api/v1/audit?limit=50"));
@@ -32,7 +37,7 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     public async Task User_is_created_locked_with_no_access_and_unlocked()
     {
         using var http = await fixture.CreateSignedInClientAsync();
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Clerks", permissions = new[] { "pos.sell" } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Clerks", permissions = new[] { "pos.create" } }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new
         {
             username = "clerk1", fullName = "Clerk One", password = "Clerk-pass-1", roleNames = new[] { "Clerks" },
@@ -96,7 +101,7 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     {
         using var http = await fixture.CreateSignedInClientAsync();
         // Once any role carries permission rows, search filters by them; the owner still sees all.
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Sellers", permissions = new[] { "pos.sell" } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Sellers", permissions = new[] { "pos.create" } }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "C-NORTH", name = "Northwind Traders", kind = "CUSTOMER" }));
         var found = await OkAsync(await http.GetAsync("/api/v1/search?q=Northwind"));
         Assert.Contains("C-NORTH", found.ToString());

@@ -1,7 +1,4 @@
 using System.Net.Http.Json;
-using Dapper;
-using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using Xunit;
 using static Talroria.Edge.Tests.ContractJobs.ServiceContractHttpTests;
 
@@ -18,8 +15,6 @@ public sealed class FieldAndSyncHttpTests(EdgeFixture fixture) : IClassFixture<E
     {
         using var http = await fixture.CreateSignedInClientAsync();
         await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN1", name = "Van one", type = "VAN" }));
-        foreach (var docType in new[] { "SI", "SR", "RV" })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" }));
         var opened = await OkAsync(await http.PostAsJsonAsync("/api/v1/field/sessions/open",
             new { deviceKey = "tablet-0001", vanWarehouseCode = "VAN1", openingCash = 200 }));
         var id = opened.GetProperty("session").GetProperty("id").GetGuid();
@@ -38,11 +33,7 @@ public sealed class FieldAndSyncHttpTests(EdgeFixture fixture) : IClassFixture<E
         var device = await OkAsync(await http.PostAsJsonAsync("/api/v1/sync/devices", new { deviceKey = "desk-00042", displayName = "Front desk", platform = "WINDOWS" }));
         Assert.Equal("desk-00042", device.GetProperty("deviceKey").GetString());
         var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Sync Trading", kind = "CUSTOMER" }));
-        // No migration attaches the change capture to the tables yet (README): the party's change is logged as it would.
-        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
-            await c.ExecuteAsync("INSERT INTO change_log (table_name, row_id, op) VALUES ('party', @Id, 'INSERT')",
-                new { Id = party.GetProperty("id").GetGuid().ToString() });
-
+        // The write itself lands in the change log the devices pull.
         var pulled = await OkAsync(await http.GetAsync("/api/v1/sync/changes?since=0&limit=1000&deviceKey=desk-00042"));
         Assert.Contains(party.GetProperty("id").GetGuid().ToString(), pulled.GetRawText());
         var cursor = pulled.GetProperty("cursor").GetInt64();

@@ -16,7 +16,6 @@ public sealed class SalesActivityHttpTests(EdgeFixture fixture) : IClassFixture<
         using var http = await fixture.CreateSignedInClientAsync();
         var (partyId, itemCode) = await CustomerAndServiceAsync(http);
         await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType = "SQ", prefix = "SQ-" }));
         var salesman = await OkAsync(await http.PostAsJsonAsync("/api/v1/employees", new { code = "S01", name = "Sami Salesman" }));
         var salesmanId = salesman.GetProperty("id").GetGuid();
 

@@ -17,10 +17,9 @@ public sealed class ServiceContractHttpTests(EdgeFixture fixture) : IClassFixtur
         return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    /// <summary>A customer, a tax code and a service item: what a contract needs before it is drafted.</summary>
+    /// <summary>A customer and a service item (on the seeded SR5 tax code): what a contract needs before it is drafted.</summary>
     internal static async Task<(Guid PartyId, string ItemCode)> CustomerAndServiceAsync(HttpClient http)
     {
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
         var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Harbour Towers", kind = "CUSTOMER" }));
         var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items",
             new { name = "Pest control visit", baseUom = "NOS", vatCode = "SR5", itemType = "SERVICE", salesRate = 100 }));

@@ -9,7 +9,7 @@ using Xunit;
 namespace Talroria.Edge.Tests.Docs;
 
 /// <summary>
-/// Documents through the Edge's routes: a fresh company gets the chart slots, a tax code, a store,
+/// Documents through the Edge's routes: on a fresh install's chart and tax codes the company adds a store,
 /// an item and a customer over HTTP; then a sales invoice is drafted, submitted, read back, listed
 /// and cancelled.
 /// </summary>
@@ -25,7 +25,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
     private static bool _ready;
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
-    /// <summary>Chart slots, tax code, store, numbering, an item and a customer (once per fixture).</summary>
+    /// <summary>On the fresh install's chart, tax codes and series: the company, a store, a cash mode, an item and a customer (once per fixture).</summary>
     private async Task<(HttpClient Http, string Item, string Party)> SetupAsync()
     {
         var http = await fixture.CreateSignedInClientAsync();
@@ -37,20 +37,8 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
             var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
             // The company's own name and tax number, which a tax invoice needs before it is issued.
             await c.ExecuteAsync("UPDATE company SET name = 'Docs Test Trading', trn = '100234567890003' WHERE id = @company", new { company });
-            foreach (var (code, type) in new[] { ("1110", "Cash"), ("1120", "Bank"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("1410", "VatInput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("2110", "Payable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("6100", "Expense"), ("1500", "FixedAsset"), ("1510", "AccumDep"), ("5110", "COGS"), ("3900", "OpeningBalance") })
-                await c.ExecuteAsync("""
-                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                    SELECT @company, @code, @type, 'X', false, @type, true
-                    WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
-                    """, new { company, code, type });
-            await c.ExecuteAsync("INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active) VALUES (@company, '1111', 'Petty cash', 'X', false, 'Cash', true)", new { company });
-            await c.ExecuteAsync("UPDATE account SET root = 'EXPENSE' WHERE code = '6100' AND company_id = @company", new { company });
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
-            foreach (var docType in new[] { "SI", "SR", "RV", "PV", "JV", "SQ", "SO", "PI", "ADJ", "OB" })
-                await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" });
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1110" }));
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "RCM-ELEC", name = "Reverse charge", kind = "RCM", rate = 5 }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1000" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "GEN", name = "General" }));
             var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Doc widget", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "CUST1", name = "First customer", kind = "CUSTOMER" }));
@@ -103,7 +91,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         var rv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/RV/submit", new { partyCode = party, amount = 40, modeCode = "CASH" }));
         var jv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JV/submit", new
         {
-            lines = new object[] { new { accountCode = "6100", debit = 25 }, new { accountCode = "1110", credit = 25 } },
+            lines = new object[] { new { accountCode = "6000", debit = 25 }, new { accountCode = "1000", credit = 25 } },
         }));
         Assert.Contains(rv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=RV"))).GetRawText());
         Assert.Contains(jv.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs/register?type=JV"))).GetRawText());
@@ -140,7 +128,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         using var _ = http;
         await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/asset-categories", new
         {
-            code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6100",
+            code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6300",
             defaultMethod = "SL", defaultLifeMonths = 60,
         }));
         Assert.Contains("Vehicles", (await OkAsync(await http.GetAsync("/api/v1/accounting/asset-categories"))).GetRawText());
@@ -152,7 +140,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         }));
         Assert.Contains("Shop rent", (await OkAsync(await http.GetAsync("/api/v1/accounting/amortization/schedules"))).GetRawText());
 
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/petty-cash/floats", new { code = "PC1", name = "Front desk float", accountCode = "1111", imprestAmount = 500 }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/petty-cash/floats", new { code = "PC1", name = "Front desk float", accountCode = "1010", imprestAmount = 500 }));
         Assert.Contains("Front desk float", (await OkAsync(await http.GetAsync("/api/v1/petty-cash/floats"))).GetRawText());
 
         await OkAsync(await http.PostAsJsonAsync("/api/v1/cheque/formats", new { name = "ENBD cheque", pageWidthMm = 200, pageHeightMm = 90, fontSizePt = 10, showPayee = true }));
@@ -167,13 +155,13 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/opening-balances/financial", new
         {
             date = $"{DateTime.Today.Year}-01-01",
-            lines = new object[] { new { accountCode = "1120", debit = 300 }, new { accountCode = "1110", credit = 300 } },
+            lines = new object[] { new { accountCode = "1100", debit = 300 }, new { accountCode = "1000", credit = 300 } },
         }));
         Assert.Contains("300", (await OkAsync(await http.GetAsync("/api/v1/accounting/opening-balances?fiscalYear=DEFAULT"))).GetRawText());
     }
 
     [Fact]
-    public async Task Vat_worksheet_shows_output_tax_of_a_posted_invoice()
+    public async Task Vat_worksheet_shows_output_tax_of_a_posted_invoice_and_import_vat_posts()
     {
         var (http, item, party) = await SetupAsync();
         using var _ = http;
@@ -181,11 +169,17 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         var from = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"); var to = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
         var ws = (await OkAsync(await http.GetAsync($"/api/v1/vat/worksheet?from={from}&to={to}"))).GetRawText();
         Assert.Contains("10", ws);
+        // Import VAT posts on the install's IMPORT code (VAT201 box 6).
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/import-vat", new
+        {
+            customsValue = 1000, vatAmount = 50, declarationNo = "DXB-101-2026", declarationDate = DateTime.Today.ToString("yyyy-MM-dd"),
+        }));
+        Assert.Contains("DXB-101-2026", (await OkAsync(await http.GetAsync($"/api/v1/vat/import-vat?period={DateTime.Today:yyyy-MM}"))).GetRawText());
         await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/corporate-tax/preview", new { fiscalYear = DateTime.Today.Year.ToString() }));
     }
 
     [Fact]
-    public async Task Bill_of_materials_is_saved_and_production_makes_the_item()
+    public async Task Bill_of_materials_is_saved_and_production_makes_the_item_from_opening_stock()
     {
         var (http, item, _) = await SetupAsync();
         using var _ = http;
@@ -193,6 +187,14 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         var kitCode = kit.GetProperty("code").GetString()!;
         await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/bom", new { itemCode = kitCode, components = new[] { new { itemCode = item, qty = 2 } } }));
         Assert.Contains(kitCode, (await OkAsync(await http.GetAsync("/api/v1/inventory/bom"))).GetRawText());
+
+        // The component's opening stock and the production entry number from the install's OST and MFG series.
+        var widgetId = (await OkAsync(await http.GetAsync($"/api/v1/items?q={item}")))[0].GetProperty("id").GetGuid();
+        var opening = await OkAsync(await http.PutAsJsonAsync($"/api/v1/items/{widgetId}/opening-stock",
+            new { rows = new[] { new { warehouseCode = "MAIN", qty = 10, rate = 4 } }, asOf = $"{DateTime.Today.Year}-01-01" }));
+        Assert.Contains("OST-", opening.GetRawText());
+        var made = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/production", new { itemCode = kitCode, qty = 1, warehouseCode = "MAIN" }));
+        Assert.StartsWith("MFG-", made.GetProperty("docNo").GetString());
     }
 
     [Fact]

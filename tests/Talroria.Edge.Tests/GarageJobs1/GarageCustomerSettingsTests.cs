@@ -62,9 +62,9 @@ public sealed class GarageCustomerSettingsTests(EdgeFixture fixture) : IClassFix
 
         var refused = await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "1110" });
         Assert.Contains("ACCOUNT_INVALID", await refused.Content.ReadAsStringAsync());
-        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "6960" }));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "5910" }));
         var dayClose = await OkAsync(await http.GetAsync("/api/v1/garage/day-close-settings"));
-        Assert.Equal("Cash short and over", dayClose.GetProperty("accountName").GetString());
+        Assert.Equal("Cash Short & Over", dayClose.GetProperty("accountName").GetString());
         Assert.Equal(5m, dayClose.GetProperty("tolerance").GetDecimal());
 
         var text = await NodeAsync(await http.GetAsync("/api/v1/garage/estimate-text-settings"));
@@ -93,6 +93,10 @@ public sealed class GarageCustomerSettingsTests(EdgeFixture fixture) : IClassFix
         var day = DateTime.UtcNow.Date.AddDays(1).ToString("yyyy-MM-dd");
         var list = await OkAsync(await http.GetAsync($"/api/v1/garage/bookings?from={day}&to={day}"));
         Assert.Equal("B 22222", list.GetProperty("rows")[0].GetProperty("plate").GetString());
+        // A new booking starts as NEW and is confirmed.
+        var booking = list.GetProperty("rows")[0].GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsync($"/api/v1/garage/bookings/{booking}/confirm", null));
+        Assert.Equal("CONFIRMED", (await OkAsync(await http.GetAsync($"/api/v1/garage/bookings/{booking}"))).GetProperty("status").GetString());
 
         var today = (await OkAsync(await http.GetAsync("/api/v1/garage/day-close"))).GetProperty("date").GetString();
         var closed = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/day-close", new

@@ -3,15 +3,13 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
-using Talroria.Edge.Data;
 using Xunit;
 
 namespace Talroria.Edge.Tests.GarageJobs1;
 
 /// <summary>
-/// The job-card setup the garage tests share: the chart slots an invoice posts to, the 5% SR tax code and the
-/// HR/PCS units (then the garage seed, as the next start runs it, adds the garage items), a store, a customer,
-/// a vehicle, and a submitted job card with one labour line.
+/// The job-card setup the garage tests share: on the fresh install's chart, SR5 tax code and garage items,
+/// the company's TRN, a store, a customer, a vehicle, and a submitted job card with one labour line.
 /// </summary>
 internal static class GarageJobSetup
 {
@@ -30,38 +28,18 @@ internal static class GarageJobSetup
         return await c.ExecuteScalarAsync<Guid>("SELECT id FROM company WHERE NOT is_deleted ORDER BY code LIMIT 1");
     }
 
-    /// <summary>Company masters once per fixture (the tax code, units, seed, store, accounts).</summary>
+    /// <summary>Company masters once per fixture: what the owner enters (the TRN, a store, a job centre);
+    /// the chart, the SR5 tax code, units, series and the garage items come with a fresh install.</summary>
     internal static async Task MastersAsync(EdgeFixture fixture, HttpClient http)
     {
         var ds = fixture.Services.GetRequiredService<NpgsqlDataSource>();
         await using var c = await ds.OpenConnectionAsync();
-        if (await c.ExecuteScalarAsync<bool>("SELECT EXISTS (SELECT 1 FROM item WHERE code = 'GAR-LABOUR')")) return;
+        if (await c.ExecuteScalarAsync<bool>("SELECT EXISTS (SELECT 1 FROM job_center WHERE code = 'WS' AND NOT is_deleted)")) return;
         var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company WHERE NOT is_deleted ORDER BY code LIMIT 1");
-        await c.ExecuteAsync("""
-            INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-            VALUES (@company, '6960', 'Cash short and over', 'EXPENSE', false, 'Expense', true),
-                   (@company, '1100', 'Bank', 'ASSET', false, 'Bank', true),
-                   (@company, '6500', 'Card fees', 'EXPENSE', false, 'Expense', true)
-            """, new { company });
-        foreach (var (code, type) in new[] { ("1110", "Cash"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("1200", "Inventory"), ("5100", "CostOfSales") })
-            await c.ExecuteAsync("""
-                INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                SELECT @company, @code, @type, 'X', false, @type, true
-                WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
-                """, new { company, code, type });
         // The garage's own identity: a tax invoice needs the company's TRN (Settings > Company).
         await c.ExecuteAsync("UPDATE company SET trn = '100234567800003', name = 'Talroria Motors' WHERE id = @company", new { company });
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
-        foreach (var uom in new[] { "HR", "PCS" })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/uom", new { code = uom, name = uom }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/job-centers", new { code = "WS", name = "Workshop" }));
-        foreach (var docType in new[] { "SI", "SR" })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" }));
-        // The garage seed runs at every start; the next start would add the items now that the tax code is there.
-        await using var tx = await c.BeginTransactionAsync();
-        await GarageSeeder.EnsureAsync(c, tx, company, null, CancellationToken.None);
-        await tx.CommitAsync();
     }
 
     internal static async Task<Guid> CustomerAsync(HttpClient http, string name)

@@ -19,10 +19,9 @@ public sealed class GarageJobLinesTests(EdgeFixture fixture) : IClassFixture<Edg
         return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    /// <summary>A company ready to book a job: the 5% tax code, a store, a customer, a vehicle and a part.</summary>
+    /// <summary>A company ready to book a job: a store, a customer, a vehicle and a part (on the seeded SR5 tax code).</summary>
     internal static async Task<(Guid Party, Guid Vehicle, string Item)> SetupAsync(HttpClient http, string tag)
     {
-        await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 });
         await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" });
         var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Omar " + tag, kind = "CUSTOMER" }));
         var vehicle = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/vehicles",
@@ -109,10 +108,9 @@ public sealed class GarageJobLinesTests(EdgeFixture fixture) : IClassFixture<Edg
             new { jobRowVersion = info.GetProperty("jobRowVersion").GetInt64(), reasonCode = "CHANGED_MIND" }));
         Assert.NotEqual(JsonValueKind.Undefined, cancelled.ValueKind);
         Assert.True((await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{jobId}/lines/{key}/cancel-info"))).GetProperty("alreadyCancelled").GetBoolean());
-        // Materials need the shop's materials account before anything is issued.
-        var issue = await http.PostAsJsonAsync($"/api/v1/garage/jobs/{jobId}/materials",
-            new { direction = "OUT", lines = new[] { new { itemCode = item, qty = 1 } } });
-        Assert.False(issue.IsSuccessStatusCode);
-        Assert.Equal(JsonValueKind.Array, (await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{jobId}/materials"))).GetProperty("docs").ValueKind);
+        // Once the job is approved, materials issue to it against the standard chart's materials account (6900).
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{jobId}/materials",
+            new { direction = "OUT", lines = new[] { new { itemCode = item, qty = 1 } } }));
+        Assert.NotEqual(0, (await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{jobId}/materials"))).GetProperty("docs").GetArrayLength());
     }
 }

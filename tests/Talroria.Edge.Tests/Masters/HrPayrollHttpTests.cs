@@ -21,7 +21,7 @@ public sealed class HrPayrollHttpTests(EdgeFixture fixture) : IClassFixture<Edge
         await OkAsync(await http.PostAsJsonAsync("/api/v1/employees", new { code, name = "Staff " + code, basic = 3000, joinedOn = "2025-01-01" }));
 
     [Fact]
-    public async Task Employee_is_taken_on_and_asks_for_a_day_and_a_half_of_leave()
+    public async Task Employee_is_taken_on_and_a_day_and_a_half_of_leave_is_approved()
     {
         using var http = await fixture.CreateSignedInClientAsync();
         await HireAsync(http, "E-LV");
@@ -37,18 +37,20 @@ public sealed class HrPayrollHttpTests(EdgeFixture fixture) : IClassFixture<Edge
         var req = (await OkAsync(await http.GetAsync("/api/v1/payroll/leave/requests?employeeCode=e-lv"))).EnumerateArray().Single();
         Assert.Equal(1.5m, req.GetProperty("days").GetDecimal());
         Assert.Equal("2026-03-02", req.GetProperty("fromDate").GetString());
+        // A new request waits as PENDING, so the manager can approve it.
+        Assert.Equal("PENDING", req.GetProperty("status").GetString());
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/payroll/leave/requests/{req.GetProperty("id").GetGuid()}/approve", new { note = "Enjoy" }));
+        Assert.Equal("APPROVED", (await OkAsync(await http.GetAsync("/api/v1/payroll/leave/requests?employeeCode=e-lv"))).EnumerateArray().Single().GetProperty("status").GetString());
     }
 
     [Fact]
     public async Task Advance_is_paid_from_cash_and_listed_with_its_recovery_plan()
     {
         using var http = await fixture.CreateSignedInClientAsync();
-        foreach (var (code, name) in new[] { ("1000", "Cash"), ("1460", "Employee advances") })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/accounts", new { code, name, root = "ASSET" }));
+        // Cash (1000) and employee advances (1460) come with the standard chart.
         var assets = await OkAsync(await http.GetAsync("/api/v1/accounts?root=asset"));
         Assert.Contains(assets.EnumerateArray(), a => a.GetProperty("code").GetString() == "1460");
         await HireAsync(http, "E-ADV");
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType = "JV", prefix = "JV-" }));
 
         await OkAsync(await http.PostAsJsonAsync("/api/v1/payroll/advances", new
         {

@@ -129,4 +129,18 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
         Assert.Equal(1, summary.GetProperty("totals").GetProperty("closedOut").GetInt32());
         Assert.Equal(0, summary.GetProperty("totals").GetProperty("open").GetInt32());
     }
+
+    [Fact]
+    public async Task Numbering_takes_opening_stock_production_and_garage_estimate_series()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        // The install already numbers these types company-wide, so a second company-wide series is refused as a duplicate.
+        foreach (var docType in new[] { "OST", "MFG", "GARAGE_EST" })
+        {
+            var again = await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "2-" });
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, again.StatusCode);
+            Assert.DoesNotContain("not a supported", await again.Content.ReadAsStringAsync());
+        }
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType = "MFG", branchCode = "MAIN", prefix = "MFGM-" }));
+    }
 }

@@ -29,25 +29,12 @@ public sealed class PosHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtur
     public async Task Item_is_sold_at_the_till_and_part_of_it_exchanged()
     {
         using var http = await fixture.CreateSignedInClientAsync();
-        // The chart slots the receipt and the return post to, and the manager's till PIN: settings
-        // a company has before it sells (the chart screens are not part of this job).
+        // The manager's till PIN, set before the till sells (the chart, tax code and series come with the install).
         await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
-        {
-            var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
-            foreach (var (code, type) in new[] { ("1110", "Cash"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("1200", "Inventory"), ("5100", "CostOfSales") })
-                await c.ExecuteAsync("""
-                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                    SELECT @company, @code, @type, 'X', false, @type, true
-                    WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
-                    """, new { company, code, type });
             await c.ExecuteAsync("UPDATE app_user SET pos_pin_hash = @h WHERE username = @u",
                 new { h = PasswordHasher.Hash("2468", 1024, 1, 1), u = EdgeFixture.AdminUser });
-        }
 
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
-        foreach (var docType in new[] { "POS", "SR" })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" }));
         var group = await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "DRINKS", name = "Drinks", showInPos = true }));
         Assert.Equal("Drinks", group.GetProperty("name").GetString());
         var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items",

@@ -18,7 +18,7 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
 {
     private const string Pin = "2468";
 
-    /// <summary>Tax code, store, numbering, an item and the chart slots a till posts to (once per fixture).</summary>
+    /// <summary>The manager's PIN, a store and an item, on the fresh install's chart, tax code and series (once per fixture).</summary>
     private async Task<(HttpClient Http, string ItemCode)> ReadyAsync()
     {
         var http = await fixture.CreateSignedInClientAsync();
@@ -26,20 +26,10 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
         if (found.GetArrayLength() > 0) return (http, found[0].GetProperty("code").GetString()!);
         await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
         {
-            var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
-            foreach (var (code, type) in new[] { ("1110", "Cash"), ("4100", "Sales"), ("4110", "SalesReturns"), ("2310", "VatOutput"), ("4990", "RoundingDiff"), ("1130", "Receivable"), ("1200", "Inventory"), ("5100", "CostOfSales"), ("5900", "CashOverShort") })
-                await c.ExecuteAsync("""
-                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                    SELECT @company, @code, @type, 'X', false, @type, true
-                    WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
-                    """, new { company, code, type });
             await c.ExecuteAsync("UPDATE app_user SET pos_pin_hash = @h WHERE username = @u",
                 new { h = PasswordHasher.Hash(Pin, 1024, 1, 1), u = EdgeFixture.AdminUser });
         }
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5 }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
-        foreach (var docType in new[] { "POS", "SR", "JV" })
-            await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/numbering", new { docType, prefix = docType + "-" }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "DRINKS", name = "Drinks", showInPos = true }));
         var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items",
             new { name = "Mango juice", baseUom = "PCS", vatCode = "SR5", groupCode = "DRINKS", minPrice = 10 }));
@@ -86,9 +76,9 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
             managerUsername = EdgeFixture.AdminUser, managerPin = Pin, clientRef = "Z-C1",
         }));
 
-        await OkAsync(await http.PutAsJsonAsync("/api/v1/pos/cash/settings", new { counterAccountCodes = new[] { "1130" } }));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/pos/cash/settings", new { counterAccountCodes = new[] { "4900" } }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/pos/cash/movements",
-            new { kind = "PAID_IN", amount = 20, reason = "Change top-up", counterAccountCode = "1130", shiftId, clientRef = "Z-M1" }));
+            new { kind = "PAID_IN", amount = 20, reason = "Change top-up", counterAccountCode = "4900", shiftId, clientRef = "Z-M1" }));
         var moves = await OkAsync(await http.GetAsync($"/api/v1/pos/cash/movements?shiftId={shiftId}"));
         Assert.Equal(20m, moves.GetProperty("rows").EnumerateArray().Single().GetProperty("amount").GetDecimal());
         var x = await OkAsync(await http.GetAsync($"/api/v1/pos/shifts/{shiftId}/x"));
@@ -100,6 +90,11 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
         var drawer = await OkAsync(await http.PostAsJsonAsync("/api/v1/pos/drawer", new { shiftId, terminal = "TILL-Z" }));
         Assert.True(drawer.GetProperty("kicked").GetBoolean());
         Assert.Contains((byte)0x1B, await File.ReadAllBytesAsync(file));
+        File.Delete(file);
+        // The receipt prints raw on the till printer from the stock POS template.
+        var printed = await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{sale.GetProperty("docId").GetGuid()}/print-raw", new { }));
+        Assert.True(printed.GetProperty("queued").GetBoolean());
+        Assert.NotEmpty(await File.ReadAllBytesAsync(file));
         File.Delete(file);
         Assert.Equal(shiftId, (await OkAsync(await http.GetAsync("/api/v1/pos/shifts/current?terminal=TILL-Z"))).GetProperty("shiftId").GetGuid());
 
@@ -137,6 +132,9 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
 
         var report = await OkAsync(await http.GetAsync($"/api/v1/pos/day-report/print-payload?date={today}"));
         Assert.Contains("TILL-D", report.GetRawText());
+        var pdf = await http.GetAsync($"/api/v1/pos/day-report/pdf?date={today}");
+        Assert.True(pdf.IsSuccessStatusCode, await pdf.Content.ReadAsStringAsync());
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString((await pdf.Content.ReadAsByteArrayAsync())[..4]));
 
         var status = await OkAsync(await http.GetAsync($"/api/v1/day-end/status?date={today}"));
         Assert.False(status.GetProperty("closed").GetBoolean());

@@ -42,18 +42,8 @@ public sealed class BooksFixture : IAsyncLifetime
             var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
             // The company's tax number and emirate (Settings > Company), which a tax invoice needs.
             await c.ExecuteAsync("UPDATE company SET trn = '100234567800003', emirate_code = 'DU' WHERE id = @company", new { company });
-            foreach (var (code, type, root) in new[] { ("1110", "Cash", "ASSET"), ("1130", "Receivable", "ASSET"), ("1140", "VatInput", "ASSET"), ("1200", "Inventory", "ASSET"),
-                ("2100", "Payable", "LIABILITY"), ("2310", "VatOutput", "LIABILITY"), ("4100", "Sales", "INCOME"), ("5100", "COGS", "EXPENSE") })
-                await c.ExecuteAsync("""
-                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                    SELECT @company, @code, @type, @root, false, @type, true
-                    WHERE NOT EXISTS (SELECT 1 FROM account WHERE company_id = @company AND account_type = @type AND NOT is_deleted)
-                    """, new { company, code, type, root });
         }
-        await PostAsync("tax-codes", new { code = "SR5", name = "Standard 5%", kind = "SR", rate = 5, vatBoxSale = 1, vatBoxPurchase = 9 });
         await PostAsync("warehouses", new { code = "MAIN", name = "Main store" });
-        foreach (var docType in new[] { "SI", "PI", "RV" })
-            await PostAsync("settings/numbering", new { docType, prefix = docType + "-" });
         var item = await PostAsync("items", new { name = "Mango juice", baseUom = "PCS", vatCode = "SR5" });
         ItemCode = item.GetProperty("code").GetString()!;
         await PostAsync("parties", new { code = "C001", name = "Noor Trading", kind = "CUSTOMER", creditDays = 30 });

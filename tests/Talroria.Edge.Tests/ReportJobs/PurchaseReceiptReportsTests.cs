@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Dapper;
-using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using Xunit;
 
 namespace Talroria.Edge.Tests.ReportJobs;
@@ -15,13 +12,7 @@ public sealed class PurchaseReceiptReportsTests(BooksFixture f) : IClassFixture<
     [Fact]
     public async Task A_goods_receipt_waits_on_the_grni_list_until_billed()
     {
-        // The clearing slot a goods receipt posts to (a chart setting, as the fixture's other slots).
-        await using (var c = await f.Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
-            await c.ExecuteAsync("""
-                INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                SELECT id, '2150', 'GRNI', 'LIABILITY', false, 'GoodsReceivedNotInvoiced', true FROM company
-                """);
-        await f.PostAsync("settings/numbering", new { docType = "GRN", prefix = "GRN-" });
+        // The receipt posts to the standard chart's clearing account (2600, goods received not invoiced).
         var grn = await f.PostAsync("docs/grn/submit", new
         {
             partyCode = "S001", warehouseCode = "MAIN", date = f.Today,
@@ -36,13 +27,8 @@ public sealed class PurchaseReceiptReportsTests(BooksFixture f) : IClassFixture<
     [Fact]
     public async Task An_opening_asset_once_posted_stands_on_the_register()
     {
-        await using (var c = await f.Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
-            foreach (var (code, type, root) in new[] { ("1500", "FixedAsset", "ASSET"), ("1590", "AccumDep", "ASSET"), ("6100", "Depreciation", "EXPENSE"), ("3900", "OpeningBalance", "EQUITY") })
-                await c.ExecuteAsync("""
-                    INSERT INTO account (company_id, code, name, root, is_group, account_type, is_active)
-                    SELECT id, @code, @type, @root, false, @type, true FROM company
-                    """, new { code, type, root });
-        await f.PostAsync("accounting/asset-categories", new { code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1590", depExpenseAccountCode = "6100", defaultMethod = "SL", defaultLifeMonths = 60 });
+        // The standard chart's fixed-asset, accumulated-depreciation and depreciation-expense accounts.
+        await f.PostAsync("accounting/asset-categories", new { code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6300", defaultMethod = "SL", defaultLifeMonths = 60 });
         var asset = await f.PostAsync("accounting/assets", new { name = "Delivery van", categoryCode = "VEH", purchaseDate = f.Today, cost = 1200, lifeMonths = 60 });
         await f.PostAsync("accounting/assets/opening/post", new { assetIds = new[] { asset.GetProperty("asset").GetProperty("id").GetGuid() }, date = f.Today });
 

@@ -90,7 +90,7 @@ ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS matrix_snapshot jsonb;
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS note text;
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS payload_hash text;
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS request_id uuid;
-ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS requested_at timestamptz;
+ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS requested_at timestamptz DEFAULT now();
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS requested_by uuid;
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS state text;
 ALTER TABLE approval_request ADD COLUMN IF NOT EXISTS updated_by uuid;
@@ -459,6 +459,8 @@ ALTER TABLE numbering_series ADD COLUMN IF NOT EXISTS separator text;
 ALTER TABLE numbering_series ADD COLUMN IF NOT EXISTS start_no bigint NOT NULL DEFAULT 1;
 ALTER TABLE numbering_series ADD COLUMN IF NOT EXISTS suffix text;
 ALTER TABLE numbering_series ADD COLUMN IF NOT EXISTS updated_by uuid;
+-- One live series per company, branch and document type; the company-wide series (no branch) counts as one.
+CREATE UNIQUE INDEX IF NOT EXISTS ux_numbering_series_company_id_branch_id_doc_type ON numbering_series (company_id, branch_id, doc_type) NULLS NOT DISTINCT WHERE NOT is_deleted;
 
 CREATE TABLE IF NOT EXISTS party (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE party ADD COLUMN IF NOT EXISTS code text;

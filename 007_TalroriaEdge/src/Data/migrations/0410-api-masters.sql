@@ -310,7 +310,7 @@ CREATE TABLE IF NOT EXISTS master_code_rule (
   include_branch boolean NOT NULL DEFAULT false,
   period_kind text,
   period_key text,
-  next_no bigint,
+  next_no bigint DEFAULT 1,
   allow_import_codes boolean NOT NULL DEFAULT false,
   master_type text,
   last_used text,

@@ -162,7 +162,7 @@ CREATE TABLE IF NOT EXISTS cheque_print_log (
   company_id uuid,
   source_type text,
   source_id uuid,
-  printed_at timestamptz,
+  printed_at timestamptz DEFAULT now(),
   kind text,
   cheque_no text,
   amount numeric DEFAULT 0,

@@ -328,7 +328,7 @@ ALTER TABLE period_override ADD COLUMN IF NOT EXISTS created_at timestamptz NOT 
 ALTER TABLE period_override ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 
 -- permission_change_log
-ALTER TABLE permission_change_log ADD COLUMN IF NOT EXISTS changed_at timestamptz;
+ALTER TABLE permission_change_log ADD COLUMN IF NOT EXISTS changed_at timestamptz DEFAULT now();
 
 -- price_list
 ALTER TABLE price_list ADD COLUMN IF NOT EXISTS name text;
@@ -433,7 +433,7 @@ EXCEPTION WHEN unique_violation THEN
   RAISE WARNING 'unique key on item_alt_code not added: duplicate rows';
 END $$;
 DO $$ BEGIN
-  CREATE UNIQUE INDEX IF NOT EXISTS ux_price_list_rate_price_list_id_item_id_uom_id_min_qty_valid_from ON price_list_rate (price_list_id, item_id, uom_id, min_qty, valid_from);
+  CREATE UNIQUE INDEX IF NOT EXISTS ux_price_list_rate_price_list_id_item_id_uom_id_min_qty_valid_from ON price_list_rate (price_list_id, item_id, uom_id, min_qty, valid_from) NULLS NOT DISTINCT;
 EXCEPTION WHEN unique_violation THEN
   RAISE WARNING 'unique key on price_list_rate not added: duplicate rows';
 END $$;
