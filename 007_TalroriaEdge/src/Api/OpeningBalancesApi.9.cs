@@ -13,9 +13,10 @@ internal static partial class OpeningBalancesApi
     private sealed partial record StockPrep
     {
         /// <summary>
-        /// Uses init, so this is set only at creation or in a with-expression copy.
+        /// Uses init, so this is set only at creation (from the positional parameter) or in a
+        /// with-expression copy.
         /// </summary>
-        public string OpeningContra { get; init; }
+        public string OpeningContra { get; init; } = OpeningContra!;
     }
 
     private sealed class ClaimRow

@@ -552,7 +552,8 @@ public sealed class GlMapper
             // These codes appear after default, but C# matches case labels regardless of their
             // order, so they reach this break and return no rows.
             case "SQ": case "SO": case "PO": // non-posting
-            case "JC": case "WRJ": case "STN": case "PFI": case "IMR": case "AWV": break;
+            case "JC": case "WRJ": case "STN": case "PFI": case "IMR": case "AWV":
+            case "MFG": break; // production moves cost between items inside Inventory
         }
         return rows;
     }

@@ -24,7 +24,7 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
         // The role takes another permission from the catalogue.
         Assert.Contains("pos.refund", (await OkAsync(await http.GetAsync("/api/v1/users/permissions"))).GetRawText());
         var changed = await OkAsync(await http.PutAsJsonAsync($"/api/v1/users/roles/{role.GetProperty("id").GetGuid()}",
-            new { name = "Cashiers", permissions = new[] { "pos.create", "pos.refund" } }));
+            new { name = "Cashiers", permissions = new[] { "pos.create", "pos.refund" }, isActive = true }));
         Assert.Contains("pos.refund", changed.GetProperty("permissions").GetRawText());
         var matrix = await OkAsync(await http.GetAsync($"/api/v1/security/roles/{role.GetProperty("id").GetGuid()}/matrix"));
         Assert.NotEqual(JsonValueKind.Undefined, matrix.ValueKind);

@@ -170,11 +170,11 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         var ws = (await OkAsync(await http.GetAsync($"/api/v1/vat/worksheet?from={from}&to={to}"))).GetRawText();
         Assert.Contains("10", ws);
         // Import VAT posts on the install's IMPORT code (VAT201 box 6).
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/import-vat", new
+        var import = await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/import-vat", new
         {
             customsValue = 1000, vatAmount = 50, declarationNo = "DXB-101-2026", declarationDate = DateTime.Today.ToString("yyyy-MM-dd"),
         }));
-        Assert.Contains("DXB-101-2026", (await OkAsync(await http.GetAsync($"/api/v1/vat/import-vat?period={DateTime.Today:yyyy-MM}"))).GetRawText());
+        Assert.Equal((6, 10), (import.GetProperty("box").GetInt32(), import.GetProperty("recoveryBox").GetInt32()));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/vat/corporate-tax/preview", new { fiscalYear = DateTime.Today.Year.ToString() }));
     }
 

@@ -23,7 +23,7 @@ public sealed class StatementReportsTests(BooksFixture f) : IClassFixture<BooksF
         Assert.Equal((40m, 24m, 16m), (pl.GetProperty("totalIncome").GetDecimal(), pl.GetProperty("totalExpense").GetDecimal(), pl.GetProperty("netProfit").GetDecimal()));
         var bs = await f.GetAsync($"reports/bs?asOf={f.Today}");
         Assert.Equal((81m, 81m, 16m), (bs.GetProperty("totalAssets").GetDecimal(), bs.GetProperty("totalLiabilitiesEquity").GetDecimal(), bs.GetProperty("retainedEarnings").GetDecimal()));
-        var statement = await f.GetAsync($"reports/account-statement?account=1130&{Year}");
+        var statement = await f.GetAsync($"reports/account-statement?account=1200&{Year}");
         Assert.Equal(22m, statement.GetProperty("rows").EnumerateArray().Last().GetProperty("balance").GetDecimal());
     }
 
@@ -43,7 +43,7 @@ public sealed class StatementReportsTests(BooksFixture f) : IClassFixture<BooksF
     [Fact]
     public async Task Ledger_statement_and_cash_book_close_on_the_posted_balances()
     {
-        var ledger = await f.GetAsync($"reports/ledger-statement?ledger=1130&{Year}");
+        var ledger = await f.GetAsync($"reports/ledger-statement?ledger=1200&{Year}");
         Assert.Equal((42m, 20m, 22m), (ledger.GetProperty("debit").GetDecimal(), ledger.GetProperty("credit").GetDecimal(), ledger.GetProperty("closing").GetDecimal()));
         var book = await f.GetAsync($"reports/cash-bank-book?{Year}");
         Assert.Equal((20m, 20m), (book.GetProperty("receipts").GetDecimal(), book.GetProperty("closing").GetDecimal()));

@@ -50,7 +50,7 @@ public sealed class TradeStockReportsTests(BooksFixture f) : IClassFixture<Books
         var day = await f.GetAsync($"reports/day-summary?date={f.Today}");
         Assert.Equal((42m, 16m, 20m), (D(day.GetProperty("sales"), "total"), D(day, "grossProfit"), D(day, "cashClosing")));
         var daily = await f.GetAsync($"reports/daily-summary?date={f.Today}");
-        Assert.Contains("\"metric\":\"1110 Cash — Closing\",\"amount\":20", daily.GetRawText());
+        Assert.Contains("\"metric\":\"1000 Cash in Hand — Closing\",\"amount\":20", daily.GetRawText());
     }
 
     [Fact]
