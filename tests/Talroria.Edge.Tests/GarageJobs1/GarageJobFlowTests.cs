@@ -94,7 +94,7 @@ public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<Edge
         // The receipt is the signed-in cashier's own: the day close's default scope counts it.
         Assert.Equal(1, (await OkAsync(await http.GetAsync($"/api/v1/garage/day-close?date={day}"))).GetProperty("receipts").GetInt32());
 
-        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "6960" }));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/day-close-settings", new { tolerance = 5, postVariance = true, accountCode = "5910" }));
         var closed = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/day-close", new
         {
             date = day, counted = new { cash = 10, card = 50, bank = 0, cheque = 0 }, note = "Change left in the till",
