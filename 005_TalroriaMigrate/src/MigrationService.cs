@@ -116,7 +116,7 @@ public sealed partial class MigrationService
             async Task Send()
             {
                 if (batch.Count == 0) return;
-                var r = await zc.PostAsync("migration/archive/ingest", new { system, table, rows = batch.ToArray() }, ct);
+                var r = await zc.PostAsync("migration/archive/ingest", new { sourceSystem = system, sourceTable = table, rows = batch.ToArray() }, ct);
                 if (!r.Ok) throw new InvalidOperationException($"The archive refused rows of {table}: {r.Message}");
                 // "stored" is what the archive reports per batch. A missing field counts as 0, so
                 // the log's "new" figure can be lower than the row count.
@@ -146,7 +146,7 @@ public sealed partial class MigrationService
                 // the table, so the same source rows give the same ids on every run. The counter
                 // restarts for each table.
                 var seen = dup.GetValueOrDefault(n); dup[n] = seen + 1;
-                batch.Add(new { sourceId = n + "-" + seen.ToString(CultureInfo.InvariantCulture), data = body, searchText = text.ToString() });
+                batch.Add(new { key = n + "-" + seen.ToString(CultureInfo.InvariantCulture), payload = body, text = text.ToString() });
                 done++;
                 // Progress is only reported after a full batch of 1000. A table with fewer rows
                 // reports none until the next table's first full batch.
@@ -366,11 +366,11 @@ public sealed partial class MigrationService
                     if (res.Ok && it.Trn != null)
                         await zc.IntakeAsync(new
                         {
-                            sourceSystem, sourceTable = table, sourceId = it.SourceId, documentType = "PARTY", sourceNumber = it.Code, partyName = it.Name,
+                            sourceSystem, sourceTable = table, sourceId = it.SourceId, docType = "PARTY", sourceNumber = it.Code, partyName = it.Name,
                             reasonCode = "PARTY_TRN_DUPLICATE",
                             reasonText = $"{it.Name} ({it.Code}) was created without its TRN {it.Trn}. Talroria said: " + note.Replace("TRN refused (", "").TrimEnd(')'),
-                            raw = new { entityType = "PARTY", code = it.Code, kind = it.Kind, trn = it.Trn, name = it.Name, note },
-                            batchId = batch,
+                            original = new { entityType = "PARTY", code = it.Code, kind = it.Kind, trn = it.Trn, name = it.Name, note },
+                            batchRef = batch,
                         }, ct);
                 }
                 if (res.Ok)
@@ -472,13 +472,13 @@ public sealed partial class MigrationService
     /// <summary>The Migration Review item for one evaluated document.</summary>
     internal static object ExceptionItem(string sourceSystem, ReplayEval e, string batch, string? idempotencyKey = null, string? reasonOverride = null, string? textOverride = null) => new
     {
-        sourceSystem, e.SourceTable, sourceId = e.SourceId, documentType = e.TalroriaDocType,
+        sourceSystem, e.SourceTable, sourceId = e.SourceId, docType = e.TalroriaDocType,
         sourceDate = e.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), sourceNumber = e.Number, partyName = e.PartyName, amount = e.Amount,
         reasonCode = reasonOverride ?? e.PrimaryCode, reasonText = textOverride ?? string.Join(" ", e.Issues.Select(i => i.Text)),
-        raw = new { type = e.Type, request = e.Request, issues = e.Issues.Select(i => new { code = i.Code, message = i.Text }), notes = e.Notes, source = e.Source, followUp = e.FollowUp,
+        original = new { type = e.Type, request = e.Request, issues = e.Issues.Select(i => new { code = i.Code, message = i.Text }), notes = e.Notes, source = e.Source, followUp = e.FollowUp,
             actionPath = e.ActionPath is null ? null : new { path = e.ActionPath, body = e.ActionBody } },
         proposed = e.Proposed is null ? null : new { note = e.ProposedNote, request = e.Proposed },
-        batchId = batch, idempotencyKey,
+        batchRef = batch, idempotencyKey,
     };
 
     /// <summary>The receivable and payable account codes of Talroria's chart, and the payment modes Talroria knows.</summary>
@@ -541,7 +541,7 @@ public sealed partial class MigrationService
         // duplicate code.
         var zParty = (zz.Body["byParty"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
         var zByAcct = (zz.Body["byAccount"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
-        var trial = zz.Body["trial"];
+        var trial = zz.Body["totals"];
 
         // ---- old (source system) documents by month, against Talroria's, so nothing is partial without saying why ----
         var sheet = new Sheet("ByMonth", ["Type", "Month", sourceName + " documents", sourceName + " total", "Replayed", "Replayed total (" + sourceName + ")", "Waiting in review", "Waiting total", "Skipped", "Not run", "Talroria documents", "Talroria total", "Explanation"]);
@@ -626,7 +626,7 @@ public sealed partial class MigrationService
         foreach (var a in zByAcct.Values) zAccounts.Add(S(a["code"]), S(a["name"]), S(a["accountType"]), D(a["debit"]), D(a["credit"]), D(a["debit"]) - D(a["credit"]));
         var by = await zc.GetAsync("migration/exceptions/summary", ct);
         var ex = new Sheet("Exceptions", ["Reason", "Document", "Status", "Count", "Amount"]);
-        foreach (var n in by.Body?["groups"] as JsonArray ?? [])
+        foreach (var n in by.Body?["byReason"] as JsonArray ?? [])
             ex.Add(S(n!["reasonCode"]), S(n["docType"]), S(n["status"]), (int)D(n["count"]), D(n["amount"]));
 
         // Which queued documents were posted from an accepted correction (POSTED or CORRECTED): the one case where Talroria's
@@ -636,7 +636,7 @@ public sealed partial class MigrationService
         for (int page = 1; ; page++)
         {
             var exr = await zc.GetAsync($"migration/exceptions?size=500&page={page}", ct);
-            if (exr.Body?["rows"] is not JsonArray rows || rows.Count == 0) break;
+            if (exr.Body?["items"] is not JsonArray rows || rows.Count == 0) break;
             foreach (var n in rows)
             {
                 var st = S(n!["status"]);

@@ -125,7 +125,7 @@ public sealed class TalroriaClient : IDisposable {
     // Ids go out 4000 per request, so 9000 ids make three calls of 4000, 4000 and 1000. Any failed
     // batch throws, and the partial result is dropped.
     foreach (var batch in ids.Chunk(4000)) {
-      var response = await PostAsync("migration/map/lookup", new { system = SourceSystem, sourceTable = table, sourceIds = batch }, ct);
+      var response = await PostAsync("migration/map/lookup", new { sourceSystem = SourceSystem, sourceTable = table, ids = batch }, ct);
       if (!response.Ok) {
         throw new InvalidOperationException("legacy map lookup failed: " + response.Message);
       }
@@ -155,14 +155,14 @@ public sealed class TalroriaClient : IDisposable {
     foreach (var batch in items.Chunk(2000)) {
       var response = await PostAsync("migration/map/upsert", new {
         items = batch.Select(i => new {
-          system = SourceSystem,
+          sourceSystem = SourceSystem,
           sourceTable = i.SourceTable,
           sourceId = i.SourceId,
           entityType = i.EntityType,
           entityId = i.EntityId,
           status = i.Status,
           contentHash = i.ContentHash,
-          batch = batchRef,
+          batchRef,
           message = i.Message
         }).ToArray()
       }, ct);

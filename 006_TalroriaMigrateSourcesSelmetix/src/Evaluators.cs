@@ -1053,7 +1053,7 @@ public static class Evaluators
         {
             date = Ymd(c.Date),
             bankAccountCode = bank != null ? "EMB" + Id(bank.Value) : null,
-            narration = "Selmetix clearance " + c.InvoiceNo,
+            notes = "Selmetix clearance " + c.InvoiceNo,
         };
         // A bounce may have no bank row, but a clearance must have one.
         if (gl.Count == 0)

@@ -110,7 +110,7 @@ public sealed class SelmetixAdapter : ISourceAdapter
         if (ex is not SqlException sql) return null;
         return sql.Number switch
         {
-            -1 or 2 or 53 or 1231 => "Could not reach the SQL Server. Check the server name (for example SERVER\\SQLEXPRESS) and that SQL Server is running.",
+            -1 or 0 or 2 or 53 or 1231 or 11001 => "Could not reach the SQL Server. Check the server name (for example SERVER\\SQLEXPRESS) and that SQL Server is running.",
             -2 => "SQL Server did not answer in time. Check the server name and the network.",
             18456 => "SQL Server refused the sign-in. Check the user name and password, or use Windows sign-in.",
             4060 => "The Selmetix database name was not found on that server. Check the database name.",

@@ -331,11 +331,11 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
 
         // This gives eleven calendar years, FY2016 to FY2026. The hash depends only on the year,
         // so re-runs see them unchanged.
-        var years = Enumerable.Range(2016, 11).Select(y => new MasterRecord($"FY{y}", $"FY{y}", $"FY{y}", Mapping.Hash(y), "settings/fiscal-years", new { code = $"FY{y}", fromDate = $"{y}-01-01", toDate = $"{y}-12-31", locked = false })).ToList();
+        var years = Enumerable.Range(2016, 11).Select(y => new MasterRecord($"FY{y}", $"FY{y}", $"FY{y}", Mapping.Hash(y), "settings/fiscal-years", new { name = $"FY{y}", starts = $"{y}-01-01", ends = $"{y}-12-31", isClosed = false })).ToList();
         steps.Add(new EnsureStep("Fiscal years", "tbl_FinancialYear", "fiscal_year", null, years, false, true));
 
         // Decimal places are capped at 4: a unit with 6 decimals is sent as 4.
-        var units = src.Units.Select(u => new MasterRecord(u.Id.ToString(CultureInfo.InvariantCulture), u.Name, src.UnitCodes[u.Id], Mapping.Hash(u.Id, u.Name, u.Decimals), "items/masters/uom", new { code = src.UnitCodes[u.Id], name = u.Name, isUnit = u.Decimals > 0, decimalPlaces = Math.Min(4, u.Decimals) })).ToList();
+        var units = src.Units.Select(u => new MasterRecord(u.Id.ToString(CultureInfo.InvariantCulture), u.Name, src.UnitCodes[u.Id], Mapping.Hash(u.Id, u.Name, u.Decimals), "items/masters/uom", new { code = src.UnitCodes[u.Id], name = u.Name, allowDecimals = u.Decimals > 0, decimals = Math.Min(4, u.Decimals) })).ToList();
         steps.Add(new EnsureStep("Units", "tbl_Unit", "uom", new MasterLookup("items/masters", new[] { "uoms" }, "code"), units, false, false));
 
         steps.Add(new RequireCodesStep(new MasterLookup("tax-codes", new[] { "items" }, "code"), new[] { "SR5", "ZR", "EX", "OOS" }, "Tax code", "Talroria has no such tax code; invoices using it cannot be replayed.", "Nothing created: create it in Settings.",
@@ -354,7 +354,7 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
         }
         // Groups with id 0 or below are left out. Sorting by depth, then by id, sends every parent
         // before its children, so parentCode already exists when a child is created.
-        var accounts = src.Groups.Where(g => g.Id > 0).OrderBy(g => Depth(g.Id)).ThenBy(g => g.Id).Select(g => new MasterRecord(g.Id.ToString(CultureInfo.InvariantCulture), g.Name, Mapping.GroupAccountCode(g.Id), Mapping.Hash(g.Id, g.Name, g.ParentId, g.Nature), "accounts", new { code = Mapping.GroupAccountCode(g.Id), name = g.Name, account = Root(g.Id), isGroup = true, parentCode = g.ParentId > 0 ? Mapping.GroupAccountCode(g.ParentId) : null })).ToList();
+        var accounts = src.Groups.Where(g => g.Id > 0).OrderBy(g => Depth(g.Id)).ThenBy(g => g.Id).Select(g => new MasterRecord(g.Id.ToString(CultureInfo.InvariantCulture), g.Name, Mapping.GroupAccountCode(g.Id), Mapping.Hash(g.Id, g.Name, g.ParentId, g.Nature), "accounts", new { code = Mapping.GroupAccountCode(g.Id), name = g.Name, root = Root(g.Id), isGroup = true, parentCode = g.ParentId > 0 ? Mapping.GroupAccountCode(g.ParentId) : null })).ToList();
         steps.Add(new EnsureStep("Account groups", "tbl_AccountGroup", "account", codeById, accounts, false, false));
 
         /* Ledgers under groups 22 and 26 are parties: they are created as suppliers and customers below, not as accounts. */
@@ -363,7 +363,7 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
         {
             code = Mapping.LedgerAccountCode(l.Id),
             name = l.Name,
-            account = Root(l.GroupId),
+            root = Root(l.GroupId),
             isGroup = false,
             parentCode = Mapping.GroupAccountCode(l.GroupId),
             /* ledgers under groups 4 and 34 are fixed assets */
@@ -375,17 +375,17 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
         var tenders = r.TenderLedgers().Where(src.Ledgers.ContainsKey).Distinct().ToList();
         // The mode code is "EM" plus the ledger id. The name is cut to 80 characters, with
         // "Tender" when blank.
-        var modes = tenders.Select(l => new MasterRecord(l.ToString(CultureInfo.InvariantCulture), src.Ledgers[l].Name, "EM" + l, Mapping.Hash(l, src.Ledgers[l].Name, src.Ledgers[l].GroupId), "payment-modes", new { code = "EM" + l, name = Clip(src.Ledgers[l].Name, 80) ?? "Tender", type = src.Ledgers[l].GroupId == 27L ? "CASH" : "BANK", glCode = Mapping.LedgerAccountCode(l) })).ToList();
+        var modes = tenders.Select(l => new MasterRecord(l.ToString(CultureInfo.InvariantCulture), src.Ledgers[l].Name, "EM" + l, Mapping.Hash(l, src.Ledgers[l].Name, src.Ledgers[l].GroupId), "payment-modes", new { code = "EM" + l, name = Clip(src.Ledgers[l].Name, 80) ?? "Tender", kind = src.Ledgers[l].GroupId == 27L ? "CASH" : "BANK", accountCode = Mapping.LedgerAccountCode(l) })).ToList();
         steps.Add(new EnsureStep("Payment modes", "tbl_AccountLedger_paymentmode", "paymentmode", new MasterLookup("payment-modes", new[] { "items", "modes" }, "code"), modes, false, false));
 
         /* bank account table = every ledger under group 28 */
-        var banks = src.LedgerRows.Where(l => l.GroupId == 28).ToList().Select(l => new MasterRecord(l.Id.ToString(CultureInfo.InvariantCulture), l.Name, "EMB" + l.Id, Mapping.Hash(l.Id, l.Name, "bank"), "settings/bank-accounts", new { code = "EMB" + l.Id, bankName = Clip(l.Name, 80) ?? "Bank", glCode = Mapping.LedgerAccountCode(l.Id) })).ToList();
+        var banks = src.LedgerRows.Where(l => l.GroupId == 28).ToList().Select(l => new MasterRecord(l.Id.ToString(CultureInfo.InvariantCulture), l.Name, "EMB" + l.Id, Mapping.Hash(l.Id, l.Name, "bank"), "settings/bank-accounts", new { code = "EMB" + l.Id, name = Clip(l.Name, 80) ?? "Bank", glAccountCode = Mapping.LedgerAccountCode(l.Id) })).ToList();
         // Bank account codes are "EMB" plus the ledger id.
         steps.Add(new EnsureStep("Bank accounts", "tbl_AccountLedger_bankaccount", "bankaccount", new MasterLookup("settings/masters", new[] { "bankAccounts" }, "code"), banks, false, false));
 
         const string rcCategoryCode = "SELMETIX_RC";
         steps.Add(new EnsureOnceStep(new MasterLookup("settings/rcm-categories", new[] { "items", "categories" }, "code"), rcCategoryCode, "settings/rcm-categories",
-            new { code = rcCategoryCode, name = "Reverse charge (migrated from Selmetix)", description = "Selmetix Rev Charge purchase lines", effectiveFrom = "2016-12-01", isRcmOwnerForPurchase = false, isRcmOwnerForSale = true, includeInVatReturn = false, taxCodeCode = "RCM" },
+            new { code = rcCategoryCode, name = "Reverse charge (migrated from Selmetix)", legalRef = "Selmetix Rev Charge purchase lines", effectiveFrom = "2016-12-01", appliesPurchase = false, appliesSales = true, taxCode = "RCM" },
             "  RCM category   SELMETIX_RC created", "  RCM category   could not be created: ", "rcm", "Reverse charge category", "Purchases with Rev Charge lines will be queued."));
 
         /* Ledgers directly under Primary (no account group, or a group that does not exist) are skipped and recorded. */
@@ -447,27 +447,27 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
         // Conversions are grouped by unit code and the first rate per code is kept. A rate of 0 or
         // below becomes 1: a conversion rate of -2 is sent as 1.
         var uoms = src.Conversions.Where(c => c.ProductId == p.Id && src.UnitCodes.ContainsKey(c.UnitId))
-            .Select(c => (code: src.UnitCodes[c.UnitId], rate: c.Rate)).GroupBy(x => x.code).Select(g => new { uomCode = g.Key, conversionRate = g.First().rate > 0 ? g.First().rate : 1m, isBaseUom = g.Key == baseUom }).ToList();
+            .Select(c => (code: src.UnitCodes[c.UnitId], rate: c.Rate)).GroupBy(x => x.code).Select(g => new { uomCode = g.Key, factor = g.First().rate > 0 ? g.First().rate : 1m }).ToList();
         // The base unit is always present, inserted first at rate 1 when no conversion row names
         // it.
-        if (!uoms.Any(u => u.uomCode == baseUom)) uoms.Insert(0, new { uomCode = baseUom, conversionRate = 1m, isBaseUom = true });
+        if (!uoms.Any(u => u.uomCode == baseUom)) uoms.Insert(0, new { uomCode = baseUom, factor = 1m });
         string taxCode = Mapping.TaxCode(p.TaxId);
         var payload = new
         {
-            itemCode = code,
-            itemName = p.Name.Trim(),
-            itemNameArabic = Clip(p.ArabicName, 200),
-            uomCode = baseUom,
-            taxCode,
+            code,
+            name = p.Name.Trim(),
+            nameAr = Clip(p.ArabicName, 200),
+            baseUom,
+            vatCode = taxCode,
             itemType = string.Equals(p.Type, "NonStockItem", StringComparison.OrdinalIgnoreCase) ? "SERVICE" : "STOCK",
-            stockMethod = "MAVG",
+            costMethod = "MAVG",
             hsCode = Clip(p.HsCode, 20),
             uoms,
             isActive = p.IsActive,
             /* non-positive levels are not sent */
-            minLevel = p.MinimumStock > 0 ? p.MinimumStock : (decimal?)null,
-            maxLevel = p.MaximumStock > 0 ? p.MaximumStock : (decimal?)null,
-            reOrderLevel = p.ReorderLevel > 0 ? p.ReorderLevel : (decimal?)null,
+            minimumStock = p.MinimumStock > 0 ? p.MinimumStock : (decimal?)null,
+            maximumStock = p.MaximumStock > 0 ? p.MaximumStock : (decimal?)null,
+            reorderLevel = p.ReorderLevel > 0 ? p.ReorderLevel : (decimal?)null,
         };
         return new MasterRecord(p.Id.ToString(CultureInfo.InvariantCulture), p.Name, code, Mapping.Hash(p.Id, p.Name, p.Code, p.UnitId, p.TaxId, p.Type), "items", payload);
     }
