@@ -74,7 +74,7 @@ public sealed class MigrateEdge : IAsyncLifetime
             b.UseSetting("Talroria:DataProtection:KeysPath", Path.Combine(_root, "dp-keys"));
             b.UseSetting("Talroria:Tls:CaDir", Path.Combine(_root, "tls"));
         });
-        _factory.UseKestrel(0);
+        _factory.UseKestrel(o => o.Listen(System.Net.IPAddress.Loopback, 0));
         _factory.StartServer();
         Url = _factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First().Replace("localhost", "127.0.0.1");
     }
