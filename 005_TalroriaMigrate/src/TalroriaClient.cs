@@ -34,6 +34,8 @@ public sealed class TalroriaClient : IDisposable {
       BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"),
       Timeout = TimeSpan.FromMinutes(5)
     };
+    // Marks every request as a migration run, so the Edge keeps the source's own master codes.
+    _http.DefaultRequestHeaders.Add("X-Talroria-Import", "migration");
     _user = user;
     _password = password;
   }

@@ -16,6 +16,14 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
 
     public EdgeRouteTests(ToolRequests tool, MigrateEdge edge) { _tool = tool; _edge = edge; }
 
+    /// <summary>A DESKTOP session carrying the headers the tool sends.</summary>
+    private async Task<HttpClient> Desktop()
+    {
+        var http = await _edge.DesktopClientAsync();
+        http.DefaultRequestHeaders.Add("X-Talroria-Import", _tool.Recorded.ImportHeader);
+        return http;
+    }
+
     private string Sent(string path, string contains) => _tool.Recorded.Bodies(path).First(b => b.Contains(contains, StringComparison.Ordinal));
 
     private static async Task<(int Status, JsonNode? Body, string Raw)> Post(HttpClient http, string path, string body)
@@ -68,7 +76,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Fiscal_year()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Created(http, "settings/fiscal-years", Sent("settings/fiscal-years", "FY2019"));
         var year = (JsonNode.Parse(await http.GetStringAsync("settings/masters"))!["fiscalYears"] as JsonArray)!.FirstOrDefault(y => y?["name"]?.ToString() == "FY2019");
         Assert.True(year?["starts"]?.ToString().StartsWith("2019-01-01") == true && year["ends"]!.ToString().StartsWith("2019-12-31"), year?.ToJsonString());
@@ -77,7 +85,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Unit_of_measure()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Ensure(http, "items/masters/uom", Sent("items/masters/uom", "\"KG\""));
         var uom = Find(JsonNode.Parse(await http.GetStringAsync("items/masters")), "KG");
         Same(uom, "decimals", 3);
@@ -86,7 +94,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Account()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Accounts(http, "EG10", "EG27");
         await Created(http, "accounts", Sent("accounts", "\"code\":\"EL1\""));
         var account = Find(JsonNode.Parse(await http.GetStringAsync("accounts")), "EL1");
@@ -97,7 +105,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Payment_mode()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Accounts(http, "EG10", "EG27", "EL1");
         await Created(http, "payment-modes", Sent("payment-modes", "\"EM1\""));
         var mode = Find(JsonNode.Parse(await http.GetStringAsync("payment-modes")), "EM1");
@@ -108,7 +116,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Bank_account()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Accounts(http, "EG10", "EG28", "EL2");
         await Created(http, "settings/bank-accounts", Sent("settings/bank-accounts", "EMB2"));
         var bank = Find(JsonNode.Parse(await http.GetStringAsync("settings/masters")), "EMB2");
@@ -119,7 +127,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Reverse_charge_category()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await TaxCode(http, "RCM", "RCM", 5m);
         await Created(http, "settings/rcm-categories", Sent("settings/rcm-categories", "SELMETIX_RC"));
         var category = Find(JsonNode.Parse(await http.GetStringAsync("settings/rcm-categories")), "SELMETIX_RC");
@@ -132,7 +140,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Party()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await Created(http, "parties", Sent("parties", "ALNOOR"));
         var party = Find(JsonNode.Parse(await http.GetStringAsync("parties?kind=CUSTOMER")), "ALNOOR");
         Same(party, "trn", "100345678900003");
@@ -142,12 +150,11 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Item()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         await TaxCode(http, "SR5", "SR", 5m);
         foreach (var uom in new[] { "\"PCS\"", "\"BOX\"" }) await Ensure(http, "items/masters/uom", Sent("items/masters/uom", uom));
         await Created(http, "items", Sent("items", "BOLT-M10"));
-        // The Edge gives a new item its code from its own numbering rule for items, so the item is found by name.
-        var item = JsonNode.Parse(await http.GetStringAsync("items"))!.AsArray().FirstOrDefault(i => i?["name"]?.ToString() == "Steel Bolt M10");
+        var item = Find(JsonNode.Parse(await http.GetStringAsync("items")), "BOLT-M10");
         Same(item, "baseUom", "PCS");
         Same(item, "vatCode", "SR5");
         Same(item, "minimumStock", 50);
@@ -157,7 +164,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Legacy_map_upsert_and_lookup()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         string upsert = Sent("migration/map/upsert", "\"tbl_Unit\"");
         await Created(http, "migration/map/upsert", upsert);
         var (status, found, raw) = await Post(http, "migration/map/lookup", Sent("migration/map/lookup", "\"tbl_Unit\""));
@@ -172,7 +179,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Exception_intake()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         string body = Sent("migration/exceptions/intake", "\"SI-2\"");
         await Created(http, "migration/exceptions/intake", body);
         var list = JsonNode.Parse(await http.GetStringAsync("migration/exceptions?q=SI-2"))!["items"]!.AsArray();
@@ -186,7 +193,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     [Fact]
     public async Task Legacy_archive_ingest()
     {
-        using var http = await _edge.DesktopClientAsync();
+        using var http = await Desktop();
         var (status, answer, raw) = await Post(http, "migration/archive/ingest", Sent("migration/archive/ingest", "\"tbl_Company\""));
         Assert.True(status == 200, raw);
         var found = await http.GetStringAsync("migration/archive/search?table=tbl_Company&q=Sahara");

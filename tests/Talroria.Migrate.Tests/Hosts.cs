@@ -120,6 +120,7 @@ public sealed class RequestRecorder : IAsyncDisposable
             string body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
             string route = path + ctx.Request.QueryString;
             Requests.Enqueue((ctx.Request.Method, route, body));
+            ImportHeader = ctx.Request.Headers["X-Talroria-Import"].ToString();
             if (path == "migration/map/lookup") return Results.Json(Array.Empty<object>());
             if (path.EndsWith("/submit")) return Results.Json(new { docId = Guid.NewGuid() });
             if (ctx.Request.Method == "POST") return Results.Json(new { id = Guid.NewGuid(), stored = 0 });
@@ -130,6 +131,9 @@ public sealed class RequestRecorder : IAsyncDisposable
     }
 
     public string Url { get; }
+
+    /// <summary>The import marker the tool sends with its requests.</summary>
+    public string ImportHeader { get; private set; } = "";
 
     /// <summary>The bodies sent to one route, in order.</summary>
     public List<string> Bodies(string path) => Requests.Where(r => r.Method == "POST" && r.Path == path).Select(r => r.Body).ToList();
