@@ -162,6 +162,34 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     }
 
     [Fact]
+    public async Task Document_submit()
+    {
+        using var http = await Desktop();
+        await TaxCode(http, "SR5", "SR", 5m);
+        foreach (var uom in new[] { "\"PCS\"", "\"BOX\"" }) await Ensure(http, "items/masters/uom", Sent("items/masters/uom", uom));
+        await Ensure(http, "items", Sent("items", "BOLT-M10"));
+        await Ensure(http, "parties", Sent("parties", "ALNOOR"));
+        await Accounts(http, "EG12", "EL3");
+        await Ensure(http, "settings/fiscal-years", Sent("settings/fiscal-years", "FY2024"));
+        // The user's own company details and warehouse, which the tool does not send.
+        using (var profile = await http.PutAsync("company/profile", new StringContent(new JsonObject { ["name"] = "Sahara Building Materials LLC", ["trn"] = "100234567800003" }.ToJsonString(), Encoding.UTF8, "application/json")))
+            Assert.True(profile.IsSuccessStatusCode, await profile.Content.ReadAsStringAsync());
+        await Ensure(http, "warehouses", new JsonObject { ["code"] = "MAIN", ["name"] = "Main store", ["type"] = "MAIN", ["allowNegative"] = true }.ToJsonString());
+        // The posting roles of a sale, from the standard chart, where this install has none yet.
+        string chart = await http.GetStringAsync("accounts");
+        foreach (var (code, root, type) in new[] { ("1200", "ASSET", "Receivable"), ("4000", "INCOME", "Sales"), ("2200", "LIABILITY", "VatOutput"), ("1300", "ASSET", "Inventory"), ("5000", "EXPENSE", "COGS") })
+            if (!chart.Contains("\"accountType\":\"" + type + "\"", StringComparison.OrdinalIgnoreCase))
+                await Ensure(http, "accounts", new JsonObject { ["code"] = code, ["name"] = type, ["root"] = root, ["accountType"] = type }.ToJsonString());
+        if (!(await http.GetStringAsync("settings/masters")).Contains("\"docType\":\"SI\""))
+            await Ensure(http, "settings/numbering", new JsonObject { ["docType"] = "SI", ["prefix"] = "SI" }.ToJsonString());
+        var (status, answer, raw) = await Post(http, "docs/SI/submit", Sent("docs/SI/submit", "\"SI-1\""));
+        Assert.True(status is >= 200 and < 300, raw);
+        var doc = JsonNode.Parse(await http.GetStringAsync("docs/" + answer!["docId"]));
+        Assert.True(doc!.ToJsonString().Contains("ALNOOR") && doc.ToJsonString().Contains("BOLT-M10") && doc.ToJsonString().Contains("LPO-77"), doc.ToJsonString());
+        Same(doc, "grandTotal", 105);
+    }
+
+    [Fact]
     public async Task Legacy_map_upsert_and_lookup()
     {
         using var http = await Desktop();

@@ -121,7 +121,7 @@ public sealed class RequestRecorder : IAsyncDisposable
             string route = path + ctx.Request.QueryString;
             Requests.Enqueue((ctx.Request.Method, route, body));
             ImportHeader = ctx.Request.Headers["X-Talroria-Import"].ToString();
-            if (path == "migration/map/lookup") return Results.Json(Array.Empty<object>());
+            if (path == "migration/map/lookup") return Results.Json(Migrated(body));
             if (path.EndsWith("/submit")) return Results.Json(new { docId = Guid.NewGuid() });
             if (ctx.Request.Method == "POST") return Results.Json(new { id = Guid.NewGuid(), stored = 0 });
             return Results.Json(new { items = Array.Empty<object>(), rows = Array.Empty<object>(), byMonth = Array.Empty<object>(), total = 0 });
@@ -131,6 +131,21 @@ public sealed class RequestRecorder : IAsyncDisposable
     }
 
     public string Url { get; }
+
+    /// <summary>When set, ledger and item lookups answer every id as created: the ledgers named here as parties, others as accounts.</summary>
+    public HashSet<string>? MigratedParties { get; set; }
+
+    private object[] Migrated(string lookup)
+    {
+        var q = System.Text.Json.Nodes.JsonNode.Parse(lookup)!;
+        string table = q["sourceTable"]!.ToString();
+        if (MigratedParties is null || table is not ("tbl_AccountLedger" or "tbl_Product")) return [];
+        return q["ids"]!.AsArray().Select(id => (object)new
+        {
+            sourceId = id!.ToString(), status = "CREATED", entityId = Guid.NewGuid(),
+            entityType = table != "tbl_AccountLedger" ? "item" : MigratedParties.Contains(id.ToString()) ? "party" : "account",
+        }).ToArray();
+    }
 
     /// <summary>The import marker the tool sends with its requests.</summary>
     public string ImportHeader { get; private set; } = "";

@@ -19,6 +19,7 @@ public sealed class ToolRequests : IAsyncLifetime
         var conn = new ConnectionSettings { EdgeUrl = _recorder.Url, TalroriaUser = "owner", TalroriaPassword = "Owner-pass-1", SelmetixConnectionString = _sql.Connection() };
         var svc = new MigrationService(conn);
         await svc.MastersAsync(false);
+        _recorder.MigratedParties = ["10", "11", "20"];
         await svc.ReplayAsync(new ReplayOptions(["SI", "PI", "RV", "PV", "JV", "EXP", "ADR", "PDC", "OB"], null, null, false, null));
         await svc.ArchiveAsync();
     }
