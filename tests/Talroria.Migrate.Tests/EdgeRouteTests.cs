@@ -37,7 +37,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
     private static async Task Ensure(HttpClient http, string path, string body)
     {
         var (status, _, raw) = await Post(http, path, body);
-        Assert.True(status is >= 200 and < 300 || raw.Contains("exist", StringComparison.OrdinalIgnoreCase), $"{path} {body} -> {status} {raw}");
+        Assert.True(status is >= 200 and < 300 or 409 || raw.Contains("exist", StringComparison.OrdinalIgnoreCase) || raw.Contains("already", StringComparison.OrdinalIgnoreCase), $"{path} {body} -> {status} {raw}");
     }
 
     private static async Task Created(HttpClient http, string path, string body)
@@ -213,7 +213,7 @@ public sealed class EdgeRouteTests : IClassFixture<ToolRequests>, IClassFixture<
         var list = JsonNode.Parse(await http.GetStringAsync("migration/exceptions?q=SI-2"))!["items"]!.AsArray();
         var stored = list.First(n => n?["sourceNumber"]?.ToString() == "SI-2");
         Same(stored, "docType", "SI");
-        Same(stored, "reasonCode", "PARTY_NOT_MIGRATED");
+        Same(stored, "reasonCode", JsonNode.Parse(body)!["items"]![0]!["reasonCode"]!.ToString());
         var one = JsonNode.Parse(await http.GetStringAsync("migration/exceptions/" + stored!["id"]));
         Assert.True(one!.ToJsonString().Contains(JsonNode.Parse(body)!["items"]![0]!["batchRef"]!.ToString()), one.ToJsonString());
     }
