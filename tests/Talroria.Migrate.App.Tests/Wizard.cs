@@ -15,8 +15,8 @@ internal static class Wizard
     public static readonly string EdgeUrl = Env("TALRORIA_EDGE_URL", "http://127.0.0.1:5080");
     public static readonly string User = Env("TALRORIA_MIGRATE_USER", "owner");
     public static readonly string Password = Env("TALRORIA_MIGRATE_PASSWORD", "");
-    public static readonly string SourceConnection =
-        Env("SELMETIX_CONN", "Server=127.0.0.1,1433;Database=selmetix;User Id=sa;Password=selmetix;TrustServerCertificate=true");
+    /// <summary>The old system: the SQL Server stand-in over its sample database, started for the run.</summary>
+    public static string SourceConnection => SelmetixStandIn.Connection;
 
     private static string Env(string name, string fallback) =>
         Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
@@ -75,6 +75,12 @@ internal static class Wizard
     /// <summary>What a screen shows in the error colour: the status line and any failed result.</summary>
     public static string Errors(Control screen) =>
         string.Join("\n", All(screen).OfType<Label>().Where(l => l.ForeColor == Ui.Danger && l.Text.Length > 0).Select(l => l.Text));
+
+    /// <summary>The rows of the grid whose first column has this title, as their cells show them.</summary>
+    public static List<string[]> Rows(Control screen, string firstColumn) =>
+        All(screen).OfType<DataGridView>().Single(g => g.Columns.Count > 0 && g.Columns[0].HeaderText == firstColumn)
+            .Rows.Cast<DataGridViewRow>()
+            .Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.FormattedValue)).ToArray()).ToList();
 
     /// <summary>The input beside a form label, as Ui.Form lays them out.</summary>
     public static Control Field(Control screen, string label)

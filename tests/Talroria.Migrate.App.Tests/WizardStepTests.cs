@@ -3,24 +3,24 @@ using Xunit;
 namespace Talroria.Migrate.App.Tests;
 
 /// <summary>
-/// One test per wizard step, each through the started wizard. Under Mono the old system is never
-/// reached (SqlClient's .NET Framework build connects through a Windows DLL), so the source steps
-/// show the program's own error; the Talroria steps meet the evaluation trial's seat refusal.
+/// One test per wizard step, each through the started wizard. The old system is the SQL Server
+/// stand-in over its sample database, so the source steps show the sample's own figures; the
+/// Talroria steps meet the evaluation trial's seat refusal.
 /// </summary>
 public class WizardStepTests
 {
     [Fact]
-    public void Connect_source_test_shows_why_the_old_system_was_not_reached()
+    public void Connect_source_test_shows_the_company_and_its_sales_invoices()
     {
         Wizard.Run(async (form, state) =>
         {
             var connect = Wizard.Connect(form, Wizard.Password);
             await connect.TestSourceAsync();
-            Assert.False(connect.IsComplete);
-            Assert.False(state.Connected);
-            Assert.Contains("Not connected", Wizard.Errors(connect));
-            Assert.Equal(Wizard.SourceConnection, state.Connection.Source["connectionString"]);
-            Console.WriteLine("Connect (old system): " + Wizard.Errors(connect).Replace("\n", " | "));
+            Assert.Empty(Wizard.Errors(connect));
+            Assert.Contains("Connected: Selmetix: Sahara Building Materials LLC - 3 sales invoices", Wizard.Shown(connect).Split('\n'));
+            Assert.True(connect.IsComplete);
+            Assert.True(state.Connected);
+            Console.WriteLine("Connect (old system): " + Wizard.Shown(connect).Split('\n')[0]);
         });
     }
 
@@ -42,26 +42,37 @@ public class WizardStepTests
     }
 
     [Fact]
-    public void Inspect_shows_the_source_error_and_keeps_no_result()
+    public void Inspect_shows_the_companys_table_counts_and_findings()
     {
         Wizard.Run(async (form, state) =>
         {
             var inspect = await Wizard.Open<InspectStep>(form, 1);
-            Assert.Null(state.Inspect);
-            Assert.NotEmpty(Wizard.Errors(inspect));
-            Console.WriteLine("Inspect: " + Wizard.Errors(inspect));
+            Assert.Empty(Wizard.Errors(inspect));
+            Assert.Contains("Sahara Building Materials LLC   TRN 100234567800003   books from 2024-01-01   data 2024-01-01 to 2024-03-01",
+                Wizard.Shown(inspect).Split('\n'));
+            // The sample's tables that hold rows (empty ones are left out), with their counts.
+            var counts = Wizard.Rows(inspect, "Table").ToDictionary(r => r[0], r => r[1]);
+            Assert.Equal(22, counts.Count);
+            Assert.Equal(("3", "3", "22", "14"), (counts["tbl_SalesMaster"], counts["tbl_SalesDetails"], counts["tbl_LedgerPosting"], counts["tbl_AccountLedger"]));
+            Assert.DoesNotContain("tbl_CostCenter", counts.Keys);
+            var finding = Assert.Single(Wizard.Rows(inspect, "Code"));
+            Assert.Equal(new[] { "GL_UNBALANCED", "Opening Balance", "2" }, finding.Take(3));
+            Assert.True(inspect.IsComplete);
+            Console.WriteLine("Inspect: " + string.Join(", ", counts.Select(c => c.Key + " " + c.Value)) + "; " + string.Join(" ", finding));
         });
     }
 
     [Fact]
-    public void Cleaning_shows_the_source_error_and_keeps_no_report()
+    public void Cleaning_report_sorts_the_sales_invoices()
     {
         Wizard.Run(async (form, state) =>
         {
             var cleaning = await Wizard.Open<CleaningStep>(form, 2);
-            Assert.Null(state.Cleaning);
-            Assert.NotEmpty(Wizard.Errors(cleaning));
-            Console.WriteLine("Cleaning: " + Wizard.Errors(cleaning));
+            Assert.Empty(Wizard.Errors(cleaning));
+            Assert.Contains("3 sales invoices: 1 are clean and will be replayed as they are, 1 are cancelled (skipped and recorded), 1 will wait in the review queue.",
+                Wizard.Shown(cleaning).Split('\n'));
+            Assert.True(cleaning.IsComplete);
+            Console.WriteLine("Cleaning: " + Wizard.Shown(cleaning).Split('\n').Last());
         });
     }
 
@@ -82,29 +93,38 @@ public class WizardStepTests
     }
 
     [Fact]
-    public void Run_rehearsal_stops_at_the_source_with_its_error()
+    public void Run_rehearses_the_sample_and_a_real_run_stops_at_the_seat_wall()
     {
         Wizard.Run(async (form, state) =>
         {
-            await Wizard.Open<ScopeStep>(form, 3);
+            var scope = await Wizard.Open<ScopeStep>(form, 3);
             var run = await Wizard.Open<RunStep>(form, 4);
             await run.StartAsync();
-            Assert.Null(state.Replay);
-            Assert.False(run.IsComplete);
-            Assert.NotEmpty(Wizard.Errors(run));
+            var log = Wizard.All(run).OfType<TextBox>().Single().Text;
+            Assert.Contains("Rehearsal finished. Nothing was written to Talroria.", Wizard.Shown(run).Split('\n'));
+            Assert.Matches(@"documents in scope\s+14\s", log);
+            Assert.True(run.IsComplete);
+
+            // A real run signs in first; the evaluation trial has no seat for the migration's client.
+            await form.GoToAsync(3);
+            Wizard.All(scope).OfType<CheckBox>().Single(c => c.Text.StartsWith("Rehearsal only")).Checked = false;
+            await form.GoToAsync(4);
+            await run.StartAsync();
+            Assert.False(state.DryRun);
+            Assert.Contains("HTTP 402", Wizard.Errors(run));
             Console.WriteLine("Run: " + Wizard.Errors(run));
         });
     }
 
     [Fact]
-    public void Reconcile_compare_shows_why_it_could_not_compare()
+    public void Reconcile_compare_stops_at_the_seat_wall()
     {
         Wizard.Run(async (form, state) =>
         {
             var reconcile = await Wizard.Open<ReconcileStep>(form, 5);
             await reconcile.CompareAsync();
             Assert.Null(state.Reconcile);
-            Assert.NotEmpty(Wizard.Errors(reconcile));
+            Assert.Contains("HTTP 402", Wizard.Errors(reconcile));
             Console.WriteLine("Reconcile: " + Wizard.Errors(reconcile));
         });
     }
