@@ -224,8 +224,8 @@ WHERE id = @Id AND company_id = @CompanyId",
             return BuildInventoryDraftAsync(conn, tx, companyId, userId, docType, req, ct,
                 existingDocId, allowPostedUpdate, actor);
         if (AssetPurchaseDocTypes.Contains(docType))
-            return BuildAssetPurchaseDraftAsync(conn, tx, companyId, userId, docType, req, ct,
-                existingDocId, allowPostedUpdate, actor);
+            return SaveAssetPurchaseDraftAsync(conn, tx, companyId, userId, actor!, existingDocId,
+                allowPostedUpdate, docType, req, ct);
 
         // A type in none of the sets gets a validation error naming DraftDocTypeList, and no row
         // is written.

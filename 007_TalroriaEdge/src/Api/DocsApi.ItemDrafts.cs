@@ -111,7 +111,8 @@ internal static partial class DocsApi
         if (priceListError is not null) return (Guid.Empty, priceListError);
 
         // The header warehouse: the one asked for, else the company's first active MAIN warehouse.
-        var (headerWh, whError) = await ResolveInventoryWarehouseForDraftAsync(conn, tx, companyId, req.WarehouseCode, "MAIN", actor!, ct);
+        var (headerWh, whError) = await ResolveInventoryWarehouseForDraftAsync(conn, tx, companyId, req.WarehouseCode,
+            string.IsNullOrWhiteSpace(req.WarehouseCode) ? "MAIN" : null, actor!, ct);
         if (whError is not null) return (Guid.Empty, whError);
 
         var (costCentre, costError) = await ResolveCostCenterCodeAsync(conn, tx, companyId, req.CostCenterCode, ct);
@@ -122,6 +123,13 @@ internal static partial class DocsApi
         if (projectError is not null) return (Guid.Empty, projectError);
 
         var fieldPolicy = await LoadLineFieldPolicyAsync(conn, tx, companyId, docType, !salesSide, actor, ct);
+
+        // The charges billed on the invoice itself follow the item lines as lines of the charge item.
+        var (charges, chargeError) = await DocCharges.ResolveAsync(conn, tx, companyId, userId, docType, req, existingDocId, ct);
+        if (chargeError is not null) return (Guid.Empty, chargeError);
+        var itemLineCount = requestLines.Count;
+        requestLines = requestLines.Concat(charges.Lines.Select(c => new DocSubmitLine(ItemCode: "CHARGE", Description: c.LineText,
+            Qty: c.Qty, Rate: c.UnitPrice, TaxCode: c.DocTaxCode, RcmCategoryCode: c.RcmCategoryCode))).ToList();
 
         var lines = new List<ResolvedItemLine>();
         var lineIsRcm = new List<bool>();
@@ -192,6 +200,7 @@ internal static partial class DocsApi
             var (lineExtra, extraError) = BuildLineExtra(docType, req.RefDocId, l, lineNo, rcm?.StatementEn, rcm?.StatementAr, l.JobCenterCode);
             if (extraError is not null) return (Guid.Empty, extraError);
             lineExtra = WithLineCentres(lineExtra, NullIfBlank(l.CostCenterCode), null, NullIfBlank(l.ProjectCenterCode));
+            if (i >= itemLineCount) lineExtra = DocCharges.WithCharge(lineExtra, charges.LineChargeJson[i - itemLineCount]);
             var (expiry, expiryError) = ParseOptionalDate(l.ExpiryDate, $"lines[{i}].expiryDate");
             if (expiryError is not null) return (Guid.Empty, expiryError);
             var serials = NormalizeSerialNos(l.SerialNos);
@@ -236,7 +245,9 @@ internal static partial class DocsApi
             extra["supplierInvoiceDate"] = NullIfBlank(req.SupplierInvoiceDate);
             extra["landedCost"] = req.LandedCost;
         }
-        var extraJson = AddRcmDocExtra(extra.ToJsonString(), lines.Where((_, i) => lineIsRcm[i]).ToList());
+        var extraJson = await AddCustomFieldExtraAsync(conn, tx, companyId, docType,
+            AddDocTypeHeaderExtra(DocCharges.WithStored(extra.ToJsonString(), charges), docType, req), req.CustomFields, ct);
+        extraJson = AddRcmDocExtra(extraJson, lines.Where((_, i) => lineIsRcm[i]).ToList());
 
         var assetId = job?.AssetId ?? (job?.ClearJobLink == true ? null : stored?.AssetId);
         var serviceOrderId = job?.ServiceOrderId ?? (job?.ClearJobLink == true ? null : stored?.ServiceOrderId);
@@ -306,7 +317,7 @@ VALUES
                 new
                 {
                     DocId = docId, x.LineNo, ItemId = x.Item.Id, x.Description, x.Qty, x.UomId, x.Factor, x.Rate, x.DiscPct,
-                    DiscAmt = MoneyMath.Round(MoneyMath.Round(x.Qty * x.Rate, dp) * x.DiscPct / 100m, dp), x.TaxCodeId,
+                    DiscAmt = 0m, x.TaxCodeId,
                     x.VatAmt, x.LineTotal, x.WarehouseId, x.RackId, x.RefLineId, x.DiscountRuleId, x.SerialNos,
                     x.RcmCategoryId, x.RcmTaxableValue, x.BatchNo, x.ExpiryDate, x.LineKey,
                     Extra = string.IsNullOrWhiteSpace(x.Extra) ? "{}" : x.Extra, UserId = userId

@@ -118,7 +118,8 @@ public sealed partial class PostingEngine : IPostingEngine
         // key.
         var existing = await ReadChargeBillMapAsync(conn, tx, parent.Id, ct);
 
-        var specs = ParseChargeSpecs(parent.Extra).Where(c => !existing.ContainsKey(c.Key)).ToList();
+        // A charge billed on the invoice itself (SAME) is one of its lines and gets no bill.
+        var specs = ParseChargeSpecs(parent.Extra).Where(c => c.Payer != "SAME" && !existing.ContainsKey(c.Key)).ToList();
         // With no unbilled charges, nothing is written, not even the chargeBills map.
         if (specs.Count == 0) return;
 

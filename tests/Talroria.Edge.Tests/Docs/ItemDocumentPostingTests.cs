@@ -1,0 +1,192 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+
+namespace Talroria.Edge.Tests.Docs;
+
+/// <summary>
+/// Item documents and the postings they make, through the Edge's routes on a fresh install's chart
+/// and tax codes: header extras, charges, line discounts, van warehouses, asset purchases, amended
+/// journals and production, each checked where the program shows the figure.
+/// </summary>
+public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    private static async Task<JsonElement> OkAsync(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        if (!r.IsSuccessStatusCode) throw new HttpRequestException($"{(int)r.StatusCode} {r.RequestMessage?.Method} {r.RequestMessage?.RequestUri}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+
+    /// <summary>The company's own masters, made once per fixture: stores, a cash mode, two stocked items, a customer and a supplier.</summary>
+    private async Task<(HttpClient Http, string Bolt, string Nut)> SetupAsync()
+    {
+        var http = await fixture.CreateSignedInClientAsync();
+        await Gate.WaitAsync();
+        try
+        {
+            await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+            const string Codes = "SELECT (SELECT code FROM item WHERE name = 'Bolt'), (SELECT code FROM item WHERE name = 'Nut')";
+            if (await c.QuerySingleAsync<(string?, string?)>(Codes) is (string b, string n)) return (http, b, n);
+            var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
+            // The company's own name and tax number, which a tax invoice needs before it is issued.
+            await c.ExecuteAsync("UPDATE company SET name = 'Posting Test Trading', trn = '100234567890003' WHERE id = @company", new { company });
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN1", name = "Van one", type = "VAN" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1000" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "GEN", name = "General" }));
+            var codes = new List<string>();
+            foreach (var name in new[] { "Bolt", "Nut" })
+                codes.Add((await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name, baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" })))
+                    .GetProperty("code").GetString()!);
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "CUST1", name = "First customer", kind = "CUSTOMER" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "SUPP1", name = "First supplier", kind = "SUPPLIER" }));
+            await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+            {
+                warehouseCode = "MAIN", reason = "COUNT",
+                lines = new[] { new { itemCode = codes[0], qty = 100, direction = "IN", rate = 4 }, new { itemCode = codes[1], qty = 100, direction = "IN", rate = 5 } },
+            }));
+            return (http, codes[0], codes[1]);
+        }
+        finally { Gate.Release(); }
+    }
+
+    private static async Task<JsonElement> TrailAsync(HttpClient http, Guid id) =>
+        await OkAsync(await http.GetAsync($"/api/v1/reports/posting-trail?docId={id}"));
+
+    /// <summary>What the document moved on one account, debit less credit.</summary>
+    private static decimal Net(JsonElement trail, string account) =>
+        trail.GetProperty("gl").EnumerateArray().Where(g => g.GetProperty("accountCode").GetString() == account)
+            .Sum(g => g.GetProperty("debit").GetDecimal() - g.GetProperty("credit").GetDecimal());
+
+    [Fact]
+    public async Task Header_extras_keep_custom_fields_order_flags_and_the_advance_an_invoice_applies()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/custom-fields", new { scope = "DOCUMENT", scopeKey = "SI", label = "Vehicle plate", fieldKey = "vehicle_plate", dataType = "text" }));
+        var draft = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/draft", new
+        {
+            partyCode = "CUST1", lines = new[] { new { itemCode = bolt, qty = 1, rate = 10 } },
+            customFields = new Dictionary<string, string> { ["vehicle_plate"] = "DXB 12345" },
+        }));
+        Assert.Contains("DXB 12345", (await OkAsync(await http.GetAsync($"/api/v1/docs/{draft.GetProperty("id").GetGuid()}"))).GetRawText());
+        var so = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SO/draft", new
+        {
+            partyCode = "CUST1", reserveStock = true, lines = new[] { new { itemCode = bolt, qty = 1, rate = 10 } },
+        }));
+        Assert.Contains("reserveStock", (await OkAsync(await http.GetAsync($"/api/v1/docs/{so.GetProperty("id").GetGuid()}"))).GetRawText());
+
+        var adr = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/ADR/submit", new { partyCode = "CUST1", amount = 105, modeCode = "CASH" }));
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1", lines = new[] { new { itemCode = bolt, qty = 2, rate = 100 } },
+            advanceApplications = new[] { new { docId = adr.GetProperty("docId").GetGuid(), amount = 100 } },
+        }));
+        var trail = await TrailAsync(http, si.GetProperty("docId").GetGuid());
+        Assert.Equal(100m, Net(trail, "2300"));
+    }
+
+    [Fact]
+    public async Task Charge_billed_on_a_purchase_invoice_adds_to_its_total()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/expense-types", new { kind = "PURCHASE", code = "FRT", name = "Freight in", accountCode = "6000", taxCode = "SR5" }));
+        var pi = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/PI/submit", new
+        {
+            partyCode = "SUPP1", supplierInvoiceNo = "BILL-77", lines = new[] { new { itemCode = nut, qty = 36, rate = 5 } },
+            chargeLines = new[] { new { typeCode = "FRT", amount = 20 } },
+        }));
+        var trail = await TrailAsync(http, pi.GetProperty("docId").GetGuid());
+        Assert.Equal(-210m, Net(trail, "2100"));
+        Assert.Equal(20m, Net(trail, "6000"));
+    }
+
+    [Fact]
+    public async Task Line_discount_is_taken_off_once()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1",
+            lines = new object[] { new { itemCode = bolt, qty = 1, rate = 100 }, new { itemCode = nut, qty = 1, rate = 100, discPct = 10 } },
+        }));
+        var id = si.GetProperty("docId").GetGuid();
+        Assert.Equal(199.5m, (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}"))).GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(-190m, Net(await TrailAsync(http, id), "4000"));
+    }
+
+    [Fact]
+    public async Task Sale_from_a_van_warehouse_takes_the_van_stock()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "VAN1", reason = "COUNT", lines = new[] { new { itemCode = bolt, qty = 10, direction = "IN", rate = 4 } },
+        }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1", warehouseCode = "VAN1", lines = new[] { new { itemCode = bolt, qty = 3, rate = 10 } },
+        }));
+        var van = (await OkAsync(await http.GetAsync("/api/v1/inventory/stock"))).EnumerateArray()
+            .Single(r => r.GetProperty("itemCode").GetString() == bolt && r.GetProperty("warehouseCode").GetString() == "VAN1");
+        Assert.Equal(7m, van.GetProperty("balanceQty").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Asset_purchase_posts_to_the_fixed_asset_account_and_its_report()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var ap = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/AP/submit", new
+        {
+            partyCode = "SUPP1", amount = 1000, supplierInvoiceNo = "FA-9", accountCode = "1500", taxCode = "SR5",
+        }));
+        var trail = await TrailAsync(http, ap.GetProperty("docId").GetGuid());
+        Assert.Equal((1000m, -1050m), (Net(trail, "1500"), Net(trail, "2100")));
+        Assert.Contains("FA-9", (await OkAsync(await http.GetAsync("/api/v1/reports/asset-purchase"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Amended_journal_shows_its_new_total()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var jv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JV/submit", new
+        {
+            lines = new object[] { new { accountCode = "6000", debit = 120 }, new { accountCode = "1000", credit = 120 } },
+        }));
+        var id = jv.GetProperty("docId").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{id}/amend", new
+        {
+            lines = new object[] { new { accountCode = "6000", debit = 150 }, new { accountCode = "1000", credit = 150 } },
+        }));
+        Assert.Equal(150m, (await OkAsync(await http.GetAsync($"/api/v1/docs/{id}"))).GetProperty("grandTotal").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Production_receives_the_made_item_at_the_cost_it_consumed()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var kitCode = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Bolt kit", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" })))
+            .GetProperty("code").GetString()!;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/bom", new
+        {
+            itemCode = kitCode, components = new object[] { new { itemCode = bolt, qty = 2 }, new { itemCode = nut, qty = 1 } },
+        }));
+        var made = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/production", new { itemCode = kitCode, qty = 3, warehouseCode = "MAIN" }));
+        var kit = (await TrailAsync(http, made.GetProperty("docId").GetGuid())).GetProperty("stock").EnumerateArray()
+            .Single(s => s.GetProperty("itemCode").GetString() == kitCode);
+        // Two bolts at 4 and a nut at 5 go into each kit: 3 kits come in at 39.
+        Assert.Equal((3m, 39m), (kit.GetProperty("qtyIn").GetDecimal(), kit.GetProperty("valueDelta").GetDecimal()));
+    }
+}
