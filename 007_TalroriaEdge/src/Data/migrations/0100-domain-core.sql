@@ -131,7 +131,7 @@ ALTER TABLE branch ADD COLUMN IF NOT EXISTS name text;
 CREATE TABLE IF NOT EXISTS company (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE company ADD COLUMN IF NOT EXISTS base_currency text;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS emirate_code text;
-ALTER TABLE company ADD COLUMN IF NOT EXISTS fiscal_start integer;
+ALTER TABLE company ADD COLUMN IF NOT EXISTS fiscal_start integer DEFAULT 1;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
 
@@ -635,9 +635,14 @@ ALTER TABLE year_end_close ADD COLUMN IF NOT EXISTS retained_earnings_account_id
 ALTER TABLE year_end_close ADD COLUMN IF NOT EXISTS status text;
 
 
--- The company's local calendar day, as the SQL reads it (the books' zone is the server's).
+-- The local calendar day as the SQL reads it: without a company the server's; for a company, the day in
+-- that company's zone as the garage clock reads it (display.regional "timezone", Asia/Dubai when unset).
 CREATE OR REPLACE FUNCTION talroria_local_today() RETURNS date LANGUAGE sql STABLE AS $$ SELECT CURRENT_DATE $$;
-CREATE OR REPLACE FUNCTION talroria_local_today(company uuid) RETURNS date LANGUAGE sql STABLE AS $$ SELECT CURRENT_DATE $$;
+CREATE OR REPLACE FUNCTION talroria_local_today(company uuid) RETURNS date LANGUAGE sql STABLE AS $$
+  SELECT (now() AT TIME ZONE COALESCE(
+           (SELECT NULLIF(btrim(COALESCE(s.value->>'timezone', s.value->>'Timezone')), '') FROM app_setting s
+            WHERE s.company_id = $1 AND s.key = 'display.regional' AND NOT s.is_deleted),
+           'Asia/Dubai'))::date $$;
 
 -- Unique keys the ON CONFLICT clauses name.
 CREATE UNIQUE INDEX IF NOT EXISTS ux_fiscal_year_company_name ON fiscal_year (company_id, name);

@@ -75,7 +75,7 @@ CREATE TABLE IF NOT EXISTS garage_vehicle (
     plate_display text,
     make text,
     model text,
-    model_year int,
+    model_year smallint,
     colour text,
     party_id uuid,
     next_due_date date,
@@ -370,6 +370,7 @@ CREATE TABLE IF NOT EXISTS garage_import_batch (
     checked_at timestamptz,
     apply_started_at timestamptz,
     applied_at timestamptz,
+    applied_by uuid,
     apply_phase text,
     has_errors boolean NOT NULL DEFAULT false,
     rolled_back_at timestamptz,
@@ -559,7 +560,7 @@ ALTER TABLE item_group ADD COLUMN IF NOT EXISTS name_ar text;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS default_vat_code_id uuid;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 ALTER TABLE item_group ADD COLUMN IF NOT EXISTS updated_by uuid;
-ALTER TABLE company ADD COLUMN IF NOT EXISTS country text;
+ALTER TABLE company ADD COLUMN IF NOT EXISTS country text DEFAULT 'AE';
 ALTER TABLE doc_payment ADD COLUMN IF NOT EXISTS pdc_due_date date;
 ALTER TABLE garage_technician ADD COLUMN IF NOT EXISTS photo text;
 ALTER TABLE garage_job_checklist ADD COLUMN IF NOT EXISTS reopen_count int;

@@ -105,6 +105,29 @@ ALTER TABLE exception_rule ADD COLUMN IF NOT EXISTS severity text;
 ALTER TABLE exception_rule ADD COLUMN IF NOT EXISTS owner_user_id uuid;
 ALTER TABLE exception_rule ADD COLUMN IF NOT EXISTS is_active boolean NOT NULL DEFAULT true;
 ALTER TABLE exception_rule ADD COLUMN IF NOT EXISTS is_deleted boolean NOT NULL DEFAULT false;
+-- One rule per binding the engine evaluates, with the thresholds it reads when none is set ("days" and
+-- "minAed" 0; margin_decline 3 months, cost_up_price_flat a 5% cost rise). A rule already present is left alone.
+INSERT INTO exception_rule (company_id, code, name, category, expression_key, threshold, severity)
+SELECT c.id, upper(r.k), r.name, r.category, r.k, r.threshold::jsonb, r.severity
+FROM company c
+CROSS JOIN (VALUES
+  ('sale_below_cost', 'Sale below cost', 'MARGIN', '{}', 'HIGH'),
+  ('discount_over_cap', 'Discount over the policy cap', 'MARGIN', '{"minAed": 0}', 'MEDIUM'),
+  ('credit_limit', 'Customer over credit limit', 'CREDIT', '{}', 'HIGH'),
+  ('dead_stock', 'Dead stock', 'STOCK', '{"days": 0}', 'LOW'),
+  ('customer_silent', 'Customer gone silent', 'SALES', '{"days": 0}', 'LOW'),
+  ('overdue_ar', 'Overdue receivable', 'CREDIT', '{"days": 0}', 'HIGH'),
+  ('negative_stock', 'Negative stock', 'STOCK', '{}', 'HIGH'),
+  ('below_min_price', 'Sold below minimum price', 'MARGIN', '{}', 'MEDIUM'),
+  ('cash_in_transit', 'Cash in transit not cleared', 'CASH', '{"days": 0}', 'MEDIUM'),
+  ('batch_expiring', 'Batch expiring', 'STOCK', '{"days": 0}', 'MEDIUM'),
+  ('margin_decline', 'Falling category margin', 'MARGIN', '{"days": 3}', 'MEDIUM'),
+  ('cost_up_price_flat', 'Cost up, price flat', 'MARGIN', '{"minAed": 5}', 'MEDIUM'),
+  ('rcm_expiring', 'RCM declaration expiring', 'TAX', '{"days": 0}', 'LOW'),
+  ('amort_due', 'Amortisation due', 'ACCOUNTING', '{}', 'MEDIUM')
+) AS r(k, name, category, threshold, severity)
+WHERE NOT c.is_deleted
+  AND NOT EXISTS (SELECT 1 FROM exception_rule x WHERE x.company_id = c.id AND x.expression_key = r.k AND NOT x.is_deleted);
 
 CREATE TABLE IF NOT EXISTS exception_owner_rule (id uuid PRIMARY KEY DEFAULT gen_random_uuid());
 ALTER TABLE exception_owner_rule ADD COLUMN IF NOT EXISTS company_id uuid;

@@ -266,7 +266,7 @@ CREATE TABLE IF NOT EXISTS sa_enquiry_event (
   company_id uuid,
   doc_id uuid,
   by_user uuid,
-  "at" timestamptz,
+  "at" timestamptz NOT NULL DEFAULT clock_timestamp(),
   kind text,
   from_status text,
   to_status text,

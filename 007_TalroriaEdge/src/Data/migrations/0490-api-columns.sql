@@ -363,7 +363,7 @@ ALTER TABLE share_log ADD COLUMN IF NOT EXISTS body text;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS attachment_path text;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS provider_msg_id text;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS error_text text;
-ALTER TABLE share_log ADD COLUMN IF NOT EXISTS attempts integer;
+ALTER TABLE share_log ADD COLUMN IF NOT EXISTS attempts integer NOT NULL DEFAULT 0;
 ALTER TABLE share_log ADD COLUMN IF NOT EXISTS next_attempt_at timestamptz;
 
 -- sync_outbox_receipt

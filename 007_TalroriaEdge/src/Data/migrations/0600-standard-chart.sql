@@ -64,7 +64,7 @@ CROSS JOIN (VALUES
   ('4', '4920', 'Rounding Difference', 'فروق التقريب', 'RoundingDiff'),
   ('4', '4940', 'Gain/Loss on Disposal of Fixed Assets', 'أرباح وخسائر بيع الأصول الثابتة', 'AssetDisposalGainLoss'),
   ('5', '5000', 'Cost of Goods Sold', 'تكلفة البضاعة المباعة', 'COGS'),
-  ('6', '5910', 'Cash Short & Over', 'عجز وزيادة النقدية', NULL),
+  ('6', '5910', 'Cash Short & Over', 'عجز وزيادة النقدية', 'CashShortage'),
   ('6', '6000', 'General Expenses', 'مصروفات عامة', 'Expense'),
   ('6', '6100', 'Salaries and Wages', 'الرواتب والأجور', NULL),
   ('6', '6120', 'Sales Commission Expense', 'مصروف عمولات المبيعات', NULL),

@@ -19,3 +19,23 @@ CROSS JOIN (VALUES
 WHERE NOT c.is_deleted
   AND NOT EXISTS (SELECT 1 FROM numbering_series n
                   WHERE n.company_id = c.id AND n.doc_type = t.doc_type AND n.branch_id IS NULL AND NOT n.is_deleted);
+
+-- A customer inserted without a code (the till's quick customer, PosCounterApi) takes what a customer saved
+-- with a blank code takes (PartiesApi, MasterCodes.DocTypeForPartyKind): the kind CUSTOMER and the next
+-- number of the company's customer series PARTY_CUS, laid out as DocNumbering.Format lays it out.
+CREATE OR REPLACE FUNCTION talroria_party_customer_code() RETURNS trigger LANGUAGE plpgsql AS $$
+DECLARE s record;
+BEGIN
+  NEW.kind := COALESCE(NEW.kind, 'CUSTOMER');
+  UPDATE numbering_series SET next_no = next_no + 1
+  WHERE company_id = NEW.company_id AND doc_type = 'PARTY_CUS' AND branch_id IS NULL AND NOT is_deleted
+  RETURNING prefix, suffix, separator, pad, next_no - 1 AS no INTO s;
+  IF FOUND THEN
+    NEW.code := concat_ws(COALESCE(s.separator, ''), NULLIF(s.prefix, ''),
+                          lpad(s.no::text, GREATEST(s.pad, length(s.no::text)), '0'), NULLIF(s.suffix, ''));
+  END IF;
+  RETURN NEW;
+END $$;
+DROP TRIGGER IF EXISTS trg_party_customer_code ON party;
+CREATE TRIGGER trg_party_customer_code BEFORE INSERT ON party
+  FOR EACH ROW WHEN (NEW.code IS NULL AND NEW.is_customer) EXECUTE FUNCTION talroria_party_customer_code();
