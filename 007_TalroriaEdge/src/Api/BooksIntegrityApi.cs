@@ -558,10 +558,10 @@ internal static class BooksIntegrityApi
                         + $"                 FROM (SELECT * FROM f ORDER BY ABS(amount) DESC NULLS LAST LIMIT {RowLimit}) x), '[]'::json)::text AS rows";
             // BranchCodes is null when the caller is not narrowed to branches, and BranchOnDoc
             // then passes every document. BranchCode is bound as null alongside it for any SQL
-            // that still names that parameter. CompanyId is the only company filter, and every
-            // check relies on it.
+            // that still names that parameter; AsOf is bound as null so the open-items checks read
+            // every date. CompanyId is the only company filter, and every check relies on it.
             var (n, amt, payload) = await conn.QuerySingleAsync<(long n, decimal amt, string rows)>(
-                new CommandDefinition(wrapped, new { CompanyId = companyId, BranchCode = (string?)null, BranchCodes = branches.Codes },
+                new CommandDefinition(wrapped, new { CompanyId = companyId, BranchCode = (string?)null, BranchCodes = branches.Codes, AsOf = (string?)null },
                     commandTimeout: TimeoutSeconds, cancellationToken: ct));
             // The rows arrive as JSON text and are parsed once here. Clone detaches the element
             // from the JsonDocument, so the result stays valid after the using disposes the

@@ -126,7 +126,7 @@ public static partial class CommissionApi
             drafts == 0 ? "Every finished period's commission is approved." : $"{drafts} commission statement(s) of finished periods are still drafts.", "/sales/commission"));
 
         var payable = await conn.QuerySingleOrDefaultAsync<(string Code, decimal Live, decimal Balance)?>(
-            new CommandDefinition(commandText: PayableTiesSql, new { C = companyId }, transaction: tx, cancellationToken: ct));
+            new CommandDefinition(commandText: PayableTiesSql, new { CompanyId = companyId }, transaction: tx, cancellationToken: ct));
         // No payable row means nothing to compare, so the check reports OK with a zero difference.
         var diff = payable is null ? 0m : payable.Value.Live - payable.Value.Balance;
         // A difference counts only above 0.004, so sub-cent rounding noise passes, while a full

@@ -99,8 +99,7 @@ internal static class CostTrueUpApi
     {
         if (await GateAsync(ent, ct) is { } gateFail) return gateFail;
         var companyId = await scope.CompanyIdAsync(ct);
-        var actor = await scope.UserAsync(ct);
-        var canSeeCost = actor?.CanSeeCost ?? false;
+        var canSeeCost = await ReportSecurity.CanSeeCostAsync(scope, ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         var (codes, denied) = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, null, ct);
         if (denied is not null) return denied;
@@ -163,8 +162,7 @@ internal static class CostTrueUpApi
         }
 
         var companyId = await scope.CompanyIdAsync(ct);
-        var actor = await scope.UserAsync(ct);
-        var canSeeCost = actor?.CanSeeCost ?? false;
+        var canSeeCost = await ReportSecurity.CanSeeCostAsync(scope, ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         var (codes, denied) = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, null, ct);
         if (denied is not null) return denied;
@@ -262,7 +260,7 @@ internal static class CostTrueUpApi
         // caller's branches, or to none when the caller has an empty grant.
         var summary = await posting.SettleWaitingAsync(companyId, userId, itemId, true, null, ct,
             BranchScope(actor));
-        return Results.Ok(actor?.CanSeeCost == true ? summary : Redact(summary));
+        return Results.Ok(await ReportSecurity.CanSeeCostAsync(scope, ct) ? summary : Redact(summary));
     }
 
     /// <summary>Body of the "settle now" action: one item or all, and whether to only propose.</summary>
@@ -283,7 +281,7 @@ internal static class CostTrueUpApi
             // A null body or a missing DryRun means a real run, which writes settlements.
             var summary = await posting.SettleWaitingAsync(companyId, userId, req?.ItemId, req?.DryRun ?? false, null, ct,
                 BranchScope(actor));
-            return Results.Ok(actor?.CanSeeCost == true ? summary : Redact(summary));
+            return Results.Ok(await ReportSecurity.CanSeeCostAsync(scope, ct) ? summary : Redact(summary));
         }
         catch (Talroria.Edge.Domain.TalroriaPostingException ex)
         {
@@ -322,8 +320,7 @@ internal static class CostTrueUpApi
             return ApiErrors.Validation("from and to must be ISO dates (YYYY-MM-DD).");
         }
         var companyId = await scope.CompanyIdAsync(ct);
-        var actor = await scope.UserAsync(ct);
-        var canSeeCost = actor?.CanSeeCost ?? false;
+        var canSeeCost = await ReportSecurity.CanSeeCostAsync(scope, ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         var (codes, denied) = await ReportsApi.EffectiveBranchCodesAsync(conn, companyId, scope, null, ct);
         if (denied is not null) return denied;
@@ -431,10 +428,9 @@ internal static class CostTrueUpApi
             // The server's local time is passed as the run moment. The true argument is passed
             // through to the engine unchanged.
             var result = await posting.AutoSettleAsync(companyId, DateTime.Now, true, ct);
-            var actor = await scope.UserAsync(ct);
             // Only TotalDelta is zeroed here. Other fields of the result are returned as the
             // engine produced them.
-            return Results.Ok(actor?.CanSeeCost == true ? result : result with { TotalDelta = 0 });
+            return Results.Ok(await ReportSecurity.CanSeeCostAsync(scope, ct) ? result : result with { TotalDelta = 0 });
         }
         catch (Talroria.Edge.Domain.TalroriaPostingException ex)
         {

@@ -452,12 +452,13 @@ ORDER BY d.doc_date, d.doc_no, v.direction
                 r.TaxCode, r.Box, r.Taxable, r.Vat))
             .ToList();
 
-        // The RCM voucher type separates the two OUTPUT kinds. OUTPUT rows on an RCM voucher are
-        // self-assessed tax on purchases, and every other OUTPUT row is a reverse-charge sale.
-        // Only the purchase side adds to the payable and recoverable totals below.
-        var purchaseOutput = raw.Where(r => r.Direction == "OUTPUT" && r.VoucherType == "RCM").ToList();
+        // The document separates the two OUTPUT kinds. OUTPUT rows on a purchase invoice or return,
+        // or on an RCM voucher, are self-assessed tax on purchases, and every other OUTPUT row is a
+        // reverse-charge sale. Only the purchase side adds to the payable and recoverable totals below.
+        static bool Purchase(RcmRegisterRaw r) => r.VoucherType == "RCM" || r.DocType is "PI" or "PR";
+        var purchaseOutput = raw.Where(r => r.Direction == "OUTPUT" && Purchase(r)).ToList();
         var recoveredInput = raw.Where(r => r.Direction == "INPUT").ToList();
-        var salesOutput = raw.Where(r => r.Direction == "OUTPUT" && r.VoucherType != "RCM").ToList();
+        var salesOutput = raw.Where(r => r.Direction == "OUTPUT" && !Purchase(r)).ToList();
         // This counts customers with a TRN that have no active RECEIVED declaration overlapping
         // the period. A declaration only needs to touch the range, not cover all of it. For
         // example, one valid from 2 Mar to 5 Mar counts as present for a 1 Jan to 31 Mar register.

@@ -1,7 +1,8 @@
 /*
- * Provides three helpers for the posting engine. The first resolves center codes through a
- * dictionary owned by the caller. The second costs outbound stock, seeding a fallback average when
- * needed before handing off to `_costing`. The third reads journal VAT lines from the document's
+ * Provides four helpers for the posting engine. The first resolves center codes through a
+ * dictionary owned by the caller; the second uses it to put the centres a document names on its
+ * journal rows. The third costs outbound stock, seeding a fallback average when
+ * needed before handing off to `_costing`. The fourth reads journal VAT lines from the document's
  * Extra JSON, checks them against `tax_code` rows in the same transaction, and returns summed
  * VatRow totals. Both caches are passed in, so they last as long as the caller keeps them.
  */
@@ -46,6 +47,37 @@ public sealed partial class PostingEngine : IPostingEngine
         // Null results are cached too, so an unknown code is queried only once per cache.
         cache[key] = id;
         return id;
+    }
+
+    /// <summary>
+    /// The document's centres on its journal: the cost, job and project centre its header names go on
+    /// every row that has none; lines naming their own centres then share out the rows their role
+    /// weighs, as LineDimensionSplitter maps them.
+    /// </summary>
+    private static async Task<List<GlRow>> ApplyCentresAsync(NpgsqlConnection conn, NpgsqlTransaction tx, DocHeader doc,
+        IReadOnlyList<CalcLine> lines, IReadOnlyList<(CalcLine Line, Guid ItemId, Guid WarehouseId, StockMove Move)> stockRows,
+        List<GlRow> rows, CancellationToken ct)
+    {
+        var cache = new Dictionary<(char Kind, string Code), Guid?>();
+        async Task<(Guid? Cost, Guid? Job, Guid? Project)> CentresOf(string? extra) => (
+            await ResolveCenterIdAsync(cache, conn, tx, doc, 'C', ExtraString(extra, "costCenterCode") ?? "", ct),
+            await ResolveCenterIdAsync(cache, conn, tx, doc, 'J', ExtraString(extra, "jobCenterCode") ?? "", ct),
+            await ResolveCenterIdAsync(cache, conn, tx, doc, 'P', ExtraString(extra, "projectCenterCode") ?? "", ct));
+        var head = await CentresOf(doc.Extra);
+        rows = rows.Select(r => r with
+        {
+            CostCenterId = r.CostCenterId ?? head.Cost, JobCenterId = r.JobCenterId ?? head.Job, ProjectCenterId = r.ProjectCenterId ?? head.Project,
+        }).ToList();
+        var shares = new List<LineShare>();
+        foreach (var l in lines)
+        {
+            var c = await CentresOf(l.Extra);
+            var stock = l.ItemId is not null && !string.Equals(l.ItemType, "SERVICE", StringComparison.OrdinalIgnoreCase);
+            shares.Add(new LineShare(c.Cost, c.Job, c.Project, l.Net, stock ? l.Net : 0m, stock ? 0m : l.Net, l.Vat,
+                Math.Abs(stockRows.Where(s => s.Line.LineId == l.LineId).Sum(s => s.Move.ValueDelta))));
+        }
+        var hasLineCentres = shares.Any(s => s.CostCenterId is not null || s.JobCenterId is not null || s.ProjectCenterId is not null);
+        return LineDimensionSplitter.Split(doc.DocType, rows, shares, hasLineCentres, doc.DocDecimals);
     }
 
     /// <summary>

@@ -180,13 +180,13 @@ public sealed partial class PostingEngine : IPostingEngine
         // SP_DeleteData for GL: mirror each account/party grouping (spec §5.7). Expense lines carry their own
         // against_doc_id (for invoices; spec §5.5), so the reversal must key that grouping too — reversing a
         // vendor invoice otherwise pulls those rows into the AP reversal's bucket and survives the amend.
-        var glNets = await conn.QueryAsync<(Guid AccountId, Guid? AgainstDocId, Guid? CostCenterId, Guid? JobCenterId, Guid? ProjectCenterId, decimal Debit, decimal Credit)>(new CommandDefinition(
-            "SELECT account_id AS AccountId, against_doc_id AS AgainstDocId,\r\n       cost_center_id AS CostCenterId, job_center_id AS JobCenterId, project_center_id AS ProjectCenterId,\r\n       SUM(debit) AS Debit, SUM(credit) AS Credit\r\nFROM gl_entry WHERE doc_id = @DocId AND NOT is_deleted\r\nGROUP BY account_id, against_doc_id, cost_center_id, job_center_id, project_center_id\r\nHAVING SUM(debit) <> 0 OR SUM(credit) <> 0",
+        var glNets = await conn.QueryAsync<(Guid AccountId, Guid? AgainstDocId, Guid? PartyId, Guid? CostCenterId, Guid? JobCenterId, Guid? ProjectCenterId, decimal Debit, decimal Credit)>(new CommandDefinition(
+            "SELECT account_id AS AccountId, against_doc_id AS AgainstDocId, party_id AS PartyId,\r\n       cost_center_id AS CostCenterId, job_center_id AS JobCenterId, project_center_id AS ProjectCenterId,\r\n       SUM(debit) AS Debit, SUM(credit) AS Credit\r\nFROM gl_entry WHERE doc_id = @DocId AND NOT is_deleted\r\nGROUP BY account_id, against_doc_id, party_id, cost_center_id, job_center_id, project_center_id\r\nHAVING SUM(debit) <> 0 OR SUM(credit) <> 0",
             new { DocId = doc.Id }, tx, cancellationToken: ct));
         // Reversal GL rows continue the document's entry numbering rather than restarting it.
         var entryNo = await NextEntryNoAsync(conn, tx, doc.Id, ct);
         foreach (var row in glNets.AsList())
-            await InsertGlRowAsync(conn, tx, doc, entryNo++, row.AccountId, -row.Debit, -row.Credit, doc.PartyId,
+            await InsertGlRowAsync(conn, tx, doc, entryNo++, row.AccountId, -row.Debit, -row.Credit, row.PartyId,
                 $"Reversal {doc.DocType} {doc.DocNo}", row.AgainstDocId, true, ts, userId, ct,
                 row.CostCenterId, row.JobCenterId, row.ProjectCenterId);
 

@@ -108,7 +108,7 @@ public sealed partial class PostingEngine
         // A dry run or an empty plan returns the same summary shape without writing anything.
         if (dryRun || plan.Count == 0)
             return new SettleSummary(plan.GroupBy(ch => (ch.Slice.ItemId, ch.Line.LineId)).Count(), plan.Count,
-                                     plan.Sum(ch => ch.ActualValue), proposals);
+                                     plan.Sum(ch => ch.Delta), proposals);
 
         // The balance and layer caches are fresh for each run and are shared by every chunk of the
         // plan. One timestamp stamps all rows.
@@ -116,10 +116,9 @@ public sealed partial class PostingEngine
         var layerCache = new Dictionary<(Guid ItemId, Guid WhId), List<CostingEngine.CostLayer>>();
         var ts = DateTime.UtcNow;
         await ExecuteSettlementPlanAsync(conn, tx, companyId, baseCurrency, plan, itemStates, layerCache, userId, ts, ct);
-        // Reports the distinct item/receipt-line pairs, the chunk count and the total actual
-        // value.
+        // Reports the distinct item/receipt-line pairs, the chunk count and the total delta.
         return new SettleSummary(plan.GroupBy(ch => (ch.Slice.ItemId, ch.Line.LineId)).Count(), plan.Count,
-                                 plan.Sum(ch => ch.ActualValue), proposals);
+                                 plan.Sum(ch => ch.Delta), proposals);
     }
     /// <summary>OPEN true-up rows for the uncovered part of a provisional sale line: one row
     /// per provisional serial unit on this doc (each must settle alone), then one plain row

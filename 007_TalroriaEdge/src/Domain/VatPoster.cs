@@ -49,8 +49,7 @@ public sealed class VatPoster
             claimedVat is not null && claimedVat.TryGetValue(l.LineId, out var v) ? v : l.RcmVat;
 
         // Plain VAT rows - the box comes from the line's sale or purchase mapping.
-        var rows = lines.Where(l => l.TaxCodeId is not null
-                                    && !string.Equals(l.TaxKind, "RCM", StringComparison.OrdinalIgnoreCase))
+        var rows = lines.Where(l => l.TaxCodeId is not null)
             .GroupBy(l => (l.TaxCodeId!.Value, l.RcmCategoryId))
             .Select(g => new VatRow(shape.Item1, g.Key.Value,
                 shape.Item2 * g.Sum(l => l.Net),

@@ -1,0 +1,176 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+
+namespace Talroria.Edge.Tests.Docs;
+
+/// <summary>
+/// One started Edge with what the owner enters first (tax number, a store, a customer, a supplier,
+/// a service item), made over HTTP; each test posts its documents and reads the figure back where
+/// the program shows it.
+/// </summary>
+public sealed class LedgerPostingFixture : IAsyncLifetime
+{
+    public EdgeFixture Edge { get; } = new();
+    public HttpClient Http { get; private set; } = null!;
+    public string Today { get; } = DateTime.Today.ToString("yyyy-MM-dd");
+    public string Year => $"from={Today[..4]}-01-01&to={Today}";
+    public string Service { get; private set; } = "";
+
+    public static async Task<JsonElement> OkAsync(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {r.RequestMessage?.RequestUri}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    public async Task<JsonElement> GetAsync(string url) => await OkAsync(await Http.GetAsync("/api/v1/" + url));
+    public async Task<JsonElement> PostAsync(string url, object body) => await OkAsync(await Http.PostAsJsonAsync("/api/v1/" + url, body));
+    public async Task<JsonElement> PutAsync(string url, object body) => await OkAsync(await Http.PutAsJsonAsync("/api/v1/" + url, body));
+
+    public async Task InitializeAsync()
+    {
+        await Edge.InitializeAsync();
+        Http = await Edge.CreateSignedInClientAsync();
+        await using (var c = await Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+        {
+            var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
+            // The company's tax number and emirate (Settings > Company), which a tax invoice needs.
+            await c.ExecuteAsync("UPDATE company SET trn = '100234567800003', emirate_code = 'DU' WHERE id = @company", new { company });
+        }
+        await PostAsync("warehouses", new { code = "MAIN", name = "Main store" });
+        await PostAsync("parties", new { code = "C001", name = "Noor Trading", kind = "CUSTOMER" });
+        await PostAsync("parties", new { code = "S001", name = "Gulf Power", kind = "SUPPLIER" });
+        var service = await PostAsync("items", new { name = "Site work", baseUom = "PCS", vatCode = "SR5", itemType = "SERVICE" });
+        Service = service.GetProperty("code").GetString()!;
+    }
+
+    public async Task DisposeAsync()
+    {
+        Http?.Dispose();
+        await Edge.DisposeAsync();
+    }
+}
+
+/// <summary>Where posted documents land: job centres, reverse charge, cheque bounces and cost true-ups.</summary>
+public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixture<LedgerPostingFixture>
+{
+    [Fact]
+    public async Task Invoice_job_centres_reach_the_ledger_from_the_header_and_from_a_line()
+    {
+        await f.PostAsync("settings/job-centers", new { code = "SITE1", name = "Site one" });
+        await f.PostAsync("settings/job-centers", new { code = "SITE2", name = "Site two" });
+        await f.PostAsync("docs/si/submit", new
+        {
+            partyCode = "C001", warehouseCode = "MAIN", date = f.Today, jobCenterCode = "SITE1",
+            lines = new object[]
+            {
+                new { itemCode = f.Service, qty = 1, rate = 100 },
+                new { itemCode = f.Service, qty = 1, rate = 300, jobCenterCode = "SITE2" },
+            },
+        });
+        var report = await f.GetAsync($"reports/centre-profit?by=job&{f.Year}");
+        decimal Income(string code) => report.GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("centreCode").GetString() == code).GetProperty("income").GetDecimal();
+        Assert.Equal((100m, 300m), (Income("SITE1"), Income("SITE2")));
+    }
+
+    [Fact]
+    public async Task Reverse_charge_purchase_claims_its_input_vat_and_counts_as_a_purchase()
+    {
+        await f.PostAsync("settings/rcm-categories", new
+        {
+            code = "ELEC", name = "Electronics", nameAr = "", legalRef = "Art 48", effectiveFrom = "2020-01-01", effectiveTo = "", taxCode = "RCM-ELEC",
+        });
+        await f.PostAsync("docs/pi/submit", new
+        {
+            partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "GP-1",
+            lines = new[]
+            {
+                new { itemCode = f.Service, qty = 1, rate = 1000, taxCode = "RCM-ELEC", rcmCategoryCode = "ELEC" },
+                new { itemCode = f.Service, qty = 1, rate = 500, taxCode = "RCM-ELEC", rcmCategoryCode = "ELEC" },
+            },
+        });
+        var worksheet = await f.GetAsync($"vat/worksheet?{f.Year}");
+        var box10 = worksheet.GetProperty("inputs").EnumerateArray().Single(b => b.GetProperty("box").GetInt32() == 10);
+        Assert.Equal((1500m, 75m), (box10.GetProperty("taxable").GetDecimal(), box10.GetProperty("vat").GetDecimal()));
+        var register = (await f.GetAsync($"reports/rcm-register?{f.Year}")).GetProperty("summary");
+        Assert.Equal((0m, 1500m, 75m, 75m), (register.GetProperty("salesValue").GetDecimal(), register.GetProperty("purchaseValue").GetDecimal(),
+            register.GetProperty("selfAccountedOutputVat").GetDecimal(), register.GetProperty("recoveredInputVat").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Undoing_a_bounced_cheque_gives_the_customer_back_the_receipt()
+    {
+        await f.PostAsync("parties", new { code = "C002", name = "Cheque payer", kind = "CUSTOMER" });
+        await f.PostAsync("payment-modes", new { code = "PDCIN", name = "Cheques received", kind = "CHEQUE", accountCode = "1210" });
+        await f.PostAsync("docs/si/submit", new
+        {
+            partyCode = "C002", warehouseCode = "MAIN", date = f.Today,
+            lines = new[] { new { itemCode = f.Service, qty = 1, rate = 250 } },
+        });
+        var receipt = await f.PostAsync("docs/rv/submit", new
+        {
+            partyCode = "C002", amount = 800, mode = "CHEQUE", modeCode = "PDCIN", chequeNo = "100200", chequeDate = f.Today, bank = "ENBD", date = f.Today,
+        });
+        var cheque = (await f.GetAsync("pdc")).GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("sourceDocId").GetGuid() == receipt.GetProperty("docId").GetGuid()).GetProperty("id").GetGuid();
+        await f.PostAsync($"pdc/{cheque}/bounce", new { });
+        await f.PostAsync($"pdc/{cheque}/undo", new { reason = "The bank bounced it in error" });
+        // Invoice 262.50 against the receipt of 800: the customer is 537.50 in credit again.
+        var statement = await f.GetAsync($"reports/party-statement?party=C002&{f.Year}");
+        Assert.Equal(-537.50m, statement.GetProperty("closing").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Cost_true_up_shows_the_admin_the_provisional_cost_and_settles_against_the_later_purchase()
+    {
+        await f.PutAsync("settings/costing", new
+        {
+            defaultCostMethod = "MAVG", cogsTiming = "INVOICE", allowNegativeStock = false,
+            provisionalCost = new { enabled = true, source = "LAST_PURCHASE", settle = "REVIEW", basis = "MATCHED" },
+        });
+        var item = (await f.PostAsync("items", new { name = "Widget", baseUom = "PCS", vatCode = "SR5" })).GetProperty("code").GetString()!;
+        async Task BuyAsync(string invoiceNo, int qty, int rate) => await f.PostAsync("docs/pi/submit", new
+        {
+            partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = invoiceNo,
+            lines = new[] { new { itemCode = item, qty, rate } },
+        });
+        await BuyAsync("W-1", 2, 30);
+        await f.PostAsync("docs/si/submit", new
+        {
+            partyCode = "C001", warehouseCode = "MAIN", date = f.Today,
+            lines = new[] { new { itemCode = item, qty = 5, rate = 50 } },
+        });
+        await BuyAsync("W-2", 3, 40);
+        var waiting = (await f.GetAsync("reports/sales-waiting")).EnumerateArray().Single(r => r.GetProperty("itemCode").GetString() == item);
+        Assert.Equal((3m, 30m, 90m), (waiting.GetProperty("openQty").GetDecimal(), waiting.GetProperty("provRate").GetDecimal(), waiting.GetProperty("openCost").GetDecimal()));
+        // The 3 provisional units settle against the 3 bought at 40 after the sale: 3 × (40 − 30).
+        var settled = await f.PostAsync("inventory/cost-trueup/settle", new { });
+        Assert.Equal((1, 30m), (settled.GetProperty("chunks").GetInt32(), settled.GetProperty("totalDelta").GetDecimal()));
+        Assert.Equal(40m, settled.GetProperty("proposals")[0].GetProperty("actualRate").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Day_end_checks_commission_payable_and_books_integrity_ties_party_balances()
+    {
+        await f.PutAsync("commission/settings", new { enabled = true });
+        var status = await f.GetAsync($"day-end/status?date={f.Today}");
+        var payable = status.GetProperty("checks").EnumerateArray().Single(c => c.GetProperty("key").GetString() == "commission-payable");
+        Assert.Equal("OK", payable.GetProperty("severity").GetString());
+
+        // A journal straight to a customer's receivable is a balance no bill explains.
+        await f.PostAsync("parties", new { code = "C003", name = "Opening customer", kind = "CUSTOMER" });
+        await f.PostAsync("docs/jv/submit", new
+        {
+            date = f.Today,
+            lines = new object[] { new { accountCode = "1200", partyCode = "C003", debit = 150 }, new { accountCode = "4000", credit = 150 } },
+        });
+        var check = await f.GetAsync("reports/books-integrity/partyVsOpenItems");
+        var row = check.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("partyCode").GetString() == "C003");
+        Assert.Equal(("FAIL", 150m), (check.GetProperty("status").GetString(), row.GetProperty("notTiedToBill").GetDecimal()));
+    }
+}
