@@ -697,11 +697,11 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted";
         var json = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
             sql, new { CompanyId = companyId, Key = SharingKey }, cancellationToken: ct));
         var settings = ParseSharing(json);
-        // The password is never returned. The client only learns whether one exists for this
-        // company.
+        // The password and the CRM key are never returned. The client only learns whether one exists
+        // for this company.
         var smtp = (settings.Smtp ?? new SmtpSettingsDto(false, "", 587, true, "", "", false, null))
             with { HasPassword = secrets.Has(companyId), NewPassword = null };
-        return Results.Ok(settings with { Smtp = smtp });
+        return Results.Ok(settings with { Smtp = smtp, WhatsAppCrm = settings.WhatsAppCrm is { } crm ? crm with { HasApiKey = secrets.HasWhatsAppCrmKey(companyId) } : null });
     }
 
     public static async Task<IResult> SaveSharingAsync(
@@ -731,11 +731,11 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted";
 
         var stored = await SaveSingletonSettingAsync(db, scope, SharingKey, settings, ct);
         var result = stored is null ? settings : ParseSharing(stored);
-        // HasPassword is always recomputed from the secret store, never taken from the stored
-        // JSON.
+        // HasPassword and HasApiKey are always recomputed from the secret store, never taken from
+        // the stored JSON.
         var resultSmtp = (result.Smtp ?? new SmtpSettingsDto(false, "", 587, true, "", "", false, null))
             with { HasPassword = secrets.Has(companyId), NewPassword = null };
-        return Results.Ok(result with { Smtp = resultSmtp });
+        return Results.Ok(result with { Smtp = resultSmtp, WhatsAppCrm = result.WhatsAppCrm is { } savedCrm ? savedCrm with { HasApiKey = secrets.HasWhatsAppCrmKey(companyId) } : null });
     }
 
     public static async Task<IResult> GetEInvoiceAsync(

@@ -273,6 +273,12 @@ internal static partial class DocsApi
         if (chequeError is not null)
             return (Guid.Empty, ApiErrors.Validation(chequeError));
         extra = extraAfterCheque;
+        // The tender's mode and reference ride in extra beside the bank account code, where the
+        // voucher register reads them; the payment row keeps its own copy.
+        JsonObject tenderJson = JsonNode.Parse(extra)?.AsObject() ?? new JsonObject();
+        tenderJson["mode"] = resolvedModeCode ?? mode;
+        if (refNo is not null) tenderJson["reference"] = refNo;
+        extra = tenderJson.ToJsonString();
 
         // VOUCHER ALLOCATIONS: an RV/PV may carry settlement allocations INSIDE the
         // voucher, stamped in extra->'allocations'.

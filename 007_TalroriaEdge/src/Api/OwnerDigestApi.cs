@@ -155,9 +155,9 @@ internal static class OwnerDigestApi
         foreach (var to in Split(settings.EmailTo))
         {
             emails++;
-            var id = await QueueAsync(conn, companyId, "EMAIL", to, p.Subject, p.Html, date, ct);
+            var id = await QueueAsync(conn, companyId, "EMAIL", to, p.Subject, p.PlainText, date, ct);
             var log = await LoadLogAsync(conn, companyId, id, ct);
-            var r = await SharingApi.DispatchEmailAsync(conn, companyId, Guid.Empty, log, secrets, ct);
+            var r = await SharingApi.DispatchEmailAsync(conn, companyId, Guid.Empty, log, secrets, ct, p.Html);
             var dto = r.GetType().GetProperty("Value")?.GetValue(r) as ShareDispatchResultDto;
             if (dto?.Status == "SENT") sent++; else { failed++; notes.Add($"{to}: {dto?.ErrorText ?? "not sent"}"); }
         }

@@ -113,8 +113,7 @@ public static partial class ServiceContractsApi
             ShareRenderHookForTests?.Invoke(visitId);
             var data = await Printing.ServiceContractPayload.ServiceReportAsync(conn, companyId, visitId, "", ct, forCustomer: true);
             if (data is null) return (null, null);
-            var pdf = await RenderScPdfAsync(conn, companyId, "SVR", data, null, null, ct);
-            if (pdf is null) return (null, null);
+            var pdf = await RenderScPdfAsync(conn, companyId, "SVR", data, null, null, ct) ?? PlainPagePdf("SVR", data);
 
             // Each company and visit gets its own folder under local application data, so reports
             // from different companies never share a folder.

@@ -269,16 +269,18 @@ public static partial class ServiceContractsApi
     /// <summary>The print through the company's layout for the document type; without one, a plain page of the document's fields.</summary>
     private static async Task<IResult> PdfFileAsync(NpgsqlConnection conn, Guid companyId, string docType, TemplateData data, string? format, string? lang, CancellationToken ct)
     {
-        var pdf = await RenderScPdfAsync(conn, companyId, docType, data, format, lang, ct);
-        if (pdf is null)
-        {
-            var lines = new List<string> { docType + " " + data.Resolve("doc.docNo") };
-            if (data.Root.TryGetValue("doc", out var doc) && doc is System.Collections.IDictionary fields)
-                foreach (System.Collections.DictionaryEntry e in fields)
-                    if (e.Value is string or ValueType) lines.Add($"{e.Key}: {e.Value}");
-            pdf = SimplePdf.BuildTextPage(lines);
-        }
+        var pdf = await RenderScPdfAsync(conn, companyId, docType, data, format, lang, ct) ?? PlainPagePdf(docType, data);
         var what = docType switch { "SVC" => "Contract ", "SVL" => "Visit log ", _ => "Service report " };
         return Results.File(pdf, "application/pdf", SafePdfName(what + data.Resolve("doc.docNo")));
+    }
+
+    /// <summary>A plain page of the document's fields, for a document type with no print layout.</summary>
+    private static byte[] PlainPagePdf(string docType, TemplateData data)
+    {
+        var lines = new List<string> { docType + " " + data.Resolve("doc.docNo") };
+        if (data.Root.TryGetValue("doc", out var doc) && doc is System.Collections.IDictionary fields)
+            foreach (System.Collections.DictionaryEntry e in fields)
+                if (e.Value is string or ValueType) lines.Add($"{e.Key}: {e.Value}");
+        return SimplePdf.BuildTextPage(lines);
     }
 }

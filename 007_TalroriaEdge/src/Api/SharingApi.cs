@@ -750,7 +750,8 @@ public static partial class SharingApi
         return await DispatchEmailAsync(conn, companyId, userId, log, secrets, ct);
     }
 
-    internal static async Task<IResult> DispatchEmailAsync(NpgsqlConnection conn, Guid companyId, Guid userId, ShareLogDto log, SmtpSecretStore secrets, CancellationToken ct)
+    /// <summary>With <paramref name="html"/>, the body goes out as the text part and the HTML as its alternative.</summary>
+    internal static async Task<IResult> DispatchEmailAsync(NpgsqlConnection conn, Guid companyId, Guid userId, ShareLogDto log, SmtpSecretStore secrets, CancellationToken ct, string? html = null)
     {
         var settings = await LoadSharingSettingsAsync(conn, companyId, ct);
         var smtp = settings.Smtp ?? new SmtpSettingsDto(false, "", 587, true);
@@ -768,6 +769,8 @@ public static partial class SharingApi
                 Body = string.IsNullOrWhiteSpace(log.Body) ? log.Subject ?? "" : log.Body,
                 IsBodyHtml = false,
             };
+            if (html is not null)
+                message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(html, System.Text.Encoding.UTF8, System.Net.Mime.MediaTypeNames.Text.Html));
             // An attachment that no longer exists, for instance one removed by the share folder
             // pruning, is skipped and the mail is sent without it.
             if (!string.IsNullOrWhiteSpace(log.AttachmentPath) && File.Exists(log.AttachmentPath))

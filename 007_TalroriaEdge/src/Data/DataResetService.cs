@@ -255,7 +255,7 @@ public static class DataResetService
     var data = new
     {
       scope = DataResetScopes.Wire(scope), companyName = username, actor = actor.Username,
-      backupRunId, backupFileName, backupVerified, tables = deleted, totalRows = total,
+      backupRunId, backupFile = backupFileName, backupVerified, tables = deleted, totalRemoved = total,
       numberingSeriesReset = series, durationMs = (long)sw.Elapsed.TotalMilliseconds,
     };
     // The audit row id is returned in the outcome so the caller can point at this exact reset.
