@@ -5,7 +5,7 @@
 // and ClientCore's HttpDesktopPlatformApi call:
 //   GET  /healthz                            operations check; publishes NO licence signing key
 //   POST /v1/licence/activate|current|heartbeat  always refused (403): this stand-in issues no licences
-//   POST /v1/relay/token                     relay bearer token for an Edge that names its licence/activation/device
+//   POST /v1/relay/token                     always refused (403): with no licence activated, it knows no licence identity
 //   GET/POST /v1/remote/links, DELETE /v1/remote/links/{id}          (relay token)
 //   GET /v1/desktop/pcs, POST /v1/desktop/pairings, DELETE /v1/desktop/pcs/{id}  (relay token)
 //   POST /v1/desktop/pairings/redeem         one-use pairing code -> PC credential
@@ -43,16 +43,9 @@ public sealed class PlatformStubProgram
                 "This stand-in platform issues and confirms no licences; activation is refused."));
         }
 
-        app.MapPost("/v1/relay/token", (RelayTokenBody body, HttpRequest request) =>
-        {
-            if (string.IsNullOrWhiteSpace(body?.LicenceId) || string.IsNullOrWhiteSpace(body.ActivationId)
-                || string.IsNullOrWhiteSpace(body.DeviceFingerprint))
-            {
-                return Problem(401, "RELAY_IDENTITY_MISSING", "A licence id, activation id and device fingerprint are required.");
-            }
-            var (token, expires) = store.IssueRelayToken(body.LicenceId);
-            return Results.Ok(new { accessToken = token, expiresAt = expires, relayUrl = BaseUrl(request) + "/relay" });
-        });
+        // Relay token: refused too, since no licence this stand-in knows was ever activated.
+        app.MapPost("/v1/relay/token", () => Problem(403, "LICENCE_REFUSED",
+            "This stand-in platform activates no licence, so it knows no licence identity to issue a relay token for."));
 
         app.MapGet("/v1/remote/links", (HttpRequest r) =>
             WithShop(r, store, shop => Results.Ok(store.Links.Values.Where(l => l.Shop == shop)
@@ -127,7 +120,6 @@ public sealed class PlatformStubProgram
     internal static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
 }
 
-internal sealed record RelayTokenBody(string? LicenceId, string? ActivationId, string? DeviceFingerprint, string? RequestedAudience, string? ActivationSecret);
 internal sealed record RemoteLinkBody(string? Label, int? ExpiresInDays);
 internal sealed record PairingCreateBody(string? Name);
 internal sealed record RedeemBody(string? Code, string? DeviceKey, string? DeviceName, string? AppVersion);

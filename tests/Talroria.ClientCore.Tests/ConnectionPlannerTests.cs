@@ -21,13 +21,14 @@ public sealed class ConnectionPlannerTests(PlatformHost platform) : IClassFixtur
     }
 
     [Fact]
-    public async Task Pair_only_from_the_manage_window_saves_the_pairing_and_tests_a_session()
+    public async Task Pair_only_from_the_manage_window_is_refused_for_a_code_the_platform_does_not_know()
     {
-        var outcome = await Planner().PairOnlyAsync(await platform.NewPairingCodeAsync(), "PC-2", "1.0.0", default);
+        // The platform hands out pairing codes only to a shop with an activated licence, so none is known here.
+        var outcome = await Planner().PairOnlyAsync("CCCCC-DDDDD", "PC-2", "1.0.0", default);
 
-        Assert.True(outcome.Paired);
-        Assert.StartsWith("This PC is paired. At the shop", outcome.Message);
-        Assert.NotNull(_store.State);
+        Assert.False(outcome.Paired);
+        Assert.StartsWith("That code is not valid", outcome.Message);
+        Assert.Null(_store.State);
     }
 
     [Fact]

@@ -20,17 +20,6 @@ public sealed class PlatformHost : WebApplicationFactory<PlatformStubProgram>
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseUrls("http://127.0.0.1:0");
 
     public HttpDesktopPlatformApi Api() => new(CreateClient());
-
-    /// <summary>Asks for a pairing code the way the Edge's relay route does: relay token, then POST /v1/desktop/pairings.</summary>
-    public async Task<string> NewPairingCodeAsync()
-    {
-        var http = CreateClient();
-        var token = await (await http.PostAsJsonAsync("/v1/relay/token",
-            new { licenceId = "L-1", activationId = "A-1", deviceFingerprint = "F-1", requestedAudience = "edge" })).Content.ReadFromJsonAsync<JsonElement>();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token.GetProperty("accessToken").GetString());
-        var pairing = await (await http.PostAsJsonAsync("/v1/desktop/pairings", new { name = "Front desk" })).Content.ReadFromJsonAsync<JsonElement>();
-        return pairing.GetProperty("code").GetString()!;
-    }
 }
 
 /// <summary>In-memory stand-in for the DPAPI store (DPAPI is Windows-only).</summary>

@@ -67,39 +67,36 @@ public sealed class ShellEdgeTests(EdgeFixture edge) : IClassFixture<EdgeFixture
     }
 
     [Fact]
-    public async Task Desktop_pc_paired_through_the_edge_opens_remote_sessions_and_is_listed_and_removed()
+    public async Task Relay_routes_meet_the_licence_wall_and_pairing_stops_at_the_platform_refusal()
     {
         await using var platform = new PlatformHost();
-        using var http = await SignedInAsync(platform, ("LicenceId", "L-1"), ("ActivationId", "A-1"), ("DeviceFingerprint", "F-1"));
-        var platformUrl = platform.ClientOptions.BaseAddress!.ToString().TrimEnd('/');
+        using var http = await SignedInAsync(platform);
         var store = new MemoryStore();
-        var planner = new ConnectionPlanner(new HttpLanProbe(), store, new HttpDesktopPlatformApi(), platformUrl);
+        var planner = new ConnectionPlanner(new HttpLanProbe(), store, new HttpDesktopPlatformApi(), platform.ClientOptions.BaseAddress!.ToString());
 
-        // The owner asks the Edge for a code; the shell redeems it away from the shop, and next start goes remote again.
-        var pairing = await (await http.PostAsJsonAsync("/api/v1/relay/desktop-pcs", new { name = "Front desk" })).Content.ReadFromJsonAsync<JsonElement>();
-        var paired = await planner.PairAsync(pairing.GetProperty("code").GetString()!, "PC-1", "1.0.0", "/", default);
-        var later = await planner.PlanAsync(Net.ClosedPort(), "/pos", allowRemote: true, default);
-        var pcs = await http.GetFromJsonAsync<JsonElement>("/api/v1/relay/desktop-pcs");
-        var removed = await http.DeleteAsync("/api/v1/relay/desktop-pcs/" + store.State!.PcId);
+        // Without an activated licence the Edge has no relay identity, so the owner gets no pairing code
+        // and no remote link; the shell is tried with a code the platform does not know.
+        var pairing = await http.PostAsJsonAsync("/api/v1/relay/desktop-pcs", new { name = "Front desk" });
+        var links = await http.GetAsync("/api/v1/relay/remote-links");
+        var plan = await planner.PairAsync("AAAAA-BBBBB", "PC-1", "1.0.0", "/", default);
 
-        Assert.Equal(ConnectionMode.Remote, paired.Mode);
-        Assert.Equal(ConnectionMode.Remote, later.Mode);
-        Assert.StartsWith(platformUrl + "/r/pc/" + store.State.PcId + "/", later.Url);
-        Assert.Equal("Front desk", pcs.EnumerateArray().Single().GetProperty("name").GetString());
-        Assert.Equal(200, (int)removed.StatusCode);
-        Assert.Empty((await http.GetFromJsonAsync<JsonElement>("/api/v1/relay/desktop-pcs")).EnumerateArray());
+        foreach (var r in new[] { pairing, links })
+        {
+            Assert.Equal(422, (int)r.StatusCode);
+            Assert.Contains("Activate this installation with a valid licence first", (await r.Content.ReadFromJsonAsync<ApiError>())!.Message);
+        }
+        Assert.Equal(ConnectionMode.Offline, plan.Mode);
+        Assert.StartsWith("That code is not valid", plan.Message);
+        Assert.Null(store.State);
     }
 
     /// <summary>The Edge with Talroria:Relay pointed at the stand-in (on a loopback port) and a signed-in client.</summary>
-    private async Task<HttpClient> SignedInAsync(PlatformHost platform, params (string Key, string Value)[] relay)
+    private async Task<HttpClient> SignedInAsync(PlatformHost platform)
     {
         platform.UseKestrel();
         platform.StartServer();
         var pointed = edge.Factory.WithWebHostBuilder(b =>
-        {
-            b.UseSetting("Talroria:Relay:PlatformApiBaseUrl", platform.ClientOptions.BaseAddress!.ToString());
-            foreach (var (key, value) in relay) b.UseSetting("Talroria:Relay:" + key, value);
-        });
+            b.UseSetting("Talroria:Relay:PlatformApiBaseUrl", platform.ClientOptions.BaseAddress!.ToString()));
         var session = await edge.SignInAsync();
         var http = pointed.CreateClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);

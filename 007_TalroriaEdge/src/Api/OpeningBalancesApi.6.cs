@@ -110,7 +110,7 @@ internal static partial class OpeningBalancesApi
     /// document has a blocker, NOTHING is cancelled and the response names every blocker.
     /// </summary>
     public static async Task<IResult> CancelOpeningsAsync(
-        string fiscalYear,
+        string? fiscalYear,
         [FromQuery(Name = "scope")] string? scopeName,
         bool? confirm,
         IEntitlements ent,

@@ -25,7 +25,7 @@ internal static partial class OpeningBalancesApi
     /// stock openings, the documents that posted them, the totals, and whether the
     /// opening-balance account nets to zero.
     /// </summary>
-    public static async Task<IResult> ReconciliationAsync(string fiscalYear, IEntitlements ent,
+    public static async Task<IResult> ReconciliationAsync(string? fiscalYear, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.CRM) is { } g) return g;

@@ -34,7 +34,7 @@ internal static partial class OpeningBalancesApi
 
     // ---------- GET opening-balances?fiscalYear= ----------
 
-    public static async Task<IResult> GetAsync(string fiscalYear, IEntitlements ent,
+    public static async Task<IResult> GetAsync(string? fiscalYear, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         // The feature gate and the company-wide scope check both run before the year is parsed, so

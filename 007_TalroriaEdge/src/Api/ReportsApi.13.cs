@@ -1,3 +1,4 @@
+#nullable disable
 /*
  * Serves read-only back-office reports. Each endpoint method checks a feature entitlement,
  * validates its query-string arguments, opens a connection from the data source and works out

@@ -20,7 +20,7 @@ internal static partial class ReportsApi
     // fed straight to the shared StatementTree renderer.
     // Roll-up: leaf balances are carried up to every ancestor, so parent accounts
     // surface even when only their children carry activity.
-    public static async Task<IResult> StatementTreeAsync(string kind,
+    public static async Task<IResult> StatementTreeAsync(string? kind,
         string? from, string? to, string? asOf, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct,
         string? branch = null)

@@ -296,10 +296,10 @@ LIMIT 1", new { PermKeys = permissions.ToArray() }, cancellationToken: ct));
         try
         {
             var updatedBy = await scope.UserIdAsync(ct);
-            // Always drive the role's active flag from the form, system
-            // roles included.
+            // The role's active flag follows the form, system roles included;
+            // a form that leaves it out keeps the role's current state.
             await conn.ExecuteAsync(new CommandDefinition(@"
-UPDATE role SET name = @Name, is_active = @IsActive, updated_by = @UpdatedBy
+UPDATE role SET name = @Name, is_active = COALESCE(@IsActive, is_active), updated_by = @UpdatedBy
 WHERE id = @Id AND NOT is_deleted",
                 new { Id = id, Name = newName, IsActive = req.IsActive, UpdatedBy = updatedBy },
                 transaction: tx, cancellationToken: ct));

@@ -16,7 +16,7 @@ internal static partial class AnalysisBooksApi
     // Receivables and payables off the open bills the ledgers already carry (LedgerBooksApi): the aged buckets and
     // the totals come from the same bills, and "most overdue" is the same overdue figure ranked rather than re
     // listed. Salesman is receivable-only, and a credit balance stays in the first bucket.
-    public static async Task<IResult> PartyAsync(string kind, string? asOf, int? bucket,
+    public static async Task<IResult> PartyAsync(string? kind, string? asOf, int? bucket,
         string? party, string? salesman, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.Reports) is { } no) return no;

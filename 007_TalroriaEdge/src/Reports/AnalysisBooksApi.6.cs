@@ -13,7 +13,7 @@ internal static partial class AnalysisBooksApi
     // A non-current liability by ledger name — a long-term loan, gratuity or end-of-service provision.
     private static readonly Regex NonCurrentLiability = new Regex("gratuity|loan|long|end of service", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    public static async Task<IResult> TradeAsync(string side, string? from, string? to, string? party, string? item, string? salesman,
+    public static async Task<IResult> TradeAsync(string? side, string? from, string? to, string? party, string? item, string? salesman,
         string? group, string? brand, string? area, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         // Any side other than PURCHASE, in any letter case, selects the sales view. That includes

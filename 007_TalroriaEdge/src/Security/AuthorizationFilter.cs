@@ -6,6 +6,7 @@ using Dapper;
 using Microsoft.AspNetCore.Routing;
 using Talroria.Contracts;
 using Talroria.Edge.Security;
+using Talroria.Edge.Security.Objects;
 
 namespace Talroria.Edge.Security;
 
@@ -13,7 +14,8 @@ namespace Talroria.Edge.Security;
 /// Endpoint filter that enforces <see cref="PermissionCatalog"/>: each request needs the permission
 /// its method and route map to. <c>/auth</c> routes are exempt, unmapped routes are denied outside
 /// development, the support identity is read-only and administrators pass without checks.
-/// Returns 403 when the user's <c>Permissions</c> do not list the required key.
+/// Returns 403 when a report is one the user's roles do not allow, or when the user's object access
+/// (for a route that resolves to no object, their <c>Permissions</c>) does not grant the route.
 /// </summary>
 public sealed class AuthorizationFilter : IEndpointFilter
 {
@@ -111,8 +113,16 @@ public sealed class AuthorizationFilter : IEndpointFilter
             return await next(ctx);
         }
 
-        // Permission keys are compared exactly; an administrator never reaches this check.
-        if (user.Permissions.Contains(required))
+        // A report the user's roles do not allow is refused with its own code.
+        if (await ReportAccess.DeniedAsync(http, user, segments, ct) is { } reportDenied)
+        {
+            return reportDenied;
+        }
+
+        // A route that resolves to an object is decided by the user's object access; any other is
+        // decided by its legacy key, compared exactly. An administrator never reaches this check.
+        var need = ObjectRoutes.Resolve(method, path);
+        if (need is null ? user.Permissions.Contains(required) : user.Can(need.Object, need.Action))
         {
             return await next(ctx);
         }

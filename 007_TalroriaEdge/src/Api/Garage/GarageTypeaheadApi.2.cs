@@ -35,7 +35,7 @@ public static class GarageTypeaheadApi
     public static void Map(IEndpointRouteBuilder api)
         => api.MapGet("/garage/typeahead", TypeaheadAsync);
 
-    public static async Task<IResult> TypeaheadAsync(string field, string q, int? limit,
+    public static async Task<IResult> TypeaheadAsync(string field, string? q, int? limit,
         IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         var gate = GarageAccess.Gate(ent);

@@ -106,6 +106,7 @@ public static class ObjectRoutes
         R("items/bulk-vat-code", "inventory.item", "change-tax-code"),
         R("items/bulk-price-sheet", "inventory.price-sheet", "edit"),
         R("items/bulk-pos-visibility", "inventory.item", "edit"),
+        R("items/*/opening-stock", "inventory.opening-stock"),
         R("items", "inventory.item"),
 
         R("warehouses", "inventory.warehouse"),
