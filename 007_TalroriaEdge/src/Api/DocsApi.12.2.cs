@@ -157,6 +157,7 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted",
             Currency = fx.Currency,
             FxRate = fx.FxRate,
             Notes = notes,
+            ManualRef = NullIfBlank(req.ManualRef),
             Extra = extra,
             UserId = userId,
             ExistingDocId = existingDocId,
@@ -204,10 +205,10 @@ WHERE doc_id = @DocId AND NOT is_deleted",
         Guid id = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
             @"INSERT INTO doc
   (company_id, branch_id, doc_type, doc_no, doc_date, status, party_id, currency, fx_rate,
-   notes, extra, updated_by)
+   notes, manual_ref, extra, updated_by)
 VALUES
   (@CompanyId, @BranchId, @DocType, @DocNo, COALESCE(@DocDate::date, talroria_local_today()), 'DRAFT', @PartyId, @Currency, @FxRate,
-   @Notes, @Extra::jsonb, @UserId)
+   @Notes, @ManualRef, @Extra::jsonb, @UserId)
 RETURNING id",
             args, tx, cancellationToken: ct));
         return (id, null);

@@ -230,6 +230,7 @@ internal static partial class DocsApi
         extra["costCenterCode"] = costCentre;
         extra["jobCenterCode"] = jobCentre;
         extra["projectCenterCode"] = projectCentre;
+        if (docType == "SI" && req.QuickInvoice == true) extra["garageQuick"] = true;
         if (PurchaseSideTypes.Contains(docType))
         {
             extra["supplierInvoiceNo"] = NullIfBlank(req.SupplierInvoiceNo);

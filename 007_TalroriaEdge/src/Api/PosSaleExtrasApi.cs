@@ -909,10 +909,10 @@ internal static class PosSaleExtrasApi
         var remark = "POS tip " + saleDocNo;
         var extra = JsonSerializer.Serialize(new
         {
-            rows = new object[]
+            lines = new object[]
             {
-                new { account = x.TipDebitAccount, debit = x.Tip, credit = 0m, remark },
-                new { account = x.TipsAccount, debit = 0m, credit = x.Tip, remark },
+                new { accountCode = x.TipDebitAccount, debit = x.Tip, credit = 0m, narration = remark },
+                new { accountCode = x.TipsAccount, debit = 0m, credit = x.Tip, narration = remark },
             },
             source = "POS_TIP",
             posDocId = saleDocId.ToString(),

@@ -80,6 +80,14 @@ public static partial class VanApi
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE doc SET doc_no = @DocNo, updated_by = @UserId WHERE id = @Id AND company_id = @CompanyId AND status = 'DRAFT'",
                 new { DocNo = cmd.DocNo.Trim(), UserId = userId, Id = created.Id, CompanyId = companyId }, tx, cancellationToken: ct));
+            // Tagged with its session, which the day's close reads the cash movement by.
+            await conn.ExecuteAsync(new CommandDefinition(
+                """
+                UPDATE doc SET extra = COALESCE(extra, '{}'::jsonb) || jsonb_strip_nulls(jsonb_build_object('source', 'VAN',
+                    'vanSessionId', @SessionId, 'vanCommandId', @CommandId, 'reservedDocNo', @DocNo, 'businessTimestamp', @Ts))
+                WHERE id = @Id AND company_id = @CompanyId
+                """, new { SessionId = s.Id.ToString(), CommandId = cmd.CommandId.ToString(), DocNo = cmd.DocNo.Trim(),
+                    Ts = cmd.BusinessTimestamp, Id = created.Id, CompanyId = companyId }, tx, cancellationToken: ct));
             await tx.CommitAsync(ct);
         }
 

@@ -565,11 +565,13 @@ public static partial class VanApi
 
         var amount = Math.Abs(variance);
         var tag = variance < 0 ? "Field session cash shortage" : "Field session cash overage";
-        var entries = variance < 0
-            ? new object[] { new { Account = counter, Debit = amount, Credit = 0m, Narration = tag }, new { Account = cash, Debit = 0m, Credit = amount, Narration = tag } }
-            : new object[] { new { Account = cash, Debit = amount, Credit = 0m, Narration = tag }, new { Account = counter, Debit = 0m, Credit = amount, Narration = tag } };
-        var extra = JsonSerializer.Serialize(new { entries, source = "VAN_SETTLEMENT", vanSessionId = sessionId }, WebJson);
+        var lines = variance < 0
+            ? new object[] { new { AccountCode = counter, Debit = amount, Credit = 0m, Narration = tag }, new { AccountCode = cash, Debit = 0m, Credit = amount, Narration = tag } }
+            : new object[] { new { AccountCode = cash, Debit = amount, Credit = 0m, Narration = tag }, new { AccountCode = counter, Debit = 0m, Credit = amount, Narration = tag } };
+        var extra = JsonSerializer.Serialize(new { lines, source = "VAN_SETTLEMENT", vanSessionId = sessionId }, WebJson);
 
+        // Drafted and posted in one transaction, so a journal that cannot post leaves no draft behind.
+        await using var tx = await conn.BeginTransactionAsync(ct);
         var docId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
             """
             INSERT INTO doc (company_id, branch_id, doc_type, doc_no, doc_date, status, currency, fx_rate, notes, extra, updated_by)
@@ -585,9 +587,10 @@ public static partial class VanApi
                 Notes = tag,
                 Extra = extra,
                 UserId = userId,
-            }, cancellationToken: ct));
+            }, tx, cancellationToken: ct));
 
-        var result = await posting.SubmitAsync(docId, userId, ct);
+        var result = await posting.SubmitAsync(conn, tx, docId, userId, ct);
+        await tx.CommitAsync(ct);
         return (result.DocId, result.DocNo);
     }
 

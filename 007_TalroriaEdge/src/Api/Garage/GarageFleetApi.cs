@@ -210,8 +210,9 @@ public static class GarageFleetApi
             "                           WHERE bl.doc_id = d.id AND NOT bl.is_deleted ORDER BY bl.source_doc_id LIMIT 1)) AS job_id) jx ON true\n" +
             "LEFT JOIN doc jc ON jc.id = jx.job_id\n" +
             "LEFT JOIN garage_vehicle v ON v.id = COALESCE(d.garage_vehicle_id, jc.garage_vehicle_id)\n" +
-            "WHERE d.company_id = @CompanyId AND d.doc_type = 'SI' AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted\n" +
-            "  AND d.party_id = @PartyId AND " + GarageSql.ReportedSiLink("d") + "\n" +
+            "WHERE d.company_id = @CompanyId AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted\n" +
+            // A job's unpaid stage invoice is owed like its invoice (the open set above holds both).
+            "  AND d.party_id = @PartyId AND ((d.doc_type = 'SI' AND " + GarageSql.ReportedSiLink("d") + ") OR (d.doc_type = 'STI' AND d.garage_job_id IS NOT NULL))\n" +
             "  AND (@AllBranches OR d.branch_id = ANY(@AllowedBranchIds))\n" +
             // Every invoice raised in the month, plus whatever is still outstanding from before it.
             "  AND d.doc_date <= @To AND (d.doc_date >= @From OR d.id = ANY(@OpenIds))\n" +

@@ -907,7 +907,7 @@ internal static class GarageImportApplier
             }
             if (!inProgress)
                 await GarageImportStore.SetStatusAsync(conn, null, actor.CompanyId, batchId, ["ROLLING_BACK"],
-                    "ROLLED_BACK", actor.UserId, ct, extra: "rolled_back_at = now(), rolled_back_by = @U");
+                    "ROLLED_BACK", actor.UserId, ct, extraSet: "rolled_back_at = now(), rolled_back_by = @U");
             var result = await RollbackResultAsync(conn, actor.CompanyId, batchId, inProgress, ct);
             if (!inProgress)
                 await actor.Audit.WriteAsync("garage.import.rolledback", "garage_import_batch", batchId,

@@ -38,7 +38,7 @@ public static partial class GarageJobBoard
         var foreign = !string.Equals(h.Currency?.Trim(), scope.Currency, StringComparison.OrdinalIgnoreCase);
         var invoices = money.Invoices;
         var home = invoices.Where(i => string.Equals(i.Currency.Trim(), scope.Currency, StringComparison.OrdinalIgnoreCase)).ToList();
-        var invoiced = home.Sum(i => i.GrandTotal);
+        var invoiced = JobMoneyQueries.Billed(home).Sum(i => i.GrandTotal);
         var outstanding = money.CustomerOutstanding + money.InsurerOutstanding;
         var moneyStatus = invoices.Count == 0
             ? (totals.JobValue > 0m && !warranty ? MoneyNotInvoiced : MoneyNone)
