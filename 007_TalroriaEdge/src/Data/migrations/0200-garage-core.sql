@@ -566,7 +566,6 @@ ALTER TABLE garage_technician ADD COLUMN IF NOT EXISTS photo text;
 ALTER TABLE garage_job_checklist ADD COLUMN IF NOT EXISTS reopen_count int;
 ALTER TABLE garage_import_map ADD COLUMN IF NOT EXISTS rolled_back_at timestamptz;
 ALTER TABLE garage_import_map ADD COLUMN IF NOT EXISTS rolled_back_by uuid;
-ALTER TABLE garage_import_batch ADD COLUMN IF NOT EXISTS applied_by uuid;
 ALTER TABLE garage_import_batch ADD COLUMN IF NOT EXISTS rolled_back_by uuid;
 ALTER TABLE account ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE workflow_definition ADD COLUMN IF NOT EXISTS code text;
