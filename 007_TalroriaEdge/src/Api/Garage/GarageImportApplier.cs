@@ -213,7 +213,7 @@ internal static class GarageImportApplier
                 {
                     await GarageImportStore.SetStatusAsync(conn, null, actor.CompanyId, batchId,
                         ["CHECKED", "APPLIED"], "APPLYING", actor.UserId, ct,
-                        extra: "apply_started_at = COALESCE(apply_started_at, now())");
+                        extraSet: "apply_started_at = COALESCE(apply_started_at, now())");
                 }
                 catch (PostgresException ex) when (ex.SqlState == "23505")
                 {

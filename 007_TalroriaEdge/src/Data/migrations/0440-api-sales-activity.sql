@@ -84,7 +84,7 @@ CREATE TABLE IF NOT EXISTS commission_origin (
   gp_amount numeric DEFAULT 0,
   event_date date,
   frozen_statement_id uuid,
-  is_live boolean NOT NULL DEFAULT false,
+  is_live boolean NOT NULL DEFAULT true,
   is_deleted boolean NOT NULL DEFAULT false,
   created_at timestamptz NOT NULL DEFAULT now(),
   updated_at timestamptz NOT NULL DEFAULT now(),
