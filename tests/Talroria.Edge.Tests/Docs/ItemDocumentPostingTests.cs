@@ -36,6 +36,8 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
             var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
             // The company's own name and tax number, which a tax invoice needs before it is issued.
             await c.ExecuteAsync("UPDATE company SET name = 'Posting Test Trading', trn = '100234567890003' WHERE id = @company", new { company });
+            // Reports default to the server's day (UTC here), so the company's day is read in UTC too (Settings > Display).
+            await OkAsync(await http.PutAsJsonAsync("/api/v1/settings/display", new { timezone = "UTC" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "MAIN", name = "Main store" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN1", name = "Van one", type = "VAN" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1000" }));

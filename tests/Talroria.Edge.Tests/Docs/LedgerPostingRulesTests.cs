@@ -35,6 +35,8 @@ public sealed class LedgerPostingFixture : IAsyncLifetime
     {
         await Edge.InitializeAsync();
         Http = await Edge.CreateSignedInClientAsync();
+        // The documents are dated by the server's day (UTC here), so the company's day is read in UTC too (Settings > Display).
+        await PutAsync("settings/display", new { timezone = "UTC" });
         await using (var c = await Edge.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
         {
             var company = await c.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
