@@ -37,6 +37,13 @@ internal static partial class DocsApi
         if (expectedError is not null) return (Guid.Empty, expectedError);
         var (lpoDate, lpoDateError) = ParseOptionalDate(req.LpoDate, "lpoDate");
         if (lpoDateError is not null) return (Guid.Empty, lpoDateError);
+        // The manual reference: trimmed, blank as none; only a request that names it changes the stored one.
+        var manualRef = NullIfBlank(req.ManualRef);
+        if (manualRef is not null && manualRef.Length > OrderRefMaxLength)
+            return (Guid.Empty, ApiErrors.Validation($"manualRef must be {OrderRefMaxLength} characters or fewer."));
+        var (printExtras, printError) = Garage.GarageDocPrintExtras.Build(req,
+            docDate is null ? null : DateOnly.Parse(docDate, System.Globalization.CultureInfo.InvariantCulture));
+        if (printError is not null) return (Guid.Empty, ApiErrors.Validation(printError));
 
         // Job cards and additional work are sold to the customer; only the purchase types buy.
         var salesSide = !PurchaseSideTypes.Contains(docType);
@@ -240,6 +247,11 @@ internal static partial class DocsApi
         extra["jobCenterCode"] = jobCentre;
         extra["projectCenterCode"] = projectCentre;
         if (docType == "SI" && req.QuickInvoice == true) extra["garageQuick"] = true;
+        if (printExtras is not null)
+            foreach (var (key, value) in printExtras) extra[key] = value?.DeepClone();
+        if (req.UpdateStock is { } updateStock) extra["updateStock"] = updateStock;
+        if (req.FreeService is { } freeService) extra["freeService"] = freeService;
+        if (req.OdometerKm is { } odometerKm) extra["odometerKm"] = odometerKm;
         if (PurchaseSideTypes.Contains(docType))
         {
             extra["supplierInvoiceNo"] = NullIfBlank(req.SupplierInvoiceNo);
@@ -249,6 +261,15 @@ internal static partial class DocsApi
         var extraJson = await AddCustomFieldExtraAsync(conn, tx, companyId, docType,
             AddDocTypeHeaderExtra(DocCharges.WithStored(extra.ToJsonString(), charges), docType, req), req.CustomFields, ct);
         extraJson = AddRcmDocExtra(extraJson, lines.Where((_, i) => lineIsRcm[i]).ToList());
+
+        // The payments taken with the document, resolved as a voucher's tenders.
+        List<PaymentModesApi.ResolvedTender>? tenders = null;
+        if (req.Payments is not null)
+        {
+            (tenders, var tenderError) = await PaymentModesApi.ResolveTendersAsync(conn, tx, companyId,
+                req.Payments.Select(p => (p.Mode, p.ModeCode, p.Amount, p.Ref)).ToList(), PaymentModesApi.VoucherLegacyModes, ct, dp);
+            if (tenderError is not null) return (Guid.Empty, tenderError);
+        }
 
         var assetId = job?.AssetId ?? (job?.ClearJobLink == true ? null : stored?.AssetId);
         var serviceOrderId = job?.ServiceOrderId ?? (job?.ClearJobLink == true ? null : stored?.ServiceOrderId);
@@ -260,7 +281,8 @@ internal static partial class DocsApi
             TermDays = termDays, DueDate = dueDate, SalesmanId = salesmanId, LpoNo = NullIfBlank(req.LpoNo), LpoDate = lpoDate,
             Location = NullIfBlank(req.Location), SupplyDate = supplyDate, ExpectedDate = expectedDate, RefDocId = req.RefDocId,
             RcmApplied = lineIsRcm.Any(x => x), Notes = NullIfBlank(req.Notes ?? req.Remarks), Extra = extraJson,
-            AssetId = assetId, ServiceOrderId = serviceOrderId, UserId = userId,
+            AssetId = assetId, ServiceOrderId = serviceOrderId, UserId = userId, PriceListId = priceListId,
+            ManualRef = manualRef, SetManualRef = req.ManualRef is not null,
             ExistingDocId = existingDocId, AllowPostedUpdate = allowPostedUpdate
         };
 
@@ -274,7 +296,8 @@ SET branch_id = @BranchId, doc_date = COALESCE(@DocDate::date, doc_date), party_
     vat_total = @VatTotal, grand_total = @GrandTotal, payment_terms_days = @TermDays, due_date = @DueDate::date,
     salesman_id = @SalesmanId, lpo_no = @LpoNo, lpo_date = @LpoDate::date, location = @Location,
     supply_date = @SupplyDate::date, expected_date = @ExpectedDate::date, ref_doc_id = @RefDocId, rcm_applied = @RcmApplied,
-    notes = @Notes, extra = @Extra::jsonb, garage_vehicle_id = @AssetId, garage_job_id = @ServiceOrderId, updated_by = @UserId
+    notes = @Notes, extra = @Extra::jsonb, garage_vehicle_id = @AssetId, garage_job_id = @ServiceOrderId, updated_by = @UserId,
+    price_list_id = @PriceListId, manual_ref = CASE WHEN @SetManualRef THEN @ManualRef ELSE manual_ref END
 WHERE id = @ExistingDocId AND company_id = @CompanyId AND doc_type = @DocType
   AND (status = 'DRAFT' OR (@AllowPostedUpdate AND status IN ('SUBMITTED', 'AMENDED'))) AND NOT is_deleted",
                 args, tx, cancellationToken: ct));
@@ -295,12 +318,12 @@ WHERE id = @ExistingDocId AND company_id = @CompanyId AND doc_type = @DocType
   (company_id, branch_id, doc_type, doc_no, doc_date, status, party_id, warehouse_id, currency, fx_rate,
    subtotal, doc_discount, taxable, vat_total, grand_total, payment_terms_days, due_date, salesman_id,
    lpo_no, lpo_date, location, supply_date, expected_date, ref_doc_id, rcm_applied, notes, extra,
-   garage_vehicle_id, garage_job_id, updated_by)
+   garage_vehicle_id, garage_job_id, updated_by, price_list_id, manual_ref)
 VALUES
   (@CompanyId, @BranchId, @DocType, @DocNo, COALESCE(@DocDate::date, talroria_local_today(@CompanyId)), 'DRAFT', @PartyId, @WarehouseId, @Currency, @FxRate,
    @Subtotal, @DocDiscount, @Taxable, @VatTotal, @GrandTotal, @TermDays, @DueDate::date, @SalesmanId,
    @LpoNo, @LpoDate::date, @Location, @SupplyDate::date, @ExpectedDate::date, @RefDocId, @RcmApplied, @Notes, @Extra::jsonb,
-   @AssetId, @ServiceOrderId, @UserId)
+   @AssetId, @ServiceOrderId, @UserId, @PriceListId, @ManualRef)
 RETURNING id",
                 args, tx, cancellationToken: ct));
         }
@@ -323,6 +346,18 @@ VALUES
                     x.RcmCategoryId, x.RcmTaxableValue, x.BatchNo, x.ExpiryDate, x.LineKey,
                     Extra = string.IsNullOrWhiteSpace(x.Extra) ? "{}" : x.Extra, UserId = userId
                 }, tx, cancellationToken: ct));
+
+        // A save that names its payments replaces the ones stored.
+        if (tenders is not null)
+        {
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE doc_payment SET is_deleted = true, updated_by = @UserId WHERE doc_id = @DocId AND NOT is_deleted",
+                new { DocId = docId, UserId = userId }, tx, cancellationToken: ct));
+            foreach (var p in tenders)
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "INSERT INTO doc_payment (doc_id, mode, amount, ref_no, mode_id, updated_by) VALUES (@DocId, @Mode, @Amount, @RefNo, @ModeId, @UserId)",
+                    new { DocId = docId, p.Mode, p.Amount, p.RefNo, p.ModeId, UserId = userId }, tx, cancellationToken: ct));
+        }
 
         return (docId, null);
     }

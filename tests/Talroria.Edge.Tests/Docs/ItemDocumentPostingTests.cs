@@ -158,6 +158,70 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
     }
 
     [Fact]
+    public async Task Asset_purchase_of_one_unit_registers_its_asset()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/asset-categories", new
+        {
+            code = "IT", name = "IT equipment", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6300",
+            defaultMethod = "SL", defaultLifeMonths = 36,
+        }));
+        var ap = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/AP/submit", new
+        {
+            partyCode = "SUPP1", amount = 2000, supplierInvoiceNo = "AST-1", accountCode = "1500", taxCode = "SR5",
+            asset = new { name = "Printer", categoryCode = "IT", lifeMonths = 24, method = "SL" },
+        }));
+        Assert.Equal(2000m, Net(await TrailAsync(http, ap.GetProperty("docId").GetGuid()), "1500"));
+        Assert.Contains("Printer", (await OkAsync(await http.GetAsync("/api/v1/accounting/assets"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Cash_invoice_posts_to_cash_and_counts_in_the_day_close()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        // Dated the day before, where no other document of this fixture falls.
+        var day = DateOnly.Parse((await OkAsync(await http.GetAsync("/api/v1/garage/day-close"))).GetProperty("date").GetString()!).AddDays(-1).ToString("yyyy-MM-dd");
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1", date = day, lines = new[] { new { itemCode = bolt, qty = 1, rate = 100 }, new { itemCode = nut, qty = 1, rate = 60 } },
+            payments = new[] { new { amount = 168, modeCode = "CASH" } },
+        }));
+        Assert.Equal(168m, Net(await TrailAsync(http, si.GetProperty("docId").GetGuid()), "1000"));
+        Assert.Equal(1, (await OkAsync(await http.GetAsync($"/api/v1/garage/day-close?date={day}"))).GetProperty("receipts").GetInt32());
+    }
+
+    [Fact]
+    public async Task Invoice_that_does_not_update_stock_moves_none()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1", updateStock = false, lines = new[] { new { itemCode = bolt, qty = 1, rate = 10 }, new { itemCode = nut, qty = 1, rate = 10 } },
+        }));
+        Assert.Empty((await TrailAsync(http, si.GetProperty("docId").GetGuid())).GetProperty("stock").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Free_job_posts_and_prints_its_reference_driver_and_next_service()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = "CUST1", freeService = true, manualRef = " MR-001 ", driverName = "Sami", driverMobile = "0501234567",
+            nextServiceDate = "2099-01-31", nextServiceKm = 50000,
+            lines = new[] { new { itemCode = bolt, qty = 1, rate = 0 }, new { itemCode = nut, qty = 1, rate = 0 } },
+        }));
+        var print = await OkAsync(await http.GetAsync($"/api/v1/docs/{si.GetProperty("docId").GetGuid()}/print-payload"));
+        var doc = print.GetProperty("doc");
+        Assert.Equal(("MR-001", "Sami", "31/01/2099 or at 50,000 km"), (doc.GetProperty("manualRef").GetString(),
+            doc.GetProperty("driverName").GetString(), print.GetProperty("nextService").GetProperty("line").GetString()));
+    }
+
+    [Fact]
     public async Task Amended_journal_shows_its_new_total()
     {
         var (http, bolt, nut) = await SetupAsync();

@@ -101,4 +101,38 @@ public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<Edg
               AND g.account_id = (SELECT account_id FROM payment_mode WHERE code = 'CASH' AND NOT is_deleted LIMIT 1)
             """, new { jvNo }));
     }
+
+    [Fact]
+    public async Task Van_close_counts_the_cash_taken_on_a_replayed_sale()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await CashModeAsync(http);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN8", name = "Van eight", type = "VAN" }));
+        // The company's tax number, which a tax invoice needs before it is issued.
+        await using (var c = await Db.OpenConnectionAsync()) await c.ExecuteAsync("UPDATE company SET trn = '100234567890003'");
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "WATER", name = "Water" }));
+        var item = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Water case", baseUom = "PCS", vatCode = "SR5", groupCode = "WATER" })))
+            .GetProperty("code").GetString();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "VAN8", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 10, direction = "IN", rate = 4 } },
+        }));
+        var customer = (await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Van cash customer", kind = "CUSTOMER" })))
+            .GetProperty("id").GetGuid();
+        var opened = await OkAsync(await http.PostAsJsonAsync("/api/v1/field/sessions/open",
+            new { deviceKey = "van-tablet-08", vanWarehouseCode = "VAN8", openingCash = 100, blockSize = 5 }));
+        var sessionId = opened.GetProperty("session").GetProperty("id").GetGuid();
+        var siNo = opened.GetProperty("blocks").EnumerateArray().Single(b => b.GetProperty("docType").GetString() == "SI")
+            .GetProperty("numbers")[0].GetString();
+        var sale = new { partyId = customer, lines = new[] { new { itemCode = item, qty = 2, rate = 80 } }, payments = new[] { new { amount = 168, modeCode = "CASH" } } };
+        var replayed = await OkAsync(await http.PostAsJsonAsync("/api/v1/field/commands", new
+        {
+            sessionId, commands = new[] { new { commandId = Guid.NewGuid(), seq = 1, type = "SI", docNo = siNo, doc = sale } },
+        }));
+        Assert.True(replayed.GetProperty("results")[0].GetProperty("status").GetString() == "POSTED", replayed.GetRawText());
+
+        var closed = await OkAsync(await http.PostAsJsonAsync($"/api/v1/field/sessions/{sessionId}/close", new { countedCash = 268 }));
+        Assert.Equal((168m, 0m, 0m), (closed.GetProperty("cashMovement").GetDecimal(),
+            closed.GetProperty("creditSales").GetDecimal(), closed.GetProperty("variance").GetDecimal()));
+    }
 }
