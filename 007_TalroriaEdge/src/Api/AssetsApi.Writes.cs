@@ -111,18 +111,18 @@ internal static partial class AssetsApi
                 var plan = await AssetPlanner.PlanDepreciationAsync(conn, null, companyId, period, selected, decimals, ct);
                 var behind = plan.Where(r => r.Outcome == DepOutcome.Gap).Select(r => r.Asset.Id).ToArray();
                 // Walk back month by month (at most 600) to the oldest month the lagging assets can take.
-                var earlier = new List<string>();
+                var earlier = new List<(string Period, Guid[] Ids)>();
                 var p = period;
                 for (var i = 0; i < 600 && behind.Length > 0; i++)
                 {
                     p = Depreciation.PeriodOf(Depreciation.MonthEnd(p).AddMonths(-1));
                     var back = await AssetPlanner.PlanDepreciationAsync(conn, null, companyId, p, behind, decimals, ct);
                     if (back.All(r => r.Outcome is DepOutcome.NotStarted or DepOutcome.AlreadyCharged or DepOutcome.FullyDepreciated)) break;
-                    earlier.Add(p);
+                    earlier.Add((p, back.Select(r => r.Asset.Id).ToArray()));
                     if (back.All(r => r.Outcome != DepOutcome.Gap)) break;
                 }
                 earlier.Reverse();
-                foreach (var e in earlier) runs.Add((e, behind));
+                runs.AddRange(earlier);
             }
             runs.Add((period, selected));
         }

@@ -223,14 +223,14 @@ ORDER BY i.code, w.code
         => AdjustmentCoreAsync(req, ent, db, scope, posting, ct);
 
     /// <summary>
-    /// Differs from the regular adjustment only in asking for opening-stock rates (an OST
-    /// document whose IN lines keep their own rates) and passing nulls for the two optional arguments.
+    /// Differs from the regular adjustment only in asking AdjustmentCoreAsync for opening-stock
+    /// rates and passing nulls for the two optional arguments.
     /// </summary>
     internal static Task<IResult> OpeningStockAdjustmentAsync(
         InventoryAdjustmentRequest req, IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, IPostingEngine posting, CancellationToken ct)
-        => CreateInventoryTransactionAsync(req, scope, db, ent, posting, openingStockRates: true,
-            idempotencyKey: null, garageKind: null, ct: ct);
+        => AdjustmentCoreAsync(req, ent, db, scope, posting, ct, null, null,
+            openingStockRates: true);
 
     // The adjustment header: the warehouse, the reason and the notes, plus
     // the job-centre code, the idempotency key and the garage kind when

@@ -92,10 +92,16 @@ public static partial class GarageReleaseApi
                 }, tx, cancellationToken: ct));
             var releasedAt = await conn.ExecuteScalarAsync<DateTime>(new CommandDefinition(
                 "SELECT released_at FROM garage_release WHERE id = @Id", new { Id = releaseId }, tx, cancellationToken: ct));
+            // The release delivers the car: the job takes its Deliver move here, or the answer warns that none applied.
+            var deliver = (await WorkflowEngine.PositionAsync(conn, tx, companyId, id, user, ct)).Moves
+                .FirstOrDefault(m => m.ToStateCode == GarageRelease.DeliveredState);
+            var delivered = deliver is not null && (await WorkflowEngine.ApplyAsync(
+                conn, tx, companyId, id, deliver.TransitionId, user, "Released " + gatePassNo, ct, true)).Ok;
+            if (!delivered) warnings.Add(GarageRelease.WarningWorkflowNotMoved);
             await tx.CommitAsync(ct);
             return Results.Created($"/api/v1/garage/releases/{releaseId}",
                 new JobReleaseResult(releaseId, gatePassNo, GarageAccess.Iso(releasedAt), canSee ? facts.Balances.Total : null,
-                    facts.UnbilledLineCount, isOverride, job.WorkflowState ?? "", warnings));
+                    facts.UnbilledLineCount, isOverride, delivered ? GarageRelease.DeliveredState : job.WorkflowState ?? "", warnings));
         }
         catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation && ex.ConstraintName == JobUniqueIndex)
         { return AlreadyReleased(null); }
