@@ -6,7 +6,7 @@ namespace Talroria.Edge.Tests.ContractJobs;
 
 /// <summary>
 /// The sales activity chain through the Edge's routes: a salesman takes a customer's enquiry, records a visit on it,
-/// and raises a quotation from it; the enquiry list then shows it waiting on that quotation.
+/// and raises a quotation from it; the enquiry list then shows it waiting on that quotation. A visit once made can be edited.
 /// </summary>
 public sealed class SalesActivityHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
 {
@@ -36,5 +36,21 @@ public sealed class SalesActivityHttpTests(EdgeFixture fixture) : IClassFixture<
         var listed = (await OkAsync(await http.GetAsync("/api/v1/sales-activity/enquiries?priority=HIGH"))).EnumerateArray().Single();
         Assert.Equal("QUOTATION_REQUESTED", listed.GetProperty("status").GetString());
         Assert.Equal(quote.GetProperty("docNo").GetString(), listed.GetProperty("quotationNo").GetString());
+    }
+
+    [Fact]
+    public async Task Visit_is_edited_after_it_is_made()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var partyId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Marina Stores", kind = "CUSTOMER" }))).GetProperty("id").GetGuid();
+        var salesmanId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/employees", new { code = "S02", name = "Sara Salesman" }))).GetProperty("id").GetGuid();
+        var visit = await OkAsync(await http.PostAsJsonAsync("/api/v1/sales-activity/visits", new
+        {
+            salesmanId, partyId, visitDate = DateTime.Today.ToString("yyyy-MM-dd"), checkInAccuracy = 12.5, outcome = "Quote wanted",
+        }));
+        var id = visit.GetProperty("id").GetGuid();
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/sales-activity/visits/{id}", new { outcome = "only outcome" }));
+        var read = (await OkAsync(await http.GetAsync($"/api/v1/sales-activity/visits/{id}"))).GetProperty("visit");
+        Assert.Equal(("only outcome", 12.5m), (read.GetProperty("outcome").GetString(), read.GetProperty("checkInAccuracy").GetDecimal()));
     }
 }

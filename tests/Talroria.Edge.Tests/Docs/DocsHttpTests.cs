@@ -104,7 +104,7 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
         using var _ = http;
         await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
         {
-            warehouseCode = "MAIN", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 7, direction = "IN", rate = 4 } },
+            warehouseCode = "MAIN", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 7, direction = "IN", reasonCode = "FOUND" } },
         }));
         var stock = (await OkAsync(await http.GetAsync($"/api/v1/inventory/stock?q={item}"))).GetRawText();
         Assert.Contains(item, stock);

@@ -43,15 +43,15 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
             await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "CASH", name = "Cash", kind = "CASH", accountCode = "1000" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/items/masters/group", new { code = "GEN", name = "General" }));
             var codes = new List<string>();
-            foreach (var name in new[] { "Bolt", "Nut" })
-                codes.Add((await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name, baseUom = "PCS", vatCode = "SR5", groupCode = "GEN" })))
+            foreach (var (name, standardCost) in new[] { ("Bolt", 4), ("Nut", 5) })
+                codes.Add((await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name, baseUom = "PCS", vatCode = "SR5", groupCode = "GEN", standardCost })))
                     .GetProperty("code").GetString()!);
             await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "CUST1", name = "First customer", kind = "CUSTOMER" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { code = "SUPP1", name = "First supplier", kind = "SUPPLIER" }));
             await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
             {
                 warehouseCode = "MAIN", reason = "COUNT",
-                lines = new[] { new { itemCode = codes[0], qty = 100, direction = "IN", rate = 4 }, new { itemCode = codes[1], qty = 100, direction = "IN", rate = 5 } },
+                lines = new[] { new { itemCode = codes[0], qty = 100, direction = "IN", reasonCode = "FOUND" }, new { itemCode = codes[1], qty = 100, direction = "IN", reasonCode = "FOUND" } },
             }));
             return (http, codes[0], codes[1]);
         }
@@ -132,7 +132,7 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
         using var _ = http;
         await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
         {
-            warehouseCode = "VAN1", reason = "COUNT", lines = new[] { new { itemCode = bolt, qty = 10, direction = "IN", rate = 4 } },
+            warehouseCode = "VAN1", reason = "COUNT", lines = new[] { new { itemCode = bolt, qty = 10, direction = "IN", reasonCode = "FOUND" } },
         }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
         {
@@ -190,5 +190,74 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
             .Single(s => s.GetProperty("itemCode").GetString() == kitCode);
         // Two bolts at 4 and a nut at 5 go into each kit: 3 kits come in at 39.
         Assert.Equal((3m, 39m), (kit.GetProperty("qtyIn").GetDecimal(), kit.GetProperty("valueDelta").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Adjustment_reasons_reach_the_shrinkage_figures_and_a_decrease_reason_is_refused_on_an_increase()
+    {
+        var (http, bolt, nut) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "MAIN", lines = new object[]
+            {
+                new { itemCode = bolt, qty = 1, direction = "OUT", reasonCode = "DAMAGED", reasonText = "box crushed" },
+                new { itemCode = nut, qty = 2, direction = "OUT", reasonCode = "LOST_THEFT" },
+            },
+        }));
+        var shrink = (await OkAsync(await http.GetAsync("/api/v1/analytics/inventory-health"))).GetProperty("shrinkage").GetProperty("byReason")
+            .EnumerateArray().ToDictionary(r => r.GetProperty("reason").GetString()!, r => r.GetProperty("netLoss").GetDecimal());
+        Assert.Equal((4m, 10m), (shrink["Damaged"], shrink["Lost or stolen"]));
+        var refused = await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "MAIN", lines = new[] { new { itemCode = bolt, qty = 1, direction = "IN", reasonCode = "DAMAGED" } },
+        });
+        Assert.Equal(422, (int)refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Reconciliation_is_found_among_the_recon_documents()
+    {
+        var (http, _, nut) = await SetupAsync();
+        using var _ = http;
+        var recon = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/reconciliation", new
+        {
+            reasonCode = "COUNT_OVER", lines = new[] { new { itemCode = nut, warehouseCode = "MAIN", countedQty = 500 } },
+        }));
+        Assert.Contains(recon.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs?source=RECON"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Transfer_received_from_transit_lands_at_the_source_cost()
+    {
+        var (http, bolt, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "TRN", name = "On the road", type = "TRANSIT" }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "SHOP", name = "Shop" }));
+        var sent = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/transfers", new
+        {
+            fromWarehouseCode = "MAIN", toWarehouseCode = "SHOP", viaTransit = true, transitWarehouseCode = "TRN", lines = new[] { new { itemCode = bolt, qty = 5 } },
+        }));
+        var got = await OkAsync(await http.PostAsJsonAsync($"/api/v1/inventory/transfers/{sent.GetProperty("docId").GetGuid()}/receive", new { }));
+        var shop = (await TrailAsync(http, got.GetProperty("docId").GetGuid())).GetProperty("stock").EnumerateArray()
+            .Single(s => s.GetProperty("qtyIn").GetDecimal() > 0);
+        Assert.Equal((5m, 20m), (shop.GetProperty("qtyIn").GetDecimal(), shop.GetProperty("valueDelta").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Depreciation_catch_up_posts_assets_that_started_in_different_months()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/asset-categories", new { code = "VEH", name = "Vehicles", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6300", defaultMethod = "SL", defaultLifeMonths = 60 }));
+        var ids = new List<Guid>();
+        foreach (var (name, depStartDate) in new[] { ("Van", "2026-01-15"), ("Truck", "2026-02-01") })
+            ids.Add((await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/assets", new { name, categoryCode = "VEH", purchaseDate = "2026-01-10", cost = 1200, lifeMonths = 60, depStartDate })))
+                .GetProperty("asset").GetProperty("id").GetGuid());
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/assets/opening/post", new { assetIds = ids, date = "2026-01-31" }));
+        var run = await OkAsync(await http.PostAsJsonAsync("/api/v1/accounting/assets/depreciation-run", new { period = "2026-03", catchUp = true }));
+        // The van's January alone, then February and March for both.
+        Assert.Equal(["2026-01:1", "2026-02:2", "2026-03:2"], run.GetProperty("posted").EnumerateArray()
+            .Select(p => p.GetProperty("period").GetString() + ":" + p.GetProperty("assetCount").GetInt32()));
     }
 }

@@ -105,4 +105,16 @@ public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<Edge
         Assert.Equal(1m, settled.GetProperty("fee").GetDecimal());
         Assert.Contains(settled.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/garage/card-settlements"))).GetRawText());
     }
+
+    [Fact]
+    public async Task Released_vehicle_of_an_invoiced_job_is_delivered()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (job, _) = await InvoicedJobAsync(fixture, http, "release");
+        var release = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/release", new
+        {
+            releasedToName = "Omar Driver", odometerOut = 45120, @override = true, overrideReasonCode = "CREDIT_ACCOUNT",
+        }));
+        Assert.Equal("DELIVERED", release.GetProperty("workflowState").GetString());
+    }
 }
