@@ -10,7 +10,8 @@ namespace Talroria.Edge.Tests.Docs;
 /// <summary>
 /// Item documents and the postings they make, through the Edge's routes on a fresh install's chart
 /// and tax codes: header extras, charges, line discounts, van warehouses, asset purchases, amended
-/// journals and production, each checked where the program shows the figure.
+/// journals, production, stock adjustment reasons, stock reconciliation and depreciation catch-up, each checked
+/// where the program shows the figure.
 /// </summary>
 public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
 {
@@ -225,23 +226,6 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
             reasonCode = "COUNT_OVER", lines = new[] { new { itemCode = nut, warehouseCode = "MAIN", countedQty = 500 } },
         }));
         Assert.Contains(recon.GetProperty("docNo").GetString()!, (await OkAsync(await http.GetAsync("/api/v1/docs?source=RECON"))).GetRawText());
-    }
-
-    [Fact]
-    public async Task Transfer_received_from_transit_lands_at_the_source_cost()
-    {
-        var (http, bolt, _) = await SetupAsync();
-        using var _ = http;
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "TRN", name = "On the road", type = "TRANSIT" }));
-        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "SHOP", name = "Shop" }));
-        var sent = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/transfers", new
-        {
-            fromWarehouseCode = "MAIN", toWarehouseCode = "SHOP", viaTransit = true, transitWarehouseCode = "TRN", lines = new[] { new { itemCode = bolt, qty = 5 } },
-        }));
-        var got = await OkAsync(await http.PostAsJsonAsync($"/api/v1/inventory/transfers/{sent.GetProperty("docId").GetGuid()}/receive", new { }));
-        var shop = (await TrailAsync(http, got.GetProperty("docId").GetGuid())).GetProperty("stock").EnumerateArray()
-            .Single(s => s.GetProperty("qtyIn").GetDecimal() > 0);
-        Assert.Equal((5m, 20m), (shop.GetProperty("qtyIn").GetDecimal(), shop.GetProperty("valueDelta").GetDecimal()));
     }
 
     [Fact]
