@@ -168,32 +168,37 @@ public static partial class CommissionApi
             decimal clawback = lines.Where(l => l.Calc.Amount < 0).Sum(l => l.Calc.Amount);
             decimal accrual = Math.Round(earned + clawback + adjustment, dec, MidpointRounding.AwayFromZero);
             string hash = HashLines(lines.Select(l => (l.SourceKey, l.Calc.SchemeId, l.Calc.Amount)));
-            var sums = new { Earned = earned, Claw = clawback, Adj = adjustment, Accrual = accrual, Hash = hash, U = userId };
+            // A negative balance of an earlier approved statement not yet carried elsewhere comes into this one.
+            var carry = s.NegativeCarryForward ? await conn.QuerySingleOrDefaultAsync<(Guid Id, string? No, decimal Amount)>(new CommandDefinition("""
+                SELECT p.id, p.statement_no, p.net_amount - p.paid_amount FROM commission_statement p
+                WHERE p.company_id = @C AND p.employee_id = @Emp AND p.period < @P AND p.status = 'APPROVED' AND p.net_amount - p.paid_amount < 0 AND NOT p.is_deleted
+                  AND NOT EXISTS (SELECT 1 FROM commission_line l JOIN commission_statement t ON t.id = l.statement_id
+                                  WHERE l.kind = 'CARRY' AND l.source_key = 'CARRY:' || p.id AND l.is_live AND NOT l.is_deleted AND t.status <> 'VOID' AND NOT t.is_deleted)
+                ORDER BY p.period DESC LIMIT 1
+                """, new { C = companyId, Emp = emp, P = period }, tx, cancellationToken: ct)) : default;
+            var sums = new { Earned = earned, Claw = clawback, Adj = adjustment, Accrual = accrual, Carried = carry.Amount, Hash = hash, U = userId };
             Guid statementId;
             if (drafts.ContainsKey(emp))
             {
                 statementId = draftId;
                 await conn.ExecuteAsync(new CommandDefinition("""
                     UPDATE commission_statement SET earned_amount = @Earned, clawback_amount = @Claw, adjustment_amount = @Adj,
-                           accrual_amount = @Accrual, net_amount = @Accrual, facts_hash = @Hash, prepared_by = @U, prepared_at = now(), updated_by = @U
+                           accrual_amount = @Accrual, carried_in_amount = @Carried, net_amount = @Accrual + @Carried, facts_hash = @Hash, prepared_by = @U, prepared_at = now(), updated_by = @U
                     WHERE id = @S
-                    """, new { sums.Earned, sums.Claw, sums.Adj, sums.Accrual, sums.Hash, sums.U, S = statementId }, tx, cancellationToken: ct));
+                    """, new { sums.Earned, sums.Claw, sums.Adj, sums.Accrual, sums.Carried, sums.Hash, sums.U, S = statementId }, tx, cancellationToken: ct));
             }
             else
             {
                 var code = lines.Select(l => l.EmployeeCode).FirstOrDefault(c => !string.IsNullOrEmpty(c)) ?? emp.ToString("N")[..8];
-                var taken = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
-                    "SELECT COUNT(*) FROM commission_statement WHERE company_id = @C AND employee_id = @Emp AND period = @P",
-                    new { C = companyId, Emp = emp, P = period }, tx, cancellationToken: ct));
-                var no = $"CS-{period}-{code.ToUpperInvariant()}" + (taken > 0 ? $"-{taken + 1}" : "");
+                var no = StatementNo(period, code);
                 statementId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition("""
                     INSERT INTO commission_statement (company_id, employee_id, statement_no, period, period_from, period_to, status,
                         earned_amount, clawback_amount, adjustment_amount, carried_in_amount, accrual_amount, net_amount, paid_amount,
                         facts_hash, prepared_by, prepared_at, branch_id, updated_by)
-                    VALUES (@C, @Emp, @No, @P, @From::date, @To::date, 'DRAFT', @Earned, @Claw, @Adj, 0, @Accrual, @Accrual, 0, @Hash, @U, now(), @Branch, @U)
+                    VALUES (@C, @Emp, @No, @P, @From::date, @To::date, 'DRAFT', @Earned, @Claw, @Adj, @Carried, @Accrual, @Accrual + @Carried, 0, @Hash, @U, now(), @Branch, @U)
                     RETURNING id
                     """, new { C = companyId, Emp = emp, No = no, P = period, From = from.ToDateTime(TimeOnly.MinValue), To = to.ToDateTime(TimeOnly.MinValue),
-                        sums.Earned, sums.Claw, sums.Adj, sums.Accrual, sums.Hash, sums.U, Branch = branches.GetValueOrDefault(emp) }, tx, cancellationToken: ct));
+                        sums.Earned, sums.Claw, sums.Adj, sums.Accrual, sums.Carried, sums.Hash, sums.U, Branch = branches.GetValueOrDefault(emp) }, tx, cancellationToken: ct));
             }
             for (int i = 0; i < lines.Count; i++)
             {
@@ -220,6 +225,13 @@ public static partial class CommissionApi
                       WHERE statement_id = @S AND kind = 'ADJUSTMENT' AND is_live AND NOT is_deleted) r
                 WHERE l.id = r.id
                 """, new { S = statementId, N = lines.Count }, tx, cancellationToken: ct));
+            if (carry.Amount < 0m)
+                await conn.ExecuteAsync(new CommandDefinition("""
+                    INSERT INTO commission_line (company_id, statement_id, employee_id, line_no, kind, source_key, event_date, base_kind, base_amount, qty,
+                        amount, scheme_id, rule_id, rule_snapshot, reason, is_live, updated_by)
+                    VALUES (@C, @S, @Emp, (SELECT COALESCE(MAX(line_no), 0) + 1 FROM commission_line WHERE statement_id = @S), 'CARRY', 'CARRY:' || @From, @Event::date, 'CARRY', 0, 0, @A, '', 'carry', '{}'::jsonb, @R, true, @U)
+                    """, new { C = companyId, S = statementId, Emp = emp, From = carry.Id.ToString(), Event = from.ToDateTime(TimeOnly.MinValue),
+                        A = carry.Amount, R = "Carried from " + carry.No, U = userId }, tx, cancellationToken: ct));
             made.Add(new { id = statementId, employeeId = emp, lines = lines.Count, accrual });
         }
         await tx.CommitAsync(ct);

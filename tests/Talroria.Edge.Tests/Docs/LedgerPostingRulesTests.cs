@@ -57,9 +57,117 @@ public sealed class LedgerPostingFixture : IAsyncLifetime
     }
 }
 
-/// <summary>Where posted documents land: job centres, reverse charge, cheque bounces and cost true-ups.</summary>
+/// <summary>Where posted documents land: job centres, reverse charge, cheque bounces, settlements, cost true-ups and commission.</summary>
 public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixture<LedgerPostingFixture>
 {
+    /// <summary>What a posted document moved on one account, debit less credit.</summary>
+    private async Task<decimal> NetAsync(JsonElement posted, string account) =>
+        (await f.GetAsync($"reports/posting-trail?docId={posted.GetProperty("docId").GetGuid()}")).GetProperty("gl").EnumerateArray()
+            .Where(g => g.GetProperty("accountCode").GetString() == account).Sum(g => g.GetProperty("debit").GetDecimal() - g.GetProperty("credit").GetDecimal());
+
+    [Fact]
+    public async Task Receipt_with_a_discount_settles_tender_plus_discount_with_its_discount_and_vat_lines()
+    {
+        await f.PostAsync("parties", new { code = "C010", name = "Prompt payer", kind = "CUSTOMER" });
+        await f.PostAsync("docs/si/submit", new { partyCode = "C010", warehouseCode = "MAIN", date = f.Today, lines = new[] { new { itemCode = f.Service, qty = 1, rate = 200 } } });
+        // 210 settles as 199.50 cash and 10.50 off after tax: 10 discount allowed and 0.50 of output VAT.
+        var rv = await f.PostAsync("docs/rv/submit", new
+        {
+            partyCode = "C010", amount = 199.5, discount = 10.5, discountTaxMode = "after", discountVatRate = 5, mode = "CASH", date = f.Today,
+        });
+        Assert.Equal((-210m, 10m, 0.5m), (await NetAsync(rv, "1200"), await NetAsync(rv, "6200"), await NetAsync(rv, "2200")));
+        var vat = (await f.GetAsync($"reports/posting-trail?docId={rv.GetProperty("docId").GetGuid()}")).GetProperty("vat").EnumerateArray().Single();
+        Assert.Equal(-0.5m, vat.GetProperty("vat").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Foreign_currency_receipt_posts_its_exchange_difference()
+    {
+        await f.PostAsync("currencies", new { code = "USD", name = "US Dollar", symbol = "$", decimals = 2 });
+        await f.PostAsync("parties", new { code = "C011", name = "Dollar customer", kind = "CUSTOMER" });
+        await f.PostAsync("docs/si/submit", new
+        {
+            partyCode = "C011", warehouseCode = "MAIN", date = f.Today, currency = "USD", fxRate = 4, lines = new[] { new { itemCode = f.Service, qty = 1, rate = 100 } },
+        });
+        // 105 USD booked at 4 (420) and received at 3.8 (399): a loss of 21.
+        var rv = await f.PostAsync("docs/rv/submit", new { partyCode = "C011", amount = 105, currency = "USD", fxRate = 3.8, mode = "CASH", date = f.Today });
+        Assert.Equal((-420m, 21m), (await NetAsync(rv, "1200"), await NetAsync(rv, "4910")));
+    }
+
+    [Fact]
+    public async Task Purchase_invoice_takes_its_supplier_advance()
+    {
+        await f.PostAsync("parties", new { code = "S010", name = "Advance supplier", kind = "SUPPLIER" });
+        var adp = await f.PostAsync("docs/adp/submit", new { partyCode = "S010", amount = 105, mode = "CASH", date = f.Today });
+        var pi = await f.PostAsync("docs/pi/submit", new
+        {
+            partyCode = "S010", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "ADV-1", lines = new[] { new { itemCode = f.Service, qty = 4, rate = 50 } },
+            advanceApplications = new[] { new { docId = adp.GetProperty("docId").GetGuid(), amount = 100 } },
+        });
+        // 210 less the advance of 100 and its VAT of 5 taken back.
+        Assert.Equal((-100m, 5m, -105m), (await NetAsync(pi, "1450"), await NetAsync(pi, "1400"), await NetAsync(pi, "2100")));
+    }
+
+    [Fact]
+    public async Task Supplier_invoice_number_is_booked_once()
+    {
+        object Bill() => new { partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "INV-7", lines = new[] { new { itemCode = f.Service, qty = 1, rate = 10 } } };
+        await f.PostAsync("docs/pi/submit", Bill());
+        var again = await f.Http.PostAsJsonAsync("/api/v1/docs/pi/submit", Bill());
+        Assert.Contains("DUPLICATE_SUPPLIER_INVOICE", await again.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Return_of_a_provisional_sale_closes_its_open_slice_and_a_purchase_return_may_not_run_ahead()
+    {
+        await f.PutAsync("settings/costing", new
+        {
+            defaultCostMethod = "MAVG", cogsTiming = "INVOICE", allowNegativeStock = false,
+            provisionalCost = new { enabled = true, source = "LAST_PURCHASE", settle = "REVIEW", basis = "MATCHED" },
+        });
+        var item = (await f.PostAsync("items", new { name = "Gadget", baseUom = "PCS", vatCode = "SR5" })).GetProperty("code").GetString()!;
+        await f.PostAsync("docs/pi/submit", new { partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "G-1", lines = new[] { new { itemCode = item, qty = 1, rate = 20 } } });
+        var si = (await f.PostAsync("docs/si/submit", new { partyCode = "C001", warehouseCode = "MAIN", date = f.Today, lines = new[] { new { itemCode = item, qty = 3, rate = 50 } } }))
+            .GetProperty("docId").GetGuid();
+        var line = (await f.GetAsync($"docs/{si}")).GetProperty("lines")[0].GetProperty("id").GetGuid();
+        await f.PostAsync("docs/sr/submit", new
+        {
+            partyCode = "C001", warehouseCode = "MAIN", date = f.Today, refDocId = si, lines = new[] { new { itemCode = item, qty = 2, rate = 50, refLineId = line } },
+        });
+        Assert.DoesNotContain((await f.GetAsync("reports/sales-waiting")).EnumerateArray(), r => r.GetProperty("itemCode").GetString() == item);
+        // Nothing is left on hand, so a return to the supplier may not run ahead of stock.
+        var pr = await f.Http.PostAsJsonAsync("/api/v1/docs/pr/submit", new { partyCode = "S001", warehouseCode = "MAIN", date = f.Today, lines = new[] { new { itemCode = item, qty = 1, rate = 20 } } });
+        Assert.Contains("NEGSTK_NOT_COVERED", await pr.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Negative_commission_statement_carries_into_the_next()
+    {
+        await f.PostAsync("employees", new { code = "E1", name = "Ehsan Salesman" });
+        await f.PostAsync("parties", new { code = "C012", name = "Monthly customer", kind = "CUSTOMER" });
+        await f.PostAsync("commission/standard-accounts", new { });
+        await f.PutAsync("commission/settings", new
+        {
+            enabled = true, timing = "INVOICE", approval = new { required = true, makerChecker = false },
+            schemes = new[] { new { id = "BASIC", assignees = new { employeeCodes = new[] { "E1" } }, rules = new[] { new { pay = new { type = "PCT", pct = 10 } } } } },
+        });
+        var first = DateTime.Today.AddDays(1 - DateTime.Today.Day);
+        async Task<JsonElement> StatementAsync(DateTime month, int rate)
+        {
+            await f.PostAsync("docs/si/submit", new
+            {
+                partyCode = "C012", warehouseCode = "MAIN", date = month.ToString("yyyy-MM-dd"), salespersonCode = "E1", confirmWarnings = true, lines = new[] { new { itemCode = f.Service, qty = 1, rate } },
+            });
+            var made = await f.PostAsync("commission/calculate", new { period = month.ToString("yyyy-MM") });
+            return await f.GetAsync($"commission/statements/{made.GetProperty("statements")[0].GetProperty("id").GetGuid()}");
+        }
+        var before = await StatementAsync(first.AddMonths(-1), 100);
+        await f.PostAsync($"commission/statements/{before.GetProperty("id").GetGuid()}/adjustments", new { amount = -50, reason = "Returned bonus" });
+        await f.PostAsync($"commission/statements/{before.GetProperty("id").GetGuid()}/approve", new { });
+        var next = await StatementAsync(first, 200);
+        Assert.Equal(($"CM-{first:yyyy-MM}-E1", -40m, next.GetProperty("accrual").GetDecimal() - 40m),
+            (next.GetProperty("statementNo").GetString(), next.GetProperty("carriedIn").GetDecimal(), next.GetProperty("net").GetDecimal()));
+    }
     [Fact]
     public async Task Invoice_job_centres_reach_the_ledger_from_the_header_and_from_a_line()
     {
