@@ -63,7 +63,11 @@ public static partial class ServiceContractsApi
     private static async Task<string?> CompletionProblemAsync(NpgsqlConnection conn, Guid companyId, Guid visitId, ScCompleteRequest req, CancellationToken ct)
     {
         var s = await LoadSettingsAsync(conn, companyId, ct);
-        if (s.RequireAllChecklist && req.Checklist is { } items && items.Any(c => Blank(c.Text) is not null && c.Done != true))
+        // A request without a checklist keeps the visit's stored one, so that is the list checked.
+        if (s.RequireAllChecklist && (req.Checklist is { } items ? items.Any(c => Blank(c.Text) is not null && c.Done != true)
+                : await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
+                    "SELECT EXISTS (SELECT 1 FROM sc_visit v, jsonb_array_elements(v.checklist) c WHERE v.id = @Id AND btrim(COALESCE(c->>'text', '')) <> '' AND c->>'done' IS DISTINCT FROM 'true')",
+                    new { Id = visitId }, cancellationToken: ct))))
             return "Every checklist item must be done before the visit is completed.";
         if (s.RequireSignature && Blank(req.SignedBy) is null)
             return "The customer's name (signature) is needed to complete the visit.";

@@ -515,7 +515,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
         RestoredEvidence = EvidencePayload(r.RestoredEvidence),
         LiveEvidence = EvidencePayload(r.LiveEvidence),
         r.Problems,
-    });
+    }, new JsonSerializerOptions(JsonSerializerDefaults.Web));
 
     private static object? EvidencePayload(Talroria.Contracts.BackupRestoreEvidenceDto? e) =>
         e is null

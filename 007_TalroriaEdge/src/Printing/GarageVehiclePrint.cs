@@ -45,13 +45,21 @@ public static class GarageVehiclePrint
         return v;
     }
 
-    /// <summary>The document's car as printed (its own vehicle, else its job card's): plate, make/model, VIN, display and
-    /// job number; null when the document names no car (another company's or a deleted document reads as none).</summary>
+    /// <summary>The document's car as printed (its own vehicle, else its job card's): plate, make/model, VIN, display, km,
+    /// driver and job number; null when the document names no car (another company's or a deleted document reads as none).</summary>
     public static async Task<DocVehicleDto?> DtoAsync(NpgsqlConnection conn, Guid companyId, Guid docId, CancellationToken ct)
     {
-        var v = await conn.QuerySingleOrDefaultAsync<(Guid Id, string? Plate, string? Make, string? Model, int? Year, string? Colour, string? Vin, string? JobNo)?>(
+        var v = await conn.QuerySingleOrDefaultAsync<(Guid Id, string? Plate, string? Make, string? Model, int? Year, string? Colour, string? Vin, string? JobNo, bool OnCard, decimal? Km, string? DriverName, string? DriverMobile)?>(
             new CommandDefinition("""
-                SELECT v.id, v.plate_display, v.make, v.model, v.model_year, v.colour, v.secondary_ref, j.doc_no
+                SELECT v.id, v.plate_display, v.make, v.model, v.model_year, v.colour, v.secondary_ref, j.doc_no, d.doc_type = 'JC',
+                       (SELECT o.km FROM doc x, LATERAL (SELECT COALESCE(
+                                  CASE WHEN jsonb_typeof(x.extra->'odometerKm') = 'number' THEN (x.extra->>'odometerKm')::numeric END,
+                                  (SELECT r.reading_value FROM garage_vehicle_reading r
+                                   WHERE r.doc_id = x.id AND r.reading_type = 'ODO_KM' AND NOT r.is_void AND NOT r.is_deleted
+                                   ORDER BY r.read_at LIMIT 1)) AS km) o
+                        WHERE x.id IN (d.id, j.id) AND o.km IS NOT NULL ORDER BY x.id <> d.id LIMIT 1),
+                       COALESCE(NULLIF(btrim(j.extra->>'driverName'), ''), NULLIF(btrim(d.extra->>'driverName'), '')),
+                       COALESCE(NULLIF(btrim(j.extra->>'driverMobile'), ''), NULLIF(btrim(d.extra->>'driverMobile'), ''))
                 FROM doc d
                 LEFT JOIN doc j ON j.id = CASE WHEN d.doc_type = 'JC' THEN d.id ELSE d.garage_job_id END AND NOT j.is_deleted
                 JOIN garage_vehicle v ON v.id = COALESCE(d.garage_vehicle_id, j.garage_vehicle_id) AND NOT v.is_deleted
@@ -61,8 +69,10 @@ public static class GarageVehiclePrint
         var makeModel = string.Join(" ", new[] { car.Make, car.Model, car.Year?.ToString(CultureInfo.InvariantCulture), car.Colour }
             .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!.Trim()));
         var display = string.Join(" · ", new[] { car.Plate, makeModel }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        return new DocVehicleDto(car.Plate ?? "", makeModel, car.Vin ?? "", display, "", car.JobNo ?? "",
-            car.Id, car.Make, car.Model, car.Year, JobNos: car.JobNo, Plates: car.Plate, Vins: car.Vin);
+        var driver = string.Join(" · ", new[] { car.DriverName, car.DriverMobile }.Where(s => s is not null));
+        return new DocVehicleDto(car.Plate ?? "", makeModel, car.Vin ?? "", display,
+            car.Km?.ToString("#,0.##", CultureInfo.InvariantCulture) ?? "", car.OnCard ? "" : car.JobNo ?? "",
+            car.Id, car.Make, car.Model, car.Year, car.Km, driver, car.DriverName, car.DriverMobile, JobNos: car.JobNo, Plates: car.Plate, Vins: car.Vin);
     }
 
     /// <summary>The vehicle block of a document's payload: <see cref="Empty"/> filled from <see cref="DtoAsync"/>.</summary>
@@ -75,9 +85,13 @@ public static class GarageVehiclePrint
         block["vin"] = car.Vin ?? "";
         block["display"] = car.Display ?? "";
         block["jobNo"] = car.JobNo ?? "";
-        block["jobNos"] = car.JobNo ?? "";
+        block["jobNos"] = car.JobNos ?? "";
         block["plates"] = car.Plate ?? "";
         block["vins"] = car.Vin ?? "";
+        block["km"] = car.Km ?? "";
+        block["driver"] = car.Driver ?? "";
+        block["driverName"] = car.DriverName ?? "";
+        block["driverMobile"] = car.DriverMobile ?? "";
         return block;
     }
 }

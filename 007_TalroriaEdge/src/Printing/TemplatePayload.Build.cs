@@ -362,11 +362,11 @@ public static partial class TemplatePayload
 
     private const string HeadSql = """
         SELECT d.id AS Id, COALESCE(d.doc_no, '') AS DocNo, p.extra::text AS PartyExtraJson,
-               COALESCE(d.doc_date::text, '') AS Date, NULL::text AS SupplyDate,
-               d.lpo_no AS LpoNo, d.lpo_date::text AS LpoDate, COALESCE(NULLIF(d.manual_ref, ''), NULLIF(d.extra->>'manualRefNo', '')) AS ManualRef, NULL::text AS Location,
+               COALESCE(d.doc_date::text, '') AS Date, d.supply_date::text AS SupplyDate,
+               d.lpo_no AS LpoNo, d.lpo_date::text AS LpoDate, COALESCE(NULLIF(d.manual_ref, ''), NULLIF(d.extra->>'manualRefNo', '')) AS ManualRef, d.location AS Location,
                w.code AS WarehouseCode, d.notes AS Notes, d.payment_terms_days AS PaymentTermsDays,
-               d.due_date::text AS DueDate, NULLIF(d.extra->>'paymentTermCode', '') AS PaymentTermCode, NULL::text AS PaymentTermName,
-               e.code AS SalesmanCode, e.name AS SalesmanName, NULL::text AS ExpectedDate,
+               d.due_date::text AS DueDate, NULLIF(d.extra->>'paymentTermCode', '') AS PaymentTermCode, pt.name AS PaymentTermName,
+               e.code AS SalesmanCode, e.name AS SalesmanName, d.expected_date::text AS ExpectedDate,
                COALESCE(d.status, '') AS Status, NULLIF(d.extra->>'supplierInvoiceNo', '') AS SupplierInvoiceNo, NULLIF(d.extra->>'supplierInvoiceDate', '') AS SupplierInvoiceDate,
                NULL::text AS ContactPerson, NULL::text AS ContactPhone,
                COALESCE(NULLIF(d.currency, ''), c.base_currency, 'AED') AS Currency, d.fx_rate AS FxRate,
@@ -378,15 +378,16 @@ public static partial class TemplatePayload
                NULLIF(concat_ws(', ', NULLIF(p.address->>'line1', ''), NULLIF(p.address->>'city', ''),
                  NULLIF(p.address->>'emirate', ''), NULLIF(p.address->>'country', '')), '') AS PartyAddress,
                c.name AS CompanyName, c.name_ar AS CompanyNameAr, c.trn AS CompanyTrn,
-               false AS RcmApplied, d.extra::text AS ExtraJson, br.name AS BranchName, NULL::text AS PriceListCode,
+               d.rcm_applied AS RcmApplied, d.extra::text AS ExtraJson, br.name AS BranchName, NULL::text AS PriceListCode,
                COALESCE(NULLIF(p.mobile, ''), p.phone) AS PartyPhone, p.email AS PartyEmail,
-               NULL::text AS PartyCtTrn, NULL::text AS PartyTradeLicence
+               NULL::text AS PartyCtTrn, p.trade_license_no AS PartyTradeLicence
         FROM doc d
         JOIN company c ON c.id = d.company_id
         LEFT JOIN party p ON p.id = d.party_id
         LEFT JOIN warehouse w ON w.id = d.warehouse_id
         LEFT JOIN employee e ON e.id = d.salesman_id
         LEFT JOIN branch br ON br.id = d.branch_id
+        LEFT JOIN payment_term pt ON pt.company_id = d.company_id AND pt.code = d.extra->>'paymentTermCode' AND NOT pt.is_deleted
         WHERE d.id = @DocId AND d.company_id = @CompanyId AND NOT d.is_deleted
         """;
 
@@ -394,7 +395,7 @@ public static partial class TemplatePayload
         SELECT COALESCE(i.code, '') AS ItemCode, i.extra::text AS ItemExtraJson, l.item_id AS ItemId, l.line_no AS LineNo,
                COALESCE(NULLIF(l.description, ''), i.name, '') AS Description, l.qty AS Qty, COALESCE(u.code, '') AS Uom,
                l.rate AS Rate, l.disc_pct AS DiscPct, l.disc_amt AS DiscAmt,
-               NULL::uuid AS DiscountRuleId, NULL::text AS DiscountRuleCode, NULL::text AS DiscountRuleName,
+               l.discount_rule_id AS DiscountRuleId, dr.code AS DiscountRuleCode, dr.name AS DiscountRuleName,
                NULLIF(l.extra->>'costCenterCode', '') AS CostCenterCode, NULLIF(l.extra->>'jobCenterCode', '') AS JobCenterCode,
                NULLIF(l.extra->>'projectCenterCode', '') AS ProjectCenterCode,
                NULLIF(l.extra->>'discountDetailId', '') AS DiscountDetailId, NULLIF(l.extra->>'discountReason', '') AS DiscountReason,
@@ -402,9 +403,9 @@ public static partial class TemplatePayload
                l.line_total - l.vat_amt AS Taxable, l.vat_amt AS VatAmt, l.line_total AS LineTotal,
                src.doc_no AS SourceDocNo, src.doc_type AS SourceDocType, src.doc_date::text AS SourceDocDate,
                sl.line_no AS SourceLineNo, src.lpo_no AS SourceLpoNo, src.lpo_date::text AS SourceLpoDate,
-               NULL::text AS SourceLocation, w.code AS WarehouseCode, NULL::text AS RackCode, l.batch_no AS BatchNo,
-               NULL::text AS ExpiryDate, array_to_string(l.serial_nos, ', ') AS SerialNos,
-               NULL::text AS RcmCategoryCode, NULL::numeric AS RcmTaxableValue,
+               src.location AS SourceLocation, w.code AS WarehouseCode, r.code AS RackCode, l.batch_no AS BatchNo,
+               l.expiry_date::text AS ExpiryDate, array_to_string(l.serial_nos, ', ') AS SerialNos,
+               rc.code AS RcmCategoryCode, l.rcm_taxable_value AS RcmTaxableValue,
                NULLIF(l.extra->>'rcmStatementEn', '') AS RcmStatementEn, NULLIF(l.extra->>'rcmStatementAr', '') AS RcmStatementAr,
                i.item_type AS ItemType, g.code AS ItemGroupCode, (i.extra -> 'garage')::text AS ItemGarageJson,
                COALESCE((l.extra->>'addedAtBilling')::boolean, false) AS AddedAtBilling
@@ -414,6 +415,9 @@ public static partial class TemplatePayload
         LEFT JOIN uom u ON u.id = l.uom_id
         LEFT JOIN tax_code t ON t.id = l.tax_code_id
         LEFT JOIN warehouse w ON w.id = l.warehouse_id
+        LEFT JOIN rack r ON r.id = l.rack_id
+        LEFT JOIN rcm_category rc ON rc.id = l.rcm_category_id
+        LEFT JOIN discount_rule dr ON dr.id = l.discount_rule_id AND NOT dr.is_deleted
         LEFT JOIN doc_line sl ON sl.id = l.ref_line_id
         LEFT JOIN doc src ON src.id = sl.doc_id
         WHERE l.doc_id = @DocId AND NOT l.is_deleted
@@ -421,8 +425,8 @@ public static partial class TemplatePayload
         """;
 
     private const string PaymentSql = """
-        SELECT COALESCE(p.mode, m.code, '') AS Mode, NULL::text AS RefNo, p.amount AS Amount,
-               m.code AS ModeCode, NULL::text AS ModeName
+        SELECT COALESCE(p.mode, m.code, '') AS Mode, p.ref_no AS RefNo, p.amount AS Amount,
+               m.code AS ModeCode, m.name AS ModeName
         FROM doc_payment p
         LEFT JOIN payment_mode m ON m.id = p.mode_id
         WHERE p.doc_id = @DocId AND NOT p.is_deleted

@@ -1,6 +1,13 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Talroria.Contracts;
+using Talroria.Edge.Backup;
 using Xunit;
 using static Talroria.Edge.Tests.AdminJobs.SettingsAndSecurityTests;
 
@@ -98,6 +105,63 @@ public sealed class AdminToolsTests(EdgeFixture fixture) : IClassFixture<EdgeFix
         await OkAsync(await http.PutAsJsonAsync("/api/v1/settings/backup/schedule", new { enabled = false, timeOfDay = "03:30" }));
         Assert.Equal("03:30", (await OkAsync(await http.GetAsync("/api/v1/settings/backup/schedule"))).GetProperty("timeOfDay").GetString());
         await OkAsync(await http.GetAsync("/api/v1/settings/backup"));
+    }
+
+    /// <summary>An Edge on this fixture's database backing up into <paramref name="folder"/>, with a signed-in client.</summary>
+    private async Task<(WebApplicationFactory<Program> Edge, HttpClient Http)> BackupEdgeAsync(string folder)
+    {
+        var edge = fixture.Factory.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("Talroria:Backup:Targets:0:Id", "nightly");
+            b.UseSetting("Talroria:Backup:Targets:0:Kind", "LOCAL");
+            b.UseSetting("Talroria:Backup:Targets:0:Path", folder);
+            b.UseSetting("Talroria:Backup:StagingDir", Path.Combine(folder, "staging"));
+        });
+        await fixture.EnsureSetupAsync();
+        var http = edge.CreateClient();
+        var login = await OkAsync(await http.PostAsJsonAsync("/api/v1/auth/login",
+            new AuthLoginRequest(EdgeFixture.AdminUser, EdgeFixture.AdminPassword, "DESKTOP")));
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
+        return (edge, http);
+    }
+
+    [Fact]
+    public async Task Scheduled_backup_set_to_verify_always_ends_verified()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "talroria-schedule-tests", Guid.NewGuid().ToString("N"));
+        var (edge, http) = await BackupEdgeAsync(folder);
+        await using var _ = edge;
+        using var __ = http;
+        var at = DateTime.Now.AddMinutes(5);
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/settings/backup/schedule",
+            new { enabled = true, targetId = "nightly", timeOfDay = at.ToString("HH:mm"), verify = "ALWAYS" }));
+        try
+        {
+            var scheduler = edge.Services.GetServices<IHostedService>().OfType<ScheduledBackupService>().Single();
+            Assert.True(await scheduler.RunIfDueAsync(at, CancellationToken.None));
+            Assert.Equal("VERIFIED", (await OkAsync(await http.GetAsync("/api/v1/settings/backup"))).GetProperty("lastRunStatus").GetString());
+        }
+        finally
+        {
+            await OkAsync(await http.PutAsJsonAsync("/api/v1/settings/backup/schedule", new { enabled = false }));
+            if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Readiness_counts_a_restore_verified_backup()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "talroria-readiness-tests", Guid.NewGuid().ToString("N"));
+        var (edge, http) = await BackupEdgeAsync(folder);
+        await using var _ = edge;
+        using var __ = http;
+        try
+        {
+            var run = await OkAsync(await http.PostAsJsonAsync("/api/v1/settings/backup/runs", new { targetId = "nightly" }));
+            await OkAsync(await http.PostAsJsonAsync($"/api/v1/settings/backup/runs/{run.GetProperty("id").GetGuid()}/verify", new { }));
+            Assert.Contains("backup restore is verified", (await OkAsync(await http.GetAsync("/api/v1/admin/readiness"))).GetRawText());
+        }
+        finally { if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true); }
     }
 
     [Fact]

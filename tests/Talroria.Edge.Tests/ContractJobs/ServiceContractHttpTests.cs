@@ -61,4 +61,26 @@ public sealed class ServiceContractHttpTests(EdgeFixture fixture) : IClassFixtur
         var ics = await http.GetStringAsync("/api/v1/service-contracts/calendar.ics");
         Assert.StartsWith("BEGIN:VCALENDAR", ics);
     }
+
+    [Fact]
+    public async Task Completing_a_visit_with_its_checklist_undone_is_refused()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Marina Kitchens", kind = "CUSTOMER" }));
+        var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Kitchen pest visit", baseUom = "NOS", vatCode = "SR5", itemType = "SERVICE" }));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/service-contracts/settings", new { requireAllChecklist = true }));
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var id = (await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/contracts", new
+        {
+            partyId = party.GetProperty("id").GetGuid(), title = "Kitchen care", startDate = today, endDate = DateTime.Today.AddMonths(6).ToString("yyyy-MM-dd"),
+            billingFrequency = "MONTHLY", billingTiming = "ADVANCE", billingBasis = "FIXED",
+            services = new[] { new { itemCode = item.GetProperty("code").GetString(), description = "Pest control", freqKind = "DAILY", intervalN = 1,
+                visitTime = "09:00", monthlyFee = 600, checklist = new[] { "Spray kitchen", "Check traps" } } },
+        }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsync($"/api/v1/service-contracts/contracts/{id}/activate", null));
+        var visits = await OkAsync(await http.GetAsync($"/api/v1/service-contracts/visits?contractId={id}&from={today}&to={today}"));
+        var visitId = (visits.ValueKind == JsonValueKind.Array ? visits : visits.GetProperty("visits"))[0].GetProperty("id").GetGuid();
+        var done = await http.PostAsJsonAsync($"/api/v1/service-contracts/visits/{visitId}/complete", new { remarks = "done" });
+        Assert.Contains("Every checklist item must be done", await done.Content.ReadAsStringAsync());
+    }
 }

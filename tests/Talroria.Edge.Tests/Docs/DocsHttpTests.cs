@@ -70,6 +70,24 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
     }
 
     [Fact]
+    public async Task Invoice_and_receipt_print_payloads_carry_supply_date_location_and_payment_reference()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        var si = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyCode = party, warehouseCode = "MAIN", location = "Dubai Marina Site", supplyDate = "2026-12-15",
+            lines = new[] { new { itemCode = item, qty = 2, rate = 50 } },
+        }));
+        var doc = (await OkAsync(await http.GetAsync($"/api/v1/docs/{si.GetProperty("docId").GetGuid()}/print-payload"))).GetProperty("doc");
+        Assert.Equal("Dubai Marina Site", doc.GetProperty("location").GetString());
+        Assert.Contains("2026", doc.GetProperty("supplyDate").GetString());
+        var rv = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/RV/submit", new { partyCode = party, amount = 100, modeCode = "CASH", @ref = "RCPT-9" }));
+        var receipt = await OkAsync(await http.GetAsync($"/api/v1/docs/{rv.GetProperty("docId").GetGuid()}/print-payload"));
+        Assert.Equal("Cash (RCPT-9): 100.00", receipt.GetProperty("doc").GetProperty("paymentSummary").GetString());
+    }
+
+    [Fact]
     public async Task Attachment_and_comment_show_on_the_document_and_its_timeline()
     {
         var (http, item, party) = await SetupAsync();

@@ -33,6 +33,24 @@ public sealed class GarageJobReadTests(EdgeFixture fixture) : IClassFixture<Edge
     }
 
     [Fact]
+    public async Task Job_card_print_payload_carries_the_odometer_and_driver()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await MastersAsync(fixture, http);
+        var customer = await CustomerAsync(http, "Customer print");
+        var vehicle = await VehicleAsync(http, customer, "B 48250");
+        var job = (await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JC/submit", new
+        {
+            partyId = customer, assetId = vehicle, warehouseCode = "MAIN", jobCard = new { complaints = "Service", driverName = "Ahmed Ali", driverMobile = "050 123 4567" },
+            lines = new[] { new { itemCode = "GAR-LABOUR", description = "Service", qty = 1, rate = 100 } },
+        }))).GetProperty("docId").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/vehicles/{vehicle}/readings", new { value = 48250, docId = job }));
+        var car = (await OkAsync(await http.GetAsync($"/api/v1/docs/{job}/print-payload"))).GetProperty("vehicle");
+        Assert.Equal(("48,250", "Ahmed Ali · 050 123 4567", ""),
+            (car.GetProperty("km").GetString(), car.GetProperty("driver").GetString(), car.GetProperty("jobNo").GetString()));
+    }
+
+    [Fact]
     public async Task Dashboard_performance_and_digest_count_the_open_job()
     {
         var (http, job, _, _) = await OpenJobAsync("board");
