@@ -61,7 +61,7 @@ internal static partial class PartiesApi
         if (taxTreatment is null) return ApiErrors.Validation(TaxTreatmentError);
         var (tradeExpiry, idExpiry, dateErr) = ParsePartyDates(req.TradeLicenseExpiry, req.EmiratesIdExpiry);
         if (dateErr is not null) return dateErr;
-        // Code is optional — a blank code is assigned from the document-numbering series below.
+        // Code is optional — a blank code is assigned from the master-code rule below.
         var code = req.Code?.Trim() ?? "";
 
         var companyId = await scope.CompanyIdAsync(ct);
@@ -93,17 +93,13 @@ internal static partial class PartiesApi
             is { } dupMsg)
             return ApiErrors.Conflict("DUPLICATE_PARTY", dupMsg);
 
-        // The numbering series depends on the kind, so customers, suppliers and BOTH parties can
-        // draw codes from different series.
-        string? docNo = code.Length == 0 ? MasterCodes.DocTypeForPartyKind(kind!) : null;
+        // A blank code is taken from the kind's master-code rule (a supplier's or a customer's).
         if (code.Length == 0)
         {
-            // Allocation takes the request's branch; a null or empty result means no series is set
-            // up and the request fails rather than saving a party without a code.
-            code = await MasterCodes.TryAllocateAsync(conn, companyId, await scope.BranchIdAsync(ct), docNo!, userId, ct)
-                   ?? "";
-            if (code.Length == 0)
-                return ApiErrors.Validation(MasterCodes.NotConfiguredMessage("customer and supplier", docNo!));
+            var decision = await MasterCodes.ResolveStandaloneAsync(conn, companyId, await scope.BranchIdAsync(ct),
+                kind == "SUPPLIER" ? "SUPPLIER" : "CUSTOMER", null, userId, default(ImportMode), ct);
+            if (decision.Error is not null) return decision.Error;
+            code = decision.Code!;
         }
 
         // A code already used by a live party is named up front; the catch below covers a unique

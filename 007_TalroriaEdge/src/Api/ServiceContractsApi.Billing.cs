@@ -300,7 +300,7 @@ public static partial class ServiceContractsApi
             source = "SERVICE_CONTRACT", requestedBy = source ?? "MANUAL", contractId = c.Id, contractNo = c.No, runKind = run.Kind,
             periodFrom = Iso(run.Key), periodTo = Iso(run.Period.To), jobCenterCode = c.JobCenterCode == "" ? null : c.JobCenterCode,
         }, Json);
-        var date = run.Late ? Today() : run.InvoiceDate;
+        var date = run.InvoiceDate;
         var docNo = $"DRAFT-{Guid.NewGuid():N}";
         var docId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition("""
             INSERT INTO doc (company_id, branch_id, doc_type, doc_no, doc_date, status, party_id, currency, fx_rate, salesman_id,

@@ -51,10 +51,10 @@ internal static partial class SyncApi
         await conn.ExecuteAsync(new CommandDefinition(
             @"INSERT INTO sync_outbox_receipt
     (company_id, device_key, idempotency_key, endpoint, status, result_entity, result_entity_id, payload_hash,
-     completed_at, attempt_count, last_attempt_at, next_retry_at, last_error, updated_by)
+     completed_at, attempt_count, last_attempt_at, next_retry_at, last_error, updated_by, received_at)
 VALUES
     (@CompanyId, @DeviceKey, @IdempotencyKey, @Endpoint, @Status, @ResultEntity, @ResultEntityId, @PayloadHash,
-     CASE WHEN @Status = 'QUEUED' THEN NULL ELSE now() END, @AttemptCount, @LastAttemptAt, @NextRetryAt, @LastError, @UserId)
+     CASE WHEN @Status = 'QUEUED' THEN NULL ELSE now() END, @AttemptCount, @LastAttemptAt, @NextRetryAt, @LastError, @UserId, now())
 ON CONFLICT (company_id, idempotency_key) DO UPDATE
 SET status = EXCLUDED.status,
     result_entity = EXCLUDED.result_entity,
@@ -67,6 +67,7 @@ SET status = EXCLUDED.status,
     last_error = EXCLUDED.last_error,
     updated_by = EXCLUDED.updated_by,
     updated_at = now(),
+    received_at = now(),
     is_deleted = false
 WHERE sync_outbox_receipt.status = 'QUEUED'",
             new
@@ -80,8 +81,8 @@ WHERE sync_outbox_receipt.status = 'QUEUED'",
                 ResultEntityId = resultEntityId,
                 PayloadHash = payloadHash,
                 req.AttemptCount,
-                req.LastAttemptAt,
-                req.NextRetryAt,
+                LastAttemptAt = req.LastAttemptAt?.ToUniversalTime(),
+                NextRetryAt = req.NextRetryAt?.ToUniversalTime(),
                 LastError = Trim(req.LastError, 2000),
                 UserId = userId,
             }, cancellationToken: ct));

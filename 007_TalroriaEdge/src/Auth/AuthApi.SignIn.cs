@@ -36,8 +36,11 @@ public static partial class AuthApi
         }
 
         // Only a caller who proved the credentials learns about a lock or a policy refusal.
-        if ((await AccountLockout.StateAsync(conn, user.Id, ct))?.IsLocked == true)
+        var lockState = await AccountLockout.StateAsync(conn, user.Id, ct);
+        if (lockState?.IsLocked == true)
             return AccountLocked();
+        if (lockState?.TimedLockRemaining(DateTimeOffset.UtcNow) is { } remaining)
+            return TooManyAttempts(http, remaining);
 
         var access = await AccessPolicyResolver.ResolveAsync(conn, user.Id, ct);
         if (AccessRefusal(access, http, client, deviceLabel) is { } refusal)

@@ -53,7 +53,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS ux_branch_company_code ON branch (company_id, 
 CREATE TABLE IF NOT EXISTS app_user (
   id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
   username text NOT NULL,
-  full_name text NOT NULL DEFAULT '',
+  full_name text,
   email text,
   password_hash text NOT NULL,
   pos_pin_hash text,

@@ -563,7 +563,7 @@ ALTER TABLE item_group ADD COLUMN IF NOT EXISTS updated_by uuid;
 ALTER TABLE company ADD COLUMN IF NOT EXISTS country text DEFAULT 'AE';
 ALTER TABLE doc_payment ADD COLUMN IF NOT EXISTS pdc_due_date date;
 ALTER TABLE garage_technician ADD COLUMN IF NOT EXISTS photo text;
-ALTER TABLE garage_job_checklist ADD COLUMN IF NOT EXISTS reopen_count int;
+ALTER TABLE garage_job_checklist ADD COLUMN IF NOT EXISTS reopen_count int NOT NULL DEFAULT 0;
 ALTER TABLE garage_import_map ADD COLUMN IF NOT EXISTS rolled_back_at timestamptz;
 ALTER TABLE garage_import_map ADD COLUMN IF NOT EXISTS rolled_back_by uuid;
 ALTER TABLE garage_import_batch ADD COLUMN IF NOT EXISTS rolled_back_by uuid;

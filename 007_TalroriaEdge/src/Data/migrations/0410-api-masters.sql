@@ -252,7 +252,7 @@ CREATE TABLE IF NOT EXISTS item_image (
   item_id uuid,
   thumb bytea,
   position integer,
-  content text,
+  content bytea,
   width numeric DEFAULT 0,
   height integer,
   byte_size integer,

@@ -444,7 +444,7 @@ CREATE TABLE IF NOT EXISTS petty_cash_count (
   float_id uuid,
   counted_by uuid,
   adjustment_doc_id uuid,
-  system_amount text,
+  system_amount numeric DEFAULT 0,
   physical_amount numeric DEFAULT 0,
   notes text,
   is_deleted boolean NOT NULL DEFAULT false,
