@@ -63,6 +63,26 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     }
 
     [Fact]
+    public async Task User_without_a_full_name_is_made()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new { username = "clerk2", password = "Clerk#2026passX", roleNames = new[] { "Admin" }, isActive = true }));
+        Assert.Contains("clerk2", (await OkAsync(await http.GetAsync("/api/v1/users"))).ToString());
+    }
+
+    [Fact]
+    public async Task Timed_locked_login_is_refused_with_the_right_password()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new { username = "clerk3", fullName = "Clerk Three", password = "Clerk#2026passX", roleNames = new[] { "Admin" } }));
+        // The row a tenth wrong password leaves.
+        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            await c.ExecuteAsync("UPDATE app_user SET failed_logins = 10, locked_until = now() + interval '15 minutes' WHERE username = 'clerk3'");
+        var login = await http.PostAsJsonAsync("/api/v1/auth/login", new { username = "clerk3", password = "Clerk#2026passX", client = "DESKTOP" });
+        Assert.Equal(HttpStatusCode.TooManyRequests, login.StatusCode);
+    }
+
+    [Fact]
     public async Task Approval_matrix_is_saved_and_the_inbox_answers()
     {
         using var http = await fixture.CreateSignedInClientAsync();

@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Xunit;
 using static Talroria.Edge.Tests.ContractJobs.ServiceContractHttpTests;
 
@@ -39,5 +41,20 @@ public sealed class FieldAndSyncHttpTests(EdgeFixture fixture) : IClassFixture<E
         var cursor = pulled.GetProperty("cursor").GetInt64();
         Assert.True(cursor > 0);
         await OkAsync(await http.PostAsJsonAsync("/api/v1/sync/ack", new { deviceKey = "desk-00042", cursor }));
+    }
+
+    [Fact]
+    public async Task Receipt_with_an_offset_time_is_stored_and_counted_in_diagnostics()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var saved = await OkAsync(await http.PostAsJsonAsync("/api/v1/sync/outbox-receipts", new
+        {
+            deviceKey = "desk-00043", idempotencyKey = "receipt-0000000001", endpoint = "/api/v1/parties", status = "QUEUED",
+            attemptCount = 1, lastAttemptAt = "2026-12-19T04:00:00+04:00", nextRetryAt = "2026-12-19T04:05:00+04:00",
+        }));
+        Assert.Contains("receipt-0000000001", saved.GetRawText());
+        using var zip = new ZipArchive(await (await http.GetAsync("/api/v1/admin/diagnostics")).Content.ReadAsStreamAsync());
+        var sync = JsonDocument.Parse(zip.GetEntry("sync.json")!.Open()).RootElement;
+        Assert.NotEqual(JsonValueKind.Null, sync.GetProperty("last_receipt_at").ValueKind);
     }
 }

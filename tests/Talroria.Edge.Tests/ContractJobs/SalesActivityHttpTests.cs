@@ -37,4 +37,23 @@ public sealed class SalesActivityHttpTests(EdgeFixture fixture) : IClassFixture<
         Assert.Equal("QUOTATION_REQUESTED", listed.GetProperty("status").GetString());
         Assert.Equal(quote.GetProperty("docNo").GetString(), listed.GetProperty("quotationNo").GetString());
     }
+
+    [Fact]
+    public async Task Cycle_and_plan_targets_are_edited_the_plan_submitted_and_its_line_cancelled()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var partyId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Cycle Stores", kind = "CUSTOMER" }))).GetProperty("id").GetGuid();
+        var salesmanId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/employees", new { code = "S02", name = "Sara Salesman" }))).GetProperty("id").GetGuid();
+        var cycle = await OkAsync(await http.PostAsJsonAsync("/api/v1/sales-activity/cycles", new { salesmanId, partyId, everyDays = 7, weekday = 3 }));
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/sales-activity/cycles/{cycle.GetProperty("id").GetGuid()}", new { weekday = 4 }));
+
+        var planId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/sales-activity/plans",
+            new { salesmanId, period = "2026-12", targetVisits = 20, targetSales = 5000.50 }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/sales-activity/plans/{planId}", new { targetVisits = 25 }));
+        await OkAsync(await http.GetAsync("/api/v1/sales-activity/reports/targets?period=2026-12"));
+        var lineId = (await OkAsync(await http.PostAsJsonAsync($"/api/v1/sales-activity/plans/{planId}/lines",
+            new { planDate = "2026-12-28", partyId, purposeCode = "COLLECTION" }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/sales-activity/plan-lines/{lineId}/cancel", new { note = "Shop closed" }));
+        await OkAsync(await http.PostAsync($"/api/v1/sales-activity/plans/{planId}/submit", null));
+    }
 }

@@ -61,4 +61,54 @@ public sealed class ServiceContractHttpTests(EdgeFixture fixture) : IClassFixtur
         var ics = await http.GetStringAsync("/api/v1/service-contracts/calendar.ics");
         Assert.StartsWith("BEGIN:VCALENDAR", ics);
     }
+
+    /// <summary>An active contract from the first of last month, billed in arrears per visit on one on-call line.</summary>
+    private static async Task<(Guid Id, Guid ServiceId, DateTime Start)> PerVisitContractAsync(HttpClient http)
+    {
+        var (partyId, itemCode) = await CustomerAndServiceAsync(http);
+        var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        var id = (await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/contracts", new
+        {
+            partyId, title = "Call-out cleaning", startDate = start.ToString("yyyy-MM-dd"), endDate = start.AddMonths(6).ToString("yyyy-MM-dd"),
+            billingFrequency = "MONTHLY", billingTiming = "ARREARS", billingBasis = "VISITS",
+            services = new[] { new { itemCode, description = "Cleaning", freqKind = "ON_CALL", visitRate = 100 } },
+        }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsync($"/api/v1/service-contracts/contracts/{id}/activate", null));
+        var contract = await OkAsync(await http.GetAsync($"/api/v1/service-contracts/contracts/{id}"));
+        return (id, contract.GetProperty("services")[0].GetProperty("id").GetGuid(), start);
+    }
+
+    [Fact]
+    public async Task Contract_attachment_and_visit_with_a_client_uuid_are_saved()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (id, serviceId, start) = await PerVisitContractAsync(http);
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/service-contracts/contracts/{id}/attachments", new
+        {
+            fileName = "scope.png", mimeType = "image/png", base64 = "iVBORw0KGgo=", kind = "DOCUMENT", clientUuid = Guid.NewGuid(),
+        }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/visits", new
+        {
+            contractId = id, serviceId, date = start.AddDays(40).ToString("yyyy-MM-dd"), time = "10:00", durationMinutes = 60, clientUuid = Guid.NewGuid(),
+        }));
+    }
+
+    [Fact]
+    public async Task Late_run_invoice_carries_its_asOf_date()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (id, serviceId, start) = await PerVisitContractAsync(http);
+        // Last month is billed (with no visits done), then one of its visits is recorded.
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/billing/generate", new { contractId = id, kind = "PERIOD" }));
+        var visitId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/visits", new
+        {
+            contractId = id, serviceId, date = start.AddDays(9).ToString("yyyy-MM-dd"), time = "10:00", durationMinutes = 60,
+        }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/service-contracts/visits/{visitId}/complete", new { remarks = "Done", signedBy = "Owner" }));
+
+        var asOf = start.AddDays(10).ToString("yyyy-MM-dd");
+        var late = await OkAsync(await http.PostAsJsonAsync("/api/v1/service-contracts/billing/generate", new { asOf, kind = "LATE", contractId = id }));
+        var docId = late.GetProperty("invoices")[0].GetProperty("docId").GetGuid();
+        Assert.Equal(asOf, (await OkAsync(await http.GetAsync($"/api/v1/docs/{docId}"))).GetProperty("date").GetString());
+    }
 }

@@ -148,6 +148,24 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
     }
 
     [Fact]
+    public async Task Card_settlement_of_a_card_receipt_posts()
+    {
+        var (http, _, party) = await SetupAsync();
+        using var _ = http;
+        var modeId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/payment-modes", new { code = "VISA", name = "Visa", kind = "CARD", accountCode = "1110" }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PostAsync("/api/v1/card-fees/standard-accounts", null));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/card-fees/settings", new { enabled = true, profiles = new[] { new { id = "VISA", modeCodes = new[] { "VISA" }, bankAccountCode = "1100" } } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/RV/submit", new { partyCode = party, amount = 80, modeCode = "VISA", @ref = "AUTH-1" }));
+        await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        var paymentId = await c.ExecuteScalarAsync<Guid>("SELECT id FROM doc_payment WHERE ref_no = 'AUTH-1'");
+        var settlement = await OkAsync(await http.PostAsJsonAsync("/api/v1/card-settlements", new
+        {
+            paymentModeId = modeId, paymentIds = new[] { paymentId }, statementDate = DateTime.Today.ToString("yyyy-MM-dd"), net = 80,
+        }));
+        await OkAsync(await http.PostAsync($"/api/v1/card-settlements/{settlement.GetProperty("id").GetGuid()}/post", null));
+    }
+
+    [Fact]
     public async Task Opening_balances_post_and_read_back()
     {
         var (http, _, _) = await SetupAsync();

@@ -84,6 +84,15 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
     }
 
     [Fact]
+    public async Task Party_without_a_code_takes_its_master_code_rule()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var next = (await OkAsync(await http.GetAsync("/api/v1/master-codes/hint/SUPPLIER"))).GetProperty("nextCode").GetString();
+        var party = await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "No Code Supplier", kind = "SUPPLIER" }));
+        Assert.Equal(next, party.GetProperty("code").GetString());
+    }
+
+    [Fact]
     public async Task Import_run_records_what_it_created_and_its_rollback_removes_it()
     {
         using var http = await fixture.CreateSignedInClientAsync();

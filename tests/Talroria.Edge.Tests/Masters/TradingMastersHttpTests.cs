@@ -69,6 +69,8 @@ public sealed class TradingMastersHttpTests(EdgeFixture fixture) : IClassFixture
         await OkAsync(await http.PostAsJsonAsync($"/api/v1/items/{id}/images", new { data = Convert.ToBase64String(png.ToArray()) }));
         var pics = await OkAsync(await http.GetAsync($"/api/v1/items/{id}/images"));
         Assert.Equal(0, pics.EnumerateArray().Single().GetProperty("position").GetInt32());
+        var whole = (await OkAsync(await http.GetAsync($"/api/v1/items/{id}/images?full=true"))).EnumerateArray().Single();
+        Assert.Equal(whole.GetProperty("bytes").GetInt32(), Convert.FromBase64String(whole.GetProperty("full").GetString()!).Length);
         Assert.Contains(id.ToString(), (await OkAsync(await http.GetAsync($"/api/v1/items/thumbs?ids={id}"))).GetRawText());
     }
 
