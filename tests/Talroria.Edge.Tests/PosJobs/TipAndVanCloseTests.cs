@@ -115,7 +115,7 @@ public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<Edg
             .GetProperty("code").GetString();
         await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
         {
-            warehouseCode = "VAN8", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 10, direction = "IN", rate = 4 } },
+            warehouseCode = "VAN8", reason = "COUNT", lines = new[] { new { itemCode = item, qty = 10, direction = "IN", reasonCode = "FOUND" } },
         }));
         var customer = (await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Van cash customer", kind = "CUSTOMER" })))
             .GetProperty("id").GetGuid();
