@@ -295,7 +295,15 @@ internal static class BackupRunsApi
         catch (BackupCryptoException ex) { return (null, row, ApiErrors.Conflict("BACKUP_UNREADABLE", ex.Message)); }
         catch (BackupToolException ex) { return (null, row, ApiErrors.Conflict(ex.Code, ex.Message)); }
 
-        await conn.ExecuteAsync(new CommandDefinition(
+        await RecordVerifyAsync(conn, runId, result, ct);
+        await audit.WriteAsync(result.Passed ? "backup.verify.passed" : "backup.verify.failed", "backup", runId,
+            new { File = row!.file_name, result.TocEntries, Problems = result.Problems.Count }, ct);
+        return (result, await LoadRunAsync(conn, runId, ct), null);
+    }
+
+    /// <summary>Writes a verify's verdict onto the run's row (the manual verify and the scheduled backup).</summary>
+    internal static Task RecordVerifyAsync(NpgsqlConnection conn, Guid runId, RestoreVerifyResult result, CancellationToken ct) =>
+        conn.ExecuteAsync(new CommandDefinition(
             result.Passed
                 ? """
                   UPDATE backup_run SET status = 'VERIFIED', restore_verified_at = now(), restore_verify_detail = @Detail::jsonb,
@@ -309,10 +317,6 @@ internal static class BackupRunsApi
                   """,
             new { Id = runId, Detail = RestoreVerifier.Describe(result), Problem = result.Problems.FirstOrDefault() },
             cancellationToken: ct));
-        await audit.WriteAsync(result.Passed ? "backup.verify.passed" : "backup.verify.failed", "backup", runId,
-            new { File = row!.file_name, result.TocEntries, Problems = result.Problems.Count }, ct);
-        return (result, await LoadRunAsync(conn, runId, ct), null);
-    }
 
     // ------------------------------------------------------------------ download / import / upload -
 
