@@ -205,7 +205,7 @@ ORDER BY o.event_date, o.id",
                 // line.
                 if (same.Count > 0)
                 {
-                    foreach (var o in same.Where(o => o.Amount != 0m))
+                    foreach (var o in same.Where(o => o.Amount != 0m && !paid.Contains(o.EmployeeId + "|" + key)))
                         plan.Add(EmitLine(o, r, fact, "LINE", $"{(o.Rate.HasValue
                             ? $"{o.Rate:0.####}% of {o.Base:0.00}" : $"{o.Qty:0.####} unit(s) x {o.Unit:0.00}")} = {o.Amount:0.00} (rate locked at approval)", late ? "LATE" : null));
                     continue;

@@ -165,8 +165,8 @@ public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixt
         await f.PostAsync($"commission/statements/{before.GetProperty("id").GetGuid()}/adjustments", new { amount = -50, reason = "Returned bonus" });
         await f.PostAsync($"commission/statements/{before.GetProperty("id").GetGuid()}/approve", new { });
         var next = await StatementAsync(first, 200);
-        Assert.Equal(($"CM-{first:yyyy-MM}-E1", -40m, next.GetProperty("accrual").GetDecimal() - 40m),
-            (next.GetProperty("statementNo").GetString(), next.GetProperty("carriedIn").GetDecimal(), next.GetProperty("net").GetDecimal()));
+        Assert.Equal(($"CM-{first:yyyy-MM}-E1", 20m, -40m, -20m),
+            (next.GetProperty("statementNo").GetString(), next.GetProperty("accrual").GetDecimal(), next.GetProperty("carriedIn").GetDecimal(), next.GetProperty("net").GetDecimal()));
     }
     [Fact]
     public async Task Invoice_job_centres_reach_the_ledger_from_the_header_and_from_a_line()
