@@ -52,9 +52,11 @@ public sealed class EdgeFixture : IAsyncLifetime
             await cmd.ExecuteNonQueryAsync();
         }
         Directory.CreateDirectory(_root);
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+        _factory = new EdgeFactory().WithWebHostBuilder(b =>
         {
             b.UseEnvironment(Environments.Production);
+            // Each database command is logged at Information; the console writes of many started Edges slow them all.
+            b.UseSetting("Logging:LogLevel:Default", "Warning");
             // UseSetting reaches the configuration Program reads while it registers services.
             b.UseSetting("ConnectionStrings:talroria", ConnectionString);
             // Per-fixture key and certificate folders, so parallel fixtures don't race on files.
@@ -67,6 +69,19 @@ public sealed class EdgeFixture : IAsyncLifetime
     }
 
     public HttpClient CreateClient() => Factory.CreateClient();
+
+    /// <summary>
+    /// A started Edge builds its routes on the first request, which on a small machine under load can outlast
+    /// HttpClient's 100-second default; every client of this Edge, and of one derived from it, waits longer.
+    /// </summary>
+    private sealed class EdgeFactory : WebApplicationFactory<Program>
+    {
+        protected override void ConfigureClient(HttpClient client)
+        {
+            base.ConfigureClient(client);
+            client.Timeout = TimeSpan.FromMinutes(10);
+        }
+    }
 
     /// <summary>First-run setup as the program's clients do it: only while needs-setup says so.</summary>
     public async Task EnsureSetupAsync()
