@@ -166,6 +166,23 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
     }
 
     [Fact]
+    public async Task Petty_cash_count_lists_its_system_and_counted_cash_as_numbers()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        var account = (await OkAsync(await http.PostAsJsonAsync("/api/v1/petty-cash/floats", new { code = "PC2", name = "Workshop float", imprestAmount = 300 })))
+            .GetProperty("accountCode").GetString();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JV/submit", new
+        {
+            lines = new object[] { new { accountCode = account, debit = 150 }, new { accountCode = "1000", credit = 150 } },
+        }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/petty-cash/cash-count", new { floatCode = "PC2", physicalAmount = 145.5 }));
+        var count = (await OkAsync(await http.GetAsync("/api/v1/petty-cash/counts?floatCode=PC2"))).GetProperty("counts")[0];
+        Assert.Equal((JsonValueKind.Number, JsonValueKind.Number), (count.GetProperty("system").ValueKind, count.GetProperty("physical").ValueKind));
+        Assert.Equal((150m, 145.5m), (count.GetProperty("system").GetDecimal(), count.GetProperty("physical").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Card_settlement_of_a_card_receipt_posts()
     {
         var (http, _, party) = await SetupAsync();

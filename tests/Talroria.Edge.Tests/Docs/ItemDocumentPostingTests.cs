@@ -9,9 +9,9 @@ namespace Talroria.Edge.Tests.Docs;
 
 /// <summary>
 /// Item documents and the postings they make, through the Edge's routes on a fresh install's chart
-/// and tax codes: header extras, charges, line discounts, van warehouses, asset purchases, amended
-/// journals, production, stock adjustment reasons, stock reconciliation and depreciation catch-up, each checked
-/// where the program shows the figure.
+/// and tax codes: header extras, charges, line discounts, van warehouses, transfers through transit, asset
+/// purchases, amended journals, production, stock adjustment reasons, stock reconciliation and depreciation
+/// catch-up, each checked where the program shows the figure.
 /// </summary>
 public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
 {
@@ -142,6 +142,23 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
         var van = (await OkAsync(await http.GetAsync("/api/v1/inventory/stock"))).EnumerateArray()
             .Single(r => r.GetProperty("itemCode").GetString() == bolt && r.GetProperty("warehouseCode").GetString() == "VAN1");
         Assert.Equal(7m, van.GetProperty("balanceQty").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Transfer_sent_through_transit_is_received_into_the_destination_store()
+    {
+        var (http, bolt, _) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "TRN", name = "On the road", type = "TRANSIT" }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "SHOP", name = "Shop" }));
+        var sent = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/transfers", new
+        {
+            fromWarehouseCode = "MAIN", toWarehouseCode = "SHOP", viaTransit = true, transitWarehouseCode = "TRN", lines = new[] { new { itemCode = bolt, qty = 5 } },
+        }));
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/inventory/transfers/{sent.GetProperty("docId").GetGuid()}/receive", new { }));
+        var shop = (await OkAsync(await http.GetAsync("/api/v1/inventory/stock"))).EnumerateArray()
+            .Single(r => r.GetProperty("itemCode").GetString() == bolt && r.GetProperty("warehouseCode").GetString() == "SHOP");
+        Assert.Equal(5m, shop.GetProperty("balanceQty").GetDecimal());
     }
 
     [Fact]

@@ -45,6 +45,19 @@ public sealed class GarageJobExtrasTests(EdgeFixture fixture) : IClassFixture<Ed
     }
 
     [Fact]
+    public async Task Completed_checklist_reopened_counts_one_reopen()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var (job, _, _) = await JobAsync(fixture, http, "reopen");
+        var template = (await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{job}/checklists/options"))).GetProperty("templates")[0].GetProperty("id").GetGuid();
+        var started = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/jobs/{job}/checklists", new { type = "PRE_WORK", templateId = template }));
+        var id = started.GetProperty("id").GetGuid();
+        var done = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/checklists/{id}/complete", new { rowVersion = started.GetProperty("rowVersion").GetInt64() }));
+        var reopened = await OkAsync(await http.PostAsJsonAsync($"/api/v1/garage/checklists/{id}/reopen", new { rowVersion = done.GetProperty("rowVersion").GetInt64(), note = "Missed a tyre" }));
+        Assert.Equal(("DRAFT", 1), (reopened.GetProperty("status").GetString(), reopened.GetProperty("reopenCount").GetInt32()));
+    }
+
+    [Fact]
     public async Task Import_batch_is_opened_and_listed_and_attendance_clocks_in()
     {
         using var http = await fixture.CreateSignedInClientAsync();

@@ -119,6 +119,16 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
     }
 
     [Fact]
+    public async Task Running_import_batch_reads_back_its_counts_as_zero()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var batchId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/import/batches", new { entity = "units", fileName = "units.csv", rowCount = 3 }))).GetProperty("batchId").GetGuid();
+        var batch = (await OkAsync(await http.GetAsync($"/api/v1/import/batches/{batchId}"))).GetProperty("batch");
+        Assert.Equal("RUNNING", batch.GetProperty("status").GetString());
+        Assert.All(new[] { "created", "updated", "unchanged", "rejected" }, k => Assert.Equal(0, batch.GetProperty(k).GetInt32()));
+    }
+
+    [Fact]
     public async Task Carry_over_exception_is_taken_in_once_listed_and_skipped()
     {
         using var http = await fixture.CreateSignedInClientAsync();
