@@ -28,6 +28,7 @@ public partial class MainWindow : Window
     private System.Windows.Threading.DispatcherTimer? _lanWatch;
     private CancellationTokenSource? _connecting;
     private int _resessions;
+    private bool _resessioning;
     private DateTimeOffset _resessionWindowStart = DateTimeOffset.MinValue;
 
     // Script injected into every Talroria document before it loads: Ctrl+Shift+P opens the remote
@@ -163,6 +164,7 @@ public partial class MainWindow : Window
         // Each call cancels the previous attempt, so only the newest plan is ever applied; the
         // linked token also ends the attempt when the window closes.
         _connecting?.Cancel();
+        _connecting?.Dispose();
         _connecting = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         var token = _connecting.Token;
         try
@@ -318,6 +320,9 @@ public partial class MainWindow : Window
             // ConnectAsync run on the dispatcher to keep the window state single-threaded.
             Dispatcher.InvokeAsync(async () =>
             {
+                // Signals that arrive while a reconnect is already running belong to the same
+                // expiry and are not counted again.
+                if (_resessioning) return;
                 var now = DateTimeOffset.UtcNow;
                 // Resessions are rate-limited per two-minute window: up to three reconnects are
                 // tried, and a fourth signal inside the same window gives up with the offline page
@@ -335,7 +340,15 @@ public partial class MainWindow : Window
                     }
                     return;
                 }
-                await ConnectAsync();
+                _resessioning = true;
+                try
+                {
+                    await ConnectAsync();
+                }
+                finally
+                {
+                    _resessioning = false;
+                }
             });
         };
         core.NavigationCompleted += (_, e) =>
