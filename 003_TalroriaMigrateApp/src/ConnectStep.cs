@@ -116,6 +116,8 @@ public sealed class ConnectStep : StepControl
         // Switching source discards the previous adapter's controls and their values; only the new
         // adapter's keys remain. Keys are case-insensitive, and a repeated key replaces the
         // earlier control.
+        foreach (var old in _controls.Values.Concat(_sourceFields.Controls.Cast<Control>()).ToList())
+            old.Dispose();
         _controls.Clear();
         _sourceFields.Controls.Clear();
         var layout = new List<(string Label, Control Control)>();
