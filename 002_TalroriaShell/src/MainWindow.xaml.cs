@@ -149,11 +149,13 @@ public partial class MainWindow : Window
                 e.Handled = true;
                 return;
             }
-            // F1-F12 are forwarded to the page as web messages.
-            if (e.Key >= Key.F1 && e.Key <= Key.F12)
+            // F1-F12 are forwarded to the page as web messages. F10 alone arrives as a system
+            // key; with Alt held the system key belongs to the window and is not forwarded.
+            var key = e.Key == Key.System && !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) ? e.SystemKey : e.Key;
+            if (key >= Key.F1 && key <= Key.F12)
             {
-                // e.Key formats as its enum name, for example "F5", giving {"fkey":"F5"}.
-                Web.CoreWebView2?.PostWebMessageAsJson($"{{\"fkey\":\"{e.Key}\"}}");
+                // The key formats as its enum name, for example "F5", giving {"fkey":"F5"}.
+                Web.CoreWebView2?.PostWebMessageAsJson($"{{\"fkey\":\"{key}\"}}");
             }
         };
     }

@@ -72,6 +72,9 @@ public partial class MainWindow : Window
         {
             var ctrlShift = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift))
                             == (ModifierKeys.Control | ModifierKeys.Shift);
+            // F10 alone arrives as a system key; with Alt held the system key belongs to the
+            // window (Alt+F4 and the like) and is not forwarded.
+            var key = e.Key == Key.System && (Keyboard.Modifiers & ModifierKeys.Alt) == 0 ? e.SystemKey : e.Key;
 
             if (ctrlShift && e.Key is Key.I or Key.J)
             {
@@ -83,13 +86,13 @@ public partial class MainWindow : Window
                 Web.ZoomFactor = 1.0;
                 e.Handled = true;
             }
-            else if (e.Key is >= Key.F1 and <= Key.F12)
+            else if (key is >= Key.F1 and <= Key.F12)
             {
                 // F-keys are not marked handled, so the browser still sees them as well as
-                // receiving the message. e.Key prints as "F1" through "F12", so the JSON needs no
+                // receiving the message. The key prints as "F1" through "F12", so the JSON needs no
                 // escaping.
                 Web.CoreWebView2?.PostWebMessageAsJson(
-                    $"{{\"fkey\":\"{e.Key}\"}}");
+                    $"{{\"fkey\":\"{key}\"}}");
             }
         };
     }
