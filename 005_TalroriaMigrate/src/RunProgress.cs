@@ -55,8 +55,7 @@ public sealed class RunControl
         // the await.
         var g = _gate;
         if (g == null) return;
-        // On cancel the gate is cancelled, so the await throws instead of waiting.
-        using var reg = ct.Register(() => g.TrySetCanceled(ct));
-        await g.Task;
+        // On cancel only this wait ends and throws; the shared gate stays open for other waiters.
+        await g.Task.WaitAsync(ct);
     }
 }
