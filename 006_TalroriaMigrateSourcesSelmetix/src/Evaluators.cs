@@ -1056,7 +1056,7 @@ public static class Evaluators
             notes = "Selmetix clearance " + c.InvoiceNo,
         };
         // A bounce may have no bank row, but a clearance must have one.
-        if (gl.Count == 0)
+        if (isCleared && gl.Count == 0)
             e.Reject("CLEARANCE_NO_POSTINGS", "Selmetix's clearance voucher has no ledger rows: in Selmetix's books the cheque " +
                                              "never reached a bank. Choose the bank it was really paid into, or leave the cheque uncleared.");
         else if (isCleared && bank is null)
