@@ -281,7 +281,7 @@ internal static class AccessPolicyApi
         }
         var row = await conn.QuerySingleOrDefaultAsync<(string Username, bool IsAdmin)?>(new CommandDefinition("""
             SELECT u.username::text, EXISTS (SELECT 1 FROM user_role ur JOIN role r ON r.id = ur.role_id
-                                 WHERE ur.user_id = u.id AND NOT ur.is_deleted AND lower(r.name) = 'admin')
+                                 WHERE ur.user_id = u.id AND NOT ur.is_deleted AND NOT r.is_deleted AND lower(r.name) = 'admin')
             FROM app_user u WHERE u.id = @Id AND NOT u.is_deleted
             """, new { Id = id }, cancellationToken: ct));
         // An unknown user yields no name, which callers treat as not found.
