@@ -45,7 +45,7 @@ internal static partial class AccountingTransactionsApi
             return ApiErrors.NotFound($"Party '{code}' not found.");
 
         // An explicit kind overrides the party's own kind; any other non-blank value is rejected.
-        var requested = kind?.Trim().ToUpperInvariant();
+        var requested = string.IsNullOrWhiteSpace(kind) ? null : kind.Trim().ToUpperInvariant();
         if (!string.IsNullOrWhiteSpace(requested) && requested is not ("CUSTOMER" or "SUPPLIER"))
             return ApiErrors.Validation("kind must be CUSTOMER or SUPPLIER.");
         // With no kind given, only a party whose kind is exactly SUPPLIER is read on the supplier
