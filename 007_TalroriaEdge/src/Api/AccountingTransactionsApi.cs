@@ -245,7 +245,7 @@ WHERE company_id = @CompanyId AND UPPER(code) = @Code AND NOT is_deleted",
             return ApiErrors.NotFound($"Party '{code}' not found.");
         }
 
-        var partyKind = kind?.Trim().ToUpperInvariant();
+        var partyKind = string.IsNullOrWhiteSpace(kind) ? null : kind.Trim().ToUpperInvariant();
         // Only CUSTOMER or SUPPLIER is accepted once the kind is trimmed and uppercased.
         if (!string.IsNullOrWhiteSpace(partyKind) && partyKind is not ("CUSTOMER" or "SUPPLIER"))
         {
@@ -321,7 +321,7 @@ WHERE company_id = @CompanyId AND UPPER(code) = @Code AND NOT is_deleted",
             return ApiErrors.NotFound($"Party '{code}' not found.");
         }
 
-        var partyKind = kind?.Trim().ToUpperInvariant();
+        var partyKind = string.IsNullOrWhiteSpace(kind) ? null : kind.Trim().ToUpperInvariant();
         if (!string.IsNullOrWhiteSpace(partyKind) && partyKind is not ("CUSTOMER" or "SUPPLIER"))
         {
             return ApiErrors.Validation("kind must be CUSTOMER or SUPPLIER.");

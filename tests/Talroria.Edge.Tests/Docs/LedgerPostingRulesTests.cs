@@ -109,6 +109,16 @@ public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixt
     }
 
     [Fact]
+    public async Task Customer_open_items_with_a_blank_kind_list_the_unpaid_invoice()
+    {
+        await f.PostAsync("parties", new { code = "C013", name = "Open account customer", kind = "CUSTOMER" });
+        var si = await f.PostAsync("docs/si/submit", new { partyCode = "C013", warehouseCode = "MAIN", date = f.Today, lines = new[] { new { itemCode = f.Service, qty = 1, rate = 100 } } });
+        // A blank kind falls back to the party's own kind, so the invoice is read on the receivable side.
+        var item = (await f.GetAsync("parties/C013/open-items?kind=%20")).EnumerateArray().Single();
+        Assert.Equal((si.GetProperty("docId").GetGuid(), 105m), (item.GetProperty("docId").GetGuid(), item.GetProperty("outstanding").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Supplier_invoice_number_is_booked_once()
     {
         object Bill() => new { partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "INV-7", lines = new[] { new { itemCode = f.Service, qty = 1, rate = 10 } } };
