@@ -239,6 +239,12 @@ internal static class AccountsApi
                 return ApiErrors.Validation("accounts with ledger entries cannot be converted to group accounts.");
             }
 
+            if ((requestedRoot != current.Root || (current.IsGroup && !requestedIsGroup))
+                && await HasChildrenAsync(conn, companyId, id, ct))
+            {
+                return ApiErrors.Validation("accounts with child accounts cannot change root or stop being group accounts.");
+            }
+
             if (requestedIsGroup && requestedAccountType is not null)
             {
                 return ApiErrors.Validation("group accounts cannot have accountType.");
@@ -375,6 +381,13 @@ internal static class AccountsApi
             new { CompanyId = companyId, AccountId = accountId },
             cancellationToken: ct));
     }
+
+    private static Task<bool> HasChildrenAsync(
+        NpgsqlConnection conn, Guid companyId, Guid accountId, CancellationToken ct)
+        => conn.ExecuteScalarAsync<bool>(new CommandDefinition(
+            "SELECT EXISTS (SELECT 1 FROM account WHERE parent_id = @AccountId AND company_id = @CompanyId AND NOT is_deleted)",
+            new { CompanyId = companyId, AccountId = accountId },
+            cancellationToken: ct));
 
     /// <summary>
     /// Walks down from accountId through every non-deleted child in the company and reports whether
