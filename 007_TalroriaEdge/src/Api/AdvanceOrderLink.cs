@@ -247,8 +247,8 @@ static class AdvanceOrderLink
             SELECT id FROM up WHERE id IS NOT NULL
             """,
             new { InvoiceId = docId }, tx, cancellationToken: ct))).ToHashSet();
-        // With no ancestors there are no quotations whose revisions need adding.
-        if (ids.Count == 0) return ids;
+        // The document itself joins the lookup below, so a quotation with no
+        // ancestors still gathers its own revisions.
 
         // One quotation and its revisions share a root, so the same advance
         // qualifies under each of them.
@@ -262,7 +262,7 @@ static class AdvanceOrderLink
             WHERE d.company_id = @CompanyId AND d.doc_type = 'SQ' AND NOT d.is_deleted
               AND (d.id::text IN (SELECT root FROM roots) OR d.extra->>'quoteRootId' IN (SELECT root FROM roots))
             """,
-            new { Ids = ids.ToArray(), CompanyId = companyId }, tx, cancellationToken: ct));
+            new { Ids = ids.Append(docId).ToArray(), CompanyId = companyId }, tx, cancellationToken: ct));
         foreach (var id in more) ids.Add(id);
         return ids;
     }
