@@ -235,12 +235,13 @@ internal static class AdvanceTaxInvoice
             var otype = row.OrderType == "SQ" ? "Sales Quotation" : "Sales Order";
             against = $"Advance against {otype} {row.OrderNo} ({row.OrderDate})";
             // Fetches up to four lines so it can tell whether more than three exist. Lines with no
-            // description and no item name are dropped after the limit, so they can hide the
-            // ellipsis.
+            // description and no item name are dropped before the limit.
             var items = (await conn.QueryAsync<string>(new CommandDefinition(
                 @"SELECT COALESCE(NULLIF(l.description, ''), i.name, '')
                   FROM doc_line l LEFT JOIN item i ON i.id = l.item_id
-                  WHERE l.doc_id = @Id AND NOT l.is_deleted ORDER BY l.line_no LIMIT 4",
+                  WHERE l.doc_id = @Id AND NOT l.is_deleted
+                    AND COALESCE(NULLIF(l.description, ''), i.name, '') <> ''
+                  ORDER BY l.line_no LIMIT 4",
                 new { Id = row.RefDocId }, cancellationToken: ct))).Where(x => x.Length > 0).ToList();
             // Lines A, B, C and D give "against - A, B, C, ...", and no usable lines leave just
             // the against text.
