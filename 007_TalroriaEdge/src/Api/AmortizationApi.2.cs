@@ -108,8 +108,8 @@ internal static class AmortizationApi
         // An unknown source document number does not fail the request; it is stored as null.
         var sourceDocId = await ResolveSourceDocAsync(conn, tx, companyId, req.SourceDocNo, ct);
 
-        // The number is derived from the current maximum inside this transaction; two concurrent
-        // creates for the same company and year can read the same maximum.
+        // The number is derived from the current maximum inside this transaction, under a lock
+        // keyed on the company and year that is held until the transaction ends.
         var scheduleNo = await NextScheduleNoAsync(conn, tx, companyId, start.Year, ct);
         const string insert = """
             INSERT INTO amortization_schedule
@@ -911,6 +911,10 @@ internal static class AmortizationApi
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, int year, CancellationToken ct)
     {
         var prefix = $"AMS-{year}-";
+        await conn.ExecuteAsync(new CommandDefinition("SELECT pg_advisory_xact_lock(hashtext(@Key))", new
+        {
+            Key = "talroria.amort.no." + companyId.ToString("N") + "." + year.ToString(CultureInfo.InvariantCulture)
+        }, transaction: tx, cancellationToken: ct));
         const string sql = """
             SELECT COALESCE(MAX(NULLIF(substring(schedule_no from '[0-9]{4}$'), '')::int), 0) + 1
             FROM amortization_schedule

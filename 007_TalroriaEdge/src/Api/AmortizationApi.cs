@@ -1069,6 +1069,10 @@ internal static class AmortizationApi
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, int year, CancellationToken ct)
     {
         var prefix = $"AMS-{year}-";
+        // A lock keyed on the company and year, held until the transaction ends, keeps two
+        // concurrent creates from reading the same maximum.
+        await conn.ExecuteAsync(new CommandDefinition("SELECT pg_advisory_xact_lock(hashtext(@Key))",
+            new { Key = "talroria.amort.no." + companyId.ToString("N") + "." + year.ToString(CultureInfo.InvariantCulture) }, tx, cancellationToken: ct));
         // Takes the trailing four digits of every schedule number with this year's prefix and adds
         // one. For example, an existing number ending 0007 gives 0008, and with no schedules for
         // the year the result is 1.
