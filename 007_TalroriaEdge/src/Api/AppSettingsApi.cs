@@ -1358,9 +1358,9 @@ RETURNING value::text";
         }
         catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UniqueViolation)
         {
-            // A unique violation yields null rather than an exception. Callers read null as
-            // "return the settings that were sent", so the response then echoes the request.
-            return null;
+            // A unique violation is passed on to the caller. Null is reserved for "no row
+            // returned", which callers read as "return the settings that were sent".
+            throw;
         }
     }
 
