@@ -53,7 +53,7 @@ ORDER BY k.code, a.code";
         var like = string.IsNullOrWhiteSpace(q) ? null : "%" + q.Trim().Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_") + "%";
         var all = (await conn.QueryAsync<AssetRegisterRowDto>(new CommandDefinition(sql,
                 new { CompanyId = companyId, AsOf = date, Category = category?.Trim().ToUpperInvariant(), Q = like,
-                    IncludeDisposed = includeDisposed ?? false }, cancellationToken: ct)))
+                    IncludeDisposed = (includeDisposed ?? false) || st == "DISPOSED" }, cancellationToken: ct)))
             .AsList();
 
         // ACTIVE and DISPOSED are decided by the summed ledger cost as of the date, not by the
