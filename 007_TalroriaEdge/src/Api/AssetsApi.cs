@@ -219,10 +219,11 @@ internal static partial class AssetsApi
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
         // FOR UPDATE OF a locks the asset row, so the status and charge check holds until commit.
-        var current = await conn.QuerySingleOrDefaultAsync<(string Status, string SourceKind, bool HasCharge)?>(new CommandDefinition(
-            "SELECT a.status, a.source_kind,\r\n       EXISTS (SELECT 1 FROM asset_ledger l WHERE l.asset_id = a.id AND l.event IN ('DEP', 'DISP') AND NOT l.is_deleted)\r\nFROM fixed_asset a WHERE a.id = @Id AND a.company_id = @CompanyId AND NOT a.is_deleted\r\nFOR UPDATE OF a",
+        var current = await conn.QuerySingleOrDefaultAsync<(string Status, string SourceKind, bool HasCharge, Guid? BranchId)?>(new CommandDefinition(
+            "SELECT a.status, a.source_kind,\r\n       EXISTS (SELECT 1 FROM asset_ledger l WHERE l.asset_id = a.id AND l.event IN ('DEP', 'DISP') AND NOT l.is_deleted),\r\n       a.branch_id\r\nFROM fixed_asset a WHERE a.id = @Id AND a.company_id = @CompanyId AND NOT a.is_deleted\r\nFOR UPDATE OF a",
             new { Id = id, CompanyId = companyId }, transaction: tx, cancellationToken: ct));
         if (current is null) return ApiErrors.NotFound("Asset not found.");
+        if (current.Value.BranchId is { } oldBranch) await scope.RequireBranchAsync(oldBranch, ct);
         // Disposed and cancelled assets are refused before validation, so no field of theirs can
         // change here.
         if (current.Value.Status is "DISPOSED" or "CANCELLED") return ApiErrors.Conflict("ASSET_STATE", $"A {current.Value.Status.ToLowerInvariant()} asset cannot be edited.");
@@ -232,6 +233,7 @@ internal static partial class AssetsApi
         var checkedReqX = await ValidateAssetAsync(conn, tx, companyId, id, req, dp, ct);
         if (checkedReqX.result is not null) return checkedReqX.result;
         var a = checkedReqX.value!;
+        if (a.BranchId is { } newBranch) await scope.RequireBranchAsync(newBranch, ct);
 
         // A draft may still change its category, cost and dates; a posted asset's depreciation terms
         // are fixed once a charge references it.
