@@ -341,7 +341,7 @@ internal static class BooksIntegrityApi
             WHERE s.company_id = @CompanyId AND NOT s.is_deleted AND NOT d.is_deleted AND {BranchOnDoc}
             GROUP BY i.code, i.name, w.code, s.item_id, s.warehouse_id
             HAVING SUM(s.qty_in - s.qty_out) < -0.0005
-            """),
+            """, true),
 
         new("costTrueUpOverSettled", "Cost true-ups matched to more than was sold", "critical",
             "A sale line was given its real cost for more units than it sold (for example the same sale was settled on two branches before they synced). Press \"Show how to fix it\": the older cost true-up is kept, the others are cancelled (nothing is edited; the cancel is a reversal) and the freed purchase quantity is matched again.",
