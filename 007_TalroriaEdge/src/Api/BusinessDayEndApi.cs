@@ -119,7 +119,7 @@ public static class BusinessDayEndApi
             // they spell, so the lock only ever moves forward. A lock already on or past this day
             // is left alone, and locked stays false, so a later reopen of this close will not
             // touch it.
-            if (previousLock is null || string.CompareOrdinal(previousLock, req.Date) < 0)
+            if (previousLock is null || string.CompareOrdinal(previousLock, req.Date.Trim()) < 0)
             {
                 await conn.ExecuteAsync(new CommandDefinition(
                     "INSERT INTO app_setting (company_id, key, value, updated_by)\r\n" +
