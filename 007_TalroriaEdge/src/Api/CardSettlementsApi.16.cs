@@ -84,6 +84,11 @@ WHERE dp.id = @P AND d.company_id = @C AND NOT dp.is_deleted AND NOT d.is_delete
             return ApiErrors.Validation($"Amounts can have at most {ctx.Decimals} decimals in {ctx.Currency}.");
 
         await using var tx = await conn.BeginTransactionAsync(ct);
+        // Opening cases on the same payment is serialised by locking its row until commit.
+        if (req.DocPaymentId is Guid lockedPayment)
+            await conn.ExecuteAsync(new CommandDefinition(
+                "SELECT 1 FROM doc_payment WHERE id = @P FOR UPDATE",
+                new { P = lockedPayment }, tx, cancellationToken: ct));
         // The duplicate check runs inside the same transaction as the insert, so a case cancelled
         // earlier does not block a new one; only non-cancelled, non-deleted cases count.
         if (req.DocPaymentId is Guid disputed && await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
