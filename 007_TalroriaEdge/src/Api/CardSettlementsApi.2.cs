@@ -64,6 +64,8 @@ public static partial class CardSettlementsApi
         if (BranchEdgeGuard(cfg) is { } guard) return guard;
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
+        await using var held = await ActionLock.TryAcquireAsync(db, "cardbank", lineId, ct);
+        if (held is null) return ApiErrors.Conflict("CARD_SETTLEMENT_BUSY", "This statement line is being changed by someone else right now.");
         await using var conn = await db.OpenConnectionAsync(ct);
         var l = await conn.QuerySingleOrDefaultAsync<BankLineRow>(new CommandDefinition(BankLineSelect, new { Id = lineId, C = companyId }, cancellationToken: ct));
         if (l is null) return ApiErrors.NotFound("Statement line not found.");
@@ -73,9 +75,10 @@ public static partial class CardSettlementsApi
 
         // Matched ids and recon ids are not cleared here. The check above ensures the line holds
         // no match when it is ignored.
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE bank_statement_line SET match_status = 'IGNORED', suggested_settlement_ids = NULL, updated_by = @U WHERE id = @Id",
+        var ignored = await conn.ExecuteAsync(new CommandDefinition(
+            "UPDATE bank_statement_line SET match_status = 'IGNORED', suggested_settlement_ids = NULL, updated_by = @U WHERE id = @Id AND match_status NOT IN ('MATCHED_AUTO','MATCHED_MANUAL')",
             new { Id = lineId, U = userId }, cancellationToken: ct));
+        if (ignored == 0) return ApiErrors.Conflict("LINE_STATE", "Unmatch the line first.");
         var rows = await BankImportJsonAsync(conn, companyId, l.ImportId, ct);
         return Json(rows);
     }
