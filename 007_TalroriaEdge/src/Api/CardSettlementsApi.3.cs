@@ -116,7 +116,7 @@ public static partial class CardSettlementsApi
         // A won or lost case with no deduction journal goes straight back to OPEN; one that was
         // deducted first returns to DEDUCTED, so only the resolution is undone. E.g. OPEN ->
         // DEDUCTED -> LOST reverses to DEDUCTED, and a second reverse then reaches OPEN.
-        var back = cb.Status == "DEDUCTED" ? "OPEN" : (cb.ResolveDocId is null ? "OPEN" : "DEDUCTED");
+        var back = cb.Status == "DEDUCTED" ? "OPEN" : (cb.DeductDocId is null ? "OPEN" : "DEDUCTED");
 
         // A step journal that is already cancelled is not cancelled again, so a retry after a
         // failure part-way through only rewrites the case row. A step with no journal skips
@@ -185,11 +185,12 @@ public static partial class CardSettlementsApi
         // The update repeats the OPEN check because this path takes no case lock, so a case that
         // changed state after it was loaded is left alone. The reply then shows the case as it
         // actually is.
-        await conn.ExecuteAsync(new CommandDefinition(
+        var changed = await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE card_chargeback SET status = 'CANCELLED', notes = COALESCE(notes || ' | ', '') || @R, updated_by = @U WHERE id = @Id AND status = 'OPEN'",
             new { Id = id, R = "Cancelled: " + (Blank(req?.Reason) ?? "no reason"), U = userId }, cancellationToken: ct));
 
-        await audit.WriteAsync("card.chargeback.cancelled", "card_chargeback", id, new { cb.CaseNo }, ct);
+        if (changed > 0)
+            await audit.WriteAsync("card.chargeback.cancelled", "card_chargeback", id, new { cb.CaseNo }, ct);
         return await CaseJsonAsync(conn, companyId, id, ct);
     }
 }
