@@ -67,7 +67,7 @@ public static partial class CardSettlementsApi
           'expectedFee', cs.expected_fee, 'feeVariance', cs.fee_variance, 'differenceAmount', cs.difference_amount,
           'differenceAccount', cs.difference_account, 'differenceReason', cs.difference_reason, 'varianceReason', cs.variance_reason, 'acquirerInvoiceNo', cs.acquirer_invoice_no,
           'vatClaimed', cs.vat_claimed, 'docId', cs.doc_id, 'journalNo', jd.doc_no, 'postedAt', cs.posted_at,
-          'cancelledAt', cs.cancelled_at, 'cancelReason', cs.cancel_reason, 'notes', cs.notes, 'createdAt', cs.updated_at,
+          'cancelledAt', cs.cancelled_at, 'cancelReason', cs.cancel_reason, 'notes', cs.notes, 'createdAt', cs.created_at,
           'bankReconciled', EXISTS (SELECT 1 FROM bank_recon_entry b JOIN gl_entry g ON g.id = b.gl_entry_id
                                      WHERE g.doc_id = cs.doc_id AND NOT b.is_deleted AND NOT g.is_deleted),
           'bankGlEntryId', (SELECT g.id FROM gl_entry g JOIN account a ON a.id = g.account_id
