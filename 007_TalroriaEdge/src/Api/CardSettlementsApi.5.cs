@@ -86,7 +86,7 @@ SELECT jsonb_build_object(
                              WHERE g.doc_id = cs.doc_id AND NOT b.is_deleted AND NOT g.is_deleted),
   'bankGlEntryId', (SELECT g.id FROM gl_entry g JOIN account a ON a.id = g.account_id
                      WHERE g.doc_id = cs.doc_id AND a.code = cs.bank_gl_code AND g.debit > 0 AND NOT g.is_reversal AND NOT g.is_deleted ORDER BY g.entry_no LIMIT 1),
-  'unmatchedLines', (SELECT count(*) FROM card_settlement_line l WHERE l.settlement_id = cs.id AND l.is_live AND l.kind IN ('SALE','REFUND')
+  'unmatchedLines', (SELECT count(*) FROM card_settlement_line l WHERE l.settlement_id = cs.id AND l.is_live AND NOT l.is_deleted AND l.kind IN ('SALE','REFUND')
                       AND l.match_status NOT IN ('MATCHED_AUTO','MATCHED_MANUAL')),
   'lines', (SELECT COALESCE(jsonb_agg(jsonb_build_object(
       'id', l.id, 'lineNo', l.line_no, 'kind', l.kind, 'txnDate', l.txn_date, 'authCode', l.auth_code, 'batchNo', l.batch_no,
