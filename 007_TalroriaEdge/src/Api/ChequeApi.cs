@@ -306,8 +306,8 @@ public static class ChequeApi
 
         // The logs CTE counts only PRINT rows that have a source, so manual prints and
         // calibrations never show as printed here. UNION ALL lists each cheque once, because
-        // payments that have a PDC are excluded in the second branch. ORDER BY 7 is the cheque
-        // date as YYYY-MM-DD text, so the newest comes first and undated rows go last; column 3
+        // payments that have a PDC are excluded in the second branch. ORDER BY 8 is the cheque
+        // date as YYYY-MM-DD text, so the newest comes first and undated rows go last; column 4
         // (payee) breaks ties. At most 300 rows are returned.
         const string sql = """
             WITH logs AS (
@@ -345,7 +345,7 @@ public static class ChequeApi
               AND NOT EXISTS (SELECT 1 FROM pdc px WHERE px.doc_id = d.id AND NOT px.is_deleted)
               AND (@Q IS NULL OR d.extra->'cheque'->>'no' ILIKE '%' || @Q || '%' OR party.name ILIKE '%' || @Q || '%'
                    OR party.code ILIKE '%' || @Q || '%' OR d.doc_no ILIKE '%' || @Q || '%')
-            ORDER BY 7 DESC NULLS LAST, 3
+            ORDER BY 8 DESC NULLS LAST, 4
             LIMIT 300
             """;
 
