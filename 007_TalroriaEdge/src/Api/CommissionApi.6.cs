@@ -104,7 +104,7 @@ ORDER BY o.event_date, o.id",
                 }
                 // No origin for this very fact: reverse the share each salesman was paid, per
                 // salesman and scheme.
-                var custom = origins.Where(o => o.RuleId == "" && o.SchemeId != "" && o.SplitPct > 0).ToList();
+                var custom = origins.Where(o => o.DocId == r.DocId && o.RuleId == "" && o.SchemeId != "" && o.SplitPct > 0).ToList();
                 if (custom.Count == 0)
                     plan.Exceptions.Add(new PlanException(r.EmployeeCode, "REVERSAL_WITHOUT_ORIGIN",
                         "This document was changed or cancelled but no commission had been paid on it, so nothing is taken back.", r.DocNo, r.Net));
@@ -166,7 +166,7 @@ ORDER BY o.event_date, o.id",
                 }
                 // Take back from what was paid on the invoice this return refers to, per
                 // salesman and scheme, at that sale's split share.
-                var returns = origins.Where(o => o.DocId == r.RefDocId && o.EmployeeId == r.SalesmanId)
+                var returns = origins.Where(o => o.DocId == r.RefDocId && o.EmployeeId == r.SalesmanId && o.ItemId == r.ItemId)
                     .ToList();
                 if (returns.Count == 0)
                     plan.Exceptions.Add(new PlanException(r.EmployeeCode, "RETURN_WITHOUT_ORIGIN",
