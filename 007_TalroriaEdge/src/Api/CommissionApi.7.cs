@@ -157,7 +157,7 @@ public static partial class CommissionApi
 		{
 			Kind = kind, SourceKey = "F:" + row.Id, EmployeeId = o.EmployeeId, EmployeeCode = o.EmployeeCode,
 			EventDate = f.EventDate, Fact = f, DocId = row.DocId, DocLineId = row.DocLineId, DocNo = row.DocNo,
-			Calc = calc, Flag = flag, Timing = "INVOICE", SplitPct = o.SplitPct,
+			Calc = calc, Flag = flag, Timing = o.Timing, SplitPct = o.SplitPct,
 		};
 	}
 }
