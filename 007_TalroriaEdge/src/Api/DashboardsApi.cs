@@ -590,7 +590,8 @@ internal static class DashboardsApi
         IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.Inventory) is { } gate) return gate;
-        if (!TryPeriod(from, to, await ReportsApi.LocalTodayAsync(db, scope, ct), out var f, out var t, out var bad))
+        var today = await ReportsApi.LocalTodayAsync(db, scope, ct);
+        if (!TryPeriod(from, to, today, out var f, out var t, out var bad))
             return bad!;
         if (!TryWanted(sections, InventorySections, out var want, out var bad2)) return bad2!;
 
@@ -609,7 +610,7 @@ internal static class DashboardsApi
                 Iso(f), Iso(t), null, "ALL", ent, db, scope, ct));
 
         if (want.Contains("value"))
-            data["value"] = stockNote != null ? Unavailable(stockNote) : InventoryValueTile(stock!, t);
+            data["value"] = stockNote != null ? Unavailable(stockNote) : InventoryValueTile(stock!, today);
         if (want.Contains("movement"))
             data["movement"] = movementNote != null ? Unavailable(movementNote) : InventoryMovementTile(movement!, f, t);
         if (want.Contains("warehouses"))
