@@ -542,7 +542,7 @@ ORDER BY s.opened_at, s.terminal
     /// <summary>
     /// With a blank code, the first active branch by code is chosen, even when required is false.
     /// So a list call without branchCode is still filtered to that branch. A missing branch is an
-    /// error only when required is true.
+    /// error when required is true or when a branch code was given.
     /// </summary>
     private static async Task<(BranchRow? Branch, IResult? Error)> ResolveBranchAsync(
         NpgsqlConnection conn,
@@ -575,7 +575,7 @@ WHERE company_id = @CompanyId AND UPPER(code) = @Code AND is_active AND NOT is_d
                 transaction: tx, cancellationToken: ct));
         }
 
-        if (b is null && required)
+        if (b is null && (required || !string.IsNullOrWhiteSpace(branchCode)))
             return (null, ApiErrors.Validation(string.IsNullOrWhiteSpace(branchCode)
                 ? "No active branch exists for day-end close."
                 : $"branchCode '{branchCode.Trim()}' was not found."));
