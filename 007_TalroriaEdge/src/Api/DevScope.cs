@@ -12,11 +12,13 @@ internal static class DevScope
 {
     private static readonly SemaphoreSlim Lock = new(1, 1);
     private static Guid? _companyId;
+    private static volatile bool _companyReady;
     private static Guid? _userId;
+    private static volatile bool _userReady;
 
     internal static async ValueTask<Guid> CompanyIdAsync(NpgsqlDataSource db, CancellationToken ct)
     {
-        if (_companyId is { } id) return id;
+        if (_companyReady) return _companyId.GetValueOrDefault();
         await Lock.WaitAsync(ct);
         try
         {
@@ -27,6 +29,7 @@ internal static class DevScope
                 new CommandDefinition("""SELECT id FROM company WHERE code = 'ABC' AND NOT is_deleted""", cancellationToken: ct));
             _companyId = found ?? throw new InvalidOperationException(
                 "Default company 'ABC' not found — apply migrations 0001-0009 (0009-seed-core.sql seeds it).");
+            _companyReady = true;
             return _companyId.Value;
         }
         finally { Lock.Release(); }
@@ -34,7 +37,7 @@ internal static class DevScope
 
     internal static async ValueTask<Guid> UserIdAsync(NpgsqlDataSource db, CancellationToken ct)
     {
-        if (_userId is { } id) return id;
+        if (_userReady) return _userId.GetValueOrDefault();
         await Lock.WaitAsync(ct);
         try
         {
@@ -45,6 +48,7 @@ internal static class DevScope
                 new CommandDefinition("""SELECT id FROM app_user WHERE is_active AND NOT is_deleted ORDER BY username LIMIT 1""", cancellationToken: ct));
             _userId = found ?? throw new InvalidOperationException(
                 "No active app_user found — apply migrations 0001-0009 (0009-seed-core.sql seeds one).");
+            _userReady = true;
             return _userId.Value;
         }
         finally { Lock.Release(); }
