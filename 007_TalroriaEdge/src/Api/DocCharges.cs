@@ -295,7 +295,8 @@ WHERE company_id = @CompanyId AND upper(code) = upper(@Code) AND kind IN ('SUPPL
             var list = new List<DocChargeRequest>();
             // Stored json that is not an array, or cannot be parsed, reads as no stored charges;
             // the body is then treated as having none.
-            foreach (var e in JsonDocument.Parse(js).RootElement.EnumerateArray())
+            using var doc = JsonDocument.Parse(js);
+            foreach (var e in doc.RootElement.EnumerateArray())
                 list.Add(new DocChargeRequest(
                     TypeCode: StringOf("typeCode", e) ?? "",
                     Amount: DecimalOf("amount", e) ?? 0m,
