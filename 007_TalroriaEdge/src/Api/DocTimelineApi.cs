@@ -94,7 +94,7 @@ internal static class DocTimelineApi
 
         await using var conn = await db.OpenConnectionAsync(ct);
         var doc = await conn.QuerySingleOrDefaultAsync<(string DocType, System.Guid? BranchId)?>(new CommandDefinition(
-            "SELECT doc_type, branch_id FROM doc WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted",
+            $$"""SELECT {{OpeningStock.DisplayTypeSql("d")}}, d.branch_id FROM doc d WHERE d.id = @Id AND d.company_id = @CompanyId AND NOT d.is_deleted""",
             new { Id = id, CompanyId = companyId }, cancellationToken: ct));
         if (doc == null) return ApiErrors.NotFound($"Document {id} not found.");
         var (docType, branchId) = doc.Value;
