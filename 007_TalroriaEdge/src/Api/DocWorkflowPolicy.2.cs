@@ -390,7 +390,7 @@ WHERE sl.doc_id = @DocId AND NOT sl.is_deleted",
 
                 if (!amend && e.DiscountEdit == "LOCKED")
                 {
-                    await CheckDocDiscountAsync(conn, tx, f, header, [.. grp], stepName, ct);
+                    await CheckDocDiscountAsync(conn, tx, f, header, [.. sourced], stepName, ct);
                 }
             }
 
@@ -398,7 +398,7 @@ WHERE sl.doc_id = @DocId AND NOT sl.is_deleted",
             // as the setting says.
             if (!amend && g.DraftReservation != "NONE" && sourced.Count > 0)
             {
-                var refIds = sourced.Select(l => l.SrcLineId!.Value).ToArray();
+                var refIds = sourced.Where(l => l.SrcLineId is not null).Select(l => l.SrcLineId!.Value).ToArray();
                 var others = (await conn.QueryAsync<string>(new CommandDefinition(
                     "SELECT DISTINCT d2.doc_no\r\n" +
                     "FROM doc_line l2\r\n" +
@@ -713,7 +713,7 @@ WHERE sl.doc_id = @DocId AND NOT sl.is_deleted",
                 var dn = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
                     "SELECT min(dd.doc_date)::text\r\n" +
                     "FROM doc_line il\r\nJOIN doc_line dl ON dl.id = il.ref_line_id\r\n" +
-                    "JOIN doc dd ON dd.id = dl.doc_id AND dd.doc_type = 'DN' AND NOT dd.is_deleted\r\n" +
+                    "JOIN doc dd ON dd.id = dl.doc_id AND dd.doc_type IN ('DN', 'GRN') AND NOT dd.is_deleted\r\n" +
                     "WHERE il.doc_id = @Id AND NOT il.is_deleted",
                     new { Id = src.SrcDocId }, tx, cancellationToken: ct));
                 if (!string.IsNullOrEmpty(dn))
