@@ -154,6 +154,8 @@ internal static partial class DocsApi
                 kind,
                 @ref = NullIfBlank(req.Ref),
                 costCenterCode = resolvedCostCenterCode,
+                jobCenterCode = resolvedJobCenterCode,
+                projectCenterCode = resolvedProjectCenterCode,
                 bankAccountCode = NormalizeCodeOrNull(req.BankAccountCode),
                 lines,
             }, WebJson);
