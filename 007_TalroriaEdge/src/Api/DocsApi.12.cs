@@ -247,6 +247,8 @@ internal static partial class DocsApi
                 kind,
                 reference = NullIfBlank(req.Ref),
                 costCenterCode = resolvedCostCenterCode,
+                jobCenterCode = resolvedJobCenterCode,
+                projectCenterCode = resolvedProjectCenterCode,
                 bankAccountCode = NormalizeCodeOrNull(req.BankAccountCode),
                 lines,
             }, WebJson);
