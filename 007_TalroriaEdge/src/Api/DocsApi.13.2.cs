@@ -261,6 +261,8 @@ internal static partial class DocsApi
         var received = req.ReceivedAmount is > 0m
             ? MoneyMath.Round(req.ReceivedAmount.Value, docDecimals)
             : MoneyMath.Round(amount - charges, docDecimals);
+        if (received < 0m)
+            return (null, ApiErrors.Validation("charges cannot exceed amount."));
         // A difference of up to one smallest unit for docDecimals is tolerated, so a
         // receivedAmount rounded separately from amount and charges still passes; anything larger
         // is rejected.
