@@ -298,7 +298,7 @@ WHERE company_id = @CompanyId AND code = @Code AND is_active AND NOT is_deleted"
 SELECT a.code
 FROM bank_account b
 JOIN account a ON a.id = b.gl_account_id AND a.company_id = b.company_id
-WHERE b.company_id = @CompanyId AND b.code = @Code
+WHERE b.company_id = @CompanyId AND UPPER(b.code) = @Code
   AND b.is_active AND NOT b.is_deleted
   AND a.is_active AND NOT a.is_deleted AND NOT a.is_group",
                 new { CompanyId = companyId, Code = bankCode }, tx, cancellationToken: ct));
