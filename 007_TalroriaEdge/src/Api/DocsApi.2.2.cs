@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Text.Json.Nodes;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
@@ -274,7 +275,7 @@ internal static partial class DocsApi
                 head.RcmApplied, head.RcmStatementEn, head.RcmStatementAr,
                 head.PartyTrn, head.PartyNameAr, head.PartyAddress, head.PartyLegalName,
                 head.Notes, head.SupplyDate, head.ExpectedDate, head.FxRate,
-                "", "", head.Extra,
+                "", "", WithoutMoneyKeys(head.Extra),
                 head.PaymentTermsDays, head.DueDate, head.PaymentTermCode, paymentTerm,
                 head.SalesmanCode, head.SalesmanName,
                 deliveryRefs, sourceRefs, "", "",
@@ -323,5 +324,15 @@ internal static partial class DocsApi
             head.DiscountAfterTax, head.DiscountBeforeTaxPct, head.DiscountAfterTaxPct,
             discountView.Item2, discountView.Item1,
             head.ManualRef));
+    }
+
+    /// <summary>The header's extra JSON without its discount and landed-cost figures.</summary>
+    private static string? WithoutMoneyKeys(string? extra)
+    {
+        if (string.IsNullOrEmpty(extra) || JsonNode.Parse(extra) is not JsonObject obj)
+            return extra;
+        foreach (var key in new[] { "discountAfterTax", "discountBeforeTaxPct", "discountAfterTaxPct", "landedCost" })
+            obj.Remove(key);
+        return obj.ToJsonString();
     }
 }
