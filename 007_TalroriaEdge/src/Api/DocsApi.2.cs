@@ -309,7 +309,8 @@ internal static partial class DocsApi
                 // discounts, VAT, tax code, totals and manual cost are blanked, so the body still
                 // lists the work without any price.
                 var shownLines = lines.Select(l => l with
-                    { Rate = null, DiscPct = 0, DiscAmt = 0, VatAmt = 0, TaxCode = null, LineTotal = 0, VatRate = null, ManualCost = null }).ToList();
+                    { Rate = null, DiscPct = 0, DiscAmt = 0, VatAmt = 0, TaxCode = null, LineTotal = 0, VatRate = null, ManualCost = null,
+                      Taxable = 0, RcmTaxableValue = default }).ToList();
                 // The totals are six zeros, payments are an empty list, and landed cost and
                 // allocations are null. Both amount-in-words strings and the payment and discount
                 // summaries are empty. The payment-term label still uses the term name, then its
@@ -321,7 +322,7 @@ internal static partial class DocsApi
                     null, head.RcmApplied, head.RcmStatementEn, head.RcmStatementAr,
                     head.PartyTrn, head.PartyNameAr, head.PartyAddress, head.PartyLegalName,
                     head.Notes, head.SupplyDate, head.ExpectedDate, head.FxRate, "", "",
-                    head.Extra, head.PaymentTermsDays, head.DueDate, head.PaymentTermCode,
+                    "{}", head.PaymentTermsDays, head.DueDate, head.PaymentTermCode,
                     FirstFilled(head.PaymentTermName, head.PaymentTermCode,
                         head.PaymentTermsDays > 0 ? $"{head.PaymentTermsDays} days" : ""),
                     head.SalesmanCode, head.SalesmanName, deliveryRefs, sourceRefs, "", "",
