@@ -269,9 +269,10 @@ internal static partial class DocsApi
             foreach (var d in docs.Where(d => ServiceOrderDocTypes.Contains(d.Type)))
                 d.TotalAmount = 0m;
             // The relation's text before "->" is taken as the source type. For an ALLOC edge,
-            // Split returns "ALLOC" itself, so its amount is cleared only if that string is in
-            // ServiceOrderDocTypes.
-            foreach (var e in edges.Where(e => ServiceOrderDocTypes.Contains(e.Relation.Split("->")[0])))
+            // Split returns "ALLOC" itself, so the types of the edge's end documents are checked too.
+            foreach (var e in edges.Where(e => ServiceOrderDocTypes.Contains(e.Relation.Split("->")[0])
+                         || (byId.TryGetValue(e.SourceDocId, out var sd) && ServiceOrderDocTypes.Contains(sd.Type))
+                         || (byId.TryGetValue(e.TargetDocId, out var td) && ServiceOrderDocTypes.Contains(td.Type))))
                 e.RelationAmount = null;
         }
 
