@@ -93,7 +93,7 @@ internal static partial class DocsApi
         if (ApiErrors.FeatureGate(ent, FeatureFor(doc.Type)) is { } gated) return gated;
 
         // Because of && short-circuiting, the EXISTS query runs only for a DRAFT Garage document.
-        // If the current user uploaded that live attachment, the check below asks for "create";
+        // If the current user uploaded that live attachment, the check below asks only for "view";
         // every other case asks for "amend".
         var ownerDraftCreate = doc.Status == "DRAFT" && doc.IsGarageDoc
             && await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
@@ -101,7 +101,7 @@ internal static partial class DocsApi
                 new { AttachmentId = attachmentId, DocId = id, UserId = userId }, cancellationToken: ct));
         // This access check runs on both delete paths, so the Garage transaction below starts only
         // after access is granted.
-        if (RequireDocAccess(actor, doc.Type, ownerDraftCreate ? "create" : "amend", doc.BranchId) is { } denied) return denied;
+        if (RequireDocAccess(actor, doc.Type, ownerDraftCreate ? "view" : "amend", doc.BranchId) is { } denied) return denied;
 
         // Service-order types leave here for the job-locked transaction; everything below is the
         // plain soft delete.
