@@ -59,6 +59,8 @@ WHERE id = @DocId AND company_id = @CompanyId AND NOT is_deleted
         // MoneyMath.Round's rounding mode). The rounded value is used for both grand_total and the
         // payment line so they always match.
         var amount = MoneyMath.Round(rawAmount, fx.DocDecimals);
+        if (amount <= 0)
+            return (Guid.Empty, ApiErrors.Validation("amount must be greater than zero."));
         var modeCode = NormalizeCodeOrNull(req.ModeCode);
         // Post-dated cheque modes are rejected outright for advances; they must go through the
         // voucher flow instead.
