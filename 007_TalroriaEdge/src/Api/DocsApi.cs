@@ -269,7 +269,7 @@ internal static partial class DocsApi
                        SELECT SUM(g.debit - g.credit) FROM gl_entry g JOIN account a ON a.id = g.account_id
                        WHERE g.against_doc_id = d.id AND a.account_type = 'Payable' AND NOT g.is_deleted), 0)
                      ELSE NULL
-                   END / COALESCE(NULLIF(d.fx_rate, 0), 1), (SELECT COALESCE(cu.decimals, 2) FROM currency cu WHERE cu.code = UPPER(d.currency))) AS Outstanding,
+                   END / COALESCE(NULLIF(d.fx_rate, 0), 1), COALESCE((SELECT cu.decimals FROM currency cu WHERE cu.code = UPPER(d.currency)), 2)) AS Outstanding,
                    CASE WHEN d.doc_type IN ('SI','PI') AND d.status IN ('SUBMITTED','AMENDED')
                         THEN GREATEST(talroria_local_today(@CompanyId) - COALESCE(d.due_date, d.doc_date), 0) ELSE 0 END AS DaysOverdue,
                    -- Context: where/who/from-what, for the register columns.
