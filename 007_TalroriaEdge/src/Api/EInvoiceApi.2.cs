@@ -457,7 +457,10 @@ internal static partial class EInvoiceApi
                  OR lower(name) = lower(@Name)
                  OR lower(COALESCE(legal_name, '')) = lower(@Name)
               )
-            ORDER BY code
+            ORDER BY CASE WHEN (NULLIF(@Trn, '') IS NOT NULL AND trn = @Trn)
+                            OR (NULLIF(@Tin, '') IS NOT NULL AND tin = @Tin)
+                          THEN 0 ELSE 1 END,
+                     code
             LIMIT 1
             """,
             new
