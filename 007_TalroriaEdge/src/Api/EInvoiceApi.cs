@@ -362,34 +362,36 @@ RETURNING attempts AS Attempts",
                 "ASP_REQUEST", "application/json", JsonSerializer.Serialize(request, JsonOpts), providerMessageId: null, ct: ct);
             await tx.CommitAsync(ct);
 
-            AspSubmitResult submit;
             try
             {
-                submit = await connector.SubmitAsync(request, ct);
-            }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
-            {
-                submit = AspSubmitResult.AsFailed("ASP dispatch failed: " + ex.Message);
-            }
+                AspSubmitResult submit;
+                try
+                {
+                    submit = await connector.SubmitAsync(request, ct);
+                }
+                catch (Exception ex) when (!ct.IsCancellationRequested)
+                {
+                    submit = AspSubmitResult.AsFailed("ASP dispatch failed: " + ex.Message);
+                }
 
-            // The response is recorded in a second transaction. An accepted response is archived
-            // as MLR; any other is archived as ASP_RESPONSE.
-            await using var finalTx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-            var responseJson = JsonSerializer.Serialize(submit, JsonOpts);
-            await EnsureArtifactArchiveAsync(conn, finalTx, companyId, row.DocId, userId, row.QueueId,
-                submit.Accepted ? "MLR" : "ASP_RESPONSE",
-                "application/json",
-                responseJson,
-                submit.ProviderMessageId,
-                ct: ct);
+                // The response is recorded in a second transaction. An accepted response is archived
+                // as MLR; any other is archived as ASP_RESPONSE.
+                await using var finalTx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+                var responseJson = JsonSerializer.Serialize(submit, JsonOpts);
+                await EnsureArtifactArchiveAsync(conn, finalTx, companyId, row.DocId, userId, row.QueueId,
+                    submit.Accepted ? "MLR" : "ASP_RESPONSE",
+                    "application/json",
+                    responseJson,
+                    submit.ProviderMessageId,
+                    ct: ct);
 
-            // A result that is neither accepted nor rejected counts as FAILED, which is retryable.
-            var status = submit.Accepted ? "ACCEPTED" : submit.Rejected ? "REJECTED" : "FAILED";
-            // The backoff grows linearly with the attempts returned by the claim. For example, a
-            // third failed attempt waits 3 × 5 = 15 minutes. The status = 'SENDING' guard applies
-            // the result only to a row still held by this claim. submitted_at keeps the time of
-            // the first send.
-            await conn.ExecuteAsync(new CommandDefinition(@"
+                // A result that is neither accepted nor rejected counts as FAILED, which is retryable.
+                var status = submit.Accepted ? "ACCEPTED" : submit.Rejected ? "REJECTED" : "FAILED";
+                // The backoff grows linearly with the attempts returned by the claim. For example, a
+                // third failed attempt waits 3 × 5 = 15 minutes. The status = 'SENDING' guard applies
+                // the result only to a row still held by this claim. submitted_at keeps the time of
+                // the first send.
+                await conn.ExecuteAsync(new CommandDefinition(@"
 UPDATE einvoice_queue
 SET status = @Status,
     error_text = @ErrorText,
@@ -399,18 +401,34 @@ SET status = @Status,
     next_attempt_at = CASE WHEN @Status = 'FAILED' THEN now() + (@Attempts * interval '5 minutes') ELSE NULL END,
     updated_by = @UserId
 WHERE id = @QueueId AND company_id = @CompanyId AND status = 'SENDING'",
-                new
-                {
-                    CompanyId = companyId,
-                    row.QueueId,
-                    Status = status,
-                    ErrorText = submit.ErrorText,
-                    locked.Attempts,
-                    UserId = userId
-                }, finalTx, cancellationToken: ct));
-            await finalTx.CommitAsync(ct);
-            rows.Add(new EInvoiceDispatchRowDto(row.QueueId, row.DocId, row.DocNo, status,
-                submit.ProviderMessageId ?? "", submit.ErrorText, locked.Attempts));
+                    new
+                    {
+                        CompanyId = companyId,
+                        row.QueueId,
+                        Status = status,
+                        ErrorText = submit.ErrorText,
+                        locked.Attempts,
+                        UserId = userId
+                    }, finalTx, cancellationToken: ct));
+                await finalTx.CommitAsync(ct);
+                rows.Add(new EInvoiceDispatchRowDto(row.QueueId, row.DocId, row.DocNo, status,
+                    submit.ProviderMessageId ?? "", submit.ErrorText, locked.Attempts));
+            }
+            catch
+            {
+                // A claimed row whose result was not recorded goes back to FAILED so a later
+                // dispatch picks it up again with the same idempotency key.
+                await using var resetConn = await db.OpenConnectionAsync(CancellationToken.None);
+                await resetConn.ExecuteAsync(new CommandDefinition(@"
+UPDATE einvoice_queue
+SET status = 'FAILED',
+    next_attempt_at = now() + (@Attempts * interval '5 minutes'),
+    updated_by = @UserId
+WHERE id = @QueueId AND company_id = @CompanyId AND status = 'SENDING'",
+                    new { CompanyId = companyId, row.QueueId, locked.Attempts, UserId = userId },
+                    cancellationToken: CancellationToken.None));
+                throw;
+            }
         }
 
         return Results.Ok(new EInvoiceDispatchResultDto(rows.Count, rows.Count(r => r.Status == "ACCEPTED"),
