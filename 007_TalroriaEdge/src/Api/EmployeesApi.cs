@@ -620,7 +620,7 @@ ORDER BY is_active DESC, username
         if (departmentError is not null) return (null, null, null, null, departmentError);
         var (designationRef, designationError) = await ResolveDesignationAsync(conn, companyId, designationCode, ct);
         if (designationError is not null) return (null, null, null, null, designationError);
-        var (userRef, userError) = await ResolveUserAsync(conn, appUsername, ct);
+        var (userRef, userError) = await ResolveUserAsync(conn, companyId, appUsername, ct);
         if (userError is not null) return (null, null, null, null, userError);
 
         // When no departmentCode is given, the employee takes the department of the resolved
@@ -676,17 +676,20 @@ WHERE company_id = @CompanyId AND code = @Code AND is_active AND NOT is_deleted
             : (found, null);
     }
 
-    private static async Task<(Guid? Id, IResult? Error)> ResolveUserAsync(NpgsqlConnection conn, string? username, CancellationToken ct)
+    private static async Task<(Guid? Id, IResult? Error)> ResolveUserAsync(NpgsqlConnection conn, Guid companyId, string? username, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(username)) return (null, null);
         const string sql = """
-SELECT id FROM app_user
-WHERE username = @Username AND is_active AND NOT is_deleted
+SELECT u.id FROM app_user u
+WHERE u.username = @Username AND u.is_active AND NOT u.is_deleted
+  AND EXISTS (
+    SELECT 1
+    FROM user_role ur
+    WHERE ur.user_id = u.id AND ur.company_id = @CompanyId AND NOT ur.is_deleted
+  )
 """;
-        // The username is trimmed but not case-normalised, and the lookup is not limited to the
-        // company. This differs from LoadUsersAsync, which only lists users holding a role in the
-        // company.
-        var id = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(sql, new { Username = username.Trim() }, cancellationToken: ct));
+        // Only users holding a role in the company resolve, matching LoadUsersAsync.
+        var id = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(sql, new { CompanyId = companyId, Username = username.Trim() }, cancellationToken: ct));
         return id is null
             ? (null, ApiErrors.Validation($"appUsername '{username.Trim()}' is not an active user."))
             : (id, null);
