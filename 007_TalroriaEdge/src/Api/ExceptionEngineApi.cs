@@ -273,7 +273,7 @@ internal static class ExceptionEngineApi
         var minAed = thr.GetValueOrDefault("minAed", 0m);
         var p = new { CompanyId = companyId, AsOf = Iso(asOf), Days = days, MinAed = minAed };
 
-        switch (rule.ExpressionKey)
+        switch (rule.ExpressionKey?.ToLowerInvariant())
         {
             case "sale_below_cost":
                 // Amount is the negated loss, so a −300 gross profit stores 300. Grouping per doc
@@ -585,7 +585,7 @@ internal static class ExceptionEngineApi
                            concat_ws(' · ', s.schedule_no, l.period_label) AS EntityLabel,
                            SUM(l.amount) AS Amount,
                            json_build_object('periods', COUNT(*), 'oldest', MIN(l.period_date))::text AS Detail,
-                           l.schedule_id::text AS DedupeSuffix
+                           l.schedule_id::text || ':' || COALESCE(l.period_label, '') AS DedupeSuffix
                     FROM amortization_line l
                     JOIN amortization_schedule s ON s.id = l.schedule_id
                     WHERE l.company_id = @CompanyId AND NOT l.is_deleted
