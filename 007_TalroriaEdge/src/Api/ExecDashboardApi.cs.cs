@@ -63,20 +63,20 @@ internal static class ExecDashboardApi
               AND a.account_type IN ('Cash','Bank') AND d.doc_date <= @To::date
             """, args, cancellationToken: ct));
 
-        // These are balances as at `to`, not totals for the window. Unlike the cash query, the
-        // receivable and payable sums do not exclude deleted documents.
+        // These are balances as at `to`, not totals for the window. Like the cash query, all
+        // three sums exclude deleted documents.
         var wc = await conn.QuerySingleAsync<(decimal Inventory, decimal Receivable, decimal Payable)>(new CommandDefinition("""
             SELECT
               COALESCE((SELECT SUM(sl.value_delta) FROM stock_ledger sl
                         JOIN doc d ON d.id = sl.doc_id
-                        WHERE sl.company_id = @CompanyId AND NOT sl.is_deleted AND d.doc_date <= @To::date), 0) AS Inventory,
+                        WHERE sl.company_id = @CompanyId AND NOT sl.is_deleted AND NOT d.is_deleted AND d.doc_date <= @To::date), 0) AS Inventory,
               COALESCE((SELECT SUM(g.debit - g.credit) FROM gl_entry g
                         JOIN account a ON a.id = g.account_id JOIN doc d ON d.id = g.doc_id
-                        WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND a.account_type = 'Receivable'
+                        WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND a.account_type = 'Receivable'
                           AND d.doc_date <= @To::date), 0) AS Receivable,
               COALESCE((SELECT SUM(g.credit - g.debit) FROM gl_entry g
                         JOIN account a ON a.id = g.account_id JOIN doc d ON d.id = g.doc_id
-                        WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND a.account_type = 'Payable'
+                        WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted AND a.account_type = 'Payable'
                           AND d.doc_date <= @To::date), 0) AS Payable
             """, args, cancellationToken: ct));
         // Example: inventory 500 plus receivable 300 minus payable 200 gives 600 of working
@@ -152,8 +152,8 @@ internal static class ExecDashboardApi
                 "/reports/salesman-scorecard"));
         }
 
-        // Parties are grouped by name and limit, not by id, so two parties with the same name and
-        // limit are combined. At most the three largest overruns are shown.
+        // Parties are grouped by id, so two parties with the same name and limit stay separate.
+        // At most the three largest overruns are shown.
         var overdue = await conn.QueryAsync<(string Name, decimal Balance, decimal Limit)>(new CommandDefinition("""
             SELECT p.name AS Name,
                    COALESCE(SUM(g.debit - g.credit), 0) AS Balance,
@@ -164,7 +164,7 @@ internal static class ExecDashboardApi
             JOIN party p ON p.id = g.party_id
             WHERE g.company_id = @CompanyId AND NOT g.is_deleted AND NOT d.is_deleted
               AND d.doc_date <= @To::date AND COALESCE(p.credit_limit, 0) > 0
-            GROUP BY p.name, p.credit_limit
+            GROUP BY p.id, p.name, p.credit_limit
             HAVING COALESCE(SUM(g.debit - g.credit), 0) > COALESCE(p.credit_limit, 0)
             ORDER BY COALESCE(SUM(g.debit - g.credit), 0) - COALESCE(p.credit_limit, 0) DESC
             LIMIT 3
@@ -215,7 +215,7 @@ internal static class ExecDashboardApi
             // The only text interpolated into the SQL is one of two fixed fragments chosen by the
             // bool. Lines whose item is missing are grouped together under Unmapped.
             var rows = await conn.QueryAsync<(string Label, decimal Value)>(new CommandDefinition($"""
-                SELECT COALESCE(concat_ws(' ', i.code, i.name), 'Unmapped') AS Label,
+                SELECT COALESCE(NULLIF(concat_ws(' ', i.code, i.name), ''), 'Unmapped') AS Label,
                        SUM(f.gross_profit) AS Value
                 FROM fact_sales_line f LEFT JOIN item i ON i.id = f.item_id
                 WHERE f.company_id = @CompanyId AND NOT f.is_deleted
