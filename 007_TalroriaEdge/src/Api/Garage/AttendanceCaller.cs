@@ -18,8 +18,8 @@ internal sealed record AttendanceCaller(
     Guid[] AllowedBranchIds)
 {
     /// <summary>
-    /// Permission check, deliberately fail-open when <c>User</c> is null: a principal without
-    /// a resolved user object is treated as having everything, not as refusing by default.
+    /// Permission check, fail-closed when <c>User</c> is null: a principal without
+    /// a resolved user object is refused every key.
     /// </summary>
-    public bool Has(string key) => User == null || User.Has(key);
+    public bool Has(string key) => User != null && User.Has(key);
 }
