@@ -461,8 +461,11 @@ internal static partial class GarageApprovalProof
             return (GarageErrors.Validation("APPROVAL_CODE_WRONG", "That is not the code that was sent. Check the 4 digits with the customer."), null);
         }
         // One code, one decision.
-        await conn.ExecuteAsync(new CommandDefinition("UPDATE app_setting SET is_deleted = true, updated_at = now() WHERE id = @Id",
-            new { Id = row.Id }, tx, cancellationToken: ct));
+        var used = await conn.ExecuteAsync(new CommandDefinition(
+            "UPDATE app_setting SET is_deleted = true, updated_at = now() WHERE id = @Id AND NOT is_deleted AND value->>'hash' = @Hash",
+            new { Id = row.Id, Hash = v.Hash }, tx, cancellationToken: ct));
+        if (used == 0)
+            return (GarageErrors.Validation("APPROVAL_CODE_NONE", "No code has been sent for this job. Send a code to the customer first."), null);
         // The first eight characters of the stored hash are lowercase hex, because HashCode lowers
         // them, so the tag matches TagPattern when read back. Each new code has a fresh salt, so
         // two codes give different tags even if the digits are the same.
