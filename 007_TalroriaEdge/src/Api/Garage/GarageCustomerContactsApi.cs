@@ -136,8 +136,12 @@ public static class GarageCustomerContactsApi
         if (!await IsCustomerAsync(conn, tx, companyId, id, ct))
             return ApiErrors.NotFound($"Customer {id} not found.");
 
-        // Lock the rows that exist, so the diff below works on one stable picture — a second
-        // editor of the same list queues behind this save rather than racing it.
+        // Lock the customer row and the rows that exist, so the diff below works on one stable
+        // picture — a second editor of the same list queues behind this save rather than racing it,
+        // even when the customer has no contacts yet.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT 1 FROM party WHERE id = @Id AND company_id = @CompanyId FOR NO KEY UPDATE",
+            new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
         var existing = (await conn.QueryAsync<Guid>(new CommandDefinition(
             "SELECT id FROM garage_customer_contact WHERE company_id = @CompanyId AND party_id = @PartyId AND NOT is_deleted FOR UPDATE",
             new { CompanyId = companyId, PartyId = id }, tx, cancellationToken: ct))).ToHashSet();
