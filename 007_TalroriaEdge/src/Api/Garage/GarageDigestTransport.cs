@@ -171,7 +171,7 @@ public sealed class GarageDigestTransport : IDigestTransport
         {
             return DigestSendOutcome.Failed(who + " did not answer in time.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Only unreachable endpoints are logged; refusals and timeouts go back to the caller
             // in the outcome alone.
