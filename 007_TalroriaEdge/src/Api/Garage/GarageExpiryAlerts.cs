@@ -80,7 +80,7 @@ public static class GarageExpiryAlerts
         if (LastRun.TryGetValue(companyId, out var last) && now - last < Every) return;
         // Stamped before the scan, so a call that arrives while a sweep is still running sees a
         // fresh time and skips instead of starting a second sweep.
-        LastRun[companyId] = now;
+        if (!(last == default ? LastRun.TryAdd(companyId, now) : LastRun.TryUpdate(companyId, now, last))) return;
         try
         {
             await RunAsync(db, companyId, clockOverride: null, ct);
