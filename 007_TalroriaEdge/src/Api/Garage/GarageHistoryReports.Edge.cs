@@ -179,6 +179,8 @@ public static class GarageHistoryReports
         if (ctx is null) return early!;
         await using var _ = ctx;
         var notes = ctx.Notes();
+        if ((toDay ?? ctx.Scope.Today).DayNumber - (fromDay ?? ctx.Scope.FirstOfMonth).DayNumber >= MaxRangeDays)
+            return GarageErrors.Validation("RANGE_TOO_LONG", $"Choose a period of at most {MaxRangeDays} days.");
 
         // Without the clock no hours exist to compare. The report returns an empty list with a
         // note instead of an error, so the caller can tell the two apart.
@@ -215,6 +217,8 @@ public static class GarageHistoryReports
             "P", null, branch, instant, db, scope, null, ct);
         if (ctx is null) return early!;
         await using var _ = ctx;
+        if ((toDay ?? ctx.Scope.Today).DayNumber - (fromDay ?? ctx.Scope.FirstOfMonth).DayNumber >= MaxRangeDays)
+            return GarageErrors.Validation("RANGE_TOO_LONG", $"Choose a period of at most {MaxRangeDays} days.");
         var decimals = await GarageStaffPerformance.CurrencyDecimalsAsync(
             ctx.Conn, ctx.Tx, ctx.Scope.Currency, ct);
 
