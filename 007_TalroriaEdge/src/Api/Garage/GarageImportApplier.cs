@@ -168,8 +168,17 @@ internal static class GarageImportApplier
         var conn = await actor.Db.OpenConnectionAsync(ct);
         // The lock is session-level, so it must be released on this same connection, which
         // ApplyAsync and RollbackAsync do in finally.
-        var locked = await conn.ExecuteScalarAsync<bool>(new CommandDefinition("SELECT pg_try_advisory_lock(@K)",
-            new { K = RunLockKey(batchId) }, cancellationToken: ct));
+        bool locked;
+        try
+        {
+            locked = await conn.ExecuteScalarAsync<bool>(new CommandDefinition("SELECT pg_try_advisory_lock(@K)",
+                new { K = RunLockKey(batchId) }, cancellationToken: ct));
+        }
+        catch
+        {
+            await conn.DisposeAsync();
+            throw;
+        }
         if (!locked) { await conn.DisposeAsync(); throw new ImportException(409, "BATCH_ACTIVE"); }
         return conn;
     }
@@ -555,12 +564,12 @@ internal static class GarageImportApplier
             foreach (var party in candidates)
             {
                 var sameName = NameKey.Of(party.Name) == name;
-                // The name-only test makes a same-name match win even without a TRN or phone;
-                // candidates are checked oldest update first, so the earliest matching party is
-                // returned.
+                // A match needs the same TRN, or the same name with a shared phone, or the same name
+                // alone when the row has neither a TRN nor a phone; candidates are checked oldest
+                // update first, so the earliest matching party is returned.
                 if ((trn != null && PartyKeys.Trn(party.Trn) == trn)
                     || (sameName && phones.Count > 0 && PartyKeys.PhoneSet(party.Mobile, party.Phone, dial).Overlaps(phones))
-                    || sameName)
+                    || (sameName && trn == null && phones.Count == 0))
                     return party.Id;
             }
             return null;
@@ -833,7 +842,8 @@ internal static class GarageImportApplier
             var write = JobPlanner.Build(row.Cells, lines, _batch.Cutover, out _);
             var plate = await LegacyHistoryStore.PlateOfAsync(_conn, tx, _a.CompanyId, vehicleId, ct);
             var historyId = await LegacyHistoryStore.InsertAsync(_conn, tx, _a.CompanyId, _batch.Id, _scope, row.SourceKey,
-                vehicleId, plate, party, insurer, _batch.Currency ?? "AED", write, _a.UserId, ct);
+                vehicleId, plate, party, insurer,
+                _batch.Currency ?? (await CompanyAsync(_conn, tx, _a.CompanyId, ct)).BaseCurrency.Trim(), write, _a.UserId, ct);
             var warnings = row.WarningList.ToList();
             var refs = new List<object>();
             if (write.Odometer is { } km)
