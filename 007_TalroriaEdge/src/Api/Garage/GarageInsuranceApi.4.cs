@@ -43,7 +43,9 @@ public static partial class GarageInsuranceApi
             var companyId = await scope.CompanyIdAsync(ct); var userId = await scope.UserIdAsync(ct); var user = await scope.UserAsync(ct);
             var gate = ApiErrors.FeatureGate(ctx, Feature.GarageJobCards); if (gate != null) return gate;
             await using var db = await appDb.OpenConnectionAsync(ct);
-            return Results.Ok(await LoadInsurersAsync(db, userId, req, companyId, ct));
+            var loaded = await LoadInsurersAsync(db, userId, req, companyId, ct);
+            if (loaded.error != null) return ApiErrors.BadRequest(loaded.error);
+            return Results.Ok(loaded);
         });
         g.MapPost("/insurers", async (SaveInsurerRequest req, HttpContext ctx, GarageScope scope, IAppDb appDb, CancellationToken ct) =>
         {
@@ -423,8 +425,8 @@ public static partial class GarageInsuranceApi
                 garage_job_no          = @GarageJobNo,
                 sler                   = @Sler,
                 vehicle_plate_canonical = @Plate,
-                vehicle_odo_entering_km = @OdoEnteringKm,
-                vehicle_odo_leaving_km  = @OdoLeavingKm,
+                vehicle_odo_entering_km = COALESCE(@OdoEnteringKm, vehicle_odo_entering_km),
+                vehicle_odo_leaving_km  = COALESCE(@OdoLeavingKm, vehicle_odo_leaving_km),
                 excess_amount          = @ExcessAmount,
                 excess_vat_mode        = @ExcessVatMode,
                 excess_tax_code_id     = @ExcessTaxCodeId,
