@@ -112,7 +112,7 @@ internal static class GarageJobConvert
     private const string RefreshHeaderSql =
         """
         UPDATE doc
-        SET extra = (COALESCE(extra, '{}'::jsonb) - 'advanceApplications' - 'stageApplications') || jsonb_build_object('jobCenterCode', @Centre::text),
+        SET extra = (COALESCE(extra, '{}'::jsonb) - 'advanceApplications' - 'stageApplications' - 'freeService') || jsonb_build_object('jobCenterCode', @Centre::text),
             garage_vehicle_id = COALESCE(garage_vehicle_id, @AssetId::uuid),
             updated_by = @UserId
         WHERE id = @DocId
