@@ -249,7 +249,7 @@ ORDER BY doc_no", new { CompanyId = companyId, JobId = jobId }, tx, cancellation
             facts.ClockedHours, facts.SoldHours, true, day.TechniciansWithoutRate,
             !showCost, asAt, day.MarginBasis, day.LabourLinesWithoutCost, manualCostTotal, costToDateTotal,
             manualCostTotal is not null ? (decimal?)MoneyMath.Round(costToDateTotal!.Value - manualCostTotal.Value, baseDecimals) : null,
-            showCost ? info.Values.Count(v => v.ManualCost is not null) : 0));
+            showCost ? info.Values.Count(v => v.ManualCost is not null && v.ItemType == "SERVICE") : 0));
     }
 
     private sealed class LineInfo
