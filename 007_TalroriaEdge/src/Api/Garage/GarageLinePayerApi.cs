@@ -213,7 +213,7 @@ public static class GarageLinePayerApi
             if (refusal != null) return refusal.ToResult();
 
             var states = (await JobLineStates.LoadAsync(conn, tx, companyId, id, ct))
-                .ToDictionary(s => s.LineId);
+                .Where(s => s.Billable).ToDictionary(s => s.LineId);
             var before = await GarageLinePayer.LoadAsync(conn, tx, companyId, id, ct);
             // Working copy, updated after each write so it stays in step with the table, while
             // before keeps the state read at the start.
