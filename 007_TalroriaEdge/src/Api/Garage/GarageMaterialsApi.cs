@@ -215,6 +215,7 @@ public static class GarageMaterialsApi
         var workLines = await GarageWorkReader.WorkLinesAsync(conn, null, companyId, jobId, ct);
         var jobLines = await JobLineStates.LoadAsync(conn, null, companyId, jobId, ct);
         var adjLines = new List<InventoryAdjustmentLineRequest>();
+        var returnedBase = new Dictionary<Guid, decimal>();
         for (var i = 0; i < req.Lines.Count; i++)
         {
             var line = req.Lines[i];
@@ -282,15 +283,14 @@ public static class GarageMaterialsApi
                 // Earlier lines of THIS batch that hit the same item reduce what
                 // is left: by the time they post, they will have been returned
                 // as well. Two identical lines must not pass on the same figure.
-                var earlier = adjLines
-                    .Where(a => string.Equals(a.ItemCode, item.Value.Code, StringComparison.OrdinalIgnoreCase))
-                    .Sum(a => a.Qty);
+                var earlier = returnedBase.GetValueOrDefault(item.Value.Id);
                 // Both sides are in base units: issued and returned come from the ledger, and
                 // returning is converted by the factor. Example: 3 issued and 1 returned leaves 2,
                 // so a return of 2 passes but 2.5 is refused.
                 if (returning + earlier > issued - returned)
                     return GarageErrors.Validation("RETURN_EXCEEDS_ISSUED",
                         $"You can return at most {Fmt(issued - returned)} of {item.Value.Name} (issued {Fmt(issued)}, returned {Fmt(returned)}).");
+                returnedBase[item.Value.Id] = earlier + returning;
             }
 
             adjLines.Add(new InventoryAdjustmentLineRequest(item.Value.Code, line.Qty, direction, line.UomCode,
