@@ -58,17 +58,32 @@ public static class GaragePrintSettingsApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        // Reads the stored settings so fields the patch leaves out keep their current values;
-        // Apply merges per family.
-        var current = await GaragePrintSettings.ReadAsync(conn, tx: null, companyId, ct);
-        var next = new GaragePrintSettingsDto(
-            GaragePrintSettings.Apply("jobCard", current.JobCard, req.JobCard),
-            GaragePrintSettings.Apply("estimate", current.Estimate, req.Estimate),
-            GaragePrintSettings.Apply("invoice", current.Invoice, req.Invoice),
-            GaragePrintSettings.ApplyDiscounts(current.Discounts, req.Discounts));
-        // Read and save are not wrapped in a transaction, so two concurrent saves can overwrite
-        // each other's untouched fields.
-        await GaragePrintSettings.SaveAsync(conn, companyId, userId, next, ct);
-        return Results.Ok(next);
+        var lockKey = $"garage-print-settings:{companyId}";
+        await using (var lockCmd = new NpgsqlCommand("SELECT pg_advisory_lock(hashtext(@k))", conn))
+        {
+            lockCmd.Parameters.AddWithValue("k", lockKey);
+            await lockCmd.ExecuteNonQueryAsync(ct);
+        }
+        try
+        {
+            // Reads the stored settings so fields the patch leaves out keep their current values;
+            // Apply merges per family.
+            var current = await GaragePrintSettings.ReadAsync(conn, tx: null, companyId, ct);
+            var next = new GaragePrintSettingsDto(
+                GaragePrintSettings.Apply("jobCard", current.JobCard, req.JobCard),
+                GaragePrintSettings.Apply("estimate", current.Estimate, req.Estimate),
+                GaragePrintSettings.Apply("invoice", current.Invoice, req.Invoice),
+                GaragePrintSettings.ApplyDiscounts(current.Discounts, req.Discounts));
+            // Read and save run under a per-company session lock, so concurrent saves are
+            // applied one after another.
+            await GaragePrintSettings.SaveAsync(conn, companyId, userId, next, ct);
+            return Results.Ok(next);
+        }
+        finally
+        {
+            await using var unlockCmd = new NpgsqlCommand("SELECT pg_advisory_unlock(hashtext(@k))", conn);
+            unlockCmd.Parameters.AddWithValue("k", lockKey);
+            await unlockCmd.ExecuteNonQueryAsync(CancellationToken.None);
+        }
     }
 }
