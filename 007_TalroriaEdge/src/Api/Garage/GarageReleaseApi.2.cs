@@ -113,7 +113,7 @@ public static partial class GarageReleaseApi
                 ? null
                 : new JobReleaseSummaryDto(existing.Id, existing.GatePassNo ?? "",
                     GarageAccess.Iso(existing.ReleasedAt), existing.IsOverride),
-            priceVisible: !canSee,
+            priceVisible: canSee,
             partyId: job.PartyId,
             partyCode: job.PartyCode,
             partyName: job.PartyName,
