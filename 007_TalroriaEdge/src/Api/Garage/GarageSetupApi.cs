@@ -188,6 +188,10 @@ public static class GarageSetupApi
         // The read, the write and the facts query share one transaction so the read-modify-write
         // works from a single snapshot.
         await using var tx = await conn.BeginTransactionAsync(ct);
+        // A per-company transaction lock serialises concurrent PUTs, including the first insert.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@CompanyId::text || ':' || @Key))",
+            new { CompanyId = companyId, Key = SettingKey }, tx, cancellationToken: ct));
         var stored = await ReadAsync(conn, tx, companyId, ct);
 
         // Work on a copy so the values read from the database stay as read.
