@@ -80,13 +80,13 @@ public static class GarageStarterCatalogue
             foreach (var g in GarageStarterCatalogueData.Groups)
             {
                 // Inserts only when no category matches by code or name, so running the load twice
-                // never duplicates a category. This check also counts deleted rows, while the
-                // lookup below skips them.
+                // never duplicates a category. Like the lookup below, this check skips deleted
+                // rows.
                 await conn.ExecuteAsync(new CommandDefinition(
                     @"INSERT INTO item_group (company_id, code, name, name_ar, updated_by)
 SELECT @CompanyId, @Code, @Name, @NameAr, @UserId
 WHERE NOT EXISTS (SELECT 1 FROM item_group
-                  WHERE company_id = @CompanyId AND (upper(code) = upper(@Code) OR lower(name) = lower(@Name)))",
+                  WHERE company_id = @CompanyId AND NOT is_deleted AND (upper(code) = upper(@Code) OR lower(name) = lower(@Name)))",
                     new { CompanyId = companyId, g.Code, g.Name, g.NameAr, UserId = userId }, cancellationToken: ct));
             }
 
