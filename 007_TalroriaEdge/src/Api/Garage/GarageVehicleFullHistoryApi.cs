@@ -150,7 +150,7 @@ public static partial class GarageVehicleFullHistoryApi
          (array_agg(r.reading_value ORDER BY r.read_at DESC, r.row_version DESC) FILTER (WHERE r.phase = 'OUT'))[1] AS out_last,
          (array_agg(r.reading_value ORDER BY r.read_at, r.row_version))[1] AS any_first,
          (array_agg(r.reading_value ORDER BY r.read_at DESC, r.row_version DESC))[1] AS any_last,
-         bool_or(r.phase IN ('IN','OUT')) AS has_phase, count(*)::int AS n
+         COALESCE(bool_or(r.phase IN ('IN','OUT')), false) AS has_phase, count(*)::int AS n
   FROM garage_vehicle_reading r JOIN vd ON vd.doc_id = r.doc_id
   WHERE r.garage_vehicle_id = @AssetId AND r.reading_type = 'ODO_KM' AND {GarageSql.LiveReading("r")}
   GROUP BY vd.visit_id
