@@ -98,7 +98,7 @@ public static class GarageVehiclesApi
             OwnerPartyId = ownerPartyId,
             Q = qText,
             QCompact = qUpper is null ? null : GarageAccess.LikeEscape(qUpper.Replace(" ", "", StringComparison.Ordinal)) + "%",
-            QPrefix = qAlnum is null or "" ? null : qAlnum,
+            QPrefix = qAlnum is null or "" ? null : GarageAccess.LikeEscape(qAlnum) + "%",
             QContains = qAlnum is null or "" ? null : "%" + GarageAccess.LikeEscape(qAlnum) + "%",
             // Accent-insensitive terms for the owner's name.
             QTokens = GarageSearchText.LikeTokens(qText),
