@@ -278,7 +278,7 @@ public static class GarageWhatsAppCrm
             if (!string.IsNullOrWhiteSpace(text))
             {
                 // Clone gives an element that no longer depends on the parsed document.
-                try { parsed = JsonDocument.Parse(text).RootElement.Clone(); }
+                try { using var doc = JsonDocument.Parse(text); parsed = doc.RootElement.Clone(); }
                 catch (JsonException) { /* a proxy error page is not JSON - the status is what matters */ }
             }
             return new Reply((int)res.StatusCode, parsed, null);
