@@ -76,7 +76,7 @@ public sealed class HttpUpdateCatalogProbe : IUpdateCatalogProbe
             if (_cached is not null && DateTimeOffset.UtcNow - _cachedAt < CacheFor)
                 return _cached;
 
-            // Failures are cached too. FetchAsync never throws, so an "offline" result is also
+            // Failures are cached too. FetchAsync only throws when cancelled, so an "offline" result is also
             // served for fifteen minutes unless RefreshAsync is called.
             var fresh = await FetchAsync(ct);
             _cached = fresh;
@@ -226,7 +226,7 @@ public sealed class HttpUpdateCatalogProbe : IUpdateCatalogProbe
                 ? new UpdateCatalogResult(null, "update catalogue had no readable version")
                 : best with { Detail = $"latest published version {best.LatestVersion}" };
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _log.LogDebug(ex, "Update catalogue probe to {Url} failed", url);
             return new UpdateCatalogResult(null, "update check unavailable (offline)");
@@ -429,9 +429,10 @@ public sealed class HttpUpdateCatalogProbe : IUpdateCatalogProbe
         obj.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
 
     /// <summary>
-    /// This is a substring test, so "darwin" also counts as Windows.
+    /// This is a substring test; "darwin" is excluded so it does not count as Windows.
     /// </summary>
-    private static bool IsWindows(string platform) => platform.Contains("win", StringComparison.OrdinalIgnoreCase);
+    private static bool IsWindows(string platform) => platform.Contains("win", StringComparison.OrdinalIgnoreCase)
+        && !platform.Contains("darwin", StringComparison.OrdinalIgnoreCase);
 
     /// Server-side: an id or product that names the server (or "edge").
     private static bool IsServerSide(string id, string product) =>
