@@ -180,7 +180,9 @@ RETURNING id", new
         // bundled file (or crafted rows) points undo at unrelated seeded records and "rollback"
         // would wipe the company. Proved against the source table, not just the batch id.
         foreach (var r in req.Rows.Where(x => ((x.Action ?? "").Trim().ToUpperInvariant()) == "CREATED"))
-            if (!await CreatedByRunAsync(conn, batch.Value.Entity, id, companyId, r.EntityId!.Value, ct))
+            if (r.EntityId is null)
+                return ApiErrors.Validation($"line {r.Line}: a CREATED row needs its entityId.");
+            else if (!await CreatedByRunAsync(conn, batch.Value.Entity, id, companyId, r.EntityId.Value, ct))
                 return ApiErrors.Validation($"line {r.Line}: that record was not created by this import run, so it is not recorded as created.");
 
         var tx = await conn.BeginTransactionAsync(ct);
