@@ -45,6 +45,16 @@ internal static partial class InventoryTransactionsApi
         var (receiveDate, dateError) = ParseOptionalDate(req.Date, "date");
         if (dateError is not null) return dateError;
 
+        // Held until this method returns, so receives of the same transfer run one at a time
+        // through posting and stamping.
+        await using var lockConn = await db.OpenConnectionAsync(ct);
+        await using var lockTx = await lockConn.BeginTransactionAsync(ct);
+        await lockConn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@Key))",
+            new { Key = "stn-receive:" + id.ToString() },
+            lockTx,
+            cancellationToken: ct));
+
         await using var conn = await db.OpenConnectionAsync(ct);
         // This transaction covers the FOR UPDATE lock, the line read and the draft insert, and
         // every early return before the commit leaves it uncommitted.
