@@ -74,8 +74,8 @@ internal static partial class InventoryTransactionsApi
                 pl!.Item, pl.Qty, pl.Factor, pl.BatchNo, pl.ExpiryDate, pl.SerialNos, i);
             if (batchErr is not null) return batchErr;
             // Every line is priced here from DefaultCostAsync, which is given the item's standard
-            // cost. The result replaces any rate on the prepared line.
-            var rate = await DefaultCostAsync(conn, tx, cid, pl.Item.Id, pl.Item.StandardCost, ct);
+            // cost. The result, scaled by the line's unit factor, replaces any rate on the prepared line.
+            var rate = (await DefaultCostAsync(conn, tx, cid, pl.Item.Id, pl.Item.StandardCost, ct)) * pl.Factor;
             lines.Add(pl with
             {
                 WarehouseId = fromWh.Id,
