@@ -117,7 +117,7 @@ internal static partial class InventoryTransactionsApi
 
             // Per-line GL account overrides the header (Dynamics pattern); header is the default
             // for lines that didn't pick one.
-            var accRaw = req.Lines[i].AccountCode ?? req.AccountCode;
+            var accRaw = NormalizeCodeOrNull(req.Lines[i].AccountCode) ?? req.AccountCode;
             var accCode = NormalizeCodeOrNull(accRaw);
             // A null account code is passed through as well, so ValidatePostingAccountAsync
             // decides whether an empty account is allowed.

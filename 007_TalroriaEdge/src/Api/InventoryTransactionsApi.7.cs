@@ -47,13 +47,13 @@ internal static partial class InventoryTransactionsApi
             warehouseId ??= warehouse!.Id;
             warehouseCode ??= warehouse!.Code;
 
-            var requestLine = new InventoryTxLineRequest(line.ItemCode, line.CountedQty, line.UomCode, line.Rate, line.Remarks, line.BatchNo, line.ExpiryDate, line.SerialNos);
+            var requestLine = new InventoryTxLineRequest(line.ItemCode, line.CountedQty == 0m ? 1m : line.CountedQty, line.UomCode, line.Rate, line.Remarks, line.BatchNo, line.ExpiryDate, line.SerialNos);
             var (prepared, prepError) = await PrepareLineAsync(conn, tx, companyId, requestLine, null, i, ct);
             if (prepError is not null) return prepError;
 
             // Converts the count into base units with the item factor, e.g. 3 boxes at factor 12
             // give 36.
-            var systemQty = prepared!.Qty * prepared.Factor;
+            var systemQty = line.CountedQty * prepared!.Factor;
             var currentQty = await CurrentWarehouseQtyAsync(conn, tx, companyId, prepared.Item.Id, warehouse!.Id, ct);
             // Continuing the example, with 40 on hand the difference is -4, an OUT movement.
             var diff = systemQty - currentQty;
@@ -71,9 +71,9 @@ internal static partial class InventoryTransactionsApi
             // A line's reason code takes precedence over the request-level one.
             var reason = StockReasons.Validate(line.ReasonCode ?? req.ReasonCode, line.ReasonText, movement, $"lines[{i}]");
             if (reason is not null) return ApiErrors.Validation(reason);
-            var accountCode = NormalizeCodeOrNull(line.AccountCode ?? req.AccountCode);
+            var accountCode = NormalizeCodeOrNull(line.AccountCode) ?? NormalizeCodeOrNull(req.AccountCode);
             if (await ValidatePostingAccountAsync(conn, tx, companyId, accountCode, i, ct) is { } accountError) return accountError;
-            if (ValidateBatchSerialRequirement(prepared.Item, diffUnit, prepared.Factor, prepared.BatchNo, prepared.ExpiryDate, prepared.SerialNos, i) is { } sourceError) return sourceError;
+            if (ValidateBatchSerialRequirement(prepared.Item, Math.Abs(diff), 1m, prepared.BatchNo, prepared.ExpiryDate, prepared.SerialNos, i) is { } sourceError) return sourceError;
 
             lines.Add(prepared with
             {

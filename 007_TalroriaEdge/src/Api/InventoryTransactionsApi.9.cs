@@ -199,7 +199,7 @@ ORDER BY i.code, w.code
             if (itemError is not null) return itemError;
             // Transfers always use the current default cost; any rate sent on the line is
             // overwritten here.
-            var rate = await DefaultCostAsync(conn, tx, companyId, line.Item.Id, line.Item.StandardCost, ct);
+            var rate = await DefaultCostAsync(conn, tx, companyId, line.Item.Id, line.Item.StandardCost, ct) * line.Factor;
             lines.Add(line with
             {
                 WarehouseId = fromWarehouse!.Id,
@@ -259,10 +259,20 @@ ORDER BY i.code, w.code
         (string? docDate, IResult? dateError) = ParseOptionalDate(req!.Date, "date");
         if (dateError is not null) return dateError;
 
+        // Held until this method returns, so receives of the same transfer run one at a time
+        // through posting and marking.
+        await using var lockConn = await db.OpenConnectionAsync(ct);
+        await using var lockTx = await lockConn.BeginTransactionAsync(ct);
+        await lockConn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@Key))",
+            new { Key = "stn-receive:" + id.ToString() },
+            lockTx,
+            cancellationToken: ct));
+
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
         // FOR UPDATE locks the source transfer row only until the commit below. The RECEIVED mark
-        // is written after posting, on a separate connection.
+        // is written after posting, on a separate connection, while the lock above is still held.
         var source = await conn.QuerySingleOrDefaultAsync<TransferReceiveRow>(new CommandDefinition("""
 SELECT id AS Id,
        doc_no AS DocNo,
@@ -523,7 +533,7 @@ ORDER BY l.line_no
             if (lineError is not null) return lineError;
             // A line's account overrides the header account; when both are blank, no account is
             // stored or validated.
-            var accountCode = NormalizeCodeOrNull(req.Lines[i].AccountCode ?? req.AccountCode);
+            var accountCode = NormalizeCodeOrNull(req.Lines[i].AccountCode) ?? NormalizeCodeOrNull(req.AccountCode);
             var accountError = await ValidatePostingAccountAsync(conn, tx, companyId, accountCode, i, ct);
             if (accountError is not null) return accountError;
             var identityError = ValidateBatchSerialRequirement(
@@ -638,7 +648,7 @@ ORDER BY l.line_no
 
             var line = new InventoryTxLineRequest(
                 counted.ItemCode,
-                counted.CountedQty,
+                counted.CountedQty == 0 ? 1m : counted.CountedQty,
                 counted.UomCode,
                 counted.Rate,
                 counted.Remarks,
@@ -647,7 +657,7 @@ ORDER BY l.line_no
                 counted.SerialNos);
             var (preparedLine, lineError) = await PrepareLineAsync(conn, tx, companyId, line, null, i, ct);
             if (lineError is not null) return lineError;
-            var countedBaseQty = preparedLine!.Qty * preparedLine.Factor;
+            var countedBaseQty = counted.CountedQty * preparedLine!.Factor;
             var currentBaseQty = await CurrentWarehouseQtyAsync(
                 conn, tx, companyId, preparedLine.Item.Id, warehouse!.Id, ct);
             // Positive means the shelf holds more than the ledger (IN); negative means less (OUT).
@@ -676,7 +686,7 @@ ORDER BY l.line_no
             // The serial check runs on the difference qty rather than the counted qty, so the
             // serials sent must match the number of units being adjusted.
             var identityError = ValidateBatchSerialRequirement(
-                preparedLine.Item, qty, preparedLine.Factor, preparedLine.BatchNo,
+                preparedLine.Item, Math.Abs(diffBaseQty), 1m, preparedLine.BatchNo,
                 preparedLine.ExpiryDate, preparedLine.SerialNos, i);
             if (identityError is not null) return identityError;
 

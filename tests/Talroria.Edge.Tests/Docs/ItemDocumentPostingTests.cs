@@ -310,6 +310,26 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
     }
 
     [Fact]
+    public async Task Reconciliation_counted_at_zero_empties_the_shelf()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        var washer = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Washer", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN", standardCost = 2 })))
+            .GetProperty("code").GetString()!;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "MAIN", lines = new[] { new { itemCode = washer, qty = 7, direction = "IN", reasonCode = "FOUND" } },
+        }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/reconciliation", new
+        {
+            reasonCode = "COUNT_SHORT", lines = new[] { new { itemCode = washer, warehouseCode = "MAIN", countedQty = 0 } },
+        }));
+        var stock = await OkAsync(await http.GetAsync("/api/v1/inventory/stock"));
+        Assert.Equal(0m, stock.EnumerateArray().Where(r => r.GetProperty("itemCode").GetString() == washer && r.GetProperty("warehouseCode").GetString() == "MAIN")
+            .Sum(r => r.GetProperty("balanceQty").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Depreciation_catch_up_posts_assets_that_started_in_different_months()
     {
         var (http, _, _) = await SetupAsync();
