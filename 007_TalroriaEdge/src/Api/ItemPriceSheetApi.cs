@@ -346,11 +346,11 @@ internal static class ItemPriceSheetApi
                         // the same row the item's Update price button writes in the MRP list (same uom or any, lowest quantity break)
                         var mrpPatched = await conn.ExecuteAsync(new CommandDefinition("""
                             UPDATE price_list_rate SET rate = @P, updated_by = @UserId
-                            WHERE price_list_id = @ListId AND item_id = @ItemId AND NOT is_deleted
+                            WHERE id = @RateId AND price_list_id = @ListId AND item_id = @ItemId AND NOT is_deleted
                               AND (uom_id IS NULL OR uom_id = @UomId)
                               AND min_qty = (SELECT min(x.min_qty) FROM price_list_rate x
                                              WHERE x.price_list_id = @ListId AND x.item_id = @ItemId AND NOT x.is_deleted AND (x.uom_id IS NULL OR x.uom_id = @UomId))
-                            """, new { ListId = mrpListId, ItemId = c.ItemId, UomId = c.UomId,
+                            """, new { ListId = mrpListId, ItemId = c.ItemId, UomId = c.UomId, RateId = c.MrpRateId,
                                 P = mrpVal, UserId = userId }, tx, cancellationToken: ct));
                         // If there was no MRP row to update, a new zero-quantity row dated today
                         // is added.
