@@ -110,6 +110,7 @@ internal static partial class ItemsApi
         var rvClause = "(@ExpectedRowVersion::bigint IS NULL OR row_version = @ExpectedRowVersion::bigint)";
         var rv = req.ExpectedRowVersion;
         int rows;
+        await using var tx = await conn.BeginTransactionAsync(ct);
         // Categories also write the Arabic name, tile colour, display order and POS visibility;
         // groups and brands take the shorter update below.
         if (master.Item2)
@@ -170,8 +171,8 @@ internal static partial class ItemsApi
         // Keep the "group" kind's VAT default + POS cascade coherent on a self-rename.
         if (kindKey == "group")
         {
-            // A non-null result from the VAT helper is returned as the response, even though the
-            // name update above has already run.
+            // A non-null result from the VAT helper is returned as the response, and the name
+            // update above is rolled back with the open transaction.
             var vatApplyResult = await ApplyGroupDefaultVatAsync(conn, companyId, userId, id, req.DefaultVatCode, ct);
             if (vatApplyResult is not null) return vatApplyResult;
 
@@ -185,6 +186,7 @@ internal static partial class ItemsApi
         // Any non-null result from the parent step likewise becomes the response instead of the
         // reloaded row.
         if (parentResult is not null) return parentResult;
+        await tx.CommitAsync(ct);
 
         // Reloads the option list for this table and picks this id; Single throws unless exactly
         // one entry matches.
