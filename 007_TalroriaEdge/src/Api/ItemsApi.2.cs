@@ -285,7 +285,7 @@ internal static partial class ItemsApi
             FROM item i
             LEFT JOIN tax_code tc ON tc.id = i.vat_code_id
             WHERE i.company_id = @CompanyId AND NOT i.is_deleted
-              AND i.vat_code_id <> @VatId
+              AND i.vat_code_id IS DISTINCT FROM @VatId
               {whereScope} {whereOnlyUnset}
             ORDER BY i.code
             LIMIT 10
@@ -295,7 +295,7 @@ internal static partial class ItemsApi
         var matched = await conn.ExecuteScalarAsync<int>(new CommandDefinition($"""
             SELECT COUNT(*) FROM item i
             WHERE i.company_id = @CompanyId AND NOT i.is_deleted
-              AND i.vat_code_id <> @VatId
+              AND i.vat_code_id IS DISTINCT FROM @VatId
               {whereScope} {whereOnlyUnset}
             """, args, cancellationToken: ct));
 
@@ -309,7 +309,7 @@ internal static partial class ItemsApi
             UPDATE item i
             SET vat_code_id = @VatId, updated_by = @UserId
             WHERE i.company_id = @CompanyId AND NOT i.is_deleted
-              AND i.vat_code_id <> @VatId
+              AND i.vat_code_id IS DISTINCT FROM @VatId
               {whereScope} {whereOnlyUnset}
             """, args, cancellationToken: ct));
         return Results.Ok(new BulkVatCodeResultDto(matched, changed, req.VatCode.Trim().ToUpperInvariant(), false, sample));
