@@ -159,7 +159,7 @@ SET label = EXCLUDED.label,
             return null;
         // codeOrName wins when both are given; explicitName then only supplies the name of a new
         // record.
-        var text = (codeOrName ?? explicitName)!.Trim();
+        var text = (string.IsNullOrWhiteSpace(codeOrName) ? explicitName : codeOrName)!.Trim();
         var code = CleanCode(text);
         // The table name is spliced into the SQL text, so callers must pass a known table name.
         // The input matches either an upper-cased code or a case-insensitive name.
@@ -218,12 +218,11 @@ RETURNING id",
     /// <summary>Next sequential <c>PREFIX-nnn</c> code for a master table.</summary>
     private static async Task<string> NextCodeAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string table, string prefix, CancellationToken ct)
     {
-        // The next number is the count of live PREFIX- codes plus one. Example: with GRP-001 and
-        // GRP-003 live, this yields GRP-003 again. Gaps from deletes or hand-typed codes can
-        // therefore repeat an existing code.
+        // The next number is the highest numeric suffix among live PREFIX-nnn codes plus one.
+        // Example: with GRP-001 and GRP-003 live, this yields GRP-004.
         var seq = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
-            $@"SELECT COUNT(*) + 1 FROM {table}
-WHERE company_id = @CompanyId AND code LIKE @Prefix || '-%' AND NOT is_deleted",
+            $@"SELECT COALESCE(MAX(substring(code FROM length(@Prefix) + 2)::int), 0) + 1 FROM {table}
+WHERE company_id = @CompanyId AND code ~ ('^' || @Prefix || '-[0-9]+$') AND NOT is_deleted",
             new { CompanyId = companyId, Prefix = prefix }, tx, cancellationToken: ct));
         // Padded to at least three digits: 7 gives PREFIX-007, 1234 gives PREFIX-1234.
         return $"{prefix}-{seq.ToString("000", CultureInfo.InvariantCulture)}";
