@@ -188,8 +188,8 @@ WHERE item_id = @ItemId AND uom_id = @UomId AND NOT is_deleted
                     return ApiErrors.Validation(
                         $"barcode '{barcode}' is tied to unit '{b.UomCode.Trim().ToUpperInvariant()}', which is not one of this item's units. Add the unit to the item's unit table first.");
             }
-            // The first barcode is always primary and a flagged one is primary as well. For
-            // example, with [A, B flagged, C], both A and B are stored as primary and C is not.
+            // A flagged barcode is primary; the first barcode is primary only when none is flagged.
+            // For example, with [A, B flagged, C], only B is stored as primary.
             await conn.ExecuteAsync(
                new CommandDefinition("""
 INSERT INTO item_barcode (item_id, uom_id, barcode, kind, is_primary, updated_by)
@@ -201,7 +201,7 @@ SET item_id = EXCLUDED.item_id,
     is_primary = EXCLUDED.is_primary,
     is_deleted = false,
     updated_by = EXCLUDED.updated_by
-""", new { ItemId = itemId, UomId = unitId, Barcode = barcode, Kind = kind, IsPrimary = b.IsPrimary || i == 0, UserId = userId },
+""", new { ItemId = itemId, UomId = unitId, Barcode = barcode, Kind = kind, IsPrimary = b.IsPrimary || (i == 0 && !inputs.Any(x => x.IsPrimary)), UserId = userId },
    transaction: tx, cancellationToken: ct));
         }
         // Alternative numbers (supplier cross-refs + manual extras).
