@@ -44,17 +44,19 @@ internal static partial class ItemsApi
         };
         if (table is null || prefix is null)
             return ApiErrors.Validation("kind must be uom, group, brand or category.");
-        var id = await ResolveOrCreateCompanyMasterAsync(conn, null, companyId, userId,
+        await using var tx = await conn.BeginTransactionAsync(ct);
+        var id = await ResolveOrCreateCompanyMasterAsync(conn, tx, companyId, userId,
             table, prefix, req.Code, req.Name, req.NameAr,
             isCategory ? req.PosTileColor : null, req.DisplayOrder, req.ShowInPos, ct);
         // Optional default VAT for item groups.
         if (normalizedKind == "group")
         {
-            // A non-null response ends the request here, after the group row has already been
-            // written without a transaction.
+            // A non-null response ends the request here, and the uncommitted group row is rolled
+            // back.
             var resp = await ApplyGroupDefaultVatAsync(conn, companyId, userId, id, req.DefaultVatCode, ct);
             if (resp is not null) return resp;
         }
+        await tx.CommitAsync(ct);
         // "ALL" is passed so the newly created master is included in the options list; Single
         // throws if it is not found exactly once.
         var options = await MasterOptionsAsync(conn, companyId, table, isCategory, ct, "ALL");

@@ -132,7 +132,8 @@ internal static partial class ItemsApi
             resolvedCode = master.Code;
         }
 
-        var id = await ResolveOrCreateCompanyMasterAsync(conn, null,
+        await using var tx = await conn.BeginTransactionAsync(ct);
+        var id = await ResolveOrCreateCompanyMasterAsync(conn, tx,
             companyId, userId,
             table, type, resolvedCode ?? req.Code, req.Name, req.NameAr,
             isCategory ? req.PosTileColor : null, req.DisplayOrder, req.ShowInPos, ct,
@@ -141,11 +142,12 @@ internal static partial class ItemsApi
         if (k == "group")
         {
             // Default VAT is applied even when an existing master was reused, and any error result
-            // stops the request.
+            // stops the request and rolls back the uncommitted group row.
             var vat = await ApplyGroupDefaultVatAsync(conn, companyId, userId, id!,
                 req.DefaultVatCode, ct);
             if (vat is not null) return vat;
         }
+        await tx.CommitAsync(ct);
 
         // POS toggles only belong to a master the caller created. An
         // idempotent replay returns the existing row and must not flip
