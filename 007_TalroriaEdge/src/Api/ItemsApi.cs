@@ -220,9 +220,9 @@ AND i.group_id IN (
         // This repeats the PosVisible column expression, so the filter and the returned flag
         // always agree. A group with no visibility result counts as visible.
         sql += "\n  AND (@PosVisible::boolean IS NULL OR (i.show_in_pos AND COALESCE(gx.vis, true)) = @PosVisible::boolean)";
-        // With a term, rows sort by match rank, then active items first, then code. Without a
-        // term, they sort by code alone.
-        sql += term is not null ? "\r\nORDER BY m.rk, i.is_active DESC, i.code" : "\nORDER BY i.code";
+        // With search words, rows sort by match rank, then active items first, then code. Without
+        // search words, they sort by code alone.
+        sql += useWords ? "\r\nORDER BY m.rk, i.is_active DESC, i.code" : "\nORDER BY i.code";
         // Without a cap, all rows come back and the bound offset is ignored.
         if (cap is not null) sql += "\nLIMIT @Limit OFFSET @Offset";
         // @PosVisible is nullable: without this explicit bool the param
