@@ -172,7 +172,7 @@ internal static class LabelCipherApi
             $"FROM label_cost_cipher\r\n" +
             $"WHERE company_id = @CompanyId AND NOT is_deleted\r\n" +
             $"  AND (superseded_at IS NULL OR superseded_at >= now() - interval '{RotationReadMonths} months')\r\n" +
-            $"ORDER BY superseded_at NULLS FIRST",
+            $"ORDER BY superseded_at DESC NULLS FIRST",
             new { CompanyId = companyId }, cancellationToken: ct))).AsList();
 
         decimal? cost = null;
