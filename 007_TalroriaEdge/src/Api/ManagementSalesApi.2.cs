@@ -148,7 +148,9 @@ HAVING SUM(f.net_amount) <> 0
 ORDER BY SUM(f.net_amount) DESC
 LIMIT 10";
             var rs = (await conn.QueryAsync<GroupDbRow>(new CommandDefinition(sql, args, cancellationToken: ct))).ToList();
-            decimal total = rs.Where(r => r.Sales > 0).Sum(r => r.Sales);
+            var totalSql = $@"SELECT COALESCE(SUM(t.s), 0) FROM (SELECT SUM(f.net_amount) AS s
+FROM {src} f WHERE {Scope} AND {Cur} GROUP BY f.{column}) t WHERE t.s > 0";
+            decimal total = await conn.QuerySingleAsync<decimal>(new CommandDefinition(totalSql, args, cancellationToken: ct));
             return rs.Select(r => new PerfGroupRow(r.Id, r.Name, r.Sales, r.Gp, Pct(r.Gp, r.Sales), r.Qty,
                     r.Sales > 0 && total > 0 ? Pct(r.Sales, total) : null)).ToList();
         }
