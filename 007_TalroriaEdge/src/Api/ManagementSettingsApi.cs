@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
@@ -51,13 +52,15 @@ static class ManagementSettingsApi
             SELECT id::text AS Id, name AS Name FROM employee
             WHERE company_id = @CompanyId AND NOT is_deleted ORDER BY name LIMIT 200
             """, new { CompanyId = companyId }, cancellationToken: ct))).ToArray();
-        // Users are not filtered by company, so the owner picker lists active users across all
-        // companies; the name falls back to username when full_name is empty.
+        // Users are filtered by company, so the owner picker lists this company's active users;
+        // the name falls back to username when full_name is empty.
         var users = (await conn.QueryAsync<SimpleOptionDto>(new CommandDefinition(
             """
             SELECT id::text AS Id, COALESCE(NULLIF(full_name, ''), username) AS Name
-            FROM app_user WHERE is_active AND NOT is_deleted ORDER BY 2 LIMIT 200
-            """, cancellationToken: ct))).ToArray();
+            FROM app_user u WHERE is_active AND NOT is_deleted
+              AND EXISTS (SELECT 1 FROM user_role ur WHERE ur.user_id = u.id AND ur.company_id = @CompanyId AND NOT ur.is_deleted)
+            ORDER BY 2 LIMIT 200
+            """, new { CompanyId = companyId }, cancellationToken: ct))).ToArray();
 
         return Results.Ok(new ManagementSettingsDto(targets, owners, salesmen, users));
     }
@@ -69,10 +72,10 @@ static class ManagementSettingsApi
         // A salesman id that is missing or not a GUID fails here before any database work.
         if (!Guid.TryParse(req.SalesmanId, out var salesmanId))
             return ApiErrors.Validation("salesmanId must be a valid id.");
-        // Only the length and the dash position are checked, so '2024-13' or 'abcd-ef' pass and
-        // are stored as given.
+        // The value must be a real 'YYYY-MM' month; it is stored as given.
         var month = (req.PeriodMonth ?? "").Trim();
-        if (month.Length != 7 || month[4] != '-')
+        if (month.Length != 7 || month[4] != '-'
+            || !DateTime.TryParseExact(month, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             return ApiErrors.Validation("periodMonth must be 'YYYY-MM'.");
         // Zero is accepted, which lets a manager blank a month's target without deleting the row.
         if (req.RevenueTarget < 0 || req.GpTarget < 0)
@@ -119,6 +122,10 @@ static class ManagementSettingsApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
+        if (ownerId is not null && !await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
+                "SELECT EXISTS (SELECT 1 FROM app_user u JOIN user_role ur ON ur.user_id = u.id AND ur.company_id = @CompanyId AND NOT ur.is_deleted WHERE u.id = @OwnerId AND NOT u.is_deleted)",
+                new { OwnerId = ownerId, CompanyId = companyId }, cancellationToken: ct)))
+            return ApiErrors.Validation("ownerUserId must be a user of this company.");
         // One rule per company and category; a save replaces the owner and routing flag together,
         // so a null owner clears any earlier owner.
         await conn.ExecuteAsync(new CommandDefinition(
