@@ -212,18 +212,18 @@ internal static class MasterActiveGuard
                 tx, cancellationToken: ct))).ToList();
             if (rows.Count == 0) continue;
 
-            // Settlement parties: they pass when the voucher settles allocations, or when any
+            // Settlement parties: they pass when the voucher settles allocations, or when each
             // of them still has a nonzero open balance to collect or pay off.
             if (table == "party" && settlementVoucher)
             {
                 if (partySettles) continue;
                 var allowed = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
-                    "SELECT EXISTS (\n" +
-                    "  SELECT 1 FROM gl_entry g\n" +
-                    "  WHERE g.company_id = @CompanyId AND g.party_id IN (\n" +
-                    "    SELECT id FROM party WHERE (id = ANY(@Ids) OR UPPER(code) = ANY(@Codes)) AND company_id = @CompanyId)\n" +
-                    "    AND NOT g.is_deleted\n" +
-                    "  GROUP BY g.party_id HAVING SUM(g.debit - g.credit) <> 0)",
+                    "SELECT NOT EXISTS (\n" +
+                    "  SELECT 1 FROM party p\n" +
+                    "  WHERE (p.id = ANY(@Ids) OR UPPER(p.code) = ANY(@Codes)) AND p.company_id = @CompanyId\n" +
+                    "    AND NOT p.is_active AND NOT p.is_deleted\n" +
+                    "    AND COALESCE((SELECT SUM(g.debit - g.credit) FROM gl_entry g\n" +
+                    "      WHERE g.company_id = @CompanyId AND g.party_id = p.id AND NOT g.is_deleted), 0) = 0)",
                     new { Ids = slot.Ids.ToArray(), Codes = slot.Codes.ToArray(), CompanyId = companyId },
                     tx, cancellationToken: ct));
                 if (allowed) continue;
