@@ -78,13 +78,13 @@ public static partial class MasterCodes
     /// <summary>Inserts default rules for any type missing one. A type whose default is AUTO
     /// becomes MANUAL when its parent table already has rows (never surprise a working company)
     /// and stays AUTO when empty; FIXED_ASSET keeps its default without that check.
-    /// ON CONFLICT DO NOTHING keeps concurrent boots safe.</summary>
+    /// ON CONFLICT keeps concurrent boots safe and revives a soft-deleted rule.</summary>
     internal static async Task EnsureRulesAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, CancellationToken ct)
     {
-        // Only the rule types already present are read here, so the loop below creates just the
-        // missing ones.
+        // Only the live rule types already present are read here, so the loop below creates just
+        // the missing ones.
         var existing = await conn.QueryAsync<string>(new CommandDefinition(
-            "SELECT master_type FROM master_code_rule WHERE company_id = @CompanyId",
+            "SELECT master_type FROM master_code_rule WHERE company_id = @CompanyId AND NOT is_deleted",
             new { CompanyId = companyId }, tx, cancellationToken: ct));
         var have = new HashSet<string>(existing, StringComparer.Ordinal);
 
@@ -113,15 +113,17 @@ public static partial class MasterCodes
         if (rows.Count == 0) return;
 
         var values = string.Join(",\n", rows);
-        // WHERE NOT EXISTS skips rows already present in this transaction's view, and ON CONFLICT
-        // DO NOTHING absorbs a row a concurrent transaction inserted meanwhile. Together they let
-        // two sessions bootstrap at once without failing.
+        // WHERE NOT EXISTS skips live rows already present in this transaction's view, and ON
+        // CONFLICT absorbs a live row a concurrent transaction inserted meanwhile, or revives a
+        // soft-deleted one. Together they let two sessions bootstrap at once without failing.
         await conn.ExecuteAsync(new CommandDefinition(
             @"INSERT INTO master_code_rule (company_id, master_type, mode, prefix, separator, pad)
 SELECT @CompanyId, v.t, v.m, v.p, v.s, v.w
 FROM (VALUES " + values + @") AS v(t, m, p, s, w)
-WHERE NOT EXISTS (SELECT 1 FROM master_code_rule r WHERE r.company_id = @CompanyId AND r.master_type = v.t)
-ON CONFLICT (company_id, master_type) DO NOTHING",
+WHERE NOT EXISTS (SELECT 1 FROM master_code_rule r WHERE r.company_id = @CompanyId AND r.master_type = v.t AND NOT r.is_deleted)
+ON CONFLICT (company_id, master_type) DO UPDATE
+SET mode = EXCLUDED.mode, prefix = EXCLUDED.prefix, separator = EXCLUDED.separator, pad = EXCLUDED.pad, is_deleted = false
+WHERE master_code_rule.is_deleted",
             new { CompanyId = companyId }, tx, cancellationToken: ct));
     }
 
