@@ -72,6 +72,8 @@ internal static partial class MasterCodesApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         var user = await scope.UserAsync(ct);
+        if (user != null && !user.Has(MasterCodeRegistry.PermKey(d)))
+            return ApiErrors.Forbidden($"Permission '{MasterCodeRegistry.PermKey(d)}' is required to change a {d.Label.ToLowerInvariant()} code.");
         var branchCode = await BranchCodeAsync(db, scope, ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);

@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Talroria.Contracts;
 using Xunit;
 
 namespace Talroria.Edge.Tests.Masters;
@@ -81,6 +83,33 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
         await OkAsync(await http.PatchAsJsonAsync($"/api/v1/parties/{party.GetProperty("id").GetGuid()}/active", new { isActive = false }));
         Assert.DoesNotContain(code, (await OkAsync(await http.GetAsync("/api/v1/parties?status=active"))).GetRawText());
         Assert.Contains(code, (await OkAsync(await http.GetAsync("/api/v1/parties?status=inactive"))).GetRawText());
+    }
+
+    [Fact]
+    public async Task Code_rule_change_is_refused_without_its_code_permission()
+    {
+        var owner = await fixture.SignInAsync();
+        using var http = fixture.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", owner.AccessToken);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Settings clerks", permissions = new[] { "settings.view", "settings.amend" } }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new
+        {
+            username = "setclerk", fullName = "Settings Clerk", password = "Clerk-pass-1", roleNames = new[] { "Settings clerks" },
+        }));
+        // The trial has one desktop seat: the owner signs out before the clerk signs in.
+        await OkAsync(await http.PostAsync("/api/v1/auth/logout", null));
+
+        var login = await OkAsync(await http.PostAsJsonAsync("/api/v1/auth/login", new AuthLoginRequest("setclerk", "Clerk-pass-1", "DESKTOP")));
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
+        try
+        {
+            var change = await http.PutAsJsonAsync("/api/v1/master-codes/rules/ITEM_BRAND", new { mode = "AUTO", prefix = "BR", separator = "-", pad = 3 });
+            Assert.Equal(HttpStatusCode.Forbidden, change.StatusCode);
+        }
+        finally
+        {
+            await http.PostAsync("/api/v1/auth/logout", null);
+        }
     }
 
     [Fact]
