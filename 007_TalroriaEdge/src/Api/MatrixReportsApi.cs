@@ -1215,9 +1215,11 @@ internal static class MatrixReportsApi
             if (outside.Length > 0)
                 return (request, ApiErrors.Validation(
                     "branch filter contains branch(es) outside this user's scope: " + string.Join(", ", outside) + "."));
-            // The requested codes are passed on as the user typed them after trimming, not in the
-            // allowed list's casing.
-            effective = requested;
+            // The requested codes are passed on in the allowed list's casing, so the SQL match
+            // finds the stored branch codes.
+            effective = allowedBranchCodes
+                .Where(code => requested.Contains(code, StringComparer.OrdinalIgnoreCase))
+                .ToArray();
         }
 
         var filters = request.Filters ?? new MatrixFilters(null, null, null, null, null, null);
