@@ -316,7 +316,7 @@ internal static class MetadataApi
         ["PFI"] = ("/sales/proformas", "/sales/proformas/new"),
         ["SI"] = ("/sales/invoices", "/sales/invoices/new"),
         ["SR"] = ("/sales/returns", "/sales/returns/new"),
-        ["RV"] = ("/sales/receipts", "/accounting/receipts"),
+        ["RV"] = ("/accounting/receipts", "/accounting/receipts"),
         ["PO"] = ("/purchase/orders", "/purchase/orders/new"),
         ["GRN"] = ("/purchase/grn", "/purchase/grn/new"),
         ["PI"] = ("/purchase/invoices", "/purchase/invoices/new"),
