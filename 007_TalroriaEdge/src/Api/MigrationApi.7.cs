@@ -52,14 +52,16 @@ FROM migration_exception WHERE id = @Id AND company_id = @CompanyId AND NOT is_d
         if (!string.IsNullOrWhiteSpace(row.CorrectedPayload))
         {
             // Clone detaches the element so it outlives the parsed document.
-            body = JsonDocument.Parse(row.CorrectedPayload).RootElement.Clone();
+            using var correctedDoc = JsonDocument.Parse(row.CorrectedPayload);
+            body = correctedDoc.RootElement.Clone();
         }
         if (body == null)
         {
             var original = ParseJson(row.OriginalPayload);
             if (original?["request"] is { } originalRequest)
             {
-                body = JsonDocument.Parse(originalRequest.ToJsonString()).RootElement.Clone();
+                using var originalDoc = JsonDocument.Parse(originalRequest.ToJsonString());
+                body = originalDoc.RootElement.Clone();
             }
         }
         if (body == null)
