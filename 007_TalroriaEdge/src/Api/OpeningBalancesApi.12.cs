@@ -186,7 +186,7 @@ internal static class OpeningBalancesApi
                 var claims = await LiveClaimsAsync(preflight, companyId, StockEndpoint, StockKey(year, g.Key), ct);
                 // Only claims whose document is still SUBMITTED or AMENDED block here. Cancelled
                 // or failed warehouses are left for ClaimAsync to reset.
-                if (claims.FirstOrDefault() is { } claim) blocked.Add($"{g.Key} ({claim.DocNo})");
+                if (claims.FirstOrDefault(c => c.Key == StockKey(year, g.Key)) is { } claim) blocked.Add($"{g.Key} ({claim.DocNo})");
             }
             if (blocked.Count > 0)
                 return ApiErrors.Conflict("OPENING_ALREADY_POSTED",
@@ -347,6 +347,7 @@ internal static class OpeningBalancesApi
     {
         // The settlement update runs on its own connection without a transaction. If it never
         // runs, the claim stays IN_PROGRESS and blocks retries for up to two minutes.
+        ct = CancellationToken.None;
         await using var conn = await db.OpenConnectionAsync(ct);
         // A recognised document result marks the key POSTED with its document. Anything else marks
         // it FAILED with the document cleared, and ClaimAsync later resets a FAILED key rather

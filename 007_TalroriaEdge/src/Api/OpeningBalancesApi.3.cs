@@ -186,6 +186,7 @@ internal static partial class OpeningBalancesApi
         NpgsqlDataSource db, Guid companyId, Guid userId,
         string endpoint, string key, IResult result, CancellationToken ct)
     {
+        ct = CancellationToken.None;
         await using var conn = await db.OpenConnectionAsync(ct);
         // A result that carries a document with a number marks the claim POSTED. A later
         // ClaimAsync for this key then reports OPENING_ALREADY_POSTED while that document stays

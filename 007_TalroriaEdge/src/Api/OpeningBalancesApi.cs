@@ -149,7 +149,7 @@ internal static partial class OpeningBalancesApi
                 // Each claim key combines the year with the normalized warehouse code, so each
                 // warehouse is claimed on its own.
                 var claimed = await LiveClaimsAsync(conn, companyId, StockEndpoint, StockKey(year, group.Key), ct);
-                if (claimed.FirstOrDefault() is { } held) blocked.Add($"{group.Key} ({held.DocNo})");
+                if (claimed.FirstOrDefault(c => c.Key == StockKey(year, group.Key)) is { } held) blocked.Add($"{group.Key} ({held.DocNo})");
             }
             if (blocked.Count > 0)
                 return ApiErrors.Conflict("OPENING_ALREADY_POSTED",
