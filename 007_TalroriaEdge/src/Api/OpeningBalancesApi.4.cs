@@ -105,12 +105,13 @@ internal static partial class OpeningBalancesApi
         // front, so the per-line loop below does no I/O at all.
         var accountCodes = lines.Select(l => (l.AccountCode ?? "").Trim().ToUpperInvariant())
             .Where(c => c.Length > 0).Distinct().ToArray();
-        // Codes are matched upper-case in SQL, and the dictionary is keyed ordinally by the stored
-        // code.
+        // Codes are matched upper-case in SQL, and the dictionary is keyed by the stored code
+        // ignoring case.
         var accounts = (await conn.QueryAsync<AccountRow>(new CommandDefinition(
                 "SELECT id AS Id, code AS Code, name AS Name, COALESCE(account_type, '') AS AccountType,\r\n       is_group AS IsGroup, is_active AS IsActive\r\nFROM account WHERE company_id = @CompanyId AND NOT is_deleted AND upper(code) = ANY(@Codes)",
                 new { CompanyId = companyId, Codes = accountCodes }, cancellationToken: ct)))
-            .ToDictionary(a => a.Code, StringComparer.Ordinal);
+            .GroupBy(a => a.Code, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.OrderBy(a => a.Code, StringComparer.Ordinal).First(), StringComparer.OrdinalIgnoreCase);
         // When several active ledger accounts have the OpeningBalance type, the lowest code is
         // used.
         var opening = await conn.QuerySingleOrDefaultAsync<AccountRow>(new CommandDefinition(
