@@ -75,6 +75,8 @@ internal static class OwnerDigestApi
         OwnerDigestSettingsDto req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (ApiErrors.FeatureGate(ent, Feature.REPORTS) is { } gate) return gate;
+        if (await ReportSecurity.RequireOwnerAnalyticsAsync(scope, "Daily owner report", ct) is { } denied)
+            return denied;
 
         if (!TimeOnly.TryParseExact((req.SendTime ?? "").Trim(), "HH:mm", CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var at))
