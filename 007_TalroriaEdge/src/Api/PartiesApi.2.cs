@@ -166,7 +166,7 @@ internal static class PartiesApi
             Insurer = insurer,
             Status = statusFilter,
             Contains = lookup is null ? null : "%" + lookup + "%",
-            Exact = lookup,
+            Exact = normalizedQuery?.ToLowerInvariant(),
             Prefix = lookup is null ? null : lookup + "%",
             Limit = take
         }, cancellationToken: ct));
