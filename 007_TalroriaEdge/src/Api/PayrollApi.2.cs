@@ -338,6 +338,12 @@ internal static class PayrollApi
         var userId = await scope.UserIdAsync(ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
+        await using var txConn = await db.OpenConnectionAsync(ct);
+        await using var tx = await txConn.BeginTransactionAsync(ct);
+        // The run row stays locked until commit, so requests for the same run are handled one at a time.
+        await txConn.ExecuteAsync(new CommandDefinition(
+            "SELECT 1 FROM payroll_run WHERE id = @RunId AND company_id = @CompanyId FOR UPDATE",
+            new { RunId = id, CompanyId = companyId }, transaction: tx, cancellationToken: ct));
         var run = await LoadRunStateAsync(conn, companyId, id, ct);
         if (run is null)
             return ApiErrors.NotFound($"Payroll run {id} not found.");
@@ -373,9 +379,6 @@ internal static class PayrollApi
         var doc = await PostJournalAsync(db, posting, companyId, userId, date, lines,
             $"Approve payroll {run.Period}", req.Notes, ct);
 
-        await using var txConn = await db.OpenConnectionAsync(ct);
-        await using var tx = await txConn.BeginTransactionAsync(ct);
-
         // Only slips that carry a recovery reduce advance balances. This runs after the approval
         // journal is posted, and the balance updates and the status change commit together.
         foreach (var s in slips.Where(s => s.Deductions > 0))
@@ -409,6 +412,12 @@ internal static class PayrollApi
         var userId = await scope.UserIdAsync(ct);
 
         await using var conn = await db.OpenConnectionAsync(ct);
+        await using var txConn = await db.OpenConnectionAsync(ct);
+        await using var tx = await txConn.BeginTransactionAsync(ct);
+        // The run row stays locked until commit, so requests for the same run are handled one at a time.
+        await txConn.ExecuteAsync(new CommandDefinition(
+            "SELECT 1 FROM payroll_run WHERE id = @RunId AND company_id = @CompanyId FOR UPDATE",
+            new { RunId = id, CompanyId = companyId }, transaction: tx, cancellationToken: ct));
         var run = await LoadRunStateAsync(conn, companyId, id, ct);
         if (run is null)
             return ApiErrors.NotFound($"Payroll run {id} not found.");
@@ -437,7 +446,7 @@ internal static class PayrollApi
             JvLine(bankGl.Code, 0, net, $"Payroll bank payment {run.Period}")
         }, $"Pay payroll {run.Period}", req.Notes, ct);
 
-        await conn.ExecuteAsync(new CommandDefinition("""
+        await txConn.ExecuteAsync(new CommandDefinition("""
             UPDATE payroll_run
             SET status = 'PAID',
                 payment_doc_id = @DocId,
@@ -445,7 +454,9 @@ internal static class PayrollApi
                 paid_at = now(),
                 updated_by = @UserId
             WHERE id = @RunId AND company_id = @CompanyId
-            """, new { RunId = id, CompanyId = companyId, UserId = userId, DocId = doc.DocId }, cancellationToken: ct));
+            """, new { RunId = id, CompanyId = companyId, UserId = userId, DocId = doc.DocId }, transaction: tx, cancellationToken: ct));
+
+        await tx.CommitAsync(ct);
 
         return Results.Ok(new PayrollActionResult(id, "PAID", doc.DocId, doc.DocNo));
     }
@@ -483,10 +494,10 @@ internal static class PayrollApi
         // fixed AED with two decimals.
         var lines = new List<string>
         {
-            $"SCR,{companyCode},{run.Period},{DateTime.UtcNow:yyyyMMddHHmmss},{includedSlips.Count},{totalNet:0.00},AED"
+            FormattableString.Invariant($"SCR,{companyCode},{run.Period},{DateTime.UtcNow:yyyyMMddHHmmss},{includedSlips.Count},{totalNet:0.00},AED")
         };
         lines.AddRange(includedSlips.Select(s =>
-            $"EDR,{s.MohrePersonCode},{s.Iban},{start:yyyy-MM-dd},{end:yyyy-MM-dd},{end.Day},{s.Net:0.00},0.00,0.00"));
+            FormattableString.Invariant($"EDR,{s.MohrePersonCode},{s.Iban},{start:yyyy-MM-dd},{end:yyyy-MM-dd},{end.Day},{s.Net:0.00},0.00,0.00")));
 
         var warnings = new List<string>
         {
@@ -600,13 +611,14 @@ internal static class PayrollApi
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid employeeId, decimal amount,
         Guid userId, CancellationToken ct)
     {
-        // Rows are locked and consumed oldest first, ordered by advance date and then row_version,
-        // so one recovery amount is spread across several advances in a stable order.
+        // Rows are locked and consumed by recovery start (advances without one first), then advance
+        // date and row_version, so advances already due are reduced before ones not yet due and one
+        // recovery amount is spread across several advances in a stable order.
         var rows = (await conn.QueryAsync<(Guid Id, decimal Balance)>(new CommandDefinition("""
             SELECT id AS Id, balance AS Balance
             FROM employee_advance
             WHERE company_id = @CompanyId AND employee_id = @EmployeeId AND balance > 0 AND NOT is_deleted
-            ORDER BY advance_date, row_version
+            ORDER BY recovery_start NULLS FIRST, advance_date, row_version
             FOR UPDATE
             """, new { CompanyId = companyId, EmployeeId = employeeId }, transaction: tx, cancellationToken: ct))).AsList();
 
