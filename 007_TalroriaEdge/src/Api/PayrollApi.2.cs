@@ -197,11 +197,14 @@ internal static class PayrollApi
         }
 
         // One run per company, period and branch. IS NOT DISTINCT FROM lets a null branch (a
-        // company-wide run) match an existing null branch.
+        // company-wide run) match an existing null branch. FOR UPDATE holds an existing run until
+        // commit, so an approval or payment of it cannot interleave with the rebuild, and the
+        // status checked below is the one current once the lock is held.
         var existing = await conn.QuerySingleOrDefaultAsync<RunState>(new CommandDefinition("""
             SELECT id AS Id, status AS Status
             FROM payroll_run
             WHERE company_id = @CompanyId AND period = @Period AND branch_id IS NOT DISTINCT FROM @BranchId AND NOT is_deleted
+            FOR UPDATE
             """, new { CompanyId = companyId, Period = period, BranchId = branchId }, transaction: tx, cancellationToken: ct));
         // Approved or paid runs are frozen. A GENERATED run is rebuilt in place, keeping its id.
         if (existing?.Status is "APPROVED" or "PAID")

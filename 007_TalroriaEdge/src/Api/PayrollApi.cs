@@ -289,10 +289,24 @@ internal static class PayrollApi
                 new { CompanyId = companyId, Period = period, BranchId = branchId },
                 transaction: tx,
                 cancellationToken: ct));
+        // An existing run is rebuilt only while holding its per-run ActionLock, so an approve or
+        // pay action cannot overlap, and its status is read again once the lock is held.
+        await using var claim = existing is null
+            ? null
+            : await ActionLock.TryAcquireAsync(db, "payroll", existing.Id, ct);
+        if (existing is not null && claim is null)
+            return ApiErrors.Conflict("PAYROLL_STATUS",
+                "Another action on this payroll run is already in progress.");
+        var currentStatus = existing is null ? null : await conn.ExecuteScalarAsync<string?>(
+            new CommandDefinition(
+                "SELECT status FROM payroll_run WHERE id = @Id",
+                new { Id = existing.Id },
+                transaction: tx,
+                cancellationToken: ct));
         // Approved and paid runs are frozen. An existing run in any other status is rebuilt in
         // place and keeps its id.
-        if (existing?.Status is "APPROVED" or "PAID")
-            return ApiErrors.Conflict("PAYROLL_STATUS", $"Payroll run {period} is {existing.Status}; it cannot be regenerated.");
+        if (currentStatus is "APPROVED" or "PAID")
+            return ApiErrors.Conflict("PAYROLL_STATUS", $"Payroll run {period} is {currentStatus}; it cannot be regenerated.");
 
         // Allowances come from the employee's JSON allowances column, and COALESCE turns a missing
         // key into 0. Employees are ordered by code.
@@ -646,11 +660,11 @@ internal static class PayrollApi
         // count, the total net with two decimals and the AED currency code.
         var rows = new List<string>
         {
-            $"SCR,{company},{run.Period},{DateTime.UtcNow:yyyyMMddHHmmss},{slips.Count},{total:0.00},AED"
+            FormattableString.Invariant($"SCR,{company},{run.Period},{DateTime.UtcNow:yyyyMMddHHmmss},{slips.Count},{total:0.00},AED")
         };
         // Each included slip produces one EDR line: person code, IBAN, period start and end, the
         // day count, net pay, then two zero amounts.
-        rows.AddRange(slips.Select(s => $"EDR,{s.MohrePersonCode},{s.Iban},{start:yyyy-MM-dd},{end:yyyy-MM-dd},{end.Day},{s.Net:0.00},0.00,0.00"));
+        rows.AddRange(slips.Select(s => FormattableString.Invariant($"EDR,{s.MohrePersonCode},{s.Iban},{start:yyyy-MM-dd},{end:yyyy-MM-dd},{end.Day},{s.Net:0.00},0.00,0.00")));
         // Records are joined with CRLF, and the file ends with a trailing CRLF.
         var sif = string.Join("\r\n", rows) + "\r\n";
         var known = new List<string>
