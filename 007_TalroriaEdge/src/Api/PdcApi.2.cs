@@ -307,7 +307,10 @@ VALUES
             return ActOutcome.Fail("VALIDATION", "bankCharge cannot be negative.");
 
         PdcForAction? pdc;
-        await using (var conn = await db.OpenConnectionAsync(ct))
+        // The cheque row stays locked in this transaction until the status update commits, so
+        // concurrent clear or bounce requests for the same cheque are serialized.
+        await using var conn = await db.OpenConnectionAsync(ct);
+        await using var tx = await conn.BeginTransactionAsync(ct);
         {
             const string lockSql = """
 SELECT p.id AS Id, p.direction AS Direction, p.status AS Status, p.party_id AS PartyId,
@@ -316,9 +319,10 @@ FROM pdc p
 LEFT JOIN doc d ON d.id = p.doc_id
 WHERE p.id = @Id AND p.company_id = @CompanyId AND NOT p.is_deleted
   AND (d.id IS NULL OR d.status IN ('SUBMITTED','AMENDED'))
+FOR UPDATE OF p
 """;
             pdc = await conn.QuerySingleOrDefaultAsync<PdcForAction>(new CommandDefinition(lockSql,
-                new { Id = id, CompanyId = companyId }, cancellationToken: ct));
+                new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
         }
         if (pdc is null) return ActOutcome.Fail("NOT_FOUND", $"PDC {id} not found.");
         // Both REGISTERED and DEPOSITED cheques can be cleared or bounced; clearing does not
@@ -365,9 +369,8 @@ SET status = @Status,
 WHERE id = @Id AND company_id = @CompanyId
   AND status NOT IN ('CLEARED','BOUNCED','CANCELLED')
 """;
-        await using (var updateConn = await db.OpenConnectionAsync(ct))
         {
-            var affected = await updateConn.ExecuteAsync(new CommandDefinition(updateSql, new
+            var affected = await conn.ExecuteAsync(new CommandDefinition(updateSql, new
             {
                 Id = id,
                 CompanyId = companyId,
@@ -377,9 +380,10 @@ WHERE id = @Id AND company_id = @CompanyId
                 BankAccountId = bankTarget?.BankAccountId,
                 Notes = docNotes,
                 UserId = userId
-            }, cancellationToken: ct));
+            }, tx, cancellationToken: ct));
             if (affected == 0)
                 return ActOutcome.Fail("PDC_STATUS", "PDC status changed before this action completed.");
+            await tx.CommitAsync(ct);
         }
 
         return ActOutcome.Success(submitted.DocId, submitted.DocNo);
