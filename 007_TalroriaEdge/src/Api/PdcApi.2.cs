@@ -261,7 +261,15 @@ VALUES
         var rows = new List<PdcBulkActionRowResult>(req.Ids.Count);
         foreach (var id in req.Ids)
         {
-            var outcome = await ActCoreAsync(id, singleReq, "CLEARED", companyId, userId, db, posting, ct);
+            ActOutcome outcome;
+            try
+            {
+                outcome = await ActCoreAsync(id, singleReq, "CLEARED", companyId, userId, db, posting, ct);
+            }
+            catch (TalroriaPostingException ex)
+            {
+                outcome = ActOutcome.Fail("POSTING_REFUSED", ex.Message);
+            }
             rows.Add(new PdcBulkActionRowResult(id, outcome.Ok, outcome.DocNo, outcome.ErrorCode, outcome.ErrorMessage));
         }
         // The response lists per-id outcomes in request order, together with success and failure

@@ -403,7 +403,15 @@ public static class PdcApi
         // records a PDC_STATUS failure for that row.
         foreach (var id in req.Ids)
         {
-            var outcome = await ActCoreAsync(id, singleReq, "CLEARED", companyId, userId, db, posting, ct);
+            ActOutcome outcome;
+            try
+            {
+                outcome = await ActCoreAsync(id, singleReq, "CLEARED", companyId, userId, db, posting, ct);
+            }
+            catch (TalroriaPostingException ex)
+            {
+                outcome = ActOutcome.Fail("POSTING_REFUSED", ex.Message);
+            }
             rows.Add(new PdcBulkActionRowResult(id, outcome.Ok, outcome.DocNo, outcome.ErrorCode, outcome.ErrorMessage));
         }
 
