@@ -283,16 +283,21 @@ internal static class PermissionObjectsApi
         var rows = (await conn.QueryAsync<(string Obj, string Action, string Effect)>(new CommandDefinition(
                 "SELECT object_key AS Obj, action AS Action, effect AS Effect FROM role_object_permission WHERE role_id = @S AND NOT is_deleted",
                 new { S = sourceId }, cancellationToken: ct))).ToList();
+        var legacy = PermissionResolver.LegacyReportRows((await conn.QueryAsync<(string Key, bool Allowed)>(new CommandDefinition(
+                "SELECT report_key AS Key, allowed AS Allowed FROM role_report_access WHERE role_id = @S AND NOT is_deleted",
+                new { S = sourceId }, cancellationToken: ct))).Select(x => (x.Key, x.Allowed)));
 
         // owner-ceiling applied to the whole set.
         if (actor is not null && !actor.IsAdmin)
         {
-            // Module grants and ALLOW object rows are both checked. DENY rows never need the
-            // ceiling. Every refusal is collected, but only the first five are named in the
-            // message.
+            // Module grants, ALLOW object rows and allowing legacy report rows are all checked.
+            // DENY rows never need the ceiling. Every refusal is collected, but only the first
+            // five are named in the message.
             var refused = grants.Where(g => !actor.Has(g))
                 .Concat(rows.Where(r => r.Effect == "ALLOW" && !actor.Can(r.Obj, r.Action))
-                    .Select(r => $"{r.Obj}:{r.Action}")).ToList();
+                    .Select(r => $"{r.Obj}:{r.Action}"))
+                .Concat(legacy.Where(kv => kv.Value && !actor.Can(kv.Key.Item1, kv.Key.Item2))
+                    .Select(kv => $"{kv.Key.Item1}:{kv.Key.Item2}")).ToList();
             if (refused.Count > 0)
                 return Results.Json(
                     new ApiError("PRIVILEGE_ESCALATION",
