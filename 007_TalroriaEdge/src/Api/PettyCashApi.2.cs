@@ -409,27 +409,44 @@ internal static class PettyCashApi
         if (total > adv.Value.Balance)
             return ApiErrors.Validation($"settlement total {total:0.00} exceeds the advance's remaining balance {adv.Value.Balance:0.00}.");
 
+        // The decrement is applied in SQL against the stored balance only while that balance still
+        // covers the total, and the returned value is the balance after this settlement.
+        var newBalance = await conn.ExecuteScalarAsync<decimal?>(new CommandDefinition(
+            """
+            UPDATE petty_cash_advance
+            SET balance = balance - @Total, updated_by = @UserId
+            WHERE id = @Id AND company_id = @CompanyId AND balance >= @Total
+            RETURNING balance
+            """, new { Id = id, CompanyId = companyId, Total = total, UserId = userId }, cancellationToken: ct));
+        if (newBalance is null)
+            return ApiErrors.Validation($"settlement total {total:0.00} exceeds the advance's remaining balance.");
+
         var narration = NullIfBlank(req.Notes) ?? $"Settle advance — {adv.Value.EmpCode} {adv.Value.EmpName}";
         // One credit line to the advances control account offsets all the expense debits.
         jLines.Add(new DocSubmitLine(AccountCode: EmployeeAdvanceAccount, Debit: 0m, Credit: total,
             Narration: narration));
         // The advance id is passed as Partner, which ties the settlement journal to this advance.
         var submit = new DocSubmitRequest(Lines: jLines, Date: req.Date, DocPrefix: "PCA_SETTLE", Narration: narration, Partner: id.ToString());
-        var (result, fail) = await DocsApi.SubmitJournalForInternalAsync("EXP", submit, companyId, userId, db, posting, ct);
-        if (fail is not null) return fail;
+        (DocSubmitResult? Result, IResult? Failure) submitted = default;
+        try
+        {
+            submitted = await DocsApi.SubmitJournalForInternalAsync("EXP", submit, companyId, userId, db, posting, ct);
+        }
+        finally
+        {
+            // Without a posted journal, whether refused or interrupted, the amount taken above is
+            // given back to the advance.
+            if (submitted.Result is null)
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "UPDATE petty_cash_advance SET balance = balance + @Total WHERE id = @Id AND company_id = @CompanyId",
+                    new { Id = id, CompanyId = companyId, Total = total }, cancellationToken: CancellationToken.None));
+        }
+        if (submitted.Failure is not null) return submitted.Failure;
+        var result = submitted.Result!;
 
-        // The decrement is applied in SQL against the stored balance, and the returned value is
-        // the balance after this settlement.
-        var newBalance = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(
-            """
-            UPDATE petty_cash_advance
-            SET balance = balance - @Total, updated_by = @UserId
-            WHERE id = @Id AND company_id = @CompanyId
-            RETURNING balance
-            """, new { Id = id, CompanyId = companyId, Total = total, UserId = userId }, cancellationToken: ct));
         // fullySettled follows the same "balance <= 0" rule the list and the settle guard use.
         return Results.Ok(new PettyCashSettleResult(
-            id, result!.DocId, result.DocNo, total, MoneyMath.Round2(newBalance), newBalance <= 0m));
+            id, result.DocId, result.DocNo, total, MoneyMath.Round2(newBalance.Value), newBalance.Value <= 0m));
     }
 
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();

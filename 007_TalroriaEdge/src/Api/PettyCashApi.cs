@@ -1251,6 +1251,9 @@ internal static class PettyCashApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
+        // The advance row stays locked until the balance update below commits, so settlements of
+        // the same advance run one at a time and each one checks the balance the last one left.
+        await using var tx = await conn.BeginTransactionAsync(ct);
 
         // Loads the remaining balance, the employee for the narration and the float's branch for
         // the access check.
@@ -1262,7 +1265,8 @@ internal static class PettyCashApi
                 JOIN employee e ON e.id = pa.employee_id
                 JOIN petty_cash_float f ON f.id = pa.float_id
                 WHERE pa.id = @Id AND pa.company_id = @CompanyId AND NOT pa.is_deleted
-                """, new { Id = id, CompanyId = companyId }, cancellationToken: ct));
+                FOR UPDATE OF pa
+                """, new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
         if (adv is null)
             return ApiErrors.NotFound($"petty cash advance {id} not found.");
         // A balance of zero or below counts as fully settled and takes no more settlements.
@@ -1348,7 +1352,8 @@ internal static class PettyCashApi
             SET balance = balance - @Total, updated_by = @UserId
             WHERE id = @Id AND company_id = @CompanyId
             RETURNING balance
-            """, new { Id = id, CompanyId = companyId, Total = total, UserId = userId }, cancellationToken: ct));
+            """, new { Id = id, CompanyId = companyId, Total = total, UserId = userId }, tx, cancellationToken: ct));
+        await tx.CommitAsync(CancellationToken.None);
 
         // The advance is reported as fully settled when the new balance is zero or below.
         return Results.Ok(new PettyCashSettleResult(
