@@ -177,6 +177,13 @@ WHERE id = @Id AND company_id = @CompanyId
         // must match it exactly.
         var (denominations, denomError) = NormalizeDenominations(req.Denominations, counted, money);
         if (denomError is not null) return denomError;
+        // Serializes closes of the same shift until this request returns, so the open check below
+        // and any over/short journal are handled by one request at a time.
+        await using var lockConn = await db.OpenConnectionAsync(ct);
+        await using var lockTx = await lockConn.BeginTransactionAsync(ct);
+        await lockConn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@Key))",
+            new { Key = "pos_shift_close:" + id }, transaction: lockTx, cancellationToken: ct));
         var shift = await LoadShiftAsync(conn, companyId, id, ct);
         if (shift is null) return ApiErrors.NotFound($"POS shift {id} not found.");
         if (shift.ClosedAt is not null) return ApiErrors.Conflict("ALREADY_CLOSED", $"shift {id} is already closed.");
