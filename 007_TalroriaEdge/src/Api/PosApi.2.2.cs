@@ -116,7 +116,7 @@ WHERE id = @Id AND company_id = @CompanyId
             Extra = extra,
             ManagerId = managerId.Value,
             UserId = userId,
-            ReasonText = req.ReasonText?.Trim() ?? reasonCode
+            ReasonText = string.IsNullOrWhiteSpace(req.ReasonText) ? reasonCode : req.ReasonText.Trim()
         }, cancellationToken: ct));
         return Results.Ok(new PosCancelResult(doc.DocNo, doc.Id, "CANCELLED"));
     }
@@ -236,7 +236,7 @@ WHERE id = @Id AND company_id = @CompanyId
             var jvExtra = JsonSerializer.Serialize(new { lines }, WebJson);
             Guid jvId;
             // The draft JV is committed on its own before posting. If SubmitAsync then fails, the
-            // draft remains and the shift stays open, so a retry creates another draft.
+            // unposted draft is soft-deleted and the shift stays open, so a retry starts afresh.
             await using (var tx = await conn.BeginTransactionAsync(ct))
             {
                 jvId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition("""
@@ -267,6 +267,10 @@ RETURNING id
             }
             catch (TalroriaPostingException ex)
             {
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "UPDATE doc SET is_deleted = true, updated_by = @UserId WHERE id = @Id AND company_id = @CompanyId AND status = 'DRAFT'",
+                    new { Id = jvId, CompanyId = companyId, UserId = userId },
+                    cancellationToken: CancellationToken.None));
                 return ApiErrors.FromPosting(ex);
             }
         }

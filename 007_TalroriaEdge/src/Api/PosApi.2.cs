@@ -181,7 +181,7 @@ WHERE id = @Id AND company_id = @CompanyId
             Extra = extraJson,
             ManagerId = manager.ManagerUserId!.Value,
             UserId = userId,
-            ReasonText = req.ReasonText?.Trim() ?? reasonCode,
+            ReasonText = string.IsNullOrWhiteSpace(req.ReasonText) ? reasonCode : req.ReasonText.Trim(),
         }, cancellationToken: ct));
 
         // The response has the same shape as the replay response, so a client sees identical
@@ -356,8 +356,12 @@ RETURNING id
             }
             catch (TalroriaPostingException vex)
             {
-                // On a posting error the method returns here, so the shift update below never runs
-                // and the shift stays open.
+                // On a posting error the unposted draft is soft-deleted and the method returns
+                // here, so the shift update below never runs and the shift stays open.
+                await conn.ExecuteAsync(new CommandDefinition(
+                    "UPDATE doc SET is_deleted = true, updated_by = @UserId WHERE id = @Id AND company_id = @CompanyId AND status = 'DRAFT'",
+                    new { Id = jvId, CompanyId = companyId, UserId = userId },
+                    cancellationToken: CancellationToken.None));
                 return ApiErrors.FromPosting(vex);
             }
         }
