@@ -341,7 +341,7 @@ public static partial class PosApi
         if (extrasError is not null) return extrasError;
 
         // Provisional line costing — lines without a good cost signal warn unless confirmed or queued.
-        var (provisional, provisionalWarn) = await SubmitPolicyGuard.PreviewProvisionalSaleAsync(conn, companyId, built.Select(b => (b.lineNo, b.item.Id, b.qty, warehouseId)).ToList(), ct);
+        var (provisional, provisionalWarn) = await SubmitPolicyGuard.PreviewProvisionalSaleAsync(conn, companyId, built.Select(b => (b.lineNo, b.item.Id, b.qty * b.factor, warehouseId)).ToList(), ct);
         // When every line has a good cost, costLine stays null; otherwise the provisional texts,
         // joined by spaces, travel back in the result.
         string? costLine = null;
