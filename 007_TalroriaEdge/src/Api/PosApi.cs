@@ -60,10 +60,10 @@ public static partial class PosApi
         var (businessDate, dateError) = ParseDateOrDefault(req.Date, EdgeClock.LocalToday, "date");
         if (dateError is not null)
             return dateError;
-        // A shift opened for now is stamped with the current UTC time. A back-dated shift is
+        // A shift opened for today is stamped with the current UTC time. A back-dated shift is
         // stamped at 12:00 local on its business date, far from both midnights, so the converted
         // UTC instant stays on that calendar date for offsets under twelve hours.
-        var requestedOpenedAt = string.IsNullOrWhiteSpace(req.Date)
+        var requestedOpenedAt = string.IsNullOrWhiteSpace(req.Date) || businessDate == EdgeClock.LocalToday
             ? EdgeClock.UtcNow.UtcDateTime
             : EdgeClock.LocalToUtc(businessDate, new TimeOnly(12, 0));
 
