@@ -90,13 +90,17 @@ public static partial class PosExchangeApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
+        // Reprints of the same receipt take turns from the read below until the stamp is saved.
+        await using var tx = await conn.BeginTransactionAsync(ct);
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@Id::text))", new { Id = id }, tx, cancellationToken: ct));
 
         var doc = await conn.QuerySingleOrDefaultAsync<(string DocNo, string DocType, string Status, string? Extra)?>(
             new CommandDefinition("""
 SELECT doc_no, doc_type, status, extra::text
 FROM doc
 WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
-""", new { Id = id, CompanyId = companyId }, cancellationToken: ct));
+""", new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
 
         if (doc is null) return ApiErrors.NotFound($"Receipt {id} not found.");
         // Reprint loads the doc directly rather than through LoadReceiptAsync, which is why SR
@@ -135,6 +139,7 @@ WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted
             ["lastReprintAt"] = stampedAt,
             ["lastReprintBy"] = userId.ToString()
         }, ct);
+        await tx.CommitAsync(CancellationToken.None);
 
         // The token is None so the audit row is still written once the stamp has been saved, even
         // if the caller disconnects at that point.
