@@ -485,7 +485,7 @@ SET rate = EXCLUDED.rate,
     private sealed class ItemRef
     {
         public Guid Id { get; init; }
-        public Guid BaseUom { get; init; }
+        public Guid? BaseUom { get; init; }
     }
 
     private sealed class PriceListRef
@@ -497,7 +497,7 @@ SET rate = EXCLUDED.rate,
     private sealed class BulkRateItem
     {
         public Guid ItemId { get; init; }
-        public Guid UomId { get; init; }
+        public Guid? UomId { get; init; }
         public string ItemCode { get; init; } = "";
         public decimal ItemPrice { get; init; }
         public decimal StandardCost { get; init; }
