@@ -435,8 +435,12 @@ FROM vat_entry v
 JOIN doc d ON d.id = v.doc_id AND NOT d.is_deleted
 JOIN tax_code t ON t.id = v.tax_code_id AND t.kind = 'RCM'
 LEFT JOIN party p ON p.id = d.party_id AND NOT p.is_deleted
-LEFT JOIN rcm_category rc ON rc.id = v.rcm_category_id
-  OR (rc.company_id = v.company_id AND rc.tax_code_id = v.tax_code_id AND NOT rc.is_deleted)
+LEFT JOIN LATERAL (
+  SELECT c.code FROM rcm_category c
+  WHERE c.id = v.rcm_category_id
+     OR (c.company_id = v.company_id AND c.tax_code_id = v.tax_code_id AND NOT c.is_deleted)
+  ORDER BY CASE WHEN c.id = v.rcm_category_id THEN 0 ELSE 1 END, c.code
+  LIMIT 1) rc ON true
 WHERE v.company_id = @CompanyId AND NOT v.is_deleted
   AND d.doc_date >= @From::date AND d.doc_date <= @To::date
 ORDER BY d.doc_date, d.doc_no, v.direction

@@ -205,6 +205,11 @@ public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixt
         {
             code = "ELEC", name = "Electronics", nameAr = "", legalRef = "Art 48", effectiveFrom = "2020-01-01", effectiveTo = "", taxCode = "RCM-ELEC",
         });
+        // A second category on the same tax code: each register entry is still listed and summed once.
+        await f.PostAsync("settings/rcm-categories", new
+        {
+            code = "PHONES", name = "Mobile phones", nameAr = "", legalRef = "Art 48", effectiveFrom = "2020-01-01", effectiveTo = "", taxCode = "RCM-ELEC",
+        });
         await f.PostAsync("docs/pi/submit", new
         {
             partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "GP-1",
