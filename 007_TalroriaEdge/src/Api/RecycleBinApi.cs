@@ -171,10 +171,11 @@ public static class RecycleBinApi
                 $"{e.Label} '{dead.Code}' cannot be restored: a live {e.Label.ToLowerInvariant()} " +
                 $"already uses the code '{holder}'. Rename or delete that one first, then restore this.");
 
-        // "AND is_deleted" makes this a no-op if the row was restored in the meantime. The row
-        // count is not checked, so that case still reports "restored".
+        // "AND is_deleted" makes this a no-op if the row was restored in the meantime. A zero row
+        // count (restored or purged in the meantime) ends in 404 without committing or auditing.
         var sql = $"UPDATE {e.Table}\r\nSET is_deleted = false, updated_by = @UserId\r\nWHERE id = @Id AND is_deleted";
-        await conn.ExecuteAsync(new CommandDefinition(sql, new { Id = id, UserId = userId }, tx, cancellationToken: ct));
+        var updated = await conn.ExecuteAsync(new CommandDefinition(sql, new { Id = id, UserId = userId }, tx, cancellationToken: ct));
+        if (updated == 0) return NotInBin(e, id);
         await tx.CommitAsync(ct);
 
         // The audit entry is written after commit, so a failing audit write cannot undo the
@@ -218,11 +219,8 @@ public static class RecycleBinApi
             if (n == 0) return ApiErrors.NotFound($"{e.Label} '{dead.Code}' disappeared while being purged. Nothing was deleted.");
 
             await tx.CommitAsync(ct);
-
-            await WriteAuditAsync(audit, "recycle.purge", e, id, dead, ct);
-            return Results.Ok(new RecycleBinActionDto(e.Slug, e.Label, id, dead.Code, dead.Name, "purged"));
         }
-        catch (PostgresException ex)
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.ForeignKeyViolation)
         {
             // The FK refused the delete anyway.
             await tx.RollbackAsync(ct);
@@ -231,6 +229,9 @@ public static class RecycleBinApi
             // something.
             return Referenced(e, dead, [ex.TableName ?? ex.MessageText]);
         }
+
+        await WriteAuditAsync(audit, "recycle.purge", e, id, dead, ct);
+        return Results.Ok(new RecycleBinActionDto(e.Slug, e.Label, id, dead.Code, dead.Name, "purged"));
     }
 
     // ---------------------------------------------------------------------------------- helpers
