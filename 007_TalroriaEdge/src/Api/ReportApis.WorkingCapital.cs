@@ -115,7 +115,7 @@ internal static class WorkingCapitalApi
             // SoldYear excludes returns and covers the same trailing window, so this is average
             // units sold per day.
             decimal dailyUsage = r.SoldYear / 365m;
-            string runWeeks = dailyUsage > 0 ? $"{(int)Math.Round(r.Qty / dailyUsage)}" : "∞";
+            string runWeeks = dailyUsage > 0 ? $"{(int)Math.Round(r.Qty / (dailyUsage * 7m))}" : "∞";
             int? expiryDays = r.Expiry is { } e
                 ? DateOnly.FromDateTime(e).DayNumber - asOf.DayNumber
                 : null;
