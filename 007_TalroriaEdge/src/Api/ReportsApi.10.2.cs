@@ -193,7 +193,9 @@ internal static partial class ReportsApi
         // with several payments shows only one reference. A line counts as reconciled when a
         // non-deleted bank_recon_entry points at it.
         const string sql = """
-            SELECT d.doc_date::text AS "date", d.doc_no AS "docNo",
+            SELECT s."date", s."docNo", s."reference", s."narration", s."debit", s."credit", s."balance", s."reconciled"
+            FROM (
+            SELECT d.doc_date AS sort_date, g.entry_no AS sort_entry, d.doc_date::text AS "date", d.doc_no AS "docNo",
                    COALESCE(ref.ref_no, '') AS "reference", COALESCE(g.narration, '') AS "narration",
                    g.debit AS "debit", g.credit AS "credit",
                    @Opening + SUM(g.debit - g.credit) OVER (
@@ -212,10 +214,11 @@ internal static partial class ReportsApi
               AND NOT g.is_deleted AND NOT d.is_deleted AND d.doc_date BETWEEN @From::date AND @To::date
               AND (@BranchCodes::text[] IS NULL
                    OR d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
-              AND (@Reconciled IS NULL
-                   OR (@Reconciled = 'YES' AND br.gl_entry_id IS NOT NULL)
-                   OR (@Reconciled = 'NO' AND br.gl_entry_id IS NULL))
-            ORDER BY d.doc_date, d.doc_no, g.entry_no
+            ) s
+            WHERE (@Reconciled IS NULL
+                   OR (@Reconciled = 'YES' AND s."reconciled" = 'YES')
+                   OR (@Reconciled = 'NO' AND s."reconciled" = 'NO'))
+            ORDER BY s.sort_date, s."docNo", s.sort_entry
             """;
         var rows = await conn.QueryAsync(sql, new
         {

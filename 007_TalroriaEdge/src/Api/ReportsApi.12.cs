@@ -63,12 +63,14 @@ internal static partial class ReportsApi
 
         // The window adds each row's debit minus credit to @Opening in date, doc number, entry
         // number and row_version order. For example, an opening of 500 followed by a debit of 200
-        // and a credit of 50 gives balances of 700 and then 650. The window is evaluated after
-        // WHERE, so when reconciled is set, only the kept rows accumulate. The lateral join takes
-        // one non-null payment reference per document, the one with the lowest row_version, so a
-        // document with several payments is not repeated.
+        // and a credit of 50 gives balances of 700 and then 650. The window runs over every line
+        // before the reconciled filter is applied outside it, so a filtered list still shows the
+        // account's balance. The lateral join takes one non-null payment reference per document,
+        // the one with the lowest row_version, so a document with several payments is not repeated.
         const string sql = """
-            SELECT d.doc_date::text AS "date", d.doc_no AS "docNo",
+            SELECT s."date", s."docNo", s."reference", s."narration", s."debit", s."credit", s."balance", s."reconciled"
+            FROM (
+            SELECT d.doc_date AS sort_date, g.entry_no AS sort_entry, d.doc_date::text AS "date", d.doc_no AS "docNo",
                    COALESCE(ref.ref_no, '') AS "reference", COALESCE(g.narration, '') AS "narration",
                    g.debit AS "debit", g.credit AS "credit",
                    @Opening + SUM(g.debit - g.credit) OVER (
@@ -87,10 +89,11 @@ internal static partial class ReportsApi
               AND NOT g.is_deleted AND NOT d.is_deleted AND d.doc_date BETWEEN @From::date AND @To::date
               AND (@BranchCodes::text[] IS NULL
                    OR d.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
-              AND (@Reconciled IS NULL
-                   OR (@Reconciled = 'YES' AND br.gl_entry_id IS NOT NULL)
-                   OR (@Reconciled = 'NO' AND br.gl_entry_id IS NULL))
-            ORDER BY d.doc_date, d.doc_no, g.entry_no
+            ) s
+            WHERE (@Reconciled IS NULL
+                   OR (@Reconciled = 'YES' AND s."reconciled" = 'YES')
+                   OR (@Reconciled = 'NO' AND s."reconciled" = 'NO'))
+            ORDER BY s.sort_date, s."docNo", s.sort_entry
             """;
 
         // The non-generic QueryAsync yields Dapper rows that implement IDictionary, which allows
