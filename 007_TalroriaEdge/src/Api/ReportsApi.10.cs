@@ -142,7 +142,7 @@ internal static partial class ReportsApi
         // one that expired 5 days earlier shows −5. Both are returned.
         if (!int.TryParse(days, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var windowDays))
             windowDays = 90;
-        // The warehouse code is upper-cased and compared with w.code as it is.
+        // The warehouse code is upper-cased and compared with UPPER(w.code), so matching ignores case.
         var warehouseFilter = string.IsNullOrWhiteSpace(warehouse) ? null : warehouse.Trim().ToUpperInvariant();
 
         var companyId = await scope.CompanyIdAsync(ct);
@@ -182,7 +182,7 @@ internal static partial class ReportsApi
             JOIN item i ON i.id = b.item_id AND i.item_type = 'STOCK'
             JOIN warehouse w ON w.id = b.warehouse_id
             WHERE b.expiry_date <= @AsOf::date + (@Days || ' days')::interval
-              AND (@Warehouse IS NULL OR w.code = @Warehouse)
+              AND (@Warehouse IS NULL OR UPPER(w.code) = @Warehouse)
               AND (@BranchCodes::text[] IS NULL
                    OR w.branch_id IN (SELECT id FROM branch WHERE company_id = @CompanyId AND code = ANY(@BranchCodes::text[])))
             ORDER BY b.expiry_date, i.code
