@@ -52,13 +52,13 @@ internal static partial class ReportsApi
             LEFT JOIN warehouse w ON w.id = su.warehouse_id
             LEFT JOIN LATERAL (
                 SELECT d.doc_no, d.doc_date FROM doc_line l JOIN doc d ON d.id = l.doc_id
-                WHERE su.serial_no = ANY(l.serial_nos) AND d.doc_type IN ('GRN', 'ADJ', 'IMR')
+                WHERE su.serial_no = ANY(l.serial_nos) AND d.company_id = @CompanyId AND d.doc_type IN ('GRN', 'ADJ', 'IMR')
                   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
                 ORDER BY d.doc_date ASC, d.doc_no ASC LIMIT 1
             ) inb ON true
             LEFT JOIN LATERAL (
                 SELECT d.doc_no, d.doc_date FROM doc_line l JOIN doc d ON d.id = l.doc_id
-                WHERE su.serial_no = ANY(l.serial_nos) AND d.doc_type IN ('SI', 'DN', 'POS')
+                WHERE su.serial_no = ANY(l.serial_nos) AND d.company_id = @CompanyId AND d.doc_type IN ('SI', 'DN', 'POS')
                   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
                 ORDER BY d.doc_date DESC, d.doc_no DESC LIMIT 1
             ) outb ON true
