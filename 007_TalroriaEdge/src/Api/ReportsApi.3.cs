@@ -289,7 +289,7 @@ internal static partial class ReportsApi
             // applies to both roots. Only childless nodes are summed, and the synthetic equity
             // nodes are excluded because they are not in nodes.
             var debit = nodes.Values.Where(n => n.Children.Count == 0 && n.Root is "ASSET" or "EXPENSE").Sum(n => n.Cells[year].ClosingBalance);
-            var credit = nodes.Values.Where(n => n.Children.Count == 0 && n.Root is "LIABILITY" or "EQUITY" or "INCOME").Sum(n => n.Cells[year].ClosingBalance);
+            var credit = nodes.Values.Where(n => n.Children.Count == 0 && n.Root is "LIABILITY" or "EQUITY" or "INCOME").Sum(n => -n.Cells[year].ClosingBalance);
             // Each year's totals are rounded to two places with midpoint away from zero, so 10.005
             // becomes 10.01. The opening slot and the third figure are always 0.
             return new FinancialYearStatementCellDto(
