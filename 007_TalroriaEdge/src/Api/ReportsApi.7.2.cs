@@ -39,8 +39,8 @@ internal static partial class ReportsApi
         }
         // A shift's sales are POS docs whose extra->>'shiftId' matches the shift id as text. The
         // lateral aggregate always yields one row, so shifts with no sales still appear with zero
-        // totals. The payment join fans each doc out per payment, so COUNT and SUM(grand_total)
-        // count a doc once per payment row. A doc with no payments still counts once. Only CASH,
+        // totals. Payments are summed per doc first, so COUNT and SUM(grand_total) count each doc
+        // once. A doc with no payments still counts once. Only CASH,
         // CARD and BANK modes are split out. Other modes add to no column.
         var rows = await conn.QueryAsync(new CommandDefinition(
             @"SELECT s.terminal AS ""terminal"", s.opened_at::text AS ""openedAt"", s.closed_at::text AS ""closedAt"",
@@ -53,11 +53,16 @@ internal static partial class ReportsApi
 FROM pos_shift s
 LEFT JOIN LATERAL (
     SELECT COUNT(*) AS sale_count, COALESCE(SUM(d.grand_total), 0) AS gross_sales,
-           COALESCE(SUM(CASE WHEN pay.mode = 'CASH' THEN pay.amount ELSE 0 END), 0) AS cash_total,
-           COALESCE(SUM(CASE WHEN pay.mode = 'CARD' THEN pay.amount ELSE 0 END), 0) AS card_total,
-           COALESCE(SUM(CASE WHEN pay.mode = 'BANK' THEN pay.amount ELSE 0 END), 0) AS bank_total
+           COALESCE(SUM(pay.cash_amt), 0) AS cash_total,
+           COALESCE(SUM(pay.card_amt), 0) AS card_total,
+           COALESCE(SUM(pay.bank_amt), 0) AS bank_total
     FROM doc d
-    LEFT JOIN doc_payment pay ON pay.doc_id = d.id AND NOT pay.is_deleted
+    CROSS JOIN LATERAL (
+        SELECT SUM(CASE WHEN dp.mode = 'CASH' THEN dp.amount ELSE 0 END) AS cash_amt,
+               SUM(CASE WHEN dp.mode = 'CARD' THEN dp.amount ELSE 0 END) AS card_amt,
+               SUM(CASE WHEN dp.mode = 'BANK' THEN dp.amount ELSE 0 END) AS bank_amt
+        FROM doc_payment dp WHERE dp.doc_id = d.id AND NOT dp.is_deleted
+    ) pay
     WHERE d.company_id = s.company_id AND d.doc_type = 'POS' AND NOT d.is_deleted
       AND d.extra->>'shiftId' = s.id::text
 ) agg ON true
@@ -369,7 +374,8 @@ LEFT JOIN branch br ON br.id = d.branch_id
 CROSS JOIN LATERAL (
     SELECT COALESCE((SELECT SUM(g0.debit - g0.credit) FROM gl_entry g0 JOIN account a0 ON a0.id = g0.account_id WHERE g0.doc_id = d.id AND a0.account_type = 'Receivable' AND NOT g0.is_deleted), 0) - COALESCE((
         SELECT SUM(g.credit - g.debit) FROM gl_entry g JOIN account a ON a.id = g.account_id
-        WHERE g.against_doc_id = d.id AND a.account_type = 'Receivable' AND NOT g.is_deleted), 0) AS outstanding
+        WHERE g.against_doc_id = d.id AND a.account_type = 'Receivable' AND NOT g.is_deleted
+          AND NOT EXISTS (SELECT 1 FROM doc pd WHERE pd.id = g.doc_id AND pd.doc_date > @AsOf::date)), 0) AS outstanding
 ) t
 WHERE d.company_id = @CompanyId AND d.doc_type = 'SI' AND d.party_id IS NOT NULL
   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
@@ -397,7 +403,8 @@ LEFT JOIN branch br ON br.id = d.branch_id
 CROSS JOIN LATERAL (
     SELECT COALESCE((SELECT SUM(g0.credit - g0.debit) FROM gl_entry g0 JOIN account a0 ON a0.id = g0.account_id WHERE g0.doc_id = d.id AND a0.account_type = 'Payable' AND NOT g0.is_deleted), 0) - COALESCE((
         SELECT SUM(g.debit - g.credit) FROM gl_entry g JOIN account a ON a.id = g.account_id
-        WHERE g.against_doc_id = d.id AND a.account_type = 'Payable' AND NOT g.is_deleted), 0) AS outstanding
+        WHERE g.against_doc_id = d.id AND a.account_type = 'Payable' AND NOT g.is_deleted
+          AND NOT EXISTS (SELECT 1 FROM doc pd WHERE pd.id = g.doc_id AND pd.doc_date > @AsOf::date)), 0) AS outstanding
 ) t
 WHERE d.company_id = @CompanyId AND d.doc_type = 'PI' AND d.party_id IS NOT NULL
   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted

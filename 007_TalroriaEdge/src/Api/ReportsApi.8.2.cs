@@ -363,15 +363,16 @@ internal static partial class ReportsApi
 
             // days = asOf - COALESCE(due_date, doc_date). Outstanding is measured on the invoice's OWN party
             // control account (Receivable for SI, Payable for PI): its own postings minus what was settled
-            // against it (against_doc_id).
+            // against it (against_doc_id) by documents dated on or before asOf. Totals are in base currency,
+            // as the ledger is.
             // Only invoices genuinely past due are listed (daysOverdue > 0, i.e. asOf > due date). Empty list +
             // valid shape when nothing is overdue.
             var sql = k == "AR"
-                ? """
+                ? $$"""
                 SELECT 'SI' AS "docType", d.doc_no AS "docNo", d.doc_date::text AS "date", d.due_date::text AS "dueDate",
                        p.name AS "partyName", COALESCE(p.code,'') AS "partyCode",
                        COALESCE(br.code,'') AS "branchCode",
-                       d.grand_total AS "grandTotal", (d.grand_total - t.outstanding) AS "received",
+                       {{Talroria.Edge.Domain.MoneyMath.BaseDocTotalSql("d", "grand_total")}} AS "grandTotal", ({{Talroria.Edge.Domain.MoneyMath.BaseDocTotalSql("d", "grand_total")}} - t.outstanding) AS "received",
                        t.outstanding AS "balance",
                        (@AsOf::date - COALESCE(d.due_date, d.doc_date)) AS "daysOverdue",
                        d.lpo_no AS "lpoNo", d.lpo_date::text AS "lpoDate", d.notes AS "remarks"
@@ -381,7 +382,8 @@ internal static partial class ReportsApi
                 CROSS JOIN LATERAL (
                     SELECT COALESCE((SELECT SUM(g0.debit - g0.credit) FROM gl_entry g0 JOIN account a0 ON a0.id = g0.account_id WHERE g0.doc_id = d.id AND a0.account_type = 'Receivable' AND NOT g0.is_deleted), 0) - COALESCE((
                         SELECT SUM(g.credit - g.debit) FROM gl_entry g JOIN account a ON a.id = g.account_id
-                        WHERE g.against_doc_id = d.id AND a.account_type = 'Receivable' AND NOT g.is_deleted), 0) AS outstanding
+                        WHERE g.against_doc_id = d.id AND a.account_type = 'Receivable' AND NOT g.is_deleted
+                          AND NOT EXISTS (SELECT 1 FROM doc pd WHERE pd.id = g.doc_id AND pd.doc_date > @AsOf::date)), 0) AS outstanding
                 ) t
                 WHERE d.company_id = @CompanyId AND d.doc_type = 'SI' AND d.party_id IS NOT NULL
                   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
@@ -393,11 +395,11 @@ internal static partial class ReportsApi
                 ORDER BY (@AsOf::date - COALESCE(d.due_date, d.doc_date)) DESC, t.outstanding DESC
                 LIMIT @Top
                 """
-                : """
+                : $$"""
                 SELECT 'PI' AS "docType", d.doc_no AS "docNo", d.doc_date::text AS "date", d.due_date::text AS "dueDate",
                        p.name AS "partyName", COALESCE(p.code,'') AS "partyCode",
                        COALESCE(br.code,'') AS "branchCode",
-                       d.grand_total AS "grandTotal", (d.grand_total - t.outstanding) AS "paid",
+                       {{Talroria.Edge.Domain.MoneyMath.BaseDocTotalSql("d", "grand_total")}} AS "grandTotal", ({{Talroria.Edge.Domain.MoneyMath.BaseDocTotalSql("d", "grand_total")}} - t.outstanding) AS "paid",
                        t.outstanding AS "balance",
                        (@AsOf::date - COALESCE(d.due_date, d.doc_date)) AS "daysOverdue",
                        d.lpo_no AS "lpoNo", d.lpo_date::text AS "lpoDate", d.notes AS "remarks"
@@ -407,7 +409,8 @@ internal static partial class ReportsApi
                 CROSS JOIN LATERAL (
                     SELECT COALESCE((SELECT SUM(g0.credit - g0.debit) FROM gl_entry g0 JOIN account a0 ON a0.id = g0.account_id WHERE g0.doc_id = d.id AND a0.account_type = 'Payable' AND NOT g0.is_deleted), 0) - COALESCE((
                         SELECT SUM(g.debit - g.credit) FROM gl_entry g JOIN account a ON a.id = g.account_id
-                        WHERE g.against_doc_id = d.id AND a.account_type = 'Payable' AND NOT g.is_deleted), 0) AS outstanding
+                        WHERE g.against_doc_id = d.id AND a.account_type = 'Payable' AND NOT g.is_deleted
+                          AND NOT EXISTS (SELECT 1 FROM doc pd WHERE pd.id = g.doc_id AND pd.doc_date > @AsOf::date)), 0) AS outstanding
                 ) t
                 WHERE d.company_id = @CompanyId AND d.doc_type = 'PI' AND d.party_id IS NOT NULL
                   AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
