@@ -191,7 +191,7 @@ ORDER BY due_date NULLS LAST, doc_date, doc_no, item_code
 SELECT d.id AS "docId", d.doc_type AS "docType", d.doc_no AS "docNo", d.doc_date::text AS "date", d.due_date::text AS "dueDate",
        p.name AS "partyName", COALESCE(p.code,'') AS "partyCode",
        COALESCE(br.code,'') AS "branchCode",
-       CASE WHEN {{bill}} THEN d.grand_total ELSE oi.own END AS "grandTotal",
+       CASE WHEN {{bill}} THEN {{MoneyMath.BaseDocTotalSql("d", "grand_total")}} ELSE oi.own END AS "grandTotal",
        GREATEST((CASE WHEN {{bill}} THEN {{MoneyMath.BaseDocTotalSql("d", "grand_total")}} ELSE oi.own END) - oi.balance, 0) AS "{{bucketCol}}",
        oi.balance AS "balance",
        CASE WHEN {{bill}} THEN 'Bill' WHEN oi.balance > 0 THEN 'Debit not tied to a bill' ELSE 'Unapplied credit' END AS "itemKind",
