@@ -165,6 +165,8 @@ public static partial class SalesActivityApi
 		if (owner is null) return ApiErrors.NotFound("prospect not found.");
 		if (owner.Value.Salesman is { } oldSalesman && !v.CanActFor(oldSalesman))
 			return ApiErrors.Forbidden("This prospect belongs to another salesman.");
+		if (req.SalesmanId is { } newSalesman && !v.CanActFor(newSalesman))
+			return ApiErrors.Forbidden("You can only assign a prospect to yourself.");
 		if (req.Name is not null && Blank(req.Name) is null) return ApiErrors.Validation("name cannot be empty.");
 
 		await conn.ExecuteAsync(new CommandDefinition(
