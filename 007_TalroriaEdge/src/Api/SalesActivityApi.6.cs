@@ -151,17 +151,17 @@ public static partial class SalesActivityApi {
     await using var conn = await db.OpenConnectionAsync(ct);
     var (vis, hide) = await VisAsync(conn, companyId, users, ct);
     if (hide is not null) return hide;
-    // This read takes no lock and happens before the transaction, so the open-status check can be
-    // stale by the time the counter is updated.
-    var cur = await conn.QuerySingleOrDefaultAsync<(Guid salesmanId, string status)?>(new CommandDefinition(
-      "SELECT salesman_id, status FROM sa_enquiry WHERE id = @Id AND company_id = @C AND NOT is_deleted",
-      new { Id = id, C = companyId }, cancellationToken: ct));
-    if (cur is null || !vis.CanSee(cur.Value.salesmanId)) return ApiErrors.NotFound("enquiry not found.");
-    if (!vis.CanActFor(cur.Value.salesmanId)) return ApiErrors.Forbidden("This enquiry belongs to another salesman.");
-    if (!OpenStatuses.Contains(cur.Value.status)) return ApiErrors.Conflict("ENQUIRY_LOCKED", "Only an open enquiry takes a follow-up.");
-
     var tx = await conn.BeginTransactionAsync(ct);
     try {
+      // This read locks the row inside the transaction, so the open-status check still holds when
+      // the counter is updated.
+      var cur = await conn.QuerySingleOrDefaultAsync<(Guid salesmanId, string status)?>(new CommandDefinition(
+        "SELECT salesman_id, status FROM sa_enquiry WHERE id = @Id AND company_id = @C AND NOT is_deleted FOR UPDATE",
+        new { Id = id, C = companyId }, tx, cancellationToken: ct));
+      if (cur is null || !vis.CanSee(cur.Value.salesmanId)) return ApiErrors.NotFound("enquiry not found.");
+      if (!vis.CanActFor(cur.Value.salesmanId)) return ApiErrors.Forbidden("This enquiry belongs to another salesman.");
+      if (!OpenStatuses.Contains(cur.Value.status)) return ApiErrors.Conflict("ENQUIRY_LOCKED", "Only an open enquiry takes a follow-up.");
+
       // follow_up_count is incremented in SQL, so two follow-ups arriving together each add one.
       await conn.ExecuteAsync(new CommandDefinition(
         """
