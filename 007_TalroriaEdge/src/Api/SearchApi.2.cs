@@ -292,8 +292,8 @@ public static class SearchApi
         parameters.Add("Q", lowered);
         // For q "AB-1", Q is "ab-1", QPrefix is "ab-1%" and QContains is "%ab-1%". QContains
         // selects the rows, and Q and QPrefix rank them.
-        parameters.Add("QPrefix", lowered + "%");
-        parameters.Add("QContains", "%" + lowered + "%");
+        parameters.Add("QPrefix", EscapeLike(lowered) + "%");
+        parameters.Add("QContains", "%" + EscapeLike(lowered) + "%");
         // The same value caps each source subquery and the final merged list.
         parameters.Add("Limit", take);
         // UserId is added only when some source references @UserId. Any new branch-trimmed source
@@ -415,6 +415,11 @@ public static class SearchApi
         $"     OR lower(coalesce(e.name_ar, '')) LIKE @QContains){branchPredicate}\r\n" +
         " ORDER BY rk, e.is_active DESC, e.name\r\n" +
         " LIMIT @Limit)";
+
+    /// <summary>Makes backslash, percent and underscore match literally under LIKE's default
+    /// backslash escape.</summary>
+    private static string EscapeLike(string s) =>
+        s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
     /// <summary>Whether role permissions are wired and whether a user_branch table exists,
     /// decided in one round-trip.</summary>
