@@ -445,6 +445,7 @@ internal static class SecurityModelApi
                     if (set.OwnOnly && (facts.CreatedBy is { } c ? c != userId : true)) why.Add("it was created by someone else");
                     if (set.DocStatuses != null && !set.DocStatuses.Contains(facts.Status)) why.Add($"its status '{facts.Status}' is not an allowed status");
                     if (set.MaxAmount is { } cap && facts.GrandTotal > cap) why.Add($"its total {facts.GrandTotal:N2} is above the ceiling {cap:N2}");
+                    if (why.Count == 0 && !set.Allows(facts)) why.Add("it is posted to a cost, job or project centre outside the allowed centres");
                     var allowed = set.Allows(facts) && why.Count == 0;
                     findings.Add(new("Document", allowed ? "ALLOW" : "DENY",
                         allowed ? $"May {verb} this document."
