@@ -65,19 +65,24 @@ internal static class SerialIssueApi
         // Serials are matched company-wide, not per item, so a serial held under another item or
         // warehouse is skipped rather than moved.
         var upper = serials.Select(s => s.ToUpperInvariant()).ToArray();
-        var existing = (await conn.QueryAsync<(string SerialNo, bool IsDeleted)>(new CommandDefinition(
+        var rows = (await conn.QueryAsync<(string SerialNo, bool IsDeleted)>(new CommandDefinition(
             """
             SELECT serial_no AS SerialNo, is_deleted AS IsDeleted FROM serial_unit
             WHERE company_id = @CompanyId AND upper(serial_no) = ANY(@Serials)
             """,
             new { CompanyId = companyId, Serials = upper }, tx, cancellationToken: ct)))
-            .ToDictionary(r => r.SerialNo.ToUpperInvariant(), r => r.IsDeleted, StringComparer.Ordinal);
+            .ToList();
+        var existing = rows.GroupBy(r => r.SerialNo.ToUpperInvariant(), StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.All(r => r.IsDeleted), StringComparer.Ordinal);
+        var storedAs = rows.Where(r => r.IsDeleted).GroupBy(r => r.SerialNo.ToUpperInvariant(), StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First().SerialNo, StringComparer.Ordinal);
 
         // already held = skipped; cleared before = restored into this load
         var skipped = serials.Where(s => existing.TryGetValue(s.ToUpperInvariant(), out var del) && !del).ToList();
         // Only soft-deleted rows are revived; the upsert's WHERE serial_unit.is_deleted leaves
         // live rows untouched even if a concurrent load inserted them.
-        var toRevive = serials.Where(s => existing.TryGetValue(s.ToUpperInvariant(), out var del) && del).ToList();
+        var toRevive = serials.Where(s => existing.TryGetValue(s.ToUpperInvariant(), out var del) && del)
+            .Select(s => storedAs[s.ToUpperInvariant()]).ToList();
         var toInsert = serials.Where(s => !existing.ContainsKey(s.ToUpperInvariant())).ToList();
 
         // a serial is a unit of the stock, not a second copy: never register more units than the books hold
