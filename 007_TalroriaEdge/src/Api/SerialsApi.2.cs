@@ -249,7 +249,7 @@ WHERE id = @OldId
         // The new unit takes over the old unit's warranty end, so a swap never extends cover. The
         // start falls back from the old start to the document date to today; the end stays null if
         // the old unit had none.
-        await postConn.ExecuteAsync(new CommandDefinition(
+        var issued = await postConn.ExecuteAsync(new CommandDefinition(
             """
 UPDATE serial_unit
 SET status = 'SOLD',
@@ -258,7 +258,7 @@ SET status = 'SOLD',
     warranty_end = @WarrantyEnd::date,
     current_doc_id = @DocId,
     updated_by = @UserId
-WHERE id = @NewId
+WHERE id = @NewId AND status = 'IN_STOCK'
 """,
             new
             {
@@ -270,6 +270,7 @@ WHERE id = @NewId
                 UserId = userId
             },
             postTx, cancellationToken: ct));
+        if (issued == 0) return ApiErrors.Validation($"newSerialNo '{replacement.SerialNo}' is no longer IN_STOCK; replacement unit must be IN_STOCK.");
 
         await postTx.CommitAsync(ct);
 

@@ -280,7 +280,7 @@ internal static class SerialsApi
         // The new unit leaves stock and inherits the old unit's warranty end. Its start falls back
         // to the old start, then the request date, then the company's local today, so a swap keeps
         // the remaining term rather than starting a fresh one.
-        await conn2.ExecuteAsync(new CommandDefinition(
+        var issued = await conn2.ExecuteAsync(new CommandDefinition(
             """
             UPDATE serial_unit
             SET status = 'SOLD',
@@ -289,7 +289,7 @@ internal static class SerialsApi
                 warranty_end = @WarrantyEnd::date,
                 current_doc_id = @DocId,
                 updated_by = @UserId
-            WHERE id = @NewId
+            WHERE id = @NewId AND status = 'IN_STOCK'
             """,
             new
             {
@@ -302,6 +302,8 @@ internal static class SerialsApi
             },
             transaction: tx2,
             cancellationToken: ct));
+        if (issued == 0)
+            return ApiErrors.Validation($"newSerialNo '{newUnit.SerialNo}' is no longer IN_STOCK; replacement unit must be IN_STOCK.");
         await tx2.CommitAsync(ct);
 
         return Results.Ok(new SerialWorkflowResult(submit.DocId, submit.DocNo));
