@@ -421,9 +421,9 @@ FOR UPDATE
             tx, cancellationToken: ct));
         if (job is null) return ApiErrors.NotFound($"Warranty job {id} not found.");
 
-        // Null diagnosis or notes are still written as JSON nulls by the || merge, so sending a
-        // status alone clears earlier diagnosis and notes in extra. The notes key here is in
-        // extra, not the doc.notes column the list reads.
+        // Null diagnosis or notes are written as JSON nulls. The || merge drops a null diagnosis so
+        // an earlier one stays, while null notes clear earlier notes in extra. The notes key here
+        // is in extra, not the doc.notes column the list reads.
         var patch = JsonSerializer.Serialize(new
         {
             status,
@@ -435,7 +435,7 @@ FOR UPDATE
         await conn.ExecuteAsync(new CommandDefinition(
             """
 UPDATE doc
-SET extra = extra || @Patch::jsonb,
+SET extra = extra || CASE WHEN @Patch::jsonb->'diagnosis' = 'null'::jsonb THEN @Patch::jsonb - 'diagnosis' ELSE @Patch::jsonb END,
     updated_by = @UserId
 WHERE id = @Id
 """,

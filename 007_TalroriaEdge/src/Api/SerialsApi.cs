@@ -474,8 +474,8 @@ internal static class SerialsApi
         if (job is null)
             return ApiErrors.NotFound($"Warranty job {id} not found.");
 
-        // A blank diagnosis or notes serializes as JSON null, and the merge below then overwrites
-        // any earlier value with null.
+        // A blank diagnosis or notes serializes as JSON null. The merge below drops a null
+        // diagnosis so an earlier one stays, while null notes overwrite any earlier value.
         var patch = JsonSerializer.Serialize(new
         {
             status,
@@ -488,7 +488,7 @@ internal static class SerialsApi
         await conn.ExecuteAsync(new CommandDefinition(
             """
             UPDATE doc
-            SET extra = extra || @Patch::jsonb,
+            SET extra = extra || CASE WHEN @Patch::jsonb->'diagnosis' = 'null'::jsonb THEN @Patch::jsonb - 'diagnosis' ELSE @Patch::jsonb END,
                 updated_by = @UserId
             WHERE id = @Id
             """,
