@@ -272,7 +272,7 @@ WHERE t.id = @T AND t.company_id = @C AND NOT t.is_deleted AND NOT e.is_deleted 
             // The recipient list is narrowed by who may see the visit's branch.
             await Notifier.NotifyAsync(conn, tx, companyId, await WhoMaySeeAsync(conn, tx, companyId, users, branch, ct), KindVisit, $"{what}: {line}", "", $"/service/visits/{visitId}", null, ct);
         }
-        catch (PostgresException) { }
+        catch (PostgresException) when (tx is null) { }
     }
 
     /// <summary>Tells the service desk (svc.approve) of an alert on a visit.</summary>
@@ -286,6 +286,6 @@ WHERE t.id = @T AND t.company_id = @C AND NOT t.is_deleted AND NOT e.is_deleted 
             var users = await UsersWithPermAsync(conn, tx, companyId, "svc.approve", ct);
             await Notifier.NotifyAsync(conn, tx, companyId, await WhoMaySeeAsync(conn, tx, companyId, users, branch, ct), KindAlert, $"{what}: {line}", body, $"/service/visits/{visitId}", null, ct);
         }
-        catch (PostgresException) { }
+        catch (PostgresException) when (tx is null) { }
     }
 }
