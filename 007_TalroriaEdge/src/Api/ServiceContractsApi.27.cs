@@ -43,7 +43,7 @@ public static partial class ServiceContractsApi
             // A repeat submission with the same client uuid gets the existing visit's id back and
             // inserts nothing. Soft-deleted visits are ignored here, so their uuid can be
             // submitted again.
-            if (existing is { } id) return Microsoft.AspNetCore.Http.Results.Ok(new { id, created = true });
+            if (existing is { } id) return Microsoft.AspNetCore.Http.Results.Ok(new { id, created = false });
         }
 
         var line = await conn.QuerySingleOrDefaultAsync<(
