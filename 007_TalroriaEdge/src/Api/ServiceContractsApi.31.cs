@@ -33,7 +33,7 @@ public static partial class ServiceContractsApi
             if (Blank(from) is { } fromText && !TryDate(fromText, out f)) return ApiErrors.Validation("from must be yyyy-MM-dd.");
             if (Blank(to) is { } toText && !TryDate(toText, out t)) return ApiErrors.Validation("to must be yyyy-MM-dd.");
             // Equal dates are allowed and give a one-day window.
-            if (t < f) return ApiErrors.Validation("to cannot be before from.");
+            if (t < f && name != "anticipated-income") return ApiErrors.Validation("to cannot be before from.");
             var companyId = await scope.CompanyIdAsync(ct);
             var branches = await ReadBranchesAsync(scope, ct);
             // Branch filter on the contract alias, for queries that join sc_contract as c.
@@ -133,6 +133,7 @@ public static partial class ServiceContractsApi
                     // now. From the 1st, twelve months on less a day lands on the last day of the
                     // eleventh month after.
                     if (Blank(to) == null) t = f.AddMonths(12).AddDays(-1);
+                    if (t < f) return ApiErrors.Validation("to cannot be before from.");
                     var all = await LoadBillContractsAsync(db, companyId, contractId, ct, branches: branches);
                     // Expired and on-hold contracts stay in, so runs they still owe appear.
                     // On-hold rows are flagged rather than dropped.
