@@ -86,7 +86,7 @@ public static partial class ServiceContractsApi
         // With MaxPhotoKb = 20000 the limit is 10240 KB, i.e. 10,485,760 bytes; the long multiply
         // keeps a large setting from overflowing int.
         if (bytes.Length > Math.Min(settings.MaxPhotoKb, 10 * 1024) * 1024L)
-            return ApiErrors.Validation($"The file is {bytes.Length / 1024} KB; the limit is {settings.MaxPhotoKb} KB (Service Contracts settings).");
+            return ApiErrors.Validation($"The file is {bytes.Length / 1024} KB; the limit is {Math.Min(settings.MaxPhotoKb, 10 * 1024)} KB (Service Contracts settings).");
 
         // A client that re-sent a file it had already saved gets the one it saved.
         if (req.ClientUuid is { } cu)
