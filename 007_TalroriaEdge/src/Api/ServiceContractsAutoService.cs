@@ -79,6 +79,8 @@ public sealed class ServiceContractsAutoService : BackgroundService
 
         foreach (var companyId in companies)
         {
+            try
+            {
             // Companies with the module switched off are skipped, even though they have active
             // contracts.
             if (!await ModulesApi.IsOnAsync(conn, companyId, "serviceContracts", ct)) continue;
@@ -120,6 +122,11 @@ public sealed class ServiceContractsAutoService : BackgroundService
                 foreach (var f in outcome.Failures)
                     _log.LogWarning("Service contracts automatic billing: {Contract} from {From} not invoiced: {Reason}",
                         f.ContractNo, f.From, f.Message);
+            }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _log.LogWarning(ex, "Service contracts run failed for {Company}; will retry.", companyId);
             }
         }
     }
