@@ -621,6 +621,7 @@ internal static class SettingsMastersApi
         var gate = ApiErrors.FeatureGate(ent, Feature.Accounting);
         if (gate is not null) return gate;
 
+        if (string.IsNullOrWhiteSpace(req.Code)) return ApiErrors.Validation("code is required.");
         if (string.IsNullOrWhiteSpace(req.Name)) return ApiErrors.Validation("name is required.");
 
         var companyId = await scope.CompanyIdAsync(ct);
