@@ -801,7 +801,8 @@ public static partial class SharingApi
                 """, new { Id = log.Id, CompanyId = companyId, UserId = userId, ProviderMsgId = $"smtp:{smtp.Host}:{DateTimeOffset.UtcNow:yyyyMMddHHmmss}" }, cancellationToken: ct));
             return TypedResults.Ok(new ShareDispatchResultDto(log.Id, log.Channel, "SENT", null, log.AttachmentPath, null, null));
         }
-        catch (Exception ex) when (ex is SmtpException or InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is SmtpException or InvalidOperationException or System.IO.IOException
+            or FormatException)
         {
             return await MarkFailedAsync(conn, companyId, userId, log, ex.Message, ct);
         }
