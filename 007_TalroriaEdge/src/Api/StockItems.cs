@@ -11,7 +11,7 @@ internal static class StockItems
     public static string Sql(string alias = "i") => $"{alias}.item_type = '{StockType}'";
 
     /// <summary>
-    /// A null item type is treated as a stock item; the comparison ignores case.
+    /// A null item type is not a stock item, the same as the SQL predicate; the comparison ignores case.
     /// </summary>
-    public static bool IsStock(string? itemType) => string.Equals(itemType ?? StockType, StockType, StringComparison.OrdinalIgnoreCase);
+    public static bool IsStock(string? itemType) => string.Equals(itemType, StockType, StringComparison.OrdinalIgnoreCase);
 }
