@@ -152,7 +152,7 @@ GROUP BY d.party_id, l.item_id";
                     return new PriceDriftRow(g.Key, g.First().Item ?? "—", buy, drift, sell, drift >= 5m && sell < drift / 2m);
                 })
                 .OrderByDescending(r => r.DriftPct)
-                .Take(req.TopItems).ToArray();
+                .Take(args.Top).ToArray();
 
             var supRows = (await con.QueryAsync<SupplierAgg>(new CommandDefinition(supplierSql, args, cancellationToken: ct))).AsList();
             // The supplier query groups by party, so each key appears once and ToDictionary does
