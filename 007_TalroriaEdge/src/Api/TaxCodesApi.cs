@@ -156,8 +156,8 @@ internal static class TaxCodesApi
         {
             // The pre-check above can pass and the insert can still hit the unique index, for
             // example when another request inserts the same code first. Any unique violation here
-            // is reported with the deleted-code conflict.
-            return ApiErrors.DeletedCodeConflict("tax code", code);
+            // is reported as a live duplicate, the same as the pre-check.
+            return ApiErrors.Validation($"tax code '{code}' already exists.");
         }
 
         // The new row is read back through the shared projection so the 201 body matches what the
