@@ -67,14 +67,15 @@ internal static class TemplateGeometryChecks
                 var path = $"bands[{bandIndex}].elements[{i}]";
 
                 // Off page left / right. A line may span the full page width.
-                var end = rect.x + rect.w + (receiptLike ? 0 : mLeft);
+                var start = rect.x + (receiptLike ? 0 : mLeft);
+                var end = start + rect.w;
                 // && binds tighter than ||, so the line exemption applies only to the right-edge
                 // test. A line starting left of the page is still reported.
-                if (rect.x < -Tol || end > pageW + Tol && elKind != "line")
+                if (start < -Tol || end > pageW + Tol && elKind != "line")
                 {
                     problems.Add(new TemplateProblemDto(
                         "warning", path, where,
-                        rect.x < -Tol
+                        start < -Tol
                             ? "This element starts to the left of the page and will be cut off."
                             : $"This element reaches {end:0.#} mm across but the page is only {pageW:0.#} mm wide, so it will be cut off.",
                         "Move it inside the page or make it narrower."));
