@@ -54,7 +54,7 @@ internal static class TemplateVersionsApi
             new CommandDefinition("""
                 SELECT DISTINCT ON (v.version) v.version, v.name, v.saved_at, u.username::text
                 FROM print_template_version v LEFT JOIN app_user u ON u.id = v.saved_by
-                WHERE v.template_id = @Id AND v.company_id = @CompanyId AND NOT v.is_deleted
+                WHERE v.template_id = @Id AND (v.company_id IS NULL OR v.company_id = @CompanyId) AND NOT v.is_deleted
                 ORDER BY v.version DESC, v.saved_at ASC
                 LIMIT 100
                 """, new { Id = id, CompanyId = companyId }, cancellationToken: ct));
@@ -76,7 +76,7 @@ internal static class TemplateVersionsApi
             new CommandDefinition("""
                 SELECT v.name, v.saved_at, u.username::text, v.layout::text
                 FROM print_template_version v LEFT JOIN app_user u ON u.id = v.saved_by
-                WHERE v.template_id = @Id AND v.version = @Version AND v.company_id = @CompanyId AND NOT v.is_deleted
+                WHERE v.template_id = @Id AND v.version = @Version AND (v.company_id IS NULL OR v.company_id = @CompanyId) AND NOT v.is_deleted
                 ORDER BY v.saved_at
                 LIMIT 1
                 """, new { Id = id, Version = version, CompanyId = companyId }, cancellationToken: ct));
