@@ -175,10 +175,16 @@ SET username = @Username,
     can_edit_price = @CanEditPrice,
     credit_override = @CreditOverride,
     updated_by = @UpdatedBy
-WHERE id = @Id AND NOT is_deleted",
+WHERE id = @Id AND NOT is_deleted
+  AND EXISTS (
+    SELECT 1
+    FROM user_role ux
+    WHERE ux.user_id = app_user.id AND ux.company_id = @CompanyId AND NOT ux.is_deleted
+  )",
                 new
                 {
                     Id = id,
+                    CompanyId = companyId,
                     Username = username,
                     FullName = NormalizeName(req.FullName),
                     IsActive = req.IsActive,
@@ -194,7 +200,7 @@ WHERE id = @Id AND NOT is_deleted",
                 }, transaction: tx, cancellationToken: ct));
             if (rows == 0) return ApiErrors.NotFound($"User {id} not found.");
 
-            if (req.Password != null)
+            if (!string.IsNullOrWhiteSpace(req.Password))
             {
                 await conn.ExecuteAsync(new CommandDefinition(@"
 UPDATE app_user SET password_hash = @PasswordHash, updated_by = @UpdatedBy
@@ -239,6 +245,17 @@ WHERE id = @Id AND NOT is_deleted",
 
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
+        var invalid = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(@"
+SELECT perm_key
+FROM unnest(@PermKeys) AS x(perm_key)
+WHERE perm_key <> '' AND perm_key <> '' AND perm_key <> '*'
+  AND NOT EXISTS (
+      SELECT 1 FROM perm_catalog p
+      WHERE p.perm_key = x.perm_key AND NOT p.is_deleted
+  )
+ORDER BY perm_key
+LIMIT 1", new { PermKeys = permissions.ToArray() }, cancellationToken: ct));
+        if (invalid != null) return ApiErrors.Validation($"unknown permission: {invalid}.");
 
         await using var tx = await conn.BeginTransactionAsync(ct);
         try

@@ -71,6 +71,24 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     }
 
     [Fact]
+    public async Task User_of_another_company_is_not_found_and_left_as_it_was()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        Guid other;
+        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+        {
+            var company = await c.ExecuteScalarAsync<Guid>(
+                "INSERT INTO company (code, name) VALUES (@Code, 'Other Co') RETURNING id", new { Code = "U" + Guid.NewGuid().ToString("N")[..8] });
+            other = await c.ExecuteScalarAsync<Guid>("INSERT INTO app_user (username, full_name, password_hash) VALUES ('elsewhere1', 'Elsewhere', 'x') RETURNING id");
+            await c.ExecuteAsync("INSERT INTO user_role (user_id, role_id, company_id) SELECT @other, id, @company FROM role WHERE name = 'Admin' AND NOT is_deleted", new { other, company });
+        }
+        var put = await http.PutAsJsonAsync($"/api/v1/users/{other}", new { username = "taken1", fullName = "Taken", password = "Clerk#2026passX", roleNames = new[] { "Admin" }, isActive = true });
+        Assert.Equal(HttpStatusCode.NotFound, put.StatusCode);
+        await using (var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync())
+            Assert.Equal("elsewhere1", await c.ExecuteScalarAsync<string>("SELECT username FROM app_user WHERE id = @other", new { other }));
+    }
+
+    [Fact]
     public async Task Timed_locked_login_is_refused_with_the_right_password()
     {
         using var http = await fixture.CreateSignedInClientAsync();

@@ -86,7 +86,7 @@ public sealed class SendingJobsTests(SendingFixture f) : IClassFixture<SendingFi
         var on = System.Text.Json.Nodes.JsonNode.Parse(policy)!;
         on["emailResetEnabled"] = true;
         await OkAsync(await f.Http.PutAsJsonAsync("/api/v1/settings/auth-policy", on));
-        await OkAsync(await f.Http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Mail clerks", permissions = new[] { "pos.sell" } }));
+        await OkAsync(await f.Http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Mail clerks", permissions = new[] { "pos.create" } }));
         await OkAsync(await f.Http.PostAsJsonAsync("/api/v1/users", new
         {
             username = "mailclerk", fullName = "Mail Clerk", password = "Clerk-pass-1", roleNames = new[] { "Mail clerks" }, email = "clerk@talroria.test",
