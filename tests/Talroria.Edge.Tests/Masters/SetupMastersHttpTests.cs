@@ -88,9 +88,7 @@ public sealed class SetupMastersHttpTests(EdgeFixture fixture) : IClassFixture<E
     [Fact]
     public async Task Code_rule_change_is_refused_without_its_code_permission()
     {
-        var owner = await fixture.SignInAsync();
-        using var http = fixture.CreateClient();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", owner.AccessToken);
+        using var http = await fixture.CreateSignedInClientAsync();
         await OkAsync(await http.PostAsJsonAsync("/api/v1/users/roles", new { name = "Settings clerks", permissions = new[] { "settings.view", "settings.amend" } }));
         await OkAsync(await http.PostAsJsonAsync("/api/v1/users", new
         {
