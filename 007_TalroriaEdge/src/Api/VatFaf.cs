@@ -142,7 +142,7 @@ internal static class VatFaf
             Line("[" + title + "]");
             Line("Code", "Name", "Name (Arabic)", "TRN", "Country", "Emirate", "Address");
             foreach (var p in list)
-                Line(p.Code, p.Name, p.NameAr, p.Trn, "AE", p.EmirateCode, FlattenAddress(p.Address));
+                Line(p.Code, p.Name, p.NameAr, p.Trn, null, p.EmirateCode, FlattenAddress(p.Address));
         }
         Participants("SUPPLIER LISTING", suppliers);
         Participants("CUSTOMER LISTING", customers);
