@@ -111,7 +111,7 @@ public sealed class ApprovalEscalationService : BackgroundService
                 // stale row would be escalated twice or after it was closed.
                 var still = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
                     """
-                    SELECT state = 'PENDING' AND current_level = @Level
+                    SELECT state = 'PENDING' AND current_level = @Level AND NOT is_deleted
                     FROM approval_request WHERE id = @Id FOR UPDATE
                     """,
                     new { Id = row.Id, Level = row.Level }, transaction: tx, cancellationToken: ct));
