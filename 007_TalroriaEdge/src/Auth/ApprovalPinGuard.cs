@@ -82,21 +82,27 @@ public sealed class ApprovalPinGuard
 
         // Surrounding whitespace is trimmed before verifying, so " 1234 " matches a PIN set as
         // "1234".
-        if (PasswordHasher.Verify(pin.Trim(), stored))
-        {
-            lock (entry)
-            {
-                entry.Failures = 0;
-                entry.LockedUntil = null;
-            }
-            return null;
-        }
-
-        // The counting runs under the lock, but verification ran outside it, so concurrent wrong
-        // attempts can each pass the lockout check before any of them counts.
         bool locked;
         lock (entry)
         {
+            // The lockout is checked again, and verification and counting run under the same lock,
+            // so concurrent wrong attempts cannot pass the lockout before earlier ones are counted.
+            var current = _now();
+            if (entry.LockedUntil is { } lockedUntil && lockedUntil > current)
+            {
+                return Json(
+                    "APPROVAL_PIN_LOCKED",
+                    StatusCodes.Status429TooManyRequests,
+                    $"Too many wrong approval PINs. Approvals are locked for you; try again in {Math.Max(1, (int)Math.Ceiling((lockedUntil - current).TotalMinutes))} minute(s).");
+            }
+
+            if (PasswordHasher.Verify(pin.Trim(), stored))
+            {
+                entry.Failures = 0;
+                entry.LockedUntil = null;
+                return null;
+            }
+
             entry.Failures++;
             locked = entry.Failures >= MaxFailures;
             if (locked)
