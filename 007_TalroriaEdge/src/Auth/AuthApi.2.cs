@@ -126,21 +126,21 @@ public static class AuthApi
             new { Username = username, PasswordHash = hash, PinHash = pinHash, UserId = user.Id },
             cancellationToken: ct));
         // Grants Admin at the user's existing company scope, or at company 'ABC' if the user has
-        // none. ORDER BY and LIMIT apply to the whole UNION, so the lowest company id wins. NOT
-        // EXISTS makes a repeat run add nothing.
+        // none. ORDER BY and LIMIT apply to the whole UNION, so an existing scope wins over 'ABC',
+        // lowest company id first. NOT EXISTS makes a repeat run add nothing.
         await conn.ExecuteAsync(new CommandDefinition("""
             INSERT INTO user_role (user_id, role_id, company_id)
             SELECT @UserId, r.id, c.id
             FROM role r
             CROSS JOIN LATERAL (
-                SELECT company_id
+                SELECT company_id, 1 AS pri
                 FROM user_role
                 WHERE user_id = @UserId AND NOT is_deleted
                 UNION ALL
-                SELECT id
+                SELECT id, 2
                 FROM company
                 WHERE code = 'ABC' AND NOT is_deleted
-                ORDER BY company_id
+                ORDER BY pri, company_id
                 LIMIT 1
             ) existing_scope
             JOIN company c ON c.id = existing_scope.company_id
@@ -541,7 +541,7 @@ public static class AuthApi
 
         // Single use: revoke this refresh row before anything else can use
         // it — a presented-but-expired token must still be unusable.
-        await RevokeRefreshRowAsync(conn, key, ct);
+        if (await RevokeRefreshRowAsync(conn, key, ct) == 0) return InvalidRefresh();
         if (expiresAt < DateTimeOffset.UtcNow) return InvalidRefresh();
         var user = await FindUserByIdAsync(conn, userId, ct);
         if (user is null) return InvalidRefresh();
@@ -720,7 +720,7 @@ public static class AuthApi
             new("name", user.Username),
             new("fullName", user.FullName),
             new("lease", leaseId.ToString()),
-            new("client", client),
+            new("client", client ?? ""),
         };
         if (scope is not null)
         {
