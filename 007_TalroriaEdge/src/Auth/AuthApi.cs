@@ -179,14 +179,14 @@ public static partial class AuthApi
                 SELECT @UserId, r.id, c.id
                 FROM role r
                 CROSS JOIN LATERAL (
-                    SELECT company_id
+                    SELECT company_id, 1 AS pri
                     FROM user_role
                     WHERE user_id = @UserId AND NOT is_deleted
                     UNION ALL
-                    SELECT id
+                    SELECT id, 2
                     FROM company
                     WHERE code = 'ABC' AND NOT is_deleted
-                    ORDER BY company_id
+                    ORDER BY pri, company_id
                     LIMIT 1
                 ) existing_scope
                 JOIN company c ON c.id = existing_scope.company_id
@@ -704,7 +704,8 @@ public static partial class AuthApi
             return InvalidRefresh();
 
         // Rotate: revoke this token before it is used, so a replay dies here.
-        await RevokeRefreshRowAsync(conn, key, ct);
+        if (await RevokeRefreshRowAsync(conn, key, ct) == 0)
+            return InvalidRefresh();
 
         // The expiry check comes after revocation, so an expired token is consumed as well as
         // refused.
@@ -1109,7 +1110,7 @@ public static partial class AuthApi
         $"{RefreshKeyPrefix}{userId:N}.{tokenId:N}";
 
     /// <summary>
-    /// Revokes one row by exact key; RefreshAsync does not use the affected count.
+    /// Revokes one row by exact key; RefreshAsync refuses the token when the affected count is zero.
     /// </summary>
     private static Task<int> RevokeRefreshRowAsync(NpgsqlConnection conn, string key, CancellationToken ct) =>
         conn.ExecuteAsync(
