@@ -77,7 +77,18 @@ public sealed class JwtKeys
             // that case and the file lands in the working directory.
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             // A failed write is caught below, and the key in memory is still returned and cached.
-            File.WriteAllBytes(_path, Protect(key));
+            if (OperatingSystem.IsWindows()) File.WriteAllBytes(_path, Protect(key));
+            else
+            {
+                // Owner-only access: off Windows the file holds the key itself.
+                const UnixFileMode ownerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using var fs = new FileStream(_path, new FileStreamOptions
+                {
+                    Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = ownerOnly
+                });
+                File.SetUnixFileMode(fs.SafeFileHandle, ownerOnly);
+                fs.Write(Protect(key));
+            }
         }
         catch (Exception ex)
         {
