@@ -67,18 +67,25 @@ public sealed class LoginThrottle
         var window = TimeSpan.FromMinutes(policy.LockoutWindowMinutes);
         var lockout = TimeSpan.FromMinutes(policy.LockoutMinutes);
         // A new entry's window opens at the first failure.
-        var e = _entries.GetOrAdd(Key(username, ip), _ => new Entry { WindowStart = now });
-        lock (e)
+        var key = Key(username, ip);
+        while (true)
         {
-            // An attempt landing after an ended lock starts a fresh window.
-            if (e.LockedUntil is { } until && until <= now || now - e.WindowStart > window)
-            { e.Failures = 0; e.LockedUntil = null; e.WindowStart = now; }
-            e.Failures++;
-            // With a threshold of 5, the fifth failure locks. A further failure during the lock
-            // skips the reset, keeps Failures at or above the threshold, and pushes LockedUntil to
-            // now plus the full lockout.
-            if (e.Failures >= policy.LockoutThreshold)
-                e.LockedUntil = now + lockout;
+            var e = _entries.GetOrAdd(key, _ => new Entry { WindowStart = now });
+            lock (e)
+            {
+                // A sweep may have removed this entry before the lock was taken; use the live one.
+                if (!_entries.TryGetValue(key, out var live) || !ReferenceEquals(live, e)) continue;
+                // An attempt landing after an ended lock starts a fresh window.
+                if (e.LockedUntil is { } until ? until <= now : now - e.WindowStart > window)
+                { e.Failures = 0; e.LockedUntil = null; e.WindowStart = now; }
+                e.Failures++;
+                // With a threshold of 5, the fifth failure locks. A further failure during the lock
+                // skips the reset, keeps Failures at or above the threshold, and pushes LockedUntil to
+                // now plus the full lockout.
+                if (e.Failures >= policy.LockoutThreshold)
+                    e.LockedUntil = now + lockout;
+            }
+            break;
         }
         PruneIfLarge(now);
     }
@@ -179,8 +186,12 @@ public sealed class LoginThrottle
         {
             // An entry that is still locked is always kept. Removal needs both an ended lock, or
             // no lock, and an ended window.
-            var dead = entry.LockedUntil is not { } until || until <= now;
-            if (dead && now - entry.WindowStart > window) _entries.TryRemove(key, out _);
+            lock (entry)
+            {
+                var dead = entry.LockedUntil is not { } until || until <= now;
+                if (dead && now - entry.WindowStart > window)
+                    _entries.TryRemove(new KeyValuePair<string, Entry>(key, entry));
+            }
         }
     }
 
