@@ -123,13 +123,17 @@ ON CONFLICT (user_id) DO UPDATE SET pending_enc = EXCLUDED.pending_enc, enabled 
         }
 
         throttle.RecordSuccess(Key(userId), ip);
-        // Copies the pending seed into secret_enc and clears pending_enc in one statement, so a
-        // second confirm finds PendingEnc null and is turned away. last_step starts at the step
+        // Copies the pending seed into secret_enc and clears pending_enc in one statement, only
+        // while the seed just verified is still pending, so a second confirm changes nothing and is
+        // turned away. last_step starts at the step
         // just accepted, which keeps that same code from being used again.
-        await conn.ExecuteAsync(new CommandDefinition(
+        var updated = await conn.ExecuteAsync(new CommandDefinition(
             @"UPDATE user_two_factor SET secret_enc = pending_enc, pending_enc = NULL, enabled = true, enrolled_at = now(),
                            last_step = @S, updated_by = @U
-WHERE user_id = @U", new { U = userId, S = accepted.Value }, cancellationToken: ct));
+WHERE user_id = @U AND enabled = false AND pending_enc = @P",
+            new { U = userId, S = accepted.Value, P = row.PendingEnc }, cancellationToken: ct));
+        if (updated == 0)
+            return ApiErrors.Validation("Start the set-up first (scan the code), then enter the 6 digits it shows.");
 
         // Recovery codes are issued only after the secret is switched on. They are returned in
         // this response and not again.
