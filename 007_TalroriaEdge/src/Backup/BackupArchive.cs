@@ -77,7 +77,7 @@ public static class BackupArchive {
         if (!string.IsNullOrWhiteSpace(liveDb) && string.Equals(sourceDb, liveDb, StringComparison.OrdinalIgnoreCase))
             return true;
         return sourceDb.Contains("garage", StringComparison.OrdinalIgnoreCase) ||
-               sourceDb.StartsWith("zgscript_", StringComparison.OrdinalIgnoreCase);
+               sourceDb.StartsWith("zgsscript_", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
