@@ -428,8 +428,17 @@ public sealed class LiveRestoreEngine : ILiveRestoreEngine
         await using var admin = new NpgsqlConnection(AdminConnectionString());
         await admin.OpenAsync(ct);
 
-        // Left over from any earlier, failed attempt at exactly this — gone before we start.
-        await admin.ExecuteAsync($"DROP DATABASE IF EXISTS {Q(setAside)} WITH (FORCE)");
+        // Left over from an earlier attempt at exactly this, it may be the only copy of earlier
+        // data, so it is never dropped here: the swap stops with nothing changed.
+        var leftover = await admin.ExecuteScalarAsync<bool>(
+            "SELECT EXISTS (SELECT 1 FROM pg_database WHERE datname = @Db)", new { Db = setAside });
+        if (leftover)
+        {
+            await DropDatabaseAsync(stagingDb, ct);
+            return new SwapResult(false, PreviousRestored: true,
+                $"A database named '{setAside}' is left over from an earlier restore and may hold your previous data. "
+                + "Nothing was changed. Rename or drop it manually, then restore again.");
+        }
 
         var connectionsRefused = false;
         var movedAside = false;
