@@ -195,6 +195,6 @@ public sealed class PgToolLocator : IPgToolLocator
             var m = Regex.Match(stdout, @"(\d+)\.(\d+)");
             return m.Success ? new Version(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)) : null;
         }
-        catch (Exception e) { _log.LogDebug(e, "pg_dump probe failed at {Exe}", exe); return null; }
+        catch (Exception e) when (!ct.IsCancellationRequested) { _log.LogDebug(e, "pg_dump probe failed at {Exe}", exe); return null; }
     }
 }
