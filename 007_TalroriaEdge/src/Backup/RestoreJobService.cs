@@ -199,6 +199,7 @@ public sealed class RestoreJobService : IRestoreJobs
             // Past this line there is no safe middle to stop in. The cancel button is
             // turned off before the swap begins, so a cancel cannot land mid-swap.
             job.LockCancel();
+            ct.ThrowIfCancellationRequested();
             job.SetPhase("swapping");
             // No token is passed, so once the swap has begun it runs to its end whatever the
             // cancel button says.
