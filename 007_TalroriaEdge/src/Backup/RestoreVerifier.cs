@@ -104,9 +104,9 @@ public sealed class RestoreVerifier : IRestoreVerifier
         var major = await _backup.ServerMajorVersionAsync(ct);
         var tools = await _tools.ResolveAsync(major, ct);
 
-        // Second resolution, so two verifies starting in the same second get the same name and the
-        // second CREATE DATABASE fails.
-        var scratch = $"talroria_verify_{DateTime.UtcNow:yyyyMMddHHmmss}";
+        // Second resolution plus a random suffix, so two verifies starting in the same second
+        // still get distinct names.
+        var scratch = $"talroria_verify_{DateTime.UtcNow:yyyyMMddHHmmss}_{Guid.NewGuid():N}";
         long archiveBytes = new FileInfo(plainPath).Length;
         int tocEntries = 0;
         var restored = new Dictionary<string, long>();
@@ -178,10 +178,9 @@ public sealed class RestoreVerifier : IRestoreVerifier
 
             foreach (var t in CoreTables)
             {
-                // A table that is absent on either side counts -1, so this rule fires only when
-                // the live table has rows and the restored one exists but is empty; a table
-                // missing from the restore (-1) is not reported here.
-                if (live[t] > 0 && restored[t] == 0)
+                // A table that is absent on either side counts -1, so this rule fires when the
+                // live table has rows and the restored one is empty or missing (-1).
+                if (live[t] > 0 && restored[t] <= 0)
                     problems.Add($"'{t}' has {live[t]:N0} rows live but restored EMPTY — the backup is not usable.");
             }
 
@@ -196,9 +195,9 @@ public sealed class RestoreVerifier : IRestoreVerifier
         finally
         {
             // Runs on every exit, including the early Done() returns before the scratch exists;
-            // DROP DATABASE IF EXISTS makes that harmless. The passed token is reused, so a
-            // cancelled request can leave the scratch behind, which DropScratchAsync only logs.
-            await DropScratchAsync(scratch, ct);
+            // DROP DATABASE IF EXISTS makes that harmless. No token is passed, so a cancelled
+            // request still drops the scratch.
+            await DropScratchAsync(scratch, CancellationToken.None);
             // Only a staging copy made by DecryptToStagingAsync is deleted; a caller's plaintext
             // snapshot is left in place.
             if (ownsPlainFile) TryDelete(plainPath);
