@@ -206,11 +206,13 @@ public static class DataResetService
     if (username is null) throw new InvalidOperationException("The company no longer exists, so there is nothing to reset.");
 
     // Lift the append-only ledger triggers (the backup already safeguards that history) so the
-    // FK-ordered DELETEs run; the finally block re-arms them on every path.
+    // FK-ordered DELETEs run; the finally block re-arms them after a full sweep, and a failed sweep
+    // rolls the disable back with the transaction.
     foreach (var (table, trigger) in AppendOnlyTriggers)
       if (present.Contains(table))
         await conn.ExecuteAsync($"ALTER TABLE {table} DISABLE TRIGGER {trigger}", transaction: tx, cancellationToken: ct);
 
+    bool swept = false;
     try
     {
       foreach (var t in PlanRows)
@@ -226,11 +228,12 @@ public static class DataResetService
           : await conn.ExecuteAsync("DELETE " + From(t), new { C = companyId }, transaction: tx, cancellationToken: ct);
         deleted[t.Table] = n;
       }
+      swept = true;
     }
     finally
     {
       foreach (var (table, trigger) in AppendOnlyTriggers)
-        if (present.Contains(table))
+        if (swept && present.Contains(table))
           await conn.ExecuteAsync($"ALTER TABLE {table} ENABLE TRIGGER {trigger}", transaction: tx, cancellationToken: CancellationToken.None);
     }
 
