@@ -1294,8 +1294,8 @@ RETURNING id",
             "FROM garage_job_checklist_item\n" +
             "WHERE garage_job_checklist_id = @ChecklistId AND NOT is_deleted AND id = ANY(@Ids)",
             new { ChecklistId = checklistId, Ids = ids }, tx, cancellationToken: ct))).ToDictionary(i => i.Id);
-        var missing = ids.FirstOrDefault(i => !items.ContainsKey(i));
-        if (missing != Guid.Empty)
+        var missing = ids.Where(i => !items.ContainsKey(i)).Select(i => (Guid?)i).FirstOrDefault();
+        if (missing is not null)
             throw Invalid("ITEM_NOT_FOUND", $"Item {missing} is not an item of this checklist.");
 
         var plan = new List<(ChecklistAnswerInput raw, string? code, string? text, decimal? number,
@@ -1401,8 +1401,8 @@ RETURNING id",
             "WHERE NOT l.is_deleted AND COALESCE(l.garage_line_key, l.id) = ANY(@Keys)\n" +
             "  AND (d.id = @JobId OR (d.doc_type = 'AWV' AND d.garage_job_id = @JobId AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted))",
             new { Keys = distinct.ToArray(), JobId = jobId }, tx, cancellationToken: ct))).ToHashSet();
-        var missing = distinct.FirstOrDefault(k => !live.Contains(k));
-        if (missing != Guid.Empty)
+        var missing = distinct.Where(k => !live.Contains(k)).Select(k => (Guid?)k).FirstOrDefault();
+        if (missing is not null)
             throw Invalid("LINE_NOT_FOUND", $"Line {missing} is not a line of this job card or its additional work.");
         return distinct;
     }
