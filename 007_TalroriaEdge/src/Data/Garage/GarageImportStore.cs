@@ -144,7 +144,7 @@ internal static class GarageImportStore
                 fiscal_year_code = COALESCE(@Fy, fiscal_year_code),
                 default_plate_region = COALESCE(@Region, default_plate_region),
                 target_warehouse_id = CASE WHEN @ClearWh THEN NULL ELSE COALESCE(@Wh, target_warehouse_id) END,
-                currency = COALESCE(currency, @Currency),
+                currency = COALESCE(@Currency, currency),
                 currency_confirmed = COALESCE(@Confirmed, currency_confirmed),
                 accept_count_mismatch = COALESCE(@Accept, accept_count_mismatch),
                 note = COALESCE(@Note, note),
