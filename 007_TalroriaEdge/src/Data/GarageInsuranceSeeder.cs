@@ -57,11 +57,10 @@ public static class GarageInsuranceSeeder
 			item = standard;
 		}
 
-		// TaxCodeId comes from item.vat_code_id, not from the joined tax_code row, so only an item
-		// with no VAT code at all fails here.
-		if (item.TaxCodeId is not Guid taxCodeId) return new(null, InvalidCode, NoTaxCodeMessage);
-		// If the item's VAT code points at a soft-deleted tax code, the LEFT JOIN gives null code
-		// and rate, which come out as "" and 0.
+		// TaxCodeId comes from item.vat_code_id, while TaxCode comes from the joined tax_code row,
+		// so an item with no VAT code, or one pointing at a soft-deleted tax code, fails here.
+		if (item.TaxCodeId is not Guid taxCodeId || item.TaxCode == null) return new(null, InvalidCode, NoTaxCodeMessage);
+		// Past this point the tax code row was found by the LEFT JOIN.
 		return new(new(item.ItemId, item.ItemCode, taxCodeId, item.TaxCode ?? "", item.TaxRate ?? 0m), null, null);
 	}
 
