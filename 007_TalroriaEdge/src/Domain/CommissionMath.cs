@@ -274,9 +274,9 @@ public static class CommissionMath
     public static CommissionScheme? PickScheme(CommissionSettings s, CommissionFact f)
     {
         CommissionScheme? candidate = null;
-        // (-1, -1) sits below any real key as long as priorities are not negative. A scheme with a
-        // negative priority can never become the candidate.
-        var candidateKey = (Priority: -1, Specificity: -1);
+        // (int.MinValue, -1) sits below any real key, since every matching scheme has a
+        // specificity of at least 1, so a scheme with a negative priority can still be picked.
+        var candidateKey = (Priority: int.MinValue, Specificity: -1);
         foreach (var sc in s.Schemes)
         {
             if (f.EventDate < sc.From) continue;
