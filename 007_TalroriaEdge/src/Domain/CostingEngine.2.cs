@@ -26,8 +26,11 @@ WHERE company_id = @CompanyId AND item_id = @ItemId AND NOT is_deleted
 ORDER BY posted_at DESC, row_version DESC
 LIMIT 1
 FOR UPDATE";
-        // FOR UPDATE locks the latest ledger row so concurrent postings for the same item
-        // serialize on the running balance.
+        // A transaction-scoped advisory lock per item makes concurrent postings for the same
+        // item serialize on the running balance, including when no ledger row exists yet.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@CompanyId::text), hashtext(@ItemId::text))",
+            new { CompanyId = companyId, ItemId = itemId }, tx, cancellationToken: ct));
         var b = await conn.QuerySingleOrDefaultAsync<ItemBalance>(new CommandDefinition(
             sql, new { CompanyId = companyId, ItemId = itemId }, tx, cancellationToken: ct));
         // An item with no ledger rows starts from zero quantity, zero value and zero average.

@@ -56,6 +56,11 @@ public sealed class CostingEngine
             LIMIT 1
             FOR UPDATE
             """;
+        // A transaction-scoped advisory lock per item makes concurrent postings for the same
+        // item serialize on the running balance, so a waiter reads the row the first one added.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT pg_advisory_xact_lock(hashtext(@CompanyId::text), hashtext(@ItemId::text))",
+            new { CompanyId = companyId, ItemId = itemId }, transaction: tx, cancellationToken: ct));
         var row = await conn.QuerySingleOrDefaultAsync<ItemBalance>(new CommandDefinition(sql, new { CompanyId = companyId, ItemId = itemId }, transaction: tx, cancellationToken: ct));
         return row ?? new ItemBalance();
     }
