@@ -102,7 +102,7 @@ public static class DocumentCharges
     /// Splits a line's VAT by the type's recoverable %: the Edge recomputes the amounts from the
     /// percentage so the Angular side never has to agree on rounding.
     /// </summary>
-    public static (decimal NonRecoverable, decimal Recoverable) SplitVat(decimal vat, decimal recoverablePct, int decimals)
+    public static (decimal Recoverable, decimal NonRecoverable) SplitVat(decimal vat, decimal recoverablePct, int decimals)
     {
         if (vat <= 0) { return (vat, 0m); }
         if (recoverablePct >= 100m) { return (vat, 0m); }
