@@ -144,13 +144,13 @@ public static class DocumentCharges
                     if (t.Weight is not { } wght)
                         throw new TalroriaPostingException("CHARGE_BASIS_DATA",
                             "Allocation by weight needs a unit weight on every stock item of the invoice (Item master).");
-                    share[i] = wght;
+                    share[i] = wght * t.Qty;
                     break;
                 case "VOLUME":
                     if (t.Volume is not { } vol)
                         throw new TalroriaPostingException("CHARGE_BASIS_DATA",
                             "Allocation by volume needs a unit volume on every stock item of the invoice (Item master).");
-                    share[i] = vol;
+                    share[i] = vol * t.Qty;
                     break;
                 default:
                     share[i] = t.Value;
