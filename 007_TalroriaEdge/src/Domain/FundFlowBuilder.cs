@@ -177,9 +177,9 @@ public static class FundFlowBuilder
     private static string Label(string type, string root)
     {
         // Unmapped types fall back to the raw account type string as the label.
+        if (type == "Other")
+            return root == "ASSET" ? "Other current assets" : "Other current liabilities";
         if (Labels.TryGetValue(type, out string? label)) return label;
-        return type == "Other"
-            ? root == "ASSET" ? "Other current assets" : "Other current liabilities"
-            : type;
+        return type;
     }
 }
