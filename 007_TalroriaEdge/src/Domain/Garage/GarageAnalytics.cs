@@ -204,7 +204,7 @@ public static class GarageAnalytics
 
         // Makes and models the shop works on, keyed by make and model together.
         var makes = await GroupsAsync(conn, tx, "COALESCE(upper(v.make), '') || '|' || COALESCE(upper(v.model), '')",
-            "COALESCE(v.make, '')", "NULLIF(v.model, '')", "Revenue DESC, 2", 15, args, ct);
+            "COALESCE(upper(v.make), '')", "NULLIF(upper(v.model), '')", "Revenue DESC, 2", 15, args, ct);
         var customers = await GroupsAsync(conn, tx, "COALESCE(x.party_id::text, '')", "COALESCE(p.name, '')", "p.code", "Revenue DESC, 2", TopN, args, ct);
         var cars = await GroupsAsync(conn, tx, "COALESCE(x.vehicle_id::text, '')", "COALESCE(v.plate_display, '')",
             "NULLIF(btrim(COALESCE(v.make, '') || ' ' || COALESCE(v.model, '')), '')", "Revenue DESC, 2", TopN, args, ct);
