@@ -163,7 +163,7 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId AND d.doc_type = 'JC' AND NOT 
         // store a second time when the Sales Invoice posts
         if (doc.DocType == "SI")
         {
-            var itemIds = lines.Where(l => l.RefLineId is not null).Select(l => l.ItemId!.Value).Distinct().ToArray();
+            var itemIds = lines.Where(l => l.RefLineId is not null && l.ItemId is not null).Select(l => l.ItemId!.Value).Distinct().ToArray();
             // The sum is issued minus returned per item over non-consumable ADJ documents of this
             // job, so a part returned in full nets to zero and drops out through HAVING. Only the
             // first offending part by name is reported.
