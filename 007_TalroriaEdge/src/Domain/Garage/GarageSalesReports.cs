@@ -50,7 +50,7 @@ public static class GarageSalesReports
         """;
 
     /// <summary>Collections by day, source, and mode; credit modes and post-dated cheques are left out.</summary>
-    private const string PaymentsSql = """
+    private static readonly string PaymentsSql = $"""
         SELECT d.doc_date AS Day,
                CASE d.doc_type WHEN 'RV' THEN 'RECEIPT' WHEN 'ADR' THEN 'ADVANCE' ELSE 'COUNTER' END AS Source,
                COALESCE(pm.kind, pay.mode) AS Mode, count(*)::int AS Payments, COALESCE(SUM(pay.amount), 0) AS Amount
@@ -62,6 +62,7 @@ public static class GarageSalesReports
           AND d.doc_date BETWEEN @From::date AND @To::date AND btrim(d.currency) = @Base
           AND pay.mode <> 'CREDIT' AND pay.pdc_due_date IS NULL
           AND (@AllBranches OR d.branch_id = ANY(@AllowedBranchIds))
+          AND {string.Format(CultureInfo.InvariantCulture, PayerArm, "d.garage_job_id")}
         GROUP BY 1, 2, 3
         """;
 
