@@ -78,8 +78,8 @@ public static partial class GarageUsage
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, UsageFilter f,
         CancellationToken ct)
     {
-        // Value is the grouping key and Label the display text; both go into GROUP BY, so a label
-        // must be fixed by its key.
+        // Value is the grouping key and Label the display text; only the key goes into GROUP BY,
+        // and the label takes one spelling per key.
         var (valueExpr, labelExpr) = Dim(f.GroupBy);
         // Only per-item groupings carry item columns; otherwise they come back null, since an item
         // column outside GROUP BY would need an aggregate.
@@ -90,7 +90,7 @@ public static partial class GarageUsage
         // only stock items, and QtyIssued only job adjustments.
         var sql = $"""
             WITH {ScopeSql("AND d.doc_date BETWEEN @From::date AND @To::date")}
-            SELECT {valueExpr} AS Key, {labelExpr} AS Label,
+            SELECT {valueExpr} AS Key, {(f.GroupBy == ByTotal ? labelExpr : $"max({labelExpr})")} AS Label,
                    {(byItem ? "i.id" : "NULL::uuid")} AS ItemId, {(byItem ? "max(i.code)" : "NULL::text")} AS ItemCode, {(byItem ? "max(i.name)" : "NULL::text")} AS ItemName,
                    {(byItem ? $"max({kind})" : "NULL::text")} AS Kind, {(byItem ? "max(g.name)" : "NULL::text")} AS GroupName,
                    {(byItem ? "max(u.code)" : "NULL::text")} AS Uom,
@@ -115,7 +115,7 @@ public static partial class GarageUsage
             WHERE (@ItemGroup::text IS NULL OR upper(g.code) = upper(@ItemGroup))
               AND (@Kind::text IS NULL OR {kind} = @Kind)
               AND (@ItemCode::text IS NULL OR upper(i.code) = upper(@ItemCode))
-            {(f.GroupBy == ByTotal ? "" : $"GROUP BY {valueExpr}, {labelExpr}{(byItem ? ", i.id" : "")}")}
+            {(f.GroupBy == ByTotal ? "" : $"GROUP BY {valueExpr}{(byItem ? ", i.id" : "")}")}
             {(f.GroupBy == ByTotal ? "" : $"ORDER BY {(f.GroupBy == ByMonth ? "1" : f.GroupBy == ByItemMonth ? "left(" + valueExpr + ", 7), Sales DESC, 2" : "Sales DESC, 2")}")}
             LIMIT @Limit
             """;
