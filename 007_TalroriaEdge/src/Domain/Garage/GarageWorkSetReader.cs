@@ -97,8 +97,8 @@ public static class GarageWorkSetReader
         }
         var states = await ServiceApprovalReader.LoadManyAsync(conn, tx, companyId, ids, ct);
         // Every billable state with an item is expected to carry an ItemId here. A billable line
-        // with no item would throw on .Value before the labour filter below could skip it.
-        var itemIds = states.Values.SelectMany(v => v).Where(s => s.Billable).Select(s => s.Line.ItemId!.Value).Distinct().ToArray();
+        // with no item is left out of this lookup and handled by the labour filter below.
+        var itemIds = states.Values.SelectMany(v => v).Where(s => s.Billable && s.Line.ItemId.HasValue).Select(s => s.Line.ItemId!.Value).Distinct().ToArray();
         var items = itemIds.Length == 0 ? new Dictionary<Guid, ItemRow>()
             : (await conn.QueryAsync<ItemRow>(new CommandDefinition(
                 $"""
