@@ -31,9 +31,9 @@ public static class OpeningFileBuilder
             // Supplier balances are sign-flipped, so a supplier line carries the negated old
             // balance. The debit/credit splits below depend on this.
             var amount = g.Key.Item2 == "SUPPLIER" ? -exact : exact;
-            // A party whose rows net to exactly zero gets no line and is counted as consumed
-            // instead.
-            if (amount == 0)
+            // A party whose rows net to zero at the file's precision gets no line and is counted
+            // as consumed instead.
+            if (MoneyMath.Round(amount, decimals) == 0)
             {
                 consumed++;                 // settled since -> nothing to open
                 continue;
