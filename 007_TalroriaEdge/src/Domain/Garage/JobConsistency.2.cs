@@ -241,7 +241,7 @@ public static class JobConsistency
                            AND NOT EXISTS (SELECT 1 FROM gl_entry g WHERE g.doc_id = l.id AND NOT g.is_deleted)
                          UNION ALL
                          SELECT l.doc_no FROM live l WHERE l.job_id = j.id AND l.doc_type = 'ADJ'
-                           AND NOT EXISTS (SELECT 1 FROM stock_ledger sl WHERE sl.doc_id = l.id)
+                           AND NOT EXISTS (SELECT 1 FROM stock_ledger sl WHERE sl.doc_id = l.id AND NOT sl.is_deleted)
                            AND NOT EXISTS (SELECT 1 FROM gl_entry g WHERE g.doc_id = l.id AND NOT g.is_deleted)) AS NoLedger,
                    ARRAY(SELECT l.doc_no FROM live l WHERE l.job_id = j.id AND l.doc_type = 'ADR'
                            AND EXISTS (SELECT 1 FROM gl_entry g WHERE g.doc_id = l.id AND NOT g.is_deleted)
