@@ -122,7 +122,7 @@ public static class JobMoneyQueries
     {
         // The job's locked insurer (if any) decides the split.
         var insurerId = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition(
-            "SELECT insurer_party_id FROM garage_insurance_claim\r\nWHERE company_id = @CompanyId AND garage_job_id = @JobId AND NOT is_deleted",
+            "SELECT insurer_party_id FROM garage_insurance_claim\r\nWHERE company_id = @CompanyId AND garage_job_id = @JobId AND NOT is_deleted\r\nORDER BY row_version DESC LIMIT 1",
             new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
         // This path reads the claim table directly without the to_regclass guard used in the
         // batched variant, so it expects garage_insurance_claim to exist.
