@@ -306,6 +306,7 @@ ORDER BY d.doc_date, d.doc_no
         var insurerId = await conn.ExecuteScalarAsync<Guid?>(new CommandDefinition("""
 SELECT insurer_party_id FROM garage_insurance_claim
 WHERE company_id = @CompanyId AND garage_job_id = @JobId AND NOT is_deleted
+ORDER BY row_version DESC LIMIT 1
 """, new { CompanyId = companyId, JobId = jobId }, tx, cancellationToken: ct));
         var invoices = await JobInvoiceBalancesAsync(conn, tx, companyId, jobId, ct);
         // Invoices whose party is one of the job's line payers are excluded from the split.
