@@ -401,7 +401,8 @@ public sealed class GlMapper
                 // the tolerance posts nothing.
                 if (variance == 0m)
                 {
-                    var residual = c.GrandTotal - (c.CogsValue + c.PiServiceNet + c.VatTotal);
+                    var residual = c.GrandTotal - (c.CogsValue + c.PiServiceNet + c.VatTotal - c.VatNonRecoverable
+                        - c.RcmNonRecoverable + c.Rounding + (c.ChargeLegs?.Sum(x => x.Amount) ?? 0m));
                     if (residual != 0m && Math.Abs(residual) <= c.ReturnTolerance)
                     {
                         if (residual > 0m) A("RoundingDiff", debit: 0m, credit: residual);
