@@ -202,7 +202,7 @@ public static class InventoryAnalyzer
             overStockRows,
             facts.Count(f => f.Qty < 0),
             negatives,
-            totalOpening > 0 && totalValue > 0 ? Math.Round((totalValue - totalOpening) / totalOpening * 100, 1, MidpointRounding.AwayFromZero) : null,
+            totalOpening > 0 ? Math.Round((totalValue - totalOpening) / totalOpening * 100, 1, MidpointRounding.AwayFromZero) : null,
             totalValue > 0 ? Math.Round(dead.Sum(f => f.Value) / totalValue * 100, 1, MidpointRounding.AwayFromZero) : 0m);
     }
 
