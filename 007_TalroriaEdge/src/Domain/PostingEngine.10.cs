@@ -49,7 +49,7 @@ public sealed partial class PostingEngine : IPostingEngine
             -- a fixed asset sold ON CREDIT (ASD) leaves a receivable on the customer exactly like an invoice
             -- a Talroria Garage stage invoice (STI, 9057) is a receivable of the customer like an invoice: an ordinary receipt pays it (rule 8)
             WHERE d.company_id = @CompanyId AND d.party_id = @PartyId AND (d.doc_type = @DocType OR d.doc_type IN ('ASD', 'STI') OR (d.doc_type = 'JV' AND d.extra->>'source' = 'OPENING'))
-              AND UPPER(d.currency) = @Currency
+              AND UPPER(COALESCE(NULLIF(TRIM(d.currency), ''), 'AED')) = @Currency
               AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
             ORDER BY d.doc_date, d.posted_at, d.doc_no
             """
@@ -64,7 +64,7 @@ public sealed partial class PostingEngine : IPostingEngine
                      AS Outstanding
             FROM doc d
             WHERE d.company_id = @CompanyId AND d.party_id = @PartyId AND (d.doc_type = @DocType OR (d.doc_type = 'JV' AND d.extra->>'source' = 'OPENING'))
-              AND UPPER(d.currency) = @Currency
+              AND UPPER(COALESCE(NULLIF(TRIM(d.currency), ''), 'AED')) = @Currency
               AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted
             ORDER BY d.doc_date, d.posted_at, d.doc_no
             """;
@@ -73,8 +73,9 @@ public sealed partial class PostingEngine : IPostingEngine
         // item per currency, so the receipt allocates within the same currency. Legacy invoices carry
         // no currency and were raised in the base currency.
         var voucherCurrency = string.IsNullOrWhiteSpace(doc.Currency) ? "AED" : doc.Currency.Trim().ToUpperInvariant();
-        // The Currency parameter is compared with UPPER(d.currency), which is why voucherCurrency
-        // was trimmed and upper-cased; only documents in the voucher's currency come back.
+        // The Currency parameter is compared with the trimmed, upper-cased stored code (blank as
+        // AED), which is why voucherCurrency was trimmed and upper-cased; only documents in the
+        // voucher's currency come back.
         var items = await conn.QueryAsync<InvoiceOutstandingRow>(
             new CommandDefinition(sql, new { doc.CompanyId, PartyId = partyId, DocType = invoiceDocType, AccountId = arApAccountId, Currency = voucherCurrency }, tx, cancellationToken: ct));
 
@@ -292,9 +293,12 @@ public sealed partial class PostingEngine : IPostingEngine
             // stay in JSON order, and a docId that appears twice yields two entries.
             if (doc.RootElement.TryGetProperty(property, out var arr) && arr.ValueKind == System.Text.Json.JsonValueKind.Array)
                 foreach (var item in arr.EnumerateArray())
-                    if (item.TryGetProperty("docId", out var id) && item.TryGetProperty("amount", out var amt)
-                        && Guid.TryParse(id.GetString(), out var docId))
-                        result.Add((docId, amt.GetDecimal()));
+                    if (item.ValueKind == System.Text.Json.JsonValueKind.Object
+                        && item.TryGetProperty("docId", out var id) && item.TryGetProperty("amount", out var amt)
+                        && id.ValueKind == System.Text.Json.JsonValueKind.String
+                        && amt.ValueKind == System.Text.Json.JsonValueKind.Number
+                        && Guid.TryParse(id.GetString(), out var docId) && amt.TryGetDecimal(out var amount))
+                        result.Add((docId, amount));
         }
         catch (System.Text.Json.JsonException) { /* malformed extra = no explicit allocations */ }
         return result;
