@@ -31,6 +31,7 @@ public sealed partial class PostingEngine : IPostingEngine
         // compares converted amounts rather than document amounts.
         var rows = new List<GlRow>();
         decimal totalDebit = 0, totalCredit = 0;
+        decimal docDebit = 0, docCredit = 0;
 
         foreach (var l in lines)
         {
@@ -115,10 +116,12 @@ public sealed partial class PostingEngine : IPostingEngine
                 continue; // the residual is already base; skip the ×rate conversion below
             }
 
-            // Without allocations each side is converted separately. The party is optional and
-            // copied as given.
-            var dBase = fx.ToBase(l.Debit);
-            var cBase = fx.ToBase(l.Credit);
+            // Without allocations each side is converted from its running document total, so the
+            // rounding does not build up across lines. The party is optional and copied as given.
+            var dBase = fx.ToBase(docDebit + l.Debit) - fx.ToBase(docDebit);
+            var cBase = fx.ToBase(docCredit + l.Credit) - fx.ToBase(docCredit);
+            docDebit += l.Debit;
+            docCredit += l.Credit;
             rows.Add(new GlRow(account.Id, account.Code, dBase, cBase, l.PartyId, l.Narration, null, l.CostCenterId, l.JobCenterId, l.ProjectCenterId, null));
             totalDebit += dBase;
             totalCredit += cBase;
@@ -128,8 +131,7 @@ public sealed partial class PostingEngine : IPostingEngine
         // resolved.
         if (rows.Count == 0)
             throw new TalroriaPostingException("NO_LINES", doc.DocType + " has no non-zero lines in extra->'lines'.");
-        // There is no tolerance here: the base totals built from each row's own conversion must be
-        // exactly equal.
+        // There is no tolerance here: the base totals built from the rows must be exactly equal.
         if (totalDebit != totalCredit)
             throw new TalroriaPostingException("UNBALANCED",
                 $"{doc.DocType} Σdebit {totalDebit} != Σcredit {totalCredit} — journal must balance.");
