@@ -276,10 +276,10 @@ public sealed partial class PostingEngine : IPostingEngine
                 new CommandDefinition(transaction: tx, commandText: """
                     SELECT serial_no AS SerialNo, status AS Status
                     FROM serial_unit
-                    WHERE company_id = @CompanyId AND serial_no = ANY(@Serials) AND NOT is_deleted
+                    WHERE company_id = @CompanyId AND upper(serial_no) = ANY(@Serials) AND NOT is_deleted
                     ORDER BY serial_no
                     LIMIT 1
-                    """, parameters: new { CompanyId = doc.CompanyId, Serials = serials },
+                    """, parameters: new { CompanyId = doc.CompanyId, Serials = serials.Select(x => x.ToUpperInvariant()).ToArray() },
                     cancellationToken: ct));
             // One live row among the remaining serials fails the whole document. ORDER BY makes
             // the reported serial the lowest one among them.
