@@ -121,6 +121,7 @@ public sealed partial class PostingEngine : IPostingEngine
         bool isReceipt, IReadOnlyList<(Guid DocId, decimal Amount)> picks, CancellationToken ct)
     {
         var allocations = new List<InvoiceAllocation>();
+        var pickedBase = new Dictionary<Guid, decimal>();   // base already taken per item by earlier picks
 
         // Picks are processed in list order and the first failing pick throws, so a list with one
         // bad entry yields no allocations at all.
@@ -134,6 +135,10 @@ public sealed partial class PostingEngine : IPostingEngine
             // Throws for an unknown, foreign-party or foreign-currency target; outstandingDoc can
             // come back zero or negative when the item is already settled.
             var (doc2, fx, outstandingDoc) = await LoadOpenItemAsync(conn, tx, doc, partyId, arApAccountId, isReceipt, invDocId, ct);
+            // An earlier pick of the same item in this list has already taken part of its balance.
+            pickedBase.TryGetValue(doc2.DocId, out var priorBase);
+            var outstandingBase = doc2.Outstanding - priorBase;
+            outstandingDoc = fx.FromBase(outstandingBase);
 
             // the settlement is FX-neutral: within half a display unit the item's whole open balance
             // is charged, so a leftover has no amount you could key to shift the last base unit
@@ -150,7 +155,8 @@ public sealed partial class PostingEngine : IPostingEngine
             // An amount within half a unit of the whole balance charges the ledger's exact base
             // outstanding and closes the item with no base remainder; anything smaller converts at
             // the item's rate.
-            var allocatedBase = amountDoc >= outstandingDoc - halfUnit ? doc2.Outstanding : fx.ToBase(amountDoc);
+            var allocatedBase = amountDoc >= outstandingDoc - halfUnit ? outstandingBase : fx.ToBase(amountDoc);
+            pickedBase[doc2.DocId] = priorBase + allocatedBase;
             allocations.Add(new InvoiceAllocation(doc2.DocId, amountDoc, allocatedBase));
         }
         return allocations;

@@ -30,7 +30,7 @@ public sealed partial class PostingEngine : IPostingEngine
             + "         AS Outstanding\r\n"
             + "FROM doc d\r\n"
             + "WHERE d.company_id = @CompanyId AND d.party_id = @PartyId AND d.doc_type = @DocType\r\n"
-            + "  AND UPPER(d.currency) = @Currency\r\n"
+            + "  AND UPPER(COALESCE(NULLIF(TRIM(d.currency), ''), 'AED')) = @Currency\r\n"
             + "  AND d.status IN ('SUBMITTED', 'AMENDED') AND NOT d.is_deleted\r\n"
             // oldest first, then creation order, then doc number to break ties
             + "ORDER BY d.doc_date, d.posted_at, d.doc_no";
@@ -38,8 +38,8 @@ public sealed partial class PostingEngine : IPostingEngine
         // rows pointing at it.
         string sql = string.Format(docSql, settled, consumed);
 
-        // A blank currency is treated as AED. The query compares against UPPER(d.currency), so the
-        // voucher code is trimmed and upper-cased to match.
+        // A blank currency is treated as AED. The query compares against the trimmed, upper-cased
+        // stored code (blank as AED), so the voucher code is trimmed and upper-cased to match.
         var voucherCurrency = string.IsNullOrWhiteSpace(doc.Currency) ? "AED" : doc.Currency.Trim().ToUpperInvariant();
         var candidates = await conn.QueryAsync<InvoiceOutstandingRow>(new CommandDefinition(sql, new
         {
@@ -94,8 +94,9 @@ public sealed partial class PostingEngine : IPostingEngine
 
         string voucherCurrency = string.IsNullOrWhiteSpace(doc.Currency) ? "AED" : doc.Currency.Trim().ToUpperInvariant();
         var allocations = new List<InvoiceAllocation>();
-        // Each pick is validated on its own. Two picks for the same invoice are each checked
-        // against the same stored outstanding, not against each other.
+        var pickedBase = new Dictionary<System.Guid, decimal>();   // base already taken per invoice by earlier picks
+        // Each pick is validated against the stored outstanding less what earlier picks for the
+        // same invoice have already taken.
         foreach (var (docId, amountDoc) in picks)
         {
             // Zero and negative picks are rejected before any lookup, so a pick can never reverse
@@ -118,7 +119,9 @@ public sealed partial class PostingEngine : IPostingEngine
             // FxContext handles both a foreign-currency item (consume at the item's fixed rate) and a
             // base-currency item (no remainder, 1:1) — same code path either way, same rule as oldest-first
             var docFx = FxContext.Create(row.Currency, doc.BaseCurrency, row.FxRate, row.DocNo, doc.DocDecimals, doc.BaseDecimals);
-            decimal outstandingDoc = docFx.FromBase(row.Outstanding);
+            pickedBase.TryGetValue(row.DocId, out decimal priorBase);
+            decimal outstandingBase = row.Outstanding - priorBase;
+            decimal outstandingDoc = docFx.FromBase(outstandingBase);
             decimal tolerance = docFx.DocHalfUnit;   // rounding slack on the doc-currency comparison
 
             // Over-allocation is checked in doc currency with half a doc unit of slack, so a pick
@@ -127,7 +130,8 @@ public sealed partial class PostingEngine : IPostingEngine
                 throw new TalroriaPostingException("ALLOC_OVER", $"Allocation {amountDoc} exceeds {row.DocNo}'s outstanding {outstandingDoc}.");
 
             // settling the item in full consumes all of its remaining base — no incidental doc/base remainder left behind
-            decimal applyBase = amountDoc >= outstandingDoc - tolerance ? row.Outstanding : docFx.ToBase(amountDoc);
+            decimal applyBase = amountDoc >= outstandingDoc - tolerance ? outstandingBase : docFx.ToBase(amountDoc);
+            pickedBase[row.DocId] = priorBase + applyBase;
             allocations.Add(new InvoiceAllocation(row.DocId, amountDoc, applyBase));
         }
         return allocations;
@@ -194,10 +198,10 @@ public sealed partial class PostingEngine : IPostingEngine
             {
                 foreach (var e in arr.EnumerateArray())
                 {
-                    // Entries without a docId, without an amount, or whose docId is not a GUID are
-                    // skipped silently. A non-numeric amount throws from GetDecimal, not as
-                    // JsonException, so the catch below does not cover it.
-                    if (e.TryGetProperty("docId", out var idEl) && e.TryGetProperty("amount", out var amtEl) &&
+                    // Entries without a docId, without a numeric amount, or whose docId is not a
+                    // GUID are skipped silently.
+                    if (e.TryGetProperty("docId", out var idEl) && idEl.ValueKind == JsonValueKind.String &&
+                        e.TryGetProperty("amount", out var amtEl) && amtEl.ValueKind == JsonValueKind.Number &&
                         System.Guid.TryParse(idEl.GetString(), out var id))
                         picked.Add((id, amtEl.GetDecimal()));
                 }
