@@ -298,11 +298,11 @@ public sealed partial class PostingEngine : IPostingEngine
                 var bucket = new List<(Guid, decimal)>();
                 foreach (var a in allocEl.EnumerateArray())
                 {
-                    // Entries missing docId or amount, or with an unparseable docId, are skipped.
-                    // Allocation amounts are kept as given, unlike reopens below, which are
+                    // Entries missing docId or a numeric amount, or with an unparseable docId, are
+                    // skipped. Allocation amounts are kept as given, unlike reopens below, which are
                     // rounded.
-                    if (a.TryGetProperty("docId", out var docIdEl)
-                        && a.TryGetProperty("amount", out var amtEl)
+                    if (a.TryGetProperty("docId", out var docIdEl) && docIdEl.ValueKind == JsonValueKind.String
+                        && a.TryGetProperty("amount", out var amtEl) && amtEl.ValueKind == JsonValueKind.Number
                         && Guid.TryParse(docIdEl.GetString(), out var docIdParsed))
                         bucket.Add((docIdParsed, amtEl.GetDecimal()));
                 }
@@ -321,8 +321,8 @@ public sealed partial class PostingEngine : IPostingEngine
                 {
                     // Same filtering as allocations, but each amount is rounded to the document's
                     // decimals as it is read.
-                    if (r.TryGetProperty("docId", out var docIdEl)
-                        && r.TryGetProperty("amount", out var amtEl)
+                    if (r.TryGetProperty("docId", out var docIdEl) && docIdEl.ValueKind == JsonValueKind.String
+                        && r.TryGetProperty("amount", out var amtEl) && amtEl.ValueKind == JsonValueKind.Number
                         && Guid.TryParse(docIdEl.GetString(), out var docIdParsed))
                         bucket.Add((docIdParsed, MoneyMath.Round(amtEl.GetDecimal(), docDecimals)));
                 }

@@ -298,11 +298,11 @@ WHERE company_id = @CompanyId AND code = @Code AND account_type = 'FixedAsset'
             if (l.TryGetProperty("allocations", out var av) && av.ValueKind == JsonValueKind.Array && av.GetArrayLength() > 0)
             {
                 var alist = new List<(Guid, decimal)>();
-                // Allocation entries without a parseable docId, or without an amount, are skipped
+                // Allocation entries without a parseable docId, or without a numeric amount, are skipped
                 // silently. If none survive, the line carries no allocations at all, not an empty
                 // list.
                 foreach (var ae in av.EnumerateArray())
-                    if (ae.TryGetProperty("docId", out var ad) && ae.TryGetProperty("amount", out var aa) && Guid.TryParse(ad.GetString(), out var aid))
+                    if (ae.TryGetProperty("docId", out var ad) && ad.ValueKind == JsonValueKind.String && ae.TryGetProperty("amount", out var aa) && aa.ValueKind == JsonValueKind.Number && Guid.TryParse(ad.GetString(), out var aid))
                         alist.Add((aid, aa.GetDecimal()));
                 if (alist.Count > 0) lineAllocations = alist;
             }
