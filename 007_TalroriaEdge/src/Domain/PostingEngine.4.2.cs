@@ -19,6 +19,7 @@ public sealed partial class PostingEngine : IPostingEngine
     {
         var rows = new List<GlRow>();
         decimal totalDebit = 0m, totalCredit = 0m;
+        decimal plainDebitDoc = 0m, plainCreditDoc = 0m;
         foreach (var l in lines)
         {
             // Lines with neither a debit nor a credit are skipped; if none remain the document
@@ -92,14 +93,16 @@ public sealed partial class PostingEngine : IPostingEngine
             }
             else
             {
-                decimal debit = fx.ToBase(l.Debit), credit = fx.ToBase(l.Credit);
+                decimal debit = fx.ToBase(plainDebitDoc + l.Debit) - fx.ToBase(plainDebitDoc),
+                    credit = fx.ToBase(plainCreditDoc + l.Credit) - fx.ToBase(plainCreditDoc);
+                plainDebitDoc += l.Debit; plainCreditDoc += l.Credit;
                 rows.Add(new GlRow(a.Id, a.Code, debit, credit, l.PartyId, l.Narration, null, l.CostCenterId, l.JobCenterId, l.ProjectCenterId));
                 totalDebit += debit; totalCredit += credit;
             }
         }
         if (rows.Count == 0) throw new TalroriaPostingException("NO_LINES", $"{doc.DocType} has no non-zero lines in extra->'lines'.");
-        // Compared exactly in base currency after each line was converted on its own, so rounding
-        // in fx.ToBase can leave a balanced document unbalanced here.
+        // Compared exactly in base currency; lines without allocations are converted on running
+        // totals, so their rounding matches the converted document totals.
         if (totalDebit != totalCredit)
             throw new TalroriaPostingException("UNBALANCED", $"{doc.DocType} Σdebit {totalDebit} != Σcredit {totalCredit} — journal must balance.");
         return rows;
@@ -318,10 +321,10 @@ ORDER BY posted_at DESC, row_version DESC LIMIT 1",
             var exists = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
                 @"SELECT serial_no
 FROM serial_unit
-WHERE company_id = @CompanyId AND serial_no = ANY(@Serials) AND NOT is_deleted
+WHERE company_id = @CompanyId AND upper(serial_no) = ANY(@Serials) AND NOT is_deleted
 ORDER BY serial_no
 LIMIT 1",
-                new { CompanyId = doc.CompanyId, Serials = serials }, tx, cancellationToken: ct, flags: CommandFlags.Buffered));
+                new { CompanyId = doc.CompanyId, Serials = serials.Select(x => x.ToUpperInvariant()).ToArray() }, tx, cancellationToken: ct, flags: CommandFlags.Buffered));
             if (exists is not null) throw new TalroriaPostingException("SERIAL_EXISTS", $"Serial '{exists}' already exists in this company.");
 
             foreach (var serial in serials)
