@@ -191,11 +191,10 @@ FOR UPDATE OF su",
             {
                 if (!units.TryGetValue(serial.ToUpperInvariant(), out var unit))
                 {
-                    // An unknown serial is rejected on a sales return, or when no
-                    // allowUnregistered callback is given. Otherwise the callback decides per
-                    // item. It is also reached for PR, ADJ and STN, where the unit is then
-                    // recorded as SOLD.
-                    var rejected = docType == "SR" || allowUnregistered == null || !await allowUnregistered(line.ItemId.Value);
+                    // An unknown serial is rejected on any document other than a sale or delivery,
+                    // or when no allowUnregistered callback is given. Otherwise the callback decides
+                    // per item.
+                    var rejected = docType is not ("SI" or "DN") || allowUnregistered == null || !await allowUnregistered(line.ItemId.Value);
                     if (rejected)
                     {
                         throw new TalroriaPostingException("SERIAL_UNKNOWN",
@@ -231,6 +230,11 @@ RETURNING id",
                             Start = start, UserId = userId
                         },
                         tx, cancellationToken: ct));
+                    if (createdId == Guid.Empty)
+                    {
+                        throw new TalroriaPostingException("SERIAL_NOT_IN_STOCK",
+                            $"Line {line.LineNo}: serial '{serial}' is already held in the serial register.");
+                    }
                     provisionalIds.Add(createdId);
                     continue;
                 }
