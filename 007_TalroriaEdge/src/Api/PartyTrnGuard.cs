@@ -15,9 +15,9 @@ namespace Talroria.Edge.Api;
 /// </summary>
 internal static class PartyTrnGuard
 {
-    private static readonly Regex Fifteen = new(@"^\d{15}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex Saudi = new(@"^3\d{14}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex Oman = new(@"^OM\d{10}$", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+    private static readonly Regex Fifteen = new(@"^[0-9]{15}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex Saudi = new(@"^3[0-9]{14}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex Oman = new(@"^OM[0-9]{10}$", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Blank or whitespace becomes null, which both callers treat as "no TRN recorded".

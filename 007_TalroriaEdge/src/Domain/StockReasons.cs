@@ -68,12 +68,12 @@ public static class StockReasons
 // Tax number structure per country of the org; an empty country is treated as UAE.
 public static class TaxIdRules
 {
-    private static readonly Regex Digits15 = new(@"^\d{15}$", RegexOptions.Compiled);
-    private static readonly Regex Saudi = new(@"^3\d{14}$", RegexOptions.Compiled);
+    private static readonly Regex Digits15 = new(@"^[0-9]{15}$", RegexOptions.Compiled);
+    private static readonly Regex Saudi = new(@"^3[0-9]{14}$", RegexOptions.Compiled);
     /// <summary>
     /// IgnoreCase lets "om" pass as the prefix; the value is not uppercased.
     /// </summary>
-    private static readonly Regex Oman = new(@"^OM\d{10}$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static readonly Regex Oman = new(@"^OM[0-9]{10}$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static readonly Regex Loose = new(@"^[A-Za-z0-9][A-Za-z0-9 ./\-]{0,39}$", RegexOptions.Compiled);
 
     public static string? Problem(string? country, string? value)

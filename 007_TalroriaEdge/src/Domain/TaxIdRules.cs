@@ -19,12 +19,12 @@ public static class TaxIdRules
     /// Serves both the UAE and Bahrain; the anchors make any extra character, such as an inner
     /// space, fail.
     /// </summary>
-    private static readonly Regex Digits15 = new(@"^\d{15}$", RegexOptions.Compiled);
-    private static readonly Regex Saudi    = new(@"^3\d{14}$", RegexOptions.Compiled);
+    private static readonly Regex Digits15 = new(@"^[0-9]{15}$", RegexOptions.Compiled);
+    private static readonly Regex Saudi    = new(@"^3[0-9]{14}$", RegexOptions.Compiled);
     /// <summary>
     /// IgnoreCase lets a lowercase om prefix pass too.
     /// </summary>
-    private static readonly Regex Oman     = new(@"^OM\d{10}$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static readonly Regex Oman     = new(@"^OM[0-9]{10}$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     /// <summary>
     /// One letter or digit first, then up to 39 allowed characters, so 1 to 40 in all; a leading
     /// space is already trimmed away.
