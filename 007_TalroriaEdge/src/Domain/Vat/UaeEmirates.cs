@@ -136,11 +136,8 @@ public static class UaeEmirates
             var code = CodeFor(explicitValue);
             if (code is null)
                 return (null, null, $"emirate '{explicitValue}' is not one of AZ, DU, SH, AJ, UQ, RK, FU.");
-            // An address that names a different emirate overrides the typed one.
-            var fromAddress = CodeFor(address);
-            return fromAddress is not null && fromAddress != code
-                ? (fromAddress, NameFor(fromAddress), null)
-                : (code, NameFor(code), null);
+            // The typed emirate stands even when the address names a different one.
+            return (code, NameFor(code), null);
         }
 
         // With neither value present all three results are null and no error is raised. An absent
