@@ -194,10 +194,10 @@ WHERE t.id = @TransitionId AND t.company_id = @CompanyId AND NOT t.is_deleted
         if (!t.DefinitionActive) return (false, "That workflow is switched off.", "WORKFLOW_OFF");
         if (!string.Equals(t.DocType, doc.DocType, StringComparison.Ordinal))
             return (false, "That step belongs to a different document type.", "WRONG_TYPE");
-        // A move with no from-step can leave any step. Its from-step code is also null when that
+        // A move with no from-step can leave any step. Its from-step code is null when that
         // step has been soft-deleted, because the left join then finds no row, and such a move
-        // passes this check.
-        if (t.FromStateCode is not null && !string.Equals(t.FromStateCode, doc.WorkflowState, StringComparison.Ordinal))
+        // fails this check.
+        if (t.FromStateId is not null && (t.FromStateCode is null || !string.Equals(t.FromStateCode, doc.WorkflowState, StringComparison.Ordinal)))
             return (false, $"This document is no longer in the step '{t.FromStateCode}', so '{t.Name}' cannot run.", "STATE_MOVED");
         // A system move skips only the permission check. The workflow, the document type, the
         // current step and the note are still checked.
@@ -221,6 +221,10 @@ WHERE t.id = @TransitionId AND t.company_id = @CompanyId AND NOT t.is_deleted
         Guid companyId, Guid docId, string fromState, string toState, string note,
         CancellationToken ct)
     {
+        // Lock the document row first so a concurrent move is seen before the step is read.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "SELECT 1 FROM doc WHERE id = @DocId AND company_id = @CompanyId FOR UPDATE",
+            new { DocId = docId, CompanyId = companyId }, tx, cancellationToken: ct));
         var (def, states, current) = await PlaceIfNeededAsync(conn, tx, companyId, docId, null, ct);
         // The call only proceeds if the document is still on the expected step. Because
         // PlaceIfNeededAsync runs first, a document with no step yet counts as being on the start
