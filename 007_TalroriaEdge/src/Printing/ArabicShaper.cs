@@ -187,11 +187,22 @@ public static class ArabicShaper
         // Visual order: the logical string reversed, which is exact for
         // Arabic's strictly right-to-left runs.
         var glyphs = shaped.ToString().ToCharArray();
-        // The whole string is reversed, so any Latin or digit runs mixed in come out with their
-        // characters backwards.
+        // The whole string is reversed, then any Latin or digit runs mixed in are turned back so
+        // they read left to right.
         Array.Reverse(glyphs);
+        for (var i = 0; i < glyphs.Length;)
+        {
+            if (!IsLtr(glyphs[i])) { i++; continue; }
+            var end = i;
+            for (var j = i; j < glyphs.Length && (IsLtr(glyphs[j]) || glyphs[j] is '.' or ',' or ':' or '/' or '-' or ' '); j++)
+                if (IsLtr(glyphs[j])) end = j;
+            Array.Reverse(glyphs, i, end - i + 1);
+            i = end + 1;
+        }
         return new string(glyphs);
     }
+
+    private static bool IsLtr(char c) => char.IsDigit(c) || (char.IsLetter(c) && !IsArabicChar(c));
 
     /// <summary>
     /// The letter before, skipping diacritics, joins to this one.
