@@ -140,9 +140,9 @@ public static partial class GarageDocPrint
         if (choice.Paper == "80")
         {
             var rows = await RowsAsync(conn, companyId, docType, ct);
-            // Sorting on HasValue puts built-in rows (false) before the company's own rows (true),
-            // so a built-in receipt template wins over a company one.
-            var receipt = rows.Where(r => ThermalName.IsMatch(r.Name)).OrderBy(r => r.CompanyId.HasValue).FirstOrDefault();
+            // Sorting on HasValue descending puts the company's own rows (true) before built-in rows (false),
+            // so a company receipt template wins over a built-in one.
+            var receipt = rows.Where(r => ThermalName.IsMatch(r.Name)).OrderByDescending(r => r.CompanyId.HasValue).FirstOrDefault();
             if (receipt != null)
                 return new(receipt.Layout, receipt.Id, receipt.Name, choice.Paper, choice.Variant, false, choice);
             // From here on the request is treated as A4, so the preferred, company and generated
