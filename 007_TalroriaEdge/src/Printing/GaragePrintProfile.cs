@@ -113,6 +113,8 @@ public static class GaragePrintProfile
                 if ((field?.Trim().Length ?? 0) > 200)
                     return ("PROFILE_TEXT_TOO_LONG", "A bank detail keeps to 200 characters.");
             }
+            if (Len(b.Swift) > 40 || Len(b.Currency) > 10)
+                return ("PROFILE_TEXT_TOO_LONG", "A SWIFT code keeps to 40 characters and a currency to 10.");
         }
         // Unknown family keys are refused here; Repair drops them silently when it reads an older
         // blob.
