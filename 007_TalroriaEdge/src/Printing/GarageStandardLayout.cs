@@ -186,9 +186,9 @@ namespace Talroria.Edge.Printing
             lineFacts["doc.advanceRefs"] = Math.Clamp(LinesOf("Advance Tax Invoice: " + S("doc.advanceRefs"), f.ContentW * (m.A5 ? 0.5 : 0.42) - 3, m.Small), 1, 3);
             // Stage references may take up to four rows, one more than advance references.
             lineFacts["doc.stageRefs"] = Math.Clamp(LinesOf("Stage invoices: " + S("doc.stageRefs"), f.ContentW * (m.A5 ? 0.5 : 0.42) - 3, m.Small), 1, 4);
-            // Advance against is measured at the vehicle half-column width and held to 1 to 3
+            // Advance against is measured at the party value width and held to 1 to 3
             // rows.
-            lineFacts["doc.advanceAgainst"] = Math.Clamp(LinesOf("Advance against: " + S("doc.advanceAgainst"), vehicleW, m.Val - 0.5), 1, 3);
+            lineFacts["doc.advanceAgainst"] = Math.Clamp(LinesOf("Advance against: " + S("doc.advanceAgainst"), partyW, m.Val - 0.5), 1, 3);
             // Payment and discount summaries sit under the amount in words and share its width.
             lineFacts["doc.paymentSummary"] = Math.Clamp(LinesOf("Payments: " + S("doc.paymentSummary"), summaryW, m.Small), 1, 4);
             lineFacts["doc.discountSummary"] = Math.Clamp(LinesOf("Discounts: " + S("doc.discountSummary"), summaryW, m.Small), 1, 4);
