@@ -653,7 +653,7 @@ public static class GatePassPdf
             }
             // A standing reason also prints its Arabic translation.
             if (kind is { } found && d.OverrideReasonCode != "OTHER")
-                p.Text(accX + 2, y + 18.8, halfW - 4, found.Ar, 7.5, rtl: true, align: "right", color: Mute);
+                p.Text(accX + 2, reasonY, halfW - 4, found.Ar, 7.5, rtl: true, align: "right", color: Mute);
         }
         y += halfH + S(3);
 

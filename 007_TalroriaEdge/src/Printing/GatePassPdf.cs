@@ -502,7 +502,7 @@ public static class GatePassPdf
             p.Text(right - 40 + 18, ytop + 1.4, 20.5, "بدون أسعار", 7.5, align: "right", rtl: true);
             // Returns a fixed height whether or not the address and meta lines were printed, so
             // Layout's accent rule always lands in the same place for this look.
-            return 28;
+            return Top + 22;
         }
 
         // Name and Arabic name are centred inside a 10mm inset on each side (width w − 20). The
@@ -798,7 +798,7 @@ public static class GatePassPdf
             foreach (var ln in p.Wrap(reasonText, colW - 4, 8).Take(2))
             { p.Text(ccx + 2, ry, colW - 4, ln, 8); ry += 3.8; }
             if (reason != null && d.OverrideReasonCode != "OTHER")
-                p.Text(ccx + 2, y + 18.8, colW - 4, reason.Value.Ar, 7.5, align: "right", rtl: true, color: Mute);
+                p.Text(ccx + 2, ry, colW - 4, reason.Value.Ar, 7.5, align: "right", rtl: true, color: Mute);
         }
         y += ckH + S(3);
 
@@ -1047,7 +1047,7 @@ public static class GatePassPdf
             for (int py = 0; py < bits.Height; py++)
                 for (int px = 0; px < bits.Width; px++)
                     if (bits[px, py])
-                        Band(x + px * mod, y + py * mod, mod, mod, new Rgb(0, 0, 0));
+                        c.FillRect(X(x + px * mod), Y(y + (py + 1) * mod), mod * k * Pt, mod * k * Pt, new Rgb(0, 0, 0));
         }
 
         public void Text(double x, double y, double w, string text, double size,
