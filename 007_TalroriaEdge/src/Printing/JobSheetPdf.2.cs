@@ -165,11 +165,11 @@ public static class JobSheetPdf
         }
 
         // Complaints and inspection are drawn as single fixed-height boxes, not flowed row by row.
-        // Need(40) only moves a short remainder to a new page; a taller box can still run past the
-        // footer limit.
-        f.Need(40);
+        // Each box is measured on a dry pen first, so the whole box, or at least 40 mm, moves to a
+        // new page when it will not fit.
+        f.Need(Math.Max(40, DrawComplaints(new Pen(new PdfCanvas(1, 1), 1, 1, dry: true), d, 0, 12)));
         f.Y = DrawComplaints(p, d, f.Y, 12);
-        f.Need(40);
+        f.Need(Math.Max(40, DrawInspection(new Pen(new PdfCanvas(1, 1), 1, 1, dry: true), d, 0, noteCap: 4, findingCap: 12)));
         f.Y = DrawInspection(p, d, f.Y, noteCap: 4, findingCap: 12);
 
         // Warranty, terms, release line and signatures go above the two workshop blocks, and they
