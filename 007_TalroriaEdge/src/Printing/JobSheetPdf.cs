@@ -262,11 +262,12 @@ public static class JobSheetPdf
         if (IsDetailed(d) && On(d, "technicians")) TechniciansBlock(p, f, d);
 
         // Complaints and findings — the two planning inputs from intake.
-        f.Need(40);
-        // Complaints and inspection are drawn as single boxes that cannot break. Need(40) before
-        // each one moves to a new page when less than 40 mm remain.
+        var measure = new Pen(new PdfCanvas(1, 1), 1, 1, dry: true);
+        f.Need(Math.Max(40, DrawComplaints(measure, d, 0, cap: 12)));
+        // Complaints and inspection are drawn as single boxes that cannot break. Each is measured
+        // first and moves to a new page when its height, or at least 40 mm, does not fit.
         f.Y = DrawComplaints(p, d, f.Y, cap: 12);
-        f.Need(40);
+        f.Need(Math.Max(40, DrawInspection(measure, d, 0, noteCap: 4, findingCap: 12)));
         f.Y = DrawInspection(p, d, f.Y, noteCap: 4, findingCap: 12);
 
         // Sign-off. The optional extras are measured first and a page is dropped for them
