@@ -177,11 +177,11 @@ public static class SafeImage
             case SKEncodedOrigin.TopRight: canvas.Translate(w, 0); canvas.Scale(-1, 1); break;
             case SKEncodedOrigin.BottomRight: canvas.Translate(w, h); canvas.RotateDegrees(180); break;
             case SKEncodedOrigin.BottomLeft: canvas.Translate(0, h); canvas.Scale(1, -1); break;
-            case SKEncodedOrigin.LeftTop: canvas.Scale(-1, 1); canvas.RotateDegrees(-90); canvas.Translate(-src.Width, 0); canvas.Scale(1, 1); break;
+            case SKEncodedOrigin.LeftTop: canvas.Scale(-1, 1); canvas.RotateDegrees(90); canvas.Scale(1, 1); break;
             // Translating and then rotating sends a source point (x, y) to (w - y, x), so the
             // source's top-left corner lands at the top-right.
             case SKEncodedOrigin.RightTop: canvas.Translate(w, 0); canvas.RotateDegrees(90); break;
-            case SKEncodedOrigin.RightBottom: canvas.Translate(w, h); canvas.Scale(-1, 1); canvas.RotateDegrees(-90); canvas.Scale(1, 1); canvas.Translate(-src.Width, 0); break;
+            case SKEncodedOrigin.RightBottom: canvas.Translate(w, h); canvas.Scale(-1, 1); canvas.RotateDegrees(-90); canvas.Scale(1, 1); break;
             case SKEncodedOrigin.LeftBottom: canvas.Translate(0, h); canvas.RotateDegrees(-90); break;
         }
         canvas.DrawBitmap(src, 0, 0);
