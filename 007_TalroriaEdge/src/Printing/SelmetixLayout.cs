@@ -1063,9 +1063,9 @@ internal sealed class SelmetixLayout
         e.Box(X0, 0, W, 26, Navy, Navy, 0.05D, null, false, 3.5D, false, null);
         e.Text(pv ? "Amount paid" : "Amount received", 20.5, 4.4, 80, 8, 400, Start, null, SubOnNavy, null, 4.4D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
-        // The amount is start-aligned and shrinks to fit 112 mm instead of wrapping. The Arabic
+        // The amount is start-aligned and shrinks to fit 107 mm instead of wrapping. The Arabic
         // caption at 127.5 mm stays clear of it.
-        e.Field("totals.grandTotal", 20.5, 10, 112, 26, 700, null, "money", Start, false, White, null, 12D, null, null, false, null,
+        e.Field("totals.grandTotal", 20.5, 10, 107, 26, 700, null, "money", Start, false, White, null, 12D, null, null, false, null,
             new Flow("shrink", true, false, null, null, null, null), null, true);
         e.Text(pv ? "المبلغ المدفوع" : "المبلغ المستلم", 127.5, 8.4, 62, 16, 700, End, null, Cyan, null, 9D, null, null, null,
             new Flow("shrink", true, false, null, null, null, null), true);
