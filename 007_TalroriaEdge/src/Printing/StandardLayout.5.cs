@@ -261,9 +261,9 @@ internal sealed partial class StandardLayout
     e.Text("Received the above goods in good order and condition.", 13, sy + 5.6, 140, SzV, 600, Start,
       null, StandardLayout.Ink, null, 4.4, null, null, null,
       new Flow("clip", true, false, null, null, null, null), _mir);
-    // The Arabic line's y is offset by X0 rather than a literal, so moving the left margin also
-    // moves this line.
-    e.Text("استلمت البضاعة المذكورة أعلاه بحالة جيدة وسليمة.", 13, sy + X0, 140, SzV, 400, "right",
+    // The Arabic line sits directly below the English line (5.6 + 4.4), independent of the left
+    // margin.
+    e.Text("استلمت البضاعة المذكورة أعلاه بحالة جيدة وسليمة.", 13, sy + 5.6 + 4.4, 140, SzV, 400, "right",
       null, StandardLayout.Ink, null, 4.4, null, null, null,
       new Flow("clip", true, false, null, null, null, null), true);
     var cols = new[] { ("Receiver name", "اسم المستلم", 13.0, 54.0), ("ID / Emirates ID", "رقم الهوية", 71.0, 44.0),
