@@ -88,7 +88,8 @@ internal static partial class DocsApi
             using var doc = System.Text.Json.JsonDocument.Parse(extra);
             if (!doc.RootElement.TryGetProperty("allocations", out var allocs) || allocs.ValueKind != System.Text.Json.JsonValueKind.Array) return null;
             picks = allocs.EnumerateArray()
-                .Where(e => e.TryGetProperty("docId", out var d) && e.TryGetProperty("amount", out var a)
+                .Where(e => e.TryGetProperty("docId", out var d) && d.ValueKind == System.Text.Json.JsonValueKind.String
+                            && e.TryGetProperty("amount", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.Number
                             && Guid.TryParse(d.GetString(), out _))
                 .Select(e => (Guid.Parse(e.GetProperty("docId").GetString()!), e.GetProperty("amount").GetDecimal()))
                 .ToList();

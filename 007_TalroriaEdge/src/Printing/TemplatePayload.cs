@@ -455,8 +455,10 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted",
                 // An entry is kept only if it is an object whose docId parses as a GUID and whose
                 // amount reads as a decimal. Other entries are skipped without dropping the rest.
                 if (a.ValueKind == JsonValueKind.Object
-                    && a.TryGetProperty("docId", out var idEl) && Guid.TryParse(idEl.GetString(), out var allocDocId)
-                    && a.TryGetProperty("amount", out var amountEl) && amountEl.TryGetDecimal(out var amount))
+                    && a.TryGetProperty("docId", out var idEl) && idEl.ValueKind == JsonValueKind.String
+                    && Guid.TryParse(idEl.GetString(), out var allocDocId)
+                    && a.TryGetProperty("amount", out var amountEl) && amountEl.ValueKind == JsonValueKind.Number
+                    && amountEl.TryGetDecimal(out var amount))
                     allocations.Add((allocDocId, amount));
             }
         }
