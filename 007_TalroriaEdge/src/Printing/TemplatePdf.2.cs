@@ -145,9 +145,9 @@ public static class TemplatePdf
                 // A band flagged differentFirstPage is skipped only on the first page and appears
                 // on every page after it.
                 if (pageIndex == 0 && Bool(b, "differentFirstPage") == true) continue;
-                // Top bands are given NewPage as their break callback, so a repeating band that
-                // does not fit triggers another StartPage, which draws the top bands again.
-                t += DrawBand(canvas, b, t, mLeft, page, data, images, flowBottomMm, () => NewPage(), Ctx());
+                // Top bands never start a page themselves: their break callback only returns the
+                // current top, so a repeating band that does not fit is drawn clipped.
+                t += DrawBand(canvas, b, t, mLeft, page, data, images, flowBottomMm, () => t, Ctx());
             }
             DrawRunningFooters();
             return t;
@@ -268,13 +268,14 @@ public static class TemplatePdf
         {
             // The topMm > 0 guard stops a break on a band drawn at the very top edge of the page,
             // so a band taller than the page is drawn clipped instead of breaking forever.
+            double startTopMm = topMm;
             if (topMm + heightMm > contentBottomMm + 0.01 && topMm > 0) topMm = nextPage();
             if (Hex(band, "fillColor") is { } fill)
                 c.FillRect(0, page.HeightPt - Pt(topMm + heightMm), page.WidthPt, Pt(heightMm), fill);
             if (band.TryGetProperty("elements", out var els) && els.ValueKind == JsonValueKind.Array)
                 foreach (var el in els.EnumerateArray())
                     DrawElement(c, el, topMm, marginLeftMm, page, data, images, ctx);
-            return heightMm;
+            return topMm + heightMm - startTopMm;
         }
 
         if (Hex(band, "fillColor") is { } bandFill)
