@@ -247,7 +247,7 @@ public static class TemplatePdf
                               double contentBottomMm, Func<double> nextPage,
                               TemplateExpr.ExprContext ctx, double tailMm = 0)
     {
-        string kind = Str(band, "kind") ?? "header";
+        string kind = Str(band, "kind") ?? "footer";
         double heightMm = Num(band, "height") ?? DefaultBandMm(kind);
 
         // A hidden band takes no vertical space at all, because it returns a height of zero.
@@ -730,6 +730,7 @@ public static class TemplatePdf
             // sort by value; the ordinary group key is just text.
             var ordered = (sortField is { Length: > 0 }
                 ? rows.OrderBy(r => GroupSortKey(r, sortField), StringComparer.Ordinal)
+                    .GroupBy(r => GroupKey(r, gField)).SelectMany(g => g)
                 : rows.OrderBy(r => GroupKey(r, gField), StringComparer.Ordinal)).ToList();
             // The table-wide total is printed unless grandSummary is explicitly false; here it
             // only controls the space reserved below the last row.
@@ -880,8 +881,10 @@ public static class TemplatePdf
             return FormatValue(v, null, 2);
         // Numbers are zero-padded to 12 integer digits, so ordinal string order matches numeric
         // order. For example, 9 becomes "000000000009", which sorts before "000000000010".
-        // Negative numbers are not ordered by value.
-        return n.ToString("000000000000.####", CultureInfo.InvariantCulture);
+        if (n >= 0) return n.ToString("000000000000.####", CultureInfo.InvariantCulture);
+        // Negative numbers complement each digit of a fixed-width magnitude, so larger magnitudes sort first.
+        return "-" + new string((-n).ToString("000000000000.0000", CultureInfo.InvariantCulture)
+            .Select(ch => ch is >= '0' and <= '9' ? (char)('9' - ch + '0') : ch).ToArray());
     }
 
     private static TemplateData SubData(TemplateData outer, IReadOnlyList<IReadOnlyDictionary<string, object>> rows)

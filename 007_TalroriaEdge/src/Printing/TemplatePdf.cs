@@ -236,7 +236,9 @@ public static partial class TemplatePdf
       {
         // A head marked differentFirstPage is left off the first page only.
         if (pageIndex == 0 && (Bool(b, "differentFirstPage") ?? false)) continue;
-        y += DrawBand(canvas, b, y, mLeft, page, data, images, flowBottomMm, NextPage, NewCtx(), 0, allowPush: true);
+        // A head never starts a page itself (the new page would draw the heads again, without
+        // end): its break callback returns the current y, so a head that does not fit is clipped.
+        y += DrawBand(canvas, b, y, mLeft, page, data, images, flowBottomMm, () => y, NewCtx(), 0, allowPush: true);
       }
       DrawRunningFooter();
       return y;
@@ -300,6 +302,7 @@ public static partial class TemplatePdf
       var py = flowBottomMm - needPin;
       foreach (var b in bottomPinned)
         py += DrawBand(canvas, b, py, mLeft, page, data, images, flowBottomMm, NextPage, NewCtx());
+      y = Math.Max(y, py);
     }
     // Trims the last page to the content plus 5 mm, in points; it only applies when fitHeight is
     // literally true.
@@ -340,7 +343,7 @@ public static partial class TemplatePdf
     TemplateData data, IReadOnlyDictionary<string, EmbeddableImage?>? images, double contentBottomMm,
     Func<double> nextPage, TemplateExpr.ExprContext ctx, double tailMm = 0, bool allowPush = false)
   {
-    var kind = Str(band, "kind") ?? "header";
+    var kind = Str(band, "kind") ?? "footer";
     var startMm = topMm;
     var heightMm = Num(band, "height") ?? DefaultBandMm(kind);
     var marginTopMm = Num(band, "marginTop") ?? 0;
@@ -653,9 +656,16 @@ public static partial class TemplatePdf
 
     // Rotate about the element's centre.
     var wMm = Num(el, "w") ?? 40;
-    // The rotation centre needs the same box the element will draw in; without h it uses about 1.3
-    // line heights of the font (0.3528 mm per point), but at least 4.5 mm.
-    var hMm = Num(el, "h") ?? Math.Max(4.5, FontSizeOf(el) * 0.3528 * 1.3);
+    // The rotation centre needs the same box the element will draw in; without h, images, barcodes
+    // and boxes use their drawn default heights, and other elements about 1.3 line heights of the
+    // font (0.3528 mm per point), but at least 4.5 mm.
+    var hMm = Num(el, "h") ?? Str(el, "kind") switch
+    {
+      "image" => 15d,
+      "barcode" => 12d,
+      "box" => 10d,
+      _ => Math.Max(4.5, FontSizeOf(el) * 0.3528 * 1.3),
+    };
     var cx = Pt((Num(el, "x") ?? 0) + marginLeftMm + wMm / 2);
     var cy = page.HeightPt - Pt(bandTopMm + (Num(el, "y") ?? 0) + hMm / 2);
     // The scope holds the rotation; finally closes it even if drawing throws, so later elements
@@ -1290,6 +1300,7 @@ public static partial class TemplatePdf
       // filtered order.
       var ordered = (sortField is { Length: > 0 }
         ? tableRows.OrderBy(r => GroupSortKey(r, sortField), StringComparer.Ordinal)
+            .GroupBy(r => GroupKey(r, groupBy)).SelectMany(g => g)
         : tableRows.OrderBy(r => GroupKey(r, groupBy), StringComparer.Ordinal)).ToList();
       var grandSummary = hasSummaryRow && Bool(el, "grandSummary") != false;
       string? currentKey = null;
@@ -1371,9 +1382,11 @@ public static partial class TemplatePdf
   static string GroupSortKey(IReadOnlyDictionary<string, object?> row, string fieldName)
   {
     if (!row.TryGetValue(fieldName, out var value) || value == null) return "";
-    return TryDec(value, out var d)
-      ? d.ToString("000000000000.####", CultureInfo.InvariantCulture)
-      : FormatValue(value, null);
+    if (!TryDec(value, out var d)) return FormatValue(value, null);
+    if (d >= 0) return d.ToString("000000000000.####", CultureInfo.InvariantCulture);
+    // Negative numbers complement each digit of a fixed-width magnitude, so larger magnitudes sort first.
+    return "-" + new string((-d).ToString("000000000000.0000", CultureInfo.InvariantCulture)
+      .Select(ch => ch is >= '0' and <= '9' ? (char)('9' - ch + '0') : ch).ToArray());
   }
 
   static TemplateData SubData(TemplateData outer, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows)
