@@ -161,7 +161,7 @@ public static class TemplateSamples
         TemplatePayload.ApplyDiscountTotals(pMap, profile.DocType, discount,
             isPayment || !hasTax ? taxable : 765.88m,
             isPayment || !hasTax ? vatTotal : 38.29m,
-            isPayment || !hasTax ? grandTotal : 804.17m, isPayment ? 0m : 10.00m,
+            isPayment || !hasTax ? grandTotal : 804.17m, isPayment || !hasTax ? 0m : 10.00m,
             new GaragePrintDiscountShowDto(true, true, true), taxable, vatTotal);
 
         // Bank line one holds the company's bankDetails or an empty string when the key is absent.
