@@ -89,7 +89,7 @@ public static class TextFlow
         double innerPt = Math.Max(1, (widthMm - 2 * padMm) * MmToPt);
         var size = sizePt;
         // With a 20pt font the floor is 10pt, and with an 8pt font it is 5pt rather than 4pt.
-        double floor = Math.Max(5, sizePt * 0.5);
+        double floor = Math.Min(sizePt, Math.Max(5, sizePt * 0.5));
 
         FlowResult Fit(double sz, bool clip, bool forceCut = false)
         {
