@@ -233,9 +233,11 @@ public static class CommandEmulator
                 }
                 case "PRINT":
                 {
-                    // The copy count is PRINT's second argument; if that is absent, one copy is
-                    // assumed.
-                    int n = int.Parse(args.Split(',').ElementAtOrDefault(1) ?? "1");
+                    // The count is PRINT's first argument (label sets) times its second (copies
+                    // per set); either one that is absent is taken as one.
+                    var pa = args.Split(',');
+                    int n = (string.IsNullOrWhiteSpace(pa[0]) ? 1 : int.Parse(pa[0].Trim()))
+                          * int.Parse(pa.ElementAtOrDefault(1) ?? "1");
                     // The page is cloned or mirrored into a new bitmap, so drawing after PRINT
                     // cannot change a page already emitted.
                     res.Pages.Add(new EmulatedPage(mirror ? page.MirrorHorizontal() : page.Clone(), n));
@@ -357,8 +359,8 @@ public static class CommandEmulator
                         var a = v.Split(',');
                         fx = int.Parse(a[0]);
                         fy = int.Parse(a[1]);
-                        // Prefixes are per field; none of the three is order-sensitive.
-                        hex = false; kind = null; fbW = 0;
+                        // Prefixes are per field and cleared at ^FS, so they may come before or
+                        // after ^FO.
                         break;
                     }
                     case "FB":
@@ -374,11 +376,20 @@ public static class CommandEmulator
                     case "GB":
                     {
                         var box = v.Split(',').Select(int.Parse).ToArray();
-                        page.FillRect(fx, fy, box[0], box[1], true);
+                        int t = box.Length > 2 ? box[2] : 1;
+                        if (t * 2 >= System.Math.Min(box[0], box[1]))
+                            page.FillRect(fx, fy, box[0], box[1], true);
+                        else
+                        {
+                            page.FillRect(fx, fy, box[0], t, true);
+                            page.FillRect(fx, fy + box[1] - t, box[0], t, true);
+                            page.FillRect(fx, fy, t, box[1], true);
+                            page.FillRect(fx + box[0] - t, fy, t, box[1], true);
+                        }
                         break;
                     }
                     case "FS":
-                        kind = null;
+                        kind = null; hex = false; fbW = 0;
                         break;
                     case "XZ":
                         // Unlike TSPL, the page is added without a clone; the next ^XA then
@@ -497,27 +508,27 @@ public static class CommandEmulator
         int lineSpacing = 30, align = 0, dbl = 0;
         bool bold = false;
         var pending = new StringBuilder();
-        var segs = new List<(string Txt, bool Bold)>();
+        var segs = new List<(string Txt, bool Bold, int Scale)>();
         void FlushLine(bool force)
         {
             // A bare LF forces an empty line band of lineSpacing height, while layout flushes are
             // skipped when no text is waiting.
             if (segs.Count == 0 && pending.Length == 0 && !force) return;
-            if (pending.Length > 0) { segs.Add((pending.ToString(), bold)); pending.Clear(); }
-            int scale = dbl > 0 ? 2 : 1;
-            int cellW = 12 * scale, cellH = 24 * scale;
-            int total = segs.Sum(sg => sg.Txt.Length) * cellW;
+            if (pending.Length > 0) { segs.Add((pending.ToString(), bold, dbl > 0 ? 2 : 1)); pending.Clear(); }
+            int scale = segs.Count > 0 ? segs.Max(sg => sg.Scale) : (dbl > 0 ? 2 : 1);
+            int cellH = 24 * scale;
+            int total = segs.Sum(sg => sg.Txt.Length * 12 * sg.Scale);
             var line = new MonoBitmap(width, System.Math.Max(lineSpacing, cellH));
             // Centre and right alignment come from the total text width. A line wider than the
             // paper goes negative and is clamped to 0 when drawn.
             int x = align switch { 1 => (width - total) / 2, 2 => width - total, _ => 0 };
-            foreach (var (txt, bold) in segs)
+            foreach (var (txt, bold, sc) in segs)
             {
-                var t = TextBitmap(txt, cellW, cellH);
+                var t = TextBitmap(txt, 12 * sc, 24 * sc);
                 line.Blit(t, System.Math.Max(0, x), 0);
                 // Bold is simulated by overstriking one dot to the right.
                 if (bold) line.Blit(t, System.Math.Max(0, x) + 1, 0);
-                x += txt.Length * cellW;
+                x += txt.Length * 12 * sc;
             }
             bands.Add(line);
             segs.Clear();
@@ -531,6 +542,7 @@ public static class CommandEmulator
         }
 
         int bcW = 3, bcH = 80, qrSize = 3;
+        string qrEcc = "M";
         byte[]? qr = null;
 
         int i = 0;
@@ -563,7 +575,7 @@ public static class CommandEmulator
                         i += 3; continue;
                     case 0x45:                                  // ESC E n — emphasis
                         // Attribute per contiguous run, not per line — a run boundary splits a segment.
-                        if (pending.Length > 0) { segs.Add((pending.ToString(), bold)); pending.Clear(); }
+                        if (pending.Length > 0) { segs.Add((pending.ToString(), bold, dbl > 0 ? 2 : 1)); pending.Clear(); }
                         bold = b[i + 2] != 0;
                         res.Listing.Add($"ESC E {b[i + 2]}  bold {(bold ? "on" : "off")}");
                         i += 3; continue;
@@ -641,13 +653,14 @@ public static class CommandEmulator
                         int plen = b[i + 3] | (b[i + 4] << 8);
                         byte cn = b[i + 5], fn = b[i + 6];
                         if (cn == 0x31 && fn == 0x43) qrSize = b[i + 7];
+                        if (cn == 0x31 && fn == 0x45) qrEcc = b[i + 7] switch { 48 => "L", 50 => "Q", 51 => "H", _ => "M" };
                         // Function 80 stores the data, skipping cn, fn and m; function 81 prints
                         // whatever data was last stored.
                         if (cn == 0x31 && fn == 0x50) qr = b[(i + 8)..(i + 5 + plen)];
                         if (cn == 0x31 && fn == 0x51 && qr is not null)
                         {
                             FlushLine(false);
-                            Centered(Symbol("QR", Encoding.UTF8.GetString(qr), qrSize, 0, "M"));
+                            Centered(Symbol("QR", Encoding.UTF8.GetString(qr), qrSize, 0, qrEcc));
                             res.Listing.Add($"GS ( k  QR \"{(qr.Length > 30 ? Encoding.UTF8.GetString(qr, 0, 30) + "..." : Encoding.UTF8.GetString(qr))}\" module {qrSize}");
                         }
                         else if (fn != 0x51) res.Listing.Add($"GS ( k  QR function {fn}");
@@ -675,7 +688,7 @@ public static class CommandEmulator
         }
         FlushLine(false);
         int total = System.Math.Max(1, bands.Sum(x => x.Height));
-        void FlushLineBoundary() { if (pending.Length > 0) { segs.Add((pending.ToString(), bold)); pending.Clear(); } }
+        void FlushLineBoundary() { if (pending.Length > 0) { segs.Add((pending.ToString(), bold, dbl > 0 ? 2 : 1)); pending.Clear(); } }
         var page = new MonoBitmap(width, total);
         int yy = 0;
         foreach (var band in bands)
