@@ -48,7 +48,7 @@ public static class EscPosEncoder
         {
             // Gaps of 0.8 mm or less are left to the line pitch itself. A 10 mm gap feeds round(10
             // × 8) = 80 dots. Overlapping items produce a negative gap and no feed.
-            var gap = ev.Y - y;
+            var gap = (ev is TextRow tr ? tr.Items.Min(x => x.Y) : ev.Y) - y;
             if (gap > 0.8)
                 Feed(o, (int)Math.Round(gap * Dpm));
             switch (ev)
@@ -398,7 +398,7 @@ public static class EscPosEncoder
             return it.Y + band.Height / 8.0;
         }
         // Native linear codes.
-        var narrow = Math.Clamp(maxWidth / (spec.Modules + 2 * spec.QuietModules + 4), 1, 6);
+        var narrow = Math.Min(maxWidth / (spec.Modules + 2 * spec.QuietModules + 4), 6);
         var min = Math.Max(2, BarcodeSupport.MinBarDots(p));
         if (narrow < min)
         {
