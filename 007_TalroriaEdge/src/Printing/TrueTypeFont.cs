@@ -97,7 +97,7 @@ public sealed class TrueTypeFont
             // Rank: full-repertoire Unicode (wide subformats) > BMP Unicode > other Unicode.
             int rank = (platform, encoding) switch
             {
-                (0, 6) => 5,             // Unicode: full repertoire
+                (0, 6) => 0,             // Unicode: full repertoire (format 13, not read)
                 (0, 4) => 4,             // Unicode 2.0+, non-BMP
                 (0, 3) => 3,             // Unicode 2.0+, BMP
                 (0, 2 or 1) => 2,        // ISO 10646 / Unicode 1.1
@@ -209,12 +209,12 @@ public sealed class TrueTypeFont
     {
         // Out-of-range reads return 0 rather than throw, so a damaged font yields missing data,
         // not an exception.
-        if (at + 2 > _data.Length) return 0;
+        if (at < 0 || at > _data.Length - 2) return 0;
         return BinaryPrimitives.ReadUInt16BigEndian(_data.AsSpan(at, 2));
     }
     private uint U32(int at)
     {
-        if (at + 4 > _data.Length) return 0;
+        if (at < 0 || at > _data.Length - 4) return 0;
         return BinaryPrimitives.ReadUInt32BigEndian(_data.AsSpan(at, 4));
     }
 }

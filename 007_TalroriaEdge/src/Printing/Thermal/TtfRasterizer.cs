@@ -81,8 +81,8 @@ public sealed class TtfRasterizer
     public double Advance(ushort gid, double px) =>
         gid < _adv.Length ? _adv[gid] * px / Font.UnitsPerEm : px * 0.5;
 
-    private ushort U16(int at) => at + 2 > _d.Length ? (ushort)0 : BinaryPrimitives.ReadUInt16BigEndian(_d.AsSpan(at, 2));
-    private uint U32(int at) => at + 4 > _d.Length ? 0 : BinaryPrimitives.ReadUInt32BigEndian(_d.AsSpan(at, 4));
+    private ushort U16(int at) => at < 0 || at > _d.Length - 2 ? (ushort)0 : BinaryPrimitives.ReadUInt16BigEndian(_d.AsSpan(at, 2));
+    private uint U32(int at) => at < 0 || at > _d.Length - 4 ? 0 : BinaryPrimitives.ReadUInt32BigEndian(_d.AsSpan(at, 4));
 
     private (int Start, int End) GlyphRange(int gid)
     {
