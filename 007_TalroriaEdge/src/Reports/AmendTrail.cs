@@ -215,8 +215,9 @@ internal static partial class AmendTrail
                 if (!ix.Any(j => !labels[j].Reversal && !labels[j].Superseded)
                     && emitted.Add((r.DocId, r.Key)))
                 {
-                    // the amounts are those of the rows the last reversal superseded
-                    var q = f.LastReversalEvent;
+                    // the amounts are those of the line's rows that its own last reversal superseded
+                    var q = ix.Where(j => labels[j].Superseded).Select(j => labels[j].SupersededAt)
+                              .DefaultIfEmpty(f.LastReversalEvent).Max();
                     // A loaded document always holds a reversing event, so q is at least 0; rows
                     // superseded by earlier reversals are left out of the amounts.
                     var victim = ix.Where(j => labels[j].SupersededAt == q).ToList();
