@@ -68,8 +68,16 @@ internal static partial class AnalysisBooksApi
     {
         var cid = await scope.CompanyIdAsync(ct);
         var conn = await db.OpenConnectionAsync(ct);
-        var (branches, err) = await ReportsApi.EffectiveBranchCodesAsync(conn, cid, scope, branch, ct);
-        return new Opened { Conn = conn, CompanyId = cid, Branches = branches, Error = err };
+        try
+        {
+            var (branches, err) = await ReportsApi.EffectiveBranchCodesAsync(conn, cid, scope, branch, ct);
+            return new Opened { Conn = conn, CompanyId = cid, Branches = branches, Error = err };
+        }
+        catch
+        {
+            await conn.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>
