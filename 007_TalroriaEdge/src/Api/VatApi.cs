@@ -783,7 +783,7 @@ internal static class VatApi
             LEFT JOIN item i ON i.id = l.item_id
             WHERE d.company_id = @CompanyId AND NOT d.is_deleted AND NOT l.is_deleted
               AND d.status IN ('SUBMITTED', 'AMENDED')
-              AND d.doc_type IN ('SI', 'POS', 'SR', 'PI', 'PR')
+              AND d.doc_type IN ('SI', 'POS', 'SR', 'PI', 'PR', 'STI')
               AND l.tax_code_id IS NULL
               AND d.doc_date >= @Start::date AND d.doc_date < @End::date
             ORDER BY d.doc_date, d.doc_no, l.line_no

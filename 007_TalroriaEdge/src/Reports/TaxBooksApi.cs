@@ -220,7 +220,7 @@ internal static class TaxBooksApi
             SELECT COUNT(*)::int, COALESCE(SUM((l.line_total - l.vat_amt) * d.fx_rate), 0)
             FROM doc_line l JOIN doc d ON d.id = l.doc_id
             WHERE d.company_id = @CompanyId AND NOT d.is_deleted AND NOT l.is_deleted AND d.status IN ('SUBMITTED', 'AMENDED')
-              AND d.doc_type IN ('SI', 'POS', 'SR', 'PI', 'PR') AND l.tax_code_id IS NULL
+              AND d.doc_type IN ('SI', 'POS', 'SR', 'PI', 'PR', 'STI') AND l.tax_code_id IS NULL
               AND d.doc_date BETWEEN @From::date AND @To::date AND {BranchClause}
             """;
         // The taxable amount is converted to base currency. A line total of 105 with VAT 5 at rate
