@@ -304,7 +304,7 @@ public sealed class AuditFilter : IEndpointFilter
 
         // EntityId is resolved again here rather than reused from the capture, so a denied request
         // still records the target id.
-        await _audit.WriteAsync(@event, entity, EntityId(http), data, http.RequestAborted);
+        await _audit.WriteAsync(@event, entity, EntityId(http), data, CancellationToken.None);
     }
 
     /// <summary>
