@@ -49,15 +49,15 @@ public sealed class PermissionChangeAuditFilter : IEndpointFilter
             // or rejected changes leave no row.
             if (before is not null && code >= 200 && code < 300)
             {
-                var after = await SnapshotAsync(ct);
-                var actor = await _users.GetAsync(ct);
-                var cid = await _scope.CompanyIdAsync(ct);
+                var after = await SnapshotAsync(CancellationToken.None);
+                var actor = await _users.GetAsync(CancellationToken.None);
+                var cid = await _scope.CompanyIdAsync(CancellationToken.None);
                 var ip = http.Connection.RemoteIpAddress?.ToString();
                 // Opened with no cancellation token so that a client disconnecting after the
                 // change succeeded cannot drop its audit rows.
                 await using var conn = await _db.OpenConnectionAsync(CancellationToken.None);
-                // Only keys in the after snapshot are visited, so a role or user that disappears
-                // (soft-deleted) produces no log row.
+                // Keys in the after snapshot are visited first; a role or user that disappears
+                // (soft-deleted) is logged as a deletion afterwards.
                 foreach (var (key, now) in after)
                 {
                     before.TryGetValue(key, out var was);
@@ -67,6 +67,14 @@ public sealed class PermissionChangeAuditFilter : IEndpointFilter
                     await PermissionChangeLog.WriteAsync(conn, cid, actor?.UserId, actor?.Username,
                         now.Kind, now.SubjectKind, now.SubjectId, now.Name, Describe(was, now),
                         was?.State, now.State, ip);
+                }
+                foreach (var (key, was) in before)
+                {
+                    if (after.ContainsKey(key)) continue;
+                    await PermissionChangeLog.WriteAsync(conn, cid, actor?.UserId, actor?.Username,
+                        was.Kind, was.SubjectKind, was.SubjectId, was.Name,
+                        $"{was.SubjectKind.ToLowerInvariant()} '{was.Name}' deleted",
+                        was.State, null, ip);
                 }
             }
         } catch { }
