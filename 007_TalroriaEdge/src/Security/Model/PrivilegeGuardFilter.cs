@@ -90,6 +90,10 @@ public sealed class PrivilegeGuardFilter : IEndpointFilter
 			if (createRole is not null)
 				refusal = await CheckGrantAsync(actor, createRole.Permissions, null, conn, ct);
 
+			if (refusal is null && updateRole?.Name is string newRoleName
+				&& newRoleName.Trim().Equals("Admin", System.StringComparison.OrdinalIgnoreCase))
+				refusal = "Only an Admin may give a role the name 'Admin'.";
+
 			if (refusal is null && updateRole is not null && routeId != System.Guid.Empty)
 			{
 				string? currentName = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
@@ -154,7 +158,7 @@ WHERE NOT r.is_deleted AND NOT rp.is_deleted AND rp.allowed AND lower(r.name) = 
 						refusal = "You cannot allow credit override you do not have yourself.";
 					else if (actor.EffectiveMaxDiscountPct is decimal ceiling
 						&& !(requestedDiscount <= ceiling)
-						&& (existing is null ? requestedDiscount.HasValue : existing.Value.discount != requestedDiscount))
+						&& (existing is null || existing.Value.discount != requestedDiscount))
 						refusal = $"You cannot allow a discount above your own limit ({ceiling}%).";
 				}
 			}
