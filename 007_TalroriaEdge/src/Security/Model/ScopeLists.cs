@@ -53,5 +53,5 @@ public static class ScopeLists
 
     /// <summary>May the caller see a row with this branch code?</summary>
     public static bool CodeVisible(Allowed? a, string? branchCode)
-        => a is null || string.IsNullOrEmpty(branchCode) || a.BranchCodes.Contains(branchCode);
+        => a is null || !a.BranchRestricted || string.IsNullOrEmpty(branchCode) || a.BranchCodes.Contains(branchCode);
 }
