@@ -208,10 +208,9 @@ public static class ReportAccess
     /// <summary>The report slug encoded in /reports/{slug}/..., or null for non-report and exempt paths.</summary>
     public static string? SlugOf(string[] segments)
     {
-        // Both the "reports" check and the "*" check are ordinal and case-sensitive. A path
-        // beginning "Reports" is treated as a non-report and never checked, while the exempt list
-        // ignores case.
-        if (segments.Length < 2 || segments[0] != "reports") return null;
+        // The "reports" check and the exempt list ignore case, while the "*" check is ordinal. A
+        // path beginning "Reports" is treated as a report and checked.
+        if (segments.Length < 2 || !string.Equals(segments[0], "reports", StringComparison.OrdinalIgnoreCase)) return null;
         var slug = segments[1];
         // "*" and the exempt utility names return null, so DeniedAsync lets them through without a
         // database read.
@@ -236,9 +235,10 @@ public static class ReportAccess
         // Precedence is report row, then group row, then allow. For example, with
         // {"group:financial": false, "report:tb": true}, "tb" is allowed but "pl" is denied.
         if (rows.TryGetValue(ReportPrefix + slug, out var own)) return own;
-        // This lookup is case-sensitive on the built key unless the rows dictionary has its own
-        // comparer. LoadRulesAsync builds one with the default comparer, so stored keys must match
-        // the slug's case.
+        var ownRows = rows.Where(kv => string.Equals(kv.Key, ReportPrefix + slug, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (ownRows.Count > 0) return ownRows.All(kv => kv.Value);
+        // The report row is matched ignoring the slug's case. The group key comes from GroupOf and
+        // is matched exactly, so stored group keys must be lower case.
         if (rows.TryGetValue(GroupPrefix + GroupOf(slug), out var group)) return group;
         // A role with no matching row permits the report, so a deny only takes effect when every
         // one of the user's roles denies it.
