@@ -30,7 +30,7 @@ public sealed class SecuritySchema
         try
         {
             if (_permCatalog is { } again) return again;
-            if (await ProbeAsync("perm_catalog", ct) is not { } present) return false;
+            if (await ProbeAsync("perm_catalog", ct) is not { } present) return true;
             if (!present)
                 Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "perm_catalog is missing (migration 0018 not applied) — permission checks are DISABLED for this process and every authenticated request is allowed. Apply the migrations to enforce blueprint §14 authorization.");
             _permCatalog = present;
@@ -49,7 +49,7 @@ public sealed class SecuritySchema
         try
         {
             if (_userBranch is { } again) return again;
-            if (await ProbeAsync("user_branch", ct) is not { } present) return false;
+            if (await ProbeAsync("user_branch", ct) is not { } present) return true;
             if (!present)
                 Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "user_branch is missing (migration 0018 not applied) — every user is treated as unrestricted across all branches (which is also what zero rows means).");
             _userBranch = present;
@@ -63,15 +63,15 @@ public sealed class SecuritySchema
 
     private async Task<bool?> ProbeAsync(string table, CancellationToken ct)
     {
-        // A probe failure is treated as "absent" for this call only: degrading to the pre-migration path is
-        // strictly better than failing the request, but the failure is not cached so the next call probes again.
+        // A probe failure is treated as "present" for this call only, so enforcement stays on; the failure
+        // is not cached so the next call probes again.
         try
         {
             return await ExistsAsync(table, ct);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, ex, "Could not probe for table {Table}; treating it as absent.", table);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, ex, "Could not probe for table {Table}; treating it as present.", table);
             return null;
         }
     }
