@@ -115,9 +115,9 @@ internal static class DiagnosticsBundle
         var sync = await ReadSyncAsync(conn, ct);
 
         // Yields null when no migration row exists, reported as "(none applied)" below. With
-        // several rows the first returned is used.
+        // several rows the highest version is used.
         var schemaVersion = await conn.ExecuteScalarAsync<string?>(
-            "SELECT version FROM schema_migration", cancellationToken: ct);
+            "SELECT version FROM schema_migration ORDER BY version DESC LIMIT 1", cancellationToken: ct);
 
         var (safeConfig, withheldConfig) = ReadConfiguration(configuration);
         var takenAt = DateTimeOffset.UtcNow;
@@ -255,9 +255,10 @@ internal static class DiagnosticsBundle
             if (entry.Value is null) continue;
             // Matching is by prefix, so "Logging:LogLevel" admits every child level and
             // "Talroria:Backup:Targets" admits each indexed target beneath it. A key that merely
-            // starts with an allowed name also passes.
+            // starts with an allowed name also passes, unless its name marks it as a secret.
             if (SafeConfigPrefixes.Any(p =>
-                    entry.Key.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+                    entry.Key.StartsWith(p, StringComparison.OrdinalIgnoreCase))
+                && !Regex.IsMatch(entry.Key, @"(?i)password|pwd|secret|token|api[_-]?key"))
             {
                 // Allowed values are still scrubbed, so a URL or target holding a password or
                 // token is redacted even under an allowed key.
