@@ -70,12 +70,21 @@ public sealed class SideBySidePreviousBuildRestorer : IPreviousBuildRestorer
                 return false;
             }
 
-            // Stdout is read to the end before stderr. A script that fills the stderr pipe first
-            // could block both sides.
-            var stdout = await process.StandardOutput.ReadToEndAsync(ct);
-            var stderr = await process.StandardError.ReadToEndAsync(ct);
-            // Cancellation here stops the wait but does not kill the script process.
-            await process.WaitForExitAsync(ct);
+            // Stdout and stderr are read concurrently so neither pipe can fill and block the script.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(ct);
+            var stderrTask = process.StandardError.ReadToEndAsync(ct);
+            // Cancellation here stops the wait and kills the script process.
+            try
+            {
+                await process.WaitForExitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                throw;
+            }
+            var stdout = await stdoutTask;
+            var stderr = await stderrTask;
 
             if (process.ExitCode == 0)
             {
