@@ -111,7 +111,7 @@ public sealed class UpdateStagingService : IUpdateStaging
         {
             // Without a factory a new HttpClient is built on every call; setting Timeout here is
             // allowed because no request has been sent on this client yet.
-            var http = _httpFactory?.CreateClient("talroria-update") ?? new HttpClient();
+            using var http = _httpFactory?.CreateClient("talroria-update") ?? new HttpClient();
             // Thirty minutes covers large installers over slow site links; the cancellation token
             // can still stop it sooner.
             http.Timeout = TimeSpan.FromMinutes(30);
