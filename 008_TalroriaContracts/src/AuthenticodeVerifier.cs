@@ -46,8 +46,13 @@ public static class AuthenticodeVerifier
             X509Certificate2? subjectCertificate = null;
             // This reads the signer certificate without judging trust. A trusted verdict needs
             // both this certificate and a success status.
-            try { subjectCertificate = new X509Certificate2(X509Certificate2.CreateFromSignedFile(path)); }
+            try
+            {
+                using var signerCertificate = X509Certificate2.CreateFromSignedFile(path);
+                subjectCertificate = new X509Certificate2(signerCertificate);
+            }
             catch { /* treated as unsigned */ }
+            using var ownedSubjectCertificate = subjectCertificate;
             if (status == ErrorSuccess && subjectCertificate is not null)
             {
                 return new AuthenticodeVerdict(true, true, subjectCertificate.Subject, $"Trusted Authenticode signature: {subjectCertificate.Subject}");
