@@ -263,9 +263,9 @@ public sealed record DocFlowPolicyDto
                 // that leaves CloseAuto or CloseAfterDays unset is checked with what it inherits,
                 // and one that sets AFTER_DAYS without days is caught in its own message.
                 var d = r.DocType(kind);
-                // A null CloseAfterDays also fails here, because the lifted comparison null <= 0
-                // is false; only a stored 0 (or a negative, already turned into null) would be
-                // reported, so null reaches this test as "not empty".
+                // CloseAfterDays is the inherited effective value: when no layer sets it (a
+                // negative has already been turned into null) the resolver gives 0, which fails
+                // here, as does a stored 0; only a positive day count passes.
                 if (d is not null && d.CloseAuto == "AFTER_DAYS" && d.CloseAfterDays <= 0)
                     messages.Add(who + DocFlowResolver.TypeName(kind) +
                                  " is set to close automatically after some days, but the number of days is empty.");
