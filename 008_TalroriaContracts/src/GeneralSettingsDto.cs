@@ -41,7 +41,8 @@ namespace Talroria.Contracts
             Groups = Groups == null
                 ? null
                 : Groups.Where(kv => !string.IsNullOrWhiteSpace(kv.Value) && kv.Value.Trim().ToUpperInvariant() != "INHERIT")
-                        .ToDictionary(kv => kv.Key.Trim(), kv => kv.Value.Trim().ToUpperInvariant(), StringComparer.OrdinalIgnoreCase)
+                        .GroupBy(kv => kv.Key.Trim(), StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.Last().Value.Trim().ToUpperInvariant(), StringComparer.OrdinalIgnoreCase)
         };
 
         /// <summary>

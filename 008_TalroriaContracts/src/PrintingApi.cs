@@ -29,15 +29,17 @@ public record PrintFormatSettingsDto(
     {
         // normalise once so the runtime's lookups are stable.
         var def = (Default ?? "").Trim().ToLowerInvariant();
-        // ToDictionary throws on duplicate keys. Two keys that differ only in case or surrounding
-        // spaces, such as "invoice" and "Invoice ", end up with the same key and make this throw.
+        // Two keys that differ only in case or surrounding spaces, such as "invoice" and "Invoice ",
+        // end up with the same key; GroupBy keeps the last one in enumeration order.
         var byDoc = (ByDocType ?? new Dictionary<string, string>())
             .Where(kv => !string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
-            .ToDictionary(kv => kv.Key.Trim().ToUpperInvariant(), kv => kv.Value.Trim().ToLowerInvariant());
+            .GroupBy(kv => kv.Key.Trim().ToUpperInvariant())
+            .ToDictionary(g => g.Key, g => g.Last().Value.Trim().ToLowerInvariant());
         var paper = (Paper ?? "").Trim().ToLowerInvariant();
         var paperByDoc = (PaperByDocType ?? new Dictionary<string, string>())
             .Where(kv => !string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
-            .ToDictionary(kv => kv.Key.Trim().ToUpperInvariant(), kv => kv.Value.Trim().ToLowerInvariant());
+            .GroupBy(kv => kv.Key.Trim().ToUpperInvariant())
+            .ToDictionary(g => g.Key, g => g.Last().Value.Trim().ToLowerInvariant());
         // Keys are trimmed and upper-cased, and profiles that normalise to all defaults are
         // dropped, so only real overrides are stored. When two keys collapse to the same name, for
         // example "invoice" and " INVOICE", GroupBy keeps the last one in enumeration order.

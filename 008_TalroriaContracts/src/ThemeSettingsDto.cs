@@ -75,7 +75,7 @@ public record ThemeSettingsDto(
         // Null enum strings become empty strings, not defaults, so a null Density ends up as "".
         // Tokens stays null when null, entries with a null key or value are dropped, and keys are
         // trimmed and lower-cased. Keys that collide after this, such as " --Gap" and "--gap",
-        // make ToDictionary throw ArgumentException.
+        // keep the value of the last colliding entry.
         return this with
         {
             Version = "2", // direct POSTs may upgrade the shape, never downgrade it
@@ -89,7 +89,8 @@ public record ThemeSettingsDto(
             Shell = (Shell ?? ThemeShellSettingsDto.Default).Normalized(),
             Tokens = Tokens?
                 .Where(kv => kv.Key is not null && kv.Value is not null)
-                .ToDictionary(kv => kv.Key.Trim().ToLowerInvariant(), kv => kv.Value.Trim()),
+                .GroupBy(kv => kv.Key.Trim().ToLowerInvariant())
+                .ToDictionary(g => g.Key, g => g.Last().Value.Trim()),
         };
     }
 
