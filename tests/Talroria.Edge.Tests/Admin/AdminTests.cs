@@ -158,3 +158,42 @@ public sealed class CreditNoteVatRepairTests(EdgeFixture fixture) : IClassFixtur
             "SELECT tgenabled <> 'D' FROM pg_trigger WHERE tgrelid = 'gl_entry'::regclass AND tgname = 'talroria_append_only'"));
     }
 }
+
+/// <summary>
+/// The live restore's swap (LiveRestoreEngine): a database an earlier restore set aside may be the only copy of the
+/// data it holds, so the next restore stops with nothing changed instead of dropping it.
+/// </summary>
+public sealed class LiveRestoreSwapTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
+{
+    [Fact]
+    public async Task A_database_set_aside_by_an_earlier_restore_is_kept_by_the_next()
+    {
+        await fixture.EnsureSetupAsync();
+        var dir = Path.Combine(Path.GetTempPath(), "talroria-restore-" + Guid.NewGuid().ToString("N"));
+        var aside = fixture.DatabaseName + "_before_restore";
+        var server = new NpgsqlConnectionStringBuilder(fixture.ConnectionString) { Database = "postgres", Pooling = false }.ConnectionString;
+        var engine = fixture.Services.GetRequiredService<ILiveRestoreEngine>();
+        try
+        {
+            var backup = await fixture.Services.GetRequiredService<IBackupService>().RunUnencryptedAsync(
+                new BackupTarget { Id = "t1", Kind = "LOCAL", Path = dir }, CancellationToken.None);
+            await using (var admin = new NpgsqlConnection(server))
+                await admin.ExecuteAsync($"CREATE DATABASE \"{aside}\"");
+
+            var prepared = await engine.PrepareAsync(backup.FilePath, new RestoreOptions(), null, CancellationToken.None);
+            var swap = await engine.SwapAsync(prepared);
+            await engine.DiscardAsync(prepared);
+
+            Assert.False(swap.Ok);
+            await using (var admin = new NpgsqlConnection(server))
+                Assert.True(await admin.ExecuteScalarAsync<bool>(
+                    "SELECT EXISTS (SELECT 1 FROM pg_database WHERE datname = @aside)", new { aside }));
+        }
+        finally
+        {
+            await using (var admin = new NpgsqlConnection(server))
+                await admin.ExecuteAsync($"DROP DATABASE IF EXISTS \"{aside}\" WITH (FORCE)");
+            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        }
+    }
+}

@@ -232,6 +232,19 @@ public sealed class DocsHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFixtu
     }
 
     [Fact]
+    public async Task Faf_customer_listing_leaves_a_country_the_party_lacks_blank()
+    {
+        var (http, item, party) = await SetupAsync();
+        using var _ = http;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new { partyCode = party, lines = new[] { new { itemCode = item, qty = 1, rate = 100 } } }));
+        var faf = await OkAsync(await http.GetAsync("/api/v1/vat/faf"));
+        var lines = faf.GetProperty("content").GetString()!.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        var row = lines.Skip(lines.IndexOf("[CUSTOMER LISTING]")).First(l => l.StartsWith(party + ","));
+        // The customer was created with no country, so the audit file states none (column 5, "Country").
+        Assert.Equal("", row.Split(',')[4]);
+    }
+
+    [Fact]
     public async Task Bill_of_materials_is_saved_and_production_makes_the_item_from_opening_stock()
     {
         var (http, item, _) = await SetupAsync();

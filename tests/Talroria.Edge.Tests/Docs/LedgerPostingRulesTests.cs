@@ -119,6 +119,34 @@ public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixt
     }
 
     [Fact]
+    public async Task Receipt_naming_one_invoice_twice_may_not_take_more_than_it_owes()
+    {
+        await f.PostAsync("parties", new { code = "C014", name = "Split payer", kind = "CUSTOMER" });
+        var si = (await f.PostAsync("docs/si/submit", new { partyCode = "C014", warehouseCode = "MAIN", date = f.Today, lines = new[] { new { itemCode = f.Service, qty = 1, rate = 100 } } }))
+            .GetProperty("docId").GetGuid();
+        // The invoice owes 105; two picks of 60 on it would take 120.
+        var rv = await f.Http.PostAsJsonAsync("/api/v1/docs/rv/submit", new
+        {
+            partyCode = "C014", amount = 120, mode = "CASH", date = f.Today,
+            allocations = new[] { new { docId = si, amount = 60 }, new { docId = si, amount = 60 } },
+        });
+        Assert.Contains("ALLOC_OVER", await rv.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Foreign_currency_journal_balanced_in_its_currency_posts_balanced_in_base()
+    {
+        await f.PostAsync("currencies", new { code = "GBP", name = "Pound Sterling", symbol = "£", decimals = 2 });
+        // 100.50 + 100.50 against 201 GBP at 3.6725: each half alone rounds to 369.09, the whole to 738.17.
+        var jv = await f.PostAsync("docs/jv/submit", new
+        {
+            date = f.Today, currency = "GBP", fxRate = 3.6725,
+            lines = new object[] { new { accountCode = "6000", debit = 100.50 }, new { accountCode = "6900", debit = 100.50 }, new { accountCode = "1100", credit = 201 } },
+        });
+        Assert.Equal((738.17m, -738.17m), (await NetAsync(jv, "6000") + await NetAsync(jv, "6900"), await NetAsync(jv, "1100")));
+    }
+
+    [Fact]
     public async Task Supplier_invoice_number_is_booked_once()
     {
         object Bill() => new { partyCode = "S001", warehouseCode = "MAIN", date = f.Today, supplierInvoiceNo = "INV-7", lines = new[] { new { itemCode = f.Service, qty = 1, rate = 10 } } };

@@ -85,6 +85,34 @@ public sealed class PostingRulesTests(EdgeFixture fixture) : IClassFixture<EdgeF
         Assert.Equal(0m, await conn.ExecuteScalarAsync<decimal>("SELECT COALESCE(SUM(vat), 0) FROM vat_entry WHERE doc_id = @docId", new { docId }));
     }
 
+    [Fact]
+    public async Task A_posting_waiting_on_the_same_item_reads_the_balance_the_first_one_committed()
+    {
+        var costing = fixture.Services.GetRequiredService<CostingEngine>();
+        var item = Guid.NewGuid();
+        await using var first = await Db.OpenConnectionAsync();
+        var company = await first.ExecuteScalarAsync<Guid>("SELECT id FROM company ORDER BY id LIMIT 1");
+        const string Row = "INSERT INTO stock_ledger (company_id, item_id, qty_in, balance_qty, balance_value, mavg_after, posted_at) VALUES (@company, @item, @qty, @qty, @value, 10, @at)";
+        await first.ExecuteAsync(Row, new { company, item, qty = 10m, value = 100m, at = DateTime.UtcNow.AddMinutes(-1) });
+        // The first posting reads the balance and adds 5 units worth 50, still uncommitted.
+        await using var tx1 = await first.BeginTransactionAsync();
+        await costing.LoadBalanceAsync(first, tx1, company, item, default);
+        await first.ExecuteAsync(Row, new { company, item, qty = 15m, value = 150m, at = DateTime.UtcNow }, tx1);
+        // The second posting for the same item waits; the first then commits.
+        await using var second = await Db.OpenConnectionAsync();
+        await using var tx2 = await second.BeginTransactionAsync();
+        var waiting = costing.LoadBalanceAsync(second, tx2, company, item, default);
+        await using (var watch = await Db.OpenConnectionAsync())
+            for (var i = 0; i < 500 && !await watch.ExecuteScalarAsync<bool>(
+                     "SELECT COALESCE(bool_or(wait_event_type = 'Lock'), false) FROM pg_stat_activity WHERE pid = @pid", new { pid = second.ProcessID }); i++)
+                await Task.Delay(20);
+        await tx1.CommitAsync();
+
+        var balance = await waiting;
+
+        Assert.Equal((15m, 150m), (balance.Qty, balance.Value));
+    }
+
     /// <summary>
     /// The seeded company with the chart slots a cash sale posts to, a 5% tax code and an SI series
     /// named after the test, so tests do not share a counter.

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Data.Garage;
+using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Domain.Garage.Import;
 using Xunit;
 
@@ -47,6 +48,22 @@ public sealed class GarageWorkshopTests(EdgeFixture fixture) : IClassFixture<Edg
         Assert.Equal("TIME_OVERLAP", refused.Code);
         Assert.Equal(2, await conn.ExecuteScalarAsync<int>(
             "SELECT count(*) FROM garage_work_event WHERE garage_job_id = @job AND NOT is_deleted", new { job }));
+    }
+
+    [Fact]
+    public void Clocking_in_on_an_assigned_line_keeps_the_assignment()
+    {
+        var (job, tech, line) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var at = new DateTimeOffset(2025, 3, 10, 8, 0, 0, TimeSpan.Zero);
+        var events = new[]
+        {
+            new WorkEvent(Guid.NewGuid(), WorkKinds.Assign, job, tech, line, at, at, EstHours: 1.5m),
+            new WorkEvent(Guid.NewGuid(), WorkKinds.ClockIn, job, tech, line, at.AddMinutes(30), at.AddMinutes(30)),
+        };
+
+        var current = WorkTime.CurrentAssignments(WorkTime.Live(events));
+
+        Assert.Equal(1.5m, Assert.Single(current).Value.EstHours);
     }
 
     [Fact]
