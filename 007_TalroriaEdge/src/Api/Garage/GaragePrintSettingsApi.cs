@@ -1,3 +1,4 @@
+using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Npgsql;
@@ -58,12 +59,8 @@ public static class GaragePrintSettingsApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        var lockKey = $"garage-print-settings:{companyId}";
-        await using (var lockCmd = new NpgsqlCommand("SELECT pg_advisory_lock(hashtext(@k))", conn))
-        {
-            lockCmd.Parameters.AddWithValue("k", lockKey);
-            await lockCmd.ExecuteNonQueryAsync(ct);
-        }
+        var lockKey = new { Key = $"garage-print-settings:{companyId}" };
+        await conn.ExecuteAsync(new CommandDefinition("SELECT pg_advisory_lock(hashtext(@Key))", lockKey, cancellationToken: ct));
         try
         {
             // Reads the stored settings so fields the patch leaves out keep their current values;
@@ -81,9 +78,7 @@ public static class GaragePrintSettingsApi
         }
         finally
         {
-            await using var unlockCmd = new NpgsqlCommand("SELECT pg_advisory_unlock(hashtext(@k))", conn);
-            unlockCmd.Parameters.AddWithValue("k", lockKey);
-            await unlockCmd.ExecuteNonQueryAsync(CancellationToken.None);
+            await conn.ExecuteAsync(new CommandDefinition("SELECT pg_advisory_unlock(hashtext(@Key))", lockKey, cancellationToken: CancellationToken.None));
         }
     }
 }

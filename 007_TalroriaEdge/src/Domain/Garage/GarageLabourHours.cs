@@ -237,16 +237,11 @@ public static class GarageLabourHours
         decimal? cost = rows.All(r => r.Cost is not null) ? rows.Sum(r => r.Cost.GetValueOrDefault()) : null;
         // Revenue exists only on job rows, where a missing value counts as zero.
         decimal? revenue = view == ByJob ? rows.Sum(r => r.Revenue.GetValueOrDefault()) : null;
+        // A row with presence but no utilisation comes from a bay-filtered clock view.
+        var withoutUtilisation = rows.Any(r => r.Present > 0 && r.Utilisation is null);
         return new(view, null, null, null, null, null, null, null, null, clocked, rows.Sum(r => r.Planned), sold,
-            GarageProductivity.Efficiency(sold, clocked), present, view == ByJob || rows.Any(WithoutUtilisation) ? null : GaragePct.One(clocked, present),
+            GarageProductivity.Efficiency(sold, clocked), present, view == ByJob || withoutUtilisation ? null : GaragePct.One(clocked, present),
             0, view == ByDay ? null : cost, null, revenue, view == ByJob && revenue is { } rev ? RevenuePerHour(rev, clocked, decimals) : null);
-    }
-
-    // A row with presence but no utilisation comes from a bay-filtered clock view.
-    private static bool WithoutUtilisation(LabourHoursRow r)
-    {
-        var (_, _, _, _, _, _, _, _, _, _, _, _, _, present, utilisation, _, _, _, _, _) = r;
-        return present > 0 && utilisation is null;
     }
 
     private sealed record HourFact(DateOnly Date, Guid Technician, Guid Job, decimal Hours);

@@ -256,9 +256,7 @@ public static class WorkTime
 
     /// <summary>Latest assignment event per (line, technician).</summary>
     public static Dictionary<(Guid LineKey, Guid TechnicianId), WorkEvent> LatestAssignments(IEnumerable<WorkEvent> liveEvents) =>
-        liveEvents.Where(e => e.LineKey is not null && e.TechnicianId is not null && !WorkKinds.IsClock(e.Kind)
-                && e.Kind is not (WorkKinds.LineDone or WorkKinds.LineReopen or WorkKinds.LineNotNeeded or WorkKinds.LineCarried
-                    or WorkKinds.PartTaken or WorkKinds.PartReturned or WorkKinds.Void))
+        liveEvents.Where(e => e.LineKey is not null && e.TechnicianId is not null && e.Kind is WorkKinds.Assign or WorkKinds.Unassign)
             .GroupBy(e => (e.LineKey!.Value, e.TechnicianId!.Value))
             .ToDictionary(g => g.Key, g => g.OrderBy(e => e, Comparer<WorkEvent>.Create(Compare)).Last());
 
