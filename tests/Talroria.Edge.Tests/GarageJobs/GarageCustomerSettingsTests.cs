@@ -2,9 +2,9 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>The garage's customer masters and desk settings: each is saved and read back as the screens do.</summary>
 public sealed class GarageCustomerSettingsTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>

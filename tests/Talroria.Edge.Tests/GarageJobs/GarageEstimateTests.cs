@@ -1,9 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>The estimate side of an open job: its text, the proof an approval needs, a revision, estimate-first and the extra draft.</summary>
 public sealed class GarageEstimateTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>

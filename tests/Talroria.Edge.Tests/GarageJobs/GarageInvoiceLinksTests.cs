@@ -3,9 +3,9 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// Where the garage's invoices meet its lists: a quick invoice in the quick-invoice list, a stage-billed

@@ -1,8 +1,8 @@
 using System.Net.Http.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>What hangs off a job or the workshop day: the insurance claim, consumables, checklists, the gate, import batches, attendance.</summary>
 public sealed class GarageJobExtrasTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>

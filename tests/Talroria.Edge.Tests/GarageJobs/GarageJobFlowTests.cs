@@ -1,9 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>The job card's path: job → estimate → customer approval → invoice → the billing panel, then a credit note.</summary>
 public sealed class GarageJobFlowTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>

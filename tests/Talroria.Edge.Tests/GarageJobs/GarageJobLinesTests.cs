@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// One job card through the workshop's job screens: a vehicle is booked in with a part and a labour line,

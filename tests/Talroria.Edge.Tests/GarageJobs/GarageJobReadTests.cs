@@ -1,8 +1,8 @@
 using System.Net.Http.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>The screens that read an open job card: the customer's file and history, the job's timeline, the boards.</summary>
 public sealed class GarageJobReadTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
 
-namespace Talroria.Edge.Tests.GarageJobs1;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// The job-card setup the garage tests share: on the fresh install's chart, SR5 tax code and garage items,

@@ -1,8 +1,8 @@
 using System.Net.Http.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs2.GarageJobLinesTests;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobLinesTests;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// The garage report pages over HTTP: a submitted, uninvoiced job card shows in the job register, the

@@ -1,9 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs2.GarageJobLinesTests;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobLinesTests;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// The garage's settings screens over HTTP: each save is read back by its GET; a bad value is refused

@@ -3,9 +3,9 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs2.GarageJobLinesTests;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobLinesTests;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// A booked-in vehicle as the front desk finds it again: search, lookup and typeahead find it, its

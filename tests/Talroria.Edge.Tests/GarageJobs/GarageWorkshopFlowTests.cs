@@ -1,8 +1,8 @@
 using System.Net.Http.Json;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs2.GarageJobLinesTests;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobLinesTests;
 
-namespace Talroria.Edge.Tests.GarageJobs2;
+namespace Talroria.Edge.Tests.GarageJobs;
 
 /// <summary>
 /// The workshop floor over HTTP: a technician is added, given the approved line and clocks on and off it;

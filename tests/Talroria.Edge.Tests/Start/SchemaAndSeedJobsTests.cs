@@ -4,7 +4,7 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
-using static Talroria.Edge.Tests.GarageJobs1.GarageJobSetup;
+using static Talroria.Edge.Tests.GarageJobs.GarageJobSetup;
 
 namespace Talroria.Edge.Tests.Start;
 
