@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private DateTimeOffset _resessionWindowStart = DateTimeOffset.MinValue;
 
     // Script injected into every Talroria document before it loads: Ctrl+Shift+P opens the remote
-    // management dialog while a session is active (ADR 0162 clause 11).
+    // management dialog while a session is active.
     private const string ManageShortcutScript =
         "window.addEventListener('keydown', function (e) {\r\n" +
         "  if (e.ctrlKey && e.shiftKey && !e.altKey && !e.metaKey && (e.key === 'P' || e.key === 'p')) {\r\n" +
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 // POS windows skip remote access and always load their fixed screen directly.
                 if (_target is { IsClient: true, RemoteAccess: true } && !pos)
                 {
-                    // ADR 0162: the client carries a remote-access configuration. Connect through
+                    // The client carries a remote-access configuration. Connect through
                     // the saved server map first — the shop network when the shop is reachable,
                     // the Talroria platform broker only when it is not. Management stays on the
                     // device either way.
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                // The POS window loads its own command screen at /pos (ADR 0132); every other
+                // The POS window loads its own command screen at /pos; every other
                 // client window opens normally at /.
                 Web.Source = new Uri(_target.Url);
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
                 ShowManageDialog();
                 return;
             }
-            // Ctrl+Shift+I / Ctrl+Shift+J open DevTools, and Ctrl+0 restores zoom (ADR 0146).
+            // Ctrl+Shift+I / Ctrl+Shift+J open DevTools, and Ctrl+0 restores zoom.
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control | ModifierKeys.Shift) &&
                 e.Key is Key.I or Key.J)
             {
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
         if (_planner is null || _mode != ConnectionMode.Remote) return;
         try
         {
-            // Probe only. Do not switch away while a form might be unsaved (ADR 0162 clause 12).
+            // Probe only. Do not switch away while a form might be unsaved.
             var onLan = await _planner.IsLanReachableAsync(_target.BaseUrl, _lifetime.Token);
             if (!onLan) return;
             RemoteText.Text = "The shop network is available again.";
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
                 {
                     clientVersion = clientVersionEl.GetString()!.Trim();
                 }
-                // Devices installed before ADR 0162 have no flag and keep their current
+                // Devices installed before remote access have no flag and keep their current
                 // direct-LAN behaviour; only a configuration that says false turns it off.
                 if (doc.RootElement.TryGetProperty("remoteAccess", out var remoteEl) &&
                     remoteEl.ValueKind == JsonValueKind.False)
