@@ -25,8 +25,8 @@ public sealed partial class MigrationService
 
         using var session = OpenSource();
         var plan = await Task.Run(session.PlanMasters, ct);
-        using var zc = dryRun ? null : _conn.CreateTalroriaClient();
-        if (zc != null) await zc.SignInAsync(ct);
+        using var talroria = dryRun ? null : _conn.CreateTalroriaClient();
+        if (talroria != null) await talroria.SignInAsync(ct);
         Say(dryRun ? "MASTERS DRY RUN (nothing is written to Talroria)" : "MASTERS");
 
         foreach (var step in plan.Steps)
@@ -36,27 +36,27 @@ public sealed partial class MigrationService
             {
                 case EnsureStep s:
                 {
-                    var existing = zc != null && s.Existing != null
-                        ? await ExistingAsync(zc, s.Existing.Path, s.Existing.Keys, s.Existing.CodeProp, ct)
+                    var existing = talroria != null && s.Existing != null
+                        ? await ExistingAsync(talroria, s.Existing.Path, s.Existing.Keys, s.Existing.CodeProp, ct)
                         : new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-                    var st = await EnsureAsync(zc, dryRun, s.SourceTable, s.EntityType, s.Records, existing, batch, problems, ct,
+                    var st = await EnsureAsync(talroria, dryRun, s.SourceTable, s.EntityType, s.Records, existing, batch, problems, ct,
                         system, sourceName, s.RetryWithoutTrn, s.AdoptOnConflict);
                     Say(Line(s.Label, st));
                     break;
                 }
                 case RequireCodesStep s:
                 {
-                    if (zc == null) { Say($"  {s.ProblemKind}: {string.Join("/", s.Codes)} not checked on a dry run"); break; }
-                    var have = await ExistingAsync(zc, s.Lookup.Path, s.Lookup.Keys, s.Lookup.CodeProp, ct);
+                    if (talroria == null) { Say($"  {s.ProblemKind}: {string.Join("/", s.Codes)} not checked on a dry run"); break; }
+                    var have = await ExistingAsync(talroria, s.Lookup.Path, s.Lookup.Keys, s.Lookup.CodeProp, ct);
                     foreach (var code in s.Codes.Where(c => !have.ContainsKey(c))) problems.Add(s.ProblemKind, code, code, s.ProblemText, s.Done);
                     Say(s.Summary(s.Codes.Count(have.ContainsKey)));
                     break;
                 }
                 case EnsureOnceStep s:
                 {
-                    if (zc == null) { Say($"  {s.ProblemName}: {s.Code} not checked on a dry run"); break; }
-                    if ((await ExistingAsync(zc, s.Lookup.Path, s.Lookup.Keys, s.Lookup.CodeProp, ct)).ContainsKey(s.Code)) break;
-                    var res = await zc.PostAsync(s.CreatePath, s.Payload, ct);
+                    if (talroria == null) { Say($"  {s.ProblemName}: {s.Code} not checked on a dry run"); break; }
+                    if ((await ExistingAsync(talroria, s.Lookup.Path, s.Lookup.Keys, s.Lookup.CodeProp, ct)).ContainsKey(s.Code)) break;
+                    var res = await talroria.PostAsync(s.CreatePath, s.Payload, ct);
                     if (res.Ok) Say(s.CreatedLine);
                     else
                     {
@@ -68,8 +68,8 @@ public sealed partial class MigrationService
                 case SkipStep s:
                 {
                     foreach (var r in s.Records) problems.Add(s.ProblemKind, r.SourceId, r.Name, s.Why, "Skipped (recorded in the migration map).");
-                    if (zc != null && s.Records.Count > 0)
-                        await zc.WriteMapAsync(s.Records.Select(r => new MapWrite(s.SourceTable, r.SourceId, s.EntityType, null, "SKIPPED", r.Hash, s.MapMessage)).ToList(), batch, ct);
+                    if (talroria != null && s.Records.Count > 0)
+                        await talroria.WriteMapAsync(s.Records.Select(r => new MapWrite(s.SourceTable, r.SourceId, s.EntityType, null, "SKIPPED", r.Hash, s.MapMessage)).ToList(), batch, ct);
                     if (s.SayLine != null) Say(s.SayLine);
                     break;
                 }
@@ -98,14 +98,14 @@ public sealed partial class MigrationService
         var types = Adapter.ExpandScope(options.Types);
 
         using var session = OpenSource();
-        using var zc = options.DryRun ? null : _conn.CreateTalroriaClient();
+        using var talroria = options.DryRun ? null : _conn.CreateTalroriaClient();
         var (receivable, payable, modes) = ("1200", "2100", new HashSet<string>(StringComparer.OrdinalIgnoreCase));
-        if (zc != null)
+        if (talroria != null)
         {
-            await zc.SignInAsync(ct);
-            (receivable, payable, modes) = await TalroriaCodesAsync(zc, ct);
+            await talroria.SignInAsync(ct);
+            (receivable, payable, modes) = await TalroriaCodesAsync(talroria, ct);
         }
-        var host = new ReplayHost(zc, _log, options.DryRun, receivable, payable, modes);
+        var host = new ReplayHost(talroria, _log, options.DryRun, receivable, payable, modes);
         var plan = await session.PlanReplayAsync(new ReplayRequest(types, options.From, options.To, options.Limit, options.DryRun), host, ct);
         var items = plan.Items.OrderBy(i => i.TypeOrder).ThenBy(i => i.SortNo).ThenBy(i => i.SortDate).ToList();
 
@@ -125,8 +125,8 @@ public sealed partial class MigrationService
         var pending = new List<MapWrite>();
         async Task Flush(bool all, CancellationToken token)
         {
-            if (zc == null || pending.Count == 0 || (!all && pending.Count < 100)) return;
-            await zc.WriteMapAsync(pending.ToList(), batch, token);
+            if (talroria == null || pending.Count == 0 || (!all && pending.Count < 100)) return;
+            await talroria.WriteMapAsync(pending.ToList(), batch, token);
             pending.Clear();
         }
 
@@ -142,8 +142,8 @@ public sealed partial class MigrationService
                 s.QueuedByYear[year] = s.QueuedByYear.GetValueOrDefault(year) + 1;
             });
             queue.Add(e.Type, e.Number, e.Date, e.PartyName, e.Amount, code, text ?? string.Join(" ", e.Issues.Select(i => i.Text)), e.ProposedNote ?? "", e.SourceTable, e.SourceId);
-            if (zc == null) return;
-            var r = await zc.IntakeAsync(ExceptionItem(system, e, batch, $"{system}:{e.SourceTable}:{e.SourceId}:{e.Hash}", reason, text), ct);
+            if (talroria == null) return;
+            var r = await talroria.IntakeAsync(ExceptionItem(system, e, batch, $"{system}:{e.SourceTable}:{e.SourceId}:{e.Hash}", reason, text), ct);
             Stop(r);
             if (!r.Ok) throw new InvalidOperationException("Talroria refused a Migration Review item: " + r.Message);
             pending.Add(new MapWrite(e.SourceTable, e.SourceId, e.TalroriaDocType, null, "REJECTED", e.Hash, code));
@@ -226,13 +226,13 @@ public sealed partial class MigrationService
                     if (e.Disposition == Disposition.Skipped)
                     {
                         Count(item.Type, s => s.Skipped++);
-                        if (zc != null) pending.Add(new MapWrite(e.SourceTable, e.SourceId, e.TalroriaDocType, null, "SKIPPED", e.Hash, e.SkipReason));
+                        if (talroria != null) pending.Add(new MapWrite(e.SourceTable, e.SourceId, e.TalroriaDocType, null, "SKIPPED", e.Hash, e.SkipReason));
                     }
                     else if (e.Disposition == Disposition.Rejected) await Queue(e, null, null);
                     else
                     {
                         Count(item.Type, s => { s.Clean++; if (e.Type is "SI" or "PI") s.CleanTotal += e.Amount; });
-                        if (zc != null) await Apply(zc, e);
+                        if (talroria != null) await Apply(talroria, e);
                         else if (e.FollowUp != null) Count(item.Type, s => s.FollowUps++);
                     }
                     await Flush(false, ct);

@@ -32,10 +32,10 @@ public sealed partial class MigrationService
 
     public async Task<string> TestTalroriaAsync(CancellationToken ct = default)
     {
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
         // The gate test: a user without the permission gets 403 here instead of being able to post.
-        var summary = await zc.GetAsync("migration/exceptions/summary", ct);
+        var summary = await talroria.GetAsync("migration/exceptions/summary", ct);
         // 403 is tested before Ok, so a missing permission gets its own message rather than the
         // generic one.
         if (summary.Status == 403) throw new InvalidOperationException("That Talroria user is not allowed to run a migration. Give it the 'Migration review' permission (accounting.migration).");
@@ -46,9 +46,9 @@ public sealed partial class MigrationService
     /// <summary>How many documents are waiting in Migration Review (for the number above the Review button).</summary>
     public async Task<QueueSummary> GetQueueSummaryAsync(CancellationToken ct = default)
     {
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
-        var r = await zc.GetAsync("migration/exceptions/summary", ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
+        var r = await talroria.GetAsync("migration/exceptions/summary", ct);
         if (!r.Ok) throw new InvalidOperationException($"Talroria could not tell how many documents are waiting (HTTP {r.Status}).");
         var t = r.Body?["totals"];
         return new QueueSummary(I(t, "open"), I(t, "corrected"), I(t, "posted"), I(t, "closedOut"));
@@ -94,8 +94,8 @@ public sealed partial class MigrationService
     {
         using var session = OpenSource();
         var system = Adapter.Descriptor.Id;
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
 
         // Empty tables are not archived. The audit still lists them, as EMPTY.
         var tables = session.Archive.Tables()
@@ -116,7 +116,7 @@ public sealed partial class MigrationService
             async Task Send()
             {
                 if (batch.Count == 0) return;
-                var r = await zc.PostAsync("migration/archive/ingest", new { sourceSystem = system, sourceTable = table, rows = batch.ToArray() }, ct);
+                var r = await talroria.PostAsync("migration/archive/ingest", new { sourceSystem = system, sourceTable = table, rows = batch.ToArray() }, ct);
                 if (!r.Ok) throw new InvalidOperationException($"The archive refused rows of {table}: {r.Message}");
                 // "stored" is what the archive reports per batch. A missing field counts as 0, so
                 // the log's "new" figure can be lower than the row count.
@@ -177,13 +177,13 @@ public sealed partial class MigrationService
         using var session = OpenSource();
         var arc = session.Archive;
         var sourceName = Adapter.Descriptor.DisplayName;
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
 
         var tables = arc.Tables().Select(t => (t.Name, t.Rows)).ToList();
         var cols = arc.Columns();
 
-        var res = await zc.GetAsync("migration/map/summary?sourceSystem=" + Uri.EscapeDataString(Adapter.Descriptor.Id), ct);
+        var res = await talroria.GetAsync("migration/map/summary?sourceSystem=" + Uri.EscapeDataString(Adapter.Descriptor.Id), ct);
         var map = new Dictionary<string, Dictionary<string, int>>();
         foreach (var n in res.Body as JsonArray ?? [])
         {
@@ -192,7 +192,7 @@ public sealed partial class MigrationService
             m[S(n["status"])] = (int)D(n["count"]);
         }
         var arch = new Dictionary<string, int>();
-        foreach (var n in (await zc.GetAsync("migration/archive/tables", ct)).Body as JsonArray ?? [])
+        foreach (var n in (await talroria.GetAsync("migration/archive/tables", ct)).Body as JsonArray ?? [])
             arch[S(n!["table"])] = (int)D(n["rows"]);
 
         var sheet = new Sheet("Tables", [sourceName + " table", "Columns", "Rows in " + sourceName, "Becomes in Talroria", "Live: created or adopted", "Live: waiting in review", "Live: skipped", "In Legacy Archive", "Unaccounted rows", "Status"]);
@@ -292,9 +292,9 @@ public sealed partial class MigrationService
         return null;
     }
 
-    private static async Task<Dictionary<string, Guid>> ExistingAsync(TalroriaClient zc, string path, string[] keys, string codeProp, CancellationToken ct)
+    private static async Task<Dictionary<string, Guid>> ExistingAsync(TalroriaClient talroria, string path, string[] keys, string codeProp, CancellationToken ct)
     {
-        var r = await zc.GetAsync(path, ct);
+        var r = await talroria.GetAsync(path, ct);
         // Codes match without regard to case. A failed request gives an empty map, so nothing is
         // adopted and every record is posted. Entries with no code or no parsable id are left out.
         var map = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
@@ -322,12 +322,12 @@ public sealed partial class MigrationService
     /// the source since then is only reported); a record whose code Talroria already has is adopted. On a dry run
     /// nothing is written.
     /// </summary>
-    private static async Task<MasterStats> EnsureAsync(TalroriaClient? zc, bool dry, string table, string entityType, IReadOnlyList<MasterRecord> items, Dictionary<string, Guid> existing, string batch, Sheet problems, CancellationToken ct, string sourceSystem, string sourceName, bool retryWithoutTrn = false, bool adoptOnConflict = false)
+    private static async Task<MasterStats> EnsureAsync(TalroriaClient? talroria, bool dry, string table, string entityType, IReadOnlyList<MasterRecord> items, Dictionary<string, Guid> existing, string batch, Sheet problems, CancellationToken ct, string sourceSystem, string sourceName, bool retryWithoutTrn = false, bool adoptOnConflict = false)
     {
         var st = new MasterStats { Source = items.Count };
         // Without a client (dry run) every item looks unmapped, so the counts come from code
         // matches and would-be creates.
-        var map = zc == null ? new Dictionary<string, MapEntry>() : await zc.LookupAsync(table, items.Select(i => i.SourceId), ct);
+        var map = talroria == null ? new Dictionary<string, MapEntry>() : await talroria.LookupAsync(table, items.Select(i => i.SourceId), ct);
         var pending = new List<MapWrite>();
         foreach (var it in items)
         {
@@ -348,10 +348,10 @@ public sealed partial class MigrationService
                 st.Adopted++;
                 pending.Add(new MapWrite(table, it.SourceId, entityType, found, "UNCHANGED", it.Hash, "already in Talroria - adopted"));
             }
-            else if (dry || zc == null) st.Created++;
+            else if (dry || talroria == null) st.Created++;
             else
             {
-                var res = await zc.PostAsync(it.Path, it.Payload, ct);
+                var res = await talroria.PostAsync(it.Path, it.Payload, ct);
                 string? note = null;
                 // The TRN-free retry runs only when it is allowed, a fallback payload exists and
                 // the refusal message mentions "trn". Any other refusal goes straight to the
@@ -360,11 +360,11 @@ public sealed partial class MigrationService
                 {
                     note = "TRN refused (" + res.Message + "); created without a TRN";
                     problems.Add(entityType, it.SourceId, it.Name, note, "Created without TRN: the accountant must supply a valid one.");
-                    res = await zc.PostAsync(it.Path, it.Fallback(), ct);
+                    res = await talroria.PostAsync(it.Path, it.Fallback(), ct);
                     // A queue item is raised only when the retry succeeded and a TRN was actually
                     // dropped. It lets the accountant supply the TRN later.
                     if (res.Ok && it.Trn != null)
-                        await zc.IntakeAsync(new
+                        await talroria.IntakeAsync(new
                         {
                             sourceSystem, sourceTable = table, sourceId = it.SourceId, docType = "PARTY", sourceNumber = it.Code, partyName = it.Name,
                             reasonCode = "PARTY_TRN_DUPLICATE",
@@ -397,15 +397,15 @@ public sealed partial class MigrationService
                 // entries wait until the next create or the flush at the end.
                 if (pending.Count >= 100)
                 {
-                    await zc.WriteMapAsync(pending, batch, ct);
+                    await talroria.WriteMapAsync(pending, batch, ct);
                     pending.Clear();
                 }
             }
         }
         // On a dry run pending adoptions are dropped and the map is never written. The counts
         // still say what a real run would do.
-        if (zc != null && !dry && pending.Count > 0) await zc.WriteMapAsync(pending, batch, ct);
-        else if (zc != null && dry) pending.Clear();
+        if (talroria != null && !dry && pending.Count > 0) await talroria.WriteMapAsync(pending, batch, ct);
+        else if (talroria != null && dry) pending.Clear();
         return st;
     }
 
@@ -418,15 +418,15 @@ public sealed partial class MigrationService
         var lines = new List<string>();
         void Say(string s) { lines.Add(s); _log.Info(s); }
         int years = 0, filed = 0;
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
 
         if (closeThrough != null)
         {
             var through = closeThrough.Value;
-            var years2 = await zc.GetAsync("settings/masters", ct);
-            if (!years2.Ok) throw new InvalidOperationException("Talroria could not list the fiscal years: " + years2.Message);
-            var fy = years2.Body?["fiscalYears"] as JsonArray ?? [];
+            var settings = await talroria.GetAsync("settings/masters", ct);
+            if (!settings.Ok) throw new InvalidOperationException("Talroria could not list the fiscal years: " + settings.Message);
+            var fy = settings.Body?["fiscalYears"] as JsonArray ?? [];
             // Years go in order of their start text. A year closes only if it ends on or before
             // the given date and is still open.
             foreach (var f in fy.OrderBy(n => S(n!["starts"])))
@@ -439,7 +439,7 @@ public sealed partial class MigrationService
                 if (dryRun) continue;
                 // The PUT sends the year's name and dates back unchanged, with isClosed set to
                 // true.
-                var r = await zc.PutAsync("settings/fiscal-years/" + S(f["id"]), new { name = S(f["name"]), starts = S(f["starts"]), ends = S(f["ends"]), isClosed = true }, ct);
+                var r = await talroria.PutAsync("settings/fiscal-years/" + S(f["id"]), new { name = S(f["name"]), starts = S(f["starts"]), ends = S(f["ends"]), isClosed = true }, ct);
                 // A failure is reported and the loop goes on, so one refused year does not stop
                 // later ones.
                 if (r.Ok) years++; else Say("  could not close it: " + r.Message);
@@ -451,7 +451,7 @@ public sealed partial class MigrationService
             {
                 Say("VAT period " + period + ": " + (dryRun ? "would be marked filed" : "marking filed"));
                 if (dryRun) continue;
-                var r = await zc.PostAsync("vat/file", new { period }, ct);
+                var r = await talroria.PostAsync("vat/file", new { period }, ct);
                 if (r.Ok) filed++; else Say("  could not mark it filed: " + r.Message);
             }
         }
@@ -482,12 +482,12 @@ public sealed partial class MigrationService
     };
 
     /// <summary>The receivable and payable account codes of Talroria's chart, and the payment modes Talroria knows.</summary>
-    private static async Task<(string Receivable, string Payable, HashSet<string> PaymentModes)> TalroriaCodesAsync(TalroriaClient zc, CancellationToken ct)
+    private static async Task<(string Receivable, string Payable, HashSet<string> PaymentModes)> TalroriaCodesAsync(TalroriaClient talroria, CancellationToken ct)
     {
         // 1200 and 2100 are used when the chart cannot be read or has no such type. If several
         // accounts share a type, the last one listed wins.
         var receivable = "1200"; var payable = "2100";
-        var chart = await zc.GetAsync("accounts", ct);
+        var chart = await talroria.GetAsync("accounts", ct);
         if (chart.Ok && AsArray(chart.Body, "items") is { } accounts)
             foreach (var n in accounts)
             {
@@ -497,7 +497,7 @@ public sealed partial class MigrationService
                 else if (string.Equals(type, "Payable", StringComparison.OrdinalIgnoreCase)) payable = code;
             }
         var modes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var pm = await zc.GetAsync("payment-modes", ct);
+        var pm = await talroria.GetAsync("payment-modes", ct);
         if (pm.Ok && AsArray(pm.Body, "items", "modes") is { } list)
             foreach (var n in list)
                 { var code = n?["code"]?.GetValue<string>(); if (code is not null) modes.Add(code); }
@@ -514,8 +514,8 @@ public sealed partial class MigrationService
         using var session = OpenSource();
         var proofSource = await Task.Run(() => session.ReadProof(fromDate, toDate), ct);
         var sourceName = Adapter.Descriptor.DisplayName;
-        using var zc = _conn.CreateTalroriaClient();
-        await zc.SignInAsync(ct);
+        using var talroria = _conn.CreateTalroriaClient();
+        await talroria.SignInAsync(ct);
 
         var docs = proofSource.Documents.Select(d => new SourceDoc(d.Type, d.Table, d.Id, d.Number, d.Date, d.Total, d.Cancelled, d.Lines)).ToList();
         var ledgerCat = proofSource.Ledgers;
@@ -524,7 +524,7 @@ public sealed partial class MigrationService
         var status = new Dictionary<(string Table, string Id), string>();
         foreach (var g in docs.GroupBy(d => d.Table))
         {
-            var map = await zc.LookupAsync(g.Key, g.Select(d => d.Id), ct);
+            var map = await talroria.LookupAsync(g.Key, g.Select(d => d.Id), ct);
             // An adopted row (UNCHANGED) counts as CREATED, so the proof treats it as replayed. A
             // document the map does not know is NOT_RUN.
             foreach (var d in g) status[(d.Table, d.Id)] = map.TryGetValue(d.Id, out var m) ? (m.Status == "UNCHANGED" ? "CREATED" : m.Status) : "NOT_RUN";
@@ -532,16 +532,16 @@ public sealed partial class MigrationService
         // Opening documents are asked for as "JV", the type Talroria holds them under. The
         // adapter's own Talroria types are always included.
         var typeCodes = string.Join(",", proofSource.TalroriaDocTypes.Concat(docs.Select(d => d.Type == proofSource.OpeningType ? "JV" : d.Type)).Distinct());
-        var zz = await zc.GetAsync("migration/reconcile/talroria?types=" + typeCodes
+        var talroriaSide = await talroria.GetAsync("migration/reconcile/talroria?types=" + typeCodes
             + (fromDate is { } fd ? "&from=" + fd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "")
             + (toDate is { } td ? "&to=" + td.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : ""), ct);
-        if (!zz.Ok) throw new InvalidOperationException("Talroria could not give its side of the comparison: " + zz.Message);
-        var zByMonth = (zz.Body!["byMonth"] as JsonArray ?? new JsonArray()).Select(n => n!).ToList();
+        if (!talroriaSide.Ok) throw new InvalidOperationException("Talroria could not give its side of the comparison: " + talroriaSide.Message);
+        var talroriaByMonth = (talroriaSide.Body!["byMonth"] as JsonArray ?? new JsonArray()).Select(n => n!).ToList();
         // Party and account codes must be unique in Talroria's answer; ToDictionary throws on a
         // duplicate code.
-        var zParty = (zz.Body["byParty"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
-        var zByAcct = (zz.Body["byAccount"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
-        var trial = zz.Body["totals"];
+        var talroriaByParty = (talroriaSide.Body["byParty"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
+        var talroriaByAccount = (talroriaSide.Body["byAccount"] as JsonArray ?? new JsonArray()).ToDictionary(n => S(n!["code"]), n => n!);
+        var trial = talroriaSide.Body["totals"];
 
         // ---- old (source system) documents by month, against Talroria's, so nothing is partial without saying why ----
         var sheet = new Sheet("ByMonth", ["Type", "Month", sourceName + " documents", sourceName + " total", "Replayed", "Replayed total (" + sourceName + ")", "Waiting in review", "Waiting total", "Skipped", "Not run", "Talroria documents", "Talroria total", "Explanation"]);
@@ -554,7 +554,7 @@ public sealed partial class MigrationService
             // document, so one source type is read from one table.
             var all = docs.Where(d => d.Type == type).ToList(); if (all.Count == 0) continue;
             var table = all[0].Table;
-            var zRows = zByMonth.Where(m => S(m["sourceTable"]) == table).ToList();
+            var talroriaRows = talroriaByMonth.Where(m => S(m["sourceTable"]) == table).ToList();
             foreach (var g in all.GroupBy(d => d.Date?.ToString("yyyy-MM", CultureInfo.InvariantCulture) ?? "(no date)").OrderBy(g => g.Key))
             {
                 var live = g.Where(d => !d.Cancelled).ToList();
@@ -564,20 +564,20 @@ public sealed partial class MigrationService
                 // while the other columns count live documents only.
                 var skip = g.Count(d => Status(d) == "SKIPPED" || d.Cancelled);
                 var missing = live.Count(d => Status(d) == "NOT_RUN");
-                var z = zRows.Where(m => S(m["month"]) == g.Key).ToList();
-                int zCount = z.Sum(m => (int)D(m["count"])); decimal zTotal = z.Sum(m => D(m["total"]));
+                var talroriaMonth = talroriaRows.Where(m => S(m["month"]) == g.Key).ToList();
+                int talroriaCount = talroriaMonth.Sum(m => (int)D(m["count"])); decimal talroriaTotal = talroriaMonth.Sum(m => D(m["total"]));
                 // The explanation compares Talroria's count with the replayed count only. A
                 // bill-discount journal makes Talroria's count larger without anything being
                 // wrong.
-                sheet.Add(names[type], g.Key, live.Count, live.Sum(d => d.Total), replayed.Count, replayed.Sum(d => d.Total), waiting.Count, waiting.Sum(d => d.Total), skip, missing, zCount, zTotal,
-                    zCount == replayed.Count ? (waiting.Count + missing > 0 ? "Every replayed document is in Talroria; the rest are waiting or not run." : "Every document is in Talroria.") : $"Talroria holds {zCount} documents for {replayed.Count} replayed from {sourceName}: check (a bill-discount journal counts as its own document).");
+                sheet.Add(names[type], g.Key, live.Count, live.Sum(d => d.Total), replayed.Count, replayed.Sum(d => d.Total), waiting.Count, waiting.Sum(d => d.Total), skip, missing, talroriaCount, talroriaTotal,
+                    talroriaCount == replayed.Count ? (waiting.Count + missing > 0 ? "Every replayed document is in Talroria; the rest are waiting or not run." : "Every document is in Talroria.") : $"Talroria holds {talroriaCount} documents for {replayed.Count} replayed from {sourceName}: check (a bill-discount journal counts as its own document).");
             }
             var final = all.Where(d => !d.Cancelled).ToList();
             var srcReplayed = final.Where(d => Status(d) == "CREATED").ToList();
             var srcQueued = final.Where(d => Status(d) == "REJECTED").ToList();
             summary.Add(names[type], final.Count, srcReplayed.Count, srcQueued.Count,
                 all.Count(d => Status(d) == "SKIPPED" || d.Cancelled), final.Count(d => Status(d) == "NOT_RUN"),
-                zRows.Sum(m => (int)D(m["count"])), final.Sum(d => d.Total), srcReplayed.Sum(d => d.Total), srcQueued.Sum(d => d.Total));
+                talroriaRows.Sum(m => (int)D(m["count"])), final.Sum(d => d.Total), srcReplayed.Sum(d => d.Total), srcQueued.Sum(d => d.Total));
             headline.Add((names[type] + ": replayed", srcReplayed.Count, srcReplayed.Sum(d => d.Total)));
         }
 
@@ -606,25 +606,25 @@ public sealed partial class MigrationService
             if (!ledgerCat.TryGetValue(k, out var lg)) { ledgers.Add("ledger " + k + " (deleted in " + sourceName + ")", "", b.Replayed, b.Queued, b.Skipped + b.NotRun, 0m, -b.Replayed, "The ledger no longer exists in " + sourceName + ": its vouchers wait in review (LEDGER_MISSING)."); continue; }
             if (lg.Role is LedgerRole.Customer or LedgerRole.Supplier) continue;   // each party ledger is on the Customers or Suppliers sheet
             if (lg.Role == LedgerRole.TaxControl) { vatSrc += b.Replayed; vatQueued += b.Queued; continue; }
-            string code = lg.TalroriaCode; decimal z = zByAcct.TryGetValue(code, out var an) ? D(an["debit"]) - D(an["credit"]) : 0;
+            string code = lg.TalroriaCode; decimal talroriaNet = talroriaByAccount.TryGetValue(code, out var an) ? D(an["debit"]) - D(an["credit"]) : 0;
             // A PDC ledger is compared against its Talroria account plus the PDC sub-account 1210
             // or 2110, and the code column names both.
             string? sub = lg.Role == LedgerRole.PdcReceivable ? "1210" : lg.Role == LedgerRole.PdcPayable ? "2110" : null;
-            if (sub != null && zByAcct.TryGetValue(sub, out var subn)) { z += D(subn["debit"]) - D(subn["credit"]); code += " + " + sub; }
-            decimal dif = z - b.Replayed;
-            ledgers.Add(lg.Name, code, b.Replayed, b.Queued, b.Skipped + b.NotRun, z, dif, Math.Abs(dif) < 0.01m ? "Matches." : $"Differs by {dif:N2}: see the review queue and the VAT note.");
+            if (sub != null && talroriaByAccount.TryGetValue(sub, out var subn)) { talroriaNet += D(subn["debit"]) - D(subn["credit"]); code += " + " + sub; }
+            decimal dif = talroriaNet - b.Replayed;
+            ledgers.Add(lg.Name, code, b.Replayed, b.Queued, b.Skipped + b.NotRun, talroriaNet, dif, Math.Abs(dif) < 0.01m ? "Matches." : $"Differs by {dif:N2}: see the review queue and the VAT note.");
         }
         // VAT is placed here once, as input plus output together.
-        decimal zVatAll = (zByAcct.TryGetValue("1400", out var vi) ? D(vi["debit"]) - D(vi["credit"]) : 0) + (zByAcct.TryGetValue("2200", out var vo) ? D(vo["debit"]) - D(vo["credit"]) : 0);
+        decimal talroriaVat = (talroriaByAccount.TryGetValue("1400", out var vi) ? D(vi["debit"]) - D(vi["credit"]) : 0) + (talroriaByAccount.TryGetValue("2200", out var vo) ? D(vo["debit"]) - D(vo["credit"]) : 0);
         // The source's tax-control ledgers are summed into one line against 1400 plus 2200,
         // because the two books split VAT differently.
-        ledgers.Add(proofSource.VatLedgersLabel, "1400 VAT Input + 2200 VAT Output", vatSrc, vatQueued, 0m, zVatAll, zVatAll - vatSrc, sourceName + " may keep input and output VAT in one ledger; Talroria splits invoices into VAT Input and VAT Output and puts every journal on a VAT ledger (payments, settlements) against VAT Output. Talroria works VAT out per line from the taxable value (its own rounding rule), so a few fils differ.");
+        ledgers.Add(proofSource.VatLedgersLabel, "1400 VAT Input + 2200 VAT Output", vatSrc, vatQueued, 0m, talroriaVat, talroriaVat - vatSrc, sourceName + " may keep input and output VAT in one ledger; Talroria splits invoices into VAT Input and VAT Output and puts every journal on a VAT ledger (payments, settlements) against VAT Output. Talroria works VAT out per line from the taxable value (its own rounding rule), so a few fils differ.");
 
         var customers = Sub("Customers", LedgerRole.Customer);
         var suppliers = Sub("Suppliers", LedgerRole.Supplier);
-        var zAccounts = new Sheet("Talroria accounts", ["Code", "Name", "Type", "Debit", "Credit", "Net (Dr-Cr)"]);
-        foreach (var a in zByAcct.Values) zAccounts.Add(S(a["code"]), S(a["name"]), S(a["accountType"]), D(a["debit"]), D(a["credit"]), D(a["debit"]) - D(a["credit"]));
-        var by = await zc.GetAsync("migration/exceptions/summary", ct);
+        var talroriaAccounts = new Sheet("Talroria accounts", ["Code", "Name", "Type", "Debit", "Credit", "Net (Dr-Cr)"]);
+        foreach (var a in talroriaByAccount.Values) talroriaAccounts.Add(S(a["code"]), S(a["name"]), S(a["accountType"]), D(a["debit"]), D(a["credit"]), D(a["debit"]) - D(a["credit"]));
+        var by = await talroria.GetAsync("migration/exceptions/summary", ct);
         var ex = new Sheet("Exceptions", ["Reason", "Document", "Status", "Count", "Amount"]);
         foreach (var n in by.Body?["byReason"] as JsonArray ?? [])
             ex.Add(S(n!["reasonCode"]), S(n["docType"]), S(n["status"]), (int)D(n["count"]), D(n["amount"]));
@@ -635,7 +635,7 @@ public sealed partial class MigrationService
         var exList = new Sheet("Exception list", ["Type", "Number", "Date", "Party", "Amount", "Reason", "Status", "Detail", "Posted document"]);
         for (int page = 1; ; page++)
         {
-            var exr = await zc.GetAsync($"migration/exceptions?size=500&page={page}", ct);
+            var exr = await talroria.GetAsync($"migration/exceptions?size=500&page={page}", ct);
             if (exr.Body?["items"] is not JsonArray rows || rows.Count == 0) break;
             foreach (var n in rows)
             {
@@ -651,7 +651,7 @@ public sealed partial class MigrationService
             if (page * 500 >= (int)D(exr.Body!["total"])) break;
         }
 
-        var proof = await ProofAsync(zc, docs, Status, ledgerCat, fixedFromQueue, ct);
+        var proof = await ProofAsync(talroria, docs, Status, ledgerCat, fixedFromQueue, ct);
         var cert = new Sheet("Migration certificate", ["Section", "Item", sourceName + " (old)", "Talroria (new)", "Difference", "Status / reason"]);
         var bal = D(trial?["debit"]) - D(trial?["credit"]);
         // The books count as balanced when debit minus credit is under 0.005 in absolute value.
@@ -671,13 +671,13 @@ public sealed partial class MigrationService
             // Certified admits an "L:" key only when the catalogue holds that ledger, so this
             // index lookup cannot miss.
             string label = k.StartsWith("L:", StringComparison.Ordinal) ? ledgerCat[k[2..]].Name : k;
-            var (so, zt) = proof.Totals[k];
+            var (oldTotal, newTotal) = proof.Totals[k];
             var lines = proof.Summary.Where(k2 => k2.Key.Group == label).GroupBy(k2 => k2.Key.Reason).Select(k2 => $"{k2.Key} {k2.Sum(x => x.Value.Diff):N2} ({k2.Sum(x => x.Value.Count):N0} documents)").ToList();
             // "All explained" needs the UNEXPLAINED part under 0.005. Other reasons may still
             // carry large amounts.
             decimal unaccounted = proof.Summary.Where(k2 => k2.Key.Group == label && k2.Key.Reason == "UNEXPLAINED").Sum(k2 => k2.Value.Diff);
             cert.Add(k == "VAT" ? "3. VAT old vs new" : k == "Customers and suppliers" ? "4. Ageing (customers and suppliers) old vs new" : "5. Bank / PDC / discount old vs new",
-                label, so, zt, zt - so, lines.Count == 0 ? "Matches to the fils" : (Math.Abs(unaccounted) < 0.005m ? "All explained: " : "UNEXPLAINED PART: ") + string.Join("; ", lines));
+                label, oldTotal, newTotal, newTotal - oldTotal, lines.Count == 0 ? "Matches to the fils" : (Math.Abs(unaccounted) < 0.005m ? "All explained: " : "UNEXPLAINED PART: ") + string.Join("; ", lines));
         }
         cert.Add("6. Stock", "Stock documents posted from " + sourceName, 0m, 0m, 0m, proofSource.StockNote);
         // Column 6 of the Exception list is its status, so this counts the rows still OPEN.
@@ -690,7 +690,7 @@ public sealed partial class MigrationService
         // a balanced trial. Review documents change the wording of the verdict but do not block
         // it.
         cert.Add("8. Verdict", "Differences with no reason code", 0m, (decimal)proof.Unexplained, proof.UnexplainedAmount, proof.Unexplained == 0 && badRows == 0 && Math.Abs(bal) < 0.005m ? (proof.ReviewDocuments == 0 ? "SIGN-OFF READY: books balance, every row has one outcome, every difference is explained" : $"SIGN-OFF AFTER REVIEW: books balance, every row has one outcome, every difference is explained, but {proof.ReviewDocuments:N0} documents need the accountant's review (line 7b)") : "NOT READY: see the lines above");
-        var sheets = new List<Sheet> { cert, summary, ProofSummarySheet(proof), ProofSheet(proof), sheet, ledgers, customers, suppliers, zAccounts, ex, exList };
+        var sheets = new List<Sheet> { cert, summary, ProofSummarySheet(proof), ProofSheet(proof), sheet, ledgers, customers, suppliers, talroriaAccounts, ex, exList };
         sheets.AddRange(proofSource.ExtraSheets);
         headline.Add(("Talroria: debit minus credit of everything replayed", 0, D(trial?["debit"]) - D(trial?["credit"])));
         foreach (var h in headline) _log.Info($"  {h.Item1,-52}{h.Item2,8}  {h.Item3:N2}");
@@ -718,8 +718,8 @@ public sealed partial class MigrationService
                 // A ledger without a party code is shown as "?" and compared against Talroria 0
                 // unless Talroria holds that code.
                 string party = l.PartyCode ?? "?";
-                decimal zBal = zParty.TryGetValue(party, out var zp) ? D(zp["balance"]) : 0m;
-                decimal dif = zBal - b.Replayed;
+                decimal talroriaBalance = talroriaByParty.TryGetValue(party, out var talroriaParty) ? D(talroriaParty["balance"]) : 0m;
+                decimal dif = talroriaBalance - b.Replayed;
                 var why = new List<string>();
                 if (b.Queued != 0) why.Add($"{b.Queued:N2} waiting in Migration Review");
                 if (b.NotRun != 0) why.Add($"{b.NotRun:N2} not replayed yet");
@@ -729,7 +729,7 @@ public sealed partial class MigrationService
                 if (Math.Abs(dif) >= 1.00m && b.Queued == 0 && b.NotRun == 0)
                     why.Add($"{dif:N2} because {sourceName}'s own ledger rows for this party disagree with its documents (for example a voucher posted twice in {sourceName}'s ledger); Talroria follows the documents");
                 else if (Math.Abs(dif) >= 0.01m) why.Add($"Talroria computed {dif:N2} differently on replayed documents (per-line VAT rounding)");
-                s.Add(party, l.Name, b.Replayed, b.Queued, b.Skipped + b.NotRun, zBal, dif, why.Count == 0 ? "Matches." : string.Join("; ", why) + ".");
+                s.Add(party, l.Name, b.Replayed, b.Queued, b.Skipped + b.NotRun, talroriaBalance, dif, why.Count == 0 ? "Matches." : string.Join("; ", why) + ".");
             }
             return s;
         }
@@ -739,7 +739,7 @@ public sealed partial class MigrationService
     /// Per replayed document and per category (VAT, the parties together, each other source ledger, or a Talroria account no source
     /// ledger posts to): the source ledger rows against what Talroria posted for it. Every difference gets a reason code.
     /// </summary>
-    private async Task<ProofResult> ProofAsync(TalroriaClient zc, IReadOnlyList<SourceDoc> docs, Func<SourceDoc, string> statusOf, IReadOnlyDictionary<string, ProofLedger> ledgers, IReadOnlyDictionary<(string Table, string Id), string> fixedFromQueue, CancellationToken ct)
+    private async Task<ProofResult> ProofAsync(TalroriaClient talroria, IReadOnlyList<SourceDoc> docs, Func<SourceDoc, string> statusOf, IReadOnlyDictionary<string, ProofLedger> ledgers, IReadOnlyDictionary<(string Table, string Id), string> fixedFromQueue, CancellationToken ct)
     {
         var result = new ProofResult();
         // When several source ledgers share one Talroria code, the first ledger in the catalogue's
@@ -751,19 +751,19 @@ public sealed partial class MigrationService
         var discReceived = ledgers.Values.FirstOrDefault(l => l.Role == LedgerRole.DiscountReceived)?.Key;
 
         // Talroria's figures per document and category; a document's rows can span pages, so they are summed.
-        var z = new Dictionary<(string Table, string Id, string Category), decimal>();
+        var talroriaByDoc = new Dictionary<(string Table, string Id, string Category), decimal>();
         for (int page = 1; ; page++)
         {
-            var zr = await zc.GetAsync($"migration/reconcile/talroria-docs?accounts=*&page={page}&size=400000", ct);
-            if (!zr.Ok) throw new InvalidOperationException("Talroria could not give its per-document figures: " + zr.Message);
-            if (zr.Body?["rows"] is not JsonArray rows || rows.Count == 0) break;
+            var talroriaDocs = await talroria.GetAsync($"migration/reconcile/talroria-docs?accounts=*&page={page}&size=400000", ct);
+            if (!talroriaDocs.Ok) throw new InvalidOperationException("Talroria could not give its per-document figures: " + talroriaDocs.Message);
+            if (talroriaDocs.Body?["rows"] is not JsonArray rows || rows.Count == 0) break;
             foreach (var n in rows)
             {
                 // A row from a "<table>_discount" source is folded into its document's table, so a
                 // bill-discount journal is proved together with the invoice it belongs to.
                 var tbl = S(n!["table"]); if (tbl.EndsWith("_discount", StringComparison.Ordinal)) tbl = tbl[..^"_discount".Length];   // a discount posting belongs to its document
                 var key = (tbl, S(n["id"]), ProofCat(S(n["account"])));
-                z[key] = z.GetValueOrDefault(key) + D(n["net"]);
+                talroriaByDoc[key] = talroriaByDoc.GetValueOrDefault(key) + D(n["net"]);
             }
             if (rows.Count < 400000) break;
         }
@@ -772,15 +772,15 @@ public sealed partial class MigrationService
         {
             if (statusOf(d) != "CREATED") continue;
             var id = d.Id;
-            var eg = d.Gl.GroupBy(l => Cat(l.LedgerKey)).ToDictionary(g => g.Key, g => g.Sum(x => x.Debit - x.Credit));
-            var groups = new HashSet<string>(eg.Keys);
+            var sourceSums = d.Gl.GroupBy(l => Cat(l.LedgerKey)).ToDictionary(g => g.Key, g => g.Sum(x => x.Debit - x.Credit));
+            var groups = new HashSet<string>(sourceSums.Keys);
             // The categories are the union of both books, so a category only one side posted to is
             // still compared against zero on the other side.
-            foreach (var k in z.Keys.Where(k => k.Table == d.Table && k.Id == id)) groups.Add(k.Category);
+            foreach (var k in talroriaByDoc.Keys.Where(k => k.Table == d.Table && k.Id == id)) groups.Add(k.Category);
             // The old books disagree with themselves: the header total differs from the party rows, while Talroria posted what the rows say.
-            if ((d.Type is "SI" or "PI" or "PR") && eg.TryGetValue("Customers and suppliers", out var sideSum))
+            if ((d.Type is "SI" or "PI" or "PR") && sourceSums.TryGetValue("Customers and suppliers", out var sideSum))
             {
-                var posted = Math.Abs(z.GetValueOrDefault((d.Table, id, "Customers and suppliers")));
+                var posted = Math.Abs(talroriaByDoc.GetValueOrDefault((d.Table, id, "Customers and suppliers")));
                 // This fires only when the header is more than 1.00 off the source's own party
                 // rows and Talroria is within 1.00 of those rows. Example: total 1,050.00, source
                 // party rows 1,000.00, Talroria 1,000.40 gives a row with difference -49.60. The
@@ -791,14 +791,14 @@ public sealed partial class MigrationService
             // The deltas are worked out for every category before the loop. ADVANCE_VAT reads the
             // VAT delta while judging the party category, and SPLIT_DIFFERENCE needs the party
             // delta while judging revenue or discount.
-            var deltas = groups.ToDictionary(g => g, g => z.GetValueOrDefault((d.Table, id, g)) - eg.GetValueOrDefault(g));
+            var deltas = groups.ToDictionary(g => g, g => talroriaByDoc.GetValueOrDefault((d.Table, id, g)) - sourceSums.GetValueOrDefault(g));
             decimal partyDelta = deltas.GetValueOrDefault("Customers and suppliers");
             foreach (var g in groups)
             {
-                decimal eSum = eg.GetValueOrDefault(g), zv = z.GetValueOrDefault((d.Table, id, g));
+                decimal sourceSum = sourceSums.GetValueOrDefault(g), talroriaSum = talroriaByDoc.GetValueOrDefault((d.Table, id, g));
                 // Totals are added before the equality skip, so the certificate's old and new
                 // totals include every replayed document, not only the ones that differ.
-                var (so, zt) = result.Totals.GetValueOrDefault(g); result.Totals[g] = (so + eSum, zt + zv);
+                var (oldTotal, newTotal) = result.Totals.GetValueOrDefault(g); result.Totals[g] = (oldTotal + sourceSum, newTotal + talroriaSum);
                 var dif = deltas[g];
                 // Differences under 0.005 count as equal and get no row.
                 if (Math.Abs(dif) < 0.005m) continue;
@@ -812,9 +812,9 @@ public sealed partial class MigrationService
                 var reason =
                     d.Type == "ADR" && (g == "VAT" || g == "Customers and suppliers" && Math.Abs(dif + deltas.GetValueOrDefault("VAT")) <= 1.00m) ? "ADVANCE_VAT" :
                     g == "Z:3900" ? "BALANCING_ENTRY_3900" :
-                    Math.Abs(dif) >= 1.00m && d.Total > 0 && Math.Abs(Math.Abs(zv) - d.Total) <= 1.00m && Math.Abs(Math.Abs(eSum) - d.Total) > 1.00m ? (clearance ? "CLEARANCE_AMOUNT_DIFFERS" : "SELMETIX_LEDGER_DISAGREES") :
+                    Math.Abs(dif) >= 1.00m && d.Total > 0 && Math.Abs(Math.Abs(talroriaSum) - d.Total) <= 1.00m && Math.Abs(Math.Abs(sourceSum) - d.Total) > 1.00m ? (clearance ? "CLEARANCE_AMOUNT_DIFFERS" : "SELMETIX_LEDGER_DISAGREES") :
                     fixedFromQueue.TryGetValue((d.Table, id), out var qcode) ? (qcode == "TOTAL_MISMATCH" ? "POSTED_FROM_QUEUE_REVIEW" : "POSTED_FROM_QUEUE") :
-                    g.StartsWith("Z:", StringComparison.Ordinal) && eSum == 0 ? "TALRORIA_ONLY_ACCOUNT" :
+                    g.StartsWith("Z:", StringComparison.Ordinal) && sourceSum == 0 ? "TALRORIA_ONLY_ACCOUNT" :
                     g == "VAT" && Math.Abs(dif) <= 1.00m ? "VAT_LINE_ROUNDING" :
                     Math.Abs(dif) <= 1.00m ? "ROUNDING_WITHIN_1_00" :
                     Math.Abs(partyDelta) < 0.005m && Math.Abs(dif) <= 50m && (d.Type is "SI" or "SR" or "PI" or "PR" or "AP" or "EXP" or "CRN" or "DRN") ? "SPLIT_DIFFERENCE" :
@@ -823,7 +823,7 @@ public sealed partial class MigrationService
                 // Both queue reasons append the code the document originally had in the queue.
                 // fixedFromQueue is sure to hold it here, because the reason was only chosen when
                 // the lookup succeeded.
-                Put(new ProofRow(ProofName(g), d.Type, d.VoucherNo, d.Date, eSum, zv, dif, reason,
+                Put(new ProofRow(ProofName(g), d.Type, d.VoucherNo, d.Date, sourceSum, talroriaSum, dif, reason,
                     (reason is "POSTED_FROM_QUEUE" or "POSTED_FROM_QUEUE_REVIEW") ? ReasonText[reason] + " Queue reason: " + fixedFromQueue[(d.Table, id)] + "." : ReasonText[reason]));
             }
         }
@@ -989,11 +989,11 @@ public sealed partial class MigrationService
 
     private sealed class ReplayHost : IReplayHost
     {
-        private readonly TalroriaClient? _zc;
+        private readonly TalroriaClient? _talroria;
 
-        public ReplayHost(TalroriaClient? zc, ILog log, bool dry, string receivable, string payable, ISet<string> modes)
+        public ReplayHost(TalroriaClient? talroria, ILog log, bool dry, string receivable, string payable, ISet<string> modes)
         {
-            _zc = zc;
+            _talroria = talroria;
             Log = log;
             DryRun = dry;
             ReceivableCode = receivable;
@@ -1004,20 +1004,20 @@ public sealed partial class MigrationService
         public ILog Log { get; }
         public bool DryRun { get; }
         /// <summary>False when looked-up documents cannot exist (dry run): every lookup then answers empty.</summary>
-        public bool HasDestination => _zc != null;
+        public bool HasDestination => _talroria != null;
         public string ReceivableCode { get; }
         public string PayableCode { get; }
         public ISet<string> PaymentModes { get; }
 
         public async Task<Dictionary<string, MapEntry>> LookupAsync(string table, IEnumerable<string> ids, CancellationToken ct) =>
-            _zc == null ? new Dictionary<string, MapEntry>() : await _zc.LookupAsync(table, ids, ct);
+            _talroria == null ? new Dictionary<string, MapEntry>() : await _talroria.LookupAsync(table, ids, ct);
 
         public async Task<JsonNode?> GetAsync(string path, CancellationToken ct)
         {
             // A missing client (dry run) or a failed request both answer null, so callers cannot
             // tell them apart.
-            if (_zc == null) return null;
-            var r = await _zc.GetAsync(path, ct);
+            if (_talroria == null) return null;
+            var r = await _talroria.GetAsync(path, ct);
             return r.Ok ? r.Body : null;
         }
     }
