@@ -88,11 +88,11 @@ internal static class ClientUpdater
             }
             // Parsing as an absolute Uri normalises the base address passed to the installer and
             // throws on a relative or malformed value, which lands in the catch below.
-            var itemUri = new Uri(edgeBaseUrl, UriKind.Absolute).AbsoluteUri.TrimEnd('/');
+            var serverUri = new Uri(edgeBaseUrl, UriKind.Absolute).AbsoluteUri.TrimEnd('/');
             var start = new ProcessStartInfo
             {
                 FileName = installer,
-                Arguments = "/SERVERURL=\"" + itemUri + "\"",
+                Arguments = "/SERVERURL=\"" + serverUri + "\"",
                 UseShellExecute = true,
                 Verb = "runas"
             };
