@@ -82,7 +82,7 @@ public static class Reports
         var sb = new System.Text.StringBuilder();
         sb.AppendLine(string.Join(",", s.Headers.Select(Csv)));
         foreach (var row in s.Rows)
-            sb.AppendLine(string.Join(",", row.Select(v => (object?)v switch
+            sb.AppendLine(string.Join(",", row.Select(v => v switch
             {
                 decimal d => d.ToString("0.00", CultureInfo.InvariantCulture),
                 DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
