@@ -249,7 +249,7 @@ public static class Evaluators
             .Select(g => (long?)g.Key).FirstOrDefault() ?? (h.PurchaseAccount > 0 ? h.PurchaseAccount : null);
         // The account is sent only when it is migrated, or when no migrated-ledger map is loaded.
         // The same code is used for both Expense and Inventory.
-        Dictionary<string, string> acl = acc.HasValue && (ctx.MigratedLedgers == null || ctx.MigratedLedgers.ContainsKey(acc.Value))
+        Dictionary<string, string> accountOverrides = acc.HasValue && (ctx.MigratedLedgers == null || ctx.MigratedLedgers.ContainsKey(acc.Value))
             ? new() { ["Expense"] = Mapping.LedgerAccountCode(acc.Value), ["Inventory"] = Mapping.LedgerAccountCode(acc.Value) }
             : null;
 
@@ -277,7 +277,7 @@ public static class Evaluators
             PaymentTermsDays: h.CreditPeriod > 0 ? h.CreditPeriod : null,
             ManualRef: Trunc(h.InvoiceNo, 60),
             TaxInclusive: false,
-            Migration: new(h.VoucherNo, acl), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
+            Migration: new(h.VoucherNo, accountOverrides), IdempotencyKey: $"selmetix-{type.ToLowerInvariant()}-{h.Id}-v1");
     }
 
     /// <summary>The journal that books a purchase bill's discount: the supplier's payable is debited by
@@ -648,27 +648,26 @@ public static class Evaluators
             var m = ctx.MapLedger(d.LedgerId);
             // A tax code is attached only to rows with non-zero tax. Rows without tax post as a
             // plain debit.
-            var tax2 = d.TaxAmount != 0 ? Mapping.TaxCode(d.TaxId) : null;
+            var taxCode = d.TaxAmount != 0 ? Mapping.TaxCode(d.TaxId) : null;
             dlines.Add(new DocSubmitLine(
                 AccountCode: m?.Item1 ?? Mapping.LedgerAccountCode(d.LedgerId),
                 Debit: d.Amount, Credit: 0,
                 Narration: Trunc(string.Join(" - ", new[] { d.SupplierName, d.Memo }.Where(x => !string.IsNullOrWhiteSpace(x))), 200),
                 PartyCode: m?.Item2,
-                TaxCode: tax2,
-                Taxable: tax2 != null ? d.Amount : null,
-                Vat: tax2 != null ? d.TaxAmount : null,
-                VatDirection: tax2 != null ? "INPUT" : null));
+                TaxCode: taxCode,
+                Taxable: taxCode != null ? d.Amount : null,
+                Vat: taxCode != null ? d.TaxAmount : null,
+                VatDirection: taxCode != null ? "INPUT" : null));
             // Each taxed row adds its own input VAT debit line.
             if (d.TaxAmount != 0)
                 dlines.Add(new DocSubmitLine(
                     AccountCode: ctx.VatInputCode, Debit: d.TaxAmount, Credit: 0, Narration: "VAT on " + (d.SupplierName ?? "expense")));
         }
-        var palg = paidMapping;
         // One credit of gross plus tax balances all the debit lines. For example, debits of 500
         // and 25 are met by a single credit of 525.
         dlines.Add(new DocSubmitLine(
-            AccountCode: palg?.Item1 ?? Mapping.LedgerAccountCode(h.PaidFromLedgerId),
-            Debit: 0, Credit: gross + tax, Narration: "Paid", PartyCode: palg?.Item2));
+            AccountCode: paidMapping?.Item1 ?? Mapping.LedgerAccountCode(h.PaidFromLedgerId),
+            Debit: 0, Credit: gross + tax, Narration: "Paid", PartyCode: paidMapping?.Item2));
 
         e.Request = new DocSubmitRequest(
             Lines: dlines, Mode: null, PartyCode: null,
@@ -758,7 +757,7 @@ public static class Evaluators
                     ?? (h.PurchaseAccount > 0 ? h.PurchaseAccount : null);
         // The returns account is sent only when it is migrated, or when no migrated-ledger map is
         // loaded.
-        Dictionary<string, string> accL = acc.HasValue && (ctx.MigratedLedgers == null || ctx.MigratedLedgers.ContainsKey(acc.Value))
+        Dictionary<string, string> accountOverrides = acc.HasValue && (ctx.MigratedLedgers == null || ctx.MigratedLedgers.ContainsKey(acc.Value))
             ? new() { ["SalesReturns"] = Mapping.LedgerAccountCode(acc.Value) }
             : null;
 
@@ -784,7 +783,7 @@ public static class Evaluators
             RefDocId: refSale,
             ManualRef: Trunc(h.InvoiceNo, 60),
             TaxInclusive: false,
-            Migration: new(h.VoucherNo, accL), IdempotencyKey: $"selmetix-sr-{h.Id}-v1");
+            Migration: new(h.VoucherNo, accountOverrides), IdempotencyKey: $"selmetix-sr-{h.Id}-v1");
 
         if (proposed is not null && e.Issues.All(i => i.Code == "DATE_OUT_OF_RANGE"))
             e.Proposed = e.Request with { Date = D(proposed) };
@@ -1099,15 +1098,15 @@ public static class Evaluators
             Source = new { Header = h, Lines = lines },
         };
         // Lines with neither quantity nor value are dropped before any check.
-        var lines2 = lines.Where(l => l.Qty != 0 || l.Amount != 0).ToList();
+        var nonEmptyLines = lines.Where(l => l.Qty != 0 || l.Amount != 0).ToList();
         // A document with no remaining lines is skipped as empty.
-        if (lines2.Count == 0) { e.Disposition = Disposition.Empty; e.SkipReason = "NO_STOCK_LINES: the stock document has no quantity or value."; return e; }
+        if (nonEmptyLines.Count == 0) { e.Disposition = Disposition.Empty; e.SkipReason = "NO_STOCK_LINES: the stock document has no quantity or value."; return e; }
 
         // If no product is named GMI, gmi is null and the placeholder check below never matches.
         var gmi = ctx.Source.Products.FirstOrDefault(p => string.Equals(p.Name, "GMI", StringComparison.OrdinalIgnoreCase))?.Id;
-        if (lines2.Any(l => l.ProductId == gmi)) e.Reject("STOCK_PLACEHOLDER_ITEM", "A line is on the GMI placeholder item (mixed units at conversion rate 1): any stock quantity posted from it would be invented.");
+        if (nonEmptyLines.Any(l => l.ProductId == gmi)) e.Reject("STOCK_PLACEHOLDER_ITEM", "A line is on the GMI placeholder item (mixed units at conversion rate 1): any stock quantity posted from it would be invented.");
         // Any one of these limits being reached marks the row as corrupt.
-        if (lines2.Any(l => l.Rate >= 100000 || Math.Abs(l.Qty) >= 100000 || Math.Abs(l.Amount) >= 100000000))
+        if (nonEmptyLines.Any(l => l.Rate >= 100000 || Math.Abs(l.Qty) >= 100000 || Math.Abs(l.Amount) >= 100000000))
             e.Reject("STOCK_VALUE_CORRUPT", "A quantity or rate is impossible (a corrupt Selmetix row), so no cost can be derived.");
         // The document is always rejected: STOCK_NEEDS_DECISION is added only when no more
         // specific reason was found.
@@ -1120,7 +1119,7 @@ public static class Evaluators
         // Quantities are sent as absolute values. A line goes OUT when its quantity is negative or
         // its direction is Consumption, and IN otherwise.
         e.Request = new DocSubmitRequest(
-            Lines: lines2.Select(l => new DocSubmitLine(
+            Lines: nonEmptyLines.Select(l => new DocSubmitLine(
                 ItemCode: ctx.Source.ItemCodes.GetValueOrDefault(l.ProductId, "P" + Id(l.ProductId)),
                 Qty: Math.Abs(l.Qty), Rate: l.Rate,
                 Direction: l.Qty < 0 || string.Equals(l.Direction, "Consumption", StringComparison.OrdinalIgnoreCase) ? "OUT" : "IN",

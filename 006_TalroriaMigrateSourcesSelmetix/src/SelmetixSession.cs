@@ -537,12 +537,12 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
             foreach (PdcHeader h in r.PdcHeaders(false, null, null)) pdcTotals[(false, h.Id)] = h.Amount;
             foreach (PdcClearance c in r.PdcClearances(fromDate, toDate))
             {
-                List<GlRow> lk = glBy[c.VoucherNo].ToList();
+                List<GlRow> glRows = glBy[c.VoucherNo].ToList();
                 bool recv = string.Equals(c.Type, "PDC Receivable", StringComparison.OrdinalIgnoreCase);
                 decimal total = pdcTotals.TryGetValue((recv, c.AgainstId), out decimal t) ? t
-                    : lk.Count == 0 ? 0m : lk.Max(x => Math.Max(x.Debit, x.Credit));
+                    : glRows.Count == 0 ? 0m : glRows.Max(x => Math.Max(x.Debit, x.Credit));
                 docs.Add(new ProofDocument(recv ? "PDCRC" : "PDCPC", "tbl_PDCClearanceMaster", K(c.Id), c.VoucherNo, c.Date, total, false,
-                    lk.Select(x => new ProofLine(K(x.LedgerId), x.Debit, x.Credit)).ToList()));
+                    glRows.Select(x => new ProofLine(K(x.LedgerId), x.Debit, x.Credit)).ToList()));
             }
         }
 
