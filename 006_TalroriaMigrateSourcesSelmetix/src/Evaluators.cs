@@ -105,7 +105,7 @@ public static class Evaluators
             e.ProposedNote = $"Use {day:yyyy-MM-dd}: {why}.";
         }
 
-        // ---- 5.1 Header ----
+        // ---- Header ----
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var supp))
             e.Reject("PARTY_MISSING", $"Supplier ledger {h.LedgerId} does not exist in Selmetix.");
         else if (supp.GroupId != 22)
@@ -115,7 +115,7 @@ public static class Evaluators
         // Later checks still run, so one empty document can collect several issues.
         if (lines.Count == 0) e.Reject("NO_LINES", "The document has no lines.");
 
-        // ---- 5.2 Lines ----
+        // ---- Lines ----
         var problems = new Dictionary<string, List<int>>();
         // Failing lines are grouped by code, so each code yields one issue listing its serial
         // numbers rather than one issue per line.
@@ -146,7 +146,7 @@ public static class Evaluators
         foreach (var (code, sls) in problems)
             e.Reject(code, $"Line(s) {string.Join(", ", sls.Take(8))}{(sls.Count > 8 ? "..." : "")}: {text[code]}.");
 
-        // ---- 5.3 Totals ----
+        // ---- Totals ----
         var rcm = lines.Where(l => l.TaxId == 3).Sum(l => l.TaxAmount);
         // Tax on lines with tax id 3 (reverse charge) is taken out because the document total
         // leaves it out. For example, line amounts 1,050 including 50 of reverse-charge tax, a
@@ -157,7 +157,7 @@ public static class Evaluators
         if (lines.Count > 0 && Math.Abs(h.GrandTotal - expected) > tol)
             e.Reject("TOTAL_MISMATCH", $"Document total {h.GrandTotal:N2} does not equal its lines less the discount ({expected:N2}); difference {h.GrandTotal - expected:N2}.");
 
-        // ---- 5.4 GL ----
+        // ---- GL ----
         if (gl.Count == 0)
         {
             // A document whose total is zero may have no postings without being rejected.
@@ -606,7 +606,7 @@ public static class Evaluators
             e.ProposedNote = $"Use {day:yyyy-MM-dd}: {why}.";
         }
 
-        // ---- 5.1 Header ----
+        // ---- Header ----
         if (details.Count == 0) e.Reject("NO_LINES", "The expense has no detail rows.");
         // The mapping found here is reused for the paid-from credit line below.
         var paidMapping = ctx.MapLedger(h.PaidFromLedgerId);
@@ -619,13 +619,13 @@ public static class Evaluators
                 e.Reject("LEDGER_NOT_MIGRATED", $"'{ctx.LedgerName(ledgerId)}' is not in Talroria yet.");
         }
 
-        // ---- 5.3 Totals ----
+        // ---- Totals ----
         var gross = details.Sum(d => d.Amount);
         var tax = details.Sum(d => d.TaxAmount);
         // An unknown tax code is rejected only on a row that actually carries tax.
         if (details.Any(d => Mapping.TaxCode(d.TaxId) == null && d.TaxAmount != 0)) e.Reject("TAX_UNSUPPORTED", "A row uses a tax code with no Talroria equivalent.");
 
-        // ---- 5.4 GL: paid-from ledger equals lines; voucher balances ----
+        // ---- GL: paid-from ledger equals lines; voucher balances ----
         if (gl.Count == 0) e.Reject("NO_POSTINGS", "The expense has no ledger postings in Selmetix.");
         else
         {
@@ -711,7 +711,7 @@ public static class Evaluators
             e.ProposedNote = $"Use {day:yyyy-MM-dd}: {why}.";
         }
 
-        // ---- 1 Header ----
+        // ---- Header ----
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var cust))
             e.Reject("PARTY_MISSING", $"Customer ledger {h.LedgerId} does not exist in Selmetix.");
         else if (cust.GroupId != 26)
@@ -720,7 +720,7 @@ public static class Evaluators
             e.Reject("PARTY_NOT_MIGRATED", $"Customer '{cust.Name}' is not in Talroria yet.");
         if (lines.Count == 0) e.Reject("NO_LINES", "The return has no lines.");
 
-        // ---- 2 Lines ----
+        // ---- Lines ----
         foreach (var l in lines)
         {
             // The loop stops at the first line that fails either check, so at most one of these
@@ -734,12 +734,12 @@ public static class Evaluators
         if (h.BillDiscount > 0)
             e.Reject("RETURN_DISCOUNT", $"The return carries a discount of {h.BillDiscount:N2}; Talroria's return has no bill discount, so a person decides.");
 
-        // ---- 3 Totals ----
+        // ---- Totals ----
         var expected = lines.Sum(x => x.Amount) - h.BillDiscount;
         if (lines.Count > 0 && Math.Abs(h.GrandTotal - expected) > tol)
             e.Reject("TOTAL_MISMATCH", $"Return total {h.GrandTotal:N2} does not equal its lines ({expected:N2}).");
 
-        // ---- 4 GL ----
+        // ---- GL ----
         if (gl.Count == 0) e.Reject("NO_POSTINGS", "The return has no ledger postings in Selmetix.");
         else
         {
