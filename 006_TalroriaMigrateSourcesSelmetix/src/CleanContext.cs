@@ -8,7 +8,7 @@ public sealed class CleanContext
     public string DiscountAllowedFallback { get; init; } = "6860";
     public required ISet<long> MigratedParties { get; init; }
     /// <summary>ledger group ids of the receivable customers</summary>
-    public ISet<long> CustomerGroupIds { get; init; } = new HashSet<long> { 26 };
+    public ISet<long> CustomerGroupIds { get; init; } = new HashSet<long> { SourceData.DebtorsGroup };
     public required IReadOnlyDictionary<long, LedgerInfo> Ledgers { get; init; } = new Dictionary<long, LedgerInfo>();
     /// <summary>source ids of the items that were migrated</summary>
     public required ISet<long> MigratedItems { get; init; }

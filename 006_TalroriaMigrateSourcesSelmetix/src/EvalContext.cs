@@ -77,10 +77,10 @@ public sealed class EvalContext
     };
 
     /// Whether a ledger is a sales customer (group 26).
-    public bool IsCustomer(long ledger) => Source.Ledgers.TryGetValue(ledger, out var i) && i.GroupId == 26;
+    public bool IsCustomer(long ledger) => Source.Ledgers.TryGetValue(ledger, out var i) && i.GroupId == SourceData.DebtorsGroup;
 
     /// Whether a ledger is a supplier (group 22).
-    public bool IsSupplier(long ledger) => Source.Ledgers.TryGetValue(ledger, out var i) && i.GroupId == 22;
+    public bool IsSupplier(long ledger) => Source.Ledgers.TryGetValue(ledger, out var i) && i.GroupId == SourceData.CreditorsGroup;
 
     /// A source ledger mapped to the clean side: the account code, plus the party code for
     /// customer (receivable) and supplier (payable) ledgers. VAT ledgers map to the output

@@ -108,7 +108,7 @@ public static class Evaluators
         // ---- Header ----
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var supp))
             e.Reject("PARTY_MISSING", $"Supplier ledger {h.LedgerId} does not exist in Selmetix.");
-        else if (supp.GroupId != 22)
+        else if (supp.GroupId != SourceData.CreditorsGroup)
             e.Reject("PARTY_NOT_SUPPLIER", $"Ledger '{supp.Name}' is not a supplier (group {supp.GroupId}).");
         else if (ctx.MigratedLedgers != null && !ctx.MigratedLedgers.ContainsKey(h.LedgerId))
             e.Reject("PARTY_NOT_MIGRATED", $"Supplier '{supp.Name}' is not in Talroria yet: run the masters step first.");
@@ -714,7 +714,7 @@ public static class Evaluators
         // ---- Header ----
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var cust))
             e.Reject("PARTY_MISSING", $"Customer ledger {h.LedgerId} does not exist in Selmetix.");
-        else if (cust.GroupId != 26)
+        else if (cust.GroupId != SourceData.DebtorsGroup)
             e.Reject("PARTY_NOT_CUSTOMER", $"Ledger '{cust.Name}' is not a customer (group {cust.GroupId}).");
         else if (ctx.MigratedLedgers != null && !ctx.MigratedLedgers.ContainsKey(h.LedgerId))
             e.Reject("PARTY_NOT_MIGRATED", $"Customer '{cust.Name}' is not in Talroria yet.");
@@ -820,7 +820,7 @@ public static class Evaluators
         // 1 Header
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var supp))
             e.Reject("PARTY_MISSING", $"Supplier ledger {h.LedgerId} does not exist in Selmetix.");
-        else if (supp.GroupId != 22)
+        else if (supp.GroupId != SourceData.CreditorsGroup)
             e.Reject("PARTY_NOT_SUPPLIER", $"Ledger '{supp.Name}' is not a supplier.");
         else if (ctx.MigratedLedgers != null && !ctx.MigratedLedgers.ContainsKey(h.LedgerId))
             e.Reject("PARTY_NOT_MIGRATED", $"Supplier '{supp.Name}' is not in Talroria yet.");

@@ -358,7 +358,7 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
         steps.Add(new EnsureStep("Account groups", "tbl_AccountGroup", "account", codeById, accounts, false, false));
 
         /* Ledgers under groups 22 and 26 are parties: they are created as suppliers and customers below, not as accounts. */
-        bool IsVirtualPartyGroup(long line) => line == 22 || line == 26;
+        bool IsVirtualPartyGroup(long groupId) => groupId == SourceData.CreditorsGroup || groupId == SourceData.DebtorsGroup;
         var ledgers = src.LedgerRows.Where(l => !IsVirtualPartyGroup(l.GroupId) && groupById.ContainsKey(l.GroupId) && l.GroupId > 0).Select(l => new MasterRecord(l.Id.ToString(CultureInfo.InvariantCulture), l.Name, Mapping.LedgerAccountCode(l.Id), Mapping.Hash(l.Id, l.Name, l.GroupId), "accounts", new
         {
             code = Mapping.LedgerAccountCode(l.Id),
@@ -395,7 +395,7 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
             $"  Skipped by design: {directlyUnderPrimary.Count} ledger(s) directly under Primary ({string.Join(", ", directlyUnderPrimary.Select(l => l.Name))})"));
 
         /* Customers sit under group 26, suppliers under group 22; each carries its minted party code. */
-        var partyKinds = new[] { ("CUSTOMER", src.CustomerCodes, 26L), ("SUPPLIER", src.SupplierCodes, 22L) };
+        var partyKinds = new[] { ("CUSTOMER", src.CustomerCodes, SourceData.DebtorsGroup), ("SUPPLIER", src.SupplierCodes, SourceData.CreditorsGroup) };
         foreach ((string kind, Dictionary<long, string> codes, long groupId) in partyKinds)
         {
             // Every ledger under the group needs an entry in the party-code map, or the indexer
@@ -560,8 +560,8 @@ public sealed class SelmetixSession : ISourceSession, IDisposable
             // Order matters here: group 26 and 22 are tested before the VAT list, and the VAT list
             // before group 28, so a ledger that matches several rules takes the first. The PDC
             // tests match anywhere in the name, while the discount tests need the whole name.
-            LedgerRole role = l.GroupId == 26L ? LedgerRole.Customer
-                : l.GroupId == 22L ? LedgerRole.Supplier
+            LedgerRole role = l.GroupId == SourceData.DebtorsGroup ? LedgerRole.Customer
+                : l.GroupId == SourceData.CreditorsGroup ? LedgerRole.Supplier
                 : Mapping.VatLedgers.Contains(l.Id) ? LedgerRole.Vat
                 : l.GroupId == 28L ? LedgerRole.CashOrBank
                 : l.Name.Contains("PDC Receivable", StringComparison.OrdinalIgnoreCase) ? LedgerRole.PdcReceivable
