@@ -817,7 +817,7 @@ public static class Evaluators
             e.ProposedNote = $"Use {day:yyyy-MM-dd}: {why}.";
         }
 
-        // 1 Header
+        // Header
         if (!ctx.Source.Ledgers.TryGetValue(h.LedgerId, out var supp))
             e.Reject("PARTY_MISSING", $"Supplier ledger {h.LedgerId} does not exist in Selmetix.");
         else if (supp.GroupId != SourceData.CreditorsGroup)
@@ -833,14 +833,14 @@ public static class Evaluators
         if (lineTax.Any(t => PurchaseTax(t) == null)) e.Reject("TAX_UNSUPPORTED", "A line uses a tax code with no Talroria equivalent.");
         if (h.BillDiscount > 0) e.Reject("PURCHASE_DISCOUNT", $"A bill discount of {h.BillDiscount:N2} on an asset purchase needs a person.");
 
-        // 2 Totals
+        // Totals
         decimal net = lines.Sum(l => l.Net), expect = lines.Sum(x => x.Amount) + h.AdditionalCost - h.BillDiscount;
         // The total check includes the additional cost and the bill discount. For example, lines
         // of 10,000, an additional cost of 200 and no discount require a total of 10,200.
         if (lines.Count > 0 && Math.Abs(h.GrandTotal - expect) > tol)
             e.Reject("TOTAL_MISMATCH", $"Total {h.GrandTotal:N2} does not equal its lines ({expect:N2}).");
 
-        // 3 GL
+        // GL
         if (gl.Count == 0) e.Reject("NO_POSTINGS", "The asset purchase has no ledger postings in Selmetix.");
         else
         {
