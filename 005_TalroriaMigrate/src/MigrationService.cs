@@ -380,18 +380,18 @@ public sealed partial class MigrationService
                     // The new id is added to the existing codes, so a later source row with the
                     // same code is adopted instead of posted a second time.
                     if (Guid.TryParse(newId, out var created)) existing[it.Code] = created;
-                    pending.Add(new MapWrite(table, it.SourceId, entityType, Guid.TryParse(newId, out var mapped) ? mapped : (Guid?)null, "CREATED", it.Hash, note));
+                    pending.Add(new MapWrite(table, it.SourceId, entityType, Guid.TryParse(newId, out var mapped) ? mapped : null, "CREATED", it.Hash, note));
                 }
                 else if (adoptOnConflict && res.Status is 409 or 422)
                 {
                     st.Adopted++;
-                    pending.Add(new MapWrite(table, it.SourceId, entityType, (Guid?)null, "UNCHANGED", it.Hash, "already in Talroria (" + res.Message + ")"));
+                    pending.Add(new MapWrite(table, it.SourceId, entityType, null, "UNCHANGED", it.Hash, "already in Talroria (" + res.Message + ")"));
                 }
                 else
                 {
                     st.Rejected++;
                     problems.Add(entityType, it.SourceId, it.Name, res.Message, "REJECTED (not created). Fix in " + sourceName + " or create by hand.");
-                    pending.Add(new MapWrite(table, it.SourceId, entityType, (Guid?)null, "REJECTED", it.Hash, res.Message));
+                    pending.Add(new MapWrite(table, it.SourceId, entityType, null, "REJECTED", it.Hash, res.Message));
                 }
                 // The map is flushed every 100 entries, but only after a create attempt. Adopted
                 // entries wait until the next create or the flush at the end.

@@ -335,7 +335,7 @@ public static class SalesInvoiceCleaner
             .OrderByDescending(g => g.Sum(x => x.Credit - x.Debit))
             .Select(g => (long?)g.Key)
             .FirstOrDefault()
-            ?? (h.SalesAccount > 0 ? h.SalesAccount : (long?)null);
+            ?? (h.SalesAccount > 0 ? h.SalesAccount : null);
 
         if (accountId is not { } id) return null;
         // If the account was not migrated, no override is sent rather than a code that does not
