@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace Talroria.Edge.Domain;
 
 // ---------------------------------------------------------------------------
-// Bank statement reconciliation — pure logic (ADR-0016 / SCOPE-P6)
+// Bank statement reconciliation — pure logic
 // ---------------------------------------------------------------------------
 // The Edge ingests a bank statement export (CSV or MT940), normalizes it to
 // BankStatementLine rows, and auto-suggests the deposit date for the billing

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Talroria.Edge.Domain;
 
-// -- Management Central: the pure computations (non-authoritative, ADR-2026-05-28-0001) --
+// -- Management Central: the pure computations (non-authoritative) --
 //
 // Every number the two analytics sub-apps show is computed HERE and nowhere else, so the
 // rules can be tested without a database or a clock. The endpoint only gathers the raw rows

@@ -3,7 +3,7 @@ namespace Talroria.Edge.Domain;
 /// <summary>
 /// The conflict view: one row per sold line whose settled sum exceeds its
 /// sold quantity, resolved to the claiming statements with their settlement
-/// counts (FEATURES §9.5).
+/// counts.
 /// </summary>
 public sealed record ConflictRow(
     Guid SaleDocId, string SaleDocNo, Guid SaleDocLineId, string ItemCode,
@@ -17,7 +17,7 @@ public sealed record ConflictRow(
 public sealed record ConflictSummary(
     IReadOnlyList<ConflictRow> Rows, int Cancelled, int Blocked, int Rematched);
 
-/// <summary>Outcome of one AutoSettle run (ADR-0060 §6a).</summary>
+/// <summary>Outcome of one AutoSettle run.</summary>
 public sealed record AutoSettleResult(
     string Outcome,
     int Documents,

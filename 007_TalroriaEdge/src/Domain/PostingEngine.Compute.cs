@@ -7,12 +7,12 @@ namespace Talroria.Edge.Domain;
 
 /// <summary>
 /// Posting sequence for stock / sales one-offs / purchases — the C++ SP_FirstSalesVerify,
-/// SP_RePostItems and SP_VerifyAccounts collapsed into a single ordered, transactional pass (spec §5.3).
-/// It validates, recomputes every document figure itself (never trusting the client's totals, spec §4.1),
+/// SP_RePostItems and SP_VerifyAccounts collapsed into a single ordered, transactional pass.
+/// It validates, recomputes every document figure itself (never trusting the client's totals),
 /// moves stock and cost, and writes the matched stock_ledger / gl_entry / vat_entry rows. The whole run is
 /// one PostgreSQL transaction: any failure rolls the document back to draft and nothing posts.
 ///
-/// ORDERING (spec §5.3) — on submit, per document:  validate → allocate ids → compute lines, totals, tax
+/// ORDERING — on submit, per document:  validate → allocate ids → compute lines, totals, tax
 /// (VAT vs RCM) → stock moves (consume/credit) → GL lines (stock DR/CR, cost, tax, party, discount, rounding)
 /// → VAT ledger rows (+/-, RCM columns) → party outstanding delta → lock & mark.
 /// Amend is the mirror image: reverse the document's own rows, flip is_reversal, re-number, re-post with user edits.
@@ -45,7 +45,7 @@ public sealed partial class PostingEngine : IPostingEngine
         var docGross = 0m;
         for (var i = 0; i < lines.Count; i++)
             docGross += MoneyMath.Round(net[i], decimals);
-        // The reverse document discount (spec §2.3): a companyless caller passes the target gross
+        // The reverse document discount: a companyless caller passes the target gross
         // explicitly, because `doc.Gross` there is the SIGNED portal gross already including the prorated,
         // recomputed discount — rescaling the nets from it would divide them by a fraction and leave the
         // document outside the portal's rounding tolerance. The widest line absorbs the rounding: posting runs
@@ -86,7 +86,7 @@ public sealed partial class PostingEngine : IPostingEngine
         for (var i = 0; i < lines.Count; i++)
             lineRates[i] = string.Equals(lines[i].TaxKind, "RCM", StringComparison.OrdinalIgnoreCase) ? 0m : lines[i].TaxRate ?? 0m;
 
-        // The invoice's Discount-after-tax (spec §2.3). An insurer invoice carries the claim's excess here:
+        // The invoice's Discount-after-tax. An insurer invoice carries the claim's excess here:
         // its total is a fact, not a sum, so it is fitted to the portal's gross instead and is refused rather
         // than combined. An invoice with no gross carries only the excess.
         var afterTax = !ignoreAfterTax && DocDiscountMath.Carries(doc.DocType)
@@ -127,10 +127,10 @@ public sealed partial class PostingEngine : IPostingEngine
                 string.Equals(l.TaxKind, "RCM", StringComparison.OrdinalIgnoreCase) ? MoneyMath.Round(ne * (l.TaxRate ?? 0m) / 100m, decimals) : 0m));
         }
 
-        // 3 rounding. A recompute seeds cNetAmt from the stored DOCUMENT_DISCOUNT_RECOMPUTED marker (spec §4.1),
-        // not from the tender residue already on the row; a fresh document still inherits it (spec §9.7).
+        // 3 rounding. A recompute seeds cNetAmt from the stored DOCUMENT_DISCOUNT_RECOMPUTED marker,
+        // not from the tender residue already on the row; a fresh document still inherits it.
         var rounding = targetGross.HasValue || !DocDiscountMath.HasRecomputedMarker(doc.Extra) ? doc.Rounding : 0m;
-        // Reverse, the case above (spec §2.3): the caller's target gross decides, and the rounding closes
+        // Reverse, the case above: the caller's target gross decides, and the rounding closes
         // it — provided it is a rounding residue at all: one unit at the done document's decimals per line,
         // otherwise the document's own rounding stays.
         if (targetGross.HasValue)
@@ -159,12 +159,12 @@ public sealed partial class PostingEngine : IPostingEngine
         return new DocCalc(built, docGross, gross, vat, rounding, total, afterTax);
     }
 
-    // ---- reversal + re-post (the heart of amend, spec §5.6) ---------------
+    // ---- reversal + re-post (the heart of amend) ---------------
     private async Task InsertReversalsAsync(NpgsqlConnection conn, NpgsqlTransaction tx, DocHeader doc, Guid userId,
         DateTime ts, Dictionary<Guid, CostingEngine.ItemBalance> balances, CancellationToken ct, bool isAmendment = false)
     {
         // isAmendment marks the reversal half of an amend (or a CTU undone by one); the rows written are the same.
-        // SP_DeleteData for a stock move: negate each ledger row (spec §5.7).
+        // SP_DeleteData for a stock move: negate each ledger row.
         var stockRows = await conn.QueryAsync<(Guid ItemId, Guid WarehouseId, decimal NetQty, decimal NetValue)>(new CommandDefinition(
             "SELECT item_id AS ItemId, warehouse_id AS WarehouseId,\r\n       SUM(qty_in - qty_out) AS NetQty, SUM(value_delta) AS NetValue\r\nFROM stock_ledger WHERE doc_id = @DocId AND NOT is_deleted\r\nGROUP BY item_id, warehouse_id\r\nHAVING SUM(qty_in - qty_out) <> 0 OR SUM(value_delta) <> 0",
             new { DocId = doc.Id }, tx, cancellationToken: ct));
@@ -177,8 +177,8 @@ public sealed partial class PostingEngine : IPostingEngine
             await InsertStockRowAsync(conn, tx, doc, null, row.ItemId, row.WarehouseId, null, move, true, ts, userId, ct);
         }
 
-        // SP_DeleteData for GL: mirror each account/party grouping (spec §5.7). Expense lines carry their own
-        // against_doc_id (for invoices; spec §5.5), so the reversal must key that grouping too — reversing a
+        // SP_DeleteData for GL: mirror each account/party grouping. Expense lines carry their own
+        // against_doc_id (for invoices), so the reversal must key that grouping too — reversing a
         // vendor invoice otherwise pulls those rows into the AP reversal's bucket and survives the amend.
         var glNets = await conn.QueryAsync<(Guid AccountId, Guid? AgainstDocId, Guid? PartyId, Guid? CostCenterId, Guid? JobCenterId, Guid? ProjectCenterId, decimal Debit, decimal Credit)>(new CommandDefinition(
             "SELECT account_id AS AccountId, against_doc_id AS AgainstDocId, party_id AS PartyId,\r\n       cost_center_id AS CostCenterId, job_center_id AS JobCenterId, project_center_id AS ProjectCenterId,\r\n       SUM(debit) AS Debit, SUM(credit) AS Credit\r\nFROM gl_entry WHERE doc_id = @DocId AND NOT is_deleted\r\nGROUP BY account_id, against_doc_id, party_id, cost_center_id, job_center_id, project_center_id\r\nHAVING SUM(debit) <> 0 OR SUM(credit) <> 0",
@@ -201,7 +201,7 @@ public sealed partial class PostingEngine : IPostingEngine
                 new { doc.CompanyId, DocId = doc.Id, row.Direction, row.TaxCodeId, Taxable = -row.Taxable, Vat = -row.Vat,
                       Box = row.Box, row.RcmCategoryId, row.EmirateCode, Ts = ts, UserId = userId }, tx, cancellationToken: ct));
 
-        // SP_VerifyAccounts reversal branch (spec §5.4): negate this document's fact rows, re-keyed against
+        // SP_VerifyAccounts reversal branch: negate this document's fact rows, re-keyed against
         // its own id so the bucket balances to zero on its own.
         await FactWriter.ReverseForDocAsync(conn, tx, doc.Id, userId, ts, ct);
     }

@@ -19,20 +19,20 @@ namespace Talroria.Edge.Domain;
 /// <summary>
 /// The tenant document posting engine. One shared implementation serves all tenants;
 /// each request runs it against that company's own database, so tenant isolation is
-/// physical and no CompanyId parameter is needed (ADR-0005/0006).
+/// physical and no CompanyId parameter is needed.
 ///
 /// Reproduces the legacy doc trigger/function pipeline in C#, inside one transaction:
 ///   1. about-to-post triggers  -> sales on-hold extras validation, vehicle-income/tax gates;
 ///   2. doc_calculate           -> line math, legacy ExtInclusive/ExtExclusive handling,
 ///                                 doc header rollups, and deterministic document Extra plan;
 ///   3. legal-number stamping   -> doc_legal_no assigned on the first real submit, frozen
-///                                 forever (amend keeps it, ADR-0012);
+///                                 forever (amend keeps it);
 ///   4. post effects            -> stock ledger/balance, AR/AP ledger/outstanding,
 ///                                 Document Workflow source-line consumption, garage.
 ///                                 Direct JC/SI/SR/PI/PR vehicle ledger touches remain
-///                                 rejected until the full garage migration (ADR-0042).
+///                                 rejected until the full garage migration.
 ///
-/// GUARANTEE: a document either posts in full or not at all. Per bulletproof.md the
+/// GUARANTEE: a document either posts in full or not at all. The
 /// caller opens a transaction, calls <see cref="PostAsync"/>, and commits only while
 /// both the C# result and the optional final-SQL verification are OK.
 /// </summary>
