@@ -375,7 +375,7 @@ public sealed partial class PostingEngine : IPostingEngine
             FOR UPDATE OF d
             """;
         var doc = await conn.QuerySingleOrDefaultAsync<DocHeader>(
-            new CommandDefinition(sql, new { DocId = docId, DefaultDecimals = 2 }, tx, cancellationToken: ct));
+            new CommandDefinition(sql, new { DocId = docId, DefaultDecimals = MoneyMath.DefaultDecimals }, tx, cancellationToken: ct));
         return doc ?? throw new TalroriaPostingException("DOC_NOT_FOUND", $"Document {docId} not found.");
     }
 

@@ -29,7 +29,7 @@ public static class ScaleBarcode
     public static bool LooksLikeScaleLabel(string? code, ScaleBarcodeLayout layout)
     {
         var t = code?.Trim();
-        return t != null && t.Length == 13 && t.All(char.IsAsciiDigit)
+        return t != null && t.Length == ScaleBarcodeLayout.Length && t.All(char.IsAsciiDigit)
                && t.StartsWith(layout.Prefix, StringComparison.Ordinal);
     }
 
@@ -46,7 +46,7 @@ public static class ScaleBarcode
 
         // A null code becomes empty here, so it fails the length check with the usual reason.
         var t = code?.Trim() ?? "";
-        if (t.Length != 13 || !t.All(char.IsAsciiDigit))
+        if (t.Length != ScaleBarcodeLayout.Length || !t.All(char.IsAsciiDigit))
         { reason = "a scale label is exactly 13 digits."; return false; }
         if (!t.StartsWith(layout.Prefix, StringComparison.Ordinal))
         { reason = "label does not start with the scale prefix '" + layout.Prefix + "'."; return false; }
