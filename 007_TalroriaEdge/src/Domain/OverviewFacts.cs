@@ -52,7 +52,7 @@ public static class OverviewText
 			l.Add("No sales were recorded in this period or the one before it.");
 		else
 		{
-			var ch = OwnerDigestText.Change(f.Sales, (decimal?)f.PriorSales);
+			var ch = OwnerDigestText.Change(f.Sales, f.PriorSales);
 			var s = $"Sales were {M(f.Sales, dec, cur)}";
 			if (ch == "new") s += ", with no sales in the prior period";
 			else if (ch is not null) s += $", {ch} against the prior period";

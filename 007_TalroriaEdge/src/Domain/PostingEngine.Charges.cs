@@ -313,6 +313,6 @@ ORDER BY l.line_no";
         var rows = await conn.QueryAsync<(Guid id, decimal? weight, decimal? volume)>(new CommandDefinition(
             "SELECT id, unit_weight, unit_volume FROM item WHERE id = ANY(@Ids)", new { Ids = ids },
             tx, flags: CommandFlags.Buffered, cancellationToken: ct));
-        return rows.ToDictionary(r => r.id, r => ((decimal?)r.weight, (decimal?)r.volume));
+        return rows.ToDictionary(r => r.id, r => (r.weight, r.volume));
     }
 }

@@ -63,7 +63,7 @@ public sealed class VatPoster
         // in the sale box. For a return the sign flips on base and tax together.
         if (docType is "PI" or "PR")
             foreach (var g in lines.Where(l => l.TaxCodeId is not null && string.Equals(l.TaxKind, "RCM", StringComparison.OrdinalIgnoreCase) && l.RcmVat != 0m)
-                                   .GroupBy(l => (l.TaxCodeId!.Value, (Guid?)l.RcmCategoryId)))
+                                   .GroupBy(l => (l.TaxCodeId!.Value, l.RcmCategoryId)))
             {
                 // Example: a PI RCM line with net 1000 and RcmVat 50 gives an OUTPUT row of 1000
                 // and 50; on a PR it is -1000 and -50.
