@@ -64,7 +64,7 @@ public static class BankStatement
         {
             return (null, ["The first row must be a header with a date column and either amount, or debit and credit. Example: date,description,reference,debit,credit,balance"]);
         }
-        var lines2 = new List<BankStatementLine>();
+        var statementLines = new List<BankStatementLine>();
         for (var k = 1; k < lines.Count; k++)
         {
             cells = MerchantFee.SplitCsv(lines[k]);
@@ -95,19 +95,19 @@ public static class BankStatement
             decimal? bal = null;
             if (cBal >= 0 && Cell(cBal) is { } bs)
             {
-                if (!MerchantFee.TryAmount(bs, out var bbalance)) { e.Add($"Row {line}: balance '{bs}' is not a number."); continue; }
-                bal = bbalance;
+                if (!MerchantFee.TryAmount(bs, out var parsedBalance)) { e.Add($"Row {line}: balance '{bs}' is not a number."); continue; }
+                bal = parsedBalance;
             }
-            lines2.Add(new BankStatementLine(lines2.Count + 1, value, booking, amt, Cell(cRef), Cell(cDesc), bal));
+            statementLines.Add(new BankStatementLine(statementLines.Count + 1, value, booking, amt, Cell(cRef), Cell(cDesc), bal));
         }
-        if (lines2.Count == 0 && e.Count == 0) { e.Add("The file has a header but no rows."); }
+        if (statementLines.Count == 0 && e.Count == 0) { e.Add("The file has a header but no rows."); }
         // Any bad row rejects the whole file, so no partial statement is returned.
         if (e.Count > 0) { return (null, e); }
         // A CSV carries no opening balance, so it is worked back from the first row: a balance of
         // 500.00 after a credit of 120.00 gives an opening of 380.00. It is null when the first
         // row has no balance.
-        var start = lines2[0].Balance is decimal bb ? bb - lines2[0].Amount : (decimal?)null;
-        return (new("CSV", null, null, null, start, lines2[^1].Balance, lines2), e);
+        var start = statementLines[0].Balance is decimal bb ? bb - statementLines[0].Amount : (decimal?)null;
+        return (new("CSV", null, null, null, start, statementLines[^1].Balance, statementLines), e);
     }
 
     /// <summary>MT940 date is yymmdd.</summary>
@@ -211,11 +211,11 @@ public static class BankStatement
                     // reference part.
                     var tp = rest.Length <= 4 ? rest : rest[4..];
                     var refPart = tp.Split("//")[0].Trim();
-                    var serv = tp.Contains("//") ? tp.Split("//")[1].Trim() : null;
+                    var servicingRef = tp.Contains("//") ? tp.Split("//")[1].Trim() : null;
                     // With no usable reference before "//", the account-servicing reference is
                     // used, and it may itself be null.
                     var reference = !string.IsNullOrWhiteSpace(refPart) && !refPart.Equals("NONREF", StringComparison.OrdinalIgnoreCase)
-                        ? refPart : serv;
+                        ? refPart : servicingRef;
                     // Lines after the first of :61: become the start of the description, and any
                     // :86: text is appended to it.
                     var desc = v.Contains('\n') ? v[(v.IndexOf('\n') + 1)..].Replace("\n", " ").Trim() : null;

@@ -528,16 +528,16 @@ public sealed class CostingEngine
                     // slice's rate. The deficit part adds no layer.
                     var reduce = Math.Min(deficit, take);
                     deficitState.Set(deficit - reduce);
-                    var adsorb = take - reduce;
-                    for (var p = deficitState.Pool.Count - 1; p >= 0 && adsorb > 0; p--)
+                    var absorb = take - reduce;
+                    for (var p = deficitState.Pool.Count - 1; p >= 0 && absorb > 0; p--)
                     {
-                        var pooled = Math.Min(deficitState.Pool[p].Qty, adsorb);
+                        var pooled = Math.Min(deficitState.Pool[p].Qty, absorb);
                         slices.Insert(0, new TrackedSlice(pooled, deficitState.Pool[p].Rate));
-                        adsorb -= pooled;
+                        absorb -= pooled;
                         if (pooled >= deficitState.Pool[p].Qty) deficitState.Pool.RemoveAt(p);
                         else deficitState.Pool[p] = deficitState.Pool[p] with { Qty = deficitState.Pool[p].Qty - pooled };
                     }
-                    if (adsorb > 0) slices.Insert(0, new TrackedSlice(adsorb, slice.Rate));
+                    if (absorb > 0) slices.Insert(0, new TrackedSlice(absorb, slice.Rate));
                 }
                 else slices.Insert(0, new TrackedSlice(take, slice.Rate, false));
             }

@@ -149,18 +149,18 @@ public static class DocumentCharges
             throw new TalroriaPostingException("CHARGE_BASIS_DATA",
                 $"The goods have no {how.ToLowerInvariant()} to spread the charge over (the total is zero).");
         }
-        var outp = new decimal[targets.Count];
+        var shares = new decimal[targets.Count];
         var allocated = 0m;
         for (var i = 0; i < targets.Count; i++)
         {
             // Every line but the last gets its rounded proportional share; the last takes whatever
             // is left. For example, 10.00 over three equal lines gives 3.3333, 3.3333 and 3.3334,
             // which sum exactly to 10.
-            outp[i] = i == targets.Count - 1
+            shares[i] = i == targets.Count - 1
                 ? amount - allocated
                 : MoneyMath.Round4(amount * raw[i] / total);
-            allocated += outp[i];
+            allocated += shares[i];
         }
-        return outp;
+        return shares;
     }
 }

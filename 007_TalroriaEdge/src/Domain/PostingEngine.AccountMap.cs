@@ -42,10 +42,10 @@ public sealed partial class PostingEngine : IPostingEngine
             new { CompanyId = companyId }, tx, cancellationToken: ct));
         // Invariant culture with NumberStyles.Number means "0.05" parses on any server locale,
         // while "abc" or null fails and becomes 0.01.
-        var raw2 = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : DefaultSettlementRoundingThreshold;
+        var threshold = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : DefaultSettlementRoundingThreshold;
         // Clamping runs before rounding, so "2.5" becomes 1 and "-0.3" becomes 0; "0.004" with two
         // base decimals is clamped unchanged and then rounded by MoneyMath.
-        return MoneyMath.Round(Math.Clamp(raw2, 0m, 1m), baseDecimals);
+        return MoneyMath.Round(Math.Clamp(threshold, 0m, 1m), baseDecimals);
     }
 
     /// <summary>

@@ -236,10 +236,10 @@ ORDER BY l.line_no";
                 if (sl is null) continue;
                 // Only rows with qty_in > 0 that are not deleted count, and the highest
                 // row_version is taken.
-                var sld = await conn.QuerySingleOrDefaultAsync<(Guid Wh, Guid Doc)?>(new CommandDefinition(
+                var receivingRow = await conn.QuerySingleOrDefaultAsync<(Guid Wh, Guid Doc)?>(new CommandDefinition(
                     @"SELECT warehouse_id, doc_id FROM stock_ledger WHERE doc_line_id = @Line AND NOT is_deleted AND qty_in > 0 ORDER BY row_version DESC LIMIT 1",
                     new { Line = sl.Value }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
-                if (sld is { } hit) {
+                if (receivingRow is { } hit) {
                     // Bill targets are never direct: the charge goes into received layers in the
                     // warehouse of the ledger row found, not the line's warehouse.
                     result.Add(new CapTarget(r.line, null, r.item, hit.Wh,

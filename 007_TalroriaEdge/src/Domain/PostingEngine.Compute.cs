@@ -99,16 +99,16 @@ public sealed partial class PostingEngine : IPostingEngine
                 $"Document {doc.DocNo}: an insurer invoice carries the claim's excess and its total is fixed; it cannot also carry a discount after tax.");
 
         var figures = DocDiscountMath.Figures(net, lineRates, decimals);
-        var gross2 = 0m;
-        foreach (var f in figures) gross2 += f.Net + f.Vat;
+        var undiscountedGross = 0m;
+        foreach (var f in figures) undiscountedGross += f.Net + f.Vat;
         if (afterTax != 0m)
         {
-            var refusal = DocDiscountMath.Refusal(afterTax, gross2);
+            var refusal = DocDiscountMath.Refusal(afterTax, undiscountedGross);
             if (refusal is { } r)
                 throw new TalroriaPostingException(r.Code, $"Document {doc.DocNo}: {r.Message}");
             // Scaling rewrites net in place, so figures must be recomputed from it; lineRates stay
             // as computed above.
-            DocDiscountMath.ScaleForAfterTax(net, gross2, afterTax);
+            DocDiscountMath.ScaleForAfterTax(net, undiscountedGross, afterTax);
             figures = DocDiscountMath.Figures(net, lineRates, decimals);
         }
 
@@ -147,13 +147,13 @@ public sealed partial class PostingEngine : IPostingEngine
         if (afterTax != 0m)
         {
             // With a discount after tax, rounding is whatever the rescaled lines miss against
-            // gross2 less the discount, and the total is fixed to that figure whatever the lines
+            // undiscountedGross less the discount, and the total is fixed to that figure whatever the lines
             // sum to.
-            rounding = gross2 - afterTax - (gross + vat);
+            rounding = undiscountedGross - afterTax - (gross + vat);
             if (Math.Abs(rounding) > DocDiscountMath.MaxRoundingAbsorbed(lines.Count, decimals))
                 throw new TalroriaPostingException("DISCOUNT_AFTER_TAX_ROUNDING",
                     $"Document {doc.DocNo}: the discount after tax cannot be spread over the lines to the {decimals}-decimal precision of {doc.Currency}.");
-            total = gross2 - afterTax;
+            total = undiscountedGross - afterTax;
         }
 
         return new DocCalc(built, docGross, gross, vat, rounding, total, afterTax);

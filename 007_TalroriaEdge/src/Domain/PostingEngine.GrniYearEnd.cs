@@ -242,8 +242,8 @@ SELECT (SELECT qty FROM billed) >= (SELECT COALESCE(SUM(received), 0) FROM grn_l
         {
             // The unmatched amount is invoiced net minus cleared: net 1050 against a clearing of
             // 1000 leaves 50 to spread, and a cheaper invoice gives a negative amount.
-            var una = grp.Sum(c => c.Line.Net - c.Clear);
-            if (una == 0m) continue;
+            var unmatched = grp.Sum(c => c.Line.Net - c.Clear);
+            if (unmatched == 0m) continue;
             // The lowest-numbered line of the group serves as the basis line for the spread.
             var basis = grp.OrderBy(c => c.Line.LineNo).First().Line;
             var grn = new ReceivedGroup(
@@ -251,7 +251,7 @@ SELECT (SELECT qty FROM billed) >= (SELECT COALESCE(SUM(received), 0) FROM grn_l
                 grp.Key.WarehouseId,
                 grp.Key.CostMethod,
                 basis,
-                una,
+                unmatched,
                 grp.Sum(c => c.Line.BaseQty),
                 grp.Select(c => c.GrnLineId).Distinct().ToList(),
                 grp.Select(c => c.GrnDocId).Distinct().ToList());
@@ -260,7 +260,7 @@ SELECT (SELECT qty FROM billed) >= (SELECT COALESCE(SUM(received), 0) FROM grn_l
             var variance = await SpreadOnReceivedGoodsAsync(conn, tx,
                 doc, grn, stockRows, costAtPost, balances, layerCache, landedPending, ct,
                 false);
-            toStock += una - variance;
+            toStock += unmatched - variance;
             toVariance += variance;
         }
 

@@ -40,35 +40,35 @@ public static class SalesText
 
     public static System.Collections.Generic.IReadOnlyList<string> Assessment(SalesFacts f)
     {
-        var outl = new System.Collections.Generic.List<string>();
+        var lines = new System.Collections.Generic.List<string>();
         string cur = f.Currency; int dec = f.Decimals;
         string M(decimal s) => cur + " " + OwnerDigestText.Money(s, dec);
         // Both periods empty gives a single sentence and skips all other checks.
-        if (f.Sales == 0m && f.PriorSales == 0m) { outl.Add("No sales were recorded in this period or the one before it."); return outl; }
+        if (f.Sales == 0m && f.PriorSales == 0m) { lines.Add("No sales were recorded in this period or the one before it."); return lines; }
         var delta = OwnerDigestText.Change(f.Sales, f.PriorSales);
-        outl.Add("Sales were " + M(f.Sales) + (delta == "new" ? ", with no sales in the prior period." : delta == null ? "." : ", " + delta + " against the prior period."));
+        lines.Add("Sales were " + M(f.Sales) + (delta == "new" ? ", with no sales in the prior period." : delta == null ? "." : ", " + delta + " against the prior period."));
 
         // Under 14 days some weekdays occur once or not at all, so no quietest day is named.
         var (top, quietDow, share, dowShare) = HeatStats(f.Heat, wholeWeeks: f.PeriodDays >= 14);
-        if (top != null && share >= 0.12m) outl.Add($"{DayNames[top.Dow]} {HourLabel(top.Hour)} is the busiest hour, taking {(share * 100m).ToString("0", Inv)}% of all sales.");
-        if (quietDow is int qd) outl.Add($"{DayNames[qd]} is the quietest day of the week, with {(dowShare * 100m).ToString("0", Inv)}% of sales.");
+        if (top != null && share >= 0.12m) lines.Add($"{DayNames[top.Dow]} {HourLabel(top.Hour)} is the busiest hour, taking {(share * 100m).ToString("0", Inv)}% of all sales.");
+        if (quietDow is int qd) lines.Add($"{DayNames[qd]} is the quietest day of the week, with {(dowShare * 100m).ToString("0", Inv)}% of sales.");
 
         var people = f.Salesmen.Where(x => x.Amount > 0m).OrderByDescending(x => x.Amount).ToList();
         var all = people.Sum(x => x.Amount);
         // Only a named person is flagged, and only when at least two sellers had sales and the
         // first has half or more.
         if (people.Count >= 2 && all > 0m && people[0].Person && people[0].Amount / all >= 0.5m)
-            outl.Add(people[0].Name + " brought in " + (people[0].Amount / all * 100m).ToString("0", Inv) + "% of sales: results lean on one person.");
+            lines.Add(people[0].Name + " brought in " + (people[0].Amount / all * 100m).ToString("0", Inv) + "% of sales: results lean on one person.");
 
         if (f.CustomerSalesTotal > 0m)
         {
             var concentration = f.Top5CustomerSales / f.CustomerSalesTotal * 100m;
-            if (concentration >= 50m) outl.Add("The five biggest customers account for " + concentration.ToString("0", Inv) + "% of sales: losing one of them would be felt.");
+            if (concentration >= 50m) lines.Add("The five biggest customers account for " + concentration.ToString("0", Inv) + "% of sales: losing one of them would be felt.");
             // The top customer's share is measured against customer sales, not total sales.
-            if (f.TopCustomer != null && f.TopCustomerSales / f.CustomerSalesTotal >= 0.25m) outl.Add(f.TopCustomer + " alone is " + (f.TopCustomerSales / f.CustomerSalesTotal * 100m).ToString("0", Inv) + "% of customer sales.");
+            if (f.TopCustomer != null && f.TopCustomerSales / f.CustomerSalesTotal >= 0.25m) lines.Add(f.TopCustomer + " alone is " + (f.TopCustomerSales / f.CustomerSalesTotal * 100m).ToString("0", Inv) + "% of customer sales.");
         }
-        if (f.BelowCostItems > 0 && f.BelowCostLoss > 0m) outl.Add($"{f.BelowCostItems} item{(f.BelowCostItems == 1 ? " was" : "s were")} sold below cost, losing {M(f.BelowCostLoss)}.");
-        if (f.BelowTargetItems > 0 && f.TargetShortfall > 0m) outl.Add($"{f.BelowTargetItems} item{(f.BelowTargetItems == 1 ? " earned" : "s earned")} less than the {f.TargetMarginPct.ToString("0.#", Inv)}% target margin, {M(f.TargetShortfall)} short of target.");
+        if (f.BelowCostItems > 0 && f.BelowCostLoss > 0m) lines.Add($"{f.BelowCostItems} item{(f.BelowCostItems == 1 ? " was" : "s were")} sold below cost, losing {M(f.BelowCostLoss)}.");
+        if (f.BelowTargetItems > 0 && f.TargetShortfall > 0m) lines.Add($"{f.BelowTargetItems} item{(f.BelowTargetItems == 1 ? " earned" : "s earned")} less than the {f.TargetMarginPct.ToString("0.#", Inv)}% target margin, {M(f.TargetShortfall)} short of target.");
 
         if (f.GrossBeforeDiscount > 0m)
         {
@@ -82,7 +82,7 @@ public static class SalesText
                     // A move under one point against the prior rate is not mentioned.
                     if (Math.Abs(rate - prior) >= 1m) sentence += rate > prior ? ", up from " + prior.ToString("0.0", Inv) + "%" : ", down from " + prior.ToString("0.0", Inv) + "%";
                 }
-                outl.Add(sentence + ".");
+                lines.Add(sentence + ".");
             }
         }
         if (f.PromoSales > 0m && f.OtherSales > 0m)
@@ -90,10 +90,10 @@ public static class SalesText
             var pm = f.PromoGrossProfit / f.PromoSales * 100m;
             var om = f.OtherGrossProfit / f.OtherSales * 100m;
             // A promoted margin from 0 to 2 points below the rest gives no sentence.
-            if (pm < om - 2m) outl.Add($"Promoted sales earn {pm.ToString("0.0", Inv)}% margin against {om.ToString("0.0", Inv)}% on the rest: the offers are paid for out of margin.");
-            else if (pm >= om) outl.Add($"Promoted sales hold a {pm.ToString("0.0", Inv)}% margin, no lower than the {om.ToString("0.0", Inv)}% on the rest.");
+            if (pm < om - 2m) lines.Add($"Promoted sales earn {pm.ToString("0.0", Inv)}% margin against {om.ToString("0.0", Inv)}% on the rest: the offers are paid for out of margin.");
+            else if (pm >= om) lines.Add($"Promoted sales hold a {pm.ToString("0.0", Inv)}% margin, no lower than the {om.ToString("0.0", Inv)}% on the rest.");
         }
-        else if (f.PromoSales > 0m) outl.Add("Every sale in this period used a promotion (" + M(f.PromoSales) + ").");
+        else if (f.PromoSales > 0m) lines.Add("Every sale in this period used a promotion (" + M(f.PromoSales) + ").");
 
         if (f.Sold > 0m)
         {
@@ -103,9 +103,9 @@ public static class SalesText
                 string s = "Returns are " + ret.ToString("0.0", Inv) + "% of sales";
                 // The prior rate is shown for context even when it was under 5%.
                 if (f.PriorSold > 0m) s += " (prior period " + (f.PriorReturned / f.PriorSold * 100m).ToString("0.0", Inv) + "%)";
-                outl.Add(s + ": worth finding out why.");
+                lines.Add(s + ": worth finding out why.");
             }
         }
-        return outl;
+        return lines;
     }
 }
