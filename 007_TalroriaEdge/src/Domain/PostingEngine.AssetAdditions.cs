@@ -201,7 +201,7 @@ WHERE company_id = @CompanyId AND is_active AND NOT is_deleted
         // An explicit category id wins; the code is used only when no id is given. With neither,
         // no row matches and the posting fails with ASSET_CATEGORY.
         var category = await conn.QuerySingleOrDefaultAsync<CategoryRow>(new CommandDefinition(catSql,
-            new { CompanyId = doc.CompanyId, Id = (Guid?)block.CategoryId, Code = block.CategoryCode }, tx, cancellationToken: ct))
+            new { CompanyId = doc.CompanyId, Id = block.CategoryId, Code = block.CategoryCode }, tx, cancellationToken: ct))
             ?? throw new TalroriaPostingException("ASSET_CATEGORY", "Pick an active asset category for the asset (extra.asset.categoryId).");
 
         // The category's asset account must be the very account the purchase debits. Otherwise the
