@@ -363,24 +363,24 @@ RETURNING id";
         if (string.IsNullOrWhiteSpace(extraJson)) return null;
         using var doc = JsonDocument.Parse(extraJson);
         if (!doc.RootElement.TryGetProperty("asset", out var a) || a.ValueKind != JsonValueKind.Object) return null;
-        var name = AbOptString(a, "name");
+        var name = ReadMetaString(a, "name");
         if (string.IsNullOrEmpty(name))
             throw new TalroriaPostingException("ASSET_NAME", "The asset needs a name (extra.asset.name).");
         var capitalizeVat = a.TryGetProperty("capitalizeVat", out var cv) && cv.ValueKind == JsonValueKind.True;
         // Quantity defaults to one unit and must stay within MaxAssetUnitsPerPurchase.
-        var quantity = AbOptInt(a, "quantity") ?? 1;
+        var quantity = ReadMetaInt(a, "quantity") ?? 1;
         if (quantity is < 1 or > MaxAssetUnitsPerPurchase)
             throw new TalroriaPostingException("ASSET_QUANTITY",
                 $"The number of identical assets must be between 1 and {MaxAssetUnitsPerPurchase}.");
         // A serial number is refused when several units are bought, because every unit row would
         // copy the same serial.
-        if (quantity > 1 && AbOptString(a, "serialNo") is not null)
+        if (quantity > 1 && ReadMetaString(a, "serialNo") is not null)
             throw new TalroriaPostingException("ASSET_QUANTITY",
                 "A serial number belongs to one asset: leave it empty when the purchase registers several units, then enter each serial in the register.");
-        return new ApAssetBlock(name, AbOptString(a, "nameAr"), AbOptString(a, "code"),
-            AbOptGuid(a, "categoryId"), AbOptString(a, "categoryCode"), AbOptInt(a, "lifeMonths"),
-            AbOptString(a, "method")?.ToUpperInvariant(), AbOptDec(a, "residualValue"), AbOptDec(a, "rbRate"),
-            AbOptDate(a, "depStartDate"), AbOptString(a, "location"), AbOptString(a, "serialNo"),
-            AbOptString(a, "costCenterCode"), capitalizeVat, quantity);
+        return new ApAssetBlock(name, ReadMetaString(a, "nameAr"), ReadMetaString(a, "code"),
+            ReadMetaGuid(a, "categoryId"), ReadMetaString(a, "categoryCode"), ReadMetaInt(a, "lifeMonths"),
+            ReadMetaString(a, "method")?.ToUpperInvariant(), ReadMetaDecimal(a, "residualValue"), ReadMetaDecimal(a, "rbRate"),
+            ReadMetaDate(a, "depStartDate"), ReadMetaString(a, "location"), ReadMetaString(a, "serialNo"),
+            ReadMetaString(a, "costCenterCode"), capitalizeVat, quantity);
     }
 }

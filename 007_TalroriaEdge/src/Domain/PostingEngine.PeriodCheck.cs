@@ -77,7 +77,7 @@ public sealed partial class PostingEngine : IPostingEngine
     /// </summary>
     public const decimal DefaultSettlementRoundingThreshold = 0.01m;
 
-    private static string? AbOptString(JsonElement a, string p)
+    private static string? ReadMetaString(JsonElement a, string p)
     {
         // Only a non-blank JSON string counts, and it is returned trimmed: "  ab " gives "ab",
         // while a number or "   " gives null.
@@ -88,7 +88,7 @@ public sealed partial class PostingEngine : IPostingEngine
             : null;
     }
 
-    private static decimal? AbOptDec(JsonElement a, string p)
+    private static decimal? ReadMetaDecimal(JsonElement a, string p)
     {
         // Takes a JSON number or an invariant-culture numeric string, so 12.5 and "1,234.50" both
         // give a value and "12,5" gives null; GetDecimal throws FormatException for a number
@@ -101,24 +101,24 @@ public sealed partial class PostingEngine : IPostingEngine
             && decimal.TryParse(element.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : null;
     }
 
-    private static int? AbOptInt(JsonElement a, string p)
+    private static int? ReadMetaInt(JsonElement a, string p)
     {
         // The explicit cast truncates toward zero, so 12.9 gives 12 and -3.7 gives -3; a value
         // beyond int's range throws OverflowException.
-        return AbOptDec(a, p) is { } value ? (int)value : null;
+        return ReadMetaDecimal(a, p) is { } value ? (int)value : null;
     }
 
     // Invalid uuid string → null.
-    private static Guid? AbOptGuid(JsonElement a, string p)
+    private static Guid? ReadMetaGuid(JsonElement a, string p)
     {
         // Reading through ReadMetaString trims surrounding spaces before the text is parsed.
-        var text = AbOptString(a, p);
+        var text = ReadMetaString(a, p);
         return text is not null && Guid.TryParse(text, out var value) ? value : null;
     }
 
-    private static DateOnly? AbOptDate(JsonElement a, string p)
+    private static DateOnly? ReadMetaDate(JsonElement a, string p)
     {
-        var text = AbOptString(a, p);
+        var text = ReadMetaString(a, p);
         // The date is parsed with the invariant culture, not the server's culture, so the same
         // text gives the same date on every host.
         return text is not null && DateOnly.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : null;
