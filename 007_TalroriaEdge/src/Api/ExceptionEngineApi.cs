@@ -27,7 +27,6 @@ internal static class ExceptionEngineApi
         "sale_below_cost", "discount_over_cap", "credit_limit", "dead_stock",
         "customer_silent", "overdue_ar", "negative_stock", "below_min_price",
         "cash_in_transit", "batch_expiring",
-        // second wave
         "margin_decline", "cost_up_price_flat", "rcm_expiring", "amort_due"
     };
 

@@ -116,9 +116,9 @@ ORDER BY code LIMIT 1
         return generated.Code!;
     }
 
-    /// <summary>The one master picker source (v5.30).
+    /// <summary>The one master picker source.
     /// Group/category adds ParentCode/ParentName/Level/Path (the tree) + HasChildren; brand and UOM are flat
-    /// lists, so Path shows their name and the pickers render a flat list (v5.26).</summary>
+    /// lists, so Path shows their name and the pickers render a flat list.</summary>
     private static async Task<List<ItemMasterOptionDto>> MasterOptionsAsync(NpgsqlConnection conn, Guid companyId, string table, bool includePos, CancellationToken ct, string status = "ALL")
     {
         // Three column lists fill one DTO shape. With includePos, the POS tile fields are read and
@@ -134,7 +134,7 @@ ORDER BY code LIMIT 1
         var join = table == "item_group" ? "LEFT JOIN tax_code tc ON tc.id = g.default_vat_code_id" : "";
         // countColumn is used only in the tree branch, so in practice it is only ever group_id or
         // category_id.
-        var countColumn = table == "item_group" ? "group_id" : "category_id"; // brand/uom don't carry a tree (v5.26)
+        var countColumn = table == "item_group" ? "group_id" : "category_id"; // brand/uom don't carry a tree
         if (table is "item_group" or "item_category")
         {
             // The walk starts at roots: rows with no parent, or whose parent is deleted or
@@ -191,7 +191,7 @@ ORDER BY g.is_active DESC, g.code
         return flat.AsList();
     }
 
-    // Long (detail) description (v5.70): returns the body text trimmed, or null when blank. The gate
+    // Long (detail) description: returns the body text trimmed, or null when blank. The gate
     // is the Setting below.
     internal static string? CleanLongDescription(string? text)
         => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
@@ -218,7 +218,7 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
         // RequireLongDescriptionAsync compares against true, so a missing settings row or key
         // counts as not required.
         if (!await RequireLongDescriptionAsync(conn, companyId, ct)) return null;
-        // The item name travels in the message (v5.70), so the refusal names its subject rather
+        // The item name travels in the message, so the refusal names its subject rather
         // than showing a bare item code.
         return ApiErrors.Validation($"longDescription is required for item '{code} - {name?.Trim()}': Settings > Document Entry > Require long description on items is on.");
     }
@@ -241,7 +241,7 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
         catch (JsonException) { /* malformed - no tags, don't 500 */ }
     }
 
-    /// <summary>Build the vehicle_tags_json blob from the Garage toggle's payload (v5.63). An
+    /// <summary>Build the vehicle_tags_json blob from the Garage toggle's payload. An
     /// out-of-range number or tag refuses the payload wholesale (nothing saved). Null attrs
     /// yield no blob (the item was just turned off Garage).</summary>
     private static (string? Json, IResult? Error) GarageAttrsJson(ItemGarageAttrs? g)
@@ -270,7 +270,7 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
             // trimmed. " Toyota | Corolla " becomes "Toyota|Corolla", "Toyota|" becomes "Toyota",
             // and "|Corolla" or a null entry is skipped.
             var parts = (t ?? "").Split('|', 2).Select(p => p.Trim()).ToArray();
-            if (parts[0].Length == 0) continue;              // no make: not a row (v5.64)
+            if (parts[0].Length == 0) continue;              // no make: not a row
             var tag = parts.Length > 1 && parts[1].Length > 0 ? $"{parts[0]}|{parts[1]}" : parts[0];
             // The 80-character limit applies to the trimmed, recombined tag.
             if (tag.Length > 80) return (null, ApiErrors.Validation("A vehicle tag can be at most 80 characters."));
@@ -290,7 +290,7 @@ WHERE company_id = @CompanyId AND key = @Key AND NOT is_deleted
             ["warrantyDays"] = g.WarrantyDays,
             ["warrantyKm"] = g.WarrantyKm,
         };
-        // Consumable (v5.66): stored ONLY when on - the blob stays exactly as before for any item
+        // Consumable: stored ONLY when on - the blob stays exactly as before for any item
         // where the toggle was left off.
         if (g.Consumable == true) data["consumable"] = true;
         return (JsonSerializer.Serialize(data), null);

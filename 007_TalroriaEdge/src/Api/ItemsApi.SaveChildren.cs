@@ -14,7 +14,7 @@ namespace Talroria.Edge.Api;
 
 /// <summary>
 /// Item master — the create/edit/list API behind the Item Master page and the stock menu's
-/// master-data screens (WF-21 slice 4; slice-plan §18/§19). Captures the item + its unit table
+/// master-data screens. Captures the item + its unit table
 /// (multi-UOM: conversion to base, sales/purchase defaults), barcodes, category lookup, and the
 /// default selling price lands on the company's default sales price list. All secret-free.
 /// </summary>

@@ -10,13 +10,13 @@ namespace Talroria.Edge.Api;
 
 /// <summary>
 /// Migration work queue: the exception items a migration run holds for a human. The people fix an
-/// item (or skip it, with a reason) and re-post the fixed document (ADR-022).
+/// item (or skip it, with a reason) and re-post the fixed document.
 /// </summary>
 internal static partial class MigrationApi
 {
     /// <summary>
     /// Corrects an item: the operator submits the fixed document; it waits there (CORRECTED)
-    /// until the next post. The correction is its own column and its own audit row (ADR-022).
+    /// until the next post. The correction is its own column and its own audit row.
     /// </summary>
     public static async Task<IResult> CorrectAsync(Guid id, CorrectRequest req, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
@@ -101,7 +101,7 @@ internal static partial class MigrationApi
 
     /// <summary>
     /// Skips an item — or, with writeOff, writes it off: SKIPPED (or WRITTEN_OFF) with a reason,
-    /// and the legacy import gets a terminal mapping (ADR-022).
+    /// and the legacy import gets a terminal mapping.
     /// </summary>
     public static async Task<IResult> SkipAsync(Guid id, SkipRequest req, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
@@ -156,7 +156,7 @@ internal static partial class MigrationApi
     }
 
     /// <summary>
-    /// Bulk queue work (ADR-022 §6): skip or write off a filtered group — a reason code, or an explicit
+    /// Bulk queue work: skip or write off a filtered group — a reason code, or an explicit
     /// list of ids — in one commit, or apply the proposed fixes. The action is always explicit; nothing
     /// happens to the queue as a whole.
     /// </summary>
@@ -206,7 +206,7 @@ internal static partial class MigrationApi
     }
 
     /// <summary>
-    /// Ingests legacy archive rows (ADR-022 §8): stored as payload with search text, at most 2000 per
+    /// Ingests legacy archive rows: stored as payload with search text, at most 2000 per
     /// call; rows already archived are skipped.
     /// </summary>
     public static async Task<IResult> ArchiveIngestAsync(ArchiveIngest req, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)

@@ -9,7 +9,7 @@ using Talroria.Contracts;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Notification center (Roadmap item 24). A small bell-and-inbox read model: it lists a user's
+/// Notification center. A small bell-and-inbox read model: it lists a user's
 /// notifications, flags them read, and counts the unread.
 ///
 /// Everything is scoped to the signed-in user — a notification is his — so it needs no module

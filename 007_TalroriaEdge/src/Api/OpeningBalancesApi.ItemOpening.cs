@@ -86,7 +86,7 @@ internal static partial class OpeningBalancesApi
                     string.IsNullOrWhiteSpace(r.BatchNo) ? null : r.BatchNo.Trim(),
                     string.IsNullOrWhiteSpace(r.ExpiryDate) ? null : r.ExpiryDate.Trim(),
                     r.SerialNos is { Count: > 0 } ? r.SerialNos : null)).ToList();
-            // Every other item already on this warehouse's live opening (#2359).
+            // Every other item already on this warehouse's live opening.
             var nonItem = doc is null ? new List<OpeningStockLineRequest>()
                 : allLines.Where(l => l.DocId == doc.DocId && !string.Equals(l.ItemCode, itemCode, StringComparison.OrdinalIgnoreCase))
                     .Select(l => new OpeningStockLineRequest(l.ItemCode, wh, l.Qty, l.UomCode, l.Rate,

@@ -8,7 +8,7 @@ using Talroria.Edge.Domain;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// The tenant's PAYMENT-MODE MASTER (module 23 §Payment Modes — editable name, maps to one account,
+/// The tenant's PAYMENT-MODE MASTER (editable name, maps to one account,
 /// open-drawer flag, and a <c>requires_ref</c> flag for modes like cheque / coupon where a ref is
 /// mandatory) plus the tender resolver the Voucher + POS write paths share.
 ///

@@ -34,7 +34,7 @@ public static partial class PosApi
         var (count, gross, net, vat, modeTotals, topItems, modeSummary,
             cashPaid, z_returnsCount, z_returns, z_cashRefunds) = await AggregateShiftAsync(conn, companyId, m, id, ct);
         var (movIn, movOut) = await PosCashApi.MovementTotalsAsync(conn, companyId, m, id, ct);
-        // G2.5.1: the till shift math - the SAME ExpectedCash as the live pill.
+        // The till shift math - the SAME ExpectedCash as the live pill.
         var expected = Domain.PosCashMath.ExpectedCash(shift.DeclaredCash ?? shift.OpeningFloat, cashPaid,
             z_cashRefunds, movIn, movOut, m.Decimals);
 
@@ -49,7 +49,7 @@ public static partial class PosApi
             // The parsed document is disposed when this block ends, so values are copied out as
             // strings, decimals and DTOs first.
             using var doc = JsonDocument.Parse(raw);
-            // P6.1.1: the shop manager's PIN doubles as the variance approval.
+            // The shop manager's PIN doubles as the variance approval.
             if (doc.RootElement.TryGetProperty("varianceApprovedBy", out var appEl) && appEl.ValueKind == JsonValueKind.String)
                 approvedBy = appEl.GetString();
             if (doc.RootElement.TryGetProperty("overShortDocNo", out var dnEl) && dnEl.ValueKind == JsonValueKind.String)

@@ -7,9 +7,9 @@ using Talroria.Edge.Domain;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Promotions consumption for POS (slices 4 + 7). Evaluation always lives here —
+/// Promotions consumption for POS. Evaluation always lives here —
 /// the engine is not duplicated in the client. <c>evaluate</c> serves both the
-/// preview ("apply button" — also the offline fallback, see the offline plan §5)
+/// preview ("apply button" — also the offline fallback)
 /// and POS-provisional validation at bill creation (lines carrying promoCodes must
 /// match what the engine applies). <c>now</c> lists the automatic promotions active
 /// right now for the "Promotions available now" banner on the new-bill screen.
@@ -108,7 +108,7 @@ internal static class PosPromotionsApi
             return new Evaluated(Array.Empty<PromoLineResult>(), Array.Empty<string>());
 
         // Bucket the cart's items from masters — evaluation never trusts client-supplied
-        // buckets (offline plan §5.3). Unknown codes carry empty buckets (ALL scope only).
+        // buckets. Unknown codes carry empty buckets (ALL scope only).
         var itemCodes = lines.Select(l => l.ItemCode.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var itemRows = await conn.QueryAsync<(string Code, string Category, string? Grp, string? Brand)>(new CommandDefinition(
             """
@@ -178,11 +178,11 @@ internal static class PosPromotionsApi
 
     /// <summary>
     /// Validate bill lines' <c>promoCodes</c> against provisional evaluation
-    /// (offline plan §5.4 — the server pin is the hard check): a claimed line must be
+    /// (the server pin is the hard check): a claimed line must be
     /// in the evaluated set for exactly the applied codes. Returns the per-line
     /// claimed pcts (empty when nothing is claimed) plus whether any applied rule
     /// requires approval; a mismatch yields 422 PROMO_NOT_APPLICABLE. Promo claims
-    /// live on structured <c>promo_codes[]</c> (ADR 0017 §5), optional per line.
+    /// live on structured <c>promo_codes[]</c>, optional per line.
     /// </summary>
     internal static async Task<(IReadOnlyDictionary<int, decimal> Claimed,
                                bool RequiresApproval, IResult? Error)>
@@ -228,7 +228,7 @@ internal static class PosPromotionsApi
             if (!byIndex.TryGetValue(i, out var result))
                 return (claimed, false, PromoRefused(i, $"promotion {string.Join(", ", codes)} does not apply to this line."));
             // What the client validated responses against == what the cart carries —
-            // the server pin (ADR 0017 §5) applies the stored promo_codes, so any
+            // the server pin applies the stored promo_codes, so any
             // mismatch means the two stacks disagreed.
             var applied = result.Applied.Select(a => a.RuleCode.ToUpperInvariant()).Order(StringComparer.Ordinal).ToList();
             // Both lists are upper-cased and sorted ordinally, so claim order and case never
@@ -274,7 +274,7 @@ internal static class PosPromotionsApi
     /// <summary>All active, non-deleted company rules (windows/scope applied by the engine).</summary>
     internal static async Task<List<PromoRule>> LoadRulesAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
     {
-        // List names resolve to codes (ADR 0017 §3) — the engine compares codes;
+        // List names resolve to codes — the engine compares codes;
         // scopes stored as a name still work unchanged.
         var listRows = await conn.QueryAsync<(string? Code, string Name)>(new CommandDefinition(
             "SELECT code, name FROM price_list WHERE company_id = @CompanyId AND NOT is_deleted",
@@ -320,7 +320,7 @@ internal static class PosPromotionsApi
             if (customerGroup is not null
                 && listCodes.TryGetValue(customerGroup.Trim().ToUpperInvariant(), out var rewritten))
                 customerGroup = rewritten;
-            // ADR 0011: branchId is the key.
+            // branchId is the key.
             var branchId = Guid.TryParse(Str("branchId"), out var bid) ? (Guid?)bid : null;
             // days_of_week is read as a smallint array; null means no weekday restriction is
             // passed to the engine.

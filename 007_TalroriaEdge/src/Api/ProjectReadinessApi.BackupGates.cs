@@ -6,7 +6,7 @@ using Talroria.Contracts;
 
 namespace Talroria.Edge.Api;
 
-// ERP-07: backup encryption and restore proof gate.
+// Backup encryption and restore proof gate.
 internal static partial class ProjectReadinessApi
 {
     private sealed class BackupGateRow
