@@ -45,10 +45,10 @@ internal static partial class ItemsApi
         // limits every query below to that company.
         Guid cid = await scope.CompanyIdAsync(ct);
         Guid uid = await scope.UserIdAsync(ct);
-        TalroriaUser? zu = await scope.UserAsync(ct);
+        TalroriaUser? user = await scope.UserAsync(ct);
         // If the user record cannot be loaded, the user is treated as unable to see cost. This one
         // flag both zeroes the stored standard cost and shapes the item returned at the end.
-        bool seesCost = zu is not null && zu.EffectiveCanSeeCost;
+        bool seesCost = user is not null && user.EffectiveCanSeeCost;
         await using NpgsqlConnection con = await db.OpenConnectionAsync(ct);
 
         // A blank cost method falls back to the company default. Either value is normalized before

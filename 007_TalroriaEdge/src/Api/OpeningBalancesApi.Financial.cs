@@ -399,9 +399,9 @@ WHERE company_id = @CompanyId AND endpoint = @Endpoint AND idempotency_key = @Ke
                     }
                 }
             }
-            catch (TalroriaPostingException zx)
+            catch (TalroriaPostingException ex)
             {
-                return EditStoppedError(done, change.Label, zx.Message);
+                return EditStoppedError(done, change.Label, ex.Message);
             }
         }
         // The result holds both the planned changes and the per-document outcomes, with preview

@@ -32,11 +32,11 @@ public static partial class PosApi
         // uses.
         var m = await CompanyMoneyAsync(conn, companyId, ct);
         var (count, gross, net, vat, modeTotals, topItems, modeSummary,
-            cashPaid, z_returnsCount, z_returns, z_cashRefunds) = await AggregateShiftAsync(conn, companyId, m, id, ct);
+            cashPaid, returnsCount, returns, cashRefunds) = await AggregateShiftAsync(conn, companyId, m, id, ct);
         var (movIn, movOut) = await PosCashApi.MovementTotalsAsync(conn, companyId, m, id, ct);
         // The till shift math - the SAME ExpectedCash as the live pill.
         var expected = Domain.PosCashMath.ExpectedCash(shift.DeclaredCash ?? shift.OpeningFloat, cashPaid,
-            z_cashRefunds, movIn, movOut, m.Decimals);
+            cashRefunds, movIn, movOut, m.Decimals);
 
         // These stay null when the shift has no stored close record, and they reach the report as
         // nulls.
@@ -66,11 +66,11 @@ public static partial class PosApi
                 // return field then becomes zero, not the live value. For example, a record
                 // without "returns" reports 0 even if the live aggregation found 12.50.
                 expected = m.Round(ec.GetDecimal());
-                z_returnsCount = doc.RootElement.TryGetProperty("returnsCount", out var rc) && rc.ValueKind == JsonValueKind.Number
+                returnsCount = doc.RootElement.TryGetProperty("returnsCount", out var rc) && rc.ValueKind == JsonValueKind.Number
                     ? rc.GetInt32() : 0;
-                z_returns = doc.RootElement.TryGetProperty("returns", out var r) && r.ValueKind == JsonValueKind.Number
+                returns = doc.RootElement.TryGetProperty("returns", out var r) && r.ValueKind == JsonValueKind.Number
                     ? m.Round(r.GetDecimal()) : 0m;
-                z_cashRefunds = doc.RootElement.TryGetProperty("cashRefunds", out var cr) && cr.ValueKind == JsonValueKind.Number
+                cashRefunds = doc.RootElement.TryGetProperty("cashRefunds", out var cr) && cr.ValueKind == JsonValueKind.Number
                     ? m.Round(cr.GetDecimal()) : 0m;
             }
         }
@@ -99,9 +99,9 @@ public static partial class PosApi
             shift.OverShort is null ? null : m.Round(shift.OverShort.Value),
             overShortDocNo,
             denominations,
-            z_returnsCount,
-            z_returns,
-            z_cashRefunds,
+            returnsCount,
+            returns,
+            cashRefunds,
             movIn,
             movOut,
             hideExpected,

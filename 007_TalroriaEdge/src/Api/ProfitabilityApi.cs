@@ -787,7 +787,7 @@ internal static class ProfitabilityApi
         // The join and id column are substituted into the SQL text before it runs. Both come only
         // from the Dims whitelist, while the key itself stays a bound parameter.
         var raw = sql.Replace("{0}", dim.Join).Replace("{1}", dim.IdCol);
-        var trr = (await conn.QueryAsync<TrendRow>(new CommandDefinition(raw, new
+        var trendRows = (await conn.QueryAsync<TrendRow>(new CommandDefinition(raw, new
         {
             CompanyId = companyId, From = Iso(from), To = Iso(to), Key = key, req.IncludeReturns,
         }, cancellationToken: ct))).AsList();
@@ -809,7 +809,7 @@ internal static class ProfitabilityApi
         var rev = new decimal[n];
         var cost = new decimal[n];
         var gp = new decimal[n];
-        foreach (var r in trr)
+        foreach (var r in trendRows)
             if (monthIndex.TryGetValue(r.MonthKey ?? "", out var i))
             {
                 qty[i] = r.Qty;
@@ -832,7 +832,7 @@ internal static class ProfitabilityApi
         };
         var columns = cols.Select((c, i) => new MatrixColumn($"c{i}", c, "period", Iso(from), Iso(to)))
             .Append(new MatrixColumn("total", "Total", "total", Iso(from), Iso(to))).ToArray();
-        var keyLabel = trr.Count > 0 ? key : key;
+        var keyLabel = trendRows.Count > 0 ? key : key;
         sw.Stop();
         return Results.Ok(new MatrixResult(
             ReportKey: "PROFIT_TREND",
