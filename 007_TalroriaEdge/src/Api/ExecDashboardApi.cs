@@ -201,12 +201,11 @@ internal static class ExecDashboardApi
         // rev and gp of a window — one figure per name keeps every comparison honest.
         async Task<(decimal Rev, decimal Gp)> Sublet(DateOnly a, DateOnly b)
         {
-            var r = await conn.QuerySingleAsync<(decimal Rev, decimal Gp)>(new CommandDefinition("""
+            return await conn.QuerySingleAsync<(decimal Rev, decimal Gp)>(new CommandDefinition("""
                 SELECT COALESCE(SUM(net_amount), 0) AS Rev, COALESCE(SUM(gross_profit), 0) AS Gp
                 FROM fact_sales_line
                 WHERE company_id = @CompanyId AND NOT is_deleted AND doc_date BETWEEN @From::date AND @To::date
                 """, new { CompanyId = companyId, From = Iso(a), To = Iso(b) }, cancellationToken: ct));
-            return r;
         }
 
         // The five items that earn the most gross profit, or the five that lose the most.

@@ -179,20 +179,18 @@ ORDER BY code LIMIT 1",
         // and the POS arguments are ignored.
         if (table == "item_category")
         {
-            var id = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(@"INSERT INTO item_category
+            return await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(@"INSERT INTO item_category
   (company_id, code, name, name_ar, pos_tile_color, display_order, show_in_pos, updated_by)
 VALUES
   (@CompanyId, @Code, @Name, @NameAr, @PosTileColor, @DisplayOrder, @ShowInPos, @UserId)
 RETURNING id",
                 new { CompanyId = companyId, Code = newCode, Name = name, NameAr = nameAr, PosTileColor = posTileColor, DisplayOrder = displayOrder, ShowInPos = showInPos, UserId = userId }, tx, cancellationToken: ct));
-            return id;
         }
-        var generatedId = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
+        return await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(
             $@"INSERT INTO {table} (company_id, code, name, name_ar, updated_by)
 VALUES (@CompanyId, @Code, @Name, @NameAr, @UserId)
 RETURNING id",
             new { CompanyId = companyId, Code = newCode, Name = name, NameAr = nameAr, UserId = userId }, tx, cancellationToken: ct));
-        return generatedId;
     }
 
     private static async Task<Guid> ResolveOrCreateUomAsync(NpgsqlConnection conn, NpgsqlTransaction tx, string codeOrName, string? explicitName, bool allowDecimals, int decimals, Guid userId, CancellationToken ct)
@@ -208,11 +206,10 @@ ORDER BY code LIMIT 1",
         if (existingId != null) return existingId.Value;
 
         var name = string.IsNullOrWhiteSpace(explicitName) ? text : explicitName.Trim();
-        var id = await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(@"INSERT INTO uom (code, name, allow_decimals, decimals, updated_by)
+        return await conn.ExecuteScalarAsync<Guid>(new CommandDefinition(@"INSERT INTO uom (code, name, allow_decimals, decimals, updated_by)
 VALUES (@Code, @Name, @AllowDecimals, @Decimals, @UserId)
 RETURNING id",
             new { Code = code, Name = name, AllowDecimals = allowDecimals, Decimals = decimals, UserId = userId }, tx, cancellationToken: ct));
-        return id;
     }
 
     /// <summary>Next sequential <c>PREFIX-nnn</c> code for a master table.</summary>

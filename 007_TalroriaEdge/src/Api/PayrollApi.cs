@@ -987,8 +987,7 @@ internal static class PayrollApi
 
         // The engine's result is returned unchanged, and its DocId and DocNo are the values that
         // callers store and return.
-        var result = await posting.SubmitAsync(docId, userId, ct);
-        return result;
+        return await posting.SubmitAsync(docId, userId, ct);
     }
 
     /// <summary>

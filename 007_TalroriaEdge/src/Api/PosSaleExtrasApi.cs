@@ -976,14 +976,13 @@ internal static class PosSaleExtrasApi
     {
         // Relies on the sale having stored shiftId and tipModeKind in extra. Cancelled tickets
         // drop out through the status filter.
-        var total = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition("""
+        return await conn.ExecuteScalarAsync<decimal>(new CommandDefinition("""
             SELECT COALESCE(SUM((extra->>'tipAmount')::numeric), 0)
             FROM doc
             WHERE company_id = @CompanyId AND doc_type = 'POS' AND NOT is_deleted
               AND status IN ('SUBMITTED', 'AMENDED')
               AND extra->>'shiftId' = @ShiftId AND extra->>'tipModeKind' = 'CASH'
             """, new { CompanyId = companyId, ShiftId = shiftId }, cancellationToken: ct));
-        return total;
     }
 
     // ------------------------------------------------------------------ cancel ---------------------
