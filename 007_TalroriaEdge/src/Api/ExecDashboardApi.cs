@@ -44,8 +44,8 @@ internal static class ExecDashboardApi
         var priorFrom = priorTo.AddDays(-(days - 1));
         // Current and prior revenue and gross profit come from the same query, so the tile
         // comparisons line up.
-        var (rev, gp) = await Sublet(from, to);
-        var (priorRev, priorGp) = await Sublet(priorFrom, priorTo);
+        var (rev, gp) = await SalesTotals(from, to);
+        var (priorRev, priorGp) = await SalesTotals(priorFrom, priorTo);
 
         // Net Profit — income and expense accounts only.
         var netProfit = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition("""
@@ -199,7 +199,7 @@ internal static class ExecDashboardApi
             await Rank(false), await Rank(true), decisions.ToArray(), sw.ElapsedMilliseconds, $"window {Iso(from)} → {Iso(to)} vs {Iso(priorFrom)} → {Iso(priorTo)}"));
 
         // rev and gp of a window — one figure per name keeps every comparison honest.
-        async Task<(decimal Rev, decimal Gp)> Sublet(DateOnly a, DateOnly b)
+        async Task<(decimal Rev, decimal Gp)> SalesTotals(DateOnly a, DateOnly b)
         {
             return await conn.QuerySingleAsync<(decimal Rev, decimal Gp)>(new CommandDefinition("""
                 SELECT COALESCE(SUM(net_amount), 0) AS Rev, COALESCE(SUM(gross_profit), 0) AS Gp
