@@ -167,7 +167,7 @@ internal static class ExpenseTypesApi
                 FROM expense_type t JOIN account a ON a.id = t.account_id LEFT JOIN tax_code x ON x.id = t.tax_code_id
                 WHERE t.id = @Id
                 """, new { Id = existing }, cancellationToken: ct))
-            : (Code: "", TaxCode: (string?)null, VatRecovery: "FULL", VatRecoveryPct: 100m, AllocateToLanded: false, AllocBasis: "VALUE");
+            : (Code: "", TaxCode: null, VatRecovery: "FULL", VatRecoveryPct: 100m, AllocateToLanded: false, AllocBasis: "VALUE");
 
         var accountCode = (req.AccountCode ?? cur.Code).Trim();
         if (accountCode.Length == 0)

@@ -71,7 +71,7 @@ internal static class FieldLimits
     {
         return amount is > MaxAmount
             ? $"{field} is too big: the most is {N(MaxAmount)}."
-            : (string?)null;
+            : null;
     }
 
     /// <summary>One typed field kept sensible.</summary>

@@ -392,8 +392,8 @@ internal static class HrApi
             if (l.Value < 0m || (calc == "PERCENT_BASIC" && l.Value > 100m)) return ApiErrors.Validation("a value cannot be negative, and a percent cannot exceed 100.");
             // A blank date means open-ended and is kept as null. ParseDate also returns null for
             // bad text, so the next check tells the two cases apart by looking at the raw field.
-            var from = string.IsNullOrWhiteSpace(l.EffectiveFrom) ? (DateOnly?)null : ParseDate(l.EffectiveFrom);
-            var to = string.IsNullOrWhiteSpace(l.EffectiveTo) ? (DateOnly?)null : ParseDate(l.EffectiveTo);
+            var from = string.IsNullOrWhiteSpace(l.EffectiveFrom) ? null : ParseDate(l.EffectiveFrom);
+            var to = string.IsNullOrWhiteSpace(l.EffectiveTo) ? null : ParseDate(l.EffectiveTo);
             if ((l.EffectiveFrom is { } f && f.Trim().Length > 0 && from is null) || (l.EffectiveTo is { } t && t.Trim().Length > 0 && to is null))
                 return ApiErrors.Validation("dates must be YYYY-MM-DD.");
             // A one-day range, where both dates are equal, is allowed; only an end before the
@@ -1014,7 +1014,7 @@ internal static class HrApi
         // bank account through PayrollApi.ResolveBankGlCodeAsync, which can instead return an
         // error that ends the request.
         var (cashCode, bankFail) = paidVia == "CASH"
-            ? ("1000", (IResult?)null)
+            ? ("1000", null)
             : await PayrollApi.ResolveBankGlCodeAsync(conn, companyId, req.BankAccountCode, false, ct);
         if (bankFail is not null) return bankFail;
         // The two journal lines carry the same amount in opposite columns, one on the cash or bank

@@ -40,7 +40,7 @@ internal static partial class ItemsApi
             "group" => ("item_group", "GRP", false),
             "brand" => ("item_brand", "BRD", false),
             "category" => ("item_category", "CAT", true),
-            _ => ((string?)null, (string?)null, false)
+            _ => (null, null, false)
         };
         if (table is null || prefix is null)
             return ApiErrors.Validation("kind must be uom, group, brand or category.");

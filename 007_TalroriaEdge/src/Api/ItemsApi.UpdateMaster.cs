@@ -89,7 +89,7 @@ internal static partial class ItemsApi
 
         // The tuple holds (table, writes POS columns, label); only category sets the flag, and an
         // unknown kind yields nulls, which the next check turns into a validation error.
-        var master = kindKey switch { "group" => ("item_group", false, "group"), "brand" => ("item_brand", false, "brand"), "category" => ("item_category", true, "category"), _ => ((string?)null, false, (string?)null) };
+        var master = kindKey switch { "group" => ("item_group", false, "group"), "brand" => ("item_brand", false, "brand"), "category" => ("item_category", true, "category"), _ => (null, false, null) };
         if (master.Item1 == null || master.Item3 == null)
             return ApiErrors.Validation("kind must be uom, group, brand or category.");
         // Rename-in-place IS SAFE: only `name` (+ the POS attrs) is updated and the immutable

@@ -66,7 +66,7 @@ internal static partial class OpeningBalancesApi
         {
             if (!DateOnly.TryParseExact(req.Date.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out date))
-                return ((List<PlannedDoc>?)null, ApiErrors.Validation("date must be a YYYY-MM-DD date."));
+                return (null, ApiErrors.Validation("date must be a YYYY-MM-DD date."));
         }
         else
         {
@@ -92,7 +92,7 @@ internal static partial class OpeningBalancesApi
             // date to use, so the request fails.
             var basis = posted ?? fyStart;
             if (basis is null)
-                return ((List<PlannedDoc>?)null, ApiErrors.Validation(
+                return (null, ApiErrors.Validation(
                     $"date is required: nothing is posted yet for '{year}' and no fiscal year has that name."));
             // Only the calendar date of the stored timestamp is kept.
             date = DateOnly.FromDateTime(basis.Value);
@@ -120,7 +120,7 @@ internal static partial class OpeningBalancesApi
         // Without an opening-balance account, neither journals nor bills can be balanced, so the
         // plan fails before any line is checked.
         if (opening is null)
-            return ((List<PlannedDoc>?)null, ApiErrors.Validation(
+            return (null, ApiErrors.Validation(
                 "The chart of accounts has no opening-balance account (account type OpeningBalance, 3900 in the standard chart). Add one before posting opening balances."));
 
         // A line with a PartyId is looked up by id only. Its PartyCode is used only when no id is

@@ -251,7 +251,7 @@ static partial class PartiesApi
             $"SELECT id FROM {table} WHERE company_id = @CompanyId AND UPPER(code) = @Code AND NOT is_deleted",
             new { CompanyId = companyId, Code = upper }, cancellationToken: ct));
         return id is null
-            ? ((Guid?)null, ApiErrors.Validation($"{label} code '{upper}' not found."))
+            ? (null, ApiErrors.Validation($"{label} code '{upper}' not found."))
             : (id, null);
     }
 

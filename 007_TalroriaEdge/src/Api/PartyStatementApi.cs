@@ -178,7 +178,7 @@ internal static class PartyStatementApi
                 Debit: debit, Credit: credit, Balance: running, AgeDays: r.AgeDays,
                 ManualRef: r.ManualRef, JobNo: Garage.GarageDocRefs.Of(lineRefs, r.GlId).JobNo, Plate: Garage.GarageDocRefs.Of(lineRefs, r.GlId).Plate, Vin: Garage.GarageDocRefs.Of(lineRefs, r.GlId).Vin,
                 Posting: it.Posting, PostingSeq: it.Seq, PostingNo: it.No,
-                Was: it.Collapsed ? (decimal?)it.WasA : null));
+                Was: it.Collapsed ? it.WasA : null));
         }
 
         // The closing is the running balance of the last shaped line; with no lines in the window
