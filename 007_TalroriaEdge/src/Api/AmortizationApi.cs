@@ -400,7 +400,7 @@ internal static class AmortizationApi
             }
             // The schedule's own mutex. A reversal takes the same lock, so a
             // concurrent reverse cannot interleave between the status check
-            // and the post (ANALYSIS.md issue 4). The re-check under the lock
+            // and the post The re-check under the lock
             // also catches a second drain re-attempting a line just posted.
             await using var schedLock = await ScheduleLockAsync(conn, row.ScheduleId, ct);
             // Company-scoped so a drain can never post another company's line.
@@ -633,8 +633,7 @@ internal static class AmortizationApi
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
-        // Serialised with the due-drain and the single-line reversal
-        // (ANALYSIS.md issue 4).
+        // Serialised with the due-drain and the single-line reversal.
         await using var scheduleLock = await ScheduleLockAsync(conn, id, ct);
         // The status is read after the lock is taken, so a drain or a reversal that finished just
         // before is already visible.
@@ -720,7 +719,7 @@ internal static class AmortizationApi
         var userId = await scope.UserIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
         // Serialised with the due-drain's status check and post, so a reverse
-        // cannot slip in between them (ANALYSIS.md issue 4).
+        // cannot slip in between them.
         await using var scheduleLock = await ScheduleLockAsync(conn, id, ct);
         // The line must belong both to the schedule in the route and to the company, so a line id
         // from another schedule is reported as not found.

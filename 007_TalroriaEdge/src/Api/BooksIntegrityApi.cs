@@ -389,7 +389,7 @@ internal static class BooksIntegrityApi
             WHERE ABS(t.vat_entries - t.ledger) > 0.05
             """),
 
-        // Tour 6 (W-4/3 BC-1, DR-1): card clearing is a ledger account; a gap between
+        // Card clearing is a ledger account; a gap between
         // the ledger balance and its drivers is a fault to investigate, not to plug with a journal.
 
         new("cardClearingTies", "Card clearing against unsettled card sales", "critical",
@@ -440,7 +440,7 @@ internal static class BooksIntegrityApi
               AND ABS(j.dr - l.booked) > 0.004 AND {BranchOnDoc}
             """),
 
-        // Tour 8 (Phase Z): the sales commissions are a ledger account too.
+        // The sales commissions are a ledger account too.
 
         new("commissionPayableTies", "Commission payable against the unpaid statements", "critical",
             "With sales commission switched on, the commission payable account must equal the accruals of the approved and paid statements less what was paid out. A difference means a manual entry touched the account or a statement and its journal disagree.",

@@ -8,10 +8,10 @@ using static Talroria.Edge.Api.SystemJournal;
 
 namespace Talroria.Edge.Api;
 
-/// <summary>Card settlement (ADR-0193, track C.2): statement line unmatch/ignore/discard + the chargeback register.</summary>
+/// <summary>Card settlement: statement line unmatch/ignore/discard + the chargeback register.</summary>
 public static partial class CardSettlementsApi
 {
-    // POST /card/bank-lines/{id}:unmatch — remove whatever the line matched (ADR-0193): its recon rows
+    // POST /card/bank-lines/{id}:unmatch — remove whatever the line matched: its recon rows
     // are soft-deleted and the line returns to UNMATCHED.
     public static async Task<IResult> UnmatchBankLineAsync(Guid lineId, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, IConfiguration cfg, IAuditWriter audit, CancellationToken ct)
     {
@@ -56,7 +56,7 @@ public static partial class CardSettlementsApi
         return Json(rows);
     }
 
-    // POST /card/bank-lines/{id}:ignore — take the line out of the reconciliation working set (ADR-0193); a
+    // POST /card/bank-lines/{id}:ignore — take the line out of the reconciliation working set; a
     // reconciled line takes an explicit Unmatch first.
     public static async Task<IResult> IgnoreBankLineAsync(Guid lineId, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, IConfiguration cfg, CancellationToken ct)
     {

@@ -10,7 +10,7 @@ using Talroria.Edge.Services;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Chapter 2, Stage 1 E2.9 — the JV of a posted card-acquirer settlement.
+/// The JV of a posted card-acquirer settlement.
 /// </summary>
 public static partial class CardSettlementsApi
 {

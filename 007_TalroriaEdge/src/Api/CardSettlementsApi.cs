@@ -87,7 +87,7 @@ public static partial class CardSettlementsApi
         LEFT JOIN doc jd ON jd.id = cs.doc_id
         """;
 
-    /// <summary>OP-398: acquirer-side books ties. GL clearing-account balance per clearing mode vs the unsettled balance of its receipts
+    /// <summary>Acquirer-side books ties. GL clearing-account balance per clearing mode vs the unsettled balance of its receipts
     /// (doc date >= cutover, outside any live posted card-settlement line and outside a clearing chargeback) -- the two halves of the daily app↔bank tie.</summary>
     internal const string ClearingTiesSql = """
         WITH s AS (

@@ -6,7 +6,7 @@ namespace Talroria.Edge.Api;
 
 /// <summary>
 /// Cheque tender details, stored in the sale's `extraJson` envelope
-/// under a reserved `cheque` object (PRD §8.6: no new column, tolerant
+/// under a reserved `cheque` object (no new column, tolerant
 /// reads). Guidance, not enforcement — validation is deliberately
 /// loose so a clerk is never blocked by our formatting guesses.
 /// </summary>

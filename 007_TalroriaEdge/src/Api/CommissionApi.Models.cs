@@ -7,7 +7,7 @@ using Talroria.Edge.Persistence;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Commission subledger API (#66, §II). Frozen fact store + two policies:
+/// Commission subledger API. Frozen fact store + two policies:
 /// calculate = pure recompute; accrue = DPostService over a saved statement
 /// (DR commission expense / CR accrual by employee, reverse-and-repost);
 /// supersession = recalc/payout freezes, new supersedes old with REV; void =

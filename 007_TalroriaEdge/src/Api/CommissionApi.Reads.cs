@@ -10,7 +10,7 @@ public static partial class CommissionApi
 {
     // ------------------------------------------------------------------- reads
 
-    // A salesman's own statement(s) (SOW 6.2.11 self-service).
+    // A salesman's own statement(s) (self-service).
     public static async Task<IResult> MyAsync(IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
@@ -32,7 +32,7 @@ public static partial class CommissionApi
         return Json(rows);
     }
 
-    // SOW 26.5.13 exception report.
+    // Exception report.
     public static async Task<IResult> ExceptionsAsync(string? period, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
@@ -72,7 +72,7 @@ public static partial class CommissionApi
         });
     }
 
-    // SOW 6.2.11 summary report over the live, approved statements.
+    // Summary report over the live, approved statements.
     public static async Task<IResult> SummaryReportAsync(string? from, string? to, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
@@ -89,7 +89,7 @@ public static partial class CommissionApi
         return Json(json);
     }
 
-    // SOW 6.2.11 approved-not-paid payable ageing.
+    // Approved-not-paid payable ageing.
     public static async Task<IResult> PayableReportAsync(IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (Gate(ent) is { } g) return g;
@@ -106,7 +106,7 @@ public static partial class CommissionApi
         return Json(json);
     }
 
-    // SOW 6.2.11 day-end check: drafts in finished periods, and the payable
+    // Day-end check: drafts in finished periods, and the payable
     // account against the unpaid statements. Surfaces a fault rather than
     // hiding it.
     internal static async Task<List<DayEndCheckDto>> DayEndChecksAsync(NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, CancellationToken ct)
@@ -137,7 +137,7 @@ public static partial class CommissionApi
         return checks;
     }
 
-    // The run date must sit inside an open period (SOW 6.2.11, period discipline).
+    // The run date must sit inside an open period (period discipline).
     private static async Task<DateOnly> FirstOpenDayAsync(NpgsqlConnection conn, Guid companyId, DateOnly wanted, CancellationToken ct)
     {
         var posting = await AppSettingsApi.LoadPostingControlsAsync(conn, null, companyId, ct);

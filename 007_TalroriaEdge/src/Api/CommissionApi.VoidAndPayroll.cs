@@ -15,10 +15,9 @@ using Talroria.Edge.Services;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// The commission engine (plan §3): traced per-document origins and built-once monthly
+/// The commission engine: traced per-document origins and built-once monthly
 /// statements. The engine never writes a journal line — statements and payouts post the
-/// same balanced journals the books already know (§9), and both live in
-/// commission-agency.md.
+/// same balanced journals the books already know.
 ///
 /// Every mutation is an <see cref="ActionLock"/> plus a DB transaction, because a running
 /// app is two processes on one database — the same race DocsApi and PayrollApi guard
@@ -29,7 +28,7 @@ namespace Talroria.Edge.Api;
 /// </summary>
 public static partial class CommissionApi
 {
-    /// <summary>Void before release accrues — which is what a void IS (§10.1): the M10
+    /// <summary>Void before release accrues — which is what a void IS: the
     /// accrual is credited straight back, the statement stops being a payable, every
     /// origin in it is released to close again, and the numbers are quoted back.</summary>
     public static async Task<IResult> VoidAsync(Guid id, ReasonRequest req, IEntitlements ent,
@@ -121,9 +120,9 @@ public static partial class CommissionApi
         return await DetailAsync(conn, companyId, id, ct);
     }
 
-    // -------------------------------------------------- advances (§10.4) ------
+    // -------------------------------------------------- advances ------
 
-    /// <summary>Advance register. The outstanding balance is computed, never stored (§6.4).</summary>
+    /// <summary>Advance register. The outstanding balance is computed, never stored.</summary>
     public static async Task<IResult> ListAdvancesAsync(Guid? employeeId, string? status, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (Gate(ent) is { } deny) return deny;

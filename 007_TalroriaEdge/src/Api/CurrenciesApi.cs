@@ -10,12 +10,12 @@ using static Talroria.Edge.Api.Garage.MasterActive;
 namespace Talroria.Edge.Api;
 
 // ═══════════════════════════════════════════════════════════════════════════
-// PDR_LEDGER_FOUNDATION §8.3 / UC-2 — currencies and the company's FX rates.
+// Currencies and the company's FX rates.
 //
 // A currency's SHAPE is data (CurrencyDto): decimals, unit/subunit, symbol
 // placement, rounding step. Everything that formats or rounds money reads it;
 // nothing in this assembly hard-codes "two decimals" or "divide by 100" — that
-// is the whole point of UC-2 (AED/OMR are 3-decimal, a fils is not a cent).
+// is the whole point (AED/OMR are 3-decimal, a fils is not a cent).
 //
 // Two rules are enforced here AND on migration 034's tables, because the API
 // alone is not the only writer:
@@ -248,8 +248,8 @@ public static class CurrenciesApi
         if (id == null)
         {
             // The upsert can still lose if the existing row is LIVE — a
-            // currency already in use is not something POST overwrites. PDR
-            // §3.4(3): 422, not a silent rename of posted history.
+            // currency already in use is not something POST overwrites.
+            // 422, not a silent rename of posted history.
             await tx.RollbackAsync(ct);
             return Unprocessable("DUPLICATE_CODE", $"currency code '{code}' already exists.");
         }
@@ -453,7 +453,7 @@ public static class CurrenciesApi
     }
 
     /// The immediate predecessor of a document date — never a future rate
-    /// (money.md §4.5, PDR_LEDGER_FOUNDATION §4 "no rate change retroactivity").
+    /// (no rate change retroactivity).
     public static async Task<IResult> LatestFxRateAsync(
         string currency,
         string? asOf,
@@ -637,7 +637,7 @@ public static class CurrenciesApi
 
     /// decimals and subunit_ratio must agree. They are never reconciled toward
     /// whichever one a row already has — that would silently edit a caller's
-    /// intent, and PDR §5.1 makes ratio 1 vs 100 a genuine either-order choice.
+    /// intent, and ratio 1 vs 100 is a genuine either-order choice.
     private static IResult? ValidateSubunitPair(int ratio, int decimals)
     {
         // Ratio must be a power of ten up to 1000 and decimals must equal its exponent. Example:

@@ -142,8 +142,8 @@ internal static class DashboardsApi
         };
     }
 
-    // The Sales Trend overlay (§11.7): the 12 months ending <to>, month-grain, always —
-    // its own source, NOT the KPI tile's period grain (agreement #4).
+    // The Sales Trend overlay: the 12 months ending <to>, month-grain, always —
+    // its own source, NOT the KPI tile's period grain.
     private static async Task<object> SalesTrend12mAsync(
         DateOnly t, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {

@@ -2,7 +2,7 @@ using Npgsql;
 
 namespace Talroria.Edge.Api;
 
-/// Server-side Data Mode management (#41): the current mode, switching it, and creating the Demo Company database.
+/// Server-side Data Mode management: the current mode, switching it, and creating the Demo Company database.
 /// Switching the durable mode needs a service restart to take effect (<see cref="Talroria.Edge.Data.DataMode"/>), so the result says so.
 public static class DataModeApi
 {

@@ -1,6 +1,6 @@
 namespace Talroria.Edge.Api;
 
-// ADR-099: friendly names for transaction doc_types, shared by the account ledger and the daybook. A GL voucher stores its type as a short
+// Friendly names for transaction doc_types, shared by the account ledger and the daybook. A GL voucher stores its type as a short
 // code (RV/PV/JV/CONTRA/…); these are the human labels. Keep in step with the voucher doc_types the service posts.
 internal static class DocTypeNames
 {

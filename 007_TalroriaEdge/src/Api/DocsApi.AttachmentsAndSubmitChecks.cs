@@ -298,7 +298,7 @@ internal static partial class DocsApi
     // ---- Shared Customer/Supplier policy --------------------------------------------------------
 
     /// <summary>
-    /// Submit credit control (orders.md §12.5): business validation → approval authority → credit evaluation →
+    /// Submit credit control: business validation → approval authority → credit evaluation →
     /// warnings-override. Returns null on PASS, otherwise the result to send. Non-credit submits (petty cash, etc.)
     /// skip the orchestrator and return here clean.
     /// </summary>
@@ -332,7 +332,7 @@ internal static partial class DocsApi
         // document an earlier one refused.
         if (await CheckPostingControlsAsync(conn, tx, companyId, docId, confirmWarnings, ct) is { } posting) return posting;   // Approvals/Controls: lock + GST-off guards
         if (await DocWorkflowPolicy.CheckAsync(conn, tx, companyId, docId, actor, confirmWarnings, ct) is { } business) return business;
-        if (await AdvanceOrderLink.CheckAsync(conn, tx, companyId, docId, ct) is { } link) return link;   // orders.md §11 delivery types + 30-day window
+        if (await AdvanceOrderLink.CheckAsync(conn, tx, companyId, docId, ct) is { } link) return link;   // delivery types + 30-day window
 
         // Garage trn security — hard: a doc carrying an envelope must match Business Details, else it posts wrong-GSTIN
         // to Peppol. No override (no-mistakes principle; the workshop confirm-dialog idiom).

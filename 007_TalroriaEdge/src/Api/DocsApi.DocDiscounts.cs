@@ -140,7 +140,7 @@ internal static partial class DocsApi
                 "An insurer invoice carries the claim's excess and its total is fixed; it cannot also carry a discount after tax.") };
 
         // A discount may not push the grand total the customer receipts below what VAT
-        // was assessed on (ADR-0006 Phase 3).
+        // was assessed on.
         if (afterAmt != 0m)
         {
             // The refusal's Message and Code are both put into the validation text.
@@ -150,7 +150,7 @@ internal static partial class DocsApi
 
         // A discount is margin given up on the document that carries it, and a document
         // carries both the pre-tax discount and this post-tax one: they are the same
-        // margin taken twice, so the two together can go to the cap (ADR-0009 follow-on).
+        // margin taken twice, so the two together can go to the cap.
         var cap = actor?.DiscountCapFor(docType);
         // A null cap means there is no limit, and the sum is only computed when some discount is
         // present.

@@ -18,7 +18,7 @@ using Talroria.Edge.Api.Garage;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Sales-document drafts — the first record endpoints after the API-1 spine.
+/// Sales-document drafts.
 /// Saving a draft accepts the client's GUIDs (offline-first): the companion
 /// PWA creates documents locally and syncs them up, so the id is generated on
 /// the client and retries must not duplicate (conflict policy: GUID-id redo —
@@ -61,7 +61,7 @@ internal static partial class DocsApi
     // ---- manual-reference check-on-blur ------------------------------------
 
     /// <summary>
-    /// Talroria duplicate-reference guard (TASK-411): the form calls this on blur
+    /// Talroria duplicate-reference guard: the form calls this on blur
     /// with the typed manual reference. Reports live, un-cancelled docs of the
     /// same type + party whose manual reference matches case/whitespace-
     /// insensitively (<paramref name="excludeId"/> = the doc being edited).
@@ -84,7 +84,7 @@ internal static partial class DocsApi
         // appear, even with an identical reference.
         var companyId = await scope.CompanyIdAsync(ct);
 
-        // TASK-1030 (leak found while testing): resolve the caller BEFORE the
+        // Resolve the caller BEFORE the
         // match query and scope it like the docs register — a user whose doc-
         // type roles don't cover this type, or who is branch-restricted, must
         // not be able to probe the reference space of types/branches their
@@ -188,17 +188,17 @@ internal static partial class DocsApi
         // non-deleted line with qty left to deliver.
         bool requireOpenLines = openOnly == true;
 
-        // Chaining (TASK-601, optimized): DN→SI bills only the lines not already on a
+        // Chaining: DN→SI bills only the lines not already on a
         // non-deleted SI. Restricted to exactly the chain the caller asked for, and it
         // rides the doc_line_consumption ledger (indexed) — each while its source line
         // keeps un-billed qty. Scoped by target type — SQ→SO, PFI→PI, etc. must NOT hide
-        // lines just because some other document type shipped that line (CodeRabbit
-        // TASK-377, same bug class as the DeletedAt-applicability checks).
+        // lines just because some other document type shipped that line (same
+        // bug class as the DeletedAt-applicability checks).
         var openForDelivery =
             requireOpenLines && string.Equals(openFor?.Trim(), "DN", StringComparison.OrdinalIgnoreCase)
             && string.Equals(typeFilter, "SI", StringComparison.Ordinal);
 
-        // Source-channel nav (TASK-505/506): the POS and Garage source-specific
+        // Source-channel nav: the POS and Garage source-specific
         // pages filter on the `source` column THEY write (extra->>'source') —
         // exact and case-insensitive, never the customer_type column.
         var sourceFilter = NullIfBlank(source)?.ToUpperInvariant();
@@ -215,9 +215,9 @@ internal static partial class DocsApi
         var take = Math.Clamp(limit ?? OrderRefMaxLength, 1, 2000);
         var companyId = await scope.CompanyIdAsync(ct);
 
-        // TASK-252: visibility = the ACTOR's doc-type roles (or the legacy
+        // Visibility = the ACTOR's doc-type roles (or the legacy
         // configuration-link permission) plus the REGISTER-ACCESS rules from
-        // identity.doc_type_access (TASK-254) — a role can unlock a type for
+        // identity.doc_type_access — a role can unlock a type for
         // view without full crud. An explicit type the caller can't access
         // is 403; listing without a type narrows to the VISIBLE families
         // (none = 200 []).
@@ -238,7 +238,7 @@ internal static partial class DocsApi
             return Results.Ok(new List<DocListRowDto>());   // no family visible — 200 [], not a leak
 
         // The caller's EFFECTIVE branch scope — an empty set means company-wide,
-        // NOT none (TASK-1030 warns): it rides along under the flag BranchScopeSql sets.
+        // NOT none: it rides along under the flag BranchScopeSql sets.
         var allowedBranchIds = AllowedBranchIds(actor);
 
         // owner request 2026-10-26: a receipt / advance shows the LPO of the
@@ -377,7 +377,7 @@ internal static partial class DocsApi
         // parse it for paging.
         scope.SetResponseHeader("X-Total-Count", countScalar.ToString(CultureInfo.InvariantCulture));
 
-        // TASK-1011: the page gets its job card reference — one batched
+        // The page gets its job card reference — one batched
         // aggregate for the whole page.
         var list = rows.AsList();
         // Garage references for the whole page are fetched in one call keyed by document id,
