@@ -6,7 +6,7 @@ using Talroria.Contracts;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// The accounts-health checks (M-11.B): a fixed catalogue of questions asked
+/// The accounts-health checks: a fixed catalogue of questions asked
 /// of the books, each answered with a count, a total and the offending rows.
 /// Every check is scoped to the caller's company in code, per-query timed out,
 /// and withheld cut-down for a caller without cost visibility.

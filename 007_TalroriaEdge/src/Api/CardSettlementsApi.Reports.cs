@@ -146,7 +146,7 @@ SELECT COALESCE(jsonb_agg(row ORDER BY (row->>'statementDate') DESC, (row->>'set
         return Json(json);
     }
 
-    /// The lag report (Q1.4a): for every payment mode with a profile, the card receipts not yet covered by a
+    /// The lag report: for every payment mode with a profile, the card receipts not yet covered by a
     /// posted settlement, aged against the profile's lag days into lateness buckets.
     public static async Task<IResult> AgeingReportAsync(string? asOf, IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, CancellationToken ct)
@@ -216,7 +216,7 @@ SELECT COALESCE(jsonb_agg(row ORDER BY (row->>'statementDate') DESC, (row->>'set
         });
     }
 
-    /// Monthly fee report (Q9): posted settlements grouped by statement month, payment mode and acquirer.
+    /// Monthly fee report: posted settlements grouped by statement month, payment mode and acquirer.
     public static async Task<IResult> FeesReportAsync(string? from, string? to, IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, CancellationToken ct)
     {
@@ -247,7 +247,7 @@ FROM (
         return Json(json);
     }
 
-    /// Merchant-fee variance (Q10): matched or posted settlements whose fee differs from the expected fee or that
+    /// Merchant-fee variance: matched or posted settlements whose fee differs from the expected fee or that
     /// carry a difference amount, flagged as outside when beyond the configured tolerance.
     public static async Task<IResult> VarianceReportAsync(IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, CancellationToken ct)
@@ -273,7 +273,7 @@ SELECT COALESCE(jsonb_agg(row ORDER BY (row->>'outside')::boolean DESC, (row->>'
         return Json(json);
     }
 
-    /// Clearing tie-out (Q13): the clearing ties per payment mode, together with the cutover date.
+    /// Clearing tie-out: the clearing ties per payment mode, together with the cutover date.
     public static async Task<IResult> ClearingReportAsync(IEntitlements ent, NpgsqlDataSource db,
         RequestScope scope, CancellationToken ct)
     {
