@@ -230,9 +230,9 @@ internal static partial class AssetsApi
         var draft = current.Value.Status == "DRAFT";
 
         var dp = await BaseDecimalsAsync(conn, tx, companyId, ct);
-        var checkedReqX = await ValidateAssetAsync(conn, tx, companyId, id, req, dp, ct);
-        if (checkedReqX.result is not null) return checkedReqX.result;
-        var a = checkedReqX.value!;
+        var checkedAsset = await ValidateAssetAsync(conn, tx, companyId, id, req, dp, ct);
+        if (checkedAsset.result is not null) return checkedAsset.result;
+        var a = checkedAsset.value!;
         if (a.BranchId is { } newBranch) await scope.RequireBranchAsync(newBranch, ct);
 
         // A draft may still change its category, cost and dates; a posted asset's depreciation terms

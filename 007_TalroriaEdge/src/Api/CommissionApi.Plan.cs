@@ -120,15 +120,15 @@ ORDER BY o.event_date, o.id",
                         if (clawAmount == 0m && clawBase == 0m) continue;
                         // The reversing fact is scaled to this salesman's share. For example, a
                         // 40% share of a net of -250 becomes -100.
-                        var f2 = fact with { Net = fact.Net * o.SplitPct / 100m, GrossProfit = fact.GrossProfit * o.SplitPct / 100m, Qty = fact.Qty * o.SplitPct / 100m };
+                        var splitFact = fact with { Net = fact.Net * o.SplitPct / 100m, GrossProfit = fact.GrossProfit * o.SplitPct / 100m, Qty = fact.Qty * o.SplitPct / 100m };
                         var calc = CommissionMath.FromOriginalReversal(new CommissionOriginal(Guid.Empty, o.SchemeId, o.RuleId, o.BaseKind,
-                            clawBase, o.Qty, o.Rate, o.Unit, o.Factor, clawAmount), f2, dec);
+                            clawBase, o.Qty, o.Rate, o.Unit, o.Factor, clawAmount), splitFact, dec);
                         var row = new OriginRec
                         {
                             FactId = r.Id, EmployeeId = o.EmployeeId, EmployeeCode = o.EmployeeCode, Kind = "RETURN", Timing = o.Timing,
                             DocId = r.DocId, DocLineId = r.DocLineId, ItemId = r.ItemId, SchemeId = o.SchemeId, RuleId = o.RuleId,
-                            BaseKind = o.BaseKind, Base = calc.Base, Qty = f2.Qty, Amount = calc.Amount, Factor = o.Factor, SplitPct = o.SplitPct,
-                            Rate = o.Rate, Unit = o.Unit, Net = f2.Net, Gp = f2.GrossProfit, EventDate = fact.EventDate
+                            BaseKind = o.BaseKind, Base = calc.Base, Qty = splitFact.Qty, Amount = calc.Amount, Factor = o.Factor, SplitPct = o.SplitPct,
+                            Rate = o.Rate, Unit = o.Unit, Net = splitFact.Net, Gp = splitFact.GrossProfit, EventDate = fact.EventDate
                         };
                         // The base taken back is capped at what is still open. If the computed
                         // base is equal to or larger in size, the open base is used with its sign
@@ -177,15 +177,15 @@ ORDER BY o.event_date, o.id",
                         if (clawed is not { } claw) continue;
                         var (clawBase, clawAmount, o) = claw;
                         if (clawAmount == 0m && clawBase == 0m) continue;
-                        var f2 = fact with { Net = fact.Net * o.SplitPct / 100m, GrossProfit = fact.GrossProfit * o.SplitPct / 100m, Qty = fact.Qty * o.SplitPct / 100m };
+                        var splitFact = fact with { Net = fact.Net * o.SplitPct / 100m, GrossProfit = fact.GrossProfit * o.SplitPct / 100m, Qty = fact.Qty * o.SplitPct / 100m };
                         var calc = CommissionMath.FromOriginalReversal(new CommissionOriginal(Guid.Empty, o.SchemeId, o.RuleId, o.BaseKind,
-                            clawBase, o.Qty, o.Rate, o.Unit, o.Factor, clawAmount), f2, dec);
+                            clawBase, o.Qty, o.Rate, o.Unit, o.Factor, clawAmount), splitFact, dec);
                         var row = new OriginRec
                         {
                             FactId = r.Id, EmployeeId = o.EmployeeId, EmployeeCode = o.EmployeeCode, Kind = "RETURN", Timing = o.Timing, DocId = r.RefDocId.Value,
                             DocLineId = null, ItemId = r.ItemId, SchemeId = o.SchemeId, RuleId = o.RuleId, BaseKind = o.BaseKind, Base = calc.Base,
-                            Qty = f2.Qty, Amount = calc.Amount, Factor = o.Factor,
-                            SplitPct = o.SplitPct, Rate = o.Rate, Unit = o.Unit, Net = f2.Net, Gp = f2.GrossProfit, EventDate = fact.EventDate
+                            Qty = splitFact.Qty, Amount = calc.Amount, Factor = o.Factor,
+                            SplitPct = o.SplitPct, Rate = o.Rate, Unit = o.Unit, Net = splitFact.Net, Gp = splitFact.GrossProfit, EventDate = fact.EventDate
                         };
                         if (Math.Abs(row.Base) >= Math.Abs(clawBase)) row.Base = -clawBase;
                         origins.Add(row);

@@ -234,7 +234,7 @@ internal static partial class DocsApi
 
         // Salesperson visibility — one operand per search (items, prev-price, gp-check, here), so filtering them
         // hides our GPs from the salesperson too. `d.` — seven d.* columns, no d.id-into-item collision.
-        var scope2 = actor is null || actor.IsAdmin ? "" : actor.EffectiveScope.Read.DocSql("d");
+        var readScope = actor is null || actor.IsAdmin ? "" : actor.EffectiveScope.Read.DocSql("d");
         // Only SUBMITTED or AMENDED documents and live lines are returned; the company guard sits
         // in the doc join. Rows sort by document date, then row_version, then line number, all
         // newest first. The item code must match exactly, the stored party code is uppercased
@@ -264,7 +264,7 @@ internal static partial class DocsApi
         // The fragment is substituted textually before execution; all the other values travel as
         // parameters. A null actor sends CanSeeCost as false.
         var rows = await conn.QueryAsync<LineHistoryRow>(new CommandDefinition(
-            sql.Replace("{{read}}", scope2),
+            sql.Replace("{{read}}", readScope),
             new
             {
                 CompanyId = companyId, ItemCode = item, PartyCode = party, Types = types,

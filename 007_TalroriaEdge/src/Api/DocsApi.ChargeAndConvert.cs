@@ -182,11 +182,11 @@ internal static partial class DocsApi
             return superseded;
 
         // The document workflow policy: settle pending confirmations, then gate.
-        var gate2 = await DocWorkflowPolicy.CheckConvertAsync(conn, tx, companyId, id, src.DocType, to,
+        var workflowGate = await DocWorkflowPolicy.CheckConvertAsync(conn, tx, companyId, id, src.DocType, to,
             req.ConfirmWarnings == true, ct);
         // ConfirmWarnings counts only when it is exactly true; a null value is treated as
         // unconfirmed.
-        if (gate2 is not null) return gate2;
+        if (workflowGate is not null) return workflowGate;
 
         // A garage document on an inactive vehicle cannot be converted onwards.
         if (await GarageInactiveRefusal.CheckStoredAsync(conn, tx, companyId, id, ct) is { } inactiveVeh) return inactiveVeh;

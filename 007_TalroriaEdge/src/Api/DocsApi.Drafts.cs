@@ -315,8 +315,8 @@ internal static partial class DocsApi
                     if (superseded is not null) return superseded;
                 }
                 // An amend may not alter what a live child document already consumed.
-                var rule16 = await GuardLiveChildrenAsync(conn, id, companyId, tx, ct);
-                if (rule16 is not null) return rule16;
+                var liveChildrenBlock = await GuardLiveChildrenAsync(conn, id, companyId, tx, ct);
+                if (liveChildrenBlock is not null) return liveChildrenBlock;
                 // An item doc may not have its source repointed by an amend.
                 if (ItemDocTypes.Contains(row.Value.Type))
                 {
