@@ -101,8 +101,7 @@ JOIN payment_mode pm ON pm.id = cs.payment_mode_id
 LEFT JOIN doc jd ON jd.id = cs.doc_id
 WHERE cs.id = @Id AND cs.company_id = @CompanyId AND NOT cs.is_deleted
 """;
-        var json = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(sql, new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
-        return json;
+        return await conn.ExecuteScalarAsync<string?>(new CommandDefinition(sql, new { Id = id, CompanyId = companyId }, tx, cancellationToken: ct));
     }
 
     /// The /reconcile/card list: settlement documents, filters on status / payment mode / statement date range,
