@@ -73,7 +73,7 @@ internal static partial class DocsApi
             // The stored amount is kept as it is and not recomputed from the percent. For example,
             // 50 stored as 10% of 500 stays 50 after the subtotal drops to 400.
             if (stored.Before != 0m && stored.BeforePct != null)
-                keep["discountBeforeTaxPct"] = (decimal)stored.BeforePct.Value;
+                keep["discountBeforeTaxPct"] = stored.BeforePct.Value;
             return new DocDiscounts(stored.Before, 0m, keep, false, stored.BeforePct);
         }
         // A null percent passes this pattern, so a request that sends only an amount skips the
@@ -95,7 +95,7 @@ internal static partial class DocsApi
         var extra = new JsonObject();
         // The percent is recorded only when it was sent and the resulting amount is nonzero.
         if (bef != 0m && req.DiscountBeforeTaxPct != null)
-            extra["discountBeforeTaxPct"] = (decimal)req.DiscountBeforeTaxPct.Value;
+            extra["discountBeforeTaxPct"] = req.DiscountBeforeTaxPct.Value;
         return new DocDiscounts(bef, 0m, extra, true, req.DiscountBeforeTaxPct);
     }
 
@@ -172,8 +172,8 @@ internal static partial class DocsApi
         foreach (var (k, v) in before.Extra) ex[k] = v?.DeepClone();
         if (afterAmt != 0m)
         {
-            ex["discountAfterTax"] = (decimal)afterAmt;
-            if (afterPct != null) ex["discountAfterTaxPct"] = (decimal)afterPct.Value;
+            ex["discountAfterTax"] = afterAmt;
+            if (afterPct != null) ex["discountAfterTaxPct"] = afterPct.Value;
         }
         // After is set even when it is zero, but the JSON keys are only written for a nonzero
         // amount.
