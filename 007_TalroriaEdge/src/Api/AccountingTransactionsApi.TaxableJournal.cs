@@ -13,7 +13,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using BaseRequest = Talroria.Contracts.DocSubmitRequest;
 
 namespace Talroria.Edge.Api;
 
@@ -249,7 +248,7 @@ internal static partial class AccountingTransactionsApi
 
             // The voucher type, supplier invoice fields and built lines go through DocsApi's
             // shared taxable-journal checks before anything is inserted.
-            IResult? vfdErr = await DocsApi.ValidateTaxableJournalAsync(conn, tx, companyId, vtype, new BaseRequest(SupplierInvoiceNo: req.SupplierInvoiceNo, SupplierInvoiceDate: req.SupplierInvoiceDate), lines, ct);
+            IResult? vfdErr = await DocsApi.ValidateTaxableJournalAsync(conn, tx, companyId, vtype, new DocSubmitRequest(SupplierInvoiceNo: req.SupplierInvoiceNo, SupplierInvoiceDate: req.SupplierInvoiceDate), lines, ct);
             if (vfdErr is not null) return vfdErr;
 
             // The built lines are stored in the doc's extra JSON, alongside the voucher type,
