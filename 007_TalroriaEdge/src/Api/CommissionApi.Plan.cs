@@ -455,17 +455,17 @@ GROUP BY employee_id, COALESCE(scheme_id, ''), kind, substring(source_key from 3
                     decimal due = CommissionMath.TierAmount(tiers, measure, dec);
                     // Booked amounts are looked up by window start, so each run in the same window
                     // books only the difference from what the tier already paid.
-                    decimal done = stmtBooked.GetValueOrDefault((emp, scheme.Id, "TIER", Kd(wStart)));
+                    decimal done = stmtBooked.GetValueOrDefault((emp, scheme.Id, "TIER", DateKey(wStart)));
                     decimal delta = due - done;
                     if (delta != 0m)
                     {
                         plan.Add(new PlanLine
                         {
-                            Kind = "TIER", SourceKey = $"T:{Kd(wStart)}:{to:yyyy-MM}",
+                            Kind = "TIER", SourceKey = $"T:{DateKey(wStart)}:{to:yyyy-MM}",
                             EmployeeId = emp, EmployeeCode = code, EventDate = to,
                             Calc = new CommissionCalc(scheme.Id, "tier", tiers.Measure == "NET_SALES" ? "NET_SALES" : tiers.Measure == "GROSS_PROFIT" ? "GROSS_PROFIT" : "UNITS",
-                                measure, 0m, null, null, 1m, delta, $"{tiers.Mode} tier on {measure:0.00} ({tiers.Measure.ToLowerInvariant().Replace('_', ' ')}, {tiers.Period.ToLowerInvariant()} from {Kd(wStart)}) = {due:0.00} to date, less {done:0.00} already booked = {delta:0.00}", null),
-                            Extra = new { measure, mode = tiers.Mode, window = Kd(wStart), due, bookedBefore = done }
+                                measure, 0m, null, null, 1m, delta, $"{tiers.Mode} tier on {measure:0.00} ({tiers.Measure.ToLowerInvariant().Replace('_', ' ')}, {tiers.Period.ToLowerInvariant()} from {DateKey(wStart)}) = {due:0.00} to date, less {done:0.00} already booked = {delta:0.00}", null),
+                            Extra = new { measure, mode = tiers.Mode, window = DateKey(wStart), due, bookedBefore = done }
                         });
                     }
                 }
@@ -487,18 +487,18 @@ GROUP BY employee_id, COALESCE(scheme_id, ''), kind, substring(source_key from 3
                     else
                     {
                         var (pctTgt, band, fee) = CommissionMath.TargetBonus(tg, measure, env, dec);
-                        decimal done = stmtBooked.GetValueOrDefault((emp, scheme.Id, "TARGET_BONUS", Kd(wStart)));
+                        decimal done = stmtBooked.GetValueOrDefault((emp, scheme.Id, "TARGET_BONUS", DateKey(wStart)));
                         decimal delta = fee - done;
                         // A zero delta ends this employee's pass. The target step is the last in
                         // the loop, so nothing else is skipped.
                         if (delta == 0m) continue;
                         plan.Add(new PlanLine
                         {
-                            Kind = "TARGET_BONUS", SourceKey = $"G:{Kd(wStart)}:{to:yyyy-MM}",
+                            Kind = "TARGET_BONUS", SourceKey = $"G:{DateKey(wStart)}:{to:yyyy-MM}",
                             EmployeeId = emp, EmployeeCode = code, EventDate = to,
                             Calc = new CommissionCalc(scheme.Id, "target", tg.Measure == "GP" ? "GROSS_PROFIT" : "NET_SALES",
                                 measure, 0m, band?.Pct, null, 1m, delta, $"Achievement {measure:0.00} of target {env:0.00} = {pctTgt:0.##}%{(band is null ? ", below the first band" : "")}: bonus {fee:0.00} to date, less {done:0.00} already booked = {delta:0.00}", null),
-                            Extra = new { measure, target = env, pct = pctTgt, fee, window = Kd(wStart), bookedBefore = done }
+                            Extra = new { measure, target = env, pct = pctTgt, fee, window = DateKey(wStart), bookedBefore = done }
                         });
                     }
                 }
@@ -529,12 +529,12 @@ GROUP BY employee_id, COALESCE(scheme_id, ''), kind, substring(source_key from 3
             };
             decimal target = CommissionMath.OverrideAmount(ov, baseV, dec);
             // Override amounts already booked are keyed by the period start, not by a window.
-            decimal done = stmtBooked.GetValueOrDefault((mgr.Item1, scheme.Id, "OVERRIDE", Kd(from)));
+            decimal done = stmtBooked.GetValueOrDefault((mgr.Item1, scheme.Id, "OVERRIDE", DateKey(from)));
             decimal delta = target - done;
             if (delta == 0m) continue;
             plan.Add(new PlanLine
             {
-                Kind = "OVERRIDE", SourceKey = $"O:{Kd(from)}:{to:yyyy-MM}",
+                Kind = "OVERRIDE", SourceKey = $"O:{DateKey(from)}:{to:yyyy-MM}",
                 EmployeeId = mgr.Item1, EmployeeCode = ov.ManagerCode.ToUpperInvariant(), EventDate = to,
                 Calc = new CommissionCalc(scheme.Id, "override", ov.Base == "TEAM_GP" ? "GROSS_PROFIT" : "NET_SALES",
                     baseV, 0m, ov.ManagerPct, null, 1m, delta, $"{ov.ManagerPct:0.####}% of the team's {ov.Base.ToLowerInvariant().Replace("team_", "").Replace('_', ' ')} {baseV:0.00} ({team.Name}) = {target:0.00}, less {done:0.00} already booked = {delta:0.00}", null),

@@ -275,7 +275,7 @@ public static partial class CommissionApi
     /// Invariant culture with a fixed pattern gives the same date text, for example 2024-03-05,
     /// whatever the server's culture is.
     /// </summary>
-    private static string Kd(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    private static string DateKey(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>Resolves a document's commission split to employees. No split gives no
     /// shares and no error; a bad split gives the reason.</summary>
