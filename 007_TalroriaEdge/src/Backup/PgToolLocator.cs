@@ -100,7 +100,7 @@ public sealed class PgToolLocator : IPgToolLocator
         // portably.
         if (!string.IsNullOrWhiteSpace(over)) yield return Environment.ExpandEnvironmentVariables(over.Trim());
 
-        // 2. next to the API itself — the installed layout (requirement C9)
+        // 2. next to the API itself — the installed layout
         yield return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "pgsql", "bin"));
 
         // Off Windows, only these fixed paths are tried after the override and the bundled folder.

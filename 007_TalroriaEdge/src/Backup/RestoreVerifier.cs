@@ -10,14 +10,14 @@ using Talroria.Edge.Data;
 namespace Talroria.Edge.Backup;
 
 /// <summary>
-/// Phase 10.C4 — PROVES a backup works. A backup that is never restored is a file with no
+/// PROVES a backup works. A backup that is never restored is a file with no
 /// known value; this value turns one into attested fact:
 ///
 ///   encrypted archive → decrypt → pg_restore into a THROWAWAY database (never the live one)
 ///                     → count the core tables → print a verdict nobody can argue with
 ///
-/// Two attestations, two blast radii: VerifyAsync (C4, throwaway + drop) and
-/// RestoreIntoLiveAsync (C10, the live file). The verifier's cost on the machine is one full
+/// Two attestations, two blast radii: VerifyAsync (throwaway + drop) and
+/// RestoreIntoLiveAsync (the live file). The verifier's cost on the machine is one full
 /// copy
 /// of the database's size, held on disk for the duration of a single request.
 /// </summary>
@@ -91,7 +91,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
     }
 
     /// <summary>
-    /// The body shared by both doors of Phase 10.C: list the TOC, prove a scratch database restores
+    /// The body shared by both doors: list the TOC, prove a scratch database restores
     /// from it, count the core tables and gather the evidence on both sides, drop the scratch.
     /// </summary>
     private async Task<RestoreVerifyResult> AttestPlaintextAsync(
@@ -246,7 +246,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
     }
 
     // ═════════════════════════════════════════════════════════════════
-    //  C10: restore INTO the live database — clean-node disaster recovery.
+    //  Restore INTO the live database — clean-node disaster recovery.
     // ═════════════════════════════════════════════════════════════════
 
     /// <summary>

@@ -155,7 +155,7 @@ public static class GarageEstimatePrint
 
     /// <summary>A DRAFT estimate's details for printing — the job-card spine (vehicle + link) + the
     /// <c>garage_job_estimate</c> row. Its totals are derived from the LIVE revision builder, so the print
-    /// can't drift from the editor. A draft row SURVIVES its "convert" (revimpl-010/D30) so ITS number can
+    /// can't drift from the editor. A draft row SURVIVES its "convert" so ITS number can
     /// always be printed — null once the draft is deleted. <b>NO STOCK I/O</b>.</summary>
     public static async Task<Model?> LoadDraftAsync(NpgsqlConnection conn, Guid companyId, Guid jobId, CancellationToken ct)
     {
@@ -978,7 +978,7 @@ public static class GarageEstimatePrint
     }
 
     /// <summary>The DRAFT-estimate head row — <c>estimate</c> = the JOB's own draft <c>doc</c> row
-    /// (<c>est_no</c> = its own number), which survives «convert to Job Card» (revimpl-010/D30).</summary>
+    /// (<c>est_no</c> = its own number), which survives «convert to Job Card».</summary>
     private sealed class DraftHeadRow
     {
         /// <summary>

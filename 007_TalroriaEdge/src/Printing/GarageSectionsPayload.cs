@@ -9,11 +9,10 @@ using Talroria.Edge.Domain.Garage;
 namespace Talroria.Edge.Printing;
 
 /// <summary>
-/// Sprint 87 / G6 (R6.1) — the printed job's per-section split, built on the CLIENT from
+/// The printed job's per-section split, built on the CLIENT from
 /// the same canonical <c>GarageLineKinds.Sections</c> the lifecycle dialog and the broker's
 /// output /P reports compute — so the BILLED column the customer reads here is identical to
-/// the figures the dialog and output passes showed for the same stage invoice (R1.3/R3.5/
-/// INV-G07), not a second hand-rolled label set. <c>jobPayload</c> is an over-fetch passthrough
+/// the figures the dialog and output passes showed for the same stage invoice, not a second hand-rolled label set. <c>jobPayload</c> is an over-fetch passthrough
 /// (its column list has no line discriminators the print template's own joins didn't already
 /// have), so the split can come from the same fetched row rather than a new SQL round-trip.
 /// </summary>
@@ -31,7 +30,7 @@ public static class GarageSectionsPayload
     /// <summary>
     /// <paramref name="lines"/>: (type, taxable, vat, total) for every line of the job. Sections
     /// come back in the fixed parts→labour→sublet→outside-labour order the proforma already uses
-    /// (INV-G08) — only zero-total sections are suppressed.
+    /// — only zero-total sections are suppressed.
     /// </summary>
     public static List<IReadOnlyDictionary<string, object>> Rows(
         IEnumerable<(GarageLineKind kind, decimal taxable, decimal vat, decimal grandTotal)> lines)

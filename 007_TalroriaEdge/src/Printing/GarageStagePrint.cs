@@ -11,11 +11,11 @@ using Npgsql;
 namespace Talroria.Edge.Printing;
 
 /// <summary>
-/// Sprint 82 / G1 — document-level data for the progress-invoice lifecycle rendering.
+/// Document-level data for the progress-invoice lifecycle rendering.
 ///
 /// The print SQL (JobPayloads.Sql) rides inside PrintAssembler.AssemblePublicPayloadsAsync's
 /// CLOSED column whitelist, which has no subquery/join support — so the staging figures and the
-/// running "deducted" refs are fetched HERE, by DocEngine (C7: outside the broker hash domain),
+/// running "deducted" refs are fetched HERE, by DocEngine (outside the broker hash domain),
 /// and handed to the template as extra context keys. The job document these parent rows get
 /// printed under already carries the same approved-stage fields the app's
 /// GarageLifecycleSection INFO collector prints alongside these parents today.
@@ -25,7 +25,7 @@ public static class GarageStagePrint
     /// <summary>
     /// The STAGE parent's bilingual staging figures — title, the stage's approved net, its taxable
     /// share, and the running cumulative "billed so far" — from extra the same way
-    /// doc-view/PreviewAsync and the prior renderer's HTML template (Sprint 81/b5) already resolve
+    /// doc-view/PreviewAsync and the prior renderer's HTML template already resolve
     /// it. Null for any non-STAGE doc.
     /// </summary>
     public static async Task<StageFigures?> StageAsync(NpgsqlConnection conn, Guid companyId, Guid docId,
@@ -67,9 +67,9 @@ WHERE d.id = @Id AND d.company_id = @CompanyId AND NOT d.is_deleted
 
     /// <summary>
     /// The JOB parent's "- Deducted on Stage Invoices:" refs line, from the SAME cumulative
-    /// "Stage invoice applied" gl_entry the v1 cumulative matcher reads (Sprint 35 D3) — only
+    /// "Stage invoice applied" gl_entry the v1 cumulative matcher reads — only
     /// since the job's LATEST active unstage/downgrade, so a recorded-refund line cannot print a
-    /// once-reversed (C2) stage invoice's figure as still deducted. Empty (null → caller omits
+    /// once-reversed stage invoice's figure as still deducted. Empty (null → caller omits
     /// the line) when nothing was ever invoiced, or every prior stage has been reversed.
     /// </summary>
     public static async Task<Deducted?> DeductedAsync(NpgsqlConnection conn, Guid docId, CancellationToken ct)
@@ -113,7 +113,7 @@ WHERE g.doc_id = @Id AND NOT g.is_deleted AND NOT g.is_reversal AND g.narration 
         // Each reference is printed as number, date and net plus allocated VAT, for example "S-1
         // (2024-01-05) 690.00".
         string refs = string.Join(", ", rows.Select(x => $"{x.No} ({x.Date}) {Money(x.Net + x.Vat)}"));
-        // Sprint 83 / N5 R5.11: total gross, net residual + reversed-never-applied VAT — the amount the
+        // Total gross, net residual + reversed-never-applied VAT — the amount the
         // printed net-residual line (TotalDue) reconciles against.
         return new Deducted(refs, rows.Sum(x => x.Net) + reversedVat);
     }

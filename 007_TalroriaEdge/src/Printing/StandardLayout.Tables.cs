@@ -370,7 +370,7 @@ internal sealed partial class StandardLayout
         return Band("summary", 6, e, "\"marginTop\": 1.5, ");
     }
 
-    // רשימת פרטי-התשלום — GAP-V7: Mode/Reference/Amount מאותו מערך.
+    // רשימת פרטי-התשלום: Mode/Reference/Amount מאותו מערך.
     private ColumnSet PaymentColumns()
     {
         var c = new ColumnSet(W);
@@ -381,7 +381,7 @@ internal sealed partial class StandardLayout
         return c;
     }
 
-    // GAP-V7 — טבלת הסילוק (settled[]) במסמך הסילוק.
+    // טבלת הסילוק (settled[]) במסמך הסילוק.
     private ColumnSet SettledColumns()
     {
         var c = new ColumnSet(W);

@@ -85,7 +85,7 @@ internal sealed class ErrorPhoneHome : IErrorPhoneHome
         }
         catch (Exception ex)
         {
-            // Failure isolation (ZAT-OPS-06): an unreachable platform or a held
+            // Failure isolation: an unreachable platform or a held
             // connection must never surface into staff diagnostics — retry next run.
             _log.LogDebug(ex, "Error phone-home cycle failed; will retry on the next tick.");
             return new PhoneHomeOutcome(true, false, 0, "Could not reach the support service; will retry.");
@@ -176,7 +176,7 @@ internal sealed class ErrorPhoneHomeService : BackgroundService
             {
                 break;
             }
-            #pragma warning disable CA1031 // failure isolation (ZAT-OPS-06): one run must never stop the loop
+            #pragma warning disable CA1031 // failure isolation: one run must never stop the loop
             catch
             {
             }

@@ -7,7 +7,7 @@ using Talroria.Edge.Api;
 namespace Talroria.Edge.Update;
 
 /// <summary>
-/// Stages a catalogue build for operator-guided apply (SUP-UPD-14). Downloads
+/// Stages a catalogue build for operator-guided apply. Downloads
 /// the exact URL the platform catalogue publishes, verifies its SHA-256
 /// against the catalogue digest, writes a sidecar, and — only when
 /// <c>Talroria:Update:AllowApply</c> is on — launches the verified installer.
@@ -70,7 +70,7 @@ public sealed class UpdateStagingService : IUpdateStaging
         if (catalogue.Url is null)
             return new StageResult(false, null, "The update catalogue did not publish a download URL for this platform.");
         if (string.IsNullOrWhiteSpace(catalogue.Sha256))
-            // SUP-UPD-14 AC: a published build with no digest is un-stageable —
+            // A published build with no digest is un-stageable —
             // the whole point of staging is verification before anyone runs it.
             return new StageResult(false, null, "The update catalogue published no SHA-256 for this installer. " +
                 "Refusing to download an artifact that cannot be verified.");

@@ -15,9 +15,8 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Data.Garage;
 
 /// <summary>
-/// Garage job-card checklists (doc/checklist.md §11 and §12), against the database of
-/// §9-10. §11: Checklist Master templates. §12: checklists of a job card, Pre-Work, Quality
-/// Control and Delivery. A checklist is copied off a master version when it is started, so
+/// Garage job-card checklists: Checklist Master templates, and the checklists of a job card,
+/// Pre-Work, Quality Control and Delivery. A checklist is copied off a master version when it is started, so
 /// editing a master later never changes a checklist already on a job.
 /// </summary>
 internal static class GarageChecklistStore
@@ -176,7 +175,7 @@ internal static class GarageChecklistStore
         user is not null && !user.EffectiveAllBranches &&
         (branchId is null || !user.CanUseBranch(branchId.Value));
 
-    /// <summary>A checklist only changes while its job is still being worked on (§12.2).</summary>
+    /// <summary>A checklist only changes while its job is still being worked on.</summary>
     internal static void EnsureOpen(JobRef job)
     {
         // Only SUBMITTED and AMENDED job cards pass. A cancelled workflow state is refused even
@@ -236,7 +235,7 @@ internal static class GarageChecklistStore
         return (cl, job);
     }
 
-    // ------------------------------------------------------------- rules (doc/checklist.md §12.5)
+    // ------------------------------------------------------------- rules
 
     private static void RequireDraft(ClRow cl)
     {
@@ -287,7 +286,7 @@ internal static class GarageChecklistStore
             throw Invalid("EMPLOYEE_INVALID", "That employee is not an active employee of this company.");
     }
 
-    // --------------------------------------------------------- templates (doc/checklist.md §11)
+    // --------------------------------------------------------- templates
 
     /// <summary>Validates a template name.</summary>
     private static string CheckName(string? name)
@@ -306,7 +305,7 @@ internal static class GarageChecklistStore
         return text;
     }
 
-    /// <summary>Validates the suggestion fields. The body-type list is limited to the §6 list.</summary>
+    /// <summary>Validates the suggestion fields. The body-type list is limited to the known body types.</summary>
     private static (string appliesTo, string[] vehicleTypes, string offerMode)
         CheckPlacement(string? appliesTo, List<string>? vehicleTypes, string? offerMode)
     {
@@ -331,7 +330,7 @@ internal static class GarageChecklistStore
         return (applies, types, mode);
     }
 
-    /// <summary>Normalises sections and items into a version's content (doc/checklist.md §9.3).</summary>
+    /// <summary>Normalises sections and items into a version's content.</summary>
     internal static Content NormaliseContent(string? name, string? nameAr,
         List<ChecklistSectionInput>? sections, List<ChecklistItemInput>? items)
     {
@@ -438,7 +437,7 @@ FROM garage_checklist_template WHERE company_id = @CompanyId",
         return $"CHK-T{max + 1:00}";
     }
 
-    /// <summary>The shared code format of §13.3: letters, digits and '-', 1 to 30.</summary>
+    /// <summary>The shared code format: letters, digits and '-', 1 to 30.</summary>
     private static string CheckCode(string code)
     {
         // Characters outside A-Z, 0-9 and '-' are dropped rather than refused, so "ab c_1" becomes
@@ -552,7 +551,7 @@ RETURNING id",
         catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.UniqueViolation &&
                                            ex.TableName == TemplateTable)
         {
-            // The table's unique index includes deleted rows (§13.4 conflict policy).
+            // The table's unique index includes deleted rows.
             throw Conflict("TEMPLATE_CODE_TAKEN",
                 $"Template code {code} is already used (a deleted template keeps its code).");
         }
@@ -561,7 +560,7 @@ RETURNING id",
         return id;
     }
 
-    /// <summary>Creates a template and its version 1 (doc/checklist.md §11.5).</summary>
+    /// <summary>Creates a template and its version 1.</summary>
     internal static async Task<Guid> CreateTemplateAsync(NpgsqlConnection conn, ChecklistCaller who,
         CreateChecklistTemplateRequest req, CancellationToken ct)
     {
@@ -595,8 +594,7 @@ RETURNING id",
 
     /// <summary>
     /// Saves a template. A save with unchanged content only updates the placement fields; a changed
-    /// save makes a new version, and items that send a key the template already uses keep it
-    /// (doc/checklist.md §11.5).
+    /// save makes a new version, and items that send a key the template already uses keep it.
     /// </summary>
     internal static async Task<bool> SaveTemplateAsync(NpgsqlConnection conn, ChecklistCaller who,
         Guid id, UpdateChecklistTemplateRequest req, CancellationToken ct)
@@ -635,7 +633,7 @@ RETURNING id",
         else
         {
             // The keys any version of the template already uses; only those a submitted item
-            // sent are reused, so clients cannot invent re-parentable keys (doc/checklist.md §11.3).
+            // sent are reused, so clients cannot invent re-parentable keys.
             var knownKeys = (await conn.QueryAsync<Guid>(new CommandDefinition(
                 "SELECT DISTINCT i.item_key FROM garage_checklist_template_item i\n" +
                 "JOIN garage_checklist_template_version v ON v.id = i.garage_checklist_template_version_id\n" +
@@ -670,7 +668,7 @@ RETURNING id",
         return created;
     }
 
-    /// <summary>Switches a template on or off. Its old checklists keep their own copies (§11.6).</summary>
+    /// <summary>Switches a template on or off. Its old checklists keep their own copies.</summary>
     internal static async Task SetActiveAsync(NpgsqlConnection conn, ChecklistCaller who, Guid id,
         SetChecklistTemplateActiveRequest req, CancellationToken ct)
     {
@@ -728,7 +726,7 @@ RETURNING id",
         return newId;
     }
 
-    // ------------------------------------- checklist header and lifecycle (§12.2-12.3, §16, §17)
+    // ------------------------------------- checklist header and lifecycle
 
     private static string CheckChecklistType(string? type)
     {
@@ -765,7 +763,7 @@ RETURNING id",
 
     /// <summary>
     /// Starts the job's checklist of a type from a template version. The checklist number and the
-    /// own items are written in the same transaction as the start (doc/checklist.md §5.3, §12.3).
+    /// own items are written in the same transaction as the start.
     /// </summary>
     internal static async Task<Guid> StartAsync(NpgsqlDataSource db, ChecklistCaller who,
         DocNumbering numbering, Guid jobId, StartJobChecklistRequest req, CancellationToken ct)
@@ -921,7 +919,7 @@ RETURNING id",
 
     /// <summary>
     /// Marks a job's checklist of a type as not needed. One per type; a second skip is the same
-    /// conflict as a second start (doc/checklist.md §12.2).
+    /// conflict as a second start.
     /// </summary>
     internal static async Task<Guid> SkipNewAsync(NpgsqlDataSource db, ChecklistCaller who, Guid jobId,
         SkipNewJobChecklistRequest req, CancellationToken ct)
@@ -993,7 +991,7 @@ RETURNING id",
         await CheckEmployeeAsync(conn, tx, who.CompanyId, req.DoneByEmployeeId, ct);
         await CheckEmployeeAsync(conn, tx, who.CompanyId, req.CheckedByEmployeeId, ct);
         // A different template or version recopies the template's items. Only allowed on a draft
-        // while nothing has been recorded (doc/checklist.md §12.5).
+        // while nothing has been recorded.
         if (req.TemplateId is not null || req.VersionNo is not null)
         {
             if (cl.Status != "DRAFT")
@@ -1043,7 +1041,7 @@ RETURNING id",
         await tx.CommitAsync(ct);
     }
 
-    /// <summary>Completes a draft with an optional pass/fail result (doc/checklist.md §12.2).</summary>
+    /// <summary>Completes a draft with an optional pass/fail result.</summary>
     internal static async Task CompleteAsync(NpgsqlConnection conn, ChecklistCaller who, Guid checklistId,
         CompleteJobChecklistRequest req, CancellationToken ct)
     {
@@ -1073,7 +1071,7 @@ RETURNING id",
         await tx.CommitAsync(ct);
     }
 
-    /// <summary>Marks a draft as not needed (doc/checklist.md §12.2).</summary>
+    /// <summary>Marks a draft as not needed.</summary>
     internal static async Task SkipAsync(NpgsqlConnection conn, ChecklistCaller who, Guid checklistId,
         SkipJobChecklistRequest req, CancellationToken ct)
     {
@@ -1092,7 +1090,7 @@ RETURNING id",
 
     /// <summary>
     /// Reopens a completed or skipped checklist to a draft. A skipped row with no template is
-    /// deleted instead, freeing the job's slot for that type (doc/checklist.md §12.6); that case
+    /// deleted instead, freeing the job's slot for that type; that case
     /// returns false.
     /// </summary>
     internal static async Task<bool> ReopenAsync(NpgsqlConnection conn, ChecklistCaller who,
@@ -1131,7 +1129,7 @@ RETURNING id",
     }
 
     /// <summary>
-    /// Throws a checklist away (doc/checklist.md §12.7): its photos are marked deleted, then the
+    /// Throws a checklist away: its photos are marked deleted, then the
     /// row is marked deleted.
     /// </summary>
     internal static async Task DiscardAsync(NpgsqlConnection conn, ChecklistCaller who, Guid checklistId,
@@ -1153,7 +1151,7 @@ RETURNING id",
         await tx.CommitAsync(ct);
     }
 
-    // ---------------------------------- answers and items (doc/checklist.md §12.5, §12.8, §12.9)
+    // ---------------------------------- answers and items
 
     /// <summary>Display name of an answer type, for error messages.</summary>
     private static string AnswerLabel(string answerType) => answerType switch
@@ -1228,8 +1226,7 @@ RETURNING id",
 
     /// <summary>
     /// Saves answers under one batch key. The whole batch is written or none of it. A batch whose
-    /// idempotency key and payload hash both match is a retried save and stores nothing
-    /// (doc/checklist.md §12.9).
+    /// idempotency key and payload hash both match is a retried save and stores nothing.
     /// </summary>
     internal static async Task<int> SaveAnswersAsync(NpgsqlConnection conn, ChecklistCaller who,
         Guid checklistId, SaveChecklistAnswersRequest req, CancellationToken ct)
@@ -1385,7 +1382,7 @@ RETURNING id",
         return written;
     }
 
-    /// <summary>The related lines a check item points at must be lines of this job (§16 rule 14).</summary>
+    /// <summary>The related lines a check item points at must be lines of this job.</summary>
     private static async Task<List<Guid>> CheckRelatedLinesAsync(NpgsqlConnection conn,
         NpgsqlTransaction? tx, Guid jobId, List<Guid>? keys, CancellationToken ct)
     {
@@ -1407,7 +1404,7 @@ RETURNING id",
         return distinct;
     }
 
-    /// <summary>Adds an extra item under a section (doc/checklist.md §12.8).</summary>
+    /// <summary>Adds an extra item under a section.</summary>
     internal static async Task<Guid> AddItemAsync(NpgsqlConnection conn, ChecklistCaller who, Guid checklistId,
         AddChecklistItemRequest req, CancellationToken ct)
     {
@@ -1539,7 +1536,7 @@ RETURNING id",
         await tx.CommitAsync(ct);
     }
 
-    /// <summary>Deletes an extra item and its photos (doc/checklist.md §12.8, §16 rule 15).</summary>
+    /// <summary>Deletes an extra item and its photos.</summary>
     internal static async Task DeleteItemAsync(NpgsqlConnection conn, ChecklistCaller who, Guid checklistId,
         Guid itemId, long rowVersion, CancellationToken ct)
     {
@@ -1572,7 +1569,7 @@ RETURNING id",
             "SELECT pg_advisory_xact_lock(hashtextextended(@Name, 0))",
             new { Name = name }, tx, cancellationToken: ct));
 
-    /// <summary>Adds one photo to an item, bound to the checklist's job (doc/checklist.md §17).</summary>
+    /// <summary>Adds one photo to an item, bound to the checklist's job.</summary>
     internal static async Task<(Guid id, bool created)> AddPhotoAsync(NpgsqlConnection conn,
         ChecklistCaller who, Guid checklistId, Guid itemId, UploadChecklistPhotoRequest req, CancellationToken ct)
     {
@@ -1692,7 +1689,7 @@ RETURNING id",
         await tx.CommitAsync(ct);
     }
 
-    // --------------------------------------- customer signature (doc/checklist.md §16 rule 16)
+    // --------------------------------------- customer signature
 
     /// <summary>Saves the customer's signature on the checklist (only that checklist, never the job card).</summary>
     internal static async Task SaveSignatureAsync(NpgsqlConnection conn, ChecklistCaller who,

@@ -8,7 +8,7 @@ namespace Talroria.Edge.Data.Garage;
 /// (job totals, the job list and reminders) as a best estimate — the same
 /// <see cref="WorkTime.CurrentAssignments"/> and technician rate as
 /// <see cref="GarageWorkActions.FinalizeLabourCostsAsync"/> post once the job
-/// is closed (labour.md §3). Parts are 0 here: their locked catalogue cost is
+/// is closed. Parts are 0 here: their locked catalogue cost is
 /// only read at finalization. No rows are created or changed.
 ///
 /// <para><see cref="JobLabourCost"/> owns the derivation: hours/rate/default
@@ -16,7 +16,7 @@ namespace Talroria.Edge.Data.Garage;
 /// the per-job mixing rule. This reader only supplies the inputs — billable
 /// labour lines (one per line key), technician rates and a clock replay up to
 /// <paramref name="now"/> — so the editor, the job totals and the job close
-/// can never diverge (labour.md §3.1). <paramref name="clockInstalled"/> gates
+/// can never diverge. <paramref name="clockInstalled"/> gates
 /// every read that hits the clock tables; without them a job has no
 /// assignments, clock time or technician rates.</para>
 /// </summary>

@@ -7,7 +7,7 @@ using Talroria.Edge.Domain.Garage.Import;
 
 namespace Talroria.Edge.Data.Garage;
 
-/// <summary>Reads the immutable legacy history (Phase 2) for the yard view: header + ordered lines.</summary>
+/// <summary>Reads the immutable legacy history for the yard view: header + ordered lines.</summary>
 public sealed record LegacyLight(Guid Id, DateOnly VisitDate, string StateGroup, Guid? PartyId, decimal? AmountTotal, string Currency, bool HasInsurer = false);
 
 public static class LegacyHistoryReader
@@ -123,7 +123,7 @@ ORDER BY l.garage_history_legacy_id, l.line_no
     }
 
     /// <summary>
-    /// The reconciliation worklist for a finished payload import (§9.2, §16.6 step 5): OPEN legacy
+    /// The reconciliation worklist for a finished payload import: OPEN legacy
     /// jobs plus anything batch-flagged as being in the garage — those must be checked by hand.
     /// </summary>
     public static async Task<List<LegacyOpenJobDto>> OpenJobsAsync(

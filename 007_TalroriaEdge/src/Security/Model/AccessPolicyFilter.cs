@@ -5,7 +5,7 @@ using Npgsql;
 
 namespace Talroria.Edge.Security.Model;
 
-/// <summary>The access-policy door (TALRORIA.md §27.10) — network, client and two-factor restrictions
+/// <summary>The access-policy door — network, client and two-factor restrictions
 /// on one endpoint group, read from the effective policy the authentication handler attached. A
 /// request lacking the required credential shape (no claim-bearing middleware) passes; the
 /// dispatcher's authentication filter still refuses it.</summary>

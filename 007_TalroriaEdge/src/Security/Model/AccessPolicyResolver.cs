@@ -8,7 +8,7 @@ using NpgsqlTypes;
 namespace Talroria.Edge.Security.Model;
 
 /// <summary>Reads the access-policy rows that bear on one user and merges them into the effective
-/// policy that rides on the principal for the request's life (§27.10). A database without the
+/// policy that rides on the principal for the request's life. A database without the
 /// policy table has no policy — the empty one answers and every pre-existing door stays open.</summary>
 public static class AccessPolicyResolver
 {

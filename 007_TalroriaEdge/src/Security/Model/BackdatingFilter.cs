@@ -12,7 +12,7 @@ using Talroria.Edge.Security.Objects;
 
 namespace Talroria.Edge.Security.Model;
 
-/// <summary>The backdating door (TALRORIA.md §11.5, §14.4): a mutation whose carried voucher date
+/// <summary>The backdating door: a mutation whose carried voucher date
 /// falls outside the tenant's setting — backwards past MaxDaysBack or, when set, forwards past
 /// MaxDaysAhead — is refused in plain terms unless the principal is the administrator or may
 /// backdate on the route's accounting object. A tenant without the setting keeps the free

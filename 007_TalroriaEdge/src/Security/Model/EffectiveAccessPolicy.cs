@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 namespace Talroria.Edge.Security.Model;
 
 /// <summary>The effective policy of one principal — the most restrictive merge of its user row and
-/// its role rows (TALRORIA.md §27.10 — the co-principal shape). Lists are intersected (a value absent
+/// its role rows (the co-principal shape). Lists are intersected (a value absent
 /// from any non-empty list is denied), booleans or'ed, numeric caps the smallest present one. An
 /// empty effective policy restricts nothing.</summary>
 public sealed record EffectiveAccessPolicy(
@@ -16,7 +16,7 @@ public sealed record EffectiveAccessPolicy(
     int? MaxSessions)
 {
     /// <summary>The merge of user + role rows; user rows win where present — the policy is who you
-    /// are, not where you stand (§26.7 — a user row is the specific one).</summary>
+    /// are, not where you stand (a user row is the specific one).</summary>
     public static EffectiveAccessPolicy Merge(
         IReadOnlyList<AccessPolicyRow> userRows, IReadOnlyList<AccessPolicyRow> roleRows)
     {
@@ -61,8 +61,8 @@ public sealed record EffectiveAccessPolicy(
         return entry.Contains('/') ? IPNetwork.TryParse(entry, out _) : IPAddress.TryParse(entry, out _);
     }
 
-    /// <summary>A plain-language clause for each active measure — the shared verdict wording
-    /// (§13.2); the caller composes them after the access either gives or refuses.</summary>
+    /// <summary>A plain-language clause for each active measure — the shared verdict wording;
+    /// the caller composes them after the access either gives or refuses.</summary>
     public IEnumerable<string> Describe()
     {
         if (RequireTwoFactor) yield return "two-factor sign-in is required";

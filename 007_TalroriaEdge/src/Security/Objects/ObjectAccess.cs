@@ -48,12 +48,12 @@ public sealed class ObjectAccess
     /// survivors), folded into the ladder as the user layer rather than carried
     /// as separate request-level fields. Keyword names carry the overloaded words.</summary>
     public bool CanSeeCostFlag { get; }
-    /// <summary>May exceed the wholesale (MRP) can't-go-below-on-a-sale check (VAN-1489).</summary>
+    /// <summary>May exceed the wholesale (MRP) can't-go-below-on-a-sale check.</summary>
     public bool CanEditPriceFlag { get; }
     /// <summary>May save a sale over the customer's credit limit ("Allow Override Credit Limit").</summary>
     public bool CreditOverrideFlag { get; }
-    /// <summary>May apply a discount above the limit set for this line's price list
-    /// (VAN-1503). The cap's exemption counterpart to <see cref="CanEditPriceFlag"/>.</summary>
+    /// <summary>May apply a discount above the limit set for this line's price list.
+    /// The cap's exemption counterpart to <see cref="CanEditPriceFlag"/>.</summary>
     public bool NoDiscountCap { get; }
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed class ObjectAccess
             noDiscountCap: noCap);
 
     /// <summary>Same grants and text overrides, discount-override flag dropped — the
-    /// middleware strips it by route (VAN-1306/VAN-1448): allowed everywhere except
+    /// middleware strips it by route: allowed everywhere except
     /// the sales order/invoice pair named by the hub's one-truth endpoint.</summary>
     public ObjectAccess WithoutDiscountCapFlag() =>
         new(IsAdmin, Roles, UserRows, CanSeeCostFlag, CanEditPriceFlag,
@@ -113,7 +113,7 @@ public sealed class ObjectAccess
         // DecideCore is called again below for the view action; that inner call is not memoised,
         // but it is only reached on an allowed non-view report action.
         var r = DecideCore(obj, action);
-        // VAN-1385 — "nothing on it is available without opening it". Any
+        // "Nothing on it is available without opening it". Any
         // action on a report object implies its view, and an unopenable
         // report allows nothing else. Without this, a grant on another
         // action of a report without report:view left a button that acted
@@ -244,8 +244,8 @@ public sealed class ObjectAccess
     /// <summary>Lookup requirements implied by other objects' actions —
     /// deliberately "open to work with it" only, never "open to print it":
     /// printing names the book it reads off, so giving someone a print button
-    /// need not give them the book (VAN-1385). The inventory.item entry is
-    /// new with the items→inventory split (VAN-1509): a sales or purchase
+    /// need not give them the book. The inventory.item entry is
+    /// new with the items→inventory split: a sales or purchase
     /// transaction opens the item for selection, yet inventory.item now gates
     /// only the six demoted sub-screens (masks, labels, price lists, purchase
     /// prices, stock movements, bin locations) — the master editor and list
