@@ -828,7 +828,7 @@ public static class GarageEstimatePrint
         /// <summary>
         /// Channel word used in the proof line; any other channel, including null, gives "".
         /// </summary>
-        private string Way(bool ar) => Channel switch
+        private string ChannelWord(bool ar) => Channel switch
         {
             "PHONE" => ar ? "عبر الهاتف" : "by phone",
             "WHATSAPP" => ar ? "عبر واتساب" : "on WhatsApp",
@@ -838,7 +838,7 @@ public static class GarageEstimatePrint
 
         private string Line(bool ar)
         {
-            var way = Way(ar);
+            var way = ChannelWord(ar);
             // Signature and link texts ignore the channel, code and photo kinds name it, and any
             // other kind reads as recorded only.
             var what = Kind switch

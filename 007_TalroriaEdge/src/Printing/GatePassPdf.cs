@@ -824,7 +824,7 @@ public static class GatePassPdf
         // height the dry pass measured with. The three bands are 30/30/40% of 174mm (186 less two
         // 6mm gaps): 52.2, 52.2 and 69.6mm.
         double sgw = 186 - 12;
-        double[] sw3 = [sgw * 0.3, sgw * 0.3, sgw * 0.4];
+        double[] bandWidths = [sgw * 0.3, sgw * 0.3, sgw * 0.4];
         var sigs = new[]
         {
             ("Released by · Advisor", "سلّمها", d.ReleasedByName, (string?)null, (string?)null),
@@ -841,26 +841,26 @@ public static class GatePassPdf
         for (int i = 0; i < sigs.Length; i++)
         {
             var (en, ar, name, stmt, stmtAr) = sigs[i];
-            Section(p, sx, sy, sw3[i], sgc, en, ar);
+            Section(p, sx, sy, bandWidths[i], sgc, en, ar);
             p.Text(sx + 2, sy + 6.6, 14, "Name", 6, true, color: Mute);
-            p.Fit(sx + 17, sy + 6.2, sw3[i] - 19, name, 8.5, 6.5, true);
-            p.Line(sx + 17, sy + 10.2, sx + sw3[i] - 2, sy + 10.2, 0.25, Hair);
+            p.Fit(sx + 17, sy + 6.2, bandWidths[i] - 19, name, 8.5, 6.5, true);
+            p.Line(sx + 17, sy + 10.2, sx + bandWidths[i] - 2, sy + 10.2, 0.25, Hair);
             p.Text(sx + 2, linY - 3.6, 14, "Signature", 6, true, color: Mute);
-            p.Line(sx + 17, linY, sx + sw3[i] - 2, linY, 0.25, Hair);
+            p.Line(sx + 17, linY, sx + bandWidths[i] - 2, linY, 0.25, Hair);
             if (stmt != null)
             {
                 // The statement's two lines sit 7.2mm and 4.0mm above the signature line.
-                p.Fit(sx + 17, linY - 7.2, sw3[i] - 19, stmt, 6.2, 5, color: Mute);
-                p.Fit(sx + 17, linY - 4.0, sw3[i] - 19, stmtAr ?? "", 6.2, 5, align: "right", rtl: true, color: Mute);
+                p.Fit(sx + 17, linY - 7.2, bandWidths[i] - 19, stmt, 6.2, 5, color: Mute);
+                p.Fit(sx + 17, linY - 4.0, bandWidths[i] - 19, stmtAr ?? "", 6.2, 5, align: "right", rtl: true, color: Mute);
             }
             // date/time line at the band bottom (left blank for the gate)
             p.Text(sx + 2, sy + sgc - 7.4, 14, "Date / time", 6, true, color: Mute);
             // The gate column (index 1) leaves the date blank; the other columns are prefilled
             // with the release time.
-            p.Fit(sx + 17, sy + sgc - 7.6, sw3[i] - 19, i == 1 ? "" : FormatDateTime(released), 8.5, 6.5);
-            p.Line(sx + 17, sy + sgc - 3.4, sx + sw3[i] - 2, sy + sgc - 3.4, 0.25, Hair);
+            p.Fit(sx + 17, sy + sgc - 7.6, bandWidths[i] - 19, i == 1 ? "" : FormatDateTime(released), 8.5, 6.5);
+            p.Line(sx + 17, sy + sgc - 3.4, sx + bandWidths[i] - 2, sy + sgc - 3.4, 0.25, Hair);
             // Advance by the band width plus the 6mm gap.
-            sx += sw3[i] + 6;
+            sx += bandWidths[i] + 6;
         }
         y += sgc + 3;
 

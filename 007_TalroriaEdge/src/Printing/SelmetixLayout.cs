@@ -95,7 +95,7 @@ internal sealed class SelmetixLayout
     private string End => _mir ? "left" : "right";
 
     /// <summary>On the mirrored paper a label with an Arabic translation prints in Arabic.</summary>
-    private string Cp(string en, string ar) => _mir && !string.IsNullOrEmpty(ar) ? ar : en;
+    private string PaperLabel(string en, string ar) => _mir && !string.IsNullOrEmpty(ar) ? ar : en;
 
     internal static readonly string[] PendingArabic =
     {
@@ -202,7 +202,7 @@ internal sealed class SelmetixLayout
         // value and 7.5 pt key the pull is 0.8 × (2.999 − 2.646) ≈ 0.282 mm. The key's line height
         // shrinks by the same amount, so the row still ends at y + pitch.
         double vs = size ?? SzV; double keyPull = 0.8 * (Cap(vs) - Cap(SzL));
-        e.Text(Cp(en, ar), x, y + keyPull, w, SzL, 400, Start, null, color ?? Muted, null, pitch - keyPull, null, null,
+        e.Text(PaperLabel(en, ar), x, y + keyPull, w, SzL, 400, Start, null, color ?? Muted, null, pitch - keyPull, null, null,
             gate, new Flow("clip", true, !always, null, pitch, null, null), _mir);
         e.Field(binding, valueX, y, x + w - valueX, vs, bold ? 700 : 400, null, format,
             align ?? (format == "money" ? "right" : Start), _mir, valueColor ?? Ink, null, pitch, null, null, !always, gate,
@@ -721,14 +721,14 @@ internal sealed class SelmetixLayout
         double cx = 119.7D, cw = 196.5D - cx;
         double cH = 11.5D, y = 3D;
         e.Box(cx, y, cw, cH, Pill, Pill, 0.05D, null, false, 3D, false, null);
-        e.Text(Cp("Closing balance", "الرصيد الختامي"), cx, y, 40, 8, 700, Start, null, White, null, cH, 4D, null, null,
+        e.Text(PaperLabel("Closing balance", "الرصيد الختامي"), cx, y, 40, 8, 700, Start, null, White, null, cH, 4D, null, null,
             new Flow("clip", true, false, null, null, "middle", null), _mir);
         // The amount starts 34 mm into the pill and shrinks to fit the remaining 42.8 mm rather
         // than wrapping.
         e.Field("totals.closing", cx + 34D, y, cw - 34D, 14, 700, null, "money", "right", false, White, null, cH, 4D, null, false, null,
             new Flow("shrink", true, false, null, null, "middle", null), null, true);
         double wy = 3D;
-        e.Text(Cp("Balance in words", "الرصيد بالكلمات"), X0, wy, 98, SzL, 400, Start, null, Muted, null, 4D, null, null, null,
+        e.Text(PaperLabel("Balance in words", "الرصيد بالكلمات"), X0, wy, 98, SzL, 400, Start, null, Muted, null, 4D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir); wy += 4.2D;
         e.Field("totals.amountInWordsEn", X0, wy, 98, SzV, 700, null, null, Start, _mir, Ink, null, 4.6D, null, null, false, null,
             new Flow("grow", false, false, null, null, null, null), null, false); wy += 4.6D;
@@ -758,7 +758,7 @@ internal sealed class SelmetixLayout
             // For the default 8.5 pt amount the label drops ≈ 0.282 mm to share a baseline. At the
             // 8 pt used below the drop is ≈ 0.141 mm.
             double lift = 0.8D * (Cap(size) - Cap(SzL));
-            e.Text(Cp(en, ar), cx, y + lift, lw, 8, 400, Start, null, Muted, null, pitch - lift, null, null, when,
+            e.Text(PaperLabel(en, ar), cx, y + lift, lw, 8, 400, Start, null, Muted, null, pitch - lift, null, null, when,
                 new Flow("clip", true, true, null, pitch, null, null), _mir);
             e.Field(bind, cx + lw, y, cw - lw, size, bold ? 700 : 400, null, "money", "right", false, color ?? Ink, null, pitch, null, null, true, when,
                 new Flow("clip", true, true, null, null, null, null), null, false);
@@ -792,9 +792,9 @@ internal sealed class SelmetixLayout
         string bigAr = _sq ? "الإجمالي شامل الضريبة" : _pfi ? "المبلغ المستحق" : _sr ? "إجمالي الإشعار" : "الإجمالي المستحق";
         // This label and the next share a place and have opposite gates on discountAfterTax, so
         // exactly one of them prints.
-        e.Text(Cp(bigEn, bigAr), cx, y, 36, 8, 700, Start, null, White, null, cH, 4D, null, "!totals.discountAfterTax",
+        e.Text(PaperLabel(bigEn, bigAr), cx, y, 36, 8, 700, Start, null, White, null, cH, 4D, null, "!totals.discountAfterTax",
             new Flow("clip", true, false, null, null, "middle", null), _mir);
-        e.Text(Cp("Amount payable", "المبلغ المستحق"), cx, y, 36, 8, 700, Start, null, White, null, cH, 4D, null, "totals.discountAfterTax",
+        e.Text(PaperLabel("Amount payable", "المبلغ المستحق"), cx, y, 36, 8, 700, Start, null, White, null, cH, 4D, null, "totals.discountAfterTax",
             new Flow("clip", true, false, null, null, "middle", null), _mir);
         e.Field("totals.grandTotal", cx + 34D, y, cw - 34D, 15, 700, null, "money", "right", false, White, null, cH, 4D, null, false, null,
             new Flow("shrink", true, false, null, null, "middle", null), null, true);
@@ -846,7 +846,7 @@ internal sealed class SelmetixLayout
                 new Flow("clip", true, false, null, null, null, null), null);
             qy += 7;
         }
-        e.Text(Cp("Amount in words", "المبلغ بالكلمات"), qx, qy, qw, SzL, 400, Start, null, Muted, null, 4D, null, null, null,
+        e.Text(PaperLabel("Amount in words", "المبلغ بالكلمات"), qx, qy, qw, SzL, 400, Start, null, Muted, null, 4D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         qy += 4.2D;
         e.Field("totals.amountInWordsEn", qx, qy, qw, SzV, 700, null, null, Start, _mir, Ink, null, 4.6D, null, null, false, null,
@@ -950,7 +950,7 @@ internal sealed class SelmetixLayout
         // Baseline pull for the 8 pt value against the 7.5 pt key: 0.8 × (2.822 − 2.646) ≈ 0.141
         // mm.
         double pull = 0.8 * (Cap(8) - Cap(SzL));
-        e.Text(Cp("Account name", "اسم الحساب"), ix, y + pull, iw, SzL, 400, Start, null, Muted, null, 4.2 - pull, null, null, cond,
+        e.Text(PaperLabel("Account name", "اسم الحساب"), ix, y + pull, iw, SzL, 400, Start, null, Muted, null, 4.2 - pull, null, null, cond,
             new Flow("clip", true, true, null, 4.2D, null, null), _mir);
         // Prints the legal name when it is set, otherwise the trading name.
         e.Text2("IF(company.legalName, company.legalName, company.name)", vx, y, ix + iw - vx, 8, _mir, Start, Ink, 400, 4.2D,
@@ -993,7 +993,7 @@ internal sealed class SelmetixLayout
         y += 5.5D;
         foreach (var (en, ar) in new[] { ("Name", "الاسم"), ("Signature", "التوقيع"), ("Date and stamp", "التاريخ والختم") })
         {
-            e.Text(Cp(en, ar), ix, y, iw, 8, 400, Start, null, Muted, null, 4.6D, null, null, null,
+            e.Text(PaperLabel(en, ar), ix, y, iw, 8, 400, Start, null, Muted, null, 4.6D, null, null, null,
                 new Flow("clip", true, false, null, null, null, null), _mir);
             // Each signature line starts 28 mm in, after the label, and sits on the label's
             // baseline.
@@ -1017,7 +1017,7 @@ internal sealed class SelmetixLayout
         y += 6D;
         foreach (var (en, ar) in new[] { ("Receiver name", "اسم المستلم"), ("ID / Emirates ID", "رقم الهوية"), ("Date and time", "التاريخ والوقت"), ("Signature", "التوقيع") })
         {
-            e.Text(Cp(en, ar), ix, y, iw, 8, 400, Start, null, Muted, null, 4.6D, null, null, null,
+            e.Text(PaperLabel(en, ar), ix, y, iw, 8, 400, Start, null, Muted, null, 4.6D, null, null, null,
                 new Flow("clip", true, false, null, null, null, null), _mir);
             // Receiver lines start 32 mm in to clear the longer labels such as "ID / Emirates ID".
             e.Rule(ix + 32D, y + 4.6D, iw - 32D, Royal, 0.25D, null);
@@ -1040,7 +1040,7 @@ internal sealed class SelmetixLayout
         e.Image("company.signature", sx + sw - 44D, top + 5D, 26, 11, true, false);
         e.Image("company.stamp", sx + sw - 17D, top + 5D, 17, 11.4, true, false);
         e.Rule(sx, top + 16.5, sw, Pill, 0.3D, null);
-        e.Text(Cp("Authorised signatory", "المفوّض بالتوقيع"), sx, top + 17.4, sw, 8, 400, End, null, Muted, null, 4.2D, null, null, null,
+        e.Text(PaperLabel("Authorised signatory", "المفوّض بالتوقيع"), sx, top + 17.4, sw, 8, 400, End, null, Muted, null, 4.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         string noteEn = _tax ? _sr ? "This is a computer-generated tax credit note." : "This is a computer-generated tax invoice." : "This is a computer-generated document.";
         string noteAr = _tax ? _sr ? "هذا إشعار دائن ضريبي صادر عن الحاسوب." : "هذه فاتورة ضريبية صادرة عن الحاسوب." : "هذا مستند صادر عن الحاسوب.";
@@ -1086,7 +1086,7 @@ internal sealed class SelmetixLayout
         {
             // Same gate rule as Row: always means no gate, and when overrides the binding.
             string gate = always ? null : when ?? bind;
-            e.Text(both ? Lbl(en, ar) : Cp(en, ar), X0, y, 52, SzV, 400, Start, null, Muted, null, 9.5D, null, null, gate,
+            e.Text(both ? Lbl(en, ar) : PaperLabel(en, ar), X0, y, 52, SzV, 400, Start, null, Muted, null, 9.5D, null, null, gate,
                 new Flow("clip", true, !always, null, 9.5D, "middle", null), _mir);
             e.Field(bind, 69.5, y, 127, 9, bold ? 700 : 400, null, fmt, Start, _mir, Ink, null, 9.5D, null, null, !always, gate,
                 new Flow(grow ? "grow" : "ellipsis", !grow, !always, 20D, null, "middle", null), null, false);
@@ -1095,7 +1095,7 @@ internal sealed class SelmetixLayout
             y += 9.5D;
         }
 
-        e.Text(Cp(pv ? "Paid to" : "Received from", pv ? "صرف إلى" : "استلمنا من"), X0, y + 2.4, 52, SzV, 400, Start, null, Muted, null, 5.2D, null, null, null,
+        e.Text(PaperLabel(pv ? "Paid to" : "Received from", pv ? "صرف إلى" : "استلمنا من"), X0, y + 2.4, 52, SzV, 400, Start, null, Muted, null, 5.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         e.Field("party.name", 69.5, y + 2, 127, 9.5, 700, null, null, Start, _mir, Ink, null, 5.2D, null, null, false, null,
             new Flow("grow", false, false, 11D, null, null, null), null, false);
@@ -1104,7 +1104,7 @@ internal sealed class SelmetixLayout
         e.Rule(X0, y + 15.3, W, RuleLine, 0.2D, null);
         // Advances by 15.5 mm so the next block starts just below the rule drawn at 15.3 mm.
         y += 15.5D;
-        e.Text(Cp("The sum of", "مبلغ وقدره"), X0, y + 2.4, 52, SzV, 400, Start, null, Muted, null, 5.2D, null, null, null,
+        e.Text(PaperLabel("The sum of", "مبلغ وقدره"), X0, y + 2.4, 52, SzV, 400, Start, null, Muted, null, 5.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         e.Field("totals.amountInWordsEn", 69.5, y + 2, 127, 9, 400, null, null, Start, _mir, Ink, null, 5.2D, null, null, false, null,
             new Flow("grow", false, false, 11D, null, null, null), null, false);
@@ -1129,17 +1129,17 @@ internal sealed class SelmetixLayout
         double w = 70D, rx = 196.5D - w;
         string recEn = _p.DocType == "PV" ? "Received by (payee)" : "Received by";
         string recAr = _p.DocType == "PV" ? "المستلم (المستفيد)" : "المستلم";
-        e.Text(Cp(recEn, recAr), X0, 4, w, 8, 400, Start, null, Muted, null, 4.2D, null, null, null,
+        e.Text(PaperLabel(recEn, recAr), X0, 4, w, 8, 400, Start, null, Muted, null, 4.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         e.Rule(X0, 17.5, w, Pill, 0.3D, null);
-        e.Text(Cp("Name and signature", "الاسم والتوقيع"), X0, 18.4, w, 8, 400, Start, null, Muted, null, 4.2D, null, null, null,
+        e.Text(PaperLabel("Name and signature", "الاسم والتوقيع"), X0, 18.4, w, 8, 400, Start, null, Muted, null, 4.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         e.Text2("CONCAT('For ', company.name)", rx, 4, w, 8, _mir, End, Muted, 400, 4.2D,
             new Flow("clip", true, false, null, null, null, null), null);
         e.Image("company.signature", rx + w - 46D, 8.4, 26, 9, true, false);
         e.Image("company.stamp", rx + w - 17D, 8.4, 17, 9, true, false);
         e.Rule(rx, 17.5, w, Pill, 0.3D, null);
-        e.Text(Cp("Company stamp", "ختم الشركة"), rx, 18.4, w, 8, 400, End, null, Muted, null, 4.2D, null, null, null,
+        e.Text(PaperLabel("Company stamp", "ختم الشركة"), rx, 18.4, w, 8, 400, End, null, Muted, null, 4.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
         return Band("footer", 24D, e, "\"marginTop\": 6, ");
     }

@@ -317,14 +317,14 @@ internal sealed partial class StandardLayout
         if (Mod) { t.Box(118, 0, 82, 0.5, Soft, Soft, 0.05, null, false, 3, true, null); }
         if (Cls) { t.Box(118, 0, 82, 0.5, null, Ink, 0.5, null, false, null, true, null); }
         ay += 1;
-        Stts("Taxable amount in AED", "المبلغ الخاضع بالدرهم", "totals.taxableBase");
-        Stts("VAT amount in AED", "مبلغ الضريبة بالدرهم", "totals.vatTotalBase", true);
-        Stts("Total in AED", "الإجمالي بالدرهم", "totals.grandTotalBase");
+        BaseCurrencyRow("Taxable amount in AED", "المبلغ الخاضع بالدرهم", "totals.taxableBase");
+        BaseCurrencyRow("VAT amount in AED", "مبلغ الضريبة بالدرهم", "totals.vatTotalBase", true);
+        BaseCurrencyRow("Total in AED", "الإجمالي بالدرهم", "totals.grandTotalBase");
         // The band is shown only when totals.vatTotalBase is truthy. Its height is the last row's
         // y plus 1.5 mm.
         return Band("summary", ay + 1.5, t, "\"visibleWhen\": \"totals.vatTotalBase\", \"marginTop\": 0.5, ");
 
-        void Stts(string en, string ar, string bind, bool top = false)
+        void BaseCurrencyRow(string en, string ar, string bind, bool top = false)
         {
             var cy = ay;
             t.Text(Lbl(en, ar), ax, cy, al, SzL, 700, Start, null, Muted, null, null, null, null, null,
@@ -370,11 +370,11 @@ internal sealed partial class StandardLayout
                 : _p.DocType is "PV" or "ADP" or "EXP" ? "Paid" : "Received";
             string soleAr = _p.DocType == "CONTRA" ? "المبلغ"
                 : _p.DocType is "PV" or "ADP" or "EXP" ? "المدفوع" : "المستلم";
-            Stvs(soleEn, soleAr, "totals.grandTotal", emphasised: true);
+            TotalsRow(soleEn, soleAr, "totals.grandTotal", emphasised: true);
             // The value shows the net discount, but the row's visibility is keyed on the gross
             // voucherDiscount field.
-            Stvs("Discount", "الخصم", "totals.voucherDiscountNet", "totals.voucherDiscount");
-            Stvs("VAT adjusted", "ضريبة الخصم المعدلة",
+            TotalsRow("Discount", "الخصم", "totals.voucherDiscountNet", "totals.voucherDiscount");
+            TotalsRow("VAT adjusted", "ضريبة الخصم المعدلة",
                 "totals.voucherDiscountVat", "totals.voucherDiscountVat");
             // The discount-mode note goes on its own 4 mm line under the discount rows.
             t.Field("totals.voucherDiscountMode", cx, cy, cw, 7, 400, null, null, "right", false,
@@ -398,26 +398,26 @@ internal sealed partial class StandardLayout
         {
             // A GRN shows its subtotal only when there is a discount. Other documents with lines
             // always show it. Documents without lines show it only when it is non-zero.
-            Stvs("Subtotal", "المجموع الفرعي", "totals.subtotal",
+            TotalsRow("Subtotal", "المجموع الفرعي", "totals.subtotal",
                 pseudo: _p.DocType == "GRN" ? "totals.discount"
                     : _p.HasLines ? null : "totals.subtotal != 0");
-            Stvs("Discount (before tax)", "الخصم", "totals.discount",
+            TotalsRow("Discount (before tax)", "الخصم", "totals.discount",
                 pseudo: "totals.discount");
             if (_vat)
             {
                 // When a discount is taken after tax, the taxable and VAT rows move below the
                 // total bar as the "Of which" rows. The two pseudo conditions are exact opposites,
                 // so each figure prints once.
-                Stvs("Taxable amount", "المبلغ الخاضع للضريبة", "totals.taxable",
+                TotalsRow("Taxable amount", "المبلغ الخاضع للضريبة", "totals.taxable",
                     pseudo: "!totals.discountAfterTax");
-                Stvs("VAT", "إجمالي الضريبة", "totals.vatTotal",
+                TotalsRow("VAT", "إجمالي الضريبة", "totals.vatTotal",
                     pseudo: "!totals.discountAfterTax");
             }
-            Stvs("Total before discount", "الإجمالي قبل الخصم",
+            TotalsRow("Total before discount", "الإجمالي قبل الخصم",
                 "totals.totalBeforeAfterTaxDiscount", pseudo: "totals.discountAfterTax");
-            Stvs("Discount (after tax)", "الخصم بعد الضريبة", "totals.discountAfterTax",
+            TotalsRow("Discount (after tax)", "الخصم بعد الضريبة", "totals.discountAfterTax",
                 pseudo: "totals.discountAfterTax");
-            Stvs("Rounding", "التقريب", "totals.rounding",
+            TotalsRow("Rounding", "التقريب", "totals.rounding",
                 pseudo: "totals.rounding != 0");
             cy += 1;
             const double bh = 7.8;
@@ -446,13 +446,13 @@ internal sealed partial class StandardLayout
             cy += 1;
             if (_vat)
             {
-                Stvs("Of which taxable", "المبلغ الخاضع للضريبة", "totals.taxable",
+                TotalsRow("Of which taxable", "المبلغ الخاضع للضريبة", "totals.taxable",
                     pseudo: "totals.discountAfterTax", size: 8);
-                Stvs("Of which VAT", "إجمالي الضريبة", "totals.vatTotal",
+                TotalsRow("Of which VAT", "إجمالي الضريبة", "totals.vatTotal",
                     pseudo: "totals.discountAfterTax", size: 8);
             }
-            Stvs("Paid", "المدفوع", "totals.paid", pseudo: "totals.paid");
-            Stvs("Balance due", "الرصيد المستحق", "totals.balanceDue",
+            TotalsRow("Paid", "المدفوع", "totals.paid", pseudo: "totals.paid");
+            TotalsRow("Balance due", "الرصيد المستحق", "totals.balanceDue",
                 pseudo: "totals.paid", emphasised: true);
         }
 
@@ -466,7 +466,7 @@ internal sealed partial class StandardLayout
 
         // This local function captures cy, so the order of the calls is the order the rows appear.
         // Each call moves down one Pitch whether or not its pseudo condition hides the row.
-        void Stvs(string en, string ar, string bind, string? pseudo = null,
+        void TotalsRow(string en, string ar, string bind, string? pseudo = null,
             bool emphasised = false, double size = SzV)
         {
             t.Text(Lbl(en, ar), cx, cy, cl, size, emphasised ? 700 : 400, Start,

@@ -139,10 +139,10 @@ GROUP BY GROUPING SETS ((period), (party_key, party_code, party_label), (item_ke
                 "Margin of the net sales of each period; the total is the whole range."));
         }
 
-        string[] tp2 = { "Net " + doc, "Invoiced", "Returns and credit notes" }, tf2 = { "money", "money", "money" };
-        blocks.Add(An.Block("top-parties", sales ? "Top customers" : "Top suppliers", "bars", tp2, tf2,
+        string[] topSeries = { "Net " + doc, "Invoiced", "Returns and credit notes" }, topUnits = { "money", "money", "money" };
+        blocks.Add(An.Block("top-parties", sales ? "Top customers" : "Top suppliers", "bars", topSeries, topUnits,
             An.Top(parties.Where(r => r.Net != 0m).Select(r => TradeRow(r, "party", false)), 10)));
-        blocks.Add(An.Block("top-items", "Top items", "bars", tp2, tf2, An.Top(rows.Where(r => r.Dim == "item" && r.Net != 0m).Select(r => TradeRow(r, "item", false)), 10)));
+        blocks.Add(An.Block("top-items", "Top items", "bars", topSeries, topUnits, An.Top(rows.Where(r => r.Dim == "item" && r.Net != 0m).Select(r => TradeRow(r, "item", false)), 10)));
 
         (string dim, string id, string title, string kind)[] breakdowns =
         {
@@ -158,7 +158,7 @@ GROUP BY GROUPING SETS ((period), (party_key, party_code, party_label), (item_ke
             if (set.Count == 0 || (dim == "branch" && set.Count < 2)) continue;
             // Six or fewer slices are drawn as a donut, and more are drawn as bars, capped at the
             // top 8. Branch rows lose their drill because they have no drill kind.
-            blocks.Add(An.Block(id, title, set.Count <= 6 ? "donut" : "bars", tp2, tf2, An.Top(set.Select(r => TradeRow(r, kind, false)).Select(x => kind == "" ? x with { Drill = null } : x), 8)));
+            blocks.Add(An.Block(id, title, set.Count <= 6 ? "donut" : "bars", topSeries, topUnits, An.Top(set.Select(r => TradeRow(r, kind, false)).Select(x => kind == "" ? x with { Drill = null } : x), 8)));
         }
         // A tax code is kept if either its value or its tax is non-zero.
         var taxBlock = rows.Where(r => r.Dim == "tax" && (r.Net != 0m || r.NetTax != 0m)).OrderByDescending(r => r.Net)
@@ -235,7 +235,7 @@ GROUP BY GROUPING SETS ((period), (party_key, party_code, party_label), (item_ke
         public decimal Outflow { get; set; }
     }
 
-    private sealed class Cp
+    private sealed class Counterparty
     {
         public string Label { get; set; } = "";
         public string Code { get; set; } = "";

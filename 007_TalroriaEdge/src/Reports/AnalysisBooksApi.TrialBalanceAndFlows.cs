@@ -150,7 +150,7 @@ internal static partial class AnalysisBooksApi
             """;
         // Rows are grouped by party when the entry has one, otherwise by the counter account, so
         // one customer spread over several ledgers shows as a single row.
-        var other = (await conn.QueryAsync<Cp>(new CommandDefinition(sqlO, args, cancellationToken: ct))).ToList();
+        var other = (await conn.QueryAsync<Counterparty>(new CommandDefinition(sqlO, args, cancellationToken: ct))).ToList();
         blocks.Add(An.Block("sources", "Where the cash came from", "bars", ["Cash in"], An.M,
             An.Top(other.Where(c => c.In > 0).Select(c => An.Row(c.Code + c.Label, c.Label, [c.In])), 10), 1, "Receipts grouped by the customer or account on the other side of the voucher."));
         blocks.Add(An.Block("uses", "Where the cash went", "bars", ["Cash out"], An.M,

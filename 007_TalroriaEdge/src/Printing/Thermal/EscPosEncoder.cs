@@ -415,25 +415,25 @@ public static class EscPosEncoder
         o.Write(new byte[] { 0x1D, 0x77, (byte)Math.Clamp(narrow, 2, 6) });   // module width
         o.Write(new byte[] { 0x1D, 0x68, (byte)height });                      // bar height in dots
         o.Write(new byte[] { 0x1D, 0x48, 0x00 });                              // no human text
-        byte m73; byte[] bytes;
+        byte barcodeSystem; byte[] bytes;
         switch (spec.Type)
         {
             case "CODE39":
-                m73 = 0x45; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
+                barcodeSystem = 0x45; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
             case "EAN13":
-                m73 = 0x43; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
+                barcodeSystem = 0x43; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
             case "EAN8":
-                m73 = 0x44; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
+                barcodeSystem = 0x44; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
             case "UPCA":
-                m73 = 0x41; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
+                barcodeSystem = 0x41; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
             case "UPCE":
-                m73 = 0x42; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
+                barcodeSystem = 0x42; bytes = Encoding.ASCII.GetBytes(spec.Payload); break;
             default:
                 // Code 128 needs the "{B" prefix to select code set B. The length byte counts the
                 // prefix.
-                m73 = 0x49; bytes = Encoding.ASCII.GetBytes("{B" + spec.Payload); break;
+                barcodeSystem = 0x49; bytes = Encoding.ASCII.GetBytes("{B" + spec.Payload); break;
         }
-        o.Write(new byte[] { 0x1D, 0x6B, m73, (byte)bytes.Length });
+        o.Write(new byte[] { 0x1D, 0x6B, barcodeSystem, (byte)bytes.Length });
         o.Write(bytes);
         o.WriteByte(0x0A);
         o.Write(new byte[] { 0x1B, 0x61, 0 });
