@@ -86,7 +86,7 @@ internal sealed class SheetLook
 
         // RuleW is doubled and clamped to 0.5..2.4, so 0.6 gives 1.2, 1.5 gives 2.4 and 0.1 gives
         // 0.5. StripFrom is set only for the Selmetix layout, from StripFrom or else Accent2.
-        var look = new SheetLook
+        return new SheetLook
         {
             Ink = ink,
             Mute = Hex(d.Muted),
@@ -106,7 +106,6 @@ internal sealed class SheetLook
             Layout = d.Layout,
             StripFrom = d.Layout == PrintLayout.Selmetix ? Hex(d.StripFrom ?? d.Accent2) : null,
         };
-        return look;
     }
 
     /// <summary>
