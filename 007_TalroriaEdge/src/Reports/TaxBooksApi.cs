@@ -234,7 +234,7 @@ internal static class TaxBooksApi
                              AND d.doc_date BETWEEN @From::date AND @To::date)
             """;
         // The cast to object passes the anonymous type as the Dapper parameter object.
-        var filed = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(filedSql, (object)args, cancellationToken: ct));
+        var filed = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(filedSql, args, cancellationToken: ct));
         // The raw vehicle and history query values are turned into a search term and a history
         // flag before the documents are listed.
         var docs = await DocumentsAsync(conn, companyId, args, GarageDocRefs.Term(vehicle), AmendTrail.Wants(history), ct);
