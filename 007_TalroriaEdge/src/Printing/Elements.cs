@@ -70,7 +70,7 @@ public sealed class Elements
     }
 
     /// <summary>Text element whose content is a formula.</summary>
-    public void Text2(string formula, double x, double y, double w, double size, bool rtl = false,
+    public void FormulaText(string formula, double x, double y, double w, double size, bool rtl = false,
                       string? align = null, string? color = null, int weight = 400, double? h = null,
                       Flow? flow = null, string? when = null, double? lineHeight = null)
     {

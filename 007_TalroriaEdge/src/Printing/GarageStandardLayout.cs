@@ -1478,7 +1478,7 @@ namespace Talroria.Edge.Printing
                     // otherwise.
                     if (insurance)
                     {
-                        e.Text2("If(insurance.role == 'INSURER', 'Less: insurance excess', 'Discount')",
+                        e.FormulaText("If(insurance.role == 'INSURER', 'Less: insurance excess', 'Discount')",
                             stackX + 1.5, sumY + 0.2, labelW, lab, color: Muted);
                         e.Field("totals.discount", stackX + labelW, sumY, stackW - labelW - 1.5, lab, 400, format: "money", align: "right", color: Ink, wrap: false);
                         sumY += step;
@@ -1515,7 +1515,7 @@ namespace Talroria.Edge.Printing
                 // after-tax line exists, "GRAND TOTAL" otherwise. Vouchers and journals print
                 // "AMOUNT".
                 if (!Plain && DocDiscountMath.Carries(p.DocType))
-                    e.Text2("If(totals.afterTaxLine, 'TOTAL · الإجمالي', 'GRAND TOTAL · الإجمالي')", stackX + 1.5, sumY + 0.9, labelW, m.Val + 0.5, color: d.GrandText);
+                    e.FormulaText("If(totals.afterTaxLine, 'TOTAL · الإجمالي', 'GRAND TOTAL · الإجمالي')", stackX + 1.5, sumY + 0.9, labelW, m.Val + 0.5, color: d.GrandText);
                 else
                     e.Text(Plain ? "AMOUNT · المبلغ" : "GRAND TOTAL · الإجمالي", stackX + 1.5, sumY + 0.9, labelW, m.Val + 0.5, 800, color: d.GrandText);
                 // The grand total prints 2 sizes above the label rows, in the bar's text colour.
@@ -1610,9 +1610,9 @@ namespace Talroria.Edge.Printing
                 double arH = Math.Max(arLines, facts.WordsArLines) * TemplateFactory.LineMm(m.Val - 0.5);
                 // The amount in words is produced at render by the AmountInWords expression from
                 // the grand total, in English and then in Arabic.
-                e.Text2("AmountInWords(totals.grandTotal, 'en')", x0 + 1.5, y, wordsW - 3, m.Val - 0.5, color: Ink, lineHeight: enH);
+                e.FormulaText("AmountInWords(totals.grandTotal, 'en')", x0 + 1.5, y, wordsW - 3, m.Val - 0.5, color: Ink, lineHeight: enH);
                 y += enH + 0.6;
-                e.Text2("AmountInWords(totals.grandTotal, 'ar')", x0 + 1.5, y, wordsW - 3, m.Val - 0.5, rtl: true, color: Ink, lineHeight: arH);
+                e.FormulaText("AmountInWords(totals.grandTotal, 'ar')", x0 + 1.5, y, wordsW - 3, m.Val - 0.5, rtl: true, color: Ink, lineHeight: arH);
                 y += arH + 0.4;
                 // Documents other than vouchers and journals add the payment and discount
                 // summaries under the words.
@@ -1639,7 +1639,7 @@ namespace Talroria.Edge.Printing
                 {
                     // The caption prints only when the bound value does.
                     string en = $"If({binding}, '{label.Replace("'", "''")}', '')";
-                    e.Text2(en, stackX + 1.5, sumY + 0.2, labelW, lab, color: weight >= 700 ? Ink : Muted);
+                    e.FormulaText(en, stackX + 1.5, sumY + 0.2, labelW, lab, color: weight >= 700 ? Ink : Muted);
                     e.Field(binding, stackX + labelW, sumY, stackW - labelW - 1.5, lab, weight, format: "money", align: "right", color: Ink);
                     sumY += m.Step(lab);
                 }
@@ -1672,12 +1672,12 @@ namespace Talroria.Edge.Printing
                     double enH = Math.Max(1, facts.WordsEnLines) * TemplateFactory.LineMm(lab),
                            arH = Math.Max(1, facts.WordsArLines) * TemplateFactory.LineMm(lab);
                     e.Text("Amount in words", x0 + 1.5, y + 0.3, wordsW - 2, m.Small, 400, color: Muted);
-                    e.Text2("AmountInWords(totals.grandTotal, 'en')", x0 + wordsW, y, W - wordsW - 1.5, lab, color: Ink, lineHeight: enH);
+                    e.FormulaText("AmountInWords(totals.grandTotal, 'en')", x0 + wordsW, y, W - wordsW - 1.5, lab, color: Ink, lineHeight: enH);
                     y += enH + 1.6;
                     e.Rule(x0, y, W, d.Hair, 0.1);
                     y += 1.4;
                     e.Text("المبلغ بالحروف", x0 + 1.5, y + 0.3, wordsW - 2, m.Small, 400, color: Muted);
-                    e.Text2("AmountInWords(totals.grandTotal, 'ar')", x0 + wordsW, y, W - wordsW - 1.5, lab, color: Ink, lineHeight: arH, rtl: true);
+                    e.FormulaText("AmountInWords(totals.grandTotal, 'ar')", x0 + wordsW, y, W - wordsW - 1.5, lab, color: Ink, lineHeight: arH, rtl: true);
                     y += arH + 1.6;
                     e.Rule(x0, y, W, d.Hair, 0.1);
                     y += 1.4;
@@ -1691,7 +1691,7 @@ namespace Talroria.Edge.Printing
                     // amount right-aligned from 58% of the width.
                     void TotalRow(string label, string binding, int weight = 400)
                     {
-                        e.Text2($"If({binding}, '{label.Replace("'", "''")}', '')", x0 + 1.5, y + 0.2, labelW, lab,
+                        e.FormulaText($"If({binding}, '{label.Replace("'", "''")}', '')", x0 + 1.5, y + 0.2, labelW, lab,
                             color: weight >= 700 ? Ink : Muted);
                         e.Field(binding, x0 + labelW, y, W - labelW - 1.5, lab, weight, format: "money", align: "right", color: Ink);
                         y += m.Step(lab);
@@ -2019,8 +2019,8 @@ namespace Talroria.Edge.Printing
                 e.Rule(x0, 0.6, W, Hair, 0.15);
                 e.Text("Printed", x0, 1.6, W * 0.11, fs, 400, color: Muted);
                 // NOW() and PAGEOF() are render-time expressions, filled in per page.
-                e.Text2("NOW()", x0 + W * 0.11, 1.6, W * 0.3, fs, color: Muted);
-                e.Text2("PAGEOF()", x0 + W * 0.4, 1.6, W * 0.2, fs, align: "center", color: Ink);
+                e.FormulaText("NOW()", x0 + W * 0.11, 1.6, W * 0.3, fs, color: Muted);
+                e.FormulaText("PAGEOF()", x0 + W * 0.4, 1.6, W * 0.2, fs, align: "center", color: Ink);
                 e.Text("Powered by Talroria Garage Pro", x0 + W * 0.62, 1.6, W * 0.38, fs, 400, "right", color: Muted);
                 // The strip band is a fixed 6.5 tall.
                 string band = TemplateFactory.BandOf("footer", 6.5, e);

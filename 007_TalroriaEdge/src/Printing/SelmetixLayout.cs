@@ -842,7 +842,7 @@ internal sealed class SelmetixLayout
         // do.
         if (_si && _p.DocType != "POS" || (_sr || _adr || _pfi))
         {
-            e.Text2("CONCAT('Please quote ', doc.docNo, ' with your payment.')", qx, qy, qw, SzV, _mir, Start, Ink, 400, 5D,
+            e.FormulaText("CONCAT('Please quote ', doc.docNo, ' with your payment.')", qx, qy, qw, SzV, _mir, Start, Ink, 400, 5D,
                 new Flow("clip", true, false, null, null, null, null), null);
             qy += 7;
         }
@@ -953,7 +953,7 @@ internal sealed class SelmetixLayout
         e.Text(PaperLabel("Account name", "اسم الحساب"), ix, y + pull, iw, SzL, 400, Start, null, Muted, null, 4.2 - pull, null, null, cond,
             new Flow("clip", true, true, null, 4.2D, null, null), _mir);
         // Prints the legal name when it is set, otherwise the trading name.
-        e.Text2("IF(company.legalName, company.legalName, company.name)", vx, y, ix + iw - vx, 8, _mir, Start, Ink, 400, 4.2D,
+        e.FormulaText("IF(company.legalName, company.legalName, company.name)", vx, y, ix + iw - vx, 8, _mir, Start, Ink, 400, 4.2D,
             new Flow("ellipsis", true, true, null, null, null, null), cond);
         y += 4.2D;
         Bank("Bank", "البنك", "company.bankName");
@@ -1035,7 +1035,7 @@ internal sealed class SelmetixLayout
         double tx = _qr ? 39.5D : X0;
         if (_qr)
             e.Barcode("QR", "doc.docNo", X0, top, 22, 22);
-        e.Text2("CONCAT('For ', company.name)", sx, top + 0.8, sw, 8, _mir, End, Muted, 400, 4.2D,
+        e.FormulaText("CONCAT('For ', company.name)", sx, top + 0.8, sw, 8, _mir, End, Muted, 400, 4.2D,
             new Flow("clip", true, false, null, null, null, null), null);
         e.Image("company.signature", sx + sw - 44D, top + 5D, 26, 11, true, false);
         e.Image("company.stamp", sx + sw - 17D, top + 5D, 17, 11.4, true, false);
@@ -1099,7 +1099,7 @@ internal sealed class SelmetixLayout
             new Flow("clip", true, false, null, null, null, null), _mir);
         e.Field("party.name", 69.5, y + 2, 127, 9.5, 700, null, null, Start, _mir, Ink, null, 5.2D, null, null, false, null,
             new Flow("grow", false, false, 11D, null, null, null), null, false);
-        e.Text2("CONCAT('TRN ', party.trn)", 69.5, y + 7.6, 127, 8, _mir, Start, Muted, 400, 5.2D,
+        e.FormulaText("CONCAT('TRN ', party.trn)", 69.5, y + 7.6, 127, 8, _mir, Start, Muted, 400, 5.2D,
             new Flow("grow", false, true, 11D, null, null, null), "party.trn");
         e.Rule(X0, y + 15.3, W, RuleLine, 0.2D, null);
         // Advances by 15.5 mm so the next block starts just below the rule drawn at 15.3 mm.
@@ -1134,7 +1134,7 @@ internal sealed class SelmetixLayout
         e.Rule(X0, 17.5, w, Pill, 0.3D, null);
         e.Text(PaperLabel("Name and signature", "الاسم والتوقيع"), X0, 18.4, w, 8, 400, Start, null, Muted, null, 4.2D, null, null, null,
             new Flow("clip", true, false, null, null, null, null), _mir);
-        e.Text2("CONCAT('For ', company.name)", rx, 4, w, 8, _mir, End, Muted, 400, 4.2D,
+        e.FormulaText("CONCAT('For ', company.name)", rx, 4, w, 8, _mir, End, Muted, 400, 4.2D,
             new Flow("clip", true, false, null, null, null, null), null);
         e.Image("company.signature", rx + w - 46D, 8.4, 26, 9, true, false);
         e.Image("company.stamp", rx + w - 17D, 8.4, 17, 9, true, false);
@@ -1171,7 +1171,7 @@ internal sealed class SelmetixLayout
         e.Field("doc.printedBy", X0, 5.6, 70, 6, 400, "Printed by", null, Start, _mir, Faint, null, 3.2D, null, null, true, null,
             new Flow("clip", true, false, null, null, null, null), null, false);
         // The page counter is always left-to-right, even on the mirrored paper.
-        e.Text2("PAGEOF()", 166.5, 5.6, 30, 6, false, End, Faint, 400, 3.2D,
+        e.FormulaText("PAGEOF()", 166.5, 5.6, 30, 6, false, End, Faint, 400, 3.2D,
             new Flow("clip", true, false, null, null, null, null), null);
         // The footer strip repeats on every page and sits at the bottom, inside the 9 mm bottom
         // margin set in Layout.

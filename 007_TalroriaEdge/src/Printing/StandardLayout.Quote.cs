@@ -52,8 +52,8 @@ internal sealed partial class StandardLayout
             layoutFlow: new("clip", true, false), mirrored: _mir);
         el.Field("doc.printedBy", 54, 1.4, 50, 6, 400, "Printed by", null, Start, _mir, Muted, null, 3.2,
             layoutFlow: new("clip", true, false));
-        el.Text2("NOW()", 106, 1.4, 40, 6, false, "center", Muted, 400, 3.2, new Flow("clip", true, false), null);
-        el.Text2("PAGEOF()", 150, 1.4, 50, 6, false, End, Muted, 400, 3.2, new Flow("clip", true, false), null);
+        el.FormulaText("NOW()", 106, 1.4, 40, 6, false, "center", Muted, 400, 3.2, new Flow("clip", true, false), null);
+        el.FormulaText("PAGEOF()", 150, 1.4, 50, 6, false, End, Muted, 400, 3.2, new Flow("clip", true, false), null);
         // The footer repeats on every page and is pinned to the bottom. Its height of 6 still
         // grows to the element bottom plus 1.5 if needed.
         return Band("footer", 6, el, "\"repeatOnEveryPage\": true, \"printAtBottom\": true, ");

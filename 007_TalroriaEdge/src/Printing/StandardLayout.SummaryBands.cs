@@ -298,7 +298,7 @@ internal sealed partial class StandardLayout
         double keepy = Math.Max(wy, my) + 3;
         // This expression is passed through as text for the template to evaluate. It is not built
         // in C#.
-        t.Text2("CONCAT('Please remit the balance due (closing balance above, ', doc.currency, "
+        t.FormulaText("CONCAT('Please remit the balance due (closing balance above, ', doc.currency, "
             + "') to the bank account shown below, quoting account ', party.code, '.')",
             X0, keepy, W, SzV, _mir, Start, Brand, 700, 5,
             new Flow("grow", false, true, null, null, null, 3),

@@ -359,12 +359,12 @@ internal sealed partial class StandardLayout
         // The label and verdict strings are built as template expressions and evaluated when the
         // document prints, not here. Both compare the summed debit and credit columns of the bound
         // table.
-        e.Text2("IF(SUM('debit') == SUM('credit'), 'Total debit = total credit ✓', 'Total debit = total credit')",
+        e.FormulaText("IF(SUM('debit') == SUM('credit'), 'Total debit = total credit ✓', 'Total debit = total credit')",
                 X0, 1, 80, SzL, _mir, Start, Muted, 400, 4,
                 new Flow("clip", true, false, null, null, null, null), null);
         // The verdict is placed at a fixed x of 130 with right alignment and is never mirrored,
         // unlike the label, which follows _mir.
-        e.Text2("IF(SUM('debit') == SUM('credit'), 'IN BALANCE', 'OUT OF BALANCE')",
+        e.FormulaText("IF(SUM('debit') == SUM('credit'), 'IN BALANCE', 'OUT OF BALANCE')",
                 130, 0.6, 70, 9, false, "right", Brand, 800, 5,
                 new Flow("clip", true, false, null, null, null, null), null);
         return Band("summary", 6, e, "\"marginTop\": 1.5, ");

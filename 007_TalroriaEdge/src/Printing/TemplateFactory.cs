@@ -1064,7 +1064,7 @@ public static class TemplateFactory
                 // still totals.discount.
                 if (insurance)
                 {
-                    e.Text2("If(insurance.role == 'INSURER', 'Less: insurance excess', 'Discount')",
+                    e.FormulaText("If(insurance.role == 'INSURER', 'Less: insurance excess', 'Discount')",
                         stackX, y, labelW, f.BodyPx - 1.5, color: styled ? Muted : null);
                     e.Field("totals.discount", stackX + labelW, y, valueW, f.BodyPx - 1.5, 400,
                         align: "right", kind: "money");
@@ -1090,7 +1090,7 @@ public static class TemplateFactory
             if (discCarried && !estimate)
             {
                 // The label reads "Total" when an after-tax discount follows.
-                e.Text2("If(totals.afterTaxLine, 'Total', 'Grand Total')", stackX, y,
+                e.FormulaText("If(totals.afterTaxLine, 'Total', 'Grand Total')", stackX, y,
                     labelW, f.BodyPx + 1, color: styled ? Muted : null);
                 e.Field("totals.grandTotal", stackX + labelW, y, valueW, f.BodyPx + 1, 800,
                     align: "right", kind: "money", color: styled ? Brand : null);
@@ -1150,12 +1150,12 @@ public static class TemplateFactory
             e.Box(f.MarginX, 2, wordsW, panelH, fill: Pale, stroke: Line, strokePt: 0.18);
         // The text uses fixed offsets: heading at 4 mm, English words at 10 mm, and Arabic words
         // one half-body plus 2 mm lower. The words come from AmountInWords expressions on
-        // totals.grandTotal passed through Text2.
+        // totals.grandTotal passed through FormulaText.
         e.Text("AMOUNT IN WORDS", f.MarginX + (styled ? 2 : 0), 4, wordsW - 2, f.BodyPx - 3, 800,
             color: styled ? Brand : null);
-        e.Text2("AmountInWords(totals.grandTotal, 'en')", f.MarginX + (styled ? 2 : 0), 10,
+        e.FormulaText("AmountInWords(totals.grandTotal, 'en')", f.MarginX + (styled ? 2 : 0), 10,
             wordsW - 2, f.BodyPx - 2.5, color: styled ? Ink : null);
-        e.Text2("AmountInWords(totals.grandTotal, 'ar')", f.MarginX + (styled ? 2 : 0),
+        e.FormulaText("AmountInWords(totals.grandTotal, 'ar')", f.MarginX + (styled ? 2 : 0),
             10 + f.BodyPx * 0.5 + 2, wordsW - 2, f.BodyPx - 2.5, rtl: true, color: styled ? Ink : null);
         // Estimates drop the payments line and move the discounts line up from 28 to 22 mm, into
         // its slot.
@@ -1210,7 +1210,7 @@ public static class TemplateFactory
             // The label is spliced between single quotes in an If expression, and the labels
             // passed here contain none. The value field is bound directly and stays blank when the
             // binding is empty.
-            e.Text2($"If({binding}, '{label}', '')", stackX, y, labelW, size,
+            e.FormulaText($"If({binding}, '{label}', '')", stackX, y, labelW, size,
                 color: styled ? (weight >= 700 ? Brand : Muted) : null);
             e.Field(binding, stackX + labelW, y, valueW, size, weight, align: "right",
                 kind: "money", color: styled && weight >= 700 ? Brand : null, truncate: true);
@@ -1475,8 +1475,8 @@ public static class TemplateFactory
         e.Text("Printed", f.MarginX, 1.5, prefixW, size);
         // NOW() and PAGEOF() are expressions for the print time and the page position; the page
         // text is centred in the 42 %–58 % slice of the width.
-        e.Text2("NOW()", f.MarginX + prefixW, 1.5, f.ContentW * 0.30, size);
-        e.Text2("PAGEOF()", f.MarginX + f.ContentW * 0.42, 1.5, f.ContentW * 0.16, size,
+        e.FormulaText("NOW()", f.MarginX + prefixW, 1.5, f.ContentW * 0.30, size);
+        e.FormulaText("PAGEOF()", f.MarginX + f.ContentW * 0.42, 1.5, f.ContentW * 0.16, size,
             align: "center");
         // The flags are spliced in by text replacement, so they depend on Band emitting exactly
         // "kind": "footer", followed by a space. Any change to that prefix in Band drops them
