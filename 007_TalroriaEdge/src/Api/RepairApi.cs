@@ -17,7 +17,7 @@ namespace Talroria.Edge.Api;
 internal static class RepairApi
 {
     /// <summary>
-    /// CORREZIONE VAT (v0.9.4) – ND non soggette con imponibile nullo. Dry-run di default
+    /// CORREZIONE VAT – ND non soggette con imponibile nullo. Dry-run di default
     /// (?apply=true per scrivere). Richiede licenza MultiCompany; agisce sulla company della richiesta.
     /// </summary>
     public static async Task<IResult> CreditNoteVatAsync(bool? apply, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, IAuditWriter audit, CancellationToken ct)

@@ -25,7 +25,7 @@ using Talroria.Edge.Reports;
 /// <summary>Read-only report endpoints that have no supporting service.</summary>
 internal static partial class ReportsApi
 {
-    /// <summary>Shared post-query step of the VAT 201 posting amendment trails (B8, both detail reports): collapse each
+    /// <summary>Shared post-query step of the VAT 201 posting amendment trails (both detail reports): collapse each
     /// document's UNAMENDED postings to the latest and annotate from the amendment links.</summary>
     private static async Task<List<Dictionary<string, object>>> ShapeVatRowsAsync(
         NpgsqlConnection conn, Guid companyId,
@@ -100,7 +100,7 @@ internal static partial class ReportsApi
         return result;
     }
 
-    /// <summary>Report #17: post-dated cheques register by status/direction; optional branch scope;
+    /// <summary>Post-dated cheques register by status/direction; optional branch scope;
     /// explicit dueDate range.</summary>
     public static async Task<IResult> PdcLedgerAsync(string? from, string? to, string? direction,
         string? status, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
@@ -209,7 +209,7 @@ internal static partial class ReportsApi
         return Results.Ok(new { rows = ReportRows(rows) });
     }
 
-    /// <summary>Report #16: POS shift/Z register and derived cash drawer. COALESCE defensible for computed or
+    /// <summary>POS shift/Z register and derived cash drawer. COALESCE defensible for computed or
     /// user-entered shift fields: missing totals and teller counts are true zero/blank at this boundary.</summary>
     public static async Task<IResult> PosShiftsReportAsync(string? from, string? to, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
@@ -300,7 +300,7 @@ internal static partial class ReportsApi
         return Results.Ok(new { rows = ReportRows(rows) });
     }
 
-    /// <summary>Report #13: payroll payslips with the WPS handoff file's person fields; optional one-period/entity filter.</summary>
+    /// <summary>Payroll payslips with the WPS handoff file's person fields; optional one-period/entity filter.</summary>
     public static async Task<IResult> PayrollReportAsync(string? period, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
@@ -354,7 +354,7 @@ internal static partial class ReportsApi
         return Results.Ok(new { rows = ReportRows(rows) });
     }
 
-    /// <summary>Report #8: one master register per entity (items/parties/accounts/warehouses/tax-codes/payment-modes/employees
+    /// <summary>One master register per entity (items/parties/accounts/warehouses/tax-codes/payment-modes/employees
     /// and the smaller lookup masters); `active` is the read-side name for `is_active`.</summary>
     public static async Task<IResult> MasterListAsync(string? entity, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)

@@ -11,8 +11,8 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Doc-form feedback for the sales order line (§57 Stage E) — both GET, both <b>advisory</b> (the figures help the
-/// user quote and collect; the Stage C policies keep their submit authority):
+/// Doc-form feedback for the sales order line — both GET, both <b>advisory</b> (the figures help the
+/// user quote and collect; the submit policies keep their submit authority):
 /// <list type="bullet">
 ///   <item><c>/sales-hints/credit</c> — the party's credit position (limit/outstanding/overdue) and, given a docType
 ///   and docTotal, whether the document would exceed the limit / sit over an aged bucket, with the per-company
@@ -90,7 +90,7 @@ WHERE company_id = @CompanyId AND upper(code) = @Code AND NOT is_deleted
         // An empty or unknown type leaves enforcement off.
         var enforced = EnforcedDocTypes.Contains(doc);
 
-        // §59: the hint applies the same per-scope policy effect the submit guard will (a party override carries its scope)
+        // The hint applies the same per-scope policy effect the submit guard will (a party override carries its scope)
         var ps = await DocWorkflowPolicy.ResolveCreditScopeForPartyAsync(conn, null, companyId, party.Code, ct);
         // The scope flags can only narrow the doc-type check, never widen it: a type outside
         // SI/SO/DN stays unenforced whatever the scope says, and any enforced type other than SO
@@ -106,7 +106,7 @@ WHERE company_id = @CompanyId AND upper(code) = @Code AND NOT is_deleted
         // When the party is a supplier, or the position lookup returns nothing, the hint still
         // reports the party's own limit and days, with zero outstanding and zero overdue.
         position ??= new SubmitPolicyGuard.CreditPosition(party.CreditLimit, party.CreditDays, 0m, 0m);
-        // §59.a: PDC-in-hand counts as exposure when in scope — the customer advances that already sit in the
+        // PDC-in-hand counts as exposure when in scope — the customer advances that already sit in the
         // register, not yet deposited
         if (ps?.PdcInExposure == true && party.Kind != "SUPPLIER" && party.CreditLimit > 0m)
         {
@@ -153,7 +153,7 @@ SELECT COALESCE(SUM(amount), 0) FROM pdc WHERE company_id = @CompanyId AND party
         var gate = ApiErrors.FeatureGate(ent, customer ? Feature.Credit : Feature.PurchaseOrder);
         if (gate is not null) return gate;
 
-        // the credit/balance data readable only where the doctype is used (§57 handling — no data leak via the
+        // the credit/balance data readable only where the doctype is used (no data leak via the
         // balances read); with the machinery off no per-user perms exist, so the read stays open like every other read.
         var perm = customer ? "sales.view" : "purchase.view";
         if (await schema.HasPermCatalogAsync(ct))

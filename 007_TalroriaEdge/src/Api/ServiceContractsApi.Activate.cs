@@ -10,7 +10,7 @@ using Talroria.Edge.Security.Objects;
 
 namespace Talroria.Edge.Api;
 
-/// <summary>#14 admin UI for the service contracts.</summary>
+/// <summary>Admin UI for the service contracts.</summary>
 public static partial class ServiceContractsApi
 {
    /// <summary>Transition a draft contract to active. Check the service lines, open (or reuse) the job center

@@ -5,12 +5,12 @@ using Talroria.Contracts;
 
 namespace Talroria.Edge.Api;
 
-/// Service Contracts — the field team's day. CO2-SCOPE-01 · SCOPE-07.
+/// Service Contracts — the field team's day.
 /// The backend enforces branch scope, team membership and monotone sequences; the field app
 /// only ever tells the truth about arrivals and completions (honest data).
 public static partial class ServiceContractsApi
 {
-    #region Crews — CO2-SCOPE-03
+    #region Crews
 
     // Teams are the unit the visit board assigns to. A false team — a visit credited to
     // whoever happens to be logged in — corrupts both payroll and the SLA report.
@@ -116,7 +116,7 @@ public static partial class ServiceContractsApi
 
     #endregion
 
-    #region Field team's day — CO2-SCOPE-07
+    #region Field team's day
 
     // Who is calling, and which crews are theirs? We look up the employee linked to their
     // user account.
@@ -159,7 +159,7 @@ public static partial class ServiceContractsApi
         var ids = teams.Select(t => (Guid)t["id"]!).ToArray();
         var branches = await ReadBranchesAsync(scope, ct);
         // Visit branch is the contract's. Site-credit coverage (branch-less visits on a branched
-        // contract) is tracked: CO2-REQ-SITE-BRANCH-COVERAGE-01.
+        // contract) is tracked.
         var inBranches = BranchIn(branches, "c.branch_id");
 
         // With no crews the query is skipped and the list stays empty. The overdue query below is
@@ -296,9 +296,9 @@ public static partial class ServiceContractsApi
 
     #endregion
 
-    #region Findings & photos — CO2-SCOPE-10
+    #region Findings & photos
 
-    // Findings first — the smallest useful shape (CO2-REQ-ATTACHMENT-BACKING-01). The same table serves contracts and CO2-OPS-04 service requests:
+    // Findings first — the smallest useful shape. The same table serves contracts and service requests:
     // one owner kind, one storage policy, one place a photo lives. Listing is metadata only.
 
     private static Task<List<Dictionary<string, object?>>> ListAttachmentsAsync(NpgsqlConnection conn, Guid companyId, string ownerKind, Guid ownerId, CancellationToken ct) =>

@@ -51,7 +51,7 @@ public static partial class ServiceContractsApi
         // as a move.
         if (req.BranchId is Guid newBranch && newBranch != oldBranch)
         {
-            // #272: only an administrator moves a contract to another branch.
+            // Only an administrator moves a contract to another branch.
             if ((await scope.UserAsync(ct))?.IsAdmin == false)
                 return Results.Json(new ApiError("PERMISSION_DENIED", "Only an administrator changes the branch of a contract.", null, null), statusCode: 403);
             // A DRAFT's branch just moves; a running or cancelled contract that already has a branch
@@ -110,7 +110,7 @@ public static partial class ServiceContractsApi
             services = sv;
         }
         await using NpgsqlTransaction tx = await db.BeginTransactionAsync(ct);
-        // V19.c (#254 M2): take the per-contract billing lock, then recheck the incumbent against the
+        // Take the per-contract billing lock, then recheck the incumbent against the
         // pre-check - a concurrent invoice run/complete that started between the two would otherwise
         // SLIP PAST the new schedule (it bills under the lock before the rewrite commits).
         var fresh = await db.QuerySingleOrDefaultAsync<(string Status, DateOnly End)?>(new CommandDefinition(
@@ -142,10 +142,10 @@ public static partial class ServiceContractsApi
             new { Id = id }, tx, cancellationToken: ct))).ToList();
         if (billed.Count > 0)
         {
-            // V15: once the closing invoice has been raised, the end date is settled.
+            // Once the closing invoice has been raised, the end date is settled.
             if (v.End != current.End && billed.Any(b => b.Kind == "CLOSING"))
                 return ApiErrors.Conflict("BILLING_LOCKED", "The final per-visit invoice was already raised; the end date cannot change now. Renew the contract for the extra time.");
-            // V15: invoices already exist, with their full lines baked in: the billing rule may no longer
+            // Invoices already exist, with their full lines baked in: the billing rule may no longer
             // be rewritten. Renew (auto_renew) or cancel the contract and open a new one to bill differently.
             if (v.Frequency != cv.Frequency || v.Timing != cv.Timing || v.BillingDay != cv.BillingDay
                 || v.Basis != cv.Basis || v.Prorate != cv.Prorate || v.Anchor != cv.Anchor)
@@ -156,7 +156,7 @@ public static partial class ServiceContractsApi
             // Shortening is allowed only down to the last billed day itself.
             if (v.End < billedThrough)
                 return ApiErrors.Conflict("BILLING_LOCKED", $"The contract is billed up to {Dmy(billedThrough)}; the end date cannot be earlier (issue a credit note for the unused part, then cancel with that effective date).");
-            // V15: a last period billed as a part period (the contract ends mid-period) fixes the end date.
+            // A last period billed as a part period (the contract ends mid-period) fixes the end date.
             bool lastPeriodPartBilled = billed.Any(b => b.PeriodTo == current.End)
                 && ServiceContractSchedule.Periods(current.Start, current.End, cv.Frequency, cv.Anchor)
                     .Any(p => p.NominalTo > current.End);

@@ -7,7 +7,7 @@ using Talroria.Edge.Domain;
 
 namespace Talroria.Edge.Api;
 
-/// <summary>Szerződéses karbantartás P1/P2: szerződés + szolgáltatás CRUD, KT-minták, vizit lista, előállítás.</summary>
+/// <summary>Szerződéses karbantartás: szerződés + szolgáltatás CRUD, KT-minták, vizit lista, előállítás.</summary>
 public static partial class ServiceContractsApi
 {
     // ── generálás ────────────────────────────────────────────────────────────

@@ -111,7 +111,7 @@ public static class TalroriaApi
         api.MapPost("/accounts", AccountsApi.CreateAsync);
         api.MapPut("/accounts/{id:guid}", AccountsApi.UpdateAsync);
 
-        // ---- Advances (T36 advance journal) ----
+        // ---- Advances (advance journal) ----
         api.MapGet("/accounting/advances", AccountingTransactionsApi.ListAdvancesAsync);
         // Advance invoices are read through ChargeReportsApi, while posting and listing advances
         // go through AccountingTransactionsApi, so the advances area spans two classes.
@@ -419,7 +419,7 @@ public static class TalroriaApi
         api.MapGet("/settings/backup", BackupRunsApi.StatusAsync);
         api.MapPost("/settings/backup/runs", BackupRunsApi.RunAsync);
         api.MapPost("/settings/backup/import", BackupRunsApi.ImportAsync);
-        // RELAY61 P7D: upload a backup file + optionally apply schedule + schedule a restore (the step-2/3 backend).
+        // Upload a backup file + optionally apply schedule + schedule a restore (the backend).
         api.MapPost("/settings/backup/upload", BackupRunsApi.UploadAsync);
         // Each backup run is addressed by GUID for download, verify and restore.
         api.MapGet("/settings/backup/runs/{id:guid}/download", BackupRunsApi.DownloadAsync);
@@ -443,7 +443,7 @@ public static class TalroriaApi
         api.MapPut("/settings/backup/cloud", BackupRunsApi.CloudSaveAsync);
         api.MapPost("/settings/backup/cloud/probe", BackupRunsApi.CloudProbeAsync);
         api.MapGet("/settings/backup/files", BackupRunsApi.DiscoveredFilesAsync);
-        AppSettingsApi.MapTalroriaAppSettings(api);   // RELAY61 F3: scoped key-value settings (desktop UI prefs sync across devices)
+        AppSettingsApi.MapTalroriaAppSettings(api);   // scoped key-value settings (desktop UI prefs sync across devices)
         UpdateApi.MapTalroriaUpdate(api);             // self-update: version check + downloaded-file serving
         // The company profile is read and saved on one path by GET and PUT.
         api.MapGet("/company/profile", CompanyApi.ProfileAsync);
@@ -451,10 +451,10 @@ public static class TalroriaApi
         // GET /dashboard is mapped here while DashboardsApi adds its own routes two lines down. A
         // template clash between them would surface only at request time.
         api.MapGet("/dashboard", DashboardApi.GetAsync);
-        DashboardsApi.MapTalroriaDashboards(api);     // RELAY61 P7A.5 custom-dashboard designer (saved layout)
+        DashboardsApi.MapTalroriaDashboards(api);     // custom-dashboard designer (saved layout)
 
         // ---- Reports (Sproc_9.cs + Sproc_Device.cs) ----
-        // RELAY61 Phase 7 — Matrix-class analytics (cached facts + drill rows).
+        // Matrix-class analytics (cached facts + drill rows).
         api.MapPost("/reports/matrix", MatrixReportsApi.MatrixAsync);
         // Profitability analytics are POSTs on literal paths, unlike the GET financial statements
         // further down.
@@ -481,26 +481,26 @@ public static class TalroriaApi
         api.MapPost("/reports/matrix/drill", MatrixReportsApi.MatrixDrillAsync);
         api.MapPost("/admin/rebuild-facts", MatrixReportsApi.RebuildFactsAsync);
         api.MapPost("/admin/repair/credit-note-vat", RepairApi.CreditNoteVatAsync);
-        // Data mode (Shared/Personal) — storage scope, not tenancy; SDD data-scopes.md / RELAY61 task 26.
+        // Data mode (Shared/Personal) — storage scope, not tenancy.
         api.MapGet("/admin/data-mode", DataModeApi.GetAsync);
         // Data mode is read with GET and set with POST on the same path, and provision-demo is a
         // deeper literal POST.
         api.MapPost("/admin/data-mode", DataModeApi.Set);
         api.MapPost("/admin/data-mode/provision-demo", DataModeApi.ProvisionDemoAsync);
-        // RELAY61 P7D.5 data reset — backup → wipe per-scope business data → re-seed.
+        // Data reset — backup → wipe per-scope business data → re-seed.
         api.MapGet("/admin/data-reset", DataResetApi.PreviewAsync);
         // The same path serves the reset preview by GET and the reset itself by POST, so the verb
         // alone separates reading from running. History is a deeper literal.
         api.MapPost("/admin/data-reset", DataResetApi.RunAsync);
         api.MapGet("/admin/data-reset/history", DataResetApi.HistoryAsync);
-        // RELAY-MERGE-1 (RELAY61 P6 / task 16): named roles + data permissions.
+        // Named roles + data permissions.
         SecurityAdminApi.MapTalroriaSecurityAdmin(api);
-        // SEC-MODEL-1: persona/capability security model introspection + rebuild (RELAY61 P6).
+        // Persona/capability security model introspection + rebuild.
         SecurityModelApi.MapTalroriaSecurityModel(api);
 
-        // SEC-PARITY-3: key-reports registry + effective rights contract (SDD system-context.md).
+        // Key-reports registry + effective rights contract.
         PermissionObjectsApi.MapTalroriaPermissionObjects(api);
-        // SEC-PARITY-4: time/location access policy (SDD access-policy.md).
+        // Time/location access policy.
         AccessPolicyApi.MapTalroriaAccessPolicy(api);
         // The party statement is an ordinary GET report, and PrintersApi then adds its own routes
         // to the group.
@@ -544,9 +544,9 @@ public static class TalroriaApi
         api.MapGet("/reports/gl", ReportsApi.GlLedgerAsync);
         api.MapGet("/reports/group-summary", ReportsApi.GroupSummaryAsync);
         api.MapGet("/reports/posting-trail", PostingTrailApi.TrailAsync);
-        // RELAY61 T14 — site-wide error reporting (stored; TALRORIA Support only).
+        // Site-wide error reporting (stored; TALRORIA Support only).
         api.MapGet("/admin/errors", ErrorLogApi.ListAsync);
-        // RELAY61 RCA-APP3 — Support Center: SQL+app diagnostics, support-access grants, audit access.
+        // Support Center: SQL+app diagnostics, support-access grants, audit access.
         api.MapGet("/admin/diagnostics", SupportApi.DiagnosticsAsync);
         // Support access is one path with three verbs: GET reads, POST grants and DELETE revokes,
         // with no id in any of them.
@@ -554,7 +554,7 @@ public static class TalroriaApi
         api.MapPost("/admin/support-access", SupportApi.GrantAccessAsync);
         api.MapDelete("/admin/support-access", SupportApi.RevokeAccessAsync);
 
-        // ---- D12 Phase 2: Stock/Bills registers (BooksController/LedgerBooksController) ----
+        // ---- Stock/Bills registers (BooksController/LedgerBooksController) ----
         api.MapGet("/reports/stock-movement", ReportsApi.StockMovementAsync);
         // Landed cost and GRNI are served by ChargeReportsApi and GrniReportsApi, though they sit
         // in the ReportsApi register block.
@@ -578,10 +578,10 @@ public static class TalroriaApi
         api.MapGet("/inventory/cost-trueup/conflicts", CostTrueUpApi.ConflictsAsync);
         api.MapPost("/inventory/cost-trueup/resolve-conflicts", CostTrueUpApi.ResolveConflictsAsync);
         api.MapPost("/inventory/cost-trueup/auto-run", CostTrueUpApi.AutoRunAsync);
-        // RELAY61 M7 — batch status endpoint (all of a doc's proposals in one round-trip).
+        // Batch status endpoint (all of a doc's proposals in one round-trip).
         api.MapGet("/inventory/cost-trueup/doc/{id:guid}", async (Guid id, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct) =>
         {
-            // SEC-PARITY-1: scope-checked lookup, then the same permission as the main status banner.
+            // Scope-checked lookup, then the same permission as the main status banner.
             var companyId = await scope.CompanyIdAsync(ct);
             // The route matches only GUID text for id. IEntitlements, NpgsqlDataSource and
             // RequestScope come from dependency injection, and the CancellationToken is the
@@ -649,7 +649,7 @@ public static class TalroriaApi
         // group-wise-tree is a separate literal path, not a sub-path of group-wise.
         api.MapGet("/reports/group-wise-tree", LedgerBooksApi.GroupTreeAsync);
         api.MapGet("/reports/cash-bank-book", LedgerBooksApi.CashBankBookAsync);
-        // D12 Phase 3: Stock / Day registers (StockBooksController/DayBooksController).
+        // Stock / Day registers (StockBooksController/DayBooksController).
         api.MapGet("/reports/stock-report", StockBooksApi.StockReportAsync);
         // Stock, day, party, trade and tax books each map to their own *BooksApi class.
         api.MapGet("/reports/stock-godowns", StockBooksApi.StockGodownsAsync);
@@ -672,25 +672,25 @@ public static class TalroriaApi
         // AnalysisBooksApi and StatementBooksApi add their own report routes to the group. A
         // template they share with this file fails only at request time, as an ambiguous match.
         AnalysisBooksApi.MapTalroriaAnalysisBooks(api);
-        // RELAY61 AB-3 — Cash Flow, generalised Ledger Statement, and the Outstanding Balances register.
+        // Cash Flow, generalised Ledger Statement, and the Outstanding Balances register.
         StatementBooksApi.MapTalroriaStatementBooks(api);
         // These extended accounting reports are served by AccountingReportsExtApi on literal
         // paths.
         api.MapGet("/reports/fund-flow", AccountingReportsExtApi.FundFlowAsync);
         api.MapGet("/reports/overpaid-docs", AccountingReportsExtApi.OverpaidDocsAsync);
         api.MapGet("/reports/ar-ap-reconciliation", AccountingReportsExtApi.ArApReconciliationAsync);
-        // RELAY61 F1 — Books-integrity record-check registry.
+        // Books-integrity record-check registry.
         api.MapGet("/reports/books-integrity/checks", BooksIntegrityApi.List);
         // {key} is unconstrained, yet GET /reports/books-integrity/checks still reaches List
         // because a literal segment outranks a parameter. A check whose key is checks therefore
         // cannot be run through this route.
         api.MapGet("/reports/books-integrity/{key}", BooksIntegrityApi.RunAsync);
-        // RELAY61 RR-4 — VAT by party (summary + drill).
+        // VAT by party (summary + drill).
         api.MapGet("/reports/vat-by-party", ReportsApi.VatByPartyAsync);
-        // RELAY61 RR-6 — POS analytics.
+        // POS analytics.
         api.MapGet("/reports/pos-tender-mix", ReportsApi.PosTenderMixAsync);
         api.MapGet("/reports/pos-hourly", ReportsApi.PosHourlyAsync);
-        // RELAY61 RR-7 — HR/payroll op reports.
+        // HR/payroll op reports.
         api.MapGet("/reports/wps", ReportsApi.WpsRegisterAsync);
         // The HR reports (WPS register, employee advances, expiry and gratuity) are all GETs
         // served by ReportsApi.
@@ -713,9 +713,9 @@ public static class TalroriaApi
 
         // ---- Documents (Trn_DocOverallMaster; SP spTransaction/spFetchDocNoIndex) ----
         api.MapGet("/docs", DocsApi.ListAsync);
-        // RELAY61 T20 — cross-doc line history per customer / supplier + item.
+        // Cross-doc line history per customer / supplier + item.
         api.MapGet("/docs/line-history", DocsApi.LineHistoryAsync);
-        // RELAY-P8-MIG — cross-domain REF duplicate check (HISTORY preflight).
+        // Cross-domain REF duplicate check (HISTORY preflight).
         api.MapGet("/docs/manual-ref-check", DocsApi.ManualRefCheckAsync);
         // Chain, timeline and comments hang off the document GUID. Timeline and comments go to
         // DocTimelineApi, and the rest of this block goes to DocsApi.
@@ -732,7 +732,7 @@ public static class TalroriaApi
         // line-history and manual-ref-check are two segments deep like this route, but they are
         // literals and not GUID text, so neither can reach GetAsync.
         api.MapGet("/docs/{id:guid}", DocsApi.GetAsync);
-        // RELAY61 T16 L4 — reserved app/device-issued ids are not client-arbitrary document sources.
+        // Reserved app/device-issued ids are not client-arbitrary document sources.
         api.MapPost("/docs/{type}/draft", DocsApi.CreateDraftAsync).AddEndpointFilter(DocsApi.ReservedSourceFilterAsync);
         // ReservedSourceFilterAsync is attached to this endpoint, not the group. It runs before
         // SaveDraftAsync and can return its own result instead.
@@ -802,8 +802,8 @@ public static class TalroriaApi
         // Sync, relay and license activation add their routes here too, so they need the same
         // sign-in as the rest of the map.
         SyncApi.MapTalroriaSync(api);
-        EdgeRelayExtensions.MapTalroriaRelay(api);   // RELAY61 REL-3 — /relay/* endpoints (device + front-end)
-        LicenseActivationApi.MapTalroriaLicenseActivation(api);   // RELAY61 PC-ACT — /license/activate/* proxy endpoints
+        EdgeRelayExtensions.MapTalroriaRelay(api);   // /relay/* endpoints (device + front-end)
+        LicenseActivationApi.MapTalroriaLicenseActivation(api);   // /license/activate/* proxy endpoints
         SearchApi.MapTalroriaSearch(api);
         ModulesApi.MapTalroriaModules(api);
         DailyReportApi.Map(api);

@@ -8,7 +8,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// M2.3 · company.tax_identity config — taxable-person identity details that sit under the FIXED
+/// company.tax_identity config — taxable-person identity details that sit under the FIXED
 /// VAT 201 boxes (NOT the return itself). tax_identity is a single JSONB on the company row:
 /// structured fields only; null fields INHERIT the legal-entity identity (legal_name / name_ar /
 /// address from the company row).

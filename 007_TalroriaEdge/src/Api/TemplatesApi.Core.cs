@@ -46,7 +46,7 @@ public static partial class TemplatesApi
     }
 
     /// <summary>GET /api/v1/templates/sample-documents?docType=&amp;q= — recent documents of the
-    /// chosen type for the Insert-field picker's sample chooser (UX-28) — but only documents the
+    /// chosen type for the Insert-field picker's sample chooser — but only documents the
     /// caller's branch scope covers.</summary>
     public static async Task<IResult> SampleDocumentsAsync(
         string? docType, string? q, NpgsqlDataSource db, RequestScope scope, IUserContextAccessor users,
@@ -124,7 +124,7 @@ public static partial class TemplatesApi
 
     /// <summary>Builds the designer's sample values — the same resolution both template endpoints use, so
     /// the preview sample and the picker can never tell different stories. With real data allowed, a
-    /// document of the template's doc type is used (the given docId, UX-28, or the most recent one in the
+    /// document of the template's doc type is used (the given docId, or the most recent one in the
     /// caller's branch scope); otherwise the generated sample over the company's own details.</summary>
     private static async Task<(IReadOnlyDictionary<string, object?> Sample, string Source, Guid? SampleDocId, string? SampleDocNo)> BuildSampleAsync(
         NpgsqlConnection conn, TalroriaUser? user, Guid companyId, string kind, string docType, Guid? docId, bool mayUseRealData, CancellationToken ct, bool includeImages = false)

@@ -16,19 +16,19 @@ using Talroria.Edge.Printing;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// Document and label templates — the customer's on-prem design library (REQ-PRT-1200).
+/// Document and label templates — the customer's on-prem design library.
 ///
-/// Custom templates are rows in <c>print_template</c> owned by the site's own company (REQ-PRT-1201).
+/// Custom templates are rows in <c>print_template</c> owned by the site's own company.
 /// The standard Talroria templates are seeded rows in the same table with <c>company_id IS NULL</c>; they
 /// are never edited in place, so saving or defaulting one writes a copy owned by the caller's company.
 ///
-/// Updating a copy increments <see cref="TemplateRowDto.Version"/> and stamps <c>updated_by</c>
-/// (REQ-PRT-1209); where the caller sent the version it had in hand, a mismatch is a conflict rather
+/// Updating a copy increments <see cref="TemplateRowDto.Version"/> and stamps <c>updated_by</c>;
+/// where the caller sent the version it had in hand, a mismatch is a conflict rather
 /// than a silent overwrite.
 /// </summary>
 public static partial class TemplatesApi
 {
-    // GET /api/v1/templates?kind=&docType=  — the library, always with overrides merged in (D-013).
+    // GET /api/v1/templates?kind=&docType=  — the library, always with overrides merged in.
 
     public static async Task<IResult> ListAsync(string? kind, string? docType,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
@@ -51,7 +51,7 @@ public static partial class TemplatesApi
         // This company id is bound as @CompanyId in every run of the row query below, including
         // the retry.
         var companyId = await scope.CompanyIdAsync(ct);
-        // REQ-PRT-1201 — top up any stock template a mid-life upgrade added under an existing tenant.
+        // Top up any stock template a mid-life upgrade added under an existing tenant.
         await EnsureStockTemplatesAsync(db, ct);
         // The seeding call above is given the data source, not this connection, so this handler's
         // own connection opens only after seeding has returned.
@@ -190,7 +190,7 @@ public static partial class TemplatesApi
     }
 
     // PUT /api/v1/templates/{id}  — edit a site copy in place; against a standard row this *is*
-    // "Save as my copy" (REQ-PRT-1200): the caller's own copy is written and the standard it was
+    // "Save as my copy": the caller's own copy is written and the standard it was
     // opened from is left untouched.
 
     public static async Task<IResult> UpdateAsync(Guid id, UpdateTemplateRequest req, IEntitlements ent,
@@ -206,7 +206,7 @@ public static partial class TemplatesApi
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
 
-        // FOR UPDATE serialises a racing edit against the version check (REQ-PRT-1209).
+        // FOR UPDATE serialises a racing edit against the version check.
         var cur = await conn.QuerySingleOrDefaultAsync<Existing>(new CommandDefinition(
             """
             SELECT id AS Id, company_id AS OwnerCompanyId, kind AS Kind, doc_type AS DocType, name AS Name,
@@ -234,7 +234,7 @@ public static partial class TemplatesApi
 
         if (cur.OwnerCompanyId is null)
         {
-            // Editing a standard template always writes the caller's own copy (REQ-PRT-1200). Resaving
+            // Editing a standard template always writes the caller's own copy. Resaving
             // it under its own name refreshes the copy rather than stacking a second one with the same
             // content — without this, "Save as my copy" twice leaves two identical rows, both tagged
             // Standard, forever.
@@ -333,7 +333,7 @@ public static partial class TemplatesApi
         return Results.Ok(ToDto(saved));
     }
 
-    // DELETE /api/v1/templates/{id}  — a standard template can't be deleted (REQ-PRT-1200); a
+    // DELETE /api/v1/templates/{id}  — a standard template can't be deleted; a
     // copied one is removed, and the standard it was copied from, if any, is reported back.
 
     public static async Task<IResult> DeleteAsync(Guid id, IEntitlements ent,
@@ -495,7 +495,7 @@ public static partial class TemplatesApi
         var kindError = ValidateTemplateDocType(kindNorm, docTypeNorm);
         if (kindError is not null) return ApiErrors.Validation(kindError);
 
-        // Bound to THIS tenant's custom fields — another company's definitions are no pass here (REQ-OBJ-301).
+        // Bound to THIS tenant's custom fields — another company's definitions are no pass here.
         var customKeys = await CustomKeysAsync(db, scope, kindNorm, docTypeNorm, ct);
 
         // The lint receives the normalised kind and document type together with this company's

@@ -25,7 +25,7 @@ namespace Talroria.Edge.Api;
 
 /// <summary>
 /// The <b>company report templates</b> API (<c>Protocol/report_template_designer_blueprint.md</c>).
-/// A template's <c>layout</c> is the band model (§11.1); this part holds its save-time checks and
+/// A template's <c>layout</c> is the band model; this part holds its save-time checks and
 /// the PDF background inspection.
 /// </summary>
 public static partial class TemplatesApi

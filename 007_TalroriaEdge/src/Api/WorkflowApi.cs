@@ -14,7 +14,7 @@ using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
 
 /// <summary>
-/// Document workflows: the customisable approval / process lifecycle (ERP §8.3.8).
+/// Document workflows: the customisable approval / process lifecycle.
 ///
 /// A workflow is state + transition data, not code - the garage job
 /// (received -> in progress -> done -> invoice) is just data, and a
@@ -468,7 +468,7 @@ internal static class WorkflowApi
     // Delete - DELETE /workflows/{id}
     //
     // A soft delete: the definition is retired and deactivated, so it is
-    // gone from every normal read (ERP §4.7).
+    // gone from every normal read.
     // ------------------------------------------------------------------
     public static async Task<IResult> DeleteAsync(
         Guid id, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
