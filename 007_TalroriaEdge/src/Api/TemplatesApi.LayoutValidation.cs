@@ -24,7 +24,7 @@ using ZXing.Common;
 namespace Talroria.Edge.Api;
 
 /// <summary>
-/// The <b>company report templates</b> API (<c>Protocol/report_template_designer_blueprint.md</c>).
+/// The <b>company report templates</b> API.
 /// A template's <c>layout</c> is the band model; this part holds its save-time checks and
 /// the PDF background inspection.
 /// </summary>
