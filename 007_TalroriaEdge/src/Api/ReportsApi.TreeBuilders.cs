@@ -138,8 +138,7 @@ internal static partial class ReportsApi
         {
             // A node whose parent is missing from the dictionary counts as a root, so accounts
             // whose parent is filtered out still appear at the top level and are not lost.
-            var isRoot = n.ParentId == null || !nodes.ContainsKey(n.ParentId.Value);
-            return isRoot;
+            return n.ParentId == null || !nodes.ContainsKey(n.ParentId.Value);
         }
 
         internal void Emit(ReportsApi.AcctNode n, int level)
@@ -170,7 +169,7 @@ internal static partial class ReportsApi
 
         internal ReportsApi.YearlyAcctNode CreateNode(ReportsApi.AcctTreeRow row)
         {
-            var node = new ReportsApi.YearlyAcctNode
+            return new ReportsApi.YearlyAcctNode
             {
                 Id = row.Id,
                 Code = row.Code,
@@ -180,15 +179,13 @@ internal static partial class ReportsApi
                 Root = row.Root,
                 Cells = years.ToDictionary(y => y, y => new ReportsApi.YearCell(y))
             };
-            return node;
         }
 
         internal bool IsRoot(ReportsApi.YearlyAcctNode n)
         {
             // A parent missing from the dictionary makes the node a root, as in the statement
             // tree.
-            var isRoot = n.ParentId == null || !nodes.ContainsKey(n.ParentId.Value);
-            return isRoot;
+            return n.ParentId == null || !nodes.ContainsKey(n.ParentId.Value);
         }
 
         internal void RollUp(ReportsApi.YearlyAcctNode n)

@@ -1043,8 +1043,7 @@ public static partial class SharingApi
             if (data is null) return null;
 
             using var layoutDoc = System.Text.Json.JsonDocument.Parse(layoutJson);
-            var pdf = await TemplatePdf.RenderAsync(layoutDoc.RootElement, data, ct);
-            return pdf;
+            return await TemplatePdf.RenderAsync(layoutDoc.RootElement, data, ct);
         }
         catch (Exception)
         {

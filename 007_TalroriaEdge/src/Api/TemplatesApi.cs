@@ -317,10 +317,9 @@ namespace Talroria.Edge.Api
                 // root element independent of this JsonDocument, which is disposed when the block
                 // ends.
                 using var lay = System.Text.Json.JsonDocument.Parse(source.LayoutJson);
-                var created = await CreateAsync(new Talroria.Contracts.CreateTemplateRequest(
+                return await CreateAsync(new Talroria.Contracts.CreateTemplateRequest(
                     source.Kind, source.DocType, name, lay.RootElement.Clone(), false),
                     ent, db, scope, ct);
-                return created;
             }
         }
         #endregion

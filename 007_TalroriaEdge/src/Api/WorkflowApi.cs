@@ -302,8 +302,7 @@ internal static class WorkflowApi
 
         try
         {
-            var result = await SaveWithinAsync(conn, tx, id, req, companyId, actor, ct);
-            return result;
+            return await SaveWithinAsync(conn, tx, id, req, companyId, actor, ct);
         }
         catch (Npgsql.PostgresException ex) when (ex.SqlState == "23505")
         {
