@@ -69,10 +69,10 @@ internal static class ReportAccessApi
     {
         await using var conn = await db.OpenConnectionAsync(ct);
 
-        var roles = (await conn.QueryAsync<RoleRef>(new CommandDefinition(File_roles_sql,
+        var roles = (await conn.QueryAsync<RoleRef>(new CommandDefinition(RolesSql,
             cancellationToken: ct))).AsList();
 
-        var rows = (await conn.QueryAsync<RuleRow>(new CommandDefinition(File_rules_sql,
+        var rows = (await conn.QueryAsync<RuleRow>(new CommandDefinition(RulesSql,
             cancellationToken: ct))).ToLookup(r => r.RoleId);
 
         return Results.Ok(new ReportAccessAdminDto(
@@ -83,10 +83,10 @@ internal static class ReportAccessApi
                 Rules: rows[r.Id].ToDictionary(x => x.Key, x => x.Allowed))).ToArray()));
     }
 
-    private const string File_roles_sql =
+    private const string RolesSql =
         "SELECT id AS Id, name AS Name FROM role WHERE NOT is_deleted ORDER BY (name = 'Admin') DESC, name";
 
-    private const string File_rules_sql = """
+    private const string RulesSql = """
         SELECT role_id AS RoleId, report_key AS Key, allowed AS Allowed FROM role_report_access WHERE NOT is_deleted
         """;
 
@@ -114,7 +114,7 @@ internal static class ReportAccessApi
 
         await using var conn = await db.OpenConnectionAsync(ct);
 
-        var role = await conn.QuerySingleOrDefaultAsync<RoleRef>(new CommandDefinition(File_one_role_sql,
+        var role = await conn.QuerySingleOrDefaultAsync<RoleRef>(new CommandDefinition(OneRoleSql,
             new { Id = roleId }, cancellationToken: ct));
         if (role is null)
             return ApiErrors.NotFound($"Role {roleId} not found.");
@@ -169,7 +169,7 @@ internal static class ReportAccessApi
         return Results.Ok(new RoleAccessDto(role.Id, role.Name, IsAdmin: false, new Dictionary<string, bool>(rules)));
     }
 
-    private const string File_one_role_sql = """
+    private const string OneRoleSql = """
         SELECT id AS Id, name AS Name FROM role WHERE id = @Id AND NOT is_deleted
         """;
 }

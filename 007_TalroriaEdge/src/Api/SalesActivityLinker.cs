@@ -27,7 +27,7 @@ public static class SalesActivityLinker
             if (enquiryId == null && doc.Value.Type is "SO" or "DN" or "SI")
             {
                 // Climb the submitted-source chain (SI←DN, DN←SO, SO←SQ) to reach the enquiry an earlier doc carried.
-                const string SQC = @"WITH RECURSIVE up AS (
+                const string SourceChainSql = @"WITH RECURSIVE up AS (
   SELECT l.source_doc_id AS id, 1 AS depth FROM doc_source_link l WHERE l.doc_id = @Id AND NOT l.is_deleted
   UNION
   SELECT l.source_doc_id, u.depth + 1 FROM up u JOIN doc_source_link l ON l.doc_id = u.id AND NOT l.is_deleted WHERE u.depth < 8
@@ -35,7 +35,7 @@ public static class SalesActivityLinker
 SELECT d.extra->>'enquiryId' FROM up JOIN doc d ON d.id = up.id WHERE d.extra->>'enquiryId' IS NOT NULL LIMIT 1";
                 // The climb stops at depth 8, and UNION drops repeated rows so a cycle in the
                 // links cannot loop forever.
-                var found = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(SQC, new { Id = docId }, cancellationToken: ct));
+                var found = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(SourceChainSql, new { Id = docId }, cancellationToken: ct));
                 if (Guid.TryParse(found, out var eid)) enquiryId = eid;
             }
             if (enquiryId == null) return;

@@ -815,15 +815,15 @@ internal static class VatApi
 
         // The company's own emirate — company.emirate_code, else address->>'emirate' — the fallback
         // for rows with no per-row or branch emirate.
-        const string empresaSql = """
+        const string companySql = """
             SELECT emirate_code AS EmirateCode, address->>'emirate' AS AddressEmirate
             FROM company WHERE id = @CompanyId
             """;
-        var empresaRow = await conn.QuerySingleOrDefaultAsync<(string? EmirateCode, string? AddressEmirate)>(
-            new CommandDefinition(empresaSql, new { CompanyId = companyId }, tx, cancellationToken: ct));
+        var companyRow = await conn.QuerySingleOrDefaultAsync<(string? EmirateCode, string? AddressEmirate)>(
+            new CommandDefinition(companySql, new { CompanyId = companyId }, tx, cancellationToken: ct));
         // The normalized emirate_code takes precedence. The address emirate is used only when the
         // code is null or unrecognized.
-        var companyEmirate = NormalizeEmirate(empresaRow.EmirateCode) ?? NormalizeEmirate(empresaRow.AddressEmirate);
+        var companyEmirate = NormalizeEmirate(companyRow.EmirateCode) ?? NormalizeEmirate(companyRow.AddressEmirate);
 
         List<VatBoxDto> Section(string direction) => rows
             .Where(r => r.Direction == direction)
