@@ -21,7 +21,7 @@ public static class SalesActivityLinker
                 new CommandDefinition("SELECT doc_type, doc_no, extra->>'enquiryId' FROM doc WHERE id = @Id AND company_id = @C", new { Id = docId, C = companyId }, cancellationToken: ct));
             if (doc == null) return;
             // A missing or malformed enquiryId in extra is treated as no enquiry.
-            Guid? enquiryId = Guid.TryParse(doc.Value.Extra, out var e) ? e : (Guid?)null;
+            Guid? enquiryId = Guid.TryParse(doc.Value.Extra, out var e) ? e : null;
 
             // Quotations never climb the chain; they link only through their own enquiryId.
             if (enquiryId == null && doc.Value.Type is "SO" or "DN" or "SI")
