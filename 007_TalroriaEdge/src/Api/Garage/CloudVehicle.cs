@@ -3,6 +3,6 @@ using System.Text.Json.Serialization;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// v12.4: cloud vehicle lookup view.
+/// Cloud vehicle lookup view.
 /// </summary>
 public sealed record CloudVehicle(string Make, string Model, int? Year, string PlateMasked);

@@ -11,7 +11,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api.Garage
 {
     /// <summary>
-    /// Settling card takings with the bank (spec/garage/04-card-payments.md).
+    /// Settling card takings with the bank.
     ///
     /// One journal, fixed lines:
     ///

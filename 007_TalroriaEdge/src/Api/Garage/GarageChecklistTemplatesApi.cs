@@ -17,7 +17,7 @@ using Talroria.Edge.Data.Garage;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// v12.4: garage checklist template administration. Every endpoint, reads
+/// Garage checklist template administration. Every endpoint, reads
 /// and writes alike, is garage-gated; Api.cs registers the route.
 /// </summary>
 public static class GarageChecklistTemplatesApi
@@ -35,7 +35,7 @@ public static class GarageChecklistTemplatesApi
         api.MapPost("/garage/checklist-templates/{id:guid}/duplicate", DuplicateAsync);
         api.MapGet("/garage/checklist-templates/{id:guid}/versions", VersionsAsync);
         api.MapGet("/garage/checklist-templates/{id:guid}/versions/{versionNo:int}", VersionAsync);
-        // v12.4 M6: the fixed body-type list rides here (garage-gated).
+        // The fixed body-type list rides here (garage-gated).
         api.MapGet("/garage/vehicle-body-types", BodyTypesAsync);
     }
 
@@ -301,7 +301,7 @@ public static class GarageChecklistTemplatesApi
         }
     }
 
-    // v12.4 M6: the fixed body-type list. Read-only constant; garage-gated
+    // The fixed body-type list. Read-only constant; garage-gated
     // like every other endpoint in this file.
     public static Task<IResult> BodyTypesAsync(IEntitlements ent)
     {

@@ -8,7 +8,7 @@ using Talroria.Edge.Domain.Garage;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// Garage §G4.15 — comeback surfacing for the JC wizard (+ report in GarageComebackReport.cs):
+/// Garage comeback surfacing for the JC wizard (+ report in GarageComebackReport.cs):
 /// GET /api/garage/vehicles/{id}/comeback-candidate.
 /// </summary>
 public static class GarageComebackApi
@@ -18,7 +18,7 @@ public static class GarageComebackApi
         api.MapGet("/garage/vehicles/{id:guid}/comeback-candidate", CandidateAsync);
     }
 
-    // ------------------------------------------------------------ G4.15 candidate
+    // ------------------------------------------------------------ candidate
 
     public static async Task<IResult> CandidateAsync(
         Guid id, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,

@@ -12,7 +12,7 @@ internal sealed record ComebacksQuery(string? From = null, string? To = null, st
     string? Q = null, string? AsOf = null, string? Bearer = null);
 
 /// <summary>
-/// Garage §G4.15 — comebacks-and-warranty report: JC-comeback lines inside the period + a TOTAL
+/// Garage comebacks-and-warranty report: JC-comeback lines inside the period + a TOTAL
 /// roll-up footer. Cost fields and basis are null unless the viewer can see both prices and cost.
 /// Dims: Covered, Bearer, Branch, Q, From/To/AsOf.
 /// </summary>

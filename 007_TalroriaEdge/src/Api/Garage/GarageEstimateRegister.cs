@@ -20,7 +20,7 @@ using Talroria.Edge.Security;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// TASK VIS4: the Estimate register — a union over the estimate lifecycle that already exists: every
+/// The Estimate register — a union over the estimate lifecycle that already exists: every
 /// garage job's EST-#### request (garage_job_estimate), every customer estimate (SQ), and
 /// every priced estimate revision.  Each revision row's status is worked from its own line
 /// states (ServiceApprovalReader), never a saved flag: AWAITING / APPROVED / DECLINED / EXPIRED /
@@ -81,7 +81,7 @@ internal static class GarageEstimateRegister
         var today = await ReportsApi.LocalTodayAsync(db, scope, ct);
         // Null, 0 or any other number leaves only the latest revision per job, because the
         // revision SQL keeps rows where @Every is true or revision_no equals the job's maximum.
-        var every = allRevisions is 1; // TASK VIS7: every issued revision row past the union one (off by default)
+        var every = allRevisions is 1; // every issued revision row past the union one (off by default)
         var args = new { CompanyId = companyId, AllBranches = allBranches, AllowedBranchIds = allowedBranchIds,
                          From = fromDate?.ToDateTime(TimeOnly.MinValue), To = toDate?.ToDateTime(TimeOnly.MinValue),
                          Q = term is null ? null : $"%{term}%", Every = every, Scan };
@@ -100,7 +100,7 @@ internal static class GarageEstimateRegister
         // up per job below.
         var jobIds = revs.Select(r => r.JobId).Distinct().ToArray();
         var states = await ServiceApprovalReader.LoadManyAsync(conn, null, companyId, jobIds, ct);
-        // INVARIANT (TASK VIS7): every ISSUED revision's own line-key set — so an older revision
+        // INVARIANT: every ISSUED revision's own line-key set — so an older revision
         // row is judged from ONLY its own estimate's lines, never the job's later lines.
         var keysByRevision = new Dictionary<Guid, HashSet<Guid>>();
         // Every row is latest when every is off, so this extra query only runs when older revision
@@ -144,7 +144,7 @@ WHERE revision_id = ANY(@Ids) AND NOT is_deleted",
         {
             // A job with no loaded states is treated as having no lines at all.
             var jobStates = states.GetValueOrDefault(r.JobId) ?? Array.Empty<ServiceLineState>();
-            // INVARIANT (TASK VIS7): a non-latest revision row is worked from ONLY its own
+            // INVARIANT: a non-latest revision row is worked from ONLY its own
             // estimate's lines — the job's LATER lines (a “with-tyres re-quote”) must not
             // re-colour an approved re-issue.  Its status and approver come from those lines.
             var ownStates = r.IsLatest
@@ -195,7 +195,7 @@ WHERE revision_id = ANY(@Ids) AND NOT is_deleted",
     // AWAITING / EXPIRED = a quote in hand that is not yet decided / is now past its valid-until date.
     // APPROVED = any line approved, or any line not on the job card.
     // DECLINED = some line declined (or withdrawn) and none approved; otherwise APPROVED.
-    // TASK VIS7: the caller passes a NON-latest revision's own lines with includeUnissued=false — an
+    // The caller passes a NON-latest revision's own lines with includeUnissued=false — an
     // older issue is not out of date because the job has later lines.
     internal static string StatusOfJob(IReadOnlyList<ServiceLineState> states, string? validUntil, DateOnly today,
         bool includeUnissued = true)

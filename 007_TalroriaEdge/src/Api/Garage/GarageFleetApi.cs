@@ -13,7 +13,7 @@ namespace Talroria.Edge.Api.Garage;
 
 /// <summary>Fleet accounts and statements — <c>GET /garage/customers/fleet-terms</c>,
 /// <c>GET /garage/fleet-statement</c> and its PDF, <c>POST /garage/fleet-statement/email</c>.
-/// V.468 §6.1/§6.2. A fleet account is a <c>PartyDto</c> marked by <c>extra.garageType</c> — nothing
+/// A fleet account is a <c>PartyDto</c> marked by <c>extra.garageType</c> — nothing
 /// of the customer's own is redefined here.</summary>
 public static class GarageFleetApi
 {
@@ -115,7 +115,7 @@ public static class GarageFleetApi
             seePrices && c.CreditLimit is > 0 ? c.CreditLimit : null));
     }
 
-    /// <summary>One period's statement for one customer (V.490 §6.1): counterpart invoices grouped by
+    /// <summary>One period's statement for one customer: counterpart invoices grouped by
     /// LPO and then by car, each with its received-to-date figure, brought-forward balance and an
     /// ageing foot.</summary>
     public static async Task<IResult> StatementAsync(
@@ -293,7 +293,7 @@ public static class GarageFleetApi
         return (dto, null);
     }
 
-    /// <summary>Sends the statement e-mail to an address the user has checked on screen (V.490 §6.1).</summary>
+    /// <summary>Sends the statement e-mail to an address the user has checked on screen.</summary>
     public static async Task<IResult> EmailAsync(
         GarageFleetStatementEmailRequest req, IEntitlements ent, NpgsqlDataSource db, RequestScope scope,
         SmtpSecretStore secrets, CancellationToken ct)

@@ -7,7 +7,7 @@ using Talroria.Edge.Data.Garage;
 
 namespace Talroria.Edge.Api.Garage;
 
-// ─── v0.9: guard the edit path against inactive master records ─────────
+// ─── Guard the edit path against inactive master records ─────────
 // Inactive MASTER records must not be addressable on a LIVE document (active
 // records only). Deactivation already blocks SAVE/POST (POST → the server gates
 // below + GarageDocDirect.PostAsync); this closes the gap on the
@@ -55,7 +55,7 @@ internal static class GarageInactiveRefusal
     // one is refused (umbrella: do not invalidate saved documents). existingDocId = null is a new
     // doc (everything IS a change); otherwise the stored line/payment facts are compared to the
     // request too — e.g. another device edited and saved a copy whose item/mode was deactivated
-    // since, and Sync now carries whole documents (v0.9.1 INC-09), so the copy can genuinely land.
+    // since, and Sync now carries whole documents, so the copy can genuinely land.
     internal static async Task<IResult?> CheckRequestAsync(NpgsqlConnection conn, NpgsqlTransaction tx,
         Guid companyId, string docType, DocSubmitRequest req, Guid? existingDocId, CancellationToken ct)
     {
@@ -85,7 +85,7 @@ internal static class GarageInactiveRefusal
 
         // PARTY CHANGED AND INACTIVE → refuse; a CHANGE is anywhere the party header lands — PartyId,
         // or (the client's own case) a PartyCode typed/picked WITHOUT its id, which the server
-        // resolves to an id in GarageDocAccountingService (INC-33).
+        // resolves to an id in GarageDocAccountingService.
         if (req.PartyId != null || !string.IsNullOrWhiteSpace(req.PartyCode))
         {
             // Matches either the given id or the trimmed code; a blank code is sent as null so the

@@ -117,7 +117,7 @@ WHERE l.id = ANY(@Ids)",
                 s.Line.LineTotal - s.Line.VatAmt, s.Line.Qty - s.Line.ConsumedQty, i?.Factor ?? 1m, MoneyMath.Round4(i?.UnitCost ?? 0m));
         }).ToList();
 
-        // the shop's own counter sales added at billing belong to the job's cost (9044 §11A).
+        // the shop's own counter sales added at billing belong to the job's cost.
         var counter = (await conn.QueryAsync<CounterRow>(@"SELECT COALESCE(l.garage_line_key, l.id) AS LineKey, i.code AS ItemCode, COALESCE(i.item_type, 'SERVICE') AS ItemType,
        COALESCE(" + JobDocumentsReader.IsSubworkItemSql("i", "g") + @", false) AS IsSubwork, l.line_total - l.vat_amt AS Net
 FROM doc d
@@ -266,7 +266,7 @@ ORDER BY doc_no", new { CompanyId = companyId, JobId = jobId }, tx, cancellation
         public Guid? ItemId { get; set; }
         /// <summary>Gets or sets the UnitCost value.</summary>
         public decimal UnitCost { get; set; }
-        /// <summary>Gets or sets the manually entered cost (9044) - the shop's memo next to the computed one.</summary>
+        /// <summary>Gets or sets the manually entered cost - the shop's memo next to the computed one.</summary>
         public decimal? ManualCost { get; set; }
     }
 

@@ -228,7 +228,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
             // Insurance rows are only known through the claims statement, so without it an
             // INSURANCE request must show nothing rather than every row.
             if (payer == "INSURANCE" && !ctx.Scope.InsuranceInstalled) pending.Clear();
-            // ADR-0025 · P3 — every figure in the reporting currency.
+            // Every figure in the reporting currency.
             // The unconverted count drives the report's figure-caveat.
             var foreignPending = pending.Count(r => !IsBase(r.Currency, ctx.Scope.Currency));
             var canSee = ctx.CanSeePrices;
@@ -415,7 +415,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
                 _ => true,
             }).ToList();
 
-            // ADR-0025 · P3 — every figure in the reporting currency.
+            // Every figure in the reporting currency.
             var foreignQuick = matching.Count(r => !IsBase(r.Currency, ctx.Scope.Currency));
             var canSee = ctx.CanSeePrices;
             // Currency filtering comes last, so foreign rows are counted but never summed into
@@ -445,7 +445,7 @@ ORDER BY r.released_at, r.gate_pass_no, r.id";
         finally { await ctx.DisposeAsync(); }
     }
 
-    /// <summary>The published base currency (P3): a row already in it needs no conversion.
+    /// <summary>The published base currency: a row already in it needs no conversion.
     /// Trimmed and case-insensitive; a NULL currency is not base, so it is counted as foreign.</summary>
     internal static bool IsBase(string? currency, string baseCurrency)
         => string.Equals(currency?.Trim(), baseCurrency, StringComparison.OrdinalIgnoreCase);

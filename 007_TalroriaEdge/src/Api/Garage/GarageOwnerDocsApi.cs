@@ -11,7 +11,7 @@ using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api.Garage;
 
-// SV-GARAGE-REQ-03650..03660 — the documents that belong to a PERSON or the BUSINESS itself: the
+// The documents that belong to a PERSON or the BUSINESS itself: the
 // Emirates ID / passport / visa that must not lapse on an employee; the Mulkiya and insurance on a
 // van; the trade licence, tenancy contract and fire-safety (Civil Defence) certificate on the company.
 // The same table carries the "Documents" tab on a staff member, a party and a vehicle card.
@@ -20,7 +20,7 @@ public static class GarageOwnerDocsApi
 {
     public static readonly string[] Kinds = { "EMPLOYEE", "VEHICLE", "COMPANY", "PARTY" };
 
-    // 10 MB a file (the sizing is SV-GARAGE-REQ-03654).
+    // 10 MB a file.
     public const int MaxBytes = 10 * 1024 * 1024;
     public const int MaxPerOwner = 40;
     /// <summary>Expiry's own default horizon (documents 60 days before they lapse); the caller can
@@ -50,7 +50,7 @@ public static class GarageOwnerDocsApi
         ("COMPANY", "EJARI", "Tenancy contract / Ejari", "عقد الإيجار / إيجاري", 60, true),
         ("COMPANY", "OTHER", "Other document", "مستند آخر", 30, true),
         // A customer's / lender's / insurer's own file — the trade licence behind an account,
-        // the Emirates ID of the person who signs — SV-GARAGE-REQ-03658/03660.
+        // the Emirates ID of the person who signs.
         ("PARTY", "TRADE_LICENCE", "Trade licence", "الرخصة التجارية", 45, true),
         ("PARTY", "EMIRATES_ID", "Emirates ID", "الهوية الإماراتية", 30, true),
         ("PARTY", "OTHER", "Other document", "مستند آخر", 30, true)
@@ -67,7 +67,7 @@ public static class GarageOwnerDocsApi
         api.MapDelete("/garage/owner-docs/{kind}/{ownerId:guid}/{docId:guid}", DeleteAsync);
 
         api.MapGet("/garage/owner-documents/expiring", ExpiringAsync);
-        // The signature block (SV-GARAGE-REQ-02335): the company's own printed name on garage print-outs.
+        // The signature block: the company's own printed name on garage print-outs.
         api.MapGet("/garage/company-ref", CompanyRefAsync);
         api.MapGet("/garage/doc-types", TypesAsync);
         api.MapPost("/garage/doc-types", CreateTypeAsync);
@@ -78,7 +78,7 @@ public static class GarageOwnerDocsApi
     internal static Task EnsureTypesAsync(NpgsqlConnection conn, Guid companyId, CancellationToken ct)
     {
         // ON CONFLICT DO NOTHING against the unique index: concurrent first calls race, and a default
-        // that lost the race must be dropped, not error (SV-GARAGE-REQ-03656).
+        // that lost the race must be dropped, not error.
         const string Sql = """
 INSERT INTO garage_doc_type (company_id, owner_kind, code, name, name_ar, lead_days, needs_expiry, sort_order, is_builtin)
 SELECT @CompanyId, d.kind, d.code, d.name, d.name_ar, d.lead, d.expires, d.ord, true
@@ -104,7 +104,7 @@ ON CONFLICT DO NOTHING
 
     // These documents carry personal numbers (an Emirates ID, a passport, a residence visa), so the
     // gate is the module-AND-role of vehicles on a van, employees on a staff member, sales/purchase
-    // on a customer or lender (SV-GARAGE-REQ-03658) — or the settings screen for the company itself.
+    // on a customer or lender — or the settings screen for the company itself.
     internal static IResult? Can(TalroriaUser? user, string kind, bool write, bool delete = false)
     {
         if (user is null) return null;
@@ -149,7 +149,7 @@ WHERE o.company_id = @CompanyId AND NOT o.is_deleted
         r.Id, r.OwnerKind, r.OwnerId, r.DocType, r.DocNo, r.IssuedOn, r.ExpiresOn, r.RemindDays,
         r.Filename, r.Mime, r.Size, r.Notes, GarageAccess.Iso(r.UploadedAt), r.UploadedBy);
 
-    /// <summary>The type must exist and be active for that owner (SV-GARAGE-REQ-03655); on the way
+    /// <summary>The type must exist and be active for that owner; on the way
     /// it tells the caller whether that type expires at all.</summary>
     private static async Task<(bool NeedsExpiry, IResult? Error)> TypeCheckAsync(NpgsqlConnection conn, Guid companyId, string kind, string code, CancellationToken ct)
     {
@@ -208,7 +208,7 @@ WHERE company_id = @C AND owner_kind = @K AND code = @Code AND NOT is_deleted
         (bool needsExpiry, IResult? typeError) = await TypeCheckAsync(conn, companyId, k, code, ct);
         if (typeError is not null) return typeError;
         if (needsExpiry && expires is null) return GarageErrors.Validation("DOC_EXPIRY_REQUIRED", "Enter the expiry date of this document.");
-        // SV-GARAGE-REQ-03656 — bounded, so a staff ID card cannot turn into a file store.
+        // Bounded, so a staff ID card cannot turn into a file store.
         int count = await conn.ExecuteScalarAsync<int>(new CommandDefinition("SELECT count(*)::int FROM garage_owner_doc WHERE company_id = @C AND owner_kind = @K AND owner_id = @O AND NOT is_deleted", new { C = companyId, K = k, O = ownerId }, cancellationToken: ct));
         if (count >= MaxPerOwner) return GarageErrors.Validation("DOC_LIMIT", $"This record already holds {MaxPerOwner} documents. Remove an old one first.");
 
@@ -222,7 +222,7 @@ RETURNING id
         return Results.Created($"/api/v1/garage/owner-docs/{k}/{ownerId}/{id}/file", ToDto(row!));
     }
 
-    // Base-64 with the size cap (SV-GARAGE-REQ-03654); a data URL wrapper is accepted and stripped.
+    // Base-64 with the size cap; a data URL wrapper is accepted and stripped.
     private static (byte[]? Bytes, IResult? Error) Decode(string? base64)
     {
         if (string.IsNullOrWhiteSpace(base64)) return (null, GarageErrors.Validation("DOC_FILE_REQUIRED", "Choose the file to attach."));
@@ -239,7 +239,7 @@ RETURNING id
         catch (FormatException) { return (null, GarageErrors.Validation("DOC_FILE_TYPE", "The file could not be read.")); }
     }
 
-    /// <summary>What the bytes are, by their own magic — PDF or a picture (SV-GARAGE-REQ-03655).</summary>
+    /// <summary>What the bytes are, by their own magic — PDF or a picture.</summary>
     internal static string? Sniff(byte[] b)
     {
         if (b.Length >= 5 && b[0] == '%' && b[1] == 'P' && b[2] == 'D' && b[3] == 'F' && b[4] == '-') return "application/pdf";
@@ -317,11 +317,11 @@ WHERE id = @Id AND owner_kind = @K AND owner_id = @O AND company_id = @C AND NOT
     }
 
     /// <summary>Owner documents closing within <paramref name="days"/> days or within their own
-    /// reminder lead (SV-GARAGE-REQ-03657/03658/03660/03376).</summary>
+    /// reminder lead.</summary>
     internal static async Task<List<ExpiryRow>> CollectAsync(NpgsqlConnection conn, Guid companyId, DateOnly today, int days, CancellationToken ct)
     {
         await EnsureTypesAsync(conn, companyId, ct);
-        // The personal cards (SV-GARAGE-REQ-03656): an employee's Emirates ID / passport / visa /
+        // The personal cards: an employee's Emirates ID / passport / visa /
         // labour card get a line here while they stand on an active employee record.
         //
         // Several documents of one type may coexist (the old passports of an employee) — the ALERT
@@ -393,7 +393,7 @@ LIMIT @Max
     }
 
     /// <summary>The company's own printed name — the "Company Ref" of the signature block on a
-    /// print-out (SV-GARAGE-REQ-02335).</summary>
+    /// print-out.</summary>
     public static async Task<IResult> CompanyRefAsync(IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         if (GarageAccess.Gate(ent) is { } denied) return denied;

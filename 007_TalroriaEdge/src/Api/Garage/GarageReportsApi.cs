@@ -20,7 +20,7 @@ namespace Talroria.Edge.Api.Garage;
 /// </summary>
 public static class GarageReportsApi
 {
-    /// <summary>REPORTS.md §0 access classes.</summary>
+    /// <summary>Access classes.</summary>
     public const string ClassO = "O";
     /// <summary>
     /// These values are compared in ClassErrorAsync and stored in Routes. Any new class needs a
@@ -95,7 +95,7 @@ public static class GarageReportsApi
 
     /// <summary>One garage report's endpoint registration metadata.</summary>
     /// <param name="Slug">URL fragment after /garage/reports/.</param>
-    /// <param name="Class">Access class O/P/M/C/I (REPORTS.md §0).</param>
+    /// <param name="Class">Access class O/P/M/C/I.</param>
     /// <param name="RouteKey">Permission the report requires.</param>
     internal sealed record ReportRoute(string Slug, string Class, string RouteKey);
 
@@ -286,7 +286,7 @@ public static class GarageReportsApi
     }
 
     /// <summary>
-    /// Class-level report security (§0). O/P need only garage.view. M needs the right to see garage
+    /// Class-level report security. O/P need only garage.view. M needs the right to see garage
     /// prices. C (job P&amp;L) needs the right to see prices and, beyond that, cost access. I (claims)
     /// insists on garage.insurance.view. What varies afterwards by row is masked in COLUMNS
     /// (Mask/MaskWord), not by refusing the report. Returns null when access is fine for the class.

@@ -5,7 +5,7 @@ using Talroria.Contracts;
 
 namespace Talroria.Edge.Api.Garage;
 
-// v3 - Phase E (audit report §5, P1): the walk-in desk's new-job search as ONE indexed lookup instead of a full customer
+// The walk-in desk's new-job search as ONE indexed lookup instead of a full customer
 // list with client-side filtering. `field` picks the indexed column (customer | mobile | plate | vin); `q` is the trimmed
 // search text. 8 matches by default (max 20), each customer with their newest vehicle plate and contact numbers. Customer and
 // mobile lookups need GarageAccess.CanSeeContacts; plate and VIN rows for other callers carry a structural null owner mobile
@@ -66,7 +66,7 @@ public static class GarageTypeaheadApi
         var companyId = await scope.CompanyIdAsync(ct);
         await using var conn = await db.OpenConnectionAsync(ct);
 
-        // Arabic-Indic digits normalise to ASCII BEFORE anything else (v2.1 standing rule: inputs normalise everywhere - the
+        // Arabic-Indic digits normalise to ASCII BEFORE anything else (inputs normalise everywhere - the
         // phone number and the plate number may arrive in either numeral shape).
         var digits = PlateParser.NormalizeDigits(query);
 
@@ -172,7 +172,7 @@ LIMIT @Take
             new { companyId, isVin = which == "vin", like, starts, alnum = plate, take }, cancellationToken: ct))).ToList();
         var cars = rows.Select(c => new GarageTypeaheadCarDto(c.VehicleId, c.PlateDisplay, c.Vin, c.Make, c.Model, c.Year,
             c.Colour, c.OwnerPartyId, c.OwnerName,
-            // v3 - Phase F (audit report §4 P2): the phone is structurally absent, not masked, for a caller without
+            // The phone is structurally absent, not masked, for a caller without
             // contact rights: null OwnerMobile is the machine-readable "hidden".
             contacts ? c.OwnerMobile : null)).ToList();
         return Results.Ok(new GarageTypeaheadDto(which, query, Array.Empty<GarageTypeaheadCustomerDto>(), cars));

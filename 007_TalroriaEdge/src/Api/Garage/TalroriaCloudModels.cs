@@ -2,8 +2,8 @@ namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
 /// Cloud-Spiegel einer gezeichneten Entscheidung. Struktur-identisch mit der
-/// Talroria-Cloud-Spec (spec/ADR-015-cloud-sign-channel.md); verwendet vom
-/// Outbox-Relay und der Pull-Konsumenz (ADR-016).
+/// Talroria-Cloud-Spec; verwendet vom
+/// Outbox-Relay und der Pull-Konsumenz.
 /// </summary>
 public sealed record CloudAnswer(
     string AnswerId,
@@ -38,7 +38,7 @@ public sealed record CloudOpenLink(
 /// <summary>
 /// Der von der Cloud persistierte MAC-Eingabesatz; die Scan-Rolle prueft den
 /// MAC gegen einen spaeteren Antwort-Abruf durch Nachrechnen — das ist die
-/// Mechanik der Trennung des Signing-Channels (ADR-015). Edge-seitig genutzt
+/// Mechanik der Trennung des Signing-Channels. Edge-seitig genutzt
 /// im Rollback-Signierpfad und in der Echtschluessel-Probe.
 /// </summary>
 public sealed record CloudMacInput(

@@ -10,7 +10,7 @@ using static Talroria.Edge.Api.Garage.GarageAccess;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// TASK-1004 v1 - the vehicle asset over the unified garage_vehicle register; every query below
+/// The vehicle asset over the unified garage_vehicle register; every query below
 /// scopes asset_class = 'VEHICLE' so an ASSET_MISC row is invisible here. The code comes from the
 /// 'ASSET_VEH' numbering series when one exists, otherwise it is derived from the plate (or VIN).
 /// </summary>
@@ -110,7 +110,7 @@ internal static class VehicleRegister
         // The opening reading is passed only on create. Update always sends null, so an edit never
         // records an odometer.
         if (i.OdometerKm is { } km && (km < 0 || km > 9_999_999)) return (null, GarageErrors.Validation("READING_VALUE_INVALID", "odometerKm: must be between 0 and 9,999,999."));
-        // TASK-1008c1: the next-service due stamp, validated server-side (well-formed yyyy-MM-dd,
+        // The next-service due stamp, validated server-side (well-formed yyyy-MM-dd,
         // not negative) before the write.
         string? nextDueDate = null;
         decimal? nextDueReading = null;
@@ -477,7 +477,7 @@ internal static class VehicleRegister
         public bool IsActive { get; set; }
         public long RowVersion { get; set; }
         public DateTime UpdatedAt { get; set; }
-        // TASK-1008c1: the next-service due stamp (to_char'd to a yyyy-MM-dd string in SQL, null stays null).
+        // The next-service due stamp (to_char'd to a yyyy-MM-dd string in SQL, null stays null).
         public string? NextDueDate { get; set; }
         public decimal? NextDueReading { get; set; }
         public Guid? OwnerPartyId { get; set; }
