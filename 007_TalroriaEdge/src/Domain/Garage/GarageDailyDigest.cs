@@ -8,7 +8,7 @@ using Talroria.Edge.Api.Garage;
 namespace Talroria.Edge.Domain.Garage;
 
 /// <summary>
-/// One garage's daily digest (docs/api-contracts.md §134), gathered once from the same
+/// One garage's daily digest, gathered once from the same
 /// queries the reports and the day close use, and handed to the printable and to the
 /// digest API.
 ///
@@ -20,11 +20,11 @@ namespace Talroria.Edge.Domain.Garage;
 /// </summary>
 public static class GarageDailyDigest
 {
-    /// <summary>Section keys that may be requested (§134.1). An unknown key is a 422.</summary>
+    /// <summary>Section keys that may be requested. An unknown key is a 422.</summary>
     public static readonly IReadOnlyList<string> SectionKeys =
         ["money", "workshop", "people", "stock", "tomorrow", "attention"];
 
-    // The same ratio for every language — never translated (§134.2).
+    // The same ratio for every language — never translated.
     public const decimal StrongRatio = 1.15m;
     /// <summary>
     /// The thresholds are shared by the English and Arabic headlines, so both languages always
@@ -70,7 +70,7 @@ public static class GarageDailyDigest
         string? cur = GarageReportScope.ForeignCurrencyNote(d.ForeignDocuments);
         if (cur is not null) notes.Add(cur);
 
-        // Reports: the same fact-table totals every money report agrees on (§124).
+        // Reports: the same fact-table totals every money report agrees on.
         var back = day.AddDays(-7);
         var insuranceJobs = await GarageSalesReports.InsuranceJobIdsAsync(conn, tx, companyId,
             scope.InsuranceInstalled, ct);
@@ -82,7 +82,7 @@ public static class GarageDailyDigest
             allBranches, allowed, "ALL", insuranceJobs, ct);
         var money = GarageSalesReports.DayTotals(sales, day);
 
-        // The day-close breakdown — refunds cash out (§135.4), the counted drawer.
+        // The day-close breakdown — refunds cash out, the counted drawer.
         var close = await GarageDayClose.LoadAsync(conn, tx, companyId, day, scope.Currency,
             null, allBranches, allowed, ct, null);
         // Refunds come from the counted-drawer breakdown and are subtracted from collected money
@@ -110,7 +110,7 @@ public static class GarageDailyDigest
         // earlier, so a future day with entered receipts raises nothing.
         bool dayNotClosed = register && closes == 0 && day <= scope.Today;
 
-        // ---- Money: management only (§134.5) -----------------------------------
+        // ---- Money: management only -----------------------------------------
         var digestMoney = new Talroria.Contracts.DigestMoney(
             Mask(money.Net, prices), Mask(money.Vat, prices), Mask(money.Total, prices),
             Mask(money.Collected - refunds, prices),
@@ -120,7 +120,7 @@ public static class GarageDailyDigest
             closes, closes > 0, Mask(cost0, cost));
 
         // ---- Workshop: what came back is operational ---------------------------
-        // Turnaround (§134.3): the deliveries that closed on the day, received-to-picked-up in
+        // Turnaround: the deliveries that closed on the day, received-to-picked-up in
         // calendar days, never negative.
         var deliveries = jobs.Deliveries.Where(j => j.Day == day).ToList();
         // Each delivery counts whole calendar days from receipt to pickup, clamped at zero. A car
@@ -204,7 +204,7 @@ public static class GarageDailyDigest
                 LocalTime(scope, b.StartsAt), b.CustomerName, b.Plate, b.Complaint)).ToList(),
             rem.Rows.Count);
 
-        // ---- Attention: what needs a decision (§123.4) -------------------------
+        // ---- Attention: what needs a decision ---------------------------------
         int problems = (await JobConsistency.ProblemJobIdsAsync(conn, tx, companyId,
             scope.Clock.FirstOfLastMonth, allBranches, allowed, ct, 300)).Count;
         // Unlinked bookings are those marked arrived without a job, within the garage's local day
@@ -245,7 +245,7 @@ public static class GarageDailyDigest
             digestAttention, notes);
     }
 
-    /// <summary>A value the caller is not allowed to see is null, never zero (§134.5).</summary>
+    /// <summary>A value the caller is not allowed to see is null, never zero.</summary>
     private static decimal? Mask(decimal value, bool canSee) => canSee ? value : null;
 
     /// <summary>
@@ -260,7 +260,7 @@ public static class GarageDailyDigest
 
     /// <summary>Every close of the day, counted once, with its shortage over. Only the
     /// latest audit row of each close is read, and a reopen is not counted. The variance
-    /// of each mode is already signed over, so it is summed, never removed (§135.5).</summary>
+    /// of each mode is already signed over, so it is summed, never removed.</summary>
     private static async Task<(int Closes, decimal ShortOver)> DayClosesAsync(
         NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, DateOnly day, CancellationToken ct)
     {
@@ -303,7 +303,7 @@ public static class GarageDailyDigest
     }
 
     /// <summary>Jobs with a line approval answered (approved or declined) during the day,
-    /// counted once per job, by the decision's stored time, window via the shared scope (§130.16).</summary>
+    /// counted once per job, by the decision's stored time, window via the shared scope.</summary>
     private static Task<int> ApprovalsAnsweredAsync(
         NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, GarageReportScope scope,
         DateOnly day, bool allBranches, Guid[] allowed, CancellationToken ct)
@@ -324,7 +324,7 @@ public static class GarageDailyDigest
             transaction: tx, cancellationToken: ct));
     }
 
-    /// <summary>The single plain sentence that opens the page (§134.2). Deterministic and
+    /// <summary>The single plain sentence that opens the page. Deterministic and
     /// computed from the already-agreed figures alone — no LLM, no network.</summary>
     private static DigestHeadline Headline(DateOnly day, string currency, bool prices,
         JobDayFacts jobs, SalesFacts sales)
@@ -348,11 +348,11 @@ public static class GarageDailyDigest
             sevenDayAverage: sevenDays.Average());
     }
 
-    /// <summary>Pure headline composition — the mode from the day's own figures (§134.2):
+    /// <summary>Pure headline composition — the mode from the day's own figures:
     /// strong from 1.15× the prior 7-day average up, slow from 0.75× down, steady
     /// between, and quiet on a day with nothing at all. The comparison falls back to
     /// the same weekday when there is no prior week to average. Banker's rounding
-    /// (§73.16) is not in play — the percentage is AwayFromZero, never ToEven.</summary>
+    /// is not in play — the percentage is AwayFromZero, never ToEven.</summary>
     public static DigestHeadline Compose(DateOnly day, string currency, bool prices,
         int carsIn, int carsOut, decimal collected,
         decimal metric, decimal sameWeekday, decimal sevenDayAverage)

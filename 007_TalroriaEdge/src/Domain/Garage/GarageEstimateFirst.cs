@@ -147,7 +147,7 @@ public static class GarageEstimateFirst
         return (await ForJobAsync(conn, tx, jobId, ct)!, true);
     }
 
-    /// <summary>Display job No for estimate-first job-header lists/details: a DRAFT job shows its estimate No (G5.5 — display rule only).</summary>
+    /// <summary>Display job No for estimate-first job-header lists/details: a DRAFT job shows its estimate No (display rule only).</summary>
     public static string JobDisplayNo(string alias) =>
         $"(CASE WHEN {alias}.status = 'DRAFT' THEN COALESCE((SELECT est.est_no FROM garage_job_estimate est " +
         $"WHERE est.garage_job_id = {alias}.id AND NOT est.is_deleted LIMIT 1), {alias}.doc_no) ELSE {alias}.doc_no END)";

@@ -55,7 +55,7 @@ public static class GarageJobList
         + "(SELECT max(g.released_at) FROM garage_release g"
         + " WHERE g.company_id = d.company_id AND g.garage_job_id = d.id AND g.kind = 'RELEASE' AND NOT g.is_deleted)) END)";
 
-    // TASK GAR19 / REQ-DONE-004 — the "Put on Hold" reason abbreviates into the ON_HOLD pill, so the
+    // The "Put on Hold" reason abbreviates into the ON_HOLD pill, so the
     // full reason shows on the row's second line: the note of the job's latest ON_HOLD transition.
     private const string HoldReasonSql =
         "(CASE WHEN d.workflow_state = 'ON_HOLD' AND d.status <> 'CANCELLED' THEN "
@@ -64,7 +64,7 @@ public static class GarageJobList
         + " ORDER BY wh.acted_at DESC LIMIT 1) END)";
 
     /// <summary>
-    /// TASK JC-ADD3 — the "Invoiced" flag: a submitted or amended sales invoice of the job stands.
+    /// The "Invoiced" flag: a submitted or amended sales invoice of the job stands.
     /// </summary>
     private const string InvoicedSql =
         "EXISTS (SELECT 1 FROM doc si WHERE si.company_id = d.company_id AND si.garage_job_id = d.id AND si.doc_type = 'SI'"
@@ -350,7 +350,7 @@ public static class GarageJobList
             + $"LEFT JOIN garage_vehicle a ON a.id = d.garage_vehicle_id AND a.company_id = d.company_id\r\n"
             + $"LEFT JOIN employee e ON e.id = d.salesman_id\r\n"
             + $"WHERE {BaseWhere}\r\n"
-            // TASK EST1: the Drafts tab leaves estimate drafts out; the "Awaiting approval" tab shows the open estimates.
+            // The Drafts tab leaves estimate drafts out; the "Awaiting approval" tab shows the open estimates.
             + $"  AND ((@Estimates AND {GarageEstimateFirst.IsOpenEstimate("d")})\r\n"
             + $"       OR (NOT @Estimates AND @Drafts AND d.status = 'DRAFT' AND NOT {GarageEstimateFirst.IsEstimateDraft("d")})\r\n"
             + $"       OR (NOT @Estimates AND @All)\r\n"
@@ -359,14 +359,14 @@ public static class GarageJobList
             + $"  AND (@To::date IS NULL OR d.doc_date <= @To::date)\r\n"
             + $"  AND (@DeliveredDays::int IS NULL OR {DeliveredAtSql} >= now() - make_interval(days => @DeliveredDays::int))\r\n"
             + $"  AND (@States::text[] IS NULL OR {TileSql} = ANY(@States))\r\n"
-            // TASK JC-ADD3 — the Invoiced / Not invoiced toggle pair.
+            // The Invoiced / Not invoiced toggle pair.
             + $"  AND (@Invoiced::boolean IS NULL OR {InvoicedSql} = @Invoiced::boolean)\r\n"
             + $"  AND (@AdvisorId::uuid IS NULL OR d.salesman_id = @AdvisorId::uuid)\r\n"
             + $"  AND (@InsuranceJobs::uuid[] IS NULL OR d.id = ANY(@InsuranceJobs))\r\n"
             + $"  AND (@OnlyJobIds::uuid[] IS NULL OR d.id = ANY(@OnlyJobIds))\r\n"
             + $"  AND (@Q::text IS NULL\r\n"
             + $"       OR upper(d.doc_no) LIKE @JobPrefix ESCAPE '\\' OR upper(d.doc_no) LIKE @JobAfterDash ESCAPE '\\'\r\n"
-            // TASK EST1: the estimate number finds the job before and after the approval
+            // The estimate number finds the job before and after the approval
             + $"       OR upper(COALESCE({GarageEstimateFirst.EstNoOf("d")}, '')) LIKE @JobPrefix ESCAPE '\\'\r\n"
             + $"       OR upper(COALESCE({GarageEstimateFirst.EstNoOf("d")}, '')) LIKE @JobAfterDash ESCAPE '\\'\r\n"
             // owner request 2026-10-26: the customer's LPO no. and the manual (paper) reference no. of the job
@@ -457,7 +457,7 @@ public static class GarageJobList
     {
         var dir = descending ? "DESC" : "ASC";
         // NULLS LAST keeps the rows without a key at the bottom; the doc-no second key breaks ties, newest first.
-        // TASK GAR18 — the status sort follows the workflow order (workflow_state sort_order), cancelled last.
+        // The status sort follows the workflow order (workflow_state sort_order), cancelled last.
         const string statusRank =
             "CASE WHEN d.status = 'CANCELLED' THEN 99"
             + " ELSE COALESCE(ws.sort_order, 98) END";
@@ -549,7 +549,7 @@ public static class GarageJobList
             return (null, "Draft", "draft", false);
         }
 
-        // TASK JC4 — a cancelled job-card reads Cancelled, whatever its last operational state was.
+        // A cancelled job-card reads Cancelled, whatever its last operational state was.
         if (r.Status == "CANCELLED")
         {
             return ("CANCELLED", "Cancelled", "danger", true);

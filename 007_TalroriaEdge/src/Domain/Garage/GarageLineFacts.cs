@@ -11,4 +11,4 @@ public sealed record GarageLineFacts(
     decimal? StandardHours = null,
     bool LabourFlag = false,
     bool IsExcess = false,
-    bool AddedAtBilling = false);  // an item added at the counter (§5.1.1): no source, paid into the plain invoice
+    bool AddedAtBilling = false);  // an item added at the counter: no source, paid into the plain invoice

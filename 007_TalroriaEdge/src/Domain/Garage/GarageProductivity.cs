@@ -5,7 +5,7 @@ using Talroria.Edge.Data.Garage;
 
 namespace Talroria.Edge.Domain.Garage;
 
-/// <summary>Productivity (spec §13.4) and labour efficiency (spec §13.6) — live derivations
+/// <summary>Productivity and labour efficiency — live derivations
 /// from the same work-line/clock facts the Board uses; nothing is stored.
 ///
 /// Productivity attributes a job's sold hours and its clock by TECHNICIAN: a line with an
@@ -49,7 +49,7 @@ public static class GarageProductivity
         return sold;
     }
 
-    /// <summary>Efficiency (spec §13.6): balance needs at least 0.1 clocked; sold and clocked
+    /// <summary>Efficiency: balance needs at least 0.1 clocked; sold and clocked
     /// round to 1 dp before the division.</summary>
     public static decimal? Efficiency(decimal sold, decimal clocked)
     {
@@ -59,7 +59,7 @@ public static class GarageProductivity
         return c < 0.1m ? null : GaragePct.One(decimal.Round(sold, 1, MidpointRounding.AwayFromZero), c);
     }
 
-    /// <summary>Labour efficiency compare (spec §13.6): sold ON TIME is fine; over counts
+    /// <summary>Labour efficiency compare: sold ON TIME is fine; over counts
     /// the over hours against the labour figure; no estimate → no over hours, no score.</summary>
     public static (string Status, decimal? OverHours) Compare(decimal sold, decimal clocked)
     {
@@ -141,7 +141,7 @@ public static class GarageProductivity
         return result;
     }
 
-    /// <summary>Productivity (spec §13.4): did each technician do more or less in a period.</summary>
+    /// <summary>Productivity: did each technician do more or less in a period.</summary>
     public static async Task<ProductivityResult> LoadAsync(
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, GarageClock clock,
         DateOnly from, DateOnly to, bool allBranches, IReadOnlyCollection<Guid> allowed,
@@ -199,7 +199,7 @@ public static class GarageProductivity
             list.Sum(r => r.Jobs));
     }
 
-    /// <summary>Labour efficiency (spec §13.6): per completed job, then per technician. A job
+    /// <summary>Labour efficiency: per completed job, then per technician. A job
     /// WITHOUT an estimate appears too, with the score "No estimate".</summary>
     public static async Task<IReadOnlyList<LabourEfficiencyLine>> EfficiencyAsync(
         NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, GarageClock clock,

@@ -5,7 +5,7 @@ namespace Talroria.Edge.Domain.Garage;
 
 /// <summary>
 /// The facts Job Centre reads to decide which one flag a card wears
-/// (AUTOREPAIR_FRONT_DESK, Job Centre, §3.3) — one fold, one reading, the same
+/// (Job Centre) — one fold, one reading, the same
 /// one every screen of Job Centre shows.
 /// </summary>
 public sealed record JobFlagInput(bool Terminal, string? StateCode,
@@ -26,7 +26,7 @@ public sealed record JobFlag(string Code, string? Text, string? Note, int? Overd
 }
 
 /// <summary>
-/// The flag a job card wears (AUTOREPAIR_FRONT_DESK, Job Centre, §3.3). ONE fold,
+/// The flag a job card wears (Job Centre). ONE fold,
 /// ONE walk, ONE reading — the same one Job Centre's card, the board, and the run
 /// sheet show — and the priority order of that walk is the rule itself.
 /// Pure: the loaded facts ride in.
@@ -75,7 +75,7 @@ public static class GarageJobFlag
 
         if (state == "AWAITING_APPROVAL")
         {
-            // the time the estimate went out, in the yard's clock (§7.4)
+            // the time the estimate went out, in the yard's clock
             var note = f.EstimateIssuedAt is { } at
                 ? TimeZoneInfo.ConvertTime(at, clock.Zone).ToString("HH:mm", CultureInfo.InvariantCulture)
                 : null;

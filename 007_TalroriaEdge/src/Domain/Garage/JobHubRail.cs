@@ -3,9 +3,9 @@ namespace Talroria.Edge.Domain.Garage;
 using Talroria.Contracts;
 
 /// <summary>
-/// The 20-step job progress rail — computed, never stored (§4.1 spine).
+/// The 20-step job progress rail — computed, never stored.
 /// WHY server-side: the UI must render from ONE shape whether the authority
-/// is the job app or the enquiry app (§4.11); the step states come from the
+/// is the job app or the enquiry app; the step states come from the
 /// already app-agnostic partner contracts (<see cref="JobHubFactsDto"/>), so
 /// the same projection serves both apps with zero divergence.
 /// </summary>
@@ -224,7 +224,7 @@ public static class JobHubRail
         else if (f.UnbilledLineCount > 0) d(17, Ready);
         else d(17, Blocked, NothingToBill);
 
-        // 18 Excess invoice — partner race (§5A): a partner link ⇒ Optional;
+        // 18 Excess invoice — partner race: a partner link ⇒ Optional;
         // no insurance on this job ⇒ NO_CLAIM (N/A); the link is absent (or
         // the availability HTTP call failed) ⇒ NOT_AVAILABLE so a stale
         // partner never reads as "available but empty".
@@ -250,7 +250,7 @@ public static class JobHubRail
     }
 
     /// <summary>
-    /// The ONE next best action (§4.1 step 15) — the single decision left to
+    /// The ONE next best action — the single decision left to
     /// the user; null when the job is done, closed or abandoned.
     /// </summary>
     private static string NextStep(JobHubFactsDto f, string s, bool closed, bool mayOwe, bool canSeePrices)
@@ -274,7 +274,7 @@ public static class JobHubRail
                 : "release";
         }
 
-        // DELIVERED + unbilled = the §1 trap: bill it before release
+        // DELIVERED + unbilled = the trap: bill it before release
         return s is "WORK_DONE" or "DELIVERED" && f.UnbilledLineCount > 0 && canSeePrices
             ? "invoice"
             : f.LiveInvoiceCount > 0 && mayOwe

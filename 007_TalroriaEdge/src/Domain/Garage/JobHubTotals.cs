@@ -70,9 +70,9 @@ public static class JobHubTotals
     }
 
     /// <summary>
-    /// customerToPay — the §5B/§9.2 owe reducer. No live invoice yet: what is
+    /// customerToPay — the owe reducer. No live invoice yet: what is
     /// effectively owed now (jobValue less the live advance), never negative.
-    /// With an invoice, the live outstanding balance (§5C) is authoritative.
+    /// With an invoice, the live outstanding balance is authoritative.
     /// </summary>
     public static decimal CustomerToPay(decimal jobValue, decimal advance, bool hasLiveInvoice, decimal outstanding) =>
         hasLiveInvoice ? outstanding : Math.Max(0, jobValue - advance);

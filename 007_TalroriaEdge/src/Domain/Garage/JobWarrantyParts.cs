@@ -4,13 +4,13 @@ using Npgsql;
 namespace Talroria.Edge.Domain.Garage;
 
 /// <summary>
-/// The warranty-parts gap. A warranty job is billed at zero (no charge line, ITEM-7) with no documents,
+/// The warranty-parts gap. A warranty job is billed at zero (no charge line) with no documents,
 /// so "saved" alone is not "finished": a mechanic can cost a job £150 of parts, mark it warranty, then
 /// "save and finish" without ever issuing them — £150 handed over, never reaching the books. A zero-bill
 /// comeback must either have its parts issued (exactly what the ADJ goods document ship through the normal
 /// stock engine) or say, out loud, that none were needed. <c>warrantyNoPartsNeeded</c> is that sentence,
 /// recorded where it is made and surfaced on the closed job's face; it is written only on the explicit
-/// attestation and its explanation is stamped from the job's own state (GAR-REQ-010) rather than the
+/// attestation and its explanation is stamped from the job's own state rather than the
 /// caller's word.
 /// </summary>
 public static class JobWarrantyParts

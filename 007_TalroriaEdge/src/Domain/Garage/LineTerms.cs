@@ -20,7 +20,7 @@ public sealed record LineTerms(
 
 /// <summary>
 /// The shop's change taxonomy for a sold review line, against what the shop
-/// quoted the customer (handover/10_garage_estimate_approval.md s6).
+/// quoted the customer.
 /// </summary>
 public static class GarageLineChanges
 {

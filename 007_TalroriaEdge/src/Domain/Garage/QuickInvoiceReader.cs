@@ -5,7 +5,7 @@ using Talroria.Edge.Api.Garage;
 
 namespace Talroria.Edge.Domain.Garage;
 
-/// <summary>One list/search row of a Quick invoice (§11) — the same projection the list and the
+/// <summary>One list/search row of a Quick invoice — the same projection the list and the
 /// single-document lookup use, so a document carries one shape everywhere.</summary>
 public sealed record QuickInvoiceFact(
     Guid DocId,
@@ -31,7 +31,7 @@ public sealed record QuickInvoiceFact(
     bool HasSettlement,
     string PaymentStatus);
 
-/// <summary>Quick invoices (§11) are <c>doc</c> rows with <c>doc_type='SI'</c> joined to no job, so
+/// <summary>Quick invoices are <c>doc</c> rows with <c>doc_type='SI'</c> joined to no job, so
 /// the job list never mixes them in. The listing is one windowed query for the page, then batched
 /// enrichments (intake odometer read / outstanding / photos) keyed off the page's ids.</summary>
 public static class QuickInvoiceReader

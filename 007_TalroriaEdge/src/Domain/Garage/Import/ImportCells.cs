@@ -8,7 +8,7 @@ using Talroria.Edge.Api.Garage;
 namespace Talroria.Edge.Domain.Garage.Import;
 
 /// <summary>
-/// Shared cell conventions (ادوات-استيراد-العربية.md §16.2–§16.5). These return only the <b>canonical normalised</b> value —
+/// Shared cell conventions. These return only the <b>canonical normalised</b> value —
 /// never a visual round-trip — with digits folded to ASCII first. A null return
 /// means "blank or unparseable"; the caller records the outcome.
 /// </summary>
@@ -158,7 +158,7 @@ public static class ImportCells
     /// <summary>Single-line cell text for the audit preview; see the overload with <c>multiline</c>.</summary>
     public static string? Clean(string? v, int max, out bool truncated) => Clean(v, max, out truncated, false);
 
-    /// <summary>Cell text for the audit preview (ادوات-استيراد-العربية.md §11.1) — invisible format characters such as bidi controls removed, runs of whitespace and control characters collapsed to single spaces, then truncated to <paramref name="max"/>. <paramref name="multiline"/> preserves line breaks, CRLF-normalised to LF.</summary>
+    /// <summary>Cell text for the audit preview — invisible format characters such as bidi controls removed, runs of whitespace and control characters collapsed to single spaces, then truncated to <paramref name="max"/>. <paramref name="multiline"/> preserves line breaks, CRLF-normalised to LF.</summary>
     public static string? Clean(string? v, int max, out bool truncated, bool multiline)
     {
         truncated = false;

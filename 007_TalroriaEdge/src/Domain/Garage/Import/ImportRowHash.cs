@@ -8,7 +8,7 @@ namespace Talroria.Edge.Domain.Garage.Import;
 
 /// <summary>
 /// Whole-row identity hash — the duplicate-outcome ledger key and the
-/// intake-identity hash (<c>importer.md</c> §42.9): SHA-256 over the row's non-empty cells,
+/// intake-identity hash: SHA-256 over the row's non-empty cells,
 /// length-prefixed and paired with their own column names in ordinal column order.
 /// Empty values are excluded.
 /// </summary>
@@ -36,7 +36,7 @@ public static class ImportRowHash
         return Hex(sb.ToString());
     }
 
-    /// <summary>The <c>importer.md</c> §42.9 payload digest: the per-row hash plus the further values, joined with <c>|</c> and hashed.</summary>
+    /// <summary>The payload digest: the per-row hash plus the further values, joined with <c>|</c> and hashed.</summary>
     public static string Combine(string first, IEnumerable<string> rest) => Hex(first + "|" + string.Join("|", rest));
 
     internal static string Hex(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();

@@ -53,7 +53,7 @@ public sealed class JobPlanner : IEntityPlanner
             var mapHit = ImportPlanner.MapHit(input, r, Entity, "history", jobHash);
             // A map hit replaces CREATE, keeping only the fresh, de-duplicated warnings.
             if (mapHit is not null)
-            { planned.Add(mapHit with { Warnings = w.Distinct().ToList() }); continue; }   // F4: never re-edit human corrections
+            { planned.Add(mapHit with { Warnings = w.Distinct().ToList() }); continue; }   // never re-edit human corrections
 
             planned.Add(ImportPlanner.Row(r, "CREATE", "NEW_RECORD", w, mapHash: jobHash));
         }

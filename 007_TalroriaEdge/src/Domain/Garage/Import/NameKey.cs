@@ -4,7 +4,7 @@ using Talroria.Edge.Api.Garage;
 namespace Talroria.Edge.Domain.Garage.Import;
 
 /// <summary>
-/// Normalized person/entity-name key (ادوات-استيراد-العربية.md §17.3/18.2): NFKC, lower-cased, whitespace and punctuation dropped, alef-hamza variants folded, alef-maqsura→ya, ta-marbuta→ha, tatweel and Arabic diacritics dropped, digits folded.
+/// Normalized person/entity-name key: NFKC, lower-cased, whitespace and punctuation dropped, alef-hamza variants folded, alef-maqsura→ya, ta-marbuta→ha, tatweel and Arabic diacritics dropped, digits folded.
 /// </summary>
 public static class NameKey
 {
