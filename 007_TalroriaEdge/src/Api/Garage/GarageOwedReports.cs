@@ -7,7 +7,7 @@ using Talroria.Edge.Domain.Garage;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// G-11 Notes &amp; Owed Money — the owed reports.
+/// Notes &amp; Owed Money — the owed reports.
 ///
 /// • Pending Invoices   — living money: live invoices with outstanding &gt; 0.
 /// • Not Invoiced       — living work: finished jobs not yet invoiced.

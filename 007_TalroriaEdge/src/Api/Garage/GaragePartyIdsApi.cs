@@ -69,7 +69,7 @@ WHERE company_id = @CompanyId AND party_id = @PartyId AND NOT is_deleted
         if (kind is null) return (null, ApiErrors.NotFound($"Party {partyId} not found."));
 
         var user = await scope.UserAsync(ct);
-        if (user is null) return (kind, null);                                       // A job token (FG-5).
+        if (user is null) return (kind, null);                                       // A job token.
 
         if (!write)
         {

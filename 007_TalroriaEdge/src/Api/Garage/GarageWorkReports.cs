@@ -5,7 +5,7 @@ using Npgsql;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// The two W11 productivity reports on the shared
+/// The two productivity reports on the shared
 /// <c>GarageReportsApi.OpenAsync</c> rail. Read-only: nothing is written,
 /// the transaction is only committed. The outcomes are the measured
 /// standard times, verbatim - never re-rated.
@@ -14,7 +14,7 @@ public static class GarageWorkReports
 {
     public const string ClockNotInstalledNote = "CLOCK_NOT_INSTALLED";
 
-    /// <summary>W11 technician productivity: per technician over the range -
+    /// <summary>Technician productivity: per technician over the range -
     /// sold, clocked, efficiency, jobs, current presence. Sold hours not yet
     /// assigned total in one "Not assigned" row; a "Total" row closes the
     /// report.</summary>
@@ -75,7 +75,7 @@ public static class GarageWorkReports
         return Results.Ok(ctx.Envelope(rows, false, notes, totalRow: total));
     }
 
-    /// <summary>W11 labour efficiency: the labour lines of the completed,
+    /// <summary>Labour efficiency: the labour lines of the completed,
     /// in-range jobs set beside the technician clock - the sold and clocked
     /// hours with their result, as measured.</summary>
     public static async Task<IResult> LabourEfficiencyAsync(

@@ -27,8 +27,8 @@ public sealed class GarageEstimateException(string code, string message, int sta
 }
 
 /// <summary>
-/// Q12, estimate-first job cards: a job moves on its customer estimate. The per-tenant switch
-/// (<c>garage.estimateFirst</c>, Q20) defaults off; when on, every standard job has exactly one
+/// Estimate-first job cards: a job moves on its customer estimate. The per-tenant switch
+/// (<c>garage.estimateFirst</c>) defaults off; when on, every standard job has exactly one
 /// estimate revision (<c>GARAGE_EST</c>) that must be approved before the job card can be submitted.
 /// </summary>
 public static class GarageEstimateFirst

@@ -4,7 +4,7 @@ using Talroria.Contracts;
 
 namespace Talroria.Edge.Domain.Garage;
 
-/// <summary>Shared machinery of the garage estimate-approval loop (estimate-approval brief Phases 2/3/4): issue an estimate revision (Issue-to-customer / Issue more / download all must produce byte-identical numbers), record decisions with their snapshot rows, and the auto-approval rule of a converted quotation.</summary>
+/// <summary>Shared machinery of the garage estimate-approval loop: issue an estimate revision (Issue-to-customer / Issue more / download all must produce byte-identical numbers), record decisions with their snapshot rows, and the auto-approval rule of a converted quotation.</summary>
 public static class GarageEstimateService
 {
     public const string BasisIssued = "ISSUED";

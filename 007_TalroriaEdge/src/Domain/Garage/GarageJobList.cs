@@ -137,7 +137,7 @@ public static class GarageJobList
             .ToList();
     }
 
-    /// <summary>The draft tile's true count — drafts minus estimate drafts (EST1), up to the range end.</summary>
+    /// <summary>The draft tile's true count — drafts minus estimate drafts, up to the range end.</summary>
     public static Task<int> DraftCountAsync(
         NpgsqlConnection conn, NpgsqlTransaction? tx, Guid companyId, bool allBranches,
         IReadOnlyCollection<Guid> allowedBranchIds, DateOnly? to, CancellationToken ct)

@@ -58,7 +58,7 @@ public static class GarageJobPnl
         return new JobPnl(revenue, partsCost, otherCost, totalCost, grossProfit, pct, pct is < LowMarginPct);
     }
 
-    // The margin once the labour cost comes on top of the GL's costs (C3); the percentage is computed
+    // The margin once the labour cost comes on top of the GL's costs; the percentage is computed
     // over the combined cost. The basis rides along.
     public static JobMargin WithLabour(JobPnl books, decimal labourCost, string basis)
     {
@@ -149,7 +149,7 @@ public static class GarageJobPnl
         // never uses it.
         var args = new { CompanyId = companyId, JobIds = jobIds.Distinct().ToArray(), Base = baseCurrency };
 
-        // Stock lines only — the parts table shows parts (STOCK), never subwork (SERVICE, D6).
+        // Stock lines only — the parts table shows parts (STOCK), never subwork (SERVICE).
         HashSet<Guid> stockItems = (await conn.QueryAsync<Guid>(new CommandDefinition("""
             SELECT id FROM item WHERE company_id = @CompanyId AND item_type = 'STOCK'
               AND id IN (SELECT l.item_id FROM doc d JOIN doc_line l ON l.doc_id = d.id

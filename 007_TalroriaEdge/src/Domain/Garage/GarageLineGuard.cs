@@ -36,7 +36,7 @@ internal static class GarageLineGuard
     /// delivered: cancelled, submitted AND the repairer terminals DECLINED (customer refused) /
     /// NP (repair not pursued). A declined job has no saleable work — the admin-attached
     /// pending/declined block still refuses its lines (step 5) — so the header is refused before
-    /// customer-PFI lines can dodge it by also sitting on a pending-approval AWV (round-13 HIGH).
+    /// customer-PFI lines can dodge it by also sitting on a pending-approval AWV.
     /// TERMINAL-FLAGGED only: a tenant-added straight-through state never closes a job.
     /// </summary>
     internal static bool ClosedForBilling(string? workflowState, bool workflowTerminal)
@@ -139,12 +139,12 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId AND d.doc_type = 'JC' AND NOT 
                 || (l.SrcType == "AWV" && l.SrcJobId != doc.ServiceOrderId))
                 throw new TalroriaPostingException("GARAGE_JOB_MISMATCH", $"Line {l.LineNo}: {Display(l.SrcNo)} belongs to another job.");
 
-        // R10H — a job-sourced line's payer must be THE job's customer; no retained ref shape (JC, AWV,
+        // A job-sourced line's payer must be THE job's customer; no retained ref shape (JC, AWV,
         // counter upgrade) bypasses the line/header party check. A saved partyless PFI/insurer SI
-        // inherits payer = the job's customer (round-13 BLOCKER); a saved foreign party posts the
+        // inherits payer = the job's customer; a saved foreign party posts the
         // reserved GARAGE_PARTY_MISMATCH. The AWV MC authorises THIS partner — an AWV raised for a
         // mechanical-only line naming another payer no longer clears a parts line. The insurer invoices
-        // ONLY his authorised excess (HD110 allowance line, R11D) — every other line still belongs to
+        // ONLY his authorised excess (HD110 allowance line) — every other line still belongs to
         // the job's customer.
         await GarageLinePayer.EnsureOnePayerAsync(conn, tx, doc.CompanyId, doc.ServiceOrderId!.Value, job.PartyId, doc.PartyId,
             lines.Where(l => l.JobSourced).Select(l => (l.LineNo, l.RefLineId!.Value)).ToList(), ct);

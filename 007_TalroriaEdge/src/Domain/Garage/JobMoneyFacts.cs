@@ -13,7 +13,7 @@ public sealed record JobInvoiceBalance(Guid DocId, string DocNo, Guid? PartyId, 
 // SourceType "GARAGE_JOB" with the BILLING quotation as SourceDocId, so a narration/source parse mis-buckets
 // them — AND a second Garage job can reference the SAME invoice (JobInvoiceLink UNIQUE(DocId,JobOrderId),
 // many links per doc), so the per-JOB classification is read through the link, never the doc:
-//   - V11: INSURER = an AuthInvoice/DCNote at least one of the requested job's links assigns to the Insurer
+//   - INSURER = an AuthInvoice/DCNote at least one of the requested job's links assigns to the Insurer
 //     slot; CUSTOMER = an AuthInvoice/DCNote at least one of the job's links assigns to the Customer slot.
 //     A JobInvoiceLink is a HARD FK (JobOrderId is NOT NULL, see mig/0002) — the row exists on every
 //     authored path, so the foreign projection throws on a truly dangling link (a data-integrity bug)
