@@ -343,8 +343,7 @@ public static class GarageVehiclesApi
         // rejected reading leaves nothing behind.
         if (outcome.ErrorCode is not null)
         {
-            var error = MapOutcomeError(outcome);
-            return error;
+            return MapOutcomeError(outcome);
         }
         await tx.CommitAsync(ct);
         var dto = await VehicleRegister.LoadReadingAsync(conn, null, companyId, outcome.ReadingId!.Value, ct);
