@@ -373,11 +373,11 @@ public static partial class GarageImportApi
                     return GarageErrors.Validation("ROW_INVALID", "The manifest has exactly one row.");
 
                 var cells = mapped[0].Item2;
-                var db0 = ImportCells.Get(cells, "database")?.Trim();
+                var sourceDatabase = ImportCells.Get(cells, "database")?.Trim();
                 var oldCompany = ImportCells.Get(cells, "old_company_id")?.Trim();
                 // The scope is set only when both database and old_company_id are present, and it
                 // is lower-cased so "DB/Acme" and "db/acme" are the same scope.
-                var sourceScope = db0 != null && oldCompany != null ? $"{db0}/{oldCompany}".ToLowerInvariant() : null;
+                var sourceScope = sourceDatabase != null && oldCompany != null ? $"{sourceDatabase}/{oldCompany}".ToLowerInvariant() : null;
                 // A scope of an unusable length is dropped rather than stored.
                 if (sourceScope is { Length: < 3 or > 160 })
                     sourceScope = null;
@@ -504,9 +504,9 @@ public static partial class GarageImportApi
         {
             // Validated against the files' own vocabularies: "you asked for an entity that does not exist" is an
             // answer worth giving rather than an empty page that looks like a clean import.
-            var ent0 = string.IsNullOrWhiteSpace(entity) ? null : entity!.Trim().ToUpperInvariant();
+            var entityCode = string.IsNullOrWhiteSpace(entity) ? null : entity!.Trim().ToUpperInvariant();
             // PlanOrder is the set of entities the import plans, so only those can be filtered on.
-            if (ent0 != null && !ImportContract.PlanOrder.Contains(ent0))
+            if (entityCode != null && !ImportContract.PlanOrder.Contains(entityCode))
                 return GarageErrors.Validation("ENTITY_UNKNOWN", ImportReasons.Text("ENTITY_UNKNOWN"));
             var act = string.IsNullOrWhiteSpace(action) ? null : action!.Trim().ToUpperInvariant();
             if (act != null && !ImportPlanner.Actions.Contains(act))
@@ -519,10 +519,10 @@ public static partial class GarageImportApi
             await using var conn = await db.OpenConnectionAsync(ct);
             // This confirms the batch belongs to the company before any of its rows are read.
             await GarageImportStore.GetBatchAsync(conn, null, companyId, id, ct, forUpdate: false);
-            var page2 = await GarageImportStore.RowsPageAsync(conn, id, ent0, act,
+            var rowsPage = await GarageImportStore.RowsPageAsync(conn, id, entityCode, act,
                 string.IsNullOrWhiteSpace(reason) ? null : reason!.Trim(),
                 string.IsNullOrWhiteSpace(status) ? null : status!.Trim().ToUpperInvariant(), p, s, ct);
-            return Results.Ok(page2);
+            return Results.Ok(rowsPage);
         });
     }
 

@@ -114,20 +114,20 @@ internal static class GarageInactiveRefusal
         // passes even if it is now inactive.
         if (req.AssetId is { } aId && aId != exVehicle)
         {
-            const string vdq = "SELECT id AS Id, COALESCE(plate_display, code) AS Name, is_active AS IsActive FROM garage_vehicle " +
+            const string vehicleSql = "SELECT id AS Id, COALESCE(plate_display, code) AS Name, is_active AS IsActive FROM garage_vehicle " +
                                "WHERE id = @Id AND company_id = @CompanyId AND NOT is_deleted";
             // A vehicle id that is missing, deleted or from another company gives null and is not
             // refused here.
             var v = await conn.QuerySingleOrDefaultAsync<Ref>(new CommandDefinition(
-                vdq, new { Id = aId, CompanyId = companyId }, transaction: tx, cancellationToken: ct));
+                vehicleSql, new { Id = aId, CompanyId = companyId }, transaction: tx, cancellationToken: ct));
             if (v is { IsActive: false }) return Refuse("Vehicle", v.Name);
         }
         if (!string.IsNullOrWhiteSpace(req.SalespersonCode))
         {
-            const string edq = "SELECT id AS Id, name AS Name, is_active AS IsActive FROM employee " +
+            const string salespersonSql = "SELECT id AS Id, name AS Name, is_active AS IsActive FROM employee " +
                                "WHERE company_id = @CompanyId AND NOT is_deleted AND code = @Code";
             var e = await conn.QuerySingleOrDefaultAsync<Ref>(new CommandDefinition(
-                edq, new { CompanyId = companyId, Code = req.SalespersonCode.Trim() }, transaction: tx, cancellationToken: ct));
+                salespersonSql, new { CompanyId = companyId, Code = req.SalespersonCode.Trim() }, transaction: tx, cancellationToken: ct));
             // The advisor is refused only when it is inactive and not the one already stored on
             // the document.
             if (e is { IsActive: false } && e.Id != exSales) return Refuse("Advisor", e.Name);
@@ -160,10 +160,10 @@ internal static class GarageInactiveRefusal
             if (!string.IsNullOrWhiteSpace(pr.ModeCode)) modeCodes.Add(pr.ModeCode.Trim().ToUpperInvariant());
         if (modeCodes.Count > 0)
         {
-            const string mdq = "SELECT id AS Id, name AS Name, is_active AS IsActive FROM payment_mode " +
+            const string modesSql = "SELECT id AS Id, name AS Name, is_active AS IsActive FROM payment_mode " +
                                "WHERE company_id = @CompanyId AND NOT is_deleted AND code = ANY(@Codes) AND NOT is_active";
             var inactive = (await conn.QueryAsync<Ref>(new CommandDefinition(
-                    mdq, new { CompanyId = companyId, Codes = modeCodes.ToArray() }, transaction: tx, cancellationToken: ct)))
+                    modesSql, new { CompanyId = companyId, Codes = modeCodes.ToArray() }, transaction: tx, cancellationToken: ct)))
                 .FirstOrDefault(m => !exModes.Contains(m.Id));
             if (inactive != null) return Refuse("Payment mode", inactive.Name);
         }
@@ -175,10 +175,10 @@ internal static class GarageInactiveRefusal
             .Where(l => !string.IsNullOrWhiteSpace(l.ItemCode)).Select(l => l.ItemCode.Trim()).Distinct(StringComparer.Ordinal).ToArray();
         if (lineCodes.Length > 0)
         {
-            const string idq = "SELECT code, COALESCE(NULLIF(btrim(name), ''), code) FROM item " +
+            const string itemsSql = "SELECT code, COALESCE(NULLIF(btrim(name), ''), code) FROM item " +
                                "WHERE company_id = @CompanyId AND NOT is_deleted AND code = ANY(@Codes) AND NOT is_active";
             var inactiveItems = (await conn.QueryAsync<(string Code, string Name)>(new CommandDefinition(
-                idq, new { CompanyId = companyId, Codes = lineCodes }, transaction: tx, cancellationToken: ct))).ToList();
+                itemsSql, new { CompanyId = companyId, Codes = lineCodes }, transaction: tx, cancellationToken: ct))).ToList();
             // Items the stored document already carries on a live line are let through, so
             // re-saving an unchanged line on an inactive item is allowed; only the first newly
             // added inactive item is named.
@@ -205,16 +205,16 @@ internal static class GarageInactiveRefusal
         if (await CheckPartyAndCarAsync(conn, tx, d.DocType, d.PartyId, d.GarageVehicleId, ct) is { } hit) return hit;
 
         // Line items: any live line whose item is now inactive refuses, naming that item.
-        const string ibq = "SELECT COALESCE(NULLIF(btrim(i.name), ''), i.code) FROM doc_line l JOIN item i ON i.id = l.item_id " +
+        const string lineItemSql = "SELECT COALESCE(NULLIF(btrim(i.name), ''), i.code) FROM doc_line l JOIN item i ON i.id = l.item_id " +
                            "WHERE l.doc_id = @Id AND NOT l.is_deleted AND NOT i.is_active ORDER BY l.line_no LIMIT 1";
         // The ORDER BY line_no in the query makes the first offending line the one named in the
         // message.
-        var badItem = await conn.QueryFirstOrDefaultAsync<string?>(new CommandDefinition(ibq, new { Id = docId }, transaction: tx, cancellationToken: ct));
+        var badItem = await conn.QueryFirstOrDefaultAsync<string?>(new CommandDefinition(lineItemSql, new { Id = docId }, transaction: tx, cancellationToken: ct));
         if (badItem is not null) return Refuse("Part or service", badItem);
 
-        const string mq = "SELECT pm.name FROM doc_payment dp JOIN payment_mode pm ON pm.id = dp.mode_id " +
+        const string paymentModeSql = "SELECT pm.name FROM doc_payment dp JOIN payment_mode pm ON pm.id = dp.mode_id " +
                           "WHERE dp.doc_id = @Id AND NOT dp.is_deleted AND NOT pm.is_active LIMIT 1";
-        var badMode = await conn.QueryFirstOrDefaultAsync<string?>(new CommandDefinition(mq, new { Id = docId }, transaction: tx, cancellationToken: ct));
+        var badMode = await conn.QueryFirstOrDefaultAsync<string?>(new CommandDefinition(paymentModeSql, new { Id = docId }, transaction: tx, cancellationToken: ct));
         return badMode is null ? null : Refuse("Payment mode", badMode);
     }
 
@@ -239,8 +239,8 @@ internal static class GarageInactiveRefusal
         {
             // Unlike the request check, this lookup filters on neither company nor is_deleted and
             // relies on the id alone.
-            const string vq = "SELECT id AS Id, COALESCE(plate_display, code) AS Name, is_active AS IsActive FROM garage_vehicle WHERE id = @Id";
-            var v = await conn.QuerySingleOrDefaultAsync<Ref>(new CommandDefinition(vq, new { Id = vid }, transaction: tx, cancellationToken: ct));
+            const string vehicleSql = "SELECT id AS Id, COALESCE(plate_display, code) AS Name, is_active AS IsActive FROM garage_vehicle WHERE id = @Id";
+            var v = await conn.QuerySingleOrDefaultAsync<Ref>(new CommandDefinition(vehicleSql, new { Id = vid }, transaction: tx, cancellationToken: ct));
             if (v is { IsActive: false }) return Refuse("Vehicle", v.Name);
         }
         return null;

@@ -468,11 +468,11 @@ public static partial class GarageInsuranceApi
         }
 
         var decimals = await DecimalsAsync(conn, null, code, ct);
-        var mode2 = wanted ?? setting.DefaultExcessVatMode;
+        var vatMode = wanted ?? setting.DefaultExcessVatMode;
         try
         {
-            var split = InsuranceExcessMath.Split(value, mode2, tax.Value.Rate, decimals);
-            return Ok(new ExcessSplitDto(value, mode2, tax.Value.Code, tax.Value.Rate,
+            var split = InsuranceExcessMath.Split(value, vatMode, tax.Value.Rate, decimals);
+            return Ok(new ExcessSplitDto(value, vatMode, tax.Value.Code, tax.Value.Rate,
                 split.Net, split.Vat, split.Rounding, split.Gross));
         }
         catch (ArgumentOutOfRangeException)

@@ -78,14 +78,14 @@ public static class GarageJobCancelApi
         }
 
         // Every non-draft document on the job blocks the cancel.
-        var job0 = await JobDocumentsReader.LoadAsync(conn, tx, companyId, job.Id, true, Array.Empty<Guid>(), ct);
-        var blocking = job0.Documents.Where(d => !d.IsDraft).Select(d => new JobLinkedDocDto(
+        var jobDocuments = await JobDocumentsReader.LoadAsync(conn, tx, companyId, job.Id, true, Array.Empty<Guid>(), ct);
+        var blocking = jobDocuments.Documents.Where(d => !d.IsDraft).Select(d => new JobLinkedDocDto(
             d.DocId, d.DocType, d.DocNo, d.Date, d.Status, d.PartyName,
             Money(d.DocType, d.Total), d.LinkedByJob ? "LINKED" : "TAGGED"))
             .ToList();
 
         // The drafts on the job, plus the drafts tagged to it that the reader did not return.
-        var drafts = job0.Documents.Where(d => d.IsDraft).Select(d => new JobLinkedDocDto(
+        var drafts = jobDocuments.Documents.Where(d => d.IsDraft).Select(d => new JobLinkedDocDto(
             d.DocId, d.DocType, d.DocNo, d.Date, d.Status, d.PartyName,
             Money(d.DocType, d.Total), "LINKED"))
             .ToList();

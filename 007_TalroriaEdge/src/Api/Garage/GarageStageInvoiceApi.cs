@@ -55,7 +55,7 @@ public static class GarageStageInvoiceApi
     }
 
     /// <summary>A money figure, or null where the caller may not see prices.</summary>
-    private static decimal? M(decimal value, bool canSee) => canSee ? value : null;
+    private static decimal? Mask(decimal value, bool canSee) => canSee ? value : null;
 
     /// <summary>GET — the job's approved figures, its stage invoices (with what has been billed so far) and
     /// what is left to bill. Advisory where it can be: refusal reasons name the blocker, the POST re-checks.
@@ -133,20 +133,20 @@ public static class GarageStageInvoiceApi
             decimal left = s.Live ? GarageStageBilling.GrossLeft(s, dp) : 0m;
             return new JobStageDto(
                 s.DocId, s.DocNo, s.Date, s.Status, s.StageNo, s.Percent,
-                M(s.Net, canSee), M(s.Vat, canSee), M(s.Gross, canSee),
+                Mask(s.Net, canSee), Mask(s.Vat, canSee), Mask(s.Gross, canSee),
                 s.Live, s.CreditNoteId, s.CreditNoteNo,
-                M(s.AppliedNet, canSee), M(s.Posted ? s.Outstanding : 0m, canSee), s.Live && s.AppliedNet == 0m,
+                Mask(s.AppliedNet, canSee), Mask(s.Posted ? s.Outstanding : 0m, canSee), s.Live && s.AppliedNet == 0m,
                 s.Note,
-                M(s.AppliedNet > 0m ? left : 0m, canSee),
+                Mask(s.AppliedNet > 0m ? left : 0m, canSee),
                 canSee && s.Live && s.AppliedNet > 0m && left > 0m && nothingOpen);
         }).ToList();
         // The remaining figure is the smaller of what is left against the approved net and the
         // room; for example, 400 left but a room of 250 shows 250. Masked tells the client that
         // the nulls stand for hidden prices, not zero.
         return Results.Ok(new JobStagesDto(
-            job.Id, job.DocNo, job.Currency, M(approved.Net, canSee), M(approved.Vat, canSee), M(approved.Gross, canSee),
-            approved.Rate, billed.Percent, M(billed.Net, canSee), M(billed.Gross, canSee),
-            M(Math.Min(billed.Remaining, room), canSee), dto, blocked?.Code, blocked?.Message, AmountsHidden: !canSee));
+            job.Id, job.DocNo, job.Currency, Mask(approved.Net, canSee), Mask(approved.Vat, canSee), Mask(approved.Gross, canSee),
+            approved.Rate, billed.Percent, Mask(billed.Net, canSee), Mask(billed.Gross, canSee),
+            Mask(Math.Min(billed.Remaining, room), canSee), dto, blocked?.Code, blocked?.Message, AmountsHidden: !canSee));
     }
 
     /// <summary>POST — stage one invoice of the job: replace any draft stage invoice of the job with a new

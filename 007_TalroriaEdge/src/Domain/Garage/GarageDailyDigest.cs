@@ -94,7 +94,7 @@ public static class GarageDailyDigest
         var (closes, shortOver) = await DayClosesAsync(conn, tx, companyId, day, ct);
 
         // Expenses submitted for the day, in the base currency only.
-        decimal cost0 = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(
+        decimal expenses = await conn.ExecuteScalarAsync<decimal>(new CommandDefinition(
             """
             SELECT COALESCE(SUM(d.grand_total), 0) FROM doc d
             WHERE d.company_id = @C AND d.doc_type = 'EXP' AND NOT d.is_deleted AND d.status IN ('SUBMITTED', 'AMENDED')
@@ -117,7 +117,7 @@ public static class GarageDailyDigest
             money.ByMode.Select(m => new DigestAmountByMode(m.Mode, Mask(m.Amount, prices))).ToList(),
             Mask(refunds, prices), close.Refunds, Mask(onAccount, prices), Mask(receipts, prices),
             closes > 0 ? Mask(shortOver, prices) : null,
-            closes, closes > 0, Mask(cost0, cost));
+            closes, closes > 0, Mask(expenses, cost));
 
         // ---- Workshop: what came back is operational ---------------------------
         // Turnaround: the deliveries that closed on the day, received-to-picked-up in

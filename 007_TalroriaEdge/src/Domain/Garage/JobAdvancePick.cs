@@ -118,7 +118,7 @@ public static class JobAdvancePicker
         decimal applied = 0;
         // One over ten to the dp: dp = 2 gives a step of 0.01; dp must be non-negative and small
         // enough for the power of ten to convert to decimal.
-        decimal citStep = decimal.One / (decimal)Math.Pow(10, dp); // the rounding grid
+        decimal gridStep = decimal.One / (decimal)Math.Pow(10, dp); // the rounding grid
 
         foreach (var c in candidates)
         {
@@ -150,9 +150,9 @@ public static class JobAdvancePicker
                 // Starts from the net share of the remaining room, floored to the grid. The two
                 // loops then correct for rounding of the VAT slice, so the result is the largest
                 // grid step whose knock still fits.
-                var n = Math.Min(net, Math.Floor(room * c.NetPosted / c.Gross / citStep) * citStep);
-                while (n > 0 && Knock(n) > room) n -= citStep;
-                while (n + citStep <= net && Knock(n + citStep) <= room) n += citStep;
+                var n = Math.Min(net, Math.Floor(room * c.NetPosted / c.Gross / gridStep) * gridStep);
+                while (n > 0 && Knock(n) > room) n -= gridStep;
+                while (n + gridStep <= net && Knock(n + gridStep) <= room) n += gridStep;
                 return n;
             }
             var apply = Cap(remaining);

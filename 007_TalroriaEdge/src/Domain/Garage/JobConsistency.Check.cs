@@ -18,7 +18,7 @@ public static class JobConsistency
     /// <summary>
     /// An empty argument array is stored as null, so a finding never carries an empty list.
     /// </summary>
-    private static void add(List<JobConsistencyFinding> list, string code, string severity, string message, string? docNo = null, string[]? args = null)
+    private static void Add(List<JobConsistencyFinding> list, string code, string severity, string message, string? docNo = null, string[]? args = null)
         => list.Add(new JobConsistencyFinding(code, severity, message, docNo, args is null or { Length: 0 } ? null : args));
 
     /// <summary>
@@ -44,35 +44,35 @@ public static class JobConsistency
         {
             // Only the live-document check is skipped into here. The checks after the if/else
             // (unknown cost, overpaid, advances, ledger, materials) still run for a cancelled job.
-            foreach (var doc in f.LiveDocsOnCancelledJob) add(list, "CANCELLED_WITH_LIVE_DOC", Error,
+            foreach (var doc in f.LiveDocsOnCancelledJob) Add(list, "CANCELLED_WITH_LIVE_DOC", Error,
                 $"The job is cancelled but {doc} is still live. Cancel or reverse it.", doc);
             // A cancelled one has nothing else to check: its workflow state and its invoices are decided by that.
         }
         else
         {
             if (f.Warranty && f.LiveInvoices > 0)
-                add(list, "WARRANTY_BILLED", Error, "This is a warranty job (the garage pays) but it has an invoice. Change who pays, or cancel the invoice.");
+                Add(list, "WARRANTY_BILLED", Error, "This is a warranty job (the garage pays) but it has an invoice. Change who pays, or cancel the invoice.");
 
             // Only with what JobWarrantyParts.GapsAsync proved - a warranty line that is still owed - and only once the
             // car was released or the work is done.
             if (f.Warranty && f.WarrantyPartsNotIssued is { Count: > 0 } unissued
                 && (f.Released || state is "WORK_DONE" or "INVOICED" or "DELIVERED"))
-                add(list, "WARRANTY_PARTS_NOT_ISSUED", Error,
+                Add(list, "WARRANTY_PARTS_NOT_ISSUED", Error,
                     $"This warranty job's parts were never issued ({string.Join(", ", unissued.Take(3))}): their cost is not on the books and the stock is overstated.",
                     args: [string.Join(", ", unissued)]);
 
             // This reads only the workflow state and the live invoice count, so it fires even when
             // lines are still open.
             if (state == "INVOICED" && f.LiveInvoices == 0)
-                add(list, "INVOICED_WITHOUT_INVOICE", Error, "The job says Invoiced but it has no live invoice.");
+                Add(list, "INVOICED_WITHOUT_INVOICE", Error, "The job says Invoiced but it has no live invoice.");
 
             if (f.FullyInvoiced && state is "APPROVED" or "ON_HOLD" or "IN_PROGRESS" or "WORK_DONE")
-                add(list, "INVOICE_NOT_REFLECTED", Error, "Every line of the job is invoiced but the job is not Invoiced.");
+                Add(list, "INVOICE_NOT_REFLECTED", Error, "Every line of the job is invoiced but the job is not Invoiced.");
 
             // An invoice can only exist once work was done. While the job still waits for approval, any live invoice
             // is a mistake: the work was never finished (or a head-only invoice from before was not drawn back).
             if (f.LiveInvoices > 0 && state is "INTAKE" or "AWAITING_APPROVAL")
-                add(list, "WORKFLOW_BEHIND_INVOICE", Warn, "The job has an invoice but its workflow still says it waits for approval: move it on.");
+                Add(list, "WORKFLOW_BEHIND_INVOICE", Warn, "The job has an invoice but its workflow still says it waits for approval: move it on.");
 
             // Money is collected when the car goes out. If it is delivered without the customer having paid everything and
             // without an explicit release override, someone let it go on credit with no reason on record.
@@ -81,21 +81,21 @@ public static class JobConsistency
                 // The finding is raised unless the job has a release and that release is an
                 // override. Having a release alone is not enough.
                 if (!f.Released || !f.ReleaseOverride)
-                    add(list, "DELIVERED_UNPAID_NO_OVERRIDE", Error,
+                    Add(list, "DELIVERED_UNPAID_NO_OVERRIDE", Error,
                         $"Delivered with {Amount(f.CustomerOutstanding)} unpaid, no credit/override", args: [Amount(f.CustomerOutstanding)]);
             }
 
             if (state == "DELIVERED" && !f.Released)
-                add(list, "DELIVERED_WITHOUT_RELEASE", Warn, "The job is Delivered but the car has no release (gate pass).");
+                Add(list, "DELIVERED_WITHOUT_RELEASE", Warn, "The job is Delivered but the car has no release (gate pass).");
 
             // The car left but the paper never came: the work is still not invoiced.
             if (state == "DELIVERED" && f.LiveInvoices == 0 && f.UnbilledLines > 0)
-                add(list, "DELIVERED_NOT_INVOICED", Warn, "The car was delivered but its work is not invoiced yet.");
+                Add(list, "DELIVERED_NOT_INVOICED", Warn, "The car was delivered but its work is not invoiced yet.");
 
             // Once the work is done or invoiced, a release without delivery is an error. At
             // earlier stages it is only a warning.
             if (f.Released && state != "DELIVERED")
-                add(list, "RELEASED_NOT_DELIVERED", state is "WORK_DONE" or "INVOICED" ? Error : Warn,
+                Add(list, "RELEASED_NOT_DELIVERED", state is "WORK_DONE" or "INVOICED" ? Error : Warn,
                     "The car has a release (gate pass) but the job is not Delivered: finish and invoice it, or cancel it.");
 
             // buyer not known or several currencies: this comparison would be meaningless, skip it
@@ -112,12 +112,12 @@ public static class JobConsistency
                 // is flagged only once every line is invoiced, because a partial invoice is
                 // expected to be lower.
                 if (invoiced > f.ApprovedValue + rounding || (f.FullyInvoiced && invoiced < f.ApprovedValue - rounding))
-                    add(list, "INVOICED_NOT_APPROVED_VALUE", Warn, $"Invoiced {Amount(invoiced)} but approved {Amount(f.ApprovedValue)}",
+                    Add(list, "INVOICED_NOT_APPROVED_VALUE", Warn, $"Invoiced {Amount(invoiced)} but approved {Amount(f.ApprovedValue)}",
                         args: [Amount(invoiced), Amount(f.ApprovedValue)]);
             }
 
             if (f.UnapprovedBilledLines > 0 && (f.LiveInvoices > 0 || state is "INVOICED" or "DELIVERED"))
-                add(list, "BILLED_LINE_NOT_APPROVED", Error,
+                Add(list, "BILLED_LINE_NOT_APPROVED", Error,
                     f.UnapprovedBilledLines == 1
                         ? "1 invoiced line was never approved by the customer"
                         : $"{f.UnapprovedBilledLines} invoiced lines were never approved by the customer",
@@ -129,17 +129,17 @@ public static class JobConsistency
             // The codes arrive distinct and sorted per job from the query, so the list is stable
             // between runs.
             var names = string.Join(", ", unknown);
-            add(list, "SOLD_WITH_UNKNOWN_COST", Warn, $"Sold with no known cost: {names}. Enter the item cost so the margin is right.", args: [names]);
+            Add(list, "SOLD_WITH_UNKNOWN_COST", Warn, $"Sold with no known cost: {names}. Enter the item cost so the margin is right.", args: [names]);
         }
 
         // Paid more than invoiced: a deposit whose advance bill was never cancelled, or a payment that stayed on
         // after the invoice went down. The customer's money is still held on their account, so this is real.
         if (f.Overpaid > 0.05m)
-            add(list, "CUSTOMER_OVERPAID", Warn, "Customer paid more than invoiced", args: [Amount(f.Overpaid)]);
+            Add(list, "CUSTOMER_OVERPAID", Warn, "Customer paid more than invoiced", args: [Amount(f.Overpaid)]);
 
         // More applied than the advance received. The check now prevents it; these are the ones made before.
         foreach (var no in f.AdvancesOverApplied ?? [])
-            add(list, "ADVANCE_OVER_APPLIED", Error, $"{no} was applied for more than it received", no);
+            Add(list, "ADVANCE_OVER_APPLIED", Error, $"{no} was applied for more than it received", no);
 
         // Money taken on account is left over once the invoice is settled: refund it, apply it to another invoice,
         // or keep it as credit. While the invoice is still owed, it should be applied to it.
@@ -149,26 +149,26 @@ public static class JobConsistency
             // While money is still owed this is an error. Once settled it is only a warning when
             // every line is invoiced. Otherwise an unused advance reports nothing.
             if (f.CustomerOutstanding > 0)
-                add(list, "ADVANCE_NOT_APPLIED", Error, $"An advance ({advanceNos}) is left unapplied while the job's invoice is still owed. Apply it to the invoice.", args: [advanceNos]);
+                Add(list, "ADVANCE_NOT_APPLIED", Error, $"An advance ({advanceNos}) is left unapplied while the job's invoice is still owed. Apply it to the invoice.", args: [advanceNos]);
             else if (f.FullyInvoiced)
-                add(list, "ADVANCE_LEFT_OVER", Warn, $"The invoice is settled and an advance ({advanceNos}) still has money left: refund it or keep it as credit.", args: [advanceNos]);
+                Add(list, "ADVANCE_LEFT_OVER", Warn, $"The invoice is settled and an advance ({advanceNos}) still has money left: refund it or keep it as credit.", args: [advanceNos]);
         }
 
         foreach (var no in f.MaterialsAfterRelease)
-            add(list, "MATERIALS_AFTER_DELIVERY", Error, $"{no} issued materials after the car was delivered.", no);
+            Add(list, "MATERIALS_AFTER_DELIVERY", Error, $"{no} issued materials after the car was delivered.", no);
 
         foreach (var no in f.DocsWithoutLedger)
-            add(list, "DOC_WITHOUT_LEDGER", Error, $"{no} is posted but has no ledger entry.", no);
+            Add(list, "DOC_WITHOUT_LEDGER", Error, $"{no} is posted but has no ledger entry.", no);
 
         // Money taken on account left as a sale: cash is right, the amount still owed on the job is right,
         // but the books show income for a car that was never fixed.
         foreach (var no in f.AdvancesNotLiability)
-            add(list, "ADVANCE_NOT_LIABILITY", Error, $"{no} is an advance but was not booked to customer advances.", no);
+            Add(list, "ADVANCE_NOT_LIABILITY", Error, $"{no} is an advance but was not booked to customer advances.", no);
 
         // Materials whose ledger entries sit off the job's cost centre: the job reads no part price and a job-by-job
         // margin can never balance - a warning, not an error, because the money itself is still right.
         foreach (var no in f.MaterialsOffJobCost)
-            add(list, "MATERIALS_NOT_ON_JOB_COST", Warn, $"{no} issued materials that are not on the job's cost (job centre).", no);
+            Add(list, "MATERIALS_NOT_ON_JOB_COST", Warn, $"{no} issued materials that are not on the job's cost (job centre).", no);
 
         return list;
     }
