@@ -3,7 +3,7 @@ using System;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// FR-07 onay satırı için taşıma modeli.
+/// Onay satırı için taşıma modeli.
 /// LevelNo  : aşama sırası (1'den başlar)
 /// Action   : "pending" | "approved" | "returned"
 /// ActorName: karar veren kişinin görünen adı

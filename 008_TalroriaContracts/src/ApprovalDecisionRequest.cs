@@ -3,7 +3,7 @@ using System;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// FR-07 tek bir onay kararını taşır.
+/// Tek bir onay kararını taşır.
 /// Action        : "approved" | "returned"
 /// Note          : isteğe bağlı not
 /// DelegateTo    : null dışındaysa vekâlet devri isteği

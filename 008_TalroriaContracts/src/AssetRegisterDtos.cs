@@ -1,6 +1,6 @@
 namespace Talroria.Contracts;
 
-/// <summary>One row of the Fixed Asset Register. FIN-RPT-SPEC §4.9.</summary>
+/// <summary>One row of the Fixed Asset Register.</summary>
 public record AssetRegisterRowDto(
     Guid AssetId,
     string? Code,
@@ -19,7 +19,7 @@ public record AssetRegisterRowDto(
     decimal WrittenDownValue);
 
 /// <summary>Per-category totals — one row per <c>AssetCategory</c> with
-/// ≥1 matching asset. FIN-RPT-SPEC §4.9.</summary>
+/// ≥1 matching asset.</summary>
 public record AssetCategoryTotalDto(
     string CategoryCode,
     string CategoryName,
@@ -28,8 +28,7 @@ public record AssetCategoryTotalDto(
     decimal AccumulatedDepreciation,
     decimal WrittenDownValue);
 
-/// <summary>Composed Fixed Asset Register report DTO.
-/// FIN-RPT-SPEC §4.9.</summary>
+/// <summary>Composed Fixed Asset Register report DTO.</summary>
 public record FixedAssetRegisterReportDto(
     string AsOf,
     List<AssetRegisterRowDto> Rows,

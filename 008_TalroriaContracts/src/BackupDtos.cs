@@ -33,7 +33,7 @@ public record BackupRunDto(
 /// </summary>
 public record BackupVerifyRequestDto(string Passphrase)
 {
-    // W-X1 — ToString maskiert die Passphrase (kein versehentliches
+    // ToString maskiert die Passphrase (kein versehentliches
     // Leaken in Log/Debug-Ausgaben).
     public override string ToString() => "BackupVerifyRequestDto { Passphrase = *** }";
 }
@@ -43,7 +43,7 @@ public record BackupVerifyRequestDto(string Passphrase)
 /// </summary>
 public record BackupRestoreRequestDto(string Passphrase, string Confirm, string? TargetId)
 {
-    // W-X1 — Passphrase maskieren; Confirm ist kein Geheimnis und wird angezeigt.
+    // Passphrase maskieren; Confirm ist kein Geheimnis und wird angezeigt.
     public override string ToString() => $"BackupRestoreRequestDto {{ Passphrase = ***, Confirm = {Confirm} }}";
 }
 

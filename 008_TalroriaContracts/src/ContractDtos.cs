@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-// P3 report read models.
+// Report read models.
 
 public record ControlAccountPartiesDto(
     string AccountCode, string AccountName, string AccountType,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// One UAE corporate-tax rate banding (rule ref US-CT-1, Cabinet Decision 81 of
+/// One UAE corporate-tax rate banding (Cabinet Decision 81 of
 /// 2023). A row per banding, carrying its
 /// effective dates so every result can be stamped with the rule version it was
 /// computed under.
@@ -37,7 +37,7 @@ public sealed record CorporateTaxRuleDto(
     string SmallBusinessReliefLastPeriodEnd,
     /// <summary>
     /// Inclusive start of the window this rule version applies to. Always
-    /// present, even for the v0 hackathon default, so a result's rule can be
+    /// present, even for the default, so a result's rule can be
     /// traced to the date range it was computed under.
     /// </summary>
     string EffectiveFrom,
@@ -92,7 +92,7 @@ public sealed record CorporateTaxResultDto(
     decimal ReliefApplied,
     /// <summary>
     /// True when the entity is recognised as a Qualifying Free Zone Person under
-    /// CD 81/2023 ART 18 and chargeable income was treated as 0 (BR-23).
+    /// CD 81/2023 ART 18 and chargeable income was treated as 0.
     /// </summary>
     bool FreeZone,
     /// <summary>
@@ -108,7 +108,7 @@ public sealed record CorporateTaxResultDto(
     decimal StandardRate,
     /// <summary>The tax amount itself — NOT chargeable income; a separate, smaller figure for ordinary UAE profits.</summary>
     decimal TaxPayable,
-    /// <summary>ISO alpha from company settings — BR-13.</summary>
+    /// <summary>ISO alpha from company settings.</summary>
     string Currency,
     CorporateTaxRuleDto Rule,
     IReadOnlyList<CorporateTaxAdjustmentDto> Adjustments,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-// PB-14: a one-call summary of a trading party for the sales floor — identity, visit history and the
+// A one-call summary of a trading party for the sales floor — identity, visit history and the
 // amounts that decide a pickup. The amount deliberately COMES BACK AS null rather than zero when the
 // caller may not see it: a null reads as "not ours to show" where a zero would read as "nothing spent".
 public sealed record CustomerHistoryDto(

@@ -1,4 +1,4 @@
 namespace Talroria.Contracts;
 
-/// <summary>A dashboard view the caller can see: just an id and a name (Tier 2, plan A.4).</summary>
+/// <summary>A dashboard view the caller can see: just an id and a name.</summary>
 public sealed record DashboardViewDto(string Id, string Name);

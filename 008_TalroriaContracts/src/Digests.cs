@@ -1,8 +1,8 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// The ops‑digest model — the single aggregated view the API hands to every channel
-/// (Tier 2, plan A.3 / spec §6: <c>StatsModel.cs</c>). It is the composition of what the
+/// The ops‑digest model — the single aggregated view the API hands to every channel.
+/// It is the composition of what the
 /// dashboard already has — today's money, bookings, active lanes per department, stock,
 /// who is in, and attention — plus tomorrow and a const‑driven attention count.
 ///
@@ -11,7 +11,7 @@ namespace Talroria.Contracts;
 /// <c>decimal?</c> with its <c>(Currency, CurrencyDecimals)</c> for a client re‑format.
 ///
 /// Everything here is present for any caller that can see digests; the notifier itself runs
-/// service‑to‑service and therefore delivers the amounts to admins&amp;owners only (Tier 3).
+/// service‑to‑service and therefore delivers the amounts to admins&amp;owners only.
 /// </summary>
 
 /// <summary>One department's week: jobs that finished then, and those promised for today.</summary>
@@ -52,7 +52,7 @@ public sealed record DigestTomorrow(
 /// <summary>One attention reason and how many objects have it.</summary>
 public sealed record DigestAttentionItem(string Code, int Count);
 
-/// <summary>What needs a human today (plan A.3): jobs whose money is off (unconvertible line,
+/// <summary>What needs a human today: jobs whose money is off (unconvertible line,
 /// draft or revoked invoice), the day not closed though it has passed 06:00, unlinked bookings,
 /// and the same facts as a count list.</summary>
 public sealed record DigestAttention(
@@ -61,7 +61,7 @@ public sealed record DigestAttention(
     int UnlinkedBookings,
     IReadOnlyList<DigestAttentionItem> Items);
 
-/// <summary>The ops digest — today and tomorrow (plan A.3 / spec §6).
+/// <summary>The ops digest — today and tomorrow.
 /// <c>Notes</c> lists what a per‑user scope had to narrow and omit; it is empty under full scope.</summary>
 public sealed record DigestModel(
     string Date,

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Talroria.Contracts;
 
-// Plan 63 — finansal rapor motoru sözleşmeleri.
+// Finansal rapor motoru sözleşmeleri.
 
 public sealed record StmtDrill(string Kind, string Code);
 

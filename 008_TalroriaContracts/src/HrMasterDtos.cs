@@ -1,6 +1,6 @@
 namespace Talroria.Contracts;
 
-// Phase P1 — HR masters.
+// HR masters.
 
 public sealed class DepartmentDto
 {

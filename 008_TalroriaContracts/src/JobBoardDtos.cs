@@ -5,7 +5,7 @@ namespace Talroria.Contracts;
 
 // The facts BEHIND board tiles that need an aggregate — how many lines are complete, clocked versus
 // sold time, running clocks, the people on the job, the bay it sits in. The coordinator derives the
-// colour from these; the badge itself comes from JobLifecycle (PB-12).
+// colour from these; the badge itself comes from JobLifecycle.
 
 // A pill and how many jobs carry it, already anchored to the same instant the app filters by.
 public record JobTileDto(string Key, int Count);

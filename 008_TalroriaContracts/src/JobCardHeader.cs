@@ -18,7 +18,7 @@ public record JobCardHeaderRequest(
 
 /// <summary>Comeback lineage on create (OriginalJobId) or edits (Clear/ClearOriginal). The
 /// approver is always the JWT user — never a request field. A new comeback may carry its OWN
-/// bearer (AGENT-80) — the customer's NEW complaint often has a different responsible party;
+/// bearer — the customer's NEW complaint often has a different responsible party;
 /// inherit from the original stays the strong default.</summary>
 public record JobComebackRequest(
     Guid? OriginalJobId = null,
@@ -30,9 +30,9 @@ public record JobComebackRequest(
     string? BearerName = null,
     bool ClearOriginal = false);
 
-/// <summary>Echoed on a comeback job (original no required in the sdd §Customer Comeback Reporting);
+/// <summary>Echoed on a comeback job (original no required);
 /// OriginalInvoiceNo only when the original was invoiced — blank otherwise. Bearer = who pays
-/// on the comeback (Costed/Company/Supplier — suppliers WARR-19), BearerName = snapshot.</summary>
+/// on the comeback (Costed/Company/Supplier), BearerName = snapshot.</summary>
 public record JobComebackDto(
     Guid? OriginalJobId,
     string? OriginalJobNo,

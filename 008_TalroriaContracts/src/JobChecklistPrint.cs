@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// Wave 3E — read-only projection of one photo submitted against a checklist
+/// Read-only projection of one photo submitted against a checklist
 /// item, for the admin print/PDF view. Stays in parity with the mobile
 /// <c>PhotoReferenceDto</c> (AttachmentId/Caption/DownloadUrl): the server
 /// resolves <c>DownloadUrl</c> from the same <c>PhotoEvidenceStore</c> +
@@ -17,7 +17,7 @@ public record ChecklistPrintPhotoDto(
     string? DownloadUrl);
 
 /// <summary>
-/// Wave 3E — read-only projection of one checklist line item and its
+/// Read-only projection of one checklist line item and its
 /// currently recorded answer (if any), for the admin print/PDF view. Values
 /// are formatted server-side to match the on-screen admin presentation, so
 /// the print template does no value interpretation beyond picking the right

@@ -3,13 +3,12 @@ using System;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// Wave 3B — read-only projection of the three admin<->field checklist
+/// Read-only projection of the three admin<->field checklist
 /// handoffs (PreWork / QC / Delivery) as the JobDetail summary consumes
 /// them. Derived server-side from <c>Talroria.Checklists</c> handoff
 /// checklists; never includes raw answer values or per-line answers
 /// (those are deferred until the items/answers shape is locked) — only
-/// counts and a derived state per checklist type, per the admin<->field
-/// parity audit row #9 and recommendation #4.
+/// counts and a derived state per checklist type.
 ///
 /// <para><c>Type</c>: one of <c>PreWork</c> | <c>Qc</c> | <c>Delivery</c>.</para>
 /// <para><c>State</c>:</para>
@@ -19,8 +18,8 @@ namespace Talroria.Contracts;
 ///   <item><c>InProgress</c> — at least one non-Completed, non-Voided
 ///       checklist of this type, and no Completed one yet.</item>
 ///   <item><c>Completed</c> — a Completed checklist of this type exists.</item>
-///   <item><c>Skipped</c> — apply only once Wave 3B has a real
-///       skipped/N-A source; the Wave 3B mapper does not emit it (there is
+///   <item><c>Skipped</c> — apply only once there is a real
+///       skipped/N-A source; the mapper does not emit it (there is
 ///       no per-step skip flag on any handoff entity yet).</item>
 /// </list>
 /// <para><c>Outcome</c>: raw Talroria.Checklists taxonomy

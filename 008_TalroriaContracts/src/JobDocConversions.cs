@@ -6,7 +6,7 @@ namespace Talroria.Contracts;
 /// a priced source into a priced draft must not be able to walk away with those prices. The server
 /// substitutes web doc-convert's BLANK_COST_MARKER for every hidden-amount field of the draft (detail +
 /// header), and sets this flag so the UI can say why. Added with the additive-contract versioning switch
-/// (CHANGELOG 0.9.1) — an old client simply ignores the new field.
+/// — an old client simply ignores the new field.
 /// </remarks>
 public record JobConvertResult(
     Guid DocId,

@@ -5,14 +5,14 @@ using System.Text.Json.Serialization;
 
 namespace Talroria.Contracts
 {
-    // jobstage-spec.md §2-§5 — the BackOffice "Pay a stage" API. Client + server
+    // The BackOffice "Pay a stage" API. Client + server
     // agree on the wire shape from this file; the client never computes a
-    // payment itself (§2 "f1"). NativeAOT-safe shapes.
+    // payment itself. NativeAOT-safe shapes.
 
     /// <summary>
     /// POST /api/Jobs/{id}/Stages/{stageNo}/Bill (and its /{stageNo}/preview
     /// GET sibling, which reads the same body shape). Exactly one of Percent /
-    /// Amount must be set — never both (§2). Date/Note are the "how do I
+    /// Amount must be set — never both. Date/Note are the "how do I
     /// record it" knobs; preview NEVER writes.
     /// </summary>
     public record JobStageRequest(
@@ -23,12 +23,12 @@ namespace Talroria.Contracts
         [property: JsonPropertyName("preview")] bool Preview = false);
 
     /// <summary>
-    /// The breakdown for one stage (§3), shared by preview and apply.
+    /// The breakdown for one stage, shared by preview and apply.
     /// <see cref="TakesRemainder"/>,
     /// <see cref="BilledGrossAfter"/>, <see cref="RemainingNetAfter"/> are the
     /// "already billed whole" math a percent can't silently be mis-read as
-    /// (§2 f5). <see cref="AmountsHidden"/> true means the remaining amount
-    /// could not be safely obtained from Expert — UI renders "—" per §9 Risk,
+    /// <see cref="AmountsHidden"/> true means the remaining amount
+    /// could not be safely obtained from Expert — UI renders "—",
     /// never a stale guessed number.
     /// </summary>
     public record JobStageResult(
@@ -44,13 +44,12 @@ namespace Talroria.Contracts
         [property: JsonPropertyName("amountsHidden")] bool AmountsHidden);
 
     /// <summary>
-    /// GET /api/Jobs/{id} enrichment (§4) — one row per DB BilledStage Doc
+    /// GET /api/Jobs/{id} enrichment — one row per DB BilledStage Doc
     /// named in docs[], already cross-referenced with Expert's live doc status
     /// and PaymentDetail clearing state. DocNo is deliberately the ERP Doc No
     /// (an EDO string); Talroria's own <c>document_ref</c> Guid is never exposed
     /// here. <see cref="Live"/> false means the ERP doc is missing (GetDoc
-    /// threw) or cancelled — such a stage never blocks a repeat bill (§9
-    /// "deleted bill" row).
+    /// threw) or cancelled — such a stage never blocks a repeat bill.
     /// </summary>
     public record JobStageDto(
         [property: JsonPropertyName("docId")] Guid DocId,
@@ -68,19 +67,19 @@ namespace Talroria.Contracts
         [property: JsonPropertyName("applied")] decimal? Applied,
         [property: JsonPropertyName("outstanding")] decimal? Outstanding,
         [property: JsonPropertyName("canCredit")] bool CanCredit,
-        // Echoed straight from Doc.Notes (§7 Data notes) — the "second half of
+        // Echoed straight from Doc.Notes — the "second half of
         // the name" (e.g. "€2.120,00 + 19 % VAT") the UI needs in the journey
-        // card. Written by the bill flow (Phase 6a B-design), not by an
+        // card. Written by the bill flow, not by an
         // existing screen.
         [property: JsonPropertyName("note")] string? Note,
-        // jobstage-spec.md §7 Phase 6b: the live remaining credit left against
+        // The live remaining credit left against
         // this bill (GetRemainCreditOfBilledDoc). Only ever set on a STORNO
         // (Credit/Cancel) row — the "there's something left to give back"
         // honest-positive signal. Null on any other row, and null when the
-        // ERP-side lookup failed (degrade, never fabricate — §9 Risk "never
-        // present a guessed number").
+        // ERP-side lookup failed (degrade, never fabricate — never
+        // present a guessed number).
         [property: JsonPropertyName("creditLeft")] decimal? CreditLeft = null,
-        // jobstage-spec.md §7 Phase 6b: genuinely new — FALSE in BOTH branches
+        // Genuinely new — FALSE in BOTH branches
         // of the old "gutschrift == null" fallback (which is what rendered the
         // unconditional hollow "Give back" ring). True only on a Live,
         // Outstanding>0 bill whose CreditNoteId resolves to a live (non-

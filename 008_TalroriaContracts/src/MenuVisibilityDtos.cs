@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace Talroria.Contracts;
 
-// Plan 12 — demo ve sunum için menü ve sayfa gizleme. Anahtarlar
+// Demo ve sunum için menü ve sayfa gizleme. Anahtarlar
 // screen:/widget:/report: önekleriyle başlar.
 public record MenuVisibilitySettingsDto(
     IReadOnlyList<string>? Hidden = null,

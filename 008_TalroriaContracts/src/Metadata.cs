@@ -1,6 +1,6 @@
 namespace Talroria.Contracts;
 
-// ─── Document-type metadata (phase W-root) ──────────────────────────────
+// ─── Document-type metadata ──────────────────────────────
 // Per-doc-type descriptor the generic list / form / detail pages render from.
 // One key per form family (submittable header+lines, voucher, or single-step).
 // Route and print kind are carried here so pages need no

@@ -1,7 +1,7 @@
 namespace Talroria.Contracts;
 
 // ------------------------------------------------------------------
-// Phase 1 — Pay Head master (user-definable earning/deduction heads).
+// Pay Head master (user-definable earning/deduction heads).
 // These heads feed the salary structure.
 //
 // Vocabulary:

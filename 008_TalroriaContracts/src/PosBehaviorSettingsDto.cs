@@ -7,13 +7,13 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// Frontrunner POS Behavior-Settings (RMS-2412). Steuert, was nach dem Verbuchen /
+/// Frontrunner POS Behavior-Settings. Steuert, was nach dem Verbuchen /
 /// Abschluss eines Sales passieren soll: ob eine Quittung gedruckt wird und wie oft,
 /// und ob je nach Zahlungsart die Schublade über einen externen ESC/POS-Drucker geöffnet
 /// wird. Pro Terminal anders möglich — Drucker-Name und Schublade-Pin sind pro Gerät
 /// verschieden.
 /// </summary>
-/// <param name="Layout">Bedienform-Layout (RMS-2465).</param>
+/// <param name="Layout">Bedienform-Layout.</param>
 public record PosBehaviorSettingsDto(
     bool AutoPrintReceipt = true,
     int ReceiptCopies = 1,

@@ -1,6 +1,6 @@
 namespace Talroria.Contracts;
 
-/// <summary>POS cash-control settings (cash-handling polish pack, R4 §7.2).</summary>
+/// <summary>POS cash-control settings.</summary>
 /// <remarks>
 /// Stored as a settings document under <see cref="SettingKey"/>; <see cref="Defaults"/>
 /// apply when the setting has never been saved.
@@ -48,16 +48,16 @@ public record PosCashSettingsDto(
         v <= 0 ? 0 : Math.Min(Math.Round(v, 4, MidpointRounding.AwayFromZero), MaxThreshold);
 }
 
-/// <summary>A selectable paid-in/paid-out counter account (pos:cash list, R4 §7.2).</summary>
+/// <summary>A selectable paid-in/paid-out counter account (pos:cash list).</summary>
 public record PosCashCounterAccountDto(string Code, string Name, string Root);
 
-/// <summary>The counter accounts a terminal may use for paid movements + the defaults (pos:cash list, R4 §7.2).</summary>
+/// <summary>The counter accounts a terminal may use for paid movements + the defaults (pos:cash list).</summary>
 public record PosCashCounterAccountsDto(
     List<PosCashCounterAccountDto> Accounts,
     PosCashCounterAccountDto? DefaultPaidOut,
     PosCashCounterAccountDto? DefaultPaidIn);
 
-/// <summary>pos:cash payload — a paid-in / paid-out movement (R4 §7.2).</summary>
+/// <summary>pos:cash payload — a paid-in / paid-out movement.</summary>
 public record PosCashMovementRequest(
     string Kind,
     decimal Amount,

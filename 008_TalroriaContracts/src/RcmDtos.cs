@@ -1,10 +1,10 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// Body for <c>POST /api/v1/rcm/declarations</c> (GST-C9). A declaration is a
+/// Body for <c>POST /api/v1/rcm/declarations</c>. A declaration is a
 /// per-party, per-local-category, per-direction exemption/concession claim with a
 /// validity window and an attached-document reference (the CSP supplies the document;
-/// IRIS stores the reference only — design §3 D6).
+/// IRIS stores the reference only).
 /// </summary>
 public record RcmDeclarationSaveRequest(
     string PartyCode,
@@ -33,8 +33,7 @@ public record RcmDeclarationDto(
     string? Notes);
 
 /// <summary>
-/// Body for <c>POST /api/v1/rcm/evaluate</c> (GST-C10) — the advisory engine (design
-/// §4.3, AC-C10.1/2). Mirrors <see cref="EInvoiceRequestedRequest"/>: <c>DocType</c>
+/// Body for <c>POST /api/v1/rcm/evaluate</c> — the advisory engine. Mirrors <see cref="EInvoiceRequestedRequest"/>: <c>DocType</c>
 /// accepts the OpenAPI alias <c>INVOICE</c> for <c>TAX_INVOICE</c> (canonicalised by
 /// <c>Rcm.Evaluate</c>).
 /// </summary>
@@ -46,7 +45,7 @@ public record RcmEvaluateRequest(
     string Date,
     string SupplyType = "DOMESTIC_B2B");
 
-/// <summary>The advisory RCM verdict (warnings, never blocks) — AC-C10.1/2.</summary>
+/// <summary>The advisory RCM verdict (warnings, never blocks).</summary>
 public record RcmDecisionDto(
     bool Applies,
     string? Reason,

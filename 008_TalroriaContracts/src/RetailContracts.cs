@@ -759,7 +759,7 @@ public record CreatePromoCodeRequest(
     DateTime ValidFrom,
     DateTime ValidUntil);
 
-// ---------- Discount rules engine (DiscountRule.cs / docs/discount-rules-engine-SPEC.md) ----------
+// ---------- Discount rules engine (DiscountRule.cs) ----------
 
 // DiscountRule.cs's DiscountRuleScopeKind, sent/received as a plain string over the wire —
 // "ALL" / "CATEGORY" / "BRAND" / "PRODUCT" / "PRICE_LEVEL". The frontend renders exactly

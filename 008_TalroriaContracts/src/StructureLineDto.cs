@@ -1,7 +1,7 @@
 namespace Talroria.Contracts;
 
 // ------------------------------------------------------------------
-// Phase 1 — Salary Structure per employee.
+// Salary Structure per employee.
 //
 // Each line is an earning/deduction assigned to an employee.
 //

@@ -7,12 +7,12 @@ using System;
 namespace Talroria.Contracts
 {
     /// <summary>
-    /// One row of the navigationary Job Register (P0.1 / 02 Locked Decision 7).
+    /// One row of the navigationary Job Register.
     /// One row = one operational job — not one status. The record spans the whole
     /// lifecycle; <see cref="DocType"/>/<see cref="StateCode"/> say where it is now.
     /// </summary>
     /// <remarks>
-    /// Money is DERIVED, never stored (02 Locked Decision 8 / G6):
+    /// Money is DERIVED, never stored:
     /// <list type="bullet">
     ///   <item><description><see cref="Estimated"/> = Σ of the estimate lines.</description></item>
     ///   <item><description><see cref="Approved"/>  = Σ of ACCEPTED estimate lines.</description></item>
@@ -20,8 +20,8 @@ namespace Talroria.Contracts
     ///   <item><description><see cref="Invoiced"/>  = Σ of invoice-returns.</description></item>
     ///   <item><description><see cref="Outstanding"/> = Invoiced − applied receipts.</description></item>
     /// </list>
-    /// Outstanding is consumed from the P-1 receipt read service — Job Register never
-    /// computes receipts (Handoff §3 / D5). Null where the job has no documents yet.
+    /// Outstanding is consumed from the receipt read service — Job Register never
+    /// computes receipts. Null where the job has no documents yet.
     /// </remarks>
     public sealed record JobRegisterRowDto(
         Guid                 JobId,
@@ -30,7 +30,7 @@ namespace Talroria.Contracts
         string               Date,
         string?              ReceivedOn,
         string?              PromisedOn,
-        string               StateCode,      // EST-* | JOB-* | INV-* | DEL/ARC/CAN (02 D3 codes)
+        string               StateCode,      // EST-* | JOB-* | INV-* | DEL/ARC/CAN
         string               StateName,
         string               Stage,          // Estimate | Job | Invoice | Delivered | Archived
         Guid?                PartyId,

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 namespace Talroria.Contracts;
 
 /// <summary>
-/// The admin-configurable engine theme — UI-Theme-Spec.md v2 `ui.theme`, persisted as this
+/// The admin-configurable engine theme — `ui.theme`, persisted as this
 /// record serialized in `setting.value` (JSONB, camelCase). Missing keys default on read, so a
 /// v1 document still deserializes and is upgraded to v2 on the next save. Every value here is
 /// pure data injected as CSS custom properties at the boundary — no script, no pack mutation.
@@ -38,7 +38,7 @@ public record ThemeSettingsDto(
     /// <summary>The setting_id under which this document is stored.</summary>
     public const string SettingKey = "ui.theme";
 
-    /// <summary>Admin.UpdateDisplay contract bound: at most 220 tokens per save (UI-Theme-Spec.md §4).</summary>
+    /// <summary>Admin.UpdateDisplay contract bound: at most 220 tokens per save.</summary>
     public const int MaxTokens = 220;
 
     // ─── token key/value contract ───
@@ -47,7 +47,7 @@ public record ThemeSettingsDto(
     public static bool TokenNameOk(string name) =>
         Regex.IsMatch(name, @"^--[a-z][a-z0-9-]{1,47}$");
 
-    /// <summary>Token values: a bounded allowlist of CSS chars (UI-Theme-Spec.md §4.1) — no
+    /// <summary>Token values: a bounded allowlist of CSS chars — no
     /// `url(`, no `expression`, no `import`, no semicolon/brace/backslash that could escape the
     /// declaration.</summary>
     public static bool TokenValueOk(string value)
@@ -67,8 +67,8 @@ public record ThemeSettingsDto(
             && !value.Contains("import", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>The service-side normalization shared by every write surface (UI-Theme-Spec.md
-    /// §12.3): lower-case the enums, uppercase hex colours, default an absent shell, and trim
+    /// <summary>The service-side normalization shared by every write surface:
+    /// lower-case the enums, uppercase hex colours, default an absent shell, and trim
     /// the token overrides.</summary>
     public ThemeSettingsDto Normalized()
     {
@@ -104,7 +104,7 @@ public record ThemeSettingsDto(
         return s.StartsWith('#') ? s.ToUpperInvariant() : s;
     }
 
-    /// <summary>Out-of-box defaults = settings.html:298-310 (UI-Theme-Spec.md §2).</summary>
+    /// <summary>Out-of-box defaults = settings.html:298-310.</summary>
     public static ThemeSettingsDto Defaults { get; } = new()
     {
         Version = "2",
@@ -162,11 +162,11 @@ public record ThemeSettingsDto(
     /// <summary>radius: `desktop` / `square` / `soft` / `admin-studio` / `selmetix` / `garage-pro`.</summary>
     public string Radius { get; init; } = Radius;
 
-    /// <summary>fontScale: `standard` / `large`. (UI-Theme-Spec.md v2 addition.)</summary>
+    /// <summary>fontScale: `standard` / `large`. (v2 addition.)</summary>
     public string FontScale { get; init; } = FontScale;
 
     /// <summary>language: `en` / `ar` / `hi` / `ur` / `ml` — the base UI language
-    /// (Localization.md §8; RTL for Arabic/Urdu).</summary>
+    /// (RTL for Arabic/Urdu).</summary>
     public string Language { get; init; } = Language;
 
     /// <summary>The shell rendered from DisplaySettings.Layout.</summary>

@@ -1,7 +1,7 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// V2-#2 — Vehicle-owner denormalise. Snapshot of a Party of type
+/// Vehicle-owner denormalise. Snapshot of a Party of type
 /// VehicleOwner used in V2 vehicles. ERP flags isActive.
 /// </summary>
 public record VehicleOwnerDto(
