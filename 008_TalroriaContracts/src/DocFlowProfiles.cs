@@ -81,7 +81,7 @@ public static class DocFlowProfiles
     /// Builds a policy by editing steps and document types in place; a key seen for the first time
     /// starts from a default DTO, so later calls refine earlier ones instead of replacing them.
     /// </summary>
-    private sealed class B
+    private sealed class PolicyBuilder
     {
         public readonly Dictionary<string, DocFlowStepDto> Steps = new();
         public readonly Dictionary<string, DocFlowDocTypeDto> DocTypes = new();
@@ -90,13 +90,13 @@ public static class DocFlowProfiles
         /// Each call reads the current entry and stores f's result, so the order of calls matters
         /// only where two calls set the same field.
         /// </summary>
-        public B S(IEnumerable<string> steps, Func<DocFlowStepDto, DocFlowStepDto> f)
+        public PolicyBuilder S(IEnumerable<string> steps, Func<DocFlowStepDto, DocFlowStepDto> f)
         {
             foreach (var k in steps)
                 Steps[k] = f(Steps.TryGetValue(k, out var current) ? current : new());
             return this;
         }
-        public B D(IEnumerable<string> types, Func<DocFlowDocTypeDto, DocFlowDocTypeDto> f)
+        public PolicyBuilder D(IEnumerable<string> types, Func<DocFlowDocTypeDto, DocFlowDocTypeDto> f)
         {
             foreach (var k in types)
                 DocTypes[k] = f(DocTypes.TryGetValue(k, out var current) ? current : new());
@@ -110,9 +110,9 @@ public static class DocFlowProfiles
         { Profile = id, Steps = Steps, DocTypes = DocTypes, Global = Global };
     }
 
-    private static B Off(this B b, IEnumerable<string> steps)
+    private static PolicyBuilder Off(this PolicyBuilder b, IEnumerable<string> steps)
         => b.S(steps, s => s with { Mode = "OFF" });
-    private static B Req(this B b, params string[] steps)
+    private static PolicyBuilder Req(this PolicyBuilder b, params string[] steps)
         => b.S(steps, s => s with { Mode = "REQUIRED" });
 
     /// <summary>
@@ -120,7 +120,7 @@ public static class DocFlowProfiles
     /// this can turn carrying on but never off. The serial flag is not used here; MobileShop sets
     /// CarrySerial on "*" itself.
     /// </summary>
-    private static B Carry(this B b, bool notes = false, bool salesman = false,
+    private static PolicyBuilder Carry(this PolicyBuilder b, bool notes = false, bool salesman = false,
         bool dimensions = false, bool serial = false)
         => b.S(["*"], s => s with
         {
@@ -132,7 +132,7 @@ public static class DocFlowProfiles
     /// <summary>
     /// The tail "with { Global = ... }" replaces the builder's default global settings after Build.
     /// </summary>
-    private static DocFlowPolicyDto Trading() => new B()
+    private static DocFlowPolicyDto Trading() => new PolicyBuilder()
         .Req("SO>DN", "GRN>PI", "SI>SR")
         .S(["SO>DN", "SO>SI", "PO>GRN", "PO>PI"], s => s with { MultiSource = true })
         .S(["SO>DN", "SO>SI", "PO>GRN", "PO>PI", "DN>SI", "GRN>PI"],
@@ -158,7 +158,7 @@ public static class DocFlowProfiles
     /// Shares Trading's shape, but adds SQ&gt;SO to the multi-source and same-place rules, sends
     /// purchase-match and return-window breaches to approval, and keeps backordered lines open.
     /// </summary>
-    private static DocFlowPolicyDto Distributor() => new B()
+    private static DocFlowPolicyDto Distributor() => new PolicyBuilder()
         .Req("SO>DN", "GRN>PI", "SI>SR")
         .S(["SQ>SO", "SO>DN", "SO>SI", "PO>GRN", "PO>PI"], s => s with { MultiSource = true })
         .S(["SQ>SO", "SO>DN", "SO>SI", "PO>GRN", "PO>PI", "DN>SI", "GRN>PI"],
@@ -187,7 +187,7 @@ public static class DocFlowProfiles
     /// DnSteps and GrnSteps are switched off before the location rule, which skips delivery-note
     /// steps so that no constraint is put on a disabled step.
     /// </summary>
-    private static DocFlowPolicyDto Contractor() => new B()
+    private static DocFlowPolicyDto Contractor() => new PolicyBuilder()
         .Off(DnSteps)
         .Off(GrnSteps)
         .Req("SQ>SO", "SI>SR")
@@ -205,7 +205,7 @@ public static class DocFlowProfiles
         .Carry(notes: true, dimensions: true)
         .Build("CONTRACTOR");
 
-    private static DocFlowPolicyDto Services() => new B()
+    private static DocFlowPolicyDto Services() => new PolicyBuilder()
         .Off(DnSteps)
         .Off(GrnSteps)
         .S(["SO>SI"], s => s with { MultiSource = true })
@@ -219,7 +219,7 @@ public static class DocFlowProfiles
     /// Zero match tolerance means any difference in quantity or price on a purchase invoice
     /// triggers the warning.
     /// </summary>
-    private static DocFlowPolicyDto MobileShop() => new B()
+    private static DocFlowPolicyDto MobileShop() => new PolicyBuilder()
         .Off(DnSteps)
         .Req("SI>SR", "PO>GRN")
         .S(["PO>GRN"],
@@ -238,7 +238,7 @@ public static class DocFlowProfiles
         .S(["*"], s => s with { CarrySerial = "COPY" })
         .Build("MOBILE_SHOP");
 
-    private static DocFlowPolicyDto Manufacturer() => new B()
+    private static DocFlowPolicyDto Manufacturer() => new PolicyBuilder()
         .Req("SO>DN", "PO>GRN", "GRN>PI")
         .S(["PO>GRN", "SO>DN"], s => s with { MultiSource = true })
         .S(["PO>GRN", "SO>DN", "DN>SI", "GRN>PI"],
@@ -264,7 +264,7 @@ public static class DocFlowProfiles
     /// default mode.
     /// </summary>
     private static DocFlowPolicyDto SimpleShop() =>
-        new B().Off(DnSteps).Off(GrnSteps).Off(PfiSteps).Build("SIMPLE_SHOP");
+        new PolicyBuilder().Off(DnSteps).Off(GrnSteps).Off(PfiSteps).Build("SIMPLE_SHOP");
 
     /// <summary>
     /// Always empty, so no profile currently lists a required flag.

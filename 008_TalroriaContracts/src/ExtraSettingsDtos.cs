@@ -72,7 +72,7 @@ public record PosSaleExtrasSettingsDto(
     /// Matches trimmed input case-insensitively and returns the canonical upper-case value, or null
     /// for anything unknown.
     /// </summary>
-    private static string? Mode3(string? v) =>
+    private static string? CanonicalMode(string? v) =>
         Modes.FirstOrDefault(m => string.Equals(m, (v ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
 
     public PosSaleExtrasSettingsDto Normalized()
@@ -108,7 +108,7 @@ public record PosSaleExtrasSettingsDto(
         // An explicit SerialMode wins; only when it is missing or not one of Modes does the legacy
         // RequireSerial flag decide, so a default record (RequireSerial = true) normalizes to
         // "REQUIRED".
-        var serialMode = Mode3(SerialMode) ?? (RequireSerial ? "REQUIRED" : "OPTIONAL");
+        var serialMode = CanonicalMode(SerialMode) ?? (RequireSerial ? "REQUIRED" : "OPTIONAL");
         // Keeps at most the first three ASCII digits of the prefix; a null prefix becomes "2", and
         // an all-non-digit prefix such as "AB" ends empty and falls back to "20" below.
         var prefix = new string((scale.Prefix ?? "2").Where(char.IsAsciiDigit).Take(3).ToArray());
@@ -117,7 +117,7 @@ public record PosSaleExtrasSettingsDto(
         {
             SerialMode = serialMode,
             RequireSerial = serialMode == "REQUIRED",
-            CashierMode = Mode3(CashierMode) ?? "OFF",
+            CashierMode = CanonicalMode(CashierMode) ?? "OFF",
             Salesmen = salesmen,
             TipsAccountCode = string.IsNullOrWhiteSpace(TipsAccountCode) ? null : TipsAccountCode.Trim(),
             TipPercents = tips.Count > 0 ? tips : new List<decimal> { 5m, 10m, 15m },
