@@ -2,7 +2,7 @@ namespace Talroria.Contracts;
 
 /// <summary>
 /// Request to create an item. Written from its callers (declared nowhere): the slots follow the order
-/// ItemsApi.3.cs maps an UpdateItemRequest onto it and the starter catalogue passes them; the
+/// ItemsApi.Update.cs maps an UpdateItemRequest onto it and the starter catalogue passes them; the
 /// members after Garage are the optional ones the create handlers read.
 /// </summary>
 public record CreateItemRequest(

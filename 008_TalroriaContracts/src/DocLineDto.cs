@@ -1,8 +1,8 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// One line of a document as DocDetailDto carries it (written from its callers: DocsApi.20.cs
-/// ToLineDto, DocsApi.3.2.cs journal lines and the garage estimate print). Positional: callers
+/// One line of a document as DocDetailDto carries it (written from its callers: DocsApi.LineHelpers.cs
+/// ToLineDto, DocsApi.ReadHelpers.cs journal lines and the garage estimate print). Positional: callers
 /// pass every slot in this order. Journal lines fill AccountCode, Debit, Credit and Narration.
 /// </summary>
 public record DocLineDto(

@@ -1,6 +1,6 @@
 namespace Talroria.Contracts;
 
-// Written from their uses in Contracts.3.cs: only the members named there.
+// Written from their uses in RetailContracts.cs: only the members named there.
 
 /// <summary>How a bill leaves the counter. CreateSessionRequest defaults to PickupNow, PutSessionOnHoldRequest to LocalPickup.</summary>
 public enum FulfilmentMethod

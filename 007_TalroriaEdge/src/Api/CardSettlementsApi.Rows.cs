@@ -45,7 +45,7 @@ public static partial class CardSettlementsApi
 }
 
 // Request bodies of the create and import routes, written from the handlers that read them
-// (CardSettlementsApi.12.cs Create, CardSettlementsApi.13.cs ImportAsync).
+// (CardSettlementsApi.Create.cs Create, CardSettlementsApi.StatementImport.cs ImportAsync).
 public static partial class CardSettlementsApi
 {
     public sealed record QuickSettleRequest(

@@ -7,7 +7,7 @@ using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
 
-// PUT card-settlements/{id}: the route map names UpdateHeaderAsync and UpdateRequest (CardSettlementsApi.9.cs)
+// PUT card-settlements/{id}: the route map names UpdateHeaderAsync and UpdateRequest (CardSettlementsApi.Requests.cs)
 // is its body; written from those, with the same guards as the create and discard routes.
 public static partial class CardSettlementsApi
 {

@@ -1,4 +1,4 @@
-// The /docs/{id}/pdf route (TalroriaApi.cs) names DocsApi.PdfAsync; the handler is DocumentPdfAsync (DocsApi.25.cs),
+// The /docs/{id}/pdf route (TalroriaApi.cs) names DocsApi.PdfAsync; the handler is DocumentPdfAsync (DocsApi.DocumentPdf.cs),
 // the server's own PDF copy of a document.
 using Microsoft.AspNetCore.Mvc;
 using Npgsql;

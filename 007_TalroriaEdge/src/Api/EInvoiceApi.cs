@@ -437,7 +437,7 @@ WHERE id = @QueueId AND company_id = @CompanyId AND status = 'SENDING'",
 
     /// <summary>
     /// Imports a supplier's e-invoice XML (the route e-invoices/inbound) as a draft purchase invoice with an
-    /// INBOUND queue row and an archive copy, through ReceiveSupplierInvoice (EInvoiceApi.9.cs).
+    /// INBOUND queue row and an archive copy, through ReceiveSupplierInvoice (EInvoiceApi.Inbound.cs).
     /// </summary>
     public static Task<IResult> ImportInboundAsync(EInvoiceInboundImportRequest req,
         IEntitlements ent,

@@ -3,7 +3,7 @@ using Npgsql;
 
 namespace Talroria.Edge.Api;
 
-// The query layer of the owner overview (Overview in ManagementSalesApi.4.cs), written from its
+// The query layer of the owner overview (Overview in ManagementSalesApi.OverviewQuery.cs), written from its
 // calls: row shapes named after the fields the overview reads, and the SQL texts it runs. Every
 // text binds the overview's parameters: @company, the period @f..@t and the prior period @pf..@pt.
 internal static partial class ManagementSalesApi

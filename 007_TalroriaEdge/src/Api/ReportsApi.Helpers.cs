@@ -1,4 +1,4 @@
-// SignedAmount, HasAny and LocalTodayAsync moved here from ReportsApi.3.2.cs (unchanged but for the GarageClock
+// SignedAmount, HasAny and LocalTodayAsync moved here from ReportsApi.FinancialYears.cs (unchanged but for the GarageClock
 // call, which takes a transaction): the report handlers need them without the yearly-statement code of that file.
 using Npgsql;
 using Talroria.Edge.Domain.Garage;

@@ -118,7 +118,7 @@ internal sealed class ScWriteRefused(int status, string code, string message) : 
 }
 
 // Request bodies of the lookup, site and team routes, written from the handlers that read them
-// (ServiceContractsApi.7.cs, ServiceContractsApi.8.cs).
+// (ServiceContractsApi.Lookups.cs, ServiceContractsApi.TeamsAndBoard.cs).
 public static partial class ServiceContractsApi
 {
     public sealed record ScLookupRequest(string? Kind, string? Code, string Name, int? SortOrder, bool? IsActive);
@@ -129,8 +129,8 @@ public static partial class ServiceContractsApi
     public sealed record ScTeamRequest(string? Code, string? Name, Guid? LeaderId, List<Guid>? MemberIds, bool? IsActive);
 }
 
-// The state ServiceLineEdit's methods (ServiceContractsApi.21.cs) share: the write transaction of one
-// contract's service-line change, the change date and what WriteServicesAsync (ServiceContractsApi.3.cs) keeps.
+// The state ServiceLineEdit's methods (ServiceContractsApi.ServiceLineEdit.cs) share: the write transaction of one
+// contract's service-line change, the change date and what WriteServicesAsync (ServiceContractsApi.ServiceLines.cs) keeps.
 public static partial class ServiceContractsApi
 {
     private sealed partial class ServiceLineEdit(Npgsql.NpgsqlConnection conn, Npgsql.NpgsqlTransaction tx, Guid companyId,

@@ -5,7 +5,7 @@ using Talroria.Edge.Printing;
 
 namespace Talroria.Edge.Api;
 
-// Route handlers and shared methods of the visits and the prints that the route map (ServiceContractsApi.6.cs)
+// Route handlers and shared methods of the visits and the prints that the route map (ServiceContractsApi.Endpoints.cs)
 // and the partial files name but no file declared, written from their callers.
 public static partial class ServiceContractsApi
 {

@@ -1,6 +1,6 @@
 namespace Talroria.Edge.Api;
 
-// The body and reply of InspectPdfAsync (TemplatesApi.5.cs), written from that handler: declared nowhere.
+// The body and reply of InspectPdfAsync (TemplatesApi.LayoutValidation.cs), written from that handler: declared nowhere.
 public static partial class TemplatesApi
 {
     /// <summary>A PDF as a data URI and the 1-based page to measure (null = page 1).</summary>

@@ -1,6 +1,6 @@
-// Outstanding Balances, moved out of LedgerBooksApi.2.cs. Its body was written against an older model no file declares
+// Outstanding Balances, moved out of LedgerBooksApi.BillsAndGroups.cs. Its body was written against an older model no file declares
 // (LedgerReports.FetchBillsAsync/FetchBookBalancesAsync/CashCodes, PartyBill, BillRemaining, BillAt, a 13-field row); it now
-// reads the model LedgerBooksApi.6.cs declares (OutRaw, the 10-field OutstandingRow) and the bills list (BillsAsync).
+// reads the model LedgerBooksApi.OutstandingRecords.cs declares (OutRaw, the 10-field OutstandingRow) and the bills list (BillsAsync).
 using System.Data;
 using Dapper;
 using Microsoft.AspNetCore.Http;

@@ -2,7 +2,7 @@
  * Declares the contracts an update run is built from: staging and launching a catalogue update,
  * taking a pre-upgrade snapshot, and a health probe plus a gate that verifies and may roll back.
  * Restoring the previous build and a persisted recovery record complete the set.
- * UpdateRecoveryState (UpdateRecovery.2.cs) names the points such a run can reach.
+ * UpdateRecoveryState (UpdateRecoveryStore.cs) names the points such a run can reach.
  */
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
