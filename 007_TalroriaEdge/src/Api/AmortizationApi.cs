@@ -400,7 +400,7 @@ internal static class AmortizationApi
             }
             // The schedule's own mutex. A reversal takes the same lock, so a
             // concurrent reverse cannot interleave between the status check
-            // and the post The re-check under the lock
+            // and the post. The re-check under the lock
             // also catches a second drain re-attempting a line just posted.
             await using var schedLock = await ScheduleLockAsync(conn, row.ScheduleId, ct);
             // Company-scoped so a drain can never post another company's line.
