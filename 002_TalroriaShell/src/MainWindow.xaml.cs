@@ -459,7 +459,7 @@ public partial class MainWindow : Window
                 {
                     clientVersion = clientVersionEl.GetString()!.Trim();
                 }
-                // Devices installed before remote access have no flag and keep their current
+                // Devices installed before remote access was added have no flag and keep their current
                 // direct-LAN behaviour; only a configuration that says false turns it off.
                 if (doc.RootElement.TryGetProperty("remoteAccess", out var remoteEl) &&
                     remoteEl.ValueKind == JsonValueKind.False)

@@ -26,7 +26,7 @@ namespace Talroria.Contracts
     /// The breakdown for one stage, shared by preview and apply.
     /// <see cref="TakesRemainder"/>,
     /// <see cref="BilledGrossAfter"/>, <see cref="RemainingNetAfter"/> are the
-    /// "already billed whole" math a percent can't silently be mis-read as
+    /// "already billed whole" math a percent can't silently be mis-read as.
     /// <see cref="AmountsHidden"/> true means the remaining amount
     /// could not be safely obtained from Expert — UI renders "—",
     /// never a stale guessed number.

@@ -702,7 +702,7 @@ public enum QuoteMode { AttachToExistingOrder, NewJobOrder, NewDeliveryOrder }
 // Payload for the Digital Order mode modal. 'FulfilmentMethod' rides along — the old modal had
 // no delivery section at all, so a digital order was silently saved with whatever fulfilment was
 // already on the bill. The bridge takes it from the order itself (shopee's shipping_carrier /
-// arrange_shipment_type, lazada's deliveryType / isInvoiceRequired {052}) so the cashier no
+// arrange_shipment_type, lazada's deliveryType / isInvoiceRequired) so the cashier no
 // longer picks Pickup vs Delivery by hand and guesses wrong.
 public record UpdateDigitalOrderDetailsRequest(
     string? ContactNumber,
