@@ -248,7 +248,7 @@ public static class CurrenciesApi
         if (id == null)
         {
             // The upsert can still lose if the existing row is LIVE — a
-            // currency already in use is not something POST overwrites.
+            // currency already in use is not something POST overwrites: it gets a
             // 422, not a silent rename of posted history.
             await tx.RollbackAsync(ct);
             return Unprocessable("DUPLICATE_CODE", $"currency code '{code}' already exists.");

@@ -127,7 +127,7 @@ internal static class DocTypeNames
         return (reversal ? "Reversal of " : "") + friendly + rest[sp..];
     }
 
-    // P2.085: OST voucher rows share doc_type='OST' between opening-stock GL and a later adjustment, so
+    // OST voucher rows share doc_type='OST' between opening-stock GL and a later adjustment, so
     // the human label follows the display types. Projections that only reach doc_type (not extra/voucher) pass it.
     public static string Sql(string d)
     {

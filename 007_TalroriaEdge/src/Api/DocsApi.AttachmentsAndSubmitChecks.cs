@@ -126,7 +126,7 @@ internal static partial class DocsApi
     // In-inspect step — the cascade no-ops. Keep-kind files stay deletable; their delete can end in RESET_FAILED, which
     // reads as reversing infection.
     // Same upload/delete/writeback transaction serialisation as Garage attachment upload, so the existence re-read cannot
-    // be stranded (Post Review 2026-10-09). Non-Garage document attachment deletion (DN/SR/SBIL/petty vouchers) is
+    // be stranded. Non-Garage document attachment deletion (DN/SR/SBIL/petty vouchers) is
     // unguarded and outside this lock protocol.
     private static async Task<IResult> DeleteGarageAttachmentAsync(
         NpgsqlConnection conn, Guid companyId, Guid userId, Guid docId, Guid attachmentId, CancellationToken ct)
@@ -369,7 +369,7 @@ internal static partial class DocsApi
         }
 
         // Garage doc sanity — hard: zero-priced and fractional-cents stock documents fail before budgets/accounting
-        // (SO catalog quotes priced zero, second reviewer); no override, no-mistakes principle.
+        // (SO catalog quotes priced zero); no override, no-mistakes principle.
         if (garage && await Talroria.Edge.Api.Garage.GarageDocSanity.BlockAsync(conn, tx, companyId, docId, ct) is { } sanityBlock)
             return ApiErrors.SubmitBlocked([sanityBlock]);   // surface locked: no confirm twin
 

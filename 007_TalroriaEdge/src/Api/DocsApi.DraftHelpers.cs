@@ -119,10 +119,10 @@ SELECT EXISTS (
     /// Overlays the per-doc-type header fields a shop-floor flow depends on
     /// onto a base extra JSON.
     ///   DN: vehicleNo, gatePassNo (security release at the gate).
-    ///   SQ: validUntil, quoteStatus, lostReason (TQ competitive quote).
-    ///   SO: reserveStock, advanceRequired (150 order/booking).
-    ///   PFI: showBankDetails, advancePct (attachment AC5).
-    ///   GRN: qcPassed (108a inspection).
+    ///   SQ: validUntil, quoteStatus, lostReason (competitive quote).
+    ///   SO: reserveStock, advanceRequired (order/booking).
+    ///   PFI: showBankDetails, advancePct.
+    ///   GRN: qcPassed (goods-in inspection).
     ///   PR: supplierCreditRef (goods returned to supplier).
     /// Callers pass null to omit a field; the EXTRA JSON merges so the base
     /// keys already in place (cost-center, lpo, etc.) survive.

@@ -203,7 +203,7 @@ internal static partial class DocsApi
         // exact and case-insensitive, never the customer_type column.
         var sourceFilter = NullIfBlank(source)?.ToUpperInvariant();
 
-        // Tax follow-up (owner 2026-07-04): the RCM register — tax invoices that
+        // Tax follow-up: the RCM register — tax invoices that
         // carry a reverse-charge mechanism — is its own sheet, so it filters on
         // the flag the engine already stamps on every reverse-charge doc.
         // Server-side: the overview's type LIMIT would otherwise hide RCM rows
@@ -241,11 +241,11 @@ internal static partial class DocsApi
         // NOT none: it rides along under the flag BranchScopeSql sets.
         var allowedBranchIds = AllowedBranchIds(actor);
 
-        // owner request 2026-10-26: a receipt / advance shows the LPO of the
+        // A receipt / advance shows the LPO of the
         // invoice (or job) it is for when it has none of its own.
-        // Optional filter (owner gap 2026-07-16): `@ServiceOrderId` limits
+        // Optional filter: `@ServiceOrderId` limits
         // the list to the documents raised off that service order.
-        // Settlement discount (owner feedback 2026-07-20): ONLY a receipt /
+        // Settlement discount: ONLY a receipt /
         // payment carries one — for any other type the column reports NULL.
         var baseSql =
             """
@@ -349,7 +349,7 @@ internal static partial class DocsApi
             LIMIT @Limit OFFSET @Offset
             """;
 
-        // Owner 2026-08-28: the SQ (quotation) row's flow state — `quote`
+        // The SQ (quotation) row's flow state — `quote`
         // (nothing chained off it), or the severity of its WORST descendant
         // (revision states: pre-revision statuses beat the current one, so a
         // superseded quote never hides a cancelled revision).
@@ -367,7 +367,7 @@ internal static partial class DocsApi
             new { CompanyId = companyId, Type = typeFilter, Status = statusFilter, PartyCode = partyFilter, Currency = currencyFilter, Source = sourceFilter, VisibleDocTypes = visibleDocTypes, AllowedBranchIds = allowedBranchIds, Limit = take, ServiceOrderId = serviceOrderId, Offset = Math.Max(offset ?? 0, 0) },
             cancellationToken: ct));
 
-        // Talroria register totals (owner 2026-07-17): the same predicate WITHOUT
+        // Talroria register totals: the same predicate WITHOUT
         // the page limit, returned as X-Total-Count.
         var countScalar = await conn.ExecuteScalarAsync<int>(new CommandDefinition(
             "SELECT COUNT(*)::int FROM doc d LEFT JOIN party p ON p.id = d.party_id WHERE d.company_id = @CompanyId AND NOT d.is_deleted" + filters,

@@ -31,7 +31,7 @@ internal static partial class ItemsApi
         var user = await scope.UserAsync(ct);
         // A missing user gives false, so cost is hidden unless the user is known and allowed to
         // see it.
-        var canSeeCost = user?.EffectiveCanSeeCost == true;                    // r5 N-06
+        var canSeeCost = user?.EffectiveCanSeeCost == true;
 
         await using var conn = await db.OpenConnectionAsync(ct);
         // The cost flag travels into the header query, so the returned item already reflects
@@ -51,7 +51,7 @@ internal static partial class ItemsApi
 
     // ---- Alternative products: the items linked to this one as substitutes, either way round,
     //      with their default sales/purchase list rates and the stock on hand. No standard cost
-    //      here (r5 N-06). ----
+    //      here. ----
     public static async Task<IResult> AlternativesAsync(Guid id, IEntitlements ent, NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
         var gate = ApiErrors.FeatureGate(ent, Feature.ItemMaster);

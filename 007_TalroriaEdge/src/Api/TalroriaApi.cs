@@ -419,7 +419,7 @@ public static class TalroriaApi
         api.MapGet("/settings/backup", BackupRunsApi.StatusAsync);
         api.MapPost("/settings/backup/runs", BackupRunsApi.RunAsync);
         api.MapPost("/settings/backup/import", BackupRunsApi.ImportAsync);
-        // Upload a backup file + optionally apply schedule + schedule a restore (the backend).
+        // Upload a backup file + optionally apply schedule + schedule a restore.
         api.MapPost("/settings/backup/upload", BackupRunsApi.UploadAsync);
         // Each backup run is addressed by GUID for download, verify and restore.
         api.MapGet("/settings/backup/runs/{id:guid}/download", BackupRunsApi.DownloadAsync);
