@@ -209,7 +209,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
     }
 
     // ═════════════════════════════════════════════════════════════════
-    //  C6e: decrypt one artifact to a staging plaintext — the shared front of verify and
+    //  Decrypt one artifact to a staging plaintext — the shared front of verify and
     //  restore. Nothing is parsed or connected; that is the callers' business.
     // ═════════════════════════════════════════════════════════════════
 
@@ -279,7 +279,7 @@ public sealed class RestoreVerifier : IRestoreVerifier
     }
 
     /// <summary>
-    /// 10.C6a — restore from a snapshot's already-PLAINTEXT archive into the LIVE database.
+    /// Restore from a snapshot's already-PLAINTEXT archive into the LIVE database.
     /// </summary>
     public async Task<LiveRestoreResult> RestoreUnencryptedIntoLiveAsync(
         string plainArchivePath, CancellationToken ct)

@@ -15,7 +15,7 @@ namespace Talroria.Edge.Domain;
 
 public sealed partial class PostingEngine : IPostingEngine
 {
-    // ----- settlement allocation (UC B01-9 Stage 3) -----
+    // ----- settlement allocation -----
     //
     // A voucher's allocations name the open receivable/payable items it settles. These helpers turn an
     // explicit list, or the oldest-first fallback, into those rows.
@@ -111,7 +111,7 @@ public sealed partial class PostingEngine : IPostingEngine
     }
 
     /// <summary>
-    /// Manual multi-allocation: the spec's partial clearing by invoice. Each pick charges the named
+    /// Manual multi-allocation: partial clearing by invoice. Each pick charges the named
     /// invoice; the invoice must be an open item for this party on this AR/AP account and in this
     /// voucher's own currency (cross-currency FX gain/loss clearing is not built yet). Feed-only
     /// allocations (amount zero) are rejected.
@@ -217,7 +217,7 @@ public sealed partial class PostingEngine : IPostingEngine
     }
 
     /// <summary>
-    /// Reinstatement (UC B10-3): the document names the items to REOPEN and the amounts. Each item
+    /// Reinstatement: the document names the items to REOPEN and the amounts. Each item
     /// must belong to the party and be in the document's own currency; reinstating beyond what was
     /// settled against it is rejected.
     /// </summary>

@@ -101,7 +101,7 @@ internal sealed partial class StandardLayout
             sb.Append(TableBand("payments[]", PaymentColumns(), hideEmpty: true, keep: 0, marginTop: 4)).Append(",\n");
             return sb.ToString();
         }
-        if (_voucher)   // GAP-V7 — טבלת התשלומים + טבלת ההתאמות.
+        if (_voucher)   // טבלת התשלומים + טבלת ההתאמות.
         {
             sb.Append(TableBand("payments[]", PaymentColumns(), hideEmpty: true, keep: 0)).Append(",\n");
             sb.Append(TableBand("settled[]", SettledColumns(), hideEmpty: true, keep: 0, marginTop: 4)).Append(",\n");
@@ -114,7 +114,7 @@ internal sealed partial class StandardLayout
 
         // Stock-line documents that are also journals get both tables, and the journal table is
         // followed by its balance check.
-        if (_stockLines)   // GAP-OPENBAL
+        if (_stockLines)
         {
             sb.Append(TableBand("stockLines[]", StockLineColumns(), hideEmpty: false, keep: 40)).Append(",\n");
             if (_journal)
@@ -216,11 +216,11 @@ internal sealed partial class StandardLayout
         {
             c.Add("Item / description", "الصنف والوصف", "detail", 46);
             // On A5 the quantity columns are 15 wide because 12 overflows.
-            c.Add("Ordered", "المطلوب", "qty", 15, "qty", "right");   // A5: DEC-3E — 15 (12 גולשת)
+            c.Add("Ordered", "المطلوب", "qty", 15, "qty", "right");   // A5: 15 (12 גולשת)
             c.Add(clabel, car, "deliveredQty", 15, "qty", "right");
             c.Add("Balance", "المتبقي", "balanceQty", 15, "qty", "right");
             c.Add("Rate", "السعر", "rate", 19, "money", "right");
-            c.Add("Net", "الصافي", "taxable", _vat ? 21 : 38, "money", "right");  // A5: DEC-3E — 21
+            c.Add("Net", "الصافي", "taxable", _vat ? 21 : 38, "money", "right");  // A5: 21
             if (_vat) c.Add("VAT", "الضريبة", "vatAmt", 16, "money", "right");
             c.Add("Total", "الإجمالي", "lineTotal", 23, "money", "right");
             return c;
@@ -265,7 +265,7 @@ internal sealed partial class StandardLayout
         return c;
     }
 
-    // GAP-OPENBAL — העמודות לפי סוג המסמך.
+    // העמודות לפי סוג המסמך.
     private ColumnSet StockLineColumns()
     {
         var c = new ColumnSet(W);
@@ -278,10 +278,10 @@ internal sealed partial class StandardLayout
                 // value columns.
                 c.Add("Item / description", "الصنف والوصف", "detail", _a5 ? 56 : 66, footer: "Total");
                 break;
-            case "RECON":   // G38 — ספירת מלאי
+            case "RECON":   // ספירת מלאי
                 c.Add("Item / description", "الصنف والوصف", "detail", _a5 ? 38 : 42, footer: "Total");
                 break;
-            case "MFG":   // G35 — יצור
+            case "MFG":   // יצור
                 c.Add("Item / description", "الصنف والوصف", "detail", _a5 ? 44 : 52, footer: "Total");
                 break;
             default:
@@ -305,7 +305,7 @@ internal sealed partial class StandardLayout
             c.Add(_a5 ? "System" : "System qty", "كمية النظام", "systemQty", 15, "qty", "right");
             // On A5 the shorter captions with widths of 15 and 16 are needed, because 14 and 15
             // overflow.
-            c.Add(_a5 ? "Counted" : "Counted qty", "المعدودة", "countedQty", 16, "qty", "right");  // A5: DEC-3F — 15/16 (14/15 גולשות)
+            c.Add(_a5 ? "Counted" : "Counted qty", "المعدودة", "countedQty", 16, "qty", "right");  // A5: 15/16 (14/15 גולשות)
             c.Add("Surplus", "زيادة", "qtyIn", 13, "qty", "right");
             c.Add("Shortage", "نقص", "qtyOut", 13, "qty", "right");
             c.Add("Rate", "السعر", "rate", 16, "money", "right");
@@ -313,7 +313,7 @@ internal sealed partial class StandardLayout
             c.Add("Value out", "قيمة النقص", "valueOut", 22, "money", "right", null, null, null, null, "sum");
             return c;
         }
-        if (_p.DocType == "MFG")   // G35
+        if (_p.DocType == "MFG")
         {
             c.Add("Warehouse", "المستودع", "warehouse", 26);
             if (!_a5) c.Add("Unit", "الوحدة", "uom", 11);

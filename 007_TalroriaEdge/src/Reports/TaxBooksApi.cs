@@ -233,7 +233,6 @@ internal static class TaxBooksApi
                            WHERE v.company_id = @CompanyId AND NOT v.is_deleted AND v.return_id IS NOT NULL
                              AND d.doc_date BETWEEN @From::date AND @To::date)
             """;
-        // The cast to object passes the anonymous type as the Dapper parameter object.
         var filed = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(filedSql, args, cancellationToken: ct));
         // The raw vehicle and history query values are turned into a search term and a history
         // flag before the documents are listed.

@@ -5,7 +5,7 @@ using Talroria.Contracts;
 namespace Talroria.Edge.Api.Garage;
 
 /// <summary>
-/// UNKNOWN_COST_SALES (ΚΙΤ v3.8 §3.2.2.7) — lines sold from stock whose outflow value is 0 because there was
+/// UNKNOWN_COST_SALES — lines sold from stock whose outflow value is 0 because there was
 /// no last valued sale and no valued acquisition (almost always "opening-only" stock counted in, never costed).
 /// It is a required report; this is the distinct set of (submitted transactional
 /// document, item) pairs with NONE-source outflow rows over the period.

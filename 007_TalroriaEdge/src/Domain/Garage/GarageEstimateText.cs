@@ -15,7 +15,7 @@ using Talroria.Contracts;
 namespace Talroria.Edge.Domain.Garage;
 
 /// The text block printed under an estimate job's items — per-document values in garage_job_estimate_text. Three
-/// optional parts (intro, scope, terms), an attention line, and three signature panels. Frozen into docs.doc_snapshot.
+/// optional parts (intro, scope, terms), an attention line, and three signature panels, seeded from the settings through a precedence chain. Frozen into docs.doc_snapshot.
 public static class GarageEstimateText
 {
     /// app_setting key for the company defaults (value: the Defaults JSON below).
@@ -381,7 +381,7 @@ public static class GarageEstimateText
 
     // --- Frozen JSON -------------------------------------------------------
 
-    /// The block → the frozen form: names, texts and panel flags, without the contact identity
+    /// The block → the frozen form: names, texts and panel flags, without the contact identity.
     public static string ToJson(Values v) => JsonSerializer.Serialize(new FrozenWire
     {
         AttentionName = v.AttentionName, AttentionDesignation = v.AttentionDesignation, AttentionPhone = v.AttentionPhone,

@@ -369,7 +369,7 @@ public static class GarageJobList
             // The estimate number finds the job before and after the approval
             + $"       OR upper(COALESCE({GarageEstimateFirst.EstNoOf("d")}, '')) LIKE @JobPrefix ESCAPE '\\'\r\n"
             + $"       OR upper(COALESCE({GarageEstimateFirst.EstNoOf("d")}, '')) LIKE @JobAfterDash ESCAPE '\\'\r\n"
-            // owner request 2026-10-26: the customer's LPO no. and the manual (paper) reference no. of the job
+            // The customer's LPO no. and the manual (paper) reference no. of the job
             + $"       OR upper(COALESCE(d.lpo_no, '')) LIKE @JobContains ESCAPE '\\'\r\n"
             + $"       OR upper(COALESCE(d.manual_ref, '')) LIKE @JobContains ESCAPE '\\'\r\n"
             + $"       OR (@PlateNumber::text IS NOT NULL AND a.asset_class = 'VEHICLE'\r\n"

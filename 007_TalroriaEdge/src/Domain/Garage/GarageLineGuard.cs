@@ -35,7 +35,7 @@ internal static class GarageLineGuard
     /// A job is closed off for billing when it reached a terminal workflow state <b>other than</b>
     /// delivered: cancelled, submitted AND the repairer terminals DECLINED (customer refused) /
     /// NP (repair not pursued). A declined job has no saleable work — the admin-attached
-    /// pending/declined block still refuses its lines (step 5) — so the header is refused before
+    /// pending/declined block still refuses its lines — so the header is refused before
     /// customer-PFI lines can dodge it by also sitting on a pending-approval AWV.
     /// TERMINAL-FLAGGED only: a tenant-added straight-through state never closes a job.
     /// </summary>
@@ -144,12 +144,12 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId AND d.doc_type = 'JC' AND NOT 
         // inherits payer = the job's customer; a saved foreign party posts the
         // reserved GARAGE_PARTY_MISMATCH. The AWV MC authorises THIS partner — an AWV raised for a
         // mechanical-only line naming another payer no longer clears a parts line. The insurer invoices
-        // ONLY his authorised excess (HD110 allowance line) — every other line still belongs to
+        // ONLY his authorised excess (the allowance line) — every other line still belongs to
         // the job's customer.
         await GarageLinePayer.EnsureOnePayerAsync(conn, tx, doc.CompanyId, doc.ServiceOrderId!.Value, job.PartyId, doc.PartyId,
             lines.Where(l => l.JobSourced).Select(l => (l.LineNo, l.RefLineId!.Value)).ToList(), ct);
 
-        // a counter-added line belongs on the CUSTOMER's invoice (step 8), and while the job is
+        // a counter-added line belongs on the CUSTOMER's invoice, and while the job is
         // still being worked (proforma/insurer invoices run off the job card, which was sent before
         // counter additions could exist) a line with no source and no admin override posts nowhere.
         var counter = lines.Where(l => l.AddedAtBilling && l.RefLineId == null).ToList();
@@ -209,7 +209,7 @@ WHERE d.id = @JobId AND d.company_id = @CompanyId AND d.doc_type = 'JC' AND NOT 
             // returned nets -1 and passes.
             if (consumableItems.Length > 0)
             {
-                // A NEGATIVE net qty is a pending RETURN (point L HD130) — the part back IS against an issue;
+                // A NEGATIVE net qty is a pending RETURN — the part back IS against an issue;
                 // its presence must not refuse the invoicing of the issues that genuinely are still out.
                 var hit = await conn.QueryFirstOrDefaultAsync<(string Name, decimal Qty)?>(new CommandDefinition(@"
 SELECT i.name, SUM(s.qty_out - s.qty_in)

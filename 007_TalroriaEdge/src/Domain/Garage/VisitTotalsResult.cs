@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Talroria.Edge.Domain.Garage;
 
-// The set of Sales AuthInvoice/DCNote docs the visit's job invoke links reference = what G8 bills (the
+// The set of Sales AuthInvoice/DCNote docs the visit's job invoke links reference = what the job bills (the
 // chain that re-points JobInvoiceLink onto repaired vouchers, and UNDOES on rollback, unchanged). Draft excluded (chatter-only non-posted work);
 // invoked → returned, so api.crm.service_get's invoked drafts show on the List chatter.
 // Money is the LEDGER — per-doc posted totals via the SHARED doc-money resolver (AuthInvoice = grand −
