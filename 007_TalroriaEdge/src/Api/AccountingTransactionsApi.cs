@@ -13,9 +13,7 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Api.Receipts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Posting;
 
 namespace Talroria.Edge.Api;
 

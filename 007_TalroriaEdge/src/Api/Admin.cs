@@ -2,11 +2,6 @@ using System.Security.Claims;
 using System.Text.Json;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Modules;
-using Talroria.Edge.Modules.Auth;
-using Talroria.Edge.Modules.Backup;
-using Talroria.Edge.Modules.Codes.Common;
-using Talroria.Edge.Modules.Sql.Sql;
 
 namespace Talroria.Edge.Api;
 

@@ -4,7 +4,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infra;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Npgsql;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
-using Talroria.Edge.Services;
 using Talroria.Edge.Auth;
 
 namespace Talroria.Edge.Api;

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -3,8 +3,6 @@ using System.Text.Json;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Db;
-using Talroria.Edge.Device;
 using Talroria.Edge.Domain;
 
 namespace Talroria.Edge.Api;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Services;
 using Dapper;
 using Npgsql;
 

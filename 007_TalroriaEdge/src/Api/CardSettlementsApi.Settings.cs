@@ -10,7 +10,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Kernel;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Db;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
 

@@ -2,7 +2,6 @@ using System.Security.Claims;
 using Dapper;
 using Npgsql;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Persistence;
 
 namespace Talroria.Edge.Api;
 

@@ -7,10 +7,8 @@ using Talroria.Contracts;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
-using Talroria.Edge.Commission;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -5,9 +5,7 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Auth;
-using Talroria.Edge.Database;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Scrubbing;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

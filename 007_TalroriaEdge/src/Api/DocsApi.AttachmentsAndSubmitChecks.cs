@@ -12,13 +12,10 @@ using Microsoft.AspNetCore.Http.Features;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Data.Accounts;
 using Talroria.Edge.Data.Garage;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.Accounts;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
-using Talroria.Edge.Security.Permissions;
 
 namespace Talroria.Edge.Api;
 

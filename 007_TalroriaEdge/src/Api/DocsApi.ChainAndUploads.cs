@@ -2,7 +2,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Managers;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -17,8 +17,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
 using Npgsql;
 using Talroria.Edge.Auth;
-using Talroria.Edge.Compliance;
-using Talroria.Edge.Database;
 using Talroria.Edge.Domain;
 using Talroria.Contracts;
 

@@ -20,7 +20,6 @@ using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Infrastructure;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

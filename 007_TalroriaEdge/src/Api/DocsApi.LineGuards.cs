@@ -4,15 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.Branding;
-using Talroria.Edge.Domain.Currency;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Domain.Posting;
-using Talroria.Edge.Domain.Receipts;
-using Talroria.Edge.Domain.SalesReturns;
-using Talroria.Edge.Domain.Stock;
-using Talroria.Edge.Domain.StockInitialization;
-using Talroria.Edge.Domain.Tax;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -11,21 +11,11 @@ using System.Security.Claims;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.AutomationEngine;
-using Talroria.Edge.Configuration;
-using Talroria.Contracts.Garage;
-using Talroria.Edge.Db;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Domain.AutomationEngine;
 using Talroria.Edge.Domain.Garage;
-using Talroria.Edge.Domain.Workflow;
-using Talroria.Edge.Jobs;
 using Talroria.Edge.Security;
-using Talroria.Edge.Security.Auth;
 using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Reports;
-using Talroria.Edge.Services;
-using Talroria.Edge.Workflow;
 
 namespace Talroria.Edge.Api;
 

@@ -3,8 +3,6 @@ using System.Text.Json.Nodes;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Audit;
-using Talroria.Edge.Db;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;

@@ -5,8 +5,6 @@ using System.Text.Json;
 using Dapper;
 using Npgsql;
 using NpgsqlTypes;
-using Talroria.Contracts.Print;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -16,14 +16,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Dapper;
-using Talroria.Edge.App.Auth;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Receipt;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
-using Talroria.Edge.Rendering;
-using Talroria.Edge.Integration;
 using Talroria.Edge.Security;
 using Talroria.Contracts;
 

@@ -4,14 +4,8 @@ using Dapper;
 using Npgsql;
 using Npgsql.Replication.PgOutput;
 using Talroria.Contracts;
-using Talroria.Edge.DataAccess;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Media;
-using Talroria.Edge.Observability;
-using Talroria.Edge.Payments;
-using Talroria.Edge.Runtime;
 using Talroria.Edge.Security;
-using Talroria.Edge.Stock;
 
 namespace Talroria.Edge.Api;
 

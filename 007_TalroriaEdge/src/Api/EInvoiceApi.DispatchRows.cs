@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Xml;
 using Dapper;
 using Microsoft.AspNetCore.Http;
-using Talroria.Edge.Ref;
 
 namespace Talroria.Edge.Api;
 

@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.Common;
 using Talroria.Edge.Data;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -11,7 +11,6 @@ using Npgsql;
 using NpgsqlTypes;
 using Talroria.Contracts;
 using Talroria.Edge.Auth;
-using Talroria.Edge.Context;
 
 namespace Talroria.Edge.Api;
 

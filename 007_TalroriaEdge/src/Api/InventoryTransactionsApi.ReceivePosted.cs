@@ -15,7 +15,6 @@ using Npgsql;
 using NpgsqlTypes;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -17,9 +17,6 @@ using Talroria.Contracts;
 using Talroria.Edge.Api.Garage;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Data;
-using Talroria.Edge.Media;
-using Talroria.Edge.Posting;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

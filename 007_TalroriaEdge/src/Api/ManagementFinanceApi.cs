@@ -1,9 +1,7 @@
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Core.Edge;
 using Talroria.Edge.Auth;
-using Talroria.Edge.Db;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
 

@@ -9,7 +9,6 @@ using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Reports;
-using Talroria.Edge.Services;
 
 /// <summary>
 /// Owner overview and sales performance. The question these answer is "what changed", so

@@ -1,9 +1,6 @@
 using System.Text.Json.Serialization;
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Modules;
-using Talroria.Edge.Modules.Codes.Ui;
-using Talroria.Edge.Modules.Sql.Sql;
 
 namespace Talroria.Edge.Api;
 

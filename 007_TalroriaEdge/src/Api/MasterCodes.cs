@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Npgsql;
-using Talroria.Contracts.Dtos;
 using Talroria.Edge.Domain;
 
 namespace Talroria.Edge.Api;

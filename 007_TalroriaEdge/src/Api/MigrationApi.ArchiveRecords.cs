@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infra.Tenants;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -4,7 +4,6 @@
  */
 using Dapper;
 using Talroria.Contracts;
-using Talroria.Edge.Services;
 using Npgsql;
 
 namespace Talroria.Edge.Api;

@@ -4,8 +4,6 @@
  * stock lines grouped by a string key.
  */
 using System.Text.Json;
-using Talroria.Contracts.Models;
-using Talroria.Contracts.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -1,5 +1,4 @@
 using Dapper; using Npgsql; using Microsoft.Extensions.Logging;
-using Talroria.Edge.Platform;
 
 namespace Talroria.Edge.Api;
 

@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using Talroria.Edge.Application;
 using Talroria.Edge.Data;
 using Talroria.Edge.Domain;
 

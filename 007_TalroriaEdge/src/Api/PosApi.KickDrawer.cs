@@ -2,7 +2,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infrastructure;
 using Talroria.Edge.Printing;
 using Talroria.Edge.Security;
 

@@ -15,7 +15,6 @@ using Dapper;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infrastructure;
 
 namespace Talroria.Edge.Api;
 

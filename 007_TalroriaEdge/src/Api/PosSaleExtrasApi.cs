@@ -6,7 +6,6 @@ using Dapper;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Db;
 using Talroria.Edge.Domain;
 
 namespace Talroria.Edge.Api;

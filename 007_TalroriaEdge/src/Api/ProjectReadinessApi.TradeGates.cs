@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -6,8 +6,6 @@ using System.Text.Json;
 
 using Microsoft.AspNetCore.Authorization;
 
-using Talroria.Elements;
-using Talroria.Util;
 
 namespace Talroria.Edge.Api;
 

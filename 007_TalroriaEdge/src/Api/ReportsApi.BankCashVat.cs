@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -7,7 +7,6 @@ using NpgsqlTypes;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Security;
-using Talroria.Edge.Services;
 
 namespace Talroria.Edge.Api;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infrastructure;
 
 namespace Talroria.Edge.Api;
 

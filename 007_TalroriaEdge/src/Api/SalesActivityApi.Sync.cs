@@ -1,6 +1,5 @@
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Cluster;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Platform;
 using Talroria.Edge.Reports;
 using Talroria.Edge.Security;
 

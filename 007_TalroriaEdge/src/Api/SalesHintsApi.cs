@@ -4,8 +4,6 @@ using Npgsql;
 using System.Text.Json;
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infrastructure.Postgres;
-using Talroria.Edge.Platform;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

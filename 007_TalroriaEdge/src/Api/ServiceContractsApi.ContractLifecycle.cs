@@ -4,7 +4,6 @@ using Npgsql;
 
 using Talroria.Contracts;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Server.Data;
 
 namespace Talroria.Edge.Api;
 

@@ -2,8 +2,6 @@
 
 using Dapper;
 using Npgsql;
-using Talroria.Edge.Models;
-using Talroria.Edge.Tooling;
 
 namespace Talroria.Edge.Api;
 

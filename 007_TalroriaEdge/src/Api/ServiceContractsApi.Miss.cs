@@ -1,8 +1,6 @@
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Contracts.Services;
-using Talroria.Edge.Api.Platform;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

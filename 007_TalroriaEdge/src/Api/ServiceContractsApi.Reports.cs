@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Npgsql;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Infrastructure;
 
 namespace Talroria.Edge.Api;
 

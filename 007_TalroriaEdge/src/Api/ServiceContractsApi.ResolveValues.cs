@@ -2,13 +2,9 @@ using System.Security.Claims;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Npgsql;
-using Talroria.Contracts.RequestsResponses;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Domain;
-using Talroria.Edge.Pdf;
 using Talroria.Edge.Printing;
-using Talroria.Edge.Realtime;
-using Talroria.Edge.Tenancy;
 
 namespace Talroria.Edge.Api;
 

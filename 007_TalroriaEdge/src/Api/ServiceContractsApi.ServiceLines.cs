@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dapper;
-using Talroria.Edge.KeyServer;
 
 
 namespace Talroria.Edge.Api;

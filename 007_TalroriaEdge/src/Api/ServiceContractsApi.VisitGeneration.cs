@@ -1,6 +1,5 @@
 using Dapper;
 using Npgsql;
-using Talroria.Contracts.ServiceContracts;
 using Talroria.Edge.Auth;
 using Talroria.Edge.Data;
 using Talroria.Edge.Domain;

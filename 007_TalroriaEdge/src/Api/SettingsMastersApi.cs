@@ -15,7 +15,6 @@ using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Api;
 using Talroria.Edge.Api.Garage;
-using Talroria.Edge.Domain.Accounting;
 using Talroria.Edge.Security;
 using Talroria.Edge.Security.Model;
 

@@ -3,7 +3,6 @@ using Dapper;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Routing;
 using Npgsql;
-using Talroria.Contracts.Exceptions;
 
 namespace Talroria.Edge.Api;
 

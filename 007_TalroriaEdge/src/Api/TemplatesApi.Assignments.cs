@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.ClientKeys;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;

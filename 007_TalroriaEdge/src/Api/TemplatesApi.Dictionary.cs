@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Talroria.Contracts;
 using Talroria.Edge.Api;
-using Talroria.Edge.Auditing;
 using Talroria.Edge.Data;
 using Talroria.Edge.Printing;
 using Talroria.Edge.Security;

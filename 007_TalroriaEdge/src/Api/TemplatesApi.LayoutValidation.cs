@@ -16,7 +16,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Npgsql;
-using Talroria.Edge.Authentication;
 using Talroria.Edge.Printing;
 using ZXing;
 using ZXing.Common;

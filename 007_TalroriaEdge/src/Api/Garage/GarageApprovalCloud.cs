@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using Talroria.Edge.Core.SiteConfig;
-using Talroria.Edge.Core.Utilities;
 
 namespace Talroria.Edge.Api.Garage;
 

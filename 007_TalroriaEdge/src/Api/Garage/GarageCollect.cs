@@ -4,7 +4,6 @@ using Npgsql;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Talroria.Contracts;
-using Talroria.Edge.Extensions;
 using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api.Garage;

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Data.Common;
 using Talroria.Edge.Data.Garage;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;

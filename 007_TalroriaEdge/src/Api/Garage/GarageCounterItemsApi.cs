@@ -4,7 +4,6 @@ using Dapper;
 using Talroria.Contracts;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;
-using Talroria.Edge.Tenancy;
 
 namespace Talroria.Edge.Api.Garage;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Data.Garage;
-using Talroria.Edge.Domain.Access;
 using Talroria.Edge.Domain.Garage;
 
 namespace Talroria.Edge.Api.Garage;

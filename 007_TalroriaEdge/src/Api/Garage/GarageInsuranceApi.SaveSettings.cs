@@ -2,7 +2,6 @@ using System.Text.Json;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Api.Sales;
 using Talroria.Edge.Domain.Garage;
 using static Talroria.Edge.Api.Garage.GarageAccess;
 

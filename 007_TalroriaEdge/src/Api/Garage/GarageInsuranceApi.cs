@@ -2,7 +2,6 @@ using System.Data.Common;
 using Dapper;
 using Npgsql;
 using Talroria.Contracts;
-using Talroria.Edge.Audit;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Domain.Garage;
 using Talroria.Edge.Security;

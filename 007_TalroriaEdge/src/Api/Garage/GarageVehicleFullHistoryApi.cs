@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Routing;
 using Npgsql;
 using Talroria.Contracts;
 using Talroria.Edge.Data.Garage;
-using Talroria.Edge.Domain.Access;
 using Talroria.Edge.Domain.Garage;
 
 namespace Talroria.Edge.Api.Garage;
