@@ -1,7 +1,7 @@
 namespace Talroria.Contracts;
 
 /// <summary>
-/// One technician's production for the Garage Control daily performance league (OP-102): worked
+/// One technician's production for the Garage Control daily performance league: worked
 /// (clocked) hours and sold labour hours over the period, the <c>SoldHours / ClockedHours</c>
 /// efficiency (0–100; <c>null</c> when she has no clocked hours), how many closed jobs she touched
 /// and how many of those were comebacks. Carries identifiers and numbers only — no
@@ -19,7 +19,7 @@ public sealed record LeagueTechnicianDto(
     int Comebacks);
 
 /// <summary>
-/// One reception advisor's production for the Garage Control daily performance league (OP-102):
+/// One reception advisor's production for the Garage Control daily performance league:
 /// estimates they wrote over the period, how many were approved (and the approval rate, <c>0–100</c>
 /// — <c>null</c> with no estimates), and the average sold value per approved job.
 /// Carries identifiers and numbers only — no confidential fields.
@@ -38,7 +38,7 @@ public sealed record LeagueAdvisorDto(
     int Jobs);
 
 /// <summary>
-/// One service bay's load for the Garage Control daily performance league (OP-102): technician-hours
+/// One service bay's load for the Garage Control daily performance league: technician-hours
 /// reported as occupying the bay, its open hours, a utilisation percentage (<c>null</c> when it
 /// cannot be computed), and how many closed jobs were handled there. Carries identifiers and
 /// numbers only — no confidential fields.

@@ -36,7 +36,7 @@ internal static class DashboardsApi
 
     public static void MapTalroriaDashboards(this IEndpointRouteBuilder api)
     {
-        // The catalog — one document driving a single server-driven web renderer (spec/19).
+        // The catalog — one document driving a single server-driven web renderer.
         api.MapGet("/dashboards", CatalogAsync);
 
         api.MapGet("/dashboards/sales", SalesAsync);
@@ -46,7 +46,7 @@ internal static class DashboardsApi
         api.MapGet("/dashboards/employee", EmployeeAsync);
     }
 
-    // ===== The catalog — ONE document driving the server-driven renderer (spec/19). =====
+    // ===== The catalog — ONE document driving the server-driven renderer. =====
     public static IResult CatalogAsync() => TypedResults.Ok(new DashboardCatalogEntryDto[]
     {
         new("sales", "Sales", "sales-analysis", SalesSections, "Sales"),

@@ -3,7 +3,7 @@ using System;
 namespace Talroria.Edge.Backup;
 
 /// <summary>Paths to the bundled PostgreSQL client tools and the version read
-/// from them. "ClientVersion is what every decision keys on" — see spec.</summary>
+/// from them. ClientVersion is what every decision keys on.</summary>
 public sealed record PgTools(string PgDumpPath, string PgRestorePath, Version? ClientVersion, string BinDir);
 
 /// <summary>What the locator found is bad in a specific, user-explainable way.

@@ -138,7 +138,7 @@ public sealed partial class PostingEngine : IPostingEngine
     }
 
     /// <summary>True when the doc's extra JSON has wf.&lt;name&gt; set true — the Document
-    /// Workflow per-document deviation switches (Item 2). A missing/invalid extra reads false.</summary>
+    /// Workflow per-document deviation switches. A missing/invalid extra reads false.</summary>
     private static bool WfFlag(string? extra, string name)
     {
         var node = WfNode(extra, name);
@@ -227,9 +227,9 @@ public sealed partial class PostingEngine : IPostingEngine
         // Holds each distinct source document with its type, keeping the first type seen. It grows
         // line by line, so the multiplicity rule is checked against the sources gathered so far.
         var touchedSourceDocs = new Dictionary<Guid, string>();
-        var multiOk = WfList(doc.Extra, "multiOk");            // Item 2
-        var allowFrom = WfList(doc.Extra, "allowFrom");        // Item 2
-        var mixedOk = WfFlag(doc.Extra, "mixedOk");            // Item 9/10
+        var multiOk = WfList(doc.Extra, "multiOk");
+        var allowFrom = WfList(doc.Extra, "allowFrom");
+        var mixedOk = WfFlag(doc.Extra, "mixedOk");
         foreach (var line in lines)
         {
             // Lines that do not reference a source line skip every check below.
@@ -390,7 +390,7 @@ public sealed partial class PostingEngine : IPostingEngine
                 consumeQty = balance;
             }
 
-            // Item 1: per-line over-qty allowance — this line (and only this line) may draw the
+            // Per-line over-qty allowance — this line (and only this line) may draw the
             // source past its remaining balance by up to wf.overQtyAllowance units.
             var overQtyAllowance = WfDecimal(line.Extra, "overQtyAllowance");
             // With a balance of 5 and an allowance of 2, a draw of 7 passes and 7.5 fails. The
