@@ -671,6 +671,12 @@ public static partial class GarageInsuranceApi
         try
         {
             await GarageJobLock.LockAsync(conn, tx, jobId, ct);
+            if ((await GarageEstimatesApi.LoadJobAsync(conn, tx, companyId, jobId, user, false, ct)).Refusal
+                is { } jobError)
+            {
+                return jobError;
+            }
+
             var job = await LoadJobFactsAsync(conn, tx, companyId, jobId, ct);
             if (job is null)
             {
