@@ -111,13 +111,17 @@ public static class GarageCounterItemsApi
             return ApiErrors.Conflict("DRAFT_NOT_DISCARDABLE", "Only the open invoice draft of this job can be thrown away.");
 
         await using var tx = await conn.BeginTransactionAsync(ct);
-        // Lines are marked deleted before the header, both in one transaction, so a failure leaves
-        // neither half-discarded. The header update also requires DRAFT status, so a document
-        // posted since the check above is left alone.
-        await conn.ExecuteAsync(new CommandDefinition("""
-            update doc_line set is_deleted = true, updated_by = @UserId where doc_id = @DraftId and not is_deleted;
+        // The header is marked deleted before the lines, both in one transaction, so a failure
+        // leaves neither half-discarded. The header update also requires DRAFT status, so a
+        // document posted since the check above matches no row, and then nothing is written.
+        var discarded = await conn.ExecuteAsync(new CommandDefinition("""
             update doc set is_deleted = true, updated_by = @UserId where id = @DraftId and company_id = @CompanyId and status = 'DRAFT' and not is_deleted;
             """, new { DraftId = draftId, CompanyId = companyId, UserId = userId }, tx, cancellationToken: ct));
+        if (discarded == 0)
+            return ApiErrors.Conflict("DRAFT_NOT_DISCARDABLE", "Only the open invoice draft of this job can be thrown away.");
+        await conn.ExecuteAsync(new CommandDefinition("""
+            update doc_line set is_deleted = true, updated_by = @UserId where doc_id = @DraftId and not is_deleted;
+            """, new { DraftId = draftId, UserId = userId }, tx, cancellationToken: ct));
         await tx.CommitAsync(ct);
         return Results.Ok(new { ok = true, discarded = true });
     }
