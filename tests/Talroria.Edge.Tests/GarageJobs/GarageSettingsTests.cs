@@ -83,4 +83,14 @@ public sealed class GarageSettingsTests(EdgeFixture fixture) : IClassFixture<Edg
         var starter = await OkAsync(await http.GetAsync("/api/v1/garage/starter-catalogue"));
         Assert.NotEqual(System.Text.Json.JsonValueKind.Undefined, starter.ValueKind);
     }
+
+    [Fact]
+    public async Task Adding_a_make_that_was_switched_off_hands_that_make_back()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var make = (await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/vehicle-catalogue/makes", new { name = "Omega Cars" }))).GetProperty("id").GetGuid();
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/garage/masters/vehicle-make/{make}/active", new { isActive = false }));
+        var again = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/vehicle-catalogue/makes", new { name = "Omega Cars" }));
+        Assert.Equal(make, again.GetProperty("id").GetGuid());
+    }
 }

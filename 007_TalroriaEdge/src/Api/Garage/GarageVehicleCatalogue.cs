@@ -86,9 +86,9 @@ public static class GarageVehicleCatalogue
 
         // Hand back the same list the page has, the one that is active.
         var list = await ReadAsync(conn, ct);
-        // Single assumes the make is active; ReadAsync with its default reads only active rows, so
-        // a matching make that was switched off would throw here.
-        return Results.Ok(list.Single(m => m.Id == id));
+        // A matching make that was switched off is not in the active list, so it is read from
+        // the full one instead.
+        return Results.Ok(list.SingleOrDefault(m => m.Id == id) ?? (await ReadAsync(conn, ct, MasterActive.All)).Single(m => m.Id == id));
     }
 
     /// <summary>
@@ -147,8 +147,8 @@ public static class GarageVehicleCatalogue
         // The same contract as the make's: hand back the list row itself.
         var list = await ReadAsync(conn, ct);
         // Read after the commit on the same connection, so the list already holds the new model;
-        // the same single-match rule as the make applies.
-        return Results.Ok(list.Single(m => m.Id == makeId));
+        // a make that was switched off is read from the full list, as for the make.
+        return Results.Ok(list.SingleOrDefault(m => m.Id == makeId) ?? (await ReadAsync(conn, ct, MasterActive.All)).Single(m => m.Id == makeId));
     }
 
     /// <summary>
