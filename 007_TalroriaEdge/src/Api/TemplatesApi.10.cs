@@ -1318,7 +1318,7 @@ public static class TemplatesApi
         // Otherwise a failed insert above would leave SI with no default at all.
         await conn.ExecuteAsync(new CommandDefinition("""
             UPDATE print_template SET is_default = false
-            WHERE kind = 'DOCUMENT' AND doc_type = 'SI' AND NOT is_deleted
+            WHERE company_id IS NULL AND kind = 'DOCUMENT' AND doc_type = 'SI' AND NOT is_deleted
               AND is_default AND name = 'Tax Invoice A4 (bilingual)'
               AND EXISTS (
                 SELECT 1 FROM print_template n

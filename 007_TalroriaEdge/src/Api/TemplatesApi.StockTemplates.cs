@@ -35,13 +35,12 @@ public static partial class TemplatesApi
             "    WHERE doc_type = @DocType AND kind = @Kind AND name = @Name AND NOT is_deleted)",
             new { DocType = "SI", Kind = "DOCUMENT", Name = UaeTaxInvoiceName, Layout = DefaultSiProfessionalTemplate, IsDefault = false },
             cancellationToken: ct));
-        // This clears the default flag from the bilingual SI invoice only once a non-deleted row
-        // named UaeTaxInvoiceName exists. After the insert above, that is normally always true.
-        // The statement has no company_id filter, so company rows with that name and default flag
-        // are cleared as well.
+        // This clears the default flag from the stock bilingual SI invoice only once a non-deleted
+        // row named UaeTaxInvoiceName exists. After the insert above, that is normally always true.
+        // Only the stock row is cleared; a company row with that name keeps its default flag.
         await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE print_template SET is_default = false\r\n" +
-            "WHERE kind = 'DOCUMENT' AND doc_type = 'SI' AND NOT is_deleted\r\n" +
+            "WHERE company_id IS NULL AND kind = 'DOCUMENT' AND doc_type = 'SI' AND NOT is_deleted\r\n" +
             "  AND is_default AND name = 'Tax Invoice A4 (bilingual)'\r\n" +
             "  AND EXISTS (\r\n    SELECT 1 FROM print_template n\r\n" +
             "    WHERE n.kind = 'DOCUMENT' AND n.doc_type = 'SI' AND NOT n.is_deleted AND n.name = @Name)",

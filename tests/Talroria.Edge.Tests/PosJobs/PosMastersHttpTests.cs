@@ -151,6 +151,17 @@ public sealed class PosMastersHttpTests(EdgeFixture fixture) : IClassFixture<Edg
     }
 
     [Fact]
+    public async Task Company_default_invoice_stays_default_when_the_stock_templates_are_seeded_again()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var layout = new { pageSize = "A4", bands = Array.Empty<object>() };
+        var made = await OkAsync(await http.PostAsJsonAsync("/api/v1/templates", new { kind = "DOCUMENT", docType = "SI", name = "Tax Invoice A4 (bilingual)", layout, isDefault = true }));
+        Talroria.Edge.Api.TemplatesApi.ForgetStockTemplateSeed();
+        await OkAsync(await http.GetAsync("/api/v1/templates"));
+        Assert.True((await OkAsync(await http.GetAsync($"/api/v1/templates/{made.GetProperty("id").GetGuid()}"))).GetProperty("isDefault").GetBoolean());
+    }
+
+    [Fact]
     public async Task Document_types_are_listed()
     {
         using var http = await fixture.CreateSignedInClientAsync();
