@@ -71,18 +71,20 @@ internal static class AmortizationApi
         if (!TryDate(req.EndDate, out var end)) return ApiErrors.Validation("endDate must be YYYY-MM-DD.");
         if (end < start) return ApiErrors.Validation("endDate cannot be before startDate.");
         if (req.Periods <= 0) return ApiErrors.Validation("periods must be greater than zero.");
-        // Whole months between the two dates; it is reduced by one when the end day falls before
-        // start's day-of-month. Example: 2024-01-15 to 2024-03-10 gives 2 months, reduced to 1, so
-        // at most 2 periods are allowed.
-        var spanMonths = (end.Year - start.Year) * 12 + end.Month - start.Month;
-        if (start.AddMonths(spanMonths) > end) spanMonths--;
-        // The limit keeps every non-final period end, start.AddMonths(i)-1 day, on or before
-        // endDate, so period dates stay inside the schedule span.
-        if (req.Periods > spanMonths + 1)
-            return ApiErrors.Validation("periods cannot exceed the number of months from startDate to endDate.");
-
         var frequency = NormalizeEnum(req.Frequency, "MONTHLY", "QUARTERLY", "CUSTOM");
         if (frequency is null) return ApiErrors.Validation("frequency must be MONTHLY, QUARTERLY or CUSTOM.");
+        // QUARTERLY steps three months per period; MONTHLY and CUSTOM step one.
+        var stepMonths = frequency == "QUARTERLY" ? 3 : 1;
+        // Whole months between the two dates; it is reduced by one when the end day falls before
+        // start's day-of-month. Example: 2024-01-15 to 2024-03-10 gives 2 months, reduced to 1, so
+        // at most 2 monthly periods are allowed.
+        var spanMonths = (end.Year - start.Year) * 12 + end.Month - start.Month;
+        if (start.AddMonths(spanMonths) > end) spanMonths--;
+        // The limit keeps every non-final period end, start.AddMonths(i * stepMonths)-1 day, on or
+        // before endDate, so period dates stay inside the schedule span.
+        if ((req.Periods - 1) * stepMonths > spanMonths)
+            return ApiErrors.Validation("periods cannot exceed the number of months (quarters for QUARTERLY) from startDate to endDate.");
+
         var method = NormalizeEnum(req.Method, "STRAIGHT_PERIOD", "STRAIGHT_DAYS", "CUSTOM");
         if (method is null) return ApiErrors.Validation("method must be STRAIGHT_PERIOD, STRAIGHT_DAYS or CUSTOM.");
         if (method == "CUSTOM") return ApiErrors.Validation("custom amortization lines are not enabled in this API yet.");
@@ -147,7 +149,7 @@ internal static class AmortizationApi
 
         // The lines are inserted in the same transaction as the header, so the schedule total
         // always equals the sum of its lines at creation.
-        var lines = BuildLines(start, end, req.Periods, total, method);
+        var lines = BuildLines(start, end, req.Periods, total, method, stepMonths);
         foreach (var line in lines)
         {
             const string lineInsert = """
@@ -808,7 +810,7 @@ internal static class AmortizationApi
     }
 
     private static List<(int PeriodNo, string Label, DateOnly Date, decimal Amount)> BuildLines(
-        DateOnly start, DateOnly end, int periods, decimal total, string method)
+        DateOnly start, DateOnly end, int periods, decimal total, string method, int stepMonths)
     {
         var result = new List<(int PeriodNo, string Label, DateOnly Date, decimal Amount)>(periods);
         var remaining = total;
@@ -817,13 +819,12 @@ internal static class AmortizationApi
         var totalDays = Math.Max(1, end.DayNumber - start.DayNumber + 1);
         for (var i = 1; i <= periods; i++)
         {
-            // Periods step by calendar months from start regardless of the frequency field, so
-            // QUARTERLY still produces monthly-spaced lines here.
-            var startOfPeriod = start.AddMonths(i - 1);
-            // Every period but the last ends the day before the next monthly anniversary of start;
-            // the last one always ends on the schedule end date, so any leftover days fall into
-            // it.
-            var endOfPeriod = i == periods ? end : start.AddMonths(i).AddDays(-1);
+            // Periods step by stepMonths calendar months from start: one for MONTHLY, three for
+            // QUARTERLY.
+            var startOfPeriod = start.AddMonths((i - 1) * stepMonths);
+            // Every period but the last ends the day before the next period starts; the last one
+            // always ends on the schedule end date, so any leftover days fall into it.
+            var endOfPeriod = i == periods ? end : start.AddMonths(i * stepMonths).AddDays(-1);
             // Label uses the period's end month, so a period running 15 Jan to 14 Feb is labelled
             // "Feb 2024", and the line is dated on that same end day.
             var label = endOfPeriod.ToString("MMM yyyy", CultureInfo.InvariantCulture);
