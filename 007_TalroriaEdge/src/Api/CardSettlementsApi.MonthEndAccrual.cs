@@ -58,7 +58,8 @@ public static partial class CardSettlementsApi
         var existingReversal = await conn.QuerySingleOrDefaultAsync<(Guid Id, string DocNo, decimal Amt)?>(new CommandDefinition(
             existingSql, new { CompanyId = companyId, Period = req.Month, Role = "REVERSAL" }, cancellationToken: ct));
         // With both documents live the month is done. An accrual without its reversal falls
-        // through, and only the reversal is posted again.
+        // through, and only the reversal is posted again; a reversal without its accrual falls
+        // through, and only the accrual is posted again, for the amount already reversed.
         if (existing is not null && existingReversal is not null)
             return ApiErrors.Conflict("ALREADY_ACCRUED", $"{req.Month} has already been accrued.");
 
@@ -69,7 +70,7 @@ public static partial class CardSettlementsApi
             new { CompanyId = companyId }, cancellationToken: ct));
         decimal feeTotal = 0m; int txCount = 0;
         var breakdown = new List<object>();
-        if (existing is null)
+        if (existing is null && existingReversal is null)
             foreach (var m in modes)
             {
                 var prof = cfgS.ProfileForMode(m.Code);
@@ -93,7 +94,7 @@ public static partial class CardSettlementsApi
                     edgeRate = bookedSum == 0 ? 0m : MoneyMath.Round(expectedAccrual * 100m / bookedSum, 4) });
             }
         else
-            feeTotal = existing.Value.Amt;
+            feeTotal = existing?.Amt ?? existingReversal!.Value.Amt;
 
         // A preview returns before the lock checks and posting, so it also works for locked
         // periods.
@@ -117,8 +118,8 @@ public static partial class CardSettlementsApi
         SubmitResult? accrual = null;
         try
         {
-            // A resumed run skips the accrual and reverses the amount already booked, so both
-            // sides stay equal.
+            // A resumed run skips the accrual and reverses the amount already booked, or skips a
+            // live reversal and accrues the amount it reversed, so both sides stay equal.
             if (existing is null)
                 accrual = await SystemJournal.PostAsync(db, posting, companyId, userId, entryDate,
                     null, new SystemJournal.Line[]
@@ -129,13 +130,14 @@ public static partial class CardSettlementsApi
                     $"Card fee accrual {req.Month} (estimated, reverses {reverseDate:yyyy-MM-dd})",
                     ct, dedupe: ("key", $"{req.Month}:ACCRUAL"));
 
-            await SystemJournal.PostAsync(db, posting, companyId, userId, reverseDate,
-                null, new SystemJournal.Line[]
-                { new(cfgS.Accounts.AccruedFees, feeTotal, 0m, $"Reversal of estimated card fees {req.Month}"),
-                  new(cfgS.Accounts.FeeExpense, 0m, feeTotal, $"Reversal of estimated card fees {req.Month}") },
-                "CARD_FEE_ACCRUAL", new Dictionary<string, object?> { ["period"] = req.Month, ["role"] = "REVERSAL",
-                    ["key"] = $"{req.Month}:REVERSAL" }, $"Reversal of card fee accrual {req.Month}", ct,
-                dedupe: ("key", $"{req.Month}:REVERSAL"));
+            if (existingReversal is null)
+                await SystemJournal.PostAsync(db, posting, companyId, userId, reverseDate,
+                    null, new SystemJournal.Line[]
+                    { new(cfgS.Accounts.AccruedFees, feeTotal, 0m, $"Reversal of estimated card fees {req.Month}"),
+                      new(cfgS.Accounts.FeeExpense, 0m, feeTotal, $"Reversal of estimated card fees {req.Month}") },
+                    "CARD_FEE_ACCRUAL", new Dictionary<string, object?> { ["period"] = req.Month, ["role"] = "REVERSAL",
+                        ["key"] = $"{req.Month}:REVERSAL" }, $"Reversal of card fee accrual {req.Month}", ct,
+                    dedupe: ("key", $"{req.Month}:REVERSAL"));
         }
         catch (TalroriaPostingException ex)
         {

@@ -131,6 +131,31 @@ public sealed class SchemaAndSeedJobsTests(EdgeFixture fixture) : IClassFixture<
     }
 
     [Fact]
+    public async Task Card_fee_accrual_run_again_after_its_accrual_is_cancelled_keeps_one_reversal()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await ReceiptAsync(http, "Accrual payer", 200, "CARD");
+        await OkAsync(await http.PostAsync("/api/v1/card-fees/standard-accounts", null));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/card-fees/settings", new
+        {
+            enabled = true, monthEndAccrual = true, vat = new { taxCode = "SR5", requireAcquirerTrn = false },
+            profiles = new[] { new { id = "CARDS", modeCodes = new[] { "CARD" }, clearing = "DIRECT_BANK", rules = new[] { new { ratePct = 2 } } } },
+        }));
+        var month = Today[..7];
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/card-fees/month-end-accrual", new { month }));
+        var live = "FROM doc WHERE extra->>'source' = 'CARD_FEE_ACCRUAL' AND extra->>'period' = @month AND status = 'SUBMITTED' AND NOT is_deleted";
+        var accrual = await ScalarAsync<Guid>($"SELECT id {live} AND extra->>'role' = 'ACCRUAL'", new { month });
+        await OkAsync(await http.PostAsJsonAsync($"/api/v1/docs/{accrual}/cancel", new { reason = "Entered in error" }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/card-fees/month-end-accrual", new { month }));
+        // The second run posts the accrual alone, so the month's fee expense nets to nothing.
+        Assert.Equal((1L, 0m), (await ScalarAsync<long>($"SELECT count(*) {live} AND extra->>'role' = 'REVERSAL'", new { month }),
+            await ScalarAsync<decimal>($"""
+                SELECT COALESCE(sum(g.debit - g.credit), 0) FROM gl_entry g JOIN account a ON a.id = g.account_id
+                WHERE a.code = '6505' AND NOT g.is_deleted AND g.doc_id IN (SELECT id {live})
+                """, new { month })));
+    }
+
+    [Fact]
     public async Task Shared_receipt_counts_its_attempt()
     {
         using var http = await fixture.CreateSignedInClientAsync();
