@@ -283,15 +283,15 @@ internal static class DashboardsApi
     {
         var (aging, note) = await UnwrapAsync<AgingDto>(ReportsApi.AgingAsync(kind, ent, db, scope, ct));
         if (note != null) return Unavailable(note);
-        // Only the 0–30 bucket is summed. Everything else in the total is reported as notDue, so
-        // the two always add up to total.
+        // dueEarly is the 1–30-days-overdue bucket and notDue the bucket not yet due; what is
+        // overdue longer is the rest of the total.
         var dueEarly = aging!.Rows.Sum(r => r.B0To30);
         return new
         {
             available = true,
             kind,
             dueEarly, // the 0–30-day bucket
-            notDue = aging.Total - dueEarly, // the remainder of the total
+            notDue = aging.Rows.Sum(r => r.NotDue), // the not-yet-due bucket
             total = aging.Total, // snapshot — reconciles to the party ledger balance
             topParties = aging.Rows.OrderByDescending(r => r.Total).Take(topParties).ToList(),
         };

@@ -55,6 +55,26 @@ public sealed class PartyDashboardReportsTests(BooksFixture f) : IClassFixture<B
     }
 
     [Fact]
+    public async Task Finance_dashboard_keeps_a_long_overdue_invoice_out_of_not_due()
+    {
+        // A 105 service invoice to a cash customer dated 45 days back, cancelled again afterwards so the other
+        // figures of these books stand.
+        await f.PostAsync("parties", new { code = "C002", name = "Old debtor", kind = "CUSTOMER" });
+        var service = await f.PostAsync("items", new { name = "Delivery", baseUom = "PCS", vatCode = "SR5", itemType = "SERVICE" });
+        var sale = await f.PostAsync("docs/si/submit", new
+        {
+            partyCode = "C002", date = DateTime.Today.AddDays(-45).ToString("yyyy-MM-dd"),
+            lines = new[] { new { itemCode = service.GetProperty("code").GetString(), qty = 1, rate = 100 } },
+        });
+        try
+        {
+            var receivables = (await f.GetAsync("dashboards/finance")).GetProperty("data").GetProperty("receivables");
+            Assert.Equal((0m, 22m, 127m), (D(receivables, "dueEarly"), D(receivables, "notDue"), D(receivables, "total")));
+        }
+        finally { await f.PostAsync($"docs/{sale.GetProperty("docId").GetGuid()}/cancel", new { reason = "Test invoice" }); }
+    }
+
+    [Fact]
     public async Task Management_views_read_sales_cash_receivables_and_stock()
     {
         var sales = await f.GetAsync("analytics/sales");
