@@ -998,6 +998,10 @@ internal static class HrApi
         date ??= DateTime.Today.ToString(DateFormat, CultureInfo.InvariantCulture);
         var companyId = await scope.CompanyIdAsync(ct);
         var userId = await scope.UserIdAsync(ct);
+        // The claim is held until the method returns, so a second settlement of the same loan is
+        // refused while this one runs and afterwards reads the balance it left.
+        await using var claim = await ActionLock.TryAcquireAsync(db, "loan", id, ct);
+        if (claim is null) return ApiErrors.Conflict("LOAN_STATUS", "Another settlement of this loan is already in progress.");
 
         await using var conn = await db.OpenConnectionAsync(ct);
         var head = await conn.QuerySingleOrDefaultAsync<LoanHead>(new CommandDefinition(
