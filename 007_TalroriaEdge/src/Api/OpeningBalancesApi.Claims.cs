@@ -160,14 +160,20 @@ internal static partial class OpeningBalancesApi
                     "An opening-balance posting is already running. Retry in a few seconds."), false);
 
             // Takeover resets the claim to a fresh IN_PROGRESS state for this user and hash,
-            // clearing the old document link and error, and undeleting the row.
-            await conn.ExecuteAsync(new CommandDefinition("""
+            // clearing the old document link and error, and undeleting the row. A soft-deleted claim
+            // was not locked above, so it is taken over only while it is still deleted; when another
+            // request has just taken it over, nothing changes and this one is told it is running.
+            var taken = await conn.ExecuteAsync(new CommandDefinition("""
                 UPDATE doc_submit_idempotency
                 SET status = 'IN_PROGRESS', doc_id = NULL, doc_no = '', error_code = '',
                     error_message = '', payload_hash = @Hash, updated_by = @UserId, updated_at = now(), is_deleted = false
-                WHERE company_id = @CompanyId AND endpoint = @Endpoint AND idempotency_key = @Key
-                """, new { CompanyId = companyId, Endpoint = endpoint, Key = key, UserId = userId, Hash = hash },
+                WHERE company_id = @CompanyId AND endpoint = @Endpoint AND idempotency_key = @Key AND is_deleted = @Deleted
+                """, new { CompanyId = companyId, Endpoint = endpoint, Key = key, UserId = userId, Hash = hash, Deleted = claim is null },
                 transaction: tx, cancellationToken: ct));
+            if (taken == 0)
+                return (ApiErrors.Conflict(
+                    "OPENING_IN_PROGRESS",
+                    "An opening-balance posting is already running. Retry in a few seconds."), false);
         }
 
         // Committing publishes the IN_PROGRESS claim. Later competitors then hit the conflict path
