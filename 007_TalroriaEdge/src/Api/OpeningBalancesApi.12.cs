@@ -324,15 +324,19 @@ internal static class OpeningBalancesApi
                     "An opening-balance posting is already running. Retry in a few seconds."), false);
 
             // Stale in-progress, failed or cancelled-document claim: reset in place and post
-            // again with the new document.
-            await conn.ExecuteAsync(new CommandDefinition(
+            // again with the new document. A soft-deleted claim was not locked above, so it is
+            // reset only while it is still deleted; one another request has just reset is running.
+            var reset = await conn.ExecuteAsync(new CommandDefinition(
                 """
                 UPDATE doc_submit_idempotency
                 SET status = 'IN_PROGRESS', doc_id = NULL, doc_no = '', error_code = '',
                     error_message = '', updated_by = @UserId, updated_at = now(), is_deleted = false
-                WHERE company_id = @CompanyId AND endpoint = @Endpoint AND idempotency_key = @Key
-                """, new { CompanyId = companyId, Endpoint = endpoint, Key = key, UserId = userId },
+                WHERE company_id = @CompanyId AND endpoint = @Endpoint AND idempotency_key = @Key AND is_deleted = @Deleted
+                """, new { CompanyId = companyId, Endpoint = endpoint, Key = key, UserId = userId, Deleted = existing is null },
                 transaction: tx, cancellationToken: ct));
+            if (reset == 0)
+                return (ApiErrors.Conflict("OPENING_IN_PROGRESS",
+                    "An opening-balance posting is already running. Retry in a few seconds."), false);
         }
         // The claim is committed before any posting starts, so a concurrent request sees it as
         // IN_PROGRESS. The posting itself is not part of this transaction.
