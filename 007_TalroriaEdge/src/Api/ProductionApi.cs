@@ -44,24 +44,26 @@ internal static class ProductionApi
     private sealed record WarehouseRow(Guid Id, string Code);
 
     /// <summary>
-    /// One active BOM header; UomId falls back to the produced item's base unit, and QtyPerBatch is
-    /// the output quantity one batch yields and divides every scaling calculation.
+    /// One active BOM header; UomId falls back to the produced item's base unit, Factor is that
+    /// unit's size in base units, and QtyPerBatch is the output quantity one batch yields and
+    /// divides every scaling calculation.
     /// </summary>
-    private sealed record BomRow(Guid Id, Guid ItemId, string ItemCode, Guid UomId, decimal QtyPerBatch);
+    private sealed record BomRow(Guid Id, Guid ItemId, string ItemCode, Guid UomId, decimal QtyPerBatch, decimal Factor);
 
     /// <summary>
     /// One BOM component; Qty is the amount needed per batch of QtyPerBatch output units, and
-    /// UomCode prefers the line's own unit over the item's base unit.
+    /// UomCode prefers the line's own unit over the item's base unit, whose size in base units is
+    /// Factor.
     /// </summary>
     private sealed record BomComponentRow(
-        Guid ItemId, string ItemCode, string ItemName, decimal Qty, Guid UomId, string UomCode);
+        Guid ItemId, string ItemCode, string ItemName, decimal Qty, Guid UomId, string UomCode, decimal Factor);
 
     /// <summary>
-    /// A costed draft line ready to insert; Rate is the unit cost and Extra is a small JSON object
-    /// tagging the line as COMPONENT or OUTPUT.
+    /// A costed draft line ready to insert; Rate is the cost of one line unit, Factor that unit's
+    /// size in base units, and Extra is a small JSON object tagging the line as COMPONENT or OUTPUT.
     /// </summary>
     private sealed record PreparedLine(
-        Guid ItemId, decimal Qty, Guid? UomId, decimal Rate, Guid WarehouseId, string Extra);
+        Guid ItemId, decimal Qty, Guid? UomId, decimal Factor, decimal Rate, Guid WarehouseId, string Extra);
 
     // ---- POST /api/production/preview ----
 
@@ -147,11 +149,11 @@ internal static class ProductionApi
                 return ApiErrors.Validation(
                     $"component '{component.ItemCode}' resolves to a zero quantity at qty {req.Qty}.");
 
-            // Components default to their latest known cost
+            // Components default to their latest known cost, taken to the line's unit,
             // so the posted ledger row records the issue cost.
-            var compRate = await DefaultCostAsync(conn, tx, companyId, component.ItemId, ct);
+            var compRate = await DefaultCostAsync(conn, tx, companyId, component.ItemId, ct) * component.Factor;
             lines.Add(new PreparedLine(
-                component.ItemId, compQty, component.UomId, compRate, warehouse.Warehouse!.Id,
+                component.ItemId, compQty, component.UomId, component.Factor, compRate, warehouse.Warehouse!.Id,
                 JsonSerializer.Serialize(new { role = "COMPONENT" }, WebJson)));
         }
 
@@ -164,7 +166,7 @@ internal static class ProductionApi
         // components 5 × 3.2 and 4 × 1.5 total 22, and at qty 25 the output rate is 22 / 25 =
         // 0.88.
         lines.Add(new PreparedLine(
-            bom.Bom.ItemId, req.Qty, bom.Bom.UomId, outputRate, warehouse.Warehouse!.Id,
+            bom.Bom.ItemId, req.Qty, bom.Bom.UomId, bom.Bom.Factor, outputRate, warehouse.Warehouse!.Id,
             JsonSerializer.Serialize(new { role = "OUTPUT" }, WebJson)));
 
         // The draft's jsonb extra records which BOM and warehouse were used; trimmed notes are
@@ -264,7 +266,7 @@ internal static class ProductionApi
                       (doc_id, line_no, item_id, qty, uom_id, factor, rate, disc_pct, disc_amt,
                        tax_code_id, vat_amt, line_total, warehouse_id, extra, updated_by)
                     VALUES
-                      (@DocId, @LineNo, @ItemId, @Qty, @UomId, 1, @Rate, 0, 0,
+                      (@DocId, @LineNo, @ItemId, @Qty, @UomId, @Factor, @Rate, 0, 0,
                        NULL, 0, @LineTotal, @WarehouseId, @Extra::jsonb, @UserId)
                     """,
                     new
@@ -274,6 +276,7 @@ internal static class ProductionApi
                         line.ItemId,
                         line.Qty,
                         line.UomId,
+                        line.Factor,
                         line.Rate,
                         LineTotal = lineTotal,
                         line.WarehouseId,
@@ -299,9 +302,11 @@ internal static class ProductionApi
             new CommandDefinition(
                 """
                 SELECT h.id AS Id, h.item_id AS ItemId, i.code AS ItemCode,
-                       COALESCE(h.uom_id, i.base_uom) AS UomId, h.qty_per_batch AS QtyPerBatch
+                       COALESCE(h.uom_id, i.base_uom) AS UomId, h.qty_per_batch AS QtyPerBatch,
+                       CASE WHEN COALESCE(h.uom_id, i.base_uom) = i.base_uom THEN 1 ELSE COALESCE(iu.factor, 1) END AS Factor
                 FROM bom_header h
                 JOIN item i ON i.id = h.item_id
+                LEFT JOIN item_uom iu ON iu.item_id = h.item_id AND iu.uom_id = h.uom_id AND NOT iu.is_deleted
                 WHERE h.company_id = @CompanyId AND upper(i.code) = @Code AND h.is_active AND NOT h.is_deleted
                 """,
                 new { CompanyId = companyId, Code = itemCode.Trim().ToUpperInvariant() },
@@ -319,11 +324,13 @@ internal static class ProductionApi
             new CommandDefinition(
                 """
                 SELECT l.item_id AS ItemId, ci.code AS ItemCode, ci.name AS ItemName, l.qty AS Qty,
-                       COALESCE(l.uom_id, ci.base_uom) AS UomId, COALESCE(cu.code, cbu.code) AS UomCode
+                       COALESCE(l.uom_id, ci.base_uom) AS UomId, COALESCE(cu.code, cbu.code) AS UomCode,
+                       CASE WHEN COALESCE(l.uom_id, ci.base_uom) = ci.base_uom THEN 1 ELSE COALESCE(iu.factor, 1) END AS Factor
                 FROM bom_line l
                 JOIN item ci ON ci.id = l.item_id
                 JOIN uom cbu ON cbu.id = ci.base_uom
                 LEFT JOIN uom cu ON cu.id = l.uom_id
+                LEFT JOIN item_uom iu ON iu.item_id = l.item_id AND iu.uom_id = l.uom_id AND NOT iu.is_deleted
                 WHERE l.bom_id = @BomId AND NOT l.is_deleted
                 ORDER BY l.line_no
                 """,

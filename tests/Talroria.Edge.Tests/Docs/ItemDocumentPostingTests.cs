@@ -275,6 +275,35 @@ public sealed class ItemDocumentPostingTests(EdgeFixture fixture) : IClassFixtur
     }
 
     [Fact]
+    public async Task Production_in_other_units_moves_stock_in_base_units()
+    {
+        var (http, _, _) = await SetupAsync();
+        using var _ = http;
+        var spacer = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new
+        {
+            name = "Spacer", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN", standardCost = 2, uoms = new[] { new { uomCode = "BOX", factor = 10 } },
+        }))).GetProperty("code").GetString()!;
+        var caseCode = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new
+        {
+            name = "Spacer case", baseUom = "PCS", vatCode = "SR5", groupCode = "GEN", uoms = new[] { new { uomCode = "CASE", factor = 4 } },
+        }))).GetProperty("code").GetString()!;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/adjustments", new
+        {
+            warehouseCode = "MAIN", reason = "COUNT", lines = new[] { new { itemCode = spacer, qty = 100, direction = "IN", reasonCode = "FOUND" } },
+        }));
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/bom", new
+        {
+            itemCode = caseCode, uomCode = "CASE", components = new object[] { new { itemCode = spacer, qty = 1, uomCode = "BOX" } },
+        }));
+        var made = await OkAsync(await http.PostAsJsonAsync("/api/v1/inventory/production", new { itemCode = caseCode, qty = 2, warehouseCode = "MAIN" }));
+        var stock = (await TrailAsync(http, made.GetProperty("docId").GetGuid())).GetProperty("stock").EnumerateArray().ToList();
+        // Two cases of four take a box of ten spacers at 2 each: 20 spacers go out and 8 pieces come in at 40.
+        Assert.Equal(20m, stock.Single(s => s.GetProperty("itemCode").GetString() == spacer).GetProperty("qtyOut").GetDecimal());
+        var output = stock.Single(s => s.GetProperty("itemCode").GetString() == caseCode);
+        Assert.Equal((8m, 40m), (output.GetProperty("qtyIn").GetDecimal(), output.GetProperty("valueDelta").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Adjustment_reasons_reach_the_shrinkage_figures_and_a_decrease_reason_is_refused_on_an_increase()
     {
         var (http, bolt, nut) = await SetupAsync();
