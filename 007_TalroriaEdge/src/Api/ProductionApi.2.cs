@@ -147,12 +147,14 @@ internal static class ProductionApi
                 return ApiErrors.Validation(
                     $"component '{component.ItemCode}' resolves to a zero quantity at qty {req.Qty}.");
             }
-            // Components are rated at their current cost, read inside the same transaction.
-            var rate = await DefaultCostAsync(conn, tx, companyId, component.ItemId, ct);
+            // Components are rated at their current cost, read inside the same transaction and
+            // taken to the line's unit.
+            var rate = await DefaultCostAsync(conn, tx, companyId, component.ItemId, ct) * component.Factor;
             prepared.Add(new PreparedLine(
                 component.ItemId,
                 componentQty,
                 component.UomId,
+                component.Factor,
                 rate,
                 warehouse!.Id,
                 JsonSerializer.Serialize(new { kind = "COMPONENT" }, WebJson)));
@@ -166,6 +168,7 @@ internal static class ProductionApi
             bom.ItemId,
             req.Qty,
             bom.UomId,
+            bom.Factor,
             componentTotal,
             warehouse!.Id,
             JsonSerializer.Serialize(new { kind = "OUTPUT" }, WebJson)));
@@ -257,7 +260,7 @@ internal static class ProductionApi
                   (doc_id, line_no, item_id, qty, uom_id, factor, rate, disc_pct, disc_amt,
                    tax_code_id, vat_amt, line_total, warehouse_id, extra, updated_by)
                 VALUES
-                  (@DocId, @LineNo, @ItemId, @Qty, @UomId, 1, @Rate, 0, 0,
+                  (@DocId, @LineNo, @ItemId, @Qty, @UomId, @Factor, @Rate, 0, 0,
                    NULL, 0, @LineTotal, @WarehouseId, @Extra::jsonb, @UserId)
                 """,
                 new
@@ -267,6 +270,7 @@ internal static class ProductionApi
                     ItemId = line.ItemId,
                     Qty = line.Qty,
                     UomId = line.UomId,
+                    Factor = line.Factor,
                     Rate = line.Rate,
                     LineTotal = lineTotal,
                     WarehouseId = line.WarehouseId,
@@ -295,9 +299,11 @@ internal static class ProductionApi
         var bom = await conn.QuerySingleOrDefaultAsync<BomRow>(new CommandDefinition(
             """
             SELECT h.id AS Id, h.item_id AS ItemId, i.code AS ItemCode,
-                   COALESCE(h.uom_id, i.base_uom) AS UomId, h.qty_per_batch AS QtyPerBatch
+                   COALESCE(h.uom_id, i.base_uom) AS UomId, h.qty_per_batch AS QtyPerBatch,
+                   CASE WHEN COALESCE(h.uom_id, i.base_uom) = i.base_uom THEN 1 ELSE COALESCE(iu.factor, 1) END AS Factor
             FROM bom_header h
             JOIN item i ON i.id = h.item_id
+            LEFT JOIN item_uom iu ON iu.item_id = h.item_id AND iu.uom_id = h.uom_id AND NOT iu.is_deleted
             WHERE h.company_id = @CompanyId AND upper(i.code) = @Code AND h.is_active AND NOT h.is_deleted
             """,
             new { CompanyId = companyId, Code = itemCode.Trim().ToUpperInvariant() },
@@ -313,11 +319,13 @@ internal static class ProductionApi
         var components = (await conn.QueryAsync<BomComponentRow>(new CommandDefinition(
             """
             SELECT l.item_id AS ItemId, ci.code AS ItemCode, ci.name AS ItemName, l.qty AS Qty,
-                   COALESCE(l.uom_id, ci.base_uom) AS UomId, COALESCE(cu.code, cbu.code) AS UomCode
+                   COALESCE(l.uom_id, ci.base_uom) AS UomId, COALESCE(cu.code, cbu.code) AS UomCode,
+                   CASE WHEN COALESCE(l.uom_id, ci.base_uom) = ci.base_uom THEN 1 ELSE COALESCE(iu.factor, 1) END AS Factor
             FROM bom_line l
             JOIN item ci ON ci.id = l.item_id
             JOIN uom cbu ON cbu.id = ci.base_uom
             LEFT JOIN uom cu ON cu.id = l.uom_id
+            LEFT JOIN item_uom iu ON iu.item_id = l.item_id AND iu.uom_id = l.uom_id AND NOT iu.is_deleted
             WHERE l.bom_id = @BomId AND NOT l.is_deleted
             ORDER BY l.line_no
             """,
@@ -423,7 +431,7 @@ internal static class ProductionApi
     /// </summary>
     private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
 
-    private sealed record BomRow(Guid Id, Guid ItemId, string ItemCode, Guid UomId, decimal QtyPerBatch);
+    private sealed record BomRow(Guid Id, Guid ItemId, string ItemCode, Guid UomId, decimal QtyPerBatch, decimal Factor);
 
     private sealed record BomComponentRow(
         Guid ItemId,
@@ -431,12 +439,14 @@ internal static class ProductionApi
         string ItemName,
         decimal Qty,
         Guid UomId,
-        string UomCode);
+        string UomCode,
+        decimal Factor);
 
     private sealed record PreparedLine(
         Guid ItemId,
         decimal Qty,
         Guid? UomId,
+        decimal Factor,
         decimal Rate,
         Guid WarehouseId,
         string Extra);
