@@ -190,8 +190,8 @@ internal static class SerialsApi
         if (oldUnit.Status is "REPLACED" or "SCRAPPED")
             return ApiErrors.Validation($"oldSerialNo '{oldUnit.SerialNo}' is {oldUnit.Status}; it cannot be replaced.");
 
-        // The replacement must be IN_STOCK and stays locked with the old unit until the draft
-        // commit.
+        // The replacement must be IN_STOCK and stays locked with the old unit until the statuses
+        // below are committed.
         var newUnit = await LoadSerialForUpdateAsync(conn, tx, companyId, req.NewSerialNo, ct);
         if (newUnit is null)
             return ApiErrors.Validation($"newSerialNo '{req.NewSerialNo.Trim()}' was not found.");
@@ -234,31 +234,24 @@ internal static class SerialsApi
             newUnit.ItemId, newUnit.SerialNo, details,
             NullIfBlank(req.Notes), ct);
 
-        // Committing makes the draft durable and drops the FOR UPDATE locks on both units before
-        // posting starts.
-        await tx.CommitAsync(ct);
-
-        // Only TalroriaPostingException is caught; any other failure propagates and leaves the
-        // committed draft in place.
+        // The draft is posted in this transaction, so the FOR UPDATE locks on both units hold
+        // until the status writes below commit.
         SubmitResult submit;
         try
         {
-            submit = await posting.SubmitAsync(docId, userId, ct);
+            submit = await posting.SubmitAsync(conn, tx, docId, userId, ct);
         }
         catch (TalroriaPostingException ex)
         {
-            // A refused draft is passed to DiscardRefusedDraftAsync, and the posting error becomes
+            // A refused draft is rolled back with the transaction, and the posting error becomes
             // the response; unit statuses are never touched on this path.
-            await InventoryTransactionsApi.DiscardRefusedDraftAsync(db, docId, ct);
             return ApiErrors.FromPosting(ex);
         }
 
-        await using var conn2 = await db.OpenConnectionAsync(ct);
-        await using var tx2 = await conn2.BeginTransactionAsync(ct);
-        // The status writes use a new connection and transaction, so the old and new unit updates
-        // succeed or fail together. The old unit moves to the requested warehouse, or keeps its
-        // current one when none was given.
-        await conn2.ExecuteAsync(new CommandDefinition(
+        // The status writes share the posting's transaction, so the document and the old and new
+        // unit updates succeed or fail together. The old unit moves to the requested warehouse, or
+        // keeps its current one when none was given.
+        await conn.ExecuteAsync(new CommandDefinition(
             """
             UPDATE serial_unit
             SET status = 'REPLACED',
@@ -274,13 +267,13 @@ internal static class SerialsApi
                 DocId = submit.DocId,
                 UserId = userId
             },
-            transaction: tx2,
+            transaction: tx,
             cancellationToken: ct));
 
         // The new unit leaves stock and inherits the old unit's warranty end. Its start falls back
         // to the old start, then the request date, then the company's local today, so a swap keeps
         // the remaining term rather than starting a fresh one.
-        var issued = await conn2.ExecuteAsync(new CommandDefinition(
+        var issued = await conn.ExecuteAsync(new CommandDefinition(
             """
             UPDATE serial_unit
             SET status = 'SOLD',
@@ -300,11 +293,11 @@ internal static class SerialsApi
                 DocId = submit.DocId,
                 UserId = userId
             },
-            transaction: tx2,
+            transaction: tx,
             cancellationToken: ct));
         if (issued == 0)
             return ApiErrors.Validation($"newSerialNo '{newUnit.SerialNo}' is no longer IN_STOCK; replacement unit must be IN_STOCK.");
-        await tx2.CommitAsync(ct);
+        await tx.CommitAsync(ct);
 
         return Results.Ok(new SerialWorkflowResult(submit.DocId, submit.DocNo));
     }
