@@ -165,7 +165,7 @@ LIMIT @Limit
         await using var conn = await db.OpenConnectionAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
         // FOR UPDATE locks the old unit's row until commit, so two concurrent replacements of the
-        // same unit are serialized; the lock is released at the commit before posting.
+        // same unit are serialized; the lock is held through posting until the status writes commit.
         var old = await LoadSerialForUpdateAsync(conn, tx, companyId, req.OldSerialNo, ct);
         if (old is null) return ApiErrors.Validation($"oldSerialNo '{req.OldSerialNo.Trim()}' was not found.");
         // Any other state, including IN_SERVICE and RETURNED_SUPPLIER, may be replaced; only
@@ -212,29 +212,22 @@ LIMIT @Limit
         var docId = await InsertSerialDocAsync(conn, tx, companyId, branchId, userId, "IMR", docDate, customer.Row?.Id,
             replacement.ItemId, replacement.SerialNo, extra, NullIfBlank(req.Notes), ct);
 
-        // The draft and its line are committed before posting because the posting engine submits
-        // by document id, presumably on its own connection, so it must see the committed rows; if
-        // posting then throws, the draft stays behind and no serial unit is changed.
-        await tx.CommitAsync(ct);
-
+        // The draft is posted in this transaction, so both unit locks hold until the status writes
+        // commit; if posting throws, the draft is rolled back and no serial unit is changed.
         SubmitResult result;
         try
         {
-            result = await posting.SubmitAsync(docId, userId, ct);
+            result = await posting.SubmitAsync(conn, tx, docId, userId, ct);
         }
         catch (TalroriaPostingException ex)
         {
             return ApiErrors.FromPosting(ex);
         }
 
-        // The unit updates use a second connection and transaction, opened after posting succeeds;
-        // a failure here leaves a posted document with units still in their old states.
-        await using var postConn = await db.OpenConnectionAsync(ct);
-        await using var postTx = await postConn.BeginTransactionAsync(ct);
-
-        // The old unit keeps its current warehouse when no oldUnitToWarehouseCode was given,
-        // because COALESCE falls back to the existing value.
-        await postConn.ExecuteAsync(new CommandDefinition(
+        // The unit updates share the posting's transaction, so a failure here also undoes the
+        // posted document. The old unit keeps its current warehouse when no
+        // oldUnitToWarehouseCode was given, because COALESCE falls back to the existing value.
+        await conn.ExecuteAsync(new CommandDefinition(
             """
 UPDATE serial_unit
 SET status = 'REPLACED',
@@ -244,12 +237,12 @@ SET status = 'REPLACED',
 WHERE id = @OldId
 """,
             new { OldId = old.Id, OldToWarehouseId = oldWarehouse.Row?.Id, DocId = result.DocId, UserId = userId },
-            postTx, cancellationToken: ct));
+            tx, cancellationToken: ct));
 
         // The new unit takes over the old unit's warranty end, so a swap never extends cover. The
         // start falls back from the old start to the document date to today; the end stays null if
         // the old unit had none.
-        var issued = await postConn.ExecuteAsync(new CommandDefinition(
+        var issued = await conn.ExecuteAsync(new CommandDefinition(
             """
 UPDATE serial_unit
 SET status = 'SOLD',
@@ -269,10 +262,10 @@ WHERE id = @NewId AND status = 'IN_STOCK'
                 DocId = result.DocId,
                 UserId = userId
             },
-            postTx, cancellationToken: ct));
+            tx, cancellationToken: ct));
         if (issued == 0) return ApiErrors.Validation($"newSerialNo '{replacement.SerialNo}' is no longer IN_STOCK; replacement unit must be IN_STOCK.");
 
-        await postTx.CommitAsync(ct);
+        await tx.CommitAsync(ct);
 
         return Results.Ok(new SerialWorkflowResult(result.DocId, result.DocNo));
     }
