@@ -2,10 +2,10 @@
  * Hands out document numbers from a locked numbering_series row, and uses the branch's own series
  * before the company-wide one. AllocateAsync and ReserveAsync both turn the document date into a
  * period token and key. They compare that key with the series' stored period_key and then either
- * continue from next_no or restart at start_no. AllocateAsync can also continue after the highest
- * number already issued in an earlier period. Format lays out every number, and
- * NextFreeInPeriodAsync mirrors that layout as a regex to read counters back out of issued
- * numbers. ConsumeReservedAsync marks reserved numbers as used within their block.
+ * continue from next_no or restart at start_no. Both can also continue after the highest number
+ * already issued or reserved in an earlier period. Format lays out every number, and
+ * NextFreeInPeriodAsync mirrors that layout as a regex to read counters back out of issued and
+ * reserved numbers. ConsumeReservedAsync marks reserved numbers as used within their block.
  */
 using System.Globalization;
 using System.Text;
@@ -127,7 +127,8 @@ FOR UPDATE",
                 // Backdated: number from that earlier period. next_no and period_key
                 // are left alone.
                 backdated = true;
-                // The number comes from documents already issued in that period, not from next_no.
+                // The number comes from numbers already issued or reserved in that period, not from
+                // next_no.
                 // For example, if the series counts in 2026 and the date is in 2025, the highest
                 // 2025 counter found is 17, and start_no is 1, the result is 18.
                 counter = await NextFreeInPeriodAsync(conn, tx, companyId, docType, series, periodToken, ct);
@@ -218,8 +219,8 @@ WHERE id = @Id",
 
     /// <summary>
     /// The next number inside an earlier period: one past the highest counter of the
-    /// existing numbers in that period's format (never below the series' start), or the
-    /// series' start number when the period holds none.
+    /// numbers issued or reserved in that period's format (never below the series' start), or
+    /// the series' start number when the period holds none.
     /// </summary>
     private static async Task<long> NextFreeInPeriodAsync(
         NpgsqlConnection conn,
@@ -252,12 +253,15 @@ WHERE id = @Id",
         // ^DN\-2026\-([0-9]{1,15})$.
         var pattern = "^" + RegexLiteral(body) + "([0-9]{1,15})" + RegexLiteral(suffixRe) + "$";
 
-        // Candidates are picked by number shape alone from the company's documents of this type.
+        // Candidates are picked by number shape alone from the company's documents of this type
+        // and the numbers its van blocks reserve, which reach doc only when used.
         // The 1-15 digit limit keeps every captured counter within bigint range for the cast.
         var max = await conn.ExecuteScalarAsync<long?>(
             @"SELECT MAX((regexp_match(doc_no, @Pattern))[1]::bigint)
-FROM doc
-WHERE company_id = @CompanyId AND doc_type = @DocType AND doc_no ~ @Pattern",
+FROM (SELECT doc_no FROM doc WHERE company_id = @CompanyId AND doc_type = @DocType
+      UNION ALL
+      SELECT unnest(numbers) FROM van_number_block WHERE company_id = @CompanyId AND doc_type = @DocType) issued
+WHERE doc_no ~ @Pattern",
             new { CompanyId = companyId, DocType = docType, Pattern = pattern },
             transaction: tx, cancellationToken: ct);
 
@@ -289,7 +293,8 @@ WHERE company_id = @CompanyId AND doc_type = @DocType AND doc_no ~ @Pattern",
     }
 
     /// <summary>
-    /// Reserves a block of consecutive document numbers and advances the series past them.
+    /// Reserves a block of consecutive document numbers and advances the series past them; a
+    /// block in a period earlier than the series' current one leaves the series unchanged.
     /// The branch's own series is used when one exists, otherwise the company-wide one.
     /// </summary>
     public async Task<List<string>> ReserveAsync(
@@ -337,11 +342,13 @@ FROM numbering_series WHERE company_id = @CompanyId AND doc_type = @DocType AND 
         var (periodToken, periodKey) = await ResolvePeriodAsync(conn, tx, companyId, kind, date, ct);
 
         var counter = series.NextNo;
-        // Any period change, earlier or later, restarts at start_no here. No backdated lookup is
-        // made.
+        var backdated = false;
+        // A later period restarts at start_no. An earlier one continues after the highest number
+        // already issued or reserved in that period and leaves the series alone.
         if (kind != PeriodKind.None && !string.Equals(series.PeriodKey, periodKey, StringComparison.Ordinal))
         {
-            counter = series.StartNo;
+            backdated = await IsEarlierPeriodAsync(conn, tx, companyId, kind, periodKey, series.PeriodKey, ct);
+            counter = backdated ? await NextFreeInPeriodAsync(conn, tx, companyId, docType, series, periodToken, ct) : series.StartNo;
         }
 
         var numbers = new List<string>(count);
@@ -351,18 +358,21 @@ FROM numbering_series WHERE company_id = @CompanyId AND doc_type = @DocType AND 
             numbers.Add(Format(series, periodToken, counter + i));
         }
 
-        await conn.ExecuteAsync(
-            @"UPDATE numbering_series
+        if (!backdated)
+        {
+            await conn.ExecuteAsync(
+                @"UPDATE numbering_series
 SET next_no = @NextNo, period_key = @PeriodKey, updated_by = @UserId
 WHERE id = @Id",
-            new
-            {
-                series.Id,
-                NextNo = counter + count,
-                PeriodKey = kind == PeriodKind.None ? series.PeriodKey : periodKey,
-                UserId = userId,
-            },
-            transaction: tx, cancellationToken: ct);
+                new
+                {
+                    series.Id,
+                    NextNo = counter + count,
+                    PeriodKey = kind == PeriodKind.None ? series.PeriodKey : periodKey,
+                    UserId = userId,
+                },
+                transaction: tx, cancellationToken: ct);
+        }
 
         return numbers;
     }

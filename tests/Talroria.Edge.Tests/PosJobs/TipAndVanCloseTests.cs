@@ -9,8 +9,9 @@ using static Talroria.Edge.Tests.PosJobs.PosMastersHttpTests;
 namespace Talroria.Edge.Tests.PosJobs;
 
 /// <summary>
-/// A till sale's tip posted as its own journal to the tips-payable account, and a van session whose
-/// replayed receipt moves the expected cash and whose close posts the counted shortage.
+/// A till sale's tip posted as its own journal to the tips-payable account, a van session whose
+/// replayed receipt moves the expected cash and whose close posts the counted shortage, and a van's
+/// numbers reserved for this year while its series already counts in the next.
 /// </summary>
 public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
 {
@@ -134,5 +135,42 @@ public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<Edg
         var closed = await OkAsync(await http.PostAsJsonAsync($"/api/v1/field/sessions/{sessionId}/close", new { countedCash = 268 }));
         Assert.Equal((168m, 0m, 0m), (closed.GetProperty("cashMovement").GetDecimal(),
             closed.GetProperty("creditSales").GetDecimal(), closed.GetProperty("variance").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Van_numbers_reserved_behind_a_series_in_the_next_year_follow_those_issued_this_year()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await CashModeAsync(http);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN9", name = "Van nine", type = "VAN" }));
+        var customer = (await OkAsync(await http.PostAsJsonAsync("/api/v1/parties", new { name = "Year-end customer", kind = "CUSTOMER" })))
+            .GetProperty("id").GetGuid();
+        var opened = await OkAsync(await http.PostAsJsonAsync("/api/v1/field/sessions/open",
+            new { deviceKey = "van-tablet-09", vanWarehouseCode = "VAN9", openingCash = 0, blockSize = 2 }));
+        var sessionId = opened.GetProperty("session").GetProperty("id").GetGuid();
+        var rvNo = opened.GetProperty("blocks").EnumerateArray().Single(b => b.GetProperty("docType").GetString() == "RV")
+            .GetProperty("numbers")[0].GetString();
+        var replayed = await OkAsync(await http.PostAsJsonAsync("/api/v1/field/commands", new
+        {
+            sessionId,
+            commands = new[] { new { commandId = Guid.NewGuid(), seq = 1, type = "RV", docNo = rvNo, doc = new { partyId = customer, amount = 20, modeCode = "CASH" } } },
+        }));
+        Assert.True(replayed.GetProperty("results")[0].GetProperty("status").GetString() == "POSTED", replayed.GetRawText());
+
+        // A receipt dated in the next fiscal year has moved the RV series on to that year.
+        await using var c = await Db.OpenConnectionAsync();
+        await c.ExecuteAsync("""
+            INSERT INTO fiscal_year (company_id, name, starts, ends)
+            SELECT company_id, 'FY-NEXT', ends + 1, ends + 365 FROM fiscal_year WHERE starts <= CURRENT_DATE AND ends >= CURRENT_DATE AND NOT is_deleted;
+            UPDATE numbering_series SET period_key = 'FY-NEXT', next_no = 2 WHERE doc_type = 'RV' AND NOT is_deleted;
+            """);
+        var more = await OkAsync(await http.PostAsJsonAsync($"/api/v1/field/sessions/{sessionId}/blocks", new { docType = "RV", count = 2 }));
+
+        var unused = more.GetProperty("blocks").EnumerateArray().Single(b => b.GetProperty("docType").GetString() == "RV")
+            .GetProperty("numbers").EnumerateArray().Select(n => n.GetString()).ToList();
+        // The first block's unused number and the two new ones: none repeats a number already out.
+        Assert.DoesNotContain(rvNo, unused);
+        Assert.Equal(3, unused.Distinct().Count());
+        Assert.Equal("FY-NEXT", await c.ExecuteScalarAsync<string>("SELECT period_key FROM numbering_series WHERE doc_type = 'RV' AND NOT is_deleted"));
     }
 }
