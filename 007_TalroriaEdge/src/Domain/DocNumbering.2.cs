@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Dapper;
 using Npgsql;
 
@@ -16,9 +17,10 @@ namespace Talroria.Edge.Domain;
 ///   <item><c>fy</c> — the <c>fiscal_year</c> row whose range contains the date.</item>
 ///   <item><c>year</c> / <c>month</c> — the document date.</item>
 /// </list>
-/// The counter resets to <c>start_no</c> whenever the series has a period kind
-/// and its stored <c>period_key</c> differs from the resolved one; the stored
-/// <c>period_key</c> then moves to the resolved period.
+/// The counter resets to <c>start_no</c> when the series has a period kind and
+/// the resolved period is later than its stored <c>period_key</c>; the stored
+/// <c>period_key</c> then moves to the resolved period. A document from an earlier
+/// period takes the next number free in that period and leaves the series as it is.
 /// </summary>
 public sealed class DocNumbering
 {
@@ -87,30 +89,80 @@ public sealed class DocNumbering
         var (periodToken, periodKey) = await ResolvePeriodAsync(conn, tx, companyId, kind, date, ct);
 
         var counter = series.NextNo;
-        // A reset happens only when the period changes, for example from "2024-05" to "2024-06"
-        // for a month series. A None kind never resets, so its counter simply runs on.
+        var backdated = false;
+        // A reset happens only when the period moves on, for example from "2024-05" to "2024-06"
+        // for a month series; a move back numbers inside that earlier period instead. A None kind
+        // never resets, so its counter simply runs on.
         if (kind != PeriodKind.None
             && !string.Equals(series.PeriodKey, periodKey, StringComparison.Ordinal))
-            counter = series.StartNo;
+        {
+            backdated = await IsEarlierPeriodAsync(conn, tx, companyId, kind, periodKey, series.PeriodKey, ct);
+            counter = backdated ? await NextFreeInPeriodAsync(conn, tx, companyId, docType, series, periodToken, ct) : series.StartNo;
+        }
 
         // The number shown is the counter before the increment, and counter + 1 is stored for the
-        // next call.
+        // next call unless the document was backdated.
         var docNo = Format(series, periodToken, counter);
 
-        await conn.ExecuteAsync(new CommandDefinition(
-            """
-            UPDATE numbering_series
-            SET next_no = @NextNo, period_key = @PeriodKey, updated_by = @UserId
-            WHERE id = @Id
-            """, new
-        {
-            series.Id,
-            NextNo = counter + 1,
-            PeriodKey = kind == PeriodKind.None ? series.PeriodKey : periodKey,
-            UserId = userId
-        }, tx, cancellationToken: ct));
+        if (!backdated)
+            await conn.ExecuteAsync(new CommandDefinition(
+                """
+                UPDATE numbering_series
+                SET next_no = @NextNo, period_key = @PeriodKey, updated_by = @UserId
+                WHERE id = @Id
+                """, new
+                {
+                    series.Id,
+                    NextNo = counter + 1,
+                    PeriodKey = kind == PeriodKind.None ? series.PeriodKey : periodKey,
+                    UserId = userId
+                }, tx, cancellationToken: ct));
 
         return docNo;
+    }
+
+    /// <summary>
+    /// True when <paramref name="candidateKey"/> names a period before <paramref name="currentKey"/>.
+    /// Year and month keys sort as text; fiscal years by their start dates. An empty key is never
+    /// earlier.
+    /// </summary>
+    private static async Task<bool> IsEarlierPeriodAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId,
+        PeriodKind kind, string? candidateKey, string? currentKey, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(candidateKey) || string.IsNullOrEmpty(currentKey)) return false;
+        if (kind != PeriodKind.FiscalYear) return string.CompareOrdinal(candidateKey, currentKey) < 0;
+        return await conn.ExecuteScalarAsync<bool>(new CommandDefinition(
+            """
+            SELECT COALESCE(
+                (SELECT min(starts) FROM fiscal_year WHERE company_id = @CompanyId AND name = @Candidate AND NOT is_deleted)
+              < (SELECT min(starts) FROM fiscal_year WHERE company_id = @CompanyId AND name = @Current AND NOT is_deleted), false)
+            """, new { CompanyId = companyId, Candidate = candidateKey, Current = currentKey }, tx, cancellationToken: ct));
+    }
+
+    /// <summary>
+    /// The next number inside an earlier period: one past the highest counter among the numbers
+    /// issued or reserved in that period's format, never below <c>start_no</c>.
+    /// </summary>
+    private static async Task<long> NextFreeInPeriodAsync(
+        NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, string docType,
+        SeriesRow series, string periodToken, CancellationToken ct)
+    {
+        // Format's layout with the counter as the captured digits, for example ^DN-2026-([0-9]{1,15})$;
+        // 15 digits always fit a bigint.
+        var sep = series.Separator ?? string.Empty;
+        var head = string.Join(sep, new[] { series.Prefix, periodToken }.Where(p => !string.IsNullOrEmpty(p)));
+        var tail = string.IsNullOrEmpty(series.Suffix) ? string.Empty : sep + series.Suffix;
+        var pattern = "^" + Regex.Escape(head.Length == 0 ? head : head + sep) + "([0-9]{1,15})" + Regex.Escape(tail) + "$";
+        var max = await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
+            """
+            SELECT MAX((regexp_match(doc_no, @Pattern))[1]::bigint)
+            FROM (SELECT doc_no FROM doc WHERE company_id = @CompanyId AND doc_type = @DocType
+                  UNION ALL
+                  SELECT unnest(numbers) FROM van_number_block WHERE company_id = @CompanyId AND doc_type = @DocType) issued
+            WHERE doc_no ~ @Pattern
+            """, new { CompanyId = companyId, DocType = docType, Pattern = pattern }, tx, cancellationToken: ct));
+        return max.HasValue ? Math.Max(max.Value + 1, series.StartNo) : series.StartNo;
     }
 
     private static string Format(SeriesRow series, string periodToken, long counter) =>
