@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Npgsql;
 using Talroria.Edge.Domain;
 using Talroria.Edge.Printing;
+using Talroria.Edge.Security;
 
 namespace Talroria.Edge.Api;
 
@@ -53,6 +54,11 @@ internal static class LabelDataApi
         // An empty or all-blank request returns an empty list without opening a connection.
         if (codes.Length == 0)
             return Results.Ok(Array.Empty<LabelItemData>());
+        // Prices and list names need both item and price-list view rights; the supplier needs cost
+        // visibility. A missing user sees neither.
+        var u = await scope.UserAsync(ct);
+        bool mayPrices = u != null && u.Can("inventory.item", "view") && u.Can("inventory.price-list", "view");
+        bool maySupplier = u != null && u.EffectiveCanSeeCost;
         // The company is resolved from the request scope, never from the client. Every query
         // filters on it.
         Guid companyId = await scope.CompanyIdAsync(ct);
@@ -141,9 +147,16 @@ internal static class LabelDataApi
                 """, new { CompanyId = companyId, Codes = codes }, cancellationToken: ct)))
             .ToDictionary(p => p.Code.ToUpperInvariant(), p => "data:image/jpeg;base64," + Convert.ToBase64String(p.Bytes));
         // An override price, when present, takes precedence over SalesPrice as the base for the
-        // VAT-inclusive figure. Rows with no bag or no picture get null Custom and Image.
+        // VAT-inclusive figure. Rows with no bag or no picture get null Custom and Image. Prices,
+        // list names and supplier the user may not see come back null or empty.
         return Results.Ok(rows.Select(r => r with
         {
+            Mrp = mayPrices ? r.Mrp : null,
+            Price2 = mayPrices ? r.Price2 : null,
+            Price2Name = mayPrices ? r.Price2Name : "",
+            Price3 = mayPrices ? r.Price3 : null,
+            Price3Name = mayPrices ? r.Price3Name : "",
+            Supplier = maySupplier ? r.Supplier : "",
             Custom = bags.TryGetValue(r.Code.ToUpperInvariant(), out var extra) ? TemplatePayload.CustomValues(extra) : null,
             Image = pics.GetValueOrDefault(r.Code.ToUpperInvariant()),
             PriceInclVat = LabelPriceMath.InclVat(
