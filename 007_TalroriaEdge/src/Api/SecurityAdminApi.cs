@@ -170,9 +170,10 @@ internal static class SecurityAdminApi
 
         await using var conn = await db.OpenConnectionAsync(ct);
         // From is inclusive and To exclusive, so consecutive ranges never count an event twice.
-        // Rows with no company are included, since not every auth event carries one. The actor is
-        // shown only when someone other than the subject acted, as with an admin's lock. Ties on
-        // time are broken by id, so the order stays stable when events share a timestamp.
+        // Rows with no company are included when their login holds a role in this company, since
+        // not every auth event carries one. The actor is shown only when someone other than the
+        // subject acted, as with an admin's lock. Ties on time are broken by id, so the order stays
+        // stable when events share a timestamp.
         var rows = await conn.QueryAsync<SignInRow>(new CommandDefinition(
             """
             SELECT a.id AS Id, a.at AS At, a.event AS Event,
@@ -186,7 +187,9 @@ internal static class SecurityAdminApi
             LEFT JOIN app_user su ON a.entity = 'app_user' AND su.id = a.entity_id
             LEFT JOIN app_user au ON au.id = a.user_id
             WHERE a.event LIKE 'auth.%' AND NOT a.is_deleted
-              AND (a.company_id = @C OR a.company_id IS NULL)
+              AND (a.company_id = @C OR (a.company_id IS NULL AND a.entity = 'app_user'
+                   AND EXISTS (SELECT 1 FROM user_role ur
+                               WHERE ur.user_id = a.entity_id AND ur.company_id = @C AND NOT ur.is_deleted)))
               AND (@UserId::uuid IS NULL OR (a.entity = 'app_user' AND a.entity_id = @UserId::uuid))
               AND (@From::timestamptz IS NULL OR a.at >= @From::timestamptz)
               AND (@To::timestamptz   IS NULL OR a.at <  @To::timestamptz)
