@@ -93,4 +93,20 @@ public sealed class GarageSettingsTests(EdgeFixture fixture) : IClassFixture<Edg
         var again = await OkAsync(await http.PostAsJsonAsync("/api/v1/garage/vehicle-catalogue/makes", new { name = "Omega Cars" }));
         Assert.Equal(make, again.GetProperty("id").GetGuid());
     }
+
+    [Fact]
+    public async Task A_sale_of_more_than_the_stock_is_refused_when_the_stock_setting_blocks_it()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await GarageJobSetup.MastersAsync(fixture, http);
+        var customer = await GarageJobSetup.CustomerAsync(http, "Short sale customer");
+        var item = await OkAsync(await http.PostAsJsonAsync("/api/v1/items", new { name = "Oil filter", baseUom = "PCS", vatCode = "SR5" }));
+        await OkAsync(await http.PutAsJsonAsync("/api/v1/garage/stock-settings", new { mode = "BLOCK" }));
+        var sale = await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyId = customer, warehouseCode = "MAIN", confirmWarnings = true,
+            lines = new[] { new { itemCode = item.GetProperty("code").GetString(), qty = 2, rate = 40 } },
+        });
+        Assert.Contains("NEGATIVE_STOCK", await sale.Content.ReadAsStringAsync());
+    }
 }

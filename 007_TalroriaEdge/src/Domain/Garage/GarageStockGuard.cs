@@ -155,11 +155,9 @@ internal static class GarageStockGuard
                      doc.WarehouseId, doc.ServiceOrderId, cfg.CountReserved, ct))
             if (s.BelowZero)
             {
-                // Only issue lines throw here for going below zero. Invoice lines in this branch
-                // do not stop the posting.
-                if (s.IsIssue)
-                    throw new TalroriaPostingException("NEGATIVE_STOCK",
-                        $"Insufficient stock ({GarageStockReservation.Text(s.OnHandBefore)} on hand, {GarageStockReservation.Text(s.Qty)} required) of {s.ItemName}: the setting 'When a sale is more than the stock' blocks it.");
+                // Invoice and issue lines alike stop the posting for going below zero.
+                throw new TalroriaPostingException("NEGATIVE_STOCK",
+                    $"Insufficient stock ({GarageStockReservation.Text(s.OnHandBefore)} on hand, {GarageStockReservation.Text(s.Qty)} required) of {s.ItemName}: the setting 'When a sale is more than the stock' blocks it.");
             }
             else
                 throw new TalroriaPostingException("STOCK_RESERVED",
