@@ -25,15 +25,14 @@ public static partial class GarageVehicleFullHistoryApi
         var pageOffset = Math.Max(offset ?? 0, 0);
         var repo = new GarageVehicleHistoryRepo(dataSource, scope.DebugSql,
             scope.LogSql ? (msg => Console.WriteLine(msg)) : null);
-        // Fetches up to fifty segments per requested day, always from the first row, because
-        // paging below runs over days rather than segments. With the default page size of 200,
-        // that is 10,000 segments.
-        var allSegments = await repo.GetAllSegmentsPagedAsync(vehicleId, edge_guid, fromDate, pageSize * 50, 0, ct);
+        // Fetches every segment from the first row, because paging below runs over days rather
+        // than segments and the day count covers the whole history.
+        var allSegments = await repo.GetAllSegmentsPagedAsync(vehicleId, edge_guid, fromDate, int.MaxValue, 0, ct);
 
         // Segments are grouped by the calendar day of DisplayDate, newest day first. The offset
         // and limit below count days, not segments.
         var grouped = allSegments.GroupBy(s => s.DisplayDate.Date).OrderByDescending(g => g.Key).ToList();
-        // This counts only the days present in the fetched segments.
+        // This counts every day of the history read, not only the page's.
         var totalDays = grouped.Count;
         var pagedGroups = grouped.Skip(pageOffset).Take(pageSize).ToList();
 
