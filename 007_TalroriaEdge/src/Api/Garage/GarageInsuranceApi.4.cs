@@ -484,7 +484,7 @@ public static partial class GarageInsuranceApi
         if (enabled is { } want) { conditions.Add("COALESCE(fg.value, 'false') = @InsurerEnabled"); p.Add("InsurerEnabled", want ? "true" : "false"); }
     }
 
-    /// The company's insurers, as the reference list reads them: active or used parties that are not
+    /// The company's insurers, as the reference list reads them: active or used insurer parties that are not
     /// parked on a single job card, with the letter-of-guarantee owners joined into one value.
     internal static Task<(object rows, int total, string? error)> LoadInsurersAsync(
         NpgsqlConnection db, Guid? userId, HttpRequest req, Guid companyId, CancellationToken ct) =>
@@ -500,7 +500,7 @@ public static partial class GarageInsuranceApi
                 ) los ON true
                 WHERE c.company_id = @CompanyId AND NOT c.is_deleted
                   AND c.parked_insurer_job_card_id IS NULL AND fo.feature_key IS NOT NULL
-                  AND (c.is_active OR c.is_used)
+                  AND c.garage_is_insurer AND (c.is_active OR c.is_used)
                 <SEARCH>
                 """,
             partyColumns: true);
