@@ -46,15 +46,15 @@ public static partial class TemplatesApi
             "    WHERE n.kind = 'DOCUMENT' AND n.doc_type = 'SI' AND NOT n.is_deleted AND n.name = @Name)",
             new { Name = UaeTaxInvoiceName }, cancellationToken: ct));
         // This must run after the demotion above. For example, if the bilingual invoice was the
-        // only SI default, it has just been cleared, this check finds no default, and every
-        // non-deleted row named UaeTaxInvoiceName is flagged. If any other SI template is already
-        // default, nothing changes.
+        // only stock SI default, it has just been cleared, this check finds no stock default, and
+        // the stock row named UaeTaxInvoiceName is flagged. If any other stock SI template is
+        // already default, nothing changes; company rows and company defaults play no part.
         await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE print_template t SET is_default = true\r\n" +
-            "WHERE t.kind = 'DOCUMENT' AND t.doc_type = 'SI' AND NOT t.is_deleted\r\n" +
+            "WHERE t.company_id IS NULL AND t.kind = 'DOCUMENT' AND t.doc_type = 'SI' AND NOT t.is_deleted\r\n" +
             "  AND t.name = @Name\r\n" +
             "  AND NOT EXISTS (\r\n    SELECT 1 FROM print_template d\r\n" +
-            "    WHERE d.kind = 'DOCUMENT' AND d.doc_type = 'SI' AND NOT d.is_deleted AND d.is_default)",
+            "    WHERE d.company_id IS NULL AND d.kind = 'DOCUMENT' AND d.doc_type = 'SI' AND NOT d.is_deleted AND d.is_default)",
             new { Name = UaeTaxInvoiceName }, cancellationToken: ct));
         // Only shared rows that look unedited are rewritten: version still 1, or no updated_by.
         // The IS DISTINCT FROM test against the parameter text skips the write when the stored
