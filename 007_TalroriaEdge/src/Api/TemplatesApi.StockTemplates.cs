@@ -164,14 +164,15 @@ public static partial class TemplatesApi
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE print_template\r\nSET layout = @Layout::jsonb\r\nWHERE company_id IS NULL AND doc_type = 'SI' AND kind = 'DOCUMENT'\r\n  AND name = @Name AND NOT is_deleted\r\n  AND (version = 1 OR updated_by IS NULL)\r\n  AND layout::text IS DISTINCT FROM @Layout",
                 new { Name = "Tax Invoice — Insurance (A4)", Layout = insuranceLayout }, cancellationToken: ct));
-            // Default: mark a "...· A4 · Classic" DOCUMENT template as default ONLY where its
-            // document type has no default; never changes an existing default.
+            // Default: mark a stock "...· A4 · Classic" DOCUMENT template as default ONLY where
+            // its document type has no stock default; never changes an existing default, and a
+            // company's own default neither blocks it nor is touched.
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE print_template t SET is_default = true\r\n" +
-                "WHERE t.kind = 'DOCUMENT' AND NOT t.is_deleted\r\n" +
+                "WHERE t.company_id IS NULL AND t.kind = 'DOCUMENT' AND NOT t.is_deleted\r\n" +
                 "  AND t.name LIKE '%· A4 · Classic'\r\n" +
                 "  AND NOT EXISTS (\r\n    SELECT 1 FROM print_template d\r\n" +
-                "    WHERE d.kind = 'DOCUMENT' AND d.doc_type = t.doc_type\r\n" +
+                "    WHERE d.company_id IS NULL AND d.kind = 'DOCUMENT' AND d.doc_type = t.doc_type\r\n" +
                 "      AND NOT d.is_deleted AND d.is_default)",
                 cancellationToken: ct));
 

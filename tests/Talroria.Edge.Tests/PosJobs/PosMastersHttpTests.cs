@@ -174,6 +174,18 @@ public sealed class PosMastersHttpTests(EdgeFixture fixture) : IClassFixture<Edg
     }
 
     [Fact]
+    public async Task Stock_classic_layout_is_made_default_on_a_library_update_while_a_company_has_its_own_default()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/templates", new { kind = "DOCUMENT", docType = "SO", name = "Own order", layout = new { pageSize = "A4", bands = Array.Empty<object>() }, isDefault = true }));
+        await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        await c.ExecuteAsync("UPDATE print_template SET is_default = false WHERE company_id IS NULL AND doc_type = 'SO'; DELETE FROM app_setting WHERE company_id IS NULL AND key = 'print.templates.library'");
+        Talroria.Edge.Api.TemplatesApi.ForgetStockTemplateSeed();
+        await OkAsync(await http.GetAsync("/api/v1/templates"));
+        Assert.True(await c.ExecuteScalarAsync<bool>("SELECT is_default FROM print_template WHERE company_id IS NULL AND doc_type = 'SO' AND name LIKE '%· A4 · Classic' AND NOT is_deleted"));
+    }
+
+    [Fact]
     public async Task Document_types_are_listed()
     {
         using var http = await fixture.CreateSignedInClientAsync();
