@@ -1324,16 +1324,15 @@ public static class TemplatesApi
                 SELECT 1 FROM print_template n
                 WHERE n.kind = 'DOCUMENT' AND n.doc_type = 'SI' AND NOT n.is_deleted AND n.name = @Name)
             """, new { Name = UaeTaxInvoiceName }, cancellationToken: ct));
-        // Promotes the UAE invoice only when no SI default exists at all. The NOT EXISTS has no
-        // company filter, so a company's own SI default also stops this promotion. Running it
-        // twice is harmless.
+        // Promotes the stock UAE invoice only when no stock SI default exists. A company's own
+        // SI default neither stops this promotion nor is touched. Running it twice is harmless.
         await conn.ExecuteAsync(new CommandDefinition("""
             UPDATE print_template t SET is_default = true
-            WHERE t.kind = 'DOCUMENT' AND t.doc_type = 'SI' AND NOT t.is_deleted
+            WHERE t.company_id IS NULL AND t.kind = 'DOCUMENT' AND t.doc_type = 'SI' AND NOT t.is_deleted
               AND t.name = @Name
               AND NOT EXISTS (
                 SELECT 1 FROM print_template d
-                WHERE d.kind = 'DOCUMENT' AND d.doc_type = 'SI' AND NOT d.is_deleted AND d.is_default)
+                WHERE d.company_id IS NULL AND d.kind = 'DOCUMENT' AND d.doc_type = 'SI' AND NOT d.is_deleted AND d.is_default)
             """, new { Name = UaeTaxInvoiceName }, cancellationToken: ct));
         // Refresh the stock UAE tax invoice's layout as long as nobody has customised it.
         await conn.ExecuteAsync(new CommandDefinition("""
