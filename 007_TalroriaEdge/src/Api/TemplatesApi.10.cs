@@ -1452,14 +1452,15 @@ public static class TemplatesApi
                   AND layout::text IS DISTINCT FROM @Layout
                 """, new { Name = "Tax Invoice — Insurance (A4)", Layout = insuranceLayout },
                 cancellationToken: ct));
-            // Where a doc type has no default yet, its "· A4 · Classic" stock layout becomes it.
+            // Where a doc type has no stock default yet, its "· A4 · Classic" stock layout becomes
+            // it; companies' own defaults play no part.
             await conn.ExecuteAsync(new CommandDefinition("""
                 UPDATE print_template t SET is_default = true
-                WHERE t.kind = 'DOCUMENT' AND NOT t.is_deleted
+                WHERE t.company_id IS NULL AND t.kind = 'DOCUMENT' AND NOT t.is_deleted
                   AND t.name LIKE '%· A4 · Classic'
                   AND NOT EXISTS (
                     SELECT 1 FROM print_template d
-                    WHERE d.kind = 'DOCUMENT' AND d.doc_type = t.doc_type
+                    WHERE d.company_id IS NULL AND d.kind = 'DOCUMENT' AND d.doc_type = t.doc_type
                       AND NOT d.is_deleted AND d.is_default)
                 """, cancellationToken: ct));
             // The version is written last. If any step above throws, nothing is recorded and the
