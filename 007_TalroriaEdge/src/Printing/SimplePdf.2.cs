@@ -257,7 +257,7 @@ public static class SimplePdf
             offsets.Add((int)output.Length);
             Raw($"{number} 0 obj\n{dict}\nstream\n");
             output.Write(payload, 0, payload.Length);
-            Raw("");
+            Raw("\nendstream\nendobj\n");
         }
 
         Raw("%PDF-1.4\n");
