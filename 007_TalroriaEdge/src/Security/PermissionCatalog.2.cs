@@ -137,9 +137,9 @@ public static class PermissionCatalog
         R("reports/posting-trail", "reports.view"),
 
         // masters
-        R("users", "security.view", "security.create", "security.amend"),
         // Operational lockout reset is security.amend without becoming admin.
         R("users/*/unlock", null, "security.amend"),
+        R("users", "security.view", "security.create", "security.amend"),
         R("admin/readiness", "security.view", "security.amend", "security.amend"),
         R("admin/data-mode", "security.view", "security.amend", "security.amend"),
         R("admin/data-reset", "security.view", "security.amend"),
