@@ -137,7 +137,8 @@ public static class BarcodeSupport
                 $"{Label(t)} needs {withoutCheck} or {withCheck} digits; '{v}' has {(v.All(char.IsAsciiDigit) ? v.Length + " digits" : "other characters")}.");
         if (v.Length == withCheck)
         {
-            int cd = CheckDigit(v.Substring(0, withoutCheck));
+            // A UPC-E check digit is that of the UPC-A number the value expands to.
+            int cd = CheckDigit(t == "UPCE" ? ZXing.OneD.UPCEReader.convertUPCEtoUPCA(v.Substring(0, withoutCheck)) : v.Substring(0, withoutCheck));
             if (v[withoutCheck] - '0' != cd)
                 throw new ThermalEncodeException(
                     $"{Label(t)} '{v}' has a wrong check digit (it should end in {cd}).");
