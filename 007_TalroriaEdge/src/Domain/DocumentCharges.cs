@@ -93,7 +93,7 @@ public static class DocumentCharges
     /// A landed charge's VAT split into its recoverable part and the rest.
     /// <c>recoverablePct</c> is a percentage of the VAT, never of the money.
     /// </summary>
-    public static (decimal vat, decimal recoverableVat) SplitVat(decimal vat, decimal recoverablePct,
+    public static (decimal recoverableVat, decimal nonRecoverableVat) SplitVat(decimal vat, decimal recoverablePct,
         int decimals)
     {
         // The first element is the recoverable share and the second is the rest. Zero or negative
