@@ -133,7 +133,7 @@ WHERE company_id = @CompanyId AND key = 'document.entry' AND NOT is_deleted
 
                 // Header wins when the form posted one; otherwise the item lines must
                 // supply it, line-by-line (job/project are pure line-level dimensions).
-                if (doc != null && HasCentre(doc.RootElement, prop)) continue;
+                if (doc != null && HasCentre(doc.RootElement, prop, !lineWide && ItemDocTypes.Contains(docType))) continue;
 
                 // Stored lines are consulted only for item document types. Other types must carry
                 // the centre in the posted payload.
@@ -155,10 +155,10 @@ WHERE company_id = @CompanyId AND key = 'document.entry' AND NOT is_deleted
         }
     }
 
-    private static bool HasCentre(JsonElement root, string prop)
+    private static bool HasCentre(JsonElement root, string prop, bool everyLine)
     {
         // A value counts only if it is a non-blank string. Numbers or nulls are treated as not
-        // set.
+        // set. With everyLine, the lines count only when each of them carries the centre.
         if (TryGet(root, prop, out var v) && v.ValueKind == JsonValueKind.String
             && !string.IsNullOrWhiteSpace(v.GetString())) return true;
 
@@ -167,9 +167,11 @@ WHERE company_id = @CompanyId AND key = 'document.entry' AND NOT is_deleted
         {
             foreach (var line in lines.EnumerateArray())
             {
-                if (TryGet(line, prop, out var lv) && lv.ValueKind == JsonValueKind.String
-                    && !string.IsNullOrWhiteSpace(lv.GetString())) return true;
+                var set = TryGet(line, prop, out var lv) && lv.ValueKind == JsonValueKind.String
+                    && !string.IsNullOrWhiteSpace(lv.GetString());
+                if (set != everyLine) return set;
             }
+            return everyLine && lines.GetArrayLength() > 0;
         }
         return false;
     }
