@@ -341,6 +341,14 @@ FROM numbering_series WHERE company_id = @CompanyId AND doc_type = @DocType AND 
         var kind = NormalizeKind(series.PeriodKind);
         var (periodToken, periodKey) = await ResolvePeriodAsync(conn, tx, companyId, kind, date, ct);
 
+        // A fiscal-year series whose date resolves to no fiscal year stays in the
+        // series' current period.
+        if (kind == PeriodKind.FiscalYear && string.IsNullOrEmpty(periodKey)
+            && !string.IsNullOrEmpty(series.PeriodKey))
+        {
+            (periodToken, periodKey) = (series.PeriodKey!, series.PeriodKey!);
+        }
+
         var counter = series.NextNo;
         var backdated = false;
         // A later period restarts at start_no. An earlier one continues after the highest number
@@ -514,8 +522,8 @@ ORDER BY starts
 LIMIT 1",
                     new { CompanyId = companyId, DocDate = date },
                     transaction: tx, cancellationToken: ct);
-                // Empty token and key mean no live fiscal year covers the date. AllocateAsync then
-                // falls back to the series' stored key.
+                // Empty token and key mean no live fiscal year covers the date. AllocateAsync and
+                // ReserveAsync then fall back to the series' stored key.
                 var name = fy ?? string.Empty;
                 return (name, name);
             }

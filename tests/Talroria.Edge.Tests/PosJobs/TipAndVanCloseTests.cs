@@ -11,7 +11,7 @@ namespace Talroria.Edge.Tests.PosJobs;
 /// <summary>
 /// A till sale's tip posted as its own journal to the tips-payable account, a van session whose
 /// replayed receipt moves the expected cash and whose close posts the counted shortage, and a van's
-/// numbers reserved for this year while its series already counts in the next.
+/// numbers reserved for this year while its series already counts in the next, or on a day no fiscal year covers.
 /// </summary>
 public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<EdgeFixture>
 {
@@ -172,5 +172,27 @@ public sealed class TipAndVanCloseTests(EdgeFixture fixture) : IClassFixture<Edg
         Assert.DoesNotContain(rvNo, unused);
         Assert.Equal(3, unused.Distinct().Count());
         Assert.Equal("FY-NEXT", await c.ExecuteScalarAsync<string>("SELECT period_key FROM numbering_series WHERE doc_type = 'RV' AND NOT is_deleted"));
+    }
+
+    [Fact]
+    public async Task Van_numbers_reserved_on_a_day_no_fiscal_year_covers_keep_the_series_in_its_year()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await CashModeAsync(http);
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/warehouses", new { code = "VAN11", name = "Van eleven", type = "VAN" }));
+        var sessionId = (await OkAsync(await http.PostAsJsonAsync("/api/v1/field/sessions/open",
+            new { deviceKey = "van-tablet-11", vanWarehouseCode = "VAN11", openingCash = 0, blockSize = 1 })))
+            .GetProperty("session").GetProperty("id").GetGuid();
+
+        // With today's fiscal year deleted, no fiscal year covers the day the numbers are reserved.
+        await using var c = await Db.OpenConnectionAsync();
+        const string keySql = "SELECT period_key FROM numbering_series WHERE doc_type = 'RV' AND NOT is_deleted";
+        var key = await c.ExecuteScalarAsync<string>(keySql);
+        var years = (await c.QueryAsync<Guid>("UPDATE fiscal_year SET is_deleted = true WHERE starts <= CURRENT_DATE AND ends >= CURRENT_DATE AND NOT is_deleted RETURNING id")).ToArray();
+        var more = await http.PostAsJsonAsync($"/api/v1/field/sessions/{sessionId}/blocks", new { docType = "RV", count = 1 });
+        await c.ExecuteAsync("UPDATE fiscal_year SET is_deleted = false WHERE id = ANY(@years)", new { years });
+        await OkAsync(more);
+        Assert.False(string.IsNullOrEmpty(key));
+        Assert.Equal(key, await c.ExecuteScalarAsync<string>(keySql));
     }
 }
