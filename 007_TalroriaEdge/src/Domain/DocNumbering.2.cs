@@ -87,6 +87,10 @@ public sealed class DocNumbering
         date = DateTime.SpecifyKind(date, DateTimeKind.Unspecified);
         var kind = NormalizeKind(series.PeriodKind);
         var (periodToken, periodKey) = await ResolvePeriodAsync(conn, tx, companyId, kind, date, ct);
+        // A fiscal-year series whose date resolves to no fiscal year stays in the series' current
+        // period.
+        if (kind == PeriodKind.FiscalYear && string.IsNullOrEmpty(periodKey) && !string.IsNullOrEmpty(series.PeriodKey))
+            (periodToken, periodKey) = (series.PeriodKey!, series.PeriodKey!);
 
         var counter = series.NextNo;
         var backdated = false;
@@ -231,10 +235,9 @@ public sealed class DocNumbering
                     ORDER BY starts
                     LIMIT 1
                     """, new { CompanyId = companyId, DocDate = date }, tx, cancellationToken: ct));
-                // No covering year: an empty token and an empty key.
+                // No covering year: an empty token and an empty key, which AllocateAsync replaces
+                // with the series' stored period.
                 var resolved = name ?? string.Empty;
-                // An empty key still counts as a period, so documents dated outside every fiscal
-                // year share one counter and reset when moving in or out.
                 return (resolved, resolved);
             }
             default:
