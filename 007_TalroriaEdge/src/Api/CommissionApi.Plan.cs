@@ -516,11 +516,10 @@ GROUP BY employee_id, COALESCE(scheme_id, ''), kind, substring(source_key from 3
             if (team is null || !byCode.TryGetValue(ov.ManagerCode.ToUpperInvariant(), out var mgr))
             { plan.Exceptions.Add(new PlanException(ov.ManagerCode, "OVERRIDE_SETUP", $"Scheme {scheme.Name}: the override team or manager is not known.", null, 0m)); continue; }
             // Member codes are de-duplicated and kept only when they belong to a live employee.
-            // Only the count is reported.
             var members = team.MemberCodes.Select(c => c.ToUpperInvariant()).Distinct().Where(byCode.ContainsKey).Select(c => byCode[c].Id).ToHashSet();
-            // The base is every origin of the scheme, whatever its timing and whatever salesman it
-            // belongs to.
-            var basis = origins.Where(o => o.SchemeId == scheme.Id).ToList();
+            // The base is every origin of the scheme that belongs to a team member, whatever its
+            // timing, less the manager's own when the override excludes them.
+            var basis = origins.Where(o => o.SchemeId == scheme.Id && members.Contains(o.EmployeeId) && !(ov.ExcludeOwnSales && o.EmployeeId == mgr.Item1)).ToList();
             decimal baseV = ov.Base switch
             {
                 "TEAM_GP" => basis.Sum(o => o.Gp),

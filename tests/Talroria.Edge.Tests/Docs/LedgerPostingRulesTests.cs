@@ -206,6 +206,38 @@ public sealed class LedgerPostingRulesTests(LedgerPostingFixture f) : IClassFixt
         Assert.Equal(($"CM-{first:yyyy-MM}-E1", 20m, -40m, -20m),
             (next.GetProperty("statementNo").GetString(), next.GetProperty("accrual").GetDecimal(), next.GetProperty("carriedIn").GetDecimal(), next.GetProperty("net").GetDecimal()));
     }
+
+    [Fact]
+    public async Task Team_override_pays_the_manager_on_the_team_members_sales_only()
+    {
+        foreach (var code in new[] { "M1", "T1", "O1" }) await f.PostAsync("employees", new { code, name = "Salesman " + code });
+        await f.PostAsync("parties", new { code = "C015", name = "Team customer", kind = "CUSTOMER" });
+        await f.PutAsync("commission/settings", new
+        {
+            enabled = true, timing = "INVOICE", teams = new[] { new { id = "NORTH", memberCodes = new[] { "M1", "T1" } } },
+            schemes = new[]
+            {
+                new
+                {
+                    id = "TEAM", assignees = new { employeeCodes = new[] { "M1", "T1", "O1" } }, rules = new[] { new { pay = new { type = "PCT", pct = 10 } } },
+                    @override = new { teamId = "NORTH", managerCode = "M1", managerPct = 10, @base = "TEAM_NET_SALES" },
+                },
+            },
+        });
+        // The manager sells 50, the team member 100, and a salesman outside the team 1,000.
+        foreach (var (code, rate) in new[] { ("M1", 50), ("T1", 100), ("O1", 1000) })
+            await f.PostAsync("docs/si/submit", new
+            {
+                partyCode = "C015", warehouseCode = "MAIN", date = f.Today, salespersonCode = code, confirmWarnings = true, lines = new[] { new { itemCode = f.Service, qty = 1, rate } },
+            });
+        var made = await f.PostAsync("commission/calculate", new { period = f.Today[..7] });
+        var lines = new List<JsonElement>();
+        foreach (var statement in made.GetProperty("statements").EnumerateArray())
+            lines.AddRange((await f.GetAsync($"commission/statements/{statement.GetProperty("id").GetGuid()}")).GetProperty("lines").EnumerateArray());
+        // The manager's own sales stay out of the base, as the override leaves them out unless told otherwise.
+        var line = lines.Single(l => l.GetProperty("kind").GetString() == "OVERRIDE");
+        Assert.Equal((100m, 10m), (line.GetProperty("base").GetDecimal(), line.GetProperty("amount").GetDecimal()));
+    }
     [Fact]
     public async Task Invoice_job_centres_reach_the_ledger_from_the_header_and_from_a_line()
     {
