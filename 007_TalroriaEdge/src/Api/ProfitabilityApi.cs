@@ -679,7 +679,8 @@ internal static class ProfitabilityApi
                 ? MoneyMath.Round2(facts.Sum(f => f.Discount) / facts.Sum(f => f.Gross) * 100m) : 0m,
             DiscountLeakage: MoneyMath.Round2(rows.Sum(r => r.DiscountLeakage)),
             Orders: rows.Sum(r => r.Orders),
-            CollectionPct: rows.Length != 0 ? MoneyMath.Round2(rows.Average(r => r.CollectionPct)) : 0m,
+            CollectionPct: collect.Values.Sum(c => c.Billed) > 0
+                ? MoneyMath.Round2(collect.Values.Sum(c => c.Collected) / collect.Values.Sum(c => c.Billed) * 100m) : 0m,
             AvgPayDays: rows.Length != 0 ? (int)Math.Round(rows.Average(r => (double)r.AvgPayDays)) : 0,
             Flag: "");
 

@@ -85,6 +85,30 @@ public sealed class TradeStockReportsTests(BooksFixture f) : IClassFixture<Books
     }
 
     [Fact]
+    public async Task Salesman_scorecard_totals_the_collection_as_collected_over_billed()
+    {
+        // Sales of two years back, outside every other figure here: one salesman bills 105 and is paid in full by card, the other bills 315 unpaid.
+        var year = int.Parse(f.Today[..4]) - 2;
+        await f.PostAsync("settings/fiscal-years", new { name = $"FY{year}", starts = $"{year}-01-01", ends = $"{year}-12-31" });
+        await f.PostAsync("parties", new { code = "C002", name = "Last year customer", kind = "CUSTOMER" });
+        await f.PostAsync("payment-modes", new { code = "CARD", name = "Card", kind = "CARD", accountCode = "1110" });
+        var service = (await f.PostAsync("items", new { name = "Courier", baseUom = "PCS", vatCode = "SR5", itemType = "SERVICE" })).GetProperty("code").GetString()!;
+        var bills = new List<Guid>();
+        foreach (var (code, rate) in new[] { ("SM1", 100), ("SM2", 300) })
+        {
+            await f.PostAsync("employees", new { code, name = "Salesman " + code });
+            bills.Add((await f.PostAsync("docs/si/submit", new
+            {
+                partyCode = "C002", warehouseCode = "MAIN", date = $"{year}-06-15", salespersonCode = code, confirmWarnings = true, lines = new[] { new { itemCode = service, qty = 1, rate } },
+            })).GetProperty("docId").GetGuid());
+        }
+        await f.PostAsync("docs/rv/submit", new { partyCode = "C002", amount = 105, modeCode = "CARD", @ref = "AUTH-1", date = $"{year}-06-20", allocations = new[] { new { docId = bills[0], amount = 105 } } });
+        var card = await f.PostAsync("reports/profitability/salesmen", new { from = $"{year}-01-01", to = $"{year}-12-31" });
+        // 105 of 420 billed is 25%, not the 50% average of 100% and 0%.
+        Assert.Equal(25m, D(card.GetProperty("totals"), "collectionPct"));
+    }
+
+    [Fact]
     public async Task Supplier_intelligence_and_working_capital_read_the_purchase()
     {
         var intel = await f.PostAsync("reports/supplier-intel", new { from = $"{f.Today[..4]}-01-01", to = f.Today });
