@@ -83,8 +83,8 @@ ORDER BY k.code, a.code";
 
     /// <summary>Depreciation schedule: one row per asset, one cell per month in <c>[from, to]</c>.
     /// A month with a recorded charge shows that charge; for an active asset the remaining months
-    /// are projected from its terms. The recorded total is compared with the depreciation posted
-    /// to the general ledger over the same months.</summary>
+    /// are projected from its terms. The recorded total of all the company's assets is compared
+    /// with the depreciation posted to the general ledger over the same months.</summary>
     public static async Task<IResult> ScheduleAsync(string? from, string? to, string? category, string? q, IEntitlements ent,
         NpgsqlDataSource db, RequestScope scope, CancellationToken ct)
     {
@@ -229,7 +229,9 @@ WHERE company_id = @CompanyId AND NOT is_deleted AND event_date < @From::date GR
             }
         }
 
-        var totalRecorded = totals.Sum();
+        // The recorded total is taken over every asset of the company, like the GL side below, so a
+        // category or search filter narrows the rows but not the comparison.
+        var totalRecorded = depEvents.Where(e => periods.Contains(e.Period)).Sum(e => e.Charge);
         // The GL side covers DEP documents dated from the first day of the from-month to the last
         // day of the to-month. It counts net debits on any depreciation-expense account set on an
         // asset or a category.

@@ -35,4 +35,20 @@ public sealed class PurchaseReceiptReportsTests(BooksFixture f) : IClassFixture<
         var register = await f.GetAsync($"reports/fixed-asset-register?asOf={f.Today}");
         Assert.Equal((1200m, 1200m), (register.GetProperty("totalCost").GetDecimal(), register.GetProperty("totalWrittenDownValue").GetDecimal()));
     }
+
+    [Fact]
+    public async Task A_depreciation_schedule_narrowed_to_one_asset_still_agrees_with_the_ledger()
+    {
+        // Two machines depreciated next year, so today's register is left as it was.
+        var year = int.Parse(f.Today[..4]) + 1;
+        await f.PostAsync("accounting/asset-categories", new { code = "MCH", name = "Machinery", assetAccountCode = "1500", accumDepAccountCode = "1510", depExpenseAccountCode = "6300", defaultMethod = "SL", defaultLifeMonths = 60 });
+        var ids = new List<Guid>();
+        foreach (var name in new[] { "Lathe", "Drill" })
+            ids.Add((await f.PostAsync("accounting/assets", new { name, categoryCode = "MCH", purchaseDate = $"{year}-01-01", cost = 1200, lifeMonths = 60 })).GetProperty("asset").GetProperty("id").GetGuid());
+        await f.PostAsync("accounting/assets/opening/post", new { assetIds = ids, date = $"{year}-01-01" });
+        await f.PostAsync("accounting/assets/depreciation-run", new { period = $"{year}-01", assetIds = ids });
+
+        var schedule = await f.GetAsync($"reports/depreciation-schedule?from={year}-01&to={year}-01&q=Lathe");
+        Assert.Equal((1, 40m, 0m), (schedule.GetProperty("rows").GetArrayLength(), schedule.GetProperty("glPostedTotal").GetDecimal(), schedule.GetProperty("postedDifference").GetDecimal()));
+    }
 }
