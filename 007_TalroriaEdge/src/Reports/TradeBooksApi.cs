@@ -162,6 +162,14 @@ internal static class TradeBooksApi
             GROUP BY {keyExpr}{(codeExpr == "''" ? "" : ", " + codeExpr)}, {nameExpr}
             """, args, cancellationToken: ct));
         var agg = raw.AsList();
+        // Bills are counted once over the whole report: a bill whose lines fall in several rows,
+        // such as several items, counts in each of those rows.
+        var billCounts = await conn.QuerySingleAsync<(int Invoices, int Returns, int CreditNotes)>(new CommandDefinition($"""
+            {TradeFacts.Cte(sales.Value, docScope)}
+            SELECT COUNT(DISTINCT f.doc_id) FILTER (WHERE f.kind = 'INV')::int, COUNT(DISTINCT f.doc_id) FILTER (WHERE f.kind = 'RET')::int,
+                   COUNT(DISTINCT f.doc_id) FILTER (WHERE f.kind = 'CN')::int
+            FROM facts f
+            """, args, cancellationToken: ct));
 
         var rows = agg.Select(r => ToRow(r, costVisible)).ToList();
         // Month and day keys are ISO-style text, so an ordinal sort is chronological. For example,
@@ -170,9 +178,11 @@ internal static class TradeBooksApi
         rows = (dim is "month" or "day"
             ? rows.OrderBy(r => r.KeyId, StringComparer.Ordinal).ToList()
             : rows.OrderByDescending(r => r.NetAmount).ThenBy(r => r.Name, StringComparer.OrdinalIgnoreCase).ToList());
-        // The totals row is built from the summed raw aggregates rather than from the output rows.
-        // It gets fixed key, name and code because Sum leaves those fields empty.
-        var total = ToRow(TradeBooksApi.Sum(agg), costVisible) with { KeyId = "total", Name = "Total", Code = "" };
+        // The totals row is built from the summed raw aggregates rather than from the output rows,
+        // with the document counts of the whole report. It gets fixed key, name and code because
+        // Sum leaves those fields empty.
+        var total = ToRow(TradeBooksApi.Sum(agg), costVisible) with { KeyId = "total", Name = "Total", Code = "",
+            Docs = billCounts.Invoices, ReturnDocs = billCounts.Returns, CreditNotes = billCounts.CreditNotes };
         // Share is each row's net amount as a percentage of the total net, rounded to one decimal.
         // For example, 250 out of 1000 gives 25.0. A zero total gives every row 0, which avoids
         // division by zero; a negative total flips the signs.
@@ -184,8 +194,8 @@ internal static class TradeBooksApi
             SELECT COALESCE(SUM(x.doc_discount), 0) FROM (SELECT DISTINCT ON (f.doc_id) f.doc_discount FROM facts f WHERE f.kind = 'INV' ORDER BY f.doc_id) x
             """, args, cancellationToken: ct));
 
-        // The KPIs use the same raw sums as the totals row, so the headline figures and the Total
-        // row agree.
+        // The KPIs use the same raw sums and counts as the totals row, so the headline figures and
+        // the Total row agree.
         var raw0 = TradeBooksApi.Sum(agg);
         // Net amount takes off returns and credit notes. Net cost only takes off returns, because
         // credit notes carry no cost.
@@ -193,7 +203,7 @@ internal static class TradeBooksApi
         var cost = costVisible ? raw0.Cost - raw0.ReturnCost : 0;
         var gross = costVisible ? netAmt - cost : 0;
         var kpi = new AnalysisKpi(
-            agg.Sum(r => r.Docs), agg.Sum(r => r.ReturnDocs), agg.Sum(r => r.CreditNotes),
+            billCounts.Invoices, billCounts.Returns, billCounts.CreditNotes,
             raw0.Total, raw0.ReturnTotal, raw0.CreditNoteTotal, raw0.Total - raw0.ReturnTotal - raw0.CreditNoteTotal,
             raw0.Tax, raw0.ReturnTax, raw0.CreditNoteTax, raw0.Tax - raw0.ReturnTax - raw0.CreditNoteTax,
             billDiscount, cost, gross, costVisible && netAmt != 0 ? Math.Round(gross / netAmt * 100.0m, 1) : 0);

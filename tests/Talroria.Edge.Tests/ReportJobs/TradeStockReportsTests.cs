@@ -43,6 +43,21 @@ public sealed class TradeStockReportsTests(BooksFixture f) : IClassFixture<Books
     }
 
     [Fact]
+    public async Task Trade_analysis_by_item_counts_a_bill_of_two_items_once()
+    {
+        // Two services on one bill of last year, so this year's books and the stock stay as they are.
+        var year = int.Parse(f.Today[..4]) - 1;
+        await f.PostAsync("settings/fiscal-years", new { name = $"FY{year}", starts = $"{year}-01-01", ends = $"{year}-12-31" });
+        var day = $"{year}-06-15";
+        var codes = new List<string>();
+        foreach (var name in new[] { "Delivery", "Fitting" })
+            codes.Add((await f.PostAsync("items", new { name, baseUom = "PCS", vatCode = "SR5", itemType = "SERVICE" })).GetProperty("code").GetString()!);
+        await f.PostAsync("docs/si/submit", new { partyCode = "C001", warehouseCode = "MAIN", date = day, lines = codes.Select(itemCode => new { itemCode, qty = 1, rate = 10 }) });
+        var analysis = await f.GetAsync($"reports/trade-analysis?side=SALES&by=item&from={day}&to={day}");
+        Assert.Equal((2, 1, 1), (analysis.GetProperty("rows").GetArrayLength(), analysis.GetProperty("kpi").GetProperty("invoices").GetInt32(), analysis.GetProperty("totals").GetProperty("docs").GetInt32()));
+    }
+
+    [Fact]
     public async Task Day_books_list_the_three_vouchers_and_the_days_takings()
     {
         var book = await f.GetAsync($"reports/day-book?{Year}");
