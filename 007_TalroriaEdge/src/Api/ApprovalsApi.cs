@@ -274,11 +274,13 @@ public static class ApprovalsApi
             return Results.Ok(new { state = "APPROVED", level = row.Level });
         }
 
-        await conn.ExecuteAsync("UPDATE approval_request SET current_level = current_level + 1, updated_by = @Actor WHERE id = @Id",
-            new { Id = id, Actor = actor.UserId }, tx, cancellationToken: ct);
-        await NotifyNextLevelAsync(conn, tx, companyId, id, row, actor, ct);
+        // Level numbers need only be unique, so the request moves to the next level the snapshot holds.
+        var nextLevel = Enumerable.Range(row.Level + 1, maxLevel - row.Level).First(n => ApprovalMatrixEngine.SnapshotLevel(row.Snapshot, n) is not null);
+        await conn.ExecuteAsync("UPDATE approval_request SET current_level = @Next, updated_by = @Actor WHERE id = @Id",
+            new { Id = id, Next = nextLevel, Actor = actor.UserId }, tx, cancellationToken: ct);
+        await NotifyNextLevelAsync(conn, tx, companyId, id, row, nextLevel, actor, ct);
         await tx.CommitAsync(ct);
-        return Results.Ok(new { state = "PENDING", level = row.Level + 1 });
+        return Results.Ok(new { state = "PENDING", level = nextLevel });
     }
 
     // -------------------------------------------------------------- notification
@@ -306,7 +308,7 @@ public static class ApprovalsApi
     /// Asks the people who can act at the level the approval just reached, so an approval does not
     /// leave them to find out on their next login that something had been waiting on them.
     /// </summary>
-    static async Task NotifyNextLevelAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid requestId, DecideRow row, TalroriaUser actor, CancellationToken ct)
+    static async Task NotifyNextLevelAsync(NpgsqlConnection conn, NpgsqlTransaction tx, Guid companyId, Guid requestId, DecideRow row, int nextLevel, TalroriaUser actor, CancellationToken ct)
     {
         // The current level has been approved, so the task for it is finished rather than
         // abandoned - close it out before opening the one for the level the request moved to.
@@ -322,7 +324,6 @@ public static class ApprovalsApi
         var doc = await conn.QuerySingleOrDefaultAsync<NextLevelDoc>(DocSql, new { DocId = row.DocId }, tx, cancellationToken: ct);
         if (doc is null) return;
 
-        var nextLevel = row.Level + 1;
         var approvers = await ApprovalMatrixEngine.ApproverIdsAsync(conn, tx, companyId, requestId, nextLevel, ct);
         await Notifier.NotifyAsync(conn, tx, companyId, approvers,
             "approval.pending",

@@ -101,9 +101,9 @@ public sealed class ApprovalEscalationService : BackgroundService
                 if (DateTime.UtcNow - row.LastActivity < TimeSpan.FromHours(sla)) continue;
 
                 var maxLevel = ApprovalMatrixEngine.SnapshotTopLevel(row.Snapshot);
-                // Targets outside 1..top level of the snapshot are skipped, so a bad matrix never
-                // moves a request to a level with no approvers.
-                if (target < 1 || target > maxLevel) continue;
+                // Targets outside 1..top level of the snapshot, or between its numbered levels, are
+                // skipped, so a bad matrix never moves a request to a level with no approvers.
+                if (target < 1 || target > maxLevel || ApprovalMatrixEngine.SnapshotLevel(row.Snapshot, target) is null) continue;
 
                 await using var tx = await conn.BeginTransactionAsync(ct);
                 // Re-reads the row under FOR UPDATE, because between the unlocked scan and this

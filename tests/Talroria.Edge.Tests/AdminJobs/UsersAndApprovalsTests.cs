@@ -118,6 +118,31 @@ public sealed class UsersAndApprovalsTests(EdgeFixture fixture) : IClassFixture<
     }
 
     [Fact]
+    public async Task Approval_moves_on_to_the_next_numbered_level_past_a_gap()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        var me = (await OkAsync(await http.GetAsync("/api/v1/auth/me"))).GetProperty("id").GetGuid();
+        object Level(int no) => new { levelNo = no, approverKind = "USER", approverUserId = me, approverRoleId = (Guid?)null, minApprovals = 1, slaHours = (int?)null, escalateToLevel = (int?)null };
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/approval-matrix", new
+        {
+            code = "JV-GAP", name = "Journals", docType = "JV", branchId = (Guid?)null, priority = 1,
+            forbidSelfApproval = false, onNoApprover = "BLOCK", isActive = true,
+            criteria = new[] { new { criterionKey = "doc.grand_total", op = "GTE", value = "0" } },
+            levels = new[] { Level(1), Level(3) },
+        }));
+        var draft = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/JV/draft", new
+        {
+            lines = new object[] { new { accountCode = "6000", debit = 25 }, new { accountCode = "1000", credit = 25 } },
+        }));
+        var gate = await http.PostAsync($"/api/v1/docs/{draft.GetProperty("id").GetGuid()}/submit", null);
+        var request = JsonDocument.Parse(await gate.Content.ReadAsStringAsync()).RootElement.GetProperty("requestId").GetGuid();
+        var first = await OkAsync(await http.PostAsJsonAsync($"/api/v1/approvals/{request}/decide", new { action = "APPROVE" }));
+        Assert.Equal(3, first.GetProperty("level").GetInt32());
+        var last = await OkAsync(await http.PostAsJsonAsync($"/api/v1/approvals/{request}/decide", new { action = "APPROVE" }));
+        Assert.Equal("APPROVED", last.GetProperty("state").GetString());
+    }
+
+    [Fact]
     public async Task Deleted_warehouse_shows_in_the_recycle_bin_and_is_restored()
     {
         using var http = await fixture.CreateSignedInClientAsync();
