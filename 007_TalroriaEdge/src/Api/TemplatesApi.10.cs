@@ -365,8 +365,12 @@ public static class TemplatesApi
                 tx, cancellationToken: ct)) : (Guid?)null;
             if (ownCopy is { } copyId)
             {
-                // Re-saving the company's existing copy. This path performs no ExpectedVersion
-                // check and keeps the copy's existing name and default flag.
+                // Re-saving the company's existing copy, which keeps its existing name and default
+                // flag. A caller who sent ExpectedVersion loaded the Standard, not the copy saved
+                // since, so the save is refused rather than overwrite it.
+                if (req.ExpectedVersion is { } sv)
+                    return Conflict(newName, await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+                        "SELECT version FROM print_template WHERE id = @Id", new { Id = copyId }, tx, cancellationToken: ct)), sv);
                 await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE print_template SET layout = @Layout::jsonb, version = version + 1, updated_by = @UserId WHERE id = @Id",
                     new { Id = copyId, Layout = req.Layout.GetRawText(), UserId = userId }, tx, cancellationToken: ct));

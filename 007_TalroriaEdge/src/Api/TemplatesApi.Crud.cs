@@ -253,9 +253,13 @@ public static partial class TemplatesApi
 
             // When a copy already exists, it keeps its name and default flag; only the layout,
             // version and updater change, and savedId points at that copy rather than at the
-            // standard.
+            // standard. A caller who sent ExpectedVersion loaded the standard, not the copy saved
+            // since, so the save is refused rather than overwrite it.
             if (copyId is { } cid)
             {
+                if (req.ExpectedVersion is { } sv)
+                    return Conflict(newName, await conn.ExecuteScalarAsync<int>(new CommandDefinition(
+                        "SELECT version FROM print_template WHERE id = @Id", new { Id = cid }, transaction: tx, cancellationToken: ct)), sv);
                 await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE print_template SET layout = @Layout::jsonb, version = version + 1, updated_by = @UserId WHERE id = @Id",
                     new { Id = cid, Layout = req.Layout.GetRawText(), UserId = userId }, transaction: tx, cancellationToken: ct));

@@ -186,6 +186,19 @@ public sealed class PosMastersHttpTests(EdgeFixture fixture) : IClassFixture<Edg
     }
 
     [Fact]
+    public async Task Stock_template_saved_from_a_stale_copy_is_refused_once_the_company_copy_was_saved()
+    {
+        using var http = await fixture.CreateSignedInClientAsync();
+        await OkAsync(await http.GetAsync("/api/v1/templates"));
+        await using var c = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        var (id, version) = await c.QuerySingleAsync<(Guid, int)>("SELECT id, version FROM print_template WHERE company_id IS NULL AND doc_type = 'PO' AND NOT is_deleted ORDER BY name LIMIT 1");
+        var stock = await OkAsync(await http.GetAsync($"/api/v1/templates/{id}"));
+        var edit = new { name = stock.GetProperty("name").GetString(), layout = stock.GetProperty("layout"), expectedVersion = version };
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/templates/{id}", edit));
+        Assert.Equal(HttpStatusCode.Conflict, (await http.PutAsJsonAsync($"/api/v1/templates/{id}", edit)).StatusCode);
+    }
+
+    [Fact]
     public async Task Document_types_are_listed()
     {
         using var http = await fixture.CreateSignedInClientAsync();
