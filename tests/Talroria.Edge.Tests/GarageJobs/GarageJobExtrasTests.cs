@@ -21,6 +21,10 @@ public sealed class GarageJobExtrasTests(EdgeFixture fixture) : IClassFixture<Ed
         var claim = await OkAsync(await http.GetAsync($"/api/v1/garage/jobs/{job}/insurance"));
         Assert.Equal("CL-77", claim.GetProperty("claimNo").GetString());
         Assert.Equal(insurer, claim.GetProperty("insurerPartyId").GetGuid());
+        // A net a cent off the split and no gross: the stored split is the computed one throughout.
+        var resaved = await OkAsync(await http.PutAsJsonAsync($"/api/v1/garage/jobs/{job}/insurance",
+            new { insurerPartyId = insurer, excessAmount = 50, excessNet = 47.61, claimNo = "CL-77", policyNo = "P-1" }));
+        Assert.Equal(47.62m, resaved.GetProperty("excessNet").GetDecimal());
     }
 
     [Fact]

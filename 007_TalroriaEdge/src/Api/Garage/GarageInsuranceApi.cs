@@ -367,11 +367,11 @@ public static partial class GarageInsuranceApi
                         tax.Value.Rate, decimals);
                     await conn.ExecuteAsync(new CommandDefinition(
                         """
-                        UPDATE garage_insurance_claim SET excess_vat = @Vat, excess_rounding = @Rounding,
+                        UPDATE garage_insurance_claim SET excess_net = @Net, excess_vat = @Vat, excess_rounding = @Rounding,
                                excess_gross = @Gross
                         WHERE company_id = @CompanyId AND garage_job_id = @JobId
                         """,
-                        new { CompanyId = companyId, JobId = jobId, recomputed.Vat, recomputed.Rounding, recomputed.Gross }, tx, cancellationToken: ct));
+                        new { CompanyId = companyId, JobId = jobId, recomputed.Net, recomputed.Vat, recomputed.Rounding, recomputed.Gross }, tx, cancellationToken: ct));
                 }
                 catch (ArgumentOutOfRangeException)
                 {
