@@ -36,6 +36,22 @@ public sealed class GarageVehicleFileTests(EdgeFixture fixture) : IClassFixture<
             new { date = "2026-01-10", odometerKm = 42000, itemCodes = new[] { item } }));
         Assert.Equal(("2026-07-10", 52000m), (next.GetProperty("date").GetString(), next.GetProperty("km").GetDecimal()));
         await OkAsync(await http.GetAsync("/api/v1/garage/reminders"));
+
+        // A quick invoice booked against the car with the part on two lines: its stock cost (2 + 2 at 4) counts once.
+        var itemId = (await OkAsync(await http.GetAsync($"/api/v1/items?q={item}")))[0].GetProperty("id").GetGuid();
+        await OkAsync(await http.PutAsJsonAsync($"/api/v1/items/{itemId}/opening-stock",
+            new { rows = new[] { new { warehouseCode = "MAIN", qty = 10, rate = 4 } }, asOf = $"{DateTime.Today.Year}-01-01" }));
+        await using var db = await fixture.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        await db.ExecuteAsync("UPDATE company SET trn = '100234567800003'");
+        var quick = await OkAsync(await http.PostAsJsonAsync("/api/v1/docs/SI/submit", new
+        {
+            partyId = party, warehouseCode = "MAIN", quickInvoice = true,
+            lines = new[] { new { itemCode = item, qty = 2, rate = 40 }, new { itemCode = item, qty = 2, rate = 40 } },
+        }));
+        await db.ExecuteAsync("UPDATE doc SET garage_vehicle_id = @vehicle WHERE id = @id", new { vehicle, id = quick.GetProperty("docId").GetGuid() });
+        var file = await OkAsync(await http.GetAsync($"/api/v1/garage/vehicles/{vehicle}/file"));
+        var visit = file.GetProperty("visits").EnumerateArray().Single(v => v.GetProperty("visitId").GetGuid() == quick.GetProperty("docId").GetGuid());
+        Assert.Equal((16m, 144m), (visit.GetProperty("cost").GetDecimal(), visit.GetProperty("profit").GetDecimal()));
     }
 
     [Fact]

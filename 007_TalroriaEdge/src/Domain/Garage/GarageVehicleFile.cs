@@ -418,7 +418,8 @@ WHERE s.doc_id = ANY(@Ids) AND NOT s.is_deleted GROUP BY s.doc_id, s.item_id
         // A line counts as stock only through its catalogue item. A free-text line without an item
         // is never stock.
         bool IsStock(QuickLineRow l) => l.ItemId is { } i && items.GetValueOrDefault(i)?.ItemType == "STOCK";
-        // Called only on stock lines, which always have an item, so ItemId is not null here.
+        // Called only on stock lines, which always have an item, so ItemId is not null here. It gives
+        // the item's whole cost on the invoice, so a sum takes one line per invoice and item.
         decimal QuickCost(QuickLineRow l) => quickCost.GetValueOrDefault((l.DocId, l.ItemId!.Value));
 
         // — the visit number each row is filed under: the job number, or the quick invoice's number.
@@ -520,7 +521,7 @@ WHERE s.doc_id = ANY(@Ids) AND NOT s.is_deleted GROUP BY s.doc_id, s.item_id
         }
         decimal quickNet = quickLines.Sum(l => l.Net);
         decimal quickReturned = quickCredits.Where(IsBase).Sum(r => r.Taxable);
-        decimal quickStock = quickLines.Where(IsStock).Sum(l => QuickCost(l));
+        decimal quickStock = quickLines.Where(IsStock).DistinctBy(l => (l.DocId, l.ItemId)).Sum(l => QuickCost(l));
         var quickSums = new List<JobCentreSum>();
         // All quick invoices share the empty centre id. Its income is net sales less quick credit
         // notes' taxable amount, and its expense is stock cost.
@@ -566,7 +567,7 @@ WHERE s.doc_id = ANY(@Ids) AND NOT s.is_deleted GROUP BY s.doc_id, s.item_id
             // notes are not taken off per visit here.
             decimal sales = quickLines.Where(l => l.DocId == q.DocId).Sum(l => l.Net);
             decimal end = quickLines.Where(l => l.DocId == q.DocId && IsStock(l))
-                .Sum(l => QuickCost(l));
+                .DistinctBy(l => l.ItemId).Sum(l => QuickCost(l));
             visits.Add(new CarFileVisitDto(
                 q.DocId, "QUICK", q.DocNo, q.Date, q.Status, null, null, null, null, null, null, false,
                 Money(vt.Invoiced), Money(vt.Outstanding), Cost(end), Cost(sales - end)));
@@ -710,7 +711,7 @@ WHERE s.doc_id = ANY(@Ids) AND NOT s.is_deleted GROUP BY s.doc_id, s.item_id
         // A quick invoice's stock cost.
         foreach (var q in quickInvoices)
         {
-            decimal stock = quickLines.Where(l => l.DocId == q.DocId && IsStock(l)).Sum(l => QuickCost(l));
+            decimal stock = quickLines.Where(l => l.DocId == q.DocId && IsStock(l)).DistinctBy(l => l.ItemId).Sum(l => QuickCost(l));
             if (stock != 0)
                 costDtos.Add(new CarFileCostDto(q.DocId, q.DocNo, "PARTS", Cost(stock), null));
         }
