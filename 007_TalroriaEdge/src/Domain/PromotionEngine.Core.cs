@@ -186,8 +186,10 @@ public static class PromotionEngine
             decimal buys = cart.Where(c => Same(buyItem, c.ItemCode)).Sum(c => c.Qty);
             decimal repeats = Math.Floor(buys / p.BuyQty);
             if (p.MaxRepeats > 0) repeats = Math.Min(repeats, p.MaxRepeats);
-            // The free quantity can never be more than what is on this get-line.
-            freeQty = Math.Min(repeats * p.GetQty, line.Qty);
+            // The free quantity can never be more than what is on this get-line, nor more than
+            // the get-lines before it in the cart have left of the deal.
+            decimal taken = cart.Where(c => c.Index < line.Index && c.Qty > 0 && c.Rate > 0 && Same(getItem, c.ItemCode)).Sum(c => c.Qty);
+            freeQty = Math.Min(Math.Max(repeats * p.GetQty - taken, 0m), line.Qty);
         }
         if (freeQty <= 0) return 0m;
         // Example: buy 2 get 1 free on a line of 3 at 100% gives 1 × 100 / 3 ≈ 33.33% of the line.

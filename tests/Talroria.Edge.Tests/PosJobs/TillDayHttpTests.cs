@@ -192,6 +192,19 @@ public sealed class TillDayHttpTests(EdgeFixture fixture) : IClassFixture<EdgeFi
         Assert.Contains("Walk-in Ahmed", customer.GetRawText());
         Assert.Contains(EdgeFixture.AdminUser, (await OkAsync(await http.GetAsync("/api/v1/pos/cashiers"))).GetRawText());
 
+        // Buy a mango, get a lime free: a lime rung up on two lines is free once, on the first.
+        var lime = (await OkAsync(await http.PostAsJsonAsync("/api/v1/items",
+            new { name = "Lime juice", baseUom = "PCS", vatCode = "SR5", groupCode = "DRINKS", minPrice = 10 }))).GetProperty("code").GetString()!;
+        await OkAsync(await http.PostAsJsonAsync("/api/v1/discount-rules", new
+        {
+            code = "LIMEFREE", name = "Lime on the house", ruleType = "BOGO", bogo = new { buyItem = itemCode, buyQty = 1, getItem = lime, getQty = 1 },
+        }));
+        var bogo = await OkAsync(await http.PostAsJsonAsync("/api/v1/pos/promotions/evaluate", new
+        {
+            lines = new[] { new { itemCode, qty = 1, rate = 10 }, new { itemCode = lime, qty = 1, rate = 10 }, new { itemCode = lime, qty = 1, rate = 10 } },
+        }));
+        Assert.Equal([1], bogo.GetProperty("lines").EnumerateArray().Select(l => l.GetProperty("index").GetInt32()));
+
         await OkAsync(await http.PostAsJsonAsync("/api/v1/discount-rules", new { code = "HAPPY", name = "Happy hour", ruleType = "PERCENT", value = 10 }));
         var eval = await OkAsync(await http.PostAsJsonAsync("/api/v1/pos/promotions/evaluate",
             new { lines = new[] { new { itemCode, qty = 2, rate = 10 } } }));
